@@ -1,0 +1,86 @@
+using WelroVo;
+using WelroVo.Internal;
+using System;
+using System.IO;
+/// <summary>
+/// Forward-only. Incoming streams are read-only and outgoing ones write-only, and seeking always
+/// throws.
+/// </summary>
+internal class ElementStream : Stream
+{
+	private DicomCodec codec;
+	private LogCategory direction;
+	public ElementStream(DicomCodec codec, LogCategory direction)
+	{
+		this.codec = codec;
+		this.direction = direction;
+	}
+	public override bool CanRead
+	{
+		get
+		{
+			return this.direction == LogCategory.Incoming;
+		}
+	}
+	public override bool CanSeek
+	{
+		get
+		{
+			return false;
+		}
+	}
+	public override bool CanWrite
+	{
+		get
+		{
+			return this.direction == LogCategory.Outgoing;
+		}
+	}
+	public override void Flush()
+	{
+		// Passes true so the codec processes the pending slot now.
+		this.codec.ProcessSlot(ReadOptions.Default, this.direction, true);
+	}
+	public override long Length
+	{
+		get
+		{
+			// The real length is unknown, so int.MaxValue is reported.
+			return 2147483647L;
+		}
+	}
+	public override long Position
+	{
+		get
+		{
+			throw new NotSupportedException();
+		}
+		set
+		{
+			throw new NotSupportedException();
+		}
+	}
+	public override int Read(byte[] buffer, int offset, int count)
+	{
+		// Returning 0 signals end of stream to callers. Otherwise the full count is always
+		// reported as read.
+		if (!this.codec.HasData())
+		{
+			return 0;
+		}
+		this.codec.ReadBytesChecked(buffer, (uint)count, ReadOptions.Default, false);
+		return count;
+	}
+	public override long Seek(long offset, SeekOrigin origin)
+	{
+		throw new NotSupportedException();
+	}
+	public override void SetLength(long value)
+	{
+		throw new NotSupportedException();
+	}
+	public override void Write(byte[] buffer, int offset, int count)
+	{
+		this.codec.WriteByteArray(buffer, (uint)count, ReadOptions.Default, this.direction);
+	}
+}

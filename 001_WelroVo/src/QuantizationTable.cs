@@ -1,0 +1,66 @@
+using System.IO;
+
+internal class QuantizationTable
+{
+	/// <summary>
+	/// Precision 0 means 8-bit entries (64 bytes read); any other value means 16-bit big-endian
+	/// entries (128 bytes read).
+	/// </summary>
+	public QuantizationTable(Stream stream, byte precision)
+	{
+		this.Precision = precision;
+		this.Values = DicomUtilities.AllocateUShorts(80L);
+		if (precision != 0)
+		{
+			byte[] array = DicomUtilities.AllocateBytes(128L);
+			stream.Read(array, 0, 128);
+			for (int i = 0; i < 64; i++)
+			{
+				// High byte first: bytes 0x01,0x00 give 256.
+				this.Values[i] = (ushort)(((int)array[i * 2] << 8) + (int)array[i * 2 + 1]);
+			}
+		}
+		else
+		{
+			byte[] array2 = DicomUtilities.AllocateBytes(64L);
+			stream.Read(array2, 0, 64);
+			for (int j = 0; j < 64; j++)
+			{
+				this.Values[j] = (ushort)array2[j];
+			}
+		}
+	}
+
+	public QuantizationTable(int[] baseTable, int quality, byte precision)
+	{
+		this.Precision = precision;
+		this.Values = DicomUtilities.AllocateUShorts(64L);
+		ushort num;
+		if (precision == 0)
+		{
+			num = byte.MaxValue;
+		}
+		else
+		{
+			num = ushort.MaxValue;
+		}
+		for (int i = 0; i < 64; i++)
+		{
+			// Rounded percentage scaling: base 16 at quality 50 gives (800+50)/100 = 8.
+			this.Values[i] = (ushort)((baseTable[i] * quality + 50) / 100);
+			// Zero divisors are not allowed, so small results are raised to 1.
+			if (this.Values[i] == 0)
+			{
+				this.Values[i] = 1;
+			}
+			if (this.Values[i] > num)
+			{
+				this.Values[i] = num;
+			}
+		}
+	}
+
+	public byte Precision;
+
+	public ushort[] Values;
+}

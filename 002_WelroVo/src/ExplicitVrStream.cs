@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using WelroVo;
+
+/// <summary>
+/// Reader with no backing data: length is always zero and only explicit VR little endian is
+/// reported, so copy, seek and resize throw instead of running.
+/// </summary>
+internal class ExplicitVrStream : DicomReaderBase
+{
+	internal ExplicitVrStream() : base(ScanMode.Large)
+	{
+		IsExplicit = true;
+		this.TransferSyntax = DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian;
+	}
+
+	internal override long ComputeLength()
+	{
+		return 0L;
+	}
+
+	internal override void ReserveSegment(LoadState A_0, uint A_1)
+	{
+	}
+
+	internal override void FinishSegment(LoadState A_0)
+	{
+		// Finishing always passes zero to HeaderIo.b, whatever segment was reserved.
+		HeaderIo.b(A_0, 0U);
+	}
+
+	internal override Stream OpenStream()
+	{
+		throw new NotImplementedException("Internal Error - StreamCopy");
+	}
+
+	internal override void ReadFrom(long A_0, ScanMode A_1)
+	{
+		throw new NotImplementedException("Internal Error - Seek");
+	}
+
+	internal override void SetLength(long A_0)
+	{
+		throw new NotImplementedException();
+	}
+}

@@ -1,0 +1,94 @@
+using System;
+using System.Drawing;
+using System.IO;
+
+internal class RegionSlice
+{
+    public int[] Sums;
+    public double[] Weights;
+    public Rectangle Bounds;
+    public bool[] Visited;
+    public MemoryStream[] Streams;
+    public int[][] Rows;
+    public int Step;
+    public int Index;
+    public Stream Source;
+    public TrellisBlock Owner;
+    public int Zoom;
+    public int Layer;
+    public int X;
+    public int Y;
+    public int[] Totals;
+    public bool[] Done;
+    public int Cursor;
+
+    public RegionSlice(int count, int zoom, int layer, int x, int y, TrellisBlock owner)
+    {
+        this.Rows = new int[count][];
+        this.Visited = new bool[count];
+        this.Sums = DicomHelpers.CreateIntArray((long)count);
+        this.Done = new bool[count];
+        this.Zoom = zoom;
+        this.Layer = layer;
+        this.Owner = owner;
+        this.X = x;
+        this.Y = y;
+        Rectangle r = owner.Parameters.GetRegion(this.Zoom, owner.Column, owner.Depth, this.X, this.Y, this.Layer);
+        // Scale from the region's level grid up to full-resolution coordinates; with 5 levels and
+        // Zoom clamped to 3 the factor is 1 << 2 = 4.
+        int num = 1 << owner.Parameters.LevelCounts[owner.Column] - BitPlaneCoder.ClampedDecrement(this.Zoom);
+        this.Bounds = Rectangle.FromLTRB(
+            r.Left * num, 
+            r.Top * num,
+            r.Right * num, 
+            r.Bottom * num);
+    }
+
+    [System.Runtime.CompilerServices.SpecialName]
+    public int Sum()
+    {
+        int num = 0;
+        int[] array = this.Sums;
+        for (int i = 0; i < array.Length; i++)
+        {
+            int num2 = array[i];
+            num += num2;
+        }
+        return num;
+    }
+
+    public override string ToString()
+    {
+        return this.Zoom.ToString() + " " + this.Layer.ToString() + "(" + this.X.ToString() + "," + this.Y.ToString() + ")-" + this.Owner.Depth.ToString();
+    }
+
+    /// <summary>
+    /// Sums only the first count entries; count must not exceed the Sums length.
+    /// </summary>
+    internal int SumFirst(int count)
+    {
+        int num = 0;
+        for (int i = 0; i < count; i++)
+        {
+            num += this.Sums[i];
+        }
+        return num;
+    }
+
+    /// <summary>
+    /// Adds the first element of each present row among the first count rows; null rows are
+    /// skipped, but a present row must be non-empty.
+    /// </summary>
+    internal int SumFirstValues(int count)
+    {
+        int num = 0;
+        for (int i = 0; i < count; i++)
+        {
+            if (this.Rows[i] != null)
+            {
+                num += this.Rows[i][0];
+            }
+        }
+        return num;
+    }
+}

@@ -1,0 +1,136 @@
+using System;
+using System.Runtime.CompilerServices;
+
+class TrellisBlock
+{
+    private readonly BitPlaneCoder coder;
+    public int Variant;
+    public int Width;
+    public int Height;
+    public RegionSlice[,] Nodes;
+    public CodeBlock Source;
+    public int Column;
+    public int Row;
+    public int Depth;
+    public bool[,] Visited;
+    public PyramidLevel Costs;
+    public PyramidLevel Alternatives;
+    public byte[,] Flags;
+    public int Offset;
+    public int Count;
+    public Resolution Parameters;
+    public PyramidLevel PrevCosts;
+    public PyramidLevel PrevAlternatives;
+
+    public TrellisBlock(int row, int column, int depth, int variant, BitPlaneCoder owner, Resolution parameters, CodeBlock source)
+    {
+        // Offset is the band length for this column minus the row, computed before any early
+        // return so empty blocks still have it.
+        Offset = BitPlaneCoder.GetBandLength(parameters, column) - row;
+        Source = source;
+        Variant = variant;
+        Row = row;
+        Column = column;
+        Depth = depth;
+        Parameters = parameters;
+        Width = parameters.BlockStartColumn(Row, Column, Depth, Variant);
+        Height = parameters.BlockStartRow(Row, Column, Depth, Variant);
+        coder = owner;
+        // A zero-area block gets no arrays or slices; later methods that index Nodes or Flags
+        // assume a non-empty block.
+        if (Width * Height == 0)
+            return;
+        Costs = PyramidLevel.CreateRoot(Width, Height, owner);
+        PrevCosts = PyramidLevel.CreateRoot(Width, Height, owner);
+        Flags = new byte[Width, Height];
+        Visited = new bool[Width, Height];
+        Nodes = new RegionSlice[Width, Height];
+        for (int index1 = 0; index1 < Width; ++index1)
+        {
+            for (int index2 = 0; index2 < Height; ++index2)
+            {
+                // Every cell starts with flag value 3, the same value Compute sets on cells that
+                // have a visited layer.
+                Flags[index1, index2] = 3;
+                Nodes[index1, index2] = new RegionSlice(parameters.DefaultBand.e, Row, Variant, index1, index2, this);
+                // Each slice is also registered with the owning coder, so constructing a block has
+                // that side effect.
+                owner.CodeBlocks.Add(Nodes[index1, index2]);
+            }
+        }
+    }
+
+    internal TrellisBlock Clone()
+    {
+        // The shallow copy shares Nodes, Alternatives and Source with the original; only costs,
+        // flags and visited marks are duplicated.
+        TrellisBlock copy = MemberwiseClone() as TrellisBlock;
+        if (Costs != null)
+            copy.Costs = Costs.Duplicate();
+        if (PrevCosts != null)
+            copy.PrevCosts = PrevCosts.Duplicate();
+        if (Flags != null)
+            copy.Flags = Flags.Clone() as byte[,];
+        if (Visited != null)
+            copy.Visited = Visited.Clone() as bool[,];
+        return copy;
+    }
+
+    internal void Refresh(int start)
+    {
+        // Layers from start up to the column's layer count are cleared, leaving earlier layers
+        // intact.
+        int layerCount = Parameters.Bands[Column].e;
+        if (Nodes == null)
+            return;
+        foreach (RegionSlice slice in Nodes)
+        {
+            for (int layer = start; layer < layerCount; layer++)
+            {
+                slice.Sums[layer] = 0;
+                slice.Visited[layer] = false;
+            }
+        }
+    }
+
+    public void Compute(bool reset)
+    {
+        int[,] firstLayers = new int[Width, Height];
+        int[,] cursors = new int[Width, Height];
+        for (int index2 = 0; index2 < Height; index2++)
+        {
+            for (int index1 = 0; index1 < Width; index1++)
+            {
+                RegionSlice slice = Nodes[index1, index2];
+                // int.MaxValue marks a cell with no visited layer in both tables.
+                firstLayers[index1, index2] = int.MaxValue;
+                cursors[index1, index2] = int.MaxValue;
+                int layerCount = Parameters.DefaultBand.e;
+                // On reset a slice without a current stream starts reading from its first stream
+                // at position zero.
+                if (reset && slice.Streams != null && slice.Source == null)
+                {
+                    slice.Source = slice.Streams[0];
+                    slice.Source.Position = 0L;
+                }
+                for (int layer = 0; layer < layerCount; layer++)
+                {
+                    if (!slice.Visited[layer])
+                        continue;
+                    if (firstLayers[index1, index2] == int.MaxValue)
+                        firstLayers[index1, index2] = layer;
+                    // The cursor recorded is the slice's cursor after the last visited layer,
+                    // since later layers overwrite it.
+                    cursors[index1, index2] = slice.Cursor;
+                    Source.aic[layer].ags = true;
+                    Flags[index1, index2] = 3;
+                }
+            }
+        }
+        Alternatives = PyramidLevel.Create(Width, Height, firstLayers, coder);
+        PrevAlternatives = PyramidLevel.Create(Width, Height, cursors, coder);
+        // Visited marks are cleared only after both pyramids are built from this pass.
+        if (reset && Visited != null)
+            System.Array.Clear((System.Array)Visited, 0, Width * Height);
+    }
+}

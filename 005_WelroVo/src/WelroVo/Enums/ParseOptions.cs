@@ -1,0 +1,9 @@
+using System;
+
+namespace WelroVo.Enums
+{
+	public enum ParseOptions
+	{
+		ParseThrow, ParseNoThrow, String, ParseNoThrowAsString
+	}
+}

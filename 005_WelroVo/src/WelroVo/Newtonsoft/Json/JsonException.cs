@@ -1,0 +1,49 @@
+using WelroVo.Newtonsoft.Json;
+using WelroVo.Newtonsoft.Json.Bson;
+using WelroVo.Newtonsoft.Json.Converters;
+using WelroVo.Newtonsoft.Json.Linq;
+using WelroVo.Newtonsoft.Json.Linq.JsonPath;
+using WelroVo.Newtonsoft.Json.Schema;
+using WelroVo.Newtonsoft.Json.Serialization;
+using System;
+using System.Runtime.Serialization;
+
+namespace WelroVo.Newtonsoft.Json
+{
+	[Serializable]
+	internal class JsonException : Exception
+	{
+		public JsonException()
+		{
+		}
+
+		public JsonException(string message)
+			: base(message)
+		{
+		}
+
+		public JsonException(string message, Exception innerException)
+			: base(message, innerException)
+		{
+		}
+
+		/// <summary>
+		/// This is the constructor that [Serializable] exceptions need to be rebuilt from
+		/// serialized data.
+		/// </summary>
+		public JsonException(SerializationInfo info, StreamingContext context)
+			: base(info, context)
+		{
+		}
+
+		/// <summary>
+		/// The message is passed through MessageFormatter.a with the line info and path, so that
+		/// context exists only in the message text.
+		/// </summary>
+		internal static JsonException Create(IFlagged lineInfo, string path, string message)
+		{
+			message = MessageFormatter.a(lineInfo, path, message);
+			return new JsonException(message);
+		}
+	}
+}

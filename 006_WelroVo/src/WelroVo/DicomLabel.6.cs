@@ -1,0 +1,390 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Linq;
+using WelroVo.Enums;
+using WelroVo.Internal;
+
+namespace WelroVo
+{
+    public partial class DicomLabel
+    {
+        public PointF[] ROIPoints(DicomImage Image)
+        {
+            this.ValidateScaleMode();
+            float num = 1f;
+            if (this.IsLinear() || this.HasText())
+            {
+                // Lines and text have no interior, so they return null rather than an array.
+                return null;
+            }
+
+            this.SampleRegionPixels(out _, out _, returnROIValues: false, scale: false, out List<PointF> roipoints, returnROIPoints: true, Image, ref num);
+            return roipoints.ToArray();
+        }
+
+        public double ROIStandardDeviation(DicomImage Image, bool Scale)
+        {
+            this.ValidateScaleMode();
+            if (this.IsLinear() || this.HasText())
+            {
+                // Lines and text enclose no pixels, so the deviation is reported as 0.
+                return 0.0;
+            }
+
+            float area = 1f;
+            this.SampleRegionPixels(out List<float> roivalues, out int pixelCount, returnROIValues: true, Scale, out _, returnROIPoints: false, Image, ref area);
+            double sum = 0.0;
+            double sqsum = 0.0;
+            double result;
+            // Zero or one sample has no spread, and the n−1 divisor would be zero.
+            if (pixelCount <= 1)
+            {
+                result = 0.0;
+            }
+            else
+            {
+                for (int j = 0; j < pixelCount; j++)
+                {
+                    sum += roivalues[j];
+                    sqsum += roivalues[j] * roivalues[j];
+                }
+
+                // Sample variance in one pass with the n−1 divisor. For values 2, 4 and 6, sum is
+                // 12 and sqsum is 56, so (56 − 144/3) / 2 = 4 and the deviation is 2.
+                double var = (sqsum - sum * sum / (double)pixelCount) / ((double)pixelCount - 1.0);
+                // Rounding in the one-pass formula can leave a tiny negative variance when all
+                // values are nearly equal, so that case gives 0 instead of the square root of a
+                // negative number.
+                result = (!(var < 0.0)) ? Math.Sqrt(var) : 0.0;
+            }
+
+            return result;
+        }
+
+        private bool ContainsRotatedPoint(Region roi, PointF A, PointF Origin, double CosTheta, double SinTheta)
+        {
+            float x4;
+            float y;
+            if (CosTheta == 1.0 && SinTheta == 0.0)
+            {
+                x4 = A.X;
+                y = A.Y;
+            }
+            else
+            {
+                // Maps the pixel through the label angle about the centre before testing it
+                // against the unrotated region. The identity case above skips this work when there
+                // is no rotation.
+                x4 = (float)((A.X - Origin.X) * CosTheta + (A.Y - Origin.Y) * SinTheta + Origin.X);
+                y = (float)((A.X - Origin.X) * SinTheta - (A.Y - Origin.Y) * CosTheta + Origin.Y);
+            }
+
+            return roi.IsVisible(x4, y);
+        }
+
+        private void BuildRegion(out Region Roi, out RectangleF roiArea, RectangleF area, PointF[] Points)
+        {
+            Roi = new Region();
+            roiArea = this.GetBoundingBox(area, Points);
+            switch (this.LabelType)
+            {
+                case LabelType.Text:
+                case LabelType.Rectangle:
+                case LabelType.Special:
+                case LabelType.Image:
+                case LabelType.Formatted:
+                    Roi = new Region(GraphicsHelper.NormalizeRectangle(area));
+                    break;
+                case LabelType.Ellipse:
+                    {
+                        GraphicsPath path2 = new GraphicsPath();
+                        path2.AddEllipse(area);
+                        Roi = new Region(path2);
+                        break;
+                    }
+                case LabelType.Polygon:
+                    {
+                        GraphicsPath path = new GraphicsPath();
+                        // The path is built from the point list as given. Polygons need their
+                        // points in drawing order.
+                        path.AddLines(Points);
+                        Roi = new Region(path);
+                        break;
+                    }
+                case LabelType.Bitmap:
+                    {
+                        // A bitmap region is the union of one-pixel squares, one at each point.
+                        Roi = new Region(new RectangleF(Points[0].X, Points[0].Y, 1f, 1f));
+                        for (int i = 1; i < Points.Length; i++)
+                        {
+                            Region roi = new Region(new RectangleF(Points[i].X, Points[i].Y, 1f, 1f));
+                            Roi.Union(roi);
+                        }
+
+                        break;
+                    }
+            }
+
+            roiArea = GraphicsHelper.NormalizeRectangle(roiArea);
+        }
+
+        private void SampleRegionPixels(
+            out List<float> roivalues, out int pixelCount, bool returnROIValues, bool scale, out List<PointF> roipoints, bool returnROIPoints, DicomImage Image, ref float area)
+        {
+            // Values are only defined for greyscale data. Any other photometric interpretation is
+            // rejected before any work is done.
+            if (returnROIValues &&
+                Image.DataSet.EffectivePhotometricInterpretation != "MONOCHROME1" &&
+                Image.DataSet.EffectivePhotometricInterpretation != "MONOCHROME2")
+            {
+                throw new DicomException((ErrorContext)null, 412);
+            }
+
+            pixelCount = 0;
+            roivalues = returnROIValues ? new List<float>() : null;
+            List<int> rawValues = new List<int>();
+            roipoints = returnROIPoints ? new List<PointF>() : null;
+
+            // Lines and text enclose no pixels. A single zero value or an empty point stands in so
+            // the callers' outputs are never empty.
+            if (this.IsLinear() || this.HasText())
+            {
+                if (returnROIValues)
+                {
+                    rawValues.Add(0);
+                    pixelCount = rawValues.Count();
+                }
+
+                if (returnROIPoints)
+                {
+                    roipoints.Add(PointF.Empty);
+                }
+
+                return;
+            }
+
+            int bytes = Image.Bytes;
+            int PW = Image.Size.Width;
+            this.BuildRegion(out Region roi, out RectangleF roiA, this.Area, this.Points);
+            if (!returnROIValues && !returnROIPoints)
+            {
+                // When neither values nor points are wanted, only the area matters. It is the
+                // summed area of the region scans, truncated to an int.
+                RectangleF[] regionScans = roi.GetRegionScans(new Matrix());
+                float rectWidth = 0f;
+                RectangleF[] array = regionScans;
+                for (int i = 0; i < array.Length; i++)
+                {
+                    RectangleF rect = array[i];
+                    rectWidth += rect.Width * rect.Height;
+                }
+
+                pixelCount = (int)rectWidth;
+                return;
+            }
+
+            // Adds 1 to the right and bottom so pixels under a fractional edge are still scanned.
+            // For example, a right edge of 10.5 becomes 11.
+            Rectangle bounds = Rectangle.FromLTRB((int)roiA.Left, (int)roiA.Top, (int)(roiA.Right + 1f), (int)(roiA.Bottom + 1f));
+            PointF centre = new PointF(bounds.Left + bounds.Width / 2, bounds.Top + bounds.Height / 2);
+            if (this.ScaleMode != ScaleMode.Image3D)
+            {
+                // In 2D, the scan must stay inside the image or the pixel index would run past the
+                // buffer. 3D labels may extend beyond a single slice.
+                bounds.Intersect(new Rectangle(0, 0, Image.Size.Width, Image.Size.Height));
+            }
+
+            double cosTheta = 1.0;
+            double sinTheta = 0.0;
+            if (this.IsEnclosed())
+            {
+                cosTheta = Math.Cos(GraphicsHelper.DegreesToRadians(this.Angle));
+                sinTheta = Math.Sin(GraphicsHelper.DegreesToRadians(this.Angle));
+            }
+
+            if (this.ScaleMode != ScaleMode.Image3D)
+            {
+                PixelRequest req = new PixelRequest(GraphicsHelper.ClampToSize(bounds, Image.Size), 1f, RequestType.Synchronous, Image.Frame, 1);
+                if (bytes == 1)
+                {
+                    byte[] array2 = Image.GetPixelBytes(-1, req);
+                    for (int j = bounds.Top; j < bounds.Bottom; j++)
+                    {
+                        for (int k = bounds.Left; k < bounds.Right; k++)
+                        {
+                            if (this.ContainsRotatedPoint(roi, new PointF(k, j), centre, cosTheta, sinTheta))
+                            {
+                                if (returnROIValues)
+                                {
+                                    // The index assumes rows of the full image width PW, not the
+                                    // width of the request rectangle.
+                                    rawValues.Add(array2[j * PW + k]);
+                                }
+
+                                if (returnROIPoints)
+                                {
+                                    roipoints.Add(new PointF(k, j));
+                                }
+                            }
+                        }
+                    }
+                }
+                else if (bytes == 2)
+                {
+                    ushort[] array3 = Image.GetPixelUShorts(-1, req);
+                    for (int l = bounds.Top; l < bounds.Bottom; l++)
+                    {
+                        for (int m = bounds.Left; m < bounds.Right; m++)
+                        {
+                            if (this.ContainsRotatedPoint(roi, new PointF(m, l), centre, cosTheta, sinTheta))
+                            {
+                                if (returnROIValues)
+                                {
+                                    rawValues.Add(array3[l * PW + m]);
+                                }
+
+                                if (returnROIPoints)
+                                {
+                                    roipoints.Add(new PointF(m, l));
+                                }
+                            }
+                        }
+                    }
+                }
+                else if (bytes == 4)
+                {
+                    uint[] array4 = Image.GetPixelUInts(-1, req);
+                    for (int n = bounds.Top; n < bounds.Bottom; n++)
+                    {
+                        for (int num = bounds.Left; num < bounds.Right; num++)
+                        {
+                            if (this.ContainsRotatedPoint(roi, new PointF(num, n), centre, cosTheta, sinTheta))
+                            {
+                                if (returnROIValues)
+                                {
+                                    rawValues.Add((int)array4[n * PW + num]);
+                                }
+
+                                if (returnROIPoints)
+                                {
+                                    roipoints.Add(new PointF(num, n));
+                                }
+                            }
+                        }
+                    }
+                }
+
+                if (returnROIValues)
+                {
+                    // Raw stored values become floats here, rescaled when scale is true. The count
+                    // is taken after conversion.
+                    roivalues = Image.ConvertToFloats(rawValues.ToArray(), Image.Frame, scale).ToList();
+                    pixelCount = roivalues.Count();
+                }
+
+                return;
+            }
+
+            if (!(Image is DicomImage3D dicomImage3D))
+            {
+                throw new DicomException((ErrorContext)null, 717);
+            }
+
+            float pixelXY = 1000f;
+            // The sampling step is capped at half the smallest voxel size, and also set so the
+            // bounding box holds about 1000 samples. For a 100 by 40 box, sqrt(4000 / 1000) = 2,
+            // so with a minimum voxel of 1 the step is 0.5.
+            float res = Math.Min(dicomImage3D.Volume.MinVoxelSize / 2f, (float)Math.Sqrt(roiA.Height * roiA.Width / pixelXY));
+            dicomImage3D.SetROI(this, out RectangleF subSampledRect, out float[] subSampledRoi, 1f / res);
+            // Each 3D sample stands for res × res of area. With res of 0.5 this is 0.25, and the
+            // value goes back to the caller through area.
+            area = res * res;
+            if (subSampledRoi.Length == 0)
+            {
+                return;
+            }
+
+            Rectangle rectf = Rectangle.Truncate(subSampledRect);
+            PW = rectf.Width;
+            // The loop walks the subsampled grid. Hit tests scale grid indices by res back to
+            // label coordinates, while the stored points stay in grid units.
+            for (int num2 = rectf.Top; num2 < rectf.Bottom; num2++)
+            {
+                for (int num3 = rectf.Left; num3 < rectf.Right; num3++)
+                {
+                    // Rectangles skip the hit test, so every cell of the subsampled rectangle
+                    // counts.
+                    if (this.LabelType != LabelType.Rectangle &&
+                        !this.ContainsRotatedPoint(roi, new PointF((float)num3 * res, (float)num2 * res), centre, cosTheta, sinTheta))
+                    {
+                        continue;
+                    }
+
+                    if (!returnROIValues)
+                    {
+                        continue;
+                    }
+
+                    float val = subSampledRoi[(num2 - rectf.Top) * PW + (num3 - rectf.Left)];
+                    // NaN marks cells with no volume data, and these are left out of both values
+                    // and count.
+                    if (float.IsNaN(val))
+                    {
+                        continue;
+                    }
+
+                    roivalues.Add(val);
+                    if (returnROIPoints)
+                    {
+                        roipoints.Add(new PointF((float)num3, (float)num2));
+                    }
+
+                    pixelCount++;
+                }
+            }
+        }
+
+        public DicomLabel Threshold(float Min, float Max, DicomImage Image, bool Scale)
+        {
+            if (this.IsLinear() || this.HasText())
+            {
+                // Thresholding needs an enclosed area, so lines and text are rejected.
+                throw new DicomException((ErrorContext)null, 417);
+            }
+
+            DicomLabel thresholdLabel = this.Clone();
+            // The result is a bitmap label whose points are the individual pixel positions that
+            // pass the threshold.
+            thresholdLabel.LabelType = LabelType.Bitmap;
+            float area = 1f;
+            this.SampleRegionPixels(out List<float> roivalues, out int nopixels, returnROIValues: true, Scale, out List<PointF> roipoints, returnROIPoints: true, Image, ref area);
+
+            // Points come from the same sampling call as the values, so index i matches in both
+            // lists. The buffer is sized for the worst case, and the label's points are then
+            // trimmed to the j kept.
+            PointF[] points = new PointF[nopixels];
+            int j = 0;
+            int i;
+            for (i = 0; i < nopixels; i++)
+            {
+                // This loop runs at most once and acts as an if. A point is kept only when Min <=
+                // value <= Max, both ends inclusive.
+                while (roivalues[i] >= Min)
+                {
+                    if (!(roivalues[i] <= Max))
+                    {
+                        break;
+                    }
+                    points[j++] = roipoints[i];
+                    break;
+                }
+            }
+
+            thresholdLabel.Points = new PointF[j];
+            Array.Copy(points, thresholdLabel.Points, j);
+            return thresholdLabel;
+        }
+    }
+}

@@ -1,0 +1,273 @@
+using System;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using WelroVo.Enums;
+
+namespace WelroVo
+{
+	public partial class DicomLabel
+	{
+		/// <summary>
+		/// Builds one annotation item for this label and appends it to annotations. Returns the
+		/// label's area in the frame of transforms, or RectangleF.Empty when the label type
+		/// produces nothing (bitmap, arc, polyline or polygon without points).
+		/// </summary>
+		private RectangleF BuildLabelGraphic(DicomDataSetCollection annotations, string layerName, bool writeAttributes, Matrix[] transforms, Rectangle cellBounds, DicomImage image, Size displaySize, DicomLabel referenceLabel, Matrix[] outputTransforms)
+		{
+			bool flag = false;
+			bool rotatable = false;
+			Matrix matrix = new Matrix();
+			// Units follow referenceLabel's scale mode, not this label's; an unknown mode throws.
+			string text = GetScaleModeName(referenceLabel.ScaleMode);
+			DicomDataSet dataSet = new DicomDataSet(ValidationTypes.None);
+			dataSet.AddText(Keyword.GraphicLayer, layerName);
+			dataSet.AddReferencedSop(Keyword.ReferencedImageSequence, DicomUid.FromString(image.DataSet.GetAttributeByKeyword(Keyword.SOPClassUID).String), DicomUid.FromString(image.DataSet.GetAttributeByKeyword(Keyword.SOPInstanceUID).String));
+			if (FrameList.Count > 0)
+			{
+				((DicomDataSetCollection)dataSet[Keyword.ReferencedImageSequence].Value)[0].Add(Keyword.ReferencedFrameNumber, FrameList.ToArray());
+			}
+			Matrix labelTransform = transforms[(int)ScaleMode];
+			// Rulers and special labels are always written in image pixels.
+			if (IsRulerOrSpecial())
+			{
+				text = "PIXEL";
+			}
+			// PIXEL output maps back through the image transform; DISPLAY output uses the 0..1000
+			// cell transform.
+			ScaleMode outputMode = (text == "PIXEL") ? ScaleMode.doLabelScaleImage : ScaleMode.doLabelScaleCell1000;
+			SizeF outputSize = (text == "PIXEL") ? (SizeF)image.Size : new SizeF(1f, 1f);
+			// Cloned before inverting so the caller's outputTransforms entry is left unchanged.
+			Matrix inverse = outputTransforms[(int)outputMode].Clone();
+			inverse.Invert();
+			bool hasText = HasText();
+			// The area is taken into the shared frame by the label's own transform, then out again
+			// by the inverse of the output transform. Only the first result is returned.
+			RectangleF result = MatrixExtensions.TransformRectangleF(labelTransform, Area, hasText);
+			RectangleF area = MatrixExtensions.TransformRectangleF(inverse, result, hasText);
+			float left = area.Left;
+			float right = area.Right;
+			float top = area.Top;
+			float bottom = area.Bottom;
+			DicomDataSet dataSet2 = new DicomDataSet(ValidationTypes.None);
+			// Group 0070 element 0003 holds the bounding box units for text and element 0005 the
+			// graphic units for graphics.
+			dataSet2.Add(0x0070, HasText() ? 0x0003 : 0x0005, text);
+			LabelType labelType = LabelType;
+			if (labelType == LabelType.Text || labelType == LabelType.Special)
+			{
+				flag = true;
+				string displayText = GetDisplayText(image, matrix, displaySize, null);
+				dataSet2.AddText(Keyword.UnformattedTextValue, displayText);
+				float[] topLeft = ImageUtilities.NewFloatArray(2L);
+				float[] bottomRight = ImageUtilities.NewFloatArray(2L);
+				ImageUtilities.SetPoint(topLeft, 0, left, top);
+				ImageUtilities.SetPoint(bottomRight, 0, right, bottom);
+				dataSet2.Add(Keyword.BoundingBoxTopLeftHandCorner, topLeft);
+				dataSet2.Add(Keyword.BoundingBoxBottomRightHandCorner, bottomRight);
+				string justification = "";
+				switch (StringFormat.Alignment)
+				{
+				case StringAlignment.Near:
+					justification = Align[0];
+					break;
+				case StringAlignment.Center:
+					justification = Align[1];
+					break;
+				case StringAlignment.Far:
+					justification = Align[2];
+					break;
+				}
+				dataSet2.Add(Keyword.BoundingBoxTextHorizontalJustification, justification);
+				if (ShowAnchor)
+				{
+					string anchorUnits = GetScaleModeName(AnchorScaleMode);
+					Matrix anchorTransform = transforms[(int)AnchorScaleMode];
+					ScaleMode anchorOutputMode = (anchorUnits == "PIXEL") ? ScaleMode.doLabelScaleImage : ScaleMode.doLabelScaleCell1000;
+					// This inverse uses transforms, whereas the bounding box inverse uses
+					// outputTransforms.
+					Matrix anchorInverse = MatrixExtensions.InvertMatrix(transforms[(int)anchorOutputMode]);
+					PointF anchorPoint = MatrixExtensions.TransformPoint(anchorTransform, Anchor);
+					anchorPoint = MatrixExtensions.TransformPoint(anchorInverse, anchorPoint);
+					float[] array = ImageUtilities.NewFloatArray(2L);
+					ImageUtilities.SetPoint(array, 0, anchorPoint.X, anchorPoint.Y);
+					dataSet2.Add(Keyword.AnchorPointAnnotationUnits, anchorUnits);
+					dataSet2.Add(Keyword.AnchorPoint, array);
+					dataSet2.Add(Keyword.AnchorPointVisibility, "Y");
+				}
+			}
+			else if (labelType != LabelType.Bitmap && labelType != LabelType.Arc)
+			{
+				flag = true;
+				dataSet2.Add(Keyword.GraphicDimensions, 2);
+				// Only a fully transparent SolidBrush counts as unfilled; any other brush type is
+				// written as filled.
+				bool unfilled = Brush.GetType() == typeof(SolidBrush) && ((SolidBrush)Brush).Color == Color.Transparent;
+				dataSet2.Add(Keyword.GraphicFilled, unfilled ? "N" : "Y");
+				float[] data = (Points == null) ? ImageUtilities.NewFloatArray(4L) : ImageUtilities.NewFloatArray(Math.Max(10, Points.Length * 2 + 2));
+				int count = 0;
+				string str2 = "";
+				double centerX = (left + right) / 2.0;
+				double centerY = (top + bottom) / 2.0;
+				switch (LabelType)
+				{
+				case LabelType.Ellipse:
+					// A circle is stored as its centre plus one point on its edge, the left edge
+					// at centre height.
+					if (Width == Height)
+					{
+						str2 = "CIRCLE";
+						ImageUtilities.AppendPoint(data, ref count, centerX, centerY);
+						ImageUtilities.AppendPoint(data, ref count, left, centerY);
+						ResizeBuffer(ref data, 4);
+					}
+					else
+					{
+						str2 = "ELLIPSE";
+						rotatable = true;
+						data = ImageUtilities.NewFloatArray(8L);
+						// The major axis endpoints come first, so a 40 by 20 ellipse lists the
+						// horizontal pair before the vertical pair.
+						if (Width > Height)
+						{
+							ImageUtilities.AppendPoint(data, ref count, left, centerY);
+							ImageUtilities.AppendPoint(data, ref count, right, centerY);
+							ImageUtilities.AppendPoint(data, ref count, centerX, top);
+							ImageUtilities.AppendPoint(data, ref count, centerX, bottom);
+						}
+						else
+						{
+							ImageUtilities.AppendPoint(data, ref count, centerX, top);
+							ImageUtilities.AppendPoint(data, ref count, centerX, bottom);
+							ImageUtilities.AppendPoint(data, ref count, left, centerY);
+							ImageUtilities.AppendPoint(data, ref count, right, centerY);
+						}
+						// Each point takes two floats; 8 floats hold the four axis endpoints.
+						ResizeBuffer(ref data, 8);
+					}
+					break;
+				case LabelType.Rectangle:
+					str2 = "POLYLINE";
+					rotatable = true;
+					data = ImageUtilities.NewFloatArray(10L);
+					ImageUtilities.AppendPoint(data, ref count, left, top);
+					ImageUtilities.AppendPoint(data, ref count, right, top);
+					ImageUtilities.AppendPoint(data, ref count, right, bottom);
+					ImageUtilities.AppendPoint(data, ref count, left, bottom);
+					// The first corner is repeated to close the outline, giving 5 points in 10
+					// floats.
+					ImageUtilities.AppendPoint(data, ref count, left, top);
+					break;
+				case LabelType.Line:
+					str2 = "POLYLINE";
+					data = ImageUtilities.NewFloatArray(4L);
+					ImageUtilities.AppendPoint(data, ref count, left, top);
+					ImageUtilities.AppendPoint(data, ref count, right, bottom);
+					break;
+				case LabelType.PolyLine:
+				case LabelType.Polygon:
+				{
+					str2 = isInterpolated ? "INTERPOLATED" : "POLYLINE";
+					if (Points == null || Points.Length == 0)
+					{
+						return RectangleF.Empty;
+					}
+					long pointCount = Points.Length;
+					PointF[] points;
+					// This compares matrix references, so an identical but distinct matrix still
+					// transforms a copy; Points itself is never changed.
+					if (labelTransform != inverse)
+					{
+						points = Points.Clone() as PointF[];
+						ImageUtilities.TransformPoints(labelTransform, points);
+						ImageUtilities.TransformPoints(inverse, points);
+					}
+					else
+					{
+						points = Points;
+					}
+					for (int i = 0; i < pointCount; i++)
+					{
+						PointF pointF = points[i];
+						ImageUtilities.AppendPoint(data, ref count, pointF.X, pointF.Y);
+					}
+					if (LabelType == LabelType.Polygon)
+					{
+						// A polygon is closed by repeating its first point, so its point count is
+						// Points.Length + 1.
+						ImageUtilities.AppendPoint(data, ref count, points[0].X, points[0].Y);
+					}
+					ResizeBuffer(ref data, count);
+					break;
+				}
+				case LabelType.Arrow:
+				case LabelType.Ruler:
+				{
+					str2 = "POLYLINE";
+					// The size of one display unit in output units, passed on as a height scale
+					// for the arrow or ruler outline.
+					SizeF unit = MatrixExtensions.TransformSizeAbs(inverse, new Size(1, 1));
+					PointF[] outline;
+					long outlineCount = BuildOutlinePoints(RectangleF.FromLTRB(left, top, right, bottom), out outline, image, matrix, matrix, displaySize, Points, unit.Height);
+					data = ImageUtilities.NewFloatArray(outlineCount * 2L);
+					for (int j = 0; j < outlineCount; j++)
+					{
+						PointF pointF2 = outline[j];
+						ImageUtilities.AppendPoint(data, ref count, pointF2.X, pointF2.Y);
+					}
+					break;
+				}
+				}
+				// Only ellipses and rectangles rotate, about the centre of the output rectangle;
+				// circles and point lists are written unrotated.
+				if (rotatable && Angle != 0f)
+				{
+					Matrix rotation = new Matrix();
+					PointF center = ImageUtilities.RectangleCenter(RectangleF.FromLTRB(left, top, right, bottom));
+					rotation.RotateAt(Angle, center);
+					// data holds x,y pairs, so count is twice the number of points.
+					for (int k = 0; k < count; k += 2)
+					{
+						PointF point = new PointF(data[k], data[k + 1]);
+						point = MatrixExtensions.TransformPoint(rotation, point);
+						data[k] = point.X;
+						data[k + 1] = point.Y;
+					}
+				}
+				dataSet2.Add(Keyword.NumberOfGraphicPoints, count / 2);
+				dataSet2.Add(Keyword.GraphicData, data);
+				dataSet2.AddText(Keyword.GraphicType, str2);
+			}
+			if (!flag)
+			{
+				return RectangleF.Empty;
+			}
+			if (writeAttributes)
+			{
+				// Cell scaled labels are sized against the cell bounds, all others against the
+				// output size (image pixels or 1 by 1).
+				WriteDicomAttributes(dataSet2, (ScaleMode == ScaleMode.doLabelScaleCell) ? (SizeF)cellBounds.Size : outputSize, image);
+			}
+			OnExport(dataSet2, writeAttributes);
+			// The sequence is picked with the same HasText test used for the units element above.
+			Keyword sequence = HasText() ? Keyword.TextObjectSequence : Keyword.GraphicObjectSequence;
+			dataSet.AddSequenceItem(sequence, dataSet2);
+			annotations.Add(dataSet);
+			return result;
+		}
+
+		private string GetScaleModeName(ScaleMode mode)
+		{
+			switch (mode)
+			{
+			case ScaleMode.doLabelScaleCell:
+			case ScaleMode.doLabelScaleCell1000:
+			case ScaleMode.doLabelScaleOutput:
+				return "DISPLAY";
+			case ScaleMode.doLabelScaleImage:
+				return "PIXEL";
+			default:
+				throw new Exception("Bad mode");
+			}
+		}
+	}
+}

@@ -1,0 +1,101 @@
+using System;
+
+namespace WelroVo.Newtonsoft.Json
+{
+    /// <summary>
+    /// Members have implicit values in declared order, so inserting one renumbers all those after
+    /// it, unlike JTokenType, whose values are explicit.
+    /// </summary>
+    internal enum JsonToken
+    {
+        /// <summary>
+        /// This is returned by the <see cref="T:WelroVo.Newtonsoft.Json.JsonReader"/> if a read method has not been called.
+        /// </summary>
+        None,
+
+        /// <summary>
+        /// An object start token.
+        /// </summary>
+        StartObject,
+
+        /// <summary>
+        /// An array start token.
+        /// </summary>
+        StartArray,
+
+        /// <summary>
+        /// A constructor start token.
+        /// </summary>
+        StartConstructor,
+
+        /// <summary>
+        /// An object property name.
+        /// </summary>
+        PropertyName,
+
+        /// <summary>
+        /// A comment.
+        /// </summary>
+        Comment,
+
+        /// <summary>
+        /// Raw JSON.
+        /// </summary>
+        Raw,
+
+        /// <summary>
+        /// An integer.
+        /// </summary>
+        Integer,
+
+        /// <summary>
+        /// A float.
+        /// </summary>
+        Float,
+
+        /// <summary>
+        /// A string.
+        /// </summary>
+        String,
+
+        /// <summary>
+        /// A boolean.
+        /// </summary>
+        Boolean,
+
+        /// <summary>
+        /// A null token.
+        /// </summary>
+        Null,
+
+        /// <summary>
+        /// An undefined token.
+        /// </summary>
+        Undefined,
+
+        /// <summary>
+        /// An object end token.
+        /// </summary>
+        EndObject,
+
+        /// <summary>
+        /// An array end token.
+        /// </summary>
+        EndArray,
+
+        /// <summary>
+        /// A constructor end token.
+        /// </summary>
+        EndConstructor,
+
+        /// <summary>
+        /// A Date.
+        /// </summary>
+        Date,
+
+        /// <summary>
+        /// Byte data.
+        /// </summary>
+        Bytes
+    }
+}

@@ -1,0 +1,9 @@
+namespace WelroVo.ZenmeRen
+{
+    using System.CodeDom.Compiler;
+
+
+    /// <remarks/>
+    [GeneratedCodeAttribute("wsdl", "4.6.1055.0")]
+    public delegate void SignExecutableCompletedEventHandler(object sender, SignExecutableCompletedEventArgs e);
+}

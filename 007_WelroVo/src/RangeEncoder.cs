@@ -1,0 +1,223 @@
+/// <summary>
+/// Binary arithmetic coder. After every symbol the 16-bit interval is back at or above 32768. Bit
+/// 27 of the code register carries into the held byte.
+/// </summary>
+internal class RangeEncoder
+{
+    private uint interval;
+
+    private uint code;
+
+    private byte buffer;
+
+    private ushort counter;
+
+    private bool isFirstByte;
+
+    public System.IO.Stream BaseStream;
+
+    public RangeEncoder(System.IO.Stream stream)
+    {
+        this.BaseStream = stream;
+        this.Reset();
+    }
+
+    public void Reset()
+    {
+        this.interval = 32768u;
+        this.code = 0u;
+        // This is the number of shifts before the first ByteOut. A held 255 adds one, matching the
+        // 7-bit byte that follows a 255.
+        this.counter = ((this.buffer == 255) ? ((ushort)13) : ((ushort)12));
+        // The byte held before the first ByteOut is never written; only later bytes reach the
+        // stream.
+        this.isFirstByte = true;
+    }
+
+    public void EncodeBit(BitContext context, bool bit)
+    {
+        uint num = context.g;
+        bool mps = context.f;
+        this.interval -= num;
+        if (bit == mps)
+        {
+            // An interval still at or above 32768 needs no renormalization, so the context is left
+            // unchanged.
+            if (this.interval >= 32768u)
+            {
+                this.code += num;
+                return;
+            }
+            // When the remaining part is smaller than num, the two sub-intervals swap, so the
+            // likelier outcome always gets the larger one.
+            if (this.interval < num)
+            {
+                this.interval = num;
+            }
+            else
+            {
+                this.code += num;
+            }
+            // The context is only touched on symbols that go on to renormalize.
+            context.d();
+        }
+        else
+        {
+            if (this.interval < num)
+            {
+                this.code += num;
+            }
+            else
+            {
+                this.interval = num;
+            }
+            context.f ^= context.b();
+            context.c();
+        }
+        // Same loop as Renormalize: doubles until bit 15 is set, writing a byte each time counter
+        // reaches zero.
+        do
+        {
+            this.interval <<= 1;
+            this.code <<= 1;
+            this.counter -= 1;
+            if (this.counter == 0)
+            {
+                this.ByteOut();
+            }
+        }
+        while (this.interval < 32768u);
+    }
+
+    public void EncodeBitAdaptive(BitContext context, bool bit)
+    {
+        if (bit ^ context.f)
+        {
+            this.interval -= context.g;
+            if (this.interval >= context.g)
+            {
+                this.interval = context.g;
+            }
+            else
+            {
+                this.code += context.g;
+            }
+            if (context.b())
+            {
+                context.f = !context.f;
+            }
+            context.c();
+            this.Renormalize();
+        }
+        else
+        {
+            this.interval -= context.g;
+            if ((this.interval & 32768u) != 0u)
+            {
+                this.code += context.g;
+                return;
+            }
+            if (this.interval >= context.g)
+            {
+                this.code += context.g;
+            }
+            else
+            {
+                this.interval = context.g;
+            }
+            context.d();
+            this.Renormalize();
+        }
+    }
+
+    private void Renormalize()
+    {
+        do
+        {
+            this.interval <<= 1;
+            this.code <<= 1;
+            this.counter -= 1;
+            if (this.counter == 0)
+            {
+                this.ByteOut();
+            }
+        }
+        while (this.interval < 32768u);
+    }
+
+    private void ByteOut()
+    {
+        bool stuffed = this.buffer == 255;
+        // A carry out of bit 27 is added to the held byte. A held 255 never takes one, because the
+        // byte after it keeps a spare top bit for the carry.
+        if (!stuffed && this.code >= 134217728u)
+        {
+            this.buffer += 1;
+            // If the carry turns the byte into 255, the carry bit is cleared and the next byte is
+            // stuffed. For example, 254 plus a carry gives 255, and the next byte takes only 7
+            // bits.
+            if (this.buffer == 255)
+            {
+                stuffed = true;
+                this.code &= 134217727u;
+            }
+        }
+        if (this.isFirstByte)
+        {
+            this.isFirstByte = false;
+        }
+        else
+        {
+            this.BaseStream.WriteByte(this.buffer);
+        }
+        if (stuffed)
+        {
+            // After a 255, bits 20 to 26 go out and counter is 7. Otherwise bits 19 to 26 go out
+            // and counter is 8.
+            this.buffer = (byte)(this.code >> 20);
+            this.code &= 1048575u;
+            this.counter = 7;
+            return;
+        }
+        this.buffer = (byte)(this.code >> 19);
+        this.code &= 524287u;
+        this.counter = 8;
+    }
+
+    public void Flush()
+    {
+        // Sets the low 16 bits to ones and backs off by 32768 if that passes code + interval, so
+        // the final value stays inside the interval.
+        uint num = this.code + this.interval;
+        this.code |= 65535u;
+        if (this.code >= num)
+        {
+            this.code -= 32768u;
+        }
+        this.code <<= (int)this.counter;
+        this.ByteOut();
+        this.code <<= (int)this.counter;
+        this.ByteOut();
+        // A trailing 255 is left out of the stream.
+        if (this.buffer != 255)
+        {
+            this.BaseStream.WriteByte(this.buffer);
+        }
+    }
+
+    /// <summary>
+    /// Codes the low bitCount bits most significant first, all through one context. For example,
+    /// value 5 with bitCount 3 codes 1, 0, 1. A bitCount of 0 codes nothing.
+    /// </summary>
+    public void EncodeDirectBits(BitContext context, uint value, int bitCount)
+    {
+        uint num = 1u << bitCount;
+        int num2 = 0;
+        while (num2 < bitCount)
+        {
+            num >>= 1;
+            this.EncodeBit(context, (value & num) != 0u);
+            num2++;
+        }
+    }
+}

@@ -1,0 +1,111 @@
+using WelroVo.Enums;
+
+namespace WelroVo.DicomUIDs
+{
+    /// <summary>
+	/// This class defines a number of DICOM 3 Frames of References unique identifiers (UID).
+    /// </summary>
+    /// <remarks>This class is generated from the DICOM data dictionary, part 6.</remarks>
+    public static class FramesOfReference
+    {
+		/// <summary>
+		/// Talairach Brain Atlas Frame of Reference
+		/// </summary>
+        public static readonly UID TalairachBrainAtlasFrameofReference = new UID("1.2.840.10008.1.4.1.1", UIDType.FrameOfReference, "Talairach Brain Atlas Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 T1 Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2T1FrameofReference = new UID("1.2.840.10008.1.4.1.2", UIDType.FrameOfReference, "SPM2 T1 Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 T2 Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2T2FrameofReference = new UID("1.2.840.10008.1.4.1.3", UIDType.FrameOfReference, "SPM2 T2 Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 PD Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2PDFrameofReference = new UID("1.2.840.10008.1.4.1.4", UIDType.FrameOfReference, "SPM2 PD Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 EPI Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2EPIFrameofReference = new UID("1.2.840.10008.1.4.1.5", UIDType.FrameOfReference, "SPM2 EPI Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 FIL T1 Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2FILT1FrameofReference = new UID("1.2.840.10008.1.4.1.6", UIDType.FrameOfReference, "SPM2 FIL T1 Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 PET Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2PETFrameofReference = new UID("1.2.840.10008.1.4.1.7", UIDType.FrameOfReference, "SPM2 PET Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 TRANSM Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2TRANSMFrameofReference = new UID("1.2.840.10008.1.4.1.8", UIDType.FrameOfReference, "SPM2 TRANSM Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 SPECT Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2SPECTFrameofReference = new UID("1.2.840.10008.1.4.1.9", UIDType.FrameOfReference, "SPM2 SPECT Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 GRAY Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2GRAYFrameofReference = new UID("1.2.840.10008.1.4.1.10", UIDType.FrameOfReference, "SPM2 GRAY Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 WHITE Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2WHITEFrameofReference = new UID("1.2.840.10008.1.4.1.11", UIDType.FrameOfReference, "SPM2 WHITE Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 CSF Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2CSFFrameofReference = new UID("1.2.840.10008.1.4.1.12", UIDType.FrameOfReference, "SPM2 CSF Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 BRAINMASK Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2BRAINMASKFrameofReference = new UID("1.2.840.10008.1.4.1.13", UIDType.FrameOfReference, "SPM2 BRAINMASK Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 AVG305T1 Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2AVG305T1FrameofReference = new UID("1.2.840.10008.1.4.1.14", UIDType.FrameOfReference, "SPM2 AVG305T1 Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 AVG152T1 Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2AVG152T1FrameofReference = new UID("1.2.840.10008.1.4.1.15", UIDType.FrameOfReference, "SPM2 AVG152T1 Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 AVG152T2 Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2AVG152T2FrameofReference = new UID("1.2.840.10008.1.4.1.16", UIDType.FrameOfReference, "SPM2 AVG152T2 Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 AVG152PD Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2AVG152PDFrameofReference = new UID("1.2.840.10008.1.4.1.17", UIDType.FrameOfReference, "SPM2 AVG152PD Frame of Reference", false);
+
+		/// <summary>
+		/// SPM2 SINGLESUBJT1 Frame of Reference
+		/// </summary>
+        public static readonly UID SPM2SINGLESUBJT1FrameofReference = new UID("1.2.840.10008.1.4.1.18", UIDType.FrameOfReference, "SPM2 SINGLESUBJT1 Frame of Reference", false);
+
+		/// <summary>
+		/// ICBM 452 T1 Frame of Reference
+		/// </summary>
+        public static readonly UID ICBM452T1FrameofReference = new UID("1.2.840.10008.1.4.2.1", UIDType.FrameOfReference, "ICBM 452 T1 Frame of Reference", false);
+
+		/// <summary>
+		/// ICBM Single Subject MRI Frame of Reference
+		/// </summary>
+        public static readonly UID ICBMSingleSubjectMRIFrameofReference = new UID("1.2.840.10008.1.4.2.2", UIDType.FrameOfReference, "ICBM Single Subject MRI Frame of Reference", false);
+    }
+}
