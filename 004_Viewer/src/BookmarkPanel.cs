@@ -1,3 +1,4 @@
+using ceTe.BelleTor.Viewer;
 internal partial class BookmarkPanel : System.Windows.Forms.UserControl {
     // Fields
     private System.Windows.Forms.VScrollBar scrollBar;
@@ -66,7 +67,7 @@ internal partial class BookmarkPanel : System.Windows.Forms.UserControl {
             exception = ex;
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(exception);
+                viewer.HandleException(exception);
             }
         }
     }
@@ -94,7 +95,7 @@ internal partial class BookmarkPanel : System.Windows.Forms.UserControl {
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(ex);
+                viewer.HandleException(ex);
             }
         }
     }
@@ -105,7 +106,7 @@ internal partial class BookmarkPanel : System.Windows.Forms.UserControl {
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(ex);
+                viewer.HandleException(ex);
             }
         }
     }
@@ -116,7 +117,7 @@ internal partial class BookmarkPanel : System.Windows.Forms.UserControl {
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(ex);
+                viewer.HandleException(ex);
             }
         }
     }
@@ -130,7 +131,7 @@ internal partial class BookmarkPanel : System.Windows.Forms.UserControl {
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(ex);
+                viewer.HandleException(ex);
             }
         }
     }

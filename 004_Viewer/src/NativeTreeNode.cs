@@ -8,14 +8,14 @@ internal class NativeTreeNode : System.Windows.Forms.TreeNode {
         // the size needed; the second fills a buffer of that size.
         this.handle = handle;
         void* buffer = null;
-        int length = (int)Module1.b(handle, null, 0);
-        buffer = Module1.b((uint)length);
-        Module1.b(this.handle, buffer, (uint)length);
+        int length = (int)NativeMethods.GetText(handle, null, 0);
+        buffer = NativeMethods.AllocateMemory((uint)length);
+        NativeMethods.GetText(this.handle, buffer, (uint)length);
         System.IntPtr ptr = new System.IntPtr(buffer);
         // The buffer is read as a null-terminated UTF-16 string, then freed right away, so Text
         // holds a managed copy.
         this.Text = System.Runtime.InteropServices.Marshal.PtrToStringUni(ptr);
-        Module1.y(buffer);
+        NativeMethods.FreeMemory(buffer);
     }
 
     // Properties

@@ -1,3 +1,4 @@
+using ceTe.BelleTor.Viewer;
 using System.Runtime.InteropServices;
 using System.Drawing.Printing;
 
@@ -107,12 +108,12 @@ internal partial class PagePrinter
     {
         int x;
         int y;
-        int marginX = Module1.a(page, 112);
-        int marginY = Module1.a(page, 113);
+        int marginX = NativeMethods.GetDeviceCaps(page, 112);
+        int marginY = NativeMethods.GetDeviceCaps(page, 113);
         // Page size is in points; multiplying by the device resolution and dividing by 72 gives
         // device units, e.g. 612 pt at 600 dpi becomes 5100.
-        int width = (int)((Module1.a(page, 88) * scaleX) / 72.0);
-        int height = (int)((Module1.a(page, 90) * scaleY) / 72.0);
+        int width = (int)((NativeMethods.GetDeviceCaps(page, 88) * scaleX) / 72.0);
+        int height = (int)((NativeMethods.GetDeviceCaps(page, 90) * scaleY) / 72.0);
         switch (this.horizontalAlignment)
         {
             case HorizontalAlignment.c:
@@ -162,10 +163,10 @@ internal partial class PagePrinter
     {
         int x;
         int y;
-        int marginX = Module1.a(page, 112);
-        int marginY = Module1.a(page, 113);
-        int width = (int)((Module1.a(page, 88) * scaleX) / 72.0);
-        int height = (int)((Module1.a(page, 90) * scaleY) / 72.0);
+        int marginX = NativeMethods.GetDeviceCaps(page, 112);
+        int marginY = NativeMethods.GetDeviceCaps(page, 113);
+        int width = (int)((NativeMethods.GetDeviceCaps(page, 88) * scaleX) / 72.0);
+        int height = (int)((NativeMethods.GetDeviceCaps(page, 90) * scaleY) / 72.0);
         switch (this.horizontalAlignment)
         {
             case HorizontalAlignment.c:
@@ -205,14 +206,14 @@ internal partial class PagePrinter
 
     private unsafe void PrintPage(PageHandle* page, int index, int areaWidth, int areaHeight, double scaleX, double scaleY)
     {
-        int width = (int)((Module1.a(page, 88) * scaleX) / 72.0);
-        int height = (int)((Module1.a(page, 90) * scaleY) / 72.0);
+        int width = (int)((NativeMethods.GetDeviceCaps(page, 88) * scaleX) / 72.0);
+        int height = (int)((NativeMethods.GetDeviceCaps(page, 90) * scaleY) / 72.0);
         // The default mode fits against the printable size the page reports and places without
         // hard-margin offsets; other modes use the given area and subtract the margins.
         if (this.printMode == default(PrintMode))
         {
-            int printableWidth = Module1.a(page, 8);
-            int printableHeight = Module1.a(page, 10);
+            int printableWidth = NativeMethods.GetDeviceCaps(page, 8);
+            int printableHeight = NativeMethods.GetDeviceCaps(page, 10);
             // Shrink applies when either side is too large; expand applies only when both sides
             // are smaller than the target.
             if ((this.shrinkToFit && ((width > printableWidth) || (height > printableHeight))) || ((this.expandToFit && (width < printableWidth)) && (height < printableHeight)))
@@ -238,13 +239,13 @@ internal partial class PagePrinter
     {
         // For a rotated page the width and height are swapped before the test, so the rotated
         // footprint is what gets checked against the area.
-        int pageWidth = Module1.a(page, 88);
-        int height = (int)((Module1.a(page, 90) * scaleY) / 72.0);
+        int pageWidth = NativeMethods.GetDeviceCaps(page, 88);
+        int height = (int)((NativeMethods.GetDeviceCaps(page, 90) * scaleY) / 72.0);
         int width = (int)((pageWidth * scaleX) / 72.0);
         if (this.printMode == default(PrintMode))
         {
-            int printableWidth = Module1.a(page, 8);
-            int printableHeight = Module1.a(page, 10);
+            int printableWidth = NativeMethods.GetDeviceCaps(page, 8);
+            int printableHeight = NativeMethods.GetDeviceCaps(page, 10);
             if ((this.shrinkToFit && ((height > printableWidth) || (width > printableHeight))) || ((this.expandToFit && (height < printableWidth)) && (width < printableHeight)))
             {
                 this.Fit(page, index, rotation, printableWidth, printableHeight, height, width);
@@ -281,8 +282,8 @@ internal partial class PagePrinter
         }
         int fitWidth = (int)(sourceWidth * scale);
         int fitHeight = (int)(sourceHeight * scale);
-        int marginX = Module1.a(page, 112);
-        int marginY = Module1.a(page, 113);
+        int marginX = NativeMethods.GetDeviceCaps(page, 112);
+        int marginY = NativeMethods.GetDeviceCaps(page, 113);
         switch (this.horizontalAlignment)
         {
             case HorizontalAlignment.c:
@@ -380,8 +381,8 @@ internal partial class PagePrinter
     {
         int x;
         int y;
-        int marginX = Module1.a(page, 112);
-        int marginY = Module1.a(page, 113);
+        int marginX = NativeMethods.GetDeviceCaps(page, 112);
+        int marginY = NativeMethods.GetDeviceCaps(page, 113);
         switch (this.horizontalAlignment)
         {
             case HorizontalAlignment.c:

@@ -1,3 +1,4 @@
+using ceTe.BelleTor.Viewer;
 using System;
 using System.Diagnostics;
 using System.Collections;

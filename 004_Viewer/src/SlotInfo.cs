@@ -1,3 +1,4 @@
+using ceTe.BelleTor.Viewer;
 internal class SlotInfo {
     // Fields
     internal ViewerPanel owner;

@@ -1,3 +1,4 @@
+using ceTe.BelleTor.Viewer;
 internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
     // Fields
     private ceTe.BelleTor.Viewer.PdfViewer viewer;
@@ -211,7 +212,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(ex);
+                viewer.HandleException(ex);
             }
         }
     }
@@ -222,7 +223,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(ex);
+                viewer.HandleException(ex);
             }
         }
     }
@@ -233,7 +234,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(ex);
+                viewer.HandleException(ex);
             }
         }
     }
@@ -258,7 +259,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(ex);
+                viewer.HandleException(ex);
             }
         }
     }
@@ -281,7 +282,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(ex);
+                viewer.HandleException(ex);
             }
         }
     }
@@ -299,7 +300,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(ex);
+                viewer.HandleException(ex);
             }
         }
     }
@@ -313,7 +314,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
-                viewer.a(ex);
+                viewer.HandleException(ex);
             }
         }
     }

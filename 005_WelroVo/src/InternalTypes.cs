@@ -178,13 +178,6 @@ internal enum Switch
     Enabled = 1,
 }
 
-internal enum Phase
-{
-    PhaseA = 0,
-    PhaseB = 1,
-    PhaseC = 2,
-}
-
 internal enum Rank
 {
     Rank0 = 0,

@@ -180,13 +180,6 @@ internal enum Priority3
     Highest = 3,
 }
 
-[Flags]
-internal enum Options2
-{
-    None = 0,
-    Enabled = 1,
-}
-
 /// <summary>
 /// Obsolete, so any use of it produces a compiler warning.
 /// </summary>
@@ -196,18 +189,6 @@ internal enum SchemaMode
     Default = 0,
     Strict = 1,
     Loose = 2,
-}
-
-internal enum Direction
-{
-    Forward = 0,
-    Backward = 1,
-}
-
-internal enum Mode2
-{
-    Read = 0,
-    Write = 1,
 }
 
 /// <summary>

@@ -53,14 +53,6 @@ internal interface IValueStore
     object GetValue(object target);
 }
 
-/// <summary>
-/// The indexer returns a collection of JsonHelper, not of T.
-/// </summary>
-internal interface IIndexedCollection<T> : IEnumerable<T> where T : JsonHelper
-{
-    IIndexedCollection<JsonHelper> this[object key] { get; }
-}
-
 internal interface IXmlNode
 {
     XmlNodeType NodeType { get; }

@@ -37,17 +37,6 @@ internal struct ErrorCodes
 }
 
 /// <summary>
-/// Values rise with priority, so they can be compared numerically.
-/// </summary>
-internal enum Priority2
-{
-    Lowest = 0,
-    Low = 1,
-    High = 2,
-    Highest = 3,
-}
-
-/// <summary>
 /// The hex comments repeat each decimal value; the gaps between values are deliberate and must not
 /// be renumbered.
 /// </summary>

@@ -5,17 +5,6 @@ using System.Xml.Serialization;
 namespace WelroVo.DicomWeb.Internal
 {
 
-
-
-    public class Value
-    {
-        [XmlText]
-        public string Content { get; set; }
-
-        [XmlAttribute("number")]
-        public int Number { get; set; }
-    }
-
     public class NamePart
     {
         private static readonly char[] TrailingCharsToTrim = new char[] { '^', ' ' };

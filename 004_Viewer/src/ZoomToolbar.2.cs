@@ -1,0 +1,174 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using ceTe.BelleTor.Viewer;
+
+internal partial class ZoomToolbar {
+    /// <summary>
+    /// Builds the pane: a strip with the Bookmarks and Pages buttons and, beside it, the content
+    /// area with a title bar and a close button. The content area opens on a button click; its
+    /// right 4 pixels are the splitter.
+    /// </summary>
+    private void b() {
+        this.thumbnailSize = new Size(150, 200);
+        this.toolTip = new ToolTip();
+        this.buttonPanel = new Panel();
+        this.buttonPanel.Dock = DockStyle.Left;
+        this.buttonPanel.Width = 28;
+        this.firstButton = this.AddButton("B", "Bookmarks", 0);
+        this.secondButton = this.AddButton("P", "Pages", 1);
+        this.firstButtonVisible = true;
+        this.titleLabel = new Label();
+        this.titleLabel.Dock = DockStyle.Fill;
+        this.titleLabel.TextAlign = ContentAlignment.MiddleLeft;
+        this.thirdButton = new Button();
+        this.thirdButton.Text = "x";
+        this.thirdButton.Dock = DockStyle.Right;
+        this.thirdButton.Width = 22;
+        this.headerPanel = new Panel();
+        this.headerPanel.Dock = DockStyle.Top;
+        this.headerPanel.Height = 22;
+        this.headerPanel.Controls.Add(this.titleLabel);
+        this.headerPanel.Controls.Add(this.thirdButton);
+        this.contentPanel = new Panel();
+        this.contentPanel.Dock = DockStyle.Fill;
+        this.contentPanel.Padding = new Padding(0, 0, 4, 0);
+        this.contentPanel.Visible = false;
+        this.contentPanel.Controls.Add(this.headerPanel);
+        this.enlargeMenuItem = new MenuItem("Enlarge Page Thumbnails");
+        this.shrinkMenuItem = new MenuItem("Reduce Page Thumbnails");
+        this.menuItem3 = new MenuItem("Go to Bookmark");
+        this.menuItem4 = new MenuItem("-");
+        this.menuItem5 = new MenuItem("Expand All Bookmarks");
+        this.menuItem6 = new MenuItem("Collapse All Bookmarks");
+        this.menuItem7 = new MenuItem("Hide Pane");
+        this.contextMenu = new ContextMenu(new MenuItem[] { this.enlargeMenuItem, this.shrinkMenuItem, this.menuItem3, this.menuItem4, this.menuItem5, this.menuItem6, this.menuItem7 });
+        this.Controls.Add(this.contentPanel);
+        this.Controls.Add(this.buttonPanel);
+        this.Width = this.buttonPanel.Width;
+
+        this.Resize += new System.EventHandler(this.OnResize);
+        this.firstButton.Click += new System.EventHandler(this.OnFirstButtonClick);
+        this.secondButton.Click += new System.EventHandler(this.OnSecondButtonClick);
+        this.thirdButton.Click += new System.EventHandler(this.k);
+        this.enlargeMenuItem.Click += new System.EventHandler(this.OnEnlargeThumbnails);
+        this.shrinkMenuItem.Click += new System.EventHandler(this.OnShrinkThumbnails);
+        this.menuItem3.Click += new System.EventHandler(this.a);
+        this.menuItem5.Click += new System.EventHandler(this.d);
+        this.menuItem6.Click += new System.EventHandler(this.c);
+        this.menuItem7.Click += new System.EventHandler(this.b);
+        this.contentPanel.MouseMove += new System.Windows.Forms.MouseEventHandler(this.b);
+        this.contentPanel.MouseLeave += new System.EventHandler(this.OnContentMouseLeave);
+    }
+
+    private Button AddButton(string text, string toolTip, int row) {
+        Button button = new Button();
+        button.Text = text;
+        button.Bounds = new Rectangle(2, 2 + row * 26, 24, 24);
+        this.toolTip.SetToolTip(button, toolTip);
+        this.buttonPanel.Controls.Add(button);
+        return button;
+    }
+
+    /// <summary>
+    /// Opens the bookmarks, made from the open document's outline on first use.
+    /// </summary>
+    private void f() {
+        if (this.bookmarkPanel == null) {
+            this.bookmarkPanel = new BookmarkPanel(this, this.viewerPanel, this.viewer);
+            this.AddContent(this.bookmarkPanel);
+            if (this.viewer.Document != null) {
+                this.bookmarkPanel.LoadBookmarks(this.viewer.Document.Outline);
+            }
+        }
+        this.ShowContent("Bookmarks", true);
+    }
+
+    /// <summary>
+    /// Opens the page thumbnails, made again at the current size after they were disposed.
+    /// </summary>
+    private void g() {
+        if (this.thumbnailPanel == null) {
+            this.thumbnailPanel = new ThumbnailPanel(this.viewer, this.thumbnailSize);
+            this.thumbnailPanel.MouseDown += new System.Windows.Forms.MouseEventHandler(this.OnThumbnailMouseDown);
+            this.AddContent(this.thumbnailPanel);
+            this.thumbnailsCreated = true;
+        }
+        this.ShowContent("Pages", false);
+    }
+
+    /// <summary>
+    /// Brought to the front so it is docked after the title bar and fills what is left.
+    /// </summary>
+    private void AddContent(Control content) {
+        content.Dock = DockStyle.Fill;
+        this.contentPanel.Controls.Add(content);
+        content.BringToFront();
+    }
+
+    private void ShowContent(string title, bool bookmarks) {
+        this.bookmarksVisible = bookmarks;
+        this.thumbnailsVisible = !bookmarks;
+        if (this.bookmarkPanel != null) {
+            this.bookmarkPanel.Shown = bookmarks;
+        }
+        if (this.thumbnailPanel != null) {
+            this.thumbnailPanel.Visible = !bookmarks;
+        }
+        this.titleLabel.Text = title;
+        this.contentPanel.Visible = true;
+        this.panelOpen = true;
+        this.Width = this.preferredWidth;
+    }
+
+    /// <summary>
+    /// While the pane is open its width is the width it opens at next time.
+    /// </summary>
+    private void e() {
+        if (this.panelOpen) {
+            this.preferredWidth = this.Width;
+        }
+    }
+
+    private void k(object sender, System.EventArgs e) {
+        this.contentPanel.Visible = false;
+        this.panelOpen = false;
+        this.Width = this.buttonPanel.Width;
+    }
+
+    private void a(object sender, System.EventArgs e) {
+        if (this.bookmarkPanel != null && this.bookmarkPanel.SelectedBookmark != null) {
+            this.bookmarkPanel.GoToBookmark(this.bookmarkPanel.SelectedBookmark);
+        }
+    }
+
+    private void d(object sender, System.EventArgs e) {
+        if (this.bookmarkPanel != null) {
+            this.bookmarkPanel.ExpandAll(true);
+        }
+    }
+
+    private void c(object sender, System.EventArgs e) {
+        if (this.bookmarkPanel != null) {
+            this.bookmarkPanel.ExpandAll(false);
+        }
+    }
+
+    private void b(object sender, System.EventArgs e) {
+        this.k(sender, e);
+    }
+
+    /// <summary>
+    /// Over the splitter the cursor turns to VSplit, and dragging it sets the pane's width, at
+    /// least 100 pixels.
+    /// </summary>
+    private void b(object sender, System.Windows.Forms.MouseEventArgs e) {
+        if (e.X < this.contentPanel.Width - 4) {
+            return;
+        }
+        this.Cursor = System.Windows.Forms.Cursors.VSplit;
+        if (e.Button == System.Windows.Forms.MouseButtons.Left) {
+            this.Width = Math.Max(100, this.contentPanel.Left + e.X);
+        }
+    }
+}

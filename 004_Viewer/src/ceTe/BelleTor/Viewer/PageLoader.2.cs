@@ -1,0 +1,23 @@
+namespace ceTe.BelleTor.Viewer
+{
+    internal partial class PageLoader
+    {
+        /// <summary>
+        /// Sets up the engine for the document: the panel's renderer, the text layer, and a cache
+        /// of at most 8 rendered pages.
+        /// </summary>
+        private void Initialize()
+        {
+            syncRoot = new object();
+            _viewer = _dviewer.Viewer;
+            _dviewer.Renderer = new PageRenderer(_prefixToPdf);
+            _textLayer = new TextLayer(_prefixToPdf);
+            _resourceCache = new ResourceCache(this, 8);
+        }
+
+        private void ReleaseResources()
+        {
+            _resourceCache.Dispose();
+        }
+    }
+}
