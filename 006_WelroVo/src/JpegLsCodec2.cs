@@ -1,5 +1,6 @@
 using System;
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 using WelroVo.Enums;
 using WelroVo.DicomCodecs;
 

@@ -1,4 +1,5 @@
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 using System;
 

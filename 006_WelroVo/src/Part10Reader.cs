@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 using WelroVo.Enums;
 
 internal abstract class Part10Reader : FragmentedValueCodec

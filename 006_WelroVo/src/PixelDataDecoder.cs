@@ -6,6 +6,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 using WelroVo.Enums;
 using WelroVo.Internal;
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 internal abstract class PixelDecoderBase : PixelDataDecoder
 {

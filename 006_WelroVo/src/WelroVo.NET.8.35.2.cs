@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 using WelroVo.Enums;
 using WelroVo.EventArguments;
 

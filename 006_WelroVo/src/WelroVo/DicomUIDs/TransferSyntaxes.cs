@@ -149,7 +149,7 @@ namespace WelroVo.DicomUIDs {
 			return ;
 		}
 		
-		internal UID (string uidValue, WelroVo.Enums.UIDType uidType, string uidDescription, bool isRetired ) {
+		internal UID (string uidValue, WelroVo.Enums.UIDType uidType, string uidDescription, bool isRetired = false) {
 			value = uidValue;
 			// This is overwritten two lines below by isRetired, so the retired flag always comes
 			// from the argument.
