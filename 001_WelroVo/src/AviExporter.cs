@@ -56,7 +56,7 @@ internal class AviExporter : PixelDataSource
         return new DecodedFrame(array, dataSet);
     }
 
-    internal override uint WriteElement(DicomCodec codec, LogCategory category, DicomDataSet dataSet, uint value)
+    internal override uint WriteElement(DicomCodec codec, ScanMode category, DicomDataSet dataSet, uint value)
     {
         return 0u;
     }

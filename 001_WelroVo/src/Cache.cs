@@ -222,7 +222,7 @@ abstract class CacheBase<T> where T: CacheItem
             GC.Collect();
         }
 
-        Logger.LogDirectional(null, LogCategory.ALL_BUT_COMMON, LogLevel.L_CACHE,
+        Logger.LogDirectional(null, ScanMode.Default, LogLevel.L_CACHE,
             "Cache used by " + GetCacheName() + " = " + cacheSize.ToString());
     }
 

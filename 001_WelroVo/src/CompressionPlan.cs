@@ -1,6 +1,8 @@
 using WelroVo;
 using WelroVo.DicomCodecs;
 using WelroVo.Enums;
+using DicomUIDs = WelroVo.DicomUIDs;
+using DicomCodecs = WelroVo.DicomCodecs;
 
 internal class CompressionPlan
 {

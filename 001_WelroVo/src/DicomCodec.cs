@@ -46,7 +46,7 @@ internal abstract class DicomCodec: Loggable {
   internal WriteBehaviours writeBehaviours = WriteBehaviours.CloneOrCreate(DicomGlobal.DefaultWriteBehaviour);
 
   internal abstract bool HasData();
-  internal abstract uint ReadFromDataSet(DicomDataSet dataSet, LogCategory direction);
+  internal abstract uint ReadFromDataSet(DicomDataSet dataSet, ScanMode direction);
   internal abstract void Allocate(ReadOptions slot, uint size);
   internal abstract void CloseSlot(ReadOptions slot);
   internal abstract Stream OpenStream();
@@ -91,13 +91,13 @@ internal abstract class DicomCodec: Loggable {
       ReleaseSlot(slot);
   }
 
-  internal virtual ulong GetPosition(LogCategory direction) { return 0; }
+  internal virtual ulong GetPosition(ScanMode direction) { return 0; }
 
-  internal virtual void ProcessSlot(ReadOptions slot, LogCategory direction, bool flag)
+  internal virtual void ProcessSlot(ReadOptions slot, ScanMode direction, bool flag)
   {
-    if (direction == LogCategory.b)
+    if (direction == ScanMode.Small)
       CloseSlot(slot);
-    else if (direction == default(LogCategory))
+    else if (direction == default(ScanMode))
       buffers.ResetCursor(slot);
   }
 
@@ -159,10 +159,10 @@ internal abstract class DicomCodec: Loggable {
     return requested;
   }
 
-  internal void WriteBytesCore(byte[] data, uint count, ReadOptions slot, LogCategory direction)
+  internal void WriteBytesCore(byte[] data, uint count, ReadOptions slot, ScanMode direction)
   {
     totalLength += count;
-    if (direction != LogCategory.b) return;
+    if (direction != ScanMode.Small) return;
 
     uint position = 0;
     ReadOptions target = slot;
@@ -293,12 +293,12 @@ internal abstract class DicomCodec: Loggable {
     return ret;
   }
 
-  private void WriteBytes(byte[] data, uint count, ReadOptions slot, LogCategory direction)
+  private void WriteBytes(byte[] data, uint count, ReadOptions slot, ScanMode direction)
   {
     WriteBytesCore(data, count, slot, direction);
   }
 
-  private void WriteUInt16Array(ushort[] data, uint count, ReadOptions slot, LogCategory direction)
+  private void WriteUInt16Array(ushort[] data, uint count, ReadOptions slot, ScanMode direction)
   {
     int i = 0;
     byte[] buffer = DicomUtilities.AllocateBytes(65536);
@@ -311,7 +311,7 @@ internal abstract class DicomCodec: Loggable {
     }
   }
 
-  private void WriteUInt32Array(uint[] data, uint count, ReadOptions slot, LogCategory direction)
+  private void WriteUInt32Array(uint[] data, uint count, ReadOptions slot, ScanMode direction)
   {
     int i = 0;
     byte[] buffer = DicomUtilities.AllocateBytes(65536);
@@ -324,7 +324,7 @@ internal abstract class DicomCodec: Loggable {
     }
   }
 
-  private void WriteSwappedUInt16Array(ushort[] data, uint count, ReadOptions slot, LogCategory direction)
+  private void WriteSwappedUInt16Array(ushort[] data, uint count, ReadOptions slot, ScanMode direction)
   {
     int i = 0;
     byte[] buffer = DicomUtilities.AllocateBytes(65536);
@@ -338,7 +338,7 @@ internal abstract class DicomCodec: Loggable {
     }
   }
 
-  private void WriteSwappedUInt32Array(uint[] data, uint count, ReadOptions slot, LogCategory direction)
+  private void WriteSwappedUInt32Array(uint[] data, uint count, ReadOptions slot, ScanMode direction)
   {
     int i = 0;
     byte[] buffer = DicomUtilities.AllocateBytes(65536);
@@ -352,7 +352,7 @@ internal abstract class DicomCodec: Loggable {
     }
   }
 
-  private void WriteSwapped(byte[] data, uint count, uint width, ReadOptions slot, LogCategory direction)
+  private void WriteSwapped(byte[] data, uint count, uint width, ReadOptions slot, ScanMode direction)
   {
     if (data == null) return;
     byte[] copy = data.Clone() as byte[];
@@ -360,9 +360,9 @@ internal abstract class DicomCodec: Loggable {
     WriteBytes(copy, count, slot, direction);
   }
 
-  internal uint TransferUInt16Checked(LogCategory direction, ref ushort ret, ReadOptions slot, out bool complete)
+  internal uint TransferUInt16Checked(ScanMode direction, ref ushort ret, ReadOptions slot, out bool complete)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
     {
       byte[] retbytes = ReadNewBytesChecked(2, slot, out complete);
       ret = BitConverter.ToUInt16(retbytes, 0);
@@ -370,41 +370,41 @@ internal abstract class DicomCodec: Loggable {
     else
     {
       complete = true;
-      if (direction == LogCategory.b || direction == LogCategory.d)
+      if (direction == ScanMode.Small || direction == ScanMode.Large)
         WriteBytes(BitConverter.GetBytes(ret), 2, slot, direction);
     }
     return 2;
   }
 
-  internal uint TransferUInt16(LogCategory direction, ref ushort ret, ReadOptions slot)
+  internal uint TransferUInt16(ScanMode direction, ref ushort ret, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
     {
       byte[] retbytes = ReadNewBytes(2, slot);
       ret = BitConverter.ToUInt16(retbytes, 0);
     }
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteBytes(BitConverter.GetBytes(ret), 2, slot, direction);
     return 2;
   }
 
-  internal uint TransferUInt64(LogCategory direction, ref ulong ret, ReadOptions slot)
+  internal uint TransferUInt64(ScanMode direction, ref ulong ret, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
     {
       byte[] retbytes = ReadNewBytes(4, slot);
       ret = BitConverter.ToUInt32(retbytes, 0);
     }
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteBytes(BitConverter.GetBytes(ret), 4, slot, direction);
     return 4;
   }
 
-  internal uint TransferByte(LogCategory direction, ref byte ret, ReadOptions slot)
+  internal uint TransferByte(ScanMode direction, ref byte ret, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
       ret = ReadNewBytes(1, slot)[0];
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
     {
       byte[] bytes = DicomUtilities.AllocateBytes(1);
       bytes[0] = ret;
@@ -413,73 +413,73 @@ internal abstract class DicomCodec: Loggable {
     return 1;
   }
 
-  internal uint WriteByteValue(LogCategory direction, byte ret, ReadOptions slot)
+  internal uint WriteByteValue(ScanMode direction, byte ret, ReadOptions slot)
   {
     byte b = ret;
     TransferByte(direction, ref b, slot);
     return 1;
   }
 
-  internal uint WriteUInt16Value(LogCategory direction, ushort ret, ReadOptions slot)
+  internal uint WriteUInt16Value(ScanMode direction, ushort ret, ReadOptions slot)
   {
     ushort s = ret;
     DispatchUInt16(direction, ref s, slot);
     return 2;
   }
 
-  internal uint WriteUInt32Value(LogCategory direction, uint ret, ReadOptions slot)
+  internal uint WriteUInt32Value(ScanMode direction, uint ret, ReadOptions slot)
   {
     uint u = ret;
     DispatchUInt32(direction, ref u, slot);
     return 4;
   }
 
-  internal uint WriteUInt16Padding(LogCategory direction, ushort length, ReadOptions slot)
+  internal uint WriteUInt16Padding(ScanMode direction, ushort length, ReadOptions slot)
   {
     byte[] padding = DicomUtilities.AllocateBytes(16);
-    if (direction == LogCategory.b)
+    if (direction == ScanMode.Small)
       Array.Clear(padding, 0, length);
     TransferByteArray(direction, ref padding, length, slot);
     return length;
   }
 
-  internal uint TransferUInt32(LogCategory direction, ref uint ret, ReadOptions slot)
+  internal uint TransferUInt32(ScanMode direction, ref uint ret, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
     {
       byte[] retbytes = ReadNewBytes(4, slot);
       ret = BitConverter.ToUInt32(retbytes, 0);
     }
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteBytes(BitConverter.GetBytes(ret), 4, slot, direction);
     return 4;
   }
 
-  internal uint DispatchUInt16Checked(LogCategory direction, ref ushort ret, ReadOptions slot, out bool complete)
+  internal uint DispatchUInt16Checked(ScanMode direction, ref ushort ret, ReadOptions slot, out bool complete)
   {
     if (isCompressed)
       return TransferUInt16ElementChecked(direction, ref ret, slot, out complete);
     return TransferUInt16Checked(direction, ref ret, slot, out complete);
   }
 
-  internal uint DispatchUInt16(LogCategory direction, ref ushort ret, ReadOptions slot)
+  internal uint DispatchUInt16(ScanMode direction, ref ushort ret, ReadOptions slot)
   {
     if (isCompressed)
       return TransferUInt16Element(direction, ref ret, slot);
     return TransferUInt16(direction, ref ret, slot);
   }
 
-  internal uint DispatchUInt32(LogCategory direction, ref uint ret, ReadOptions slot)
+  internal uint DispatchUInt32(ScanMode direction, ref uint ret, ReadOptions slot)
   {
     if (isCompressed)
       return TransferUInt32Element(direction, ref ret, slot);
     return TransferUInt32(direction, ref ret, slot);
   }
 
-  internal uint TransferArray(LogCategory direction, ref Array ret, uint size, ReadOptions slot, uint padval)
+  internal uint TransferArray(ScanMode direction, ref Array ret, uint size, ReadOptions slot, uint padval)
   {
     uint result = 0;
-    if (ret is byte[] || (ret == null && direction == LogCategory.d))
+    if (ret is byte[] || (ret == null && direction == ScanMode.Large))
     {
       byte[] bytes = ret as byte[];
       result = TransferByteArrayChecked(direction, ref bytes, size, slot, padval);
@@ -500,7 +500,7 @@ internal abstract class DicomCodec: Loggable {
     return result;
   }
 
-  internal uint TransferByteArrayChecked(LogCategory direction, ref byte[] ret, uint size, ReadOptions slot, uint padval)
+  internal uint TransferByteArrayChecked(ScanMode direction, ref byte[] ret, uint size, ReadOptions slot, uint padval)
   {
     if (isCompressed)
       return DispatchByteArray(direction, ref ret, size, slot, padval);
@@ -508,7 +508,7 @@ internal abstract class DicomCodec: Loggable {
       return TransferByteArray(direction, ref ret, size, slot);
   }
 
-  internal uint TransferUInt16Array(LogCategory direction, ref ushort[] ret, uint total, ReadOptions slot)
+  internal uint TransferUInt16Array(ScanMode direction, ref ushort[] ret, uint total, ReadOptions slot)
   {
     if (isCompressed)
       return TransferUInt16ArrayElements(direction, ref ret, total, slot);
@@ -516,7 +516,7 @@ internal abstract class DicomCodec: Loggable {
       return DispatchUInt16Array(direction, ref ret, total, slot);
   }
 
-  internal uint TransferUInt32Array(LogCategory direction, ref uint[] ret, uint total, ReadOptions slot)
+  internal uint TransferUInt32Array(ScanMode direction, ref uint[] ret, uint total, ReadOptions slot)
   {
     if (isCompressed)
       return TransferUInt32ArrayElements(direction, ref ret, total, slot);
@@ -524,21 +524,21 @@ internal abstract class DicomCodec: Loggable {
       return DispatchUInt32Array(direction, ref ret, total, slot);
   }
 
-  internal uint TransferUInt16Element(LogCategory direction, ref ushort ret, ReadOptions slot)
+  internal uint TransferUInt16Element(ScanMode direction, ref ushort ret, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
     {
       byte[] retbytes = ReadSwapped(2, 2, slot);
       ret = BitConverter.ToUInt16(retbytes, 0);
     }
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteSwapped(BitConverter.GetBytes(ret), 2, 2, slot, direction);
     return 2;
   }
 
-  internal uint TransferUInt16ElementChecked(LogCategory direction, ref ushort ret, ReadOptions slot, out bool complete)
+  internal uint TransferUInt16ElementChecked(ScanMode direction, ref ushort ret, ReadOptions slot, out bool complete)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
     {
       byte[] retbytes = ReadSwappedChecked(2, 2, slot, out complete);
       ret = BitConverter.ToUInt16(retbytes, 0);
@@ -546,87 +546,87 @@ internal abstract class DicomCodec: Loggable {
     else
     {
       complete = true;
-      if (direction == LogCategory.b || direction == LogCategory.d)
+      if (direction == ScanMode.Small || direction == ScanMode.Large)
         WriteSwapped(BitConverter.GetBytes(ret), 2, 2, slot, direction);
     }
     return 2;
   }
 
-  internal uint TransferUInt32Element(LogCategory direction, ref uint ret, ReadOptions slot)
+  internal uint TransferUInt32Element(ScanMode direction, ref uint ret, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
     {
       byte[] retbytes = ReadSwapped(4, 4, slot);
       ret = BitConverter.ToUInt32(retbytes, 0);
     }
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteSwapped(BitConverter.GetBytes(ret), 4, 4, slot, direction);
     return 4;
   }
 
-  internal uint DispatchByteArray(LogCategory direction, ref byte[] ret, uint size, ReadOptions slot, uint padval)
+  internal uint DispatchByteArray(ScanMode direction, ref byte[] ret, uint size, ReadOptions slot, uint padval)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
       ret = ReadSwapped(size, padval, slot);
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteSwapped(ret, size, padval, slot, direction);
     return size;
   }
 
-  internal uint TransferByteArray(LogCategory direction, ref byte[] ret, uint size, ReadOptions slot)
+  internal uint TransferByteArray(ScanMode direction, ref byte[] ret, uint size, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
       ret = ReadNewBytes(size, slot);
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteBytes(ret, size, slot, direction);
     return size;
   }
 
-  internal uint DispatchUInt16Array(LogCategory direction, ref ushort[] ret, uint size, ReadOptions slot)
+  internal uint DispatchUInt16Array(ScanMode direction, ref ushort[] ret, uint size, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
       ret = ReadUInt16Array(size, slot);
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteUInt16Array(ret, size, slot, direction);
     return size;
   }
 
-  internal uint DispatchUInt32Array(LogCategory direction, ref uint[] ret, uint size, ReadOptions slot)
+  internal uint DispatchUInt32Array(ScanMode direction, ref uint[] ret, uint size, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
       ret = ReadUInt32Array(size, slot);
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteUInt32Array(ret, size, slot, direction);
     return size;
   }
 
-  internal uint TransferUInt16ArrayElements(LogCategory direction, ref ushort[] ret, uint size, ReadOptions slot)
+  internal uint TransferUInt16ArrayElements(ScanMode direction, ref ushort[] ret, uint size, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
       ret = ReadSwappedUInt16Array(size, slot);
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteSwappedUInt16Array(ret, size, slot, direction);
     return size;
   }
 
-  internal uint TransferUInt32ArrayElements(LogCategory direction, ref uint[] ret, uint size, ReadOptions slot)
+  internal uint TransferUInt32ArrayElements(ScanMode direction, ref uint[] ret, uint size, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
       ret = ReadSwappedUInt32Array(size, slot);
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteSwappedUInt32Array(ret, size, slot, direction);
     return size;
   }
 
-  internal uint TransferPackedTag(LogCategory direction, ref ValueRepresentation ret, ReadOptions slot)
+  internal uint TransferPackedTag(ScanMode direction, ref ValueRepresentation ret, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
     {
       byte[] bytes = ReadNewBytes(2, slot);
       SwapBytes(bytes, 2);
       ret = ValueRepresentation.Create(BitConverter.ToUInt16(bytes, 0));
     }
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
     {
       byte[] retbytes = BitConverter.GetBytes(ValueRepresentation.ToCode(ret));
       SwapBytes(retbytes, 2);
@@ -635,26 +635,26 @@ internal abstract class DicomCodec: Loggable {
     return 2;
   }
 
-  internal uint TransferString(LogCategory direction, ref string ret, uint size, byte padval, ReadOptions slot)
+  internal uint TransferString(ScanMode direction, ref string ret, uint size, byte padval, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
     {
       byte[] bytes = ReadNewBytes(size, slot);
       ret = encoding.GetString(bytes, 0, bytes.Length);
     }
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteBytes(encoding.GetBytes(ret), size, slot, direction);
     return size;
   }
 
-  internal uint TransferTextValue(LogCategory direction, ref DicomUid ret, uint size, ReadOptions slot)
+  internal uint TransferTextValue(ScanMode direction, ref DicomUid ret, uint size, ReadOptions slot)
   {
-    if (direction == default(LogCategory))
+    if (direction == default(ScanMode))
     {
       byte[] bytes = ReadNewBytes(size, slot);
       ret = DicomUid.FromText(encoding.GetString(bytes, 0, bytes.Length));
     }
-    else if (direction == LogCategory.b || direction == LogCategory.d)
+    else if (direction == ScanMode.Small || direction == ScanMode.Large)
       WriteBytes(encoding.GetBytes(DicomUid.ToText(ret)), ret.Length(), slot, direction);
     return ret.Length();
   }
@@ -797,7 +797,7 @@ internal abstract class DicomCodec: Loggable {
 
     internal void LogSegment(DicomCodec codec, LogLevel level, ReadOptions v)
     {
-      Logger.LogByteDump(codec, LogCategory.a, level, "", parts[(int)v], GetStart(v));
+      Logger.LogByteDump(codec, ScanMode.Default, level, "", parts[(int)v], GetStart(v));
     }
 
     internal void LogHeader(DicomCodec codec, LogLevel level, ReadOptions v) {
@@ -806,7 +806,7 @@ internal abstract class DicomCodec: Loggable {
         sz = 12;
       else
         sz = ((uint)buffer[2] << 24) + ((uint)buffer[3] << 16) + ((uint)buffer[4] << 8) + buffer[5] + 6u;
-      Logger.LogByteDump(codec, LogCategory.b, level, "", buffer, sz);
+      Logger.LogByteDump(codec, ScanMode.Small, level, "", buffer, sz);
     }
 
     internal void ResizeBuffer(uint size)

@@ -4,6 +4,7 @@ using System.IO;
 using WelroVo;
 using WelroVo.DicomCodecs;
 using WelroVo.EventArguments;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 internal class EncapsulatedFrames2 : EncapsulatedFrames, IFragmentContainer
 {
@@ -67,7 +68,7 @@ internal class EncapsulatedFrames2 : EncapsulatedFrames, IFragmentContainer
         GetFragments().Add(new EncapsulatedFrames.Fragment(value as byte[]));
     }
 
-    internal override uint WriteElement(DicomCodec codec, LogCategory direction, DicomDataSet ds, uint length)
+    internal override uint WriteElement(DicomCodec codec, ScanMode direction, DicomDataSet ds, uint length)
     {
         uint len = 0u;
         ulong[] offsets = null;
@@ -230,7 +231,7 @@ internal class JpegEncapsulatedFrames : EncapsulatedFrames2
     {
     }
 
-    internal override uint WriteElement(DicomCodec codec, LogCategory direction, DicomDataSet ds, uint length)
+    internal override uint WriteElement(DicomCodec codec, ScanMode direction, DicomDataSet ds, uint length)
     {
         if (length == 0u)
             return 0u;

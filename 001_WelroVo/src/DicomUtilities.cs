@@ -14,6 +14,7 @@ using System.Threading;
 using WelroVo;
 using WelroVo.Enums;
 using WelroVo.Internal;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 internal static class DicomUtilities
 {

@@ -9,8 +9,8 @@ using System.IO;
 internal class ElementStream : Stream
 {
 	private DicomCodec codec;
-	private LogCategory direction;
-	public ElementStream(DicomCodec codec, LogCategory direction)
+	private ScanMode direction;
+	public ElementStream(DicomCodec codec, ScanMode direction)
 	{
 		this.codec = codec;
 		this.direction = direction;
@@ -19,7 +19,7 @@ internal class ElementStream : Stream
 	{
 		get
 		{
-			return this.direction == LogCategory.Incoming;
+			return this.direction == ScanMode.Default;
 		}
 	}
 	public override bool CanSeek
@@ -33,7 +33,7 @@ internal class ElementStream : Stream
 	{
 		get
 		{
-			return this.direction == LogCategory.Outgoing;
+			return this.direction == ScanMode.Small;
 		}
 	}
 	public override void Flush()

@@ -5,6 +5,7 @@ using System.Drawing;
 using WelroVo;
 using WelroVo.DicomCodecs;
 using WelroVo.Internal;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 internal abstract partial class EncapsulatedFrames : PixelDataSource
 {

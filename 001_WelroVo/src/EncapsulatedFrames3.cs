@@ -72,11 +72,11 @@ internal class EncapsulatedFrames3 : EncapsulatedFrames {
  　　　　fragmentCache.Add(null);
  　　　　FragmentCounts.Add(1);
  　　}
- 　　internal override uint WriteElement(DicomCodec codec, LogCategory direction, DicomDataSet dataSet, uint length) {
+ 　　internal override uint WriteElement(DicomCodec codec, ScanMode direction, DicomDataSet dataSet, uint length) {
  　　　　uint total = 0u;
  　　　　ulong[] combined = null;
  　　　　uint tableLength = 0u;
- 　　　　if (direction != LogCategory.Read) {
+ 　　　　if (direction != ScanMode.Default) {
  　　　　　　this.CombineFragments(ref combined, ref tableLength);
  　　　　}
  　　　　bool quickRead = codec.CanRewind() && codec.GetDepth() <= 0 && DicomGlobal.GetRegWord("DisableQuickRead", 0) == 0;
@@ -84,7 +84,7 @@ internal class EncapsulatedFrames3 : EncapsulatedFrames {
  　　　　total += codec.WriteUInt16Value(direction, (ushort)57344, ReadOptions.None);
  　　　　total += codec.DispatchUInt32(direction, ref tableLength, ReadOptions.None);
  　　　　if (tableLength > 0u) {
- 　　　　　　if (direction != LogCategory.Read) {
+ 　　　　　　if (direction != ScanMode.Default) {
  　　　　　　　　for (int i = 0; i < (long)(ulong)(tableLength / 4u); i++) {
  　　　　　　　　　　total += codec.TransferUInt64(direction, ref combined[i], ReadOptions.None);
  　　　　　　　　}
@@ -101,14 +101,14 @@ internal class EncapsulatedFrames3 : EncapsulatedFrames {
  　　　　　　　　}
  　　　　　　}
  　　　　}
- 　　　　if (direction == LogCategory.Read && DicomGlobal.GetRegWord("BOTHandling", 0) == 1) {
+ 　　　　if (direction == ScanMode.Default && DicomGlobal.GetRegWord("BOTHandling", 0) == 1) {
  　　　　　　tableLength = 0u;
  　　　　　　FrameOffsets = null;
  　　　　}
  　　　　if (tableLength == 0u) {
  　　　　　　quickRead = false;
  　　　　}
- 　　　　if (direction != LogCategory.Read) {
+ 　　　　if (direction != ScanMode.Default) {
  　　　　　　for (int i = 0; i < this.GetFragments().Count; i++) {
  　　　　　　　　EncapsulatedFrames3.FrameEntry entry = entries[i];
  　　　　　　　　PixelDataSource.WriteEncapsulatedItems(codec, direction, this.stream.ReadBytes(entry.Offset, entry.Length));

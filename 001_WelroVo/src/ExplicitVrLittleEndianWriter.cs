@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 internal class ExplicitVrLittleEndianWriter : StoreMessageBase
 {
@@ -20,7 +21,7 @@ internal class ExplicitVrLittleEndianWriter : StoreMessageBase
 		BufferHelper.WriteUInt32(A_0, 0U);
 	}
 
-	internal ExplicitVrLittleEndianWriter() : base(LogCategory.Write)
+	internal ExplicitVrLittleEndianWriter() : base(ScanMode.Small)
 	{
 		this.isExplicitVr = true;
 		this.transferSyntax2 = (string)DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian;
@@ -32,7 +33,7 @@ internal class ExplicitVrLittleEndianWriter : StoreMessageBase
 		throw new NotImplementedException("Internal Error - StreamCopy");
 	}
 
-	internal override void Seek(long A_0, LogCategory A_1)
+	internal override void Seek(long A_0, ScanMode A_1)
 	{
 		throw new NotImplementedException("Internal Error - Seek");
 	}

@@ -58,7 +58,7 @@ internal class PixelDataAdapter : PixelDataSource {
         return WelroVo.DicomAttribute.ResolveVr(this.Dataset, this.GetTransferSyntax());
     }
 
-    internal override uint WriteElement(DicomCodec codec, LogCategory category, WelroVo.DicomDataSet dataSet, uint length) {
+    internal override uint WriteElement(DicomCodec codec, ScanMode category, WelroVo.DicomDataSet dataSet, uint length) {
         uint written = 0u;
         string syntax = codec.transferSyntax;
 
@@ -94,7 +94,7 @@ internal class PixelDataAdapter : PixelDataSource {
             written += codec.WriteUInt16Value(category, 65534, ReadOptions.a);
             written += codec.WriteUInt16Value(category, 57344, ReadOptions.a);
             written += codec.WriteUInt32Value(category, 0u, ReadOptions.a);
-        } else if (codec.CanRewind() && category != LogCategory.c) {
+        } else if (codec.CanRewind() && category != ScanMode.Medium) {
             StoreMessageBase message = codec as StoreMessageBase;
             tablePosition = (uint)message.GetPosition(category);
             // Space is reserved for the 8-byte item header plus one 4-byte entry per frame, and

@@ -62,13 +62,13 @@ internal class PixelDataReader2 : PixelDataCodec {
     return frame;
   }
 
-  internal override uint WriteElement(DicomCodec codec, LogCategory category, DicomDataSet dataSet, uint length) {
+  internal override uint WriteElement(DicomCodec codec, ScanMode category, DicomDataSet dataSet, uint length) {
     uint written = 0u;
     // Element lengths are kept even, so an odd length of 7 counts as 8 bytes.
     if ((length & 1u) > 0u) {
       ++length;
     }
-    if (category == LogCategory.a) {
+    if (category == ScanMode.Default) {
       StoreMessageBase message = codec as StoreMessageBase;
       // The pixel data is left in the message stream, and only its position there is recorded.
       this.Open(message.OpenStream(), message.offset, 0L);
@@ -80,7 +80,7 @@ internal class PixelDataReader2 : PixelDataCodec {
         message.Allocate(ReadOptions.a, 16u);
       }
       written += size;
-    } else if ((category == LogCategory.b) || (category == LogCategory.d)) {
+    } else if ((category == ScanMode.Small) || (category == ScanMode.Large)) {
       written += this.WriteEncapsulatedFrames(codec, category, dataSet);
     } else {
       written += length;

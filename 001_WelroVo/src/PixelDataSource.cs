@@ -14,7 +14,7 @@ internal abstract class PixelDataSource : System.IDisposable
 
     internal abstract uint ComputeSyntaxLength(WelroVo.DicomDataSet dataSet, string syntax);
 
-    internal abstract uint WriteElement(DicomCodec codec, LogCategory category, WelroVo.DicomDataSet dataSet, uint length);
+    internal abstract uint WriteElement(DicomCodec codec, ScanMode category, WelroVo.DicomDataSet dataSet, uint length);
 
     internal abstract PixelDataSource WithFrames(System.Collections.Generic.IEnumerable<uint> frames, WelroVo.DicomDataSet dataSet);
 
@@ -132,7 +132,7 @@ internal abstract class PixelDataSource : System.IDisposable
         return result;
     }
 
-    protected static uint WriteEncapsulatedItems(DicomCodec codec, LogCategory category, byte[] data)
+    protected static uint WriteEncapsulatedItems(DicomCodec codec, ScanMode category, byte[] data)
     {
         uint num = 0u;
         // An odd-length item gets one zero byte of padding, and the length written in the header
@@ -153,18 +153,18 @@ internal abstract class PixelDataSource : System.IDisposable
         return num;
     }
 
-    protected virtual uint WriteEncapsulatedFrames(DicomCodec codec, LogCategory category, WelroVo.DicomDataSet dataSet)
+    protected virtual uint WriteEncapsulatedFrames(DicomCodec codec, ScanMode category, WelroVo.DicomDataSet dataSet)
     {
         uint frameLength = dataSet.NativeFrameLength;
         int frameCount = dataSet.FrameCount;
         // Measuring writes nothing; it only returns the byte count for the target syntax.
-        if (category == LogCategory.Measure)
+        if (category == ScanMode.Medium)
         {
             return this.ComputeSyntaxLength(dataSet, codec.transferSyntax);
         }
         uint num = 0u;
         bool shouldBe422 = dataSet.ShouldBe422;
-        Logger.LogDirectional(codec, LogCategory.Write, WelroVo.Enums.LogLevel.L_DEBUG, "Frame Length = " + frameLength.ToString());
+        Logger.LogDirectional(codec, ScanMode.Small, WelroVo.Enums.LogLevel.L_DEBUG, "Frame Length = " + frameLength.ToString());
         // Pairing happens only when width, height, planes and bytes are all odd and the codec is
         // compressed.
         bool oddFrames = dataSet.Size.Width % 2 > 0
@@ -176,17 +176,17 @@ internal abstract class PixelDataSource : System.IDisposable
         bool padded = false;
         for (int i = 1; i <= frameCount; i++)
         {
-            Logger.LogDirectional(codec, LogCategory.Write, WelroVo.Enums.LogLevel.L_DEBUG, "Starting to Transfer Frame " + i.ToString());
+            Logger.LogDirectional(codec, ScanMode.Small, WelroVo.Enums.LogLevel.L_DEBUG, "Starting to Transfer Frame " + i.ToString());
             System.Array array = null;
             // For other categories the array stays null and is handed to the codec unchanged.
-            if (category == LogCategory.Write || category == LogCategory.Copy)
+            if (category == ScanMode.Small || category == ScanMode.Large)
             {
                 if (shouldBe422)
                 {
                     byte[] bytes = this.ReadFrameAsUInt16(i, dataSet, null).GetBytes();
                     array = InterleaveRgbPlanes(frameLength, bytes);
                 }
-                else if (category == LogCategory.Write)
+                else if (category == ScanMode.Small)
                 {
                     var pixelRequest = new WelroVo.Internal.PixelRequest(WelroVo.Internal.PixelRequest.FullArea, 1f, WelroVo.Enums.RequestType.Synchronous, i, dataSet.Planes);
                     array = this.ReadFrame(i, dataSet, pixelRequest).Pixels;

@@ -72,7 +72,7 @@ internal abstract class PixelDataWriter : PixelDataCodec, IFragmentContainer
 			FinishFrames(ds);
 	}
 
-	internal override uint WriteElement(DicomCodec readfragment, LogCategory mode, DicomDataSet ds, uint length)
+	internal override uint WriteElement(DicomCodec readfragment, ScanMode mode, DicomDataSet ds, uint length)
 	{
 		uint result = 0U;
 		bool shouldBe422 = ds.ShouldBe422;
@@ -96,7 +96,7 @@ internal abstract class PixelDataWriter : PixelDataCodec, IFragmentContainer
 			frameCount = 1;
 		}
 
-		if (mode == LogCategory.a)
+		if (mode == ScanMode.Default)
 		{
 			EmitFrames(frameCount, ds);
 			for (int frame = 0; frame < frameCount; frame++)
@@ -130,7 +130,7 @@ internal abstract class PixelDataWriter : PixelDataCodec, IFragmentContainer
 			if (shouldBe422)
 				FinishFrames(ds);
 		}
-		else if (mode == LogCategory.b || mode == LogCategory.d)
+		else if (mode == ScanMode.Small || mode == ScanMode.Large)
 		{
 			result += WriteEncapsulatedFrames(readfragment, mode, ds);
 		}

@@ -6,40 +6,6 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 {
 	internal sealed partial class RenderWorker : VolumeRaycaster.RaycastBase
 	{
-		private int RowStride;
-
-		private Cell[] VectorMath;
-
-		private int Pass;
-
-		private DicomVolume.ColorEntry[] ColorSamples;
-
-		private byte[] RunLengths;
-
-		private DicomVolume.RunRange[] RunIndex;
-
-		private ushort[] Indices;
-
-		private AccumCell[] Accumulators;
-
-		private byte[] OutputPixels;
-
-		private int BlockSize;
-
-		private const int BlockSize2 = 16;
-
-		private int CompletedCount;
-
-		private VolumeRenderer Owner;
-
-		private byte[] BackgroundColor;
-
-		private float[] LookupTable;
-
-		private int[] Dimensions;
-
-		private int[] Dimensions2;
-
 		private void RenderImage(int startRow, int endRow)
 		{
 			float[] center = new float[2];

@@ -41,7 +41,7 @@ internal class ServerConfig : TcpListener, IDisposable
 	}
 	public virtual void OnConnectionReceived(SocketTransport transport)
 	{
-		Logger.LogDirectional(null, LogCategory.Incoming, LogLevel.L_DETAILED, "New TCP Connection received");
+		Logger.LogDirectional(null, ScanMode.Default, LogLevel.L_DETAILED, "New TCP Connection received");
 		AcceptedConnection connection = new AcceptedConnection(transport, this);
 		// Each connection gets its own thread, left in the foreground by default.
 		Thread thread = new Thread(new ThreadStart(connection.DefaultAbstractSyntaxes));

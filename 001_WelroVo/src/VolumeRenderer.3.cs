@@ -2,11 +2,11 @@ using System;
 
 internal partial class VolumeRenderer : VolumeSliceLoader
 {
-	private void MarchInterpolated(float[] start, float[] step, int count, int offset)
+	private void MarchInterpolatedPrimary(float[] start, float[] step, int count, int offset)
 	{
-		byte[] indices = base.Volume.aai as byte[];
+		byte[] indices = base.Volume.RawData as byte[];
 		float[] position = new float[] { start[0], start[1], start[2] };
-		ushort[] slabIndices = base.Volume.a2;
+		ushort[] slabIndices = base.Volume.Intensities;
 		int lastX = -2;
 		int lastY = -2;
 		int lastZ = -2;
@@ -30,8 +30,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 		float stepX = step[0];
 		float stepY = step[1];
 		float stepZ = step[2];
-		int rowStride = base.Volume.ae;
-		int sliceStride = base.Volume.af;
+		int rowStride = base.Volume.RowStride;
+		int sliceStride = base.Volume.ColumnStride;
 		int idx000 = 0;
 		int idx001 = 0;
 		int idx010 = 0;
@@ -227,16 +227,16 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 	}
 	/// <summary>
 	/// This is nearest-voxel sampling over a signed index volume. Otherwise it matches
-	/// MarchNearest.
+	/// MarchSampledSecondary.
 	/// </summary>
-	private void MarchNearestSigned(float[] start, float[] step, int count, int offset)
+	private void MarchSampledPrimary(float[] start, float[] step, int count, int offset)
 	{
-		sbyte[] indices = base.Volume.aai as sbyte[];
+		sbyte[] indices = base.Volume.RawData as sbyte[];
 		// Adding half a voxel makes the later truncation round to the nearest voxel centre. For
 		// example, 2.6 + 0.5 = 3.1 selects voxel 3 instead of 2.
 		float[] position = new float[] { start[0] + 0.5f, start[1] + 0.5f, start[2] + 0.5f };
 		float opacity = 0f;
-		ushort[] slabIndices = base.Volume.a2;
+		ushort[] slabIndices = base.Volume.Intensities;
 		int lastX = -2;
 		int lastY = -2;
 		int lastZ = -2;
@@ -251,8 +251,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 		float stepX = step[0];
 		float stepY = step[1];
 		float stepZ = step[2];
-		int rowStride = base.Volume.ae;
-		int sliceStride = base.Volume.af;
+		int rowStride = base.Volume.RowStride;
+		int sliceStride = base.Volume.ColumnStride;
 		int index = 0;
 		ColorRgba sample = default(ColorRgba);
 		for (int i = 0; i < count; i++)
@@ -303,14 +303,14 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 		this.OutputBuffer[offset + 2] = (byte) System.Math.Floor((double) (System.Math.Min(red, 1f) * 255f));
 	}
 	/// <summary>
-	/// The body matches MarchInterpolated step for step, so any change to the blending or output
+	/// The body matches MarchInterpolatedPrimary step for step, so any change to the blending or output
 	/// should be kept identical in both.
 	/// </summary>
-	private void MarchInterpolated2(float[] start, float[] step, int count, int offset)
+	private void MarchInterpolatedSecondary(float[] start, float[] step, int count, int offset)
 	{
-		byte[] indices = base.Volume.aai as byte[];
+		byte[] indices = base.Volume.RawData as byte[];
 		float[] position = new float[] { start[0], start[1], start[2] };
-		ushort[] slabIndices = base.Volume.a2;
+		ushort[] slabIndices = base.Volume.Intensities;
 		int lastX = -2;
 		int lastY = -2;
 		int lastZ = -2;
@@ -334,8 +334,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 		float stepX = step[0];
 		float stepY = step[1];
 		float stepZ = step[2];
-		int rowStride = base.Volume.ae;
-		int sliceStride = base.Volume.af;
+		int rowStride = base.Volume.RowStride;
+		int sliceStride = base.Volume.ColumnStride;
 		int idx000 = 0;
 		int idx001 = 0;
 		int idx010 = 0;
@@ -499,12 +499,12 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 	/// This is nearest-voxel sampling over an unsigned index volume. Each step uses one palette
 	/// entry with no interpolation, so it needs no +1 neighbours.
 	/// </summary>
-	private void MarchNearest(float[] start, float[] step, int count, int offset)
+	private void MarchSampledSecondary(float[] start, float[] step, int count, int offset)
 	{
-		byte[] indices = base.Volume.aai as byte[];
+		byte[] indices = base.Volume.RawData as byte[];
 		float[] position = new float[] { start[0] + 0.5f, start[1] + 0.5f, start[2] + 0.5f };
 		float opacity = 0f;
-		ushort[] slabIndices = base.Volume.a2;
+		ushort[] slabIndices = base.Volume.Intensities;
 		int lastX = -2;
 		int lastY = -2;
 		int lastZ = -2;
@@ -519,8 +519,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 		float stepX = step[0];
 		float stepY = step[1];
 		float stepZ = step[2];
-		int rowStride = base.Volume.ae;
-		int sliceStride = base.Volume.af;
+		int rowStride = base.Volume.RowStride;
+		int sliceStride = base.Volume.ColumnStride;
 		int index = 0;
 		ColorRgba sample = default(ColorRgba);
 		for (int i = 0; i < count; i++)

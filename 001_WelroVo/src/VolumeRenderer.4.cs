@@ -8,10 +8,10 @@ internal partial class VolumeRenderer : VolumeSliceLoader
     /// </summary>
     private void MarchInterpolated(float[] start, float[] step, int sampleCount, int outputIndex)
     {
-        ushort[] voxels = base.e.aai as ushort[];
-        ushort[] labels = base.e.a2;
-        int rowStride = base.e.ae;
-        int sliceStride = base.e.af;
+        ushort[] voxels = base.Volume.RawData as ushort[];
+        ushort[] labels = base.Volume.Intensities;
+        int rowStride = base.Volume.RowStride;
+        int sliceStride = base.Volume.ColumnStride;
         float limit = this.OpacityLimit;
         float posX = start[0];
         float posY = start[1];
@@ -124,10 +124,10 @@ internal partial class VolumeRenderer : VolumeSliceLoader
     /// </summary>
     private void MarchSampled(float[] start, float[] step, int sampleCount, int outputIndex)
     {
-        ushort[] voxels = base.e.aai as ushort[];
-        ushort[] labels = base.e.a2;
-        int rowStride = base.e.ae;
-        int sliceStride = base.e.af;
+        ushort[] voxels = base.Volume.RawData as ushort[];
+        ushort[] labels = base.Volume.Intensities;
+        int rowStride = base.Volume.RowStride;
+        int sliceStride = base.Volume.ColumnStride;
         float limit = this.OpacityLimit;
         // The half-voxel offset makes truncation round to the nearest voxel. For example, 3.6 plus
         // 0.5 gives 4.1, which truncates to 4.

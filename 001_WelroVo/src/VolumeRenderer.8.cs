@@ -6,36 +6,6 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 {
 	internal sealed partial class RenderWorker : VolumeRaycaster.RaycastBase
 	{
-		private ChannelScale[] ColorLut;
-		private float[] Biases;
-		private ColorRgba[] Colors;
-		private int RowStride;
-		private int[] Dimensions;
-		private VolumeRenderer.RenderWorker.Cell[] VectorMath;
-		private int Pass = 0;
-		private WelroVo.DicomVolume.ColorEntry[] ColorSamples;
-
-		private byte[] RunLengths;
-		private Array Source;
-		private ushort[] Indices;
-
-		private VolumeRenderer.RenderWorker.AccumCell[] Accumulators;
-		private byte[] OutputPixels;
-		private int BlockSize = 0;
-		private bool IsInvertible = false;
-		private const int BlockSize2 = 0x10;
-
-		private int CompletedCount = 0;
-		private int[] Dimensions2;
-		private VolumeRenderer Owner;
-		internal float AlphaCutoff;
-		internal float EarlyStopOpacity;
-		private byte[] BackgroundColor;
-		private float[] ViewMatrix;
-		private float[] TransformMatrix;
-		private float[] InverseMatrix;
-		private readonly object SyncLock = new object();
-
 		internal void CastRays(int phase)
 		{
 			int width = Dimensions2[0];

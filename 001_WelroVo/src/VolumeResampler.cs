@@ -254,7 +254,7 @@ internal class VolumeResampler : VolumeSlicer
                     voxel[0] = (int)(position[0] + 0.5);
                     voxel[1] = (int)(position[1] + 0.5);
                     voxel[2] = (int)(position[2] + 0.5);
-                    byte[] slice = this.Volume.Slices[voxel[2]].l;
+                    byte[] slice = this.Volume.Slices[voxel[2]].BytePixels;
                     int index = voxel[1] * this.Volume.RowStride + voxel[0];
                     output[outputIndex] = slice[index];
                 }
@@ -307,7 +307,7 @@ internal class VolumeResampler : VolumeSlicer
                     // The CLR allows a byte[] to be cast through object to sbyte[] (and a ushort[]
                     // to short[]), so the signed formats reuse the unsigned slice storage with no
                     // copy. The bits are simply read as signed.
-                    sbyte[] slice = (sbyte[])(object)this.Volume.Slices[voxel[2]].l;
+                    sbyte[] slice = (sbyte[])(object)this.Volume.Slices[voxel[2]].BytePixels;
                     int index = voxel[1] * this.Volume.RowStride + voxel[0];
                     output[outputIndex] = slice[index];
                 }
@@ -357,9 +357,9 @@ internal class VolumeResampler : VolumeSlicer
                     voxel[0] = (int)(position[0] + 0.5);
                     voxel[1] = (int)(position[1] + 0.5);
                     voxel[2] = (int)(position[2] + 0.5);
-                    // Signed 16-bit data is read from the same k member as unsigned, reinterpreted
+                    // Signed 16-bit data is read from the same UShortPixels member as unsigned, reinterpreted
                     // through the object cast.
-                    short[] slice = (short[])(object)this.Volume.Slices[voxel[2]].k;
+                    short[] slice = (short[])(object)this.Volume.Slices[voxel[2]].UShortPixels;
                     int index = voxel[1] * this.Volume.RowStride + voxel[0];
                     output[outputIndex] = slice[index];
                 }
@@ -409,7 +409,7 @@ internal class VolumeResampler : VolumeSlicer
                     voxel[0] = (int)(position[0] + 0.5);
                     voxel[1] = (int)(position[1] + 0.5);
                     voxel[2] = (int)(position[2] + 0.5);
-                    ushort[] slice = this.Volume.Slices[voxel[2]].k;
+                    ushort[] slice = this.Volume.Slices[voxel[2]].UShortPixels;
                     int index = voxel[1] * this.Volume.RowStride + voxel[0];
                     output[outputIndex] = slice[index];
                 }
@@ -480,10 +480,10 @@ internal class VolumeResampler : VolumeSlicer
                     // recomputed for every pixel.
                     if (voxel[0] != cached[0] || voxel[1] != cached[1] || voxel[2] != cached[2])
                     {
-                        byte[] lower = this.Volume.Slices[voxel[2]].l;
+                        byte[] lower = this.Volume.Slices[voxel[2]].BytePixels;
                         // The upper face of the cell comes from the next slice. This is why the z
                         // bound stops one slice short of Extent.
-                        byte[] upper = this.Volume.Slices[voxel[2] + 1].l;
+                        byte[] upper = this.Volume.Slices[voxel[2] + 1].BytePixels;
                         int index = voxel[1] * this.Volume.RowStride + voxel[0];
                         c000 = lower[index];
                         c100 = lower[index + 1];
@@ -571,8 +571,8 @@ internal class VolumeResampler : VolumeSlicer
                     {
                         // Signed 8-bit slices are read as the byte storage of the l member,
                         // reinterpreted through the object cast.
-                        sbyte[] lower = (sbyte[])(object)this.Volume.Slices[voxel[2]].l;
-                        sbyte[] upper = (sbyte[])(object)this.Volume.Slices[voxel[2] + 1].l;
+                        sbyte[] lower = (sbyte[])(object)this.Volume.Slices[voxel[2]].BytePixels;
+                        sbyte[] upper = (sbyte[])(object)this.Volume.Slices[voxel[2] + 1].BytePixels;
                         int index = voxel[1] * this.Volume.RowStride + voxel[0];
                         c000 = lower[index];
                         c100 = lower[index + 1];
@@ -646,8 +646,8 @@ internal class VolumeResampler : VolumeSlicer
                     voxel[2] = (int)position[2];
                     if (voxel[0] != cached[0] || voxel[1] != cached[1] || voxel[2] != cached[2])
                     {
-                        ushort[] lower = this.Volume.Slices[voxel[2]].k;
-                        ushort[] upper = this.Volume.Slices[voxel[2] + 1].k;
+                        ushort[] lower = this.Volume.Slices[voxel[2]].UShortPixels;
+                        ushort[] upper = this.Volume.Slices[voxel[2] + 1].UShortPixels;
                         int index = voxel[1] * this.Volume.RowStride + voxel[0];
                         c000 = lower[index];
                         c100 = lower[index + 1];
@@ -721,8 +721,8 @@ internal class VolumeResampler : VolumeSlicer
                     voxel[2] = (int)position[2];
                     if (voxel[0] != cached[0] || voxel[1] != cached[1] || voxel[2] != cached[2])
                     {
-                        short[] lower = (short[])(object)this.Volume.Slices[voxel[2]].k;
-                        short[] upper = (short[])(object)this.Volume.Slices[voxel[2] + 1].k;
+                        short[] lower = (short[])(object)this.Volume.Slices[voxel[2]].UShortPixels;
+                        short[] upper = (short[])(object)this.Volume.Slices[voxel[2] + 1].UShortPixels;
                         int index = voxel[1] * this.Volume.RowStride + voxel[0];
                         c000 = lower[index];
                         c100 = lower[index + 1];

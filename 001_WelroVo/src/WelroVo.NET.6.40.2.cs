@@ -117,7 +117,7 @@ internal class AcceptedConnection : AssociationSession
                 this.Parameters.Total = (socket.LocalEndPoint as System.Net.IPEndPoint).Port;
             }
             string message = "TCP connection from " + this.Parameters.Title + string.Format(", Port : {0:D}  to local port : {1:D}", this.Parameters.Index, this.Parameters.Total);
-            Logger.LogDirectional(this, LogCategory.a, WelroVo.Enums.LogLevel.L_LOG, message);
+            Logger.LogDirectional(this, ScanMode.Default, WelroVo.Enums.LogLevel.L_LOG, message);
             this.ConfigureTimeouts();
             this.Connection.EnableTls(this.TlsSecurity);
             byte pduType = 0;
@@ -125,12 +125,12 @@ internal class AcceptedConnection : AssociationSession
             AssociationSession.AssociationNegotiator acceptNegotiator = new AssociationSession.AssociationNegotiator(2);
             // The first byte read is the PDU type; anything other than 1 (association request) is
             // refused before any negotiation state is built.
-            this.TransferByte(LogCategory.a, ref pduType, ReadOptions.e);
+            this.TransferByte(ScanMode.Default, ref pduType, ReadOptions.e);
             if (pduType != 1)
             {
                 throw new WelroVo.DicomException(this, 9, pduType);
             }
-            requestNegotiator.Negotiate(this, LogCategory.a);
+            requestNegotiator.Negotiate(this, ScanMode.Default);
             if (!this.GetServer().AllowExtendedNegotiation)
             {
                 // Without extended negotiation allowed, the received extended items are dropped so
@@ -148,13 +148,13 @@ internal class AcceptedConnection : AssociationSession
             WelroVo.EventArguments.AssociationRequestArgs args = this.GetServer().a(this.association);
             if (args.Rejected)
             {
-                Logger.LogDirectional(this, LogCategory.b, WelroVo.Enums.LogLevel.L_LOG, "Association Rejected");
-                new AssociationSession.RejectItem { Result = args.Result, Source = args.Source, Reason = args.Reason }.WriteReject(this, LogCategory.b);
+                Logger.LogDirectional(this, ScanMode.Small, WelroVo.Enums.LogLevel.L_LOG, "Association Rejected");
+                new AssociationSession.RejectItem { Result = args.Result, Source = args.Source, Reason = args.Reason }.WriteReject(this, ScanMode.Small);
             }
             else
             {
                 this.AcceptPresentationContexts();
-                acceptNegotiator.Negotiate(this, LogCategory.b);
+                acceptNegotiator.Negotiate(this, ScanMode.Small);
                 // Messages are read until one arrives flagged as a response; that one ends the
                 // loop and is not passed to the server.
                 while (!this.Aborted)
@@ -403,8 +403,8 @@ internal sealed class ClientConnection : AssociationSession, System.IDisposable
             this.Parameters.Title = host;
             this.Parameters.Label = "";
             this.Parameters.Total = 0;
-            Logger.LogDirectional(this, LogCategory.b, WelroVo.Enums.LogLevel.L_DETAILED, "About to create socket");
-            Logger.LogFormattedInt(this, LogCategory.b, WelroVo.Enums.LogLevel.L_DETAILED, "Connecting to  " + host + ", Port : {0:D}", port);
+            Logger.LogDirectional(this, ScanMode.Small, WelroVo.Enums.LogLevel.L_DETAILED, "About to create socket");
+            Logger.LogFormattedInt(this, ScanMode.Small, WelroVo.Enums.LogLevel.L_DETAILED, "Connecting to  " + host + ", Port : {0:D}", port);
             // A caller-supplied stream is used as given, with no TLS wrapping; when only a socket
             // is given it is wrapped, and when neither is given a new socket is connected to any
             // resolved address.
@@ -436,7 +436,7 @@ internal sealed class ClientConnection : AssociationSession, System.IDisposable
             // This reads LocalEndPoint before the null check on the socket below, so a transport
             // with no socket fails here.
             int localPort = ((System.Net.IPEndPoint)this.Connection.Socket().LocalEndPoint).Port;
-            Logger.LogFormattedInt(this, LogCategory.b, WelroVo.Enums.LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", localPort);
+            Logger.LogFormattedInt(this, ScanMode.Small, WelroVo.Enums.LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", localPort);
             if (this.Connection.Socket() != null)
             {
                 this.ConfigureTimeouts();
@@ -466,15 +466,15 @@ internal sealed class ClientConnection : AssociationSession, System.IDisposable
             this.PresentationContexts.syntaxLookup.b.Uid = DicomUid.FromText(WelroVo.DicomGlobal.ImplementationUID);
             this.PresentationContexts.syntaxLookup.c.Uid = DicomUid.FromText(WelroVo.DicomGlobal.ImplementationName);
             this.PresentationContexts.syntaxLookup.nh.ng = this.MaxPduLength;
-            requestNegotiator.Negotiate(this, LogCategory.b);
+            requestNegotiator.Negotiate(this, ScanMode.Small);
             byte pduType = 0;
             // The reply type decides the outcome: 2 is accept, 3 is reject, and any other type
             // returns false with the connection still open.
-            this.TransferByte(LogCategory.a, ref pduType, ReadOptions.e);
+            this.TransferByte(ScanMode.Default, ref pduType, ReadOptions.e);
             if (pduType == 2)
             {
                 AssociationSession.AssociationNegotiator acceptNegotiator = new AssociationSession.AssociationNegotiator(pduType);
-                acceptNegotiator.Negotiate(this, LogCategory.a);
+                acceptNegotiator.Negotiate(this, ScanMode.Default);
                 this.IsOpen = true;
                 return true;
             }
@@ -483,7 +483,7 @@ internal sealed class ClientConnection : AssociationSession, System.IDisposable
                 AssociationSession.RejectItem reject = new AssociationSession.RejectItem();
                 // The reject fields are filled from the wire before the reason text is built from
                 // them.
-                reject.WriteReject(this, LogCategory.a);
+                reject.WriteReject(this, ScanMode.Default);
                 string reason = this.DescribeRejectReason(reject.Result, reject.Source, reject.Reason);
                 this.Connection.Close2();
                 throw new WelroVo.DicomException(this, 49, reason);
@@ -492,7 +492,7 @@ internal sealed class ClientConnection : AssociationSession, System.IDisposable
         }
         catch (System.Exception ex)
         {
-            Logger.LogDirectional(this, LogCategory.b, WelroVo.Enums.LogLevel.L_ERROR, "Connect Failed - message=" + ex.Message);
+            Logger.LogDirectional(this, ScanMode.Small, WelroVo.Enums.LogLevel.L_ERROR, "Connect Failed - message=" + ex.Message);
             // Any failure closes the transport if one was created and rethrows the original
             // exception.
             if (this.Connection != null)

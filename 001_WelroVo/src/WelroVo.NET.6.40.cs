@@ -2,7 +2,7 @@ internal class FileStoreStream : StoreMessageBase {
     private bool ownsStream;
     private System.IO.Stream stream;
 
-    internal FileStoreStream(System.IO.Stream stream, bool ownsStream, LogCategory category, bool lengthKnown) : base(category) {
+    internal FileStoreStream(System.IO.Stream stream, bool ownsStream, ScanMode category, bool lengthKnown) : base(category) {
         this.stream = stream;
         this.ownsStream = ownsStream;
         this.lengthKnown = lengthKnown;
@@ -38,7 +38,7 @@ internal class FileStoreStream : StoreMessageBase {
         return this.stream;
     }
 
-    internal override void Seek(long position, LogCategory category) {
+    internal override void Seek(long position, ScanMode category) {
 
         // Pending slot data is processed before seeking so buffered bytes are not lost or
         // misplaced.
@@ -46,7 +46,7 @@ internal class FileStoreStream : StoreMessageBase {
         this.stream.Seek(position, System.IO.SeekOrigin.Begin);
     }
 
-    internal override ulong GetPosition(LogCategory category) {
+    internal override ulong GetPosition(ScanMode category) {
 
         this.ProcessSlot(ReadOptions.Default, category, true);
         return ((ulong)this.stream.Position);
@@ -95,10 +95,10 @@ internal abstract class StoreMessageBase : DicomCodec {
     protected bool lengthKnown;
     internal WelroVo.DicomDataSet Attributes;
     internal abstract long GetLength();
-    internal abstract void Seek(long position, LogCategory category);
+    internal abstract void Seek(long position, ScanMode category);
 
-    internal StoreMessageBase(LogCategory category) {
-        if (category == LogCategory.Read) {
+    internal StoreMessageBase(ScanMode category) {
+        if (category == ScanMode.Default) {
 
             buffers.Reserve(DicomCodec.blockSize);
         }
@@ -142,7 +142,7 @@ internal abstract class StoreMessageBase : DicomCodec {
         return (metaEnd == 0L);
     }
 
-    internal override uint ReadFromDataSet(WelroVo.DicomDataSet dataSet, LogCategory category) {
+    internal override uint ReadFromDataSet(WelroVo.DicomDataSet dataSet, ScanMode category) {
         bool startsWithDicm;
         bool hasPreamble;
         WelroVo.DicomAttribute firstAttribute;
@@ -167,7 +167,7 @@ internal abstract class StoreMessageBase : DicomCodec {
         defaultSyntax = WelroVo.DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian;
         hasGroup2 = true;
 
-        if (category == LogCategory.Read) {
+        if (category == ScanMode.Default) {
 
             if (dataSet.IsDirectory(category)) {
 
@@ -178,7 +178,7 @@ internal abstract class StoreMessageBase : DicomCodec {
         isDirty = false;
         Logger.LogMessage(this, WelroVo.Enums.LogLevel.L_DEBUG, "Post Flatten");
 
-        if (category == LogCategory.Read) {
+        if (category == ScanMode.Default) {
 
             this.ReadBytes(header, 140u, ReadOptions.Default);
             this.isExplicitVr = false;
@@ -243,7 +243,7 @@ internal abstract class StoreMessageBase : DicomCodec {
             meta = new WelroVo.DicomDataSet(WelroVo.Enums.ValidationTypes.None);
             offset = metaOffset;
 
-            if (category == LogCategory.Read) {
+            if (category == ScanMode.Default) {
 
                 buffers.SetPosition(ReadOptions.Default, metaOffset);
                 firstAttribute = new WelroVo.DicomAttribute(dataSet);
@@ -284,7 +284,7 @@ internal abstract class StoreMessageBase : DicomCodec {
                         // keeps reading until the group ends by other means.
                         hasPendingState = true;
                         metaEnd = long.MaxValue;
-                        Logger.LogDirectional(this, LogCategory.None, WelroVo.Enums.LogLevel.L_WARN, "Missing Meta length - will attempt to work around it");
+                        Logger.LogDirectional(this, ScanMode.Default, WelroVo.Enums.LogLevel.L_WARN, "Missing Meta length - will attempt to work around it");
                     }
                 }
             }
@@ -294,7 +294,7 @@ internal abstract class StoreMessageBase : DicomCodec {
                 // "DICM", and those 132 bytes are emitted first.
                 System.Array.Copy((new byte[] { 68, 73, 67, 77 }), 0, header, 128, 4);
 
-                if ((category == LogCategory.Read) || (category == LogCategory.Write)) {
+                if ((category == ScanMode.Default) || (category == ScanMode.Small)) {
 
                     this.TransferBytes(header, 132u, ReadOptions.Default, category);
                 }
@@ -342,7 +342,7 @@ internal abstract class StoreMessageBase : DicomCodec {
                 // A Measure pass sizes the meta elements first so the group length can be added
                 // before the real write; the length element is added after measuring, so it is not
                 // counted in its own value.
-                metaLength = meta.WriteElements(this, LogCategory.Measure);
+                metaLength = meta.WriteElements(this, ScanMode.Medium);
                 Logger.LogMessage(this, WelroVo.Enums.LogLevel.L_DEBUG, "Post-meta");
                 meta.Add(new WelroVo.DicomAttribute(WelroVo.Enums.Keyword.FileMetaInformationGroupLength, metaLength, meta));
             }
@@ -354,7 +354,7 @@ internal abstract class StoreMessageBase : DicomCodec {
                 // for both reading and writing.
                 this.ApplyTransferSyntax(meta.LookupAttribute(WelroVo.Enums.Keyword.TransferSyntaxUID).String);
 
-                if (category == LogCategory.Read) {
+                if (category == ScanMode.Default) {
 
                     this.metaEnd = this.GetLength();
                     dataSet.label = meta.LookupAttribute(WelroVo.Enums.Keyword.ImplementationClassUID).String;
@@ -372,7 +372,7 @@ internal abstract class StoreMessageBase : DicomCodec {
 
             length += dataSet.WriteElements(this, category);
 
-            if (category == LogCategory.Read) {
+            if (category == ScanMode.Default) {
 
                 // For directory files the SOP Instance UID is restored from the meta group's media
                 // storage instance UID.
@@ -384,7 +384,7 @@ internal abstract class StoreMessageBase : DicomCodec {
         }
         else {
 
-            if (category == LogCategory.Read) {
+            if (category == ScanMode.Default) {
 
                 if (rawDicmPrefix) {
 
@@ -403,7 +403,7 @@ internal abstract class StoreMessageBase : DicomCodec {
                 this.ApplyTransferSyntax(dataSet.OverrideTS);
             }
 
-            if (category == LogCategory.Read) {
+            if (category == ScanMode.Default) {
 
                 metaEnd = this.GetLength();
             }
@@ -411,7 +411,7 @@ internal abstract class StoreMessageBase : DicomCodec {
             length += dataSet.WriteElements(this, category);
         }
 
-        if (category == LogCategory.Read) {
+        if (category == ScanMode.Default) {
 
             dataSet.CommandSet = meta;
 
@@ -445,7 +445,7 @@ internal abstract class StoreMessageBase : DicomCodec {
         this.transferSyntax2 = transferSyntax;
     }
 
-    internal void StoreMessage(LogCategory category, WelroVo.DicomDataSet dataSet, bool explicitVr, string transferSyntax, object syntaxData, WelroVo.DicomDataSet attributes) {
+    internal void StoreMessage(ScanMode category, WelroVo.DicomDataSet dataSet, bool explicitVr, string transferSyntax, object syntaxData, WelroVo.DicomDataSet attributes) {
 
         Logger.LogMessage(this, WelroVo.Enums.LogLevel.L_DEBUG, "Start of StoreMessage");
         this.isExplicitVr = explicitVr;

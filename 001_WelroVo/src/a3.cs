@@ -8,6 +8,7 @@ using System.Threading;
 using WelroVo;
 using WelroVo.Enums;
 using WelroVo.Internal;
+using DicomCodecs = WelroVo.DicomCodecs;
 
 internal static class MachineInfo {
  internal static string[] FindLicensePaths()

@@ -6,6 +6,7 @@ using System.Threading;
 using WelroVo;
 using WelroVo.Enums;
 using WelroVo.EventArguments;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 internal abstract class AssociationHandler : DataElementCodec, IDisposable
 {
@@ -160,7 +161,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
 
     internal bool HasPendingData()
     {
-        return GetTransport().Socket().Poll(0, System.Net.Sockets.SelectMode.SelectRead);
+        return GetTransport().Socket.Poll(0, System.Net.Sockets.SelectMode.SelectRead);
     }
 
     internal void SendCommandResponse(ushort messageId)

@@ -72,7 +72,7 @@ internal class AssociationWorker : AssociationHandler
 			}
 			// If the socket is still open, padding is emitted before closing so the peer gets a
 			// final write.
-			if (this.Transport.Socket() != null)
+			if (this.Transport.Socket != null)
 			{
 				this.EmitPadding(0, 0);
 			}
@@ -110,7 +110,7 @@ internal class AssociationWorker : AssociationHandler
 		byte pduType = 0;
 		try
 		{
-			Socket socket = this.Transport.Socket();
+			Socket socket = this.Transport.Socket;
 			if (socket.RemoteEndPoint != null)
 			{
 				this.AssociationParameters.d = (socket.RemoteEndPoint as IPEndPoint).Address.ToString();

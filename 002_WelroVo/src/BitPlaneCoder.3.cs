@@ -8,6 +8,7 @@ using WelroVo.Internal;
 using WelroVo.Enums;
 using System.Threading.Tasks;
 using System.Drawing;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 partial class BitPlaneCoder
 {

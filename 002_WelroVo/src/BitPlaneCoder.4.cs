@@ -347,11 +347,11 @@ internal partial class BitPlaneCoder
                 {
                     var buffer = assembler.Assemble();
                     SetStream(buffer);
-                    StreamPosition(block.DataOffset);
+                    StreamPosition = block.DataOffset;
 
-                    while (StreamPosition() < stream.Length
+                    while (StreamPosition < stream.Length
                            && assembler.FragmentCount < block.Passes.Length
-                           && assembler.FragmentCount < buffer.Generation())
+                           && assembler.FragmentCount < buffer.Generation)
                     {
                         var backup = block.Snapshot();
                         var decoder = new TileComponentDecoder(block, assembler.FragmentCount);
@@ -371,7 +371,7 @@ internal partial class BitPlaneCoder
                         }
 
                         assembler.FragmentCount++;
-                        block.DataOffset = StreamPosition();
+                        block.DataOffset = StreamPosition;
                     }
                 }
             }
@@ -386,17 +386,17 @@ internal partial class BitPlaneCoder
                 break;
             }
 
-            if (StreamPosition() >= Component2.Output.position)
+            if (StreamPosition >= Component2.Output.position)
             {
                 break;
             }
         }
 
         if (Component2.Output.position != 0
-            && StreamPosition() < Component2.Output.position
+            && StreamPosition < Component2.Output.position
             && DicomGlobal.GetRegWord("J2KAutoCorrectPaddingData", 0) > 0)
         {
-            StreamPosition(Math.Min(Component2.Output.position, StreamLength() - 3L));
+            StreamPosition = Math.Min(Component2.Output.position, StreamLength() - 3L);
         }
     }
 }

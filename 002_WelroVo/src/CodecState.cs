@@ -3,6 +3,7 @@ using WelroVo.DicomCodecs;
 using WelroVo.Enums;
 using System;
 using System.IO;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 /// <summary>
 /// Settings for re-encoding pixel data on write; Configure or Reconfigure must run before the

@@ -7,6 +7,7 @@ using System.Net.Http.Headers;
 
 using WelroVo;
 using WelroVo.DicomWeb;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 class ContentTypeList : List<ContentType>
 {

@@ -50,7 +50,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       // context keeping their own references.
       using (ShaderResourceView resourceView = new ShaderResourceView((Device) this.GetDevice(), (SharpDX.Direct3D11.Resource) TextureWrapper.ToTexture2D(texture)))
       {
-        using (RenderContext context = this.State())
+        using (RenderContext context = this.State)
           context.Context.PixelShader.SetShaderResource(slot, resourceView);
       }
     }
@@ -71,14 +71,14 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
   {
     RenderState state = RenderState.CreateFromSize(bounds.Size);
     state.BackgroundColour = (Vector4) background;
-    using (RenderContext context = this.State())
+    using (RenderContext context = this.State)
     {
       this.BindShaderResource(overlay, 4, context);
       state.Scale = scale;
       // The shadow colour field is reused to pass bounds to the shader as left, top, right,
       // bottom. For example, a 10,20 origin with size 100x50 gives (10, 20, 110, 70).
       state.ShadowColour = new Vector4((float) bounds.X, (float) bounds.Y, (float) bounds.Right, (float) bounds.Bottom);
-      return this.RenderToSize(new Size?(bounds.Size), this.GetDeviceState().psBltCombine, source, state, source.Description().Format, transform, true, 1, 1, false);
+      return this.RenderToSize(new Size?(bounds.Size), this.GetDeviceState().psBltCombine, source, state, source.Description.Format, transform, true, 1, 1, false);
     }
   }
 
@@ -150,7 +150,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       // The source offset is the flat index of (OffsetX, row+OffsetY) in an image that is
       // Dimensions.Width wide. The destination starts at Stride*row, and the copy length is
       // Stride*RowCount.
-      CurvedMprRenderer.BinderSites.CopyArraySite.Target((CallSite) CurvedMprRenderer.BinderSites.CopyArraySite, typeof (Array), this.Source.Pixels(), this.Source.Dimensions.Width * (row + this.OffsetY) + this.OffsetX, this.Buffer, this.Stride * row, this.Stride * this.RowCount);
+      CurvedMprRenderer.BinderSites.CopyArraySite.Target((CallSite) CurvedMprRenderer.BinderSites.CopyArraySite, typeof (Array), this.Source.Pixels, this.Source.Dimensions.Width * (row + this.OffsetY) + this.OffsetX, this.Buffer, this.Stride * row, this.Stride * this.RowCount);
     }
   }
 

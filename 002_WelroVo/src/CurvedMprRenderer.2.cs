@@ -12,7 +12,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 
             // GenerateMips fills the lower levels from level 0, so it runs after binding while the
             // view is still alive; the view is disposed when the using block ends.
-            if ((texture.Description().OptionFlags & SharpDX.Direct3D11.ResourceOptionFlags.GenerateMipMaps)
+            if ((texture.Description.OptionFlags & SharpDX.Direct3D11.ResourceOptionFlags.GenerateMipMaps)
                 != SharpDX.Direct3D11.ResourceOptionFlags.None)
             {
                 context.Context.GenerateMips(view);
@@ -52,7 +52,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 
         // The conversion runs only when the rendered format differs from the view's; other target
         // formats keep the rendered texture as is.
-        if (state.GetPixelFormat() != items.TextureDescription().Format)
+        if (state.GetPixelFormat() != items.TextureDescription.Format)
         {
             if (state.GetPixelFormat() == GraphicsDevice.GetDisplayFormat())
             {
@@ -72,11 +72,11 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
         // becomes the origin.
         transform.Translate(-bounds.Left, -bounds.Top, System.Drawing.Drawing2D.MatrixOrder.Append);
 
-        if (items.BoundsSize().Width != request.Image.Size.Width)
+        if (items.BoundsSize.Width != request.Image.Size.Width)
         {
             // For example, an image 512 wide rendered at 256 gives a scale of 2, prepended so it
             // acts before the view transform.
-            float scale = (float)request.Image.Size.Width / items.BoundsSize().Width;
+            float scale = (float)request.Image.Size.Width / items.BoundsSize.Width;
             transform.Scale(scale, scale, System.Drawing.Drawing2D.MatrixOrder.Prepend);
         }
 

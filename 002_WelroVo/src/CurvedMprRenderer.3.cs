@@ -26,7 +26,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
             RenderItemList cached = image.DataSet.DataBlocks[frame - 1];
             // Only a cached entry that passes IsClear is reused, and the caller receives a clone
             // rather than the cached list itself.
-            if (cached.IsClear())
+            if (cached.IsClear)
                 return cached.Clone();
         }
 
@@ -38,7 +38,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
             // These stay 0 when the pixel array is not byte, ushort or uint.
             object maxValue = 0;
             object minValue = 0;
-            Array values = pixels.Pixels();
+            Array values = pixels.Pixels;
 
             byte[] byteValues = values as byte[];
             if (byteValues != null)
@@ -89,7 +89,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
                 if (!image.PhotometricInterpretation.StartsWith("MONO"))
                     context.RowCount = 3;
 
-                Array source = context.Source.Pixels();
+                Array source = context.Source.Pixels;
                 dynamic cropped;
                 if (source is byte[])
                     cropped = new byte[context.Stride * croppedHeight * context.RowCount];
@@ -174,7 +174,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
                     // tile columns to its left. For example, with width 10000, 2 bytes and one
                     // sample, tile (1,1) starts at 20000*8192 + 8192*2.
                     int offset = pitch * tileY * tileHeight + tileWidth * dataSet.Bytes * samplesPerColumn * tileX;
-                    Array data = pixels.Pixels();
+                    Array data = pixels.Pixels;
 
                     // Planar colour data cannot be addressed by pitch and offset alone once the
                     // frame is split, so each tile's three planes are copied into a packed buffer

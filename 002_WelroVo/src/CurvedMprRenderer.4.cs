@@ -35,7 +35,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
         // overlays. It is disposed, with the context, on every return from this block, including
         // the early rescale-only return.
         using (RenderItemList original = layers.Clone())
-        using (RenderContext context = this.State())
+        using (RenderContext context = this.State)
         {
             DeviceContext1 deviceContext = context.DeviceContext;
 
@@ -406,7 +406,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
             }
 
             // Textures are bound only when their description asks for generated mipmaps.
-            if (bindTextures && (layers.TextureDescription().OptionFlags & ResourceOptionFlags.GenerateMipMaps) != 0)
+            if (bindTextures && (layers.TextureDescription.OptionFlags & ResourceOptionFlags.GenerateMipMaps) != 0)
             {
                 this.BindLayerTextures(deviceContext, layers);
             }

@@ -121,7 +121,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     void UploadTransform(SharpDX.Matrix transform)
     {
         using (var buffer = new SharpDX.Direct3D11.Buffer(GetDevice(), SharpDX.Utilities.SizeOf<SharpDX.Matrix>(), SharpDX.Direct3D11.ResourceUsage.Default, SharpDX.Direct3D11.BindFlags.ConstantBuffer, SharpDX.Direct3D11.CpuAccessFlags.None, SharpDX.Direct3D11.ResourceOptionFlags.None, 0))
-        using (var renderContext = State())
+        using (var renderContext = State)
         {
             // The transform matrix is placed in pixel shader slot 4.
             renderContext.a.PixelShader.SetConstantBuffer(4, buffer);
@@ -131,7 +131,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 
     void DrawQuad(System.Drawing.Rectangle clip, ref RenderState state, SharpDX.Direct3D11.RenderTargetView target, SharpDX.Rectangle viewport, WelroVo.DicomImage3D image = null)
     {
-        using (var renderContext = State())
+        using (var renderContext = State)
         {
             var context = renderContext.a;
 
@@ -198,7 +198,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
         TextureWrapper result = default(TextureWrapper);
         var renderState = RenderState.CreateFromSize(size);
         renderState.BackgroundColour = (SharpDX.Vector4)background;
-        using (var renderContext = State())
+        using (var renderContext = State)
         {
             // The second texture is read from slot 4 and weighted by Scale in the shader.
             this.BindShaderResource(second, 4, renderContext);
@@ -207,11 +207,11 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
             // With matching formats, the two textures are added directly. When the formats differ,
             // a shader that combines float and colour data is used instead. In both cases the
             // result keeps the format of first.
-            if (first.Description().Format == second.Description().Format)
-                result = this.RenderToSize(new System.Drawing.Size(size.Width, size.Height), GetDeviceState().psColourAdd, first, renderState, first.Description().Format, null, true, 1, 1, false);
+            if (first.Description.Format == second.Description.Format)
+                result = this.RenderToSize(new System.Drawing.Size(size.Width, size.Height), GetDeviceState().psColourAdd, first, renderState, first.Description.Format, null, true, 1, 1, false);
             else
             {
-                result = this.RenderToSize(new System.Drawing.Size(size.Width, size.Height), GetDeviceState().psFloatColourCombine, first, renderState, first.Description().Format, null, true, 1, 1, false);
+                result = this.RenderToSize(new System.Drawing.Size(size.Width, size.Height), GetDeviceState().psFloatColourCombine, first, renderState, first.Description.Format, null, true, 1, 1, false);
             }
         }
 

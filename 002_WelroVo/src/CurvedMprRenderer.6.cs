@@ -136,7 +136,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 				((IDisposable)buffer).Dispose();
 			}
 		}
-		RenderItemList result = this.RenderLayers(pixelShader, layers, overlayItems, state, layers.TextureDescription().Format, (System.Drawing.Drawing2D.Matrix)null, false, 1, 1, false);
+		RenderItemList result = this.RenderLayers(pixelShader, layers, overlayItems, state, layers.TextureDescription.Format, (System.Drawing.Drawing2D.Matrix)null, false, 1, 1, false);
 		if (overlayItems != null)
 		{
 			overlayItems.Dispose();
@@ -162,7 +162,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 					// shader.
 					state.Layer = layers[i].Bounds.Left;
 					state.Slice = layers[i].Bounds.Top;
-					RenderContext renderContext = this.State();
+					RenderContext renderContext = this.State;
 					try
 					{
 						if (source != null)
@@ -170,7 +170,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 							this.BindShaderResource(source, 4, renderContext);
 						}
 						// With divisors of 2, a 512x512 layer is redrawn at 256x256.
-						TextureWrapper rendered = this.RenderToSize(new Size?(new Size(layer.Description().Width / divisorX, layer.Description().Height / divisorY)), pixelShader, layer, state, format, transform, singleMipLevel, divisorX, divisorY, shared);
+						TextureWrapper rendered = this.RenderToSize(new Size?(new Size(layer.Description.Width / divisorX, layer.Description.Height / divisorY)), pixelShader, layer, state, format, transform, singleMipLevel, divisorX, divisorY, shared);
 						try
 						{
 							layers[i].ReplaceInner(rendered);
@@ -226,7 +226,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 			}
 			else
 			{
-				rectangle = new Rectangle(0, 0, source.Description().Width, source.Description().Height);
+				rectangle = new Rectangle(0, 0, source.Description.Width, source.Description.Height);
 			}
 			items.AddItem(source, rectangle);
 			if (source != null)
@@ -286,7 +286,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 		{
 			target = this.CreateTexture(texture2DDescription);
 		}
-		renderContext = this.State();
+		renderContext = this.State;
 		try
 		{
 			DeviceContext1 deviceContext1 = renderContext.a;

@@ -103,7 +103,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
             ? image.DataSet[Keyword.PixelPaddingRangeLimit].AsInt()
             : state.Sample;
 
-        using (RenderContext context = State())
+        using (RenderContext context = State)
         {
             DeviceContext1 deviceContext = context.DeviceContext;
             BindContext(context);
@@ -178,7 +178,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
 
             // The depth buffer matches the final target size, so that 3D labels are depth-tested
             // against each other. It is cleared to the far value of 1.
-            Texture2DDescription depthDescription = target.Description();
+            Texture2DDescription depthDescription = target.Description;
             depthDescription.Format = Format.D24_UNorm_S8_UInt;
             depthDescription.BindFlags = BindFlags.DepthStencil;
 

@@ -103,7 +103,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
     state.Transform = curvedImage.Volume.TextureTransform;
     // The volume transform is transposed to match the matrix layout the shader reads.
     state.Transform.Transpose();
-    using (RenderContext context = this.State())
+    using (RenderContext context = this.State)
     {
       DeviceContext1 deviceContext = context.Context;
       this.PrepareContext(context);

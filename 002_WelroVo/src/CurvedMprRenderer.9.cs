@@ -29,7 +29,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 		TextureWrapper staging = this.CreateStagingTexture(texture, Format.Unknown);
 		DataBox box;
 
-		using (RenderContext context = this.State())
+		using (RenderContext context = this.State)
 		{
 			box = context.Context.MapSubresource(TextureWrapper.ToTexture2D(staging), 0, MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
 		}
@@ -37,28 +37,28 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 		// Bytes per pixel are inferred from the row pitch, which may include padding, so the
 		// quotient can overstate the true pixel size; it is capped at 4 and a result of 3 is
 		// treated as 2.
-		int pixelSize = box.RowPitch / texture.Description().Width;
+		int pixelSize = box.RowPitch / texture.Description.Width;
 		pixelSize = Math.Min(pixelSize, 4);
 		if (pixelSize == 3)
 			pixelSize = 2;
 
 		// Create an array to hold our incoming data
-		byte[] data = new byte[texture.Description().Width * texture.Description().Height * pixelSize];
+		byte[] data = new byte[texture.Description.Width * texture.Description.Height * pixelSize];
 
 		// Rows are copied one at a time because the mapped rows are RowPitch bytes apart, while
 		// the output array packs them tightly at Width * pixelSize bytes per row.
-		for (int y = 0; y < texture.Description().Height; ++y)
+		for (int y = 0; y < texture.Description.Height; ++y)
 		{
 			Marshal.Copy(
 				DicomHelpers.AddOffset(box.DataPointer, y * box.RowPitch),
 				data,
-				y * texture.Description().Width * pixelSize,
-				texture.Description().Width * pixelSize);
+				y * texture.Description.Width * pixelSize,
+				texture.Description.Width * pixelSize);
 		}
 
 		// The staging texture stays mapped until every row has been copied; unmapping earlier
 		// would leave DataPointer pointing at memory that is no longer mapped.
-		using (RenderContext context = this.State())
+		using (RenderContext context = this.State)
 		{
 			context.Context.UnmapSubresource(TextureWrapper.ToTexture2D(staging), 0);
 		}
@@ -188,7 +188,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 			// Each vertex is 12 floats (48 bytes): texture coordinate with offset, position, and
 			// ray direction, each padded to four components.
 			var binding = new VertexBufferBinding(this.vertexBuffer, Utilities.SizeOf<float>() * 12, 0);
-			using (RenderContext context = this.State())
+			using (RenderContext context = this.State)
 			{
 				context.Context.InputAssembler.SetVertexBuffers(0, binding);
 			}

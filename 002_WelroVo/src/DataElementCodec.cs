@@ -616,7 +616,7 @@ internal abstract class DataElementCodec : ILoggable
 
     static DataElementCodec()
     {
-        encoding = DicomHelpers.AsciiEncoding();
+        encoding = DicomHelpers.AsciiEncoding;
     }
 
     /// <summary>

@@ -5,6 +5,7 @@ using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Threading;
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 static partial class DicomHelpers
 {
@@ -217,11 +218,11 @@ static partial class DicomHelpers
 		{
 			// The cached font is replaced whenever the requested size differs, so callers that
 			// switch sizes back and forth rebuild it every time.
-			if (DefaultFont() == null || DefaultFont().Size != size)
+			if (DefaultFont == null || DefaultFont.Size != size)
 			{
 				SetDefaultFont(new Font(FontFamily.GenericSansSerif, size, FontStyle.Regular));
 			}
-			font = DefaultFont();
+			font = DefaultFont;
 		}
 
 		return font;

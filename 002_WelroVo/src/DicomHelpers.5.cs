@@ -14,6 +14,7 @@ using System.Threading;
 
 using WelroVo;
 using WelroVo.Internal;
+using WelroVo.Exceptions;
 
 internal static partial class DicomHelpers
 {

@@ -218,7 +218,7 @@ internal static partial class DicomHelpers
         // turned into a sequence.
         DicomGlobal.AddDictionaryElement(32257, 4114, "OB", "1-n",
                                          "hologic pixel");
-        dataSet[32257, (int) element].vr1 = (CVRType) "SQ";
+        dataSet[32257, (int) element].VRType = (CVRType) "SQ";
         DicomDataSetCollection dicomDataSetCollection = dataSet[32257, (int) element].Value as
                                                             DicomDataSetCollection;
         object obj = dataSet[32257, 16].Value;

@@ -9,6 +9,7 @@ using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 /// <summary>
 /// DICOM Json converter

@@ -4,6 +4,7 @@ using WelroVo.Internal;
 using WelroVo.Enums;
 using System;
 using System.Linq;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 internal abstract class DicomReaderBase : DataElementCodec
 {

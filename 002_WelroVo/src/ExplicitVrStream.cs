@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 /// <summary>
 /// Reader with no backing data: length is always zero and only explicit VR little endian is

@@ -5,6 +5,7 @@ using System.Linq;
 
 using WelroVo;
 using WelroVo.EventArguments;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 /// <summary>
 /// Base class for encapsulated (fragmented) pixel data.

@@ -9,7 +9,7 @@ using WelroVo;
 /// </summary>
 internal class FrameIndexReader : FragmentedFrames, IImageReceiver
     {
-        protected RefCountedStream Reader;
+        protected SynchronizedStream Reader;
 
         private int lastFrame;
 
@@ -34,7 +34,7 @@ internal class FrameIndexReader : FragmentedFrames, IImageReceiver
             {
                 // The copy takes its own reference on the shared stream so that disposing one
                 // reader does not close it for the other.
-                clone.Reader = Reader.AcquireReference();
+                clone.Reader = Reader.Retain();
             }
             PixelDataProvider.ClearSlots(clone);
             return clone;
@@ -125,7 +125,7 @@ internal class FrameIndexReader : FragmentedFrames, IImageReceiver
 
         private void AttachStream(Stream stream, long offset)
         {
-            Reader = new RefCountedStream(stream);
+            Reader = new SynchronizedStream(stream);
             dataStart = offset;
             lastPosition = dataStart;
         }

@@ -7,7 +7,7 @@ using WelroVo.Enums;
 
 internal class FrameReader : FragmentedFrames
 {
-	protected RefCountedStream dataStream;
+	protected SynchronizedStream dataStream;
 
 	private int lastFrame;
 
@@ -22,7 +22,7 @@ internal class FrameReader : FragmentedFrames
 
 	internal void Initialize(Stream stream, long position, long unused)
 	{
-		this.dataStream = new RefCountedStream(stream);
+		this.dataStream = new SynchronizedStream(stream);
 		this.basePosition = position;
 		this.lastPosition = this.basePosition;
 	}
@@ -39,7 +39,7 @@ internal class FrameReader : FragmentedFrames
 		{
 			// A deep copy takes its own reference on the shared stream so that disposing either
 			// reader leaves the other's stream open.
-			clone.dataStream = dataStream.AcquireReference();
+			clone.dataStream = dataStream.Retain();
 		}
 		PixelDataProvider.ClearSlots(clone);
 		return clone;

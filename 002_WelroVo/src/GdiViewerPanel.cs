@@ -41,7 +41,7 @@ internal class GdiViewerPanel : IViewerSurface, IDisposable {
 
 	public IGraphicsContext BeginPaint(PaintEventArgs e) {
 
-		return new GraphicsTarget(e.Graphics);
+		return new GdiRenderer(e.Graphics);
 	}
 
 	public ViewerMode Mode {
@@ -81,7 +81,7 @@ internal class GdiViewerPanel : IViewerSurface, IDisposable {
 	}
 	public IGraphicsContext CreateContext(DicomViewer viewer) {
 
-		return new GraphicsTarget(viewer.CreateGraphics());
+		return new GdiRenderer(viewer.CreateGraphics());
 	}
 
 	private sealed class RenderWorker {

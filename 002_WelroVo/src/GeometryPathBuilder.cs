@@ -12,7 +12,7 @@ using Matrix = System.Drawing.Drawing2D.Matrix;
 using SharpDX.Mathematics.Interop;
 
 
-internal class GeometryPathBuilder : IGraphicsTarget,  System.IDisposable
+internal class GeometryPathBuilder : IRenderTarget,  System.IDisposable
 {
 	private SharpDX.Direct2D1.Geometry geometry;
 
@@ -32,13 +32,13 @@ internal class GeometryPathBuilder : IGraphicsTarget,  System.IDisposable
 		this.sink = pathGeometry.Open();
 	}
 
-	public void Flush()
+	public void Reset()
 	{
 		// The sink must be closed before the geometry is queried for bounds or used in drawing.
 		this.sink.Close();
 	}
 
-	public void SetClip(RectangleF rectangle)
+	public void FillRectangle(RectangleF rectangle)
 	{
 		RawVector2[] corners = GeometryPathBuilder.ToRawVectors(DicomHelpers.Corners(rectangle));
 		this.sink.BeginFigure(corners[0], FigureBegin.Filled);
@@ -51,7 +51,7 @@ internal class GeometryPathBuilder : IGraphicsTarget,  System.IDisposable
 		this.points.Add(new PointF(rectangle.Right, rectangle.Top));
 	}
 
-	public void StrokePolyline(PointF[] curvePoints, float tension)
+	public void DrawPolygon(PointF[] curvePoints, float tension)
 	{
 		this.sink.BeginFigure((RawVector2)GraphicsExtensions.ToVector2(curvePoints[0]), FigureBegin.Filled);
 		for (int i = 0; i < curvePoints.Length; i++)
@@ -65,7 +65,7 @@ internal class GeometryPathBuilder : IGraphicsTarget,  System.IDisposable
 		this.points.AddRange(curvePoints);
 	}
 
-	public void FillPolygon(PointF[] curvePoints, float tension)
+	public void DrawLines(PointF[] curvePoints, float tension)
 	{
 		this.sink.BeginFigure((RawVector2)GraphicsExtensions.ToVector2(curvePoints[0]), FigureBegin.Filled);
 		// The first span repeats point 0 as its own predecessor because an open curve has nothing
@@ -84,7 +84,7 @@ internal class GeometryPathBuilder : IGraphicsTarget,  System.IDisposable
 		this.points.AddRange(curvePoints);
 	}
 
-	public void StrokeCurve(PointF[] linePoints, bool closed)
+	public void DrawClosedCurve(PointF[] linePoints, bool closed)
 	{
 		RawVector2[] vectors = GeometryPathBuilder.ToRawVectors(linePoints);
 		this.sink.BeginFigure(vectors[0], FigureBegin.Filled);
@@ -93,7 +93,7 @@ internal class GeometryPathBuilder : IGraphicsTarget,  System.IDisposable
 		this.points.AddRange(linePoints);
 	}
 
-	public RectangleF GetBounds2()
+	public RectangleF GetClipBounds()
 	{
 		RawRectangleF bounds = this.geometry.GetBounds();
 		return new RectangleF(bounds.Left, bounds.Top, bounds.Right - bounds.Left, bounds.Bottom - bounds.Top);
@@ -108,12 +108,12 @@ internal class GeometryPathBuilder : IGraphicsTarget,  System.IDisposable
 		return this.points.ToArray();
 	}
 
-	public void SetBounds(RectangleF bounds)
+	public void SetClip(RectangleF bounds)
 	{
 		this.clipBounds = new RectangleF?(bounds);
 	}
 
-	public void FillRect(RectangleF rectangle)
+	public void IntersectClip(RectangleF rectangle)
 	{
 		SharpDX.Direct2D1.Ellipse ellipse = new SharpDX.Direct2D1.Ellipse((RawVector2)GraphicsExtensions.ToVector2(DicomHelpers.GetCenter(rectangle)), rectangle.Width / 2f, rectangle.Height / 2f);
 		using (SharpDX.Direct2D1.EllipseGeometry ellipseGeometry = new SharpDX.Direct2D1.EllipseGeometry(this.factory, ellipse))
@@ -130,7 +130,7 @@ internal class GeometryPathBuilder : IGraphicsTarget,  System.IDisposable
 		}
 	}
 
-	public void DrawRoundedRect(RectangleF rectangle, float startAngle, float sweepAngle)
+	public void DrawEllipse(RectangleF rectangle, float startAngle, float sweepAngle)
 	{
 		PointF center = DicomHelpers.GetCenter(rectangle);
 		// Angles are in radians, matching Math.Cos and Math.Sin. The point lies on the ellipse
@@ -164,7 +164,7 @@ internal class GeometryPathBuilder : IGraphicsTarget,  System.IDisposable
 		}
 	}
 
-	public void ApplyTransform(Matrix matrix)
+	public void MultiplyTransform(Matrix matrix)
 	{
 		SharpDX.Direct2D1.Geometry previous = this.geometry;
 		// Replacing the geometry with a transformed view keeps later reads consistent; the stored

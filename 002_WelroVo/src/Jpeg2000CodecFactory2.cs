@@ -2,6 +2,7 @@ using WelroVo;
 using WelroVo.DicomCodecs;
 using WelroVo.Enums;
 using System.IO;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 #nullable disable
 internal class Jpeg2000CodecFactory2 : CodecFactory

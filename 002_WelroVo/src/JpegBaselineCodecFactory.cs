@@ -3,6 +3,7 @@ using System.IO;
 using WelroVo.Enums;
 using WelroVo.DicomCodecs;
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 /// <summary>
 /// Baseline and extended JPEG handler that also imports plain JPEG files.

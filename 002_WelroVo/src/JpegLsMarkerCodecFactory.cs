@@ -3,6 +3,7 @@ using System.IO;
 using WelroVo.Enums;
 using WelroVo.DicomCodecs;
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 /// <summary>
 /// Second JPEG-LS handler built on JpegLSCodec2; unlike JpegLsCodecFactory, it checks the stream's

@@ -221,7 +221,7 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
         if (Image == null)
         {
             SegmentBuffer mainHeader = Segments[Level2.Three].Assemblers[0].Assemble();
-            if (!mainHeader.IsComplete()) return;
+            if (!mainHeader.IsComplete) return;
 
             mainHeader.ToArray();
             BitPlaneCoder coder = new BitPlaneCoder(mainHeader, Kind.Second, parent);
@@ -242,7 +242,7 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
             if (Segments.ContainsKey(Level2.One) && Segments[Level2.One].Assemblers.ContainsKey(tile.TileIndex))
             {
                 SegmentBuffer tileHeader = Segments[Level2.One].Assemblers[tile.TileIndex].Assemble();
-                if (!tileHeader.IsComplete())
+                if (!tileHeader.IsComplete)
                 {
                     // An incomplete tile header leaves the tile unbuilt and keeps WaitForDataLock
                     // unset, so BuildHeaders runs again after more data arrives.

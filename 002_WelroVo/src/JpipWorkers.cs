@@ -94,50 +94,50 @@ internal static class JpipWorkers
             {
                 // A strict comparison keeps the first request found at equal priority. The
                 // registry is scanned before any viewer, so it wins ties.
-                if (request.Priority() <= bestPriority)
+                if (request.Priority <= bestPriority)
                     continue;
                 // Workers with ShouldRun set (the JCD set) only take deferred requests. The other
                 // set takes any request.
-                if (worker.ShouldRun && !request.UseDeferred())
+                if (worker.ShouldRun && !request.UseDeferred)
                     continue;
 
-                IPixelDecoder decoder = request.Entry();
+                IPixelDecoder decoder = request.Entry;
                 if (decoder == null)
                 {
                     // A request with no decoder needs no locks and is chosen on priority alone.
                     best = request;
-                    bestPriority = request.Priority();
+                    bestPriority = request.Priority;
                     continue;
                 }
 
                 // TryEnter only tests whether the decoder is free without blocking, so a busy
                 // decoder skips its request. The lock is released right after selection and is not
                 // held while the request is processed.
-                bool ownerTaken = request.UseCache() ? Monitor.TryEnter(decoder.Owner()) : true;
+                bool ownerTaken = request.UseCache ? Monitor.TryEnter(decoder.Owner) : true;
                 if (!ownerTaken)
                     continue;
 
                 try
                 {
-                    bool bufferTaken = request.UseDeferred() ? Monitor.TryEnter(decoder.Buffer()) : true;
+                    bool bufferTaken = request.UseDeferred ? Monitor.TryEnter(decoder.Buffer) : true;
                     if (bufferTaken)
                     {
                         try
                         {
                             best = request;
-                            bestPriority = request.Priority();
+                            bestPriority = request.Priority;
                         }
                         finally
                         {
-                            if (request.UseDeferred())
-                                Monitor.Exit(decoder.Buffer());
+                            if (request.UseDeferred)
+                                Monitor.Exit(decoder.Buffer);
                         }
                     }
                 }
                 finally
                 {
-                    if (request.UseCache())
-                        Monitor.Exit(decoder.Owner());
+                    if (request.UseCache)
+                        Monitor.Exit(decoder.Owner);
                 }
             }
         }
@@ -164,11 +164,11 @@ internal static class JpipWorkers
                         continue;
                     }
 
-                    IPixelDecoder decoder = request.Entry();
+                    IPixelDecoder decoder = request.Entry;
                     bool complete;
                     if (decoder != null)
                     {
-                        decoder.SetTransferSyntax("Q: " + request.ToString() + ":" + request.UseCache().ToString() + "/" + request.UseDeferred().ToString());
+                        decoder.SetTransferSyntax("Q: " + request.ToString() + ":" + request.UseCache.ToString() + "/" + request.UseDeferred.ToString());
                         complete = request.Complete();
                     }
                     else
@@ -180,7 +180,7 @@ internal static class JpipWorkers
 
                     if (complete)
                     {
-                        request.Request().Event.Set();
+                        request.Request.Event.Set();
                     }
                     else if (request is FrameRequest2)
                     {
@@ -194,7 +194,7 @@ internal static class JpipWorkers
 
                     if (decoder != null)
                     {
-                        decoder.ReleaseRequest(request.Request());
+                        decoder.ReleaseRequest(request.Request);
                     }
                 }
                 catch (Exception ex)
@@ -204,9 +204,9 @@ internal static class JpipWorkers
                     {
                         // The failure is stored before the event is set, so the woken waiter can
                         // see it.
-                        request.Request().Failure = new DicomHelpers.ExceptionHolder();
-                        request.Request().Failure.Error = ex;
-                        request.Request().Event.Set();
+                        request.Request.Failure = new DicomHelpers.ExceptionHolder();
+                        request.Request.Failure.Error = ex;
+                        request.Request.Event.Set();
                     }
                 }
             }

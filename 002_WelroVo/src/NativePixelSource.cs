@@ -5,7 +5,7 @@ using WelroVo.Internal;
 
 internal class NativePixelSource : PixelDataExtractor
 {
-    private RefCountedStream stream;
+    private SynchronizedStream stream;
 
     private long frameLength;
 
@@ -95,7 +95,7 @@ internal class NativePixelSource : PixelDataExtractor
         {
             // An independent copy takes its own stream reference and cleared slots, so it does not
             // share cached frames with the original.
-            copy.stream = stream.AcquireReference();
+            copy.stream = stream.Retain();
         }
         PixelDataProvider.ClearSlots(copy);
         return copy;
@@ -144,7 +144,7 @@ internal class NativePixelSource : PixelDataExtractor
 
     private void SetSource(Stream source, long offset, long length)
     {
-        stream = new RefCountedStream(source);
+        stream = new SynchronizedStream(source);
         dataOffset = offset;
         frameLength = length;
     }

@@ -110,11 +110,11 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 			}
 			// Throws if the transport has no socket, as when only a stream was passed in. The
 			// catch below then closes the transport and rethrows.
-			int num = ((IPEndPoint)Transport.Socket().LocalEndPoint).Port;
+			int num = ((IPEndPoint)Transport.Socket.LocalEndPoint).Port;
 			Logger.LogFormatted(this, ScanMode.Small, LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", num);
 			CurrentServer()?.logger?.LogFormatInt(this, ScanMode.Small, LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", num);
 
-			if (Transport.Socket() != null)
+			if (Transport.Socket != null)
 			{
 				Shutdown();
 			}

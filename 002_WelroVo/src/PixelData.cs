@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using WelroVo;
 using WelroVo.Internal;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 internal abstract class UncompressedPixelData2 : PixelDataProvider
 {
@@ -13,7 +14,7 @@ internal abstract class UncompressedPixelData2 : PixelDataProvider
         PixelFrameStore store = new PixelFrameStore();
         List<Array> arrayList = new List<Array>();
         foreach (uint frameNumber in frameNumbers)
-            arrayList.Add(this.CreateFrame((int)frameNumber, dataSet, null, true).Pixels());
+            arrayList.Add(this.CreateFrame((int)frameNumber, dataSet, null, true).Pixels);
         store.Frames = arrayList.ToArray();
         return store;
     }
@@ -127,7 +128,7 @@ internal class PixelDataWrapper : UncompressedPixelData2, PixelDataProvider.IFra
 
 internal class StreamPixelData : UncompressedPixelData2
 {
-    protected RefCountedStream Source;
+    protected SynchronizedStream Source;
     private long frameStride;
     private long startOffset;
 
@@ -140,7 +141,7 @@ internal class StreamPixelData : UncompressedPixelData2
         if (!detach)
             return clone;
         if (this.Source != null && clone != null)
-            clone.Source = this.Source.AcquireReference();
+            clone.Source = this.Source.Retain();
         PixelDataProvider.ClearSlots(clone);
         return clone;
     }
@@ -235,7 +236,7 @@ internal class StreamPixelData : UncompressedPixelData2
 
     internal void SetStream(Stream stream, long offset, long stride)
     {
-        this.Source = new RefCountedStream(stream);
+        this.Source = new SynchronizedStream(stream);
         this.startOffset = offset;
         this.frameStride = stride;
     }

@@ -6,7 +6,7 @@ using WelroVo.Internal;
 /// <summary>
 /// Pixel data for one frame, held in pooled buffers; its weight is its size in bytes.
 /// </summary>
-internal class PixelData2 : TimedItem, IDisposable
+internal class PixelData2 : CacheItem, IDisposable
 {
 	internal PixelData2(PooledBuffers buffers, DicomDataSet dataSet) : this(buffers, dataSet, null)
 	{
@@ -146,24 +146,21 @@ internal class PixelData2 : TimedItem, IDisposable
 	/// Weight is the element count times the element size: 1, 2 or 4 bytes, and 0 for any other
 	/// array type.
 	/// </summary>
-	public override int GetWeight
+	public override int GetSize()
 	{
-		get
+		if (this.Pixels is byte[])
 		{
-			if (this.Pixels is byte[])
-			{
-				return this.buffers.GetLength();
-			}
-			if (this.Pixels is ushort[])
-			{
-				return this.buffers.GetLength() * 2;
-			}
-			if (this.Pixels is uint[])
-			{
-				return this.buffers.GetLength() * 4;
-			}
-			return 0;
+			return this.buffers.GetLength();
 		}
+		if (this.Pixels is ushort[])
+		{
+			return this.buffers.GetLength() * 2;
+		}
+		if (this.Pixels is uint[])
+		{
+			return this.buffers.GetLength() * 4;
+		}
+		return 0;
 	}
 
 	public int SampleCount

@@ -177,7 +177,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 
 	internal virtual void ProcessFrameAt(PixelData2 data, int frame, int count, WelroVo.DicomDataSet dataSet, PixelRequest request)
 	{
-		this.ProcessFrame(data.Pixels(), frame - 1, dataSet);
+		this.ProcessFrame(data.Pixels, frame - 1, dataSet);
 	}
 
 	internal virtual void ProcessTypedFrames<T>(T[] pixels, WelroVo.DicomDataSet dataSet) where T : struct

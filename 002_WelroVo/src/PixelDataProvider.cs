@@ -9,13 +9,14 @@ using WelroVo;
 using WelroVo.DicomCodecs;
 using WelroVo.Enums;
 using WelroVo.Internal;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 internal abstract class PixelDataProvider : IDisposable
 {
     private string photometricInterpretation;
     internal bool isCached;
     protected string TransferSyntax;
-    protected WeakCache<PixelData2>[] FrameSlots;
+    protected ArrayCache<PixelData2>[] FrameSlots;
     internal List<Stream> Streams = new List<Stream>();
     private CVRType cvrType = CVRType.Unknown;
 
@@ -60,7 +61,7 @@ internal abstract class PixelDataProvider : IDisposable
         }
         if (this.FrameSlots != null)
         {
-            WeakCache<PixelData2>[] slots = this.FrameSlots;
+            ArrayCache<PixelData2>[] slots = this.FrameSlots;
             for (int index = 0; index < slots.Length; ++index)
                 slots[index].GetTotalSize();
         }
@@ -138,7 +139,7 @@ internal abstract class PixelDataProvider : IDisposable
 
         if (options.DataSet.BitsAllocated > 8)
         {
-            ushort[] source = options.Decoder.DecodeNarrow(frame, dataSet, request, true).UShorts();
+            ushort[] source = options.Decoder.DecodeNarrow(frame, dataSet, request, true).UShorts;
             PooledArray<ushort> values = new PooledArray<ushort>(source.Length);
             uint count = dataSet.ExpandedFrameLength / 2U;
             if (!paddingValue.Exists)
@@ -196,7 +197,7 @@ internal abstract class PixelDataProvider : IDisposable
         }
 
         PooledArray<byte> bytes = new PooledArray<byte>(dataSet.ExpandedFrameLength);
-        byte[] buffer = options.Decoder.DecodeMixedWidth(frame, dataSet, request, true).Bytes();
+        byte[] buffer = options.Decoder.DecodeMixedWidth(frame, dataSet, request, true).Bytes;
         for (int index = 0; index < dataSet.ExpandedFrameLength; ++index)
             bytes.Data[index] = (byte) (buffer[index] * options.Scale + options.Offset);
         return new PixelData2(bytes, dataSet);
@@ -226,14 +227,14 @@ internal abstract class PixelDataProvider : IDisposable
         DicomHelpers.ValidateFrameIndex(frame, dataSet);
         PixelData2 source = this.CreateFrame(frame, dataSet, request, cache);
         PixelData2 result;
-        if (source.Pixels() is ushort[])
+        if (source.Pixels is ushort[])
         {
-            result = new PixelData2(DicomHelpers.UShortsToByteBuffer(source.Pixels() as ushort[]), dataSet);
+            result = new PixelData2(DicomHelpers.UShortsToByteBuffer(source.Pixels as ushort[]), dataSet);
             source.Dispose();
         }
-        else if (source.Pixels() is int[])
+        else if (source.Pixels is int[])
         {
-            result = new PixelData2(DicomHelpers.UIntsToByteBuffer(source.Pixels() as uint[]), dataSet);
+            result = new PixelData2(DicomHelpers.UIntsToByteBuffer(source.Pixels as uint[]), dataSet);
             source.Dispose();
         }
         else
@@ -246,10 +247,10 @@ internal abstract class PixelDataProvider : IDisposable
     {
         DicomHelpers.ValidateFrameIndex(frame, dataSet);
         PixelData2 result = this.CreateFrame(frame, dataSet, request, cache);
-        if (result.Pixels() is byte[])
-            result = new PixelData2(DicomHelpers.BytesToUShortBuffer(result.Pixels() as byte[]), dataSet);
-        else if (result.Pixels() is uint[])
-            result = new PixelData2(DicomHelpers.UIntsToUShortBuffer(result.Pixels() as uint[]), dataSet);
+        if (result.Pixels is byte[])
+            result = new PixelData2(DicomHelpers.BytesToUShortBuffer(result.Pixels as byte[]), dataSet);
+        else if (result.Pixels is uint[])
+            result = new PixelData2(DicomHelpers.UIntsToUShortBuffer(result.Pixels as uint[]), dataSet);
         this.CacheFrames(result, frame, dataSet.FrameCount, dataSet, request, cache);
         return result;
     }
@@ -258,10 +259,10 @@ internal abstract class PixelDataProvider : IDisposable
     {
         DicomHelpers.ValidateFrameIndex(frame, dataSet);
         PixelData2 result = this.CreateFrame(frame, dataSet, request, cache);
-        if (result.Pixels() is byte[])
-            result = new PixelData2(DicomHelpers.BytesToUIntBuffer(result.Pixels() as byte[]), dataSet);
-        else if (result.Pixels() is ushort[])
-            result = new PixelData2(DicomHelpers.UShortsToUIntBuffer(result.Pixels() as ushort[]), dataSet);
+        if (result.Pixels is byte[])
+            result = new PixelData2(DicomHelpers.BytesToUIntBuffer(result.Pixels as byte[]), dataSet);
+        else if (result.Pixels is ushort[])
+            result = new PixelData2(DicomHelpers.UShortsToUIntBuffer(result.Pixels as ushort[]), dataSet);
         this.CacheFrames(result, frame, dataSet.FrameCount, dataSet, request, cache);
         return result;
     }
@@ -356,10 +357,10 @@ internal abstract class PixelDataProvider : IDisposable
             tasks[frame].Wait();
             using (PixelData2 pixels = tasks[frame].Result)
             {
-                Array data = pixels.Pixels();
+                Array data = pixels.Pixels;
                 // The written length comes from the decoded frame, so frameLength may differ from
                 // NativeFrameLength once frames have been produced.
-                frameLength = (uint) pixels.GetWeight();
+                frameLength = (uint) pixels.GetSize();
                 if (frame + threads < frameCount)
                     tasks[frame + threads].Start(scheduler);
                 int position = 0;
@@ -423,7 +424,7 @@ internal abstract class PixelDataProvider : IDisposable
     /// </summary>
     internal static PixelData2 ReorderPixelBytes(uint length, PixelData2 source, DicomDataSet dataSet)
     {
-        byte[] bytes = source.Bytes();
+        byte[] bytes = source.Bytes;
         PooledArray<byte> result = new PooledArray<byte>(length);
         byte[] target = result.Data;
         int sourceIndex = 0;
@@ -447,7 +448,7 @@ internal abstract class PixelDataProvider : IDisposable
     /// </summary>
     internal PixelData2 PackBits(int frame, uint length, PixelData2 source, DicomDataSet dataSet, ref int packedCount, ref PooledArray<byte> buffer)
     {
-        byte[] bytes = source.Bytes();
+        byte[] bytes = source.Bytes;
         // The shared buffer is created once, under the lock, by whichever frame task arrives
         // first.
         lock (this)
@@ -483,10 +484,10 @@ internal abstract class PixelDataProvider : IDisposable
         {
             if (this.FrameSlots == null)
                 return;
-            foreach (WeakCache<PixelData2> slot in this.FrameSlots)
+            foreach (ArrayCache<PixelData2> slot in this.FrameSlots)
             {
                 if (slot != null)
-                    slot.SetAt(index, null);
+                    slot.SetItem(index, null);
             }
         }
     }
@@ -539,20 +540,20 @@ internal abstract class PixelDataProvider : IDisposable
                     int size = level + 1;
                     if (this.FrameSlots == null)
                     {
-                        this.FrameSlots = new WeakCache<PixelData2>[size];
+                        this.FrameSlots = new ArrayCache<PixelData2>[size];
                     }
                     else
                     {
                         start = this.FrameSlots.Length;
                         size = Math.Max(size, this.FrameSlots.Length);
-                        Array.Resize<WeakCache<PixelData2>>(ref this.FrameSlots, size);
+                        Array.Resize<ArrayCache<PixelData2>>(ref this.FrameSlots, size);
                     }
                     for (int index = start; index < size; ++index)
-                        this.FrameSlots[index] = new WeakCache<PixelData2>(frameCount);
+                        this.FrameSlots[index] = new ArrayCache<PixelData2>(frameCount);
                 }
                 if (level < this.FrameSlots.Length)
                 {
-                    this.FrameSlots[level].SetAt(frameNumber - 1, frame);
+                    this.FrameSlots[level].SetItem(frameNumber - 1, frame);
                     // A frame that is stored in the cache is marked as copied.
                     frame.IsCopied = true;
                 }
@@ -572,12 +573,12 @@ internal abstract class PixelDataProvider : IDisposable
         lock (this)
         {
             int level = request == null ? 0 : request.Level;
-            if (this.FrameSlots == null || this.FrameSlots.Length <= level || this.FrameSlots[level] == null || this.FrameSlots[level].GetAt(frameNumber - 1) == null)
+            if (this.FrameSlots == null || this.FrameSlots.Length <= level || this.FrameSlots[level] == null || this.FrameSlots[level].GetItem(frameNumber - 1) == null)
             {
                 frame = null;
                 return false;
             }
-            frame = this.FrameSlots[level].GetAt(frameNumber - 1);
+            frame = this.FrameSlots[level].GetItem(frameNumber - 1);
             RectangleF wanted = request == null ? PixelRequest.UnitBounds : request.Area;
             wanted.Intersect(PixelRequest.UnitBounds);
             wanted.Inflate(new SizeF(-0.0001f, -0.0001f));
@@ -601,7 +602,7 @@ internal abstract class PixelDataProvider : IDisposable
         Parallel.For(0, frameCount, index =>
         {
             DicomHelpers.ValidateFrameIndex(index + 1, dataSet);
-            frames[index] = this.CreateFrame(index + 1, dataSet, null, true).Pixels();
+            frames[index] = this.CreateFrame(index + 1, dataSet, null, true).Pixels;
         });
         DicomGlobal.ReuseOnlyExactArraySize = reuseOnlyExact;
         return frames;

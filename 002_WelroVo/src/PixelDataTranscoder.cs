@@ -293,7 +293,7 @@ internal class PixelDataTranscoder : FragmentedFrames, PixelDataProvider.IFrameO
 		// at index i of each plane moves to position i*3 + plane.
 		if ((header.Planes > 1) && (header.PlanarConfig == 1) && arguments.Codec.NeedsPlanarConfigTransform)
 		{
-			bytes = DecodeMixedWidth(frame + 1, source, null, true).Bytes();
+			bytes = DecodeMixedWidth(frame + 1, source, null, true).Bytes;
 			pixelsPerPlane = header.Size.Width * header.Size.Height;
 			pixelBytes = DicomHelpers.CreateByteArray((long)(pixelsPerPlane * 3));
 
@@ -309,7 +309,7 @@ internal class PixelDataTranscoder : FragmentedFrames, PixelDataProvider.IFrameO
 		{
 			using (PixelData2 pixels = DecodeFrame(frame + 1, source, (PixelRequest)null, parallel))
 			{
-				scaled = pixels.Pixels().Clone() as Array;
+				scaled = pixels.Pixels.Clone() as Array;
 			}
 		}
 

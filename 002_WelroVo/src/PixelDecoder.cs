@@ -146,7 +146,7 @@ internal abstract class PixelDecoder
 
 		// Subbands for the chosen level must be allocated for every component before any
 		// coefficient array is read below.
-		for (int component = 0; component < coder.ComponentCount(); component++)
+		for (int component = 0; component < coder.ComponentCount; component++)
 		{
 			coder.AllocateSubbands<int>(component, level, BitPlaneCoder.GetBandLength(coder.Component2, component), coder.Coefficients);
 		}

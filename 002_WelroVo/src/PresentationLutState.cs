@@ -9,9 +9,9 @@ using WelroVo.Enums;
 /// One set of red, green and blue lookup tables together with the image settings that produced
 /// them, so an equal state can be reused from the shared pool.
 /// </summary>
-class PresentationLutState : TimedItem, IComparable<PresentationLutState>
+class PresentationLutState : CacheItem, IComparable<PresentationLutState>
 {
-	static readonly WeakCache2<PresentationLutState> pool = new WeakCache2<PresentationLutState>( 10 );
+	static readonly WeakCache<PresentationLutState> pool = new WeakCache<PresentationLutState>();
 
 	bool cacheable = true;
 
@@ -57,28 +57,28 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 	/// Weight for the cache: short table lengths plus twice the byte table lengths, over all three
 	/// channels.
 	/// </summary>
-	public override int GetWeight ()
+	public override int GetSize ()
 	{
 		int bytes = 0;
-		if ( RedLut().ShortPixels() != null )
-			bytes += RedLut().ShortPixels().Length;
-		if ( RedLut().BytePixels() != null )
-			bytes += RedLut().BytePixels().Length * 2;
-		if ( BlueLut().ShortPixels() != null )
-			bytes += BlueLut().ShortPixels().Length;
-		if ( BlueLut().BytePixels() != null )
-			bytes += BlueLut().BytePixels().Length * 2;
-		if ( GreenLut().ShortPixels() != null )
-			bytes += GreenLut().ShortPixels().Length;
-		if ( GreenLut().BytePixels() != null )
-			bytes += GreenLut().BytePixels().Length * 2;
+		if ( RedLut().ShortPixels != null )
+			bytes += RedLut().ShortPixels.Length;
+		if ( RedLut().BytePixels != null )
+			bytes += RedLut().BytePixels.Length * 2;
+		if ( BlueLut().ShortPixels != null )
+			bytes += BlueLut().ShortPixels.Length;
+		if ( BlueLut().BytePixels != null )
+			bytes += BlueLut().BytePixels.Length * 2;
+		if ( GreenLut().ShortPixels != null )
+			bytes += GreenLut().ShortPixels.Length;
+		if ( GreenLut().BytePixels != null )
+			bytes += GreenLut().BytePixels.Length * 2;
 
 		return bytes;
 	}
 
 	public byte[] GetGreenBytes ()
 	{
-		return GreenLut().BytePixels();
+		return GreenLut().BytePixels;
 	}
 
 	/// <summary>
@@ -89,7 +89,7 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 		if ( UseLutSequence() )
 			return GetGreenBytes();
 		else
-			return RedLut().BytePixels();
+			return RedLut().BytePixels;
 	}
 
 	public byte[] GetGreenOrCustomBytes ()
@@ -97,7 +97,7 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 		if ( UseLutSequence() )
 			return GetGreenBytes();
 		else
-			return GreenLut().BytePixels();
+			return GreenLut().BytePixels;
 	}
 
 	public byte[] GetBlueBytes ()
@@ -105,12 +105,12 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 		if ( UseLutSequence() )
 			return GetGreenBytes();
 		else
-			return BlueLut().BytePixels();
+			return BlueLut().BytePixels;
 	}
 
 	public ushort[] GetGreenWords ()
 	{
-		return GreenLut().ShortPixels();
+		return GreenLut().ShortPixels;
 	}
 
 	public ushort[] GetRedWords ()
@@ -118,7 +118,7 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 		if ( UseLutSequence() )
 			return GetGreenWords();
 		else
-			return RedLut().ShortPixels();
+			return RedLut().ShortPixels;
 	}
 
 	public ushort[] GetGreenWordsOrCustom ()
@@ -126,7 +126,7 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 		if ( UseLutSequence() )
 			return GetGreenWords();
 		else
-			return GreenLut().ShortPixels();
+			return GreenLut().ShortPixels;
 	}
 
 	public ushort[] GetBlueWords ()
@@ -134,7 +134,7 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 		if ( UseLutSequence() )
 			return GetGreenWords();
 		else
-			return BlueLut().ShortPixels();
+			return BlueLut().ShortPixels;
 	}
 
 	public PixelWindow RedLut () { return this.redLut; }
@@ -223,12 +223,12 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 			return;
 		if ( !cacheable )
 			return;
-		pool.RemoveItem( this );
+		pool.RemoveReference( this );
 	}
 
 	public static PresentationLutState Rent ( PresentationLutState template )
 	{
-		return pool.SetSyncLock( template );
+		return pool.Find( template );
 	}
 
 	public bool GreenIsCustom () { return this.GreenLut().IsPassThrough(); }
@@ -346,7 +346,7 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 			bits_allocated = bits_stored = 13;
 			high_bit = 12;
 			is_signed = true;
-			GreenLut().MaxValue( 4095d );
+			GreenLut().MaxValue = 4095d;
 		}
 		else
 		{
@@ -380,8 +380,8 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 				drawType == DrawType.PALETTE8 || drawType == DrawType.PALETTE16 )
 			{
 				for ( int index = 0; index < pixel_data_range; index++ )
-					GreenLut().Pixels()[index] = DicomHelpers.Luma16( (ushort)RedLut().Pixels()[index],
-							(ushort)GreenLut().Pixels()[index], (ushort)BlueLut().Pixels()[index] );
+					GreenLut().Pixels[index] = DicomHelpers.Luma16( (ushort)RedLut().Pixels[index],
+							(ushort)GreenLut().Pixels[index], (ushort)BlueLut().Pixels[index] );
 
 				RedLut().ClearPixels();
 				BlueLut().ClearPixels();
@@ -527,12 +527,12 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 					function = image.VOILUTFunction;
 				}
 
-				GreenLut().MaxValue( 65535d );
-				GreenLut().MinValue( 0d );
-				RedLut().MaxValue( 65535d );
-				RedLut().MinValue( 0d );
-				BlueLut().MaxValue( 65535d );
-				BlueLut().MinValue( 0d );
+				GreenLut().MaxValue = 65535d;
+				GreenLut().MinValue = 0d;
+				RedLut().MaxValue = 65535d;
+				RedLut().MinValue = 0d;
+				BlueLut().MaxValue = 65535d;
+				BlueLut().MinValue = 0d;
 
 				int last;
 				int first;
@@ -540,8 +540,8 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 				// loaded, otherwise the full output range, e.g. 0 to 255 for 8 output bits.
 				if ( presentation )
 				{
-					last = presentationLut.LastIndex();
-					first = presentationLut.FirstIndex();
+					last = presentationLut.LastIndex;
+					first = presentationLut.FirstIndex;
 				}
 				else
 				{
@@ -564,9 +564,9 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 					// Sigmoid is applied to each built entry, between the table's current min and
 					// max, with steepness set by width.
 					GreenLut().BuildPixelLookup();
-					int[] values = GreenLut().Pixels();
+					int[] values = GreenLut().Pixels;
 					for ( int index = 0; index < values.Length; index++ )
-						values[index] = (int)( GreenLut().MinValue() + ( GreenLut().MaxValue() - GreenLut().MinValue() ) /
+						values[index] = (int)( GreenLut().MinValue + ( GreenLut().MaxValue - GreenLut().MinValue ) /
 								( 1d + Math.Exp( -4f * ( values[index] - centre ) / width ) ) );
 				}
 			}
@@ -577,11 +577,11 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 		if ( image.WidthMultiplier != 1f || image.LevelShift != 0f )
 		{
 			GreenLut().BuildPixelLookup();
-			int middle = (int)( ( GreenLut().MaxValue() + GreenLut().MinValue() ) / 2d );
-			int[] values = GreenLut().Pixels();
+			int middle = (int)( ( GreenLut().MaxValue + GreenLut().MinValue ) / 2d );
+			int[] values = GreenLut().Pixels;
 			int pivot = 0;
 
-			for ( int index = GreenLut().SampleIndex(); index < GreenLut().Cursor() - 1; index++ )
+			for ( int index = GreenLut().SampleIndex; index < GreenLut().Cursor - 1; index++ )
 			{
 				if ( ( values[index] <= middle ) ^ ( values[index + 1] <= middle ) )
 				{
@@ -597,7 +597,7 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 			int[] original = DicomHelpers.CreateIntArray( count );
 			Array.Copy( values, original, count );
 
-			for ( int index = GreenLut().SampleIndex(); index < GreenLut().Cursor() - 1; index++ )
+			for ( int index = GreenLut().SampleIndex; index < GreenLut().Cursor - 1; index++ )
 			{
 				// Each index takes its value from an entry scaled away from the pivot by the
 				// multiplier and moved by the level shift, then clamped to the stored-bits range.
@@ -636,7 +636,7 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 			if ( presentation )
 			{
 				cacheable = false;
-				GreenLut().SetRange( presentationLut.FirstIndex(), presentationLut.LastIndex() );
+				GreenLut().SetRange( presentationLut.FirstIndex, presentationLut.LastIndex );
 				GreenLut().CopyFrom( presentationLut );
 			}
 			else
@@ -720,14 +720,14 @@ class PresentationLutState : TimedItem, IComparable<PresentationLutState>
 		// are ignored.
 		for ( int index = pixelPaddingValue; index <= pixelPaddingRangeLimit; index++ )
 		{
-			if ( GreenLut().BytePixels() != null && index < GreenLut().BytePixels().Length )
-				GreenLut().BytePixels()[index] = 0;
+			if ( GreenLut().BytePixels != null && index < GreenLut().BytePixels.Length )
+				GreenLut().BytePixels[index] = 0;
 
-			if ( GreenLut().ShortPixels() != null && index < GreenLut().ShortPixels().Length )
-				GreenLut().ShortPixels()[index] = 0;
+			if ( GreenLut().ShortPixels != null && index < GreenLut().ShortPixels.Length )
+				GreenLut().ShortPixels[index] = 0;
 
-			if ( GreenLut().Pixels() != null && index < GreenLut().Pixels().Length )
-				GreenLut().Pixels()[index] = 0;
+			if ( GreenLut().Pixels != null && index < GreenLut().Pixels.Length )
+				GreenLut().Pixels[index] = 0;
 		}
 	}
 

@@ -71,10 +71,10 @@ internal class Resolution : ICloneable, IDisposable
     {
         this.coder = coder;
         this.geometry = geometry;
-        PrecinctArray = new Band2[coder.ComponentCount()];
-        ResolutionBands = new Band[coder.ComponentCount()];
-        PrecinctColumn = (int)(tileIndex % geometry.TileCountX());
-        PrecinctRow = (int)(tileIndex / geometry.TileCountX());
+        PrecinctArray = new Band2[coder.ComponentCount];
+        ResolutionBands = new Band[coder.ComponentCount];
+        PrecinctColumn = (int)(tileIndex % geometry.TileCountX);
+        PrecinctRow = (int)(tileIndex / geometry.TileCountX);
         TileIndex = tileIndex;
     }
     public byte GetPrecision()
@@ -592,7 +592,7 @@ internal class Resolution : ICloneable, IDisposable
                     // components. For example, with 2x2 tiles, 3 components, tile 1, component 2
                     // and counter 5, the id is 1 + (2 + 5 * 3) * 4 = 69. TileIndex stays below the
                     // tile count, so distinct tiles do not collide.
-                    int id = (int)(TileIndex + (i + counter++ * coder.ComponentCount()) * (long)coder.Layout.TileCountX() * coder.Layout.TileCountY());
+                    int id = (int)(TileIndex + (i + counter++ * coder.ComponentCount) * (long)coder.Layout.TileCountX() * coder.Layout.TileCountY());
                     block.c = id;
                     // The dictionary is filled only in this mode. Dictionary.Add throws on a
                     // repeated id, so running BuildCodeBlocks twice on the same instance in this

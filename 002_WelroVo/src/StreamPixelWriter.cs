@@ -32,6 +32,6 @@ internal class StreamPixelWriter : StreamPixelData {
     }
 
     internal override void Reset() {
-        RefCountedStream.ReopenFile(ref Source);
+        SynchronizedStream.ReopenFile(ref Source);
     }
 }

@@ -79,6 +79,6 @@ internal class StreamWriter2 : FrameReader
 
 	internal override void Reset()
 	{
-		RefCountedStream.ReopenFile(ref dataStream);
+		SynchronizedStream.ReopenFile(ref dataStream);
 	}
 }

@@ -116,7 +116,7 @@ internal class TileComponentDecoder
 		}
 		// All segment lengths were summed in the first pass, so a body cut short is caught here
 		// before any bytes are copied.
-		if (coder.aw() < coder.StreamPosition() + totalLength)
+		if (coder.aw() < coder.StreamPosition + totalLength)
 		{
 			return false;
 		}
@@ -148,7 +148,7 @@ internal class TileComponentDecoder
 						// Written as position > end - length so the check cannot overflow when
 						// length is large; the slice is then cleared so a later pass does not use
 						// a half-copied segment.
-						if (coder.StreamPosition() > coder.aw() - length)
+						if (coder.StreamPosition > coder.aw() - length)
 						{
 							slice.Visited[ComponentIndex] = false;
 							slice.Rows[ComponentIndex][segment] = 0;

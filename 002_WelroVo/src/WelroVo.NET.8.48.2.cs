@@ -102,7 +102,7 @@ internal static partial class DicomHelpers
         };
     }
 
-    internal class ByteArrayStream : TimedItem
+    internal class ByteArrayStream : CacheItem
     {
         internal byte[] Data;
 
@@ -111,7 +111,7 @@ internal static partial class DicomHelpers
             this.Data = data;
         }
 
-        public override int GetWeight()
+        public override int GetSize()
         {
             return this.Data.Length;
         }

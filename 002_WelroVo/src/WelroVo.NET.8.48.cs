@@ -10,7 +10,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
   internal void RenderImage(ViewState view, DicomImage image, ref RenderState state, ref TextureWrapper texture)
   {
     // A texture already in the display format needs no conversion and is left unchanged.
-    if (texture.Description().Format == GraphicsDevice.GetDisplayFormat())
+    if (texture.Description.Format == GraphicsDevice.GetDisplayFormat())
       return;
     if (image.ColourTable == null)
     {
@@ -26,7 +26,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 
   internal void RenderRescaled(ViewState view, DicomImage image, ref RenderState state, ref TextureWrapper texture)
   {
-    if (texture.Description().Format == GraphicsDevice.GetDisplayFormat())
+    if (texture.Description.Format == GraphicsDevice.GetDisplayFormat())
       return;
     // Rescaling forces full opacity and zero offset, so only the rescale is applied.
     state.Opacity = 1f;
@@ -54,10 +54,10 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     Rectangle bounds = view.GetBounds();
     Matrix transform = new Matrix();
     transform.Translate(bounds.Left, bounds.Top);
-    Rectangle sourceRect = new Rectangle(0, 0, texture.Description().Width, texture.Description().Height);
+    Rectangle sourceRect = new Rectangle(0, 0, texture.Description.Width, texture.Description.Height);
     // A zero Size2D selects plain GPU smoothing, with no explicit filter kernel.
     state.Size2D = SharpDX.Vector2.Zero;
-    using (RenderContext context = this.State())
+    using (RenderContext context = this.State)
     {
       SharpDX.Direct3D11.DeviceContext1 deviceContext = context.Context;
       deviceContext.PixelShader.Set(this.GetDeviceState().ps2DGPUSmoothing);
@@ -91,7 +91,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     TextureWrapper result;
     using (RenderItemList items = new RenderItemList())
     {
-      Rectangle bounds = new Rectangle(0, 0, texture.Description().Width, texture.Description().Height);
+      Rectangle bounds = new Rectangle(0, 0, texture.Description.Width, texture.Description.Height);
       items.AddItem(texture, bounds);
       // The texture is disposed right after being added to the item list. Only the bounds read
       // before disposal, and whatever the list holds, are used afterwards.
@@ -112,7 +112,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
   {
     // An R16_UNorm source always takes the GPU path with the float smoothing shader, whatever
     // filter mode is chosen.
-    bool isFloat = items.TextureDescription().Format == SharpDX.DXGI.Format.R16_UNorm;
+    bool isFloat = items.TextureDescription.Format == SharpDX.DXGI.Format.R16_UNorm;
     // A zoom above 1 selects the magnification filter; a zoom of exactly 1 or below uses the
     // minification filter.
     FilterMode filterMode = DicomGlobal.Zoom(transform) > 1f ? request.Image.MagnificationMode : request.Image.MinificationMode;
@@ -141,7 +141,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       state.Size2D = size2D;
       using (SharpDX.Direct3D11.Buffer buffer = new SharpDX.Direct3D11.Buffer(this.GetDevice(), SharpDX.Utilities.SizeOf<SharpDX.Vector4>() * 256, SharpDX.Direct3D11.ResourceUsage.Default, SharpDX.Direct3D11.BindFlags.ConstantBuffer, SharpDX.Direct3D11.CpuAccessFlags.None, SharpDX.Direct3D11.ResourceOptionFlags.None, 0))
       {
-        using (RenderContext context = this.State())
+        using (RenderContext context = this.State)
         {
           // The weights buffer goes into pixel-shader constant slot 1 before the explicit
           // smoothing shader draws.
@@ -151,7 +151,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       }
       shader = colourClamping ? this.GetDeviceState().ps2DExplicitSmoothingColourClamping : this.GetDeviceState().ps2DExplicitSmoothing;
     }
-    return this.CreateOverlayTarget(size, shader, items, state, items.TextureDescription().Format, transform, !flag, 1, 1, false);
+    return this.CreateOverlayTarget(size, shader, items, state, items.TextureDescription.Format, transform, !flag, 1, 1, false);
   }
 
   internal TextureWrapper ResampleTexture(TextureWrapper texture, Size size, SharpDX.DXGI.Format format)
@@ -190,7 +190,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       float distance = SharpDX.Vector3.Dot(normal, (SharpDX.Vector3) origin - normal * frontOffset);
       planes.Add(TransformPlane(new SharpDX.Vector4(normal, distance), image3D.Volume.WorldToTexture));
     }
-    using (RenderContext context = this.State())
+    using (RenderContext context = this.State)
     {
       // Slots 2, 11 and 12 receive the clip, invert and polygon tables. The pixel shader reads the
       // planes from these fixed slots, so the numbers must stay in step with it.

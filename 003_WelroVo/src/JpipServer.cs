@@ -190,7 +190,7 @@ namespace WelroVo
 		{
 			JpipCacheItem l_Context;
 			JpipLoggable l_Loggable = new JpipLoggable();
-			DicomLog.Log(l_Loggable, LogLevel.Verbose, context.Request.RawUrl + " from " + context.Request.RemoteEndPoint.ToString());
+			DicomLog.Log(l_Loggable, LogLevel.L_JPIP, context.Request.RawUrl + " from " + context.Request.RemoteEndPoint.ToString());
 			System.Nullable<Size> l_FSize = new Nullable<Size>();
 			System.Nullable<Size> l_RSize = new Nullable<Size>();
 			System.Nullable<Point> l_ROffset = new Nullable<Point>();
@@ -297,19 +297,19 @@ namespace WelroVo
 				l_Context.GetData(ms, l_FSize, l_ROffset, l_RSize, l_Len, l_ModelIndexes);
 
 				context.Response.OutputStream.Write(ms.ToArray(), 0, (int)ms.Length);
-				DicomLog.Log(l_Loggable, LogLevel.Verbose, "Done - " + ms.Length.ToString() + " bytes");
+				DicomLog.Log(l_Loggable, LogLevel.L_JPIP, "Done - " + ms.Length.ToString() + " bytes");
 			}
 			catch (FileNotFoundException fnf)
 			{
 				context.Response.StatusCode = 404;
 				context.Response.StatusDescription = fnf.Message;
-				DicomLog.Log(l_Loggable, LogLevel.Error, fnf.Message);
+				DicomLog.Log(l_Loggable, LogLevel.L_ERROR, fnf.Message);
 			}
 			catch (Exception e)
 			{
 				context.Response.StatusCode = 400;
 				context.Response.StatusDescription = e.Message;
-				DicomLog.Log(l_Loggable, LogLevel.Error, e.Message);
+				DicomLog.Log(l_Loggable, LogLevel.L_ERROR, e.Message);
 			}
 			finally
 			{

@@ -697,6 +697,118 @@ internal abstract partial class DicomPixelCodec2
 	}
 
 	/// <summary>
+	/// Reads a JPG extension segment, which is not supported.
+	/// </summary>
+	protected virtual void ReadExtensionSegment()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Reads arithmetic conditioning tables, which are not supported.
+	/// </summary>
+	protected virtual void ReadArithmeticConditioning()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles a restart marker outside a scan, which is not supported.
+	/// </summary>
+	protected virtual void ProcessRestart1()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles a restart marker outside a scan, which is not supported.
+	/// </summary>
+	protected virtual void ProcessRestart2()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles a restart marker outside a scan, which is not supported.
+	/// </summary>
+	protected virtual void ProcessRestart3()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles a restart marker outside a scan, which is not supported.
+	/// </summary>
+	protected virtual void ProcessRestart4()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles a restart marker outside a scan, which is not supported.
+	/// </summary>
+	protected virtual void ProcessRestart5()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles a restart marker outside a scan, which is not supported.
+	/// </summary>
+	protected virtual void ProcessRestart6()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles a restart marker outside a scan, which is not supported.
+	/// </summary>
+	protected virtual void ProcessRestart7()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles a define-number-of-lines marker, which is not supported.
+	/// </summary>
+	protected virtual void ProcessDnlMarker()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles a hierarchical progression marker, which is not supported.
+	/// </summary>
+	protected virtual void ProcessHierarchicalMarker()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles an expand reference marker, which is not supported.
+	/// </summary>
+	protected virtual void ProcessExpandMarker()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles a reserved JPG marker, which is not supported.
+	/// </summary>
+	protected virtual void ProcessReservedMarker()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
+	/// Handles a reserved JPG marker, which is not supported.
+	/// </summary>
+	protected virtual void ProcessTemporaryMarker()
+	{
+		throw new NotSupportedException();
+	}
+
+	/// <summary>
 	/// Handles a marker without a segment.
 	/// </summary>
 	protected virtual void ProcessTemMarker()
@@ -760,9 +872,9 @@ internal abstract partial class DicomPixelCodec2
 		ReadUInt16();
 		
 		scanComponentCount=(Byte)inputStream.ReadByte();
-		scanComponentIds=ArrayFactory.g(scanComponentCount);
-		scanDcTables=ArrayFactory.g(scanComponentCount);
-		scanAcTables=ArrayFactory.g(scanComponentCount);
+		scanComponentIds=DicomHelpers.CreateByteArray(scanComponentCount);
+		scanDcTables=DicomHelpers.CreateByteArray(scanComponentCount);
+		scanAcTables=DicomHelpers.CreateByteArray(scanComponentCount);
 
 		for(int u=0;u<scanComponentCount;u++)
 		{
@@ -801,10 +913,10 @@ internal abstract partial class DicomPixelCodec2
 
 		frameComponentCount=(Byte)inputStream.ReadByte();
 
-		componentIds=ArrayFactory.g(frameComponentCount);
-		horizontalFactors=ArrayFactory.g(frameComponentCount);
-		verticalFactors=ArrayFactory.g(frameComponentCount);
-		quantTableIds=ArrayFactory.g(frameComponentCount);
+		componentIds=DicomHelpers.CreateByteArray(frameComponentCount);
+		horizontalFactors=DicomHelpers.CreateByteArray(frameComponentCount);
+		verticalFactors=DicomHelpers.CreateByteArray(frameComponentCount);
+		quantTableIds=DicomHelpers.CreateByteArray(frameComponentCount);
 
 		maxHorizontalFactor=0;
 		maxVerticalFactor=0;
@@ -858,7 +970,7 @@ internal abstract partial class DicomPixelCodec2
 			
 			var tableClass=ni>>4;
 			var w=ni&15;
-			var tc=ArrayFactory.g(17);
+			var tc=DicomHelpers.CreateByteArray(17);
 
 			inputStream.Read(tc,1,16);
 
@@ -869,7 +981,7 @@ internal abstract partial class DicomPixelCodec2
 				o+=tc[r];
 			}
 
-			var vq=ArrayFactory.g(o);
+			var vq=DicomHelpers.CreateByteArray(o);
 			inputStream.Read(vq,0,o);
 
 			this.SetHuffmanTable(tableClass==0,w,tc,vq);
@@ -1049,7 +1161,7 @@ internal abstract partial class DicomPixelCodec2
 
 			if(table.Precision!=0)
 			{
-				byte[] data=ArrayFactory.g(128);
+				byte[] data=DicomHelpers.CreateByteArray(128);
 
 				for(int j=0;j<64;j++)
 				{
@@ -1061,7 +1173,7 @@ internal abstract partial class DicomPixelCodec2
 			}
 			else
 			{
-				byte[] data=ArrayFactory.g(64);
+				byte[] data=DicomHelpers.CreateByteArray(64);
 
 				for(int j=0;j<64;j++)
 				{
@@ -1083,14 +1195,14 @@ internal abstract partial class DicomPixelCodec2
 
 			if(table!=null)
 			{
-				length+=17+table.SumLengths();
+				length+=17+table.CountCodes();
 			}
 
 			table=acTables[i];
 
 			if(table!=null)
 			{
-				length+=17+table.SumLengths();
+				length+=17+table.CountCodes();
 			}
 		}
 
@@ -1103,8 +1215,8 @@ internal abstract partial class DicomPixelCodec2
 			if(table!=null)
 			{
 				WriteByte(i);
-				writer.BaseStream.Write(table.Bits,1,16);
-				writer.BaseStream.Write(table.Symbols,0,table.SumLengths());
+				writer.BaseStream.Write(table.Codes,1,16);
+				writer.BaseStream.Write(table.Data,0,table.CountCodes());
 			}
 
 			table=acTables[i];
@@ -1112,8 +1224,8 @@ internal abstract partial class DicomPixelCodec2
 			if(table!=null)
 			{
 				WriteByte((byte)(16+i));
-				writer.BaseStream.Write(table.Bits,1,16);
-				writer.BaseStream.Write(table.Symbols,0,table.SumLengths());
+				writer.BaseStream.Write(table.Codes,1,16);
+				writer.BaseStream.Write(table.Data,0,table.CountCodes());
 			}
 		}
 	}
@@ -1168,12 +1280,12 @@ internal abstract partial class DicomPixelCodec2
 	protected ushort ReadHuffmanCode(HuffmanTable table)
 	{
 		uint index=bitBuffer>>16;
-		byte length=table.TotalBitLengths[index];
+		byte length=table.SymbolBits[index];
 
 		if(length<=16)
 		{
 			FillBitBuffer(length);
-			return table.LookupCodes[index];
+			return table.Table[index];
 		}
 
 		return ReadLongHuffmanCode(table,(ushort)index,length);
@@ -1182,8 +1294,8 @@ internal abstract partial class DicomPixelCodec2
 	protected ushort ReadHuffmanSymbol(HuffmanTable table)
 	{
 		uint index=bitBuffer>>16;
-		FillBitBuffer(table.TotalBitLengths[index]);
-		return table.LookupCodes[index];
+		FillBitBuffer(table.SymbolBits[index]);
+		return table.Table[index];
 	}
 
 	private ushort ReadLongHuffmanCode(HuffmanTable table,ushort index,byte length)
@@ -1192,11 +1304,11 @@ internal abstract partial class DicomPixelCodec2
 
 		if(length<=24)
 		{
-			ushort value=(ushort)((bitBuffer>>(32-length))&HuffmanTable.CodeMasks[size]);
+			ushort value=(ushort)((bitBuffer>>(32-length))&HuffmanTable.Masks[size]);
 
-			if(value<HuffmanTable.MinCodes[size])
+			if(value<HuffmanTable.Bases[size])
 			{
-				value+=HuffmanTable.MaxCodeOffsets[size];
+				value+=HuffmanTable.Offsets[size];
 			}
 
 			FillBitBuffer(length);
@@ -1205,11 +1317,11 @@ internal abstract partial class DicomPixelCodec2
 
 		int rest=length-size-1;
 		FillBitBuffer(rest);
-		ushort extra=(ushort)((bitBuffer>>(32-size-1))&HuffmanTable.CodeMasks[size]);
+		ushort extra=(ushort)((bitBuffer>>(32-size-1))&HuffmanTable.Masks[size]);
 
-		if(extra<HuffmanTable.MinCodes[size])
+		if(extra<HuffmanTable.Bases[size])
 		{
-			extra+=HuffmanTable.MaxCodeOffsets[size];
+			extra+=HuffmanTable.Offsets[size];
 		}
 
 		FillBitBuffer(size+1);
@@ -1226,16 +1338,16 @@ internal abstract partial class DicomPixelCodec2
 	{
 		ushort pos=(ushort)(bitBuffer>>16);
 		
-		byte length=hufftable.ExtraLengths[pos];
+		byte length=hufftable.SymbolValues[pos];
 		byte size=hufftable.SymbolIndex[pos];
 		last=(byte)(size>>4);
 		size=(byte)(size&15);
 
-		ushort value=(ushort)((bitBuffer>>(32-length-size))&HuffmanTable.ExtraBitMasks[size]);
+		ushort value=(ushort)((bitBuffer>>(32-length-size))&HuffmanTable.Limits[size]);
 
-		if(value<HuffmanTable.MinCodes[size])
+		if(value<HuffmanTable.Bases[size])
 		{
-			value+=HuffmanTable.MaxCodeOffsets[size];
+			value+=HuffmanTable.Offsets[size];
 		}
 
 		FillBitBuffer(length+size);
@@ -1258,8 +1370,8 @@ internal abstract partial class DicomPixelCodec2
 
 	protected void WriteHuffmanRun(HuffmanTable table,ushort value)
 	{
-		byte size=HuffmanTable.LookupTable[value];
-		WriteBitsWithPadding(table.SymbolCodes[size],table.CodeSizes[size]);
+		byte size=HuffmanTable.ReverseLookup[value];
+		WriteBitsWithPadding(table.Values[size],table.Sizes[size]);
 
 		if(size==16)
 		{
@@ -1268,7 +1380,7 @@ internal abstract partial class DicomPixelCodec2
 
 		if(value>32768)
 		{
-			value-=HuffmanTable.MaxCodeOffsets[size];
+			value-=HuffmanTable.Offsets[size];
 		}
 
 		WriteBits(value,size);
@@ -1276,13 +1388,13 @@ internal abstract partial class DicomPixelCodec2
 
 	protected void WriteHuffmanCoefficient(HuffmanTable table,ushort value,byte run)
 	{
-		byte size=HuffmanTable.LookupTable[value];
+		byte size=HuffmanTable.ReverseLookup[value];
 		byte symbol=(byte)(size+(run<<4));
-		WriteBitsWithPadding(table.SymbolCodes[symbol],table.CodeSizes[symbol]);
+		WriteBitsWithPadding(table.Values[symbol],table.Sizes[symbol]);
 
 		if(value>32768)
 		{
-			value-=HuffmanTable.MaxCodeOffsets[size];
+			value-=HuffmanTable.Offsets[size];
 		}
 
 		WriteBitsWithPadding(value,size);
@@ -1290,7 +1402,7 @@ internal abstract partial class DicomPixelCodec2
 
 	protected void WriteBits(ushort value,byte length)
 	{
-		bitBuffer|=((uint)value&(uint)HuffmanTable.CodeMasks[length])<<(32-bitCount-length);
+		bitBuffer|=((uint)value&(uint)HuffmanTable.Masks[length])<<(32-bitCount-length);
 		bitCount+=length;
 
 		while(bitCount>=8)
@@ -1310,7 +1422,7 @@ internal abstract partial class DicomPixelCodec2
 
 	protected void WriteBitsWithPadding(ushort value,byte length)
 	{
-		bitBuffer|=((uint)value&(uint)HuffmanTable.ExtraBitMasks[length])<<(32-bitCount-length);
+		bitBuffer|=((uint)value&(uint)HuffmanTable.Limits[length])<<(32-bitCount-length);
 		bitCount+=length;
 
 		while(bitCount>=8)
@@ -1339,13 +1451,13 @@ internal abstract partial class DicomPixelCodec2
 
 	protected void CountHuffmanSymbol(int[] counts,ushort value)
 	{
-		byte size=HuffmanTable.LookupTable[value];
+		byte size=HuffmanTable.ReverseLookup[value];
 		counts[size]++;
 	}
 
 	protected void CountHuffmanSymbolWithSize(int[] counts,ushort value,byte run)
 	{
-		byte symbol=(byte)(HuffmanTable.LookupTable[value]+(run<<4));
+		byte symbol=(byte)(HuffmanTable.ReverseLookup[value]+(run<<4));
 		counts[symbol]++;
 	}
 	#endregion

@@ -18,7 +18,7 @@ internal class EncapsulatedDocumentCodec : IImporter, ICodecBase, IExporter
 			&& args.DataSet.SOPClass != WelroVo.DicomUIDs.SOPClasses.EncapsulatedSTL
 			&& !args.DataSet[Keyword.EncapsulatedDocument].Exists)
 		{
-			throw new DicomException((DicomElementCodec)null, UnsupportedDocumentMessage);
+			throw new DicomException((DataElementCodec)null, UnsupportedDocumentMessage);
 		}
 		// Writes the stored document bytes unchanged, with no header or wrapping.
 		byte[] document = (byte[])args.DataSet[Keyword.EncapsulatedDocument].RawData;
@@ -34,7 +34,7 @@ internal class EncapsulatedDocumentCodec : IImporter, ICodecBase, IExporter
 	{
 		// Rewinds first, because the stream may already have been read while detecting its type.
 		args.SourceStream.Seek(0L, SeekOrigin.Begin);
-		byte[] document = ArrayFactory.AllocateBytes(args.SourceStream.Length);
+		byte[] document = DicomHelpers.CreateByteArray(args.SourceStream.Length);
 		args.SourceStream.Read(document, 0, (int)args.SourceStream.Length);
 		// Encapsulated Document (0042,0011).
 		args.DataSet.Add(0x0042, 0x0011, document);

@@ -68,7 +68,7 @@ internal class EncapsulatedPixelCodec : EncapsulatedFrameSource, IFrameCache
       }
 
       Byte[] data = ArrayFactory.CreateBytes((long)vl);
-      count += reader.TransferBytesAuto(mode, ref data, vl, ByteOrder.LittleEndian, 1u);
+      count += reader.TransferBytesAuto(mode, ref data, vl, ByteOrder.a, 1u);
 
       // baseline JPEG fragments stored with swapped bytes start 0xD8FF instead of 0xFFD8
       if (vl >= 2 && data[0] != 255 && data[1] == 255

@@ -58,15 +58,18 @@ internal enum MarkerCode
     Dqt = 88,
 }
 
+/// <summary>
+/// The pass over a value: Default reads, Small writes, Medium only measures, Large writes the
+/// whole value. Default2 and Alternate2 are Small and Large under the names the pixel readers use.
+/// </summary>
 internal enum ScanMode
 {
-    ModeOne = 1,
-    ModeTwo = 2,
-    ModeThree = 3,
-    ModeFour = 4,
-    ModeFive = 5,
-    ModeSix = 6,
-    ModeSeven = 7,
+    Default = 0,
+    Small = 1,
+    Medium = 2,
+    Large = 3,
+    Default2 = Small,
+    Alternate2 = Large,
 }
 
 /// <summary>
@@ -106,8 +109,8 @@ internal interface IDrawingSurface : IDisposable
     void MultiplyTransform(Matrix matrix);
     RectangleF MeasureString(string text, Font font, RectangleF layout, StringFormat format);
     void FillRectangle(Brush brush, RectangleF rect);
-    void FillPath(Brush brush, GraphicsPath2 path);
-    void BufferFactory(Pen pen, GraphicsPath2 path);
+    void FillPath(Brush brush, IRenderTarget path);
+    void BufferFactory(Pen pen, IRenderTarget path);
     void IntersectClip(Rectangle rect);
     void ResetClip();
     void SetCompositingMode(CompositingMode mode);
@@ -119,7 +122,7 @@ internal interface IDrawingSurface : IDisposable
     /// </summary>
     void Save();
     void Restore();
-    GraphicsPath2 GetPath();
+    IRenderTarget GetPath();
 }
 
 /// <summary>
@@ -211,10 +214,16 @@ internal enum Polarity
     Positive = 1,
 }
 
+/// <summary>
+/// Medium and High are the JPIP message header kinds that carry a class, and a class and a
+/// codestream number.
+/// </summary>
 internal enum Direction
 {
     Forward = 0,
     Backward = 1,
+    Medium = 2,
+    High = 3,
 }
 
 internal interface IIndexedCollection<T0>
@@ -257,11 +266,17 @@ internal enum Gate
     GateOpen = 1,
 }
 
+/// <summary>
+/// JPIP data-bin classes, numbered as the class id halved: Zero precincts, One tile headers, Two
+/// tiles, Three the main header, Four metadata.
+/// </summary>
 internal enum Level2
 {
-    LevelA = 0,
-    LevelB = 1,
-    LevelC = 2,
+    Zero = 0,
+    One = 1,
+    Two = 2,
+    Three = 3,
+    Four = 4,
 }
 
 /// <summary>
@@ -276,11 +291,15 @@ internal enum Options2
     OptionThree = 3,
 }
 
+/// <summary>
+/// How a JPEG 2000 codestream is read: First from a whole file, Second from JPIP data bins;
+/// Reversible2 is Second under the name the code-block table uses.
+/// </summary>
 internal enum Kind
 {
-    KindA = 0,
-    KindB = 1,
-    KindC = 2,
+    First = 0,
+    Second = 1,
+    Reversible2 = Second,
 }
 
 internal enum Sequence

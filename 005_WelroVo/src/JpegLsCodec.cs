@@ -1,5 +1,6 @@
 using System;
 using WelroVo;
+using WelroVo.Exceptions;
 
 /// <summary>
 /// Codec for JPEG-LS decompressing and compressing
@@ -57,9 +58,9 @@ internal class JpegLsCodec : DicomPixelCodec2
         : base(size, outputStream, behaviours)
     {
         this.near = spectralStart = options.Near;
-        this.threshold1 = (ushort)options.T1;
-        this.threshold2 = (ushort)options.T2;
-        this.threshold3 = (ushort)options.T3;
+        this.threshold1 = (ushort)options.Threshold1;
+        this.threshold2 = (ushort)options.Threshold2;
+        this.threshold3 = (ushort)options.Threshold3;
     }
 
     /// <summary>
@@ -134,10 +135,10 @@ internal class JpegLsCodec : DicomPixelCodec2
     protected void InitializeContexts()
     {
         currentMarker = ColourSpace.Jpg7Marker;
-        componentIds = ArrayFactory.g((long)frameComponentCount);
-        horizontalFactors = ArrayFactory.g((long)frameComponentCount);
-        verticalFactors = ArrayFactory.g((long)frameComponentCount);
-        quantTableIds = ArrayFactory.g((long)frameComponentCount);
+        componentIds = DicomHelpers.CreateByteArray((long)frameComponentCount);
+        horizontalFactors = DicomHelpers.CreateByteArray((long)frameComponentCount);
+        verticalFactors = DicomHelpers.CreateByteArray((long)frameComponentCount);
+        quantTableIds = DicomHelpers.CreateByteArray((long)frameComponentCount);
         for (byte id = 0; id < frameComponentCount; ++id)
         {
             componentIds[id] = id;
@@ -145,9 +146,9 @@ internal class JpegLsCodec : DicomPixelCodec2
             verticalFactors[id] = 1;
             quantTableIds[id] = 0;
         }
-        scanComponentIds = ArrayFactory.g((long)scanComponentCount);
-        scanDcTables = ArrayFactory.g((long)scanComponentCount);
-        scanAcTables = ArrayFactory.g((long)scanComponentCount);
+        scanComponentIds = DicomHelpers.CreateByteArray((long)scanComponentCount);
+        scanDcTables = DicomHelpers.CreateByteArray((long)scanComponentCount);
+        scanAcTables = DicomHelpers.CreateByteArray((long)scanComponentCount);
         for (byte cid = 0; cid < frameComponentCount; ++cid)
         {
             scanComponentIds[cid] = cid;
@@ -185,11 +186,11 @@ internal class JpegLsCodec : DicomPixelCodec2
         }
         else if (readShorts != null)
         {
-            samples = ArrayFactory.e((long)(width * height * scanComponentCount));
+            samples = DicomHelpers.CreateUShortArray((long)(width * height * scanComponentCount));
         }
         else
         {
-            pixels = ArrayFactory.g((long)(width * height * scanComponentCount));
+            pixels = DicomHelpers.CreateByteArray((long)(width * height * scanComponentCount));
         }
 
         if (spectralEnd == 0 && maxHorizontalFactor == 1 && maxVerticalFactor == 1)
@@ -290,7 +291,7 @@ internal class JpegLsCodec : DicomPixelCodec2
                 {
                     inputStream.Position -= 2;
                     if (bitPosition > 24)
-                        throw new DicomException((DicomElementCodec)null, DicomExceptionCode.InvalidDataEncountered);
+                        throw new DicomException((DataElementCodec)null, DicomExceptionCode.InvalidDataEncountered);
                     break;
                 }
                 inputStream.Position--;
@@ -338,8 +339,8 @@ internal class JpegLsCodec : DicomPixelCodec2
         near = spectralStart;
         quantStep = 2 * near + 1;
         range = (maxValue + 2 * near) / quantStep + 1;
-        qbpp = ArrayFactory.g(range - 1) + 1;
-        bpp = Math.Max(2, ArrayFactory.g(maxValue + 1));
+        qbpp = DicomHelpers.Log2Int(range - 1) + 1;
+        bpp = Math.Max(2, DicomHelpers.Log2Int(maxValue + 1));
         limit = 2 * (bpp + Math.Max(8, bpp));
 
         // Set thresholds and reset value.
@@ -661,8 +662,8 @@ internal class JpegLsCodec : DicomPixelCodec2
         quantStep = 2 * near + 1;
         range = (maxValue + 2 * near) / quantStep + 1;
         var modulus = range * quantStep;
-        qbpp = ArrayFactory.g(range - 1) + 1;
-        bpp = Math.Max(2, ArrayFactory.g(maxValue + 1));
+        qbpp = DicomHelpers.Log2Int(range - 1) + 1;
+        bpp = Math.Max(2, DicomHelpers.Log2Int(maxValue + 1));
         limit = 2 * (bpp + Math.Max(8, bpp));
         escapeLimit = limit - qbpp - 1;
 
@@ -948,8 +949,8 @@ internal class JpegLsCodec : DicomPixelCodec2
         quantStep = 2 * near + 1;
         range = (maxValue + 2 * near) / quantStep + 1;
         int num5 = range * quantStep;
-        qbpp = ArrayFactory.g(range - 1) + 1;
-        bpp = Math.Max(2, ArrayFactory.g(maxValue + 1));
+        qbpp = DicomHelpers.Log2Int(range - 1) + 1;
+        bpp = Math.Max(2, DicomHelpers.Log2Int(maxValue + 1));
         limit = 2 * (bpp + Math.Max(8, bpp));
         escapeLimit = limit - qbpp - 1;
 
@@ -1219,8 +1220,8 @@ internal class JpegLsCodec : DicomPixelCodec2
         quantStep = 2 * near + 1;
         range = (maxValue + 2 * near) / quantStep + 1;
         int num4 = range * quantStep;
-        qbpp = ArrayFactory.g(range - 1) + 1;
-        bpp = Math.Max(2, ArrayFactory.g(maxValue + 1));
+        qbpp = DicomHelpers.Log2Int(range - 1) + 1;
+        bpp = Math.Max(2, DicomHelpers.Log2Int(maxValue + 1));
         limit = 2 * (bpp + Math.Max(8, bpp));
         escapeLimit = limit - qbpp - 1;
 
@@ -1452,8 +1453,8 @@ internal class JpegLsCodec : DicomPixelCodec2
         quantStep = 1;
         range = maxValue + 1;
         var num3 = range * quantStep;
-        qbpp = ArrayFactory.g(range - 1) + 1;
-        bpp = Math.Max(2, ArrayFactory.g(maxValue + 1));
+        qbpp = DicomHelpers.Log2Int(range - 1) + 1;
+        bpp = Math.Max(2, DicomHelpers.Log2Int(maxValue + 1));
         limit = 2 * (bpp + Math.Max(8, bpp));
         escapeLimit = limit - qbpp - 1;
 

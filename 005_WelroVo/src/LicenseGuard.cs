@@ -105,7 +105,7 @@ internal sealed class LicenseGuard
 
     internal static void ExitOnInconsistency()
     {
-        LogWriter.LogMessage(null, LogLevel.L_ERROR, "License Inconsistency");
+        Logger.LogMessage(null, LogLevel.L_ERROR, "License Inconsistency");
         // Application.Exit closes the Windows Forms message loops. It does not stop other
         // foreground threads by itself.
         Application.Exit();
@@ -121,7 +121,7 @@ internal sealed class LicenseGuard
         watcher.Function = function;
         if (DicomLicense.CurrentLicense == null)
         {
-            LogWriter.LogStartupValue("CurrentLicense", "NULL");
+            Logger.LogConfigValue("CurrentLicense", "NULL");
             return;
         }
         // All date checks and refreshes are serialised on the DicomLicense type, so two threads
@@ -136,9 +136,9 @@ internal sealed class LicenseGuard
                 // loop. A failed refresh throws instead of looping.
                 while ((DicomLicense.CurrentLicense.Start > now) || (DicomLicense.CurrentLicense.Expiry < now))
                 {
-                    if (!DicomLicense.TryRefresh())
+                    if (!DicomLicense.RefreshCurrentLicense())
                     {
-                        LogWriter.LogStartupValue("Invalid License validity time", string.Empty);
+                        Logger.LogConfigValue("Invalid License validity time", string.Empty);
                         throw new DicomException(599, "Invalid License validity time");
                     }
                     now = DateTime.Now;
@@ -167,7 +167,7 @@ internal sealed class LicenseGuard
         }
         // This returns the licensed feature flags that each nested check masks against its own
         // flag.
-        return LicenseManager.CheckLicense(false);
+        return LicenseChecker.CheckLicense(false);
     }
 
     // Nested Types
@@ -183,7 +183,7 @@ internal sealed class LicenseGuard
                 DicomLicense.Dialog.ShowActivation(true);
                 DicomLicense.Dialog.ShowDialog();
             }
-            LicenseManager.CheckLicense(true);
+            LicenseChecker.CheckLicense(true);
         }
     }
 
@@ -291,9 +291,9 @@ internal sealed class LicenseGuard
             LicensedFunctions functions;
             DateTime start;
             DateTime expiry;
-            LicenseState state;
+            ColourSpace state;
             DicomLicense currentLicense = DicomLicense.CurrentLicense;
-            currentLicense.GetDetails(out type, out functions, out start, out expiry, out state);
+            currentLicense.ReadLicenseFields(out type, out functions, out start, out expiry, out state);
             // The details are compared against the licence's own properties. Any mismatch, or a
             // licence without the feature being guarded, is treated as an inconsistency.
             if ((start != currentLicense.Start) || (expiry != currentLicense.Expiry) || ((functions & this.Function) == 0))

@@ -48,15 +48,15 @@ class RleCodec : SimpleCodec
         }
         else if (source is ushort[])
         {
-            encoding = ArrayFactory.d(source as ushort[]);
+            encoding = DicomHelpers.UShortsToByteCopy(source as ushort[]);
         }
         else
         {
-            encoding = ArrayFactory.b(source as int[]);
+            encoding = DicomHelpers.IntsToByteCopy(source as int[]);
         }
 
         // The output buffer is sized at 1.2 times the unencoded byte count.
-        byte[] buffer = ArrayFactory.g((uint)(encoding.Length * 1.2));
+        byte[] buffer = DicomHelpers.CreateByteArray((uint)(encoding.Length * 1.2));
 
         var size = args.Size;
         int w = size.Width;
@@ -263,7 +263,7 @@ class RleCodec : SimpleCodec
 
         else
         {
-            encoded = ArrayFactory.g(args.SourceStream.Length);
+            encoded = DicomHelpers.CreateByteArray(args.SourceStream.Length);
             args.SourceStream.Seek(0, SeekOrigin.Begin);
             args.SourceStream.Read(encoded, 0, (int)args.SourceStream.Length);
         }
@@ -277,11 +277,11 @@ class RleCodec : SimpleCodec
         {
             // Multi-byte destinations are decoded into a byte buffer first and block-copied at the
             // end.
-            decoded = ArrayFactory.g(args.DestinationArray.Length * 2);
+            decoded = DicomHelpers.CreateByteArray(args.DestinationArray.Length * 2);
         }
         else
         {
-            decoded = ArrayFactory.g(args.DestinationArray.Length * 4);
+            decoded = DicomHelpers.CreateByteArray(args.DestinationArray.Length * 4);
         }
       
         uint numBytes = (uint)(args.BitsAllocated + 7) / 8;

@@ -114,7 +114,7 @@ internal class IncomingAssociation : AssociationBase
             pduType = 0;
             AssociationPdu request = new AssociationPdu(1);
             AssociationPdu accept = new AssociationPdu(2);
-            TransferByte(Alignment2.Left, ref pduType, ByteOrder.Native);
+            TransferByte(Alignment2.Left, ref pduType, ByteOrder.e);
             // Only type 1 (an association request) may open an incoming connection; anything else
             // aborts before any reply is sent.
             if (pduType != 1)
@@ -367,7 +367,7 @@ internal sealed class OutgoingAssociation : AssociationBase, IDisposable
             request.WriteAssociation(this, Alignment2.Center);
 
             reason = 0;
-            TransferByte(Alignment2.Left, ref reason, ByteOrder.Native);
+            TransferByte(Alignment2.Left, ref reason, ByteOrder.e);
             // The first byte of the reply is the PDU type: 2 accepts, 3 rejects; any other value
             // returns false without throwing.
             if (reason == 2)

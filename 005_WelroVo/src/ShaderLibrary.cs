@@ -6,9 +6,9 @@ using SharpDX.DXGI;
 
 /// <summary>
 /// Loads every shader held by this class from embedded resources and builds the 2D and 3D input
-/// layouts; all are registered with ToDispose.
+/// layouts; all are registered with Collect.
 /// </summary>
-class ShaderLibrary : Component
+class ShaderLibrary : DisposeCollector
 {
     private readonly DirectXContext context;
 
@@ -185,14 +185,14 @@ class ShaderLibrary : Component
         // A layout is checked against vertex shader bytecode, so the same resource is read again
         // here. The 2D vertex holds a float4 position at offset 0 and a float2 texture coordinate
         // at offset 16.
-        this.Layout2D = base.ToDispose<InputLayout>(new InputLayout(this.context.D3DDevice, this.ReadResource("vertexShader2D"), new InputElement[]
+        this.Layout2D = base.Collect<InputLayout>(new InputLayout(this.context.D3DDevice, this.ReadResource("vertexShader2D"), new InputElement[]
         {
             new InputElement("SV_Position", 0, Format.R32G32B32A32_Float, 0, 0),
             new InputElement("TEXCOORD", 0, Format.R32G32_Float, 16, 0)
         }));
 
         // The 3D vertex holds three float4 values, at offsets 0, 16 and 32.
-        this.Layout3D = base.ToDispose<InputLayout>(new InputLayout(this.context.D3DDevice, this.ReadResource("vertexShader3D"), new InputElement[]
+        this.Layout3D = base.Collect<InputLayout>(new InputLayout(this.context.D3DDevice, this.ReadResource("vertexShader3D"), new InputElement[]
         {
             new InputElement("SV_Position", 0, Format.R32G32B32A32_Float, 0, 0),
             new InputElement("TEXCOORD", 0, Format.R32G32B32A32_Float, 16, 0),
@@ -217,11 +217,11 @@ class ShaderLibrary : Component
 
     private PixelShader CreatePixelShader(byte[] bytecode)
     {
-        return base.ToDispose<PixelShader>(new PixelShader(this.context.D3DDevice, bytecode, null));
+        return base.Collect<PixelShader>(new PixelShader(this.context.D3DDevice, bytecode, null));
     }
 
     private VertexShader CreateVertexShader(byte[] bytecode)
     {
-        return base.ToDispose<VertexShader>(new VertexShader(this.context.D3DDevice, bytecode, null));
+        return base.Collect<VertexShader>(new VertexShader(this.context.D3DDevice, bytecode, null));
     }
 }

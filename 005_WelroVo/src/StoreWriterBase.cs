@@ -166,7 +166,7 @@ internal abstract class StoreWriterBase : DicomElementCodec
 
         if (direction == Alignment2.Left)
         {
-            ReadBytes(buffer, 140, ByteOrder.LittleEndian);
+            ReadBytes(buffer, 140, ByteOrder.a);
             IsPart10 = false;
 
             // Layout checks run in order: the prefix at 128 is the standard file; the prefix at 0
@@ -217,7 +217,7 @@ internal abstract class StoreWriterBase : DicomElementCodec
 
             if (direction == Alignment2.Left)
             {
-                BinaryHelper.Reserve(ByteOrder.LittleEndian, start);
+                BinaryHelper.Reserve(ByteOrder.a, start);
                 DicomAttribute groupLength = new DicomAttribute(dataSet);
                 IsSequence = true;
                 byte[] header = ArrayFactory.CreateBytes(6);
@@ -258,7 +258,7 @@ internal abstract class StoreWriterBase : DicomElementCodec
                 Array.Copy(new byte[] { 68, 73, 67, 77 }, 0, buffer, 128, 4);
 
                 if (direction == Alignment2.Center || direction == Alignment2.Justify)
-                    WriteBytes(buffer, 132, ByteOrder.LittleEndian, direction);
+                    WriteBytes(buffer, 132, ByteOrder.a, direction);
 
                 LogWriter.LogMessage(this, LogLevel.L_DEBUG, "Post set buffer");
 
@@ -340,7 +340,7 @@ internal abstract class StoreWriterBase : DicomElementCodec
                 // With only a prefix the dataset starts after the 132 bytes; otherwise it starts
                 // at zero.
                 Position = prefixOnly ? 132 : 0;
-                BinaryHelper.Reserve(ByteOrder.LittleEndian, (uint)Position);
+                BinaryHelper.Reserve(ByteOrder.a, (uint)Position);
             }
 
             if (!string.IsNullOrEmpty(dataSet.OverrideTS))
@@ -363,7 +363,7 @@ internal abstract class StoreWriterBase : DicomElementCodec
         }
 
         if (!IsNativeOrder)
-            WriteElementValue(ByteOrder.LittleEndian, direction, true);
+            WriteElementValue(ByteOrder.a, direction, true);
 
         return total;
     }

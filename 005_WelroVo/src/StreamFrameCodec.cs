@@ -55,8 +55,8 @@ internal class StreamFrameCodec : FragmentReader
 
         for (int ix = 0; ix < vl / 4; ix++)
         {
-          count += reader.TransferUInt32(mode, ref FrameOffsets[ix], ByteOrder.LittleEndian);
-          target.TransferUInt32(Alignment2.Center, ref FrameOffsets[ix], ByteOrder.LittleEndian);
+          count += reader.TransferUInt32(mode, ref FrameOffsets[ix], ByteOrder.a);
+          target.TransferUInt32(Alignment2.Center, ref FrameOffsets[ix], ByteOrder.a);
         }
 
         offsetsRead = true;
@@ -71,7 +71,7 @@ internal class StreamFrameCodec : FragmentReader
       count += vl;
     }
 
-    target.WriteElementValue(ByteOrder.LittleEndian, Alignment2.Center, true);
+    target.WriteElementValue(ByteOrder.a, Alignment2.Center, true);
     return count;
   }
 

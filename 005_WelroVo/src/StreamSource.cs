@@ -34,13 +34,13 @@ internal class StreamSource : StoreWriterBase
 
     internal override void HandleStage(long position, Alignment2 element)
     {
-        this.WriteElementValue(ByteOrder.Default, element, true);
+        this.WriteElementValue(ByteOrder.a, element, true);
         this.stream.Seek(position, SeekOrigin.Begin);
     }
 
     internal override ulong GetDataLength(Alignment2 element)
     {
-        this.WriteElementValue(ByteOrder.Default, element, true);
+        this.WriteElementValue(ByteOrder.a, element, true);
         return (ulong)this.stream.Position;
     }
 

@@ -65,9 +65,9 @@ internal class PenResource : IDisposable
     // Only custom dash styles pass the pen's dash pattern; Direct2D uses its built-in patterns for
     // the others.
     if (properties.DashStyle == SharpDX.Direct2D1.DashStyle.Custom)
-      this.Stroke = new SharpDX.Direct2D1.StrokeStyle(DirectXContext.GetInstance().Factory2D, properties, pen.DashPattern);
+      this.Stroke = new SharpDX.Direct2D1.StrokeStyle(DirectXContext.GetInstance().D2DFactory, properties, pen.DashPattern);
     else
-      this.Stroke = new SharpDX.Direct2D1.StrokeStyle(DirectXContext.GetInstance().Factory2D, properties);
+      this.Stroke = new SharpDX.Direct2D1.StrokeStyle(DirectXContext.GetInstance().D2DFactory, properties);
   }
 
   void IDisposable.Dispose() { this.Stroke?.Dispose(); Brush?.Dispose(); }
@@ -110,12 +110,12 @@ internal struct ImageParameters
   public static ImageParameters Create(System.Drawing.Size size)
   { return new ImageParameters() { Width = size.Width, Height = size.Height, Background = new SharpDX.Vector4(0, 0, 0, 1), ReferenceLevel = float.NaN, Clip = new SharpDX.Vector4(float.NaN, float.NaN, float.NaN, float.NaN), Gain = 1, Offset = 0, Mode = 0 }; }
 
-  public static ImageParameters Create(WelroVo.DicomImage image, PageViewport viewport = null)
+  public static ImageParameters Create(WelroVo.DicomImage image, ViewState viewport = null)
   {
     ImageParameters parameters = new ImageParameters { ReferenceLevel = float.NaN, Clip = new SharpDX.Vector4(float.NaN, float.NaN, float.NaN, float.NaN), Gain = 1, Offset = 0 };
     // An image with no size takes its dimensions from the viewport's view bounds when a viewport
     // is given.
-    if (image.Size == System.Drawing.Size.Empty && viewport != null) { parameters.Width = viewport.ViewBounds().Width; parameters.Height = viewport.ViewBounds().Height; }
+    if (image.Size == System.Drawing.Size.Empty && viewport != null) { parameters.Width = viewport.GetBounds().Width; parameters.Height = viewport.GetBounds().Height; }
     else { parameters.Width = image.Size.Width; parameters.Height = image.Size.Height; }
     // With 12 bits stored, BitMask is 0x0FFF and InvertMask is every higher bit set.
     parameters.BitMask = (1 << image.DataSet.BitsStored) - 1;
@@ -131,7 +131,7 @@ internal struct ImageParameters
   }
 }
 
-internal class PixelImageData : Timestamped, IDisposable
+internal class PixelImageData : CacheItem, IDisposable
 {
   internal System.Drawing.Size DisplaySize;
   internal bool OwnsPixels;
@@ -170,7 +170,7 @@ internal class PixelImageData : Timestamped, IDisposable
   internal byte[] ByteData() { return buffers.GetBytes(); }
   internal ushort[] UShortData() { return buffers.GetUShorts(); }
   internal uint[] UIntData() { return buffers.GetUInts(); }
-  public override int GetRank()
+  public override int GetSize()
   {
     // The rank is the buffer size in bytes: element count times 4 for uint, 2 for ushort and 1 for
     // byte.
@@ -188,7 +188,7 @@ internal class ReadLockScope : IDisposable
   private readonly System.Threading.ReaderWriterLock readerLock;
 
   internal ReadLockScope(WelroVo.DicomDataSet dataSet)
-  { readerLock = dataSet.dataLock; this.readerLock.AcquireReaderLock(-1); }
+  { readerLock = dataSet.SyncLock; this.readerLock.AcquireReaderLock(-1); }
 
   public void Dispose() { this.readerLock.ReleaseReaderLock(); }
 }
@@ -198,7 +198,7 @@ internal class CommandDescriptor
   public bool IsActive;
   public WelroVo.DicomDataSet DataSet;
   public byte Status;
-  public WelroVo.Enums.DicomOperation Operation() { return (WelroVo.Enums.DicomOperation)this.DataSet[WelroVo.Enums.Keyword.CommandField].n(); }
+  public WelroVo.Enums.DicomOperation Operation() { return (WelroVo.Enums.DicomOperation)this.DataSet[WelroVo.Enums.Keyword.CommandField].ReadUInt16(); }
 }
 
 internal class RefCounted<T> where T : class, System.IDisposable

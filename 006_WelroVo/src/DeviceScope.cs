@@ -43,10 +43,10 @@ internal class DeviceScope : IGraphicsContext, IDisposable {
 	public DeviceScope(ImageRenderer A_0) {
 		this.drawingStates = new Stack<DrawingStateBlock>();
 		this.Resources = A_0.Graphics;
-		this.renderTarget = this.Resources.Context2D;
-		this.Direct2DFactory = this.Resources.Factory2D;
-		this.Direct3DDevice = this.Resources.Device3D;
-		this.DirectWriteFactory = this.Resources.TextFactory;
+		this.renderTarget = this.Resources.D2DContext;
+		this.Direct2DFactory = this.Resources.D2DFactory;
+		this.Direct3DDevice = this.Resources.D3DDevice;
+		this.DirectWriteFactory = this.Resources.WriteFactory;
 	}
 
 	private RenderTarget GetRenderTarget() {

@@ -162,11 +162,11 @@ internal abstract class FragmentedValueCodec : Loggable
 		uint requested = length;
 		uint offset = 0;
 		TagKind source = segment;
-		if (source == TagKind.e)
+		if (source == TagKind.Unbuffered)
 		{
-			source = TagKind.c;
+			source = TagKind.PduHeaderSegment;
 		}
-		if (segment == TagKind.e && CurrentSegment == TagKind.e)
+		if (segment == TagKind.Unbuffered && CurrentSegment == TagKind.Unbuffered)
 		{
 			ReleaseSegment(source);
 		}
@@ -212,7 +212,7 @@ internal abstract class FragmentedValueCodec : Loggable
 				}
 			}
 		}
-		if (segment == TagKind.e && CurrentSegment != TagKind.e && buffer[0] == 7)
+		if (segment == TagKind.Unbuffered && CurrentSegment != TagKind.Unbuffered && buffer[0] == 7)
 		{
 			CurrentSegment = segment;
 			FlushBuffers();
@@ -230,13 +230,13 @@ internal abstract class FragmentedValueCodec : Loggable
 		}
 		uint offset = 0;
 		TagKind target = segment;
-		if (target == TagKind.e && CurrentSegment == TagKind.e)
+		if (target == TagKind.Unbuffered && CurrentSegment == TagKind.Unbuffered)
 		{
 			return;
 		}
-		if (target == TagKind.e)
+		if (target == TagKind.Unbuffered)
 		{
-			target = TagKind.c;
+			target = TagKind.PduHeaderSegment;
 		}
 		while (length > 0)
 		{

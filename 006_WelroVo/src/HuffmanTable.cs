@@ -1,13 +1,13 @@
 using System;
 
-internal class HuffmanTable : Timestamped, IComparable<HuffmanTable>
+internal class HuffmanTable : CacheItem, IComparable<HuffmanTable>
 {
     public static ushort[] Bases;
     public static ushort[] Offsets;
     public static ushort[] Masks;
     public static ushort[] Limits;
     public static byte[] ReverseLookup;
-    private static readonly SizedCache<HuffmanTable> Cache;
+    private static readonly WeakCache<HuffmanTable> Cache;
     public readonly bool IsLeaf;
     public byte[] Codes;
     public byte[] SymbolIndex;
@@ -27,7 +27,7 @@ internal class HuffmanTable : Timestamped, IComparable<HuffmanTable>
         Offsets = ImageUtilities.NewUShortArray(17L);
         Masks = ImageUtilities.NewUShortArray(17L);
         Limits = ImageUtilities.NewUShortArray(17L);
-        Cache = new SizedCache<HuffmanTable>(10);
+        Cache = new WeakCache<HuffmanTable>();
         ReverseLookup = ImageUtilities.NewByteArray(65536L);
 
         int index = 1;
@@ -76,7 +76,7 @@ internal class HuffmanTable : Timestamped, IComparable<HuffmanTable>
     }
 
     [System.Runtime.CompilerServices.SpecialName]
-    public override int GetRank()
+    public override int GetSize()
     {
         return 196608;
     }
@@ -116,14 +116,14 @@ internal class HuffmanTable : Timestamped, IComparable<HuffmanTable>
     internal static HuffmanTable Create(byte[] codes, byte[] data, bool isLeaf)
     {
         HuffmanTable candidate = new HuffmanTable(codes, data, isLeaf);
-        HuffmanTable table = Cache.FindAndTouch(candidate);
+        HuffmanTable table = Cache.Find(candidate);
         if (table == null)
         {
             table = candidate;
             table.Build();
             // Done after Build so the newly built table is the one handed to the cache; the
             // candidate is only kept when no equal table was found.
-            Cache.RemoveItem(table);
+            Cache.RemoveReference(table);
         }
 
         return table;

@@ -120,7 +120,7 @@ internal partial class ImageRenderer : Component, IViewerRenderer, IDisposable
                             OptionFlags = ResourceOptionFlags.GenerateMipMaps,
                             ArraySize = 1,
                         };
-                        using (var texture = new Texture2DResource(DirectXContext.GetInstance().Device3D, handle, new DataRectangle(data.DataPointer, bytes)))
+                        using (var texture = new Texture2DResource(DirectXContext.GetInstance().D3DDevice, handle, new DataRectangle(data.DataPointer, bytes)))
                         {
                             bitmap.AddItem(texture, new Rectangle(i * chunk, j * hades, pwidth, pheight));
                         }

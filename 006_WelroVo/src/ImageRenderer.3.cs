@@ -54,11 +54,11 @@ internal partial class ImageRenderer
 		// PixelRepresentation 0 means unsigned stored values, and any other value means signed.
 		if (image.DataSet.PixelRepresentation == 0)
 		{
-			surface = this.CreateLayer(null, this.Context().psUintToFloat, surface, parameters, DirectXContext.GetTextureFormat(), null, flag, 1, 1, false);
+			surface = this.CreateLayer(null, this.Context().psUintToFloat, surface, parameters, DirectXContext.SelectTextureFormat(), null, flag, 1, 1, false);
 		}
 		else
 		{
-			surface = this.CreateLayer(null, this.Context().psSintToFloat, surface, parameters, DirectXContext.GetTextureFormat(), null, flag, 1, 1, false);
+			surface = this.CreateLayer(null, this.Context().psSintToFloat, surface, parameters, DirectXContext.SelectTextureFormat(), null, flag, 1, 1, false);
 		}
 		return surface;
 	}
@@ -67,11 +67,11 @@ internal partial class ImageRenderer
 	{
 		if (image.DataSet.PixelRepresentation == 0)
 		{
-			layers = this.ApplyShaderPass(this.Context().psUintToFloat, layers, null, parameters, DirectXContext.GetTextureFormat(), null, flag, 1, 1, false);
+			layers = this.ApplyShaderPass(this.Context().psUintToFloat, layers, null, parameters, DirectXContext.SelectTextureFormat(), null, flag, 1, 1, false);
 		}
 		else
 		{
-			layers = this.ApplyShaderPass(this.Context().psSintToFloat, layers, null, parameters, DirectXContext.GetTextureFormat(), null, flag, 1, 1, false);
+			layers = this.ApplyShaderPass(this.Context().psSintToFloat, layers, null, parameters, DirectXContext.SelectTextureFormat(), null, flag, 1, 1, false);
 		}
 		return layers;
 	}

@@ -138,8 +138,8 @@ internal partial class ImageRenderer : Component, IViewerRenderer, IDisposable
         var quad = ComputeQuadPoints(ref colourSettings, rect, new Matrix());
         var temporaryTextureDescription = new Texture2DDescription();
         temporaryTextureDescription.Format = dicomImage3d.RenderMode == RenderMode3D.VR
-            ? DirectXContext.Bgra32Format
-            : DirectXContext.GetTextureFormat();
+            ? DirectXContext.OverlayFormat
+            : DirectXContext.SelectTextureFormat();
         temporaryTextureDescription.BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource;
         temporaryTextureDescription.Width = rect.Width;
         temporaryTextureDescription.Height = rect.Height;
@@ -283,7 +283,7 @@ internal partial class ImageRenderer : Component, IViewerRenderer, IDisposable
 
             // A colour page goes through the colour table, and a R16_UNorm page goes through the
             // rescale instead.
-            if (image.PixelFormat() == DirectXContext.Bgra32Format)
+            if (image.PixelFormat() == DirectXContext.OverlayFormat)
             {
                 ApplyColourTable(image, dicomImage3d, ref colourSettings, ref resultTexture);
             }
@@ -300,7 +300,7 @@ internal partial class ImageRenderer : Component, IViewerRenderer, IDisposable
     internal void ApplyColourTable(PageViewport D2DOperation, DicomImage dicomImage3d, ref ImageParameters colourSettings, ref Texture2DResource texture2D)
     {
         // A texture that is already in the 8-bit colour format is left as it is.
-        if (texture2D.Description().Format == DirectXContext.Bgra32Format)
+        if (texture2D.Description().Format == DirectXContext.OverlayFormat)
         {
             return;
         }
@@ -311,12 +311,12 @@ internal partial class ImageRenderer : Component, IViewerRenderer, IDisposable
             // it.
             dicomImage3d.RenderColourTable(this);
             texture2D = CreateLayer(D2DOperation.ViewSize(), Context().psColourTable, texture2D, colourSettings,
-                DirectXContext.Bgra32Format, null, true);
+                DirectXContext.OverlayFormat, null, true);
         }
         else
         {
             texture2D = CreateLayer(D2DOperation.ViewSize(), Context().psFloatToRGBA, texture2D, colourSettings,
-                DirectXContext.Bgra32Format, null, true);
+                DirectXContext.OverlayFormat, null, true);
         }
     }
 
@@ -324,7 +324,7 @@ internal partial class ImageRenderer : Component, IViewerRenderer, IDisposable
     {
         // The texture is rescaled only when it is not already in the 8-bit colour format, with
         // gain reset to 1 and offset to 0.
-        if (texture2D.Description().Format != DirectXContext.Bgra32Format)
+        if (texture2D.Description().Format != DirectXContext.OverlayFormat)
         {
             colourSettings.Gain = 1;
             colourSettings.Offset = 0;
@@ -335,12 +335,12 @@ internal partial class ImageRenderer : Component, IViewerRenderer, IDisposable
 
     private Texture2DResource CreateTexture(Texture2DDescription description)
     {
-        return new Texture2DResource(Graphics().Device3D, description);
+        return new Texture2DResource(Graphics().D3DDevice, description);
     }
 
     private Texture2DResource CreateTextureFromData(Texture2DDescription description, DataRectangle data)
     {
-        return new Texture2DResource(Graphics().Device3D, description, data);
+        return new Texture2DResource(Graphics().D3DDevice, description, data);
     }
 
     internal void ApplySmoothing(Texture2DResource destinationCanvas, ImageFrame renderOperation, PageViewport image)

@@ -274,7 +274,7 @@ internal partial class ImageRenderer : Component, IViewerRenderer
 
         Texture2DDescription desc = new Texture2DDescription
         {
-            Format = DirectXContext.GetTextureFormat(),
+            Format = DirectXContext.SelectTextureFormat(),
             BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource,
             Width = sliceSize.Width,
             Height = sliceSize.Height,

@@ -91,7 +91,7 @@ internal partial class ImageRenderer : Component, IViewerRenderer
     }
     internal SharpDX.Direct3D11.Device1 Device {
         get {
-            return this.Graphics.Device3D;
+            return this.Graphics.D3DDevice;
         }
     }
     private ShaderLibrary Context {
@@ -371,7 +371,7 @@ internal partial class ImageRenderer : Component, IViewerRenderer
             stagedesc.Format = format ;
         }
 
-        Texture2DResource textureCopy = new Texture2DResource(this.Graphics.Device3D, stagedesc);
+        Texture2DResource textureCopy = new Texture2DResource(this.Graphics.D3DDevice, stagedesc);
 
         RenderContext graphics = this.Owner;
         try {

@@ -61,10 +61,10 @@ internal static class ImageUtilities
     {
         if (pen.LineJoin == LineJoin.Miter || pen.LineJoin == LineJoin.MiterClipped)
         {
-            return pen.MiterLimit * GraphicsExtensions.GetPenWidth(pen) / 2f;
+            return pen.MiterLimit * DrawingExtensions.GetPenWidth(pen) / 2f;
         }
 
-        return GraphicsExtensions.GetPenWidth(pen);
+        return DrawingExtensions.GetPenWidth(pen);
     }
 
     internal static string ComReleaseCount(IntPtr pointer)
@@ -1864,7 +1864,7 @@ internal static class ImageUtilities
         public Exception Error;
     }
 
-    internal class ByteArrayBuffer : Timestamped
+    internal class ByteArrayBuffer : CacheItem
     {
         internal byte[] data;
 
@@ -1873,7 +1873,7 @@ internal static class ImageUtilities
             this.data = data;
         }
 
-        public override int GetRank()
+        public override int GetSize()
         {
             return data.Length;
         }

@@ -33,21 +33,21 @@ internal interface IRenderTarget : IDisposable
 /// <summary>
 /// Each renderer attaches to a RenderContext and must be detached and disposed by its owner.
 /// </summary>
-internal interface IViewerRenderer : IDisposable
+internal interface IViewerSurface : IDisposable
 {
-    RenderContext Owner { get; }
+    RenderContext State { get; }
     ViewerMode Mode { get; }
-    void Render(DicomImage image, PageViewport viewport);
-    ControlStyles GetStyles();
-    void Attach(RenderContext context);
+    void LoadImage(DicomImage image, ViewState state);
+    ControlStyles Styles();
+    void ApplyState(RenderContext context);
     void PaintBackground(Color color, PaintEventArgs e, RenderContext context);
-    void Detach(RenderContext context);
-    void Resize(Rectangle bounds);
+    void SaveState(RenderContext context);
+    void Invalidate(Rectangle area);
     IGraphicsContext BeginPaint(PaintEventArgs e);
-    bool CanRender(DicomViewer viewer);
-    bool IsValid();
-    void LoadImages(List<DicomImage> images, PageViewport[] viewports, DicomViewer viewer);
-    IGraphicsContext CreateGraphics(DicomViewer viewer);
+    bool IsAttached(DicomViewer viewer);
+    bool IsReady();
+    void SetImages(List<DicomImage> images, ViewState[] states, DicomViewer viewer);
+    IGraphicsContext CreateContext(DicomViewer viewer);
 }
 
 internal interface IGraphicsContext : IDisposable

@@ -320,9 +320,9 @@ internal enum ErrorLevel
 internal enum TagKind
 {
     Default2 = 0,
-    Private = 1,
-    Group = 2,
-    Element = 3,
-    Sequence = 4,
-    Item = 5,
+    PduHeaderSegment = 1,
+    ItemSegment = 2,
+    PdvHeaderSegment = 3,
+    Unbuffered = 4,
+    f = 5,
 }

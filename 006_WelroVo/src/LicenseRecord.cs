@@ -9,7 +9,7 @@ using WelroVo;
 /// Builds a licence from the first signed .lic file found beside the entry assembly or any assembly
 /// on the call stack.
 /// </summary>
-internal class LicenseRecord : LicenseStore
+internal class LicenseRecord : LicenseBase
 {
 	private static System.Diagnostics.StackFrame[] cachedFrames;
 
@@ -21,7 +21,7 @@ internal class LicenseRecord : LicenseStore
 		byte[] bytes = LocateLicenceData();
 		if (bytes == null)
 		{
-			LicenseStore.ThrowException(599, "Inconsistent Signature licensing");
+			LicenseBase.ThrowException(599, "Inconsistent Signature licensing");
 		}
 		// Offset 16 holds days after 1 October 2007; 65535 or more means no expiry, so 100 gives 9
 		// January 2008.
@@ -116,9 +116,9 @@ internal class LicenseRecord : LicenseStore
 	/// Returns an empty list when no valid licence is found; otherwise it runs the full search a
 	/// second time inside the constructor.
 	/// </summary>
-	internal static List<LicenseStore> GetMachineId()
+	internal static List<LicenseBase> GetMachineId()
 	{
-		List<LicenseStore> list = new List<LicenseStore>();
+		List<LicenseBase> list = new List<LicenseBase>();
 		if (LocateLicenceData() != null)
 		{
 			list.Add(new LicenseRecord());
@@ -181,7 +181,7 @@ internal class LicenseRecord : LicenseStore
 			Logger.RecordSetting("Verifying licence file ", text);
 			// The signature binds the licence to the assembly's own bytes through this SHA-1 hash.
 			byte[] hash = new SHA1CryptoServiceProvider().ComputeHash(File.ReadAllBytes(empty));
-			TextReader textReader = new StreamReader(text, LicenseStore.Windows1252Encoding);
+			TextReader textReader = new StreamReader(text, LicenseBase.Windows1252Encoding);
 			System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
 			string text3 = textReader.ReadLine();
 			while (true)
@@ -208,7 +208,7 @@ internal class LicenseRecord : LicenseStore
 			{
 				array[i] = byte.Parse(text3.Substring(i * 2, 2), System.Globalization.NumberStyles.AllowHexSpecifier);
 			}
-			byte[] bytes = LicenseStore.Windows1252Encoding.GetBytes(stringBuilder.ToString());
+			byte[] bytes = LicenseBase.Windows1252Encoding.GetBytes(stringBuilder.ToString());
 			int num = hash.Length;
 			// Signed message is SHA-1(assembly) (20 bytes) + header text + 32 data bytes.
 			Array.Resize(ref hash, num + bytes.Length + array.Length);

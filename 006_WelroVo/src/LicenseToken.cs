@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 /// Checks a signed token bound to this machine and, when every check passes, becomes the single
 /// current token.
 /// </summary>
-internal class LicenseToken : LicenseStore
+internal class LicenseToken : LicenseBase
 {
 	private static LicenseToken current;
 
@@ -20,7 +20,7 @@ internal class LicenseToken : LicenseStore
 
 		if (A_0 == null)
 		{
-			LicenseStore.ThrowException(599, "Invalid License Token");
+			LicenseBase.ThrowException(599, "Invalid License Token");
 		}
 
 		// Returns the payload without the 128-byte signature, or null when the signature does not
@@ -29,25 +29,25 @@ internal class LicenseToken : LicenseStore
 		
 		if (array == null)
 		{
-			LicenseStore.ThrowException(599, "Invalid License Token");
+			LicenseBase.ThrowException(599, "Invalid License Token");
 		}
 		
 		int num = 0;
 		
 		// Payload layout: 12-byte product tag, 8-byte machine id, 4-byte value, 8-byte start
 		// ticks, 8-byte duration ticks, then trailing text.
-		if (LicenseStore.Utf8Encoding.GetString(array, num, 12) != "WelroVo")
+		if (LicenseBase.Utf8Encoding.GetString(array, num, 12) != "WelroVo")
 		{
-			LicenseStore.ThrowException(599, "Invalid License Token");
+			LicenseBase.ThrowException(599, "Invalid License Token");
 		}
 		
 		num += 12;
 
 		// The 8 characters must match the 8-hex-digit hash from GetMachineId, so the token only
 		// loads on the machine it was issued for.
-		if (LicenseStore.Utf8Encoding.GetString(array, num, 8) != LicenseStore.GetMachineId())
+		if (LicenseBase.Utf8Encoding.GetString(array, num, 8) != LicenseBase.GetMachineId())
 		{
-			LicenseStore.ThrowException(599, "Invalid MachineID");
+			LicenseBase.ThrowException(599, "Invalid MachineID");
 		}
 
 		num += 8;
@@ -60,7 +60,7 @@ internal class LicenseToken : LicenseStore
 		// Allows up to 2 seconds of clock skew before the start time is rejected.
 		if (DateTime.Now < this.p.Subtract(new TimeSpan(0, 0, 2)))
 		{
-			LicenseStore.ThrowException(599, "Start Time not yet reached.  Now=" + DateTime.Now + ".  Start Time=" + this.p + ".");
+			LicenseBase.ThrowException(599, "Start Time not yet reached.  Now=" + DateTime.Now + ".  Start Time=" + this.p + ".");
 		}
 		
 		// Expiry is stored as a duration from the start rather than as an absolute time.
@@ -69,10 +69,10 @@ internal class LicenseToken : LicenseStore
 		
 		if (DateTime.Now > this.l)
 		{
-			LicenseStore.ThrowException(599, "Expiry Time has already passed.  Now=" + DateTime.Now + ".  Expiry=" + this.l + ".");
+			LicenseBase.ThrowException(599, "Expiry Time has already passed.  Now=" + DateTime.Now + ".  Expiry=" + this.l + ".");
 		}
 		
-		string machineid = LicenseStore.Utf8Encoding.GetString(array, num, array.Length - num);
+		string machineid = LicenseBase.Utf8Encoding.GetString(array, num, array.Length - num);
 		// Set only after every check has passed, so a failed token never replaces the current one.
 		LicenseToken.current = this;
 	}

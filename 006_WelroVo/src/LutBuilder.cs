@@ -379,7 +379,7 @@ internal class LutBuilder
         int minValue = int.MaxValue;
         int maxValue = int.MinValue;
 
-        if (dataAttribute.ByteLength == descriptor[0] && descriptor[2] == 8)
+        if (dataAttribute.DataLength == descriptor[0] && descriptor[2] == 8)
         {
             for (int i = 0; i < count; i++)
                 GetTable()[i] = dataAttribute.ByteArrayData[i];

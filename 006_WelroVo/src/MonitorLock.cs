@@ -17,10 +17,10 @@ internal class MonitorLock : IDisposable
     }
 
     public MonitorLock(
-        IViewerRenderer renderer)
+        IViewerSurface renderer)
     {
-        // Only ImageRenderer takes the lock; for other renderers this instance stays a no-op.
-        if (renderer is ImageRenderer)
+        // Only CurvedMprRenderer takes the lock; for other renderers this instance stays a no-op.
+        if (renderer is CurvedMprRenderer)
         {
             this.Acquire();
         }

@@ -176,7 +176,7 @@ internal abstract class Part10Reader : FragmentedValueCodec
 						// The group length counts only bytes after its own element, so the current
 						// position is added. If that element ends at 144 and holds 190, metaEnd is
 						// 334.
-						metaEnd = groupLength.GetFirstUInt32() + ByteCount;
+						metaEnd = groupLength.ReadUInt32() + ByteCount;
 					}
 					else
 					{
@@ -200,23 +200,23 @@ internal abstract class Part10Reader : FragmentedValueCodec
 				version[0] = 0;
 				version[1] = 1;
 				meta.Add(new DicomAttribute(Keyword.FileMetaInformationVersion, version, meta));
-				meta.AddText(Keyword.MediaStorageSOPInstanceUID, dataSet.GetAttributeByKeyword(Keyword.SOPInstanceUID).String);
+				meta.AddStringAttribute(Keyword.MediaStorageSOPInstanceUID, dataSet.GetAttributeByKeyword(Keyword.SOPInstanceUID).String);
 				if (dataSet.GetAttributeByKeyword(Keyword.SOPClassUID).ExistsWithValue)
 				{
-					meta.AddText(Keyword.MediaStorageSOPClassUID, dataSet.GetAttributeByKeyword(Keyword.SOPClassUID).String);
+					meta.AddStringAttribute(Keyword.MediaStorageSOPClassUID, dataSet.GetAttributeByKeyword(Keyword.SOPClassUID).String);
 				}
 				else if (dataSet.GetAttributeByKeyword(Keyword.OffsetOfTheFirstDirectoryRecordOfTheRootDirectoryEntity).Exists)
 				{
-					meta.AddText(Keyword.MediaStorageSOPClassUID, "1.2.840.10008.1.3.10");
+					meta.AddStringAttribute(Keyword.MediaStorageSOPClassUID, "1.2.840.10008.1.3.10");
 					IsInitialized = Convert.ToBoolean(DicomGlobal.GetRegWord("WriteUIDs", 0));
 				}
 				else
 				{
-					meta.AddText(Keyword.MediaStorageSOPClassUID, "");
+					meta.AddStringAttribute(Keyword.MediaStorageSOPClassUID, "");
 				}
-				meta.AddText(Keyword.TransferSyntaxUID, TransferSyntax2);
-				meta.AddText(Keyword.ImplementationClassUID, ImageUtilities.TrimLastChar(DicomGlobal.ImplementationUID));
-				meta.AddText(Keyword.ImplementationVersionName, DicomGlobal.ImplementationName);
+				meta.AddStringAttribute(Keyword.TransferSyntaxUID, TransferSyntax2);
+				meta.AddStringAttribute(Keyword.ImplementationClassUID, ImageUtilities.TrimLastChar(DicomGlobal.ImplementationUID));
+				meta.AddStringAttribute(Keyword.ImplementationVersionName, DicomGlobal.ImplementationName);
 				// Extra attributes are added before the size is taken, so they count in the group
 				// length.
 				if (DataSet != null)

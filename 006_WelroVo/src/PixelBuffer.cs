@@ -52,7 +52,7 @@ internal class PixelBuffer : PixelDataDecoder2
             return total;
         }
 
-        if (phase == Phase.Encapsulated || phase == Phase.Native)
+        if (phase == Phase.Second || phase == Phase.Last)
         {
             total += this.ReadPixels(codec, phase, dataSet);
         }

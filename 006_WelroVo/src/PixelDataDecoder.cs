@@ -173,10 +173,10 @@ internal abstract class PixelDataDecoder : IDisposable
 
             if (options.Source.PixelRepresentation > 0)
             {
-                short paddingStart = paddingValue.GetFirstInt16();
+                short paddingStart = paddingValue.ReadInt16();
                 // The padding range is inclusive. Without a range limit it covers only the single
                 // padding value.
-                short paddingEnd = paddingLimit.ExistsWithValue ? paddingLimit.GetFirstInt16() : paddingStart;
+                short paddingEnd = paddingLimit.ExistsWithValue ? paddingLimit.ReadInt16() : paddingStart;
                 ushort replacement = dataSet.EffectivePhotometricInterpretation == "MONOCHROME1"
                     ? (ushort)(Math.Pow(2d, options.Source.BitsStored) - 1d)
                     : (ushort)(Math.Pow(2d, options.Source.BitsStored) * -1d);
@@ -195,8 +195,8 @@ internal abstract class PixelDataDecoder : IDisposable
             }
             else
             {
-                ushort paddingStart = paddingValue.GetFirstUInt16();
-                ushort paddingEnd = paddingLimit.ExistsWithValue ? paddingLimit.GetFirstUInt16() : paddingStart;
+                ushort paddingStart = paddingValue.ReadUInt16();
+                ushort paddingEnd = paddingLimit.ExistsWithValue ? paddingLimit.ReadUInt16() : paddingStart;
                 // For unsigned data the replacement is 0, or 2^BitsStored - 1 under MONOCHROME1.
                 // With 12 stored bits that is 4095.
                 ushort replacement = dataSet.EffectivePhotometricInterpretation == "MONOCHROME1"
@@ -438,7 +438,7 @@ internal abstract class PixelDataDecoder : IDisposable
             {
                 Array data = frame.RawArray();
                 // frameLength is replaced by the actual size of the decoded frame.
-                frameLength = (uint)frame.GetRank();
+                frameLength = (uint)frame.GetSize();
                 if (index + threadCount < frameCount)
                 {
                     tasks[index + threadCount].Start();
@@ -645,7 +645,7 @@ internal abstract class PixelDataDecoder : IDisposable
         {
             return;
         }
-        if (!EnumHelper.HasFlag(dataSet.CacheMode, CacheTypes.PixelData))
+        if (!EnumHelper.HasAllFlags(dataSet.CacheMode, CacheTypes.PixelData))
         {
             return;
         }

@@ -329,7 +329,7 @@ internal abstract class PixelDataDecoder2 : PixelDecoderBase, IStatusSink
       if (shouldBe422)
         DecodeFrames(dataset);
     }
-    else if (options == Phase.Encapsulated || options == Phase.Native)
+    else if (options == Phase.Second || options == Phase.Last)
     {
       extracted_bytes += ReadPixels(ds, options, dataset);
     }

@@ -99,7 +99,7 @@ internal class SliceInfo : IComparable<SliceInfo>
     private void Initialize(DicomImage image, bool multiFrame, int frame)
     {
         DicomDataSet dataSet = image.DataSet;
-        this.BitsStored = image[Keyword.BitsStored].GetFirstUInt16();
+        this.BitsStored = image[Keyword.BitsStored].ReadUInt16();
         this.PixelRepresentation = image.PixelRepresentation;
         this.Width = image.Size.Width;
         this.Height = image.Size.Height;

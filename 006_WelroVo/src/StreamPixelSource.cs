@@ -30,12 +30,12 @@ internal class StreamPixelSource : StreamPixelDecoder
             codec.CopyFragments(reader, length);
             // After the copy the reader writes the value as encapsulated, whatever phase this call
             // began in.
-            reader.WriteValue(TagKind.Default2, Phase.Encapsulated, true);
+            reader.WriteValue(TagKind.Default2, Phase.Second, true);
             total += length;
             return total;
         }
 
-        if (phase == Phase.Encapsulated || phase == Phase.Native)
+        if (phase == Phase.Second || phase == Phase.Last)
         {
             total += this.ReadPixels(codec, phase, dataSet);
         }

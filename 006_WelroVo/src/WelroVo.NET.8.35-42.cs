@@ -113,7 +113,7 @@ internal class StreamPixelReader : PixelDataReader {
         FragmentedValueCodec writer = dataSet.Reader;
         uint total = 0u;
         if (phase != Phase.First) {
-            if (phase == Phase.Encapsulated || phase == Phase.Native) {
+            if (phase == Phase.Second || phase == Phase.Last) {
                 base.GetEncodedLength(source, phase, dataSet, length);
             }
             return total;
@@ -124,7 +124,7 @@ internal class StreamPixelReader : PixelDataReader {
         bool offsetsRead = false;
         while (element == 57344) {
             total += source.WriteUInt16AndUInt32(phase, ref element, ref itemLength);
-            writer.WriteUInt16AndUInt32(Phase.Encapsulated, ref element, ref itemLength);
+            writer.WriteUInt16AndUInt32(Phase.Second, ref element, ref itemLength);
             if (element != 57344) {
                 break;
             }
@@ -132,7 +132,7 @@ internal class StreamPixelReader : PixelDataReader {
                 FrameOffsets = ImageUtilities.NewUIntArray((long)(itemLength / 4u));
                 for (int index = 0; index < itemLength / 4u; index++) {
                     total += source.ReadUInt32Value(phase, ref FrameOffsets[index], TagKind.Default2);
-                    writer.ReadUInt32Value(Phase.Encapsulated, ref FrameOffsets[index], TagKind.Default2);
+                    writer.ReadUInt32Value(Phase.Second, ref FrameOffsets[index], TagKind.Default2);
                 }
                 offsetsRead = true;
                 Open(sourceStream, writer.ValueLength, 0L);
@@ -142,7 +142,7 @@ internal class StreamPixelReader : PixelDataReader {
             }
             total += itemLength;
         }
-        writer.WriteValue(TagKind.Default2, Phase.Encapsulated, true);
+        writer.WriteValue(TagKind.Default2, Phase.Second, true);
         return total;
     }
     internal override void Release() {

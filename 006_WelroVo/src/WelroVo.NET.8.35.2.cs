@@ -650,7 +650,7 @@ internal abstract class AssociationProtocol : FragmentedValueCodec, IDisposable
 
 	internal N_Event_ReportArgs CreateEventArgs(CommandDescriptor command, DicomAssociation association, bool unused, DicomServer server)
 	{
-		N_Event_ReportArgs args = new N_Event_ReportArgs(association, command.DataSet.GetAttributeByKeyword(Keyword.EventTypeID).GetFirstUInt16(), command, 0);
+		N_Event_ReportArgs args = new N_Event_ReportArgs(association, command.DataSet.GetAttributeByKeyword(Keyword.EventTypeID).ReadUInt16(), command, 0);
 		if (association != null)
 		{
 			association.RaiseNEventReport(args);

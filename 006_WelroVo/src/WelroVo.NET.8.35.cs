@@ -49,7 +49,7 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                     {
                         // Clears the accumulation target to black so the first additive pass
                         // starts from zero.
-                        RenderLayers(layers, DirectXContext.GetTextureFormat(), SharpDX.Color4.Black);
+                        RenderLayers(layers, DirectXContext.SelectTextureFormat(), SharpDX.Color4.Black);
                         foreach (DicomMaskRange.MaskSample sample in maskRange.EnumerateSamples())
                         {
                             ImageFrame maskFrame = new ImageFrame(image, sample.FrameIndex, null);
@@ -68,7 +68,7 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                                 // runs.
                                 d3d.PixelShader.SetShaderResource(4, maskView);
                             }
-                            layers = ApplyShaderPass(Context().psFloatAdd, layers, null, parameters, DirectXContext.GetTextureFormat(), null, false, 1, 1, false);
+                            layers = ApplyShaderPass(Context().psFloatAdd, layers, null, parameters, DirectXContext.SelectTextureFormat(), null, false, 1, 1, false);
                         }
                     }
                     else
@@ -109,7 +109,7 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                             // The modality LUT is packed into a 2D texture 1024 texels wide in
                             // slot 5; its own min and max then become the value range.
                             BindTexture2DFromSequence<int>(modalityLut.Values, 5, Format.R32_SInt, 1024, d3d.PixelShader);
-                            layers = ApplyShaderPass(Context().psModLut, layers, null, parameters, DirectXContext.GetTextureFormat(), null, modalityOnly, 1, 1, false);
+                            layers = ApplyShaderPass(Context().psModLut, layers, null, parameters, DirectXContext.SelectTextureFormat(), null, modalityOnly, 1, 1, false);
                             minValue = modalityLut.MinValue;
                             maxValue = modalityLut.MaxValue;
                         }
@@ -129,8 +129,8 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                         BindTexture1DFromSequence<float>(kernel, 5, Format.R32_Float, d3d.PixelShader);
                         // Separable filter: one horizontal pass then one vertical pass with the
                         // same 1D kernel.
-                        layers = ApplyShaderPass(Context().psFilterXMono, layers, null, parameters, DirectXContext.GetTextureFormat(), null, false, 1, 1, false);
-                        layers = ApplyShaderPass(Context().psFilterYMono, layers, null, parameters, DirectXContext.GetTextureFormat(), null, false, 1, 1, false);
+                        layers = ApplyShaderPass(Context().psFilterXMono, layers, null, parameters, DirectXContext.SelectTextureFormat(), null, false, 1, 1, false);
+                        layers = ApplyShaderPass(Context().psFilterYMono, layers, null, parameters, DirectXContext.SelectTextureFormat(), null, false, 1, 1, false);
                     }
 
                     if (image.pixelShader != null && viewport != null)
@@ -141,7 +141,7 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                         transform.Translate(-viewport.ImageBounds().Left, -viewport.ImageBounds().Top, MatrixOrder.Append);
                         // Background of -1000 marks texels outside the image for the later stages.
                         parameters.Background = new SharpDX.Vector4(-1000f, -1000f, -1000f, 1f);
-                        Texture2DResource shaded = CreateLayer(viewport.ViewBounds().Size, image.pixelShader, layers[0].GetSource(), parameters, DirectXContext.GetTextureFormat(), transform, false, 1, 1, false);
+                        Texture2DResource shaded = CreateLayer(viewport.ViewBounds().Size, image.pixelShader, layers[0].GetSource(), parameters, DirectXContext.SelectTextureFormat(), transform, false, 1, 1, false);
                         layers[0].Attach(shaded);
                         PageScope scope = layers[0];
                         // After the custom shader the layer is sized to the view, so later passes
@@ -168,7 +168,7 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                         BindTexture2DFromSequence<float>(voiLut.GetNormalizedValues(), 5, Format.R32_Float, 1024, d3d.PixelShader);
                         // From windowing onward the output is normalised into a 16-bit unorm
                         // target.
-                        layers = ApplyShaderPass(Context().psVoiLut, layers, null, parameters, DirectXContext.Unorm16Format, null, false, 1, 1, false);
+                        layers = ApplyShaderPass(Context().psVoiLut, layers, null, parameters, DirectXContext.TextureFormat, null, false, 1, 1, false);
                     }
                     else
                     {
@@ -180,11 +180,11 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                         {
                             // The sigmoid shader expects the centre at 0 rather than 0.5.
                             parameters.Offset -= 0.5f;
-                            layers = ApplyShaderPass(Context().psSigmoidWindowing, layers, null, parameters, DirectXContext.Unorm16Format, null, false, 1, 1, false);
+                            layers = ApplyShaderPass(Context().psSigmoidWindowing, layers, null, parameters, DirectXContext.TextureFormat, null, false, 1, 1, false);
                         }
                         else
                         {
-                            layers = ApplyShaderPass(Context().psWindowing, layers, null, parameters, DirectXContext.Unorm16Format, null, false, 1, 1, false);
+                            layers = ApplyShaderPass(Context().psWindowing, layers, null, parameters, DirectXContext.TextureFormat, null, false, 1, 1, false);
                         }
                     }
 
@@ -193,7 +193,7 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                     if ((presentationState == null || !image.HasFeature(PresentationStateFeatures.Gamma)) && image.Gamma != 1f)
                     {
                         UploadGammaTable(image.Gamma, d3d.PixelShader);
-                        layers = ApplyShaderPass(Context().psGamma, layers, null, parameters, DirectXContext.Unorm16Format, null, false, 1, 1, false);
+                        layers = ApplyShaderPass(Context().psGamma, layers, null, parameters, DirectXContext.TextureFormat, null, false, 1, 1, false);
                     }
 
                     if (EnumHelper.a(flags, ViewFlags.Locked))
@@ -204,26 +204,26 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                         {
                             parameters.Samples = presentationLut.Values.Length;
                             BindTexture2DFromSequence<float>(presentationLut.GetNormalizedValues(), 5, Format.R32_Float, 1024, d3d.PixelShader);
-                            layers = ApplyShaderPass(Context().psPresLut, layers, null, parameters, DirectXContext.Unorm16Format, null, false, 1, 1, false);
+                            layers = ApplyShaderPass(Context().psPresLut, layers, null, parameters, DirectXContext.TextureFormat, null, false, 1, 1, false);
                         }
                         if (invert)
-                            layers = ApplyShaderPass(Context().psInvert, layers, null, parameters, DirectXContext.Unorm16Format, null, false, 1, 1, false);
+                            layers = ApplyShaderPass(Context().psInvert, layers, null, parameters, DirectXContext.TextureFormat, null, false, 1, 1, false);
                     }
 
                     // Debug grid overlay switched on by a registry value above zero.
                     if (DicomGlobal.GetRegWord("ShowtextureGrid", 0) > 0)
-                        layers = ApplyShaderPass(Context().psGrid, layers, null, parameters, DirectXContext.Unorm16Format, null, false, 1, 1, false);
+                        layers = ApplyShaderPass(Context().psGrid, layers, null, parameters, DirectXContext.TextureFormat, null, false, 1, 1, false);
 
                     if (EnumHelper.a(flags, ViewFlags.Highlighted))
                     {
                         if (image.ColourTable != null)
                         {
                             image.RenderColourTable(this);
-                            layers = ApplyShaderPass(Context().psColourTable, layers, null, parameters, DirectXContext.Bgra32Format, null, false, 1, 1, false);
+                            layers = ApplyShaderPass(Context().psColourTable, layers, null, parameters, DirectXContext.OverlayFormat, null, false, 1, 1, false);
                         }
                         else
                         {
-                            layers = ApplyShaderPass(Context().psFloatToRGBA, layers, null, parameters, DirectXContext.Bgra32Format, null, false, 1, 1, false);
+                            layers = ApplyShaderPass(Context().psFloatToRGBA, layers, null, parameters, DirectXContext.OverlayFormat, null, false, 1, 1, false);
                         }
                     }
                 }
@@ -235,9 +235,9 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                         paletteScale = 255;
                         layers = ConvertToFloatLayers(parameters, image, modalityOnly, layers);
                         if (image.DataSet.PlanarConfig != 1)
-                            layers = ApplyShaderPass(Context().psR8_ByColour, layers, null, parameters, DirectXContext.Float16Format, null, false, 3, 1, false);
+                            layers = ApplyShaderPass(Context().psR8_ByColour, layers, null, parameters, DirectXContext.IndexFormat, null, false, 3, 1, false);
                         else
-                            layers = ApplyShaderPass(Context().psR8_ByPlane, layers, null, parameters, DirectXContext.Float16Format, null, false, 1, 3, false);
+                            layers = ApplyShaderPass(Context().psR8_ByPlane, layers, null, parameters, DirectXContext.IndexFormat, null, false, 1, 3, false);
 
                         // Conversion is chosen by photometric interpretation; RGB and any unlisted
                         // value pass through without conversion.
@@ -245,28 +245,28 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                         {
                             case "YBR_FULL_422":
                                 c(YbrVariant.b);
-                                layers = ApplyShaderPass(Context().psYBR_FULL_422ToRGB, layers, null, parameters, DirectXContext.Float16Format, null, false, 1, 1, false);
+                                layers = ApplyShaderPass(Context().psYBR_FULL_422ToRGB, layers, null, parameters, DirectXContext.IndexFormat, null, false, 1, 1, false);
                                 break;
                             case "YBR_FULL":
                             case "YBR":
                                 c(YbrVariant.vp);
-                                layers = ApplyShaderPass(Context().psYBR_FULLToRGB, layers, null, parameters, DirectXContext.Float16Format, null, false, 1, 1, false);
+                                layers = ApplyShaderPass(Context().psYBR_FULLToRGB, layers, null, parameters, DirectXContext.IndexFormat, null, false, 1, 1, false);
                                 break;
                             case "YBR_PARTIAL_422":
                                 c(YbrVariant.c);
-                                layers = ApplyShaderPass(Context().psYBR_PARTIAL_422ToRGB, layers, null, parameters, DirectXContext.Float16Format, null, false, 1, 1, false);
+                                layers = ApplyShaderPass(Context().psYBR_PARTIAL_422ToRGB, layers, null, parameters, DirectXContext.IndexFormat, null, false, 1, 1, false);
                                 break;
                             case "YBR_PARTIAL_420":
                                 c(YbrVariant.c);
-                                layers = ApplyShaderPass(Context().psYBR_PARTIAL_420ToRGB, layers, null, parameters, DirectXContext.Float16Format, null, false, 1, 1, false);
+                                layers = ApplyShaderPass(Context().psYBR_PARTIAL_420ToRGB, layers, null, parameters, DirectXContext.IndexFormat, null, false, 1, 1, false);
                                 break;
                             // YBR_RCT needs no variant setting for its shader.
                             case "YBR_RCT":
-                                layers = ApplyShaderPass(Context().psYBR_RCTToRGB, layers, null, parameters, DirectXContext.Float16Format, null, false, 1, 1, false);
+                                layers = ApplyShaderPass(Context().psYBR_RCTToRGB, layers, null, parameters, DirectXContext.IndexFormat, null, false, 1, 1, false);
                                 break;
                             case "YBR_ICT":
                                 c(YbrVariant.d);
-                                layers = ApplyShaderPass(Context().psYBR_ICTToRGB, layers, null, parameters, DirectXContext.Float16Format, null, false, 1, 1, false);
+                                layers = ApplyShaderPass(Context().psYBR_ICTToRGB, layers, null, parameters, DirectXContext.IndexFormat, null, false, 1, 1, false);
                                 break;
                         }
                     }
@@ -300,7 +300,7 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                             parameters.Samples = red.Length;
                             parameters.Planes = 0;
                         }
-                        layers = ApplyShaderPass(Context().psColourPalette, layers, null, parameters, DirectXContext.Float16Format, null, false, 1, 1, false);
+                        layers = ApplyShaderPass(Context().psColourPalette, layers, null, parameters, DirectXContext.IndexFormat, null, false, 1, 1, false);
                     }
 
                     if (EnumHelper.a(flags, ViewFlags.Enabled) && image.HasUnsharpMask())
@@ -311,8 +311,8 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                             kernel[i] = -image.UnsharpEnhancement / kernelLength;
                         kernel[image.UnsharpLength] += 1f + image.UnsharpEnhancement;
                         BindTexture1DFromSequence<float>(kernel, 5, Format.R32_Float, d3d.PixelShader);
-                        layers = ApplyShaderPass(Context().psFilterXColour, layers, null, parameters, DirectXContext.Float16Format, null, false, 1, 1, false);
-                        layers = ApplyShaderPass(Context().psFilterYColour, layers, null, parameters, DirectXContext.Float16Format, null, false, 1, 1, false);
+                        layers = ApplyShaderPass(Context().psFilterXColour, layers, null, parameters, DirectXContext.IndexFormat, null, false, 1, 1, false);
+                        layers = ApplyShaderPass(Context().psFilterYColour, layers, null, parameters, DirectXContext.IndexFormat, null, false, 1, 1, false);
                     }
 
                     if (EnumHelper.a(flags, ViewFlags.Selected))
@@ -331,13 +331,13 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                         // normalised to 0..1.
                         parameters.Gain = fullScale / paletteScale / windowWidth;
                         parameters.Offset = 0.5f - windowCenter / windowWidth;
-                        layers = ApplyShaderPass(Context().psColourWindowing, layers, null, parameters, DirectXContext.Bgra32Format, null, false, 1, 1, false);
+                        layers = ApplyShaderPass(Context().psColourWindowing, layers, null, parameters, DirectXContext.OverlayFormat, null, false, 1, 1, false);
                     }
 
                     if ((presentationState == null || !image.HasFeature(PresentationStateFeatures.Gamma)) && image.Gamma != 1f)
                     {
                         UploadGammaTable(image.Gamma, d3d.PixelShader);
-                        layers = ApplyShaderPass(Context().psGammaColour, layers, null, parameters, DirectXContext.Bgra32Format, null, false, 1, 1, false);
+                        layers = ApplyShaderPass(Context().psGammaColour, layers, null, parameters, DirectXContext.OverlayFormat, null, false, 1, 1, false);
                     }
                 }
 
@@ -354,7 +354,7 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                     parameters.Mirror = paddingLimit;
                     // Padding is tested against the untouched copy taken before any pass, since
                     // the current layers hold windowed values.
-                    layers = ApplyShaderPass(Context().psPixelPadding, layers, original, parameters, DirectXContext.Bgra32Format, null, false, 1, 1, false);
+                    layers = ApplyShaderPass(Context().psPixelPadding, layers, original, parameters, DirectXContext.OverlayFormat, null, false, 1, 1, false);
                 }
 
                 if (EnumHelper.a(flags, ViewFlags.Hidden))

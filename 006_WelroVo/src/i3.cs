@@ -64,7 +64,7 @@ internal class PageViewport
 		this.scale = scale;
 		Layer(layer);
 		IsVisible(true);
-		PixelFormat(DirectXContext.Bgra32Format);
+		PixelFormat(DirectXContext.OverlayFormat);
 		IsDirty(true);
 	}
 

@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using WelroVo;
 using WelroVo.Enums;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 internal class ActivationConfigLoader
 {
@@ -12,7 +13,7 @@ internal class ActivationConfigLoader
         string fileName;
         // The flag is set for the whole load and the finally block clears it even if reading
         // either file throws.
-        Logger.StartedFromConfig = true;
+        Logger.Exiting = true;
         try
         {
             // Read Config File
@@ -30,7 +31,7 @@ internal class ActivationConfigLoader
         }
         finally
         {
-            Logger.StartedFromConfig = false;
+            Logger.Exiting = false;
         }
     }
 
@@ -52,7 +53,7 @@ internal class ActivationConfigLoader
         string result;
         string upperOperation;
 
-        Logger.LogInfoLine("Reading Activation file", fileName);
+        Logger.LogConfigValue("Reading Activation file", fileName);
         lines = File.ReadAllLines(fileName);
 
         for (lineIndex = 0; lineIndex < lines.Length; lineIndex++)
@@ -92,7 +93,7 @@ internal class ActivationConfigLoader
                     case "ACTIVATEONLINE":
                         if (parameters.Length != 3)
                         {
-                            Logger.Log(null, LogLevel.L_ERROR,
+                            Logger.LogMessage(null, LogLevel.L_ERROR,
                                 "3 parameters needed for online-activation");
                             // Continue skips the result log line below, so only the error is
                             // written.
@@ -103,7 +104,7 @@ internal class ActivationConfigLoader
                     case "ACTIVATEOFFLINE":
                         if (parameters.Length != 2)
                         {
-                            Logger.Log(null, LogLevel.L_ERROR,
+                            Logger.LogMessage(null, LogLevel.L_ERROR,
                                 "2 parameters needed for offline-activation");
                             continue;
                         }
@@ -124,14 +125,14 @@ internal class ActivationConfigLoader
                         if (DicomLicense.CurrentLicense != null && DicomLicense.CurrentLicense.Expiry >= DateTime.Now) return;
                         break;
                     default:
-                        Logger.Log(null, LogLevel.L_ERROR, "Unknown licensing operation : " + operation);
+                        Logger.LogMessage(null, LogLevel.L_ERROR, "Unknown licensing operation : " + operation);
                         continue;
                 }
-                Logger.Log(null, LogLevel.L_WARN, "Licensing operation result: " + result);
+                Logger.LogMessage(null, LogLevel.L_WARN, "Licensing operation result: " + result);
             }
             catch (Exception ex)
             {
-                Logger.Log(null, LogLevel.L_ERROR, "Failed to perform licensing operation : " + ex.Message);
+                Logger.LogMessage(null, LogLevel.L_ERROR, "Failed to perform licensing operation : " + ex.Message);
             }
         }
     }
@@ -212,7 +213,7 @@ internal class ActivationConfigLoader
                 }
                 catch
                 {
-                    Logger.Log(null, LogLevel.L_WARN,
+                    Logger.LogMessage(null, LogLevel.L_WARN,
                         "Failed to call DicomGlobal." + match.Groups[1].Value + " - probably due to incorrect parameters");
                 }
             }
@@ -284,7 +285,7 @@ internal class ActivationConfigLoader
                     }
                     catch (Exception ex)
                     {
-                        Logger.Log(null, LogLevel.L_WARN, "Error setting static property : " + name + " : " + ex.Message);
+                        Logger.LogMessage(null, LogLevel.L_WARN, "Error setting static property : " + name + " : " + ex.Message);
                         continue;
                     }
                     continue;
@@ -302,13 +303,13 @@ internal class ActivationConfigLoader
         reader.Close();
         // The file is read a second time so the log holds a verbatim copy, comments included,
         // after every setting has been applied.
-        Logger.WriteLabeled("", "===Start of Log File Copy===");
+        Logger.WriteKeyValue("", "===Start of Log File Copy===");
         reader = new StreamReader(fileName);
         while ((line = reader.ReadLine()) != null)
         {
-            Logger.WriteLabeled("", line);
+            Logger.WriteKeyValue("", line);
         }
-        Logger.WriteLabeled("", "===End of Log File Copy===");
+        Logger.WriteKeyValue("", "===End of Log File Copy===");
         reader.Close();
     }
 

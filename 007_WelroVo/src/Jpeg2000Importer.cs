@@ -50,7 +50,7 @@ internal class Jpeg2000Importer : IImporter, ICodecBase
         while (stream.Position < stream.Length && !found)
         {
             boxLength = ReadUInt32BigEndian(stream);
-            byte[] typeBytes = DicomUtilities.CreateByteArray(4L);
+            byte[] typeBytes = DicomUtilities.AllocateBytes(4L);
             stream.Read(typeBytes, 0, 4);
             string boxType = Encoding.ASCII.GetString(typeBytes);
 

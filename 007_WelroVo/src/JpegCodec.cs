@@ -19,7 +19,7 @@ internal abstract class JpegCodec {
 	protected bool IsEndOfImage;
 	internal JpegCodec.JpegMarker FrameMarker;
 	protected byte[] SourceBytes;
-	protected ScanComponent[] ScanComponents = new ScanComponent[4];
+	protected QuantizationTable[] ScanComponents = new QuantizationTable[4];
 	protected Stream Input;
 	protected ushort[] SourceShorts;
 	protected bool IsRestartPending;
@@ -246,7 +246,7 @@ internal abstract class JpegCodec {
 			{
 				throw new InvalidDataException();
 			}
-			ScanComponents[num3] = new ScanComponent(Input, num2);
+			ScanComponents[num3] = new QuantizationTable(Input, num2);
 		}
 	}
 
@@ -263,9 +263,9 @@ internal abstract class JpegCodec {
 		if (length != 0)
 		{
 			ComponentCount = (byte)Input.ReadByte();
-			ScanComponentIds = DicomUtilities.CreateByteArray(ComponentCount);
-			DcTableIds = DicomUtilities.CreateByteArray(ComponentCount);
-			AcTableIds = DicomUtilities.CreateByteArray(ComponentCount);
+			ScanComponentIds = DicomUtilities.AllocateBytes(ComponentCount);
+			DcTableIds = DicomUtilities.AllocateBytes(ComponentCount);
+			AcTableIds = DicomUtilities.AllocateBytes(ComponentCount);
 			int num = 0;
 			while (true)
 			{
@@ -307,10 +307,10 @@ internal abstract class JpegCodec {
 		Height = ReadUInt16();
 		Width = ReadUInt16();
 		FrameComponentCount = (byte)Input.ReadByte();
-		ComponentIds = DicomUtilities.CreateByteArray(FrameComponentCount);
-		HorizontalSampling = DicomUtilities.CreateByteArray(FrameComponentCount);
-		VerticalSampling = DicomUtilities.CreateByteArray(FrameComponentCount);
-		QuantTableIds = DicomUtilities.CreateByteArray(FrameComponentCount);
+		ComponentIds = DicomUtilities.AllocateBytes(FrameComponentCount);
+		HorizontalSampling = DicomUtilities.AllocateBytes(FrameComponentCount);
+		VerticalSampling = DicomUtilities.AllocateBytes(FrameComponentCount);
+		QuantTableIds = DicomUtilities.AllocateBytes(FrameComponentCount);
 		MaxHorizontalSampling = 0;
 		MaxVerticalSampling = 0;
 		for (byte i = 0; i < FrameComponentCount; i = (byte)(i + 1))
@@ -352,7 +352,7 @@ internal abstract class JpegCodec {
 			{
 				throw new DicomException(740);
 			}
-			byte[] numArray = DicomUtilities.CreateByteArray(17);
+			byte[] numArray = DicomUtilities.AllocateBytes(17);
 			Input.Read(numArray, 1, 16);
 			int num5 = 0;
 			for (int i = 1; i <= 16; i++)
@@ -368,19 +368,19 @@ internal abstract class JpegCodec {
 			{
 				throw new DicomException(740);
 			}
-			byte[] numArray1 = DicomUtilities.CreateByteArray(num5);
+			byte[] numArray1 = DicomUtilities.AllocateBytes(num5);
 			Input.Read(numArray1, 0, num5);
 			SetHuffmanTable((num3 == 0), num4, numArray, numArray1);
 			if (num3 != 0)
-				DcTables[num4] = HuffmanTable.GetOrCreate(numArray, numArray1, true);
+				DcTables[num4] = HuffmanTable.Create(numArray, numArray1, true);
 			else
-				AcTables[num4] = HuffmanTable.GetOrCreate(numArray, numArray1, false);
+				AcTables[num4] = HuffmanTable.Create(numArray, numArray1, false);
 		}
 	}
 
 	public void SetHuffmanTable(bool A_0, int A_1, byte[] A_2, byte[] A_3)
 	{
-		HuffmanTable cyVar = HuffmanTable.GetOrCreate(A_2, A_3, !A_0);
+		HuffmanTable cyVar = HuffmanTable.Create(A_2, A_3, !A_0);
 		if (!A_0)
 			DcTables[A_1] = cyVar;
 		else
@@ -589,9 +589,9 @@ internal abstract class JpegCodec {
 
 	protected void EncodeCoefficient(HuffmanTable A_0, ushort A_1)
 	{
-		byte num = HuffmanTable.SymbolLengths[A_1];
-		ushort num1 = A_0.Codes[num];
-		byte num2 = A_0.CodeBits[num];
+		byte num = HuffmanTable.ReverseLookup[A_1];
+		ushort num1 = A_0.Values[num];
+		byte num2 = A_0.Sizes[num];
 		PutCodeBits(num1, num2);
 		if (num == 16)
 		{
@@ -599,21 +599,21 @@ internal abstract class JpegCodec {
 		}
 		if (A_1 > 32768)
 		{
-			A_1 = (ushort)(A_1 - HuffmanTable.NegativeMasks[num]);
+			A_1 = (ushort)(A_1 - HuffmanTable.Offsets[num]);
 		}
 		PutBits(A_1, num);
 	}
 
 	protected void EncodeRun (HuffmanTable A_0, ushort A_1, byte A_2)
 	{
-		byte num = HuffmanTable.SymbolLengths[A_1];
+		byte num = HuffmanTable.ReverseLookup[A_1];
 		byte num1 = (byte)(num + (A_2 << 4));
-		ushort num2 = A_0.Codes[num1];
-		byte num3 = A_0.CodeBits[num1];
+		ushort num2 = A_0.Values[num1];
+		byte num3 = A_0.Sizes[num1];
 		PutCodeBits(num2, num3);
 		if (A_1 > 32768)
 		{
-			A_1 = (ushort)(A_1 - HuffmanTable.NegativeMasks[num]);
+			A_1 = (ushort)(A_1 - HuffmanTable.Offsets[num]);
 		}
 		PutCodeBits(A_1, num);
 	}
@@ -621,11 +621,11 @@ internal abstract class JpegCodec {
 	protected ushort DecodeSymbol(HuffmanTable A_0)
 	{
 		uint num = (BitBuffer >> 16);
-		byte num1 = A_0.Sums[num];
+		byte num1 = A_0.SymbolBits[num];
 		if (num1 <= 16)
 		{
 			this.FillBitBuffer(num1);
-			return A_0.Values[num];
+			return A_0.Table[num];
 		}
 		else
 		{
@@ -636,30 +636,30 @@ internal abstract class JpegCodec {
 	protected ushort DecodeValue(HuffmanTable A_0)
 	{
 		uint num = (BitBuffer >> 16);
-		this.FillBitBuffer(A_0.Sums[num]);
-		return A_0.Values[num];
+		this.FillBitBuffer(A_0.SymbolBits[num]);
+		return A_0.Table[num];
 	}
 
 	private ushort DecodeLongSymbol(HuffmanTable A_0, ushort A_1, byte A_2)
 	{
 		ushort num1;
-		byte num = A_0.Symbols[A_1];
+		byte num = A_0.SymbolIndex[A_1];
 		if (A_2 > 24)
 		{
 			int num2 = A_2 - num - 1;
 			FillBitBuffer(num2);
-			num1 = (ushort)((BitBuffer >> (32 - num - 1)) & HuffmanTable.BitMasks[num]);
-			if (num1 < HuffmanTable.MaskBase[num])
+			num1 = (ushort)((BitBuffer >> (32 - num - 1)) & HuffmanTable.Masks[num]);
+			if (num1 < HuffmanTable.Bases[num])
 			{
-				num1 = (ushort)(num1 + HuffmanTable.NegativeMasks[num]);
+				num1 = (ushort)(num1 + HuffmanTable.Offsets[num]);
 			}
 			FillBitBuffer(num + 1);
 			return num1;
 		}
-		num1 = (ushort)((BitBuffer >> (32 - A_2)) & HuffmanTable.BitMasks[num]);
-		if (num1 < HuffmanTable.MaskBase[num])
+		num1 = (ushort)((BitBuffer >> (32 - A_2)) & HuffmanTable.Masks[num]);
+		if (num1 < HuffmanTable.Bases[num])
 		{
-			num1 = (ushort)(num1 + HuffmanTable.NegativeMasks[num]);
+			num1 = (ushort)(num1 + HuffmanTable.Offsets[num]);
 		}
 		FillBitBuffer(A_2);
 		return num1;
@@ -668,14 +668,14 @@ internal abstract class JpegCodec {
 	protected short DecodeRun(HuffmanTable A_0, out byte A_1)
 	{
 		ushort num = (ushort)(BitBuffer >> 16);
-		byte num4 = A_0.ExtraBits[num];
-		byte num5 = A_0.Symbols[num];
+		byte num4 = A_0.SymbolValues[num];
+		byte num5 = A_0.SymbolIndex[num];
 		A_1 = (byte)(num5 >> 4);
 		byte num2 = (byte)(num5 & 15);
-		ushort num3 = (ushort)((BitBuffer >> (32 - num4 - num2)) & HuffmanTable.LowBitMasks[num2]);
-		if (num3 < HuffmanTable.MaskBase[num2])
+		ushort num3 = (ushort)((BitBuffer >> (32 - num4 - num2)) & HuffmanTable.Limits[num2]);
+		if (num3 < HuffmanTable.Bases[num2])
 		{
-			num3 = (ushort)(num3 + HuffmanTable.NegativeMasks[num2]);
+			num3 = (ushort)(num3 + HuffmanTable.Offsets[num2]);
 		}
 		this.FillBitBuffer(num4 + num2);
 		return (short)num3;
@@ -683,7 +683,7 @@ internal abstract class JpegCodec {
 
 	protected void PutBits(ushort A_0, byte A_1)
 	{
-		BitBuffer = BitBuffer | (((uint)A_0 & (uint)HuffmanTable.BitMasks[A_1]) << (32 - BitCount - A_1));
+		BitBuffer = BitBuffer | (((uint)A_0 & (uint)HuffmanTable.Masks[A_1]) << (32 - BitCount - A_1));
 		BitCount = BitCount + A_1;
 		while (BitCount >= 8)
 		{
@@ -700,7 +700,7 @@ internal abstract class JpegCodec {
 
 	protected void PutCodeBits (ushort A_0, byte A_1)
 	{
-		BitBuffer = BitBuffer | (((uint)A_0 & (uint)HuffmanTable.LowBitMasks[(int)A_1]) << (32 - BitCount - A_1));
+		BitBuffer = BitBuffer | (((uint)A_0 & (uint)HuffmanTable.Limits[(int)A_1]) << (32 - BitCount - A_1));
 		BitCount = BitCount + (byte)A_1;
 		while (true)
 		{
@@ -760,13 +760,13 @@ internal abstract class JpegCodec {
 
 	protected void CountSymbol (int[] A_0, ushort A_1)
 	{
-		byte num = HuffmanTable.SymbolLengths[A_1];
+		byte num = HuffmanTable.ReverseLookup[A_1];
 		A_0[num] = A_0[num] + 1;
 	}
 
 	protected void CountSymbolExtended (int[] A_0, ushort A_1, byte A_2)
 	{
-		byte num = (byte)(HuffmanTable.SymbolLengths[A_1] + (A_2 << 4));
+		byte num = (byte)(HuffmanTable.ReverseLookup[A_1] + (A_2 << 4));
 		A_0[num] = A_0[num] + 1;
 	}
 
@@ -836,40 +836,40 @@ internal abstract class JpegCodec {
 	protected virtual void WriteTableData ()
 	{
 		ushort num = 2;
-		foreach (ScanComponent c2 in ScanComponents)
+		foreach (QuantizationTable c2 in ScanComponents)
 		{
 			if (c2 == null)
 			{
 				continue;
 			}
-			num = (ushort)(num + (ushort)(65 + 64 * c2.a));
+			num = (ushort)(num + (ushort)(65 + 64 * c2.Precision));
 		}
 		WriteMarkerHeader (JpegMarker.DefineQuantizationTable, num);
 		for (int num1 = 0; num1 < 4; num1++)
 		{
-			ScanComponent c21 = ScanComponents[num1];
+			QuantizationTable c21 = ScanComponents[num1];
 			if (c21 == null)
 			{
 				continue;
 			}
-			byte num2 = (byte)((c21.a << 4) + num1);
+			byte num2 = (byte)((c21.Precision << 4) + num1);
 			WriteByte (num2);
-			if (c21.a != 0)
+			if (c21.Precision != 0)
 			{
-				byte[] arrray = DicomUtilities.CreateByteArray (128);
+				byte[] arrray = DicomUtilities.AllocateBytes (128);
 				for (int j = 0; j < 64; j++)
 				{
-					arrray[j * 2] = (byte)(c21.b[j] >> 8);
-					arrray[j * 2 + 1] = (byte)(c21.b[j] & 255);
+					arrray[j * 2] = (byte)(c21.Values[j] >> 8);
+					arrray[j * 2 + 1] = (byte)(c21.Values[j] & 255);
 				}
 				Output.BaseStream.Write(arrray, 0, 128);
 			}
 			else
 			{
-				byte[] arrray = DicomUtilities.CreateByteArray (64);
+				byte[] arrray = DicomUtilities.AllocateBytes (64);
 				for (int j = 0; j < 64; j++)
 				{
-					arrray[j] = (byte)c21.b[j];
+					arrray[j] = (byte)c21.Values[j];
 				}
 				Output.BaseStream.Write(arrray, 0, 64);
 			}
@@ -884,12 +884,12 @@ internal abstract class JpegCodec {
 			HuffmanTable cy = AcTables[i];
 			if (cy != null)
 			{
-				num += 17 + cy.TotalCodeLength ();
+				num += 17 + cy.CountCodes ();
 			}
 			cy = DcTables[i];
 			if (cy != null)
 			{
-				num += 17 + cy.TotalCodeLength ();
+				num += 17 + cy.CountCodes ();
 			}
 		}
 		WriteMarkerHeader (JpegMarker.DefineHuffmanTable, num);
@@ -899,15 +899,15 @@ internal abstract class JpegCodec {
 			if (cy1 != null)
 			{
 				this.WriteByte (num2);
-				Output.BaseStream.Write(cy1.CodeLengths, 1, 16);
-				Output.BaseStream.Write(cy1.Prefixes, 0, cy1.TotalCodeLength ());
+				Output.BaseStream.Write(cy1.Codes, 1, 16);
+				Output.BaseStream.Write(cy1.Data, 0, cy1.CountCodes ());
 			}
 			HuffmanTable cy2 = DcTables[num2];
 			if (cy2 != null)
 			{
 				this.WriteByte ((byte)(16 + num2));
-				Output.BaseStream.Write(cy2.CodeLengths, 1, 16);
-				Output.BaseStream.Write(cy2.Prefixes, 0, cy2.TotalCodeLength ());
+				Output.BaseStream.Write(cy2.Codes, 1, 16);
+				Output.BaseStream.Write(cy2.Data, 0, cy2.CountCodes ());
 			}
 		}
 	}

@@ -3,6 +3,7 @@ using WelroVo.Enums;
 using System.IO;
 using System;
 using System.Drawing;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs.IImporter, WelroVo.DicomCodecs.ICodecBase
 {
@@ -23,7 +24,7 @@ internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs
         LossyJpegCodec j;
 
         args.SourceStream.Seek(0, SeekOrigin.Begin);
-        data = DicomUtilities.CreateByteArray(args.SourceStream.Length);
+        data = DicomUtilities.AllocateBytes(args.SourceStream.Length);
         args.SourceStream.Read(data, 0, (int)args.SourceStream.Length);
         // Scanning starts after the two-byte start-of-image marker.
         p = 2;
@@ -41,7 +42,7 @@ internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs
 
         // The frame keeps the start-of-image marker followed by everything from the first
         // non-skipped segment onward.
-        frame = DicomUtilities.CreateByteArray(data.Length - p + 2);
+        frame = DicomUtilities.AllocateBytes(data.Length - p + 2);
         Array.Copy(data, frame, 2);  // soi marker
         Array.Copy(data, p, frame, 2, frame.Length - 2);
         args.LossyType = "ISO_10918_1";
@@ -54,7 +55,7 @@ internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs
             j.FrameMarker != JpegCodec.JpegMarker.StartOfFrameExtended &&
             DicomGlobal.GetRegWord("AllowProgressiveImport") == 0)
         {
-            Logger.Log(null, LogLevel.L_WARN, "Non-standard JPEG - will be decompressed");
+            Logger.LogMessage(null, LogLevel.L_WARN, "Non-standard JPEG - will be decompressed");
             return false;
         }
 
@@ -85,8 +86,8 @@ internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs
         // do the pixel data
         if (args.ImportPixelData)
         {
-            FragmentedPixelData ff = new FragmentedPixelData(DicomUIDs.TransferSyntaxes.JPEGBaseline);
-            ff.AddBytes(frame);
+            FragmentReaderBase ff = new FragmentReaderBase(DicomUIDs.TransferSyntaxes.JPEGBaseline);
+            ff.AddFragmentBytes(frame);
             DicomAttribute pda = new DicomAttribute(Keyword.PixelData, args.DataSet) { pixels = ff };
             args.DataSet.Add(pda);
         }
@@ -112,7 +113,7 @@ internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs
             {
                 // A byte destination gets a temporary 16-bit buffer of half its length, copied
                 // back byte-for-byte after decoding.
-                ushort[] args2 = DicomUtilities.CreateUShortArray(data.Length / 2);
+                ushort[] args2 = DicomUtilities.AllocateUShorts(data.Length / 2);
                 LossyJpegCodec jp = new LossyJpegCodec(args.SourceStream, args2, args.DataSet.EffectivePhotometricInterpretation, args.ReadBehaviour);
                 ((JpegCodec)jp).ReadSegments(false);
                 Buffer.BlockCopy(args2, 0, data, 0, data.Length);
@@ -137,7 +138,7 @@ internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs
         {
             using (Bitmap im = DicomUtilities.LoadBitmap(args.SourceStream))
             {
-                DicomUtilities.CopyImagePixels(im, args.DestinationArray as byte[], args.DataSet.Planes, 1, args.DataSet.Bytes, args.DataSet.Size);
+                DicomHelpers.CopyPixelData(im, args.DestinationArray as byte[], args.DataSet.Planes, 1, args.DataSet.Bytes, args.DataSet.Size);
             }
         }
     }
@@ -227,7 +228,7 @@ internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs
         {
             // Any array that does not match the sample width is reinterpreted byte-for-byte as
             // 16-bit words; an odd trailing byte is not copied.
-            ushort[] da16 = DicomUtilities.CreateUShortArray(da.Length / 2);
+            ushort[] da16 = DicomUtilities.AllocateUShorts(da.Length / 2);
             Buffer.BlockCopy(da, 0, da16, 0, da.Length);
             jp = new LossyJpegCodec(da16, args.DestinationStream, args.WriteBehaviour);
         }

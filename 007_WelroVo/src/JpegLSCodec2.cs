@@ -2,6 +2,7 @@ using System;
 using WelroVo;
 using WelroVo.DicomCodecs;
 using WelroVo.Enums;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 /// <summary>
 /// JPEG-LS codec for 8- and 16-bit samples; the lossy transfer syntax records its NEAR value and
@@ -103,7 +104,7 @@ internal class JpegLSCodec2 : SimpleCodec
         {
             // Any other array type is decoded through a ushort buffer and copied byte for byte, so
             // destination.Length is treated as a byte count.
-            ushort[] buffer = DicomUtilities.CreateUShortArray((long)(destination.Length / 2));
+            ushort[] buffer = DicomUtilities.AllocateUShorts((long)(destination.Length / 2));
             new JpegLSCodec(args.SourceStream, buffer, args.ReadBehaviour);
             Buffer.BlockCopy(buffer, 0, destination, 0, destination.Length);
         }
@@ -148,7 +149,7 @@ internal class JpegLSCodec2 : SimpleCodec
         }
         else
         {
-            ushort[] buffer = DicomUtilities.CreateUShortArray((long)(source.Length / 2));
+            ushort[] buffer = DicomUtilities.AllocateUShorts((long)(source.Length / 2));
             Buffer.BlockCopy(source, 0, buffer, 0, source.Length);
             codec = new JpegLSCodec(buffer, args.DestinationStream, CompressionOptions, args.WriteBehaviour);
         }

@@ -17,7 +17,7 @@ internal struct ImageLayout
 /// <summary>
 /// Zero is the None2 state, so a default-initialised field starts there.
 /// </summary>
-internal enum CodecState
+internal enum ContextNegotiationPhase
 {
     None2 = 0,
     Basic = 1,
@@ -63,7 +63,7 @@ internal interface ISetObserver
 internal interface IGraphicsCanvas : IDisposable
 {
     void Flush();
-    void aj(System.Drawing.RectangleF rectangle);
+    void AddRectangle2(System.Drawing.RectangleF rectangle);
     void FillPolygon(System.Drawing.PointF[] points, float width);
     void DrawPolygon(System.Drawing.PointF[] points, float width);
     void DrawPolyline(System.Drawing.PointF[] points, bool closed);

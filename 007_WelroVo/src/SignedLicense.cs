@@ -10,7 +10,7 @@ using System.Globalization;
 using WelroVo;
 using WelroVo.Enums;
 
-internal class SignedLicense : LicenseManager
+internal class SignedLicense : WelroVo.LicenseManager
 {
     private static StackFrame[] cachedFrames;
 
@@ -34,14 +34,14 @@ internal class SignedLicense : LicenseManager
         // day count from the base date.
         if (days >= UInt16.MaxValue)
         {
-            this.l = DateTime.MaxValue;
+            this.LastUpdated = DateTime.MaxValue;
         }
         else
         {
-            this.l = new DateTime(2007, 10, 1).AddDays(days);
+            this.LastUpdated = new DateTime(2007, 10, 1).AddDays(days);
         }
         // Only the low 16 bits of the int at offset 12 are kept as the flags.
-        this.m = (UInt16)BitConverter.ToInt32(payload, 12);
+        this.Flags = (UInt16)BitConverter.ToInt32(payload, 12);
     }
 
     public static void ValidateFlags()
@@ -137,8 +137,8 @@ internal class SignedLicense : LicenseManager
         A_4 = this.Functions();
         A_5 = this.LicenseType();
         A_6 = this.IsActive();
-        A_7 = this.l;
-        A_8 = this.p;
+        A_7 = this.LastUpdated;
+        A_8 = this.CreatedAt;
         A_9 = LicenseDetails.b;
         A_10 = null;
     }
@@ -157,7 +157,7 @@ internal class SignedLicense : LicenseManager
 
         try
         {
-            Logger.LogInfoLine("Locating licence file", path);
+            Logger.LogConfigValue("Locating licence file", path);
 
             string namedLicensePath = string.Empty;  // Licence file named after the whole file name
             string shortLicensePath = string.Empty;  // Licence file named without the file's extension
@@ -210,7 +210,7 @@ internal class SignedLicense : LicenseManager
                 return null;
             }
 
-            Logger.LogInfoLine("Verifying licence file", licensePath);
+            Logger.LogConfigValue("Verifying licence file", licensePath);
             // Hashing localPath ties the licence to these exact program bytes, so rebuilding the
             // file invalidates its licence. localPath is only set for file URIs.
             byte[] signedData = new SHA1CryptoServiceProvider().ComputeHash(File.ReadAllBytes(localPath));
@@ -222,7 +222,7 @@ internal class SignedLicense : LicenseManager
                 line = reader.ReadLine();
                 if (line == null)
                 {
-                    Logger.LogInfoLine("\tTruncated file or unknown format!", "");
+                    Logger.LogConfigValue("\tTruncated file or unknown format!", "");
                     return null;
                 }
                 // The separator line is part of the signed text as well.
@@ -262,11 +262,11 @@ internal class SignedLicense : LicenseManager
 
             if (!provider.VerifyData(signedData, new SHA1CryptoServiceProvider(), signature))
             {
-                Logger.LogInfoLine("Licence file verification", "Failed");
+                Logger.LogConfigValue("Licence file verification", "Failed");
                 return null;
             }
 
-            Logger.LogInfoLine("Licence file verification", "Successful");
+            Logger.LogConfigValue("Licence file verification", "Successful");
             for (int i = 0; i < payload.Length - 2; i++)
             {
                 // Only after the signature has been checked are the payload bytes unmasked. Each
@@ -279,8 +279,8 @@ internal class SignedLicense : LicenseManager
         }
         catch (Exception ex)
         {
-            Logger.LogInfoLine("Error Verifying Lic File", ex.Message);
-            Logger.LogInfoLine("StackTrace", ex.StackTrace);
+            Logger.LogConfigValue("Error Verifying Lic File", ex.Message);
+            Logger.LogConfigValue("StackTrace", ex.StackTrace);
             return null;
         }
     }

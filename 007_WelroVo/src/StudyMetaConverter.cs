@@ -48,7 +48,7 @@ internal class StudyMetaConverter
 
     static void Warn(string text)
     {
-        Logger.Log(null, LogLevel.L_WARN, text);
+        Logger.LogMessage(null, LogLevel.L_WARN, text);
     }
 
     static WelroVo.Enums.Keyword ParseKeyword(string txt)

@@ -3,7 +3,6 @@ using System.IO;
 using WelroVo;
 using WelroVo.DicomCodecs;
 using WelroVo.Exceptions;
-using WelroVo.Macros;
 using WelroVo.Enums;
 
 /// <summary>

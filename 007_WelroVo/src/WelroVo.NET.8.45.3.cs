@@ -62,7 +62,7 @@ internal class JsonAttributeConverter : JsonConverter
     {
         JObject jObject = JObject.Load(reader);
         JsonAttribute result = new JsonAttribute();
-        result.vr = (string)jObject["vr"];
+        result.VR = (string)jObject["vr"];
         result.InlineBinary = (byte[])jObject["InlineBinary"];
         result.BulkDataURI = (string)jObject["BulkDataURI"];
         // A missing "Value" key leaves Value null; only the VR decides the shape of a present
@@ -71,11 +71,11 @@ internal class JsonAttributeConverter : JsonConverter
         {
             result.Value = null;
         }
-        else if (result.vr == "PN")
+        else if (result.VR == "PN")
         {
             result.Value = jObject["Value"].ToObject<List<JsonPersonName>>(serializer);
         }
-        else if (result.vr == "SQ")
+        else if (result.VR == "SQ")
         {
             // Each SQ item is a dictionary of attributes, which are read through this converter
             // again.

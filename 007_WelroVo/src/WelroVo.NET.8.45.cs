@@ -102,10 +102,10 @@ internal class JpegLSCodec : JpegCodec
     protected void InitializeBuffers()
     {
         FrameMarker = JpegMarker.ReservedF7;
-        ComponentIds = DicomUtilities.CreateByteArray(FrameComponentCount);
-        HorizontalSampling = DicomUtilities.CreateByteArray(FrameComponentCount);
-        VerticalSampling = DicomUtilities.CreateByteArray(FrameComponentCount);
-        QuantTableIds = DicomUtilities.CreateByteArray(FrameComponentCount);
+        ComponentIds = DicomUtilities.AllocateBytes(FrameComponentCount);
+        HorizontalSampling = DicomUtilities.AllocateBytes(FrameComponentCount);
+        VerticalSampling = DicomUtilities.AllocateBytes(FrameComponentCount);
+        QuantTableIds = DicomUtilities.AllocateBytes(FrameComponentCount);
         for (byte index = 0; index < FrameComponentCount; index++)
         {
             ComponentIds[index] = index;
@@ -113,9 +113,9 @@ internal class JpegLSCodec : JpegCodec
             VerticalSampling[index] = 1;
             QuantTableIds[index] = 0;
         }
-        ScanComponentIds = DicomUtilities.CreateByteArray(ComponentCount);
-        DcTableIds = DicomUtilities.CreateByteArray(ComponentCount);
-        AcTableIds = DicomUtilities.CreateByteArray(ComponentCount);
+        ScanComponentIds = DicomUtilities.AllocateBytes(ComponentCount);
+        DcTableIds = DicomUtilities.AllocateBytes(ComponentCount);
+        AcTableIds = DicomUtilities.AllocateBytes(ComponentCount);
         for (byte index = 0; index < FrameComponentCount; index++)
         {
             ScanComponentIds[index] = index;
@@ -148,11 +148,11 @@ internal class JpegLSCodec : JpegCodec
         }
         else if (ReadShorts != null)
         {
-            shorts = DicomUtilities.CreateUShortArray(this.Width * Height * ComponentCount);
+            shorts = DicomUtilities.AllocateUShorts(this.Width * Height * ComponentCount);
         }
         else
         {
-            bytes = DicomUtilities.CreateByteArray(this.Width * Height * ComponentCount);
+            bytes = DicomUtilities.AllocateBytes(this.Width * Height * ComponentCount);
         }
 
         if (SpectralEnd == 0 && MaxHorizontalSampling == 1 && MaxVerticalSampling == 1)
@@ -241,7 +241,7 @@ internal class JpegLSCodec : JpegCodec
                 {
                     Input.Position -= 2;
                     if (BitShift > 24)
-                        throw new DicomException((DicomDataCodec)null, 723);
+                        throw new DicomException((DataElementCodec)null, 723);
                     return;
                 }
                 else
@@ -281,8 +281,8 @@ internal class JpegLSCodec : JpegCodec
         this.near = SpectralStart;
         this.quantStep = 2 * this.near + 1;
         this.range = (this.maxValue + 2 * this.near) / this.quantStep + 1;
-        this.qbpp = DicomUtilities.Log2Int(this.range - 1) + 1;
-        this.bpp = Math.Max(2, DicomUtilities.Log2Int(this.maxValue + 1));
+        this.qbpp = DicomUtilities.FloorLog2(this.range - 1) + 1;
+        this.bpp = Math.Max(2, DicomUtilities.FloorLog2(this.maxValue + 1));
         this.limit = 2 * (this.bpp + Math.Max(8, this.bpp));
         this.ComputeDefaultThresholds();
         int initialSum = Math.Max(2, (this.range + 32) / 64);
@@ -611,8 +611,8 @@ internal class JpegLSCodec : JpegCodec
         this.quantStep = 2 * this.near + 1;
         this.range = (this.maxValue + 2 * this.near) / this.quantStep + 1;
         int modulus = this.range * this.quantStep;
-        this.qbpp = DicomUtilities.Log2Int(this.range - 1) + 1;
-        this.bpp = Math.Max(2, DicomUtilities.Log2Int(this.maxValue + 1));
+        this.qbpp = DicomUtilities.FloorLog2(this.range - 1) + 1;
+        this.bpp = Math.Max(2, DicomUtilities.FloorLog2(this.maxValue + 1));
         this.limit = 2 * (this.bpp + Math.Max(8, this.bpp));
         this.golombLimit = this.limit - this.qbpp - 1;
         this.ComputeDefaultThresholds();
@@ -876,8 +876,8 @@ internal class JpegLSCodec : JpegCodec
         this.quantStep = 2 * this.near + 1;
         this.range = (this.maxValue + 2 * this.near) / this.quantStep + 1;
         int modulus = this.range * this.quantStep;
-        this.qbpp = DicomUtilities.Log2Int(this.range - 1) + 1;
-        this.bpp = Math.Max(2, DicomUtilities.Log2Int(this.maxValue + 1));
+        this.qbpp = DicomUtilities.FloorLog2(this.range - 1) + 1;
+        this.bpp = Math.Max(2, DicomUtilities.FloorLog2(this.maxValue + 1));
         this.limit = 2 * (this.bpp + Math.Max(8, this.bpp));
         this.golombLimit = this.limit - this.qbpp - 1;
         this.ComputeDefaultThresholds();
@@ -1134,8 +1134,8 @@ internal class JpegLSCodec : JpegCodec
         this.quantStep = 2 * this.near + 1;
         this.range = (this.maxValue + 2 * this.near) / this.quantStep + 1;
         int modulus = this.range * this.quantStep;
-        this.qbpp = DicomUtilities.Log2Int(this.range - 1) + 1;
-        this.bpp = Math.Max(2, DicomUtilities.Log2Int(this.maxValue + 1));
+        this.qbpp = DicomUtilities.FloorLog2(this.range - 1) + 1;
+        this.bpp = Math.Max(2, DicomUtilities.FloorLog2(this.maxValue + 1));
         this.limit = 2 * (this.bpp + Math.Max(8, this.bpp));
         this.golombLimit = this.limit - this.qbpp - 1;
         this.ComputeDefaultThresholds();
@@ -1384,8 +1384,8 @@ internal class JpegLSCodec : JpegCodec
         this.quantStep = 1;
         this.range = this.maxValue + 1;
         int modulus = this.range * this.quantStep;
-        this.qbpp = DicomUtilities.Log2Int(this.range - 1) + 1;
-        this.bpp = Math.Max(2, DicomUtilities.Log2Int(this.maxValue + 1));
+        this.qbpp = DicomUtilities.FloorLog2(this.range - 1) + 1;
+        this.bpp = Math.Max(2, DicomUtilities.FloorLog2(this.maxValue + 1));
         this.limit = 2 * (this.bpp + Math.Max(8, this.bpp));
         this.golombLimit = this.limit - this.qbpp - 1;
         this.ComputeDefaultThresholds();

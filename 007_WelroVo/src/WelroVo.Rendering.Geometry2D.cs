@@ -69,8 +69,8 @@ internal class PathBuilder : IGraphicsCanvas, IDisposable {
 	/// to GDI+'s clockwise arcs.
 	/// </summary>
 	public void DrawRoundedRect(RectangleF rect, float start, float sweep) {
-		var startAngle = DicomUtilities.ToDegrees(-start);
-		var sweepAngle = DicomUtilities.ToDegrees(-sweep);
+		var startAngle = DicomUtilities.RadiansToDegrees(-start);
+		var sweepAngle = DicomUtilities.RadiansToDegrees(-sweep);
 		GetPath().AddArc(rect, startAngle, sweepAngle);
 	}
 }
@@ -115,16 +115,16 @@ internal class TransformedBounds {
 	public TransformedBounds(Matrix matrix, RectangleF bounds) {
 		this.matrix = matrix.Clone();
 		originalBounds = bounds;
-		converted = DicomUtilities.a(this.matrix, originalBounds);
+		converted = ImageUtilities.TransformRectangleF(this.matrix, originalBounds);
 	}
 
 	/// <summary>
 	/// The passed matrix is not used; bounds are mapped with the matrix captured at construction.
 	/// </summary>
 	public void Include(Matrix worldWithTransform, RectangleF bounds) {
-		converted = DicomUtilities.UnionNonEmpty(
+		converted = DicomHelpers.UnionNonEmpty(
 			converted,
-			DicomUtilities.a(matrix, bounds)
+			ImageUtilities.TransformRectangleF(matrix, bounds)
 		);
 	}
 
@@ -132,7 +132,7 @@ internal class TransformedBounds {
 	/// The point becomes a 1x1 rectangle so the union has a non-empty area to include.
 	/// </summary>
 	public void IncludePoint(Matrix worldWithTransform, PointF p) {
-		converted = DicomUtilities.UnionNonEmpty(
+		converted = DicomHelpers.UnionNonEmpty(
 			converted,
 			new RectangleF(
 				matrix.TransformPoint(p),
@@ -142,14 +142,14 @@ internal class TransformedBounds {
 	}
 
 	internal PointF GetAnchorPoint(ContentAlignment alignment) {
-		var box = DicomUtilities.GetAlignedPoint(originalBounds, alignment);
+		var box = DicomHelpers.GetAlignedPoint(originalBounds, alignment);
 		return matrix.TransformPoint(box);
 	}
 
 	/// <summary>
 	/// Maps only the original bounds, ignoring anything added through Include or IncludePoint.
 	/// </summary>
-	internal RectangleF GetTransformedBounds() => matrix.TransformRectangleF(
+	internal RectangleF GetTransformedBounds() => matrix.TransformRectangleFInternal(
 		originalBounds,
 		true
 	);

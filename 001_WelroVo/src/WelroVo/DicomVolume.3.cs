@@ -159,7 +159,7 @@ namespace WelroVo
         /// EncodeBuffer and ColorSamples are scratch buffers used only during the three encode
         /// passes. They are released afterwards, so they are null outside this method.
         /// </summary>
-        void LoadPixels(ColorSample[] samples, float level)
+        void LoadPixels(ColorRgba[] samples, float level)
         {
             this.EncodeBuffer = new byte[this.BufferLength];
             this.ColorSamples = new ColorEntry[this.BufferLength];

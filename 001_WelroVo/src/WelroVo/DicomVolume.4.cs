@@ -62,7 +62,7 @@ namespace WelroVo
         /// visible count, with one colour entry for each visible voxel. Intensities must already be
         /// filled, because each colour entry copies the Intensities value at that voxel's offset.
         /// </summary>
-        internal void EncodeByteVolume(byte[] data, ColorSample[] colors, float threshold)
+        internal void EncodeByteVolume(byte[] data, ColorRgba[] colors, float threshold)
         {
             // The axes are permuted. Runs follow Dimensions[1], rows follow Dimensions[2], and
             // slices follow Dimensions[0].
@@ -104,7 +104,7 @@ namespace WelroVo
                         {
                             // Visibility is written as a negated comparison, so an alpha of NaN in
                             // field a counts as visible.
-                            if (!(colors[sample].a <= threshold))
+                            if (!(colors[sample].Alpha <= threshold))
                             {
                                 // Closes the transparent run, which may have length 0 when the row
                                 // starts visible. This keeps the row starting with a transparent
@@ -114,10 +114,10 @@ namespace WelroVo
                                 runLength = 1;
                                 // Channels are expected to lie in 0..1. Scaling by 255.5 and
                                 // truncating maps 1.0 to 255 and 0.5 to 127.
-                                ColorSamples[colorCount].Red = (byte)(colors[sample].a * 255.5f);
-                                ColorSamples[colorCount].Green = (byte)(colors[sample].b * 255.5f);
-                                ColorSamples[colorCount].Blue = (byte)(colors[sample].c * 255.5f);
-                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].d * 255.5f);
+                                ColorSamples[colorCount].Red = (byte)(colors[sample].Alpha * 255.5f);
+                                ColorSamples[colorCount].Green = (byte)(colors[sample].Red * 255.5f);
+                                ColorSamples[colorCount].Blue = (byte)(colors[sample].Green * 255.5f);
+                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].Blue * 255.5f);
                                 ColorSamples[colorCount].Index = Intensities[offset];
                                 colorCount++;
                                 transparent = false;
@@ -141,7 +141,7 @@ namespace WelroVo
                         }
                         else
                         {
-                            if (!(colors[sample].a <= threshold))
+                            if (!(colors[sample].Alpha <= threshold))
                             {
                                 // A visible run starts at 1 on its first voxel, and each later
                                 // visible voxel adds one.
@@ -159,10 +159,10 @@ namespace WelroVo
                                     runLength = 1;
                                     byteCount++;
                                 }
-                                ColorSamples[colorCount].Red = (byte)(colors[sample].a * 255.5f);
-                                ColorSamples[colorCount].Green = (byte)(colors[sample].b * 255.5f);
-                                ColorSamples[colorCount].Blue = (byte)(colors[sample].c * 255.5f);
-                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].d * 255.5f);
+                                ColorSamples[colorCount].Red = (byte)(colors[sample].Alpha * 255.5f);
+                                ColorSamples[colorCount].Green = (byte)(colors[sample].Red * 255.5f);
+                                ColorSamples[colorCount].Blue = (byte)(colors[sample].Green * 255.5f);
+                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].Blue * 255.5f);
                                 ColorSamples[colorCount].Index = Intensities[offset];
                                 colorCount++;
                             }
@@ -227,7 +227,7 @@ namespace WelroVo
         /// Same encoding as EncodeByteVolume, but the samples are sbyte. A negative sample makes
         /// the colors index go out of range, so the values must be non-negative.
         /// </summary>
-        internal void EncodeSByteVolume(sbyte[] data, ColorSample[] colors, float threshold)
+        internal void EncodeSByteVolume(sbyte[] data, ColorRgba[] colors, float threshold)
         {
             AxisCountsZ[0] = Dimensions[1];
             AxisCountsZ[1] = Dimensions[2];
@@ -257,15 +257,15 @@ namespace WelroVo
                         int sample = data[offset];
                         if (transparent)
                         {
-                            if (!(colors[sample].a <= threshold))
+                            if (!(colors[sample].Alpha <= threshold))
                             {
                                 EncodeBuffer[byteCount] = (byte)runLength;
                                 byteCount++;
                                 runLength = 1;
-                                ColorSamples[colorCount].Red = (byte)(colors[sample].a * 255.5f);
-                                ColorSamples[colorCount].Green = (byte)(colors[sample].b * 255.5f);
-                                ColorSamples[colorCount].Blue = (byte)(colors[sample].c * 255.5f);
-                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].d * 255.5f);
+                                ColorSamples[colorCount].Red = (byte)(colors[sample].Alpha * 255.5f);
+                                ColorSamples[colorCount].Green = (byte)(colors[sample].Red * 255.5f);
+                                ColorSamples[colorCount].Blue = (byte)(colors[sample].Green * 255.5f);
+                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].Blue * 255.5f);
                                 ColorSamples[colorCount].Index = Intensities[offset];
                                 colorCount++;
                                 transparent = false;
@@ -287,7 +287,7 @@ namespace WelroVo
                         }
                         else
                         {
-                            if (!(colors[sample].a <= threshold))
+                            if (!(colors[sample].Alpha <= threshold))
                             {
                                 if (runLength <= 254)
                                 {
@@ -301,10 +301,10 @@ namespace WelroVo
                                     runLength = 1;
                                     byteCount++;
                                 }
-                                ColorSamples[colorCount].Red = (byte)(colors[sample].a * 255.5f);
-                                ColorSamples[colorCount].Green = (byte)(colors[sample].b * 255.5f);
-                                ColorSamples[colorCount].Blue = (byte)(colors[sample].c * 255.5f);
-                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].d * 255.5f);
+                                ColorSamples[colorCount].Red = (byte)(colors[sample].Alpha * 255.5f);
+                                ColorSamples[colorCount].Green = (byte)(colors[sample].Red * 255.5f);
+                                ColorSamples[colorCount].Blue = (byte)(colors[sample].Green * 255.5f);
+                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].Blue * 255.5f);
                                 ColorSamples[colorCount].Index = Intensities[offset];
                                 colorCount++;
                             }
@@ -359,7 +359,7 @@ namespace WelroVo
         /// Same encoding as EncodeByteVolume, for short samples. Every sample must be a valid
         /// non-negative index into colors.
         /// </summary>
-        internal void EncodeShortVolume(short[] data, ColorSample[] colors, float threshold)
+        internal void EncodeShortVolume(short[] data, ColorRgba[] colors, float threshold)
         {
             AxisCountsZ[0] = Dimensions[1];
             AxisCountsZ[1] = Dimensions[2];
@@ -387,15 +387,15 @@ namespace WelroVo
                         int sample = data[offset];
                         if (transparent)
                         {
-                            if (!(colors[sample].a <= threshold))
+                            if (!(colors[sample].Alpha <= threshold))
                             {
                                 EncodeBuffer[byteCount] = (byte)runLength;
                                 byteCount++;
                                 runLength = 1;
-                                ColorSamples[colorCount].Red = (byte)(colors[sample].a * 255.5f);
-                                ColorSamples[colorCount].Green = (byte)(colors[sample].b * 255.5f);
-                                ColorSamples[colorCount].Blue = (byte)(colors[sample].c * 255.5f);
-                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].d * 255.5f);
+                                ColorSamples[colorCount].Red = (byte)(colors[sample].Alpha * 255.5f);
+                                ColorSamples[colorCount].Green = (byte)(colors[sample].Red * 255.5f);
+                                ColorSamples[colorCount].Blue = (byte)(colors[sample].Green * 255.5f);
+                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].Blue * 255.5f);
                                 ColorSamples[colorCount].Index = Intensities[offset];
                                 colorCount++;
                                 transparent = false;
@@ -417,7 +417,7 @@ namespace WelroVo
                         }
                         else
                         {
-                            if (!(colors[sample].a <= threshold))
+                            if (!(colors[sample].Alpha <= threshold))
                             {
                                 if (runLength <= 254)
                                 {
@@ -431,10 +431,10 @@ namespace WelroVo
                                     runLength = 1;
                                     byteCount++;
                                 }
-                                ColorSamples[colorCount].Red = (byte)(colors[sample].a * 255.5f);
-                                ColorSamples[colorCount].Green = (byte)(colors[sample].b * 255.5f);
-                                ColorSamples[colorCount].Blue = (byte)(colors[sample].c * 255.5f);
-                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].d * 255.5f);
+                                ColorSamples[colorCount].Red = (byte)(colors[sample].Alpha * 255.5f);
+                                ColorSamples[colorCount].Green = (byte)(colors[sample].Red * 255.5f);
+                                ColorSamples[colorCount].Blue = (byte)(colors[sample].Green * 255.5f);
+                                ColorSamples[colorCount].Alpha = (byte)(colors[sample].Blue * 255.5f);
                                 ColorSamples[colorCount].Index = Intensities[offset];
                                 colorCount++;
                             }

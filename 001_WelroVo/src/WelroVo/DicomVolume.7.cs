@@ -10,7 +10,7 @@ namespace WelroVo
 		/// skip and visible counts, always starting with a skip count, which may be 0 when the row
 		/// opens with a visible voxel.
 		/// </summary>
-		internal void EncodeRuns(sbyte[] volume, ColorSample[] samples, float threshold)
+		internal void EncodeRuns(sbyte[] volume, ColorRgba[] samples, float threshold)
 		{
 			// Even entries hold the run-byte offset and odd entries the colour-entry offset at the
 			// start of each slice.
@@ -55,7 +55,7 @@ namespace WelroVo
 
 						if (trackingEmpty)
 						{
-							if (samples[sample].Red <= threshold)
+							if (samples[sample].Alpha <= threshold)
 							{
 								// A run byte cannot exceed 255. A longer run is split by writing
 								// 255 and then a 0-length run of the opposite kind, so the
@@ -85,10 +85,10 @@ namespace WelroVo
 								// Scaling by 255.5 rather than 255 makes a component of exactly
 								// 1.0 truncate to 255 and nudges mid values up, so 0.5 becomes
 								// 127.
-								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Red * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Green * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Blue * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Red * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Green * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Blue * 255.5f);
 								// Intensity is read from Intensities using the same flat index, so
 								// it must have the same dimensions as volume.
 								ColorSamples[groupedVertexMapPointer].Index = Intensities[z * dimY + y * dimX + x];
@@ -98,7 +98,7 @@ namespace WelroVo
 						}
 						else
 						{
-							if (samples[sample].Red <= threshold)
+							if (samples[sample].Alpha <= threshold)
 							{
 								// Closes the visible run. Its colour entries were already written
 								// one per voxel, so the count is the only link between run bytes
@@ -125,10 +125,10 @@ namespace WelroVo
 								// Every visible voxel gets its own colour entry, including the one
 								// that triggered a 255/0 split, so the entry count equals the
 								// total of the visible runs.
-								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Red * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Green * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Blue * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Red * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Green * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Blue * 255.5f);
 								ColorSamples[groupedVertexMapPointer].Index = Intensities[z * dimY + y * dimX + x];
 								groupedVertexMapPointer++;
 							}
@@ -195,7 +195,7 @@ namespace WelroVo
 		/// This is the same encoding as the sbyte overload. Negative short values cannot index
 		/// samples.
 		/// </summary>
-		internal void EncodeRuns(short[] volume, ColorSample[] samples, float threshold)
+		internal void EncodeRuns(short[] volume, ColorRgba[] samples, float threshold)
 		{
 			int[] sliceBoundaries;
 			int[] lineBoundaries;
@@ -231,7 +231,7 @@ namespace WelroVo
 
 						if (trackingEmpty)
 						{
-							if (samples[sample].Red <= threshold)
+							if (samples[sample].Alpha <= threshold)
 							{
 								if (counter <= 254)
 								{
@@ -251,10 +251,10 @@ namespace WelroVo
 								EncodeBuffer[reducedTopologyPointer] = (byte)counter;
 								reducedTopologyPointer++;
 								counter = 1;
-								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Red * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Green * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Blue * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Red * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Green * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Blue * 255.5f);
 								ColorSamples[groupedVertexMapPointer].Index = Intensities[z * dimY + y * dimX + x];
 								groupedVertexMapPointer++;
 								trackingEmpty = false;
@@ -262,7 +262,7 @@ namespace WelroVo
 						}
 						else
 						{
-							if (samples[sample].Red <= threshold)
+							if (samples[sample].Alpha <= threshold)
 							{
 								EncodeBuffer[reducedTopologyPointer] = (byte)counter;
 								reducedTopologyPointer++;
@@ -283,10 +283,10 @@ namespace WelroVo
 									counter = 1;
 									reducedTopologyPointer++;
 								}
-								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Red * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Green * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Blue * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Red * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Green * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Blue * 255.5f);
 								ColorSamples[groupedVertexMapPointer].Index = Intensities[z * dimY + y * dimX + x];
 								groupedVertexMapPointer++;
 							}
@@ -342,7 +342,7 @@ namespace WelroVo
 		/// This is the same encoding as the sbyte overload, with unsigned values widened to int
 		/// before indexing samples.
 		/// </summary>
-		internal void EncodeRuns(ushort[] volume, ColorSample[] samples, float threshold)
+		internal void EncodeRuns(ushort[] volume, ColorRgba[] samples, float threshold)
 		{
 			int[] sliceBoundaries;
 			int[] lineBoundaries;
@@ -378,7 +378,7 @@ namespace WelroVo
 
 						if (trackingEmpty)
 						{
-							if (samples[sample].Red <= threshold)
+							if (samples[sample].Alpha <= threshold)
 							{
 								if (counter <= 254)
 								{
@@ -398,10 +398,10 @@ namespace WelroVo
 								EncodeBuffer[reducedTopologyPointer] = (byte)counter;
 								reducedTopologyPointer++;
 								counter = 1;
-								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Red * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Green * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Blue * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Red * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Green * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Blue * 255.5f);
 								ColorSamples[groupedVertexMapPointer].Index = Intensities[z * dimY + y * dimX + x];
 								groupedVertexMapPointer++;
 								trackingEmpty = false;
@@ -409,7 +409,7 @@ namespace WelroVo
 						}
 						else
 						{
-							if (samples[sample].Red <= threshold)
+							if (samples[sample].Alpha <= threshold)
 							{
 								EncodeBuffer[reducedTopologyPointer] = (byte)counter;
 								reducedTopologyPointer++;
@@ -430,10 +430,10 @@ namespace WelroVo
 									counter = 1;
 									reducedTopologyPointer++;
 								}
-								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Red * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Green * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Blue * 255.5f);
-								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Red = (byte)(samples[sample].Alpha * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Green = (byte)(samples[sample].Red * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Blue = (byte)(samples[sample].Green * 255.5f);
+								ColorSamples[groupedVertexMapPointer].Alpha = (byte)(samples[sample].Blue * 255.5f);
 								ColorSamples[groupedVertexMapPointer].Index = Intensities[z * dimY + y * dimX + x];
 								groupedVertexMapPointer++;
 							}

@@ -256,9 +256,9 @@ namespace WelroVo
 					throw new DicomException(531);
 				}
 				ImagePosition = new float[3];
-				ImagePosition[0] = DicomUtilities.ParseFloat(position[0]);
-				ImagePosition[1] = DicomUtilities.ParseFloat(position[1]);
-				ImagePosition[2] = DicomUtilities.ParseFloat(position[2]);
+				ImagePosition[0] = global::DicomUtilities.ParseFloat(position[0]);
+				ImagePosition[1] = global::DicomUtilities.ParseFloat(position[1]);
+				ImagePosition[2] = global::DicomUtilities.ParseFloat(position[2]);
 
 				string[] orientation = (string[])orientationSet[Enums.Keyword.ImageOrientationPatient].Value;
 				if (orientation == null)
@@ -266,21 +266,21 @@ namespace WelroVo
 					throw new DicomException(531);
 				}
 				RowDirection = new float[3];
-				RowDirection[0] = DicomUtilities.ParseFloat(orientation[0]);
-				RowDirection[1] = DicomUtilities.ParseFloat(orientation[1]);
-				RowDirection[2] = DicomUtilities.ParseFloat(orientation[2]);
+				RowDirection[0] = global::DicomUtilities.ParseFloat(orientation[0]);
+				RowDirection[1] = global::DicomUtilities.ParseFloat(orientation[1]);
+				RowDirection[2] = global::DicomUtilities.ParseFloat(orientation[2]);
 				ColumnDirection = new float[3];
-				ColumnDirection[0] = DicomUtilities.ParseFloat(orientation[3]);
-				ColumnDirection[1] = DicomUtilities.ParseFloat(orientation[4]);
-				ColumnDirection[2] = DicomUtilities.ParseFloat(orientation[5]);
+				ColumnDirection[0] = global::DicomUtilities.ParseFloat(orientation[3]);
+				ColumnDirection[1] = global::DicomUtilities.ParseFloat(orientation[4]);
+				ColumnDirection[2] = global::DicomUtilities.ParseFloat(orientation[5]);
 
 				string[] spacing = (string[])measuresSet[Enums.Keyword.PixelSpacing].Value;
 				if (spacing == null)
 				{
 					throw new DicomException(531);
 				}
-				RowSpacing = DicomUtilities.ParseFloat(spacing[0]);
-				ColumnSpacing = DicomUtilities.ParseFloat(spacing[1]);
+				RowSpacing = global::DicomUtilities.ParseFloat(spacing[0]);
+				ColumnSpacing = global::DicomUtilities.ParseFloat(spacing[1]);
 
 				levels = new float[3];
 				for (int i = 0; i < 3; i++)

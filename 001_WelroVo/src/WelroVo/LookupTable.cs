@@ -71,7 +71,7 @@ namespace WelroVo
         internal LookupTable(DicomDataSet dataset)
         {
             var v = dataset[Enums.Keyword.LUTDescriptor];
-            var da = v.GetUInt16Array();
+            var da = v.ReadUInt16Array();
             // The descriptor holds entry count, first mapped input value, and bits per entry, read
             // as unsigned 16-bit values.
             Bits = da[2];

@@ -117,7 +117,7 @@ namespace WelroVo
 			try
 			{
                 DataContractSerializer serializer = new DataContractSerializer(typeof(CDictionary)); 
-                MemoryStream stream = new MemoryStream(DictionaryResources.DataDictionary());
+                MemoryStream stream = new MemoryStream(DictionaryResources.DataDictionary);
                 Dictionary = (CDictionary)serializer.ReadObject(stream);
                 // An empty or missing table is raised as error 705, so every later lookup can rely
                 // on Dictionary being set.

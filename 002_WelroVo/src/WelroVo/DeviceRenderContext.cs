@@ -51,7 +51,7 @@ namespace WelroVo
         }
 
         /// <inheritdoc />
-        public void DrawString(string text, Font font, Brush brush, RectangleF layoutRectangle, StringFormat format, TextRenderingHint textRenderingHint)
+        public void DrawString(string text, Font font, Brush brush, RectangleF layoutRectangle, StringFormat format)
         {
             // Brush, text format and layout are created per call and disposed once the text is
             // drawn.
@@ -93,7 +93,7 @@ namespace WelroVo
         }
 
         /// <inheritdoc />
-        public void DrawLineSegment(Pen pen, PointF pt1, PointF pt2)
+        public void DrawSegment(Pen pen, PointF pt1, PointF pt2)
         {
             using (var d2pen = new PenStrokeBrush(pen, RenderTarget()))
             {
@@ -103,7 +103,7 @@ namespace WelroVo
         }
 
         /// <inheritdoc />
-        public void DrawPoints(Pen pen, List<PointF> pointFs)
+        public void DrawPolyline(Pen pen, List<PointF> pointFs)
         {
             var points = GeometryPathBuilder.ToRawVectors(pointFs.ToArray());
             using (var d2pen = new PenStrokeBrush(pen, RenderTarget()))
@@ -125,7 +125,7 @@ namespace WelroVo
         }
 
         /// <inheritdoc />
-        public void RotateAt(float angle, PointF point)
+        public void RotateAbout(float angle, PointF point)
         {
             // The degrees are converted to radians, and the rotation is about the given point. It
             // is multiplied after the current transform, so it acts in the space the existing
@@ -135,13 +135,13 @@ namespace WelroVo
         }
 
         /// <inheritdoc />
-        public RectangleF GetClipBounds()
+        public RectangleF GetVisibleClipBounds()
         {
             throw new NotImplementedException("VisibleClipBounds");
         }
 
         /// <inheritdoc />
-        public void MultiplyTransform(System.Drawing.Drawing2D.Matrix transform)
+        public void ConcatenateTransform(System.Drawing.Drawing2D.Matrix transform)
         {
             // Matrix.Elements yields six floats (m11, m12, m21, m22, dx, dy), which map onto the
             // Matrix3x2 constructor in the same order.
@@ -157,7 +157,7 @@ namespace WelroVo
         {
             var matrix = new Matrix3x2(transform.Elements);
             // Composes the current transform with the new one, in the order current then matrix.
-            // This is the reverse of the order used by MultiplyTransform.
+            // This is the reverse of the order used by ConcatenateTransform.
             RenderTarget().Transform =
                 Matrix3x2.Multiply(RenderTarget().Transform, matrix);
         }
@@ -179,7 +179,7 @@ namespace WelroVo
         }
 
         /// <inheritdoc />
-        public void FillRectangle(Brush brush, RectangleF rect)
+        public void FillRegion(Brush brush, RectangleF rect)
         {
             using (var d2brush = GraphicsExtensions.ToBrush(brush, RenderTarget()))
             {
@@ -188,7 +188,7 @@ namespace WelroVo
         }
 
         /// <inheritdoc />
-        public void FillShape(Brush brush, IGraphicsTarget path)
+        public void FillWith(Brush brush, IRenderTarget path)
         {
             (path as GeometryPathBuilder).BuildGeometry();
             using (var d2brush = GraphicsExtensions.ToBrush(brush, RenderTarget()))
@@ -198,7 +198,7 @@ namespace WelroVo
         }
 
         /// <inheritdoc />
-        public void DrawShape(Pen pen, IGraphicsTarget path)
+        public void DrawWith(Pen pen, IRenderTarget path)
         {
             // An empty path draws nothing, and no geometry is requested for it.
             if (path.GetPoints().Any())
@@ -211,9 +211,9 @@ namespace WelroVo
         }
 
         /// <inheritdoc />
-        public void IntersectClip(Rectangle rect)
+        public void BufferFactory(Rectangle rect)
         {
-            // Every IntersectClip pushes a clip that must be popped by exactly one ResetClip.
+            // Every BufferFactory pushes a clip that must be popped by exactly one ResetClip.
             // Direct2D requires pushes and pops to balance, and nested pushes intersect with each
             // other.
             RenderTarget().PushAxisAlignedClip(GraphicsExtensions.ToRawRectangleF(new RectangleF(rect.Location, rect.Size)),
@@ -223,7 +223,7 @@ namespace WelroVo
         /// <inheritdoc />
         public void ResetClip()
         {
-            // Pops only the most recent clip, so earlier IntersectClip calls stay in effect.
+            // Pops only the most recent clip, so earlier BufferFactory calls stay in effect.
             RenderTarget().PopAxisAlignedClip();
         }
 
@@ -252,20 +252,20 @@ namespace WelroVo
         {
         }
 
-        public void SetCompositing(CompositingMode graphicsCompositingMode)
+        public void SetCompositingMode(CompositingMode graphicsCompositingMode)
         {
             throw new NotImplementedException("SetCompositingMode");
         }
 
         /// <inheritdoc />
-        public void DrawImageSkewed(Image image,
+        public void DrawImage(Image image,
             PointF destinationPoint, PointF sourcePoint)
         {
             throw new NotImplementedException("DrawImage");
         }
 
         /// <inheritdoc />
-        public void DrawImage(Image image, RectangleF rect)
+        public void DrawImageRect(Image image, RectangleF rect)
         {
             // LockBits needs a System.Drawing.Bitmap, so any other Image is rasterised into a new
             // Bitmap first.
@@ -284,7 +284,7 @@ namespace WelroVo
         }
 
         /// <inheritdoc />
-        public IGraphicsTarget CreateTarget()
+        public IRenderTarget CreateTarget()
         {
             return new GeometryPathBuilder(this);
         }

@@ -1001,7 +1001,7 @@ namespace WelroVo
 				return;
 			}
 			DicomDataSet commandSet = command.DataSet;
-			WelroVo.Enums.DicomOperation oper = command.Operation();
+			WelroVo.Enums.DicomOperation oper = command.Operation;
 			DicomDataSet response = DicomServer.CreateResponse(commandSet);
 			if (result != null && result.Count != 0)
 			{
@@ -1266,7 +1266,7 @@ namespace WelroVo
 		{
 			// Normalised operations have command field values of 0x100 and above. C-operations are
 			// below that.
-			return (int)command.Operation() >= 256;
+			return (int)command.Operation >= 256;
 		}
 
 		private ushort ProcessResponse(DicomDataSet response)
@@ -1399,7 +1399,7 @@ namespace WelroVo
 		{
 			// Only C-FIND responses with a pending status (0xFF00 or 0xFF01) can be streamed here.
 			// The final status has to be sent separately. Anything else raises error 482.
-			if (command.Operation() != WelroVo.Enums.DicomOperation.C_FIND || (status & 65280) != 65280)
+			if (command.Operation != WelroVo.Enums.DicomOperation.C_FIND || (status & 65280) != 65280)
 			{
 				throw new DicomException(482);
 			}
@@ -1432,7 +1432,7 @@ namespace WelroVo
 
 		internal void SendSingleResponse(DicomCommand command, DicomDataSet data, int status)
 		{
-			if (command.Operation() != WelroVo.Enums.DicomOperation.C_FIND || (status & 65280) != 65280)
+			if (command.Operation != WelroVo.Enums.DicomOperation.C_FIND || (status & 65280) != 65280)
 			{
 				throw new DicomException(482);
 			}
@@ -1632,8 +1632,8 @@ namespace WelroVo
 				return;
 			}
 			if (command != null
-				&& command.Operation() != WelroVo.Enums.DicomOperation.C_GET
-				&& command.Operation() != WelroVo.Enums.DicomOperation.C_MOVE)
+				&& command.Operation != WelroVo.Enums.DicomOperation.C_GET
+				&& command.Operation != WelroVo.Enums.DicomOperation.C_MOVE)
 			{
 				throw new DicomException((DataElementCodec)this.socket, 41);
 			}
@@ -1674,7 +1674,7 @@ namespace WelroVo
 					{
 						handler.SelectPresentationContext(UidString.FromString(sopClass), PreferredPCID, UidString.FromString(PreferredTS), PreferredTSList);
 					}
-					else if (DicomGlobal.GetRegWord("AllowBadC-GET") == 1 && command != null && command.Operation() == WelroVo.Enums.DicomOperation.C_GET)
+					else if (DicomGlobal.GetRegWord("AllowBadC-GET") == 1 && command != null && command.Operation == WelroVo.Enums.DicomOperation.C_GET)
 					{
 						Logger.LogMessage((Internal.ILoggable)this.socket, Enums.LogLevel.L_WARN, "Sending Instances on C-GET Presentation Context");
 					}
@@ -1721,7 +1721,7 @@ namespace WelroVo
 					storeCommand.AddStringAttribute(Enums.Keyword.AffectedSOPInstanceUID, handler.label);
 					// Stores made for a C-MOVE carry the calling AE title and message ID of the
 					// original request, so the receiver can link each store back to that move.
-					if (command != null && command.Operation() == WelroVo.Enums.DicomOperation.C_MOVE)
+					if (command != null && command.Operation == WelroVo.Enums.DicomOperation.C_MOVE)
 					{
 						storeCommand.AddStringAttribute(Enums.Keyword.MoveOriginatorApplicationEntityTitle, global::ViewerState.TrimmedText.ToPlainString(this.RequestingQuery.RequestAssociation.GetParameters().BackupKey));
 						storeCommand.AddUShortAttribute(Enums.Keyword.MoveOriginatorMessageID, this.RequestingQuery.RequestAssociation.MessageId);

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using WelroVo.Codecs;
 using WelroVo.Enums;
 
 namespace WelroVo

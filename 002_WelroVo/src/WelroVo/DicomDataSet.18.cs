@@ -14,7 +14,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
-using WelroVo.Helpers;
 using System.Net.Security;
 
 namespace WelroVo

@@ -150,24 +150,24 @@ namespace WelroVo
          {
             case 1:
                PixelData2 byteFrame = pixels.DecodeMixedWidth(request.Frame, dataSet, request, true);
-               builder.Data = byteFrame.Bytes();
+               builder.Data = byteFrame.Bytes;
                // Keeps bits up to and including the high bit, using 8 when no high bit is present,
                // which gives 0x1FF.
                builder.Bitmask = (1 << GetIntOrDefault(Keyword.HighBit, 8) + 1) - 1;
-               Parallel.For(0, byteFrame.SampleCount(), builder.CountBytes);
+               Parallel.For(0, byteFrame.SampleCount, builder.CountBytes);
                break;
             case 2:
                PixelData2 wordFrame = pixels.DecodeNarrow(request.Frame, dataSet, request, true);
-               builder.Words = wordFrame.UShorts();
+               builder.Words = wordFrame.UShorts;
                if (iSigned)
                {
                   if (matcher.LeftShift != 0 || matcher.RightShift != 0 || matcher.Depth != 1)
                   {
-                     Parallel.For(0, wordFrame.SampleCount(), builder.CountShiftedWords);
+                     Parallel.For(0, wordFrame.SampleCount, builder.CountShiftedWords);
                   }
                   else
                   {
-                     Parallel.For(0, wordFrame.SampleCount(), builder.CountMaskedWords);
+                     Parallel.For(0, wordFrame.SampleCount, builder.CountMaskedWords);
                   }
                }
                else
@@ -176,11 +176,11 @@ namespace WelroVo
                   // one value per bin, so a sample can index its bin directly.
                   if (matcher.LeftShift != 0 || matcher.RightShift != 0 || matcher.Start != 0 || matcher.Depth != 1)
                   {
-                     Parallel.For(0, wordFrame.SampleCount(), builder.CountShiftedSamples);
+                     Parallel.For(0, wordFrame.SampleCount, builder.CountShiftedSamples);
                   }
                   else
                   {
-                     Parallel.For(0, wordFrame.SampleCount(), builder.CountMaskedSamples);
+                     Parallel.For(0, wordFrame.SampleCount, builder.CountMaskedSamples);
                   }
                }
                break;

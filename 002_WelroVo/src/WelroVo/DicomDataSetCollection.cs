@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
+using WelroVo.Exceptions;
 
 namespace WelroVo
 {

@@ -101,7 +101,7 @@ namespace WelroVo
             lock (typeof(DicomGlobal))
             {
                 if (Timer != null)
-                    Timer.e();
+                    Timer.Dispose();
                 Timer = null;
             }
         }

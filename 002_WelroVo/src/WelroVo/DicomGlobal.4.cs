@@ -6,9 +6,6 @@ using System.Drawing.Imaging;
 using System.Linq;
 using WelroVo.Enums;
 using WelroVo.EventArguments;
-using WelroVo.Helpers;
-using WelroVo.Rendering;
-using WelroVo.Structs;
 
 /// <summary>Provides static shared methods.</summary>
 /// <include file="Documents/Documentation.xml" path="Documentation/Class[@name='DicomGlobal']/*"/>

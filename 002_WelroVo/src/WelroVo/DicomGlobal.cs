@@ -30,7 +30,7 @@ public static partial class DicomGlobal
     internal static List<ulong> IgnoredAttributes = new List<ulong>();
     internal static List<ushort> IgnoredAttributeGroups = new List<ushort>();
     private static bool IsCacheDirty = false;
-    internal static by.CacheHandle Timer;
+    internal static CineTimers.ScheduledTimer Timer;
     internal static List<WeakReference> WeakInstances = new List<WeakReference>();
     internal static Dictionary<string, string> LookupTable = new Dictionary<string, string>();
 
@@ -201,7 +201,7 @@ public static partial class DicomGlobal
     private static bool assume2022Escapes = true;
     private static Dictionary<SOPClassGroups, List<string>> sopClassGroups = new Dictionary<SOPClassGroups, List<string>>();
     private static Dictionary<SOPClassGroups, List<string>> offeredSyntaxGroups = new Dictionary<SOPClassGroups, List<string>>();
-    private static Dictionary<SOPClassGroups, List<string>> acceptedTransferSyntaxes = new Dictionary<SOPClassGroups, List<string>>();
+    private static Dictionary<SOPClassGroups, List<string>> acceptedSyntaxGroups = new Dictionary<SOPClassGroups, List<string>>();
     private static Action<ValidateFragmentsArgs> fragmentValidator;
     internal static string[] OrientationCodes = new string[] { "R", "L", "A", "P", "I", "S" };
     private static string[] ShortCodes = new string[] { "Le", "Rt", "Pr", "Di", "Pa", "Pl", "Cr", "Cd", "D", "V", "R", "Cd", "M", "L" };
@@ -342,7 +342,7 @@ public static partial class DicomGlobal
         {
             if (MultimediaTimer == Corner.North)
             {
-                Timer = new by.CacheHandle(new TimerCallback(RaiseMillisecondTick), null, 1);
+                Timer = new CineTimers.ScheduledTimer(new TimerCallback(RaiseMillisecondTick), null, 1, 1);
             }
             else
             {

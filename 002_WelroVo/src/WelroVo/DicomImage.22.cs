@@ -171,7 +171,7 @@ namespace WelroVo
             try
             {
                 GdiViewerPanel panel = new GdiViewerPanel();
-                DrawGdi(new ViewState((IGraphicsContext)new GraphicsTarget(graphics), Matrix, drawArea, drawArea, CaptureBackColour, Frame, 0, (DicomViewer)null, 1f, RenderOptions.All, false), panel);
+                DrawGdi(new ViewState((IGraphicsContext)new GdiRenderer(graphics), Matrix, drawArea, drawArea, CaptureBackColour, Frame, 0, (DicomViewer)null, 1f, RenderOptions.All, false), panel);
             }
 
             finally

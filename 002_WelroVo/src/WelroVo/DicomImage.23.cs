@@ -8,7 +8,7 @@ namespace WelroVo
     /// </summary>
     public partial class DicomImage : IDisposable
     {
-        private TextureSource RenderFrame(WelroVo.RenderContext context, DeviceRenderContext device, int bitsStored, int mode, System.Drawing.Drawing2D.Matrix transform, System.Drawing.Rectangle bounds)
+        private TextureSource RenderFrame(global::RenderContext context, DeviceRenderContext device, int bitsStored, int mode, System.Drawing.Drawing2D.Matrix transform, System.Drawing.Rectangle bounds)
         {
             if (Frame <= 0)
                 Frame = Frame;
@@ -67,7 +67,7 @@ namespace WelroVo
         {
             var bitmap = new System.Drawing.Bitmap(area.Width, area.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
-            var graphics = new GraphicsTarget(System.Drawing.Graphics.FromImage(bitmap));
+            var graphics = new GdiRenderer(System.Drawing.Graphics.FromImage(bitmap));
 
             RenderFrame(graphics, area, transform, frame, false);
 

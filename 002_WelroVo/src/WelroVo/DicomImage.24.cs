@@ -21,7 +21,7 @@ namespace WelroVo
         /// </summary>
         private object ReadPixels(TextureWrapper texture, int bitsStored, CurvedMprRenderer renderer, System.Drawing.Drawing2D.Matrix transform)
         {
-            var description = texture.Description();
+            var description = texture.Description;
             var samples = 1;
             var swapChannels = false;
             var format = description.Format;
@@ -41,7 +41,7 @@ namespace WelroVo
             // gives 1.
             var bytesPerSample = (bitsStored + 7) / 8;
             SharpDX.DataBox box;
-            using (var state = renderer.State())
+            using (var state = renderer.State)
                 box = ((DeviceContext)state.a).MapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
 
             if (samples == 3)
@@ -75,7 +75,7 @@ namespace WelroVo
                     }
                 }
 
-                using (var state = renderer.State())
+                using (var state = renderer.State)
                     ((DeviceContext)state.a).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
                 return colourBytes;
             }
@@ -95,7 +95,7 @@ namespace WelroVo
                     }
                 }
 
-                using (var state = renderer.State())
+                using (var state = renderer.State)
                     ((DeviceContext)state.a).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
                 return bytes;
             }
@@ -112,7 +112,7 @@ namespace WelroVo
                     }
                 }
 
-                using (var state = renderer.State())
+                using (var state = renderer.State)
                     ((DeviceContext)state.a).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
                 return words;
             }
@@ -129,7 +129,7 @@ namespace WelroVo
                 }
             }
 
-            using (var state = renderer.State())
+            using (var state = renderer.State)
                 ((DeviceContext)state.a).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
             return values;
         }

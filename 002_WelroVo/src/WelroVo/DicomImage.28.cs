@@ -249,7 +249,7 @@ namespace WelroVo
             string text = "";
             long length = 0L;
             bool flag = false;
-            object obj = DicomHelpers.GdiSyncRoot();
+            object obj = DicomHelpers.GdiSyncRoot;
             bool flag2 = false;
             try
             {

@@ -372,7 +372,7 @@ namespace WelroVo
         {
             // The pen is cloned while holding the shared GDI lock, so the copy is taken under that
             // lock. The two images then hold separate pens.
-            object syncRoot = DicomHelpers.GdiSyncRoot();
+            object syncRoot = DicomHelpers.GdiSyncRoot;
             bool lockTaken = false;
             try
             {
@@ -455,7 +455,7 @@ namespace WelroVo
         private static void CopyState(DicomImage source, DicomImage target)
         {
             target.dataSet = (target.DataSet.Clone(true) as DicomDataSet);
-            object syncRoot = DicomHelpers.GdiSyncRoot();
+            object syncRoot = DicomHelpers.GdiSyncRoot;
             bool lockTaken = false;
             try
             {

@@ -374,7 +374,7 @@ namespace WelroVo
 
 			if (view.GetIsLocked())
 			{
-				using (var state = renderer.State())
+				using (var state = renderer.State)
 				using (SharpDX.Direct2D1.Image target = state.Context.Target)
 				{
 					using (SharpDX.DXGI.Surface surface = TextureWrapper.ToTexture2D(texture).QueryInterface<SharpDX.DXGI.Surface>())
@@ -392,15 +392,15 @@ namespace WelroVo
 						view.Translate2(-location.X, -location.Y);
 						// The render target's transform is saved here and put back after drawing,
 						// because rendering may change it.
-						SharpDX.Mathematics.Interop.RawMatrix3x2 transform = (view.GetImageSource() as DeviceRenderContext).GetRenderTarget().Transform;
-						(view.GetImageSource() as DeviceRenderContext).GetRenderTarget().TextAntialiasMode = SharpDX.Direct2D1.TextAntialiasMode.Cleartype;
-						(view.GetImageSource() as DeviceRenderContext).GetRenderTarget().AntialiasMode = SharpDX.Direct2D1.AntialiasMode.PerPrimitive;
+						SharpDX.Mathematics.Interop.RawMatrix3x2 transform = (view.GetImageSource() as DeviceRenderContext).RenderTarget().Transform;
+						(view.GetImageSource() as DeviceRenderContext).RenderTarget().TextAntialiasMode = SharpDX.Direct2D1.TextAntialiasMode.Cleartype;
+						(view.GetImageSource() as DeviceRenderContext).RenderTarget().AntialiasMode = SharpDX.Direct2D1.AntialiasMode.PerPrimitive;
 						// An identity matrix is passed because the view has already been
 						// translated into texture space.
 						RenderWithTransform(view, renderer, view.GetClipBounds(), new System.Drawing.Drawing2D.Matrix());
 						view.Translate2(location.X, location.Y);
 
-						(view.GetImageSource() as DeviceRenderContext).GetRenderTarget().Transform = transform;
+						(view.GetImageSource() as DeviceRenderContext).RenderTarget().Transform = transform;
 					}
 					// The original target is restored after the temporary bitmap is disposed, so
 					// later drawing does not use a released surface.
@@ -464,10 +464,10 @@ namespace WelroVo
 		{
 			// BeginDraw is paired with the EndDraw in the finally block.
 			view.GetImageSource().BeginDraw();
-			using (var state = surface.State())
+			using (var state = surface.State)
 			{
 				surface.ApplyState(state);
-				view.GetImageSource().SetClip(clip);
+				view.GetImageSource().BufferFactory(clip);
 				view.GetImageSource().SetTransform(matrix);
 				try
 				{

@@ -349,7 +349,7 @@ namespace WelroVo
             /// </summary>
             internal float MapIndex(int value)
             {
-                return Source.Pixels()[value - Source.SampleIndex()];
+                return Source.Pixels[value - Source.SampleIndex];
             }
         }
 

@@ -60,7 +60,7 @@ namespace WelroVo
 				if (!Clamp)
 					return (byte)value;
 				if (IsLast)
-					return (byte)Lookup.Pixels()[value - Lookup.SampleIndex()];
+					return (byte)Lookup.Pixels[value - Lookup.SampleIndex];
 				// For example, value 100 with Position 2 and Duration 10 gives 210, then narrowed
 				// by the cast to the return type.
 				return (byte)(value * Position + Duration);
@@ -72,7 +72,7 @@ namespace WelroVo
 				if (!Clamp)
 					return (ushort)value;
 				if (IsLast)
-					return (ushort)Lookup.Pixels()[value - Lookup.SampleIndex()];
+					return (ushort)Lookup.Pixels[value - Lookup.SampleIndex];
 				return (ushort)(value * Position + Duration);
 			}
 
@@ -82,7 +82,7 @@ namespace WelroVo
 				if (!Clamp)
 					return (short)value;
 				if (IsLast)
-					return (short)Lookup.Pixels()[value - Lookup.SampleIndex()];
+					return (short)Lookup.Pixels[value - Lookup.SampleIndex];
 				return (short)(value * Position + Duration);
 			}
 
@@ -94,7 +94,7 @@ namespace WelroVo
 				if (!Clamp)
 					return value;
 				if (IsLast)
-					return Lookup.Pixels()[value - Lookup.SampleIndex()];
+					return Lookup.Pixels[value - Lookup.SampleIndex];
 				return (int)(value * Position + Duration);
 			}
 
@@ -104,7 +104,7 @@ namespace WelroVo
 				if (!Clamp)
 					return (uint)value;
 				if (IsLast)
-					return (uint)Lookup.Pixels()[value - Lookup.SampleIndex()];
+					return (uint)Lookup.Pixels[value - Lookup.SampleIndex];
 				return (uint)(value * Position + Duration);
 			}
 
@@ -114,7 +114,7 @@ namespace WelroVo
 				if (!Clamp)
 					return value;
 				if (IsLast)
-					return Lookup.Pixels()[value - Lookup.SampleIndex()];
+					return Lookup.Pixels[value - Lookup.SampleIndex];
 				return (int)(value * Position + Duration);
 			}
 		}

@@ -53,7 +53,7 @@ namespace WelroVo
             }
             if (pixelSource != null && (cacheType & CacheTypes.FrameCaches) != 0)
             {
-                retval += pixelSource.GetWeight();
+                retval += pixelSource.GetSize();
             }
             if (DataSet != null && DataSet.DataBlocks != null && (cacheType & CacheTypes.Texture) != 0)
             {

@@ -318,7 +318,7 @@ namespace WelroVo
             using (Graphics graphics = Graphics.FromImage(bitmap))
             {
                 GdiViewerPanel panel = new GdiViewerPanel();
-                DrawGdi(new ViewState(new GraphicsTarget(graphics), Matrix, rectangle, rectangle, CaptureBackColour, frame, 0, null, 1f, RenderOptions.All, false), panel);
+                DrawGdi(new ViewState(new GdiRenderer(graphics), Matrix, rectangle, rectangle, CaptureBackColour, frame, 0, null, 1f, RenderOptions.All, false), panel);
             }
             return bitmap;
         }

@@ -234,7 +234,7 @@ namespace WelroVo
                 {
                     SharpDX.DataBox ptr;
 
-                    using (var mapContext = ManagedBitmap.State())
+                    using (var mapContext = ManagedBitmap.State)
                     {
                         // The texture is mapped for reading on the CPU; it must be unmapped after
                         // the row copy, which happens in a separate State() scope below.
@@ -255,7 +255,7 @@ namespace WelroVo
                         Marshal.Copy(buffer, 0, scan0, System_BitMapData.Stride);
                     }
 
-                    using (var unmapContext = ManagedBitmap.State())
+                    using (var unmapContext = ManagedBitmap.State)
                     {
                         unmapContext.a.UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
                     }

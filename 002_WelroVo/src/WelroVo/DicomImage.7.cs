@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
 using WelroVo.Enums;
 using WelroVo.Internal;
 using SharpDX.Direct3D11;
@@ -31,7 +32,7 @@ namespace WelroVo
             {
                 using (TextureWrapper Output = RenderFrame(Size, UserMatrix, N, Request, Renderer, DrawParams))
                 {
-                    using (RenderContext Context = Renderer.State())
+                    using (global::RenderContext Context = Renderer.State)
                     {
                         // Get image data from shared texture
                         // (not super efficient but for the purposes of this class it shouldn't matter)
@@ -190,10 +191,10 @@ namespace WelroVo
 
                 // GDI+ calls are serialised through a shared lock, and the surface state is saved
                 // and restored so the clip and compositing changes do not leak to later drawing.
-                lock (DicomHelpers.GdiSyncRoot())
+                lock (DicomHelpers.GdiSyncRoot)
                 {
                     DrawParams.GetImageSource().Save();
-                    DrawParams.GetImageSource().SetClip(DrawParams.GetClipBounds());
+                    DrawParams.GetImageSource().BufferFactory(DrawParams.GetClipBounds());
 
                     if (DicomGlobal.MultimediaTimer == Corner.West)
                     {
@@ -259,7 +260,7 @@ namespace WelroVo
                 // every path.
                 renderedPinned = GCHandle.Alloc(rendered, GCHandleType.Pinned);
                 IntPtr renderedIntPtr = renderedPinned.AddrOfPinnedObject();
-                lock (DicomHelpers.GdiSyncRoot())
+                lock (DicomHelpers.GdiSyncRoot)
                 {
                     using (Bitmap drawing = new Bitmap(ScaledRectangle.Width, ScaledRectangle.Height, rawStride, Format, renderedIntPtr))
                     {

@@ -255,7 +255,7 @@ namespace WelroVo
             }
             Matrix[] transforms = CreateTransforms(bounds, transform);
             // Every label drawing call runs under the shared GDI lock.
-            lock (DicomHelpers.GdiSyncRoot())
+            lock (DicomHelpers.GdiSyncRoot)
             {
                 // Shutters are drawn first so that presentation-state labels and user labels
                 // appear on top of the grey mask.

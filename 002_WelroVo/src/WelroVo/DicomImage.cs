@@ -138,7 +138,7 @@ namespace WelroVo
 
             // The device context is taken inside a using block so it is released even if the
             // upload throws.
-            using (var devicecontext = renderer.State())
+            using (var devicecontext = renderer.State)
             {
                 renderer.UploadLookupTable(rgb, 8, Format.R32G32B32A32_Float, ((SharpDX.Direct3D11.DeviceContext)devicecontext.Context).PixelShader);
             }
@@ -432,7 +432,7 @@ Frame, this.DataSet.Planes));
             // Only decompressors that implement IPixelDecoder can take background requests. Any
             // other kind throws.
             if (!(fd is IPixelDecoder))
-                throw new DicomException(WelroVo.Enums.ExceptionCode.DataProviderDoesNotSupportJPIP);
+                throw new DicomException(WelroVo.Exceptions.DicomExceptionCode.DataProviderDoesNotSupportJPIP);
             (fd as IPixelDecoder).SetTransferSyntax("ExplicitRequest received z=" + Zoom);
             var request = new PixelRequest(Area, Zoom, WelroVo.Enums.RequestType.Background, Frame, this.DataSet.Planes);
             // Queued as a Background request so the download engine handles it at the given

@@ -1209,9 +1209,9 @@ namespace WelroVo
 				var val4 = new PixelRequest(new RectangleF(PointF.Empty, imgSize), Magnification, RequestType.Synchronous, 1, 1);
 				using (TextureWrapper val5 = RenderFrameAtNegativeOffset(val, val2, 1, val4, val3, null, offset))
 				{
-					val5.Description();
+					val5.Description;
 					DataBox val7;
-					using (global::RenderContext val6 = val3.State())
+					using (global::RenderContext val6 = val3.State)
 					{
 						val7 = ((DeviceContext)val6.a).MapSubresource(TextureWrapper.ToTexture2D(val5), 0, MapMode.Read, MapFlags.None);
 					}
@@ -1221,7 +1221,7 @@ namespace WelroVo
 					{
 						System.Runtime.InteropServices.Marshal.Copy(DicomHelpers.AddOffset(val7.DataPointer, i * val7.RowPitch), array, i * imgSize.Width, imgSize.Width);
 					}
-					using (global::RenderContext val8 = val3.State())
+					using (global::RenderContext val8 = val3.State)
 					{
 						((DeviceContext)val8.a).UnmapSubresource(TextureWrapper.ToTexture2D(val5), 0);
 					}
@@ -1293,7 +1293,7 @@ namespace WelroVo
 				using (TextureWrapper val6 = RenderFrameAtOffset(val, val2, 1, val5, val4, null, offset))
 				{
 					DataBox val8;
-					using (global::RenderContext val7 = val4.State())
+					using (global::RenderContext val7 = val4.State)
 					{
 						val8 = ((DeviceContext)val7.a).MapSubresource(TextureWrapper.ToTexture2D(val6), 0, MapMode.Read, MapFlags.None);
 					}
@@ -1301,7 +1301,7 @@ namespace WelroVo
 					{
 						System.Runtime.InteropServices.Marshal.Copy(DicomHelpers.AddOffset(val8.DataPointer, i * val8.RowPitch), array, i * imgSize.Width * 4, imgSize.Width * 4);
 					}
-					using (global::RenderContext val9 = val4.State())
+					using (global::RenderContext val9 = val4.State)
 					{
 						((DeviceContext)val9.a).UnmapSubresource(TextureWrapper.ToTexture2D(val6), 0);
 					}
@@ -1371,7 +1371,7 @@ namespace WelroVo
 				using (var val4 = RenderFrameAtNegativeOffset(size, new System.Drawing.Drawing2D.Matrix(), 1, val3, val, new Matrix?(MatrixExtensions.Inverted(val2)), Point.Empty))
 				{
 					DataBox val5;
-					using (global::RenderContext context = val.State())
+					using (global::RenderContext context = val.State)
 					{
 						val5 = ((DeviceContext)context.a).MapSubresource(TextureWrapper.ToTexture2D(val4), 0, MapMode.Read, MapFlags.None);
 					}
@@ -1379,7 +1379,7 @@ namespace WelroVo
 					{
 						System.Runtime.InteropServices.Marshal.Copy(DicomHelpers.AddOffset(val5.DataPointer, j * val5.RowPitch), pixels, j * size.Width, size.Width);
 					}
-					using (global::RenderContext context = val.State())
+					using (global::RenderContext context = val.State)
 					{
 						((DeviceContext)context.a).UnmapSubresource(TextureWrapper.ToTexture2D(val4), 0);
 					}

@@ -701,7 +701,7 @@ namespace WelroVo
 
 						{
 
-							using (GraphicsTarget Renderer = new GraphicsTarget(BitmapGraphics))
+							using (GdiRenderer Renderer = new GdiRenderer(BitmapGraphics))
 
 							{
 

@@ -1,9 +1,6 @@
 using WelroVo;
-using WelroVo.Compression.JpegLossless;
-using WelroVo.Compression.Jpip;
 using WelroVo.Enums;
 using WelroVo.Internal;
-using WelroVo.Private;
 using System;
 using System.CodeDom;
 using System.Collections;

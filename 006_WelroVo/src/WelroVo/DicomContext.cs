@@ -79,7 +79,7 @@ namespace WelroVo
                                         RejectReason = 0;
                                 }
                                 else
-                                        throw new DicomException((ErrorContext)null, 33);
+                                        throw new DicomException((DataElementCodec)null, 33);
                         }
                 }
                 /// <summary>
@@ -113,7 +113,7 @@ namespace WelroVo
 
                                 }
                                 else
-                                        throw new DicomException((ErrorContext)null, 34);
+                                        throw new DicomException((DataElementCodec)null, 34);
                         }
                 }
                 /// <summary>
@@ -202,7 +202,7 @@ namespace WelroVo
                                 AcceptedSyntax.Value = DicomUid.Parse("");
                         }
                         else
-                                throw new DicomException((ErrorContext)null, 33);
+                                throw new DicomException((DataElementCodec)null, 33);
 
 
                 }
@@ -278,18 +278,18 @@ namespace WelroVo
                                 header.Length = (ushort)(Serialize(codec, Phase.Third) - 4);
 
                         header.WriteItemHeader(codec, phase);
-                        result += codec.ReadByteValue(phase, ref ContextId, TagKind.BigEndian);
-                        result += codec.WriteZeroedValue(phase, 1, TagKind.BigEndian);
+                        result += codec.ReadByteValue(phase, ref ContextId, TagKind.ItemSegment);
+                        result += codec.WriteZeroedValue(phase, 1, TagKind.ItemSegment);
                         // In a request item (0x20) this byte is reserved, so it is zeroed before
                         // writing. That way a value left from earlier use is never sent.
                         if (ItemType == 0x20)
                                 RejectReason = 0;
-                        result += codec.ReadByteValue(phase, ref RejectReason, TagKind.BigEndian);
+                        result += codec.ReadByteValue(phase, ref RejectReason, TagKind.ItemSegment);
                         // It is zeroed again after reading, so a non-zero reserved byte in a
                         // received request never shows up as a rejection.
                         if (ItemType == 0x20)
                                 RejectReason = 0;
-                        result += codec.WriteZeroedValue(phase, 1, TagKind.BigEndian);
+                        result += codec.WriteZeroedValue(phase, 1, TagKind.ItemSegment);
                         Logger.LogFormattedInt(codec, phase, LogLevel.L_DETAILED, "  Presentation Context {0:G}", ContextId);
 
                         if (ItemType == 0x21)
@@ -308,7 +308,7 @@ namespace WelroVo
                                 if (phase == Phase.First)
                                 {
                                         byte type = 0;
-                                        codec.ReadByteValue(phase, ref type, TagKind.BigEndian);
+                                        codec.ReadByteValue(phase, ref type, TagKind.ItemSegment);
                                         if (type != 0x30)
                                                 Logger.LogDirection(codec, phase, LogLevel.L_WARN, "Non Abst - value = " + type);
                                 }
@@ -332,7 +332,7 @@ namespace WelroVo
                                         while (result < header.Length)
                                         {
                                                 byte type = 0;
-                                                codec.ReadByteValue(phase, ref type, TagKind.BigEndian);
+                                                codec.ReadByteValue(phase, ref type, TagKind.ItemSegment);
                                                 // An unexpected sub-item type is logged but still
                                                 // parsed as a transfer syntax.
                                                 if (type != 0x40)
@@ -356,7 +356,7 @@ namespace WelroVo
                         {
                                 byte add = 0x40;
                                 if (phase == Phase.First)
-                                        codec.ReadByteValue(phase, ref add, TagKind.BigEndian);
+                                        codec.ReadByteValue(phase, ref add, TagKind.ItemSegment);
                                 if (add == 0x40)
                                 {
                                         result += AcceptedSyntax.WriteItem(codec, phase);
@@ -367,7 +367,7 @@ namespace WelroVo
                                         Logger.LogFormattedInt(null, phase, LogLevel.L_ERROR, "Unknown type (should be Transfer Context item- {0:X})", add);
                                         // An unrecognised sub-item in an accept item is skipped
                                         // over as a segment instead of being parsed.
-                                        codec.ReleaseSegment(TagKind.BigEndian);
+                                        codec.ReleaseSegment(TagKind.ItemSegment);
                                 }
                                 // Once an accept item has been processed, in any phase, the
                                 // context is marked Precise. After that, AcceptedTS, Reject and

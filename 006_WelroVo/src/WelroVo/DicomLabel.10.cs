@@ -21,9 +21,9 @@ namespace WelroVo
             // must come after it.
             dataSet.Add(0x6E15, 0x007A, "WelroVo Additional Label Attributes");
             Matrix imageMatrix = image.Matrix((SizeF)Size.Truncate(size));
-            dataSet.Add(0x6E15, 0x7A10, "SS", (ushort)PenHelper.GetDashStyle(Pen));
-            dataSet.Add(0x6E15, 0x7A11, "SS", (ushort)PenHelper.GetWidth(Pen));
-            dataSet.Add(0x6E15, 0x7A1A, "SL", PenHelper.GetColor(Pen).ToArgb());
+            dataSet.Add(0x6E15, 0x7A10, "SS", (ushort)DrawingExtensions.GetDashStyle(Pen));
+            dataSet.Add(0x6E15, 0x7A11, "SS", (ushort)DrawingExtensions.GetPenWidth(Pen));
+            dataSet.Add(0x6E15, 0x7A1A, "SL", DrawingExtensions.GetPenColor(Pen).ToArgb());
             dataSet.Add(0x6E15, 0x7A23, "US", (ushort)Angle);
 
             if (HasText())
@@ -135,10 +135,10 @@ namespace WelroVo
 
         {
             if (image == null)
-                throw new DicomException((ErrorContext)null, 414);
+                throw new DicomException((DataElementCodec)null, 414);
 
-            RectangleF screenArea = MatrixExtensions.TransformRectangleF(worldMatrix, this.Area, false);
-            screenPoints = GraphicsHelper.TopLeft(screenArea);
+            RectangleF screenArea = MatrixExtensions.TransformRectangleFInternal(worldMatrix, this.Area, false);
+            screenPoints = ImageUtilities.TopLeft(screenArea);
             majorTick = 0f;
 
             float measX, measY;
@@ -169,8 +169,8 @@ namespace WelroVo
             }
 
             // what size is one pixel in x and y?
-            float px = GraphicsHelper.Length(MatrixExtensions.TransformSizeAbs(screenMatrix, new SizeF(1, 0)));
-            float py = GraphicsHelper.Length(MatrixExtensions.TransformSizeAbs(screenMatrix, new SizeF(0, 1)));
+            float px = ImageUtilities.Diagonal(MatrixExtensions.TransformAbsoluteSize(screenMatrix, new SizeF(1, 0)));
+            float py = ImageUtilities.Diagonal(MatrixExtensions.TransformAbsoluteSize(screenMatrix, new SizeF(0, 1)));
 
             // The longer side of the area decides the ruler direction; ticks are laid out along it
             // and drawn across the other side.
@@ -231,7 +231,7 @@ namespace WelroVo
 
             majorTick = (float)(lovl10 * remainder);
             nPoints = (int)(length / majorTick);
-            if (EnumHelper.Contains(RulerOptions, RulerOptions.RoundToLarge))
+            if (EnumHelper.HasAllFlags(RulerOptions, RulerOptions.RoundToLarge))
             {
                 nPoints = nPoints / minorTick * minorTick;
             }
@@ -329,7 +329,7 @@ namespace WelroVo
             {
                 case LabelType.Line:
                     boundsCoords = new PointF[2];
-                    boundsCoords[0] = GraphicsHelper.TopLeft(area);
+                    boundsCoords[0] = ImageUtilities.TopLeft(area);
                     boundsCoords[1] = new PointF(area.Right, area.Bottom);
                     nResult = 2;
                     break;
@@ -343,7 +343,7 @@ namespace WelroVo
                     {
                         boundsCoords = new PointF[5];
                         boundsCoords[0] = new PointF(area.Right, area.Bottom);
-                        boundsCoords[1] = GraphicsHelper.TopLeft(area);
+                        boundsCoords[1] = ImageUtilities.TopLeft(area);
                         float cx = area.Left;
                         float cy = area.Top;
                         float px = area.Right;
@@ -423,8 +423,8 @@ namespace WelroVo
                             // Only every minorTicks-th tick is full length; the others are drawn
                             // at half size.
                             SizeF tick = position % minorTicks != 0 ? new SizeF(tickSize.Width / 2f, tickSize.Height / 2f) : tickSize;
-                            boundsCoords[i * 3] = GraphicsHelper.Offset(start, new SizeF(position * stepX, position * stepY));
-                            boundsCoords[i * 3 + 1] = GraphicsHelper.Offset(boundsCoords[i * 3], tick);
+                            boundsCoords[i * 3] = ImageUtilities.Add(start, new SizeF(position * stepX, position * stepY));
+                            boundsCoords[i * 3 + 1] = ImageUtilities.Add(boundsCoords[i * 3], tick);
                             boundsCoords[i * 3 + 2] = boundsCoords[i * 3];
                         }
                         break;
@@ -479,8 +479,8 @@ namespace WelroVo
         /// <returns>The displayed angle in degrees.</returns>
         public float ScaledAngle(DicomImage img)
         {
-            RectangleF displayedArea = MatrixExtensions.TransformRectangleF(img.CreateScrollMatrix(true), this.Area, false);
-            return GraphicsHelper.ToDegrees(Math.Atan2(-displayedArea.Height, displayedArea.Width));
+            RectangleF displayedArea = MatrixExtensions.TransformRectangleFInternal(img.CreateScrollMatrix(true), this.Area, false);
+            return ImageUtilities.ToDegrees(Math.Atan2(-displayedArea.Height, displayedArea.Width));
         }
 
         #endregion

@@ -200,14 +200,14 @@ namespace WelroVo
 			System.Drawing.Drawing2D.Matrix[] array;
 			if (index < 0)
 			{
-				array = viewer.m();
+				array = viewer.GetImageMatrices();
 			}
 			else
 			{
 				DicomImage dicomImage = viewer.Images[index];
 				System.Drawing.Drawing2D.Matrix val = dicomImage.Matrix(viewer);
-				Rectangle cellArea = viewer.b(index, dicomImage);
-				array = dicomImage.BuildTransforms(cellArea, val);
+				Rectangle cellArea = viewer.GetCellRectangle(index, dicomImage);
+				array = dicomImage.CreateTransforms(cellArea, val);
 			}
 			// The transform array is indexed by the ScaleMode value, so the enum order must match
 			// the order the arrays are built in.
@@ -251,7 +251,7 @@ namespace WelroVo
 		public void Rescale(DicomImage Image, System.Drawing.Size Size, ScaleMode NewScaleMode)
 		{
 			Rectangle val = new Rectangle(Point.Empty, Size);
-			System.Drawing.Drawing2D.Matrix[] matrices = Image.BuildTransforms(val, Image.Matrix((SizeF)Size));
+			System.Drawing.Drawing2D.Matrix[] matrices = Image.CreateTransforms(val, Image.Matrix((SizeF)Size));
 			ApplyScale(Image, NewScaleMode, val, matrices, matrices);
 		}
 
@@ -260,10 +260,10 @@ namespace WelroVo
 			System.Drawing.Drawing2D.Matrix[] array;
 			DicomImage dicomImage = Viewer.Images[Index];
 			Rectangle cellArea = Viewer.CellArea(Index);
-			System.Drawing.Drawing2D.Matrix[] array2 = dicomImage.BuildTransforms(cellArea, Viewer.Matrix(Index));
+			System.Drawing.Drawing2D.Matrix[] array2 = dicomImage.CreateTransforms(cellArea, Viewer.Matrix(Index));
 			if (IsInViewer)
 			{
-				array = Viewer.m();
+				array = Viewer.GetImageMatrices();
 			}
 			else
 			{
@@ -307,7 +307,7 @@ namespace WelroVo
 				System.Drawing.Drawing2D.Matrix newMatrix = newMatrices[(int)newScaleMode];
 				// The combined transform is the old mode's matrix followed by the inverse of the
 				// new mode's matrix. Each point goes old space, then screen, then new space.
-				mapper.Transform2.Multiply(global::MatrixExtensions.InvertMatrix(newMatrix), System.Drawing.Drawing2D.MatrixOrder.Append);
+				mapper.Transform2.Multiply(global::MatrixExtensions.InvertedCopy(newMatrix), System.Drawing.Drawing2D.MatrixOrder.Append);
 				TransformPoints(new Func<PointF, PointF>(mapper.ApplyInverseMatrix));
 			}
 			else
@@ -363,9 +363,9 @@ namespace WelroVo
 			}
 			if (viewer == null)
 			{
-				throw new DicomException((ErrorContext)null, 479);
+				throw new DicomException((DataElementCodec)null, 479);
 			}
-			return Rectangle.Truncate(global::MatrixExtensions.TransformRectangleF(global::MatrixExtensions.InvertMatrix(viewer.Matrix(index)), Area, true));
+			return Rectangle.Truncate(global::MatrixExtensions.TransformRectangleFInternal(global::MatrixExtensions.InvertedCopy(viewer.Matrix(index)), Area, true));
 		}
 
 		private SizeF GetSpacingInViewer(DicomImage image, DicomViewer viewer, int index)
@@ -384,7 +384,7 @@ namespace WelroVo
 			SizeF result = ComputeSpacing(viewer, image, bounds);
 			// The pixel spacing is converted into the label's current scale mode, so lengths come
 			// out in the label's own units.
-			result = global::MatrixExtensions.TransformSizeAbs(image.BuildTransforms(viewer.b(index, image), image.Matrix(viewer))[(int)ScaleMode], result);
+			result = global::MatrixExtensions.TransformAbsoluteSize(image.CreateTransforms(viewer.GetCellRectangle(index, image), image.Matrix(viewer))[(int)ScaleMode], result);
 			return result;
 		}
 
@@ -393,7 +393,7 @@ namespace WelroVo
 			SizeF spacing = image.SpacingInViewer(bounds, viewer);
 			if (viewer != null)
 			{
-				spacing = global::MatrixExtensions.TransformSizeAbs(global::MatrixExtensions.InvertMatrix(image.Matrix(viewer)), spacing);
+				spacing = global::MatrixExtensions.TransformAbsoluteSize(global::MatrixExtensions.InvertedCopy(image.Matrix(viewer)), spacing);
 			}
 			return spacing;
 		}

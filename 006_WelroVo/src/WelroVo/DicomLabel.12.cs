@@ -95,10 +95,10 @@ namespace WelroVo
 				{
 					int imageIndex = viewer.Images.IndexOf(image);
 					Matrix matrix = image.Matrix(viewer);
-					Rectangle bounds = viewer.GetImageRectangle(imageIndex, image);
+					Rectangle bounds = viewer.GetCellRectangle(imageIndex, image);
 					// The transform set is indexed by the effective scale mode, so the ruler is
 					// measured in the same space it is drawn in.
-					Matrix transform = image.BuildTransforms(bounds, matrix)[(int)GetEffectiveScaleMode()];
+					Matrix transform = image.CreateTransforms(bounds, matrix)[(int)GetEffectiveScaleMode()];
 					string units;
 					return MeasureScaledLength(ExecutionStep.End, image, transform, matrix, bounds.Size, out units);
 				}
@@ -300,7 +300,7 @@ namespace WelroVo
 				// checks for it.
 				if (value == ScaleMode.Image3D)
 				{
-					throw new DicomException((ErrorContext)null, 718);
+					throw new DicomException((DataElementCodec)null, 718);
 				}
 				ApplyUpdate(() => m_ScaleMode = value);
 			}

@@ -57,14 +57,14 @@ namespace WelroVo
         {
             get
             {
-                return this.bit;
+                return this.textBrush;
             }
             set
             {
                 AltBrushSetter setter = new AltBrushSetter();
                 setter.Owner = this;
                 setter.Value = value;
-                if (this.bit != value)
+                if (this.textBrush != value)
                 {
                     this.ApplyUpdate(new Action(setter.Apply));
                 }
@@ -453,7 +453,7 @@ namespace WelroVo
             internal Point3D ToPoint3D(PointF point)
             {
                 Plane3D plane = this.Owner.Plane;
-                return plane.To3D(GraphicsHelper.RotatePoint(point, this.anchor, this.Owner.Angle));
+                return plane.To3D(ImageUtilities.RotateAround(point, this.anchor, this.Owner.Angle));
             }
         }
 

@@ -1,9 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using WelroVo.Ex;
-using WelroVo.Interfaces;
-using WelroVo.Imaging;
 using WelroVo.Enums;
 using System.Windows.Media.Media3D;
 namespace WelroVo
@@ -264,7 +261,7 @@ namespace WelroVo
 
 			internal void Apply()
 			{
-				Owner.altBrush = Value;
+				Owner.textBrush = Value;
 			}
 		}
 

@@ -21,7 +21,7 @@ namespace WelroVo
             if (m_Points != null) clone.m_Points = m_Points.Clone() as PointF[];
             if (fillPen != null) clone.fillPen = fillPen.Clone() as Pen;
             if (textFormat != null) clone.textFormat = textFormat.Clone() as StringFormat;
-            if (bit != null) clone.bit = bit.Clone() as Brush;
+            if (textBrush != null) clone.textBrush = textBrush.Clone() as Brush;
             clone.ChildLabels = ChildLabels.Clone(true) as DicomLabelCollection;
             return clone;
         }
@@ -181,7 +181,7 @@ namespace WelroVo
             // line is drawn in inverted colours, so drawing the same line again erases it.
             var c = ClipLineToArea(A, B, R);
             if (c[0] != c[1])
-                ControlPaint.DrawReversibleLine(c[0], c[1], GraphicsExtensions.GetPenColor(Pen));
+                ControlPaint.DrawReversibleLine(c[0], c[1], DrawingExtensions.GetPenColor(Pen));
         }
 
         private PointF[] GetAreaPoints()
@@ -195,7 +195,7 @@ namespace WelroVo
             switch (LabelType)
             {
                 case LabelType.Ellipse:
-                    solution = ImageUtilities.EllipsePoints(n);
+                    solution = DicomHelpers.GetEllipsePoints(n);
                     break;
                 case LabelType.Rectangle:
                     solution = new PointF[5];
@@ -300,8 +300,8 @@ namespace WelroVo
             // The basis matrix is centred on the box centre mapped into 3D, so the label is placed
             // on its plane and then rotated by Angle about Z.
             var area = GetBoundingBox(Area, Points);
-            var points = ImageUtilities.RectangleCorners(area);
-            var anchor = ImageUtilities.RectangleCenter(area);
+            var points = ImageUtilities.Corners(area);
+            var anchor = ImageUtilities.Center(area);
             var origin = GraphicsExtensions.ToVector3FromPoint(Plane.To3D(anchor));
             var normal = GraphicsExtensions.ToVector3(Plane.Normal);
             var backingMatrix = MatrixExtensions.CreateBasisMatrix(origin, normal, GraphicsExtensions.ToVector3(Plane.Vertical2D()), w) * SharpDX.Matrix.RotationZ(-ImageUtilities.DegreesToRadians(Angle));

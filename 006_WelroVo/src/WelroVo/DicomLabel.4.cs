@@ -42,24 +42,24 @@ namespace WelroVo
                 flip = image != null && HasText() && RotationMode == RotationMode.CentreToRotationPoint;
                 // A vertically flipped image reverses the sense of the measured angle, so the
                 // factor passed is -1 in that case.
-                imageAngle = ImageUtilities.MatrixAngle(displayMatrix, (image != null && EnumHelper.HasFlag(image.FlipState, FlipState.doFlipVertical)) ? -1 : 1);
+                imageAngle = ImageUtilities.MatrixAngle(displayMatrix, (image != null && EnumHelper.HasAllFlags(image.FlipState, FlipState.doFlipVertical)) ? -1 : 1);
                 float aspect = image != null ? image.GetPixelAspectRatio(true, false, -1) : 1f;
-                MatrixExtensions.ScaleAround(labelMatrix, 1f, 1f / aspect, ImageUtilities.GetCentre(area));
+                MatrixExtensions.ScaleAround(labelMatrix, 1f, 1f / aspect, DicomHelpers.GetCenter(area));
                 // Rotation is applied in the square-pixel space between the two aspect scalings.
                 // For example, with aspect 2, scaling Y by 1/2, rotating, then scaling Y back by 2
                 // keeps the label's shape correct on non-square pixels. The sign of the angle
                 // depends on whether the display matrix could be inverted.
-                labelMatrix.RotateAt(imageAngle * (MatrixExtensions.InvertInPlace(displayMatrix) ? 1 : -1), ImageUtilities.GetCentre(area));
-                MatrixExtensions.ScaleAround(labelMatrix, 1f, aspect, ImageUtilities.GetCentre(area));
+                labelMatrix.RotateAt(imageAngle * (MatrixExtensions.InvertInPlace(displayMatrix) ? 1 : -1), DicomHelpers.GetCenter(area));
+                MatrixExtensions.ScaleAround(labelMatrix, 1f, aspect, DicomHelpers.GetCenter(area));
                 if (flip)
                 {
-                    if (EnumHelper.HasFlag(image.FlipState, FlipState.doFlipHorizontal))
+                    if (EnumHelper.HasAllFlags(image.FlipState, FlipState.doFlipHorizontal))
                     {
                         // This mirrors X about the area's vertical centre line: x' = Left + Right
                         // - x maps Left to Right.
                         labelMatrix.Multiply(new Matrix(-1f, 0f, 0f, 1f, area.Left + area.Right, 0f));
                     }
-                    if (EnumHelper.HasFlag(image.FlipState, FlipState.doFlipVertical))
+                    if (EnumHelper.HasAllFlags(image.FlipState, FlipState.doFlipVertical))
                     {
                         labelMatrix.Multiply(new Matrix(1f, 0f, 0f, -1f, 0f, area.Top + area.Bottom));
                     }
@@ -70,10 +70,10 @@ namespace WelroVo
             if (points != null && points.Length != 0)
             {
                 transformedPoints = points.Clone() as PointF[];
-                ImageUtilities.TransformPoints(labelMatrix, transformedPoints);
+                DicomHelpers.TransformPoints(labelMatrix, transformedPoints);
             }
 
-            RectangleF labelRect = MatrixExtensions.TransformRectangleF(labelMatrix, area, HasText());
+            RectangleF labelRect = MatrixExtensions.TransformRectangleFInternal(labelMatrix, area, HasText());
             Font font = Font;
             Pen pen = Pen;
             string text = "";
@@ -137,7 +137,7 @@ namespace WelroVo
                     // the bottom edge.
                     layoutRect.Y -= textExpandBy;
                 }
-                layoutRect = ImageUtilities.NormalizeRectangle(layoutRect);
+                layoutRect = ImageUtilities.Normalize(layoutRect);
                 // Each inset is capped at half the dimension, so a margin larger than the box
                 // collapses it to zero size instead of giving a negative size.
                 layoutRect.Inflate(-Math.Min(layoutRect.Width / 2f, (float)Margin), -Math.Min(layoutRect.Height / 2f, (float)Margin));
@@ -151,7 +151,7 @@ namespace WelroVo
                 }
 
                 float left;
-                if (EnumHelper.HasFlag(AutoSizeMode, AutoSizeMode.AutoSizeWidth))
+                if (EnumHelper.HasAllFlags(AutoSizeMode, AutoSizeMode.AutoSizeWidth))
                 {
                     left = textRect.Left - Margin;
                 }
@@ -160,20 +160,20 @@ namespace WelroVo
                     left = labelRect.Left;
                 }
                 boxRect = RectangleF.FromLTRB(left,
-                    EnumHelper.HasFlag(AutoSizeMode, AutoSizeMode.AutoSizeHeight) ? (textRect.Top - Margin) : labelRect.Top,
-                    EnumHelper.HasFlag(AutoSizeMode, AutoSizeMode.AutoSizeWidth) ? (textRect.Right + Margin) : labelRect.Right,
-                    EnumHelper.HasFlag(AutoSizeMode, AutoSizeMode.AutoSizeHeight) ? (textRect.Bottom + Margin) : labelRect.Bottom);
+                    EnumHelper.HasAllFlags(AutoSizeMode, AutoSizeMode.AutoSizeHeight) ? (textRect.Top - Margin) : labelRect.Top,
+                    EnumHelper.HasAllFlags(AutoSizeMode, AutoSizeMode.AutoSizeWidth) ? (textRect.Right + Margin) : labelRect.Right,
+                    EnumHelper.HasAllFlags(AutoSizeMode, AutoSizeMode.AutoSizeHeight) ? (textRect.Bottom + Margin) : labelRect.Bottom);
 
                 switch (RotationCentre)
                 {
                     case RotationCentre.LabelCentre:
-                        centrePoint = ImageUtilities.GetCentre(labelRect);
+                        centrePoint = DicomHelpers.GetCenter(labelRect);
                         break;
                     case RotationCentre.TextCentre:
-                        centrePoint = ImageUtilities.GetCentre(textRect);
+                        centrePoint = DicomHelpers.GetCenter(textRect);
                         break;
                     case RotationCentre.AutoSizeCentre:
-                        centrePoint = ImageUtilities.GetCentre(boxRect);
+                        centrePoint = DicomHelpers.GetCenter(boxRect);
                         break;
                     case RotationCentre.SpecifiedPoint:
                         centrePoint = MatrixExtensions.TransformPoint(labelMatrix, RotationPoint);
@@ -184,7 +184,7 @@ namespace WelroVo
                 // The chosen centre is taken back through the inverse label matrix and then
                 // forward through the display matrix. This leaves it in display coordinates,
                 // without the label's own rotation, to match the later RotateAbout call.
-                centrePoint = MatrixExtensions.TransformPoint(MatrixExtensions.InvertMatrix(labelMatrix), centrePoint);
+                centrePoint = MatrixExtensions.TransformPoint(MatrixExtensions.InvertedCopy(labelMatrix), centrePoint);
                 centrePoint = MatrixExtensions.TransformPoint(displayMatrix, centrePoint);
             }
             else if (RotationCentre == RotationCentre.SpecifiedPoint)
@@ -193,20 +193,20 @@ namespace WelroVo
             }
             else
             {
-                centrePoint = ImageUtilities.GetCentre(labelRect);
+                centrePoint = DicomHelpers.GetCenter(labelRect);
             }
 
             if (flip)
             {
                 Matrix shift = new Matrix();
-                PointF boxCentre = ImageUtilities.GetCentre(boxRect);
+                PointF boxCentre = DicomHelpers.GetCenter(boxRect);
                 shift.Translate(-boxCentre.X, -boxCentre.Y);
                 shift.Translate(centrePoint.X, centrePoint.Y);
                 canvas.ConcatenateTransform(shift);
             }
             else
             {
-                canvas.RotateAbout(imageAngle, ImageUtilities.GetCentre(labelRect));
+                canvas.RotateAbout(imageAngle, DicomHelpers.GetCenter(labelRect));
                 // NoRotate cancels the image rotation just applied, so the label stays upright on
                 // screen.
                 float angle = rotation - ((ResolveRotationMode() == RotationMode.NoRotate) ? imageAngle : 0f);
@@ -216,12 +216,12 @@ namespace WelroVo
             // The returned bounds cover both the box and the measured text, because with auto-size
             // turned off the text can spill outside the box.
             TransformedBounds rect = new TransformedBounds(canvas.GetTransform(), boxRect);
-            rect.ExpandBounds(canvas.GetTransform(), textRect);
+            rect.Include(canvas.GetTransform(), textRect);
             if (isShutter)
             {
                 // Shutters can cover the whole cell, so the invalidation bounds are widened to
                 // their full extent, given in untransformed coordinates.
-                rect.ExpandBounds(new Matrix(), InfiniteBounds(canvas, image, cellMatrix));
+                rect.Include(new Matrix(), InfiniteBounds(canvas, image, cellMatrix));
             }
 
             int shadowDistance = 1;
@@ -267,7 +267,7 @@ namespace WelroVo
                     {
                         if (LabelType == LabelType.Bitmap)
                         {
-                            canvas.FillWith(new SolidBrush(GraphicsExtensions.GetPenColor(Pen)), graphic);
+                            canvas.FillWith(new SolidBrush(DrawingExtensions.GetPenColor(Pen)), graphic);
                         }
                         else
                         {
@@ -324,7 +324,7 @@ namespace WelroVo
 
             // Selection marks are drawn even when draw is false, but only for the move, area-fill
             // and resize modes.
-            if (SelectMode != SelectMode.smNone && (SelectMode & (SelectMode.smMove | SelectMode.smAreaFill | SelectMode.smResize)) > SelectMode.smNone)
+            if (SelectMode != SelectMode.None && (SelectMode & (SelectMode.Box | SelectMode.BoxHandles | SelectMode.AllHandles)) > SelectMode.None)
             {
                 RectangleF bounds;
                 if (HasText())
@@ -338,11 +338,11 @@ namespace WelroVo
                         bounds = path.GetClipBounds();
                     }
                 }
-                if ((SelectMode & SelectMode.smMove) > SelectMode.smNone)
+                if ((SelectMode & SelectMode.Box) > SelectMode.None)
                 {
                     canvas.DrawRectangle(SelectPen, bounds);
                 }
-                if ((SelectMode & SelectMode.smAreaFill) > SelectMode.smNone)
+                if ((SelectMode & SelectMode.BoxHandles) > SelectMode.None)
                 {
                     using (IRenderTarget handles = canvas.CreateTarget())
                     {
@@ -352,7 +352,7 @@ namespace WelroVo
                 }
                 // Resize handles follow the shape's points, so text labels, which only have a box,
                 // get none.
-                if ((SelectMode & SelectMode.smResize) > SelectMode.smNone && !HasText())
+                if ((SelectMode & SelectMode.AllHandles) > SelectMode.None && !HasText())
                 {
                     using (IRenderTarget path = BuildGraphic(canvas, image, labelMatrix, cellMatrix, sourceRect.Size, labelRect, transformedPoints))
                     {
@@ -367,13 +367,13 @@ namespace WelroVo
                 PointF closestPoint = PointF.Empty;
                 // The anchor is mapped from its own scale-mode space into the canvas's current
                 // rotated space, so it can be compared with the text rectangle.
-                PointF anchorPoint = MatrixExtensions.TransformPoint(MatrixExtensions.InvertMatrix(canvas.GetTransform()), MatrixExtensions.TransformPoint(matrix[(int)AnchorScaleMode], Anchor));
+                PointF anchorPoint = MatrixExtensions.TransformPoint(MatrixExtensions.InvertedCopy(canvas.GetTransform()), MatrixExtensions.TransformPoint(matrix[(int)AnchorScaleMode], Anchor));
                 RectangleF anchorRect = textRect;
                 // A label with no measured text connects the anchor line to the label's centre
                 // instead.
                 if (anchorRect.IsEmpty)
                 {
-                    closestPoint = ImageUtilities.GetCentre(labelRect);
+                    closestPoint = DicomHelpers.GetCenter(labelRect);
                 }
                 else
                 {
@@ -399,8 +399,8 @@ namespace WelroVo
                 }
                 // Both ends of the anchor line are added to the bounds, so the redraw covers the
                 // line even when it reaches outside the label.
-                rect.ExpandBounds(canvas.GetTransform(), anchorPoint);
-                rect.ExpandBounds(canvas.GetTransform(), closestPoint);
+                rect.IncludePoint(canvas.GetTransform(), anchorPoint);
+                rect.IncludePoint(canvas.GetTransform(), closestPoint);
             }
 
             // This pairs with the Save at the start, undoing every transform this method added.

@@ -79,7 +79,7 @@ namespace WelroVo
                     target.DrawClosedCurve(new PointF[]
                     {
                 bounds.Location,
-                ImageUtilities.GetBottomRight(bounds)
+                ImageUtilities.BottomRight(bounds)
                     }, false);
                     break;
                 case LabelType.PolyLine:
@@ -136,7 +136,7 @@ namespace WelroVo
                         {
                             break;
                         }
-                        PointF center = ImageUtilities.GetCenter(bounds);
+                        PointF center = DicomHelpers.GetCenter(bounds);
                         float startAngle = (float)Math.Atan2((double)(points[0].Y - center.Y), (double)(points[0].X - center.X));
                         float sweep = (float)Math.Atan2((double)(points[1].Y - center.Y), (double)(points[1].X - center.X));
                         // Shifting by 10π before taking the remainder keeps the difference
@@ -217,7 +217,7 @@ namespace WelroVo
 			// The head is at least four pen widths long. Otherwise it is the smaller of
 			// MinArrowSize and a quarter of the line length, so a 40-unit line with a large
 			// MinArrowSize gets a 10-unit head.
-			return Math.Max(GraphicsExtensions.GetPenWidth(Pen) * 4.0, Math.Min((double)MinArrowSize, val / 4.0));
+			return Math.Max(DrawingExtensions.GetPenWidth(Pen) * 4.0, Math.Min((double)MinArrowSize, val / 4.0));
 		}
 
         public void AddPoint(float X, float Y)
@@ -241,12 +241,12 @@ namespace WelroVo
 
 		private static float CosineOfDegrees(float degrees)
 		{
-			return (float)Math.Cos((double)ImageUtilities.ToRadians((double)degrees));
+			return (float)Math.Cos((double)ImageUtilities.DegreesToRadians((double)degrees));
 		}
 
 		private static float SineOfDegrees(float degrees)
 		{
-			return (float)Math.Sin((double)ImageUtilities.ToRadians((double)degrees));
+			return (float)Math.Sin((double)ImageUtilities.DegreesToRadians((double)degrees));
 		}
 
         public void Adjust(ContentAlignment Where, SizeF Offset, DicomViewer Viewer, int Index)
@@ -285,8 +285,8 @@ namespace WelroVo
                 // BottomRight (bit 10). The opposite anchor is the point that must stay fixed
                 // while the dragged side moves.
                 ContentAlignment contentAlignment = (ContentAlignment)(1 << 10 - ImageUtilities.Log2Int((int)Where));
-                PointF anchorBefore = ImageUtilities.RotateAround(ImageUtilities.GetAlignmentPoint(rectangleF, contentAlignment), ImageUtilities.GetCenter(rectangleF), -Angle);
-                PointF anchorAfter = ImageUtilities.RotateAround(ImageUtilities.GetAlignmentPoint(area, contentAlignment), ImageUtilities.GetCenter(area), -Angle);
+                PointF anchorBefore = ImageUtilities.RotateAround(ImageUtilities.AlignmentPoint(rectangleF, contentAlignment), DicomHelpers.GetCenter(rectangleF), -Angle);
+                PointF anchorAfter = ImageUtilities.RotateAround(ImageUtilities.AlignmentPoint(area, contentAlignment), DicomHelpers.GetCenter(area), -Angle);
                 // This moves the resized rectangle so that the opposite anchor, rotated about each
                 // rectangle's centre, ends up where it was before.
                 area.Offset(PointF.Subtract(anchorBefore, new SizeF(anchorAfter)));
@@ -340,7 +340,7 @@ namespace WelroVo
             // map's rotation unless the label's text is kept upright.
             if (this.IsRescaleNeeded())
             {
-                area = ImageUtilities.MapRectangleBounds(Area, map);
+                area = ImageUtilities.MapCorners(Area, map);
                 if (!this.HasText() || this.ResolveRotationMode() == RotationMode.WithImage)
                 {
                     angle -= ImageUtilities.MeasureAngle(map);

@@ -95,7 +95,7 @@ namespace WelroVo
                 case LabelType.Special:
                 case LabelType.Image:
                 case LabelType.Formatted:
-                    Roi = new Region(GraphicsHelper.NormalizeRectangle(area));
+                    Roi = new Region(ImageUtilities.Normalize(area));
                     break;
                 case LabelType.Ellipse:
                     {
@@ -127,7 +127,7 @@ namespace WelroVo
                     }
             }
 
-            roiArea = GraphicsHelper.NormalizeRectangle(roiArea);
+            roiArea = ImageUtilities.Normalize(roiArea);
         }
 
         private void SampleRegionPixels(
@@ -139,7 +139,7 @@ namespace WelroVo
                 Image.DataSet.EffectivePhotometricInterpretation != "MONOCHROME1" &&
                 Image.DataSet.EffectivePhotometricInterpretation != "MONOCHROME2")
             {
-                throw new DicomException((ErrorContext)null, 412);
+                throw new DicomException((DataElementCodec)null, 412);
             }
 
             pixelCount = 0;
@@ -200,13 +200,13 @@ namespace WelroVo
             double sinTheta = 0.0;
             if (this.IsEnclosed())
             {
-                cosTheta = Math.Cos(GraphicsHelper.DegreesToRadians(this.Angle));
-                sinTheta = Math.Sin(GraphicsHelper.DegreesToRadians(this.Angle));
+                cosTheta = Math.Cos(ImageUtilities.DegreesToRadians(this.Angle));
+                sinTheta = Math.Sin(ImageUtilities.DegreesToRadians(this.Angle));
             }
 
             if (this.ScaleMode != ScaleMode.Image3D)
             {
-                PixelRequest req = new PixelRequest(GraphicsHelper.ClampToSize(bounds, Image.Size), 1f, RequestType.Synchronous, Image.Frame, 1);
+                PixelRequest req = new PixelRequest(ImageUtilities.NormalizeRectangle(bounds, Image.Size), 1f, RequestType.Synchronous, Image.Frame, 1);
                 if (bytes == 1)
                 {
                     byte[] array2 = Image.GetPixelBytes(-1, req);
@@ -289,7 +289,7 @@ namespace WelroVo
 
             if (!(Image is DicomImage3D dicomImage3D))
             {
-                throw new DicomException((ErrorContext)null, 717);
+                throw new DicomException((DataElementCodec)null, 717);
             }
 
             float pixelXY = 1000f;
@@ -351,7 +351,7 @@ namespace WelroVo
             if (this.IsLinear() || this.HasText())
             {
                 // Thresholding needs an enclosed area, so lines and text are rejected.
-                throw new DicomException((ErrorContext)null, 417);
+                throw new DicomException((DataElementCodec)null, 417);
             }
 
             DicomLabel thresholdLabel = this.Clone();

@@ -181,7 +181,7 @@ namespace WelroVo
                     RotatedBoundingBox = transformedBounds.GetTransformedBounds();
                     angle = 0;
                     matrix = new Matrix();
-                    ItemRegion = new Region(GraphicsHelper.RectangleToPath(RotatedBoundingBox));
+                    ItemRegion = new Region(RotatedBoundingBox);
                 }
                 else
                 {
@@ -189,9 +189,9 @@ namespace WelroVo
                 }
 
                 ItemRegion.Transform(matrix);
-                RotatedBoundingBox = MatrixExtensions.TransformRectangleF(matrix, RotatedBoundingBox, true);
+                RotatedBoundingBox = MatrixExtensions.TransformRectangleFInternal(matrix, RotatedBoundingBox, true);
 
-                corner = GraphicsHelper.CenterPoint(RotatedBoundingBox);
+                corner = ImageUtilities.Center(RotatedBoundingBox);
 
                 if (!this.IsPolyShape())
                 {
@@ -208,17 +208,17 @@ namespace WelroVo
                         Point.Y = Math.Min(corner.Y, Point.Y + margin);
                 }
 
-                isinside = this.ContainsRotatedPoint(ItemRegion, Point, corner, Math.Cos(GraphicsHelper.DegreesToRadians(angle)), Math.Sin(GraphicsHelper.DegreesToRadians(angle)));
+                isinside = this.ContainsRotatedPoint(ItemRegion, Point, corner, Math.Cos(ImageUtilities.DegreesToRadians(angle)), Math.Sin(ImageUtilities.DegreesToRadians(angle)));
 
             }
             else
             {
-                matrix.RotateAt(angle, GraphicsHelper.CenterPoint(OffsetBoundingBox));
+                matrix.RotateAt(angle, ImageUtilities.Center(OffsetBoundingBox));
                 PointF[] points;
                 Size cellSize = Image != null ? Image.CellSize(Viewer) : Viewer.Size;
 
                 int count = this.BuildOutlinePoints(OffsetBoundingBox, out points, Image, null, null, cellSize, bbpoints, 1.0f);
-                GraphicsHelper.TransformPoints(matrix, points);
+                DicomHelpers.TransformPoints(matrix, points);
 
 
                 //code to make lines selectable without clicking exactly on the line.

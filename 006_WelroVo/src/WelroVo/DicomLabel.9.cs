@@ -20,8 +20,8 @@ namespace WelroVo
 			// Units follow referenceLabel's scale mode, not this label's; an unknown mode throws.
 			string text = GetScaleModeName(referenceLabel.ScaleMode);
 			DicomDataSet dataSet = new DicomDataSet(ValidationTypes.None);
-			dataSet.AddText(Keyword.GraphicLayer, layerName);
-			dataSet.AddReferencedSop(Keyword.ReferencedImageSequence, DicomUid.FromString(image.DataSet.GetAttributeByKeyword(Keyword.SOPClassUID).String), DicomUid.FromString(image.DataSet.GetAttributeByKeyword(Keyword.SOPInstanceUID).String));
+			dataSet.AddStringAttribute(Keyword.GraphicLayer, layerName);
+			dataSet.AddReferencePair(Keyword.ReferencedImageSequence, UidString.FromString(image.DataSet.GetAttributeByKeyword(Keyword.SOPClassUID).String), UidString.FromString(image.DataSet.GetAttributeByKeyword(Keyword.SOPInstanceUID).String));
 			if (FrameList.Count > 0)
 			{
 				((DicomDataSetCollection)dataSet[Keyword.ReferencedImageSequence].Value)[0].Add(Keyword.ReferencedFrameNumber, FrameList.ToArray());
@@ -42,8 +42,8 @@ namespace WelroVo
 			bool hasText = HasText();
 			// The area is taken into the shared frame by the label's own transform, then out again
 			// by the inverse of the output transform. Only the first result is returned.
-			RectangleF result = MatrixExtensions.TransformRectangleF(labelTransform, Area, hasText);
-			RectangleF area = MatrixExtensions.TransformRectangleF(inverse, result, hasText);
+			RectangleF result = MatrixExtensions.TransformRectangleFInternal(labelTransform, Area, hasText);
+			RectangleF area = MatrixExtensions.TransformRectangleFInternal(inverse, result, hasText);
 			float left = area.Left;
 			float right = area.Right;
 			float top = area.Top;
@@ -57,11 +57,11 @@ namespace WelroVo
 			{
 				flag = true;
 				string displayText = GetDisplayText(image, matrix, displaySize, null);
-				dataSet2.AddText(Keyword.UnformattedTextValue, displayText);
+				dataSet2.AddStringAttribute(Keyword.UnformattedTextValue, displayText);
 				float[] topLeft = ImageUtilities.NewFloatArray(2L);
 				float[] bottomRight = ImageUtilities.NewFloatArray(2L);
-				ImageUtilities.SetPoint(topLeft, 0, left, top);
-				ImageUtilities.SetPoint(bottomRight, 0, right, bottom);
+				DicomHelpers.SetPoint(topLeft, 0, left, top);
+				DicomHelpers.SetPoint(bottomRight, 0, right, bottom);
 				dataSet2.Add(Keyword.BoundingBoxTopLeftHandCorner, topLeft);
 				dataSet2.Add(Keyword.BoundingBoxBottomRightHandCorner, bottomRight);
 				string justification = "";
@@ -85,11 +85,11 @@ namespace WelroVo
 					ScaleMode anchorOutputMode = (anchorUnits == "PIXEL") ? ScaleMode.doLabelScaleImage : ScaleMode.doLabelScaleCell1000;
 					// This inverse uses transforms, whereas the bounding box inverse uses
 					// outputTransforms.
-					Matrix anchorInverse = MatrixExtensions.InvertMatrix(transforms[(int)anchorOutputMode]);
+					Matrix anchorInverse = MatrixExtensions.InvertedCopy(transforms[(int)anchorOutputMode]);
 					PointF anchorPoint = MatrixExtensions.TransformPoint(anchorTransform, Anchor);
 					anchorPoint = MatrixExtensions.TransformPoint(anchorInverse, anchorPoint);
 					float[] array = ImageUtilities.NewFloatArray(2L);
-					ImageUtilities.SetPoint(array, 0, anchorPoint.X, anchorPoint.Y);
+					DicomHelpers.SetPoint(array, 0, anchorPoint.X, anchorPoint.Y);
 					dataSet2.Add(Keyword.AnchorPointAnnotationUnits, anchorUnits);
 					dataSet2.Add(Keyword.AnchorPoint, array);
 					dataSet2.Add(Keyword.AnchorPointVisibility, "Y");
@@ -116,8 +116,8 @@ namespace WelroVo
 					if (Width == Height)
 					{
 						str2 = "CIRCLE";
-						ImageUtilities.AppendPoint(data, ref count, centerX, centerY);
-						ImageUtilities.AppendPoint(data, ref count, left, centerY);
+						DicomHelpers.AppendPoint(data, ref count, centerX, centerY);
+						DicomHelpers.AppendPoint(data, ref count, left, centerY);
 						ResizeBuffer(ref data, 4);
 					}
 					else
@@ -129,17 +129,17 @@ namespace WelroVo
 						// horizontal pair before the vertical pair.
 						if (Width > Height)
 						{
-							ImageUtilities.AppendPoint(data, ref count, left, centerY);
-							ImageUtilities.AppendPoint(data, ref count, right, centerY);
-							ImageUtilities.AppendPoint(data, ref count, centerX, top);
-							ImageUtilities.AppendPoint(data, ref count, centerX, bottom);
+							DicomHelpers.AppendPoint(data, ref count, left, centerY);
+							DicomHelpers.AppendPoint(data, ref count, right, centerY);
+							DicomHelpers.AppendPoint(data, ref count, centerX, top);
+							DicomHelpers.AppendPoint(data, ref count, centerX, bottom);
 						}
 						else
 						{
-							ImageUtilities.AppendPoint(data, ref count, centerX, top);
-							ImageUtilities.AppendPoint(data, ref count, centerX, bottom);
-							ImageUtilities.AppendPoint(data, ref count, left, centerY);
-							ImageUtilities.AppendPoint(data, ref count, right, centerY);
+							DicomHelpers.AppendPoint(data, ref count, centerX, top);
+							DicomHelpers.AppendPoint(data, ref count, centerX, bottom);
+							DicomHelpers.AppendPoint(data, ref count, left, centerY);
+							DicomHelpers.AppendPoint(data, ref count, right, centerY);
 						}
 						// Each point takes two floats; 8 floats hold the four axis endpoints.
 						ResizeBuffer(ref data, 8);
@@ -149,19 +149,19 @@ namespace WelroVo
 					str2 = "POLYLINE";
 					rotatable = true;
 					data = ImageUtilities.NewFloatArray(10L);
-					ImageUtilities.AppendPoint(data, ref count, left, top);
-					ImageUtilities.AppendPoint(data, ref count, right, top);
-					ImageUtilities.AppendPoint(data, ref count, right, bottom);
-					ImageUtilities.AppendPoint(data, ref count, left, bottom);
+					DicomHelpers.AppendPoint(data, ref count, left, top);
+					DicomHelpers.AppendPoint(data, ref count, right, top);
+					DicomHelpers.AppendPoint(data, ref count, right, bottom);
+					DicomHelpers.AppendPoint(data, ref count, left, bottom);
 					// The first corner is repeated to close the outline, giving 5 points in 10
 					// floats.
-					ImageUtilities.AppendPoint(data, ref count, left, top);
+					DicomHelpers.AppendPoint(data, ref count, left, top);
 					break;
 				case LabelType.Line:
 					str2 = "POLYLINE";
 					data = ImageUtilities.NewFloatArray(4L);
-					ImageUtilities.AppendPoint(data, ref count, left, top);
-					ImageUtilities.AppendPoint(data, ref count, right, bottom);
+					DicomHelpers.AppendPoint(data, ref count, left, top);
+					DicomHelpers.AppendPoint(data, ref count, right, bottom);
 					break;
 				case LabelType.PolyLine:
 				case LabelType.Polygon:
@@ -178,8 +178,8 @@ namespace WelroVo
 					if (labelTransform != inverse)
 					{
 						points = Points.Clone() as PointF[];
-						ImageUtilities.TransformPoints(labelTransform, points);
-						ImageUtilities.TransformPoints(inverse, points);
+						DicomHelpers.TransformPoints(labelTransform, points);
+						DicomHelpers.TransformPoints(inverse, points);
 					}
 					else
 					{
@@ -188,13 +188,13 @@ namespace WelroVo
 					for (int i = 0; i < pointCount; i++)
 					{
 						PointF pointF = points[i];
-						ImageUtilities.AppendPoint(data, ref count, pointF.X, pointF.Y);
+						DicomHelpers.AppendPoint(data, ref count, pointF.X, pointF.Y);
 					}
 					if (LabelType == LabelType.Polygon)
 					{
 						// A polygon is closed by repeating its first point, so its point count is
 						// Points.Length + 1.
-						ImageUtilities.AppendPoint(data, ref count, points[0].X, points[0].Y);
+						DicomHelpers.AppendPoint(data, ref count, points[0].X, points[0].Y);
 					}
 					ResizeBuffer(ref data, count);
 					break;
@@ -205,14 +205,14 @@ namespace WelroVo
 					str2 = "POLYLINE";
 					// The size of one display unit in output units, passed on as a height scale
 					// for the arrow or ruler outline.
-					SizeF unit = MatrixExtensions.TransformSizeAbs(inverse, new Size(1, 1));
+					SizeF unit = MatrixExtensions.TransformAbsoluteSize(inverse, new Size(1, 1));
 					PointF[] outline;
 					long outlineCount = BuildOutlinePoints(RectangleF.FromLTRB(left, top, right, bottom), out outline, image, matrix, matrix, displaySize, Points, unit.Height);
 					data = ImageUtilities.NewFloatArray(outlineCount * 2L);
 					for (int j = 0; j < outlineCount; j++)
 					{
 						PointF pointF2 = outline[j];
-						ImageUtilities.AppendPoint(data, ref count, pointF2.X, pointF2.Y);
+						DicomHelpers.AppendPoint(data, ref count, pointF2.X, pointF2.Y);
 					}
 					break;
 				}
@@ -222,7 +222,7 @@ namespace WelroVo
 				if (rotatable && Angle != 0f)
 				{
 					Matrix rotation = new Matrix();
-					PointF center = ImageUtilities.RectangleCenter(RectangleF.FromLTRB(left, top, right, bottom));
+					PointF center = ImageUtilities.Center(RectangleF.FromLTRB(left, top, right, bottom));
 					rotation.RotateAt(Angle, center);
 					// data holds x,y pairs, so count is twice the number of points.
 					for (int k = 0; k < count; k += 2)
@@ -235,7 +235,7 @@ namespace WelroVo
 				}
 				dataSet2.Add(Keyword.NumberOfGraphicPoints, count / 2);
 				dataSet2.Add(Keyword.GraphicData, data);
-				dataSet2.AddText(Keyword.GraphicType, str2);
+				dataSet2.AddStringAttribute(Keyword.GraphicType, str2);
 			}
 			if (!flag)
 			{

@@ -154,12 +154,12 @@ namespace WelroVo
 			{
 				return;
 			}
-			RectangleF rectangleF = result.GetAccumulatedBounds();
+			RectangleF rectangleF = result.GetBoundsValue();
 			// Pads the box by the pen's line tolerance plus 2 pixels, or plus 6 when any select
 			// mode is set, so selection handles fall inside the bounds.
 			float num = ImageUtilities.LineTolerance(Pen) + (SelectMode == Enums.SelectMode.doSelectNone ? 2f : 6f);
 			rectangleF.Inflate(num, num);
-			bounds = ImageUtilities.UnionBounds(bounds, rectangleF);
+			bounds = ImageUtilities.UnionWith(bounds, rectangleF);
 			// The collection is locked for the whole loop so children cannot be added or removed
 			// mid-walk. Each nested child locks its own collection too.
 			DicomLabelCollection childLabels = ChildLabels;
@@ -175,7 +175,7 @@ namespace WelroVo
 						// Each child is placed by shifting the parent's transforms to the point on
 						// the parent picked by the child's ChildAlignment, so child offsets are
 						// relative to that point.
-						Matrix[] array = ImageUtilities.OffsetTransforms(transforms, result.GetAlignedPoint(current.ChildAlignment));
+						Matrix[] array = DicomHelpers.OffsetMatrices(transforms, result.GetAnchorPoint(current.ChildAlignment));
 						current.VisitLabelTree(getBounds, array, this, ref bounds);
 					}
 				}
@@ -219,7 +219,7 @@ namespace WelroVo
 			ShowTextBox = false;
 			Text = string.Empty;
 			Visible = true;
-			m_Font = ImageUtilities.DefaultFont(12);
+			m_Font = DicomHelpers.GetCachedFont(12);
 			borderPen = new System.Drawing.Pen(Color.White);
 			fillBrush = new SolidBrush(Color.Transparent);
 			textBrush = new SolidBrush(Color.White);

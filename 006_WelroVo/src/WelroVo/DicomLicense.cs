@@ -119,7 +119,7 @@ namespace WelroVo
             return true;
         }
 
-        private DicomLicense(LicenseStore store, string source)
+        private DicomLicense(LicenseBase store, string source)
         {
             store.ReadLicenseData(out licenseKey, out authorisationId, out licenseId, out licenseToken, out allowedFunctions, out licenseType, out reportSettings, out expiry, out start, out kind, out ramToken);
             licenseSource = source;
@@ -144,7 +144,7 @@ namespace WelroVo
         /// </summary>
         internal void ReadLicenseFields(out LicenseTypes type, out LicensedFunctions functions, out DateTime startDate, out DateTime expiryDate, out ColourSpace source)
         {
-            LicenseStore store = null;
+            LicenseBase store = null;
             switch (kind)
             {
                 case ColourSpace.a:
@@ -326,7 +326,7 @@ namespace WelroVo
                 throw new DicomException(599, "Only RAM license may be revoked");
             // The signature is computed before the license is cleared, and it is the only proof of
             // revocation returned to the caller.
-            var signature = LicenseStore.ComputeLicenseSignature(ramToken);
+            var signature = LicenseBase.ComputeLicenseSignature(ramToken);
             SetCurrentLicense(null);
             return signature;
         }
@@ -357,7 +357,7 @@ namespace WelroVo
         /// <summary>
         /// Builds the whole list eagerly, so every store is read once and at once.
         /// </summary>
-        private static IEnumerable<DicomLicense> CreateLicenses(IEnumerable<LicenseStore> stores, string source)
+        private static IEnumerable<DicomLicense> CreateLicenses(IEnumerable<LicenseBase> stores, string source)
         {
             var licenses = new List<DicomLicense>();
             foreach (var store in stores)
@@ -605,7 +605,7 @@ namespace WelroVo
             License.CreateLicensesKey(Registry.LocalMachine);
             License.CreateLicensesKey(Registry.CurrentUser);
 
-            var files = LicenseStore.GetLicenseFilePaths().ToList();
+            var files = LicenseBase.GetLicenseFilePaths().ToList();
 
             // Also remove license files under the all users profile if present
             files.AddRange(new[] { Path.Combine(Environment.ExpandEnvironmentVariables(@"%ALLUSERSPROFILE%\WelroVo"), "License.txt"),
@@ -727,7 +727,7 @@ namespace WelroVo
             // Only this license's key is removed from both hives. Other licenses stay installed.
             License.ClearRegistryValues(Registry.LocalMachine, licenseKey);
             License.ClearRegistryValues(Registry.CurrentUser, licenseKey);
-            var files = LicenseStore.GetLicenseFilePaths().ToList();
+            var files = LicenseBase.GetLicenseFilePaths().ToList();
 
             // Also remove license files under the all users profile if present
             files.AddRange(new[] { Path.Combine(Environment.ExpandEnvironmentVariables(@"%ALLUSERSPROFILE%\WelroVo"), "License.txt"),
@@ -779,7 +779,7 @@ namespace WelroVo
         /// <summary>
         /// Gets the unique ID of the current machine
         /// </summary>
-        public static string MachineID { get { return LicenseStore.GetMachineId(); } }
+        public static string MachineID { get { return LicenseBase.GetMachineId(); } }
 
         #endregion
 

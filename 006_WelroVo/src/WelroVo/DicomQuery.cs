@@ -358,7 +358,7 @@ namespace WelroVo
 				{
 					// Throws with cause 5 when the root and level pair is not in the list,
 					// including the default None/NONE state set by the constructor.
-					throw new DicomException((ErrorContext)null, 5);
+					throw new DicomException((DataElementCodec)null, 5);
 				}
 			}
 
@@ -384,11 +384,11 @@ namespace WelroVo
 				// builds only patient, study, series and image identifiers.
 				if (this.Root == QueryRoot.ModalityWorklist)
 				{
-					throw new DicomException((ErrorContext)null, 16);
+					throw new DicomException((DataElementCodec)null, 16);
 				}
 				if (this.Root == QueryRoot.GeneralPurposeWorklist)
 				{
-					throw new DicomException((ErrorContext)null, 16);
+					throw new DicomException((DataElementCodec)null, 16);
 				} 
 				this.ValidateQueryCombination();
 				// QueryDataSet runs after validation, so an invalid combination never builds a
@@ -495,7 +495,7 @@ namespace WelroVo
 				// cannot run, so this throws cause 409 with the operation and root names.
 				if (!association.AgreedContexts.Exists(1))
 				{
-					throw new DicomException((ErrorContext)null, 409, operation.ToString(), this.Root.ToString());
+					throw new DicomException((DataElementCodec)null, 409, operation.ToString(), this.Root.ToString());
 				}
 			}
 
@@ -613,12 +613,12 @@ namespace WelroVo
 				DicomDataSet
 					dataset	=	new DicomDataSet(ValidationTypes.ForQuery);
 
-				dataset.AddText(Keyword.QueryRetrieveLevel, this.GetLevelName(this.Level).ToUpper());
+				dataset.AddStringAttribute(Keyword.QueryRetrieveLevel, this.GetLevelName(this.Level).ToUpper());
 				// Composite-instance retrieve identifies the object only by its SOP Instance UID
 				// and skips the patient, study and series keys.
 				if (this.Root == QueryRoot.CompositeInstance)
 				{
-					dataset.AddText(Keyword.SOPInstanceUID, this.InstanceUID);
+					dataset.AddStringAttribute(Keyword.SOPInstanceUID, this.InstanceUID);
 					if (this.Level == QueryLevel.FRAME)
 					{
 						if (this.SimpleFrameList != null)
@@ -647,25 +647,25 @@ namespace WelroVo
 				// Each level adds its own key and the keys of every level above it, stopping at
 				// the requested level. For example, SERIES sends Patient ID, Study Instance UID
 				// and Series Instance UID.
-				dataset.AddText(Keyword.PatientID, this.PatientID);
+				dataset.AddStringAttribute(Keyword.PatientID, this.PatientID);
 				if (this.Level == QueryLevel.PATIENT)
 				{
 					return dataset;
 				}
 
-				dataset.AddText(Keyword.StudyInstanceUID, this.StudyUID);
+				dataset.AddStringAttribute(Keyword.StudyInstanceUID, this.StudyUID);
 				if (this.Level == QueryLevel.STUDY)
 				{
 					return dataset;
 				}
 
-				dataset.AddText(Keyword.SeriesInstanceUID, this.SeriesUID);
+				dataset.AddStringAttribute(Keyword.SeriesInstanceUID, this.SeriesUID);
 				if (this.Level == QueryLevel.SERIES)
 				{
 					return dataset;
 				}
 
-				dataset.AddText(Keyword.SOPInstanceUID, this.InstanceUID);
+				dataset.AddStringAttribute(Keyword.SOPInstanceUID, this.InstanceUID);
 				return dataset;
 			}
 
@@ -678,16 +678,16 @@ namespace WelroVo
 				DicomDataSet
 					dataset	=	new DicomDataSet(ValidationTypes.ForQuery);
 
-				dataset.AddText(Keyword.QueryRetrieveLevel, this.GetLevelName(this.Level).ToUpper());
-				dataset.AddText(Keyword.PatientID, this.PatientID);
+				dataset.AddStringAttribute(Keyword.QueryRetrieveLevel, this.GetLevelName(this.Level).ToUpper());
+				dataset.AddStringAttribute(Keyword.PatientID, this.PatientID);
 				// Empty attributes ask the archive to return those values in each response.
-				dataset.AddEmpty(Keyword.RetrieveAETitle);
+				dataset.AddEmptyAttribute(Keyword.RetrieveAETitle);
 
 				// Study Instance UID is left out only for a patient-level query under the patient
 				// root. Every other pairing sends it, even when it is empty.
 				if (this.Level != QueryLevel.PATIENT || this.Root != QueryRoot.Patient)
 				{
-					dataset.AddText(Keyword.StudyInstanceUID, this.StudyUID);
+					dataset.AddStringAttribute(Keyword.StudyInstanceUID, this.StudyUID);
 				}
 
 				// This compares the numeric values of two different enums. Patient name, birth
@@ -695,9 +695,9 @@ namespace WelroVo
 				// number, so renumbering either enum changes which requests carry these fields.
 				if ((int)this.Level == (int)this.Root)
 				{
-					dataset.AddText(Keyword.PatientName, this.Name);
-					dataset.AddText(Keyword.PatientBirthDate, ImageUtilities.FormatValue(this.DateOfBirth, (CVRType)"DA"));
-					dataset.AddText(Keyword.PatientSex, this.Sex);
+					dataset.AddStringAttribute(Keyword.PatientName, this.Name);
+					dataset.AddStringAttribute(Keyword.PatientBirthDate, ImageUtilities.FormatValue(this.DateOfBirth, (CVRType)"DA"));
+					dataset.AddStringAttribute(Keyword.PatientSex, this.Sex);
 				}
 
 				if (this.Level == QueryLevel.PATIENT)
@@ -707,39 +707,39 @@ namespace WelroVo
 
 				if (this.Level == QueryLevel.STUDY)
 				{
-					dataset.AddText(Keyword.StudyDate, ImageUtilities.FormatValue(this.StudyDate, (CVRType)"DA"));
-					dataset.AddEmpty(Keyword.StudyTime);
-					dataset.AddEmpty(Keyword.AccessionNumber);
-					dataset.AddEmpty(Keyword.StudyID);
-					dataset.AddEmpty(Keyword.ReferringPhysicianName);
-					dataset.AddEmpty(Keyword.StudyDescription);
-					dataset.AddEmpty(Keyword.PatientAge);
-					dataset.AddEmpty(Keyword.PatientSize);
-					dataset.AddEmpty(Keyword.PatientWeight);
+					dataset.AddStringAttribute(Keyword.StudyDate, ImageUtilities.FormatValue(this.StudyDate, (CVRType)"DA"));
+					dataset.AddEmptyAttribute(Keyword.StudyTime);
+					dataset.AddEmptyAttribute(Keyword.AccessionNumber);
+					dataset.AddEmptyAttribute(Keyword.StudyID);
+					dataset.AddEmptyAttribute(Keyword.ReferringPhysicianName);
+					dataset.AddEmptyAttribute(Keyword.StudyDescription);
+					dataset.AddEmptyAttribute(Keyword.PatientAge);
+					dataset.AddEmptyAttribute(Keyword.PatientSize);
+					dataset.AddEmptyAttribute(Keyword.PatientWeight);
 					return dataset;
 				}
 
-				dataset.AddText(Keyword.SeriesInstanceUID, this.SeriesUID);
+				dataset.AddStringAttribute(Keyword.SeriesInstanceUID, this.SeriesUID);
 				if (this.Level == QueryLevel.SERIES)
 				{
-					dataset.AddEmpty(Keyword.Modality);
-					dataset.AddEmpty(Keyword.SeriesDescription);
-					dataset.AddEmpty(Keyword.SeriesNumber);
-					dataset.AddEmpty(Keyword.BodyPartExamined);
+					dataset.AddEmptyAttribute(Keyword.Modality);
+					dataset.AddEmptyAttribute(Keyword.SeriesDescription);
+					dataset.AddEmptyAttribute(Keyword.SeriesNumber);
+					dataset.AddEmptyAttribute(Keyword.BodyPartExamined);
 					return dataset;
 				}
 
 				if (this.Level == QueryLevel.IMAGE)
 				{
-					dataset.AddText(Keyword.SOPInstanceUID, this.InstanceUID);
-					dataset.AddEmpty(Keyword.SOPClassUID);
-					dataset.AddEmpty(Keyword.InstanceNumber);
-					dataset.AddEmpty(Keyword.SamplesPerPixel);
-					dataset.AddEmpty(Keyword.Rows);
-					dataset.AddEmpty(Keyword.Columns);
-					dataset.AddEmpty(Keyword.BitsAllocated);
-					dataset.AddEmpty(Keyword.BitsStored);
-					dataset.AddEmpty(Keyword.PixelRepresentation);
+					dataset.AddStringAttribute(Keyword.SOPInstanceUID, this.InstanceUID);
+					dataset.AddEmptyAttribute(Keyword.SOPClassUID);
+					dataset.AddEmptyAttribute(Keyword.InstanceNumber);
+					dataset.AddEmptyAttribute(Keyword.SamplesPerPixel);
+					dataset.AddEmptyAttribute(Keyword.Rows);
+					dataset.AddEmptyAttribute(Keyword.Columns);
+					dataset.AddEmptyAttribute(Keyword.BitsAllocated);
+					dataset.AddEmptyAttribute(Keyword.BitsStored);
+					dataset.AddEmptyAttribute(Keyword.PixelRepresentation);
 				}
 				return dataset;
 			}

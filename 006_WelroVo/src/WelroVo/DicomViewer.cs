@@ -45,19 +45,19 @@ namespace WelroVo
         private static volatile int drawingCount;
         internal static bool drawingEnabled;
         private int retryCount;
-        private List<PixelImageData> renderedImages;
+        private List<PixelData2> renderedImages;
         private bool layingOut;
         private bool autoDisplay;
         private SizeF pixelSize;
         private readonly DicomLabelCollection labels;
-        internal IViewerRenderer renderer;
+        internal IViewerSurface renderer;
         private ControlStyles previousStyles;
         private bool vSync;
 
         private ViewerMode viewerMode = ViewerMode.DirectX;
         private int hitMargin = DefaultHitMargin;
         private Size lastSize = Size.Empty;
-        internal int instanceId = DicomGlobal.NextSequenceNumber();
+        internal string instanceId = DicomGlobal.NextSequenceText();
 
         private ViewerMode? VMode()
         {
@@ -92,7 +92,7 @@ namespace WelroVo
 
         public ViewerMode ActualViewerMode
         {
-            get { return renderer.Mode(); }
+            get { return renderer.Mode; }
         }
 
         private void PlayDrawWork(object threadStateObject)
@@ -104,7 +104,7 @@ namespace WelroVo
             // Runs on the timer thread. If the last paint ended less than MinRedrawInterval ms ago
             // (default 5), the tick does nothing and the accumulated area stays queued for a later
             // tick.
-            if (DicomGlobal.millisecondTicks < this.lastDrawTime + minRedrawInterval)
+            if (DicomGlobal.ElapsedMillseconds < this.lastDrawTime + minRedrawInterval)
             {
                 return;
             }
@@ -132,7 +132,7 @@ namespace WelroVo
             if (Images != null && Images.Count != 0 &&
                 BackColour == Color.Black
                 && this.RunMode
-                && DicomGlobal.platform != CacheMode2.Mono)
+                && DicomGlobal.MultimediaTimer != Corner.West)
             {
                 return;
             }
@@ -179,7 +179,7 @@ namespace WelroVo
         static DicomViewer()
         {
             drawingEnabled = true;
-            new Thread(() => LicenseStore.GetMachineIds()).Start();
+            new Thread(() => LicenseBase.GetAllMachineIds()).Start();
         }
 
         public DicomViewer()
@@ -199,7 +199,7 @@ namespace WelroVo
             HandleDestroyed += OnHandleDestroying;
             // CineUpdateTime is still 0 here, so no timer is created.
             SetupCTimer();
-            DicomGlobal.weakReferences.Add(new WeakReference(this));
+            DicomGlobal.WeakInstances.Add(new WeakReference(this));
             // The default mode is DirectX, so the setter only rebuilds when the registry forces a
             // different mode.
             if (VMode().HasValue)
@@ -461,8 +461,8 @@ namespace WelroVo
                         // invalidated, not the whole cell.
                         if (label != null)
                         {
-                            Matrix[] xforms = image.BuildTransforms(GetCellRectangle(index, image), Matrix(index));
-                            cellRectangle = label.GetBounds(xforms, cellRectangle, image, renderer.CreateGraphics(this));
+                            Matrix[] xforms = image.CreateTransforms(GetCellRectangle(index, image), Matrix(index));
+                            cellRectangle = label.GetBounds(xforms, cellRectangle, image, renderer.CreateContext(this));
                         }
 
                         rectangle = rectangle == Rectangle.Empty ? cellRectangle : Rectangle.Union(rectangle, cellRectangle);
@@ -664,7 +664,7 @@ namespace WelroVo
                         DicomImage image = Images[imageIndex];
                         Matrix matrix = Matrix(imageIndex);
                         Rectangle area = GetCellRectangle(imageIndex, image);
-                        Matrix[] imageXforms = image.BuildTransforms(area, matrix);
+                        Matrix[] imageXforms = image.CreateTransforms(area, matrix);
                         RectangleF imageBounds = default(RectangleF);
 
                         lock (image.Labels)
@@ -834,7 +834,7 @@ namespace WelroVo
                     {
                         drawEnd(this, pe);
                     }
-                    this.lastDrawTime = DicomGlobal.millisecondTicks;
+                    this.lastDrawTime = DicomGlobal.ElapsedMillseconds;
                 }
                 finally
                 {
@@ -849,13 +849,13 @@ namespace WelroVo
         {
             List<DrawErrorInfo> errors = new List<DrawErrorInfo>();
 
-            if (renderer.IsValid())
+            if (renderer.IsReady())
             {
                 return;
             }
 
             List<DicomImage> list = Images.ToList();
-            List<PixelImageData> pixelData = new List<PixelImageData>();
+            List<PixelData2> pixelData = new List<PixelData2>();
 
             try
             {
@@ -863,19 +863,19 @@ namespace WelroVo
 
                 // Viewports are built for every image, including off-page ones, whose clipped
                 // rectangle is then empty. LoadImages receives the full list.
-                PageViewport[] viewports = new PageViewport[list.Count];
+                ViewState[] viewports = new ViewState[list.Count];
                 for (int i = 0; i < list.Count; i++)
                 {
                     DicomImage dicomImage = list[i];
                     Rectangle rectangle = this.GetCellRectangle(i, dicomImage);
                     Rectangle clippedRectangle = Rectangle.Intersect(rectangle, pe.ClipRectangle);
                     Matrix matrix = this.Matrix(i);
-                    viewports[i] = new PageViewport(null, matrix, rectangle, clippedRectangle, BackColor, dicomImage.Frame, i, this, dicomImage.EffectiveDownSample(), ViewFlags.All);
+                    viewports[i] = new ViewState(null, matrix, rectangle, clippedRectangle, BackColor, dicomImage.Frame, i, this, dicomImage.EffectiveDownSample(), RenderOptions.All, false);
                 }
 
-                renderer.LoadImages(list, viewports, this);
+                renderer.SetImages(list, viewports, this);
 
-                using (RenderContext context = renderer.Owner())
+                using (RenderContext context = renderer.State)
                 {
                     IGraphicsContext graphics = renderer.BeginPaint(pe);
                     renderer.PaintBackground(BackColor, pe, context);
@@ -885,12 +885,12 @@ namespace WelroVo
                     for (int index = 0; index < list.Count; index++)
                     {
                         DicomImage dicomImage = list[index];
-                        PageViewport viewport = viewports[index];
-                        viewport.Source(graphics);
+                        ViewState viewport = viewports[index];
+                        viewport.SetImageSource(graphics);
 
                         if (isImageDisplayed(index))
                         {
-                            Rectangle imageBounds = viewport.ImageBounds();
+                            Rectangle imageBounds = viewport.GetClipBounds();
                             if (imageBounds.Width > 0 && imageBounds.Height > 0)
                             {
                                 using (new ReadLockScope(dicomImage.DataSet))
@@ -901,7 +901,7 @@ namespace WelroVo
                                         // images and the labels are still drawn. The DrawException
                                         // handler decides whether the message is painted in that
                                         // image's bounds.
-                                        renderer.Render(dicomImage, viewport);
+                                        renderer.LoadImage(dicomImage, viewport);
                                     }
                                     catch (Exception ex)
                                     {
@@ -915,7 +915,7 @@ namespace WelroVo
 
                                         if (drawOnViewer)
                                         {
-                                            errors.Add(new DrawErrorInfo { Bounds = viewport.ViewBounds(), PaintArgs = pe, Message = ex.Message });
+                                            errors.Add(new DrawErrorInfo { Bounds = viewport.GetBounds(), PaintArgs = pe, Message = ex.Message });
                                         }
 
                                         Logger.LogException(null, ex, "Error drawing image: ");
@@ -923,14 +923,14 @@ namespace WelroVo
                                 }
                             }
 
-                            PixelImageData pixels = dicomImage.RenderImage(this);
+                            PixelData2 pixels = dicomImage.RenderFrame(this);
                             if (pixels != null)
                             {
                                 pixelData.Add(pixels);
                             }
                         }
 
-                        DrawList drawList = viewport.Context();
+                        RenderItemList drawList = viewport.GetRenderOptions();
                         if (drawList != null)
                         {
                             drawList.Dispose();
@@ -943,24 +943,24 @@ namespace WelroVo
                     // Labels and the diagnostic overlays are drawn after all images so they appear
                     // on top. Detach runs in finally so the context is released even if a label
                     // throws.
-                    renderer.Attach(context);
+                    renderer.ApplyState(context);
                     try
                     {
                         if (ShowLabels)
                         {
-                            Labels.RenderLabels(graphics, xforms, ClientRectangle, null);
+                            Labels.DrawLabelOnFrame(graphics, xforms, ClientRectangle, null, 0, false);
                         }
                         DrawViewerMode(graphics, xforms);
                         DrawUpdateArea(graphics, pe.ClipRectangle, xforms);
                     }
                     finally
                     {
-                        renderer.Detach(context);
+                        renderer.SaveState(context);
                     }
 
-                    renderer.Resize(pe.ClipRectangle);
+                    renderer.Invalidate(pe.ClipRectangle);
 
-                    if (!renderer.CanRender(this))
+                    if (!renderer.IsAttached(this))
                     {
                         throw new Exception("Display Failed");
                     }
@@ -975,15 +975,15 @@ namespace WelroVo
                 int code = ex.ResultCode.Code;
                 // Only the four listed SharpDX result codes are retried, and at most 3 times in a
                 // row. Each retry disposes the renderer, reinitialises the shared DirectX context
-                // at 96 DPI and builds a new ImageRenderer before asking for a synchronous
+                // at 96 DPI and builds a new CurvedMprRenderer before asking for a synchronous
                 // repaint. Any other code, or a fourth consecutive failure, is reported like any
                 // other drawing exception.
                 if (this.retryCount < 3 && (code == -2003238900 || code == -2005270523 || code == -2005270521 || code == -2003238894))
                 {
                     this.retryCount++;
                     this.renderer.Dispose();
-                    DirectXContext.GetInstance().Initialize(96f);
-                    this.renderer = new ImageRenderer(this);
+                    GraphicsDevice.Instance().Initialize(96f);
+                    this.renderer = new CurvedMprRenderer(this);
                     Refresh(true);
                 }
                 else
@@ -1073,7 +1073,7 @@ namespace WelroVo
                     // Controls are shown only when the cell is on screen and the caller asks for
                     // it.
                     bool visible = !rectangle.IsEmpty & showControls;
-                    Control imageControl = img.GetOrCreateViewerControl(this, visible);
+                    Control imageControl = img.GetViewerControl(this, visible);
                     if (imageControl != null)
                     {
                         imageControl.Bounds = rectangle;
@@ -1322,7 +1322,7 @@ namespace WelroVo
                 // told apart from image position (0,0).
                 return PointF.Empty;
             }
-            return MatrixExtensions.TransformPoint(MatrixExtensions.InvertMatrix(Matrix(imageIndex)), (PointF)Point);
+            return MatrixExtensions.TransformPoint(MatrixExtensions.InvertedCopy(Matrix(imageIndex)), (PointF)Point);
         }
 
         /// <summary>
@@ -1417,7 +1417,7 @@ namespace WelroVo
             else
             {
                 Matrix[] xforms = GetImageMatrices();
-                rect = rep.GetBounds(xforms, ClientRectangle, null, renderer.CreateGraphics(this));
+                rect = rep.GetBounds(xforms, ClientRectangle, null, renderer.CreateContext(this));
             }
 
             Invalidate(rect);
@@ -1458,7 +1458,7 @@ namespace WelroVo
                             continue;
                         }
 
-                        IDecodeSession session = image.DataSet.GetCodec(image.DataSet.OriginalTS, image.Frame, true) as IDecodeSession;
+                        IDecodeSession session = image.DataSet.GetFrameDecompressor(image.DataSet.OriginalTS, image.Frame, true) as IDecodeSession;
                         PixelRequest request = CreatePixelRequest(image);
 
                         if (session == null)
@@ -1491,7 +1491,7 @@ namespace WelroVo
         internal PixelRequest CreatePixelRequest(DicomImage image)
         {
             Matrix matrix = image.Matrix(this);
-            Matrix inverse = MatrixExtensions.InvertMatrix(matrix);
+            Matrix inverse = MatrixExtensions.InvertedCopy(matrix);
 
             // An image not in the collection is sized from cell 0.
             int index = Images.IndexOf(image);
@@ -1505,7 +1505,7 @@ namespace WelroVo
 
             // The visible cell area is mapped back through the inverse image matrix, made relative
             // to the image size and clipped to the unit bounds.
-            RectangleF region = ImageUtilities.ToRelative(MatrixExtensions.TransformRectangle(inverse, area, true), image.Size);
+            RectangleF region = DicomHelpers.NormalizeRectangle(MatrixExtensions.TransformRectangleInternal(inverse, area, true), image.Size);
             region.Intersect(PixelRequest.UnitBounds);
 
             return new PixelRequest(region, DicomGlobal.Zoom(matrix), RequestType.Display, image.Frame, image.DataSet.Planes);
@@ -1549,7 +1549,7 @@ namespace WelroVo
             // are.
             if (renderer != null)
             {
-                if (renderer.CanRender(this))
+                if (renderer.IsAttached(this))
                 {
                     return;
                 }
@@ -1557,11 +1557,11 @@ namespace WelroVo
             }
 
             // DirectX is tried only in run mode, in DirectX mode, and once the shared context is
-            // initialised. Otherwise, or if it cannot render, ImageRenderer2 is used.
-            if (RunMode && ViewerMode == ViewerMode.DirectX && DirectXContext.IsInitialized())
+            // initialised. Otherwise, or if it cannot render, GdiViewerPanel is used.
+            if (RunMode && ViewerMode == ViewerMode.DirectX && GraphicsDevice.IsInitialized())
             {
-                ImageRenderer directXRenderer = new ImageRenderer(this);
-                if (directXRenderer.CanRender(this))
+                CurvedMprRenderer directXRenderer = new CurvedMprRenderer(this);
+                if (directXRenderer.IsAttached(this))
                 {
                     renderer = directXRenderer;
                 }
@@ -1573,13 +1573,13 @@ namespace WelroVo
 
             if (renderer == null)
             {
-                renderer = new ImageRenderer2();
+                renderer = new GdiViewerPanel();
             }
 
             // Clears the styles of the renderer released last, then applies the new renderer's
             // styles.
             SetStyle(previousStyles, false);
-            SetStyle(renderer.GetStyles(), true);
+            SetStyle(renderer.Styles(), true);
         }
 
         private void ReleaseResources()
@@ -1588,7 +1588,7 @@ namespace WelroVo
             {
                 // Recorded so MakeResources can clear these styles before the next renderer sets
                 // its own.
-                this.previousStyles = this.renderer.GetStyles();
+                this.previousStyles = this.renderer.Styles();
                 this.renderer.Dispose();
                 this.renderer = null;
             }
@@ -1609,7 +1609,7 @@ namespace WelroVo
             }
 
             DicomLabel modeLabel = new DicomLabel { LabelType = LabelType.Text };
-            modeLabel.Text = renderer.Mode().ToString();
+            modeLabel.Text = renderer.Mode.ToString();
             modeLabel.ScaleMode = ScaleMode.doLabelScaleCell;
             modeLabel.Area = new RectangleF(0.01f, 0.01f, 0.98f, 0.98f);
             modeLabel.TextBrush = Brushes.IndianRed;

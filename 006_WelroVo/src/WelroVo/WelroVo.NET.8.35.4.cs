@@ -92,7 +92,6 @@ namespace WelroVo
 		#region Variables, cache
 		[ThreadStatic ()] static private WeakReference usePixelData;	//	Link to pixel cache object
 		[ThreadStatic ()] static private bool usePixelCache;	//	Is pixel cache on or off?
-		private static bool use32BitArray;
 		#endregion
 
 		#region events
@@ -854,11 +853,6 @@ namespace WelroVo
 		public static bool UsePixelCache {
 			get { return usePixelCache; }
 			set { usePixelCache = value; }
-		}
-
-		public static bool Use32BitTexture {
-			get { return use32BitArray; }
-			set { use32BitArray = value; }
 		}
 
 		/// <summary>

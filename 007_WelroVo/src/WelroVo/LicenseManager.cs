@@ -11,7 +11,7 @@ using Microsoft.Win32;
 
 namespace WelroVo
 {
-	internal abstract class LicenseManager : RecordHeader
+	internal abstract class LicenseManager : TimestampedFlags
 	{
 		internal abstract void ReadLicense(out string owner, out ushort majorVersion, out ushort minorVersion, out string product, out Enums.LicensedFunctions functions, out Enums.LicenseTypes licenseType, out bool isActive, out DateTime issued, out DateTime expires, out LicenseDetails details, out byte[] signature);
 		internal static Encoding Utf8Encoding = Encoding.UTF8;
@@ -41,18 +41,18 @@ namespace WelroVo
 		internal bool IsActive()
 		{
 			// Active means any bit of MaxPayloadSize is set in Flags.
-			return (base.Flags & RecordHeader.MaxPayloadSize) > 0;
+			return (base.Flags & TimestampedFlags.ReservedBit) > 0;
 		}
 
 		internal Enums.LicensedFunctions Functions()
 		{
-			return (Enums.LicensedFunctions)(base.Flags & RecordHeader.MaxSequenceMask);
+			return (Enums.LicensedFunctions)(base.Flags & TimestampedFlags.ValueMask);
 		}
 
 		internal Enums.LicenseTypes LicenseType()
 		{
 			// The license type sits in the FlagMask bits starting at bit 14.
-			return (Enums.LicenseTypes)((base.Flags & RecordHeader.FlagMask) >> 14);
+			return (Enums.LicenseTypes)((base.Flags & TimestampedFlags.TypeMask) >> 14);
 		}
 
 		private const string InstallDateFormat = "MMyyyydd";
@@ -87,7 +87,7 @@ namespace WelroVo
 					{
 						continue;
 					}
-					Logger.LogInfoLine("MACAddress", macAddress);
+					Logger.LogConfigValue("MACAddress", macAddress);
 					ids.Add(GetHashedString(macAddress, digits));
 				}
 			}
@@ -131,7 +131,7 @@ namespace WelroVo
 							string combined = serial + (signature != null ? signature.ToString() : null);
 							if (!string.IsNullOrEmpty(combined))
 							{
-								Logger.LogInfoLine("HD Serial", combined);
+								Logger.LogConfigValue("HD Serial", combined);
 								ids.Add(GetHashedString(combined, digits));
 							}
 							serial = drive["Signature"].ToString();
@@ -141,7 +141,7 @@ namespace WelroVo
 						{
 							continue;
 						}
-						Logger.LogInfoLine("HD Serial", serial);
+						Logger.LogConfigValue("HD Serial", serial);
 						ids.Add(GetHashedString(serial, digits));
 					}
 				}
@@ -174,7 +174,7 @@ namespace WelroVo
 						string deviceId = SystemIdentity.GetDeviceUuid();
 						if (deviceId != null)
 						{
-							Logger.LogInfoLine("  MachineID", deviceId);
+							Logger.LogConfigValue("  MachineID", deviceId);
 							ids.Add(deviceId);
 						}
 					}
@@ -185,7 +185,7 @@ namespace WelroVo
 						string macAddress = SystemIdentity.GetMacAddress();
 						if (macAddress != null)
 						{
-							Logger.LogInfoLine("MachineID based on MAC address", macAddress);
+							Logger.LogConfigValue("MachineID based on MAC address", macAddress);
 							ids.Add(macAddress);
 						}
 					}
@@ -202,7 +202,7 @@ namespace WelroVo
 							hardwareIds = QueryDiskSerials(digits);
 							if (hardwareIds != null)
 							{
-								Logger.LogInfoLine("  MachineID", string.Join(" , ", hardwareIds.ToArray()));
+								Logger.LogConfigValue("  MachineID", string.Join(" , ", hardwareIds.ToArray()));
 								ids.AddRange(hardwareIds);
 							}
 						}
@@ -213,7 +213,7 @@ namespace WelroVo
 							hardwareIds = QueryNetworkMacs(digits);
 							if (hardwareIds != null)
 							{
-								Logger.LogInfoLine("MachineID based on MAC address", string.Join(" , ", hardwareIds.ToArray()));
+								Logger.LogConfigValue("MachineID based on MAC address", string.Join(" , ", hardwareIds.ToArray()));
 								ids.AddRange(hardwareIds);
 							}
 						}
@@ -277,8 +277,8 @@ namespace WelroVo
 								if (!ids.Contains(fileId))
 								{
 									ids.Add(fileId);
-									Logger.LogInfoLine("File creation time", new FileInfo(licensePath).CreationTimeUtc.ToString() + "[" + fileLabel + "]");
-									Logger.LogInfoLine("  MachineID", fileId);
+									Logger.LogConfigValue("File creation time", new FileInfo(licensePath).CreationTimeUtc.ToString() + "[" + fileLabel + "]");
+									Logger.LogConfigValue("  MachineID", fileId);
 								}
 							}
 
@@ -288,8 +288,8 @@ namespace WelroVo
 							if (!ids.Contains(productHash))
 							{
 								ids.Add(productHash);
-								Logger.LogInfoLine(ProductIdValue, productId + " [" + label + "]");
-								Logger.LogInfoLine("  MachineID", productHash);
+								Logger.LogConfigValue(ProductIdValue, productId + " [" + label + "]");
+								Logger.LogConfigValue("  MachineID", productHash);
 							}
 						}
 					}
@@ -354,11 +354,11 @@ namespace WelroVo
 			// placeholder: RSA private key blob
 			byte[] keyBlob = new byte[] { 0x00 };
 			DecodeKeyBlob(keyBlob);
-			var rsa = DicomUtilities.CreateRsaProvider();
+			var rsa = global::DicomUtilities.CreateRsaProvider();
 			rsa.ImportCspBlob(keyBlob);
 			byte[] message = Utf8Encoding.GetBytes("WelroVo" + machineId);
 			byte[] signature = rsa.SignData(message, new SHA1CryptoServiceProvider());
-			byte[] result = DicomUtilities.CreateByteArray((long)(message.Length + signature.Length));
+			byte[] result = global::DicomUtilities.AllocateBytes((long)(message.Length + signature.Length));
 			Array.Copy(message, 0, result, 0, message.Length);
 			Array.Copy(signature, 0, result, message.Length, signature.Length);
 			for (int index = 0; index < message.Length; index++)
@@ -463,7 +463,7 @@ namespace WelroVo
 				{
 					// Each missing level is logged and null is returned rather than an exception
 					// thrown.
-					Logger.LogInfoLine((root != null ? root.ToString() : null) + "\\Software", "NULL");
+					Logger.LogConfigValue((root != null ? root.ToString() : null) + "\\Software", "NULL");
 					licenseKey = null;
 				}
 				else
@@ -471,7 +471,7 @@ namespace WelroVo
 					RegistryKey company = software.OpenSubKey(CompanyKey);
 					if (company == null)
 					{
-						Logger.LogInfoLine(software.ToString() + "\\ValreTix Ltd", "NULL");
+						Logger.LogConfigValue(software.ToString() + "\\ValreTix Ltd", "NULL");
 						licenseKey = null;
 					}
 					else
@@ -479,12 +479,12 @@ namespace WelroVo
 						RegistryKey licenses = company.OpenSubKey(LicensesKey);
 						if (licenses == null)
 						{
-							Logger.LogInfoLine(company.ToString() + "\\Licenses", "NULL");
+							Logger.LogConfigValue(company.ToString() + "\\Licenses", "NULL");
 							licenseKey = null;
 						}
 						else
 						{
-							Logger.LogInfoLine(licenses.ToString(), "");
+							Logger.LogConfigValue(licenses.ToString(), "");
 							// Null here means the Control subkey itself is absent.
 							licenseKey = licenses.OpenSubKey(ControlKey);
 						}
@@ -493,8 +493,8 @@ namespace WelroVo
 			}
 			catch (Exception ex)
 			{
-				Logger.LogInfoLine("Exception reading Registry", ex.Message);
-				Logger.LogInfoLine("StackTrace", ex.StackTrace);
+				Logger.LogConfigValue("Exception reading Registry", ex.Message);
+				Logger.LogConfigValue("StackTrace", ex.StackTrace);
 				licenseKey = null;
 			}
 			return licenseKey;

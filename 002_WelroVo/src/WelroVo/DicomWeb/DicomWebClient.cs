@@ -62,7 +62,7 @@ namespace WelroVo.DicomWeb
 			get { return serverCertificateCustomValidationCallback; }
 			set { serverCertificateCustomValidationCallback = value; }
 		}
-		private BulkDataStore encoder = new BulkDataStore("cid:", 2000);
+		private PathSegment encoder = new PathSegment("cid:", 2000);
 		private float jsonResponseWeight=1f;
 		private float xmlResponseWeight=1f;
 		protected DicomWebClient(string Destination)
@@ -72,7 +72,7 @@ namespace WelroVo.DicomWeb
 		}
 		
 
-		internal BulkDataStore Encoder
+		internal PathSegment Encoder
 		{
 			get { return encoder; }
 			set { encoder = value; }

@@ -18,7 +18,7 @@ namespace WelroVo.DicomWeb
     public class DicomWebServer
     {
         private static readonly List<WeakReference<DicomWebServer>> instanceRefs;
-        internal BulkDataStore bulkDataStore;
+        internal PathSegment bulkDataStore;
 
         private readonly int instanceRef;
 
@@ -153,7 +153,7 @@ namespace WelroVo.DicomWeb
         // generate WADO URL - caller needs to know syntax
         internal string ResolveSequencePath(SequencePath path)
         {
-            return bulkDataStore.GetWadoUrlForSequence(path);
+            return bulkDataStore.BuildPath(path);
         }
 
 
@@ -238,7 +238,7 @@ namespace WelroVo.DicomWeb
         {
             // This is created only when WADO routes are mapped. Its base URI is the absolute bulk
             // data address built in Configure.
-            bulkDataStore = new BulkDataStore(baseUri, 2000);
+            bulkDataStore = new PathSegment(baseUri, 2000);
 
             // {*attributes} is a catch-all, so the rest of the path after the instance UID,
             // slashes included, becomes one value.

@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using WelroVo.Annotations;
 using WelroVo.Enums;
 using System.Net.Http.Headers;
+using WelroVo.Exceptions;
 
 namespace WelroVo.DicomWeb
 {
@@ -50,7 +51,7 @@ namespace WelroVo.DicomWeb
         /// </summary>
         public DicomDataSetCollection Query([NotNull] DicomDataSet QueryDataSet, QueryLevel Level = QueryLevel.NONE)
         {
-            string QueryUrl = Destination;
+            string QueryUrl = BaseAddress;
             List<Keyword> VetoQueryKeywords = new List<Keyword>() { Keyword.QueryRetrieveLevel };
 
             if (Level == QueryLevel.NONE)
@@ -58,7 +59,7 @@ namespace WelroVo.DicomWeb
                 // Without an explicit level, the dataset's QueryRetrieveLevel text must parse as a
                 // QueryLevel name, or the query fails before any request is made.
                 if (!System.Enum.TryParse(QueryDataSet[Keyword.QueryRetrieveLevel].ToString(), out Level))
-                    throw new DicomException(DicomExceptions.RoutingQueryRetrieveNoMatch, "Missing Query Level");
+                    throw new DicomException(DicomExceptionCode.RoutingQueryRetrieveNoMatch, "Missing Query Level");
             }
 
             HttpClientHandler Handler = null;
@@ -141,7 +142,7 @@ namespace WelroVo.DicomWeb
                     }
                 }
 
-                AcceptHeader(HttpClient, RestfulResponse.XMLResponseMultiPart);
+                ConfigureAcceptHeaders(HttpClient, RestfulResponse.XMLResponseMultiPart, null);
 
                 DicomGlobal.Log("QIDO-Query url: " + QueryUrl);
 
@@ -173,7 +174,7 @@ namespace WelroVo.DicomWeb
             if (!Path.TargetAttribute.ExistsWithValue)
                 return "includefield=" + Key;
 
-            if (Path.TargetAttribute.vr1.IsString)
+            if (Path.TargetAttribute.VRType.IsString)
                 Value = Path.TargetAttribute.String;
             else
                 Value = Path.TargetAttribute.Value.ToString();

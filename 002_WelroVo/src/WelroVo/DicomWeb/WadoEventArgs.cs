@@ -117,7 +117,7 @@ namespace WelroVo.DicomWeb
         {
             // Only native DICOM retrieval may answer with file paths; any other operation throws
             // before this state changes.
-            if (WadoOperation != WADOOption.RetrieveNativeDICOM)
+            if (WadoOperation != WADOOption.NativeDICOM)
                 throw new DicomException(999, "Method is only allowed for handling RetrieveNativeDICOM web request");
 
             FilePaths = filePaths;

@@ -99,8 +99,8 @@ namespace WelroVo.DicomWeb
             this.level = level;
             // Without a "limit" parameter the limit is int.MaxValue, so results are effectively
             // unbounded; offset defaults to 0.
-            this.Limit = ContentTypeProvider.a(queryStrings, "limit", 0x7fffffff);
-            this.Offset = ContentTypeProvider.a(queryStrings, "offset", 0);
+            this.Limit = ContentTypeProvider.GetValue(queryStrings, "limit", 0x7fffffff);
+            this.Offset = ContentTypeProvider.GetValue(queryStrings, "offset", 0);
             // Only the first "fuzzymatching" pair is read, and its value must be exactly lowercase
             // "true"; "True", "1" or an absent key all leave fuzzy matching off.
             bool flag = queryStrings.FirstOrDefault<KeyValuePair<string, string>>(pair => pair.Key == "fuzzymatching").Value == "true";
@@ -254,23 +254,23 @@ namespace WelroVo.DicomWeb
                         // "includefield=all" expands to every keyword registered for this level,
                         // including any added through AddQueryLevelParameter, each set with a null
                         // value so it is returned without acting as a filter.
-                        foreach (List<Keyword> keys in queryLevelParameters[this.Level].Select(s => RestfulController.ParseKeywordPath(s)))
+                        foreach (List<Keyword> keys in queryLevelParameters[this.Level].Select(s => Internal.RestfulController.ParseKeywordPath(s)))
                         {
-                            RestfulController.SetElementValue(set, keys, null);
+                            Internal.RestfulController.SetElementValue(set, keys, null);
                         }
                     }
                     else
                     {
-                        List<Keyword> group = RestfulController.ParseKeywordPath(current.Value);
-                        RestfulController.SetElementValue(set, group, null);
+                        List<Keyword> group = Internal.RestfulController.ParseKeywordPath(current.Value);
+                        Internal.RestfulController.SetElementValue(set, group, null);
                     }
                     continue;
                 }
                 // Every other query pair, including "limit", "offset" and "fuzzymatching", goes
                 // through ParseKeywordPath here as well.
-                List<Keyword> keywords = RestfulController.ParseKeywordPath(current.Key);
+                List<Keyword> keywords = Internal.RestfulController.ParseKeywordPath(current.Key);
                 string str2 = current.Value;
-                RestfulController.SetElementValue(set, keywords, str2);
+                Internal.RestfulController.SetElementValue(set, keywords, str2);
             }
             if (CharacterSets != null && CharacterSets.Any<string>())
             {

@@ -110,21 +110,21 @@ namespace WelroVo.DicomWeb
               switch (parameters.Value)
               {
                 case "all":
-                  foreach (List<Keyword> include in IncludeAllFields.Select(value => RestfulController.ParseKeywordPath(value)))
-                    RestfulController.SetElementValue(ds, include, null);
+                  foreach (List<Keyword> include in IncludeAllFields.Select(value => Internal.RestfulController.ParseKeywordPath(value)))
+                    Internal.RestfulController.SetElementValue(ds, include, null);
                   break;
                 default:
-                  List<Keyword> keyword = RestfulController.ParseKeywordPath(parameters.Value);
-                  RestfulController.SetElementValue(ds, keyword, null);
+                  List<Keyword> keyword = Internal.RestfulController.ParseKeywordPath(parameters.Value);
+                  Internal.RestfulController.SetElementValue(ds, keyword, null);
                   break;
               }
               break;
             // Any other key is a keyword path and its value is the match filter, so a key such as
             // "limit" or "offset" also passes through ParseKeywordPath here.
             default:
-              List<Keyword> k = RestfulController.ParseKeywordPath(parameters.Key);
+              List<Keyword> k = Internal.RestfulController.ParseKeywordPath(parameters.Key);
               string v = parameters.Value;
-              RestfulController.SetElementValue(ds, k, v);
+              Internal.RestfulController.SetElementValue(ds, k, v);
               break;
           }
       }

@@ -242,7 +242,7 @@ namespace WelroVo.Internal
                             // A block whose cached offset already reaches its full length has been
                             // sent completely and is skipped before any other test, so it neither
                             // consumes the limit nor changes the status byte.
-                            if (IsCached(item) && GetCachedOffset(item) >= item.DataLength())
+                            if (IsCached(item) && GetCachedOffset(item) >= item.DataLength)
                                 continue;
 
                             // The limit ran out with unsent blocks still pending, so the response
@@ -266,9 +266,9 @@ namespace WelroVo.Internal
                             // Sends at most what remains of this block from its cached offset,
                             // trimmed to the remaining byte limit, so a block can be split across
                             // several requests.
-                            int canSend = Math.Min(limit, item.DataLength() - current);
+                            int canSend = Math.Min(limit, item.DataLength - current);
                             limit -= canSend;
-                            bool finished = (canSend + current == item.DataLength());
+                            bool finished = (canSend + current == item.DataLength);
                             bool segmentOrMQ = item.IsHidden & finished;
                             // The low bit of the flags marks the block's final piece; Row is added
                             // beneath it.
@@ -280,7 +280,7 @@ namespace WelroVo.Internal
 
                             // A partially sent block leaves the response incomplete, so status 4
                             // is reported.
-                            if (GetCachedOffset(item) != item.DataLength())
+                            if (GetCachedOffset(item) != item.DataLength)
                             {
                                 magic = 4;
                             }

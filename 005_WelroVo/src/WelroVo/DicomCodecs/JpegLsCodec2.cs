@@ -17,7 +17,7 @@ namespace WelroVo.DicomCodecs
         internal JpegLSCompressionOptions Options;
 
         internal JpegLsCodec2()
-            : base(DicomUIDs.TransferSyntaxes.JPEGLSLossless, true)
+            : base(16, true)
         {
         }
 

@@ -10,10 +10,10 @@ namespace WelroVo.DicomCodecs
     public static class Jpip
     {
         /// <summary>
-        /// The initial level is read once from LogWriter when the class is first used; later
-        /// changes to the LogWriter level are not picked up here.
+        /// The initial level is read once from Logger when the class is first used; later
+        /// changes to the Logger level are not picked up here.
         /// </summary>
-        private static Enums.LogLevel logLevel = LogWriter.GetLevel();
+        private static Enums.LogLevel logLevel = Logger.DefaultLevel;
         /// <summary>
         /// Loglevel for jpip connections
         /// </summary>

@@ -5,6 +5,7 @@ using WelroVo.DicomCodecs;
 using WelroVo;
 using WelroVo.Enums;
 using WelroVo.DicomUIDs;
+using WelroVo.Exceptions;
 
 namespace WelroVo.DicomCodecs
 {

@@ -135,7 +135,7 @@ namespace WelroVo.DicomCodecs
         {
             // Always asks for the whole image in one request, whatever the zoom; simple codecs
             // cannot decode part of an image.
-            return new PixelRequest(PixelRequest.UnitArea, 1,Sync, Frame, parent.Planes);
+            return new PixelRequest(PixelRequest.UnitBounds, 1,Sync, Frame, parent.Planes);
         }
 
         /// <summary>

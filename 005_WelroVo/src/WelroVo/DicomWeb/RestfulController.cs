@@ -45,7 +45,7 @@ namespace WelroVo.DicomWeb
         HandleBulkData = null;
       return new HttpResponseMessage(HttpStatusCode.OK)
       {
-        Content = RestfulRequest.PackDICOM(new WebContent(DicomData, contentType.MainType, contentType.SubType, (string) TransferSyntaxes.ImplicitVRLittleEndian, BulkDataItems, HandleBulkData))
+        Content = RestfulRequest.PackDICOM(new WebContent(DicomData, contentType, (string) TransferSyntaxes.ImplicitVRLittleEndian, BulkDataItems, HandleBulkData))
       };
     }
   }

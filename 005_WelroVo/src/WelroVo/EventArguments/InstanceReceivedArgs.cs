@@ -27,7 +27,7 @@ namespace WelroVo.EventArguments
     {
       get
       {
-        return this.Instance.FilePath;
+        return this.Instance.filePath;
       }
     }
   }

@@ -48,13 +48,13 @@ namespace WelroVo.EventArguments
     }
 
     /// <summary>
-    /// Reads the command's Flags byte; this throws if Incoming is null.
+    /// Reads the command's Priority byte; this throws if Incoming is null.
     /// </summary>
     public byte PresentationContextId
     {
       get
       {
-        return this.Incoming.Flags;
+        return this.Incoming.Priority;
       }
     }
 
@@ -67,13 +67,13 @@ namespace WelroVo.EventArguments
     }
 
     /// <summary>
-    /// The request data set is the parent of the command data set, not a separate field.
+    /// The request data set is the command data set's identifier data set, not a separate field.
     /// </summary>
     public DicomDataSet Request
     {
       get
       {
-        return this.Incoming.DataSet.Parent;
+        return this.Incoming.DataSet.IdentifierDataSet;
       }
     }
 

@@ -124,9 +124,9 @@ namespace WelroVo.Internal
 		{
 			// Inverting the transform maps view pixels back to image pixels, and the appended
 			// scale then turns those into unit coordinates before Area clips them.
-			Matrix matrix = MatrixExtensions.InvertMatrix( transform );
+			Matrix matrix = MatrixExtensions.InvertedCopy( transform );
 			matrix.Scale( 1f/imageSize.Width, 1f/imageSize.Height, MatrixOrder.Append );
-			RectangleF area = MatrixExtensions.TransformRectangleF( matrix, new RectangleF( PointF.Empty, viewSize ), false );
+			RectangleF area = MatrixExtensions.TransformRectangleFInternal( matrix, new RectangleF( PointF.Empty, viewSize ), false );
 			Area = area;
 		}
 	}

@@ -6,7 +6,6 @@ using System.Text;
 using System.Web;
 using System.Web.Http;
 using WelroVo.Enums;
-using WelroVo.DicomWeb.Multipart;
 using System.Net.Http;
 using System.Net;
 using System.Net.Http.Headers;

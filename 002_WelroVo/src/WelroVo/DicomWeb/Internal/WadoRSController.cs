@@ -39,11 +39,11 @@ namespace WelroVo.DicomWeb.Internal
                 DicomHelpers.LogRequest(Request);
 
                 var server = DicomWebServer.GetServerById(ServerIndex);
-                ContentTypeList acceptableReadContentTypes = ContentTypeList.ParseMediaTypes(ContentTypeProvider.a(true, true));
+                ContentTypeList acceptableReadContentTypes = ContentTypeList.ParseMediaTypes(ContentTypeProvider.DataSetMediaTypes(true, true));
 
                 // Expect to accept multipart or json or something sensible
                 ContentTypeList ac = new ContentTypeList(acceptableReadContentTypes);
-                ac.AddRange(ContentTypeProvider.a());
+                ac.AddRange(ContentTypeProvider.BulkDataTypes());
                 var readContentType = SelectContentType(ac);
 
                 if (readContentType == null)
@@ -126,7 +126,7 @@ namespace WelroVo.DicomWeb.Internal
                         TransferSyntax = weArgs.TransferSyntax;
                         resp = CreateMultipartResponse(weArgs.Results,
                             (DicomDataSet ds) => acceptableReadContentTypes.ForDataSet(ds),
-                            (bool multiple, string type) => ContentTypeProvider.a(),
+                            (bool multiple, string type) => ContentTypeProvider.BulkDataTypes(),
                             (ContentTypeList list) => readContentType,
                             server.ResolveSequencePath,
                             weArgs.ErrorResponse != null ? weArgs.ErrorResponse.StatusCode : HttpStatusCode.OK,

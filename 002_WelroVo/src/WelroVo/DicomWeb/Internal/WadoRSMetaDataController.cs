@@ -43,7 +43,7 @@ namespace WelroVo.DicomWeb.Internal
                 if (string.IsNullOrEmpty(studyuid))
                     return new HttpResponseMessage(HttpStatusCode.BadRequest);
 
-                var supportedContent = ContentTypeList.ParseMediaTypes(ContentTypeProvider.a(true, true));
+                var supportedContent = ContentTypeList.ParseMediaTypes(ContentTypeProvider.DataSetMediaTypes(true, true));
                 selectedContent = SelectContentType(supportedContent);
 
                 if (selectedContent == null)
@@ -117,7 +117,7 @@ namespace WelroVo.DicomWeb.Internal
 
                 response = CreateMultipartResponse(
                     results,
-                    dataSet => ContentTypeList.FromTransferSyntaxes(ContentTypeProvider.a(!args.MetaDataOnly, true)),
+                    dataSet => ContentTypeList.FromTransferSyntaxes(ContentTypeProvider.DataSetMediaTypes(!args.MetaDataOnly, true)),
                     null,
                     contentTypes => selectedContent,
                     server.ResolveSequencePath,

@@ -1,10 +1,6 @@
 using WelroVo.Newtonsoft.Json;
-using WelroVo.Newtonsoft.Json.Bson;
-using WelroVo.Newtonsoft.Json.Converters;
 using WelroVo.Newtonsoft.Json.Linq;
-using WelroVo.Newtonsoft.Json.Linq.JsonPath;
 using WelroVo.Newtonsoft.Json.Schema;
-using WelroVo.Newtonsoft.Json.Serialization;
 using System;
 using System.Runtime.Serialization;
 
@@ -40,7 +36,7 @@ namespace WelroVo.Newtonsoft.Json
 		/// The message is passed through MessageFormatter.a with the line info and path, so that
 		/// context exists only in the message text.
 		/// </summary>
-		internal static JsonException Create(IFlagged lineInfo, string path, string message)
+		internal static JsonException Create(global::Newtonsoft.Json.IJsonLineInfo lineInfo, string path, string message)
 		{
 			message = MessageFormatter.a(lineInfo, path, message);
 			return new JsonException(message);

@@ -1,10 +1,6 @@
 using WelroVo.Newtonsoft.Json;
-using WelroVo.Newtonsoft.Json.Bson;
-using WelroVo.Newtonsoft.Json.Converters;
 using WelroVo.Newtonsoft.Json.Linq;
-using WelroVo.Newtonsoft.Json.Linq.JsonPath;
 using WelroVo.Newtonsoft.Json.Schema;
-using WelroVo.Newtonsoft.Json.Serialization;
 using System;
 using System.Runtime.Serialization;
 
@@ -32,23 +28,23 @@ namespace WelroVo.Newtonsoft.Json
 		{
 		}
 
-		internal static JsonSerializationException Create(JsonReaderBase reader, string message)
+		internal static JsonSerializationException Create(global::Newtonsoft.Json.JsonReader reader, string message)
 		{
 			return Create(reader, message, null);
 		}
 
-		internal static JsonSerializationException Create(JsonReaderBase reader, string message, Exception ex)
+		internal static JsonSerializationException Create(global::Newtonsoft.Json.JsonReader reader, string message, Exception ex)
 		{
-			// The "as" cast gives null for readers without IFlagged, and the message then carries
+			// The "as" cast gives null for readers without IJsonLineInfo, and the message then carries
 			// only the path.
-			return Create((object)reader as IFlagged, reader.d0(), message, ex);
+			return Create(reader as global::Newtonsoft.Json.IJsonLineInfo, reader.Path, message, ex);
 		}
 
 		/// <summary>
 		/// The line info and path go into the message text only. Unlike JsonReaderException, no
 		/// LineNumber, LinePosition or Path properties are kept.
 		/// </summary>
-		internal static JsonSerializationException Create(IFlagged lineInfo, string path, string message, Exception ex)
+		internal static JsonSerializationException Create(global::Newtonsoft.Json.IJsonLineInfo lineInfo, string path, string message, Exception ex)
 		{
 			message = MessageFormatter.a(lineInfo, path, message);
 			return new JsonSerializationException(message, ex);

@@ -62,30 +62,30 @@ namespace WelroVo.Newtonsoft.Json
 			this.linePosition = linePosition;
 		}
 
-		internal static WelroVo.Newtonsoft.Json.JsonReaderException Create(JsonReader reader, string message)
+		internal static WelroVo.Newtonsoft.Json.JsonReaderException Create(global::Newtonsoft.Json.JsonReader reader, string message)
 		{
 			return WelroVo.Newtonsoft.Json.JsonReaderException.Create(reader, message, (Exception)null);
 		}
 
-		internal static WelroVo.Newtonsoft.Json.JsonReaderException Create(JsonReader reader, string message, Exception innerException)
+		internal static WelroVo.Newtonsoft.Json.JsonReaderException Create(global::Newtonsoft.Json.JsonReader reader, string message, Exception innerException)
 		{
-			// If the reader does not implement IFrameInfo, the cast yields null and the position
+			// If the reader does not implement IJsonLineInfo, the cast yields null and the position
 			// falls back to zero. The reader itself must be non-null because GetPath is called on
 			// it.
-			return WelroVo.Newtonsoft.Json.JsonReaderException.Create(reader as IFrameInfo, reader.GetPath(), message, innerException);
+			return WelroVo.Newtonsoft.Json.JsonReaderException.Create(reader as global::Newtonsoft.Json.IJsonLineInfo, reader.Path, message, innerException);
 		}
 
-		internal static WelroVo.Newtonsoft.Json.JsonReaderException Create(IFrameInfo lineInfo, string path, string message, Exception innerException)
+		internal static WelroVo.Newtonsoft.Json.JsonReaderException Create(global::Newtonsoft.Json.IJsonLineInfo lineInfo, string path, string message, Exception innerException)
 		{
-			message = JsonMessageFormatter.FormatMessage(lineInfo, path, message);
+			message = MessageFormatter.a(lineInfo, path, message);
 			int lineNumber;
 			int linePosition;
-			// When line info is null or HasData() is false, LineNumber and LinePosition are both
+			// When line info is null or HasLineInfo() is false, LineNumber and LinePosition are both
 			// 0.
-			if (lineInfo != null && lineInfo.HasData())
+			if (lineInfo != null && lineInfo.HasLineInfo())
 			{
-				lineNumber = lineInfo.Columns();
-				linePosition = lineInfo.Rows();
+				lineNumber = lineInfo.LineNumber;
+				linePosition = lineInfo.LinePosition;
 			}
 			else
 			{

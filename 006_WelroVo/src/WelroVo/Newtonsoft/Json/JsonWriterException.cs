@@ -39,9 +39,9 @@ namespace WelroVo.Newtonsoft.Json
 		/// <summary>
 		/// The writer must be non-null because GetPath is called on it.
 		/// </summary>
-		internal static WelroVo.Newtonsoft.Json.JsonWriterException Create(JsonWriter writer, string message, Exception innerException)
+		internal static WelroVo.Newtonsoft.Json.JsonWriterException Create(global::Newtonsoft.Json.JsonWriter writer, string message, Exception innerException)
 		{
-			return WelroVo.Newtonsoft.Json.JsonWriterException.Create(writer.GetPath(), message, innerException);
+			return WelroVo.Newtonsoft.Json.JsonWriterException.Create(writer.Path, message, innerException);
 		}
 
 		/// <summary>
@@ -50,7 +50,7 @@ namespace WelroVo.Newtonsoft.Json
 		/// </summary>
 		internal static WelroVo.Newtonsoft.Json.JsonWriterException Create(string path, string message, Exception innerException)
 		{
-			message = JsonMessageFormatter.FormatMessage((IFrameInfo)null, path, message);
+			message = MessageFormatter.a(null, path, message);
 			return new WelroVo.Newtonsoft.Json.JsonWriterException(message, path, innerException);
 		}
 	}

@@ -23,7 +23,7 @@ namespace WelroVo.DicomWeb.Internal
             int ServerIndex, string studyuid, string seriesuid, string instanceuid, string attributes
             )
         {
-            var server = DicomWebServer.FindServer(ServerIndex);
+            var server = DicomWebServer.GetServerById(ServerIndex);
             string majorFrame = null;
 
             // A trailing "/frames/" segment carries the frame list. For "7FE00010/frames/1,2",
@@ -36,13 +36,13 @@ namespace WelroVo.DicomWeb.Internal
                 attributes = attributes.Substring(0, extIndex);
             }
 
-            var contentType = SelectContentType(ContentTypeCatalog.CreateBulkDataList());
+            var contentType = SelectContentType(ContentTypeProvider.BulkDataTypes());
             // If no bulk data type matches what the client accepts, the request ends here without
             // raising the event.
             if (contentType == null)
                 return new HttpResponseMessage(HttpStatusCode.NotAcceptable);
 
-            ContentTypeList.ExpandWithSubTypes(ContentTypeCatalog.GetTypes(true, true));
+            ContentTypeList.ParseMediaTypes(ContentTypeProvider.DataSetMediaTypes(true, true));
             var e = new WadoEventArgs(Request, "instances", contentType.TransferSyntax, false, studyuid, seriesuid, instanceuid, majorFrame);
             server.RaiseWadoReceived(e);
 
@@ -94,7 +94,7 @@ namespace WelroVo.DicomWeb.Internal
 
             var content = new WebContent();
             var attr = ds[lastKeyword];
-            content.AddAttributePart(attr, Request.RequestUri.ToString(), contentType, e.FramesReduced);
+            content.AddAttribute(attr, Request.RequestUri.ToString(), contentType, e.FramesReduced);
 
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = RestfulRequest.BuildContent(content) };
         }

@@ -14,7 +14,7 @@ namespace WelroVo.DicomWeb.Internal {
     /// </summary>
     public class QidoController : RestfulController {
         public HttpResponseMessage Get(int ServerIndex, string level, string studyuid = null, string seriesuid = null) {
-            DicomWebServer Server = DicomWebServer.FindServer(ServerIndex);
+            DicomWebServer Server = DicomWebServer.GetServerById(ServerIndex);
             try {
                 List<KeyValuePair<string, string>> array = new List<KeyValuePair<string, string>>(Request.GetQueryNameValuePairs());
                 QueryLevel querylevel = QueryLevel.NONE;
@@ -53,7 +53,7 @@ namespace WelroVo.DicomWeb.Internal {
                 if (dicomDataSetCollection.Count == 0) {
                     return CreateTextResponse(HttpStatusCode.NoContent, "");
                 }
-                var response = CreateMultipartResponse(dicomDataSetCollection, (DicomDataSet e) => { return ContentTypeList.CreateDefaults(); }, null, SelectContentType, null);
+                var response = CreateMultipartResponse(dicomDataSetCollection, (DicomDataSet e) => { return ContentTypeList.CreateDefault(); }, null, SelectContentType, null);
                 foreach (var warn in Event.Warnings) {
                     // Each warning becomes a 299 Warning header with the text quoted, as the
                     // header syntax requires.

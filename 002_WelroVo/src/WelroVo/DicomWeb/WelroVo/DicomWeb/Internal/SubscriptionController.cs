@@ -12,7 +12,7 @@ using WelroVo.DicomWeb;
 using WelroVo.DicomWeb.Internal;
 using WelroVo.Enums;
 
-namespace WelroVo.DicomWeb.WelroVo.DicomWeb.Internal
+namespace WelroVo.DicomWeb.Internal
 {
     /// <summary>
     /// Web API controller for subscribe, unsubscribe and suspend requests on workitems or

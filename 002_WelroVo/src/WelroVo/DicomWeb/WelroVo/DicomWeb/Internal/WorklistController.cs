@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using WelroVo.DicomWeb.Internal;
 
-namespace WelroVo.DicomWeb.WelroVo.DicomWeb.Internal
+namespace WelroVo.DicomWeb.Internal
 {
     /// <summary>
     /// Web API controller for worklist work items. Each action logs the request, checks the URL and
