@@ -1204,14 +1204,14 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                 {
                     byte itemType = 0;
                     handler.WriteByte(mode, ref itemType, LoadState.Failed);
-                    switch ((PresentationCode)itemType)
+                    switch ((JobState)itemType)
                     {
-                        case PresentationCode.PendingAck:
+                        case JobState.Queued:
                             m_PDULength += MaxLength.AddToPDU(handler, mode);
                             Logger.LogFormatted(handler, mode, LogLevel.L_DETAILED, "    Max length= {0:D}", (int)MaxLength.MaxLength);
                             logger?.LogFormatInt(handler, mode, LogLevel.L_DETAILED, "    Max length= {0:D}", (int)MaxLength.MaxLength);
                             break;
-                        case PresentationCode.Acked:
+                        case JobState.Waiting:
                             {
                                 m_PDULength += ImplementationClass.AddToPDU(handler, mode);
                                 string text = "    Imp UID= " + UidString.ToStringValue(ImplementationClass.SyntaxUid);
@@ -1219,7 +1219,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                                 logger?.LogDirection(handler, mode, LogLevel.L_DETAILED, text);
                                 break;
                             }
-                        case PresentationCode.TimedOut:
+                        case JobState.Timeout:
                             {
                                 m_PDULength += ImplementationVersion.AddToPDU(handler, mode);
                                 string text = "    Imp Name= " + UidString.ToStringValue(ImplementationVersion.SyntaxUid);
@@ -1227,7 +1227,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                                 logger?.LogDirection(handler, mode, LogLevel.L_DETAILED, text);
                                 break;
                             }
-                        case PresentationCode.Rejected:
+                        case (JobState)0x53: // asynchronous operations window
                             {
                                 AsyncWindow = new AsyncWindowItem();
                                 m_PDULength += AsyncWindow.AddToPDU(handler, mode);
@@ -1236,7 +1236,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                                 logger?.LogDirection(handler, mode, LogLevel.L_DETAILED, text);
                                 break;
                             }
-                        case PresentationCode.Aborted:
+                        case JobState.Cancelled:
                             {
                                 RoleSelectionItem role = new RoleSelectionItem();
                                 RoleSelections.Add(role);
@@ -1246,7 +1246,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                                 logger?.LogDirection(handler, mode, LogLevel.L_DETAILED, text);
                                 break;
                             }
-                        case PresentationCode.Closed:
+                        case JobState.Aborted:
                             {
                                 ExtendedNegotiationItem negotiation = new ExtendedNegotiationItem();
                                 ExtendedNegotiations.Add(negotiation);
@@ -1256,8 +1256,8 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                                 logger?.LogHexBytes(handler, mode, LogLevel.L_DETAILED, text, negotiation.Data, (uint)negotiation.Data.Length);
                                 break;
                             }
-                        case PresentationCode.Failed:
-                        case PresentationCode.Unknown:
+                        case JobState.Blocked:
+                        case JobState.Completed:
                             {
                                 DicomUserIdentity identity = new DicomUserIdentity();
                                 m_PDULength += identity.Write(handler, mode);

@@ -36,7 +36,7 @@ internal class BigInteger2 : IComparable
 		if (value == 0)
 		{
 			sign = 0;
-			data = WordArrays.b(0);
+			data = DicomUtilities.AllocateUInts(0);
 		}
 		else if (value < 0)
 		{
@@ -150,10 +150,10 @@ internal class BigInteger2 : IComparable
 		if (size == 0)
 		{
 			sign = 0;
-			data = WordArrays.b(0);
+			data = DicomUtilities.AllocateUInts(0);
 			return;
 		}
-		uint[] words = WordArrays.b(size);
+		uint[] words = DicomUtilities.AllocateUInts(size);
 		words[0] = (uint)bits[0];
 		if (size > 1)
 			words[1] = (uint)bits[1];
@@ -176,9 +176,9 @@ internal class BigInteger2 : IComparable
 		int wordCount = value.Length / 4;
 		int extraBytes = value.Length % 4;
 		if (extraBytes > 0)
-			data = WordArrays.b(wordCount + 1);
+			data = DicomUtilities.AllocateUInts(wordCount + 1);
 		else
-			data = WordArrays.b(wordCount);
+			data = DicomUtilities.AllocateUInts(wordCount);
 		Buffer.BlockCopy(value, 0, data, 0, wordCount * 4);
 		if (extraBytes > 0)
 		{
@@ -330,7 +330,7 @@ internal class BigInteger2 : IComparable
 	public byte[] ToByteArray(out bool negative)
 	{
 		int length = DataLength;
-		byte[] bytes = WordArrays.a(length * 4);
+		byte[] bytes = DicomUtilities.AllocateBytes(length * 4);
 		Buffer.BlockCopy(data, 0, bytes, 0, length * 4);
 		negative = sign == -1;
 		return bytes;
@@ -607,7 +607,7 @@ internal class BigInteger2 : IComparable
 	{
 		if (words.Length == size)
 			return words;
-		uint[] result = WordArrays.b(size);
+		uint[] result = DicomUtilities.AllocateUInts(size);
 		int count = Math.Min(words.Length, size);
 		Array.Copy(words, result, count);
 		return result;
@@ -626,7 +626,7 @@ internal class BigInteger2 : IComparable
 	/// </summary>
 	private static uint[] AddWordsOrdered(uint[] x, int xLength, uint[] y, int yLength)
 	{
-		uint[] result = WordArrays.b(xLength);
+		uint[] result = DicomUtilities.AllocateUInts(xLength);
 		ulong carry = 0UL;
 		int i = 0;
 		for (; i < yLength; i++)
@@ -660,7 +660,7 @@ internal class BigInteger2 : IComparable
 	/// </summary>
 	private static uint[] SubtractWords(uint[] x, int xLength, uint[] y, int yLength)
 	{
-		uint[] result = WordArrays.b(xLength);
+		uint[] result = DicomUtilities.AllocateUInts(xLength);
 		bool borrow = false;
 		int i = 0;
 		for (; i < yLength; i++)
@@ -812,7 +812,7 @@ internal class BigInteger2 : IComparable
 		int rightLength = right.DataLength;
 		uint[] x = left.data;
 		uint[] y = right.data;
-		uint[] result = WordArrays.b(leftLength + rightLength);
+		uint[] result = DicomUtilities.AllocateUInts(leftLength + rightLength);
 		for (int i = 0; i < leftLength; i++)
 		{
 			ulong factor = x[i];
@@ -936,7 +936,7 @@ internal class BigInteger2 : IComparable
 	private static void Unnormalize(uint[] words, out uint[] result, int shift)
 	{
 		int length = GetLength(words);
-		result = WordArrays.b(length);
+		result = DicomUtilities.AllocateUInts(length);
 		if (shift > 0)
 		{
 			int leftShift = 32 - shift;
@@ -967,8 +967,8 @@ internal class BigInteger2 : IComparable
 				throw new DivideByZeroException();
 			ulong rest = 0UL;
 			uint word = divisor[0];
-			quotient = WordArrays.b(dividendLength);
-			remainder = WordArrays.b(1);
+			quotient = DicomUtilities.AllocateUInts(dividendLength);
+			remainder = DicomUtilities.AllocateUInts(1);
 			for (int i = dividendLength - 1; i >= 0; i--)
 			{
 				rest *= 4294967296UL;
@@ -992,11 +992,11 @@ internal class BigInteger2 : IComparable
 		// above the true digit.
 		int shift = LeadingZeroCount(divisor[divisorLength - 1]);
 		// One extra word catches the bits shifted out of the dividend's top word.
-		uint[] u = WordArrays.b(dividendLength + 1);
-		uint[] v = WordArrays.b(divisorLength);
+		uint[] u = DicomUtilities.AllocateUInts(dividendLength + 1);
+		uint[] v = DicomUtilities.AllocateUInts(divisorLength);
 		ShiftLeftNormalize(dividend, dividendLength, u, shift);
 		ShiftLeftNormalize(divisor, divisorLength, v, shift);
-		quotient = WordArrays.b(dividendLength - divisorLength + 1);
+		quotient = DicomUtilities.AllocateUInts(dividendLength - divisorLength + 1);
 		for (int j = dividendLength - divisorLength; j >= 0; j--)
 		{
 			// Estimates the next quotient word from the top two remainder words divided by the
@@ -1073,7 +1073,7 @@ internal class BigInteger2 : IComparable
 		int length = value.DataLength;
 		uint[] source = value.data;
 		// One extra word holds the bits carried out of the top word.
-		uint[] result = WordArrays.b(length + wordShift + 1);
+		uint[] result = DicomUtilities.AllocateUInts(length + wordShift + 1);
 		if (bitShift != 0)
 		{
 			int rightShift = 32 - bitShift;
@@ -1110,7 +1110,7 @@ internal class BigInteger2 : IComparable
 		int resultLength = length - wordShift;
 		if (resultLength < 0)
 			resultLength = 0;
-		uint[] result = WordArrays.b(resultLength);
+		uint[] result = DicomUtilities.AllocateUInts(resultLength);
 		if (bitShift != 0)
 		{
 			int leftShift = 32 - bitShift;
@@ -1318,6 +1318,6 @@ internal class BigInteger2 : IComparable
 
 	static BigInteger2()
 	{
-		EmptyWords = WordArrays.b(0);
+		EmptyWords = DicomUtilities.AllocateUInts(0);
 	}
 }

@@ -139,7 +139,7 @@ internal class SignedLicense : WelroVo.LicenseManager
         A_6 = this.IsActive();
         A_7 = this.LastUpdated;
         A_8 = this.CreatedAt;
-        A_9 = LicenseDetails.b;
+        A_9 = LicenseDetails.Signing;
         A_10 = null;
     }
 

@@ -31,24 +31,24 @@ internal static class SystemIdentity
         var licensePaths = new List<string>();
 
         // Paths are gathered only on this platform; any other yields an empty array.
-        if (DicomGlobal.RunningPlatform == ColourSpace.b)
+        if (DicomGlobal.MultimediaTimer == Corner.West)
         {
             try
             {
                 // An administrator scans every folder under the home root and keeps only existing
                 // files; others get their own path whether or not it exists.
-                if (DicomGlobal.RunningAsAdministrator)
+                if (DicomGlobal.IsRunningAsAdministrator)
                 {
                     dirs = Directory.GetDirectories(HomeDirectoryRoot);
                     for (; i < dirs.Length; i++)
                     {
-                        licensePath = Path.Combine(Path.Combine(dirs[i], UserDataSubdir), Path.Combine(AppInfo.b(), "License.txt"));
+                        licensePath = Path.Combine(Path.Combine(dirs[i], UserDataSubdir), Path.Combine(StoragePaths.CompanyProductPath(), "License.txt"));
                         if (File.Exists(licensePath))
                             licensePaths.Add(licensePath);
                     }
                 }
                 else
-                    licensePaths.Add(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppInfo.b()), "License.txt"));
+                    licensePaths.Add(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StoragePaths.CompanyProductPath()), "License.txt"));
             }
             catch { }
         }
@@ -134,7 +134,7 @@ internal static class SystemIdentity
             return null;
 
         deviceUuid = Replace(output);
-        result = LicenseManager.ComputeHexDigest(Encoding.ASCII.GetBytes(deviceUuid), DigestSize);
+        result = WelroVo.LicenseManager.ComputeHexDigest(Encoding.ASCII.GetBytes(deviceUuid), DigestSize);
         return result;
     }
 
@@ -184,7 +184,7 @@ internal static class SystemIdentity
         if (macAddress == null)
             return null;
 
-        return LicenseManager.ComputeHexDigest(Encoding.ASCII.GetBytes(macAddress), DigestSize);
+        return WelroVo.LicenseManager.ComputeHexDigest(Encoding.ASCII.GetBytes(macAddress), DigestSize);
     }
 
     /// <summary>

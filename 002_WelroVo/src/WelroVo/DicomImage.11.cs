@@ -234,16 +234,16 @@ namespace WelroVo
 					// second time.
 					ushort shutterGroup = overlayState.GetAttributeByKeyword(Keyword.ShutterOverlayGroup).ReadUInt16(); byte shutterValue = (byte)(overlayState.GetAttributeByKeyword(Keyword.ShutterPresentationValue).ReadUInt16() >> 8); DrawOverlay(overlayType, context.ByteData, context.Start, rowPoints, columnPoints, context.Length, height, context.X, context.Y, shutterGroup, overlayState, DataSet, shutterValue * valueScale, Color.FromArgb(255, shutterValue, shutterValue, shutterValue), context.Height, context.Width2); drawn[((shutterGroup - 0x6000) / 2) % 16] = true;
 				}
-				GraphicLayerMatcher layerMatcher = new GraphicLayerMatcher(overlayState);
-				while (layerMatcher.b() != null)
+				DataSetReader layerMatcher = new DataSetReader(overlayState);
+				while (layerMatcher.FindTopLayer() != null)
 				{
 					for (ushort group = 0x6000; group < 0x6020; group += 2)
 					{
 						DicomAttribute layer = overlayState.GetAttributeByTag(group, 0x1001); if (layer.ExistsWithValue)
 						{
-							string layerName = layer.String; if (layerName == layerMatcher.f)
+							string layerName = layer.String; if (layerName == layerMatcher.Name)
 							{
-								DrawOverlay(overlayType, context.ByteData, context.Start, rowPoints, columnPoints, context.Length, height, context.X, context.Y, group, overlayState, DataSet, ((byte)(layerMatcher.e >> 8)) * valueScale, layerMatcher.a, context.Height, context.Width2); drawn[((group - 0x6000) / 2) % 16] = true;
+								DrawOverlay(overlayType, context.ByteData, context.Start, rowPoints, columnPoints, context.Length, height, context.X, context.Y, group, overlayState, DataSet, ((byte)(layerMatcher.Order >> 8)) * valueScale, layerMatcher.Color, context.Height, context.Width2); drawn[((group - 0x6000) / 2) % 16] = true;
 							}
 						}
 					}

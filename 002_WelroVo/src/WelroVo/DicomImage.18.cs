@@ -134,14 +134,14 @@ namespace WelroVo
                 bool wasVisible = OverlayVisible[overlay];
                 OverlayVisible[overlay] = true;
                 string layerName = activationLayer.String;
-                GraphicLayerMatcher layers = new GraphicLayerMatcher(presentationState);
+                DataSetReader layers = new DataSetReader(presentationState);
                 // Layers are scanned until b() returns null or the names match. If no layer
                 // matches, the colour is left unchanged.
-                while (layers.b() != null)
+                while (layers.FindTopLayer() != null)
                 {
-                    if (layers.f == layerName)
+                    if (layers.Name == layerName)
                     {
-                        OverlayColour[overlay] = layers.a;
+                        OverlayColour[overlay] = layers.Color;
                         break;
                     }
                 }

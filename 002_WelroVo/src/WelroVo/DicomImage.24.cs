@@ -193,15 +193,15 @@ namespace WelroVo
             }
 
             var state = ApplyPresentationState(GetPresentationStateFor(Frame), PresentationStateFeatures.All);
-            var matcher = new GraphicLayerMatcher(state);
-            while (matcher.b() != null)
+            var matcher = new DataSetReader(state);
+            while (matcher.FindTopLayer() != null)
             {
                 // Steps through the even groups 0x6000 to 0x601E, reading element 0x1001 of each,
                 // and returns true once one names the current layer and that layer has a colour.
                 for (ushort group = 24576; group < 24608; group += 2)
                 {
                     var activationLayer = state.GetAttributeByTag(group, (ushort)4097);
-                    if (activationLayer.ExistsWithValue && activationLayer.String == matcher.f && DicomHelpers.IsColored(matcher.a))
+                    if (activationLayer.ExistsWithValue && activationLayer.String == matcher.Name && DicomHelpers.IsColored(matcher.Color))
                         return true;
                 }
             }

@@ -54,8 +54,8 @@ namespace WelroVo
                 var frames = new List<int>();
                 // Frames are collected layer by layer in the matcher's order, so the applicable
                 // frame list follows layer order, and a frame referenced twice appears twice.
-                var matcher = new GraphicLayerMatcher(presentationState);
-                while (matcher.NextLayer() != null)
+                var matcher = new DataSetReader(presentationState);
+                while (matcher.FindTopLayer() != null)
                 {
                     var annotations = presentationState.GetAttributeByKeyword(Keyword.GraphicAnnotationSequence).AsSequence();
                     if (annotations == null)
@@ -65,7 +65,7 @@ namespace WelroVo
                     {
                         // Only annotations on the current layer that reference this frame
                         // contribute frame numbers.
-                        if (annotation[Keyword.GraphicLayer].String != matcher.CurrentLayer || !IsFrameReferenced(annotation, true))
+                        if (annotation[Keyword.GraphicLayer].String != matcher.Name || !IsFrameReferenced(annotation, true))
                             continue;
 
                         var references = annotation.GetAttributeByKeyword(Keyword.ReferencedImageSequence).AsSequence();

@@ -17,11 +17,11 @@ namespace WelroVo
         {
             DicomLabelCollection DLC = new DicomLabelCollection();
             DicomDataSet gpsDS = ApplyPresentationState(GetPresentationStateFor(Frame), PresentationStateFeatures.All);
-            GraphicLayerMatcher layers = new GraphicLayerMatcher(gpsDS);
+            DataSetReader layers = new DataSetReader(gpsDS);
 
             // Annotations and curves are gathered once for each layer, so the labels are added in
             // layer order.
-            while (layers.NextLayer() != null)
+            while (layers.FindTopLayer() != null)
             {
                 //
                 // Check graphic annotations belonging to this layer.
@@ -32,7 +32,7 @@ namespace WelroVo
                 {
                     foreach (DicomDataSet ds1 in gpsGAS)
                     {
-                        if (ds1[Keyword.GraphicLayer].String != layers.LayerName)
+                        if (ds1[Keyword.GraphicLayer].String != layers.Name)
                             continue;
 
                         if (!IsFrameReferenced(ds1, true))
@@ -69,8 +69,8 @@ namespace WelroVo
                                 labelT.Visible = true;
                                 labelT.ScaleFontSize = false;
                                 labelT.RotationMode = RotationMode.NoRotate;
-                                labelT.Pen = DicomHelpers.CreatePen(layers.LayerColor, 0);
-                                labelT.TextBrush = new SolidBrush(layers.LayerColor);
+                                labelT.Pen = DicomHelpers.CreatePen(layers.Color, 0);
+                                labelT.TextBrush = new SolidBrush(layers.Color);
                                 labelT.Font = DicomGlobal.PresentationStateFont;
                                 labelT.FrameList.AddRange(giL);
 
@@ -251,7 +251,7 @@ namespace WelroVo
                             gFS.Visible = true;
                             // A non-zero CustomLabelPenWidth registry value overrides the default
                             // pen width of 1.
-                            gFS.Pen = DicomHelpers.CreatePen(layers.LayerColor,
+                            gFS.Pen = DicomHelpers.CreatePen(layers.Color,
                                 DicomGlobal.GetRegWord("CustomLabelPenWidth", 0) != 0 ? DicomGlobal.GetRegWord("CustomLabelPenWidth", 0) : 1);
 
                             if (giL.Count > 0)
@@ -272,7 +272,7 @@ namespace WelroVo
 
                             if (gFDS[Keyword.GraphicFilled].String == "Y")
                             {
-                                gFS.Brush = new SolidBrush(layers.LayerColor);
+                                gFS.Brush = new SolidBrush(layers.Color);
                             }
 
                             SizeF gRC = gFS.ReadLabelAttributes(gFDS);
@@ -378,13 +378,13 @@ namespace WelroVo
                     if (!gpDA1.ExistsWithValue)
                         continue;
 
-                    if (gpDA1.String != layers.LayerName)
+                    if (gpDA1.String != layers.Name)
                         continue;
 
                     DicomLabel labelD = new DicomLabel();
 
                     labelD.Visible = true;
-                    labelD.Pen = DicomHelpers.CreatePen(layers.LayerColor, 1);
+                    labelD.Pen = DicomHelpers.CreatePen(layers.Color, 1);
                     labelD.ScaleMode = ScaleMode.doLabelScaleImage;
 
                     DicomAttribute gpDA2 = gpsDS[gai, 0x3000];

@@ -167,7 +167,7 @@ namespace WelroVo
 				}
 
 				var ids = new List<string>();
-				if (DicomGlobal.RunningPlatform == ColourSpace.b)
+				if (DicomGlobal.MultimediaTimer == Corner.West)
 				{
 					if (DicomGlobal.GetRegWord("UseHDSerial", 1) > 0)
 					{
@@ -312,13 +312,13 @@ namespace WelroVo
 					// on a later recheck.
 					if (cachedMachineIds.Count != ids.Count)
 					{
-						LicenseGuard.HaltOnInconsistency();
+						LicenseGuard.ExitOnLicenseInconsistency();
 					}
 					for (int index = 0; index < ids.Count; index++)
 					{
 						if (ids[index] != cachedMachineIds[index])
 						{
-							LicenseGuard.HaltOnInconsistency();
+							LicenseGuard.ExitOnLicenseInconsistency();
 						}
 					}
 				}
@@ -531,13 +531,13 @@ namespace WelroVo
 
 		internal static string[] GetLicenseFilePaths()
 		{
-			if (DicomGlobal.RunningPlatform == ColourSpace.b)
+			if (DicomGlobal.MultimediaTimer == Corner.West)
 			{
-				return new[] { Path.Combine(AppInfo.d(), LicenseFileName) };
+				return new[] { Path.Combine(StoragePaths.ProductDataPath(), LicenseFileName) };
 			}
 			return new[]
 			{
-				Path.Combine(AppInfo.d(), LicenseFileName), Path.Combine(AppInfo.d().Replace(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+				Path.Combine(StoragePaths.ProductDataPath(), LicenseFileName), Path.Combine(StoragePaths.ProductDataPath().Replace(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
 				Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)), LicenseFileName)
 			};
 		}
