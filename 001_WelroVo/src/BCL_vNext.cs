@@ -82,7 +82,7 @@ internal static class MatrixExtensions {
 internal class ReaderLockScope : IDisposable {
 	private ReaderWriterLock lockObject;
 	internal ReaderLockScope(DicomDataSet dataSet) {
-		this.lockObject = dataSet.attributeLock;
+		this.lockObject = dataSet.SyncLock;
 		// A timeout of -1 waits indefinitely. Dispose must run on the same thread, so use this in
 		// a using block.
 		this.lockObject.AcquireReaderLock(-1);
@@ -94,7 +94,7 @@ internal class ReaderLockScope : IDisposable {
 internal class WriterLockScope : IDisposable {
 	private ReaderWriterLock lockObject;
 	internal WriterLockScope(DicomDataSet dataSet) {
-		this.lockObject = dataSet.attributeLock;
+		this.lockObject = dataSet.SyncLock;
 		// A timeout of -1 waits indefinitely. Dispose must run on the acquiring thread.
 		this.lockObject.AcquireWriterLock(-1);
 	}

@@ -266,12 +266,12 @@ internal class CharacterSetCodec
 			return CharacterSetInfo.Select(forWrite, false);
 		}
 
-		string name = dataSet.ValidationDataSet[Keyword.SpecificCharacterSet].i(1);
+		string name = dataSet.ValidationDataSet[Keyword.SpecificCharacterSet].GetValueAt(1);
 		// An empty first value with more values present means the first value is the default
 		// repertoire, so the second value is used.
 		if (name == "" && dataSet.ValidationDataSet[Keyword.SpecificCharacterSet].Count > 1)
 		{
-			name = dataSet.ValidationDataSet[Keyword.SpecificCharacterSet].i(2);
+			name = dataSet.ValidationDataSet[Keyword.SpecificCharacterSet].GetValueAt(2);
 		}
 		if (name == "")
 		{

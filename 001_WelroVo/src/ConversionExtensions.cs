@@ -104,7 +104,7 @@ internal static class ConversionExtensions
 	/// <returns>A <see cref="!:float[]" />.</returns>
 	internal static float[] ColorToFloats(this Color color)
 	{
-		byte[] colorBytes = color.ColorToBytes();
+		byte[] colorBytes = ColorToBytes(color);
 		float[] array = new float[3];
 		for (int i = 0; i < colorBytes.Length; i++)
 		{

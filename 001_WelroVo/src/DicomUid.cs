@@ -74,11 +74,11 @@ internal class DicomUid
 
     public override string ToString()
     {
-        // When the UID has an entry in DicomGlobal.m, that entry is added in brackets after the
+        // When the UID has an entry in DicomGlobal.LookupTable, that entry is added in brackets after the
         // UID. Otherwise only the raw UID is returned.
-        if (DicomGlobal.m.ContainsKey(value))
+        if (DicomGlobal.LookupTable.ContainsKey(value))
         {
-            return value + " (" + DicomGlobal.m[value] + ")";
+            return value + " (" + DicomGlobal.LookupTable[value] + ")";
         }
 
         return value;

@@ -193,7 +193,7 @@ internal static class DicomUtilities
 					// On each failed attempt the size argument doubles via 2 << attempt: attempt 1
 					// gives 4x the length and attempt 2 gives 8x. The (int) cast wraps for lengths
 					// above int.MaxValue.
-					DicomGlobal.a((int)length * (2 << attempt), attempt);
+					DicomGlobal.ForceCollect((int)length * (2 << attempt), attempt);
 				}
 			}
 		}
@@ -235,11 +235,11 @@ internal static class DicomUtilities
 		// Every non-digit, non-dot character becomes '1'. Dot runs then collapse, and leading
 		// zeros after a dot are stripped, so "1.007" becomes "1.7". Characters are trimmed from
 		// the end until the pattern matches and the length is at most 64. The loop assumes some
-		// prefix matches; an empty string is reached only if uidPattern accepts it.
+		// prefix matches; an empty string is reached only if OidPattern accepts it.
 		value = Regex.Replace(value, "[^0-9.]", "1");
 		value = Regex.Replace(value, "\\.+", ".");
 		value = Regex.Replace(value, "\\.0+([^\\.])", ".$1");
-		while (!DicomAttribute.uidPattern.IsMatch(value) || value.Length > 64)
+		while (!DicomAttribute.OidPattern.IsMatch(value) || value.Length > 64)
 		{
 			value = value.Substring(0, value.Length - 1);
 		}
@@ -399,7 +399,7 @@ internal static class DicomUtilities
 
 	internal static void ValidateAttributeName(string name)
 	{
-		if (!DicomAttribute.uidPattern.IsMatch(name))
+		if (!DicomAttribute.OidPattern.IsMatch(name))
 		{
 			throw new DicomException(454, name);
 		}
@@ -879,8 +879,8 @@ internal static class DicomUtilities
 		bool result = uid == (string)DicomUIDs.TransferSyntaxes.JPIPReferenced || uid == (string)DicomUIDs.TransferSyntaxes.JPIPReferencedDeflate;
 		if (result)
 		{
-			// Matching a JPIP syntax also triggers DecodeHost.Touch as a side effect.
-			DecodeHost.Touch();
+			// Matching a JPIP syntax also triggers JpipWorkers.Warmup as a side effect.
+			JpipWorkers.Warmup();
 		}
 		return result;
 	}
@@ -1090,14 +1090,14 @@ internal static class DicomUtilities
 		// An empty result means the pairing of root and operation has no SOP class.
 		if (DicomUid.IsEqualToText(result, ""))
 		{
-			throw new DicomException((DicomCodec)null, 8, root.ToString());
+			throw new DicomException((DataElementCodec)null, 8, root.ToString());
 		}
 		return result;
 	}
 
 	public static bool IsValidUid(DicomUid uid)
 	{
-		return DicomAttribute.uidPattern.Match(DicomUid.ToText(uid)).Success;
+		return DicomAttribute.OidPattern.Match(DicomUid.ToText(uid)).Success;
 	}
 
 	public static bool IsValidVr(ValueRepresentation vr)
@@ -1420,7 +1420,7 @@ internal static class DicomUtilities
 		}
 		catch (ArgumentException innerException)
 		{
-			throw new DicomException((DicomCodec)null, 999, "Windows error decompressing bitmap", innerException);
+			throw new DicomException((DataElementCodec)null, 999, "Windows error decompressing bitmap", innerException);
 		}
 		return result;
 	}

@@ -24,6 +24,25 @@ partial class EnvelopeCipher
     }
 
     /// <summary>
+    /// Opens the content of a password-enveloped stream, with the key derived from the password
+    /// and the salt and iteration count stored in the envelope.
+    /// </summary>
+    private static Stream ProcessPasswordStream(Stream stream, string password)
+    {
+        CmsEnvelopedDataParser parser = new CmsEnvelopedDataParser(stream);
+        foreach (RecipientInformation recipient in parser.GetRecipientInfos().GetRecipients())
+        {
+            PasswordRecipientInformation passwordRecipient = recipient as PasswordRecipientInformation;
+            if (passwordRecipient != null)
+            {
+                CmsPbeKey key = new Pkcs5Scheme2PbeKey(password.ToCharArray(), passwordRecipient.KeyDerivationAlgorithm);
+                return passwordRecipient.GetContentStream(key).ContentStream;
+            }
+        }
+        throw new CmsException("The stream has no password recipient");
+    }
+
+    /// <summary>
     /// Same error mapping as above. The caller writes plain data to the returned stream, and the
     /// encrypted envelope goes into the given stream.
     /// </summary>

@@ -84,8 +84,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
                         // A pixel is left alone once its opacity reaches EarlyStopOpacity, or when
                         // the slice falls outside the pixel's span from a to b inclusive.
                         if (this.Accumulators[pixel].Opacity < EarlyStopOpacity
-                            && slice >= Spans[pixel].a
-                            && slice <= Spans[pixel].b)
+                            && slice >= Spans[pixel].Low
+                            && slice <= Spans[pixel].High)
                         {
                             // Front-to-back "over": the new contribution is scaled by what is
                             // still transparent, so with opacity 0.6 already stored and a sample
@@ -327,7 +327,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         internal void ApplyPlanes()
         {
             for (int i=0; i<Stages.Count; i++)
-                Stages[i].c(Owner.slices[i]);
+                Stages[i].CopyFrom(Owner.slices[i]);
         }
 
         /// <summary>
@@ -353,13 +353,13 @@ internal partial class VolumeRenderer : VolumeSliceLoader
             }
 
             for (int num = 0; num < Stages.Count; num++)
-                Stages[num].e(A_1);
+                Stages[num].SetViewport(A_1);
         }
 
         internal void ApplyTransferFunctions()
         {
             for (int i=0; i<Stages.Count; i++)
-                Stages[i].d(this.ViewMatrix);
+                Stages[i].SetMatrix(this.ViewMatrix);
         }
     }
 }

@@ -112,7 +112,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
                         // Pixels at or past EarlyStopOpacity, or with the slice outside their
                         // span, get nothing added. Unlike CompositeVoxel, this path applies no
                         // AlphaCutoff test.
-                        if (Accumulators[cell].Opacity < EarlyStopOpacity && slice >= Spans[cell].a && slice <= Spans[cell].b)
+                        if (Accumulators[cell].Opacity < EarlyStopOpacity && slice >= Spans[cell].Low && slice <= Spans[cell].High)
                         {
                             // These are the four neighbours: index and index + 1 in this source
                             // row, and the same columns in the next row.
@@ -120,9 +120,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
                             LoadSample(ref topRight, source, index + 1);
                             LoadSample(ref bottomLeft, source, nextIndex);
                             LoadSample(ref bottomRight, source, nextIndex + 1);
-                            VolumeRenderer.a(ref top, weights[0], ref topLeft, ref topRight);
-                            VolumeRenderer.a(ref bottom, weights[0], ref bottomLeft, ref bottomRight);
-                            VolumeRenderer.a(ref blended, weights[1], ref top, ref bottom);
+                            VolumeRenderer.Lerp(ref top, weights[0], ref topLeft, ref topRight);
+                            VolumeRenderer.Lerp(ref bottom, weights[0], ref bottomLeft, ref bottomRight);
+                            VolumeRenderer.Lerp(ref blended, weights[1], ref top, ref bottom);
 
                             float alpha = blended.Alpha;
                             float remaining = 1f - Accumulators[cell].Opacity;
@@ -171,10 +171,10 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         private void CompositeVoxel(byte[] source, int cell, int index, int slice)
         {
             int colorIndex = source[index];
-            float alpha = Colors[colorIndex].Weight;
+            float alpha = Colors[colorIndex].Alpha;
             // Voxels at or below AlphaCutoff are ignored, as are pixels already past
             // EarlyStopOpacity or outside their slice span.
-            if (alpha > AlphaCutoff && Accumulators[cell].Opacity < EarlyStopOpacity && slice >= Spans[cell].a && slice <= Spans[cell].b)
+            if (alpha > AlphaCutoff && Accumulators[cell].Opacity < EarlyStopOpacity && slice >= Spans[cell].Low && slice <= Spans[cell].High)
             {
                 float remaining = 1f - Accumulators[cell].Opacity;
                 float contribution = remaining * alpha;
@@ -197,7 +197,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
             float bias = Biases[lutIndex];
             // The output is premultiplied: each channel is (colour * factor + bias) * weight, so
             // the bilinear blend mixes colours in proportion to opacity.
-            target.Alpha = Colors[colorIndex].Weight;
+            target.Alpha = Colors[colorIndex].Alpha;
             target.Red = (Colors[colorIndex].Red * scale.a + bias) * target.Alpha;
             target.Green = (Colors[colorIndex].Green * scale.b + bias) * target.Alpha;
             target.Blue = (Colors[colorIndex].Blue * scale.c + bias) * target.Alpha;

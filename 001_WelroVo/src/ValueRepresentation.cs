@@ -380,19 +380,19 @@ internal class ValueRepresentation
     /// </summary>
     static ValueRepresentation()
     {
-        uidRule = new ValueRule(WelroVo.DicomAttribute.uidPattern, null, 454, false);
-        queryUidRule = new ValueRule(WelroVo.DicomAttribute.dottedNumberPattern, null, 454, false);
-        codeStringRule = new ValueRule(WelroVo.DicomAttribute.codeStringPattern, null, 453, false);
-        queryCodeStringRule = new ValueRule(WelroVo.DicomAttribute.wildcardCodeStringPattern, null, 453, false);
+        uidRule = new ValueRule(WelroVo.DicomAttribute.OidPattern, null, 454, false);
+        queryUidRule = new ValueRule(WelroVo.DicomAttribute.LooseOidPattern, null, 454, false);
+        codeStringRule = new ValueRule(WelroVo.DicomAttribute.CodeStringPattern, null, 453, false);
+        queryCodeStringRule = new ValueRule(WelroVo.DicomAttribute.ValuePatternFour, null, 453, false);
 
-        ageRule = new ValueRule(WelroVo.DicomAttribute.agePattern, null, 455, false);
-        applicationEntityRule = new ValueRule(WelroVo.DicomAttribute.shortTextPattern, null, 456, false);
-        decimalStringRule = new ValueRule(WelroVo.DicomAttribute.decimalStringPattern, null, 457, false);
-        integerStringRule = new ValueRule(WelroVo.DicomAttribute.integerStringPattern, null, 458, false);
-        stringRule = new ValueRule(WelroVo.DicomAttribute.printableCharsPattern, null, 459, false);
-        dateRule = new ValueRule(WelroVo.DicomAttribute.datePattern, null, 460, false);
-        timeRule = new ValueRule(WelroVo.DicomAttribute.timePattern, null, 461, false);
-        dateTimeRule = new ValueRule(WelroVo.DicomAttribute.dateTimePattern, null, 462, false);
+        ageRule = new ValueRule(WelroVo.DicomAttribute.AgePattern, null, 455, false);
+        applicationEntityRule = new ValueRule(WelroVo.DicomAttribute.NoLineBreaksPattern, null, 456, false);
+        decimalStringRule = new ValueRule(WelroVo.DicomAttribute.DecimalStringPattern, null, 457, false);
+        integerStringRule = new ValueRule(WelroVo.DicomAttribute.IntegerStringPattern, null, 458, false);
+        stringRule = new ValueRule(WelroVo.DicomAttribute.NoControlCharsPattern, null, 459, false);
+        dateRule = new ValueRule(WelroVo.DicomAttribute.DatePattern, null, 460, false);
+        timeRule = new ValueRule(WelroVo.DicomAttribute.TimePattern, null, 461, false);
+        dateTimeRule = new ValueRule(WelroVo.DicomAttribute.DateTimePattern, null, 462, false);
         // Text and person-name rules carry no patterns. Only the person-name rule sets IsRequired
         // to true.
         textRule = new ValueRule(null, null, 481, false);

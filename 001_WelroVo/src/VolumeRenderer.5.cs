@@ -274,7 +274,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader {
             float far = 0f;
             float limit = depth;
             for (int i = 0; i < Stages.Count; i++) {
-                if (!Stages[i].f(point, limit, ref near, ref far)) {
+                if (!Stages[i].ResolveDepth(point, limit, ref near, ref far)) {
                     bounds.Low = (int)depth + 1;
                     return;
                 }

@@ -143,7 +143,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 						// Front-to-back compositing: a voxel counts only if its opacity is above
 						// the cutoff, the cell is not yet saturated, and the slice lies inside the
 						// cell's span.
-						if (alpha > AlphaCutoff && Accumulators[cell].Opacity < EarlyStopOpacity && slice >= Spans[cell].a && slice <= Spans[cell].b)
+						if (alpha > AlphaCutoff && Accumulators[cell].Opacity < EarlyStopOpacity && slice >= Spans[cell].Low && slice <= Spans[cell].High)
 						{
 							// Weight is the remaining transparency times this alpha, e.g.
 							// accumulated 0.6 and alpha 0.5 give 0.4 * 0.5 = 0.2, so opacity stays

@@ -107,7 +107,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 
 				for (int i = 0; i < width - 2; i++)
 				{
-					if (Accumulators[cell].Opacity < EarlyStopOpacity && slice >= Spans[cell].a && slice <= Spans[cell].b)
+					if (Accumulators[cell].Opacity < EarlyStopOpacity && slice >= Spans[cell].Low && slice <= Spans[cell].High)
 					{
 						CompositeFiltered(cell, voxel, nextVoxel, colorIndices, fractions);
 					}
@@ -146,7 +146,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			float alpha = Colors[colorIndex].Alpha;
 			// Samples are skipped when alpha is at or below AlphaCutoff, when the pixel is already
 			// at EarlyStopOpacity, or when the slice is outside Spans[cell].
-			if (alpha > AlphaCutoff && Accumulators[cell].Opacity < EarlyStopOpacity && slice >= Spans[cell].a && slice <= Spans[cell].b)
+			if (alpha > AlphaCutoff && Accumulators[cell].Opacity < EarlyStopOpacity && slice >= Spans[cell].Low && slice <= Spans[cell].High)
 			{
 				float transparency = 1f - Accumulators[cell].Opacity;
 				// For example, with opacity 0.6 and alpha 0.5, the weight is 0.2 and the opacity
@@ -170,9 +170,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			ColorRgba top = default(ColorRgba);
 			ColorRgba bottom = default(ColorRgba);
 			ColorRgba blended = default(ColorRgba);
-			VolumeRenderer.a(ref top, fractions[0], ref topLeft, ref topRight);
-			VolumeRenderer.a(ref bottom, fractions[0], ref bottomLeft, ref bottomRight);
-			VolumeRenderer.a(ref blended, fractions[1], ref top, ref bottom);
+			VolumeRenderer.Lerp(ref top, fractions[0], ref topLeft, ref topRight);
+			VolumeRenderer.Lerp(ref bottom, fractions[0], ref bottomLeft, ref bottomRight);
+			VolumeRenderer.Lerp(ref blended, fractions[1], ref top, ref bottom);
 
 			float transparency = 1f - Accumulators[cell].Opacity;
 			float weight = transparency * blended.Alpha;

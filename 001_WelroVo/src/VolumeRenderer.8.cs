@@ -51,17 +51,17 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 						// cell's Start..End span.
 						if (alpha > AlphaCutoff
 							&& Accumulators[cell].Opacity < EarlyStopOpacity
-							&& slice >= Spans[cell].Start
-							&& slice <= Spans[cell].End)
+							&& slice >= Spans[cell].Low
+							&& slice <= Spans[cell].High)
 						{
 							// Front-to-back "over" weighting: with Opacity 0.6 and alpha 0.5 the
 							// weight is (1 - 0.6) * 0.5 = 0.2, and Opacity grows to 0.8.
 							float weight = (1f - Accumulators[cell].Opacity) * alpha;
 							ushort index = Indices[voxel];
 							float bias = Biases[index];
-							Accumulators[cell].Red += weight * (Colors[colorIndex].Red * ColorLut[index].Red + bias);
-							Accumulators[cell].Green += weight * (Colors[colorIndex].Green * ColorLut[index].Green + bias);
-							Accumulators[cell].Blue += weight * (Colors[colorIndex].Blue * ColorLut[index].Blue + bias);
+							Accumulators[cell].Red += weight * (Colors[colorIndex].Red * ColorLut[index].a + bias);
+							Accumulators[cell].Green += weight * (Colors[colorIndex].Green * ColorLut[index].b + bias);
+							Accumulators[cell].Blue += weight * (Colors[colorIndex].Blue * ColorLut[index].c + bias);
 							Accumulators[cell].Opacity += weight;
 						}
 					}
@@ -341,9 +341,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 
 					fraction[0] = mapped[0] - cell[0];
 					fraction[1] = mapped[1] - cell[1];
-					VolumeRenderer.Interpolate(ref top, fraction[0], ref topLeft, ref topRight);
-					VolumeRenderer.Interpolate(ref bottom, fraction[0], ref bottomLeft, ref bottomRight);
-					VolumeRenderer.Interpolate(ref result, fraction[1], ref top, ref bottom);
+					VolumeRenderer.Lerp(ref top, fraction[0], ref topLeft, ref topRight);
+					VolumeRenderer.Lerp(ref bottom, fraction[0], ref bottomLeft, ref bottomRight);
+					VolumeRenderer.Lerp(ref result, fraction[1], ref top, ref bottom);
 					// Channels are scaled to 0-255 and clamped at 255. Accumulated colour can
 					// exceed 1 because of the bias term.
 					OutputPixels[offset] = (byte)Math.Min(Math.Floor((double)(result.Blue * 255f)), 255d);

@@ -36,10 +36,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
     private float Thickness = 4f;
     private float Opacity = 0.5f;
 
-    internal override VolumeRaycaster.RaycastBase Processor()
-    {
-        return this.Reader;
-    }
+    internal override VolumeRaycaster.RaycastBase Processor => this.Reader;
 
     /// <summary>
     /// Sets all three axes to one interpolation mode.

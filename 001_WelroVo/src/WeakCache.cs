@@ -14,9 +14,9 @@ internal class WeakCache<T> : CacheBase<T> where T : CacheItem, IComparable<T>
 
     #region Publicized methods
     #region (RemoveReference)
-    protected override bool IsCacheEnabled
+    protected override bool IsCacheEnabled()
     {
-        get { return true; }
+        return true;
     }
     public void RemoveReference(T item)
     {

@@ -17,9 +17,9 @@ internal class WeakList<T> : CacheBase<T>, IList<T> where T : CacheItem
 
     #region Publicized methods
     #region (Add)
-    protected override bool IsCacheEnabled
+    protected override bool IsCacheEnabled()
     {
-        get { return false; }
+        return false;
     }
     public void Add(T item)
     {

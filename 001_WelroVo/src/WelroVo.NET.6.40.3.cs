@@ -37,7 +37,7 @@ internal class DataSetReader {
     private DicomDataSetCollection layers;
     internal DataSetReader(DicomDataSet dataSet) {
         lastOrder=0;this.lastIndex=0;this.Name="";this.Order=0;this.Color=System.Drawing.Color.Black;
-        this.layers=dataSet.LookupAttribute(Enums.Keyword.GraphicLayerSequence).GetItems();
+        this.layers=dataSet[Enums.Keyword.GraphicLayerSequence].ToDataSetCollection();
     }
     /// <summary>
     /// Each call returns the layer after the previous one: a later item sharing the last order,
@@ -53,7 +53,7 @@ internal class DataSetReader {
             while(items.MoveNext()) {
                 item=items.Current;
                 // int.Parse throws if the order value is not an integer.
-                count++;order=int.Parse(item.LookupAttribute(Enums.Keyword.GraphicLayerOrder).GetValueAt(1));
+                count++;order=int.Parse(item[Enums.Keyword.GraphicLayerOrder].GetValueAt(1));
                 if(order<bestOrder&&order>lastOrder||order==lastOrder&&count>this.lastIndex&&!sameOrder) {
                     best=item;bestOrder=order;bestIndex=count;sameOrder=order==lastOrder;
                 }
@@ -62,8 +62,8 @@ internal class DataSetReader {
         if(best==null) {
             return null;
         }
-        this.lastIndex=bestIndex;lastOrder=bestOrder;this.Name=best.LookupAttribute(Enums.Keyword.GraphicLayer).String;
-        this.Color=best.GetColourFromKeywords(Enums.Keyword.GraphicLayerRecommendedDisplayCIELabValue,
+        this.lastIndex=bestIndex;lastOrder=bestOrder;this.Name=best[Enums.Keyword.GraphicLayer].String;
+        this.Color=best.GetPaletteColor(Enums.Keyword.GraphicLayerRecommendedDisplayCIELabValue,
             Enums.Keyword.GraphicLayerRecommendedDisplayRGBValue,
             Enums.Keyword.GraphicLayerRecommendedDisplayGrayscaleValue,
             System.Drawing.Color.White);
@@ -71,7 +71,7 @@ internal class DataSetReader {
         // Order is overwritten with a grey level: the stored grayscale value when present, else
         // the brightness of Color.
         if(best[Enums.Keyword.GraphicLayerRecommendedDisplayGrayscaleValue].Exists) {
-            ushort grey=best[Enums.Keyword.GraphicLayerRecommendedDisplayGrayscaleValue].GetUInt16Value();
+            ushort grey=best[Enums.Keyword.GraphicLayerRecommendedDisplayGrayscaleValue].ReadUInt16();
             layer.Order=grey;
         }
         else {

@@ -11,7 +11,7 @@ internal class SliceVolume : ConvexVolume {
 	}
 
 	public void Build(float[,] region, DicomImage3D image, int[] viewport) {
-		Camera camera = image.c;
+		Camera camera = image.renderer;
 		camera.UpdateMatrices();
 		// A region with zero width or height would give a flat box, so the planes and IsClosed are
 		// left unchanged.
@@ -75,7 +75,7 @@ internal class ConvexVolume : CameraBase {
 
 	protected bool IsClosed;
 
-	protected Plane[] Planes;
+	protected ClipPlane[] Planes;
 
 	public override CameraBase Clone() {
 		return new ConvexVolume(this);
@@ -83,17 +83,17 @@ internal class ConvexVolume : CameraBase {
 
 	public override void CopyFrom(CameraBase source) {
 		ConvexVolume other = (ConvexVolume)source;
-		// The existing Plane objects are overwritten in place when the counts match, so outside
+		// The existing ClipPlane objects are overwritten in place when the counts match, so outside
 		// references to them see the new values.
 		if (PlaneCount == other.PlaneCount) {
 			for (int i = 0; i < PlaneCount; i++) {
 				Planes[i].Set(other.Planes[i]);
 			}
 		} else {
-			Planes = new Plane[other.PlaneCount];
+			Planes = new ClipPlane[other.PlaneCount];
 			PlaneCount = other.PlaneCount;
 			for (int i = 0; i < PlaneCount; i++) {
-				Planes[i] = new Plane(other.Planes[i]);
+				Planes[i] = new ClipPlane(other.Planes[i]);
 			}
 		}
 		IsClosed = other.IsClosed;
@@ -111,10 +111,10 @@ internal class ConvexVolume : CameraBase {
 	}
 
 	public ConvexVolume(int count) {
-		Planes = new Plane[count];
+		Planes = new ClipPlane[count];
 		PlaneCount = count;
 		for (int i = 0; i < PlaneCount; i++) {
-			Planes[i] = new Plane();
+			Planes[i] = new ClipPlane();
 		}
 		IsClosed = false;
 	}
@@ -228,7 +228,7 @@ internal class ConvexVolume : CameraBase {
 		float length = farZ - point[2];
 		for (int i = 0; i < PlaneCount; i++) {
 			// Point holds the plane's unit direction here, because SetPlane passes the direction
-			// first into Plane.Set. Distance is its dot product with the stored position.
+			// first into ClipPlane.Set. Distance is its dot product with the stored position.
 			float numerator = -GeometryMath.Dot3(point, Planes[i].Point) + Planes[i].Distance;
 			float denominator = length * Planes[i].Point[2];
 			if (denominator != 0f) {
@@ -268,7 +268,7 @@ internal class ConvexVolume : CameraBase {
 		// This clips the segment start to end in place, to parameters between enter and exit
 		// within the range 0 to 1. It returns false, and leaves the points untouched, when nothing
 		// lies inside.
-		foreach (Plane plane in Planes) {
+		foreach (ClipPlane plane in Planes) {
 			float numerator = -GeometryMath.Dot3(start, plane.Point) + plane.Distance;
 			float denominator = GeometryMath.Dot3(direction, plane.Point);
 			if (denominator != 0f) {
@@ -298,21 +298,21 @@ internal class ConvexVolume : CameraBase {
 		return true;
 	}
 }
-internal sealed class Plane {
+internal sealed class ClipPlane {
 	public float[] Point;
 
 	public float[] Normal;
 
 	public float Distance;
 
-	public Plane()
+	public ClipPlane()
 	{
 		Point = new float[3];
 		Normal = new float[3];
 		Distance = 0f;
 	}
 
-	public Plane(float[] point, float[] normal)
+	public ClipPlane(float[] point, float[] normal)
 	{
 		Point = new float[3];
 		Normal = new float[3];
@@ -321,7 +321,7 @@ internal sealed class Plane {
 		Distance = GeometryMath.Dot3(Normal, Point);
 	}
 
-	public Plane(Plane source)
+	public ClipPlane(ClipPlane source)
 	{
 		Point = new float[3];
 		Normal = new float[3];
@@ -330,7 +330,7 @@ internal sealed class Plane {
 		Distance = source.Distance;
 	}
 
-	public void Set(Plane source) {
+	public void Set(ClipPlane source) {
 		Array.Copy(source.Point, Point, 3);
 		Array.Copy(source.Normal, Normal, 3);
 		Distance = source.Distance;
@@ -364,11 +364,11 @@ internal class BoundedVolume : ConvexVolume {
 			}
 			PlaneCount = other.PlaneCount;
 		} else {
-			Planes = new Plane[other.MaxPlaneCount];
+			Planes = new ClipPlane[other.MaxPlaneCount];
 			PlaneCount = other.PlaneCount;
 			MaxPlaneCount = other.MaxPlaneCount;
 			for (int i = 0; i < MaxPlaneCount; i++) {
-				Planes[i] = new Plane(other.Planes[i]);
+				Planes[i] = new ClipPlane(other.Planes[i]);
 			}
 		}
 		IsClosed = other.IsClosed;
@@ -388,7 +388,7 @@ internal class BoundedVolume : ConvexVolume {
 	}
 
 	public bool Build(float[,] line, DicomImage3D image, int[] viewport) {
-		VolumeSlicer slicer = image.c;
+		VolumeSlicer slicer = image.renderer;
 		// A zero-length line gives no direction, so no plane is added and IsClosed is left as it
 		// was.
 		if (line[0, 0] == line[1, 0] && line[0, 1] == line[1, 1]) {

@@ -97,7 +97,7 @@ internal class ArithmeticDecoder
 		bitCounter = 8;
 	}
 
-	public bool DecodeDecision(BitState state)
+	public bool DecodeDecision(BitContext state)
 	{
 		if (bypass)
 		{
@@ -131,7 +131,7 @@ internal class ArithmeticDecoder
 		return mpsResult;
 	}
 
-	public int DecodeBits(BitState state, int count)
+	public int DecodeBits(BitContext state, int count)
 	{
 		int num = 0;
 		int num2 = 0;
@@ -144,7 +144,7 @@ internal class ArithmeticDecoder
 		return num;
 	}
 
-	private bool LpsExchange(BitState state)
+	private bool LpsExchange(BitContext state)
 	{
 		bool result;
 		if (interval < state.g)
@@ -164,7 +164,7 @@ internal class ArithmeticDecoder
 		return result;
 	}
 
-	private bool MpsExchange(BitState state)
+	private bool MpsExchange(BitContext state)
 	{
 		bool result;
 		if (interval < state.g)

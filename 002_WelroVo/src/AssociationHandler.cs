@@ -69,10 +69,10 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
         ApplicationContext = new ApplicationContextItem((string)DicomUIDs.ApplicationContexts.DICOM30);
         PresentationContexts = new DicomContextCollection();
         AssociationParameters = new ViewerState();
-        AssociationParameters.Label = "";
-        AssociationParameters.Description = "";
-        AssociationParameters.Index = 0;
-        AssociationParameters.Count = 0;
+        AssociationParameters.Title = "";
+        AssociationParameters.Subtitle = "";
+        AssociationParameters.Flags = 0;
+        AssociationParameters.PageCount = 0;
         IncomingDataHeader = new DataTransferHeader();
         PduHeader = new PduHeader2(0);
         OutgoingDataHeader = new DataTransferHeader();
@@ -126,7 +126,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
         string text = "";
         if (mode != ScanMode.Default)
         {
-            text = ViewerState.TrimmedText.ToPlainString(title);
+            text = ViewerState.TrimmedText.ToText(title);
         }
         text = text.PadRight(16);
         uint length = WriteString(mode, ref text, 16u, 32, segment);
@@ -1372,11 +1372,11 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                     ushort[] version = new ushort[] { 256, 2 };
                     m_value += handler.WriteArray(mode, version, ref offset, 2u, LoadState.Failed, 0u);
                     m_value += handler.WriteUInt16Value(mode, 2, LoadState.Failed);
-                    m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.PrimaryKey, LoadState.Failed);
-                    m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.BackupKey, LoadState.Failed);
+                    m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.PrimaryValue, LoadState.Failed);
+                    m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.BackupValue, LoadState.Failed);
                     if (RequestType == 2 && handler.allowInvalidVr)
                     {
-                        m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.ThirdKey, LoadState.Failed);
+                        m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.CurrentValue, LoadState.Failed);
                     }
                     else
                     {
@@ -1388,11 +1388,11 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                     Logger.LogDirectional(handler, mode, LogLevel.L_DETAILED, kind);
                     logger?.LogDirection(handler, mode, LogLevel.L_DETAILED, kind);
 
-                    string initiating = "  Initiating AET=" + ViewerState.TrimmedText.ToPlainString(handler.AssociationParameters.BackupKey);
+                    string initiating = "  Initiating AET=" + ViewerState.TrimmedText.ToText(handler.AssociationParameters.BackupValue);
                     Logger.LogDirectional(handler, mode, LogLevel.L_DETAILED, initiating);
                     logger?.LogDirection(handler, mode, LogLevel.L_DETAILED, initiating);
 
-                    string called = "  Called AET=" + ViewerState.TrimmedText.ToPlainString(handler.AssociationParameters.PrimaryKey);
+                    string called = "  Called AET=" + ViewerState.TrimmedText.ToText(handler.AssociationParameters.PrimaryValue);
                     Logger.LogDirectional(handler, mode, LogLevel.L_DETAILED, called);
                     logger?.LogDirection(handler, mode, LogLevel.L_DETAILED, called);
 

@@ -113,15 +113,15 @@ internal class AssociationWorker : AssociationHandler
 			Socket socket = this.Transport.Socket;
 			if (socket.RemoteEndPoint != null)
 			{
-				this.AssociationParameters.d = (socket.RemoteEndPoint as IPEndPoint).Address.ToString();
-				this.AssociationParameters.f = (socket.RemoteEndPoint as IPEndPoint).Port;
+				this.AssociationParameters.Title = (socket.RemoteEndPoint as IPEndPoint).Address.ToString();
+				this.AssociationParameters.PageCount = (socket.RemoteEndPoint as IPEndPoint).Port;
 			}
 			if (socket.LocalEndPoint != null)
 			{
-				this.AssociationParameters.e = (socket.LocalEndPoint as IPEndPoint).Address.ToString();
-				this.AssociationParameters.g = (socket.LocalEndPoint as IPEndPoint).Port;
+				this.AssociationParameters.Subtitle = (socket.LocalEndPoint as IPEndPoint).Address.ToString();
+				this.AssociationParameters.Flags = (socket.LocalEndPoint as IPEndPoint).Port;
 			}
-			string message = "TCP connection from " + this.AssociationParameters.d + string.Format(", Port : {0:D}  to local port : {1:D}", this.AssociationParameters.f, this.AssociationParameters.g);
+			string message = "TCP connection from " + this.AssociationParameters.Title + string.Format(", Port : {0:D}  to local port : {1:D}", this.AssociationParameters.PageCount, this.AssociationParameters.Flags);
 			Logger.LogDirectional(this, ScanMode.Default, LogLevel.L_LOG, message);
 			DicomServer dicomServer = this.CurrentServer();
 			if (dicomServer != null && dicomServer.logger != null)
@@ -132,7 +132,7 @@ internal class AssociationWorker : AssociationHandler
 			TlsAcceptor tlsCallback = this.TlsCallback;
 			if (tlsCallback != null)
 			{
-				this.Transport.SetStream(tlsCallback(this.Transport.Stream(), this.AssociationParameters.d, this.AssociationParameters.g));
+				this.Transport.SetStream(tlsCallback(this.Transport.Stream(), this.AssociationParameters.Title, this.AssociationParameters.Flags));
 			}
 			pduType = 0;
 
@@ -202,7 +202,7 @@ internal class AssociationWorker : AssociationHandler
 
 	private void PrepareContexts()
 	{
-		this.AssociationParameters.c = this.AssociationParameters.tm;
+		this.AssociationParameters.CurrentValue = this.AssociationParameters.PrimaryValue;
 		using (IEnumerator<DicomContext> enumerator = this.PresentationContexts.GetEnumerator())
 		{
 			DicomContext current;

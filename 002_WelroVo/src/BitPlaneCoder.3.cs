@@ -60,7 +60,7 @@ partial class BitPlaneCoder
         else
         {
             options = new Jpeg2000CompressionOptions();
-            options.Transform = WaveletTransform.LeGall5_3;
+            options.Transform = WaveletTransform.Reversible;
             options.Lossy = transferSyntax == DicomUIDs.TransferSyntaxes.JPEG2000Lossy;
 
             // With no quality, or one that does not parse as a number, the rate defaults to 0.1. A

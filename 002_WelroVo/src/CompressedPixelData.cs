@@ -55,9 +55,9 @@ internal class CompressedPixelData : PixelDataProvider
             }
 
             // An error from the background decode is thrown again on this thread.
-            if (request.Source != null && request.Source.a != null)
+            if (request.ImageSource != null && request.ImageSource.Error != null)
             {
-                throw request.Source.a;
+                throw request.ImageSource.Error;
             }
 
             decompressor.Decompress(arguments);

@@ -65,7 +65,7 @@ class ContentTypeList : List<ContentType>
                 ContentTypes.JsonSinglePart.MainType,
                 ContentTypes.DicomXML.SubType,
                 ContentTypes.NativeDicom.SubType
-                }.Select(x => new ContentType(x)));
+                }.Select(x => new ContentType(new MediaTypeHeaderValue(x))));
     }
 
     /// <summary>

@@ -51,7 +51,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       using (ShaderResourceView resourceView = new ShaderResourceView((Device) this.GetDevice(), (SharpDX.Direct3D11.Resource) TextureWrapper.ToTexture2D(texture)))
       {
         using (RenderContext context = this.State)
-          context.Context.PixelShader.SetShaderResource(slot, resourceView);
+          context.d3dContext.PixelShader.SetShaderResource(slot, resourceView);
       }
     }
   }

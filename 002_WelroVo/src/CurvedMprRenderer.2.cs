@@ -8,14 +8,14 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
         using (SharpDX.Direct3D11.ShaderResourceView view
                    = new SharpDX.Direct3D11.ShaderResourceView(this.GetDevice(), TextureWrapper.ToTexture2D(texture)))
         {
-            context.Context.PixelShader.SetShaderResource(slot, view);
+            context.d3dContext.PixelShader.SetShaderResource(slot, view);
 
             // GenerateMips fills the lower levels from level 0, so it runs after binding while the
             // view is still alive; the view is disposed when the using block ends.
             if ((texture.Description.OptionFlags & SharpDX.Direct3D11.ResourceOptionFlags.GenerateMipMaps)
                 != SharpDX.Direct3D11.ResourceOptionFlags.None)
             {
-                context.Context.GenerateMips(view);
+                context.d3dContext.GenerateMips(view);
             }
         }
     }
@@ -30,7 +30,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 
         // The volume textures take consecutive pixel-shader slots starting at 0, in argument
         // order.
-        context.Context.PixelShader.SetShaderResources(0, views);
+        context.d3dContext.PixelShader.SetShaderResources(0, views);
 
         // Only the first texture's flags decide mip generation, so every texture passed should
         // share the same GenerateMipMaps setting.
@@ -39,7 +39,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
         {
             foreach (SharpDX.Direct3D11.ShaderResourceView view in views)
             {
-                context.Context.GenerateMips(view);
+                context.d3dContext.GenerateMips(view);
             }
         }
     }

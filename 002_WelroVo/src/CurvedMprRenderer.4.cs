@@ -37,7 +37,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
         using (RenderItemList original = layers.Clone())
         using (RenderContext context = this.State)
         {
-            DeviceContext1 deviceContext = context.DeviceContext;
+            DeviceContext1 deviceContext = context.d3dContext;
 
             if (image.HasUncompressedData())
             {
@@ -245,23 +245,23 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
                     {
                         case "YBR":
                         case "YBR_FULL":
-                            this.UploadTransform(ColourMatrices.YbrFull);
+                            this.UploadTransform(ColorMatrices.ViewMatrix);
                             layers = this.RenderLayers(this.GetDeviceState().psYBR_FULLToRGB, layers, null, state, GraphicsDevice.HalfFloatFormat, null, false, 1, 1, false);
                             break;
                         case "YBR_FULL_422":
-                            this.UploadTransform(ColourMatrices.YbrFull422);
+                            this.UploadTransform(ColorMatrices.ProjectionMatrix);
                             layers = this.RenderLayers(this.GetDeviceState().psYBR_FULL_422ToRGB, layers, null, state, GraphicsDevice.HalfFloatFormat, null, false, 1, 1, false);
                             break;
                         case "YBR_PARTIAL_420":
-                            this.UploadTransform(ColourMatrices.YbrPartial);
+                            this.UploadTransform(ColorMatrices.WorldMatrix);
                             layers = this.RenderLayers(this.GetDeviceState().psYBR_PARTIAL_420ToRGB, layers, null, state, GraphicsDevice.HalfFloatFormat, null, false, 1, 1, false);
                             break;
                         case "YBR_PARTIAL_422":
-                            this.UploadTransform(ColourMatrices.YbrPartial);
+                            this.UploadTransform(ColorMatrices.WorldMatrix);
                             layers = this.RenderLayers(this.GetDeviceState().psYBR_PARTIAL_422ToRGB, layers, null, state, GraphicsDevice.HalfFloatFormat, null, false, 1, 1, false);
                             break;
                         case "YBR_ICT":
-                            this.UploadTransform(ColourMatrices.YbrIct);
+                            this.UploadTransform(ColorMatrices.TextureMatrix);
                             layers = this.RenderLayers(this.GetDeviceState().psYBR_ICTToRGB, layers, null, state, GraphicsDevice.HalfFloatFormat, null, false, 1, 1, false);
                             break;
                         case "YBR_RCT":

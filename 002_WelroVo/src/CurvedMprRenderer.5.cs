@@ -124,8 +124,8 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
         using (var renderContext = State)
         {
             // The transform matrix is placed in pixel shader slot 4.
-            renderContext.a.PixelShader.SetConstantBuffer(4, buffer);
-            renderContext.a.UpdateSubresource(ref transform, buffer, 0);
+            renderContext.d3dContext.PixelShader.SetConstantBuffer(4, buffer);
+            renderContext.d3dContext.UpdateSubresource(ref transform, buffer, 0);
         }
     }
 
@@ -133,7 +133,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     {
         using (var renderContext = State)
         {
-            var context = renderContext.a;
+            var context = renderContext.d3dContext;
 
             // The render state is shared with both the vertex and the pixel shader through slot 2.
             constantBuffer = SharpDX.Direct3D11.Buffer.Create(GetDevice(), SharpDX.Direct3D11.BindFlags.ConstantBuffer, ref state);

@@ -68,7 +68,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 			// With no overlay bitmap, the overlay sits in spare pixel bits, which only works when
 			// the bit position is at or above BitsStored. A lower position would overlap the image
 			// bits themselves.
-			if (!image[(int)group, 258].ExistsWithValue || image[(int)group, 258].s() < image.DataSet.BitsStored)
+			if (!image[(int)group, 258].ExistsWithValue || image[(int)group, 258].AsInt() < image.DataSet.BitsStored)
 			{
 				return layers;
 			}
@@ -102,27 +102,27 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 		{
 			origin = origin.Append(origin.First()).ToArray();
 		}
-		VertexData tag = default(VertexData);
+		ImageLayout tag = default(ImageLayout);
 		if (dataSet[(int)group, 258].ExistsWithValue)
 		{
 			// This is a mask for the overlay bit: a position of 12 gives 1 << 12 = 4096.
-			tag.Index = 1 << image[(int)group, 258].s();
+			tag.Index = 1 << image[(int)group, 258].AsInt();
 		}
 		else
 		{
 			tag.Index = 0;
 		}
-		tag.Count = dataSet[(int)group, 258].s();
-		tag.Tint = colour;
+		tag.Count = dataSet[(int)group, 258].AsInt();
+		tag.BackgroundColor = colour;
 		// With a scale of 2, each overlay sample counts as 0.5.
-		tag.Weight = 1f / scale;
-		tag.Level = dataSet[(int)group, 17].s();
+		tag.Scale = 1f / scale;
+		tag.Stride = dataSet[(int)group, 17].AsInt();
 		// This converts the 1-based origin to zero-based offsets, so an origin of (1,1) becomes
 		// (0,0).
-		tag.Length = origin[0] - 1;
-		tag.Offset = origin[1] - 1;
-		VertexData constants = tag;
-		SharpDX.Direct3D11.Buffer buffer = SharpDX.Direct3D11.Buffer.Create<VertexData>(device, BindFlags.ConstantBuffer, ref constants, 0, ResourceUsage.Default, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
+		tag.Mode = origin[0] - 1;
+		tag.Flags = origin[1] - 1;
+		ImageLayout constants = tag;
+		SharpDX.Direct3D11.Buffer buffer = SharpDX.Direct3D11.Buffer.Create<ImageLayout>(device, BindFlags.ConstantBuffer, ref constants, 0, ResourceUsage.Default, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
 		try
 		{
 			// The buffer is bound to pixel shader slot 3 and then released right away. The draw in
@@ -289,9 +289,9 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 		renderContext = this.State;
 		try
 		{
-			DeviceContext1 deviceContext1 = renderContext.a;
+			DeviceContext1 deviceContext1 = renderContext.d3dContext;
 			this.BindVolumeTextures(renderContext);
-			deviceContext1.InputAssembler.InputLayout = this.GetDeviceState().xp;
+			deviceContext1.InputAssembler.InputLayout = this.GetDeviceState().Layout2D;
 			deviceContext1.VertexShader.Set(this.GetDeviceState().vertexShader2D);
 			deviceContext1.PixelShader.Set(pixelShader);
 			RenderTargetView renderTargetView = new RenderTargetView(this.GetDevice(), TextureWrapper.ToTexture2D(target));

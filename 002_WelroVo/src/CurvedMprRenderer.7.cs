@@ -105,9 +105,9 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
 
         using (RenderContext context = State)
         {
-            DeviceContext1 deviceContext = context.DeviceContext;
+            DeviceContext1 deviceContext = context.d3dContext;
             BindContext(context);
-            deviceContext.InputAssembler.InputLayout = GetDeviceState().inputLayout3D;
+            deviceContext.InputAssembler.InputLayout = GetDeviceState().Layout3D;
             deviceContext.VertexShader.Set(GetDeviceState().vertexShader3D);
             BuildClipPlanes(request);
 

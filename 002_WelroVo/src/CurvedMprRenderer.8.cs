@@ -105,9 +105,9 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
     state.Transform.Transpose();
     using (RenderContext context = this.State)
     {
-      DeviceContext1 deviceContext = context.Context;
+      DeviceContext1 deviceContext = context.d3dContext;
       this.PrepareContext(context);
-      deviceContext.InputAssembler.InputLayout = this.GetDeviceState().InputLayout;
+      deviceContext.InputAssembler.InputLayout = this.GetDeviceState().Layout3D;
       deviceContext.VertexShader.Set(this.GetDeviceState().vertexShader3D);
       deviceContext.PixelShader.Set(this.GetDeviceState().psCurvedMPR);
       this.UploadTexture<Vector4>(curvedImage.Curve, 10, Format.R32G32B32A32_Float);

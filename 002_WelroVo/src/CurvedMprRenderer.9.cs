@@ -26,12 +26,12 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 	{
 		// The GPU texture cannot be read by the CPU directly, so its pixels are first placed in a
 		// staging copy that can be mapped for reading.
-		TextureWrapper staging = this.CreateStagingTexture(texture, Format.Unknown);
+		TextureWrapper staging = this.CopyTexture(texture, Format.Unknown);
 		DataBox box;
 
 		using (RenderContext context = this.State)
 		{
-			box = context.Context.MapSubresource(TextureWrapper.ToTexture2D(staging), 0, MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
+			box = context.d3dContext.MapSubresource(TextureWrapper.ToTexture2D(staging), 0, MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
 		}
 
 		// Bytes per pixel are inferred from the row pitch, which may include padding, so the
@@ -60,7 +60,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 		// would leave DataPointer pointing at memory that is no longer mapped.
 		using (RenderContext context = this.State)
 		{
-			context.Context.UnmapSubresource(TextureWrapper.ToTexture2D(staging), 0);
+			context.d3dContext.UnmapSubresource(TextureWrapper.ToTexture2D(staging), 0);
 		}
 		return data;
 	}
@@ -190,7 +190,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 			var binding = new VertexBufferBinding(this.vertexBuffer, Utilities.SizeOf<float>() * 12, 0);
 			using (RenderContext context = this.State)
 			{
-				context.Context.InputAssembler.SetVertexBuffers(0, binding);
+				context.d3dContext.InputAssembler.SetVertexBuffers(0, binding);
 			}
 		}
 	}

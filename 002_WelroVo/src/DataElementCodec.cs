@@ -58,7 +58,7 @@ internal abstract class DataElementCodec : ILoggable
         return (uint)(blockSize + 1);
     }
 
-    private LogLevel fileLogLevel = Logger.get_DefaultLevel();
+    private LogLevel fileLogLevel = Logger.DefaultLevel;
     private readonly byte[] paddingBuffer = DicomHelpers.CreateByteArray(16L);
 
     protected DataElementCodec()

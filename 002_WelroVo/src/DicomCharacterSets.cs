@@ -333,10 +333,10 @@ internal class DicomCharacterSets
         {
             // Only the text VRs listed here use the declared set; all others get the plain or
             // forced set whatever is declared.
-            declaredSet = ds.ValidationDataSet[Keyword.SpecificCharacterSet].k(1);
+            declaredSet = ds.ValidationDataSet[Keyword.SpecificCharacterSet].GetValueAt(1);
             // Fall back to the second value when the first is empty
             if (declaredSet == "" && ds.ValidationDataSet[Keyword.SpecificCharacterSet].Count > 1)
-                declaredSet = ds.ValidationDataSet[Keyword.SpecificCharacterSet].k(2);
+                declaredSet = ds.ValidationDataSet[Keyword.SpecificCharacterSet].GetValueAt(2);
 
             // Replace the missing declaration with the default character set for this system
             if (declaredSet == "")

@@ -8,7 +8,7 @@ internal class DicomCommand
 		get
 		{
 			// The command field value is cast straight to DicomOperation.
-			object s = this.DataSet[Keyword.CommandField].s();
+			object s = this.DataSet[Keyword.CommandField].AsInt();
 			return (DicomOperation)s;
 		}
 	}

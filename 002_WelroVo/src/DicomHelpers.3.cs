@@ -9,8 +9,6 @@ using DicomUIDs = WelroVo.DicomUIDs;
 
 static partial class DicomHelpers
 {
-	internal static readonly object PendingLock = new object();
-
 	internal static string NormalizeNumericString(string value)
 	{
 		// Any character other than a digit or dot becomes "1" rather than being dropped, so the
@@ -220,7 +218,7 @@ static partial class DicomHelpers
 			// switch sizes back and forth rebuild it every time.
 			if (DefaultFont == null || DefaultFont.Size != size)
 			{
-				SetDefaultFont(new Font(FontFamily.GenericSansSerif, size, FontStyle.Regular));
+				DefaultFont = new Font(FontFamily.GenericSansSerif, size, FontStyle.Regular);
 			}
 			font = DefaultFont;
 		}

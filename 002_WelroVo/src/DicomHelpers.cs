@@ -24,12 +24,8 @@ internal static partial class DicomHelpers
 
 	private static readonly System.Text.RegularExpressions.Regex licenseKeyPattern = new System.Text.RegularExpressions.Regex("[^ -~]");
 
-	internal static readonly string[] PlatformNames = new string[3]
-	{
-		"",
-		ax.a("\u03e3b\ue80cp\ua220\ue2d2\ue830"),
-		ax.a("\u03e2a\ue815i\ua219\ue2d0\ue816")
-	};
+	// Set by the static constructor.
+	internal static readonly string[] PlatformNames;
 
 	internal static System.Drawing.Font DefaultFont
 	{

@@ -21,7 +21,7 @@ internal class ImageSlice : IComparable<ImageSlice>
 
     private Array GetPixels()
     {
-        return Image.DataSet.Pixels.CreateFrame(FrameIndex, Image.DataSet, null, true).v();
+        return Image.DataSet.Pixels.CreateFrame(FrameIndex, Image.DataSet, null, true).Pixels;
     }
 
     public void WritePixelData(DataStream stream)

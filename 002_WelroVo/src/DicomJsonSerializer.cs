@@ -467,10 +467,10 @@ internal class DicomJsonSerializer
             {
                 DicomGlobal.Log($"Error converting DICOM to Json: {ex.Message}");
                 // A failed attribute is always logged. It is rethrown only under
-                // ParseOptions.Default when the "ThrowJsonConversionError" setting is positive,
+                // ParseOptions.ParseThrow when the "ThrowJsonConversionError" setting is positive,
                 // and that setting defaults to 1. In every other case the attribute is left out
                 // and conversion carries on.
-                if (parseOption == ParseOptions.Default && WelroVo.DicomGlobal.GetRegWord("ThrowJsonConversionError", 1) > 0)
+                if (parseOption == ParseOptions.ParseThrow && WelroVo.DicomGlobal.GetRegWord("ThrowJsonConversionError", 1) > 0)
                     throw ex;
                 else
                     continue;

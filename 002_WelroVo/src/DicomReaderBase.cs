@@ -54,10 +54,10 @@ internal abstract class DicomReaderBase : DataElementCodec
     {
         if (mode == ScanMode.Default)
         {
-            segments.a(DataElementCodec.GetBlockSize());
+            segments.InitFirstSegment(DataElementCodec.GetBlockSize());
         } else
         {
-            segments.b(DataElementCodec.GetBlockSize());
+            segments.InitSingleSegment(DataElementCodec.GetBlockSize());
         }
         isComplete = false;
         IsExplicit = false;
@@ -238,7 +238,7 @@ internal abstract class DicomReaderBase : DataElementCodec
             bytesRead = metaOffset;
             if (mode == ScanMode.Default)
             {
-                segments.a(LoadState.Unloaded, metaOffset);
+                segments.SetReadOffset(LoadState.Unloaded, metaOffset);
                 DicomAttribute groupLength = new DicomAttribute(dataSet);
                 isLoaded = true;
                 byte[] header = DicomHelpers.CreateByteArray(6L);
@@ -290,7 +290,7 @@ internal abstract class DicomReaderBase : DataElementCodec
                 // replace the instance UID. The new UID overwrites the one added just above.
                 if (DicomHelpers.IsJpegSyntax(TransferSyntax) && !DicomHelpers.IsCompatibleSyntax(dataSet.OriginalTS, TransferSyntax) && GetWriteBehaviours().ChangeLossyUIDs)
                 {
-                    string newUid = DicomGlobal.ApplyUidChange(dataSet, ChangeUidReason.LossyCompression, writer.i, null, DicomGlobal.NewUID());
+                    string newUid = DicomGlobal.ApplyUidChange(dataSet, ChangeUidReason.LossyCompression, writer.TargetTransferSyntax, null, DicomGlobal.NewUID());
                     label = newUid;
                     meta.AddStringAttribute(Keyword.MediaStorageSOPInstanceUID, newUid);
                 }
@@ -371,7 +371,7 @@ internal abstract class DicomReaderBase : DataElementCodec
             {
                 // A bare "DICM" marker with no meta group means the body starts at byte 132.
                 bytesRead = leadingMagic ? 132 : 0;
-                segments.a(LoadState.Unloaded, (uint)bytesRead);
+                segments.SetReadOffset(LoadState.Unloaded, (uint)bytesRead);
             }
             if (!string.IsNullOrEmpty(dataSet.OverrideTS))
             {

@@ -253,7 +253,7 @@ internal class DicomXmlConverter
 
         // Errors are rethrown only in strict Parse mode with the registry switch on (default 1);
         // otherwise the attribute is logged and left out, and the rest are still written.
-        if (options == ParseOptions.Parse && DicomGlobal.GetRegWord("ThrowXMLConversionError", 1) > 0)
+        if (options == ParseOptions.ParseThrow && DicomGlobal.GetRegWord("ThrowXMLConversionError", 1) > 0)
           throw (e);
       }
     }

@@ -26,8 +26,8 @@ internal class ExplicitVrStream : DicomReaderBase
 
 	internal override void FinishSegment(LoadState A_0)
 	{
-		// Finishing always passes zero to HeaderIo.b, whatever segment was reserved.
-		HeaderIo.b(A_0, 0U);
+		// Finishing always resets the write offset to zero, whatever segment was reserved.
+		segments.SetWriteOffset(A_0, 0U);
 	}
 
 	internal override Stream OpenStream()

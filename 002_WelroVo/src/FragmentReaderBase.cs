@@ -114,7 +114,7 @@ internal class FragmentReaderBase : FragmentedFrames, IImageReceiver
       {
         DicomServer server = worker.CurrentServer();
         if (server != null)
-          server.RaiseFrameReceived(worker.GetAbstractSyntaxes(), Fragments == null ? 1 : Fragments.Count, aDataSet);
+          server.RaiseFrameReceived(worker.GetAbstractSyntaxes, Fragments == null ? 1 : Fragments.Count, aDataSet);
       }
     }
 

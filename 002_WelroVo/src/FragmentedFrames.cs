@@ -319,7 +319,7 @@ internal abstract class FragmentedFrames : PixelDataProvider
 
         if (DicomHelpers.IsJpegSyntax(this.GetTransferSyntax()) && (dataSet.BitsStored > 8) && DicomHelpers.IsJpegLossy(this.GetTransferSyntax()) && (dataSet.BitsStored != 12))
         {
-            ushort[] samples = buffers.UShortBuffer.Data;
+            ushort[] samples = buffers.UShortBuffer.Buffer;
             ushort maximum = (ushort)((1 << dataSet.BitsStored) - 1);
             for (int i = 0; i < samples.Length; i++)
             {
@@ -333,37 +333,37 @@ internal abstract class FragmentedFrames : PixelDataProvider
             if (buffers.ByteBuffer != null)
             {
                 PooledArray<byte> planar = new PooledArray<byte>(length);
-                byte[] source = buffers.ByteBuffer.Data;
+                byte[] source = buffers.ByteBuffer.Buffer;
                 int planeSize = length / 3;
                 for (int i = 0; i < planeSize; i++)
                 {
-                    planar.Data[i] = source[i * 3];
-                    planar.Data[planeSize + i] = source[(i * 3) + 1];
-                    planar.Data[(planeSize * 2) + i] = source[(i * 3) + 2];
+                    planar.Buffer[i] = source[i * 3];
+                    planar.Buffer[planeSize + i] = source[(i * 3) + 1];
+                    planar.Buffer[(planeSize * 2) + i] = source[(i * 3) + 2];
                 }
                 buffers = new PooledBuffers { ByteBuffer = planar };
             }
             else if (buffers.UShortBuffer != null)
             {
-                length = buffers.UShortBuffer.Data.Length;
+                length = buffers.UShortBuffer.Buffer.Length;
                 PooledArray<ushort> planar = new PooledArray<ushort>(length);
-                ushort[] source = buffers.UShortBuffer.Data;
+                ushort[] source = buffers.UShortBuffer.Buffer;
                 int planeSize = length / 3;
                 for (int i = 0; i < planeSize; i++)
                 {
-                    planar.Data[i] = source[i * 3];
-                    planar.Data[planeSize + i] = source[(i * 3) + 1];
-                    planar.Data[(planeSize * 2) + i] = source[(i * 3) + 2];
+                    planar.Buffer[i] = source[i * 3];
+                    planar.Buffer[planeSize + i] = source[(i * 3) + 1];
+                    planar.Buffer[(planeSize * 2) + i] = source[(i * 3) + 2];
                 }
                 buffers = new PooledBuffers { UShortBuffer = planar };
             }
         }
         else if ((buffers.ByteBuffer != null) && needsPlanarConfigTransform && (dataSet.Planes == 3) && (dataSet.UncompressedPI == "YBR_FULL_422"))
         {
-            byte[] source = buffers.ByteBuffer.Data;
+            byte[] source = buffers.ByteBuffer.Buffer;
             Size size = dataSet.Size;
             PooledArray<byte> expanded = new PooledArray<byte>(size.Width * size.Height * 3);
-            byte[] target = expanded.Data;
+            byte[] target = expanded.Buffer;
             int sourceIndex = 0;
             int targetIndex = 0;
             while ((targetIndex < target.Length) && (sourceIndex + 3 < source.Length))

@@ -126,7 +126,7 @@ internal class GdiViewerPanel : IViewerSurface, IDisposable {
 			}
 
 			WelroVo.Internal.PixelRequest request = image.DataSet.a(state.GetTransform(), state.GetBorderWidth(), RequestType.Display);
-			image.DataSet.Pixels.k(state.GetBorderWidth(), image.DataSet, request, true);
+			image.DataSet.Pixels.CreateFrame(state.GetBorderWidth(), image.DataSet, request, true);
 		}
 	}
 }

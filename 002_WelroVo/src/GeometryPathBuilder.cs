@@ -10,6 +10,7 @@ using RectangleF = System.Drawing.RectangleF;
 using Rectangle = System.Drawing.Rectangle;
 using Matrix = System.Drawing.Drawing2D.Matrix;
 using SharpDX.Mathematics.Interop;
+using WelroVo;
 
 
 internal class GeometryPathBuilder : IRenderTarget,  System.IDisposable

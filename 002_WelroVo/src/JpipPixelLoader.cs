@@ -175,7 +175,7 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
         {
             foreach (PixelRequest L_0 in DecodedRequests)
             {
-                if (L_0.Covers(A_0))
+                if (L_0.IsCompatibleWith(A_0))
                 {
                     return true;
                 }
@@ -356,7 +356,7 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
         {
             foreach (PixelRequest L_0 in CompletedRequests)
             {
-                if (L_0.Covers(A_0))
+                if (L_0.IsCompatibleWith(A_0))
                 {
                     return true;
                 }
@@ -581,7 +581,7 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
 
         // Status 2 also marks the whole image complete when the request covers every plane at zoom
         // 1.
-        if (status == 2 && request.Covers(new PixelRequest(PixelRequest.UnitBounds, 1f, request.Synchronous, request.Frame, parent.Planes)))
+        if (status == 2 && request.IsCompatibleWith(new PixelRequest(PixelRequest.UnitBounds, 1f, request.Synchronous, request.Frame, parent.Planes)))
         {
             jpipServerStatus = JpipStatus.Complete;
             return;

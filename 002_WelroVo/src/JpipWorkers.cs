@@ -204,8 +204,8 @@ internal static class JpipWorkers
                     {
                         // The failure is stored before the event is set, so the woken waiter can
                         // see it.
-                        request.Request.Failure = new DicomHelpers.ExceptionHolder();
-                        request.Request.Failure.Error = ex;
+                        request.Request.ImageSource = new ImageUtilities.ExceptionHolder();
+                        request.Request.ImageSource.Error = ex;
                         request.Request.Event.Set();
                     }
                 }

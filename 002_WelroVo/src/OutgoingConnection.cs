@@ -63,9 +63,9 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 		LicenseEnforcer.EnsureInitiatorLicensed();
 		try
 		{
-			AssociationParameters.Label = host;
-			AssociationParameters.Description = "";
-			AssociationParameters.Index = 0;
+			AssociationParameters.Title = host;
+			AssociationParameters.Subtitle = "";
+			AssociationParameters.Flags = 0;
 			Logger.LogDirectional(this, ScanMode.Small, LogLevel.L_DETAILED, "About to create socket");
 			Logger.LogFormatted(this, ScanMode.Small, LogLevel.L_DETAILED, "Connecting to  " + host + ", Port : {0:D}", port);
 			CurrentServer()?.logger?.LogDirection(this, ScanMode.Small, LogLevel.L_DETAILED, "About to create socket");
@@ -129,8 +129,8 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 			{
 				PresentationContexts = BuildContexts(contexts);
 			}
-			AssociationParameters.BackupKey = ViewerState.TrimmedText.FromString(callingAeTitle);
-			AssociationParameters.PrimaryKey = ViewerState.TrimmedText.FromString(calledAeTitle);
+			AssociationParameters.BackupValue = ViewerState.TrimmedText.FromString(callingAeTitle);
+			AssociationParameters.PrimaryValue = ViewerState.TrimmedText.FromString(calledAeTitle);
 			PresentationContexts.Registry.e.m = UidString.FromString(DicomGlobal.ImplementationUID);
 			PresentationContexts.Registry.d.m = UidString.FromString(DicomGlobal.ImplementationName);
 			PresentationContexts.Registry.g.yk = MaximumPduLength;

@@ -324,7 +324,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 				DicomServer server = worker.CurrentServer();
 				if (server != null)
 				{
-					server.RaiseFrameReceived(worker.GetAbstractSyntaxes(), i + 1, dataSet);
+					server.RaiseFrameReceived(worker.GetAbstractSyntaxes, i + 1, dataSet);
 				}
 			}
 		}

@@ -18,7 +18,7 @@ internal abstract class PixelDataProvider : IDisposable
     protected string TransferSyntax;
     protected ArrayCache<PixelData2>[] FrameSlots;
     internal List<Stream> Streams = new List<Stream>();
-    private CVRType cvrType = CVRType.Unknown;
+    private CVRType cvrType = CVRType.Blank;
 
     protected PixelDataProvider()
     {
@@ -124,7 +124,7 @@ internal abstract class PixelDataProvider : IDisposable
             using (DicomImage image = new DicomImage(options.DataSet))
             {
                 Rectangle bounds = new Rectangle(new Point(0, 0), image.Size);
-                image.RenderImage(rendered.Data, null, bounds, options.Draw, new Matrix(), bounds, dataSet.Size.Width * dataSet.Planes, 3, 8, null, false, DicomImage.DrawTarget.High, frame, true, false, false, true);
+                image.RenderImage(rendered.Buffer, null, bounds, options.Draw, new Matrix(), bounds, dataSet.Size.Width * dataSet.Planes, 3, 8, null, false, DicomImage.DrawTarget.High, frame, true, false, false, true);
             }
             return new PixelData2(rendered, dataSet);
         }
@@ -149,12 +149,12 @@ internal abstract class PixelDataProvider : IDisposable
                     // Signed data is read as short before scaling so that negative values keep
                     // their sign.
                     for (uint index = 0; index < count; ++index)
-                        values.Data[index] = (ushort) ((short) source[index] * options.Scale + options.Offset);
+                        values.Buffer[index] = (ushort) ((short) source[index] * options.Scale + options.Offset);
                 }
                 else
                 {
                     for (uint index = 0; index < count; ++index)
-                        values.Data[index] = (ushort) (source[index] * options.Scale + options.Offset);
+                        values.Buffer[index] = (ushort) (source[index] * options.Scale + options.Offset);
                 }
             }
             else if (options.DataSet.PixelRepresentation > 0)
@@ -170,9 +170,9 @@ internal abstract class PixelDataProvider : IDisposable
                 {
                     short value = (short) source[index];
                     if (value < low || value > high)
-                        values.Data[index] = (ushort) (value * options.Scale + options.Offset);
+                        values.Buffer[index] = (ushort) (value * options.Scale + options.Offset);
                     else
-                        values.Data[index] = replacement;
+                        values.Buffer[index] = replacement;
                 }
             }
             else
@@ -188,9 +188,9 @@ internal abstract class PixelDataProvider : IDisposable
                 {
                     ushort value = source[index];
                     if (value < low || value > high)
-                        values.Data[index] = (ushort) (value * options.Scale + options.Offset);
+                        values.Buffer[index] = (ushort) (value * options.Scale + options.Offset);
                     else
-                        values.Data[index] = replacement;
+                        values.Buffer[index] = replacement;
                 }
             }
             return new PixelData2(values, dataSet);
@@ -199,7 +199,7 @@ internal abstract class PixelDataProvider : IDisposable
         PooledArray<byte> bytes = new PooledArray<byte>(dataSet.ExpandedFrameLength);
         byte[] buffer = options.Decoder.DecodeMixedWidth(frame, dataSet, request, true).Bytes;
         for (int index = 0; index < dataSet.ExpandedFrameLength; ++index)
-            bytes.Data[index] = (byte) (buffer[index] * options.Scale + options.Offset);
+            bytes.Buffer[index] = (byte) (buffer[index] * options.Scale + options.Offset);
         return new PixelData2(bytes, dataSet);
     }
 
@@ -426,7 +426,7 @@ internal abstract class PixelDataProvider : IDisposable
     {
         byte[] bytes = source.Bytes;
         PooledArray<byte> result = new PooledArray<byte>(length);
-        byte[] target = result.Data;
+        byte[] target = result.Buffer;
         int sourceIndex = 0;
         int targetIndex = 0;
         for (uint index = 0; index < length / 4U; ++index)
@@ -456,7 +456,7 @@ internal abstract class PixelDataProvider : IDisposable
             if (buffer == null)
                 buffer = new PooledArray<byte>(length);
         }
-        byte[] target = buffer.Data;
+        byte[] target = buffer.Buffer;
         byte mask = (byte) (1 << dataSet.BitsAllocated - 1);
         int bitsAllocated = dataSet.BitsAllocated;
         int pixelCount = dataSet.Size.Width * dataSet.Size.Height;

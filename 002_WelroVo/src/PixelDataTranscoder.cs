@@ -332,7 +332,7 @@ internal class PixelDataTranscoder : FragmentedFrames, PixelDataProvider.IFrameO
 		using (dataset = new DicomImage(source))
 		{
 			WriteBehaviours behaviours = arguments.SourceFile != null ? arguments.SourceFile.GetWriteBehaviours() : new WriteBehaviours();
-			CompressionArguments args = new CompressionArguments(dataset, header, scaled, propDataset, arguments.SourceTransferSyntax, scaler, behaviours);
+			CompressionArguments args = new CompressionArguments(dataset, scaled, propDataset, arguments.SourceTransferSyntax, scaler, behaviours);
 
 			arguments.Codec.Compress(args);
 		}

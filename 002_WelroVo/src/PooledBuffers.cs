@@ -18,11 +18,11 @@ class PooledBuffers
     {
         if (RawArray != null)
             return RawArray;
-        if (ByteBuffer?.Data != null)
-            return ByteBuffer.Data;
-        if (UShortBuffer?.Data != null)
-            return UShortBuffer.Data;
-        return UIntBuffer?.Data;
+        if (ByteBuffer?.Buffer != null)
+            return ByteBuffer.Buffer;
+        if (UShortBuffer?.Buffer != null)
+            return UShortBuffer.Buffer;
+        return UIntBuffer?.Buffer;
     }
 
     /// <summary>
@@ -34,19 +34,19 @@ class PooledBuffers
         if (RawArray != null)
             return RawArray.Length;
         if (ByteBuffer != null)
-            return ByteBuffer.GetRequestedLength();
+            return ByteBuffer.GetLength();
         if (UShortBuffer != null)
-            return UShortBuffer.GetRequestedLength();
+            return UShortBuffer.GetLength();
         if (UIntBuffer != null)
-            return UIntBuffer.GetRequestedLength();
+            return UIntBuffer.GetLength();
         return 0;
     }
 
-    internal byte[] GetByteArray() => ByteBuffer?.Data ?? RawArray as byte[];
+    internal byte[] GetByteArray() => ByteBuffer?.Buffer ?? RawArray as byte[];
 
-    internal ushort[] GetUShortArray() => UShortBuffer?.Data ?? RawArray as ushort[];
+    internal ushort[] GetUShortArray() => UShortBuffer?.Buffer ?? RawArray as ushort[];
 
-    internal uint[] GetUIntArray() => UIntBuffer?.Data ?? RawArray as uint[];
+    internal uint[] GetUIntArray() => UIntBuffer?.Buffer ?? RawArray as uint[];
 
     /// <summary>
     /// RawArray is not pooled, so it is left untouched.

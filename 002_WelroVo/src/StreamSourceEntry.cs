@@ -14,7 +14,7 @@ internal class StreamSourceEntry : DicomReaderBase {
         {
             this.stream = stream;
             this.IsReady = isReady;
-            this.writer.a(streamFactory);
+            this.writer.SetStreamFactory(streamFactory);
             this.TotalLength = totalLength;
         }
         internal bool GetBlockSize()
@@ -72,17 +72,17 @@ internal class StreamSourceEntry : DicomReaderBase {
             {
                 length = DataElementCodec.GetBlockSize();
             }
-            HeaderIo.a(this.stream, length, segment, false);
-            // When HeaderIo.g reports zero for the segment, the source is marked complete.
-            if (HeaderIo.g(segment) == 0u)
+            segments.LoadFromStream(this.stream, length, segment, false);
+            // When nothing could be loaded into the segment, the source is marked complete.
+            if (segments.GetSegmentLength(segment) == 0u)
             {
                 this.isComplete = true;
             }
         }
         internal override void FinishSegment(LoadState segment)
         {
-            HeaderIo.a(this.stream, (int)HeaderIo.d(segment));
-            HeaderIo.b(segment, 0u);
+            segments.SaveToStream(this.stream, (int)segments.GetWriteOffset(segment));
+            segments.SetWriteOffset(segment, 0u);
         }
         public bool IsDeflateStream()
         {

@@ -67,7 +67,7 @@ internal class StreamWriter2 : FrameReader
 					DicomServer server = worker.CurrentServer();
 					if (server != null)
 					{
-						server.RaiseFrameReceived(worker.GetAbstractSyntaxes(), frameCount, dataSet);
+						server.RaiseFrameReceived(worker.GetAbstractSyntaxes, frameCount, dataSet);
 					}
 				}
 			}

@@ -3,7 +3,7 @@ using SharpDX.Direct3D11;
 /// <summary>
 /// Wraps a Direct3D 11 Texture2D through the shared resource base.
 /// </summary>
-internal class TextureWrapper : ResourceWrapper<Texture2D>
+internal class TextureWrapper : SharedHandle<Texture2D>
 {
 	#region Constructors
 
@@ -17,7 +17,7 @@ internal class TextureWrapper : ResourceWrapper<Texture2D>
 	{
 	}
 
-	public TextureWrapper(SharedDisposable<Texture2D> shared)
+	public TextureWrapper(RefCounted<Texture2D> shared)
 		: base(shared)
 	{
 	}
@@ -33,7 +33,7 @@ internal class TextureWrapper : ResourceWrapper<Texture2D>
 
 	internal Texture2DDescription Description
 	{
-		get { return Value.Resource.Description; }
+		get { return reference.Value.Description; }
 	}
 	#endregion
 
@@ -42,7 +42,7 @@ internal class TextureWrapper : ResourceWrapper<Texture2D>
 	public TextureWrapper Clone()
 	{
 		// Shares the same underlying resource instead of copying texture data.
-		return new TextureWrapper(Value);
+		return new TextureWrapper(reference);
 	}
 	#endregion
 
@@ -50,7 +50,7 @@ internal class TextureWrapper : ResourceWrapper<Texture2D>
 
 	public static Texture2D ToTexture2D(TextureWrapper texture)
 	{
-		return texture.Value.Resource;
+		return texture.reference.Value;
 	}
 
 	#endregion

@@ -115,7 +115,7 @@ internal class UncompressedPixelData : PixelDataExtractor
                             bits |= (ulong)pixelData[position++] << shift;
                             shift += 8;
                         }
-                        values.Data[index] = (uint)(bits & mask);
+                        values.Buffer[index] = (uint)(bits & mask);
                         shift -= bitsAllocated;
                         bits >>= bitsAllocated;
                         index++;

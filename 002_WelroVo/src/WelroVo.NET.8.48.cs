@@ -59,12 +59,12 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     state.Size2D = SharpDX.Vector2.Zero;
     using (RenderContext context = this.State)
     {
-      SharpDX.Direct3D11.DeviceContext1 deviceContext = context.Context;
+      SharpDX.Direct3D11.DeviceContext1 deviceContext = context.d3dContext;
       deviceContext.PixelShader.Set(this.GetDeviceState().ps2DGPUSmoothing);
       this.BindShaderResource(texture, 0, context);
       PointF[] corners = this.TransformPoints(ref state, sourceRect, transform);
       this.BindQuadVertices(scale, deviceContext, corners);
-      deviceContext.InputAssembler.InputLayout = this.GetDeviceState().inputLayout2D;
+      deviceContext.InputAssembler.InputLayout = this.GetDeviceState().Layout2D;
       deviceContext.VertexShader.Set(this.GetDeviceState().vertexShader2D);
       this.DrawQuad(view.GetClipBounds(), ref state, this.GetRenderTargetView(), this.GetClipRectangle(), request.Image is DicomImage3D ? request.GetImage3D() : null);
     }
@@ -145,8 +145,8 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
         {
           // The weights buffer goes into pixel-shader constant slot 1 before the explicit
           // smoothing shader draws.
-          context.Context.PixelShader.SetConstantBuffer(1, buffer);
-          context.Context.UpdateSubresource<SharpDX.Vector4>(weights, buffer, 0, 0, 0, null);
+          context.d3dContext.PixelShader.SetConstantBuffer(1, buffer);
+          context.d3dContext.UpdateSubresource<SharpDX.Vector4>(weights, buffer, 0, 0, 0, null);
         }
       }
       shader = colourClamping ? this.GetDeviceState().ps2DExplicitSmoothingColourClamping : this.GetDeviceState().ps2DExplicitSmoothing;
@@ -194,7 +194,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     {
       // Slots 2, 11 and 12 receive the clip, invert and polygon tables. The pixel shader reads the
       // planes from these fixed slots, so the numbers must stay in step with it.
-      this.UploadLookupTable<SharpDX.Vector4>(planes, 2, SharpDX.DXGI.Format.R32G32B32A32_Float, context.Context.PixelShader);
+      this.UploadLookupTable<SharpDX.Vector4>(planes, 2, SharpDX.DXGI.Format.R32G32B32A32_Float, context.d3dContext.PixelShader);
       // These three fixed entries use a distance of ±10000, so they lie far outside any texture
       // coordinate. The volume's invert planes are appended after them.
       List<SharpDX.Vector4> invertPlanes = new List<SharpDX.Vector4>()
@@ -205,11 +205,11 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       };
       foreach (SharpDX.Vector4 plane in image3D.InvertPlanes)
         invertPlanes.Add(TransformPlane(plane, image3D.Volume.WorldToTexture));
-      this.UploadLookupTable<SharpDX.Vector4>(invertPlanes, 11, SharpDX.DXGI.Format.R32G32B32A32_Float, context.Context.PixelShader);
+      this.UploadLookupTable<SharpDX.Vector4>(invertPlanes, 11, SharpDX.DXGI.Format.R32G32B32A32_Float, context.d3dContext.PixelShader);
       List<SharpDX.Vector4> polygonPlanes = new List<SharpDX.Vector4>();
       foreach (SharpDX.Vector4 plane in image3D.CutPolygon)
         polygonPlanes.Add(TransformPlane(plane, image3D.Volume.WorldToTexture));
-      this.UploadLookupTable<SharpDX.Vector4>(polygonPlanes, 12, SharpDX.DXGI.Format.R32G32B32A32_Float, context.Context.PixelShader);
+      this.UploadLookupTable<SharpDX.Vector4>(polygonPlanes, 12, SharpDX.DXGI.Format.R32G32B32A32_Float, context.d3dContext.PixelShader);
     }
   }
 

@@ -104,7 +104,7 @@ internal static partial class DicomHelpers
 	public static PooledArray<ushort> BytesToUShortBuffer(byte[] values)
 	{
 		PooledArray<ushort> result = new PooledArray<ushort>(values.Length / 2);
-		ushort[] array = result.Data;
+		ushort[] array = result.Buffer;
 		System.Buffer.BlockCopy(values, 0, array, 0, values.Length);
 		return result;
 	}
@@ -112,7 +112,7 @@ internal static partial class DicomHelpers
 	public static PooledArray<uint> BytesToUIntBuffer(byte[] values)
 	{
 		PooledArray<uint> result = new PooledArray<uint>(values.Length / 4);
-		uint[] array = result.Data;
+		uint[] array = result.Buffer;
 		System.Buffer.BlockCopy(values, 0, array, 0, values.Length);
 		return result;
 	}
@@ -120,7 +120,7 @@ internal static partial class DicomHelpers
 	public static PooledArray<uint> UShortsToUIntBuffer(ushort[] values)
 	{
 		PooledArray<uint> result = new PooledArray<uint>(values.Length / 2);
-		uint[] array = result.Data;
+		uint[] array = result.Buffer;
 		System.Buffer.BlockCopy(values, 0, array, 0, values.Length * 2);
 		return result;
 	}
@@ -128,7 +128,7 @@ internal static partial class DicomHelpers
 	public static PooledArray<byte> UShortsToByteBuffer(ushort[] values)
 	{
 		PooledArray<byte> result = new PooledArray<byte>(values.Length * 2);
-		byte[] array = result.Data;
+		byte[] array = result.Buffer;
 		System.Buffer.BlockCopy(values, 0, array, 0, values.Length * 2);
 		return result;
 	}
@@ -136,7 +136,7 @@ internal static partial class DicomHelpers
 	public static PooledArray<byte> UIntsToByteBuffer(uint[] values)
 	{
 		PooledArray<byte> result = new PooledArray<byte>(values.Length * 4);
-		byte[] array = result.Data;
+		byte[] array = result.Buffer;
 		System.Buffer.BlockCopy(values, 0, array, 0, values.Length * 4);
 		return result;
 	}
@@ -144,7 +144,7 @@ internal static partial class DicomHelpers
 	public static PooledArray<ushort> UIntsToUShortBuffer(uint[] values)
 	{
 		PooledArray<ushort> result = new PooledArray<ushort>(values.Length * 2);
-		ushort[] array = result.Data;
+		ushort[] array = result.Buffer;
 		System.Buffer.BlockCopy(values, 0, array, 0, values.Length * 4);
 		return result;
 	}

@@ -4,7 +4,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using WelroVo;
 using WelroVo.Enums;
-using DicomUIDs = WelroVo.DicomUIDs;
 
 internal class ActivationConfigLoader
 {
@@ -13,7 +12,7 @@ internal class ActivationConfigLoader
         string fileName;
         // The flag is set for the whole load and the finally block clears it even if reading
         // either file throws.
-        Logger.Exiting = true;
+        Logger.StartedFromConfig = true;
         try
         {
             // Read Config File
@@ -31,7 +30,7 @@ internal class ActivationConfigLoader
         }
         finally
         {
-            Logger.Exiting = false;
+            Logger.StartedFromConfig = false;
         }
     }
 
@@ -53,7 +52,7 @@ internal class ActivationConfigLoader
         string result;
         string upperOperation;
 
-        Logger.LogConfigValue("Reading Activation file", fileName);
+        Logger.LogInfoLine("Reading Activation file", fileName);
         lines = File.ReadAllLines(fileName);
 
         for (lineIndex = 0; lineIndex < lines.Length; lineIndex++)
@@ -93,7 +92,7 @@ internal class ActivationConfigLoader
                     case "ACTIVATEONLINE":
                         if (parameters.Length != 3)
                         {
-                            Logger.LogMessage(null, LogLevel.L_ERROR,
+                            Logger.Log(null, LogLevel.L_ERROR,
                                 "3 parameters needed for online-activation");
                             // Continue skips the result log line below, so only the error is
                             // written.
@@ -104,7 +103,7 @@ internal class ActivationConfigLoader
                     case "ACTIVATEOFFLINE":
                         if (parameters.Length != 2)
                         {
-                            Logger.LogMessage(null, LogLevel.L_ERROR,
+                            Logger.Log(null, LogLevel.L_ERROR,
                                 "2 parameters needed for offline-activation");
                             continue;
                         }
@@ -125,14 +124,14 @@ internal class ActivationConfigLoader
                         if (DicomLicense.CurrentLicense != null && DicomLicense.CurrentLicense.Expiry >= DateTime.Now) return;
                         break;
                     default:
-                        Logger.LogMessage(null, LogLevel.L_ERROR, "Unknown licensing operation : " + operation);
+                        Logger.Log(null, LogLevel.L_ERROR, "Unknown licensing operation : " + operation);
                         continue;
                 }
-                Logger.LogMessage(null, LogLevel.L_WARN, "Licensing operation result: " + result);
+                Logger.Log(null, LogLevel.L_WARN, "Licensing operation result: " + result);
             }
             catch (Exception ex)
             {
-                Logger.LogMessage(null, LogLevel.L_ERROR, "Failed to perform licensing operation : " + ex.Message);
+                Logger.Log(null, LogLevel.L_ERROR, "Failed to perform licensing operation : " + ex.Message);
             }
         }
     }
@@ -213,7 +212,7 @@ internal class ActivationConfigLoader
                 }
                 catch
                 {
-                    Logger.LogMessage(null, LogLevel.L_WARN,
+                    Logger.Log(null, LogLevel.L_WARN,
                         "Failed to call DicomGlobal." + match.Groups[1].Value + " - probably due to incorrect parameters");
                 }
             }
@@ -285,7 +284,7 @@ internal class ActivationConfigLoader
                     }
                     catch (Exception ex)
                     {
-                        Logger.LogMessage(null, LogLevel.L_WARN, "Error setting static property : " + name + " : " + ex.Message);
+                        Logger.Log(null, LogLevel.L_WARN, "Error setting static property : " + name + " : " + ex.Message);
                         continue;
                     }
                     continue;
@@ -303,13 +302,13 @@ internal class ActivationConfigLoader
         reader.Close();
         // The file is read a second time so the log holds a verbatim copy, comments included,
         // after every setting has been applied.
-        Logger.WriteKeyValue("", "===Start of Log File Copy===");
+        Logger.WriteLabeled("", "===Start of Log File Copy===");
         reader = new StreamReader(fileName);
         while ((line = reader.ReadLine()) != null)
         {
-            Logger.WriteKeyValue("", line);
+            Logger.WriteLabeled("", line);
         }
-        Logger.WriteKeyValue("", "===End of Log File Copy===");
+        Logger.WriteLabeled("", "===End of Log File Copy===");
         reader.Close();
     }
 

@@ -2,8 +2,8 @@ using System.IO;
 using WelroVo;
 using WelroVo.DicomCodecs;
 using WelroVo.Exceptions;
+using WelroVo.Macros;
 using WelroVo.Enums;
-using DicomUIDs = WelroVo.DicomUIDs;
 
 /// <summary>
 /// JPEG 2000 factory. Every operation gets its own new Jpeg2000Codec; only the decompressor gets

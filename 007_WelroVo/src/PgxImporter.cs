@@ -70,7 +70,7 @@ class PgxImporter : IImporter
 		{
 			var npixels=width*height;
 			// The buffer length is rounded up to even, so 3 x 3 x 1 = 9 bytes allocates 10.
-			var buf=DicomUtilities.AllocateBytes(npixels*bytespp+1&~1);
+			var buf=DicomUtilities.CreateByteArray(npixels*bytespp+1&~1);
 			args.SourceStream.Read(buf, 0, npixels*bytespp);
             switch(bytespp) {
 			case 2:

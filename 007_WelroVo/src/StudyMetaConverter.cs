@@ -7,7 +7,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Serialization;
 using WelroVo;
-using WelroVo.Mint;
+using WelroVo.DefaultDictionary;
 using WelroVo.Enums;
 using WelroVo.Internal;
 using WelroVo.Mint;
@@ -48,7 +48,7 @@ internal class StudyMetaConverter
 
     static void Warn(string text)
     {
-        Logger.LogMessage(null, LogLevel.L_WARN, text);
+        Logger.Log(null, LogLevel.L_WARN, text);
     }
 
     static WelroVo.Enums.Keyword ParseKeyword(string txt)
@@ -237,8 +237,8 @@ internal class StudyMetaConverter
         BidMap bid = new BidMap
         {
             bidAttribute = new BinaryDataAttribute(
-                att._Group,
-                att._Element,
+                att.Group2,
+                att.Element2,
                 att.Tag),
             bid = (_bidMap.Count) + 1,
             instanceUID = _instanceUID
@@ -342,7 +342,7 @@ internal class StudyMetaConverter
         // Records the path to the current sequence. Any OB/OW found inside it copies the whole
         // stack into sequenceMap, and the matching Pop after the items keeps the stack balanced
         // for sibling attributes.
-        _binaryDataPatches.Push(new BinaryDataAttribute(att._Group, att._Element, _binaryDataPatches.Count, att.Tag));
+        _binaryDataPatches.Push(new BinaryDataAttribute(att.Group2, att.Element2, _binaryDataPatches.Count, att.Tag));
 
         int itemInd = 0;
 

@@ -292,16 +292,6 @@ namespace WelroVo
     }
 
     /// <summary>
-    /// Reads the DICOM3 dataset from the input stream after decrypting it.
-    /// </summary>
-    /// <param name="Stream">The input stream to read from.</param>
-    /// <param name="Password">The decryption password, specifically the passphrase.</param>
-    public void ReadEncrypted(Stream Stream, string Password)
-    {
-      Read(Stream, Password, null);
-    }
-
-    /// <summary>
     /// Reads a file into the <see cref="WelroVo.DicomDataSet"/>
     /// </summary>
     /// <param name="FileName">The full path to the file.</param>
@@ -327,40 +317,12 @@ namespace WelroVo
     }
 
     /// <summary>
-    /// Reads a file into the <see cref="WelroVo.DicomDataSet"/> after decrypting it.
-    /// </summary>
-    /// <param name="FileName">The full path to the file.</param>
-    /// <param name="Password">The decryption password, specifically the passphrase.</param>
-    public void ReadEncrypted(string FileName, string Password)
-    {
-      Logger.LogDirectional(null, LogCategory.Read, LogLevel.L_LOG, "Reading from file: " + FileName);
-      using (FileStream f = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read))
-      {
-        ReadEncrypted(f, Password);
-        f.Close();
-      }
-    }
-
-    /// <summary>
     /// Reads DICOM3 dataset from the given <see cref="System.Byte[]"/>.
     /// </summary>
     /// <param name="Array">A <see cref="System.Byte[]"/> that composes the <see cref="WelroVo.DicomDataSet"/>.</param>
     public void Read(byte[] Array)
     {
       ReadEncrypted(Array, "");
-    }
-
-    /// <summary>
-    /// Reads DICOM3 dataset from the given <see cref="System.Byte[]"/> after decrypting it.
-    /// </summary>
-    /// <param name="Array">A <see cref="System.Byte[]"/> that composes the <see cref="WelroVo.DicomDataSet"/>.</param>
-    /// <param name="Password">The decryption password, specifically the passphrase.</param>
-    public void ReadEncrypted(byte[] Array, string Password)
-    {
-      using (MemoryStream memoryStream = new MemoryStream(Array))
-      {
-        ReadEncrypted(memoryStream, Password);
-      }
     }
 
     /// <summary>

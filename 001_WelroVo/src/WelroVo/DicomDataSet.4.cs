@@ -13,28 +13,15 @@ namespace WelroVo
     {
         #region "NEW code 27.06.08"
 
-        public void WriteEncrypted(Stream Stream, string TransferSyntax, string Password)
-        {
-            WriteEncryptedStream(Stream, true, TransferSyntax, null, null, Password, null);
-        }
         public void Write(Stream Stream, string TransferSyntax, DicomDataSet MetaHeader)
         {
             WriteStreamCore(Stream, true, TransferSyntax, null, MetaHeader, null);
         }
 
-        public void WriteEncrypted(Stream Stream, string TransferSyntax, DicomDataSet MetaHeader, string Password)
-        {
-            WriteEncryptedStream(Stream, true, TransferSyntax, null, MetaHeader, Password, null);
-        }
         public void Write(Stream Stream)
         {
             // With no transfer syntax given, the data set is written as Explicit VR Little Endian.
             WriteStreamCore(Stream, true, "1.2.840.10008.1.2.1", null, null, null);
-        }
-
-        public void WriteEncrypted(Stream Stream, string Password)
-        {
-            WriteEncryptedStream(Stream, true, "1.2.840.10008.1.2.1", null, null, Password, null);
         }
 
         public void Write(out byte[] Array, string TransferSyntax, object Quality)
@@ -43,38 +30,19 @@ namespace WelroVo
             WriteToBytes(out Array, true, TransferSyntax, Quality, null, "", null);
         }
 
-        public void WriteEncrypted(out byte[] Array, string TransferSyntax, object Quality, string Password)
-        {
-            WriteToBytes(out Array, true, TransferSyntax, Quality, null, Password, null);
-        }
-
         public void Write(out byte[] Array, bool isPart10)
         {
             WriteToBytes(out Array, isPart10, "1.2.840.10008.1.2.1", null, null, "", null);
-        }
-
-        public void WriteEncrypted(out byte[] Array, bool isPart10, string Password)
-        {
-            WriteToBytes(out Array, isPart10, "1.2.840.10008.1.2.1", null, null, Password, null);
         }
 
         public void Write(out byte[] Array, string TransferSyntax)
         {
             WriteToBytes(out Array, true, TransferSyntax, null, null, "", null);
         }
-        public void WriteEncrypted(out byte[] Array, string TransferSyntax, string Password)
-        {
-            WriteToBytes(out Array, true, TransferSyntax, null, null, Password, null);
-        }
         public void Write(out byte[] Array)
         {
             WriteToBytes(out Array, true, "1.2.840.10008.1.2.1", null, null, "", null);
         }
-        public void WriteEncrypted(out byte[] Array, string Password)
-        {
-            WriteToBytes(out Array, true, "1.2.840.10008.1.2.1", null, null, Password, null);
-        }
-
         #endregion
 
 

@@ -371,33 +371,6 @@ namespace WelroVo
 
         #region Write
         /// <summary>
-        /// This wraps the target in a password cipher when a password is given, and otherwise
-        /// writes plain.
-        /// </summary>
-        internal void WriteEncryptedStream(
-            Stream stream,
-            bool isPart10,
-            string TransferSyntax,
-            object Quality,
-            DicomDataSet MetaHeader,
-            string Password,
-            WriteBehaviours Behaviour)
-        {
-            // A null or empty password means no encryption, which is why the plain public
-            // overloads pass "".
-            if (Password != null && Password != "")
-            {
-                var s = EnvelopeCipher.EncryptWithPassword(stream, Password);
-                WriteStreamCore(s, isPart10, TransferSyntax, Quality, MetaHeader, Behaviour);
-                // Closing the cipher stream ends the encrypted output. It must happen after the
-                // data set is fully written, or the output is incomplete.
-                s.Close();
-            }
-            else
-                WriteStreamCore(stream, isPart10, TransferSyntax, Quality, MetaHeader, Behaviour);
-        }
-
-        /// <summary>
         /// Every write path ends here, so the directory check, the UID check and the licence check
         /// apply to all of them.
         /// </summary>
@@ -440,59 +413,6 @@ namespace WelroVo
             storeStream.StoreMessage(LogCategory.Write, this, isPart10, TransferSyntax, Quality, MetaHeader);
         }
 
-        internal void WriteToBytes(
-            out byte[] value,
-            bool isPart10,
-            string TransferSyntax,
-            object Quality,
-            DicomDataSet MetaHeader,
-            string Password,
-            WriteBehaviours Behaviour)
-        {
-            // The bytes are gathered in memory, so the whole encoded (and possibly encrypted) data
-            // set is held at once.
-            var ms = new MemoryStream();
-
-            WriteEncryptedStream(ms, isPart10, TransferSyntax, Quality, MetaHeader, Password, Behaviour);
-
-            // ToArray is taken only after the write, including the cipher stream's close, has
-            // finished, so the trailing encrypted bytes are included.
-            value = ms.ToArray();
-
-            ms.Close();
-        }
-
-        internal void WriteToFile(
-            string FileName,
-            bool isPart10,
-            string TransferSyntax,
-            object Quality,
-            DicomDataSet MetaHeader,
-            string Password,
-            WriteBehaviours Behaviour)
-        {
-            Logger.LogMessage(null, LogLevel.L_LOG, "Writing to File:\t" + FileName);
-
-            try
-            {
-                // FileMode.Create replaces any existing file, and FileShare.None keeps other
-                // readers out until the write ends.
-                using (FileStream fs = new FileStream(FileName, FileMode.Create, FileAccess.Write, FileShare.None))
-                {
-                    WriteEncryptedStream(fs, isPart10, TransferSyntax, Quality, MetaHeader, Password, Behaviour);
-                    fs.Close();
-                }
-            }
-            catch
-            {
-                // Any failure removes the file, so a partial or truncated file is never left
-                // behind. The using block has already released the handle by this point, so the
-                // delete can succeed.
-                System.IO.File.Delete(FileName);
-                // A bare throw rethrows the original exception with its stack trace.
-                throw;
-            }
-        }
         #endregion
 
         #region Externals
@@ -638,41 +558,6 @@ namespace WelroVo
         }
 
         /// <summary>
-        /// Writes this data set to a file in encrypted form.
-        /// </summary>
-        /// <param name="FileName">Name of the file to which the dataset is to be written.</param>
-        /// <param name="TransferSyntax">
-        /// The UID of the transfer syntax to be used
-        /// for dataset encoding [not encryption though].
-        /// </param>
-        /// <param name="Quality">
-        /// The quality for lossy compression.
-        /// </param>
-        /// <param name="MetaHeader">
-        /// The <i>meta header</i> information to be included as file <i>Part 10</i> data.
-        /// </param>
-        /// <param name="Password">The password to be used when encrypting the file.</param>
-        public void WriteEncrypted(
-            string FileName,
-            string TransferSyntax,
-            object Quality,
-            DicomDataSet MetaHeader,
-            string Password)
-        {
-            // The password encrypts the whole output, but the transfer syntax still governs how
-            // the data set itself is encoded.
-            WriteToFile(
-                FileName,
-                true,
-                TransferSyntax,
-                Quality,
-                MetaHeader,
-                Password,
-                null
-                );
-        }
-
-        /// <summary>
         /// Writes this data set to a file.
         /// </summary>
         /// <param name="FileName">Name of the file to which the dataset is to be written.</param>
@@ -691,31 +576,6 @@ namespace WelroVo
                 null,
                 null,
                 "",
-                null
-                );
-        }
-
-        /// <summary>
-        /// Writes this data set to a file, using a password to encrypt it.
-        /// </summary>
-        /// <param name="FileName">Name of the file to which the dataset is to be written.</param>
-        /// <param name="isPart10">
-        /// If <b>True</b>, the is accompanied by <i>meta header</i>
-        /// information, otherwise not.
-        /// </param>
-        /// <param name="Password">The password to be used when encrypting the file.</param>
-        public void WriteEncrypted(
-            string FileName,
-            bool isPart10,
-            string Password)
-        {
-            WriteToFile(
-                FileName,
-                isPart10,
-                "1.2.840.10008.1.2.1",
-                null,
-                null,
-                Password,
                 null
                 );
         }
@@ -755,34 +615,6 @@ namespace WelroVo
         }
 
         /// <summary>
-        /// Writes this data set to a file in encrypted form.
-        /// </summary>
-        /// <param name="FileName">Name of the file to which the dataset is to be written.</param>
-        /// <param name="TransferSyntax">
-        /// The UID of the transfer syntax to be used for data encoding [not with the password].
-        /// </param>
-        /// <param name="MetaHeader">
-        /// The <i>meta header</i> information to be included as file <i>Part 10</i> data.
-        /// </param>
-        /// <param name="Password">The password to be used when encrypting the file.</param>
-        public void WriteEncrypted(
-            string FileName,
-            string TransferSyntax,
-            DicomDataSet MetaHeader,
-            string Password)
-        {
-            WriteToFile(
-                FileName,
-                true,
-                TransferSyntax,
-                null,
-                MetaHeader,
-                Password,
-                null
-                );
-        }
-
-        /// <summary>
         /// Writes this data set to a file.
         /// </summary>
         /// <param name="FileName">Name of the file to which the dataset is to be written.</param>
@@ -805,30 +637,6 @@ namespace WelroVo
         }
 
         /// <summary>
-        /// Writes this data set to a file in encrypted form.
-        /// </summary>
-        /// <param name="FileName">Name of the file to which the dataset is to be written.</param>
-        /// <param name="TransferSyntax">
-        /// The UID of the transfer syntax to be used for data encoding [not with the password].
-        /// </param>
-        /// <param name="Password">The password to be used when encrypting the file.</param>
-        public void WriteEncrypted(
-            string FileName,
-            string TransferSyntax,
-            string Password)
-        {
-            WriteToFile(
-                FileName,
-                true,
-                TransferSyntax,
-                null,
-                null,
-                Password,
-                null
-                );
-        }
-
-        /// <summary>
         /// Writes this data set to a file using the Explicit VR Little Endian Transfer Syntax.
         /// </summary>
         /// <param name="FileName">Name of the file to which the dataset is to be written.</param>
@@ -841,26 +649,6 @@ namespace WelroVo
                 null,
                 null,
                 "",
-                null
-                );
-        }
-
-        /// <summary>
-        /// Writes this data set to a file in encrypted form using the Explicit VR Little Endian Transfer Syntax.
-        /// </summary>
-        /// <param name="FileName">Name of the file to which the dataset is to be written.</param>
-        /// <param name="Password">The password to be used when encrypting the file.</param>
-        public void WriteEncrypted(
-            string FileName,
-            string Password)
-        {
-            WriteToFile(
-                FileName,
-                true,
-                "1.2.840.10008.1.2.1",
-                null,
-                null,
-                Password,
                 null
                 );
         }
@@ -881,30 +669,6 @@ namespace WelroVo
                 null,
                 MetaHeader,
                 "",
-                null
-                );
-        }
-
-        /// <summary>
-        /// Writes this data set to a file in encrypted form using the Explicit VR Little Endian Transfer Syntax.
-        /// </summary>
-        /// <param name="FileName">Name of the file to which the dataset is to be written.</param>
-        /// <param name="MetaHeader">
-        /// The DicomDataset containing the meta header information to be included as file Part10 data
-        /// </param>
-        /// <param name="Password">The password to be used when encrypting the file.</param>
-        public void WriteEncrypted(
-            string FileName,
-            DicomDataSet MetaHeader,
-            string Password)
-        {
-            WriteToFile(
-                FileName,
-                true,
-                "1.2.840.10008.1.2.1",
-                null,
-                MetaHeader,
-                Password,
                 null
                 );
         }
@@ -932,32 +696,6 @@ namespace WelroVo
         }
 
         /// <summary>
-        /// Writes the dataset to a stream in encrypted form.
-        /// </summary>
-        /// <param name="Stream">The stream to which the DicomDataSet should be written.</param>
-        /// <param name="TransferSyntax">The transfer syntax with which to write the dataset.</param>
-        /// <param name="Quality">The required quality for lossy compression.</param>
-        /// <param name="Password">The password to be used when encrypting the file.</param>
-        public void WriteEncrypted(
-            Stream Stream,
-            string TransferSyntax,
-            object Quality,
-            string Password)
-        {
-            // This goes through the encryption step so that a null or empty password still writes
-            // plain data to the stream.
-            WriteEncryptedStream(
-                Stream,
-                true,
-                TransferSyntax,
-                Quality,
-                null,
-                Password,
-                null
-                );
-        }
-
-        /// <summary>
         /// Writes the dataset to a stream, with or without meta header information.
         /// </summary>
         /// <param name="Stream">The stream to which the DicomDataSet should be written.</param>
@@ -974,28 +712,6 @@ namespace WelroVo
                 "1.2.840.10008.1.2.1",
                 null,
                 null,
-                null
-                );
-        }
-
-        /// <summary>
-        /// Writes the dataset to a stream in encrypted form, with or without meta header information.
-        /// </summary>
-        /// <param name="Stream">The stream to which the DicomDataSet should be written.</param>
-        /// <param name="isPart10">Indicates whether or not the dataset contains meta header information.</param>
-        /// <param name="Password">The password to be used when encrypting the file.</param>
-        public void WriteEncrypted(
-            Stream Stream,
-            bool isPart10,
-            string Password)
-        {
-            WriteEncryptedStream(
-                Stream,
-                isPart10,
-                "1.2.840.10008.1.2.1",
-                null,
-                null,
-                Password,
                 null
                 );
         }

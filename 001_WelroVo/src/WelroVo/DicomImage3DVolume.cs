@@ -79,7 +79,7 @@ namespace WelroVo
 		/// does nothing for images of this type
 		/// </summary>
 		/// <returns></returns>
-		protected internal override Plane3D? ImagePlane()
+		public override Plane3D? ImagePlane(int Frame1)
 		{
 			// Projected volume views have no single image plane, so callers must handle null.
 			return null;

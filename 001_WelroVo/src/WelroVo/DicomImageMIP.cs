@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Linq;
 using WelroVo.Enums;
 
 namespace WelroVo
@@ -62,15 +63,15 @@ namespace WelroVo
 			switch (rm)
 			{
 				case RenderType.ShearWarp:
-					raycaster.RenderMasked(RenderedData, lut, ColourTable, size, Stride, byteperpixel, RGBmode);
+					raycaster.RenderMasked(RenderedData, lut, ColourTable?.ToArray(), size, Stride, byteperpixel, RGBmode);
 					return;
 
 				case RenderType.ShearWarpNative:
-					raycaster.RenderAtSlice(RenderedData, size, lut, ColourTable, MinVal, Stride, byteperpixel, RGBmode);
+					raycaster.RenderAtSlice(RenderedData, size, lut, ColourTable?.ToArray(), MinVal, Stride, byteperpixel, RGBmode);
 					return;
 
 				case RenderType.RayTrace:
-					raycaster.RenderVolume(RenderedData, size, lut, ColourTable, Step, Stride, byteperpixel, RGBmode);
+					raycaster.RenderVolume(RenderedData, size, lut, ColourTable?.ToArray(), Step, Stride, byteperpixel, RGBmode);
 					return;
 					
 				// Any other render mode returns without writing to the buffer.

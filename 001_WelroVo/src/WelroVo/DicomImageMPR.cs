@@ -1,6 +1,7 @@
 using System;
 using System.Windows.Media.Media3D;
 using System.Drawing;
+using System.Linq;
 using WelroVo.Enums;
 
 namespace WelroVo
@@ -64,14 +65,14 @@ namespace WelroVo
 			byte[] lut = (byte[])ScreenLUT(8);
 			// The resampler is resized to the output area before each slice is drawn.
 			resampler.ScaleFrustum(size);
-			resampler.RenderColorSlice(RenderedData, size, lut, ColourTable, Stride, byteperpixel, RGBmode);
+			resampler.RenderColorSlice(RenderedData, size, lut, ColourTable?.ToArray(), Stride, byteperpixel, RGBmode);
 		}
 
 		/// <summary>
 		/// Get the plane (co-ordinate array) representing the image (equality of 2 such is as expected)
 		/// </summary>
 		/// <value></value>
-		protected internal override Plane3D? ImagePlane()
+		public override Plane3D? ImagePlane(int Frame1)
 		{
 			return GetImagePlane();
 		}

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Linq;
 using WelroVo.Enums;
 
 namespace WelroVo
@@ -64,7 +65,7 @@ namespace WelroVo
 		/// <summary>
 		/// Get the plane (co-ordinate array) representing the image
 		/// </summary>
-		protected internal override Plane3D? ImagePlane()
+		public override Plane3D? ImagePlane(int Frame1)
 		{
 			return GetImagePlane();
 		}
@@ -106,7 +107,7 @@ namespace WelroVo
 			slabRenderer.ScaleFrustum(size);
 			// Both Step and SlabThickness are read at render time, so the latest values are always
 			// the ones used.
-			slabRenderer.RenderSlab(RenderedData, size, lut, ColourTable, Step, Stride, byteperpixel, RGBmode, SlabThickness);
+			slabRenderer.RenderSlab(RenderedData, size, lut, ColourTable?.ToArray(), Step, Stride, byteperpixel, RGBmode, SlabThickness);
 		}
 		#endregion
 	}

@@ -199,19 +199,20 @@ namespace WelroVo
             }
             this.LookupD = this.Intensities;
             int[] firstOrder = new int[3] { 2, 0, 1 };
-            this.LookupC = this.ResampleVolume(this.LookupD, this.AxisCountsY, firstOrder);
+            this.LookupC = (ushort[])this.ResampleVolume(this.LookupD, this.AxisCountsY, firstOrder);
             int[] secondOrder = new int[3] { 1, 2, 0 };
-            this.LookupB = this.ResampleVolume(this.LookupD, this.AxisCountsZ, secondOrder);
+            this.LookupB = (ushort[])this.ResampleVolume(this.LookupD, this.AxisCountsZ, secondOrder);
         }
 
         /// <summary>
         /// Fills the caller's counts array with the permuted dimensions, so AxisCountsY and
         /// AxisCountsZ are overwritten on every call. The result has the same BufferLength as the
-        /// source because it only reorders voxels.
+        /// source because it only reorders voxels. The result has the element type of the source.
         /// </summary>
-        ushort[] ResampleVolume(ushort[] source, int[] counts, int[] axes)
+        Array ResampleVolume(Array source, int[] counts, int[] axes)
         {
-            ushort[] result = new ushort[this.BufferLength];
+            int size = Buffer.ByteLength(source) / source.Length;
+            Array result = Array.CreateInstance(source.GetType().GetElementType(), this.BufferLength);
             counts[0] = this.Dimensions[axes[0]];
             counts[1] = this.Dimensions[axes[1]];
             counts[2] = this.Dimensions[axes[2]];
@@ -229,13 +230,13 @@ namespace WelroVo
                         // Maps the permuted loop position back to the source's slice/row/column
                         // layout. ColumnStride is the per-slice step and RowStride is the per-row
                         // step here.
-                        result[target] = source[position[axes[2]] * this.ColumnStride + position[axes[0]] * this.RowStride + position[axes[1]]];
+                        Buffer.BlockCopy(source, (position[axes[2]] * this.ColumnStride + position[axes[0]] * this.RowStride + position[axes[1]]) * size, result, target * size, size);
                         target++;
                     }
                 }
             }
-            // Each copy holds BufferLength ushorts, which is two bytes per voxel.
-            this.EncodedSize += this.BufferLength * 2;
+            // Each copy holds BufferLength voxels of the source's element size.
+            this.EncodedSize += this.BufferLength * size;
             return result;
         }
 

@@ -129,11 +129,11 @@ namespace WelroVo {
             // A single image is treated as a multi-frame image with one slice per frame; otherwise
             // each image in the collection becomes one slice.
             if (Images.Count == 1) {
-                this.a(PrimaryImage.FrameCount, true, PrimaryImage, (DicomImageCollection)null, 1, EvenSpacing, Spacing);
+                this.Construct(PrimaryImage.FrameCount, true, PrimaryImage, (DicomImageCollection)null, 1, EvenSpacing, Spacing);
             } else {
-                this.a(Images.Count, false, (DicomImage)null, Images, 1, EvenSpacing, Spacing);
+                this.Construct(Images.Count, false, (DicomImage)null, Images, 1, EvenSpacing, Spacing);
             }
-            this.m();
+            this.CreateDataTransformationMatrices();
         }
 
         /// <summary>
@@ -143,9 +143,9 @@ namespace WelroVo {
         /// <param name="Decimate">The decimation factor to use.</param>
         public DicomVolume(DicomImage Image, int Decimate) {
             // This path always reads frames from the single image and never forces even spacing.
-            this.a(Image.FrameCount, true, Image, (DicomImageCollection)null, Decimate, false, 0f);
+            this.Construct(Image.FrameCount, true, Image, (DicomImageCollection)null, Decimate, false, 0f);
             PrimaryImage = Image;
-            this.m();
+            this.CreateDataTransformationMatrices();
         }
 
         /// <summary>
@@ -165,11 +165,11 @@ namespace WelroVo {
         public DicomVolume(DicomImageCollection Images, int Decimate) {
             PrimaryImage = Images[0];
             if (Images.Count == 1) {
-                this.a(PrimaryImage.FrameCount, true, PrimaryImage, (DicomImageCollection)null, Decimate, false, 0f);
+                this.Construct(PrimaryImage.FrameCount, true, PrimaryImage, (DicomImageCollection)null, Decimate, false, 0f);
             } else {
-                this.a(Images.Count, false, (DicomImage)null, Images, Decimate, false, 0f);
+                this.Construct(Images.Count, false, (DicomImage)null, Images, Decimate, false, 0f);
             }
-            this.m();
+            this.CreateDataTransformationMatrices();
         }
         #endregion
 
@@ -180,7 +180,7 @@ namespace WelroVo {
             // Gamma also needs the Alpha step, so it runs first when either flag is missing and
             // Alpha is set afterwards.
             if (missing.HasFlag(DicomVolume.ImageFlags.Alpha) || missing.HasFlag(DicomVolume.ImageFlags.Gamma)) {
-                this.n();
+                this.LoadSlicePixels();
                 this.Flags |= DicomVolume.ImageFlags.Alpha;
             }
             if (missing.HasFlag(DicomVolume.ImageFlags.Gamma)) {

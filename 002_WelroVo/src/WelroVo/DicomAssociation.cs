@@ -501,7 +501,7 @@ namespace WelroVo
 
 		public string LocalIP
 		{
-			get { return GetParameters().Description; }
+			get { return GetParameters().Subtitle; }
 		}
 
 		/// <summary>
@@ -510,7 +510,7 @@ namespace WelroVo
 
 		public long LocalPort
 		{
-			get { return GetParameters().Index; }
+			get { return GetParameters().Flags; }
 		}
 
 		/// <summary>
@@ -555,7 +555,7 @@ namespace WelroVo
 		{
 			get
 			{
-				return global::ViewerState.TrimmedText.ToPlainString(GetParameters().BackupKey);
+				return global::ViewerState.TrimmedText.ToText(GetParameters().BackupValue);
 			}
 		}
 
@@ -567,7 +567,7 @@ namespace WelroVo
 		{
 			get
 			{
-				return global::ViewerState.TrimmedText.ToPlainString(GetParameters().PrimaryKey);
+				return global::ViewerState.TrimmedText.ToText(GetParameters().PrimaryValue);
 			}
 		}
 
@@ -577,7 +577,7 @@ namespace WelroVo
 
 		public string RemoteIP
 		{
-			get { return GetParameters().Label; }
+			get { return GetParameters().Title; }
 		}
 
 		/// <summary>
@@ -1723,7 +1723,7 @@ namespace WelroVo
 					// original request, so the receiver can link each store back to that move.
 					if (command != null && command.Operation == WelroVo.Enums.DicomOperation.C_MOVE)
 					{
-						storeCommand.AddStringAttribute(Enums.Keyword.MoveOriginatorApplicationEntityTitle, global::ViewerState.TrimmedText.ToPlainString(this.RequestingQuery.RequestAssociation.GetParameters().BackupKey));
+						storeCommand.AddStringAttribute(Enums.Keyword.MoveOriginatorApplicationEntityTitle, global::ViewerState.TrimmedText.ToText(this.RequestingQuery.RequestAssociation.GetParameters().BackupValue));
 						storeCommand.AddUShortAttribute(Enums.Keyword.MoveOriginatorMessageID, this.RequestingQuery.RequestAssociation.MessageId);
 					}
 					storeCommand.IdentifierDataSet = dataSet;

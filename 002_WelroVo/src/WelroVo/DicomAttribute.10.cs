@@ -78,7 +78,7 @@ namespace WelroVo
                                 if (attribute._Group == 65534 || attribute._Element == 0)
                                     continue;
                                 if (attribute.KeywordCode == WelroVo.Enums.Keyword.PixelData && attribute.CoreEncoding && attribute.pixels != null)
-                                    item.SetTransferSyntax(attribute.pixels.z());
+                                    item.SetTransferSyntax(attribute.pixels.GetTransferSyntax());
                                 if (attribute.Group % 2 > 0 && codec.GetReadBehaviours().ReadAndDiscardPrivateAttributes
                                     && !codec.GetReadBehaviours().PrivateAttributesToRead.Contains((((ulong)attribute.Group & 65535ul) << 16) | ((ulong)attribute.Element & 65535ul)))
                                     continue;
@@ -86,7 +86,7 @@ namespace WelroVo
                             }
                             total += itemRead;
                             bool keep = true;
-                            if (codec.GetReadBehaviours().DiscardBadIcons && item.Pixels != null && item.Pixels.ua)
+                            if (codec.GetReadBehaviours().DiscardBadIcons && item.Pixels != null && item.Pixels.isCached)
                             {
                                 Logger.LogDirectional(codec, mode, LogLevel.L_WARN, "Bad Icon Discarded");
                                 if (fileLogger != null)
@@ -193,7 +193,7 @@ namespace WelroVo
                         if (attribute._Group == 65534 || attribute._Element == 0)
                             continue;
                         if (attribute.KeywordCode == WelroVo.Enums.Keyword.PixelData && attribute.CoreEncoding && attribute.pixels != null)
-                            item.SetTransferSyntax(attribute.pixels.z());
+                            item.SetTransferSyntax(attribute.pixels.GetTransferSyntax());
                         if (attribute.Group % 2 > 0 && codec.GetReadBehaviours().ReadAndDiscardPrivateAttributes
                             && !codec.GetReadBehaviours().PrivateAttributesToRead.Contains((((ulong)attribute.Group & 65535ul) << 16) | ((ulong)attribute.Element & 65535ul)))
                             continue;
@@ -201,7 +201,7 @@ namespace WelroVo
                     }
                     total += itemRead;
                     bool keep = true;
-                    if (codec.GetReadBehaviours().DiscardBadIcons && item.Pixels != null && item.Pixels.ua)
+                    if (codec.GetReadBehaviours().DiscardBadIcons && item.Pixels != null && item.Pixels.isCached)
                     {
                         Logger.LogDirectional(codec, mode, LogLevel.L_WARN, "Bad Icon Discarded");
                         if (fileLogger != null)

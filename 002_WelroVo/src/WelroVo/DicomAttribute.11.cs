@@ -39,10 +39,10 @@ namespace WelroVo
         /// </summary>
         private CVRType ResolveVR(DicomDataSet dataSet, string transferSyntax)
         {
-            if (this.VRType == CVRType.Undefined
-                || this.VRType == CVRType.OBorOW
-                || this.VRType == CVRType.USorSS
-                || this.VRType == CVRType.USorOW)
+            if (this.VRType == CVRType.Blank
+                || this.VRType == CVRType.PD
+                || this.VRType == CVRType.Z2
+                || this.VRType == CVRType.Z3)
             {
                 return this.LookupVR(dataSet, transferSyntax);
             }
@@ -63,21 +63,21 @@ namespace WelroVo
             }
             switch (cVRType)
             {
-                case CVRType.OBorOW:
+                case CVRType.PD:
                     {
                         // A type already carried by the decoded pixels wins over inferring it from
                         // bit depth and syntax.
-                        if (this.pixels != null && this.pixels.GetCvrType() != CVRType.Undefined)
+                        if (this.pixels != null && this.pixels.GetCvrType() != CVRType.Blank)
                         {
                             return this.pixels.GetCvrType();
                         }
                         return InferVR(dataSet, transferSyntax);
                     }
-                case CVRType.USorSS:
+                case CVRType.Z2:
                     {
                         return (!flag ? CVRType.US : CVRType.SS);
                     }
-                case CVRType.USorOW:
+                case CVRType.Z3:
                     {
                         // Lengths 0 to 65535 give US, and 65536 or more gives OW. For example, a
                         // DataLength of 65536 yields OW.
@@ -106,7 +106,7 @@ namespace WelroVo
             this.data = null;
             this.sequence = null;
             this.IsDirty = false;
-            this.VRType = CVRType.Undefined;
+            this.VRType = CVRType.Blank;
             this.pixels = null;
             this.DataSet = dataSet;
             this.CoreEncoding = true;
@@ -184,7 +184,7 @@ namespace WelroVo
                             DicomAttribute.ByteWorkItem byteItem = new DicomAttribute.ByteWorkItem();
                             byteItem.State = byteState;
                             // Frame numbers passed to the decoder are 1-based, hence Offset + 1.
-                            byteItem.Bytes = this.pixels.DecodeMixedWidth(byteItem.State.Offset + 1, dataSet, null, true).GetBytes();
+                            byteItem.Bytes = this.pixels.DecodeMixedWidth(byteItem.State.Offset + 1, dataSet, null, true).Bytes;
                             Parallel.For(0, byteItem.State.Bounds.Step, new Action<int>(byteItem.SetBytes));
                             int num2 = byteState.Offset;
                             byteState.Offset = num2 + 1;
@@ -203,7 +203,7 @@ namespace WelroVo
                         {
                             DicomAttribute.WordWriter wordWriter = new DicomAttribute.WordWriter();
                             wordWriter.State = wordState;
-                            wordWriter.Words = this.pixels.DecodeNarrow(wordWriter.State.Index + 1, dataSet, null, true).GetWords();
+                            wordWriter.Words = this.pixels.DecodeNarrow(wordWriter.State.Index + 1, dataSet, null, true).UShorts;
                             Parallel.For(0, wordWriter.State.Range.Step, new Action<int>(wordWriter.WriteWords));
                             int num3 = wordState.Index;
                             wordState.Index = num3 + 1;
@@ -222,7 +222,7 @@ namespace WelroVo
                         {
                             DicomAttribute.DWordWriter dwordWriter = new DicomAttribute.DWordWriter();
                             dwordWriter.Cursor = dwordState;
-                            dwordWriter.DWords = this.pixels.DecodeUshort(dwordWriter.Cursor.Offset + 1, dataSet, null, true).GetDWords();
+                            dwordWriter.DWords = this.pixels.DecodeUshort(dwordWriter.Cursor.Offset + 1, dataSet, null, true).UInts;
                             Parallel.For(0, dwordWriter.Cursor.Dimensions.Step, new Action<int>(dwordWriter.WriteDWords));
                             int num4 = dwordState.Offset;
                             dwordState.Offset = num4 + 1;

@@ -97,11 +97,11 @@ namespace WelroVo
                     return text;
                 }
 
-                // For very large values held in a FrameChunkBuffer, a text summary with the
+                // For very large values held in a ValueBuffer, a text summary with the
                 // element count is returned instead of the data.
                 if (_WriteLength > 0x0FFFFFFFu && arrayMode)
                 {
-                    FrameChunkBuffer buffer = storedValue as FrameChunkBuffer;
+                    ValueBuffer buffer = storedValue as ValueBuffer;
                     if (buffer != null)
                     {
                         long count = buffer.Length;

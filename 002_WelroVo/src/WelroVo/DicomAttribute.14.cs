@@ -56,11 +56,11 @@ namespace WelroVo
                 case (CVRType)(' ' << 8 | ' '):
                 case (CVRType)('?' << 8 | '?'):
                 case (CVRType)('I' << 8 | 'U'):
-                    Logger.LogMessage(null, WelroVo.Enums.LogLevel.Warning, "Invalid VR detected - treated as 2 byte - '" + vr + "'");
+                    Logger.LogMessage(null, WelroVo.Enums.LogLevel.L_WARN, "Invalid VR detected - treated as 2 byte - '" + vr + "'");
                     return false;
                 // Any other unrecognised code falls back to a 4-byte length.
                 default:
-                    Logger.LogMessage(null, WelroVo.Enums.LogLevel.Warning, "Invalid VR detected - treated as 4 byte - '" + vr + "'");
+                    Logger.LogMessage(null, WelroVo.Enums.LogLevel.L_WARN, "Invalid VR detected - treated as 4 byte - '" + vr + "'");
                     return true;
             }
         }
@@ -171,6 +171,14 @@ namespace WelroVo
             // Throws when the value is missing or not an integer, because an empty string does not
             // parse.
             return int.Parse(this.GetValueAt(index));
+        }
+
+        /// <summary>
+        /// The first value as an integer; a missing value gives 0 and a non-numeric one throws.
+        /// </summary>
+        internal int AsInt()
+        {
+            return Convert.ToInt32(Value);
         }
 
         internal static string FormatTag(uint tag)

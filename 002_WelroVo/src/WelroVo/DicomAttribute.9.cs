@@ -124,7 +124,7 @@ namespace WelroVo
 
                     // A bad icon is still read and counted in the length but left out of
                     // itemCount.
-                    if (reader.GetReadBehaviours().DiscardBadIcons && embeddedData.Pixels != null && embeddedData.Pixels.ua)
+                    if (reader.GetReadBehaviours().DiscardBadIcons && embeddedData.Pixels != null && embeddedData.Pixels.isCached)
                     {
                         Logger.LogDirectional(reader, mode, LogLevel.L_WARN, "Bad Icon Discarded");
                         if (logger != null)

@@ -131,8 +131,8 @@ namespace WelroVo
 
 			if ((mode == ScanMode.Small || mode == ScanMode.Large || mode == ScanMode.Medium)
 				&& DataLength > 65534u
-				&& codec.writer.h == (string)DicomUIDs.TransferSyntaxes.ImplicitVRLittleEndian
-				&& DicomHelpers.IsNotImplicitLittleEndian(codec.writer.i)
+				&& codec.writer.SourceTransferSyntax == (string)DicomUIDs.TransferSyntaxes.ImplicitVRLittleEndian
+				&& DicomHelpers.IsNotImplicitLittleEndian(codec.writer.TargetTransferSyntax)
 				&& VRType != VrOB && VRType != VrOD && VRType != VrOF && VRType != VrOW
 				&& VRType != VrSQ && VRType != VrUR && VRType != VrUT)
 			{

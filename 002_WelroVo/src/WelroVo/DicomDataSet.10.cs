@@ -81,5 +81,59 @@ namespace WelroVo
       state.NeedsRecompression |= forceRecompression;
       return CompressPixelData(state);
     }
+
+    /// <summary>
+    /// The display and cine rates; each frame lasts 1000 / rate milliseconds, with integer
+    /// division, so 30 gives 33.
+    /// </summary>
+    private sealed class CineInfo
+    {
+      public DicomAttribute ValueAttribute;
+      public DicomAttribute AlternateAttribute;
+
+      internal float ParsePrimaryRate(int frame)
+      {
+        return 1000 / int.Parse(ValueAttribute.String);
+      }
+
+      internal float ParseAlternateRate(int frame)
+      {
+        return 1000 / int.Parse(AlternateAttribute.String);
+      }
+    }
+
+    /// <summary>
+    /// FrameTime, the same number of whole milliseconds for every frame.
+    /// </summary>
+    private sealed class FrameRateReader
+    {
+      public DicomAttribute RateAttribute;
+
+      internal float ParseRate(int frame)
+      {
+        return (int)DicomHelpers.ParseFloatInvariant(RateAttribute.String);
+      }
+    }
+
+    private sealed class CachedPredicates
+    {
+      public static readonly CachedPredicates Instance = new CachedPredicates();
+
+      /// <summary>
+      /// No timing data: every frame lasts 0.
+      /// </summary>
+      internal float ConvertToFloat(int frame)
+      {
+        return 0f;
+      }
+
+      /// <summary>
+      /// Milliseconds to seconds, so 40 becomes 0.04.
+      /// </summary>
+      internal float ApplyScale(float time)
+      {
+        return time / 1000f;
+      }
+    }
   }
 }

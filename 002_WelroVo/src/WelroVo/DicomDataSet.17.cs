@@ -133,13 +133,13 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
 		// otherwise wider.
 		if (bitsAllocated <= 8)
 		{
-			return pixels.DecodeFrame(Frame, this, null, true).x();
+			return pixels.DecodeFrame(Frame, this, null, true).Bytes;
 		}
 		if (bitsAllocated <= 16)
 		{
-			return pixels.DecodeFrame(Frame, this, null, true).y();
+			return pixels.DecodeFrame(Frame, this, null, true).UShorts;
 		}
-		return pixels.DecodeFrame(Frame, this, null, true).z();
+		return pixels.DecodeFrame(Frame, this, null, true).UInts;
 	}
 
 	internal void SaveToFile(string path)

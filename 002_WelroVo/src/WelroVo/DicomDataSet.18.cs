@@ -287,7 +287,7 @@ namespace WelroVo
         /// <returns></returns>
         public byte[] GetRawFrame(int Frame, bool cache)
         {
-            return Pixels.DecodeMixedWidth(Frame, this, null, cache).v() as byte[];
+            return Pixels.DecodeMixedWidth(Frame, this, null, cache).Pixels as byte[];
         }
 
         /// <summary>

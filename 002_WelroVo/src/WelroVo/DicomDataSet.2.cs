@@ -362,12 +362,12 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     /// </remarks>
     public CacheTypes CacheMode
     {
-        get => arg;
+        get => cacheMode;
         set
         {
             // Every change is logged at command-info level before the mode is stored.
-            Logger.LogMessage(null, LogLevel.L_COMMAND_INFO, Identifer + "CacheMode = " + value);
-            arg = value;
+            Logger.LogMessage(null, LogLevel.L_CACHE, Identifer + "CacheMode = " + value);
+            cacheMode = value;
         }
     }
 

@@ -1,14 +1,60 @@
 #nullable disable
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
+using WelroVo.Enums;
 
 namespace WelroVo
 {
 	public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
 	{
+		/// <summary>
+		/// Fetches the bulk data that an attribute names by URI: compressed pixel data frame by
+		/// frame, any other value whole.
+		/// </summary>
+		private sealed class BulkDataImporter
+		{
+			public DicomDataSet Owner;
+			public Func<Uri, string, HttpContent> BulkUriFetcher;
+			public bool NeedsImport;
+
+			internal void ImportBulkData(SequencePath path)
+			{
+				DicomAttribute attribute = path.TargetAttribute;
+				if (attribute.BulkDataUri == null)
+					return;
+				if (attribute.KeywordCode == Keyword.PixelData && DicomHelpers.IsNonNativeSyntax(Owner.OriginalTS))
+				{
+					BulkDataState state = new BulkDataState { Context = this, Syntaxes = new List<string>(), FrameCount2 = Owner.FrameCount };
+					// A fetcher that answers the base URI gives the whole pixel data as one frame.
+					if (BulkUriFetcher(new Uri(attribute.BulkDataUri), null) != null)
+						state.FrameCount2 = 1;
+					state.Frames = new byte[state.FrameCount2][];
+					Parallel.For(0, state.FrameCount2, state.ReadValues);
+					// Every frame must come in the same transfer syntax; with none given, the data
+					// set's own is kept.
+					if (state.Syntaxes.Count > 1)
+						throw new DicomException(999, "Inconsistent transfer syntaxes");
+					Owner.ImportPixelData(state.Frames, state.Syntaxes.FirstOrDefault() ?? Owner.OriginalTS);
+				}
+				else
+				{
+					Owner.ResolveBulkData(attribute, BulkUriFetcher, NeedsImport);
+				}
+				// The URI is cleared so that the same bulk data is not fetched again.
+				attribute.BulkDataUri = null;
+			}
+		}
+
 		private sealed partial class BulkDataState
 		{
+			public BulkDataImporter Context;
+			public List<string> Syntaxes;
+			public int FrameCount2;
+			public byte[][] Frames;
+
 			internal void ReadValues(int index)
 			{
 				// Frame numbers in the URI are one-based, so index 0 asks for frame 1.

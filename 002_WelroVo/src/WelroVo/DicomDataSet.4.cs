@@ -31,7 +31,7 @@ namespace WelroVo
             get
             {
                 if (Pixels != null)
-                    return Pixels.DecompressedPhotometricInterpretation(this);
+                    return Pixels.GetPhotometricInterpretation(this);
 
                 return EffectivePhotometricInterpretation;
             }

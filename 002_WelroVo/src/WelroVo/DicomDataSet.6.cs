@@ -296,7 +296,7 @@ namespace WelroVo
 			// attribute.
 			if (Mode != ScanMode.Default)
 			{
-				Codec.writer.PreparePixels(Pixels, Codec, this);
+				Codec.writer.Configure(Pixels, Codec, this);
 				DicomDataSet target = CompressPixelData(Codec.writer);
 				foreach (DicomAttribute current in target)
 					Length += current.HasVrOverride(Codec, Mode, target, Logger);

@@ -3,6 +3,7 @@ using WelroVo.Internal;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace WelroVo
@@ -206,6 +207,76 @@ namespace WelroVo
       public void GetMinAndMax(out float Min, out float Max, float Centile, bool ScaleLUT, bool ScaleRescale)
       {
          ComputePixelRange(out Min, out Max, Centile, ScaleLUT, ScaleRescale, null);
+      }
+
+      /// <summary>
+      /// The range, bin width and bit layout of one histogram; Matches finds a histogram cached
+      /// for the same start, end and bin width.
+      /// </summary>
+      private sealed class BinMatcher
+      {
+         public int Depth;
+         public int Start;
+         public int Id;
+         public int Bins;
+         public int[] Histogram;
+         public int Mask;
+         public int LeftShift;
+         public int RightShift;
+
+         internal bool Matches(BinState state)
+         {
+            return state.Depth == Depth && state.Offset == Id && state.Width == Start;
+         }
+      }
+
+      /// <summary>
+      /// Counts one sample into its bin; the methods run from parallel loops, so the word counts
+      /// use Interlocked increments.
+      /// </summary>
+      private sealed class PixelHistogramBuilder
+      {
+         public BinMatcher Layout;
+         public byte[] Data;
+         public int Bitmask;
+         public ushort[] Words;
+
+         internal void CountBytes(int index)
+         {
+            ushort bin = (ushort)(((Data[index] & Bitmask) - Layout.Start) / Layout.Depth);
+            if (bin < Layout.Bins)
+               Layout.Histogram[bin]++;
+         }
+
+         internal void CountMaskedWords(int index)
+         {
+            // The masked word is cast to short before the start is subtracted, so values with the
+            // top bit set become negative and fall outside the bins.
+            int bin = (short)(Words[index] & Layout.Mask) - Layout.Start;
+            if (bin >= 0 && bin < Layout.Histogram.Length)
+               Interlocked.Increment(ref Layout.Histogram[bin]);
+         }
+
+         internal void CountShiftedWords(int index)
+         {
+            int bin = ((((short)Words[index] << Layout.LeftShift & Layout.Mask) >> Layout.RightShift) - Layout.Start) / Layout.Depth;
+            if (bin >= 0 && bin < Layout.Histogram.Length)
+               Interlocked.Increment(ref Layout.Histogram[bin]);
+         }
+
+         internal void CountMaskedSamples(int index)
+         {
+            int bin = Words[index] & Layout.Mask;
+            if (bin >= 0 && bin < Layout.Histogram.Length)
+               Interlocked.Increment(ref Layout.Histogram[bin]);
+         }
+
+         internal void CountShiftedSamples(int index)
+         {
+            int bin = (int)(((long)((uint)(Words[index] << Layout.LeftShift & Layout.Mask) >> Layout.RightShift) - Layout.Start) / Layout.Depth);
+            if (bin >= 0 && bin < Layout.Histogram.Length)
+               Interlocked.Increment(ref Layout.Histogram[bin]);
+         }
       }
    }
 

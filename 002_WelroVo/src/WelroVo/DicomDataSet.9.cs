@@ -58,7 +58,7 @@ namespace WelroVo
             if (drawType == DrawType.MONO32) {
                 low = float.MaxValue;
                 high = float.MinValue;
-                uint[] longarray = Pixels.GetArray32(1, this, null, true).ToUInt32Array();
+                uint[] longarray = Pixels.DecodeUshort(1, this, null, true).UInts;
                 var longLen = longarray.Length;
 
                 if (PixelRepresentation > 0) {
@@ -220,7 +220,7 @@ namespace WelroVo
                 var fits = true;
 
                 for (var frame = 1; frame <= FrameCount; frame++) {
-                    byte[] buffer = Pixels.GetArray8(frame, this, null, true).ToByteArray();
+                    byte[] buffer = Pixels.DecodeMixedWidth(frame, this, null, true).Bytes;
                     // Checks that the last pixel's overlay bit lies inside this frame's buffer; if
                     // it does not, this overlay group is left unchanged.
                     if (pixelsPerFrame > 0 && (pixelsPerFrame - 1) * bitsAllocated + bitPosition >= (long)buffer.Length * 8) {

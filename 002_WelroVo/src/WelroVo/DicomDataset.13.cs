@@ -214,7 +214,7 @@ namespace WelroVo
         {
             get
             {
-                return Pixels.GetFrameCount(this);
+                return (int)Pixels.GetFrameSize(this);
             }
         }
 

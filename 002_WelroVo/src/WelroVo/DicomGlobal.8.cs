@@ -184,7 +184,7 @@ namespace WelroVo
 			}
 		}
 
-		public static List<EnhancedMultiFramesMacros.Macro> CustomEnhancedMultiFramesMacros
+		internal static List<FunctionalGroupTemplates.SharedEntry> CustomEnhancedMultiFramesMacros
 		{
 			get
 			{

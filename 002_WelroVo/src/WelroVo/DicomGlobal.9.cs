@@ -59,12 +59,12 @@ namespace WelroVo
 
 			internal void Initialize()
 			{
-				LicenseBase.c();
+				LicenseManager.GetMachineIdList();
 			}
 
 			internal void Shutdown()
 			{
-				LicenseBase.d();
+				LicenseManager.GetPrimaryMachineId();
 			}
 		}
 

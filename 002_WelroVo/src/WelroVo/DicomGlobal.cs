@@ -275,7 +275,7 @@ public static partial class DicomGlobal
     private static List<ushort> GroupElementCodes = new List<ushort> { 4112, 4113 };
     private static long bufferSize2 = 65535L;
 
-    private static List<EnhancedMultiFramesMacros.Macro> customEnhancedMultiFramesMacros;
+    private static List<FunctionalGroupTemplates.SharedEntry> customEnhancedMultiFramesMacros;
 
     private const ushort GroupMaxExclusive = 0xFFFE;
     private const ushort GroupMinPrivate = 0xE000;

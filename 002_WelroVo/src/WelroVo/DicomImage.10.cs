@@ -24,14 +24,14 @@ namespace WelroVo
         {
             // The lock covers both the lookup and the insert, so concurrent callers never both
             // miss and then add duplicate entries for the same key.
-            lock (all)
+            lock (cacheEntries)
             {
                 string text = left.ToString() + "/" + top.ToString() + "/" + pixelStride.ToString() + "/" + lineStride.ToString() + "/" + columns.ToString() + "/" + rows.ToString() + "/" + variant.ToString();
-                if (all != null)
+                if (cacheEntries != null)
                 {
                     rowOffsets = null;
                     columnOffsets = null;
-                    foreach (CacheEntry entry in all)
+                    foreach (CacheEntry entry in cacheEntries)
                     {
                         // The key string does not include size, so two calls that differ only in
                         // size share an entry, and that entry was clamped against the first size.
@@ -109,7 +109,7 @@ namespace WelroVo
 
                 // The stored Matrix is the caller's own instance, so the caller must not change it
                 // afterwards, or later lookups will compare against the changed values.
-                all.Add(new CacheEntry
+                cacheEntries.Add(new CacheEntry
                 {
                     SourceIndices = columnOffsets,
                     TargetIndices = rowOffsets,
@@ -264,7 +264,7 @@ namespace WelroVo
 
         public Array RawPixelValuesByFrame(int Frame)
         {
-            return DataSet.Pixels.b(Frame, DataSet, null, true).v();
+            return DataSet.Pixels.DecodeFrame(Frame, DataSet, null, true).v();
         }
     }
 }

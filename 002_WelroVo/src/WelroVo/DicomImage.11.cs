@@ -129,7 +129,7 @@ namespace WelroVo
 			if (context.ByteData == null && context.UShortData == null)
 				context.ByteData = DicomHelpers.CreateByteArray(context.X * targetRect.Height);
 
-			PixelRequest request = DataSet.CreateZoomedPixelRequest(matrix, context.Width2, forDisplay ? RequestType.Render : RequestType.Calculate);
+			PixelRequest request = DataSet.CreateZoomedPixelRequest(matrix, context.Width2, forDisplay ? RequestType.Display : RequestType.Synchronous);
 			if (request == null) return context.ByteData;
 			if (context.SourceType == DrawType.MONO8 || context.SourceType == DrawType.MONO16 || context.SourceType == DrawType.MONO32)
 				request.Components = 1;

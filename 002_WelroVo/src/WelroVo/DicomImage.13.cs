@@ -195,7 +195,7 @@ namespace WelroVo
 			{
 				var decoder = DataSet.GetFrameDecompressor(DataSet.OriginalTS, Frame, false) as IPixelDecoder;
 				var ds = DataSet;
-				var request = ds.CreatePixelRequest(Legacy ? RequestType.Synchronous : RequestType.Asynchronous);
+				var request = ds.CreatePixelRequest(Legacy ? RequestType.Synchronous : RequestType.Background);
 
 				if (decoder != null && !decoder.TryDecode(request))
 				{

@@ -204,7 +204,7 @@ namespace WelroVo
         {
             if (DataSet.Pixels != null)
             {
-                DataSet.Pixels.Decompress(DataSet);
+                DataSet.Pixels.PreloadFrames(DataSet);
             }
         }
 

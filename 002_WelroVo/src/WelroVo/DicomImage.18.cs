@@ -31,7 +31,7 @@ namespace WelroVo
             // left unchanged even when Spatial is requested.
             if (presentationState[Enums.Keyword.ImageHorizontalFlip].Exists
                 && presentationState[Enums.Keyword.ImageRotation].Exists
-                && (Features & Enums.PresentationStateFeatures.Spatial) != 0)
+                && (Features & Enums.PresentationStateFeatures.SpatialTransform) != 0)
             {
                 string horizontalFlip = presentationState[Enums.Keyword.ImageHorizontalFlip].String;
                 int rotation = presentationState[Enums.Keyword.ImageRotation].ReadUInt16();
@@ -61,7 +61,7 @@ namespace WelroVo
             }
 
             if (presentationState[Enums.Keyword.ModalityLUTSequence].ExistsWithValue
-                && (Features & Enums.PresentationStateFeatures.ModalityLUT) != 0)
+                && (Features & Enums.PresentationStateFeatures.ModalityTransform) != 0)
             {
                 DicomDataSetCollection modalitySequence = presentationState[Enums.Keyword.ModalityLUTSequence].Value as DicomDataSetCollection;
                 // An empty sequence leaves the current explicit LUT in place.
@@ -71,7 +71,7 @@ namespace WelroVo
                 }
             }
 
-            if ((Features & Enums.PresentationStateFeatures.VOILUT) != 0)
+            if ((Features & Enums.PresentationStateFeatures.VoiTransform) != 0)
             {
                 // Windowing is recomputed from the image first. Centre and width from the
                 // presentation state override it only when both are present.
@@ -99,7 +99,7 @@ namespace WelroVo
                 }
             }
 
-            if ((Features & Enums.PresentationStateFeatures.PresentationLUT) != 0)
+            if ((Features & Enums.PresentationStateFeatures.PresentationTransform) != 0)
             {
                 if (presentationState[Enums.Keyword.PresentationLUTSequence].ExistsWithValue)
                 {
@@ -120,7 +120,7 @@ namespace WelroVo
             }
 
             // When overlay colours are not requested, the method ends here.
-            if ((Features & Enums.PresentationStateFeatures.OverlayColours) == 0) return;
+            if ((Features & Enums.PresentationStateFeatures.Overlays) == 0) return;
 
             for (int overlay = 0; overlay < 16; overlay++)
             {

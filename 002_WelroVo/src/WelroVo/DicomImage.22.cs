@@ -83,14 +83,14 @@ namespace WelroVo
                                     state.SetViewLayout(RenderOptions.All);
                                     using (TextureWrapper annotations = RenderPixels(renderer, request, state))
                                     using (TextureWrapper combined = renderer.CombineColour(FinalArea.Size, pixels, annotations, 1f, SharpDX.Color4.Black))
-                                    using (TextureWrapper texture = renderer.ConvertTexture(combined, SharpDX.DXGI.Format.Unknown))
+                                    using (TextureWrapper texture = renderer.CopyTexture(combined, SharpDX.DXGI.Format.Unknown))
                                     {
                                         var newImage = ConvertToDicom(texture, Bits, renderer, Matrix);
                                         return newImage;
                                     }
                                 }
 
-                                using (TextureWrapper texture = renderer.ConvertTexture(pixels, SharpDX.DXGI.Format.Unknown))
+                                using (TextureWrapper texture = renderer.CopyTexture(pixels, SharpDX.DXGI.Format.Unknown))
                                 {
                                     var newImage = ConvertToDicom(texture, Bits, renderer, Matrix);
                                     return newImage;
@@ -112,7 +112,7 @@ namespace WelroVo
                             state.SetPixelFormat(GraphicsDevice.GetDisplayFormat());
                             FrameRequest request = new FrameRequest(this, state.GetBorderWidth(), (PixelRequest)null);
                             using (TextureWrapper pixels = RenderPixels(renderer, request, state))
-                            using (TextureWrapper texture = renderer.ConvertTexture(pixels, SharpDX.DXGI.Format.Unknown))
+                            using (TextureWrapper texture = renderer.CopyTexture(pixels, SharpDX.DXGI.Format.Unknown))
                             {
                                 var newImage = ConvertToDicom(texture, Bits, renderer, Matrix);
                                 return newImage;

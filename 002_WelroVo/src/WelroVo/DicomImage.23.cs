@@ -8,7 +8,7 @@ namespace WelroVo
     /// </summary>
     public partial class DicomImage : IDisposable
     {
-        private TextureSource RenderFrame(global::RenderContext context, DeviceRenderContext device, int bitsStored, int mode, System.Drawing.Drawing2D.Matrix transform, System.Drawing.Rectangle bounds)
+        private TextureWrapper RenderFrame(CurvedMprRenderer context, DeviceRenderContext device, int bitsStored, int mode, System.Drawing.Drawing2D.Matrix transform, System.Drawing.Rectangle bounds)
         {
             if (Frame <= 0)
                 Frame = Frame;
@@ -17,7 +17,7 @@ namespace WelroVo
                 throw new DicomException((DataElementCodec)null, 488);
 
             if (bitsStored == 0)
-                bitsStored = DataSet.GetAttributeByKeyword(WelroVo.Enums.Keyword.BitsStored).s();
+                bitsStored = DataSet.GetAttributeByKeyword(WelroVo.Enums.Keyword.BitsStored).AsInt();
 
             if (mode == 0)
             {

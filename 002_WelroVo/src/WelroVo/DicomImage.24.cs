@@ -15,6 +15,22 @@ namespace WelroVo
         : IDisposable
     {
         /// <summary>
+        /// Copies a rendered texture back into a new single-frame DicomImage: 3-sample RGB for the
+        /// colour formats, one sample of bitsStored bits otherwise.
+        /// </summary>
+        private DicomImage ConvertToDicom(TextureWrapper texture, int bitsStored, CurvedMprRenderer renderer, System.Drawing.Drawing2D.Matrix transform)
+        {
+            var description = texture.Description;
+            var format = description.Format;
+            int samples = format == Format.R10G10B10A2_UNorm || format == Format.B8G8R8A8_UNorm || format == Format.R8G8B8A8_UNorm ? 3 : 1;
+            var dataSet = new DicomDataSet();
+            dataSet.AddUShortAttribute(Keyword.BitsAllocated, (ushort)((bitsStored + 7) / 8 * 8));
+            dataSet.SetFrameAttributes(bitsStored, samples, transform, new Size(description.Width, description.Height), ComputeScaledSize(false, false, -1));
+            dataSet.Add(Keyword.PixelData, ReadPixels(texture, bitsStored, renderer, transform));
+            return new DicomImage(dataSet);
+        }
+
+        /// <summary>
         /// Maps the texture for CPU reading and returns byte[] for colour or up to 8 bits stored,
         /// ushort[] up to 16 bits, otherwise uint[]. Every branch unmaps before returning, so a new
         /// branch must do the same or the texture stays mapped.
@@ -42,7 +58,7 @@ namespace WelroVo
             var bytesPerSample = (bitsStored + 7) / 8;
             SharpDX.DataBox box;
             using (var state = renderer.State)
-                box = ((DeviceContext)state.a).MapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
+                box = ((DeviceContext)state.d3dContext).MapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
 
             if (samples == 3)
             {
@@ -76,7 +92,7 @@ namespace WelroVo
                 }
 
                 using (var state = renderer.State)
-                    ((DeviceContext)state.a).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
+                    ((DeviceContext)state.d3dContext).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
                 return colourBytes;
             }
 
@@ -96,7 +112,7 @@ namespace WelroVo
                 }
 
                 using (var state = renderer.State)
-                    ((DeviceContext)state.a).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
+                    ((DeviceContext)state.d3dContext).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
                 return bytes;
             }
 
@@ -113,7 +129,7 @@ namespace WelroVo
                 }
 
                 using (var state = renderer.State)
-                    ((DeviceContext)state.a).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
+                    ((DeviceContext)state.d3dContext).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
                 return words;
             }
 
@@ -130,7 +146,7 @@ namespace WelroVo
             }
 
             using (var state = renderer.State)
-                ((DeviceContext)state.a).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
+                ((DeviceContext)state.d3dContext).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
             return values;
         }
 

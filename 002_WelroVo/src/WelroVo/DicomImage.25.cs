@@ -122,7 +122,7 @@ public partial class DicomImage : IDisposable
         // apply.
         if (ds != null && IsFeatureUsed(PresentationStateFeatures.SpatialTransform))
         {
-            angle = ds.GetAttributeByKeyword(Keyword.ImageRotation).ToFloat();
+            angle = ds.GetAttributeByKeyword(Keyword.ImageRotation).AsInt();
             flipState = ds.GetAttributeByKeyword(Keyword.ImageHorizontalFlip).ToString() == "Y"
                 ? FlipState.doFlipHorizontal
                 : FlipState.doFlipNone;

@@ -71,7 +71,7 @@ namespace WelroVo
 				imported = importer.Import(importArguments);
 				if (imported && DataSet.Pixels != null)
 				{
-					DataSet.Pixels.Data.Add(Stream);
+					DataSet.Pixels.Streams.Add(Stream);
 					lossyType = importArguments.LossyType;
 					stream_len = Stream.Length;
 				}

@@ -57,7 +57,7 @@ namespace WelroVo
                 var matcher = new DataSetReader(presentationState);
                 while (matcher.FindTopLayer() != null)
                 {
-                    var annotations = presentationState.GetAttributeByKeyword(Keyword.GraphicAnnotationSequence).AsSequence();
+                    var annotations = presentationState.GetAttributeByKeyword(Keyword.GraphicAnnotationSequence).ToDataSetCollection();
                     if (annotations == null)
                         continue;
 

@@ -156,7 +156,7 @@ namespace WelroVo
 		/// <returns></returns>
 		internal virtual System.Windows.Media.Media3D.Point3D? ImageToWorld(System.Drawing.PointF ImageLocation, System.Drawing.Size Size)
 		{
-			var m = FrameMatrix(Size, Frame);
+			var m = GetPosInfo(Size, Frame);
 			// Without an enabled frame matrix there is no mapping to patient space, so null is
 			// returned instead of a point.
 			if (!m.IsEnabled)
@@ -271,7 +271,7 @@ namespace WelroVo
 		/// <returns></returns>
 		internal virtual System.Drawing.PointF WorldToImage(System.Windows.Media.Media3D.Point3D WorldLocation, System.Drawing.Size Size, int Frame)
 		{
-			var im = FrameMatrix(Size, Frame);
+			var im = GetPosInfo(Size, Frame);
 			// Projecting onto each vector and dividing by its spacing reverses ImageToWorld when
 			// the two vectors are perpendicular unit vectors. For example, a point 5 units along
 			// FirstVector with Scale 0.5 gives X = 10.
@@ -298,7 +298,7 @@ namespace WelroVo
 		/// <returns></returns>
 		internal virtual System.Drawing.PointF WorldToScreen(System.Windows.Media.Media3D.Point3D WorldLocation, System.Drawing.Size Size)
 		{
-			var im = FrameMatrix(Size, Frame);
+			var im = GetPosInfo(Size, Frame);
 			// This is the same projection as WorldToImage, but it always uses the current Frame,
 			// and the display matrix then takes the image point to cell coordinates.
 			var pt = new PointF() { X = (float)(Vector3D.DotProduct(WorldLocation - im.Origin, im.FirstVector) / im.Scale), Y = (float)(Vector3D.DotProduct(WorldLocation - im.Origin, im.SecondVector) / im.Offset) };
@@ -375,15 +375,15 @@ namespace WelroVo
 			if (view.GetIsLocked())
 			{
 				using (var state = renderer.State)
-				using (SharpDX.Direct2D1.Image target = state.Context.Target)
+				using (SharpDX.Direct2D1.Image target = state.d3dContext.Target)
 				{
 					using (SharpDX.DXGI.Surface surface = TextureWrapper.ToTexture2D(texture).QueryInterface<SharpDX.DXGI.Surface>())
-					using (var bitmap = new SharpDX.Direct2D1.Bitmap1(state.Context, surface, renderer.GetBitmapProperties()))
+					using (var bitmap = new SharpDX.Direct2D1.Bitmap1(state.d3dContext, surface, renderer.GetBitmapProperties()))
 					{
 						// The device context is pointed at the texture's surface so that the
 						// overlay drawing lands on the texture. The previous target is restored at
 						// the end.
-						state.Context.Target = bitmap;
+						state.d3dContext.Target = bitmap;
 						System.Drawing.Rectangle bounds = view.GetBounds();
 						System.Drawing.Point location = bounds.Location;
 						// Shifting by minus the bounds location makes the drawing relative to the
@@ -404,7 +404,7 @@ namespace WelroVo
 					}
 					// The original target is restored after the temporary bitmap is disposed, so
 					// later drawing does not use a released surface.
-					state.Context.Target = target;
+					state.d3dContext.Target = target;
 				}
 			}
 			return texture;

@@ -95,7 +95,7 @@ namespace WelroVo
                     // conversion throws.
                     using (sourceTexture)
                     using (TextureWrapper combined = renderer.CombineLayers(bltArea, baseTexture, sourceTexture, DicomHelpers.ClampUnit(opacity), GraphicsExtensions.ToColor4(CaptureBackColour), null))
-                    using (TextureWrapper converted = renderer.c(combined, SharpDX.DXGI.Format.Unknown))
+                    using (TextureWrapper converted = renderer.CopyTexture(combined, SharpDX.DXGI.Format.Unknown))
                     {
                         // The result is built with the base matrix, so its geometry follows the
                         // base area rather than the blended one.

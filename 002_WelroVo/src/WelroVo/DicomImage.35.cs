@@ -150,7 +150,7 @@ namespace WelroVo
 			}
 		}
 
-		private sealed class FileOpener
+		internal sealed class FileOpener
 		{
 			public string FilePath;
 

@@ -199,7 +199,7 @@ namespace WelroVo
             if (DataSet.Pixels != null)
             {
                 byte[] pixelData =
-                    DataSet.Pixels.DecodeMixedWidth(pFrameIndex, DataSet, pPixelRequest, true).GetRedBytes();
+                    DataSet.Pixels.DecodeMixedWidth(pFrameIndex, DataSet, pPixelRequest, true).Bytes;
                 // lastFrame is recorded only the first time pixels are fetched; later fetches
                 // leave it unchanged.
                 if (this.lastFrame == -1)
@@ -242,7 +242,7 @@ namespace WelroVo
             if (DataSet.Pixels != null)
             {
                 ushort[] pixelData =
-                    DataSet.Pixels.DecodeNarrow(pFrameIndex, DataSet, pPixelRequest, true).GetGreenOrCustomBytes();
+                    DataSet.Pixels.DecodeNarrow(pFrameIndex, DataSet, pPixelRequest, true).UShorts;
                 if (this.lastFrame == -1)
                 {
                     this.lastFrame = Frame;
@@ -265,7 +265,7 @@ namespace WelroVo
             if (DataSet.Pixels != null)
             {
                 uint[] pixelData =
-                    DataSet.Pixels.DecodeUshort(pFrameIndex, DataSet, pPixelRequest, true).GetBlueBytes();
+                    DataSet.Pixels.DecodeUshort(pFrameIndex, DataSet, pPixelRequest, true).UInts;
                 if (this.lastFrame == -1)
                 {
                     this.lastFrame = Frame;

@@ -287,9 +287,9 @@ namespace WelroVo
                 pixelRequest.ApplyTransform(this.Size, Size, Matrix);
 
             ViewerMode mode = CaptureMode();
-            // Any capture mode other than Default or DirectX produces no bitmap. DirectX without
+            // Any capture mode other than Gdi or DirectX produces no bitmap. DirectX without
             // an initialised device falls back to drawing with GDI+.
-            if (mode != ViewerMode.Default)
+            if (mode != ViewerMode.Gdi)
             {
                 if (mode != ViewerMode.DirectX)
                     return null;

@@ -152,7 +152,7 @@ namespace WelroVo
                 {
                     // The result is cloned because the texture returned by c is read after the
                     // render context and source texture are disposed.
-                    return Manager.c(Texture, SharpDX.DXGI.Format.Unknown).Clone();
+                    return Manager.CopyTexture(Texture, SharpDX.DXGI.Format.Unknown).Clone();
                 }
             }
         }
@@ -182,7 +182,7 @@ namespace WelroVo
 
                 using (TextureWrapper texture = RenderPixels(Manager, new FrameRequest(this, Frame, PixelRequest), rendering))
                 {
-                    return Manager.c(texture, SharpDX.DXGI.Format.B8G8R8A8_UNorm);
+                    return Manager.CopyTexture(texture, SharpDX.DXGI.Format.B8G8R8A8_UNorm);
                 }
             }
         }
@@ -211,7 +211,7 @@ namespace WelroVo
 
                 using (TextureWrapper texture = RenderPixels(Manager, new FrameRequest(this, Frame, PixelRequest), rendering))
                 {
-                    return Manager.c(texture, SharpDX.DXGI.Format.R32_Float);
+                    return Manager.CopyTexture(texture, SharpDX.DXGI.Format.R32_Float);
                 }
             }
         }
@@ -238,7 +238,7 @@ namespace WelroVo
                     {
                         // The texture is mapped for reading on the CPU; it must be unmapped after
                         // the row copy, which happens in a separate State() scope below.
-                        ptr = mapContext.a.MapSubresource(TextureWrapper.ToTexture2D(texture), 0, SharpDX.Direct3D11.MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
+                        ptr = mapContext.d3dContext.MapSubresource(TextureWrapper.ToTexture2D(texture), 0, SharpDX.Direct3D11.MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
                     }
 
                     // The GPU row pitch and the GDI+ stride can differ, so rows are copied one at
@@ -257,7 +257,7 @@ namespace WelroVo
 
                     using (var unmapContext = ManagedBitmap.State)
                     {
-                        unmapContext.a.UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
+                        unmapContext.d3dContext.UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
                     }
                 }
 

@@ -36,7 +36,7 @@ namespace WelroVo
                     {
                         // Get image data from shared texture
                         // (not super efficient but for the purposes of this class it shouldn't matter)
-                        DataBox SourceBox = ((DeviceContext)Context.DeviceContext).MapSubresource((Resource)TextureWrapper.ToTexture2D(Output), 0, MapMode.Read, MapFlags.None);
+                        DataBox SourceBox = ((DeviceContext)Context.d3dContext).MapSubresource((Resource)TextureWrapper.ToTexture2D(Output), 0, MapMode.Read, MapFlags.None);
                         // The WIC bitmap is built from the mapped texture memory; it has to be
                         // created before the texture is unmapped, because the pointer is only
                         // valid while mapped.
@@ -44,7 +44,7 @@ namespace WelroVo
                         // Format32bppPBGRA assumes the render target texture holds premultiplied
                         // BGRA pixels with the given width and height.
                         Snapshot = new SharpDX.WIC.Bitmap((SharpDX.WIC.ImagingFactory)GraphicsDevice.Instance().WicFactory, Size.Width, Size.Height, SharpDX.WIC.PixelFormat.Format32bppPBGRA, DestinationBox, 0);
-                        ((DeviceContext)Context.DeviceContext).UnmapSubresource((Resource)TextureWrapper.ToTexture2D(Output), 0);
+                        ((DeviceContext)Context.d3dContext).UnmapSubresource((Resource)TextureWrapper.ToTexture2D(Output), 0);
                     }
                 }
             }

@@ -69,8 +69,8 @@ namespace WelroVo
                 // 449 is raised when the two images do not share a frame of reference.
                 throw new DicomException((DataElementCodec)null, 449);
             }
-            ImageGeometry geometry = GetImageGeometry(Size.Empty, Frame);
-            ImageGeometry other = Image.GetImageGeometry(Size.Empty, Image.Frame);
+            ImageGeometry geometry = GetPosInfo(Size.Empty, Frame);
+            ImageGeometry other = Image.GetPosInfo(Size.Empty, Image.Frame);
             if (!geometry.IsEnabled || !other.IsEnabled)
             {
                 // 450 is raised when either image has no usable slice geometry.

@@ -140,7 +140,7 @@ namespace WelroVo
             // upload throws.
             using (var devicecontext = renderer.State)
             {
-                renderer.UploadLookupTable(rgb, 8, Format.R32G32B32A32_Float, ((SharpDX.Direct3D11.DeviceContext)devicecontext.Context).PixelShader);
+                renderer.UploadLookupTable(rgb, 8, Format.R32G32B32A32_Float, ((SharpDX.Direct3D11.DeviceContext)devicecontext.d3dContext).PixelShader);
             }
         }
 

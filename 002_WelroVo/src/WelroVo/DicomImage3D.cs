@@ -1213,7 +1213,7 @@ namespace WelroVo
 					DataBox val7;
 					using (global::RenderContext val6 = val3.State)
 					{
-						val7 = ((DeviceContext)val6.a).MapSubresource(TextureWrapper.ToTexture2D(val5), 0, MapMode.Read, MapFlags.None);
+						val7 = ((DeviceContext)val6.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(val5), 0, MapMode.Read, MapFlags.None);
 					}
 					// GPU rows may be padded, so each row starts at i * RowPitch and only Width
 					// floats are copied from it.
@@ -1223,7 +1223,7 @@ namespace WelroVo
 					}
 					using (global::RenderContext val8 = val3.State)
 					{
-						((DeviceContext)val8.a).UnmapSubresource(TextureWrapper.ToTexture2D(val5), 0);
+						((DeviceContext)val8.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(val5), 0);
 					}
 				}
 			}
@@ -1295,7 +1295,7 @@ namespace WelroVo
 					DataBox val8;
 					using (global::RenderContext val7 = val4.State)
 					{
-						val8 = ((DeviceContext)val7.a).MapSubresource(TextureWrapper.ToTexture2D(val6), 0, MapMode.Read, MapFlags.None);
+						val8 = ((DeviceContext)val7.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(val6), 0, MapMode.Read, MapFlags.None);
 					}
 					for (int i = 0; i < imgSize.Height; i++)
 					{
@@ -1303,7 +1303,7 @@ namespace WelroVo
 					}
 					using (global::RenderContext val9 = val4.State)
 					{
-						((DeviceContext)val9.a).UnmapSubresource(TextureWrapper.ToTexture2D(val6), 0);
+						((DeviceContext)val9.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(val6), 0);
 					}
 				}
 			}
@@ -1373,7 +1373,7 @@ namespace WelroVo
 					DataBox val5;
 					using (global::RenderContext context = val.State)
 					{
-						val5 = ((DeviceContext)context.a).MapSubresource(TextureWrapper.ToTexture2D(val4), 0, MapMode.Read, MapFlags.None);
+						val5 = ((DeviceContext)context.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(val4), 0, MapMode.Read, MapFlags.None);
 					}
 					for (int j = 0; j < size.Height; j++)
 					{
@@ -1381,7 +1381,7 @@ namespace WelroVo
 					}
 					using (global::RenderContext context = val.State)
 					{
-						((DeviceContext)context.a).UnmapSubresource(TextureWrapper.ToTexture2D(val4), 0);
+						((DeviceContext)context.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(val4), 0);
 					}
 				}
 			}

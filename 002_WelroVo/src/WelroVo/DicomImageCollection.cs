@@ -337,7 +337,7 @@ public class DicomImageCollection : System.Collections.ObjectModel.Collection<Di
                 else if (sz != Image.Size)
                     throw new DicomException(704);
 
-                pds[i - 1] = Image.DataSet.Pixels.k(1, Image.DataSet, null, true).v();
+                pds[i - 1] = Image.DataSet.Pixels.CreateFrame(1, Image.DataSet, null, true).v();
                 // When removing, index 0 is always the next image, so j stays 0. With 3 images,
                 // base[0] is read three times and the collection ends empty.
                 if (!remove)
@@ -363,12 +363,12 @@ public class DicomImageCollection : System.Collections.ObjectModel.Collection<Di
     /// </summary>
     public DicomImage MakeEnhancedMultiFrame(bool Remove)
     {
-        List<EnhancedMultiFramesMacros.Macro> sourceMacros;
+        List<FunctionalGroupTemplates.SharedEntry> sourceMacros;
         DicomDataSet result;
         if (DicomGlobal.CustomEnhancedMultiFramesMacros is object && DicomGlobal.CustomEnhancedMultiFramesMacros.Any())
             sourceMacros = DicomGlobal.CustomEnhancedMultiFramesMacros;
         else
-            sourceMacros = EnhancedMultiFramesMacros.DefaultMacros;
+            sourceMacros = FunctionalGroupTemplates.SequenceTemplates;
         // this[0] requires at least one image; an empty collection fails here before reaching the
         // 402 check.
         string Modality = this[0][Keyword.Modality].ToString();
@@ -386,18 +386,18 @@ public class DicomImageCollection : System.Collections.ObjectModel.Collection<Di
         foreach (var m in sourceMacros)
         {
             // Check if macro applies to this class of images
-            if (!m.a(Modality))
+            if (!m.MatchesModality(Modality))
                 continue;
 
             bool applies = false;
             // The macro applies if the first image has any of its elements.
-            foreach (var element in m.Contents)
-                applies |= base[0][element.TopLevelKeyword].Exists;
+            foreach (var element in m.KeywordEntries)
+                applies |= base[0][element.PrimaryKeyword].Exists;
 
             if (applies)
             {
                 var perFrame = new List<DicomDataSetCollection>();
-                bool perFrameOnly = m.PerFrameOnly;
+                bool perFrameOnly = m.IsPerFrame;
                 foreach (var image in this)
                 {
                     var ds = image.DataSet;
@@ -406,18 +406,18 @@ public class DicomImageCollection : System.Collections.ObjectModel.Collection<Di
                     DicomDataSet dr = new DicomDataSet();
                     df.Add(dr);
 
-                    foreach (var element in m.Contents)
+                    foreach (var element in m.KeywordEntries)
                     {
-                        if (!ds[element.TopLevelKeyword].Exists)
+                        if (!ds[element.PrimaryKeyword].Exists)
                             continue;
 
-                        dr.Add(element.InnerKeyword, ds[element.TopLevelKeyword]);
+                        dr.Add(element.ContextKeyword, ds[element.PrimaryKeyword]);
                         if (perFrameOnly)
                             continue;
 
                         // Find if a data element with different value exists
-                        var first = base[0][element.TopLevelKeyword].RawData as byte[];
-                        var current = ds[element.TopLevelKeyword].RawData as byte[];
+                        var first = base[0][element.PrimaryKeyword].RawData as byte[];
+                        var current = ds[element.PrimaryKeyword].RawData as byte[];
                         if (first == null && current == null)
                             continue;
 
@@ -439,13 +439,13 @@ public class DicomImageCollection : System.Collections.ObjectModel.Collection<Di
 
                 // Add as shared or perframe item
                 if (!perFrameOnly)
-                    sfg[0].Add(m.MacroKeyword, perFrame[0]);
+                    sfg[0].Add(m.SequenceKeyword, perFrame[0]);
                 else
                 {
                     var item = 0;
                     while (item < Count)
                     {
-                        pff[item].Add(m.MacroKeyword, perFrame[item]);
+                        pff[item].Add(m.SequenceKeyword, perFrame[item]);
                         item += 1;
                     }
                 }
@@ -461,12 +461,12 @@ public class DicomImageCollection : System.Collections.ObjectModel.Collection<Di
         // groups.
         foreach (var m in sourceMacros)
         {
-            foreach (var element in m.Contents)
-                result.Remove(element.TopLevelKeyword);
+            foreach (var element in m.KeywordEntries)
+                result.Remove(element.PrimaryKeyword);
         }
 
-        foreach (var element in EnhancedMultiFramesMacros.a)
-            result.Remove(element.TopLevelKeyword);
+        foreach (var element in FunctionalGroupTemplates.SliceKeywords)
+            result.Remove(element.PrimaryKeyword);
 
         return new DicomImage(result);
     }

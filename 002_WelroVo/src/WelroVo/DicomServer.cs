@@ -214,7 +214,7 @@ namespace WelroVo
         /// </summary>
         public void Listen(int Port, string Address, AddressFamily IpAddressFamily, TlsAcceptor AcceptTls, ThreadPriority threadPriority = ThreadPriority.Normal)
         {
-            PermissionChecker.EnsureAcceptorLicensed();
+            LicenseEnforcer.EnsureAcceptorLicensed();
             IPAddress ipAddress = ArrayFactory.GetAnyAddress(IpAddressFamily);
 
             // A named address is only resolved when the address family has a wildcard address; if
@@ -355,7 +355,7 @@ namespace WelroVo
                     case DicomOperation.C_FIND:
                     case DicomOperation.C_GET:
                     case DicomOperation.C_MOVE:
-                        PermissionChecker.EnsureQuerySCPLicensed();
+                        LicenseEnforcer.EnsureQuerySCPLicensed();
                         root = QueryRoot.None;
                         level = QueryLevel.NONE;
                         retrieveType = RetrieveType.Full;
@@ -423,7 +423,7 @@ namespace WelroVo
                     case DicomOperation.N_ACTION:
                     case DicomOperation.N_CREATE:
                     case DicomOperation.N_DELETE:
-                        PermissionChecker.EnsureNormalisedSCPLicensed();
+                        LicenseEnforcer.EnsureNormalisedSCPLicensed();
                         // The SOP class is stored on the association before the normalised handler
                         // runs.
                         association.metaSopUid = UidConverter.FromString(sopClass);

@@ -85,7 +85,7 @@ namespace WelroVo
 		/// </summary>
 		internal UInt32 Write(AssociationHandler handler, ScanMode mode)
 		{
-			Interpolation pduType = (Interpolation) handler.PduType;
+			Priority2 pduType = (Priority2) handler.PduType;
 			UInt32 length = 0U;
 			ushort itemLength = 0;
 			int primaryOffset = 0;
@@ -103,12 +103,12 @@ namespace WelroVo
 				int typeOffset = 0;
 				byte[] itemType = new byte[1];
 				// The item type byte tells a request (Nearest) apart from a reply.
-				itemType[0] = pduType == Interpolation.Nearest ? (byte) 88 : (byte) 89;
+				itemType[0] = pduType == Priority2.Lowest ? (byte) 88 : (byte) 89;
 				length += handler.WriteArray(mode, (Array) itemType, ref typeOffset, 1U, LoadState.Failed, 0U);
 			}
 			length += handler.WriteUInt16Value(mode, (ushort) 1, LoadState.Failed);
 
-			if (pduType == Interpolation.Nearest)
+			if (pduType == Priority2.Lowest)
 			{
 				if (mode != ScanMode.Default)
 				{

@@ -61,7 +61,7 @@ namespace WelroVo
 
                         // The text objects are skipped when text annotations are not requested,
                         // but the graphic objects below are still handled.
-                        if (gawps1 != null && features.HasFlag(PresentationStateFeatures.TextAnnotaions))
+                        if (gawps1 != null && features.HasFlag(PresentationStateFeatures.TextAnnotations))
                         {
                             foreach (DicomDataSet ds3 in gawps1)
                             {

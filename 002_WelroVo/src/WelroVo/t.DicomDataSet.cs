@@ -13,7 +13,7 @@ namespace WelroVo
 	{
 		public void SetPixelFile(string FileName, string TransferSyntax, long InitialOffset, long FrameOffset)
 		{
-			FileSource source = new FileSource();
+			DicomImage.FileOpener source = new DicomImage.FileOpener();
 			source.FilePath = FileName;
 			// Compressed syntaxes are read frame by frame through a stream cache and the data set
 			// takes on that transfer syntax; native data is read straight from the file at the

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using WelroVo;
+using WelroVo.DicomCodecs;
 
-namespace WelroVo.DicomCodecs
-{
     internal partial class BitPlaneCoder
     {
         /// <summary>
@@ -189,4 +188,3 @@ namespace WelroVo.DicomCodecs
                 stream.WriteByte((byte)255);
         }
     }
-}

@@ -3,6 +3,7 @@ using WelroVo;
 
 namespace WelroVo.Internal.XML {
     using System.Xml.Serialization;
+    using Value = WelroVo.DicomWeb.Formatters.Value;
 
     /// <summary>
     /// Type name and namespace must match the published native model exactly, or serialized

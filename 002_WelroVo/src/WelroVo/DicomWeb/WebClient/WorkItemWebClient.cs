@@ -241,7 +241,7 @@ namespace WelroVo.DicomWeb.WebClient
             }
             // SCHEDULED is rejected here, before any request is sent, so only the other states
             // reach the server.
-            if (State == UPSState.ProcedureStepState_SCHEDULED)
+            if (State == UPSState.SCHEDULED)
             {
                 throw new Exception("State cannot be set to SCHEDULED");
             }
