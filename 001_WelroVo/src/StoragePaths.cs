@@ -68,7 +68,7 @@ static class StoragePaths
         if (!(Directory.Exists(CompanyDataPath())))
         {
             DirectoryInfo di = CreateApplicationDataFolder();
-            if (DicomGlobal.MultimediaTimer == Corner.North)
+            if (DicomGlobal.MultimediaTimer == 0)
             {
                 DirectorySecurity ds = di.GetAccessControl();
                 // With no inheritance flags, this grant covers only the company folder, not its
@@ -85,7 +85,7 @@ static class StoragePaths
         if (!(Directory.Exists(ProductDataPath())))
         {
             DirectoryInfo dir = Directory.CreateDirectory(ProductDataPath());
-            if (fileAccess && DicomGlobal.MultimediaTimer == Corner.North)
+            if (fileAccess && DicomGlobal.MultimediaTimer == 0)
             {
                 DirectorySecurity ds = dir.GetAccessControl();
                 // InheritOnly applies Modify to files and subfolders created inside, not to the

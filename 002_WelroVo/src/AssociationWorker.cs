@@ -143,13 +143,13 @@ internal class AssociationWorker : AssociationHandler
 			{
 				throw new DicomException(this, 9, (int)pduType);
 			}
-			requestPdu.a(this, ScanMode.Default);
+			requestPdu.AddToPDU(this, ScanMode.Default);
 
 			if (!this.CurrentServer().AllowExtendedNegotiation)
 			{
 				// Without extended negotiation enabled, any extended negotiation items received in
 				// the request are dropped so none are echoed back in the accept.
-				this.PresentationContexts.b.b.Clear();
+				this.PresentationContexts.Registry.ExtendedNegotiations.Clear();
 			}
 			// The association object is created through the server's configured type, which must
 			// have a public parameterless constructor; otherwise constructor is null and the call
@@ -169,7 +169,7 @@ internal class AssociationWorker : AssociationHandler
 				if (dicomServer2 != null)
 					if (dicomServer2.logger != null)
 						dicomServer2.logger.LogDirection(this, ScanMode.Small, LogLevel.L_LOG, "Association Rejected");
-				new AssociationRejectPdu(associationRequestArgs.Result, associationRequestArgs.Source, associationRequestArgs.Reason, this.CurrentServer()?.logger).a(this, ScanMode.Small);
+				new AssociationRejectPdu(associationRequestArgs.Result, associationRequestArgs.Source, associationRequestArgs.Reason, this.CurrentServer()?.logger).AddToPDU(this, ScanMode.Small);
 				this.Association.Dispose();
 				this.GetTransport().Close2();
 				return;
@@ -177,7 +177,7 @@ internal class AssociationWorker : AssociationHandler
 			// Contexts must be settled before the accept PDU is written, because that PDU carries
 			// each context's chosen transfer syntax or reject reason.
 			this.PrepareContexts();
-			acceptPdu.a(this, ScanMode.Small);
+			acceptPdu.AddToPDU(this, ScanMode.Small);
 			while (!this.IsAccepted)
 			{
 				// Commands are handled until one reports IsPending; that command is not passed to
@@ -254,9 +254,9 @@ internal class AssociationWorker : AssociationHandler
 				}
 			}
 		}
-		this.PresentationContexts.b.e.SyntaxUid = UidString.FromString(DicomGlobal.ImplementationUID);
-		this.PresentationContexts.b.d.SyntaxUid = UidString.FromString(DicomGlobal.ImplementationName);
-		this.PresentationContexts.b.g.yk = this.MaximumPduLength;
+		this.PresentationContexts.Registry.ImplementationClass.SyntaxUid = UidString.FromString(DicomGlobal.ImplementationUID);
+		this.PresentationContexts.Registry.ImplementationVersion.SyntaxUid = UidString.FromString(DicomGlobal.ImplementationName);
+		this.PresentationContexts.Registry.MaxLength.MaxLength = this.MaximumPduLength;
 	}
 
 	internal override DicomServer CurrentServer()

@@ -19,7 +19,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 
         // Layers the view already holds are reused. New textures are created only when the view is
         // null or returns none.
-        RenderItemList layers = (view != null ? view.GetRenderOptions() : null) ?? this.CreateTexture(request, reload, view);
+        RenderItemList layers = (view != null ? view.GetRenderOptions() : null) ?? CreateTexture(request, reload, view);
 
         // A half float's largest finite value is 65504, so data with negative values is held to
         // that limit. Data with no negative values may reach 65535 before it is moved to 32-bit

@@ -517,7 +517,7 @@ internal class DicomJsonSerializer
             }
             else if (item.BulkDataURI != null)
             {
-                dataset.Add(new DicomAttribute((Keyword)pTag, dataset) { VR = vr, BulkDataUri = item.BulkDataURI });
+                dataset.Add(new WelroVo.DicomAttribute((Keyword)pTag, dataset) { VR = vr, BulkDataUri = item.BulkDataURI });
             }
             else
             {

@@ -131,10 +131,10 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 			}
 			AssociationParameters.BackupValue = ViewerState.TrimmedText.FromString(callingAeTitle);
 			AssociationParameters.PrimaryValue = ViewerState.TrimmedText.FromString(calledAeTitle);
-			PresentationContexts.Registry.e.m = UidString.FromString(DicomGlobal.ImplementationUID);
-			PresentationContexts.Registry.d.m = UidString.FromString(DicomGlobal.ImplementationName);
-			PresentationContexts.Registry.g.yk = MaximumPduLength;
-			request.a(this, ScanMode.Small);
+			PresentationContexts.Registry.ImplementationClass.SyntaxUid = UidString.FromString(DicomGlobal.ImplementationUID);
+			PresentationContexts.Registry.ImplementationVersion.SyntaxUid = UidString.FromString(DicomGlobal.ImplementationName);
+			PresentationContexts.Registry.MaxLength.MaxLength = MaximumPduLength;
+			request.AddToPDU(this, ScanMode.Small);
 			// b receives the reply type. 2 means accepted, 3 means rejected, and any other value
 			// returns false without closing the transport.
 			byte b = 0;
@@ -143,15 +143,15 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 			if (b == 2)
 			{
 				AssociationHandler.AssociationRequestPdu accept = new AssociationHandler.AssociationRequestPdu(b, CurrentServer()?.logger);
-				accept.a(this, ScanMode.Default);
+				accept.AddToPDU(this, ScanMode.Default);
 				IsOpen = true;
 				result = true;
 			}
 			else if (b == 3)
 			{
 				AssociationHandler.AssociationRejectPdu reject = new AssociationHandler.AssociationRejectPdu(0, 0, 0, CurrentServer()?.logger);
-				reject.a(this, ScanMode.Default);
-				string message = DescribeAssociationResult(reject.c, reject.d, reject.Reason);
+				reject.AddToPDU(this, ScanMode.Default);
+				string message = DescribeAssociationResult(reject.result, reject.source, reject.Reason);
 				// Closes before throwing. The catch block then calls Close2 a second time on the
 				// same transport.
 				Transport.Close2();

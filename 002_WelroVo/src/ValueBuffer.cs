@@ -16,9 +16,9 @@ internal class ValueBuffer : Stream
 	private long written;
 	private long position;
 
-	internal ValueBuffer(long length, int chunkSize)
+	internal ValueBuffer(long length, long chunkSize)
 	{
-		this.chunkSize = chunkSize;
+		this.chunkSize = (int)chunkSize;
 		this.length = length;
 		Allocate(length);
 	}

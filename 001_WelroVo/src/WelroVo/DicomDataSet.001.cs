@@ -23,6 +23,13 @@ namespace WelroVo
         /// <param name="Password">The decryption password, specifically the passphrase.</param>
         public void ReadEncrypted(string FileName, string Password)
         {
+            // Without a password the file is read by Read, which keeps it open for pixel data
+            // that is read later.
+            if (string.IsNullOrEmpty(Password))
+            {
+                Read(FileName);
+                return;
+            }
             Logger.LogDirectional(null, ScanMode.Default, LogLevel.L_LOG, "Reading from file: " + FileName);
             using (FileStream f = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read))
             {

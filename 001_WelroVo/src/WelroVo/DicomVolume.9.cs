@@ -117,7 +117,7 @@ namespace WelroVo
             Spacing[1] = first.RowSpacing;
             Spacing[2] = Math.Abs(GeometryMath.Dot3(step, normal));
             EvenSpacing = true;
-            for (int i = 2; i < Slices.Count; i++)
+            for (int i = 1; i < Slices.Count; i++)
             {
                 if (Math.Abs(Math.Abs(Slices[i].Score - Slices[i - 1].Score) - Spacing[2]) > 0.01f * Spacing[2])
                     EvenSpacing = false;

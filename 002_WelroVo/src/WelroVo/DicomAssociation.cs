@@ -149,7 +149,7 @@ namespace WelroVo
 		{
 			get
 			{
-				return socket.get_FileLogLevel();
+				return socket.FileLogLevel;
 			}
 			set
 			{
@@ -173,11 +173,11 @@ namespace WelroVo
 				{
 					return "";
 				}
-				if (AgreedContexts.Registry.d == null)
+				if (AgreedContexts.Registry.ImplementationVersion == null)
 				{
 					return "";
 				}
-				return UidString.ToStringValue(AgreedContexts.Registry.d.m);
+				return UidString.ToStringValue(AgreedContexts.Registry.ImplementationVersion.SyntaxUid);
 			}
 		}
 
@@ -197,11 +197,11 @@ namespace WelroVo
 				{
 					return "";
 				}
-				if (AgreedContexts.Registry.e == null)
+				if (AgreedContexts.Registry.ImplementationClass == null)
 				{
 					return "";
 				}
-				return UidString.ToStringValue(AgreedContexts.Registry.e.m);
+				return UidString.ToStringValue(AgreedContexts.Registry.ImplementationClass.SyntaxUid);
 			}
 		}
 

@@ -38,8 +38,8 @@ namespace WelroVo
                 case CVRType.US:
                 // Each synthetic VR is two ASCII characters packed high byte first, matching how
                 // CVRType values are compared here.
-                case (CVRType)('Z' << 8 | '2'):
-                case (CVRType)('Z' << 8 | '3'):
+                case 'Z' << 8 | '2':
+                case 'Z' << 8 | '3':
                     return false;
                 case CVRType.OB:
                 case CVRType.OF:
@@ -49,13 +49,13 @@ namespace WelroVo
                 case CVRType.UN:
                 case CVRType.UR:
                 case CVRType.UT:
-                case (CVRType)('N' << 8 | 'O'):
+                case 'N' << 8 | 'O':
                     return true;
                 // Blank, "??" and "IU" codes are accepted with a warning and read with a 2-byte
                 // length.
-                case (CVRType)(' ' << 8 | ' '):
-                case (CVRType)('?' << 8 | '?'):
-                case (CVRType)('I' << 8 | 'U'):
+                case ' ' << 8 | ' ':
+                case '?' << 8 | '?':
+                case 'I' << 8 | 'U':
                     Logger.LogMessage(null, WelroVo.Enums.LogLevel.L_WARN, "Invalid VR detected - treated as 2 byte - '" + vr + "'");
                     return false;
                 // Any other unrecognised code falls back to a 4-byte length.

@@ -118,7 +118,7 @@ namespace WelroVo
                         if (obj == null)
                             stringBuilder.Append("{null}");
                         else if (this.VRType == (ushort)(('A' << 8) | 'T'))
-                            stringBuilder.Append(this.FormatTag((uint)obj));
+                            stringBuilder.Append(FormatTag((uint)obj));
                         else
                             stringBuilder.Append(obj);
                         // Same rule as the byte preview: a trailing ", " before "..." marks a
@@ -133,7 +133,7 @@ namespace WelroVo
                 return stringBuilder.ToString();
             }
             if (this.VRType == (ushort)(('A' << 8) | 'T'))
-                return this.FormatTag((uint)this.Value);
+                return FormatTag((uint)this.Value);
             // The format string receives the parsed value as {0} and the raw text as {1}, so the
             // caller chooses which to show.
             if (this.VRType == (ushort)(('D' << 8) | 'A'))

@@ -65,7 +65,7 @@ namespace WelroVo
         {
             DicomContextCollection dicomContextCollection = new DicomContextCollection
             {
-                Registry = this.Registry.a()
+                Registry = this.Registry.Clone()
             };
             using (IEnumerator<DicomContext> enumerator = this.GetEnumerator())
             {

@@ -16,7 +16,6 @@ namespace WelroVo
 		/// Used by the inflated codec when a deflated syntax is processed.
 		/// </summary>
 		public Func<int, Stream> CompressedFrameStream;
-		private SortedList<uint, DicomAttribute> attributes;
 
 		// VR code of "UN"
 		private const ushort UnknownVR = 0x554E;

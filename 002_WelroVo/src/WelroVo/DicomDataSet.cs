@@ -37,7 +37,6 @@ namespace WelroVo
 		private object cachedSource;
 		private CompletionHandler snapshot;
 
-		public Func<int, Stream> CompressedFrameStream;
 
 		public void ForEachAttribute(Action<SequencePath> action)
 		{
