@@ -37,7 +37,6 @@ namespace WelroVo
 		private object cachedSource;
 		private CompletionHandler snapshot;
 
-
 		public void ForEachAttribute(Action<SequencePath> action)
 		{
 			SequencePath sequencePath = new SequencePath(this);

@@ -23,7 +23,7 @@ namespace WelroVo
 	/// A 3D image, rendered from a <see cref="DicomVolume"/>.  You would generally not create this object directly, but construct it
 	/// from a DicomVolume object.  The <see cref="Volume"/> property should always be null for a DicomImage3D object.
 	/// </summary>
-	public class DicomImage3D : DicomImage, IProjection
+	public partial class DicomImage3D : DicomImage, IProjection
 	{
 		readonly Collection<DicomLabel3D> _labels3D = new Collection<DicomLabel3D>();
 

@@ -1,6 +1,6 @@
-internal class QuantizationSegment
+internal class Band2
 {
-	public QuantizationSegment(Codestream codestream)
+	public Band2(Codestream codestream)
 	{
 		this.codestream = codestream;
 	}
