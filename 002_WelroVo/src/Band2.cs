@@ -1,52 +1,52 @@
 internal class Band2
 {
-	public Band2(Codestream codestream)
+	public Band2(ChunkTag codestream)
 	{
 		this.codestream = codestream;
 	}
 
-	public void Read(BitStream stream)
+	public void Read(BitPlaneCoder stream)
 	{
-		this.ReadBody(stream, BitStream.CodestreamEvent.a);
+		this.ReadBody(stream, BitPlaneCoder.ProcessingMode.Read);
 	}
 
-	public void Write(BitStream stream)
+	public void Write(BitPlaneCoder stream)
 	{
-		stream.x(this.codestream);
-		this.ReadBody(stream, BitStream.CodestreamEvent.b);
+		stream.WriteMarker(this.codestream);
+		this.ReadBody(stream, BitPlaneCoder.ProcessingMode.Write);
 	}
 
-	public void ReadBody(BitStream stream, BitStream.CodestreamEvent mode)
+	public void ReadBody(BitPlaneCoder stream, BitPlaneCoder.ProcessingMode mode)
 	{
 		this.stream = stream;
-		this.stream.v(ref this.segmentLength, mode);
+		this.stream.TransferUShort(ref this.segmentLength, mode);
 		int num = this.segmentLength - 3;
-		if (this.codestream == Codestream.j)
+		if (this.codestream == ChunkTag.Qcc)
 		{
-			if (this.stream.af() >= 257)
+			if (this.stream.ComponentCount >= 257)
 			{
-				this.stream.v(ref this.Length, mode);
+				this.stream.TransferUShort(ref this.Length, mode);
 				num -= 2;
 			}
 			else
 			{
-				this.stream.w(ref this.Length, mode);
+				this.stream.TransferUShortAsByte(ref this.Length, mode);
 				num--;
 			}
 		}
-		this.stream.v(ref this.style, mode);
+		this.stream.TransferByte(ref this.style, mode);
 		int num2 = this.style & 31;
 		int num3;
 		switch (num2)
 		{
 			case 0:
-				if (mode == BitStream.CodestreamEvent.a)
+				if (mode == BitPlaneCoder.ProcessingMode.Read)
 				{
-					this.values = DicomUtilities.AllocateUShorts((long)num);
+					this.values = DicomHelpers.CreateUShortArray((long)num);
 				}
 				for (int i = 0; i < num; i++)
 				{
-					this.stream.w(ref this.values[i], mode);
+					this.stream.TransferUShortAsByte(ref this.values[i], mode);
 				}
 				return;
 			case 1:
@@ -58,22 +58,22 @@ internal class Band2
 			default:
 				return;
 		}
-		if (mode == BitStream.CodestreamEvent.a)
+		if (mode == BitPlaneCoder.ProcessingMode.Read)
 		{
-			this.values = DicomUtilities.AllocateUShorts((long)num3);
+			this.values = DicomHelpers.CreateUShortArray((long)num3);
 		}
 		for (int j = 0; j < num3; j++)
 		{
-			this.stream.v(ref this.values[j], mode);
+			this.stream.TransferUShort(ref this.values[j], mode);
 		}
 	}
 
-	public void Encode(BitStream stream, WelroVo.DicomDataSet dataSet, WelroVo.DicomCodecs.Jpeg2000CompressionOptions options)
+	public void Encode(BitPlaneCoder stream, WelroVo.DicomDataSet dataSet, WelroVo.DicomCodecs.Jpeg2000CompressionOptions options)
 	{
 		int guardBits = 2;
 		int quantizationStyle = 0;
 		this.style = (byte)((guardBits << 5) + quantizationStyle);
-		this.values = DicomUtilities.AllocateUShorts((long)(options.ActualLevels * 3 + 1));
+		this.values = DicomHelpers.CreateUShortArray((long)(options.ActualLevels * 3 + 1));
 		this.segmentLength = (ushort)(4 + options.ActualLevels * 3);
 		for (int i = 0; i < this.values.Length; i++)
 		{
@@ -86,19 +86,19 @@ internal class Band2
 			int exponent;
 			if (i != 0)
 			{
-				exponent = stream.vi + array[(i - 1) % 3];
+				exponent = stream.bitsStored + array[(i - 1) % 3];
 			}
 			else
 			{
-				exponent = stream.vi;
+				exponent = stream.bitsStored;
 			}
 			this.values[i] = (ushort)(exponent << 3);
 		}
 	}
 
-	public int GetMagnitudeBitplanes(TileComponent component, int resolution, int levels, int band)
+	public int GetMagnitudeBitplanes(Resolution tile, int resolution, int component, int band)
 	{
-		return this.GuardBits + this.GetExponent(component, resolution, levels, band) - 1;
+		return this.GuardBits + this.GetExponent(tile, resolution, component, band) - 1;
 	}
 
 	public int GuardBits
@@ -109,7 +109,7 @@ internal class Band2
 		}
 	}
 
-	public int GetExponent(TileComponent component, int resolution, int levels, int band)
+	public int GetExponent(Resolution tile, int resolution, int component, int band)
 	{
 		int num;
 		if (resolution == 0)
@@ -127,7 +127,8 @@ internal class Band2
 			case 0:
 				return (int)(this.values[(int)b] >> 3);
 			case 1:
-				return (int)(this.values[0] >> 11) - this.stream.v(component, levels) + BitStream.v((int)b);
+				// Scalar derived: the exponent drops by one for each level above resolution 1.
+				return (int)(this.values[0] >> 11) - (resolution == 0 ? 0 : resolution - 1);
 			case 2:
 				return (int)(this.values[(int)b] >> 11);
 			default:
@@ -135,7 +136,7 @@ internal class Band2
 		}
 	}
 
-	public int GetMantissa(TileComponent component, int resolution, int levels, int band)
+	public int GetMantissa(Resolution tile, int resolution, int component, int band)
 	{
 		int num;
 		if (resolution == 0)
@@ -161,9 +162,9 @@ internal class Band2
 		}
 	}
 
-	private BitStream stream;
+	private BitPlaneCoder stream;
 
-	private Codestream codestream;
+	private ChunkTag codestream;
 
 	public ushort Length;
 

@@ -17,7 +17,7 @@ partial class BitPlaneCoder
 
     public BitPlaneCoder(Stream input, Kind header, DicomDataSet dataSet)
     {
-        this.SetInputStream(input);
+        this.SetStream(input);
         Header = header;
         this.dataSet = dataSet;
     }
@@ -85,10 +85,10 @@ partial class BitPlaneCoder
 
         this.Coder = new NamedBlock("Compressed by WelroVo " + DicomGlobal.FileVersion);
 
-        Component = new Band(ChunkTag.COD);
-        Component.Initialize(source, compressionOptions);
-        CurrentBand = new Band2(ChunkTag.QCD);
-        CurrentBand.Initialize(this, source, compressionOptions);
+        Component = new Band(ChunkTag.Cod);
+        Component.Configure(source, compressionOptions);
+        CurrentBand = new Band2(ChunkTag.Qcd);
+        CurrentBand.Encode(this, source, compressionOptions);
     }
 
     /// <param name="value"> mean to read or write to byte</param>

@@ -80,7 +80,7 @@ internal partial class BitPlaneCoder
                 case ChunkTag.Cod:
                     {
                         var coding = new Band(marker);
-                        coding.Read(this);
+                        coding.Encode(this);
 
                         if (Component2 != null)
                         {
@@ -98,7 +98,7 @@ internal partial class BitPlaneCoder
 
                         AllocateCodeBlocks();
 
-                        if (Component.TransformType() == 0)
+                        if (Component.Wavelet() == 0)
                         {
                             AllocateCoefficients();
                         }
@@ -109,15 +109,15 @@ internal partial class BitPlaneCoder
                 case ChunkTag.Coc:
                     {
                         var coding = new Band(marker);
-                        coding.Read(this);
+                        coding.Encode(this);
 
                         if (Component2 != null)
                         {
-                            Component2.ResolutionBands[(int)coding.ComponentIndex] = coding;
+                            Component2.ResolutionBands[(int)coding.Offset] = coding;
                         }
                         else
                         {
-                            Components[(int)coding.ComponentIndex] = coding;
+                            Components[(int)coding.Offset] = coding;
                         }
 
                         break;
@@ -154,11 +154,11 @@ internal partial class BitPlaneCoder
 
                         if (Component2 != null)
                         {
-                            Component2.PrecinctArray[(int)quantization.ComponentIndex] = quantization;
+                            Component2.PrecinctArray[(int)quantization.Length] = quantization;
                         }
                         else
                         {
-                            Bands[(int)quantization.ComponentIndex] = quantization;
+                            Bands[(int)quantization.Length] = quantization;
                         }
 
                         break;
@@ -198,14 +198,14 @@ internal partial class BitPlaneCoder
                         break;
                     }
 
-                case ChunkTag.Com:
+                case ChunkTag.Crg:
                     {
                         var comment = new TableReader();
                         comment.ReadTable(this);
                         break;
                     }
 
-                case ChunkTag.Crg:
+                case ChunkTag.Com:
                     Coder = new NamedBlock();
                     Coder.Encode(this);
                     break;
@@ -303,7 +303,7 @@ internal partial class BitPlaneCoder
         if (!Component2.IsActive)
         {
             Component2.IsActive = true;
-            Component2.BuildCodeBlocks(ProcessingMode.Decode);
+            Component2.BuildCodeBlocks(ProcessingMode.Read);
             LogTiming("SetupPacketHeaders done");
 
             if (Header == 0)
@@ -364,7 +364,7 @@ internal partial class BitPlaneCoder
 
                             for (var index = block.FirstLayer; index <= block.LastLayer; index++)
                             {
-                                block.Layers[index].Truncate(assembler.FragmentCount);
+                                block.Layers[index].Refresh(assembler.FragmentCount);
                             }
 
                             break;
@@ -396,7 +396,7 @@ internal partial class BitPlaneCoder
             && StreamPosition < Component2.Output.position
             && DicomGlobal.GetRegWord("J2KAutoCorrectPaddingData", 0) > 0)
         {
-            StreamPosition = Math.Min(Component2.Output.position, StreamLength() - 3L);
+            StreamPosition = Math.Min(Component2.Output.position, GetStreamLength() - 3L);
         }
     }
 }

@@ -15,7 +15,7 @@ internal class CounterRecord
 
     public void Decode(BitPlaneCoder coder)
     {
-        coder.WriteMarker(ChunkTag.Segment);
+        coder.WriteMarker(ChunkTag.Rgn);
         this.EncodeFields(coder, BitPlaneCoder.ProcessingMode.Write);
     }
 

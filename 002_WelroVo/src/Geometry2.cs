@@ -107,13 +107,13 @@ internal class Geometry2
 		// Encode path writes the marker itself; the decode path expects the caller to have
 		// consumed it already.
 		A_0.WriteMarker(ChunkTag.Siz);
-		Transfer(A_0, BitPlaneCoder.ProcessingMode.Encode);
+		Transfer(A_0, BitPlaneCoder.ProcessingMode.Write);
 	}
 
 	public void Write(BitPlaneCoder A_0)
 	{
 		codec = A_0;
-		Transfer(A_0, BitPlaneCoder.ProcessingMode.Decode);
+		Transfer(A_0, BitPlaneCoder.ProcessingMode.Read);
 	}
 
 	public void Transfer(BitPlaneCoder A_0, BitPlaneCoder.ProcessingMode A_1)
@@ -131,7 +131,7 @@ internal class Geometry2
 		codec.TransferUShort(ref ComponentCount, A_1);
 		// Checks run before the per-component arrays are sized, so a zero step never reaches the
 		// count properties.
-		if (A_1 == BitPlaneCoder.ProcessingMode.Decode)
+		if (A_1 == BitPlaneCoder.ProcessingMode.Read)
 		{
 			if (stepX == 0 || stepY == 0 || width <= originXEnd || height <= originYEnd)
 			{
@@ -148,7 +148,7 @@ internal class Geometry2
 			codec.TransferByte(ref blockSteps[num], A_1);
 			// A zero sampling step would divide by zero in the per-component origin and end
 			// getters.
-			if (A_1 == BitPlaneCoder.ProcessingMode.Decode && (steps[num] == 0 || blockSteps[num] == 0))
+			if (A_1 == BitPlaneCoder.ProcessingMode.Read && (steps[num] == 0 || blockSteps[num] == 0))
 			{
 				throw new InvalidDataException("Invalid JPEG 2000 component sampling.");
 			}

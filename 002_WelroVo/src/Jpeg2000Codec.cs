@@ -16,7 +16,7 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
     int firstByte = stream.ReadByte();
     stream.Position--;
     if (firstByte == 0) {
-      stream = Jpeg2000Importer.ExtractCodestream(stream);
+      stream = Jpeg2000Importer.FindCodestream(stream);
     }
     this.Image = new BitPlaneCoder(stream, Kind.First, dataSet);
     this.Image.ParseMain(false);
@@ -61,9 +61,9 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
     FillComponentArrays(args, J2Kd5);
     // Initialization is set only for lossy or JPIP output and stays false for lossless.
     J2Kd5.isInitialized = J2Kd5.compressionOptions.Lossy || J2Kd5.compressionOptions.ForJpip;
-    // JP2 output turns off the raw codestream before encoding.
+    // JP2 output starts the packet-header bits afresh before encoding.
     if (args.OutputTransferSyntax == "JP2") {
-      J2Kd5.SetRawCodestream(false);
+      J2Kd5.WriteFlag(false);
     }
     J2Kd5.Decode();
   }
@@ -114,8 +114,8 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
     }
 
     int totalColorDepth = J2Kd5.Layout.GetBitDepth(0);
-    var height = J2Kd5.Layout.Height;
-    var width = J2Kd5.Layout.Width;
+    var height = J2Kd5.Layout.height;
+    var width = J2Kd5.Layout.width;
     var planes = J2Kd5.Layout.ComponentCount;
     // Rounds the stored depth up to whole bytes, e.g. 12 bits gives 2 bytes and BitsAllocated 16.
     var bytesPerPixel = (totalColorDepth + 7) / 8;
@@ -137,7 +137,7 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
     if (planes == 1) {
       args.DataSet.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
     } else {
-      J2Kd5.Component.GetComponentLayout();
+      J2Kd5.Component.ColorSpace();
       args.DataSet.Add(Keyword.PhotometricInterpretation, "RGB");
     }
 
@@ -163,7 +163,7 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
       J2Kd5.DecodeTile(true, new PixelRequest(PixelRequest.UnitBounds, 1f, RequestType.Synchronous, 1, J2Kd5.Layout.ComponentCount));
       // Widened to long before multiplying so large dimensions cannot wrap, which keeps the range
       // check below meaningful.
-      long requestedPixelCount = (long)(J2Kd5.Layout.Width - J2Kd5.Layout.XOffset) * (long)(J2Kd5.Layout.Height - J2Kd5.Layout.YOffset) * (long)J2Kd5.Layout.ComponentCount;
+      long requestedPixelCount = (long)(J2Kd5.Layout.width - J2Kd5.Layout.originX) * (long)(J2Kd5.Layout.height - J2Kd5.Layout.blockOriginX) * (long)J2Kd5.Layout.ComponentCount;
       if (requestedPixelCount < 0 || requestedPixelCount > int.MaxValue) {
         throw new InvalidDataException("JPEG 2000 image dimensions are out of range");
       }
@@ -226,8 +226,8 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
             TranslatedP[0][0][0][x, y] = vx[Translated++] + Level;
           }
         }
-      } else if (PlaneCount == 3 && coder.Component.GetComponentLayout() == ComponentLayout.Planar) {
-        switch (coder.Component.GetWaveletTransform()) {
+      } else if (PlaneCount == 3 && coder.Component.ColorSpace() == ComponentLayout.Planar) {
+        switch (coder.Component.Wavelet()) {
           case WaveletTransform.Reversible: {
               for (int y = 0; y < SourceHeight; y++) {
                 for (int x = 0; x < SourceWidth; x++) {
@@ -272,8 +272,8 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
             TranslatedP[0][0][0][x, y] = ((TranslationArrayUshort[Translated++] & NormalQuantum) ^ TranslationArrayOffsetUshort) - TranslationArrayOffsetUshort;
           }
         }
-      } else if (PlaneCount == 3 && coder.Component.GetComponentLayout() == ComponentLayout.Planar) {
-        switch (coder.Component.GetWaveletTransform()) {
+      } else if (PlaneCount == 3 && coder.Component.ColorSpace() == ComponentLayout.Planar) {
+        switch (coder.Component.Wavelet()) {
           case WaveletTransform.Reversible: {
               for (int y = 0; y < SourceHeight; y++) {
                 for (int x = 0; x < SourceWidth; x++) {
@@ -311,8 +311,8 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
             TranslatedP[0][0][0][x, y] = (TranslationArrayUshort[Translated++] & NormalQuantum) + Level;
           }
         }
-      } else if (PlaneCount == 3 && coder.Component.GetComponentLayout() == ComponentLayout.Planar) {
-        switch (coder.Component.GetWaveletTransform()) {
+      } else if (PlaneCount == 3 && coder.Component.ColorSpace() == ComponentLayout.Planar) {
+        switch (coder.Component.Wavelet()) {
           case WaveletTransform.Reversible: {
               for (int y = 0; y < SourceHeight; y++) {
                 for (int x = 0; x < SourceWidth; x++) {

@@ -94,7 +94,7 @@ class JpegCodec2: SimpleCodec, IImporter {
         Logger.LogMessage(null, LogLevel.L_WARN, "Non-standard JPEG - will be decompressed");
         return false;
     }
-    public override string DecompressedPhotometricInterpretation(DicomDataSet parent) {
+    public override string DecompressedPhotmetricInterpretation(DicomDataSet parent) {
         if (parent[Keyword.SamplesPerPixel].Exists) {
             switch (Convert.ToInt32(parent[Keyword.SamplesPerPixel].Value)) {
             case 3: return "RGB";

@@ -135,7 +135,7 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
         if (WaitForDataLock.WaitOne(0) && Image != null)
         {
             int scale = Image.GetMinimumCodeLength(Zoom);
-            return new PixelRequest(PixelRequest.UnitBounds, 1f / (1 << scale), Sync, Frame, Image.Layout.Planes);
+            return new PixelRequest(PixelRequest.UnitBounds, 1f / (1 << scale), Sync, Frame, Image.Layout.ComponentCount);
         }
 
         // Without a parsed header, the scale is a power-of-two fraction taken from the zoom and
@@ -249,7 +249,7 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
                     OneIncomplete = true;
                     continue;
                 }
-                Image.ReadTileHeader(tileHeader);
+                Image.SetStream(tileHeader);
             }
 
             Image.ParseMain(true);
@@ -543,8 +543,8 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
         }
         length = Math.Min(length, int.MaxValue);
 
-        int width = Image != null ? (int)Image.Layout.Width : parent.Size.Width;
-        int height = Image != null ? (int)Image.Layout.Height : parent.Size.Height;
+        int width = Image != null ? (int)Image.Layout.width : parent.Size.Width;
+        int height = Image != null ? (int)Image.Layout.height : parent.Size.Height;
 
         // Sizes are in pixels at the requested zoom. With width 1024, zoom 0.5 and Area.Left 0.25,
         // fsiz is 512 and roff x is 128.

@@ -28,7 +28,7 @@ internal class NamedBlock
 
     public void Decode(BitPlaneCoder coder)
     {
-        coder.WriteMarker(ChunkTag.Comment);
+        coder.WriteMarker(ChunkTag.Com);
         this.CodeFields(coder, BitPlaneCoder.ProcessingMode.Write);
     }
 

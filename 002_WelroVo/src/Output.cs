@@ -47,7 +47,7 @@ internal class Output
 		A_0.ReadUInt32Into(ref tilePartLength, A_1);
 		A_0.TransferByte(ref layer, A_1);
 		A_0.TransferByte(ref partCount, A_1);
-		if (A_1 != BitPlaneCoder.ProcessingMode.Decode)
+		if (A_1 != BitPlaneCoder.ProcessingMode.Read)
 		{
 			return;
 		}
@@ -67,12 +67,12 @@ internal class Output
 	{
 		startPosition = codec.StreamPosition;
 		A_0.WriteMarker(ChunkTag.Sot);
-		Transfer(A_0, BitPlaneCoder.ProcessingMode.Encode);
+		Transfer(A_0, BitPlaneCoder.ProcessingMode.Write);
 	}
 
 	public void Write(BitPlaneCoder A_0)
 	{
-		Transfer(A_0, BitPlaneCoder.ProcessingMode.Decode);
+		Transfer(A_0, BitPlaneCoder.ProcessingMode.Read);
 	}
 
 	public void UpdateLength()

@@ -505,7 +505,7 @@ internal abstract class PixelDataProvider : IDisposable
         {
             IDecompressor decompressor = dataSet.GetFrameDecompressor(this.GetTransferSyntax(), 1, false);
             if (decompressor != null)
-                this.photometricInterpretation = decompressor.DecompressedPhotometricInterpretation(dataSet);
+                this.photometricInterpretation = decompressor.DecompressedPhotmetricInterpretation(dataSet);
         }
         if (string.IsNullOrEmpty(this.photometricInterpretation))
             this.photometricInterpretation = dataSet.EffectivePhotometricInterpretation;

@@ -40,7 +40,7 @@ internal abstract class PixelDecoder
 		}
 	}
 
-	public string DecompressedPhotometricInterpretation(DicomDataSet ds)
+	public string DecompressedPhotmetricInterpretation(DicomDataSet ds)
 	{
 		if (!ds[Keyword.SamplesPerPixel].Exists)
 			return "";
@@ -93,7 +93,7 @@ internal abstract class PixelDecoder
 		// Each resolution level halves the size, so level 2 gives a zoom of 1/4 in the returned
 		// request.
 		int level = Image.GetMinimumCodeLength(Zoom);
-		return new PixelRequest(PixelRequest.UnitBounds, 1f / (1 << level), RequestType.Synchronous, Frame, Image.Layout.a);
+		return new PixelRequest(PixelRequest.UnitBounds, 1f / (1 << level), RequestType.Synchronous, Frame, Image.Layout.ComponentCount);
 	}
 
 	internal void DecodeSamples(BitPlaneCoder coder, DicomCodecBaseArguments args, Array destination, PixelRequest request)
@@ -107,28 +107,28 @@ internal abstract class PixelDecoder
 		// Bounds are divided with rounding up, matching how reduced resolution levels round their
 		// extents; for example 5 columns at level 1 give 3.
 		int scale = 1 << level;
-		int startColumn = Resolution.CeilDiv(coder.Layout.v(0), scale);
-		int endColumn = Resolution.CeilDiv(coder.Layout.x(0), scale);
-		int startRow = Resolution.CeilDiv(coder.Layout.w(0), scale);
-		int endRow = Resolution.CeilDiv(coder.Layout.y(0), scale);
+		int startColumn = Resolution.CeilDiv(coder.Layout.GetTileOriginX(0), scale);
+		int endColumn = Resolution.CeilDiv(coder.Layout.GetTileOriginY(0), scale);
+		int startRow = Resolution.CeilDiv(coder.Layout.GetTileEndX(0), scale);
+		int endRow = Resolution.CeilDiv(coder.Layout.GetTileEndY(0), scale);
 		uint bytesPerSample = (uint)((args.BitsAllocated + 7) / 8);
-		int columns = Resolution.CeilDivLong((long)coder.Layout.h, scale) - Resolution.CeilDivLong((long)coder.Layout.f, scale);
-		int rows = Resolution.CeilDivLong((long)coder.Layout.m, scale) - Resolution.CeilDivLong((long)coder.Layout.k, scale);
-		int lumaBits = coder.Layout.z(0);
+		int columns = Resolution.CeilDivLong((long)coder.Layout.width, scale) - Resolution.CeilDivLong((long)coder.Layout.originX, scale);
+		int rows = Resolution.CeilDivLong((long)coder.Layout.height, scale) - Resolution.CeilDivLong((long)coder.Layout.blockOriginX, scale);
+		int lumaBits = coder.Layout.GetBitDepth(0);
 		int cbBits = args.BitsStored;
 		int crBits = args.BitsStored;
 		// Chroma precision may differ from luma and is capped at BitsStored; with fewer than three
 		// components both keep BitsStored.
-		if (args.Planes == 3 && coder.Layout.e.Length > 2)
+		if (args.Planes == 3 && coder.Layout.bitDepths.Length > 2)
 		{
-			cbBits = Math.Min(coder.Layout.z(1), args.BitsStored);
-			crBits = Math.Min(coder.Layout.z(2), args.BitsStored);
+			cbBits = Math.Min(coder.Layout.GetBitDepth(1), args.BitsStored);
+			crBits = Math.Min(coder.Layout.GetBitDepth(2), args.BitsStored);
 		}
 
 		int offset;
 		int maxValue;
 		int minValue;
-		if (coder.Layout.aa(0))
+		if (coder.Layout.IsSigned(0))
 		{
 			// Signed data needs no shift; 8 bits clamps to -128..127.
 			offset = 0;
@@ -139,7 +139,7 @@ internal abstract class PixelDecoder
 		{
 			// Unsigned data is stored level-shifted around zero; adding 2^(bits-1) restores it,
 			// e.g. 8 bits gives offset 128 and range 0..255.
-			offset = 1 << coder.Layout.z(0) - 1;
+			offset = 1 << coder.Layout.GetBitDepth(0) - 1;
 			maxValue = (1 << lumaBits) - 1;
 			minValue = 0;
 		}
@@ -153,22 +153,22 @@ internal abstract class PixelDecoder
 
 		if (destination is byte[] && bytesPerSample == 1)
 		{
-			int xStep = coder.Layout.g[0];
-			int yStep = coder.Layout.l[0];
+			int xStep = coder.Layout.steps[0];
+			int yStep = coder.Layout.blockSteps[0];
 			byte[] pixels = destination as byte[];
 			// Multi-component data always goes through the colour path even for 8-bit output.
-			if (coder.Layout.a != 1)
+			if (coder.Layout.ComponentCount != 1)
 			{
 				CopyColor(coder, level, destination, columns, rows, offset, maxValue, cbBits, crBits);
 				return;
 			}
 			int[,] samples = coder.Coefficients[0][level][0];
-			uint firstColumn = (uint)((long)coder.Layout.f / scale);
-			uint lastColumn = (uint)((long)coder.Layout.h / scale);
-			uint firstRow = (uint)((long)coder.Layout.k / scale);
-			uint lastRow = (uint)((long)coder.Layout.m / scale);
-			int originX = coder.Layout.v(0);
-			int originY = coder.Layout.w(0);
+			uint firstColumn = (uint)((long)coder.Layout.originX / scale);
+			uint lastColumn = (uint)((long)coder.Layout.width / scale);
+			uint firstRow = (uint)((long)coder.Layout.blockOriginX / scale);
+			uint lastRow = (uint)((long)coder.Layout.height / scale);
+			int originX = coder.Layout.GetTileOriginX(0);
+			int originY = coder.Layout.GetTileEndX(0);
 			// With unit subsampling the division by the step is skipped; both loops give the same
 			// result.
 			if (xStep == 1 && yStep == 1)
@@ -270,7 +270,7 @@ internal abstract class PixelDecoder
 		var coefficients = coder.Coefficients;
 
 		// In this path the three component values are copied unchanged, with no colour conversion.
-		if (coder.Component.aa() != ComponentLayout.Planar)
+		if (coder.Component.ColorSpace() != ComponentLayout.Planar)
 		{
 			for (int x = 0; x < columns; x++)
 			{
@@ -279,9 +279,9 @@ internal abstract class PixelDecoder
 					// Output is interleaved RGB with three samples per pixel, so a row spans
 					// columns * 3 entries.
 					int index = y * columns * 3;
-					int first = coefficients[0][level][0][x / coder.Layout.g[0], y / coder.Layout.l[0]] + offset;
-					int second = coefficients[1][level][0][x / coder.Layout.g[1], y / coder.Layout.l[1]] + cbOffset;
-					int third = coefficients[2][level][0][x / coder.Layout.g[2], y / coder.Layout.l[2]] + crOffset;
+					int first = coefficients[0][level][0][x / coder.Layout.steps[0], y / coder.Layout.blockSteps[0]] + offset;
+					int second = coefficients[1][level][0][x / coder.Layout.steps[1], y / coder.Layout.blockSteps[1]] + cbOffset;
+					int third = coefficients[2][level][0][x / coder.Layout.steps[2], y / coder.Layout.blockSteps[2]] + crOffset;
 					Store(destination, index + 3 * x, Clamp(first, maxValue));
 					Store(destination, index + 3 * x + 1, Clamp(second, cbMax));
 					Store(destination, index + 3 * x + 2, Clamp(third, crMax));
@@ -290,13 +290,13 @@ internal abstract class PixelDecoder
 			return;
 		}
 
-		int lumaStepX = coder.Layout.g[0];
-		int lumaStepY = coder.Layout.l[0];
-		int cbStepX = coder.Layout.g[1];
-		int cbStepY = coder.Layout.l[1];
-		int crStepX = coder.Layout.g[2];
-		int crStepY = coder.Layout.l[2];
-		WaveletTransform transform = coder.Component.ab();
+		int lumaStepX = coder.Layout.steps[0];
+		int lumaStepY = coder.Layout.blockSteps[0];
+		int cbStepX = coder.Layout.steps[1];
+		int cbStepY = coder.Layout.blockSteps[1];
+		int crStepX = coder.Layout.steps[2];
+		int crStepY = coder.Layout.blockSteps[2];
+		WaveletTransform transform = coder.Component.Wavelet();
 
 		if (transform == WaveletTransform.Irreversible)
 		{
@@ -355,14 +355,14 @@ internal abstract class PixelDecoder
 
 	private static void GetChromaRange(BitPlaneCoder coder, int component, int bits, out int offset, out int maxValue)
 	{
-		if (coder.Layout.aa(component))
+		if (coder.Layout.IsSigned(component))
 		{
 			offset = 0;
 			maxValue = (1 << bits - 1) - 1;
 		}
 		else
 		{
-			offset = 1 << coder.Layout.z(component) - 1;
+			offset = 1 << coder.Layout.GetBitDepth(component) - 1;
 			maxValue = (1 << bits) - 1;
 		}
 	}

@@ -33,10 +33,10 @@ internal class RegionSlice
         this.Owner = owner;
         this.X = x;
         this.Y = y;
-        Rectangle r = owner.Parameters.GetRegion(this.Zoom, owner.Column, owner.Depth, this.X, this.Y, this.Layer);
+        Rectangle r = owner.Parameters.GetBlockRegion(this.Zoom, owner.Column, owner.Depth, this.X, this.Y, this.Layer);
         // Scale from the region's level grid up to full-resolution coordinates; with 5 levels and
         // Zoom clamped to 3 the factor is 1 << 2 = 4.
-        int num = 1 << owner.Parameters.LevelCounts[owner.Column] - BitPlaneCoder.ClampedDecrement(this.Zoom);
+        int num = 1 << owner.Parameters.BandLevels[owner.Column] - BitPlaneCoder.ClampedDecrement(this.Zoom);
         this.Bounds = Rectangle.FromLTRB(
             r.Left * num, 
             r.Top * num,

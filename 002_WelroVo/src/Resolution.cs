@@ -80,7 +80,7 @@ internal class Resolution : ICloneable, IDisposable
     public byte GetPrecision()
     {
         // A tile-level value, when one is resolved, takes precedence over the band's k.
-        return DefaultTile != null ? DefaultTile.Bytes[0] : DefaultBand.k;
+        return DefaultTile != null ? DefaultTile.Bytes[0] : DefaultBand.ProgressionOrder;
     }
     public int ClipLeft()
     {
@@ -189,7 +189,7 @@ internal class Resolution : ICloneable, IDisposable
         int count = 1;
         for (int i = 0; i < limit - 1; i++)
         {
-            if (!band.t(i))
+            if (!band.IsEligibleLevel(i))
             {
                 continue;
             }
@@ -265,8 +265,8 @@ internal class Resolution : ICloneable, IDisposable
                 // The shift operator binds looser than minus, so this is 1 << (u(level) - shift).
                 int shift = level != 0 ? 1 : 0;
                 int lastBand = level == 0 ? 0 : 3;
-                cellWidths[i][level] = 1 << band.u(level) - shift;
-                cellHeights[i][level] = 1 << band.v(level) - shift;
+                cellWidths[i][level] = 1 << band.LowNibbleAt(level) - shift;
+                cellHeights[i][level] = 1 << band.HighNibbleAt(level) - shift;
                 cellStepsX[i][level] = 1 << GetContextBitsX(level, i);
                 cellStepsY[i][level] = 1 << GetContextBitsY(level, i);
                 int size = CodeBlockSizes[i][level];
@@ -466,11 +466,11 @@ internal class Resolution : ICloneable, IDisposable
     public int GetContextBitsX(int level, int component)
     {
         // The context size is capped by the band's a + 2 and by the level's own size exponent.
-        return Math.Min(Bands[component].a + 2, Bands[component].u(level) - (level != 0 ? 1 : 0));
+        return Math.Min(Bands[component].CodeBlockWidthExp + 2, Bands[component].LowNibbleAt(level) - (level != 0 ? 1 : 0));
     }
     public int GetContextBitsY(int level, int component)
     {
-        return Math.Min(Bands[component].b + 2, Bands[component].v(level) - (level != 0 ? 1 : 0));
+        return Math.Min(Bands[component].CodeBlockHeightExp + 2, Bands[component].HighNibbleAt(level) - (level != 0 ? 1 : 0));
     }
     public int GetCellWidth(int component, int level)
     {
@@ -574,10 +574,10 @@ internal class Resolution : ICloneable, IDisposable
     /// </summary>
     public void BuildCodeBlocks(BitPlaneCoder.ProcessingMode mode)
     {
-        CodeBlocks = new CodeBlock[Bands[0].g + 1, geometry.ComponentCount][];
+        CodeBlocks = new CodeBlock[Bands[0].DecompositionLevels + 1, geometry.ComponentCount][];
         for (int i = 0; i < geometry.ComponentCount; i++)
         {
-            byte maxLevel = Bands[i].g;
+            byte maxLevel = Bands[i].DecompositionLevels;
             // The counter runs across all levels of one component and restarts per component.
             int counter = 0;
             for (int j = 0; j <= maxLevel; j++)
@@ -592,8 +592,8 @@ internal class Resolution : ICloneable, IDisposable
                     // components. For example, with 2x2 tiles, 3 components, tile 1, component 2
                     // and counter 5, the id is 1 + (2 + 5 * 3) * 4 = 69. TileIndex stays below the
                     // tile count, so distinct tiles do not collide.
-                    int id = (int)(TileIndex + (i + counter++ * coder.ComponentCount) * (long)coder.Layout.TileCountX() * coder.Layout.TileCountY());
-                    block.c = id;
+                    int id = (int)(TileIndex + (i + counter++ * coder.ComponentCount) * (long)coder.Layout.TileCountX * coder.Layout.TileCountY);
+                    block.Id = id;
                     // The dictionary is filled only in this mode. Dictionary.Add throws on a
                     // repeated id, so running BuildCodeBlocks twice on the same instance in this
                     // mode fails.

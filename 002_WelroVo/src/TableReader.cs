@@ -10,14 +10,14 @@ internal class TableReader
 
 	public void ReadTable(BitPlaneCoder A_0)
 	{
-		TransferTable(A_0, BitPlaneCoder.ProcessingMode.a);
+		TransferTable(A_0, BitPlaneCoder.ProcessingMode.Read);
 	}
 
 	public void ResetAndReadTable(BitPlaneCoder A_0)
 	{
 		// The marker is written before the length and the pairs.
-		A_0.WriteMarker(ChunkTag.k);
-		TransferTable(A_0, BitPlaneCoder.ProcessingMode.b);
+		A_0.WriteMarker(ChunkTag.Crg);
+		TransferTable(A_0, BitPlaneCoder.ProcessingMode.Write);
 	}
 
 	public void TransferTable(BitPlaneCoder A_0, BitPlaneCoder.ProcessingMode A_1)
@@ -28,7 +28,7 @@ internal class TableReader
 		// length below 6 gives zero pairs.
 		int num2 = (tableLength - 2) / 4;
 		// Arrays are allocated only in mode a, so other modes need them already filled.
-		if (A_1 == BitPlaneCoder.ProcessingMode.a)
+		if (A_1 == BitPlaneCoder.ProcessingMode.Read)
 		{
 			firstEntries = DicomHelpers.CreateUShortArray((long)num2);
 			secondEntries = DicomHelpers.CreateUShortArray((long)num2);

@@ -22,10 +22,10 @@ internal class TileComponentDecoder
 	{
 		this.Tile = tile;
 		this.ComponentIndex = componentIndex;
-		StartIndex = Tile.aig;
-		CoderIndex = Tile.j;
-		TileWidth = Tile.e();
-		TileHeight = Tile.f();
+		StartIndex = Tile.Level;
+		CoderIndex = Tile.Component;
+		TileWidth = Tile.GetColumn();
+		TileHeight = Tile.GetRow();
 	}
 
 	public bool DecodeBlock() //throws DicomException
@@ -36,8 +36,8 @@ internal class TileComponentDecoder
 			return true;
 		}
 		headerRead = true;
-		Resolution resolution = Tile.l;
-		BitPlaneCoder coder = Tile.d;
+		Resolution resolution = Tile.Tile;
+		BitPlaneCoder coder = Tile.Coder;
 		byte[] buffer = resolution.Buffer;
 		coder.WriteFlag(true);
 		// A zero bit marks an empty packet with no block data, so nothing more is read.
@@ -47,9 +47,9 @@ internal class TileComponentDecoder
 		{
 			return true;
 		}
-		for (int level = Tile.aie; level <= Tile.aid; level++)
+		for (int level = Tile.FirstLayer; level <= Tile.LastLayer; level++)
 		{
-			TrellisBlock block = Tile.a[level];
+			TrellisBlock block = Tile.Layers[level];
 			for (int row = 0; row < block.Height; row++)
 			{
 				for (int col = 0; col < block.Width; col++)
@@ -66,7 +66,7 @@ internal class TileComponentDecoder
 					}
 					else
 					{
-						slice.Visited[ComponentIndex] = !block.Costs.e(col, row, ComponentIndex);
+						slice.Visited[ComponentIndex] = !block.Costs.Examine(col, row, ComponentIndex);
 					}
 					if (!slice.Visited[ComponentIndex])
 					{
@@ -74,11 +74,11 @@ internal class TileComponentDecoder
 					}
 					if (!block.Visited[col, row])
 					{
-						slice.Cursor = block.PrevCosts.c(col, row);
+						slice.Cursor = block.PrevCosts.Resolve(col, row);
 					}
 					int start = slice.Sum();
 					slice.Sums[ComponentIndex] = coder.ReadCodingPasses();
-					int segmentCount = resolution.Bands[CoderIndex].t(start, slice.Sums[ComponentIndex] - 1) + 1;
+					int segmentCount = resolution.Bands[CoderIndex].CountIncluded(start, slice.Sums[ComponentIndex] - 1) + 1;
 					slice.Rows[ComponentIndex] = DicomHelpers.CreateIntArray(segmentCount);
 					block.Visited[col, row] = true;
 					// The length bit count only grows: each extra bit read here is kept for later
@@ -87,7 +87,7 @@ internal class TileComponentDecoder
 					int end = start + slice.Sums[ComponentIndex];
 					for (int segment = 0; segment < segmentCount; segment++)
 					{
-						int passes = resolution.Bands[CoderIndex].u(start, end);
+						int passes = resolution.Bands[CoderIndex].CountSegments(start, end);
 						// Each segment length takes the block's flag bits plus log2 of its pass
 						// count, for example 3 flag bits and 4 passes give 5 bits.
 						int bits = block.Flags[col, row] + DicomHelpers.Log2Int(passes);
@@ -102,11 +102,11 @@ internal class TileComponentDecoder
 					}
 					// The last component always counts as done, even when the band does not end a
 					// segment at this pass.
-					slice.Done[ComponentIndex] = resolution.Bands[CoderIndex].t(start - 1) || ComponentIndex == slice.Done.Length - 1;
+					slice.Done[ComponentIndex] = resolution.Bands[CoderIndex].IsEligibleLevel(start - 1) || ComponentIndex == slice.Done.Length - 1;
 				}
 			}
 		}
-		if (resolution.DefaultBand.z() && coder.ReadMarker() != ChunkTag.r)
+		if (resolution.DefaultBand.UsesReset() && coder.ReadMarker() != ChunkTag.Eph)
 		{
 			throw new DicomException(526);
 		}
@@ -116,13 +116,13 @@ internal class TileComponentDecoder
 		}
 		// All segment lengths were summed in the first pass, so a body cut short is caught here
 		// before any bytes are copied.
-		if (coder.aw() < coder.StreamPosition + totalLength)
+		if (coder.GetStreamLength() < coder.StreamPosition + totalLength)
 		{
 			return false;
 		}
-		for (int level = Tile.aie; level <= Tile.aid; level++)
+		for (int level = Tile.FirstLayer; level <= Tile.LastLayer; level++)
 		{
-			TrellisBlock block = Tile.a[level];
+			TrellisBlock block = Tile.Layers[level];
 			for (int row = 0; row < block.Height; row++)
 			{
 				for (int col = 0; col < block.Width; col++)
@@ -135,7 +135,7 @@ internal class TileComponentDecoder
 					int streamIndex = resolution.CountSegments(CoderIndex, slice.SumFirst(ComponentIndex) + 1) - 1;
 					if (slice.Streams == null)
 					{
-						int streamCount = resolution.CountSegments(CoderIndex, (resolution.Precincts[CoderIndex].c(resolution, StartIndex, CoderIndex, level) - slice.Cursor) * 3 - 2);
+						int streamCount = resolution.CountSegments(CoderIndex, (resolution.Precincts[CoderIndex].GetMagnitudeBitplanes(resolution, StartIndex, CoderIndex, level) - slice.Cursor) * 3 - 2);
 						slice.Streams = new MemoryStream[streamCount];
 						for (int index = 0; index < streamCount; index++)
 						{
@@ -148,7 +148,7 @@ internal class TileComponentDecoder
 						// Written as position > end - length so the check cannot overflow when
 						// length is large; the slice is then cleared so a later pass does not use
 						// a half-copied segment.
-						if (coder.StreamPosition > coder.aw() - length)
+						if (coder.StreamPosition > coder.GetStreamLength() - length)
 						{
 							slice.Visited[ComponentIndex] = false;
 							slice.Rows[ComponentIndex][segment] = 0;
@@ -185,16 +185,16 @@ internal class TileComponentDecoder
 
 	public void WriteBlock()
 	{
-		BitPlaneCoder coder = Tile.d;
+		BitPlaneCoder coder = Tile.Coder;
 		coder.WriteFlag(false);
 		coder.WriteBit(IsLastPass);
 		if (!IsLastPass)
 		{
 			return;
 		}
-		for (int level = Tile.aie; level <= Tile.aid; level++)
+		for (int level = Tile.FirstLayer; level <= Tile.LastLayer; level++)
 		{
-			TrellisBlock block = Tile.a[level];
+			TrellisBlock block = Tile.Layers[level];
 			for (int row = 0; row < block.Height; row++)
 			{
 				for (int col = 0; col < block.Width; col++)
@@ -210,7 +210,7 @@ internal class TileComponentDecoder
 					}
 					else
 					{
-						block.Alternatives.c(col, row, ComponentIndex);
+						block.Alternatives.Refine(col, row, ComponentIndex);
 					}
 					if (!slice.Visited[ComponentIndex])
 					{
@@ -218,7 +218,7 @@ internal class TileComponentDecoder
 					}
 					if (!block.Visited[col, row])
 					{
-						block.PrevAlternatives.c(col, row, int.MaxValue);
+						block.PrevAlternatives.Refine(col, row, int.MaxValue);
 					}
 					coder.WriteCodingPasses(slice.Sums[ComponentIndex]);
 					int bits = DicomHelpers.Log2Int(slice.Rows[ComponentIndex][0]) + 1 - DicomHelpers.Log2Int(slice.Sums[ComponentIndex]);
@@ -235,9 +235,9 @@ internal class TileComponentDecoder
 		coder.FlushBitBuffer();
 		// Bodies follow the flushed header in the same block order, so both loops must visit
 		// slices identically.
-		for (int level = Tile.aie; level <= Tile.aid; level++)
+		for (int level = Tile.FirstLayer; level <= Tile.LastLayer; level++)
 		{
-			TrellisBlock block = Tile.a[level];
+			TrellisBlock block = Tile.Layers[level];
 			for (int row = 0; row < block.Height; row++)
 			{
 				for (int col = 0; col < block.Width; col++)

@@ -23,7 +23,7 @@ internal class TileDataCodec
 
     public void Decode(BitPlaneCoder coder)
     {
-        coder.WriteMarker(ChunkTag.Segment);
+        coder.WriteMarker(ChunkTag.Poc);
         this.EncodeFields(coder, BitPlaneCoder.ProcessingMode.Write);
     }
 

@@ -52,7 +52,7 @@ class TrellisBlock
                 // Every cell starts with flag value 3, the same value Compute sets on cells that
                 // have a visited layer.
                 Flags[index1, index2] = 3;
-                Nodes[index1, index2] = new RegionSlice(parameters.DefaultBand.e, Row, Variant, index1, index2, this);
+                Nodes[index1, index2] = new RegionSlice(parameters.DefaultBand.Layers, Row, Variant, index1, index2, this);
                 // Each slice is also registered with the owning coder, so constructing a block has
                 // that side effect.
                 owner.CodeBlocks.Add(Nodes[index1, index2]);
@@ -80,7 +80,7 @@ class TrellisBlock
     {
         // Layers from start up to the column's layer count are cleared, leaving earlier layers
         // intact.
-        int layerCount = Parameters.Bands[Column].e;
+        int layerCount = Parameters.Bands[Column].Layers;
         if (Nodes == null)
             return;
         foreach (RegionSlice slice in Nodes)
@@ -105,7 +105,7 @@ class TrellisBlock
                 // int.MaxValue marks a cell with no visited layer in both tables.
                 firstLayers[index1, index2] = int.MaxValue;
                 cursors[index1, index2] = int.MaxValue;
-                int layerCount = Parameters.DefaultBand.e;
+                int layerCount = Parameters.DefaultBand.Layers;
                 // On reset a slice without a current stream starts reading from its first stream
                 // at position zero.
                 if (reset && slice.Streams != null && slice.Source == null)
@@ -122,7 +122,7 @@ class TrellisBlock
                     // The cursor recorded is the slice's cursor after the last visited layer,
                     // since later layers overwrite it.
                     cursors[index1, index2] = slice.Cursor;
-                    Source.aic[layer].ags = true;
+                    Source.Passes[layer].IsLastPass = true;
                     Flags[index1, index2] = 3;
                 }
             }

@@ -101,10 +101,10 @@ internal class KeyComparer : System.Collections.Generic.IComparer<TileComponentD
             foreach (TileComponentDecoder current in items)
             {
                 if (current.ComponentIndex < codec.Offsets[index]
-                    && current.Tile.aig >= codec.Marks[index]
-                    && current.Tile.aig < codec.Extras[index]
-                    && current.Tile.j >= codec.Attributes[index]
-                    && current.Tile.j < codec.Tiles[index])
+                    && current.Tile.Level >= codec.Marks[index]
+                    && current.Tile.Level < codec.Extras[index]
+                    && current.Tile.Component >= codec.Attributes[index]
+                    && current.Tile.Component < codec.Tiles[index])
                 {
                     current.Limit = index;
                 }
@@ -114,8 +114,8 @@ internal class KeyComparer : System.Collections.Generic.IComparer<TileComponentD
 }
 internal class RankedItem : System.IComparable<RankedItem>
 {
-    public RegionSlice Sums;
-    public double Weights;
+    public RegionSlice Position;
+    public double Weight;
     public double Score;
     public int Index = -1;
     public int Passes;

@@ -291,7 +291,7 @@ internal sealed class LicenseGuard
             LicensedFunctions functions;
             DateTime start;
             DateTime expiry;
-            ColourSpace state;
+            LicenseDetails state;
             DicomLicense currentLicense = DicomLicense.CurrentLicense;
             currentLicense.ReadLicenseFields(out type, out functions, out start, out expiry, out state);
             // The details are compared against the licence's own properties. Any mismatch, or a

@@ -61,7 +61,7 @@ internal static class AppDataPaths
 		{
 			directoryInfo = CreateCompanyFolder();
 			// ACLs are set only when the platform value converts to 0.
-			if (Convert.ToInt32(DicomGlobal.platform) == 0)
+			if (Convert.ToInt32(DicomGlobal.MultimediaTimer) == 0)
 			{
 				FileSystemAccessRule fileSystemAccessRule = new FileSystemAccessRule(sid, FileSystemRights.Modify, AccessControlType.Allow);
 				bool modified = false;
@@ -75,7 +75,7 @@ internal static class AppDataPaths
 			return;
 		}
 		directoryInfo = Directory.CreateDirectory(GetAppFolderPath());
-		if (!A_0 || Convert.ToInt32(DicomGlobal.platform) != 0)
+		if (!A_0 || Convert.ToInt32(DicomGlobal.MultimediaTimer) != 0)
 		{
 			return;
 		}

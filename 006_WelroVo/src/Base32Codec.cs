@@ -26,18 +26,18 @@ internal class Base32Codec
 			lookup[alphabet[i]] = i;
 	}
 
-	public static string Encode(BitBuffer value)
+	public static string Encode(BigInteger2 value)
 	{
-		BitBuffer bits = new BitBuffer(value.g());
+		BigInteger2 bits = new BigInteger2(value.ToByteArray());
 		string result = "";
 		for (int i = 0; i < 20; i++)
 		{
-			byte[] bytes = bits.g();
+			byte[] bytes = bits.ToByteArray();
 			if (bytes.Length != 0)
 				result += alphabet[bytes[0] & 31].ToString();
 			else
 				result += alphabet[0].ToString();
-			bits = BitBuffer.a(bits, 5);
+			bits = BigInteger2.ShiftRight(bits, 5);
 			// A dash follows every fourth symbol except the last, giving five groups of four.
 			if (i % 4 == 3 && i != 19)
 				result += "-";
@@ -45,14 +45,14 @@ internal class Base32Codec
 		return result;
 	}
 
-	public static BitBuffer Decode(string text)
+	public static BigInteger2 Decode(string text)
 	{
-		BitBuffer result = new BitBuffer();
+		BigInteger2 result = new BigInteger2();
 		string s = Regex.Replace(text.ToUpper(), "-", "");
 		// Symbols are read from the last to the first, the reverse of the order Encode writes
 		// them. The text needs at least 20 symbols once dashes are removed.
 		for (int i = 19; i >= 0; i--)
-			result = BitBuffer.j(BitBuffer.b(result, 5), BitBuffer.a(lookup[s[i]]));
+			result = BigInteger2.AddSigned(BigInteger2.ShiftLeft(result, 5), BigInteger2.FromByte(lookup[s[i]]));
 		return result;
 	}
 }

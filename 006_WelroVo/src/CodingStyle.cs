@@ -5,7 +5,7 @@ using System.Windows;
 /// Coding style segment, shared by the default and per-component markers; the marker decides which
 /// fields are written.
 /// </summary>
-internal class CodingStyle
+internal class Band
 {
     public byte CodeBlockWidthExp;
 
@@ -21,7 +21,7 @@ internal class CodingStyle
 
     public byte DecompositionLevels;
 
-    private readonly ImageFlag marker;
+    private readonly ChunkTag marker;
 
     public byte ThreeChannel;
 
@@ -33,7 +33,7 @@ internal class CodingStyle
 
     public byte WaveletKind;
 
-    public CodingStyle(ImageFlag marker)
+    public Band(ChunkTag marker)
     {
         this.marker = marker;
     }
@@ -85,9 +85,9 @@ internal class CodingStyle
     }
 
     [System.Runtime.CompilerServices.SpecialName]
-    public PixelDecompressor.PlanarMode ColorSpace()
+    public PixelDecoder.ComponentLayout ColorSpace()
     {
-        return (PixelDecompressor.PlanarMode) this.ThreeChannel;
+        return (PixelDecoder.ComponentLayout) this.ThreeChannel;
     }
 
     [System.Runtime.CompilerServices.SpecialName]
@@ -117,7 +117,7 @@ internal class CodingStyle
             this.PrecinctSizes = new byte[this.DecompositionLevels + 1];
             // 17 times the exponent puts the same value in both nibbles; a size of 128 gives 17 *
             // 7 = 119, which is 0x77.
-            byte precinctSize = (byte) (17 * ImageUtilities.Log2Int(options.PrecinctSize));
+            byte precinctSize = (byte) (17 * DicomHelpers.Log2Int(options.PrecinctSize));
             for (int index = 0; index <= this.DecompositionLevels; index++)
             {
                 this.PrecinctSizes[index] = precinctSize;
@@ -182,54 +182,54 @@ internal class CodingStyle
     /// <summary>
     /// Reads despite the name, because the Read mode is passed.
     /// </summary>
-    public void Encode(ByteStream stream)
+    public void Encode(BitPlaneCoder stream)
     {
-        this.Transfer(stream, ByteStream.AccessMode.Read);
+        this.Transfer(stream, BitPlaneCoder.ProcessingMode.Read);
     }
 
-    public void EncodeWithHeader(ByteStream stream)
+    public void EncodeWithHeader(BitPlaneCoder stream)
     {
         // The marker goes out before the body; the length field written next excludes the marker.
         stream.WriteMarker(this.marker);
-        this.Transfer(stream, ByteStream.AccessMode.Write);
+        this.Transfer(stream, BitPlaneCoder.ProcessingMode.Write);
     }
 
-    public void Transfer(ByteStream stream, ByteStream.AccessMode mode)
+    public void Transfer(BitPlaneCoder stream, BitPlaneCoder.ProcessingMode mode)
     {
-        stream.Transfer(ref this.segmentLength, mode);
+        stream.TransferUShort(ref this.segmentLength, mode);
         // Only the component marker carries the component index, two bytes when there are 257 or
         // more components, otherwise one.
-        if (this.marker == ImageFlag.CodingStyleComponent)
+        if (this.marker == ChunkTag.Coc)
         {
-            if (stream.GetComponentCount() >= 257)
+            if (stream.ComponentCount >= 257)
             {
-                stream.Transfer(ref this.Offset, mode);
+                stream.TransferUShort(ref this.Offset, mode);
             }
             else
             {
                 byte component = (byte) this.Offset;
-                stream.Transfer(ref component, mode);
+                stream.TransferByte(ref component, mode);
                 this.Offset = component;
             }
         }
-        stream.Transfer(ref this.style, mode);
+        stream.TransferByte(ref this.style, mode);
         // Progression order, layers and the three-channel byte exist only in the default marker.
-        if (this.marker == ImageFlag.CodingStyleDefault)
+        if (this.marker == ChunkTag.Cod)
         {
-            stream.Transfer(ref this.ProgressionOrder, mode);
-            stream.Transfer(ref this.Layers, mode);
-            stream.Transfer(ref this.ThreeChannel, mode);
+            stream.TransferByte(ref this.ProgressionOrder, mode);
+            stream.TransferUShort(ref this.Layers, mode);
+            stream.TransferByte(ref this.ThreeChannel, mode);
         }
-        stream.Transfer(ref this.DecompositionLevels, mode);
-        stream.Transfer(ref this.CodeBlockWidthExp, mode);
-        stream.Transfer(ref this.CodeBlockHeightExp, mode);
-        stream.Transfer(ref this.Flags, mode);
-        stream.Transfer(ref this.WaveletKind, mode);
+        stream.TransferByte(ref this.DecompositionLevels, mode);
+        stream.TransferByte(ref this.CodeBlockWidthExp, mode);
+        stream.TransferByte(ref this.CodeBlockHeightExp, mode);
+        stream.TransferByte(ref this.Flags, mode);
+        stream.TransferByte(ref this.WaveletKind, mode);
         // Precinct sizes are present only when style bit 1 is set, one byte for each level plus
         // one.
         if ((this.style & 1) > 0)
         {
-            stream.Transfer(ref this.PrecinctSizes, this.DecompositionLevels + 1, mode);
+            stream.TransferBytes(ref this.PrecinctSizes, this.DecompositionLevels + 1, mode);
         }
     }
 

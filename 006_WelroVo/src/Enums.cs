@@ -117,10 +117,14 @@ internal enum Access
     ReadWrite = 1
 }
 
+/// <summary>
+/// The platform the process runs on (DicomGlobal.MultimediaTimer): North is Windows, East Linux,
+/// South macOS and West any Mono runtime. Windows is 0, which StoragePaths and AppDataPaths test.
+/// </summary>
 internal enum Corner
 {
-    TopLeft = 0,
-    TopRight = 1,
-    BottomLeft = 2,
-    BottomRight = 3
+    North = 0,
+    East = 1,
+    South = 2,
+    West = 3
 }

@@ -23,12 +23,12 @@ internal class HuffmanTable : CacheItem, IComparable<HuffmanTable>
 
     static HuffmanTable()
     {
-        Bases = ImageUtilities.NewUShortArray(17L);
-        Offsets = ImageUtilities.NewUShortArray(17L);
-        Masks = ImageUtilities.NewUShortArray(17L);
-        Limits = ImageUtilities.NewUShortArray(17L);
+        Bases = DicomHelpers.CreateUShortArray(17L);
+        Offsets = DicomHelpers.CreateUShortArray(17L);
+        Masks = DicomHelpers.CreateUShortArray(17L);
+        Limits = DicomHelpers.CreateUShortArray(17L);
         Cache = new WeakCache<HuffmanTable>();
-        ReverseLookup = ImageUtilities.NewByteArray(65536L);
+        ReverseLookup = DicomHelpers.CreateByteArray(65536L);
 
         int index = 1;
         int limit = 2;
@@ -142,7 +142,7 @@ internal class HuffmanTable : CacheItem, IComparable<HuffmanTable>
 
     internal static byte[] BuildLookup(byte[] counts, byte[] values)
     {
-        byte[] result = ImageUtilities.NewByteArray(17L);
+        byte[] result = DicomHelpers.CreateByteArray(17L);
         int index = 0;
         for (byte length = 1; length <= 16; length++)
         {
@@ -157,15 +157,15 @@ internal class HuffmanTable : CacheItem, IComparable<HuffmanTable>
 
     private void Build()
     {
-        byte[] sizes = ImageUtilities.NewByteArray(257L);
-        this.codeWords = ImageUtilities.NewUShortArray(257L);
-        this.Values = ImageUtilities.NewUShortArray(256L);
-        this.Sizes = ImageUtilities.NewByteArray(256L);
-        this.SymbolValues = ImageUtilities.NewByteArray(65536L);
-        this.SymbolIndex = ImageUtilities.NewByteArray(65536L);
-        this.SymbolExtras = ImageUtilities.NewByteArray(65536L);
-        this.SymbolBits = ImageUtilities.NewByteArray(65536L);
-        this.Table = ImageUtilities.NewUShortArray(65536L);
+        byte[] sizes = DicomHelpers.CreateByteArray(257L);
+        this.codeWords = DicomHelpers.CreateUShortArray(257L);
+        this.Values = DicomHelpers.CreateUShortArray(256L);
+        this.Sizes = DicomHelpers.CreateByteArray(256L);
+        this.SymbolValues = DicomHelpers.CreateByteArray(65536L);
+        this.SymbolIndex = DicomHelpers.CreateByteArray(65536L);
+        this.SymbolExtras = DicomHelpers.CreateByteArray(65536L);
+        this.SymbolBits = DicomHelpers.CreateByteArray(65536L);
+        this.Table = DicomHelpers.CreateUShortArray(65536L);
 
         int declared = this.CountCodes();
         // Rejects tables with no codes, more than 256 codes, or fewer data symbols than declared
@@ -299,10 +299,10 @@ internal class HuffmanTable : CacheItem, IComparable<HuffmanTable>
 
     internal static void BuildCodes(int[] frequencies, out byte[] bits, out byte[] values)
     {
-        bits = ImageUtilities.NewByteArray(33L);
-        values = ImageUtilities.NewByteArray(257L);
-        short[] codeSizes = ImageUtilities.NewShortArray(257L);
-        short[] others = ImageUtilities.NewShortArray(257L);
+        bits = DicomHelpers.CreateByteArray(33L);
+        values = DicomHelpers.CreateByteArray(257L);
+        short[] codeSizes = DicomHelpers.CreateShortArray(257L);
+        short[] others = DicomHelpers.CreateShortArray(257L);
 
         for (short i = 0; i < 257; i++)
         {

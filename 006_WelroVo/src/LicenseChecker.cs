@@ -16,6 +16,10 @@ internal class LicenseChecker
     const int NoLicenseCode = 496;
     const int LicenseStatusCode = 599;
 
+    // Product bits of the licensed functions: the .NET toolkit and the ActiveX one.
+    const LicensedFunctions DotNetProduct = (LicensedFunctions)0x1000;
+    const LicensedFunctions ActiveXProduct = (LicensedFunctions)0x2000;
+
     private static string Message = "";
 
     /// <summary>
@@ -39,7 +43,7 @@ internal class LicenseChecker
         {
             LicenseTypes lt;
             LicensedFunctions lf;
-            ColourSpace colour_space;
+            LicenseDetails colour_space;
             DateTime issue_date;
             DateTime end_date;
 
@@ -58,15 +62,15 @@ internal class LicenseChecker
             // end date gives 0, so the trial and demo dialogs still show on that day.
             int days = (int)ts.TotalDays;
 
-            // Only AccessControl or neither of the two platform bits is accepted; any value with
-            // Authentication set is rejected.
-            LicensedFunctions platform = lf & (LicensedFunctions.AccessControl | LicensedFunctions.Authentication);
-            if (platform != 0 && platform != LicensedFunctions.AccessControl)
+            // Only the .NET bit or neither of the two product bits is accepted; any value with
+            // the ActiveX bit set is rejected.
+            LicensedFunctions platform = lf & (DotNetProduct | ActiveXProduct);
+            if (platform != 0 && platform != DotNetProduct)
             {
                 throw new DicomException(LicenseStatusCode, "This license is not for WelroVo.NET");
             }
 
-            if (show_messages && colour_space != ColourSpace.c)
+            if (show_messages && colour_space != LicenseDetails.Ram)
             {
                 bool restart = false;
 
@@ -363,7 +367,7 @@ internal class LicenseChecker
         internal void ShowMessageBox()
         {
             // Runs on its own thread and replaces any "XXX" still left in the text.
-            ImageUtilities.ShowMessage(Regex.Replace(description, "XXX", DicomGlobal.ProductName), "WelroVo licensing", System.Windows.Forms.MessageBoxIcon.Exclamation);
+            DicomHelpers.ShowMessage(Regex.Replace(description, "XXX", DicomGlobal.ProductName), "WelroVo licensing", System.Windows.Forms.MessageBoxIcon.Exclamation);
         }
     }
 }

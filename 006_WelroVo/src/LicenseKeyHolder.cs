@@ -1,9 +1,9 @@
 /// <summary>
-/// Holds a fixed byte sequence wrapped in a BitBuffer.
+/// Holds a fixed byte sequence wrapped in a BigInteger2.
 /// </summary>
 internal class LicenseKeyHolder
 {
-	internal static BitBuffer Key = new BitBuffer(new byte[]
+	internal static BigInteger2 Key = new BigInteger2(new byte[]
 	{
 		225,
 		243,

@@ -8,11 +8,11 @@ using System.Windows.Forms;
 using WelroVo;
 using Microsoft.Win32;
 
-internal class LicenseManager : LicenseStore
+internal class StandardLicense : WelroVo.LicenseManager
 {
     internal static LicenseService Service;
 
-    private static readonly BitBuffer keyBuffer;
+    private static readonly BigInteger2 keyBuffer;
 
     private static string[] cachedMachineIds;
 
@@ -20,7 +20,7 @@ internal class LicenseManager : LicenseStore
 
     private string licenseToken;
 
-    private LicenseManager()
+    private StandardLicense()
     {
     }
 
@@ -51,7 +51,7 @@ internal class LicenseManager : LicenseStore
     {
         if (cachedMachineIds == null)
         {
-            cachedMachineIds = MachineIdentity.GetLicenseFilePaths();
+            cachedMachineIds = SystemIdentity.GetLicensePaths();
         }
 
         return cachedMachineIds;
@@ -61,17 +61,17 @@ internal class LicenseManager : LicenseStore
     /// With throwOnMismatch false, a mismatch is logged and null is returned, so callers must check
     /// for null.
     /// </summary>
-    internal static LicenseManager CreateLicense(string token, string hash, bool throwOnMismatch)
+    internal static StandardLicense CreateLicense(string token, string hash, bool throwOnMismatch)
     {
-        var result = new LicenseManager();
+        var result = new StandardLicense();
         if (!result.VerifyLicense(token))
         {
             if (throwOnMismatch)
             {
-                LicenseStore.ThrowException(599, "Machine ID Mismatch");
+                WelroVo.LicenseManager.Fail(599, "Machine ID Mismatch");
             }
 
-            Logger.RecordSetting("Machine ID mismatch in License token", token);
+            Logger.LogConfigValue("Machine ID mismatch in License token", token);
             return null;
         }
 
@@ -106,8 +106,8 @@ internal class LicenseManager : LicenseStore
     {
         try
         {
-            var data = BitBuffer.a(Base32Codec.Decode(token), keyBuffer, LicenseKeyHolder.Key).g();
-            bool valid = this.ParseLicenseToken(data, LicenseStore.GetMachineIds());
+            var data = BigInteger2.ModPow(Base32Codec.Decode(token), keyBuffer, LicenseKeyHolder.Key).ToByteArray();
+            bool valid = this.ParseLicenseToken(data, WelroVo.LicenseManager.GetMachineIdList());
             if (valid)
             {
                 this.SetLicenseToken(token);
@@ -130,7 +130,7 @@ internal class LicenseManager : LicenseStore
     internal static int WriteLicenseToPaths(string hash, string token, ushort licenseId)
     {
         var count = 0;
-        var paths = LicenseStore.GetLicenseFilePaths();
+        var paths = WelroVo.LicenseManager.GetLicenseFilePaths();
         foreach (var path in paths)
         {
             try
@@ -170,7 +170,7 @@ internal class LicenseManager : LicenseStore
     private static bool WriteLicenseToRegistry(RegistryKey root, string hash, string token, ushort licenseId)
     {
         var result = false;
-        var registryKey = LicenseStore.CreateLicensesKey(root);
+        var registryKey = WelroVo.LicenseManager.CreateLicenseKey(root);
         try
         {
             if (registryKey != null)
@@ -194,7 +194,7 @@ internal class LicenseManager : LicenseStore
     /// </summary>
     private static string HashKey(string key)
     {
-        var hash = new SHA1CryptoServiceProvider().ComputeHash(LicenseStore.Windows1252Encoding.GetBytes(key));
+        var hash = new SHA1CryptoServiceProvider().ComputeHash(WelroVo.LicenseManager.AnsiEncoding.GetBytes(key));
         var text = string.Empty;
         foreach (var b in hash)
         {
@@ -209,7 +209,7 @@ internal class LicenseManager : LicenseStore
     /// through DicomLicense first. Only if that fails is the token written to the registry and
     /// files, and any one success counts as stored.
     /// </summary>
-    internal static LicenseManager ObtainLicense(string licenseKey, string token, out string message)
+    internal static StandardLicense ObtainLicense(string licenseKey, string token, out string message)
     {
         var hash = HashKey(licenseKey);
         var result = CreateLicense(token, hash, true);
@@ -217,15 +217,15 @@ internal class LicenseManager : LicenseStore
         if (!stored)
         {
             bool storedMachine = false;
-            // The local-machine hive is written only when the platform is not CacheMode2.b or the
+            // The local-machine hive is written only when the platform is not Corner.North (Windows) or the
             // process runs as administrator. The current-user hive and the files are always tried.
-            if (DicomGlobal.platform != CacheMode2.b || DicomGlobal.isAdministrator)
+            if (DicomGlobal.MultimediaTimer != Corner.North || DicomGlobal.IsRunningAsAdministrator)
             {
-                storedMachine = WriteLicenseToRegistry(Registry.LocalMachine, hash, token, result.m);
+                storedMachine = WriteLicenseToRegistry(Registry.LocalMachine, hash, token, result.Flags);
             }
 
-            bool storedUser = WriteLicenseToRegistry(Registry.CurrentUser, hash, token, result.m);
-            bool storedFile = WriteLicenseToPaths(hash, token, result.m) > 0;
+            bool storedUser = WriteLicenseToRegistry(Registry.CurrentUser, hash, token, result.Flags);
+            bool storedFile = WriteLicenseToPaths(hash, token, result.Flags) > 0;
             stored = storedMachine || storedUser || storedFile;
         }
 
@@ -266,19 +266,19 @@ internal class LicenseManager : LicenseStore
             ProtocolConstants.BaseDate + new TimeSpan(days, 0, 0, 0);
         // Fields are assigned only after the machine ID matches, so a rejected token leaves this
         // instance unchanged.
-        this.l = expiry;
-        this.m = BitConverter.ToUInt16(data, 4);
-        this.n = BitConverter.ToUInt16(data, 8);
-        this.o = BitConverter.ToUInt16(data, 10);
+        this.LastUpdated = expiry;
+        this.Flags = BitConverter.ToUInt16(data, 4);
+        this.Counter = BitConverter.ToUInt16(data, 8);
+        this.Checksum = BitConverter.ToUInt16(data, 10);
         return true;
     }
 
     /// <summary>
-    /// A candidate counts as a duplicate when its n and o equal those of any licence already found,
-    /// so the first source read wins. Both lists must hold LicenseManager instances, because the
+    /// A candidate counts as a duplicate when its Counter and Checksum equal those of any licence already found,
+    /// so the first source read wins. Both lists must hold StandardLicense instances, because the
     /// logging casts them to read the token and hash.
     /// </summary>
-    private static void MergeLicenses(List<LicenseStore> found, List<LicenseStore> candidates)
+    private static void MergeLicenses(List<WelroVo.LicenseManager> found, List<WelroVo.LicenseManager> candidates)
     {
         foreach (var candidate in candidates)
         {
@@ -286,7 +286,7 @@ internal class LicenseManager : LicenseStore
             foreach (var existing in found)
             {
                 bool same =
-                    candidate.n == existing.n && candidate.o == existing.o;
+                    candidate.Counter == existing.Counter && candidate.Checksum == existing.Checksum;
                 duplicate |= same;
             }
 
@@ -296,10 +296,10 @@ internal class LicenseManager : LicenseStore
             }
 
             found.Add(candidate);
-            Logger.RecordSetting(new string('=', 40), string.Empty);
-            Logger.RecordSetting("Valid licence found ", string.Concat(candidate.m, ", ", candidate.l));
-            Logger.RecordSetting("Using LicenseToken ", (candidate as LicenseManager).GetLicenseToken());
-            Logger.RecordSetting("Using Hash ", (candidate as LicenseManager).LicenseHash);
+            Logger.LogConfigValue(new string('=', 40), string.Empty);
+            Logger.LogConfigValue("Valid licence found ", string.Concat(candidate.Flags, ", ", candidate.LastUpdated));
+            Logger.LogConfigValue("Using LicenseToken ", (candidate as StandardLicense).GetLicenseToken());
+            Logger.LogConfigValue("Using Hash ", (candidate as StandardLicense).LicenseHash);
         }
     }
 
@@ -309,9 +309,9 @@ internal class LicenseManager : LicenseStore
     /// local-machine registry, licence file paths, then the machine-ID paths. That order decides
     /// which copy wins among duplicates.
     /// </summary>
-    internal static List<LicenseStore> GetMachineId()
+    internal static List<WelroVo.LicenseManager> GetMachineId()
     {
-        var list = new List<LicenseStore>();
+        var list = new List<WelroVo.LicenseManager>();
         string token;
         string hash;
         if (DicomLicense.RetrieveLicenseData(out token, out hash))
@@ -322,16 +322,16 @@ internal class LicenseManager : LicenseStore
         {
             MergeLicenses(list, ReadRegistryLicenses(Registry.CurrentUser));
             MergeLicenses(list, ReadRegistryLicenses(Registry.LocalMachine));
-            var paths = LicenseStore.GetLicenseFilePaths();
+            var paths = WelroVo.LicenseManager.GetLicenseFilePaths();
             foreach (var path in paths)
             {
-                Logger.RecordSetting("Checking file for licence", path);
+                Logger.LogConfigValue("Checking file for licence", path);
                 MergeLicenses(list, ReadLicenseFile(path));
             }
 
             foreach (var path in GetMachineIds())
             {
-                Logger.RecordSetting("Checking file for licence", path);
+                Logger.LogConfigValue("Checking file for licence", path);
                 MergeLicenses(list, ReadLicenseFile(path));
             }
         }
@@ -343,11 +343,11 @@ internal class LicenseManager : LicenseStore
     /// Each value name is a hash and its data is the token. Tokens that fail verification are
     /// logged and left out.
     /// </summary>
-    private static List<LicenseStore> ReadRegistryLicenses(RegistryKey root)
+    private static List<WelroVo.LicenseManager> ReadRegistryLicenses(RegistryKey root)
     {
-        Logger.RecordSetting("Reading from Registry", root.ToString());
-        var list = new List<LicenseStore>();
-        var registryKey = LicenseStore.GetLicensesKey(root);
+        Logger.LogConfigValue("Reading from Registry", root.ToString());
+        var list = new List<WelroVo.LicenseManager>();
+        var registryKey = WelroVo.LicenseManager.OpenLicenseKey(root);
         if (registryKey != null)
         {
             var valueNames = registryKey.GetValueNames();
@@ -355,11 +355,11 @@ internal class LicenseManager : LicenseStore
             {
                 var hash = valueNames[i];
                 var token = registryKey.GetValue(hash) as string;
-                Logger.RecordSetting("LicenseToken Found ", registryKey + "\\" + token);
+                Logger.LogConfigValue("LicenseToken Found ", registryKey + "\\" + token);
                 var license = CreateLicense(token, hash, false);
                 if (license == null)
                 {
-                    Logger.RecordSetting("Failed to Initiate a license from Token", registryKey + "\\" + token);
+                    Logger.LogConfigValue("Failed to Initiate a license from Token", registryKey + "\\" + token);
                 }
                 else
                 {
@@ -376,10 +376,10 @@ internal class LicenseManager : LicenseStore
     /// token is null, verification fails, and the pair is only logged. Invalid pairs are skipped
     /// and do not abort the read.
     /// </summary>
-    private static List<LicenseStore> ReadLicenseFile(string path)
+    private static List<WelroVo.LicenseManager> ReadLicenseFile(string path)
     {
-        Logger.RecordSetting("Checking license file ", path);
-        var list = new List<LicenseStore>();
+        Logger.LogConfigValue("Checking license file ", path);
+        var list = new List<WelroVo.LicenseManager>();
         if (!File.Exists(path))
         {
             return list;
@@ -390,11 +390,11 @@ internal class LicenseManager : LicenseStore
         {
             var hash = streamReader.ReadLine();
             var token = streamReader.ReadLine();
-            Logger.RecordSetting("LicenseToken Found from " + path, token);
+            Logger.LogConfigValue("LicenseToken Found from " + path, token);
             var license = CreateLicense(token, hash, false);
             if (license == null)
             {
-                Logger.RecordSetting("Failed to initiate license from license file ", path);
+                Logger.LogConfigValue("Failed to initiate license from license file ", path);
             }
             else
             {
@@ -419,7 +419,7 @@ internal class LicenseManager : LicenseStore
     /// </summary>
     internal static void ClearRegistryValues(RegistryKey root, string valueName)
     {
-        var registryKey = LicenseStore.CreateLicensesKey(root);
+        var registryKey = WelroVo.LicenseManager.CreateLicenseKey(root);
         if (registryKey != null)
         {
             var valueNames = registryKey.GetValueNames();
@@ -550,14 +550,14 @@ internal class LicenseManager : LicenseStore
                             continue;
                         }
 
-                        LicenseStore.LogMessage("ERROR DeActivating License: Proxy authentication Required");
+                        WelroVo.LicenseManager.LogMessage("ERROR DeActivating License: Proxy authentication Required");
                     }
                     else
                     {
-                        LicenseStore.LogMessage("ERROR DeActivating License: Web operation failed");
+                        WelroVo.LicenseManager.LogMessage("ERROR DeActivating License: Web operation failed");
                     }
 
-                    LicenseStore.LogMessage(ex.Message);
+                    WelroVo.LicenseManager.LogMessage(ex.Message);
                 }
                 else
                 {
@@ -565,29 +565,29 @@ internal class LicenseManager : LicenseStore
                     {
                         case WebExceptionStatus.NameResolutionFailure:
                         {
-                            LicenseStore.LogMessage(
+                            WelroVo.LicenseManager.LogMessage(
                                 "ERROR DeActivating License: The license server name could not be resolved");
                             break;
                         }
                         case WebExceptionStatus.ConnectFailure:
                         {
-                            LicenseStore.LogMessage("ERROR DeActivating License: Failed to connect to license server");
+                            WelroVo.LicenseManager.LogMessage("ERROR DeActivating License: Failed to connect to license server");
                             break;
                         }
                         case WebExceptionStatus.Timeout:
                         {
-                            LicenseStore.LogMessage("ERROR DeActivating License: Timed out connecting to license server");
+                            WelroVo.LicenseManager.LogMessage("ERROR DeActivating License: Timed out connecting to license server");
                             break;
                         }
                         case WebExceptionStatus.RequestProhibitedByProxy:
                         {
-                            LicenseStore.LogMessage(
+                            WelroVo.LicenseManager.LogMessage(
                                 "ERROR DeActivating License: Proxy Server prohibited connection to the license server");
                             break;
                         }
                         default:
                         {
-                            LicenseStore.LogMessage("ERROR DeActivating License: " + ex.Message);
+                            WelroVo.LicenseManager.LogMessage("ERROR DeActivating License: " + ex.Message);
                             break;
                         }
                     }
@@ -597,12 +597,12 @@ internal class LicenseManager : LicenseStore
             }
             catch (InvalidOperationException ex2)
             {
-                LicenseStore.LogMessage("ERROR DeActivating License: Web operation failed " + ex2.Message);
+                WelroVo.LicenseManager.LogMessage("ERROR DeActivating License: Web operation failed " + ex2.Message);
                 return ActivationStatus.Failure;
             }
             catch (Exception ex3)
             {
-                LicenseStore.LogMessage("ERROR DeActivating License: " + ex3.Message);
+                WelroVo.LicenseManager.LogMessage("ERROR DeActivating License: " + ex3.Message);
                 return ActivationStatus.Failure;
             }
         }
@@ -646,15 +646,15 @@ internal class LicenseManager : LicenseStore
                         }
 
                         error = "ERROR Getting RAMLicense: Proxy authentication Required";
-                        LicenseStore.LogMessage(error);
+                        WelroVo.LicenseManager.LogMessage(error);
                     }
                     else
                     {
                         error = "ERROR Getting RAMLicense: Web operation failed";
-                        LicenseStore.LogMessage(error);
+                        WelroVo.LicenseManager.LogMessage(error);
                     }
 
-                    LicenseStore.LogMessage(ex.Message);
+                    WelroVo.LicenseManager.LogMessage(ex.Message);
                 }
                 else
                 {
@@ -664,32 +664,32 @@ internal class LicenseManager : LicenseStore
                         {
                             error =
                                 "ERROR Getting RAMLicense: The license server name could not be resolved";
-                            LicenseStore.LogMessage(error);
+                            WelroVo.LicenseManager.LogMessage(error);
                             break;
                         }
                         case WebExceptionStatus.ConnectFailure:
                         {
                             error = "ERROR Getting RAMLicense: Failed to connect to license server";
-                            LicenseStore.LogMessage(error);
+                            WelroVo.LicenseManager.LogMessage(error);
                             break;
                         }
                         case WebExceptionStatus.Timeout:
                         {
                             error = "ERROR Getting RAMLicense: Timed out connecting to license server";
-                            LicenseStore.LogMessage(error);
+                            WelroVo.LicenseManager.LogMessage(error);
                             break;
                         }
                         case WebExceptionStatus.RequestProhibitedByProxy:
                         {
                             error =
                                 "ERROR Getting RAMLicense: Proxy Server prohibited connection to the license server";
-                            LicenseStore.LogMessage(error);
+                            WelroVo.LicenseManager.LogMessage(error);
                             break;
                         }
                         default:
                         {
                             error = "ERROR Getting RAMLicense: " + ex.Message;
-                            LicenseStore.LogMessage(error);
+                            WelroVo.LicenseManager.LogMessage(error);
                             break;
                         }
                     }
@@ -700,13 +700,13 @@ internal class LicenseManager : LicenseStore
             catch (InvalidOperationException ex2)
             {
                 error = "ERROR Getting RAMLicense: Web operation failed " + ex2.Message;
-                LicenseStore.LogMessage(error);
+                WelroVo.LicenseManager.LogMessage(error);
                 return ActivationStatus.Failure;
             }
             catch (Exception ex3)
             {
                 error = "ERROR Getting RAMLicense: " + ex3.Message;
-                LicenseStore.LogMessage(error);
+                WelroVo.LicenseManager.LogMessage(error);
                 return ActivationStatus.Failure;
             }
         }
@@ -752,15 +752,15 @@ internal class LicenseManager : LicenseStore
                         }
 
                         error = "ERROR Getting RAMLicense: Proxy authentication Required";
-                        LicenseStore.LogMessage(error);
+                        WelroVo.LicenseManager.LogMessage(error);
                     }
                     else
                     {
                         error = "ERROR Getting RAMLicense: Web operation failed";
-                        LicenseStore.LogMessage(error);
+                        WelroVo.LicenseManager.LogMessage(error);
                     }
 
-                    LicenseStore.LogMessage(ex.Message);
+                    WelroVo.LicenseManager.LogMessage(ex.Message);
                 }
                 else
                 {
@@ -770,32 +770,32 @@ internal class LicenseManager : LicenseStore
                         {
                             error =
                                 "ERROR Getting RAMLicense: The license server name could not be resolved";
-                            LicenseStore.LogMessage(error);
+                            WelroVo.LicenseManager.LogMessage(error);
                             break;
                         }
                         case WebExceptionStatus.ConnectFailure:
                         {
                             error = "ERROR Getting RAMLicense: Failed to connect to license server";
-                            LicenseStore.LogMessage(error);
+                            WelroVo.LicenseManager.LogMessage(error);
                             break;
                         }
                         case WebExceptionStatus.Timeout:
                         {
                             error = "ERROR Getting RAMLicense: Timed out connecting to license server";
-                            LicenseStore.LogMessage(error);
+                            WelroVo.LicenseManager.LogMessage(error);
                             break;
                         }
                         case WebExceptionStatus.RequestProhibitedByProxy:
                         {
                             error =
                                 "ERROR Getting RAMLicense: Proxy Server prohibited connection to the license server";
-                            LicenseStore.LogMessage(error);
+                            WelroVo.LicenseManager.LogMessage(error);
                             break;
                         }
                         default:
                         {
                             error = "ERROR Getting RAMLicense: " + ex.Message;
-                            LicenseStore.LogMessage(error);
+                            WelroVo.LicenseManager.LogMessage(error);
                             break;
                         }
                     }
@@ -806,13 +806,13 @@ internal class LicenseManager : LicenseStore
             catch (InvalidOperationException ex2)
             {
                 error = "ERROR Getting RAMLicense: Web operation failed " + ex2.Message;
-                LicenseStore.LogMessage(error);
+                WelroVo.LicenseManager.LogMessage(error);
                 return ActivationStatus.Failure;
             }
             catch (Exception ex3)
             {
                 error = "ERROR Getting RAMLicense: " + ex3.Message;
-                LicenseStore.LogMessage(error);
+                WelroVo.LicenseManager.LogMessage(error);
                 return ActivationStatus.Failure;
             }
         }
@@ -853,12 +853,12 @@ internal class LicenseManager : LicenseStore
                     }
                 }
 
-                LicenseStore.LogMessage("Error Sending MachineIDInfo: " + ex.Message);
+                WelroVo.LicenseManager.LogMessage("Error Sending MachineIDInfo: " + ex.Message);
                 return ActivationStatus.Failure;
             }
             catch (Exception ex2)
             {
-                LicenseStore.LogMessage("Error Sending MachineIDInfo: " + ex2.Message);
+                WelroVo.LicenseManager.LogMessage("Error Sending MachineIDInfo: " + ex2.Message);
                 return ActivationStatus.Failure;
             }
         }
@@ -869,7 +869,7 @@ internal class LicenseManager : LicenseStore
     /// Success into a Warning. Any other response is treated as the licence token itself and
     /// stored.
     /// </summary>
-    internal static LicenseManager ActivateLicense(string authenticationId, string originalLicense, string userName, string userEmail, string serverUrl, out string message, out string response, string proxyUser, string proxyPassword, string proxyDomain, out ActivationStatus status, ImageSource activationMethod)
+    internal static StandardLicense ActivateLicense(string authenticationId, string originalLicense, string userName, string userEmail, string serverUrl, out string message, out string response, string proxyUser, string proxyPassword, string proxyDomain, out ActivationStatus status, WelroVo.ZenmeRen.LicenseActivationMethod activationMethod)
     {
         RequestLicense(authenticationId, originalLicense, userName, userEmail, serverUrl, proxyUser, proxyPassword, proxyDomain, out status, out response, activationMethod);
         if (response == "ERROR: Unknown Authentication ID")
@@ -922,7 +922,7 @@ internal class LicenseManager : LicenseStore
     /// status stays Failure unless the service call returns. Every error path sets response to a
     /// string starting "ERROR", which ActivateLicense relies on.
     /// </summary>
-    private static void RequestLicense(string authenticationId, string originalLicense, string userName, string userEmail, string serverUrl, string proxyUser, string proxyPassword, string proxyDomain, out ActivationStatus status, out string response, ImageSource activationMethod)
+    private static void RequestLicense(string authenticationId, string originalLicense, string userName, string userEmail, string serverUrl, string proxyUser, string proxyPassword, string proxyDomain, out ActivationStatus status, out string response, WelroVo.ZenmeRen.LicenseActivationMethod activationMethod)
     {
         status = ActivationStatus.Failure;
         var license = GetLicenseService();
@@ -932,14 +932,14 @@ internal class LicenseManager : LicenseStore
         }
 
         var logCache = new List<string>();
-        // With ImageSource.c no machine details are sent. The original licence, when given, is
+        // With Offline activation no machine details are sent. The original licence, when given, is
         // sent either way.
-        if (activationMethod != ImageSource.c)
+        if (activationMethod != WelroVo.ZenmeRen.LicenseActivationMethod.Offline)
         {
             try
             {
                 var machineIds = "";
-                foreach (var machineId in LicenseStore.GetMachineIds())
+                foreach (var machineId in WelroVo.LicenseManager.GetMachineIdList())
                 {
                     machineIds = machineIds + " " + machineId;
                 }
@@ -969,7 +969,7 @@ internal class LicenseManager : LicenseStore
             try
             {
                 response = license.GetLicense2(
-                    LicenseStore.GetMachineId(), "WelroVo " + DicomGlobal.FileVersion, logCache.ToArray(), authenticationId, userName, userEmail, "Workstation");
+                    WelroVo.LicenseManager.GetPrimaryMachineId(), "WelroVo " + DicomGlobal.FileVersion, logCache.ToArray(), authenticationId, userName, userEmail, "Workstation");
                 status = ActivationStatus.Success;
             }
             catch (WebException ex2)
@@ -992,7 +992,7 @@ internal class LicenseManager : LicenseStore
                         response = "ERROR: Web operation failed";
                     }
 
-                    LicenseStore.LogMessage(ex2.Message);
+                    WelroVo.LicenseManager.LogMessage(ex2.Message);
                 }
                 else
                 {
@@ -1029,12 +1029,12 @@ internal class LicenseManager : LicenseStore
             catch (InvalidOperationException ex3)
             {
                 response = "ERROR: Web operation failed";
-                LicenseStore.LogMessage(ex3.Message);
+                WelroVo.LicenseManager.LogMessage(ex3.Message);
             }
             catch (Exception ex4)
             {
                 response = "ERROR: " + ex4.Message;
-                LicenseStore.LogMessage(ex4.Message);
+                WelroVo.LicenseManager.LogMessage(ex4.Message);
             }
 
             return;
@@ -1055,22 +1055,22 @@ internal class LicenseManager : LicenseStore
             var hostAddresses = Dns.GetHostAddresses(Dns.GetHostName());
             // Only the first host address is reported, or "localhost" when there is none.
             var address = (hostAddresses.Length != 0) ? hostAddresses[0].ToString() : "localhost";
-            var reply = license.GetLicense(LicenseStore.GetMachineId(), DicomGlobal.FileVersion,
+            var reply = license.GetLicense(WelroVo.LicenseManager.GetPrimaryMachineId(), DicomGlobal.FileVersion,
                 authenticationId, Process.GetCurrentProcess().MachineName, address, "Workstation");
             if (reply.StartsWith("ERROR: SHUTDOWN"))
             {
-                LicenseStore.LogMessage("Application Failure");
+                WelroVo.LicenseManager.LogMessage("Application Failure");
                 Application.Exit();
             }
             else
             {
-                LicenseStore.LogMessage("Online Use. Machine Name :" + Process.GetCurrentProcess().MachineName + " IP :" + address);
+                WelroVo.LicenseManager.LogMessage("Online Use. Machine Name :" + Process.GetCurrentProcess().MachineName + " IP :" + address);
             }
         }
         catch (Exception ex)
         {
-            LicenseStore.LogMessage("Offline Use");
-            LicenseStore.LogMessage(ex.Message);
+            WelroVo.LicenseManager.LogMessage("Offline Use");
+            WelroVo.LicenseManager.LogMessage(ex.Message);
         }
     }
 
@@ -1078,12 +1078,12 @@ internal class LicenseManager : LicenseStore
     /// Returns the first stored licence whose hash matches the key's SHA-1 hash, or null if there
     /// is none.
     /// </summary>
-    internal static LicenseManager LogMessage(string licenseKey)
+    internal static StandardLicense LogMessage(string licenseKey)
     {
         var hash = HashKey(licenseKey);
         foreach (var license in GetMachineId())
         {
-            var candidate = license as LicenseManager;
+            var candidate = license as StandardLicense;
             if (candidate == null || candidate.LicenseHash != hash)
             {
                 continue;
@@ -1096,26 +1096,26 @@ internal class LicenseManager : LicenseStore
     }
 
     /// <summary>
-    /// Colour space is always ColourSpace.a and data is always null for this licence kind.
+    /// The origin is always LicenseDetails.Standard and data is always null for this licence kind.
     /// </summary>
-    internal override void ReadLicenseData(out string hash, out ushort code1, out ushort code2, out string token, out WelroVo.Enums.LicensedFunctions functions, out WelroVo.Enums.LicenseTypes licenseType, out bool fullAccess, out DateTime expiry, out DateTime start, out ColourSpace colourSpace, out byte[] data)
+    internal override void ReadLicense(out string hash, out ushort code1, out ushort code2, out string token, out WelroVo.Enums.LicensedFunctions functions, out WelroVo.Enums.LicenseTypes licenseType, out bool fullAccess, out DateTime expiry, out DateTime start, out LicenseDetails colourSpace, out byte[] data)
     {
         hash = LicenseHash;
-        code1 = n;
-        code2 = o;
+        code1 = Counter;
+        code2 = Checksum;
         token = GetLicenseToken();
-        functions = LicensedFunctions();
+        functions = Functions();
         licenseType = LicenseType();
-        fullAccess = HasFullAccess();
-        expiry = l;
-        start = p;
-        colourSpace = ColourSpace.a;
+        fullAccess = IsActive();
+        expiry = LastUpdated;
+        start = CreatedAt;
+        colourSpace = LicenseDetails.Standard;
         data = null;
     }
 
-    static LicenseManager()
+    static StandardLicense()
     {
-        keyBuffer = BitBuffer.b(3);
+        keyBuffer = new BigInteger2(3);
     }
 
     internal enum ActivationStatus

@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 /// Checks a signed token bound to this machine and, when every check passes, becomes the single
 /// current token.
 /// </summary>
-internal class LicenseToken : LicenseBase
+internal class LicenseToken : WelroVo.LicenseManager
 {
 	private static LicenseToken current;
 
@@ -20,7 +20,7 @@ internal class LicenseToken : LicenseBase
 
 		if (A_0 == null)
 		{
-			LicenseBase.ThrowException(599, "Invalid License Token");
+			Fail(599, "Invalid License Token");
 		}
 
 		// Returns the payload without the 128-byte signature, or null when the signature does not
@@ -29,50 +29,50 @@ internal class LicenseToken : LicenseBase
 		
 		if (array == null)
 		{
-			LicenseBase.ThrowException(599, "Invalid License Token");
+			Fail(599, "Invalid License Token");
 		}
 		
 		int num = 0;
 		
 		// Payload layout: 12-byte product tag, 8-byte machine id, 4-byte value, 8-byte start
 		// ticks, 8-byte duration ticks, then trailing text.
-		if (LicenseBase.Utf8Encoding.GetString(array, num, 12) != "WelroVo")
+		if (Utf8Encoding.GetString(array, num, 12) != "WelroVo")
 		{
-			LicenseBase.ThrowException(599, "Invalid License Token");
+			Fail(599, "Invalid License Token");
 		}
 		
 		num += 12;
 
 		// The 8 characters must match the 8-hex-digit hash from GetMachineId, so the token only
 		// loads on the machine it was issued for.
-		if (LicenseBase.Utf8Encoding.GetString(array, num, 8) != LicenseBase.GetMachineId())
+		if (Utf8Encoding.GetString(array, num, 8) != GetPrimaryMachineId())
 		{
-			LicenseBase.ThrowException(599, "Invalid MachineID");
+			Fail(599, "Invalid MachineID");
 		}
 
 		num += 8;
 		// Only the low 16 bits of the 4-byte value are kept.
-		this.m = (ushort)BitConverter.ToInt32(array, num);
+		this.Flags = (ushort)BitConverter.ToInt32(array, num);
 		num += 4;
-		this.p = new DateTime(BitConverter.ToInt64(array, num));
+		this.CreatedAt = new DateTime(BitConverter.ToInt64(array, num));
 		num += 8;
 		
 		// Allows up to 2 seconds of clock skew before the start time is rejected.
-		if (DateTime.Now < this.p.Subtract(new TimeSpan(0, 0, 2)))
+		if (DateTime.Now < this.CreatedAt.Subtract(new TimeSpan(0, 0, 2)))
 		{
-			LicenseBase.ThrowException(599, "Start Time not yet reached.  Now=" + DateTime.Now + ".  Start Time=" + this.p + ".");
+			Fail(599, "Start Time not yet reached.  Now=" + DateTime.Now + ".  Start Time=" + this.CreatedAt + ".");
 		}
 		
 		// Expiry is stored as a duration from the start rather than as an absolute time.
-		this.l = this.p + new TimeSpan(BitConverter.ToInt64(array, num));
+		this.LastUpdated = this.CreatedAt + new TimeSpan(BitConverter.ToInt64(array, num));
 		num += 8;
 		
-		if (DateTime.Now > this.l)
+		if (DateTime.Now > this.LastUpdated)
 		{
-			LicenseBase.ThrowException(599, "Expiry Time has already passed.  Now=" + DateTime.Now + ".  Expiry=" + this.l + ".");
+			Fail(599, "Expiry Time has already passed.  Now=" + DateTime.Now + ".  Expiry=" + this.LastUpdated + ".");
 		}
 		
-		string machineid = LicenseBase.Utf8Encoding.GetString(array, num, array.Length - num);
+		string machineid = Utf8Encoding.GetString(array, num, array.Length - num);
 		// Set only after every check has passed, so a failed token never replaces the current one.
 		LicenseToken.current = this;
 	}
@@ -94,7 +94,7 @@ internal class LicenseToken : LicenseBase
 
 	public byte[] ComputeLicenseSignature(byte[] A_0)
 	{
-		RSACryptoServiceProvider rsa = ImageUtilities.NewRsaProvider();
+		RSACryptoServiceProvider rsa = DicomUtilities.CreateRsaProvider();
 		rsa.ImportCspBlob(PublicKeyBlob);
 		byte[] array = A_0.Clone() as byte[];
 		int i;
@@ -106,9 +106,9 @@ internal class LicenseToken : LicenseBase
 			array[i] = (byte)((int)array[i] ^ (int)array[i - 10] ^ (int)array[i - 17]);
 		}
 		
-		byte[] result = ImageUtilities.NewByteArray((long)(array.Length - 128));
+		byte[] result = DicomHelpers.CreateByteArray((long)(array.Length - 128));
 		Array.Copy(array, 128, result, 0, array.Length - 128);
-		byte[] array2 = ImageUtilities.NewByteArray(128L);
+		byte[] array2 = DicomHelpers.CreateByteArray(128L);
 		Array.Copy(array, 0, array2, 0, 128);
 		
 		// Verifies an SHA-1 signature over the decoded payload, using the first 128 bytes as the
@@ -137,18 +137,18 @@ internal class LicenseToken : LicenseBase
 		};
 	}
 
-	internal override void ReadLicenseData(out string A_0, out ushort A_1, out ushort A_2, out string A_3, out WelroVo.Enums.LicensedFunctions A_4, out WelroVo.Enums.LicenseTypes A_5, out bool A_6, out DateTime A_7, out DateTime A_8, out ColourSpace A_9, out byte[] A_10)
+	internal override void ReadLicense(out string A_0, out ushort A_1, out ushort A_2, out string A_3, out WelroVo.Enums.LicensedFunctions A_4, out WelroVo.Enums.LicenseTypes A_5, out bool A_6, out DateTime A_7, out DateTime A_8, out LicenseDetails A_9, out byte[] A_10)
 	{
 		A_0 = "";
-		A_1 = this.n;
-		A_2 = this.o;
+		A_1 = this.Counter;
+		A_2 = this.Checksum;
 		A_3 = "";
-		A_4 = this.LicensedFunctions();
+		A_4 = this.Functions();
 		A_5 = this.LicenseType();
-		A_6 = this.HasFullAccess();
-		A_7 = this.l;
-		A_8 = this.p;
-		A_9 = ColourSpace.c;
+		A_6 = this.IsActive();
+		A_7 = this.LastUpdated;
+		A_8 = this.CreatedAt;
+		A_9 = LicenseDetails.Ram;
 		A_10 = this.GetMachineIds();
 	}
 }

@@ -73,7 +73,7 @@ internal class RawPixelImporter : IImporter
 		{
 			throw new InvalidDataException("Pixel data size exceeds the available data");
 		}
-		byte[] pixels = ImageUtilities.NewByteArray(((long)count + 1) & -2L);
+		byte[] pixels = DicomHelpers.CreateByteArray(((long)count + 1) & -2L);
 		args.SourceStream.Read(pixels, 0, count);
 		if (wide == 2)
 		{

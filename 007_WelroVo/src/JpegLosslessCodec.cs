@@ -34,12 +34,9 @@ internal class JpegLosslessCodec : JpegCodec
 
     //---------------------------------------------------------------------------------
     // Only the lossless start of frame is handled here.
-    protected override JpegMarker[] SupportedMarkers
+    protected override JpegMarker[] SupportedMarkers()
     {
-        get
-        {
-            return new JpegMarker[] { JpegMarker.StartOfFrameLossless };
-        }
+        return new JpegMarker[] { JpegMarker.StartOfFrameLossless };
     }
 
     //---------------------------------------------------------
@@ -142,7 +139,7 @@ internal class JpegLosslessCodec : JpegCodec
         // ComponentCount times Width; 3 components over 100 pixels gives 300 samples.
         int components = ComponentCount;
         int lineLength = ComponentCount * Width;
-        ushort[] predictors = DicomUtilities.CreateUShortArray(ComponentCount);
+        ushort[] predictors = DicomUtilities.AllocateUShorts(ComponentCount);
         HuffmanTable[] tables = new HuffmanTable[4];
 
         for (int c = 0; c < ComponentCount; c++)
@@ -186,14 +183,14 @@ internal class JpegLosslessCodec : JpegCodec
     {
         int components = ComponentCount;
         int lineLength = ComponentCount * Width;
-        ushort[] predictors = DicomUtilities.CreateUShortArray(ComponentCount);
+        ushort[] predictors = DicomUtilities.AllocateUShorts(ComponentCount);
         int[][] freqTables = new int[(int)ComponentCount][];
 
         for (int c = 0; c < ComponentCount; c++)
         {
             // 257 entries, one per symbol value. Only entries 0 to 16 are read by
             // ComputeBitLength, since each entry counts differences of one bit length.
-            freqTables[c] = DicomUtilities.CreateIntArray(257L);
+            freqTables[c] = DicomUtilities.AllocateInts(257L);
             predictors[c] = (ushort)(1 << (SamplePrecision - 1));
         }
 
@@ -228,10 +225,10 @@ internal class JpegLosslessCodec : JpegCodec
     protected void InitializeTables()
     {
         FrameMarker = JpegMarker.StartOfFrameLossless;
-        ComponentIds = DicomUtilities.CreateByteArray((long)FrameComponentCount);
-        HorizontalSampling = DicomUtilities.CreateByteArray((long)FrameComponentCount);
-        VerticalSampling = DicomUtilities.CreateByteArray((long)FrameComponentCount);
-        QuantTableIds = DicomUtilities.CreateByteArray((long)FrameComponentCount);
+        ComponentIds = DicomUtilities.AllocateBytes((long)FrameComponentCount);
+        HorizontalSampling = DicomUtilities.AllocateBytes((long)FrameComponentCount);
+        VerticalSampling = DicomUtilities.AllocateBytes((long)FrameComponentCount);
+        QuantTableIds = DicomUtilities.AllocateBytes((long)FrameComponentCount);
 
         // Every frame component gets sampling 1 by 1 and quant table 0, and its id is its own
         // index.
@@ -243,9 +240,9 @@ internal class JpegLosslessCodec : JpegCodec
             QuantTableIds[i] = 0;
         }
 
-        ScanComponentIds = DicomUtilities.CreateByteArray((long)ComponentCount);
-        DcTableIds = DicomUtilities.CreateByteArray((long)ComponentCount);
-        AcTableIds = DicomUtilities.CreateByteArray((long)ComponentCount);
+        ScanComponentIds = DicomUtilities.AllocateBytes((long)ComponentCount);
+        DcTableIds = DicomUtilities.AllocateBytes((long)ComponentCount);
+        AcTableIds = DicomUtilities.AllocateBytes((long)ComponentCount);
 
         // The loop is bounded by FrameComponentCount while the arrays are sized by ComponentCount,
         // so the two counts are expected to be equal when encoding.
@@ -274,10 +271,10 @@ internal class JpegLosslessCodec : JpegCodec
             for (int c = 0; c < ComponentCount; c++)
             {
                 byte[] bits, values;
-                // The frequency table is cloned because ComputeCodeLengths may change the array it
+                // The frequency table is cloned because BuildCodes may change the array it
                 // is given, and the counts are still needed for the total below.
-                HuffmanTable.ComputeCodeLengths(freqTables[c].Clone() as int[], out bits, out values);
-                byte[] codeMap = HuffmanTable.BuildCodeMap(bits, values);
+                HuffmanTable.BuildCodes(freqTables[c].Clone() as int[], out bits, out values);
+                byte[] codeMap = HuffmanTable.BuildLookup(bits, values);
 
                 for (int i = 0; i <= 16; i++)
                     total += freqTables[c][i] * (codeMap[i] + i);
@@ -325,9 +322,9 @@ internal class JpegLosslessCodec : JpegCodec
             shorts = ReadShorts;
         }
         else if (ReadShorts != null)
-            shorts = DicomUtilities.CreateUShortArray((long)(Width * Height * ComponentCount));
+            shorts = DicomUtilities.AllocateUShorts((long)(Width * Height * ComponentCount));
         else
-            bytes = DicomUtilities.CreateByteArray((long)(Width * Height * ComponentCount));
+            bytes = DicomUtilities.AllocateBytes((long)(Width * Height * ComponentCount));
 
         DecodeSampleRows(bytes, shorts);
 
@@ -384,7 +381,7 @@ internal class JpegLosslessCodec : JpegCodec
     {
         int components = ComponentCount;
         int lineLength = ComponentCount * Width;
-        ushort[] predictors = DicomUtilities.CreateUShortArray((long)ComponentCount);
+        ushort[] predictors = DicomUtilities.AllocateUShorts((long)ComponentCount);
         HuffmanTable[] tables = new HuffmanTable[4];
         // IsEncoded starts true so the first row takes the half scale start value, the same as
         // after a restart marker.
@@ -452,7 +449,7 @@ internal class JpegLosslessCodec : JpegCodec
         // interleaved loop below.
         if (ComponentCount == 1 && components == 1)
         {
-            bool shortCodes = table.MaxDepth <= 16;
+            bool shortCodes = table.TableSize <= 16;
             // All arithmetic wraps in the sample width. The decoded difference is added modulo 256
             // here, which matches the ushort subtraction the encoder used.
             byte previous = (byte)(predictors[0] + ReadDifference(table, shortCodes));
@@ -767,37 +764,37 @@ internal class JpegLosslessCodec : JpegCodec
     private void CountByteLine(int[][] freqTables, int count, int index, int components, int lineLength, byte predictor, ushort[] predictors)
     {
         for (int c = 0; c < ComponentCount; c++)
-            freqTables[c][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceBytes[index++] - predictors[c])]]++;
+            freqTables[c][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index++] - predictors[c])]]++;
 
         switch (predictor)
         {
             case 1:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceBytes[index] - SourceBytes[index - components])]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - SourceBytes[index - components])]]++;
                 return;
             case 2:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceBytes[index] - SourceBytes[index - lineLength])]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - SourceBytes[index - lineLength])]]++;
                 return;
             case 3:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceBytes[index] - SourceBytes[index - components - lineLength])]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - SourceBytes[index - components - lineLength])]]++;
                 return;
             case 4:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceBytes[index] - (SourceBytes[index - components] + SourceBytes[index - lineLength] - SourceBytes[index - components - lineLength]))]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - (SourceBytes[index - components] + SourceBytes[index - lineLength] - SourceBytes[index - components - lineLength]))]]++;
                 return;
             case 5:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceBytes[index] - (SourceBytes[index - components] + ((SourceBytes[index - lineLength] - SourceBytes[index - components - lineLength]) >> 1)))]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - (SourceBytes[index - components] + ((SourceBytes[index - lineLength] - SourceBytes[index - components - lineLength]) >> 1)))]]++;
                 return;
             case 6:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceBytes[index] - (SourceBytes[index - lineLength] + ((SourceBytes[index - components] - SourceBytes[index - components - lineLength]) >> 1)))]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - (SourceBytes[index - lineLength] + ((SourceBytes[index - components] - SourceBytes[index - components - lineLength]) >> 1)))]]++;
                 return;
             case 7:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceBytes[index] - ((SourceBytes[index - components] + SourceBytes[index - lineLength]) >> 1))]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - ((SourceBytes[index - components] + SourceBytes[index - lineLength]) >> 1))]]++;
                 return;
         }
     }
@@ -807,37 +804,37 @@ internal class JpegLosslessCodec : JpegCodec
     private void CountShortLine(int[][] freqTables, int count, int index, int components, int lineLength, byte predictor, ushort[] predictors)
     {
         for (int c = 0; c < ComponentCount; c++)
-            freqTables[c][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceShorts[index++] - predictors[c])]]++;
+            freqTables[c][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index++] - predictors[c])]]++;
 
         switch (predictor)
         {
             case 1:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceShorts[index] - SourceShorts[index - components])]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - SourceShorts[index - components])]]++;
                 return;
             case 2:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceShorts[index] - SourceShorts[index - lineLength])]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - SourceShorts[index - lineLength])]]++;
                 return;
             case 3:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceShorts[index] - SourceShorts[index - components - lineLength])]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - SourceShorts[index - components - lineLength])]]++;
                 return;
             case 4:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceShorts[index] - (SourceShorts[index - components] + SourceShorts[index - lineLength] - SourceShorts[index - components - lineLength]))]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - (SourceShorts[index - components] + SourceShorts[index - lineLength] - SourceShorts[index - components - lineLength]))]]++;
                 return;
             case 5:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceShorts[index] - (SourceShorts[index - components] + ((SourceShorts[index - lineLength] - SourceShorts[index - components - lineLength]) >> 1)))]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - (SourceShorts[index - components] + ((SourceShorts[index - lineLength] - SourceShorts[index - components - lineLength]) >> 1)))]]++;
                 return;
             case 6:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceShorts[index] - (SourceShorts[index - lineLength] + ((SourceShorts[index - components] - SourceShorts[index - components - lineLength]) >> 1)))]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - (SourceShorts[index - lineLength] + ((SourceShorts[index - components] - SourceShorts[index - components - lineLength]) >> 1)))]]++;
                 return;
             case 7:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.SymbolLengths[(int)(ushort)(SourceShorts[index] - ((SourceShorts[index - components] + SourceShorts[index - lineLength]) >> 1))]]++;
+                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - ((SourceShorts[index - components] + SourceShorts[index - lineLength]) >> 1))]]++;
                 return;
         }
     }

@@ -122,10 +122,6 @@ namespace WelroVo
 			}
 			if (count > 0)
 			{
-				CacheBase<PixelImageData>.RemoveReference(ref count);
-			}
-			if (count > 0)
-			{
 				CacheBase<HuffmanTable>.RemoveReference(ref count);
 			}
 			if (level > 2)

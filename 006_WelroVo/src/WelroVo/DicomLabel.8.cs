@@ -122,9 +122,9 @@ namespace WelroVo {
 		/// NewFloatArray created them.
 		/// </summary>
 		internal void ResizeBuffer(ref float[] buffer,int length){
-			float[] old=ImageUtilities.NewFloatArray((long)buffer.Length);
+			float[] old=DicomHelpers.CreateFloatArray((long)buffer.Length);
 			buffer.CopyTo(old,0);
-			buffer=ImageUtilities.NewFloatArray((long)length);
+			buffer=DicomHelpers.CreateFloatArray((long)length);
 			for(int i=0;i<length&&i<old.Length;i++){
 				buffer[i]=old[i];
 			}

@@ -58,8 +58,8 @@ namespace WelroVo
 				flag = true;
 				string displayText = GetDisplayText(image, matrix, displaySize, null);
 				dataSet2.AddStringAttribute(Keyword.UnformattedTextValue, displayText);
-				float[] topLeft = ImageUtilities.NewFloatArray(2L);
-				float[] bottomRight = ImageUtilities.NewFloatArray(2L);
+				float[] topLeft = DicomHelpers.CreateFloatArray(2L);
+				float[] bottomRight = DicomHelpers.CreateFloatArray(2L);
 				DicomHelpers.SetPoint(topLeft, 0, left, top);
 				DicomHelpers.SetPoint(bottomRight, 0, right, bottom);
 				dataSet2.Add(Keyword.BoundingBoxTopLeftHandCorner, topLeft);
@@ -88,7 +88,7 @@ namespace WelroVo
 					Matrix anchorInverse = MatrixExtensions.InvertedCopy(transforms[(int)anchorOutputMode]);
 					PointF anchorPoint = MatrixExtensions.TransformPoint(anchorTransform, Anchor);
 					anchorPoint = MatrixExtensions.TransformPoint(anchorInverse, anchorPoint);
-					float[] array = ImageUtilities.NewFloatArray(2L);
+					float[] array = DicomHelpers.CreateFloatArray(2L);
 					DicomHelpers.SetPoint(array, 0, anchorPoint.X, anchorPoint.Y);
 					dataSet2.Add(Keyword.AnchorPointAnnotationUnits, anchorUnits);
 					dataSet2.Add(Keyword.AnchorPoint, array);
@@ -103,7 +103,7 @@ namespace WelroVo
 				// written as filled.
 				bool unfilled = Brush.GetType() == typeof(SolidBrush) && ((SolidBrush)Brush).Color == Color.Transparent;
 				dataSet2.Add(Keyword.GraphicFilled, unfilled ? "N" : "Y");
-				float[] data = (Points == null) ? ImageUtilities.NewFloatArray(4L) : ImageUtilities.NewFloatArray(Math.Max(10, Points.Length * 2 + 2));
+				float[] data = (Points == null) ? DicomHelpers.CreateFloatArray(4L) : DicomHelpers.CreateFloatArray(Math.Max(10, Points.Length * 2 + 2));
 				int count = 0;
 				string str2 = "";
 				double centerX = (left + right) / 2.0;
@@ -124,7 +124,7 @@ namespace WelroVo
 					{
 						str2 = "ELLIPSE";
 						rotatable = true;
-						data = ImageUtilities.NewFloatArray(8L);
+						data = DicomHelpers.CreateFloatArray(8L);
 						// The major axis endpoints come first, so a 40 by 20 ellipse lists the
 						// horizontal pair before the vertical pair.
 						if (Width > Height)
@@ -148,7 +148,7 @@ namespace WelroVo
 				case LabelType.Rectangle:
 					str2 = "POLYLINE";
 					rotatable = true;
-					data = ImageUtilities.NewFloatArray(10L);
+					data = DicomHelpers.CreateFloatArray(10L);
 					DicomHelpers.AppendPoint(data, ref count, left, top);
 					DicomHelpers.AppendPoint(data, ref count, right, top);
 					DicomHelpers.AppendPoint(data, ref count, right, bottom);
@@ -159,7 +159,7 @@ namespace WelroVo
 					break;
 				case LabelType.Line:
 					str2 = "POLYLINE";
-					data = ImageUtilities.NewFloatArray(4L);
+					data = DicomHelpers.CreateFloatArray(4L);
 					DicomHelpers.AppendPoint(data, ref count, left, top);
 					DicomHelpers.AppendPoint(data, ref count, right, bottom);
 					break;
@@ -208,7 +208,7 @@ namespace WelroVo
 					SizeF unit = MatrixExtensions.TransformAbsoluteSize(inverse, new Size(1, 1));
 					PointF[] outline;
 					long outlineCount = BuildOutlinePoints(RectangleF.FromLTRB(left, top, right, bottom), out outline, image, matrix, matrix, displaySize, Points, unit.Height);
-					data = ImageUtilities.NewFloatArray(outlineCount * 2L);
+					data = DicomHelpers.CreateFloatArray(outlineCount * 2L);
 					for (int j = 0; j < outlineCount; j++)
 					{
 						PointF pointF2 = outline[j];

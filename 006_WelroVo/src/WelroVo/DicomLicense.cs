@@ -7,9 +7,9 @@ using System.Web.Services.Protocols;
 using WelroVo.Enums;
 using WelroVo.Internal;
 using Microsoft.Win32;
-using License = LicenseManager;
+using License = StandardLicense;
 using EphermeralLicense = LicenseToken;
-using SigningLicense = LicenseRecord;
+using SigningLicense = SignedLicense;
 
 namespace WelroVo
 {
@@ -119,9 +119,9 @@ namespace WelroVo
             return true;
         }
 
-        private DicomLicense(LicenseBase store, string source)
+        private DicomLicense(LicenseManager store, string source)
         {
-            store.ReadLicenseData(out licenseKey, out authorisationId, out licenseId, out licenseToken, out allowedFunctions, out licenseType, out reportSettings, out expiry, out start, out kind, out ramToken);
+            store.ReadLicense(out licenseKey, out authorisationId, out licenseId, out licenseToken, out allowedFunctions, out licenseType, out reportSettings, out expiry, out start, out kind, out ramToken);
             licenseSource = source;
         }
 
@@ -142,25 +142,25 @@ namespace WelroVo
         /// The stored kind decides which store rebuilds the fields. A kind outside a, b and c
         /// leaves store null, and the first call on it throws.
         /// </summary>
-        internal void ReadLicenseFields(out LicenseTypes type, out LicensedFunctions functions, out DateTime startDate, out DateTime expiryDate, out ColourSpace source)
+        internal void ReadLicenseFields(out LicenseTypes type, out LicensedFunctions functions, out DateTime startDate, out DateTime expiryDate, out LicenseDetails source)
         {
-            LicenseBase store = null;
+            LicenseManager store = null;
             switch (kind)
             {
-                case ColourSpace.a:
+                case LicenseDetails.Standard:
                     store = License.CreateLicense(LicenseToken, "", true);
                     break;
-                case ColourSpace.b:
+                case LicenseDetails.Signing:
                     store = new SigningLicense();
                     break;
-                case ColourSpace.c:
+                case LicenseDetails.Ram:
                     store = new EphermeralLicense(ramToken);
                     break;
             }
             type = store.LicenseType();
-            functions = store.LicensedFunctions();
-            expiryDate = store.l;
-            startDate = store.p;
+            functions = store.Functions();
+            expiryDate = store.LastUpdated;
+            startDate = store.CreatedAt;
             source = kind;
         }
 
@@ -257,16 +257,16 @@ namespace WelroVo
             {
                 Logger.LogMessage(null, LogLevel.L_LOG, "Current License: " + license);
 
-                if (license.reportSettings && Logger.RecordedSettings.Count > 0)
+                if (license.reportSettings && Logger.LoggedSettings.Count > 0)
                 {
                     string settings;
                     // The snapshot and the clear happen under one lock, so each recorded setting
                     // is sent exactly once. Settings recorded after the snapshot stay for the next
                     // report.
-                    lock (Logger.RecordedSettings)
+                    lock (Logger.LoggedSettings)
                     {
-                        settings = string.Join(string.Empty, Logger.RecordedSettings.ToArray());
-                        Logger.RecordedSettings.Clear();
+                        settings = string.Join(string.Empty, Logger.LoggedSettings.ToArray());
+                        Logger.LoggedSettings.Clear();
                     }
                     // The report runs on its own thread, so network delays never block the caller
                     // that is changing the license.
@@ -288,7 +288,7 @@ namespace WelroVo
                 if (remaining.Days < 48) expiryTimer.Change((long)remaining.TotalMilliseconds, 0);
             }
 
-            if (license == null || license.kind != ColourSpace.c) EphermeralLicense.GetMachineId();
+            if (license == null || license.kind != LicenseDetails.Ram) EphermeralLicense.GetMachineId();
         }
 
         /// <summary>
@@ -322,11 +322,11 @@ namespace WelroVo
         /// </summary>
         public byte[] Revoke()
         {
-            if (kind != ColourSpace.c)
+            if (kind != LicenseDetails.Ram)
                 throw new DicomException(599, "Only RAM license may be revoked");
             // The signature is computed before the license is cleared, and it is the only proof of
             // revocation returned to the caller.
-            var signature = LicenseBase.ComputeLicenseSignature(ramToken);
+            var signature = LicenseManager.SignAndWriteLicense(ramToken);
             SetCurrentLicense(null);
             return signature;
         }
@@ -342,7 +342,7 @@ namespace WelroVo
 
                 // Signing licenses take precedence. When any exist, standard and ephemeral
                 // licenses are not listed at all.
-                licenses.AddRange(CreateLicenses(SigningLicense.GetMachineId(), "Signing"));
+                licenses.AddRange(CreateLicenses(SigningLicense.GetPrimaryMachineId(), "Signing"));
 
                 if (licenses.Count == 0)
                 {
@@ -357,7 +357,7 @@ namespace WelroVo
         /// <summary>
         /// Builds the whole list eagerly, so every store is read once and at once.
         /// </summary>
-        private static IEnumerable<DicomLicense> CreateLicenses(IEnumerable<LicenseBase> stores, string source)
+        private static IEnumerable<DicomLicense> CreateLicenses(IEnumerable<LicenseManager> stores, string source)
         {
             var licenses = new List<DicomLicense>();
             foreach (var store in stores)
@@ -377,7 +377,7 @@ namespace WelroVo
 
                 foreach (var license in valid)
                 {
-                    Logger.RecordSetting("* Valid licence", string.Format("{0}, {1}, {2} {3} {4}", license.AllowedFunctions, license.Expiry, license.AuthorisationID, license.LicenseType, !String.IsNullOrEmpty(license.LicenseToken) ? " [" + license.LicenseToken + "]" : String.Empty));
+                    Logger.LogConfigValue("* Valid licence", string.Format("{0}, {1}, {2} {3} {4}", license.AllowedFunctions, license.Expiry, license.AuthorisationID, license.LicenseType, !String.IsNullOrEmpty(license.LicenseToken) ? " [" + license.LicenseToken + "]" : String.Empty));
                 }
 
                 return valid;
@@ -456,7 +456,7 @@ namespace WelroVo
         /// </summary>
         public static DicomLicense ActivateOnLine(string AuthorisationString, string CustomerInfo1, string CustomerInfo2, out string Result)
         {
-            return ActivateWithServer(AuthorisationString, "", CustomerInfo1, CustomerInfo2, out Result, ImageSource.b);
+            return ActivateWithServer(AuthorisationString, "", CustomerInfo1, CustomerInfo2, out Result, WelroVo.ZenmeRen.LicenseActivationMethod.Online_SourceCode);
         }
 
         /// <summary>
@@ -469,7 +469,7 @@ namespace WelroVo
             if (string.IsNullOrEmpty(OriginalLicense))
                 throw new DicomException(599, "OriginalLicense cannot be null");
 
-            return ActivateWithServer(AuthorisationString, OriginalLicense, CustomerInfo1, CustomerInfo2, out Result, ImageSource.d);
+            return ActivateWithServer(AuthorisationString, OriginalLicense, CustomerInfo1, CustomerInfo2, out Result, WelroVo.ZenmeRen.LicenseActivationMethod.ReActivateOnline_SourceCode);
         }
 
         /// <summary>
@@ -504,7 +504,7 @@ namespace WelroVo
             return "Error de-activating liceanses - Status: " + status;
         }
 
-        internal static DicomLicense ActivateWithServer(string authorisation, string originalLicense, string customerInfo1, string customerInfo2, out string result, ImageSource mode)
+        internal static DicomLicense ActivateWithServer(string authorisation, string originalLicense, string customerInfo1, string customerInfo2, out string result, WelroVo.ZenmeRen.LicenseActivationMethod mode)
         {
             DicomLicense license = null;
             // authorisation must not be null, because Trim is called on it directly.
@@ -512,7 +512,7 @@ namespace WelroVo
             var licenseText = "";
             // A string that already matches an installed license is reused without contacting any
             // server.
-            var manager = License.VerifyLicense(authorisation);
+            var manager = License.LogMessage(authorisation);
 
             if (manager != null)
             {
@@ -575,7 +575,7 @@ namespace WelroVo
             if (string.IsNullOrEmpty(AuthorisationString))
                 AuthorisationString = LicenseToken;
 
-            var manager = License.VerifyLicense(AuthorisationString);
+            var manager = License.LogMessage(AuthorisationString);
             if (manager != null)
             {
                 Result = "Already activated using this Authorization String";
@@ -605,7 +605,7 @@ namespace WelroVo
             License.CreateLicensesKey(Registry.LocalMachine);
             License.CreateLicensesKey(Registry.CurrentUser);
 
-            var files = LicenseBase.GetLicenseFilePaths().ToList();
+            var files = LicenseManager.GetLicenseFilePaths().ToList();
 
             // Also remove license files under the all users profile if present
             files.AddRange(new[] { Path.Combine(Environment.ExpandEnvironmentVariables(@"%ALLUSERSPROFILE%\WelroVo"), "License.txt"),
@@ -624,7 +624,7 @@ namespace WelroVo
         /// <summary>
         /// Returns true if this ia a RAM license
         /// </summary>
-        public bool IsRamLicense { get { return kind == ColourSpace.c; } }
+        public bool IsRamLicense { get { return kind == LicenseDetails.Ram; } }
 
         /// <summary>
         /// Event generated when the license expiration warning needs to be displayed
@@ -672,7 +672,7 @@ namespace WelroVo
         internal static bool RefreshCurrentLicense()
         {
             // Only applies to RAM licences
-            if (CurrentLicense.kind != ColourSpace.c) return false;
+            if (CurrentLicense.kind != LicenseDetails.Ram) return false;
 
             lock (typeof(DicomLicense))
             {
@@ -727,7 +727,7 @@ namespace WelroVo
             // Only this license's key is removed from both hives. Other licenses stay installed.
             License.ClearRegistryValues(Registry.LocalMachine, licenseKey);
             License.ClearRegistryValues(Registry.CurrentUser, licenseKey);
-            var files = LicenseBase.GetLicenseFilePaths().ToList();
+            var files = LicenseManager.GetLicenseFilePaths().ToList();
 
             // Also remove license files under the all users profile if present
             files.AddRange(new[] { Path.Combine(Environment.ExpandEnvironmentVariables(@"%ALLUSERSPROFILE%\WelroVo"), "License.txt"),
@@ -779,7 +779,7 @@ namespace WelroVo
         /// <summary>
         /// Gets the unique ID of the current machine
         /// </summary>
-        public static string MachineID { get { return LicenseBase.GetMachineId(); } }
+        public static string MachineID { get { return LicenseManager.GetPrimaryMachineId(); } }
 
         #endregion
 
@@ -839,7 +839,7 @@ namespace WelroVo
         private readonly LicenseTypes licenseType;
         internal DateTime expiry;
         internal DateTime start;
-        private readonly ColourSpace kind;
+        private readonly LicenseDetails kind;
         private readonly byte[] ramToken;
         internal static ushort defaultTimeout = 127;
         internal string licenseSource;

@@ -456,31 +456,31 @@ namespace WelroVo
 			/// </summary>
 			void Association_Open(DicomAssociation association, DicomOperation operation)
 			{
-				DicomUid
-					queryUid		=	ImageUtilities.QueryUidFor(this.Root, operation, this.NoBulkData);
+				UidString
+					queryUid		=	DicomHelpers.GetSopClassUid(this.Root, operation, this.NoBulkData);
 
 				// The query context is added before Open so that it is part of the negotiation.
 				// Contexts added after Open are never proposed.
-				association.RequestedContexts.Add(DicomUid.ToUidString(ImageUtilities.ToWorklistUid(queryUid)), this.TransferSyntaxes);
+				association.RequestedContexts.Add(UidString.ToStringValue(DicomHelpers.NormalizeWorklistClass(queryUid)), this.TransferSyntaxes);
 				if (operation == DicomOperation.C_GET)
 				{
 					// C-GET delivers images over the association that asked for them, so a context
 					// is proposed for every supported abstract syntax. Without these contexts the
 					// archive would have no context on which to return instances.
-					foreach (string sopClass in AssociationProtocol.GetSupportedAbstractSyntaxes())
+					foreach (string sopClass in AssociationHandler.GetAbstractSyntaxes())
 					{
-						DicomUid
-							sopClassUid		=	DicomUid.FromUidString(sopClass);
+						UidString
+							sopClassUid		=	UidString.FromString(sopClass);
 
 						DicomContext
-							dicomContext	=	association.RequestedContexts.Add(DicomUid.ToUidString(sopClassUid), this.TransferSyntaxes);
+							dicomContext	=	association.RequestedContexts.Add(UidString.ToStringValue(sopClassUid), this.TransferSyntaxes);
 
 						// A registry word of 0 turns off the reverse role. With the default of 1,
 						// every storage-type context gets RequestorSCPRole so the archive can send
 						// the retrieved instances back on this same association. Service classes
 						// are skipped because they are not sent back this way.
 						if ((DicomGlobal.GetRegWord("SetReverseRoleForDicomQueryCGET", 1) > 0)
-							&&	!DicomGlobal.SOPClassGroup(SOPClassGroups.Services).Contains(DicomUid.ToUidString(sopClassUid)))
+							&&	!DicomGlobal.SOPClassGroup(SOPClassGroups.Services).Contains(UidString.ToStringValue(sopClassUid)))
 						{
 							dicomContext.RequestorSCPRole = true;
 						}
@@ -696,7 +696,7 @@ namespace WelroVo
 				if ((int)this.Level == (int)this.Root)
 				{
 					dataset.AddStringAttribute(Keyword.PatientName, this.Name);
-					dataset.AddStringAttribute(Keyword.PatientBirthDate, ImageUtilities.FormatValue(this.DateOfBirth, (CVRType)"DA"));
+					dataset.AddStringAttribute(Keyword.PatientBirthDate, DicomHelpers.FormatValue(this.DateOfBirth, (CVRType)"DA"));
 					dataset.AddStringAttribute(Keyword.PatientSex, this.Sex);
 				}
 
@@ -707,7 +707,7 @@ namespace WelroVo
 
 				if (this.Level == QueryLevel.STUDY)
 				{
-					dataset.AddStringAttribute(Keyword.StudyDate, ImageUtilities.FormatValue(this.StudyDate, (CVRType)"DA"));
+					dataset.AddStringAttribute(Keyword.StudyDate, DicomHelpers.FormatValue(this.StudyDate, (CVRType)"DA"));
 					dataset.AddEmptyAttribute(Keyword.StudyTime);
 					dataset.AddEmptyAttribute(Keyword.AccessionNumber);
 					dataset.AddEmptyAttribute(Keyword.StudyID);

@@ -179,7 +179,7 @@ namespace WelroVo
         static DicomViewer()
         {
             drawingEnabled = true;
-            new Thread(() => LicenseBase.GetAllMachineIds()).Start();
+            new Thread(() => LicenseManager.GetMachineIdList()).Start();
         }
 
         public DicomViewer()
@@ -793,7 +793,7 @@ namespace WelroVo
                 // The viewer licence is only required once there are images to show.
                 if (Images.Count > 0)
                 {
-                    LicenseGuard.RequireViewerLicense();
+                    LicenseEnforcer.EnsureViewerLicensed();
                 }
 
                 base.OnPaint(pe);
@@ -1423,9 +1423,9 @@ namespace WelroVo
             Invalidate(rect);
         }
 
-        internal List<FrameSourceBase> BuildPixelJobs()
+        internal List<ImageRequest> BuildPixelJobs()
         {
-            List<FrameSourceBase> jobs = new List<FrameSourceBase>();
+            List<ImageRequest> jobs = new List<ImageRequest>();
 
             try
             {
@@ -1451,14 +1451,14 @@ namespace WelroVo
                             image = Images[index];
                         }
 
-                        // Only images whose pixels are held by RawPixelDecoder get jobs. One image
+                        // Only images whose pixels are held by CompressedPixelData get jobs. One image
                         // can get both a decompress job and a compress job.
-                        if (!(image.DataSet.Pixels is RawPixelDecoder))
+                        if (!(image.DataSet.Pixels is CompressedPixelData))
                         {
                             continue;
                         }
 
-                        IDecodeSession session = image.DataSet.GetFrameDecompressor(image.DataSet.OriginalTS, image.Frame, true) as IDecodeSession;
+                        IPixelDecoder session = image.DataSet.GetFrameDecompressor(image.DataSet.OriginalTS, image.Frame, true) as IPixelDecoder;
                         PixelRequest request = CreatePixelRequest(image);
 
                         if (session == null)
@@ -1466,14 +1466,14 @@ namespace WelroVo
                             continue;
                         }
 
-                        if (session.CanDecompress(request))
+                        if (session.CanDecode(request))
                         {
-                            jobs.Add(new ViewerFrameSource(image, this, true, false));
+                            jobs.Add(new ViewerRequest(image, this, true, false));
                         }
 
-                        if (session.CanCompress(request))
+                        if (session.IsReady(request))
                         {
-                            jobs.Add(new ViewerFrameSource(image, this, false, true));
+                            jobs.Add(new ViewerRequest(image, this, false, true));
                         }
                     }
                     catch

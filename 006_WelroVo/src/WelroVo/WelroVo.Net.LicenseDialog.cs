@@ -482,7 +482,7 @@ namespace WelroVo
                 return;
             }
 
-            ImageSource activationMode = reinstallCheck.Checked ? ImageSource.Reinstall : ImageSource.Standard;
+            WelroVo.ZenmeRen.LicenseActivationMethod activationMode = reinstallCheck.Checked ? WelroVo.ZenmeRen.LicenseActivationMethod.ReActivateOnline_Dialog : WelroVo.ZenmeRen.LicenseActivationMethod.Online_Dialog;
 
             try
             {
@@ -544,7 +544,7 @@ namespace WelroVo
                 title = "License Activation Error";
             }
             // Both outcomes use the Asterisk icon; only the title tells success from error.
-            ImageUtilities.ShowMessage(message, title, System.Windows.Forms.MessageBoxIcon.Asterisk);
+            DicomHelpers.ShowMessage(message, title, System.Windows.Forms.MessageBoxIcon.Asterisk);
             if (success)
             {
                 // Closes only on success so the user can correct input and retry.

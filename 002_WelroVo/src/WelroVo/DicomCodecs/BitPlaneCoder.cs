@@ -15,11 +15,11 @@ using WelroVo.DicomCodecs;
             Candidates.Sort();
 
             int allocated = 0;
-            for (int layer = 0; layer < Component.e; layer++)
+            for (int layer = 0; layer < Component.Layers; layer++)
             {
                 // Budget is cumulative: with 4 layers and 1000 bytes at rate 1, layer 1 may use
                 // 500 bytes in total, not 250.
-                int budget = (int)(ImageByteCount() * (layer + 1) * compressionOptions.Rate / Component.e);
+                int budget = (int)(ImageByteCount * (layer + 1) * compressionOptions.Rate / Component.Layers);
 
                 foreach (RankedItem candidate in Candidates)
                 {
@@ -53,17 +53,17 @@ using WelroVo.DicomCodecs;
                         slice.Visited[layer] = true;
 
                         if (slice.Rows == null)
-                            slice.Rows = new int[(int)Component.e][];
+                            slice.Rows = new int[(int)Component.Layers][];
 
                         // Set only the first time the slice contributes any bytes.
                         if (previous == 0)
-                            slice.Cursor = CurrentBand.c(Component2, slice.Zoom, slice.Owner.g, slice.Layer) - DicomHelpers.Log2Int(slice.Step) - 1;
+                            slice.Cursor = CurrentBand.GetMagnitudeBitplanes(Component2, slice.Zoom, slice.Owner.Column, slice.Layer) - DicomHelpers.Log2Int(slice.Step) - 1;
 
                         slice.Rows[layer] = DicomHelpers.CreateIntArray(1L);
                         slice.Rows[layer][0] = length;
                         candidate.Index = layer;
-                        slice.Owner.f.aic[layer].l = candidate.Group;
-                        slice.Owner.f.aic[layer].k = candidate.Weight;
+                        slice.Owner.Source.Passes[layer].Counter = candidate.Group;
+                        slice.Owner.Source.Passes[layer].Scale = candidate.Weight;
                     }
 
                     // The source is rewound so later reads of this slice start at zero.
@@ -154,7 +154,7 @@ using WelroVo.DicomCodecs;
             {
                 for (int component = 0; component < Layout.ComponentCount; component++)
                 {
-                    bool active = tile.Bands[component].m == 1;
+                    bool active = tile.Bands[component].WaveletKind == 1;
                     int levels = GetBandLength(tile, component) + 1;
                     if (!active)
                         continue;

@@ -30,7 +30,7 @@ namespace WelroVo.DicomCodecs
 			source.ReadFrame(args.Frame - 1, args.DestinationArray, args.FrameCount);
 		}
 
-		public override string DecompressedPhotometricInterpretation(DicomDataSet parent)
+		public override string DecompressedPhotmetricInterpretation(DicomDataSet parent)
 		{
 			return "RGB";
 		}

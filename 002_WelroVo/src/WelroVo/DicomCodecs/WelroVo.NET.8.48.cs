@@ -172,7 +172,7 @@ namespace WelroVo.DicomCodecs
             return quality;
         }
 
-        public virtual string DecompressedPhotometricInterpretation(WelroVo.DicomDataSet parent)
+        public virtual string DecompressedPhotmetricInterpretation(WelroVo.DicomDataSet parent)
         {
             return parent.EffectivePhotometricInterpretation;
         }

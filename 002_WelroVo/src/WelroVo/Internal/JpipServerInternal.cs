@@ -21,8 +21,8 @@ namespace WelroVo.Internal
                 // the supplied options.
                 CacheItem.CompressionOptions = new Jpeg2000CompressionOptions()
                 {
-                    Levels = j2kCodestream.Component2.Levels[0],
-                    Layers = j2kCodestream.Component2.CODs[0].NumberOfLayers
+                    Levels = j2kCodestream.Component2.BandLevels[0],
+                    Layers = j2kCodestream.Component2.Bands[0].Layers
                 };
                 // Tile flags are set true for an existing codestream and false for a newly encoded
                 // one.
@@ -49,13 +49,13 @@ namespace WelroVo.Internal
             MemoryStream siz = new MemoryStream();
             MemoryStream cod = new MemoryStream();
             MemoryStream header = new MemoryStream();
-            CacheItem.ImageSize = new Size((int)j2kCodestream.Layout.Width, (int)j2kCodestream.Layout.Height);
+            CacheItem.ImageSize = new Size((int)j2kCodestream.Layout.width, (int)j2kCodestream.Layout.height);
             // The first box write happens before tile state is initialised and the second after,
             // so the two buffers hold different content.
-            j2kCodestream.WriteBoxesFast(ms);
+            j2kCodestream.SetStream(ms);
             j2kCodestream.InitializeTileState();
-            j2kCodestream.WriteBoxesFast(siz);
-            j2kCodestream.SetEncoding(true);
+            j2kCodestream.SetStream(siz);
+            j2kCodestream.WriteFlag(true);
 
             siz.Position = 0;
             // Segments are appended in the order siz, ms, cod; cod is written while still empty.

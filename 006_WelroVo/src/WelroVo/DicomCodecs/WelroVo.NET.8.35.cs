@@ -30,19 +30,19 @@ class JpegCodecFactory : WelroVo.DicomCodecs.CodecFactory
         WelroVo.DicomDataSet parent, 
         int Frame)
     {
-        return (new JpegCodec());
+        return (new JpegCodec2());
     }
 
     public override WelroVo.DicomCodecs.ICompressor Compressor(string TransferSyntax)
     {
         // The transfer syntax is passed on so the codec can choose between baseline and extended
         // encoding. The decompressor and importer take no syntax.
-        return (new JpegCodec(TransferSyntax));
+        return (new JpegCodec2(TransferSyntax));
     }
 
     public override WelroVo.DicomCodecs.IImporter Importer(string TransferSyntax)
     {
-        return (new JpegCodec());
+        return (new JpegCodec2());
     }
 
     public override bool CheckStart(System.IO.Stream stream, string TransferSyntax)
@@ -162,7 +162,7 @@ class JpipCodecFactory : WelroVo.DicomCodecs.CodecFactory
     {
         // The data stream and transfer syntax are ignored. The decompressor is built from the
         // parent data set and frame number.
-        return (new JpipDecompressor(parent, null, Frame));
+        return (new JpipPixelLoader(parent, null, Frame));
     }
 
     public override WelroVo.DicomCodecs.ICompressor Compressor(string TransferSyntax)
@@ -313,12 +313,12 @@ class JpegLsCodecFactory : WelroVo.DicomCodecs.CodecFactory
         WelroVo.DicomDataSet parent, 
         int Frame)
     {
-        return (new JpegLsCodec2());
+        return (new JpegLSCodec2());
     }
 
     public override WelroVo.DicomCodecs.ICompressor Compressor(string TransferSyntax)
     {
-        return (new JpegLsCodec2());
+        return (new JpegLSCodec2());
     }
 
     public override WelroVo.DicomCodecs.IImporter Importer(string TransferSyntax)

@@ -544,6 +544,9 @@ namespace WelroVo.DicomUIDs
         public static readonly UID EncapsulatedCDA = new UID("1.2.840.10008.5.1.4.1.1.104.2", UIDType.NonImageObject, 
             "Encapsulated CDA Storage");
 
+        public static readonly UID EncapsulatedSTL = new UID("1.2.840.10008.5.1.4.1.1.104.3", UIDType.NonImageObject, 
+            "Encapsulated STL Storage");
+
         public static readonly UID PositronEmissionTomography = new UID("1.2.840.10008.5.1.4.1.1.128", UIDType.Image16Bit, 
             "Positron Emission Tomography Image Storage");
 

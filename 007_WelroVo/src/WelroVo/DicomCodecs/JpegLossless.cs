@@ -30,7 +30,7 @@ namespace WelroVo.DicomCodecs
             // Eight-bit samples never use the extended range, whatever the validation set says.
             if (args.BitsAllocated <= 8)
                 return false;
-            return DicomDataSet.HasValidationType(args.DataSet.EffectiveValidationSet);
+            return DicomDataSet.IsMatchingImplementationClass(args.DataSet.EffectiveValidationSet);
         }
 
         /// <summary>
@@ -57,16 +57,16 @@ namespace WelroVo.DicomCodecs
             {
                 // Length / 2 assumes the destination length is in bytes; the block copy then moves
                 // exactly that many bytes back, so an odd length loses its last byte.
-                ushort[] buffer = DicomUtilities.CreateUShortArray(destinationArray.Length / 2);
+                ushort[] buffer = global::DicomUtilities.AllocateUShorts(destinationArray.Length / 2);
                 codec = new JpegLosslessCodec(args.SourceStream, buffer, args.ReadBehaviour);
                 codec.HasExtendedRange = UsesExtendedRange(args);
                 codec.DecodeFrame();
                 Buffer.BlockCopy(buffer, 0, destinationArray, 0, destinationArray.Length);
             }
-            // When extended range was used, the data set's pixel holder is marked pending; this
-            // assumes Pixels is a FragmentCodec, otherwise the cast gives null and this throws.
+            // When extended range was used, the data set's pixel holder is marked loaded; this
+            // assumes Pixels is a FragmentedFrames, otherwise the cast gives null and this throws.
             if (codec.HasExtendedRange)
-                (args.DataSet.Pixels as FragmentCodec).IsPending = true;
+                (args.DataSet.Pixels as FragmentedFrames).IsLoaded = true;
         }
         /// <summary>
         /// Compress to JPEG lossless into the destination stream in the arguments.
@@ -85,7 +85,7 @@ namespace WelroVo.DicomCodecs
             {
                 // Same element-type rule as decoding: mismatched source arrays are copied
                 // byte-for-byte into a ushort buffer first.
-                ushort[] data = DicomUtilities.CreateUShortArray(sourceArray.Length / 2);
+                ushort[] data = global::DicomUtilities.AllocateUShorts(sourceArray.Length / 2);
                 Buffer.BlockCopy(sourceArray, 0, data, 0, sourceArray.Length);
                 codec = new JpegLosslessCodec(data, args.DestinationStream, args.WriteBehaviour);
             }
@@ -101,15 +101,15 @@ namespace WelroVo.DicomCodecs
                 pointValue = codec.ComputeBitLength();
             else
                 pointValue = Convert.ToByte(args.Quality);
-            codec.Precision(pointValue);
+            codec.Precision = pointValue;
             // Code tables depend on the point value, so Precision must be set first.
             int[][] frequencies = codec.CreateCodeTables(pointValue);
             for (byte component = 0; component < codec.ComponentCount; component++)
             {
                 byte[] buffer;
                 byte[] buffer2;
-                HuffmanTable.ComputeCodeLengths(frequencies[(int)component], out buffer, out buffer2);
-                codec.b(true, (int)component, buffer, buffer2);
+                HuffmanTable.BuildCodes(frequencies[(int)component], out buffer, out buffer2);
+                codec.SetHuffmanTable(true, (int)component, buffer, buffer2);
             }
             codec.Initialize();
             // Pads the encoded stream to an even length, as DICOM fragments require, e.g. 1001

@@ -1,0 +1,25 @@
+/// <summary>
+/// JPEG 2000 codestream markers, as the byte that follows 0xFF.
+/// </summary>
+internal enum ChunkTag
+{
+	Soc = 0x4F,
+	Siz = 0x51,
+	Cod = 0x52,
+	Coc = 0x53,
+	Tlm = 0x55,
+	Plm = 0x57,
+	Plt = 0x58,
+	Qcd = 0x5C,
+	Qcc = 0x5D,
+	Rgn = 0x5E,
+	Poc = 0x5F,
+	Crg = 0x63,
+	Com = 0x64,
+	Sot = 0x90,
+	Sop = 0x91,
+	Eph = 0x92,
+	Sod = 0x93,
+	Eoc = 0xD9,
+	Fill = 0xFF,
+}
