@@ -82,7 +82,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
 
     internal override ReadBehaviours GetReadBehaviours()
     {
-        return Association.ReadBehaviour ?? ReadBehaviours.a(DicomGlobal.DefaultReadBehaviour);
+        return Association.ReadBehaviour ?? ReadBehaviours.CloneBehaviours(DicomGlobal.DefaultReadBehaviour);
     }
 
     internal override WriteBehaviours GetWriteBehaviours()

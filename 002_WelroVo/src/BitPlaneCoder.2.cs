@@ -73,8 +73,8 @@ internal partial class BitPlaneCoder {
     }
    }
    for (int row = highStart; row < highEnd; row++) {
-    int above = this.MirrorIndex(row * 2, lowTop * 2, lowBottom * 2);
-    int below = this.MirrorIndex(row * 2 + 2, lowTop * 2, lowBottom * 2);
+    int above = this.MirrorIndex(row * 2, region.Top, region.Bottom);
+    int below = this.MirrorIndex(row * 2 + 2, region.Top, region.Bottom);
     for (int x = left; x < right; x++) {
      output[x, 2 * row + 1] = output[x, 2 * row + 1] - 0.8829111f * (output[x, above] + output[x, below]);
     }
@@ -87,8 +87,8 @@ internal partial class BitPlaneCoder {
     }
    }
    for (int row = highStart; row < highEnd; row++) {
-    int above = this.MirrorIndex(row * 2, lowTop * 2, lowBottom * 2);
-    int below = this.MirrorIndex(row * 2 + 2, lowTop * 2, lowBottom * 2);
+    int above = this.MirrorIndex(row * 2, region.Top, region.Bottom);
+    int below = this.MirrorIndex(row * 2 + 2, region.Top, region.Bottom);
     for (int x = left; x < right; x++) {
      output[x, 2 * row + 1] = output[x, 2 * row + 1] - -1.5861343f * (output[x, above] + output[x, below]);
     }
@@ -131,7 +131,7 @@ internal partial class BitPlaneCoder {
   if (region.Width == 1) {
    int target = 0;
    for (int y = top; y < bottom; y++) {
-    output[0, target] = region.Left % 2 == 1 ? high[0, y] / 2f : low[0, y];
+    output[0, target] = region.Left % 2 == 1 ? high[highLeft, y] / 2f : low[lowLeft, y];
     target++;
    }
    return;
@@ -167,8 +167,8 @@ internal partial class BitPlaneCoder {
   }
   for (int column = highStart; column < highEnd; column++) {
    int target = 0;
-   int before = this.MirrorIndex(column * 2, lowLeft * 2, lowRight * 2) - origin;
-   int after = this.MirrorIndex(column * 2 + 2, lowLeft * 2, lowRight * 2) - origin;
+   int before = this.MirrorIndex(column * 2, region.Left, region.Right) - origin;
+   int after = this.MirrorIndex(column * 2 + 2, region.Left, region.Right) - origin;
    for (int y = top; y < bottom; y++) {
     output[2 * column + 1 - origin, target] = output[2 * column + 1 - origin, target] - gamma * (output[before, target] + output[after, target]);
     target++;
@@ -185,8 +185,8 @@ internal partial class BitPlaneCoder {
   }
   for (int column = highStart; column < highEnd; column++) {
    int target = 0;
-   int before = this.MirrorIndex(column * 2, lowLeft * 2, lowRight * 2) - origin;
-   int after = this.MirrorIndex(column * 2 + 2, lowLeft * 2, lowRight * 2) - origin;
+   int before = this.MirrorIndex(column * 2, region.Left, region.Right) - origin;
+   int after = this.MirrorIndex(column * 2 + 2, region.Left, region.Right) - origin;
    for (int y = top; y < bottom; y++) {
     output[2 * column + 1 - origin, target] = output[2 * column + 1 - origin, target] - alpha * (output[before, target] + output[after, target]);
     target++;

@@ -107,22 +107,20 @@ internal partial class BitPlaneCoder
 
 	/// <summary>
 	/// Ends the packet-header bits: reading (true) skips the byte stuffed after a final 0xFF, and
-	/// writing (false) starts an empty byte.
+	/// writing (false) writes out the bits still held, such as the one bit of an empty packet.
 	/// </summary>
 	internal void WriteFlag(bool reading)
 	{
-		if (reading)
+		if (!reading)
 		{
-			if (bitBuffer == 0xFF)
-			{
-				stream.ReadByte();
-			}
-			bitCount = 0;
+			FlushBitBuffer();
+			return;
 		}
-		else
+		if (bitBuffer == 0xFF)
 		{
-			bitCount = 8;
+			stream.ReadByte();
 		}
+		bitCount = 0;
 		bitBuffer = 0;
 	}
 

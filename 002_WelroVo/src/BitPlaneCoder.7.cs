@@ -18,6 +18,7 @@ internal partial class BitPlaneCoder
 		Component2.Output.Read(this);
 		WriteMarker(ChunkTag.Sod);
 		OrderPrecincts();
+		WriteFlag(false);
 		Component2.Output.UpdateLength();
 		WriteMarker(ChunkTag.Eoc);
 	}
@@ -45,6 +46,11 @@ internal partial class BitPlaneCoder
 	internal void ProcessTileComponents()
 	{
 		Component2.Initialize();
+		// The level slots are made before the transform, which holds on to a component's array.
+		for (int component = 0; component < ComponentCount; component++)
+		{
+			AllocateSubbands(component, 0, GetBandLength(Component2, component), Coefficients);
+		}
 		VisitPrecincts();
 		Component2.BuildCodeBlocks(ProcessingMode.Write);
 		LogTiming("Start of tier-1 coding");

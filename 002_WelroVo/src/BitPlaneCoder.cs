@@ -31,10 +31,10 @@ internal partial class BitPlaneCoder
 		{
 			for (int row = bounds.Top / 2; row < bounds.Bottom / 2; row++)
 			{
-				// Neighbour rows that fall outside the low band are folded back inside it by
+				// Neighbour rows that fall outside the precinct are mirrored back inside it by
 				// MirrorIndex.
-				int above = MirrorIndex(row * 2, lowTop * 2, lowBottom * 2);
-				int below = MirrorIndex(row * 2 + 2, lowTop * 2, lowBottom * 2);
+				int above = MirrorIndex(row * 2, bounds.Top, bounds.Bottom);
+				int below = MirrorIndex(row * 2 + 2, bounds.Top, bounds.Bottom);
 				for (int x = 0, column = bounds.Left; column < bounds.Right; x++, column++)
 				{
 					// Predict step of the reversible 5/3 lifting. Addition binds tighter than >>,
@@ -100,8 +100,8 @@ internal partial class BitPlaneCoder
 			{
 				for (int column = highLeft; column < highRight; column++)
 				{
-					int left = MirrorIndex(column * 2, lowLeft * 2, lowRight * 2);
-					int right = MirrorIndex(column * 2 + 2, lowLeft * 2, lowRight * 2);
+					int left = MirrorIndex(column * 2, bounds.Left, bounds.Right);
+					int right = MirrorIndex(column * 2 + 2, bounds.Left, bounds.Right);
 					for (int y = 0, row = rowStart; row < rowEnd; y++, row++)
 					{
 						highOut[column, row] = input[column * 2 + 1 - offset, y] - (input[left - offset, y] + input[right - offset, y] >> 1);
@@ -125,11 +125,11 @@ internal partial class BitPlaneCoder
 				{
 					if (bounds.Left % 2 == 1)
 					{
-						highOut[0, row] = input[0, y] * 2;
+						highOut[highLeft, row] = input[0, y] * 2;
 					}
 					else
 					{
-						lowOut[0, row] = input[0, y];
+						lowOut[lowLeft, row] = input[0, y];
 					}
 				}
 			}
@@ -204,8 +204,8 @@ internal partial class BitPlaneCoder
 
 				for (int column = highLeft; column < highRight; column++)
 				{
-					int left = MirrorIndex(column * 2, lowLeft * 2, lowRight * 2);
-					int right = MirrorIndex(column * 2 + 2, lowLeft * 2, lowRight * 2);
+					int left = MirrorIndex(column * 2, bounds.Left, bounds.Right);
+					int right = MirrorIndex(column * 2 + 2, bounds.Left, bounds.Right);
 					for (int y = 0, row = rowStart; row < rowEnd; y++, row++)
 					{
 						// This reads even outputs written by the loop above, so the loop order
@@ -218,7 +218,7 @@ internal partial class BitPlaneCoder
 			{
 				for (int y = 0, row = rowStart; row < rowEnd; y++, row++)
 				{
-					output[0, y] = bounds.Left % 2 == 1 ? highIn[0, row] / 2 : lowIn[0, row];
+					output[0, y] = bounds.Left % 2 == 1 ? highIn[highLeft, row] / 2 : lowIn[lowLeft, row];
 				}
 			}
 		}
@@ -247,8 +247,8 @@ internal partial class BitPlaneCoder
 
 			for (int row = bounds.Top / 2; row < bounds.Bottom / 2; row++)
 			{
-				int above = MirrorIndex(row * 2, lowTop * 2, lowBottom * 2);
-				int below = MirrorIndex(row * 2 + 2, lowTop * 2, lowBottom * 2);
+				int above = MirrorIndex(row * 2, bounds.Top, bounds.Bottom);
+				int below = MirrorIndex(row * 2 + 2, bounds.Top, bounds.Bottom);
 				for (int x = 0, column = bounds.Left; column < bounds.Right; x++, column++)
 				{
 					target[column, row * 2 + 1] = high[x, row - highTop] + (target[column, above] + target[column, below] >> 1);

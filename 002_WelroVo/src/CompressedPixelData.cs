@@ -43,7 +43,7 @@ internal class CompressedPixelData : PixelDataProvider
             // The buffer size is width × height × components × bytes per sample. For example,
             // 512×512×3×1 gives 786432 bytes.
             byte[] pixels = new byte[size.Width * size.Height * request.Components * dataSet.Bytes];
-            DecompressionArguments arguments = new DecompressionArguments(dataSet, null, pixels, dataSet.OriginalTS, request, frameNumber, dataSet.FrameCount);
+            DecompressionArguments arguments = new DecompressionArguments(dataSet, null, pixels, dataSet.OriginalTS, request, frameNumber);
             IPixelDecoder decoder = decompressor as IPixelDecoder;
 
             // When a synchronous decode is not ready, a background request is queued and the call

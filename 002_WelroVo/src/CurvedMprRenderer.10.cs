@@ -102,7 +102,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       DicomImage image = this.Images[index];
       // Skips tiles that are hidden, that have an empty clip area, that have no pixel data, or
       // whose image is a projection.
-      if (!this.Viewer.IsTileVisible(index, new Rectangle?(), image))
+      if (!this.Viewer.IsImageVisible(index, new Rectangle?(), image))
         return;
       if (state.GetClipBounds().Width <= 0 || state.GetClipBounds().Height <= 0)
         return;
@@ -110,7 +110,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
         return;
       // The state is given a clone because the original item list is disposed when the using block
       // ends.
-      using (RenderItemList items = CurvedMprRenderer.CreateTexture(new FrameRequest(image), true, state))
+      using (RenderItemList items = CurvedMprRenderer.CreateTexture(new ImageFrame(image), true, state))
         state.SetRenderOptions(items.Clone());
     }
   }

@@ -44,7 +44,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
         }
     }
 
-    internal TextureWrapper ConvertImage(FrameRequest request, ViewState state)
+    internal TextureWrapper ConvertImage(ImageFrame request, ViewState state)
     {
         RenderState renderState = RenderState.CreateFromImage(request.Image, state);
         renderState.BackgroundColour = (SharpDX.Vector4)GraphicsExtensions.ToColor4(state.GetBackColor());

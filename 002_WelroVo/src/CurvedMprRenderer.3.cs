@@ -12,13 +12,13 @@ using SharpDX.Direct3D11;
 
 internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurface, IDisposable
 {
-    internal static RenderItemList CreateTexture(FrameRequest request, bool cache, ViewState viewState)
+    internal static RenderItemList CreateTexture(ImageFrame request, bool cache, ViewState viewState)
     {
         ArrayCopyContext context = new ArrayCopyContext();
-        DicomImage image = request.a;
+        DicomImage image = request.Image;
         DicomDataSet dataSet = image.DataSet;
-        PixelRequest pixelRequest = request.c;
-        int frame = request.b;
+        PixelRequest pixelRequest = request.Request;
+        int frame = request.FrameIndex;
 
         // The frame number is 1-based, while the block list is 0-based.
         if (image.DataSet.DataBlocks != null && image.DataSet.DataBlocks[frame - 1] != null)
@@ -36,8 +36,8 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
         {
             PixelData2 pixels = context.Source;
             // These stay 0 when the pixel array is not byte, ushort or uint.
-            object maxValue = 0;
-            object minValue = 0;
+            long maxValue = 0;
+            long minValue = 0;
             Array values = pixels.Pixels;
 
             byte[] byteValues = values as byte[];
@@ -105,11 +105,11 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 
                 dynamic pooled;
                 if (context.Buffer is byte[])
-                    pooled = new PooledArray<byte>(context.Buffer);
+                    pooled = new PooledArray<byte>((byte[])context.Buffer);
                 else if (context.Buffer is ushort[])
-                    pooled = new PooledArray<ushort>(context.Buffer);
+                    pooled = new PooledArray<ushort>((ushort[])context.Buffer);
                 else if (context.Buffer is uint[])
-                    pooled = new PooledArray<uint>(context.Buffer);
+                    pooled = new PooledArray<uint>((uint[])context.Buffer);
                 else
                     throw new DicomException(999, "Unexpected Pixel type");
 

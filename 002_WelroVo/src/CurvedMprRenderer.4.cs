@@ -8,10 +8,10 @@ using System.Drawing;
 
 internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 {
-    internal RenderItemList RenderFrame(FrameRequest request, RenderState state, RenderOptions options, bool bindTextures, ViewState view, bool reload)
+    internal RenderItemList RenderFrame(ImageFrame request, RenderState state, RenderOptions options, bool bindTextures, ViewState view, bool reload)
     {
         DicomImage image = request.Image;
-        int frame = request.Frame;
+        int frame = request.FrameIndex;
         DicomMaskRange maskRange = image.GetMaskRangeForFrame(frame);
         DicomDataSet presentationState = image.GetPresentationStateFor(frame);
         bool rescaleOnly = options == RenderOptions.Left;

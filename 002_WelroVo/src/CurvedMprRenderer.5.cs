@@ -8,7 +8,6 @@ using SharpDX.DXGI;
 using WelroVo.Internal;
 using WelroVo.Enums;
 using System.IO;
-using System.Buffers;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
 using System.Xml.Serialization;
@@ -16,9 +15,9 @@ using System.Collections.Concurrent;
 
 internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurface, System.IDisposable
 {
-    void RenderMask(FrameRequest request, RenderState state, RenderItemList layers, SharpDX.Direct3D11.DeviceContext1 context, WelroVo.DicomMaskRange range, SharpDX.DXGI.Format format)
+    void RenderMask(ImageFrame request, RenderState state, RenderItemList layers, SharpDX.Direct3D11.DeviceContext1 context, WelroVo.DicomMaskRange range, SharpDX.DXGI.Format format)
     {
-        bool hasUncompressedData = request.a.HasUncompressedData();
+        bool hasUncompressedData = request.Image.HasUncompressedData();
         // Images without uncompressed data are treated as colour and filled in half-float. The
         // fill format must match the format the mask shaders below render into.
         SharpDX.DXGI.Format fillFormat = hasUncompressedData ? format : GraphicsDevice.HalfFloatFormat;
@@ -34,7 +33,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 
         foreach (var sample in range.GetMaskSamples())
         {
-            var frameRequest = new FrameRequest(request.a, sample.FrameIndex, null);
+            var frameRequest = new ImageFrame(request.Image, sample.FrameIndex, null);
             // Weight and shift apply to this sample's frame render. They are reset on the next
             // iteration.
             state.Scale = sample.Weight;
@@ -147,7 +146,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 
             context.OutputMerger.SetRenderTargets(target);
 
-            d(viewport);
+            SetOrthoProjection(viewport);
 
             // The scissor takes the left, top, right and bottom edges, not a width and height.
             context.Rasterizer.SetScissorRectangle((int)clip.Left, (int)clip.Top, (int)clip.Right, (int)clip.Bottom);

@@ -16,9 +16,9 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 	/// exists and the image's bit position is missing or below BitsStored, the layers come back
 	/// unchanged.
 	/// </summary>
-	private RenderItemList BuildOverlay(FrameRequest request, DicomDataSet dataSet, DeviceContext1 context, SharpDX.Direct3D11.Device1 device, RenderItemList layers, RenderState state, int overlayIndex, Color4 colour, RenderItemList pixelLayers, float scale)
+	private RenderItemList BuildOverlay(ImageFrame request, DicomDataSet dataSet, DeviceContext1 context, SharpDX.Direct3D11.Device1 device, RenderItemList layers, RenderState state, int overlayIndex, Color4 colour, RenderItemList pixelLayers, float scale)
 	{
-		DicomImage image = request.a;
+		DicomImage image = request.Image;
 		// Each overlay plane occupies its own even group, counting up from 24576 in steps of two,
 		// so overlayIndex picks one of those groups.
 		ushort group = (ushort)(24576 + overlayIndex * 2);

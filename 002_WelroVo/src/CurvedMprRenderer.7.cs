@@ -11,7 +11,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
     /// Renders the current slab into a new texture sized to the view divided by DownSample, then
     /// filters, shades and draws 3D labels onto it. The caller owns the returned texture.
     /// </summary>
-    internal TextureWrapper RenderVolume(FrameRequest request, ViewState viewState)
+    internal TextureWrapper RenderVolume(ImageFrame request, ViewState viewState)
     {
         DicomImage3D image = request.GetImage3D();
         RenderState state = RenderState.CreateFromImage(request.Image, null);
@@ -106,7 +106,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
         using (RenderContext context = State)
         {
             DeviceContext1 deviceContext = context.d3dContext;
-            BindContext(context);
+            PrepareContext(context);
             deviceContext.InputAssembler.InputLayout = GetDeviceState().Layout3D;
             deviceContext.VertexShader.Set(GetDeviceState().vertexShader3D);
             BuildClipPlanes(request);

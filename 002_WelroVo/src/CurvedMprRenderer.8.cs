@@ -66,7 +66,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
     return weights;
   }
 
-  internal TextureWrapper RenderCurvedMpr(FrameRequest request, ViewState viewState)
+  internal TextureWrapper RenderCurvedMpr(ImageFrame request, ViewState viewState)
   {
     DicomImageCurvedMPR curvedImage = request.Image as DicomImageCurvedMPR;
     RenderState state = RenderState.CreateFromImage(request.Image, viewState);

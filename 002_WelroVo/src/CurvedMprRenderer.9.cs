@@ -72,7 +72,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 	/// <returns></returns>
 	internal byte[] ReadFirstFrame(RenderItemList items)
 	{
-		return this.ReadPixels(items[0].Clone());
+		return this.ReadPixels(items[0].GetInner());
 	}
 
 	/// <summary>
@@ -112,7 +112,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 	}
 	#endregion
 
-	private void CreateViewQuadBuffer(FrameRequest request, float offset, Size desktop, PointF[] texCoords, Vector3 up, Matrix transform)
+	private void CreateViewQuadBuffer(ImageFrame request, float offset, Size desktop, PointF[] texCoords, Vector3 up, Matrix transform)
 	{  // create the triangles from the region of the screen
 		// Both axes are scaled by the shorter screen side, so the shorter side spans -1..1 and the
 		// longer one extends further, e.g. 1600x900 gives ws = 1.78 and hs = 1.
@@ -135,10 +135,10 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 		var ubl = up;
 		var ubr = up;
 
-		if (!request.Camera().ParallelView)
+		if (!request.GetImage3D().ParallelView)
 		{  // perspective view: rays start at the centre and point away from the eye
 			var centre = Vector3.TransformCoordinate(Vector3.Zero, transform);
-			var normal = request.Camera().ScreenNormal();
+			var normal = request.GetImage3D().ScreenNormal();
 			var diagonal = tl - br;
 			// The eye is placed along the screen normal at three times the quad's diagonal length,
 			// and each corner ray is taken as that corner's offset from the eye.

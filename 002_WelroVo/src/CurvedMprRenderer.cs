@@ -229,7 +229,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
         // The image source is saved before rendering and restored afterwards so changes made while
         // rendering this image do not persist; an exception from rendering skips the restore.
         view.GetImageSource().Save();
-        FrameRequest request = new FrameRequest(image, view.GetBorderWidth(), null);
+        ImageFrame request = new ImageFrame(image, view.GetBorderWidth(), null);
         // The rendered texture is disposed as soon as smoothing has been applied to it.
         using (TextureWrapper texture = image.RenderPixels(this, request, view))
         {

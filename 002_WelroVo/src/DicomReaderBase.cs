@@ -71,7 +71,7 @@ internal abstract class DicomReaderBase : DataElementCodec
     /// <returns>The read behaviours.</returns>
     internal override ReadBehaviours GetReadBehaviours()
     {
-        ReadOptionsCache = ReadOptionsCache ?? ReadBehaviours.a(DicomGlobal.DefaultReadBehaviour);
+        ReadOptionsCache = ReadOptionsCache ?? ReadBehaviours.CloneBehaviours(DicomGlobal.DefaultReadBehaviour);
         return ReadOptionsCache;
     }
 
@@ -314,7 +314,7 @@ internal abstract class DicomReaderBase : DataElementCodec
                 meta.AddStringAttribute(Keyword.ImplementationVersionName, DicomGlobal.ImplementationName);
                 if (DicomGlobal.GetRegWord("IncludePrivateMetaInfo", 1) > 0)
                 {
-                    meta.AddStringAttribute(Keyword.PrivateInformationCreatorUID, ImplementationInfo.ImplementationClassUid);
+                    meta.AddStringAttribute(Keyword.PrivateInformationCreatorUID, ImplementationInfo.ImplementationUid);
                     meta.AddStringAttribute(Keyword.PrivateInformation, "WelroVo.NET");
                 }
                 if (DataSet != null)

@@ -314,7 +314,7 @@ internal abstract class FragmentedFrames : PixelDataProvider
         IDecompressor decompressor = dataSet.GetFrameDecompressor(this.GetTransferSyntax(), frameIndex, true);
         Stream stream = this.OpenFrameStream(frameIndex, dataSet);
         long position = stream.Position;
-        DecompressionArguments arguments = new DecompressionArguments(dataSet, stream, buffers.GetArray(), this.GetTransferSyntax(), request, frame, dataSet.FrameCount);
+        DecompressionArguments arguments = new DecompressionArguments(dataSet, stream, buffers.GetArray(), this.GetTransferSyntax(), request, frame);
         decompressor.Decompress(arguments);
 
         if (DicomHelpers.IsJpegSyntax(this.GetTransferSyntax()) && (dataSet.BitsStored > 8) && DicomHelpers.IsJpegLossy(this.GetTransferSyntax()) && (dataSet.BitsStored != 12))

@@ -101,7 +101,7 @@ internal class GdiViewerPanel : IViewerSurface, IDisposable {
 				return;
 			}
 
-			if(!this.Viewer.a(index, default(Rectangle?), image)) {
+			if(!this.Viewer.IsImageVisible(index, default(Rectangle?), image)) {
 				return;
 			}
 
@@ -125,7 +125,7 @@ internal class GdiViewerPanel : IViewerSurface, IDisposable {
 				return;
 			}
 
-			WelroVo.Internal.PixelRequest request = image.DataSet.a(state.GetTransform(), state.GetBorderWidth(), RequestType.Display);
+			WelroVo.Internal.PixelRequest request = image.DataSet.CreateZoomedPixelRequest(state.GetTransform(), state.GetBorderWidth(), RequestType.Display);
 			image.DataSet.Pixels.CreateFrame(state.GetBorderWidth(), image.DataSet, request, true);
 		}
 	}

@@ -27,7 +27,7 @@ internal class GeometryPathBuilder : IRenderTarget,  System.IDisposable
 
 	internal GeometryPathBuilder(DeviceRenderContext context)
 	{
-		this.factory = context.c;
+		this.factory = context.D2DFactory;
 		SharpDX.Direct2D1.PathGeometry pathGeometry = new SharpDX.Direct2D1.PathGeometry(this.factory);
 		this.geometry = pathGeometry;
 		this.sink = pathGeometry.Open();

@@ -11,6 +11,8 @@ using SharpDX.DXGI;
 using SharpDX.Mathematics.Interop;
 using SharpDX.WIC;
 using Device = SharpDX.Direct3D11.Device;
+using Device1 = SharpDX.Direct3D11.Device1;
+using Factory4 = SharpDX.DXGI.Factory4;
 using FactoryType = SharpDX.Direct2D1.FactoryType;
 
 internal class GraphicsDevice : DisposeCollector

@@ -1,3 +1,4 @@
+using WelroVo.Enums;
 using WelroVo.Internal;
 
 /// <summary>
@@ -17,4 +18,11 @@ internal interface IPixelDecoder
 	bool TryValidate(ImageRequest request);
 	void SetByteSwap(bool download, bool decompress);
 	void SetRowOrder(bool download, bool decompress);
+	ProgressiveStatus DownloadStatus(PixelRequest request);
+	/// <summary>Priority from the time since data last arrived.</summary>
+	int GetFrameCount();
+	/// <summary>Whether the request is not downloaded yet and no download is running.</summary>
+	bool CanDecode(PixelRequest request);
+	/// <summary>Whether the request still needs decoding and no decode is running.</summary>
+	bool IsReady(PixelRequest request);
 }

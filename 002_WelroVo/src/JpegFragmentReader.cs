@@ -1,6 +1,7 @@
 using System;
 
 using WelroVo;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 /// <summary>
 /// Reads a single encapsulated JPEG frame and identifies its transfer syntax.
@@ -71,11 +72,11 @@ internal class JpegFragmentReader : FragmentReaderBase
       else
       {
         JpegCodec.JpegMarker value = marker.Value;
-        if (value == JpegCodec.JpegMarker.Baseline)
+        if (value == JpegCodec.JpegMarker.StartOfFrameBaseline)
           TransferSyntax = (string)DicomUIDs.TransferSyntaxes.JPEGBaseline;
-        else if (value == JpegCodec.JpegMarker.Progressive)
+        else if (value == JpegCodec.JpegMarker.StartOfFrameExtended)
           TransferSyntax = (string)DicomUIDs.TransferSyntaxes.JPEGExtended;
-        else if (value == JpegCodec.JpegMarker.Lossless)
+        else if (value == JpegCodec.JpegMarker.StartOfFrameLossless)
           TransferSyntax = (string)DicomUIDs.TransferSyntaxes.JPEGLossless;
       }
     }

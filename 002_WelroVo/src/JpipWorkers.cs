@@ -65,7 +65,7 @@ internal static class JpipWorkers
             DicomViewer viewer = reference.Target as DicomViewer;
             if (viewer != null)
             {
-                SelectBest((IEnumerable<ImageRequest>)viewer.PendingRequests(), ref best, ref bestPriority, worker);
+                SelectBest(viewer.BuildPixelJobs(), ref best, ref bestPriority, worker);
             }
         }
 
@@ -204,7 +204,7 @@ internal static class JpipWorkers
                     {
                         // The failure is stored before the event is set, so the woken waiter can
                         // see it.
-                        request.Request.ImageSource = new ImageUtilities.ExceptionHolder();
+                        request.Request.ImageSource = new ExceptionHolder();
                         request.Request.ImageSource.Error = ex;
                         request.Request.Event.Set();
                     }

@@ -42,7 +42,7 @@ internal class ViewerRequest : ImageRequest
   public override PixelRequest Request
   {
     // Throws if the viewer has been collected.
-    get { return Viewer.GetProjectionForViewer(Image); }
+    get { return Viewer.CreatePixelRequest(Image); }
   }
 
 

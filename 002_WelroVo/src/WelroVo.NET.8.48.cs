@@ -46,7 +46,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     return new TextureWrapper(this.GetRenderer().D3dDevice, description, data);
   }
 
-  internal void ApplySmoothing(TextureWrapper texture, FrameRequest request, ViewState view)
+  internal void ApplySmoothing(TextureWrapper texture, ImageFrame request, ViewState view)
   {
     RenderState state = RenderState.CreateFromImage(request.Image, view);
     // Example: a frame count of 50 gives a quad scale of 0.5.
@@ -82,7 +82,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 
   internal TextureWrapper FilterTexture(
     TextureWrapper texture,
-    FrameRequest request,
+    ImageFrame request,
     Size size,
     RenderState state,
     Matrix transform,
@@ -104,7 +104,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 
   internal TextureWrapper ApplyFilter(
     RenderItemList items,
-    FrameRequest request,
+    ImageFrame request,
     Size size,
     RenderState state,
     Matrix transform,
@@ -162,7 +162,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     return this.RenderToSize(new Size?(size), shader, texture, state, format, new Matrix(), true, 1, 1, true);
   }
 
-  private void BuildClipPlanes(FrameRequest request)
+  private void BuildClipPlanes(ImageFrame request)
   {
     DicomImage3D image3D = request.GetImage3D();
     List<SharpDX.Vector4> planes = new List<SharpDX.Vector4>()

@@ -90,12 +90,12 @@ internal class GdiRenderer : IGraphicsContext, IDisposable
     /// MultiplyTransform prepends by default, so the matrix acts in the current local coordinates,
     /// before the existing transform.
     /// </summary>
-    public void PrependTransform(Matrix matrix)
+    public void ConcatenateTransform(Matrix matrix)
     {
         graphics.MultiplyTransform(matrix);
     }
 
-    public void ConcatenateTransform(Matrix matrix)
+    public void SetTransform(Matrix matrix)
     {
         graphics.MultiplyTransform(matrix, MatrixOrder.Append);
     }
@@ -188,6 +188,6 @@ internal class GdiRenderer : IGraphicsContext, IDisposable
     /// </summary>
     private GraphicsPath GetPath(IRenderTarget target)
     {
-        return (target as GraphicsPathWrapper).Path();
+        return (target as GraphicsPathWrapper).Path;
     }
 }

@@ -66,8 +66,8 @@ class GraphicsPathWrapper : IRenderTarget, IDisposable {
 	public void DrawEllipse(System.Drawing.RectangleF rectangle, float startAngle, float sweepAngle) {
 		// Angles are negated, so positive angles run counter-clockwise here, against the GDI+
 		// clockwise default.
-		var start=ImageUtilities.ToSingle((double)(-startAngle));
-		var sweep=ImageUtilities.ToSingle((double)(-sweepAngle));
+		var start=Convert.ToSingle((double)(-startAngle));
+		var sweep=Convert.ToSingle((double)(-sweepAngle));
 		Path.AddArc(rectangle, start, sweep);
 	}
 

@@ -1859,11 +1859,6 @@ internal static class ImageUtilities
         return Math.Abs(matrix.Elements[1]) > Math.Abs(matrix.Elements[0]);
     }
 
-    internal class ExceptionHolder
-    {
-        public Exception Error;
-    }
-
     internal class ByteArrayBuffer : CacheItem
     {
         internal byte[] data;

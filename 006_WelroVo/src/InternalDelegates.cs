@@ -14,7 +14,7 @@ internal delegate void SerializingHandler(object target, StreamingContext contex
 /// <summary>
 /// Gets the object being processed, the streaming context and details of the error.
 /// </summary>
-internal delegate void ErrorCallback(object target, StreamingContext context, ErrorInfo errorContext);
+internal delegate void ErrorCallback(object target, StreamingContext context, Newtonsoft.Json.Serialization.ErrorContext errorContext);
 
 internal delegate void PropertySetter(object target, string name, object value);
 
@@ -26,4 +26,4 @@ internal delegate object ParamsFactory<T>(params object[] args);
 /// Obsolete, so any use of it produces a compiler warning.
 /// </summary>
 [Obsolete("JSON Schema validation has been moved to its own package. See http://www.newtonsoft.com/jsonschema for more details.")]
-internal delegate void ValidationHandler(object sender, ValidationArgs e);
+internal delegate void ValidationHandler(object sender, Newtonsoft.Json.Schema.ValidationEventArgs e);

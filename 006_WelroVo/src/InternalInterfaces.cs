@@ -24,7 +24,7 @@ internal interface IAttributeProvider
 
 internal interface IContractResolver
 {
-    TypeContract ResolveContract(Type type);
+    Newtonsoft.Json.Serialization.JsonContract ResolveContract(Type type);
 }
 
 internal interface IReferenceResolver
@@ -107,5 +107,5 @@ internal interface IXmlDocumentBuilder : IXmlNode
 
 internal interface IVisitor
 {
-    void Visit(ResolutionBlock block);
+    void Visit(RegionSlice block);
 }

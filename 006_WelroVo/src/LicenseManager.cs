@@ -124,7 +124,7 @@ internal class StandardLicense : WelroVo.LicenseManager
     /// <summary>
     /// Returns how many files received the entry. Access denied on a path retries once with the
     /// common application data folder swapped for the local one, and switches
-    /// AppDataPaths.CommonDataFolder for later use. Any other failure skips that path and leaves it
+    /// StoragePaths.baseFolder for later use. Any other failure skips that path and leaves it
     /// out of the count.
     /// </summary>
     internal static int WriteLicenseToPaths(string hash, string token, ushort licenseId)
@@ -139,7 +139,7 @@ internal class StandardLicense : WelroVo.LicenseManager
             }
             catch (UnauthorizedAccessException)
             {
-                AppDataPaths.CommonDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+                StoragePaths.baseFolder = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
                 AppendLicenseToFile(hash, token, ref count, path.Replace(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)));
             }
             catch (Exception)

@@ -235,7 +235,7 @@ internal class StudyMetaSerializer
 	private static AttrType ConvertBinaryAttribute(DicomAttribute attribute)
 	{
 		BidMap bidMap = new BidMap {
-			bidAttribute = new BinaryDataAttribute(attribute.GroupNumber, attribute.ElementNumber, attribute.Tag),
+			bidAttribute = new BinaryDataAttribute((ushort)attribute.Group, (ushort)attribute.Element, attribute.Tag),
 			bid = bidMaps.Count + 1,
 			instanceUID = currentInstanceUid
 		};
@@ -331,7 +331,7 @@ internal class StudyMetaSerializer
 		{
 			// The depth pushed is the stack count before the push, so the outermost sequence gets
 			// depth 0; the pop below keeps push and pop paired for each sequence.
-			sequenceStack.Push(new BinaryDataAttribute(attribute.GroupNumber, attribute.ElementNumber, sequenceStack.Count, attribute.Tag));
+			sequenceStack.Push(new BinaryDataAttribute((ushort)attribute.Group, (ushort)attribute.Element, sequenceStack.Count, attribute.Tag));
 			int num2 = 0;
 			while (num2 < dicomDataSetCollection.Count)
 			{

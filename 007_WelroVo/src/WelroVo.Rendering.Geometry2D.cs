@@ -115,7 +115,7 @@ internal class TransformedBounds {
 	public TransformedBounds(Matrix matrix, RectangleF bounds) {
 		this.matrix = matrix.Clone();
 		originalBounds = bounds;
-		converted = ImageUtilities.TransformRectangleF(this.matrix, originalBounds);
+		converted = DicomHelpers.TransformBounds(this.matrix, originalBounds);
 	}
 
 	/// <summary>
@@ -124,7 +124,7 @@ internal class TransformedBounds {
 	public void Include(Matrix worldWithTransform, RectangleF bounds) {
 		converted = DicomHelpers.UnionNonEmpty(
 			converted,
-			ImageUtilities.TransformRectangleF(matrix, bounds)
+			DicomHelpers.TransformBounds(matrix, bounds)
 		);
 	}
 
@@ -149,7 +149,7 @@ internal class TransformedBounds {
 	/// <summary>
 	/// Maps only the original bounds, ignoring anything added through Include or IncludePoint.
 	/// </summary>
-	internal RectangleF GetTransformedBounds() => matrix.TransformRectangleFInternal(
+	internal RectangleF GetTransformedBounds() => matrix.TransformRectangleF(
 		originalBounds,
 		true
 	);

@@ -755,7 +755,7 @@ namespace WelroVo
                 {
                     // Each association gets its own lazily made copy of the global default, so
                     // changes here do not affect other associations.
-                    this.readBehaviour = ReadBehaviours.a(DicomGlobal.DefaultReadBehaviour);
+                    this.readBehaviour = ReadBehaviours.CloneBehaviours(DicomGlobal.DefaultReadBehaviour);
                 }
                 return this.readBehaviour;
             }

@@ -33,8 +33,8 @@ namespace WelroVo
 		private PixelDataProvider pixelProvider;
 		private FileStream fileStream;
 		private bool isCompressed;
-		private object cachedValue;
-		private object cachedSource;
+		private long cachedValue;
+		private long cachedSource;
 		private CompletionHandler snapshot;
 
 		public void ForEachAttribute(Action<SequencePath> action)

@@ -260,7 +260,7 @@ namespace WelroVo
         }
 
 
-        internal object MaxAdjustedPixelValue
+        internal long MaxAdjustedPixelValue
         {
             get
             {
@@ -272,7 +272,7 @@ namespace WelroVo
             }
         }
 
-        internal object MinAdjustedPixelValue
+        internal long MinAdjustedPixelValue
         {
             get
             {

@@ -97,7 +97,7 @@ namespace WelroVo
 				// An empty value means unset; the registry value or the built-in class UID is used
 				// and kept.
 				if (implementationUid == "")
-					implementationUid = DicomHelpers.NormalizeNumericString(GetRegString("ImplementationUID", ImplementationInfo.ImplementationClassUid));
+					implementationUid = DicomHelpers.NormalizeNumericString(GetRegString("ImplementationUID", ImplementationInfo.ImplementationUid));
 				return implementationUid;
 			}
 		}

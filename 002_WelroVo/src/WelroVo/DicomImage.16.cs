@@ -34,7 +34,7 @@ namespace WelroVo
 			// If this image is not in the viewer's Images, IndexOf returns -1, and that index is
 			// passed on to RectangleAt unchanged.
 			int index = Viewer.Images.IndexOf(this);
-			Rectangle r = Viewer.RectangleAt(index, this);
+			Rectangle r = Viewer.GetCellRectangle(index, this);
 			return r.Size;
 		}
 
@@ -47,7 +47,7 @@ namespace WelroVo
 			// Uses the same lookup as CellSize, so the location and size refer to the same cell
 			// for a given viewer.
 			int index = Viewer.Images.IndexOf(this);
-			Rectangle r = Viewer.RectangleAt(index, this);
+			Rectangle r = Viewer.GetCellRectangle(index, this);
 			return r.Location;
 		}
 

@@ -262,11 +262,11 @@ namespace WelroVo
 			// When no area is set, the viewer's default cell size stands in for the display size.
 			if (Area == RectangleF.Empty)
 			{
-				size = Viewer.GetDefaultCellSize();
+				size = Viewer.GetCellSize();
 			}
 			else
 			{
-				Rectangle rect = Viewer.GetDisplayRectangle(Area);
+				Rectangle rect = Viewer.ToClientRectangle(Area);
 				size = rect.Size;
 			}
 

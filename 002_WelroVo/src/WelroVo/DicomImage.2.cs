@@ -172,7 +172,7 @@ namespace WelroVo
 
                 // A control supplied by the viewer takes precedence; the built-in document
                 // controls are only used when it returns null.
-                fx = viewer.b(this);
+                fx = viewer.CreateLabelControl(this);
                 if (fx == null)
                 {
                     // Only encapsulated PDF and CDA SOP classes get a built-in control; any other

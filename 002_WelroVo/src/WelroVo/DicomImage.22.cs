@@ -69,7 +69,7 @@ namespace WelroVo
                             // Greyscale is rendered into a 16-bit single-channel texture to keep
                             // more than 8 bits of grey.
                             state.SetPixelFormat(SharpDX.DXGI.Format.R16_UNorm);
-                            FrameRequest request = new FrameRequest(this, state.GetBorderWidth(), (PixelRequest)null);
+                            ImageFrame request = new ImageFrame(this, state.GetBorderWidth(), (PixelRequest)null);
                             using (TextureWrapper pixels = RenderPixels(renderer, request, state))
                             {
                                 if (ShowAnnotations)
@@ -110,7 +110,7 @@ namespace WelroVo
                             // by the locked flag.
                             state.SetIsLocked(ShowAnnotations);
                             state.SetPixelFormat(GraphicsDevice.GetDisplayFormat());
-                            FrameRequest request = new FrameRequest(this, state.GetBorderWidth(), (PixelRequest)null);
+                            ImageFrame request = new ImageFrame(this, state.GetBorderWidth(), (PixelRequest)null);
                             using (TextureWrapper pixels = RenderPixels(renderer, request, state))
                             using (TextureWrapper texture = renderer.CopyTexture(pixels, SharpDX.DXGI.Format.Unknown))
                             {

@@ -54,7 +54,7 @@ namespace WelroVo
                     throw new DicomException(571, (long)mode);
             }
 
-            FrameRequest request = new FrameRequest(this, state.GetBorderWidth(), null);
+            ImageFrame request = new ImageFrame(this, state.GetBorderWidth(), null);
 
             return RenderPixels(context, request, state);
         }

@@ -58,7 +58,7 @@ namespace WelroVo
             var bytesPerSample = (bitsStored + 7) / 8;
             SharpDX.DataBox box;
             using (var state = renderer.State)
-                box = ((DeviceContext)state.d3dContext).MapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
+                box = ((DeviceContext)state.d3dContext).MapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
 
             if (samples == 3)
             {
@@ -264,15 +264,15 @@ namespace WelroVo
         public System.Drawing.Drawing2D.Matrix Matrix(DicomViewer Viewer)
         {
             System.Drawing.Size outputSize;
-            // With no Area set the viewer's full size is used; otherwise the result of Viewer.a
-            // for that area sets the output size.
+            // With no Area set the viewer's cell size is used; otherwise the area on the viewer
+            // sets the output size.
             if (Area == Rectangle.Empty)
             {
-                outputSize = Viewer.o();
+                outputSize = Viewer.GetCellSize();
             }
             else
             {
-                var displayArea = Viewer.a(Area);
+                var displayArea = Viewer.ToClientRectangle(Area);
                 outputSize = displayArea.Size;
             }
 

@@ -362,7 +362,7 @@ namespace WelroVo
 			return 1;
 		}
 
-		internal TextureWrapper RenderPixels(CurvedMprRenderer renderer, FrameRequest request, ViewState view)
+		internal TextureWrapper RenderPixels(CurvedMprRenderer renderer, ImageFrame request, ViewState view)
 		{
 			TextureWrapper texture;
 			// A full render happens only when the view has an overlay and pixel data exists.
@@ -375,15 +375,15 @@ namespace WelroVo
 			if (view.GetIsLocked())
 			{
 				using (var state = renderer.State)
-				using (SharpDX.Direct2D1.Image target = state.d3dContext.Target)
+				using (SharpDX.Direct2D1.Image target = state.d2dContext.Target)
 				{
 					using (SharpDX.DXGI.Surface surface = TextureWrapper.ToTexture2D(texture).QueryInterface<SharpDX.DXGI.Surface>())
-					using (var bitmap = new SharpDX.Direct2D1.Bitmap1(state.d3dContext, surface, renderer.GetBitmapProperties()))
+					using (var bitmap = new SharpDX.Direct2D1.Bitmap1(state.d2dContext, surface, renderer.GetBitmapProperties()))
 					{
 						// The device context is pointed at the texture's surface so that the
 						// overlay drawing lands on the texture. The previous target is restored at
 						// the end.
-						state.d3dContext.Target = bitmap;
+						state.d2dContext.Target = bitmap;
 						System.Drawing.Rectangle bounds = view.GetBounds();
 						System.Drawing.Point location = bounds.Location;
 						// Shifting by minus the bounds location makes the drawing relative to the
@@ -404,7 +404,7 @@ namespace WelroVo
 					}
 					// The original target is restored after the temporary bitmap is disposed, so
 					// later drawing does not use a released surface.
-					state.d3dContext.Target = target;
+					state.d2dContext.Target = target;
 				}
 			}
 			return texture;

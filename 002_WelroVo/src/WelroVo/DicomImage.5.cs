@@ -299,7 +299,7 @@ namespace WelroVo
                     RenderItemList renderItems;
                     // The render items are cloned because the texture list is disposed at the end
                     // of the using block.
-                    using (RenderItemList texture = CurvedMprRenderer.CreateTexture(new FrameRequest(this, frame, null), false, null))
+                    using (RenderItemList texture = CurvedMprRenderer.CreateTexture(new ImageFrame(this, frame, null), false, null))
                     {
                         renderItems = texture.Clone();
                     }

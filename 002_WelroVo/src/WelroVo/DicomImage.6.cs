@@ -148,7 +148,7 @@ namespace WelroVo
                     CaptureBackColour, Frame, 0, (DicomViewer)null, 1f, RenderOptions.All, false);
                 state.SetRenderOptions(Cache);
 
-                using (TextureWrapper Texture = RenderPixels(Manager, new FrameRequest(this, Frame, PixelRequest), state))
+                using (TextureWrapper Texture = RenderPixels(Manager, new ImageFrame(this, Frame, PixelRequest), state))
                 {
                     // The result is cloned because the texture returned by c is read after the
                     // render context and source texture are disposed.
@@ -180,7 +180,7 @@ namespace WelroVo
                 rendering.SetClipMatrix(Transform);
                 rendering.SetIsEditable(true);
 
-                using (TextureWrapper texture = RenderPixels(Manager, new FrameRequest(this, Frame, PixelRequest), rendering))
+                using (TextureWrapper texture = RenderPixels(Manager, new ImageFrame(this, Frame, PixelRequest), rendering))
                 {
                     return Manager.CopyTexture(texture, SharpDX.DXGI.Format.B8G8R8A8_UNorm);
                 }
@@ -209,7 +209,7 @@ namespace WelroVo
                 rendering.SetClipMatrix(Transform);
                 rendering.SetIsEditable(false);
 
-                using (TextureWrapper texture = RenderPixels(Manager, new FrameRequest(this, Frame, PixelRequest), rendering))
+                using (TextureWrapper texture = RenderPixels(Manager, new ImageFrame(this, Frame, PixelRequest), rendering))
                 {
                     return Manager.CopyTexture(texture, SharpDX.DXGI.Format.R32_Float);
                 }

@@ -52,7 +52,7 @@ namespace WelroVo
             return Snapshot;
         }
 
-        internal virtual TextureWrapper MainDxRender(CurvedMprRenderer Renderer, FrameRequest iaf, ViewState DrawParams)
+        internal virtual TextureWrapper MainDxRender(CurvedMprRenderer Renderer, ImageFrame iaf, ViewState DrawParams)
         {
             TextureWrapper Result = null;
             // Pixel data is read under a read lock on the data set so it cannot change while the
@@ -95,7 +95,7 @@ namespace WelroVo
                 }
                 else
                 {
-                    Rectangle Rect = Viewer.GetImageDisplayRectangle(index, this);
+                    Rectangle Rect = Viewer.GetCellRectangle(index, this);
                     result = Rect.Size;
                 }
             }

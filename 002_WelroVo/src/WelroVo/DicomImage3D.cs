@@ -457,7 +457,7 @@ namespace WelroVo
 		{
 			throw new DicomException(557);
 		}
-		internal override TextureWrapper MainDxRender(CurvedMprRenderer Renderer, FrameRequest iaf, ViewState DrawParams)
+		internal override TextureWrapper MainDxRender(CurvedMprRenderer Renderer, ImageFrame iaf, ViewState DrawParams)
 		{
 			return Renderer.RenderVolume(iaf, DrawParams);
 		}

@@ -280,7 +280,7 @@ namespace WelroVo
 			return null;
 		}
 
-		internal override TextureWrapper MainDxRender(CurvedMprRenderer Renderer, FrameRequest iaf, ViewState DrawParams)
+		internal override TextureWrapper MainDxRender(CurvedMprRenderer Renderer, ImageFrame iaf, ViewState DrawParams)
 		{
 			// When the first image is 2D, this builds a world-to-screen transform from its current
 			// view and pushes it to the projecting images after it. That keeps 3D members showing
@@ -289,7 +289,7 @@ namespace WelroVo
 			{
 				DicomImage first = ImageCollection[0];
 				Rectangle bounds = DrawParams.GetBounds();
-				DicomImage.ImageGeometry geometry = first.CalculatePosInfo(bounds.Size, iaf.b);
+				DicomImage.ImageGeometry geometry = first.CalculatePosInfo(bounds.Size, iaf.FrameIndex);
 				PointF centre = DicomHelpers.GetCenter(DrawParams.GetBounds());
 				Point3D origin = first.ScreenToWorld(centre, DrawParams.GetBounds().Size).Value;
 				// The axes are sampled half the smaller bounds dimension away from the centre. For
@@ -329,7 +329,7 @@ namespace WelroVo
 				while (images.MoveNext())
 				{
 					DicomImage image = images.Current;
-					FrameRequest request = new FrameRequest(image);
+					ImageFrame request = new ImageFrame(image);
 					Size size = DrawParams.GetSize();
 					// The opacity enumerator advances in step with the image enumerator, so the
 					// opacity at index i always applies to image i. Surplus opacities are ignored.

@@ -202,10 +202,10 @@ namespace WelroVo
 		{
 			bool active = true;
 			using (CurvedMprRenderer renderer = new CurvedMprRenderer())
-			using (RenderContext context = renderer.State())
+			using (RenderContext context = renderer.State)
 			using (DeviceRenderContext device = new DeviceRenderContext(renderer))
 			{
-				FrameRequest request = new FrameRequest(image);
+				ImageFrame request = new ImageFrame(image);
 				System.Drawing.Rectangle bounds = new System.Drawing.Rectangle(System.Drawing.Point.Empty, image.Size);
 				ViewState view = new ViewState((IGraphicsContext)device, new System.Drawing.Drawing2D.Matrix(), bounds, bounds, System.Drawing.Color.Black, 1, 1, (DicomViewer)null, 1f, RenderOptions.All, true);
 				view.SetActive(active);
@@ -215,7 +215,7 @@ namespace WelroVo
 				{
 					// Mipmaps are built so the small on-screen marker samples the downscaled
 					// texture smoothly.
-					context.Context.GenerateMips(resourceView);
+					context.d3dContext.GenerateMips(resourceView);
 				}
 				return texture;
 			}
@@ -242,9 +242,9 @@ namespace WelroVo
 		{
 			// The caller's cull mode is saved here and restored at the end, and the topology is
 			// put back to TriangleStrip, so later drawing is unaffected.
-			CullMode cullMode = ((DeviceContext)context.Context).Rasterizer.State.Description.CullMode;
+			CullMode cullMode = ((DeviceContext)context.d3dContext).Rasterizer.State.Description.CullMode;
 			renderer.GetRenderer().SetCullMode(CullMode.Back);
-			DeviceContext1 deviceContext = context.Context;
+			DeviceContext1 deviceContext = context.d3dContext;
 			ShaderSet shaders = renderer.GetDeviceState();
 			deviceContext.InputAssembler.PrimitiveTopology = SharpDX.Direct3D.PrimitiveTopology.TriangleList;
 			deviceContext.InputAssembler.InputLayout = shaders.Layout3DLabel;

@@ -228,7 +228,7 @@ public class DicomVolume : SharpDX.DisposeCollector
 
             // The first slice is rendered once here to find the pixel format that every volume
             // texture must share.
-            var request = new FrameRequest(slices[0].Image, slices[0].FrameIndex, null);
+            var request = new ImageFrame(slices[0].Image, slices[0].FrameIndex, null);
             var sampler = RenderState.CreateFromImage(request.Image, null);
 
             int Height = Math.Min(RowCount, MaxTextureSize);
@@ -277,7 +277,7 @@ public class DicomVolume : SharpDX.DisposeCollector
             // here.
             Parallel.For(firstSlice, SliceCount, new ParallelOptions { MaxDegreeOfParallelism = DicomGlobal.ThreadCount }, i =>
             {
-                var sliceRequest = new FrameRequest(slices[i].Image, slices[i].FrameIndex, null);
+                var sliceRequest = new ImageFrame(slices[i].Image, slices[i].FrameIndex, null);
                 var sliceState = RenderState.CreateFromImage(sliceRequest.Image, null);
                 using(var sliceItems = renderer.RenderFrame(sliceRequest, sliceState, RenderOptions.Left, false, null, false))
                 {

@@ -21,9 +21,9 @@ namespace WelroVo
             // must come after it.
             dataSet.Add(0x6E15, 0x007A, "WelroVo Additional Label Attributes");
             Matrix imageMatrix = image.Matrix((SizeF)Size.Truncate(size));
-            dataSet.Add(0x6E15, 0x7A10, "SS", (ushort)DrawingExtensions.GetDashStyle(Pen));
-            dataSet.Add(0x6E15, 0x7A11, "SS", (ushort)DrawingExtensions.GetPenWidth(Pen));
-            dataSet.Add(0x6E15, 0x7A1A, "SL", DrawingExtensions.GetPenColor(Pen).ToArgb());
+            dataSet.Add(0x6E15, 0x7A10, "SS", (ushort)GraphicsExtensions.PenDashStyle(Pen));
+            dataSet.Add(0x6E15, 0x7A11, "SS", (ushort)GraphicsExtensions.PenWidth(Pen));
+            dataSet.Add(0x6E15, 0x7A1A, "SL", GraphicsExtensions.PenColor(Pen).ToArgb());
             dataSet.Add(0x6E15, 0x7A23, "US", (ushort)Angle);
 
             if (HasText())
@@ -35,7 +35,7 @@ namespace WelroVo
                 if (IsCellScale() && IsRulerOrSpecial() && ScaleMode == ScaleMode.doLabelScaleCell1000)
                 {
                     float cellScale = 1000f;
-                    Size displaySize = image.GetDisplayRectangle(imageMatrix).Size;
+                    Size displaySize = image.GetRoundedDisplayRect(imageMatrix).Size;
                     float scale = Math.Min(displaySize.Width / cellScale, displaySize.Height / cellScale);
                     fontSize *= scale;
                 }
@@ -62,7 +62,7 @@ namespace WelroVo
                 }
                 dataSet.Add(0x6E15, 0x7A21, "US", RotationMode);
                 dataSet.Add(0x6E15, 0x7A22, "US", RotationCentre);
-                dataSet.Add(0x6E15, 0x7A24, "FL", VectorExtensions.ToFloatArray(RotationPoint));
+                dataSet.Add(0x6E15, 0x7A24, "FL", PointConverter.PointFToArray(RotationPoint));
             }
             if (Brush is SolidBrush)
             {
@@ -137,8 +137,8 @@ namespace WelroVo
             if (image == null)
                 throw new DicomException((DataElementCodec)null, 414);
 
-            RectangleF screenArea = MatrixExtensions.TransformRectangleFInternal(worldMatrix, this.Area, false);
-            screenPoints = ImageUtilities.TopLeft(screenArea);
+            RectangleF screenArea = MatrixExtensions.TransformRectangleF(worldMatrix, this.Area, false);
+            screenPoints = DicomHelpers.TopLeftF(screenArea);
             majorTick = 0f;
 
             float measX, measY;
@@ -150,7 +150,7 @@ namespace WelroVo
                 // 3D spacing is already given for the display size, so an identity matrix keeps px
                 // and py at 1.
                 screenMatrix = new Matrix();
-                measX = measY = ((DicomImage3D)image).GetPixelSpacing(size);
+                measX = measY = ((DicomImage3D)image).WorldSizeOfPixel(size);
             }
             else
             {
@@ -169,8 +169,8 @@ namespace WelroVo
             }
 
             // what size is one pixel in x and y?
-            float px = ImageUtilities.Diagonal(MatrixExtensions.TransformAbsoluteSize(screenMatrix, new SizeF(1, 0)));
-            float py = ImageUtilities.Diagonal(MatrixExtensions.TransformAbsoluteSize(screenMatrix, new SizeF(0, 1)));
+            float px = DicomHelpers.Diagonal(MatrixExtensions.AbsoluteTransformSize(screenMatrix, new SizeF(1, 0)));
+            float py = DicomHelpers.Diagonal(MatrixExtensions.AbsoluteTransformSize(screenMatrix, new SizeF(0, 1)));
 
             // The longer side of the area decides the ruler direction; ticks are laid out along it
             // and drawn across the other side.
@@ -329,7 +329,7 @@ namespace WelroVo
             {
                 case LabelType.Line:
                     boundsCoords = new PointF[2];
-                    boundsCoords[0] = ImageUtilities.TopLeft(area);
+                    boundsCoords[0] = DicomHelpers.TopLeftF(area);
                     boundsCoords[1] = new PointF(area.Right, area.Bottom);
                     nResult = 2;
                     break;
@@ -343,7 +343,7 @@ namespace WelroVo
                     {
                         boundsCoords = new PointF[5];
                         boundsCoords[0] = new PointF(area.Right, area.Bottom);
-                        boundsCoords[1] = ImageUtilities.TopLeft(area);
+                        boundsCoords[1] = DicomHelpers.TopLeftF(area);
                         float cx = area.Left;
                         float cy = area.Top;
                         float px = area.Right;
@@ -423,8 +423,8 @@ namespace WelroVo
                             // Only every minorTicks-th tick is full length; the others are drawn
                             // at half size.
                             SizeF tick = position % minorTicks != 0 ? new SizeF(tickSize.Width / 2f, tickSize.Height / 2f) : tickSize;
-                            boundsCoords[i * 3] = ImageUtilities.Add(start, new SizeF(position * stepX, position * stepY));
-                            boundsCoords[i * 3 + 1] = ImageUtilities.Add(boundsCoords[i * 3], tick);
+                            boundsCoords[i * 3] = DicomHelpers.Add(start, new SizeF(position * stepX, position * stepY));
+                            boundsCoords[i * 3 + 1] = DicomHelpers.Add(boundsCoords[i * 3], tick);
                             boundsCoords[i * 3 + 2] = boundsCoords[i * 3];
                         }
                         break;
@@ -479,8 +479,8 @@ namespace WelroVo
         /// <returns>The displayed angle in degrees.</returns>
         public float ScaledAngle(DicomImage img)
         {
-            RectangleF displayedArea = MatrixExtensions.TransformRectangleFInternal(img.CreateScrollMatrix(true), this.Area, false);
-            return ImageUtilities.ToDegrees(Math.Atan2(-displayedArea.Height, displayedArea.Width));
+            RectangleF displayedArea = MatrixExtensions.TransformRectangleF(img.CreateScrollMatrix(true), this.Area, false);
+            return DicomHelpers.RadiansToDegrees(Math.Atan2(-displayedArea.Height, displayedArea.Width));
         }
 
         #endregion

@@ -307,7 +307,7 @@ namespace WelroVo
 				System.Drawing.Drawing2D.Matrix newMatrix = newMatrices[(int)newScaleMode];
 				// The combined transform is the old mode's matrix followed by the inverse of the
 				// new mode's matrix. Each point goes old space, then screen, then new space.
-				mapper.Transform2.Multiply(global::MatrixExtensions.InvertedCopy(newMatrix), System.Drawing.Drawing2D.MatrixOrder.Append);
+				mapper.Transform2.Multiply(global::MatrixExtensions.GetInverse(newMatrix), System.Drawing.Drawing2D.MatrixOrder.Append);
 				TransformPoints(new Func<PointF, PointF>(mapper.ApplyInverseMatrix));
 			}
 			else
@@ -365,7 +365,7 @@ namespace WelroVo
 			{
 				throw new DicomException((DataElementCodec)null, 479);
 			}
-			return Rectangle.Truncate(global::MatrixExtensions.TransformRectangleFInternal(global::MatrixExtensions.InvertedCopy(viewer.Matrix(index)), Area, true));
+			return Rectangle.Truncate(global::MatrixExtensions.TransformRectangleF(global::MatrixExtensions.GetInverse(viewer.Matrix(index)), Area, true));
 		}
 
 		private SizeF GetSpacingInViewer(DicomImage image, DicomViewer viewer, int index)
@@ -384,7 +384,7 @@ namespace WelroVo
 			SizeF result = ComputeSpacing(viewer, image, bounds);
 			// The pixel spacing is converted into the label's current scale mode, so lengths come
 			// out in the label's own units.
-			result = global::MatrixExtensions.TransformAbsoluteSize(image.CreateTransforms(viewer.GetCellRectangle(index, image), image.Matrix(viewer))[(int)ScaleMode], result);
+			result = global::MatrixExtensions.AbsoluteTransformSize(image.CreateTransforms(viewer.GetCellRectangle(index, image), image.Matrix(viewer))[(int)ScaleMode], result);
 			return result;
 		}
 
@@ -393,7 +393,7 @@ namespace WelroVo
 			SizeF spacing = image.SpacingInViewer(bounds, viewer);
 			if (viewer != null)
 			{
-				spacing = global::MatrixExtensions.TransformAbsoluteSize(global::MatrixExtensions.InvertedCopy(image.Matrix(viewer)), spacing);
+				spacing = global::MatrixExtensions.AbsoluteTransformSize(global::MatrixExtensions.GetInverse(image.Matrix(viewer)), spacing);
 			}
 			return spacing;
 		}

@@ -188,7 +188,7 @@ namespace WelroVo
 			{
 				image = viewer.Images[index];
 			}
-			image.DataSet.GetPixelSpacing(out pixelSpacingX, out pixelSpacingY, out str, bounds, image.Frame);
+			image.DataSet.TryGetPixelSpacing(out pixelSpacingX, out pixelSpacingY, out str, bounds, image.Frame);
 			return str;
 		}
 

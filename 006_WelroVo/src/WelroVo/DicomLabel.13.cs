@@ -322,12 +322,12 @@ namespace WelroVo
             {
                 if (this.Owner.m_ChildLabels != null)
                 {
-                    this.Owner.m_ChildLabels.LabelsChanged -= new DicomLabelCollection.LabelChangedCallback(this.Owner.OnChildLabelChanged);
+                    this.Owner.m_ChildLabels.LabelsChanged -= new DicomLabelCollection.LabelsChangedHandler(this.Owner.OnChildLabelChanged);
                 }
                 // Labels must not be null: the subscription below dereferences it without a check
                 // and would throw a NullReferenceException.
                 this.Owner.m_ChildLabels = this.Labels;
-                this.Owner.m_ChildLabels.LabelsChanged += new DicomLabelCollection.LabelChangedCallback(this.Owner.OnChildLabelChanged);
+                this.Owner.m_ChildLabels.LabelsChanged += new DicomLabelCollection.LabelsChangedHandler(this.Owner.OnChildLabelChanged);
             }
         }
 
@@ -416,7 +416,7 @@ namespace WelroVo
         /// </summary>
         private sealed class BoundsContext
         {
-            public RenderTarget2 settings;
+            public IGraphicsContext settings;
             public Rectangle bounds;
             public DicomImage image;
 
@@ -430,7 +430,7 @@ namespace WelroVo
 
         private sealed class LayoutContext
         {
-            public RenderTarget2 settings;
+            public IGraphicsContext settings;
             public Rectangle bounds;
             public DicomImage image;
 
@@ -453,7 +453,7 @@ namespace WelroVo
             internal Point3D ToPoint3D(PointF point)
             {
                 Plane3D plane = this.Owner.Plane;
-                return plane.To3D(ImageUtilities.RotateAround(point, this.anchor, this.Owner.Angle));
+                return plane.To3D(DicomHelpers.RotatePoint(point, this.anchor, this.Owner.Angle));
             }
         }
 

@@ -181,7 +181,7 @@ namespace WelroVo
             // line is drawn in inverted colours, so drawing the same line again erases it.
             var c = ClipLineToArea(A, B, R);
             if (c[0] != c[1])
-                ControlPaint.DrawReversibleLine(c[0], c[1], DrawingExtensions.GetPenColor(Pen));
+                ControlPaint.DrawReversibleLine(c[0], c[1], GraphicsExtensions.PenColor(Pen));
         }
 
         private PointF[] GetAreaPoints()
@@ -250,10 +250,10 @@ namespace WelroVo
             switch (LabelType)
             {
                 case LabelType.Formatted:
-                    solution = i.ExpandLabelText(NonNullText, m, s, l);
+                    solution = i.FormatText(NonNullText, m, s, l);
                     break;
                 case LabelType.Special:
-                    solution = i.FormatOrientation(NonNullText, ScaleMode, m, s);
+                    solution = i.BuildOrientationLabel(NonNullText, ScaleMode, m, s);
                     break;
                 default:
                     solution = NonNullText;
@@ -287,6 +287,10 @@ namespace WelroVo
             }
         }
 
+        internal void Reset()
+        {
+        }
+
         internal ScaleMode GetEffectiveScaleMode()
         {
             // 3D labels and reference lines are always drawn with output scaling, whatever their
@@ -300,11 +304,11 @@ namespace WelroVo
             // The basis matrix is centred on the box centre mapped into 3D, so the label is placed
             // on its plane and then rotated by Angle about Z.
             var area = GetBoundingBox(Area, Points);
-            var points = ImageUtilities.Corners(area);
-            var anchor = ImageUtilities.Center(area);
-            var origin = GraphicsExtensions.ToVector3FromPoint(Plane.To3D(anchor));
+            var points = DicomHelpers.Corners(area);
+            var anchor = DicomHelpers.GetCenter(area);
+            var origin = GraphicsExtensions.ToVector3(Plane.To3D(anchor));
             var normal = GraphicsExtensions.ToVector3(Plane.Normal);
-            var backingMatrix = MatrixExtensions.CreateBasisMatrix(origin, normal, GraphicsExtensions.ToVector3(Plane.Vertical2D()), w) * SharpDX.Matrix.RotationZ(-ImageUtilities.DegreesToRadians(Angle));
+            var backingMatrix = MatrixExtensions.CreateBasisMatrix(origin, normal, GraphicsExtensions.ToVector3(Plane.Vertical2D()), w) * SharpDX.Matrix.RotationZ(-DicomHelpers.DegreesToRadians(Angle));
             // The out rectangle is the extent of the box corners scaled by w. For example, corners
             // spanning 0 to 10 with w = 2 give 0 to 20.
             var a = RectangleF.FromLTRB(points.Min(p => p.X) * w, points.Min(p => p.Y) * w, points.Max(p => p.X) * w, points.Max(p => p.Y) * w);

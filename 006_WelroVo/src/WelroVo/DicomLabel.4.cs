@@ -23,7 +23,7 @@ namespace WelroVo
             canvas.Save();
             // The scale mode selects which of the supplied matrices positions the label. The
             // matrix is cloned so that later in-place changes leave the caller's array unchanged.
-            Matrix displayMatrix = MatrixExtensions.CloneMatrix(matrix[(int)GetEffectiveScaleMode()], true);
+            Matrix displayMatrix = MatrixExtensions.CopyMatrix(matrix[(int)GetEffectiveScaleMode()], true);
             Matrix cellMatrix = matrix[1];
             // Reference lines span the whole source area, whatever stored area was returned.
             if (LabelType == LabelType.ReferenceLine)
@@ -42,15 +42,15 @@ namespace WelroVo
                 flip = image != null && HasText() && RotationMode == RotationMode.CentreToRotationPoint;
                 // A vertically flipped image reverses the sense of the measured angle, so the
                 // factor passed is -1 in that case.
-                imageAngle = ImageUtilities.MatrixAngle(displayMatrix, (image != null && EnumHelper.HasAllFlags(image.FlipState, FlipState.doFlipVertical)) ? -1 : 1);
-                float aspect = image != null ? image.GetPixelAspectRatio(true, false, -1) : 1f;
-                MatrixExtensions.ScaleAround(labelMatrix, 1f, 1f / aspect, DicomHelpers.GetCenter(area));
+                imageAngle = DicomHelpers.GetRotationAngle(displayMatrix, (image != null && EnumHelper.HasAllFlags(image.FlipState, FlipState.doFlipVertical)) ? -1 : 1);
+                float aspect = image != null ? image.ComputeScaledSize(true, false, -1) : 1f;
+                MatrixExtensions.ScaleAroundPoint(labelMatrix, 1f, 1f / aspect, DicomHelpers.GetCenter(area));
                 // Rotation is applied in the square-pixel space between the two aspect scalings.
                 // For example, with aspect 2, scaling Y by 1/2, rotating, then scaling Y back by 2
                 // keeps the label's shape correct on non-square pixels. The sign of the angle
                 // depends on whether the display matrix could be inverted.
-                labelMatrix.RotateAt(imageAngle * (MatrixExtensions.InvertInPlace(displayMatrix) ? 1 : -1), DicomHelpers.GetCenter(area));
-                MatrixExtensions.ScaleAround(labelMatrix, 1f, aspect, DicomHelpers.GetCenter(area));
+                labelMatrix.RotateAt(imageAngle * (MatrixExtensions.Inverted(displayMatrix) ? 1 : -1), DicomHelpers.GetCenter(area));
+                MatrixExtensions.ScaleAroundPoint(labelMatrix, 1f, aspect, DicomHelpers.GetCenter(area));
                 if (flip)
                 {
                     if (EnumHelper.HasAllFlags(image.FlipState, FlipState.doFlipHorizontal))
@@ -73,7 +73,7 @@ namespace WelroVo
                 DicomHelpers.TransformPoints(labelMatrix, transformedPoints);
             }
 
-            RectangleF labelRect = MatrixExtensions.TransformRectangleFInternal(labelMatrix, area, HasText());
+            RectangleF labelRect = MatrixExtensions.TransformRectangleF(labelMatrix, area, HasText());
             Font font = Font;
             Pen pen = Pen;
             string text = "";
@@ -137,7 +137,7 @@ namespace WelroVo
                     // the bottom edge.
                     layoutRect.Y -= textExpandBy;
                 }
-                layoutRect = ImageUtilities.Normalize(layoutRect);
+                layoutRect = DicomHelpers.Normalize(layoutRect);
                 // Each inset is capped at half the dimension, so a margin larger than the box
                 // collapses it to zero size instead of giving a negative size.
                 layoutRect.Inflate(-Math.Min(layoutRect.Width / 2f, (float)Margin), -Math.Min(layoutRect.Height / 2f, (float)Margin));
@@ -184,7 +184,7 @@ namespace WelroVo
                 // The chosen centre is taken back through the inverse label matrix and then
                 // forward through the display matrix. This leaves it in display coordinates,
                 // without the label's own rotation, to match the later RotateAbout call.
-                centrePoint = MatrixExtensions.TransformPoint(MatrixExtensions.InvertedCopy(labelMatrix), centrePoint);
+                centrePoint = MatrixExtensions.TransformPoint(MatrixExtensions.GetInverse(labelMatrix), centrePoint);
                 centrePoint = MatrixExtensions.TransformPoint(displayMatrix, centrePoint);
             }
             else if (RotationCentre == RotationCentre.SpecifiedPoint)
@@ -202,7 +202,7 @@ namespace WelroVo
                 PointF boxCentre = DicomHelpers.GetCenter(boxRect);
                 shift.Translate(-boxCentre.X, -boxCentre.Y);
                 shift.Translate(centrePoint.X, centrePoint.Y);
-                canvas.ConcatenateTransform(shift);
+                canvas.SetTransform(shift);
             }
             else
             {
@@ -267,7 +267,7 @@ namespace WelroVo
                     {
                         if (LabelType == LabelType.Bitmap)
                         {
-                            canvas.FillWith(new SolidBrush(DrawingExtensions.GetPenColor(Pen)), graphic);
+                            canvas.FillWith(new SolidBrush(GraphicsExtensions.PenColor(Pen)), graphic);
                         }
                         else
                         {
@@ -367,7 +367,7 @@ namespace WelroVo
                 PointF closestPoint = PointF.Empty;
                 // The anchor is mapped from its own scale-mode space into the canvas's current
                 // rotated space, so it can be compared with the text rectangle.
-                PointF anchorPoint = MatrixExtensions.TransformPoint(MatrixExtensions.InvertedCopy(canvas.GetTransform()), MatrixExtensions.TransformPoint(matrix[(int)AnchorScaleMode], Anchor));
+                PointF anchorPoint = MatrixExtensions.TransformPoint(MatrixExtensions.GetInverse(canvas.GetTransform()), MatrixExtensions.TransformPoint(matrix[(int)AnchorScaleMode], Anchor));
                 RectangleF anchorRect = textRect;
                 // A label with no measured text connects the anchor line to the label's centre
                 // instead.
@@ -385,9 +385,9 @@ namespace WelroVo
                         for (float y = 0f; y < 1.1f; y += 0.5f)
                         {
                             PointF candidate = new PointF(anchorRect.Left + x * anchorRect.Width, anchorRect.Top + y * anchorRect.Height);
-                            if (ImageUtilities.Distance(candidate, anchorPoint) < minDistance)
+                            if (DicomHelpers.Distance(candidate, anchorPoint) < minDistance)
                             {
-                                minDistance = ImageUtilities.Distance(candidate, anchorPoint);
+                                minDistance = DicomHelpers.Distance(candidate, anchorPoint);
                                 closestPoint = candidate;
                             }
                         }

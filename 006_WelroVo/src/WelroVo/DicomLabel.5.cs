@@ -64,7 +64,7 @@ namespace WelroVo
             // Other shapes are normalised to positive extents.
             if (!this.IsLinear())
             {
-                bounds = ImageUtilities.Normalize(bounds);
+                bounds = DicomHelpers.Normalize(bounds);
             }
             switch (LabelType)
             {
@@ -79,7 +79,7 @@ namespace WelroVo
                     target.DrawClosedCurve(new PointF[]
                     {
                 bounds.Location,
-                ImageUtilities.BottomRight(bounds)
+                DicomHelpers.BottomRightF(bounds)
                     }, false);
                     break;
                 case LabelType.PolyLine:
@@ -116,7 +116,7 @@ namespace WelroVo
                     {
                         // This maps a one-pixel image cell into display space, so each bitmap
                         // point fills exactly one transformed pixel.
-                        Matrix matrix2 = MatrixExtensions.CloneMatrix(transform, true);
+                        Matrix matrix2 = MatrixExtensions.CopyMatrix(transform, true);
                         matrix2.Invert();
                         matrix2.Multiply(displayTransform);
                         PointF[] pixels = Points;
@@ -217,7 +217,7 @@ namespace WelroVo
 			// The head is at least four pen widths long. Otherwise it is the smaller of
 			// MinArrowSize and a quarter of the line length, so a 40-unit line with a large
 			// MinArrowSize gets a 10-unit head.
-			return Math.Max(DrawingExtensions.GetPenWidth(Pen) * 4.0, Math.Min((double)MinArrowSize, val / 4.0));
+			return Math.Max(GraphicsExtensions.PenWidth(Pen) * 4.0, Math.Min((double)MinArrowSize, val / 4.0));
 		}
 
         public void AddPoint(float X, float Y)
@@ -241,12 +241,12 @@ namespace WelroVo
 
 		private static float CosineOfDegrees(float degrees)
 		{
-			return (float)Math.Cos((double)ImageUtilities.DegreesToRadians((double)degrees));
+			return (float)Math.Cos((double)DicomHelpers.DegreesToRadians((double)degrees));
 		}
 
 		private static float SineOfDegrees(float degrees)
 		{
-			return (float)Math.Sin((double)ImageUtilities.DegreesToRadians((double)degrees));
+			return (float)Math.Sin((double)DicomHelpers.DegreesToRadians((double)degrees));
 		}
 
         public void Adjust(ContentAlignment Where, SizeF Offset, DicomViewer Viewer, int Index)
@@ -267,12 +267,12 @@ namespace WelroVo
             }
             if (Where != ContentAlignment.MiddleCenter)
             {
-                SizeF sizeF = ImageUtilities.AlignmentFactors(Where);
+                SizeF sizeF = DicomHelpers.GetAlignmentFactors(Where);
                 // This projects the drag offset onto the label's own axes, rotated by Angle, so a
                 // rotated label resizes along its sides rather than the screen axes.
-                float direction = 90f - Angle + ImageUtilities.ToDegrees(Math.Atan2((double)Offset.Width, (double)Offset.Height));
-                float delta = ImageUtilities.Diagonal(Offset) * CosineOfDegrees(direction);
-                float delta2 = ImageUtilities.Diagonal(Offset) * SineOfDegrees(direction);
+                float direction = 90f - Angle + DicomHelpers.RadiansToDegrees(Math.Atan2((double)Offset.Width, (double)Offset.Height));
+                float delta = DicomHelpers.Diagonal(Offset) * CosineOfDegrees(direction);
+                float delta2 = DicomHelpers.Diagonal(Offset) * SineOfDegrees(direction);
                 RectangleF area = rectangleF;
                 // The alignment factors are turned into -1, 0 or +1 by 2f-1, so dragging a left or
                 // top handle grows the rectangle by the opposite amount, and a middle handle
@@ -284,9 +284,9 @@ namespace WelroVo
                 // 10 minus its log2 mirrors the bit, for example TopLeft (bit 0) becomes
                 // BottomRight (bit 10). The opposite anchor is the point that must stay fixed
                 // while the dragged side moves.
-                ContentAlignment contentAlignment = (ContentAlignment)(1 << 10 - ImageUtilities.Log2Int((int)Where));
-                PointF anchorBefore = ImageUtilities.RotateAround(ImageUtilities.AlignmentPoint(rectangleF, contentAlignment), DicomHelpers.GetCenter(rectangleF), -Angle);
-                PointF anchorAfter = ImageUtilities.RotateAround(ImageUtilities.AlignmentPoint(area, contentAlignment), DicomHelpers.GetCenter(area), -Angle);
+                ContentAlignment contentAlignment = (ContentAlignment)(1 << 10 - DicomHelpers.Log2Int((int)Where));
+                PointF anchorBefore = DicomHelpers.RotatePoint(DicomHelpers.GetAlignedPoint(rectangleF, contentAlignment), DicomHelpers.GetCenter(rectangleF), -Angle);
+                PointF anchorAfter = DicomHelpers.RotatePoint(DicomHelpers.GetAlignedPoint(area, contentAlignment), DicomHelpers.GetCenter(area), -Angle);
                 // This moves the resized rectangle so that the opposite anchor, rotated about each
                 // rectangle's centre, ends up where it was before.
                 area.Offset(PointF.Subtract(anchorBefore, new SizeF(anchorAfter)));
@@ -340,15 +340,15 @@ namespace WelroVo
             // map's rotation unless the label's text is kept upright.
             if (this.IsRescaleNeeded())
             {
-                area = ImageUtilities.MapCorners(Area, map);
+                area = DicomHelpers.TransformCorners(Area, map);
                 if (!this.HasText() || this.ResolveRotationMode() == RotationMode.WithImage)
                 {
-                    angle -= ImageUtilities.MeasureAngle(map);
+                    angle -= DicomHelpers.MeasureRotationAngle(map);
                 }
             }
             else
             {
-                area = ImageUtilities.MapRectangle(Area, map);
+                area = DicomHelpers.TransformOrientedBounds(Area, map);
             }
 
             if (Points != null)

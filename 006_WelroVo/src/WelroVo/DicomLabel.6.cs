@@ -95,7 +95,7 @@ namespace WelroVo
                 case LabelType.Special:
                 case LabelType.Image:
                 case LabelType.Formatted:
-                    Roi = new Region(ImageUtilities.Normalize(area));
+                    Roi = new Region(DicomHelpers.Normalize(area));
                     break;
                 case LabelType.Ellipse:
                     {
@@ -127,7 +127,7 @@ namespace WelroVo
                     }
             }
 
-            roiArea = ImageUtilities.Normalize(roiArea);
+            roiArea = DicomHelpers.Normalize(roiArea);
         }
 
         private void SampleRegionPixels(
@@ -200,13 +200,13 @@ namespace WelroVo
             double sinTheta = 0.0;
             if (this.IsEnclosed())
             {
-                cosTheta = Math.Cos(ImageUtilities.DegreesToRadians(this.Angle));
-                sinTheta = Math.Sin(ImageUtilities.DegreesToRadians(this.Angle));
+                cosTheta = Math.Cos(DicomHelpers.DegreesToRadians(this.Angle));
+                sinTheta = Math.Sin(DicomHelpers.DegreesToRadians(this.Angle));
             }
 
             if (this.ScaleMode != ScaleMode.Image3D)
             {
-                PixelRequest req = new PixelRequest(ImageUtilities.NormalizeRectangle(bounds, Image.Size), 1f, RequestType.Synchronous, Image.Frame, 1);
+                PixelRequest req = new PixelRequest(DicomHelpers.NormalizeRectangle(bounds, Image.Size), 1f, RequestType.Synchronous, Image.Frame, 1);
                 if (bytes == 1)
                 {
                     byte[] array2 = Image.GetPixelBytes(-1, req);
@@ -280,7 +280,7 @@ namespace WelroVo
                 {
                     // Raw stored values become floats here, rescaled when scale is true. The count
                     // is taken after conversion.
-                    roivalues = Image.ConvertToFloats(rawValues.ToArray(), Image.Frame, scale).ToList();
+                    roivalues = Image.PixelsToValuesOLD(rawValues.ToArray(), Image.Frame, scale).ToList();
                     pixelCount = roivalues.Count();
                 }
 
@@ -297,7 +297,7 @@ namespace WelroVo
             // bounding box holds about 1000 samples. For a 100 by 40 box, sqrt(4000 / 1000) = 2,
             // so with a minimum voxel of 1 the step is 0.5.
             float res = Math.Min(dicomImage3D.Volume.MinVoxelSize / 2f, (float)Math.Sqrt(roiA.Height * roiA.Width / pixelXY));
-            dicomImage3D.SetROI(this, out RectangleF subSampledRect, out float[] subSampledRoi, 1f / res);
+            dicomImage3D.RenderLabelMask(this, out RectangleF subSampledRect, out float[] subSampledRoi, 1f / res);
             // Each 3D sample stands for res × res of area. With res of 0.5 this is 0.25, and the
             // value goes back to the caller through area.
             area = res * res;

@@ -169,7 +169,7 @@ namespace WelroVo
 
             // The transform for the label's scale mode is cloned so the RotateAt and Transform
             // calls below do not change the caller's array entry.
-            matrix = MatrixExtensions.CloneMatrix(transforms[(int)this.GetEffectiveScaleMode()], true);
+            matrix = MatrixExtensions.CopyMatrix(transforms[(int)this.GetEffectiveScaleMode()], true);
 
             // Rulers are linear but take the region path, not the segment-distance path below.
             if (!this.IsLinear() || this.LabelType == LabelType.Ruler)
@@ -189,9 +189,9 @@ namespace WelroVo
                 }
 
                 ItemRegion.Transform(matrix);
-                RotatedBoundingBox = MatrixExtensions.TransformRectangleFInternal(matrix, RotatedBoundingBox, true);
+                RotatedBoundingBox = MatrixExtensions.TransformRectangleF(matrix, RotatedBoundingBox, true);
 
-                corner = ImageUtilities.Center(RotatedBoundingBox);
+                corner = DicomHelpers.GetCenter(RotatedBoundingBox);
 
                 if (!this.IsPolyShape())
                 {
@@ -208,12 +208,12 @@ namespace WelroVo
                         Point.Y = Math.Min(corner.Y, Point.Y + margin);
                 }
 
-                isinside = this.ContainsRotatedPoint(ItemRegion, Point, corner, Math.Cos(ImageUtilities.DegreesToRadians(angle)), Math.Sin(ImageUtilities.DegreesToRadians(angle)));
+                isinside = this.ContainsRotatedPoint(ItemRegion, Point, corner, Math.Cos(DicomHelpers.DegreesToRadians(angle)), Math.Sin(DicomHelpers.DegreesToRadians(angle)));
 
             }
             else
             {
-                matrix.RotateAt(angle, ImageUtilities.Center(OffsetBoundingBox));
+                matrix.RotateAt(angle, DicomHelpers.GetCenter(OffsetBoundingBox));
                 PointF[] points;
                 Size cellSize = Image != null ? Image.CellSize(Viewer) : Viewer.Size;
 

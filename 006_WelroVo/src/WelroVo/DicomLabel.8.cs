@@ -146,7 +146,7 @@ namespace WelroVo {
 			BuildLabelGraphic(graphicObjects,layerName,recurse,transforms,bounds,image,cellSize,parentLabel,parentTransforms);
 			// Colour precedence is pen, then solid text brush if there is text, then a solid fill
 			// brush that is not fully transparent. Each later source overrides the earlier ones.
-			Color layerColour=DrawingExtensions.GetPenColor(Pen);
+			Color layerColour=GraphicsExtensions.PenColor(Pen);
 			if(HasText()&&TextBrush is SolidBrush){
 				layerColour=((SolidBrush)TextBrush).Color;
 			}

@@ -42,8 +42,8 @@ namespace WelroVo
 			bool hasText = HasText();
 			// The area is taken into the shared frame by the label's own transform, then out again
 			// by the inverse of the output transform. Only the first result is returned.
-			RectangleF result = MatrixExtensions.TransformRectangleFInternal(labelTransform, Area, hasText);
-			RectangleF area = MatrixExtensions.TransformRectangleFInternal(inverse, result, hasText);
+			RectangleF result = MatrixExtensions.TransformRectangleF(labelTransform, Area, hasText);
+			RectangleF area = MatrixExtensions.TransformRectangleF(inverse, result, hasText);
 			float left = area.Left;
 			float right = area.Right;
 			float top = area.Top;
@@ -85,7 +85,7 @@ namespace WelroVo
 					ScaleMode anchorOutputMode = (anchorUnits == "PIXEL") ? ScaleMode.doLabelScaleImage : ScaleMode.doLabelScaleCell1000;
 					// This inverse uses transforms, whereas the bounding box inverse uses
 					// outputTransforms.
-					Matrix anchorInverse = MatrixExtensions.InvertedCopy(transforms[(int)anchorOutputMode]);
+					Matrix anchorInverse = MatrixExtensions.GetInverse(transforms[(int)anchorOutputMode]);
 					PointF anchorPoint = MatrixExtensions.TransformPoint(anchorTransform, Anchor);
 					anchorPoint = MatrixExtensions.TransformPoint(anchorInverse, anchorPoint);
 					float[] array = DicomHelpers.CreateFloatArray(2L);
@@ -205,7 +205,7 @@ namespace WelroVo
 					str2 = "POLYLINE";
 					// The size of one display unit in output units, passed on as a height scale
 					// for the arrow or ruler outline.
-					SizeF unit = MatrixExtensions.TransformAbsoluteSize(inverse, new Size(1, 1));
+					SizeF unit = MatrixExtensions.AbsoluteTransformSize(inverse, new Size(1, 1));
 					PointF[] outline;
 					long outlineCount = BuildOutlinePoints(RectangleF.FromLTRB(left, top, right, bottom), out outline, image, matrix, matrix, displaySize, Points, unit.Height);
 					data = DicomHelpers.CreateFloatArray(outlineCount * 2L);
@@ -222,7 +222,7 @@ namespace WelroVo
 				if (rotatable && Angle != 0f)
 				{
 					Matrix rotation = new Matrix();
-					PointF center = ImageUtilities.Center(RectangleF.FromLTRB(left, top, right, bottom));
+					PointF center = DicomHelpers.GetCenter(RectangleF.FromLTRB(left, top, right, bottom));
 					rotation.RotateAt(Angle, center);
 					// data holds x,y pairs, so count is twice the number of points.
 					for (int k = 0; k < count; k += 2)

@@ -157,9 +157,9 @@ namespace WelroVo
 			RectangleF rectangleF = result.GetBoundsValue();
 			// Pads the box by the pen's line tolerance plus 2 pixels, or plus 6 when any select
 			// mode is set, so selection handles fall inside the bounds.
-			float num = ImageUtilities.LineTolerance(Pen) + (SelectMode == Enums.SelectMode.doSelectNone ? 2f : 6f);
+			float num = DicomHelpers.GetPenJoinExtent(Pen) + (SelectMode == Enums.SelectMode.doSelectNone ? 2f : 6f);
 			rectangleF.Inflate(num, num);
-			bounds = ImageUtilities.UnionWith(bounds, rectangleF);
+			bounds = DicomHelpers.UnionNonEmpty(bounds, rectangleF);
 			// The collection is locked for the whole loop so children cannot be added or removed
 			// mid-walk. Each nested child locks its own collection too.
 			DicomLabelCollection childLabels = ChildLabels;

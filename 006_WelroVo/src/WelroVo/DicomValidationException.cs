@@ -90,7 +90,7 @@ namespace WelroVo
             {
                 // Group, Element and DataSet all dereference Attribute, so they throw if the
                 // exception was built or later set with a null attribute.
-                return Attribute.ParentDataSet;
+                return Attribute.DataSet;
             }
         }
 

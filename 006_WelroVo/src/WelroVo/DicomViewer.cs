@@ -630,6 +630,15 @@ namespace WelroVo
             }
         }
 
+        /// <summary>
+        /// Names the display the viewer is shown on, so a renderer set up for one viewer serves
+        /// another only on the same display.
+        /// </summary>
+        internal string DisplayAdapter
+        {
+            get { return Screen.FromControl(this).DeviceName; }
+        }
+
         internal Point ScreenOffset
         {
             get { return PointToScreen(new Point(0, 0)); }
@@ -1322,7 +1331,7 @@ namespace WelroVo
                 // told apart from image position (0,0).
                 return PointF.Empty;
             }
-            return MatrixExtensions.TransformPoint(MatrixExtensions.InvertedCopy(Matrix(imageIndex)), (PointF)Point);
+            return MatrixExtensions.TransformPoint(MatrixExtensions.GetInverse(Matrix(imageIndex)), (PointF)Point);
         }
 
         /// <summary>
@@ -1491,7 +1500,7 @@ namespace WelroVo
         internal PixelRequest CreatePixelRequest(DicomImage image)
         {
             Matrix matrix = image.Matrix(this);
-            Matrix inverse = MatrixExtensions.InvertedCopy(matrix);
+            Matrix inverse = MatrixExtensions.GetInverse(matrix);
 
             // An image not in the collection is sized from cell 0.
             int index = Images.IndexOf(image);
@@ -1505,7 +1514,7 @@ namespace WelroVo
 
             // The visible cell area is mapped back through the inverse image matrix, made relative
             // to the image size and clipped to the unit bounds.
-            RectangleF region = DicomHelpers.NormalizeRectangle(MatrixExtensions.TransformRectangleInternal(inverse, area, true), image.Size);
+            RectangleF region = DicomHelpers.NormalizeRectangle(MatrixExtensions.TransformRectangle(inverse, area, true), image.Size);
             region.Intersect(PixelRequest.UnitBounds);
 
             return new PixelRequest(region, DicomGlobal.Zoom(matrix), RequestType.Display, image.Frame, image.DataSet.Planes);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using WelroVo.DicomUIDs;
 
 namespace WelroVo
@@ -148,6 +149,138 @@ namespace WelroVo
 			}
 		}
 
+		public bool SilentEndOfFileReached
+		{
+			get
+			{
+				return this.silentEndOfFileReached;
+			}
+			set
+			{
+				this.silentEndOfFileReached = value;
+			}
+		}
+
+		public uint IgnoreAfterTag
+		{
+			get
+			{
+				return this.ignoreAfterTag;
+			}
+			set
+			{
+				this.ignoreAfterTag = value;
+			}
+		}
+
+		public int[] IgnoreExceptions
+		{
+			get
+			{
+				return this.ignoreExceptions;
+			}
+			set
+			{
+				this.ignoreExceptions = value;
+			}
+		}
+
+		public bool DelayedSequenceLoad
+		{
+			get
+			{
+				return this.delayedSequenceLoad;
+			}
+			set
+			{
+				this.delayedSequenceLoad = value;
+			}
+		}
+
+		public bool TolerateDelayedSequenceOddLength
+		{
+			get
+			{
+				return this.tolerateDelayedSequenceOddLength;
+			}
+			set
+			{
+				this.tolerateDelayedSequenceOddLength = value;
+			}
+		}
+
+		public bool IgnoreAllPrivateAttributes
+		{
+			get
+			{
+				return this.ignoreAllPrivateAttributes;
+			}
+			set
+			{
+				this.ignoreAllPrivateAttributes = value;
+			}
+		}
+
+		public bool ReadAndDiscardPrivateAttributes
+		{
+			get
+			{
+				return this.readAndDiscardPrivateAttributes;
+			}
+			set
+			{
+				this.readAndDiscardPrivateAttributes = value;
+			}
+		}
+
+		public List<ulong> PrivateAttributesToRead
+		{
+			get
+			{
+				return this.privateAttributesToRead;
+			}
+			set
+			{
+				this.privateAttributesToRead = value;
+			}
+		}
+
+		public bool TryConvertInvalidTags
+		{
+			get
+			{
+				return this.tryConvertInvalidTags;
+			}
+			set
+			{
+				this.tryConvertInvalidTags = value;
+			}
+		}
+
+		public bool AttemptToFixHologicCompressedFrames
+		{
+			get
+			{
+				return this.attemptToFixHologicCompressedFrames;
+			}
+			set
+			{
+				this.attemptToFixHologicCompressedFrames = value;
+			}
+		}
+
+		public bool TreatD8AsD9ForJ2KEOC
+		{
+			get
+			{
+				return this.treatD8AsD9ForJ2KEOC;
+			}
+			set
+			{
+				this.treatD8AsD9ForJ2KEOC = value;
+			}
+		}
+
 		public ReadBehaviours()
 		{
 			// Transfer syntax assumed when a file states none; defaults to implicit VR little
@@ -170,6 +303,19 @@ namespace WelroVo
 			this.CloseFilesAfterReading = DicomGlobal.CloseFilesAfterReading;
 			// Always starts off; no stored setting is consulted.
 			this.IgnoreBOT = false;
+			// Reading options of the data set and attribute readers: each is on only when its stored
+			// word is above zero. No stop tag, no ignored exception codes and no private
+			// attributes kept by default.
+			this.SilentEndOfFileReached = (DicomGlobal.GetRegWord("SilentEndOfFileReached", 0) > 0);
+			this.DelayedSequenceLoad = (DicomGlobal.GetRegWord("DelayedSequenceLoad", 0) > 0);
+			this.TolerateDelayedSequenceOddLength = (DicomGlobal.GetRegWord("TolerateDelayedSequenceOddLength", 0) > 0);
+			this.IgnoreAllPrivateAttributes = (DicomGlobal.GetRegWord("IgnoreAllPrivateAttributes", 0) > 0);
+			this.ReadAndDiscardPrivateAttributes = (DicomGlobal.GetRegWord("ReadAndDiscardPrivateAttributes", 0) > 0);
+			this.TryConvertInvalidTags = (DicomGlobal.GetRegWord("TryConvertInvalidTags", 0) > 0);
+			this.AttemptToFixHologicCompressedFrames = (DicomGlobal.GetRegWord("AttemptToFixHologicCompressedFrames", 0) > 0);
+			this.TreatD8AsD9ForJ2KEOC = (DicomGlobal.GetRegWord("TreatD8AsD9ForJ2KEOC", 0) > 0);
+			this.IgnoreAfterTag = 0U;
+			this.PrivateAttributesToRead = new List<ulong>();
 		}
 
 		/// <summary>
@@ -208,5 +354,27 @@ namespace WelroVo
 		private bool discardBadIcons;
 
 		private bool ignoreBot;
+
+		private bool silentEndOfFileReached;
+
+		private uint ignoreAfterTag;
+
+		private int[] ignoreExceptions;
+
+		private bool delayedSequenceLoad;
+
+		private bool tolerateDelayedSequenceOddLength;
+
+		private bool ignoreAllPrivateAttributes;
+
+		private bool readAndDiscardPrivateAttributes;
+
+		private List<ulong> privateAttributesToRead;
+
+		private bool tryConvertInvalidTags;
+
+		private bool attemptToFixHologicCompressedFrames;
+
+		private bool treatD8AsD9ForJ2KEOC;
 	}
 }

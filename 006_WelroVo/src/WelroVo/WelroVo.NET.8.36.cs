@@ -46,7 +46,7 @@ namespace WelroVo
 			this.Attribute = attribute;
 			// Records the parent data set as it is at construction time; it is not updated if the
 			// attribute later moves.
-			this.DataSet = attribute.ParentDataSet;
+			this.DataSet = attribute.DataSet;
 			this.Index = index;
 		}
 

@@ -92,7 +92,7 @@ namespace WelroVo
 			{
 				get
 				{
-					return DataSet.sourceLabel;
+					return DataSet.description;
 				}
 			}
 		}
@@ -348,7 +348,7 @@ namespace WelroVo
 				// -1 selects the default level count that ActualLevels reports.
 				Levels = -1;
 				Layers = 1;
-				Transform = WaveletTransform.Irreversible97;
+				Transform = WaveletTransform.Irreversible;
 				Progression = Progression.LRCP;
 			}
 
@@ -480,7 +480,7 @@ namespace WelroVo
 
 				if (DataSet != null)
 				{
-					i = DataSet.GetDecompressor(DataSet.OriginalTS, Frame, false) as Jpeg2000Codec;
+					i = DataSet.GetFrameDecompressor(DataSet.OriginalTS, Frame, false) as Jpeg2000Codec;
 
 					if (i != null)
 					{
@@ -488,15 +488,15 @@ namespace WelroVo
 						// Lossy, ForJpip and Transform keep their constructor defaults.
 						j = new Jpeg2000CompressionOptions();
 
-						j.Progression = (WelroVo.Enums.Progression)i.pixelSource.f.k;
-						j.Layers = i.pixelSource.f.e;
-						j.Levels = i.pixelSource.f.g;
+						j.Progression = (WelroVo.Enums.Progression)i.Image.Component.ProgressionOrder;
+						j.Layers = i.Image.Component.Layers;
+						j.Levels = i.Image.Component.DecompositionLevels;
 						// With no precinct sizes recorded, PrecinctSize is -1; otherwise only the
 						// first entry is used and any later ones are ignored.
-						if (i.pixelSource.f.j == null)
+						if (i.Image.Component.PrecinctSizes == null)
 							j.PrecinctSize = -1;
 						else
-							j.PrecinctSize = i.pixelSource.f.j[0];
+							j.PrecinctSize = i.Image.Component.PrecinctSizes[0];
 						return j;
 					}
 

@@ -312,13 +312,13 @@ namespace WelroVo
 					// on a later recheck.
 					if (cachedMachineIds.Count != ids.Count)
 					{
-						LicenseGuard.ExitOnLicenseInconsistency();
+						LicenseEnforcer.ReportInconsistency();
 					}
 					for (int index = 0; index < ids.Count; index++)
 					{
 						if (ids[index] != cachedMachineIds[index])
 						{
-							LicenseGuard.ExitOnLicenseInconsistency();
+							LicenseEnforcer.ReportInconsistency();
 						}
 					}
 				}
@@ -329,7 +329,7 @@ namespace WelroVo
 		internal static byte[] SignAndWriteLicense(
 		byte[] data)
 		{
-			LicenseChecker.b(data);
+			LicenseToken.CreateFromToken(data);
 			string machineId = DicomLicense.MachineID;
 			// The first path is the one whose creation time is shifted.
 			var licensePath = GetLicenseFilePaths().First();

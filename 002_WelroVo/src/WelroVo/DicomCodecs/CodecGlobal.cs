@@ -339,7 +339,7 @@ CodecOperation.Import, CodecOperation.Export };
             // Decompress call would then fail.
             var dec = CodecGlobal.GetDecompressor(CodecOperation.Decompress, TransferSyntax, true, CompressedData, dataSetImage, 1);
             DecompressionArguments decompressionArguments = new DecompressionArguments
-                (dataSetImage, CompressedData, DestinationData, TransferSyntax, null, 1, 1);
+                (dataSetImage, CompressedData, DestinationData, TransferSyntax, null, 1);
             dec.Decompress(decompressionArguments);
         }
 

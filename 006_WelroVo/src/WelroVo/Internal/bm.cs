@@ -5,7 +5,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using WelroVo.Enums;
-using WelroVo.PixelData;
 
 namespace WelroVo.Internal
 {
@@ -17,7 +16,7 @@ namespace WelroVo.Internal
 	{
 		internal static RectangleF UnitBounds = new RectangleF( 0f, 0f, 1f, 1f );
 		private readonly ManualResetEvent readyEvent = new ManualResetEvent( false );
-		internal ImageUtilities.ExceptionHolder ImageSource;
+		internal ExceptionHolder ImageSource;
 		private RectangleF area;
 		private float zoom;
 		private int components;
@@ -71,9 +70,9 @@ namespace WelroVo.Internal
 
 		internal int Level
 		{
-			// Level follows from the zoom through ImageUtilities.ReciprocalLog2, so changing Zoom
+			// Level follows from the zoom through DicomHelpers.ReciprocalLog2, so changing Zoom
 			// also changes Level.
-			get { return ImageUtilities.ReciprocalLog2( Zoom ); }
+			get { return DicomHelpers.ReciprocalLog2( Zoom ); }
 		}
 
 		public override string ToString()
@@ -124,18 +123,26 @@ namespace WelroVo.Internal
 		{
 			// Inverting the transform maps view pixels back to image pixels, and the appended
 			// scale then turns those into unit coordinates before Area clips them.
-			Matrix matrix = MatrixExtensions.InvertedCopy( transform );
+			Matrix matrix = MatrixExtensions.GetInverse( transform );
 			matrix.Scale( 1f/imageSize.Width, 1f/imageSize.Height, MatrixOrder.Append );
-			RectangleF area = MatrixExtensions.TransformRectangleFInternal( matrix, new RectangleF( PointF.Empty, viewSize ), false );
+			RectangleF area = MatrixExtensions.TransformRectangleF( matrix, new RectangleF( PointF.Empty, viewSize ), false );
 			Area = area;
 		}
+	}
+
+	/// <summary>
+	/// Carries an error raised while a request was served in the background, for the requester to rethrow.
+	/// </summary>
+	internal class ExceptionHolder
+	{
+		public Exception Error;
 	}
 
 	public static class DicomLog
 	{
 		public static void Log( Loggable Source, LogLevel Level, string Text )
 		{
-			Logger.LogMessage( Source, Level, Text );
+			Logger.LogMessage( Source as ILoggable, Level, Text );
 		}
 	}
 }
