@@ -92,7 +92,7 @@ abstract class CacheBase<T> where T: CacheItem
         }
     }
 
-    protected void Clear2()
+    protected internal void Clear2()
     {
         object lockObject = GetSyncRoot();
 

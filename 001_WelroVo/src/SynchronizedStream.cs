@@ -38,6 +38,20 @@ internal class SynchronizedStream : Stream
     }
 
     /// <summary>
+    /// Replaces a shared stream over a file with a new one opened on the same file by name,
+    /// releasing this user's reference to the old one; other streams are kept as they are.
+    /// </summary>
+    internal static void ReopenFile(ref SynchronizedStream stream)
+    {
+        Stream reopened = DicomHelpers.ReopenFileStream(stream.encoded_stream);
+        if (reopened != stream.encoded_stream)
+        {
+            stream.Close();
+            stream = new SynchronizedStream(reopened);
+        }
+    }
+
+    /// <summary>
     /// Increments the number of connections to the stream.
     /// </summary>
     private void incrementConnectionCount()

@@ -121,7 +121,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
         return (ushort)Interlocked.Increment(ref MessageIdCounter);
     }
 
-    internal uint ReadAeTitle(ScanMode mode, ref ViewerState.TrimmedText title, LoadState segment)
+    internal uint ReadAeTitle(ScanMode mode, ref ViewerState.TrimmedText title, TagKind segment)
     {
         string text = "";
         if (mode != ScanMode.Default)
@@ -139,7 +139,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
 
     internal override bool HasMoreData()
     {
-        if (segments.GetAvailable(LoadState.Unloaded) > 0u)
+        if (segments.GetAvailable(TagKind.Default2) > 0u)
         {
             return true;
         }
@@ -211,7 +211,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                 ReleaseResponsePdu release = new ReleaseResponsePdu(5, CurrentServer()?.logger);
                 release.AddToPDU(this, ScanMode.Small);
                 byte pduType = 0;
-                base.WriteByte(ScanMode.Default, ref pduType, LoadState.Cancelled);
+                base.WriteByte(ScanMode.Default, ref pduType, TagKind.Unbuffered);
                 if (pduType == 6)
                 {
                     release.Status = pduType;
@@ -310,26 +310,26 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
 
     private void ResetWriteOffsets()
     {
-        segments.SetWriteOffset(LoadState.Loaded, 0u);
-        segments.SetWriteOffset(LoadState.Failed, 6u);
-        segments.SetWriteOffset(LoadState.Loading, 6u);
-        segments.SetWriteOffset(LoadState.Unloaded, 12u);
+        segments.SetWriteOffset(TagKind.PduHeaderSegment, 0u);
+        segments.SetWriteOffset(TagKind.PdvHeaderSegment, 6u);
+        segments.SetWriteOffset(TagKind.ItemSegment, 6u);
+        segments.SetWriteOffset(TagKind.Default2, 12u);
         WriteHeader.Length = 0u;
     }
 
-    internal override void WriteValue(LoadState segment, ScanMode mode, bool keepPduLength)
+    internal override void WriteValue(TagKind segment, ScanMode mode, bool keepPduLength)
     {
         hasCommand = true;
         base.WriteValue(segment, mode, keepPduLength);
         if (mode == ScanMode.Default)
         {
-            if (currentMode != LoadState.Cancelled)
+            if (currentMode != TagKind.Unbuffered)
             {
                 segments.InitSegments(MaximumPduLength);
                 for (int index = 0; index < 4; index++)
                 {
-                    segments.SetReadOffset((LoadState)index, 0u);
-                    segments.SetSegmentLength((LoadState)index, 0u);
+                    segments.SetReadOffset((TagKind)index, 0u);
+                    segments.SetSegmentLength((TagKind)index, 0u);
                 }
                 IncomingDataHeader.Offset = 0u;
                 if (!keepPduLength)
@@ -340,7 +340,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
             IncomingDataHeader.HasCommand = false;
             IncomingDataHeader = new DataTransferHeader();
         }
-        else if (mode == ScanMode.Small && segment == LoadState.Loaded)
+        else if (mode == ScanMode.Small && segment == TagKind.PduHeaderSegment)
         {
             ResetWriteOffsets();
         }
@@ -374,7 +374,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                     dataSet.Add(new DicomAttribute(Keyword.CommandGroupLength, dataSet.WriteDataSet(this, ScanMode.Medium, CurrentServer()?.logger), dataSet));
                 }
                 dataSet.WriteDataSet(this, mode, CurrentServer()?.logger);
-                WriteValue(LoadState.Loading, mode, true);
+                WriteValue(TagKind.ItemSegment, mode, true);
 
                 if (dataSet.DataSetPresent)
                 {
@@ -393,7 +393,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                             }
                             if (!DicomGlobal.CombinePDVs)
                             {
-                                WriteValue(LoadState.Loaded, mode, false);
+                                WriteValue(TagKind.PduHeaderSegment, mode, false);
                             }
                         }
                         isLastFragment = false;
@@ -423,7 +423,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                             dataSet.IdentifierDataSet.CommandSet = dataSet;
                         }
                         dataSet.IdentifierDataSet.WriteFiltered(CurrentServer()?.logger);
-                        WriteValue(LoadState.Loading, mode, false);
+                        WriteValue(TagKind.ItemSegment, mode, false);
                     }
                     catch (Exception e)
                     {
@@ -439,7 +439,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                     }
                 }
 
-                WriteValue(LoadState.Loaded, mode, false);
+                WriteValue(TagKind.PduHeaderSegment, mode, false);
             }
             catch (DicomException e)
             {
@@ -498,13 +498,13 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
         IsOpen = false;
     }
 
-    internal override void ReserveSegment(LoadState segment, uint size)
+    internal override void ReserveSegment(TagKind segment, uint size)
     {
         segments.SetReadOffset(segment, 0u);
         uint length = 0u;
         switch (segment)
         {
-            case LoadState.Unloaded:
+            case TagKind.Default2:
                 {
                     while (IncomingDataHeader.Offset <= 2u && !IncomingDataHeader.HasCommand)
                     {
@@ -527,7 +527,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                     length = dataLength;
                     break;
                 }
-            case LoadState.Loading:
+            case TagKind.ItemSegment:
                 if (PduHeader.Length == 0u)
                 {
                     PduHeader.AddToPDU(this, ScanMode.Default);
@@ -539,24 +539,24 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                 PduHeader.Length -= 6u;
                 length = 6u;
                 break;
-            case LoadState.Loaded:
+            case TagKind.PduHeaderSegment:
                 length = 6u;
                 break;
-            case LoadState.Failed:
+            case TagKind.PdvHeaderSegment:
                 PduHeader.AddToPDU(this, ScanMode.Default);
                 length = PduHeader.Length;
                 break;
         }
         segments.LoadFromStream(GetTransport().Stream(), length, segment, true);
         LogLevel level = LogLevel.L_LIMITEDBYTESIN;
-        if (segment == LoadState.Unloaded)
+        if (segment == TagKind.Default2)
         {
             level = LogLevel.L_ALLBYTESIN;
         }
         segments.LogSegment(this, level, segment, CurrentServer()?.logger);
     }
 
-    internal override void FinishSegment(LoadState segment)
+    internal override void FinishSegment(TagKind segment)
     {
         if (AbortRequested)
         {
@@ -564,39 +564,39 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
         }
         switch (segment)
         {
-            case LoadState.Unloaded:
-                FinishSegment(LoadState.Loaded);
+            case TagKind.Default2:
+                FinishSegment(TagKind.PduHeaderSegment);
                 break;
-            case LoadState.Loading:
-                if (segments.GetRemaining(LoadState.Unloaded) > 0u)
+            case TagKind.ItemSegment:
+                if (segments.GetRemaining(TagKind.Default2) > 0u)
                 {
-                    uint offset = segments.GetWriteOffset(LoadState.Unloaded);
-                    OutgoingDataHeader.Offset = segments.GetRemaining(LoadState.Unloaded) + 2u;
+                    uint offset = segments.GetWriteOffset(TagKind.Default2);
+                    OutgoingDataHeader.Offset = segments.GetRemaining(TagKind.Default2) + 2u;
                     OutgoingDataHeader.PresentationContextId = PresentationContextId;
                     OutgoingDataHeader.HasCommand = hasCommand;
                     OutgoingDataHeader.IsLastFragment = isLastFragment;
                     OutgoingDataHeader.AddToPDU(this, ScanMode.Small);
-                    segments.SetWriteOffset(LoadState.Loading, offset);
-                    segments.SetWriteOffset(LoadState.Unloaded, offset + 6u);
+                    segments.SetWriteOffset(TagKind.ItemSegment, offset);
+                    segments.SetWriteOffset(TagKind.Default2, offset + 6u);
                 }
                 break;
-            case LoadState.Loaded:
+            case TagKind.PduHeaderSegment:
                 {
                     uint length;
-                    if (segments.GetRemaining(LoadState.Failed) > 0u)
+                    if (segments.GetRemaining(TagKind.PdvHeaderSegment) > 0u)
                     {
-                        length = segments.GetRemaining(LoadState.Failed) + 6u;
+                        length = segments.GetRemaining(TagKind.PdvHeaderSegment) + 6u;
                         WriteHeader.PduType = PduType;
                     }
                     else
                     {
-                        FinishSegment(LoadState.Loading);
-                        length = segments.GetWriteOffset(LoadState.Loading);
+                        FinishSegment(TagKind.ItemSegment);
+                        length = segments.GetWriteOffset(TagKind.ItemSegment);
                         WriteHeader.PduType = 4;
                     }
                     WriteHeader.Length = length - 6u;
                     WriteHeader.AddToPDU(this, ScanMode.Small);
-                    segments.LogHeader(this, (LogLevel)512, LoadState.Failed, CurrentServer()?.logger);
+                    segments.LogHeader(this, (LogLevel)512, TagKind.PdvHeaderSegment, CurrentServer()?.logger);
                     segments.SaveToStream(GetTransport().Stream(), (int)length);
                     ResetWriteOffsets();
                     break;
@@ -804,7 +804,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
         byte pduType = 0;
         DicomDataSet dataSet = new DicomDataSet(ValidationTypes.None);
         SetTimeout(false, true);
-        base.WriteByte(ScanMode.Default, ref pduType, LoadState.Cancelled);
+        base.WriteByte(ScanMode.Default, ref pduType, TagKind.Unbuffered);
         SetTimeout(true, true);
         switch (pduType)
         {
@@ -861,14 +861,14 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                 int typeOffset = 0;
                 byte[] itemType = new byte[] { 0x56 };
                 itemLength = (ushort)(AddToPDU(handler, ScanMode.Medium) - 4u);
-                handler.WriteArray(mode, itemType, ref typeOffset, 1u, LoadState.Failed, 0u);
+                handler.WriteArray(mode, itemType, ref typeOffset, 1u, TagKind.PdvHeaderSegment, 0u);
             }
 
             uint length = 1u
-                + handler.WriteUInt16Value(mode, 1, LoadState.Failed)
-                + handler.WriteItem<ushort>(mode, ref itemLength, LoadState.Failed, 2u)
-                + handler.WriteItem<ushort>(mode, ref nameLength, LoadState.Failed, 2u)
-                + handler.WriteTextValue(mode, ref ItemName, nameLength, LoadState.Failed);
+                + handler.WriteUInt16Value(mode, 1, TagKind.PdvHeaderSegment)
+                + handler.WriteItem<ushort>(mode, ref itemLength, TagKind.PdvHeaderSegment, 2u)
+                + handler.WriteItem<ushort>(mode, ref nameLength, TagKind.PdvHeaderSegment, 2u)
+                + handler.WriteTextValue(mode, ref ItemName, nameLength, TagKind.PdvHeaderSegment);
 
             if (mode == ScanMode.Default)
             {
@@ -879,7 +879,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                 ushort dataLength = (ushort)(itemLength - nameLength - 2);
                 this.Data = DicomHelpers.CreateByteArray(dataLength);
             }
-            return length + handler.WriteArray(mode, this.Data, ref dataOffset, (uint)this.Data.Length, LoadState.Failed, 0u);
+            return length + handler.WriteArray(mode, this.Data, ref dataOffset, (uint)this.Data.Length, TagKind.PdvHeaderSegment, 0u);
         }
     }
 
@@ -903,17 +903,17 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                 itemLength = (ushort)(AddToPDU(handler, ScanMode.Medium) - 4u);
                 int typeOffset = 0;
                 ushort[] itemType = new ushort[] { 0x54 };
-                handler.WriteArray(mode, itemType, ref typeOffset, 1u, LoadState.Failed, 0u);
+                handler.WriteArray(mode, itemType, ref typeOffset, 1u, TagKind.PdvHeaderSegment, 0u);
             }
 
-            handler.WriteUInt16Value(mode, 1, LoadState.Failed);
-            handler.WriteItem<ushort>(mode, ref itemLength, LoadState.Failed, 2u);
-            handler.WriteItem<ushort>(mode, ref nameLength, LoadState.Failed, 2u);
-            handler.WriteTextValue(mode, ref SyntaxName, nameLength, LoadState.Failed);
+            handler.WriteUInt16Value(mode, 1, TagKind.PdvHeaderSegment);
+            handler.WriteItem<ushort>(mode, ref itemLength, TagKind.PdvHeaderSegment, 2u);
+            handler.WriteItem<ushort>(mode, ref nameLength, TagKind.PdvHeaderSegment, 2u);
+            handler.WriteTextValue(mode, ref SyntaxName, nameLength, TagKind.PdvHeaderSegment);
             byte SCUValue = (byte)(this.ScuRole ? 1 : 0);
             byte SCPValue = (byte)(this.ScpRole ? 1 : 0);
-            handler.WriteByte(mode, ref SCUValue, LoadState.Failed);
-            handler.WriteByte(mode, ref SCPValue, LoadState.Failed);
+            handler.WriteByte(mode, ref SCUValue, TagKind.PdvHeaderSegment);
+            handler.WriteByte(mode, ref SCPValue, TagKind.PdvHeaderSegment);
             this.ScuRole = (SCUValue & 1) > 0;
             this.ScpRole = (SCPValue & 1) > 0;
             return nameLength + 8u;
@@ -933,9 +933,9 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
 
         internal uint AddToPDU(DataElementCodec codec, ScanMode mode)
         {
-            codec.WriteByte(mode, ref PduType, LoadState.Cancelled);
-            codec.WriteUInt16Value(mode, 1, LoadState.Loaded);
-            codec.WriteItem<uint>(mode, ref Length, LoadState.Loaded, 4u);
+            codec.WriteByte(mode, ref PduType, TagKind.Unbuffered);
+            codec.WriteUInt16Value(mode, 1, TagKind.PduHeaderSegment);
+            codec.WriteItem<uint>(mode, ref Length, TagKind.PduHeaderSegment, 4u);
             return 6u;
         }
     }
@@ -949,10 +949,10 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
         {
             if (mode == ScanMode.Small)
             {
-                codec.WriteByte(mode, ref ItemType, LoadState.Failed);
+                codec.WriteByte(mode, ref ItemType, TagKind.PdvHeaderSegment);
             }
-            codec.WriteUInt16Value(mode, 1, LoadState.Failed);
-            codec.WriteItem<ushort>(mode, ref Length, LoadState.Failed, 2u);
+            codec.WriteUInt16Value(mode, 1, TagKind.PdvHeaderSegment);
+            codec.WriteItem<ushort>(mode, ref Length, TagKind.PdvHeaderSegment, 2u);
             return 4;
         }
     }
@@ -993,7 +993,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                 header.Length = (ushort)(AddToPDU(codec, ScanMode.Medium) - 4);
             }
             header.AddToPDU(codec, mode);
-            return (ushort)(codec.WriteTextValue(mode, ref SyntaxUid, header.Length, LoadState.Failed) + 4u);
+            return (ushort)(codec.WriteTextValue(mode, ref SyntaxUid, header.Length, TagKind.PdvHeaderSegment) + 4u);
         }
     }
 
@@ -1015,7 +1015,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                 header.Length = (ushort)(AddToPDU(codec, ScanMode.Medium) - 4);
             }
             header.AddToPDU(codec, mode);
-            return (ushort)(codec.WriteItem<uint>(mode, ref MaxLength, LoadState.Failed, 4u) + 4u);
+            return (ushort)(codec.WriteItem<uint>(mode, ref MaxLength, TagKind.PdvHeaderSegment, 4u) + 4u);
         }
     }
 
@@ -1038,7 +1038,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                 header.Length = (ushort)(AddToPDU(codec, ScanMode.Medium) - 4);
             }
             header.AddToPDU(codec, mode);
-            return (ushort)((ushort)(codec.WriteItem<ushort>(mode, ref MaxInvoked, LoadState.Failed, 2u) + 4u) + (ushort)codec.WriteItem<ushort>(mode, ref MaxPerformed, LoadState.Failed, 2u));
+            return (ushort)((ushort)(codec.WriteItem<ushort>(mode, ref MaxInvoked, TagKind.PdvHeaderSegment, 2u) + 4u) + (ushort)codec.WriteItem<ushort>(mode, ref MaxPerformed, TagKind.PdvHeaderSegment, 2u));
         }
     }
 
@@ -1050,7 +1050,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
             header.AddToPDU(codec, mode);
             byte[] data = new byte[header.Length];
             int offset = 0;
-            return (ushort)(codec.WriteArray(mode, data, ref offset, header.Length, LoadState.Failed, 1u) + 4u);
+            return (ushort)(codec.WriteArray(mode, data, ref offset, header.Length, TagKind.PdvHeaderSegment, 1u) + 4u);
         }
     }
 
@@ -1203,7 +1203,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                 while (m_PDULength < header.Length)
                 {
                     byte itemType = 0;
-                    handler.WriteByte(mode, ref itemType, LoadState.Failed);
+                    handler.WriteByte(mode, ref itemType, TagKind.PdvHeaderSegment);
                     switch ((JobState)itemType)
                     {
                         case JobState.Queued:
@@ -1370,19 +1370,19 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                     uint m_value = 0u;
                     int offset = 0;
                     ushort[] version = new ushort[] { 256, 2 };
-                    m_value += handler.WriteArray(mode, version, ref offset, 2u, LoadState.Failed, 0u);
-                    m_value += handler.WriteUInt16Value(mode, 2, LoadState.Failed);
-                    m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.PrimaryValue, LoadState.Failed);
-                    m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.BackupValue, LoadState.Failed);
+                    m_value += handler.WriteArray(mode, version, ref offset, 2u, TagKind.PdvHeaderSegment, 0u);
+                    m_value += handler.WriteUInt16Value(mode, 2, TagKind.PdvHeaderSegment);
+                    m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.PrimaryValue, TagKind.PdvHeaderSegment);
+                    m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.BackupValue, TagKind.PdvHeaderSegment);
                     if (RequestType == 2 && handler.allowInvalidVr)
                     {
-                        m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.CurrentValue, LoadState.Failed);
+                        m_value += handler.ReadAeTitle(mode, ref handler.AssociationParameters.CurrentValue, TagKind.PdvHeaderSegment);
                     }
                     else
                     {
-                        m_value += handler.WriteUInt16Value(mode, 16, LoadState.Failed);
+                        m_value += handler.WriteUInt16Value(mode, 16, TagKind.PdvHeaderSegment);
                     }
-                    m_value += handler.WriteUInt16Value(mode, 16, LoadState.Failed);
+                    m_value += handler.WriteUInt16Value(mode, 16, TagKind.PdvHeaderSegment);
 
                     string kind = "Association " + (RequestType == 1 ? "request" : "acceptance");
                     Logger.LogDirectional(handler, mode, LogLevel.L_DETAILED, kind);
@@ -1399,7 +1399,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                     if (mode == ScanMode.Default)
                     {
                         byte itemType = 0;
-                        handler.WriteByte(ScanMode.Default, ref itemType, LoadState.Failed);
+                        handler.WriteByte(ScanMode.Default, ref itemType, TagKind.PdvHeaderSegment);
                         if (itemType != 0x10)
                         {
                             Logger.LogDirectional(handler, mode, LogLevel.L_WARN, "Incorrect Type! - not app cxt: " + itemType.ToString());
@@ -1415,10 +1415,10 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                     if (mode == ScanMode.Default)
                     {
                         byte itemType = 0;
-                        handler.WriteByte(ScanMode.Default, ref itemType, LoadState.Failed);
+                        handler.WriteByte(ScanMode.Default, ref itemType, TagKind.PdvHeaderSegment);
                         while (itemType == 0x20 || itemType == 0x21)
                         {
-                            DicomContext context = new DicomContext(itemType, Alignment2.Start, handler.PresentationContexts.Registry);
+                            DicomContext context = new DicomContext(itemType, RenderMode.Fast, handler.PresentationContexts.Registry);
                             m_value += context.WriteItem(handler, mode, logger);
                             if (itemType == 0x20)
                             {
@@ -1449,7 +1449,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                                     offered.TransferSyntax = context.TransferSyntax;
                                 }
                             }
-                            handler.WriteByte(ScanMode.Default, ref itemType, LoadState.Failed);
+                            handler.WriteByte(ScanMode.Default, ref itemType, TagKind.PdvHeaderSegment);
                         }
                         if (itemType != 0x50)
                         {
@@ -1485,7 +1485,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                         handler.segments.Reset(size);
                     }
 
-                    handler.WriteValue(LoadState.Loaded, mode, false);
+                    handler.WriteValue(TagKind.PduHeaderSegment, mode, false);
                     return m_value + 6u;
                 }
                 catch (Exception e)
@@ -1525,11 +1525,11 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
             {
                 handler.PduType = 0x03;
                 uint length = 0u
-                    + handler.WriteUInt16Value(mode, 1, LoadState.Failed)
-                    + handler.WriteByte(mode, ref this.result, LoadState.Failed)
-                    + handler.WriteByte(mode, ref this.source, LoadState.Failed)
-                    + handler.WriteByte(mode, ref Reason, LoadState.Failed);
-                handler.WriteValue(LoadState.Loaded, mode, false);
+                    + handler.WriteUInt16Value(mode, 1, TagKind.PdvHeaderSegment)
+                    + handler.WriteByte(mode, ref this.result, TagKind.PdvHeaderSegment)
+                    + handler.WriteByte(mode, ref this.source, TagKind.PdvHeaderSegment)
+                    + handler.WriteByte(mode, ref Reason, TagKind.PdvHeaderSegment);
+                handler.WriteValue(TagKind.PduHeaderSegment, mode, false);
                 Logger.LogFormattedTriple(handler, mode, LogLevel.L_DETAILED, "Association Rejected - result={0:D}, source={1:D}, reason={2:D}", result, source, Reason);
                 logger?.LogFormatThreeInts(handler, mode, LogLevel.L_DETAILED, "Association Rejected - result={0:D}, source={1:D}, reason={2:D}", result, source, Reason);
                 ItemLength = length + 6u;
@@ -1555,8 +1555,8 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
             lock (handler.GetSyncLock(mode))
             {
                 handler.PduType = Status;
-                uint wordSize = 0u + handler.WriteUInt16Value(mode, 4, LoadState.Failed);
-                handler.WriteValue(LoadState.Loaded, mode, false);
+                uint wordSize = 0u + handler.WriteUInt16Value(mode, 4, TagKind.PdvHeaderSegment);
+                handler.WriteValue(TagKind.PduHeaderSegment, mode, false);
                 Logger.LogDirectional(handler, mode, LogLevel.L_DETAILED, "Association Closed Normally");
                 logger?.LogDirection(handler, mode, LogLevel.L_DETAILED, "Association Closed Normally");
                 ItemLength = wordSize + 6u;
@@ -1589,11 +1589,11 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
             {
                 handler.PduType = 0x07;
                 uint wordSize = 0u
-                    + handler.WriteUInt16Value(mode, 1, LoadState.Failed)
-                    + handler.WriteUInt16Value(mode, 1, LoadState.Failed)
-                    + handler.WriteByte(mode, ref source, LoadState.Failed)
-                    + handler.WriteByte(mode, ref reason, LoadState.Failed);
-                handler.WriteValue(LoadState.Loaded, mode, false);
+                    + handler.WriteUInt16Value(mode, 1, TagKind.PdvHeaderSegment)
+                    + handler.WriteUInt16Value(mode, 1, TagKind.PdvHeaderSegment)
+                    + handler.WriteByte(mode, ref source, TagKind.PdvHeaderSegment)
+                    + handler.WriteByte(mode, ref reason, TagKind.PdvHeaderSegment);
+                handler.WriteValue(TagKind.PduHeaderSegment, mode, false);
                 Logger.LogFormattedPair(handler, mode, LogLevel.L_DETAILED, "Association Aborted source={0:D}, reason={1:D}", source, reason);
                 logger?.LogFormatTwoInts(handler, mode, LogLevel.L_DETAILED, "Association Aborted source={0:D}, reason={1:D}", source, reason);
                 ItemLength = wordSize + 6u;
@@ -1621,11 +1621,11 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
 
         internal uint AddToPDU(DataElementCodec codec, ScanMode mode)
         {
-            codec.WriteItem<uint>(mode, ref this.Offset, LoadState.Loading, 4u);
-            codec.WriteByte(mode, ref this.PresentationContextId, LoadState.Loading);
+            codec.WriteItem<uint>(mode, ref this.Offset, TagKind.ItemSegment, 4u);
+            codec.WriteByte(mode, ref this.PresentationContextId, TagKind.ItemSegment);
             this.Flags = (byte)((this.HasCommand ? 2 : 0) + (IsLastFragment ? 1 : 0));
 
-            codec.WriteByte(mode, ref this.Flags, LoadState.Loading);
+            codec.WriteByte(mode, ref this.Flags, TagKind.ItemSegment);
             this.HasCommand = (this.Flags & 2) > 0;
             IsLastFragment = (this.Flags & 1) > 0;
             return 6u;

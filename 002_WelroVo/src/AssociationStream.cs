@@ -46,7 +46,7 @@ internal class AssociationStream : Stream
 
 	public override void Flush()
 	{
-		codec.WriteValue(LoadState.Unloaded, mode, true);
+		codec.WriteValue(TagKind.Default2, mode, true);
 	}
 
 	/// <summary>
@@ -60,7 +60,7 @@ internal class AssociationStream : Stream
 			return 0;
 		}
 		int pos = 0;
-		codec.TransferArray(buffer, ref pos, (uint)count, LoadState.Unloaded, false, 0u);
+		codec.TransferArray(buffer, ref pos, (uint)count, TagKind.Default2, false, 0u);
 		return count;
 	}
 
@@ -80,6 +80,6 @@ internal class AssociationStream : Stream
 	public override void Write(byte[] buffer, int offset, int count)
 	{
 		int pos = 0;
-		codec.WriteArrayRange(buffer, ref pos, (uint)count, LoadState.Unloaded, mode, 0u);
+		codec.WriteArrayRange(buffer, ref pos, (uint)count, TagKind.Default2, mode, 0u);
 	}
 }

@@ -138,7 +138,7 @@ internal class AssociationWorker : AssociationHandler
 
 			AssociationRequestPdu requestPdu = new AssociationRequestPdu((byte)1, this.CurrentServer()?.logger);
 			AssociationRequestPdu acceptPdu = new AssociationRequestPdu((byte)2, this.CurrentServer()?.logger);
-			((DataElementCodec)this).WriteByte(ScanMode.Default, ref pduType, LoadState.Cancelled);
+			((DataElementCodec)this).WriteByte(ScanMode.Default, ref pduType, TagKind.Unbuffered);
 			if (pduType != 1)
 			{
 				throw new DicomException(this, 9, (int)pduType);

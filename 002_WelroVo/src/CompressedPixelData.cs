@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using WelroVo;
 using WelroVo.DicomCodecs;
@@ -67,5 +68,32 @@ internal class CompressedPixelData : PixelDataProvider
         internal override long GetFrameSize(DicomDataSet dataSet)
         {
             return sourceDataSet.FrameCount;
+        }
+
+        // The pixels stay with the JPIP provider named by the data set, so no frame bytes are held
+        // here to measure, read, write or copy.
+        internal override uint GetFrameLength(DicomDataSet dataSet)
+        {
+            return 0;
+        }
+
+        internal override uint GetFrameOffset(DicomDataSet dataSet, string transferSyntax)
+        {
+            return 0;
+        }
+
+        internal override uint ReadFrame(DataElementCodec codec, ScanMode mode, DicomDataSet dataSet, uint length)
+        {
+            return 0;
+        }
+
+        internal override PixelDataProvider Wrap(bool copy)
+        {
+            return new CompressedPixelData(sourceDataSet);
+        }
+
+        internal override PixelDataProvider Subset(IEnumerable<uint> frames, DicomDataSet dataSet)
+        {
+            return new CompressedPixelData(dataSet);
         }
     }

@@ -24,7 +24,7 @@ internal abstract class DataElementCodec : ILoggable
     internal bool isExplicitVr;
     internal bool isDeflatedSyntax;
     internal bool canContinueOnError;
-    protected LoadState currentMode;
+    protected TagKind currentMode;
     internal bool isDirty;
     internal Dictionary<string, object> properties;
     internal string label;
@@ -41,8 +41,8 @@ internal abstract class DataElementCodec : ILoggable
     internal abstract WriteBehaviours GetWriteBehaviours();
     internal abstract bool HasMoreData();
     internal abstract uint ReadFrom(DicomDataSet dataSet, ScanMode mode);
-    internal abstract void ReserveSegment(LoadState segment, uint size);
-    internal abstract void FinishSegment(LoadState segment);
+    internal abstract void ReserveSegment(TagKind segment, uint size);
+    internal abstract void FinishSegment(TagKind segment);
     internal abstract Stream OpenStream();
     internal abstract void ResetSegments();
     internal abstract void EmitPadding(byte first, byte second);
@@ -65,7 +65,7 @@ internal abstract class DataElementCodec : ILoggable
     {
         this.isComplete = false;
         this.SetNestingLevel(0);
-        currentMode = LoadState.Disposed;
+        currentMode = TagKind.f;
         this.isBigEndian = false;
         this.isEncapsulated = false;
         this.isExplicitVr = false;
@@ -142,19 +142,19 @@ internal abstract class DataElementCodec : ILoggable
         if (this is StreamSourceEntry entry)
             entry.SetLength(this.savedPosition);
         bytesRead = this.savedPosition;
-        this.ReserveSegment(LoadState.Unloaded, GetBlockSize());
+        this.ReserveSegment(TagKind.Default2, GetBlockSize());
     }
 
     /// <summary>
     /// Steps back a single byte, so the segment read offset and the bytesRead counter stay in step.
     /// </summary>
-    internal void ReleaseSegment(LoadState segment)
+    internal void ReleaseSegment(TagKind segment)
     {
         segments.RewindRead(segment);
         bytesRead--;
     }
 
-    internal void SkipSegments(LoadState segment, int count)
+    internal void SkipSegments(TagKind segment, int count)
     {
         for (int index = 0; index < count; index++)
             this.ReleaseSegment(segment);
@@ -169,7 +169,7 @@ internal abstract class DataElementCodec : ILoggable
     /// Small mode flushes the segment, and Default mode marks the segment as fully read by moving
     /// its read offset to its length.
     /// </summary>
-    internal virtual void WriteValue(LoadState segment, ScanMode mode, bool final)
+    internal virtual void WriteValue(TagKind segment, ScanMode mode, bool final)
     {
         if (mode == ScanMode.Small)
         {
@@ -219,9 +219,9 @@ internal abstract class DataElementCodec : ILoggable
             int position = 0;
             // The read is not required, so a short source leaves the tail of the buffer unfilled
             // rather than throwing.
-            this.TransferArray(buffer, ref position, chunk, LoadState.Unloaded, false, 0u);
+            this.TransferArray(buffer, ref position, chunk, TagKind.Default2, false, 0u);
             position = 0;
-            target.WriteArrayRange(buffer, ref position, chunk, LoadState.Unloaded, ScanMode.Small, 0u);
+            target.WriteArrayRange(buffer, ref position, chunk, TagKind.Default2, ScanMode.Small, 0u);
             length -= chunk;
         }
     }
@@ -254,7 +254,7 @@ internal abstract class DataElementCodec : ILoggable
     /// <summary>
     /// A zero length returns an empty array without touching the segments.
     /// </summary>
-    private byte[] ReadBytes(uint length, LoadState segment)
+    private byte[] ReadBytes(uint length, TagKind segment)
     {
         int position = 0;
         byte[] buffer = DicomHelpers.CreateByteArray(length);
@@ -267,16 +267,16 @@ internal abstract class DataElementCodec : ILoggable
     /// Reads length bytes into buffer at position, refilling the segment a block at a time, and
     /// returns the number of bytes delivered.
     /// </summary>
-    internal uint TransferArray(Array buffer, ref int position, uint length, LoadState segment, bool required, uint elementSize)
+    internal uint TransferArray(Array buffer, ref int position, uint length, TagKind segment, bool required, uint elementSize)
     {
         uint requested = length;
-        LoadState source = segment;
-        // Cancelled is not a segment of its own; it reads from the Loaded segment.
-        if (source == LoadState.Cancelled)
-            source = LoadState.Loaded;
-        // When the previous read was also Cancelled, one byte is stepped back first so it is read
+        TagKind source = segment;
+        // Unbuffered is not a segment of its own; it reads from the PDU header segment.
+        if (source == TagKind.Unbuffered)
+            source = TagKind.PduHeaderSegment;
+        // When the previous read was also Unbuffered, one byte is stepped back first so it is read
         // again.
-        if (segment == LoadState.Cancelled && currentMode == LoadState.Cancelled)
+        if (segment == TagKind.Unbuffered && currentMode == TagKind.Unbuffered)
             this.ReleaseSegment(source);
         while (length > 0u)
         {
@@ -333,9 +333,9 @@ internal abstract class DataElementCodec : ILoggable
                 }
             }
         }
-        // When a Cancelled read starts with byte 7, the segments are reset after recording the
+        // When an Unbuffered read starts with byte 7, the segments are reset after recording the
         // mode.
-        if (segment == LoadState.Cancelled && currentMode != LoadState.Cancelled && Convert.ToByte(buffer.GetValue(0)) == 7)
+        if (segment == TagKind.Unbuffered && currentMode != TagKind.Unbuffered && Convert.ToByte(buffer.GetValue(0)) == 7)
         {
             currentMode = segment;
             this.ResetSegments();
@@ -344,7 +344,7 @@ internal abstract class DataElementCodec : ILoggable
         return requested;
     }
 
-    internal void WriteArrayRange(Array buffer, ref int position, uint length, LoadState segment, ScanMode mode, uint elementSize)
+    internal void WriteArrayRange(Array buffer, ref int position, uint length, TagKind segment, ScanMode mode, uint elementSize)
     {
         // Modes other than Small only count the bytes, which lets a pass measure lengths without
         // writing anything.
@@ -353,12 +353,12 @@ internal abstract class DataElementCodec : ILoggable
             bytesWritten += length;
             return;
         }
-        LoadState target = segment;
-        // A repeated Cancelled write is dropped without being counted.
-        if (target == LoadState.Cancelled && currentMode == LoadState.Cancelled)
+        TagKind target = segment;
+        // A repeated Unbuffered write is dropped without being counted.
+        if (target == TagKind.Unbuffered && currentMode == TagKind.Unbuffered)
             return;
-        if (target == LoadState.Cancelled)
-            target = LoadState.Loaded;
+        if (target == TagKind.Unbuffered)
+            target = TagKind.PduHeaderSegment;
         while (length > 0u)
         {
             uint chunk = Math.Min(length, segments.GetWritable(target));
@@ -380,7 +380,7 @@ internal abstract class DataElementCodec : ILoggable
     /// Returns the requested length even if the stream ends early, so callers cannot tell from the
     /// result that fewer bytes were copied.
     /// </summary>
-    internal uint ReadFromStream(ScanMode mode, Stream source, uint length, LoadState segment)
+    internal uint ReadFromStream(ScanMode mode, Stream source, uint length, TagKind segment)
     {
         uint total = length;
         // The rented buffer may be larger than requested, which is why the chunk is limited by its
@@ -400,7 +400,7 @@ internal abstract class DataElementCodec : ILoggable
         return total;
     }
 
-    internal uint WriteUInt16Value(ScanMode mode, ushort length, LoadState segment)
+    internal uint WriteUInt16Value(ScanMode mode, ushort length, TagKind segment)
     {
         // Writes length zero bytes from the 16-byte scratch buffer, so length must not exceed 16.
         if (mode == ScanMode.Small)
@@ -414,7 +414,7 @@ internal abstract class DataElementCodec : ILoggable
     /// Round-trips one value: Small and Large write it, and Default reads into it and returns it
     /// through the ref parameter.
     /// </summary>
-    internal uint WriteItem<T>(ScanMode mode, ref T value, LoadState segment, uint elementSize)
+    internal uint WriteItem<T>(ScanMode mode, ref T value, TagKind segment, uint elementSize)
     {
         T[] items = DicomHelpers.CreateArray<T>(1L);
         uint size = (uint)Marshal.SizeOf(typeof(T));
@@ -431,7 +431,7 @@ internal abstract class DataElementCodec : ILoggable
     /// Small and Large write, while Default reads into the buffer; the same call therefore serves
     /// for both encoding and decoding.
     /// </summary>
-    internal uint WriteArray(ScanMode mode, Array buffer, ref int position, uint length, LoadState segment, uint elementSize)
+    internal uint WriteArray(ScanMode mode, Array buffer, ref int position, uint length, TagKind segment, uint elementSize)
     {
         switch (mode)
         {
@@ -446,7 +446,7 @@ internal abstract class DataElementCodec : ILoggable
         return length;
     }
 
-    internal uint WriteByte(ScanMode mode, ref byte value, LoadState segment)
+    internal uint WriteByte(ScanMode mode, ref byte value, TagKind segment)
     {
         if (mode == ScanMode.Default)
         {
@@ -462,7 +462,7 @@ internal abstract class DataElementCodec : ILoggable
         return 1u;
     }
 
-    internal uint WriteString(ScanMode mode, ref string value, uint length, byte padding, LoadState segment)
+    internal uint WriteString(ScanMode mode, ref string value, uint length, byte padding, TagKind segment)
     {
         switch (mode)
         {
@@ -481,7 +481,7 @@ internal abstract class DataElementCodec : ILoggable
         return length;
     }
 
-    internal uint WriteTextValue(ScanMode mode, ref UidString value, uint length, LoadState segment)
+    internal uint WriteTextValue(ScanMode mode, ref UidString value, uint length, TagKind segment)
     {
         switch (mode)
         {
@@ -519,10 +519,10 @@ internal abstract class DataElementCodec : ILoggable
         ushort[] tag = new ushort[] { 65534, element };
         // Both tag halves share one position, which advances 2 bytes on each pass.
         for (int index = 0; index < tag.Length; index++)
-            written += this.WriteArray(mode, tag, ref position, 2u, LoadState.Unloaded, 0u);
+            written += this.WriteArray(mode, tag, ref position, 2u, TagKind.Default2, 0u);
         uint[] length = new uint[1];
         position = 0;
-        written += this.WriteArray(mode, length, ref position, 4u, LoadState.Unloaded, 4u);
+        written += this.WriteArray(mode, length, ref position, 4u, TagKind.Default2, 4u);
         if (mode == ScanMode.Default)
             element = tag[1];
         return written;
@@ -542,10 +542,10 @@ internal abstract class DataElementCodec : ILoggable
         int position = 0;
         ushort[] tag = new ushort[] { 65534, element };
         for (int index = 0; index < tag.Length; index++)
-            written += this.WriteArray(mode, tag, ref position, 2u, LoadState.Unloaded, (uint)(this.isBigEndian ? 2 : 0));
+            written += this.WriteArray(mode, tag, ref position, 2u, TagKind.Default2, (uint)(this.isBigEndian ? 2 : 0));
         uint[] lengths = new uint[] { length };
         position = 0;
-        written += this.WriteArray(mode, lengths, ref position, 4u, LoadState.Unloaded, (uint)(this.isBigEndian ? 4 : 0));
+        written += this.WriteArray(mode, lengths, ref position, 4u, TagKind.Default2, (uint)(this.isBigEndian ? 4 : 0));
         if (mode == ScanMode.Default)
         {
             element = tag[1];
@@ -558,13 +558,13 @@ internal abstract class DataElementCodec : ILoggable
     /// Does the same as TransferArray but only skips bytes, moving the read offset without copying
     /// anything.
     /// </summary>
-    public uint ReadValue(uint length, LoadState segment, bool required)
+    public uint ReadValue(uint length, TagKind segment, bool required)
     {
         uint requested = length;
-        LoadState source = segment;
-        if (source == LoadState.Cancelled)
-            source = LoadState.Loaded;
-        if (segment == LoadState.Cancelled && currentMode == LoadState.Cancelled)
+        TagKind source = segment;
+        if (source == TagKind.Unbuffered)
+            source = TagKind.PduHeaderSegment;
+        if (segment == TagKind.Unbuffered && currentMode == TagKind.Unbuffered)
             this.ReleaseSegment(source);
         while (length > 0u)
         {
@@ -620,7 +620,7 @@ internal abstract class DataElementCodec : ILoggable
     }
 
     /// <summary>
-    /// Holds up to four per-segment read buffers indexed by LoadState, plus a single write buffer
+    /// Holds up to four per-segment read buffers indexed by TagKind, plus a single write buffer
     /// with per-segment offsets into it.
     /// </summary>
     internal class SegmentBuffer
@@ -663,22 +663,22 @@ internal abstract class DataElementCodec : ILoggable
             this.writeScratch = DicomHelpers.CreateByteArray(DataElementCodec.GetBlockSize());
         }
 
-        internal uint GetSegmentLength(LoadState segment)
+        internal uint GetSegmentLength(TagKind segment)
         {
             return segmentLengths[(int)segment];
         }
 
-        internal uint GetCapacity(LoadState segment)
+        internal uint GetCapacity(TagKind segment)
         {
             return segmentCapacities[(int)segment];
         }
 
-        internal uint GetReadOffset(LoadState segment)
+        internal uint GetReadOffset(TagKind segment)
         {
             return readOffsets[(int)segment];
         }
 
-        internal uint GetWriteOffset(LoadState segment)
+        internal uint GetWriteOffset(TagKind segment)
         {
             return writeOffsets[(int)segment];
         }
@@ -686,12 +686,12 @@ internal abstract class DataElementCodec : ILoggable
         /// <summary>
         /// Returns the bytes written since the base offset set by SetWriteOffset.
         /// </summary>
-        internal uint GetRemaining(LoadState segment)
+        internal uint GetRemaining(TagKind segment)
         {
             return writeOffsets[(int)segment] - segmentBaseOffsets[(int)segment];
         }
 
-        internal void ResetReadOffset(LoadState segment)
+        internal void ResetReadOffset(TagKind segment)
         {
             readOffsets[(int)segment] = segmentLengths[(int)segment];
         }
@@ -722,17 +722,17 @@ internal abstract class DataElementCodec : ILoggable
             segmentData[0] = DicomHelpers.CreateByteArray(length);
         }
 
-        internal uint GetAvailable(LoadState segment)
+        internal uint GetAvailable(TagKind segment)
         {
             return this.GetSegmentLength(segment) - this.GetReadOffset(segment);
         }
 
-        internal uint GetWritable(LoadState segment)
+        internal uint GetWritable(TagKind segment)
         {
             return this.GetCapacity(segment) - this.GetWriteOffset(segment);
         }
 
-        internal void SetReadOffset(LoadState segment, uint value)
+        internal void SetReadOffset(TagKind segment, uint value)
         {
             readOffsets[(int)segment] = value;
         }
@@ -740,24 +740,24 @@ internal abstract class DataElementCodec : ILoggable
         /// <summary>
         /// Sets the base offset too, and restores the capacity to the full buffer length.
         /// </summary>
-        internal void SetWriteOffset(LoadState segment, uint value)
+        internal void SetWriteOffset(TagKind segment, uint value)
         {
             writeOffsets[(int)segment] = value;
             segmentBaseOffsets[(int)segment] = value;
             segmentCapacities[(int)segment] = totalLength;
         }
 
-        internal void SetSegmentLength(LoadState segment, uint value)
+        internal void SetSegmentLength(TagKind segment, uint value)
         {
             segmentLengths[(int)segment] = value;
         }
 
-        internal byte GetByte(uint index, LoadState segment)
+        internal byte GetByte(uint index, TagKind segment)
         {
             return segmentData[(int)segment][(int)index];
         }
 
-        internal void AdvanceReadOffset(uint count, LoadState segment)
+        internal void AdvanceReadOffset(uint count, TagKind segment)
         {
             readOffsets[(int)segment] += count;
         }
@@ -766,7 +766,7 @@ internal abstract class DataElementCodec : ILoggable
         /// When elementSize is 2 or more, bytes go through a scratch buffer so each value is
         /// byte-swapped; chunks are block-sized so the scratch buffer cannot overflow.
         /// </summary>
-        internal void CopyFromSegments(Array target, int position, uint length, LoadState segment, uint elementSize)
+        internal void CopyFromSegments(Array target, int position, uint length, TagKind segment, uint elementSize)
         {
             if (elementSize <= 1u)
             {
@@ -787,7 +787,7 @@ internal abstract class DataElementCodec : ILoggable
             }
         }
 
-        internal void CopyToSegments(Array source, int position, uint length, LoadState segment, uint elementSize)
+        internal void CopyToSegments(Array source, int position, uint length, TagKind segment, uint elementSize)
         {
             if (elementSize <= 1u)
             {
@@ -812,7 +812,7 @@ internal abstract class DataElementCodec : ILoggable
         /// Reads until the length is reached or the stream ends; on an early end it fails with 470
         /// only when failOnEnd is set, otherwise it keeps what it got.
         /// </summary>
-        internal void LoadFromStream(Stream source, uint length, LoadState segment, bool failOnEnd)
+        internal void LoadFromStream(Stream source, uint length, TagKind segment, bool failOnEnd)
         {
             try
             {
@@ -852,25 +852,25 @@ internal abstract class DataElementCodec : ILoggable
             }
         }
 
-        internal void RewindRead(LoadState segment)
+        internal void RewindRead(TagKind segment)
         {
             readOffsets[(int)segment]--;
         }
 
-        internal void AppendByte(LoadState segment, byte value)
+        internal void AppendByte(TagKind segment, byte value)
         {
             segmentData[(int)segment][(int)segmentLengths[(int)segment]] = value;
             segmentLengths[(int)segment]++;
         }
 
-        internal void LogSegment(DataElementCodec codec, LogLevel level, LoadState segment, FileLogger fileLogger)
+        internal void LogSegment(DataElementCodec codec, LogLevel level, TagKind segment, FileLogger fileLogger)
         {
             Logger.LogBytes(codec, ScanMode.Default, level, "", segmentData[(int)segment], this.GetSegmentLength(segment));
             if (fileLogger != null)
                 fileLogger.LogHexBytes(codec, ScanMode.Default, level, "", segmentData[(int)segment], this.GetSegmentLength(segment));
         }
 
-        internal void LogHeader(DataElementCodec codec, LogLevel level, LoadState segment, FileLogger fileLogger)
+        internal void LogHeader(DataElementCodec codec, LogLevel level, TagKind segment, FileLogger fileLogger)
         {
             uint count;
             // Count is a 6-byte header plus the big-endian 32-bit length in bytes 2 to 5; for

@@ -172,7 +172,7 @@ internal abstract class DicomReaderBase : DataElementCodec
 
         if (mode == ScanMode.Default)
         {
-            TransferArray(buffer, ref position, 140u, LoadState.Unloaded, true, 0u);
+            TransferArray(buffer, ref position, 140u, TagKind.Default2, true, 0u);
             IsExplicit = false;
             bool startsWithDicm = buffer[0] == 68 && buffer[1] == 73 && buffer[2] == 67 && buffer[3] == 77;
             // Bytes 128 to 131 spell "DICM" after the 128-byte preamble. This is checked before
@@ -238,7 +238,7 @@ internal abstract class DicomReaderBase : DataElementCodec
             bytesRead = metaOffset;
             if (mode == ScanMode.Default)
             {
-                segments.SetReadOffset(LoadState.Unloaded, metaOffset);
+                segments.SetReadOffset(TagKind.Default2, metaOffset);
                 DicomAttribute groupLength = new DicomAttribute(dataSet);
                 isLoaded = true;
                 byte[] header = DicomHelpers.CreateByteArray(6L);
@@ -278,7 +278,7 @@ internal abstract class DicomReaderBase : DataElementCodec
                 Array.Copy(new byte[] { 68, 73, 67, 77 }, 0, buffer, 128, 4);
                 if (mode == ScanMode.Small || mode == ScanMode.Large)
                 {
-                    WriteArrayRange(buffer, ref position, 132u, LoadState.Unloaded, mode, 0u);
+                    WriteArrayRange(buffer, ref position, 132u, TagKind.Default2, mode, 0u);
                 }
                 Logger.LogMessage(this, LogLevel.L_DEBUG, "Post set buffer");
                 byte[] version = DicomHelpers.CreateByteArray(2L);
@@ -371,7 +371,7 @@ internal abstract class DicomReaderBase : DataElementCodec
             {
                 // A bare "DICM" marker with no meta group means the body starts at byte 132.
                 bytesRead = leadingMagic ? 132 : 0;
-                segments.SetReadOffset(LoadState.Unloaded, (uint)bytesRead);
+                segments.SetReadOffset(TagKind.Default2, (uint)bytesRead);
             }
             if (!string.IsNullOrEmpty(dataSet.OverrideTS))
             {
@@ -395,7 +395,7 @@ internal abstract class DicomReaderBase : DataElementCodec
         // The final value is written for every syntax except the deflated one.
         if (!isDeflatedSyntax)
         {
-            WriteValue(LoadState.Unloaded, mode, true);
+            WriteValue(TagKind.Default2, mode, true);
         }
         return total;
     }

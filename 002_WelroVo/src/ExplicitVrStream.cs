@@ -20,11 +20,11 @@ internal class ExplicitVrStream : DicomReaderBase
 		return 0L;
 	}
 
-	internal override void ReserveSegment(LoadState A_0, uint A_1)
+	internal override void ReserveSegment(TagKind A_0, uint A_1)
 	{
 	}
 
-	internal override void FinishSegment(LoadState A_0)
+	internal override void FinishSegment(TagKind A_0)
 	{
 		// Finishing always resets the write offset to zero, whatever segment was reserved.
 		segments.SetWriteOffset(A_0, 0U);

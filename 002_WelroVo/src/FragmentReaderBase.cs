@@ -91,7 +91,7 @@ internal class FragmentReaderBase : FragmentedFrames, IImageReceiver
 
       byte[] bytes = DicomHelpers.CreateByteArray(fragmentLength);
       int index = 0;
-      written += aCodec.WriteArray(aMode, bytes, ref index, fragmentLength, LoadState.None2, 0u);
+      written += aCodec.WriteArray(aMode, bytes, ref index, fragmentLength, TagKind.Default2, 0u);
 
       // byte-swapped baseline JPEG
       if (fragmentLength >= 2 && bytes[0] != 0xFF && bytes[1] == 0xFF &&

@@ -95,7 +95,7 @@ internal abstract class FragmentedFrames : PixelDataProvider
             uint discarded = 0;
             for (uint i = 0; i < entryCount; i++)
             {
-                total += codec.WriteItem<uint>(mode, ref discarded, LoadState.Unloaded, 0u);
+                total += codec.WriteItem<uint>(mode, ref discarded, TagKind.Default2, 0u);
             }
             length = 0;
             this.Offsets = null;
@@ -105,7 +105,7 @@ internal abstract class FragmentedFrames : PixelDataProvider
         this.Offsets = DicomHelpers.CreateUIntArray(entryCount);
         for (int i = 0; i < (length / 4); i++)
         {
-            total += codec.WriteItem<uint>(mode, ref this.Offsets[i], LoadState.Unloaded, 0u);
+            total += codec.WriteItem<uint>(mode, ref this.Offsets[i], TagKind.Default2, 0u);
         }
 
         if ((DicomGlobal.GetRegWord("BOTHandling", 0) == 2) && (this.Offsets.Length > 0))
@@ -133,6 +133,16 @@ internal abstract class FragmentedFrames : PixelDataProvider
             this.Offsets = null;
         }
         return total;
+    }
+
+    /// <summary>
+    /// Writes the offset table and the fragments of every frame; the readers of encapsulated data
+    /// override this to read them.
+    /// </summary>
+    internal override uint ReadFrame(DataElementCodec codec, ScanMode mode, DicomDataSet dataSet, uint length)
+    {
+        uint offsetTableLength = 0;
+        return ComputeFragmentLength(codec, mode, dataSet, ref offsetTableLength) + ComputeDataLength(codec, mode, dataSet);
     }
 
     internal uint ComputeStreamLength(StreamSourceEntry source, ScanMode mode, DicomDataSet dataSet)
@@ -182,7 +192,7 @@ internal abstract class FragmentedFrames : PixelDataProvider
                 chunk = (uint)(length % chunk);
             }
             int offset = 0;
-            codec.WriteArray(mode, buffer, ref offset, chunk, LoadState.Unloaded, 0u);
+            codec.WriteArray(mode, buffer, ref offset, chunk, TagKind.Default2, 0u);
             total += (uint)length;
         }
         return total;
@@ -193,7 +203,7 @@ internal abstract class FragmentedFrames : PixelDataProvider
         uint total = codec.WriteUInt32(mode, ref length);
         for (int i = 0; i < (length / 4); i++)
         {
-            total += codec.WriteItem<uint>(mode, ref offsets[i], LoadState.Unloaded, 0u);
+            total += codec.WriteItem<uint>(mode, ref offsets[i], TagKind.Default2, 0u);
         }
         return total;
     }

@@ -18,7 +18,7 @@ internal class ImportedRgbSource : FragmentedFrames
         {
             PooledBuffers buffers = CreateBuffer(dataSet, request);
             // The frame source uses a 0-based frame index, so frame 1 is read as index 0.
-            frameSource.ReadFrame(frameNumber - 1, buffers.ByteBuffer.Buffer, dataSet.FrameCount);
+            frameSource.ReadFrame(frameNumber - 1, buffers.ByteBuffer.Buffer);
             return new PixelData2(buffers.ByteBuffer, dataSet, request);
         }
 

@@ -26,7 +26,7 @@ internal class JpegFragmentReader : FragmentReaderBase
 
     byte[] bytes = DicomHelpers.CreateByteArray(aLength);
     int    index = 0;
-    uint   written = aCodec.WriteArray(aMode, bytes, ref index, aLength, LoadState.None2, GetFrameLength(aDataSet));
+    uint   written = aCodec.WriteArray(aMode, bytes, ref index, aLength, TagKind.Default2, GetFrameLength(aDataSet));
 
     // strip leading item headers, including short offset tables
     while (bytes.Length >= 8 && bytes[0] == 0xFE && bytes[1] == 0xFF)

@@ -25,7 +25,7 @@ internal sealed class LicenseEnforcer
         {
             throw new DicomException(599, "No WelroVo License found");
         }
-        return LicenseChecker2.CheckLicense(false);
+        return LicenseChecker.CheckLicense(false);
     }
 
     // Check due date and possibly kill the app.
@@ -63,7 +63,7 @@ internal sealed class LicenseEnforcer
                 // that is out of its period throws at once.
                 while (DicomLicense.CurrentLicense.Start > now || DicomLicense.CurrentLicense.Expiry < now)
                 {
-                    if (!DicomLicense.HasLicenseChanged())
+                    if (!DicomLicense.RefreshCurrentLicense())
                     {
                         Logger.LogConfigValue("Invalid License validity time", string.Empty);
                         throw new DicomException(599, "Invalid License validity time");
@@ -205,7 +205,7 @@ internal sealed class LicenseEnforcer
                 DicomLicense.Dialog.ShowActivation(true);
                 DicomLicense.Dialog.ShowDialog();
             }
-            LicenseChecker2.CheckLicense(true);
+            LicenseChecker.CheckLicense(true);
         }
 
         public LicenseDialogGate()
@@ -336,8 +336,8 @@ internal sealed class LicenseEnforcer
             LicensedFunctions functions;
             DateTime start;
             DateTime expiry;
-            ScrollMode scroll;
-            license.GetLicenseDetails(out type, out functions, out start, out expiry, out scroll);
+            LicenseDetails source;
+            license.ReadLicenseFields(out type, out functions, out start, out expiry, out source);
 
             // The check fails if the stored details no longer match the in-memory Start or Expiry,
             // or if none of the requested function bits are licensed. Sharing a single bit is

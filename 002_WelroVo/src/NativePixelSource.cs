@@ -127,7 +127,7 @@ internal class NativePixelSource : PixelDataExtractor
             if (reader.HasMoreData())
             {
                 reader.ReadFrom(this.dataOffset + read, mode);
-                reader.ReserveSegment(LoadState.None2, 16u);
+                reader.ReserveSegment(TagKind.Default2, 16u);
             }
             total += read;
         }

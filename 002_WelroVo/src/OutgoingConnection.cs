@@ -138,7 +138,7 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 			// b receives the reply type. 2 means accepted, 3 means rejected, and any other value
 			// returns false without closing the transport.
 			byte b = 0;
-			WriteByte(ScanMode.Default, ref b, LoadState.Cancelled);
+			WriteByte(ScanMode.Default, ref b, TagKind.Unbuffered);
 
 			if (b == 2)
 			{

@@ -223,7 +223,7 @@ internal class StreamPixelData : UncompressedPixelData2
                 // Reading resumes after the pixel data so that any following elements are still
                 // parsed.
                 reader.ReadFrom(this.startOffset + num2, mode);
-                reader.ReserveSegment(LoadState.Unloaded, 16U);
+                reader.ReserveSegment(TagKind.Default2, 16U);
             }
             num1 += num2;
         }

@@ -315,7 +315,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 			}
 			int position = 0;
 			uint frameOffset = codec.isBigEndian ? (uint)this.GetFrameLength(dataSet) : 0u;
-			num += codec.WriteArray(mode, array, ref position, num2, LoadState.Unloaded, frameOffset);
+			num += codec.WriteArray(mode, array, ref position, num2, TagKind.Default2, frameOffset);
 			this.ProcessFrame(array, i, dataSet);
 			AssociationWorker worker = codec as AssociationWorker;
 			// Frame events are raised only for the outer data set, and numbering starts at 1.
@@ -335,7 +335,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 			long remaining = (long)length - (long)num2 * frameCount;
 			byte[] buffer = DicomHelpers.CreateArray<byte>(remaining);
 			int bufferPosition = 0;
-			num += codec.WriteArray(mode, buffer, ref bufferPosition, (uint)remaining, LoadState.Unloaded, 0u);
+			num += codec.WriteArray(mode, buffer, ref bufferPosition, (uint)remaining, TagKind.Default2, 0u);
 		}
 		if (shouldBe)
 		{

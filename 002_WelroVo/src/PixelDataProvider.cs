@@ -63,7 +63,7 @@ internal abstract class PixelDataProvider : IDisposable
         {
             ArrayCache<PixelData2>[] slots = this.FrameSlots;
             for (int index = 0; index < slots.Length; ++index)
-                slots[index].GetTotalSize();
+                slots[index].Clear2();
         }
         this.OnDisposing(true);
         GC.SuppressFinalize(this);
@@ -90,15 +90,15 @@ internal abstract class PixelDataProvider : IDisposable
         int position = 0;
         ushort[] header = new ushort[4] { (ushort) 32736, (ushort) 16, (ushort) 20290, (ushort) 0 };
         for (int index = 0; index < 2; ++index)
-            total += codec.WriteArray(ScanMode.Small, header, ref position, 2U, LoadState.Unloaded, codec.isBigEndian ? 2U : 0U);
+            total += codec.WriteArray(ScanMode.Small, header, ref position, 2U, TagKind.Default2, codec.isBigEndian ? 2U : 0U);
         if (codec.isEncapsulated)
         {
             for (int index = 0; index < 2; ++index)
-                total += codec.WriteArray(ScanMode.Small, header, ref position, 2U, LoadState.Unloaded, 2U);
+                total += codec.WriteArray(ScanMode.Small, header, ref position, 2U, TagKind.Default2, 2U);
         }
         uint[] lengths = new uint[] { length };
         position = 0;
-        total += codec.WriteArray(ScanMode.Small, lengths, ref position, 4U, LoadState.Unloaded, codec.isBigEndian ? 4U : 0U);
+        total += codec.WriteArray(ScanMode.Small, lengths, ref position, 4U, TagKind.Default2, codec.isBigEndian ? 4U : 0U);
         return total;
     }
 
@@ -118,7 +118,7 @@ internal abstract class PixelDataProvider : IDisposable
     /// </summary>
     protected PixelData2 ReadPixels(int frame, DicomDataSet dataSet, PixelRequest request, FrameOptions options)
     {
-        if (options.Draw != DrawType.GrayScale)
+        if (options.Draw != DrawType.NODRAWTYPE)
         {
             PooledArray<byte> rendered = new PooledArray<byte>(dataSet.ExpandedFrameLength);
             using (DicomImage image = new DicomImage(options.DataSet))
@@ -282,11 +282,11 @@ internal abstract class PixelDataProvider : IDisposable
         total += codec.WriteUInt32(mode, ref paddedLength);
         segment.BaseStream.Position = 0L;
         if (mode == ScanMode.Small)
-            total += codec.ReadFromStream(mode, segment.BaseStream, length, LoadState.Unloaded);
+            total += codec.ReadFromStream(mode, segment.BaseStream, length, TagKind.Default2);
         else
             total += length;
         if (padding > 0U)
-            total += codec.WriteArray(mode, new byte[1], ref position, 1U, LoadState.Unloaded, 1U);
+            total += codec.WriteArray(mode, new byte[1], ref position, 1U, TagKind.Default2, 1U);
         return total;
     }
 
@@ -375,7 +375,7 @@ internal abstract class PixelDataProvider : IDisposable
                         byte[] head = DicomHelpers.CreateByteArray((long) (frameLength - 1U));
                         DicomHelpers.CopyBytes(data, 0, head, 0, frameLength - 1U);
                         carry = (byte) data.GetValue((int) frameLength - 1);
-                        total += codec.WriteArray(mode, head, ref position, frameLength - 1U, LoadState.Unloaded, this.GetPixelStride());
+                        total += codec.WriteArray(mode, head, ref position, frameLength - 1U, TagKind.Default2, this.GetPixelStride());
                         // If the last frame is odd-numbered its carried byte has no next frame, so
                         // it is written with a zero pad byte; padded stops the general odd-length
                         // pad below from adding a second byte.
@@ -383,7 +383,7 @@ internal abstract class PixelDataProvider : IDisposable
                         {
                             int tailPosition = 0;
                             byte[] tail = new byte[] { carry, 0 };
-                            total += codec.WriteArray(mode, tail, ref tailPosition, 2U, LoadState.Unloaded, this.GetPixelStride());
+                            total += codec.WriteArray(mode, tail, ref tailPosition, 2U, TagKind.Default2, this.GetPixelStride());
                             padded = true;
                         }
                     }
@@ -392,12 +392,12 @@ internal abstract class PixelDataProvider : IDisposable
                         byte[] joined = DicomHelpers.CreateByteArray((long) (frameLength + 1U));
                         joined[0] = carry;
                         DicomHelpers.CopyBytes(data, 0, joined, 1, frameLength);
-                        total += codec.WriteArray(mode, joined, ref position, frameLength + 1U, LoadState.Unloaded, this.GetPixelStride());
+                        total += codec.WriteArray(mode, joined, ref position, frameLength + 1U, TagKind.Default2, this.GetPixelStride());
                     }
                 }
                 else
                 {
-                    total += codec.WriteArray(mode, data, ref position, frameLength, LoadState.Unloaded, codec.isBigEndian ? this.GetFrameLength(dataSet) : 0U);
+                    total += codec.WriteArray(mode, data, ref position, frameLength, TagKind.Default2, codec.isBigEndian ? this.GetFrameLength(dataSet) : 0U);
                 }
                 tasks[frame].Dispose();
                 tasks[frame] = null;
@@ -413,7 +413,7 @@ internal abstract class PixelDataProvider : IDisposable
         if (!padded && ((long) frameLength & frameCount & 1L) > 0L)
         {
             byte pad = 0;
-            total += codec.WriteByte(mode, ref pad, LoadState.Unloaded);
+            total += codec.WriteByte(mode, ref pad, TagKind.Default2);
         }
         return total;
     }

@@ -96,7 +96,7 @@ internal class PixelDataTranscoder : FragmentedFrames, PixelDataProvider.IFrameO
 		BasicOffsetTableHandling basicOffsetTableHandling = dataset.GetBasicOffsetTableHandling();
 		DicomReaderBase cacher = null;
 
-		if (basicOffsetTableHandling != BasicOffsetTableHandling.None)
+		if (basicOffsetTableHandling != BasicOffsetTableHandling.Omit)
 		{
 			// The offset table has one 4-byte entry per frame, so imageSize is its byte length and
 			// imageSizes holds one uint for each frame.
@@ -240,7 +240,7 @@ internal class PixelDataTranscoder : FragmentedFrames, PixelDataProvider.IFrameO
 			{
 				PixelDataProvider.MeasureBytes(dataset, ScanMode.Small, imageBytes[i]);
 			}
-			if (dataset.GetBasicOffsetTableHandling() != BasicOffsetTableHandling.None)
+			if (dataset.GetBasicOffsetTableHandling() != BasicOffsetTableHandling.Omit)
 			{
 				// Each offset is the running total before this frame, so the first frame's offset
 				// is always 0. Every later frame adds its length plus 8 bytes for the item tag and

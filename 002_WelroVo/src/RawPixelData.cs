@@ -43,7 +43,7 @@ internal class RawPixelData : PixelDataExtractor {
             // Total native bytes rounded up to even, e.g. 3 frames of 101 bytes give 303, written
             // as 304.
             uint length = (uint)((long)dataSet.NativeFrameLength * dataSet.FrameCount + 1L & -2L);
-            return codec.WriteArray(mode, buffer, ref offset, length, LoadState.Unloaded, GetPixelStride());
+            return codec.WriteArray(mode, buffer, ref offset, length, TagKind.Default2, GetPixelStride());
         }
         return base.ReadFrame(codec, mode, dataSet, valueLength);
     }

@@ -21,7 +21,7 @@ internal class StreamPixelWriter : StreamPixelData {
             // later be re-read from there.
             SetStream(stream, source.bytesWritten, 0L);
             codec.CopyTo(source, valueLength);
-            source.WriteValue(LoadState.Unloaded, ScanMode.Small, true);
+            source.WriteValue(TagKind.Default2, ScanMode.Small, true);
             written += valueLength;
         } else if (mode == ScanMode.Small || mode == ScanMode.Large) {
             written += TransferFrames(codec, mode, dataSet);

@@ -41,8 +41,8 @@ internal class StreamSourceEntry : DicomReaderBase {
         }
         internal override void ReadFrom(long position, ScanMode mode)
         {
-            // The state is reset to Unloaded before the position moves.
-            this.WriteValue(LoadState.Unloaded, mode, true);
+            // The state is reset to Default2 before the position moves.
+            this.WriteValue(TagKind.Default2, mode, true);
             this.stream.Position = position;
         }
         internal override void SetLength(long position)
@@ -51,7 +51,7 @@ internal class StreamSourceEntry : DicomReaderBase {
         }
         internal override ulong GetEncodedLength(ScanMode mode)
         {
-            this.WriteValue(LoadState.Unloaded, mode, true);
+            this.WriteValue(TagKind.Default2, mode, true);
             return (ulong)this.stream.Position;
         }
         internal override bool HasBasicOffsetTable()
@@ -64,7 +64,7 @@ internal class StreamSourceEntry : DicomReaderBase {
             }
             return false;
         }
-        internal override void ReserveSegment(LoadState segment, uint length)
+        internal override void ReserveSegment(TagKind segment, uint length)
         {
             // uint.MaxValue is taken to mean no explicit length, so the block size from
             // DataElementCodec is used in its place.
@@ -79,7 +79,7 @@ internal class StreamSourceEntry : DicomReaderBase {
                 this.isComplete = true;
             }
         }
-        internal override void FinishSegment(LoadState segment)
+        internal override void FinishSegment(TagKind segment)
         {
             segments.SaveToStream(this.stream, (int)segments.GetWriteOffset(segment));
             segments.SetWriteOffset(segment, 0u);

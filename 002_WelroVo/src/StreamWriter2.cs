@@ -48,8 +48,8 @@ internal class StreamWriter2 : FrameReader
 				Offsets = DicomHelpers.CreateUIntArray(itemLength / 4u);
 				for (int i = 0; i < itemLength / 4u; i++)
 				{
-					total += codec.WriteItem(mode, ref Offsets[i], LoadState.Unloaded, 0u);
-					source.WriteItem(ScanMode.Small, ref Offsets[i], LoadState.Unloaded, 0u);
+					total += codec.WriteItem(mode, ref Offsets[i], TagKind.Default2, 0u);
+					source.WriteItem(ScanMode.Small, ref Offsets[i], TagKind.Default2, 0u);
 				}
 				started = true;
 				Initialize(stream, source.bytesWritten, 0L);
@@ -73,7 +73,7 @@ internal class StreamWriter2 : FrameReader
 			}
 			total += itemLength;
 		}
-		source.WriteValue(LoadState.Unloaded, ScanMode.Small, true);
+		source.WriteValue(TagKind.Default2, ScanMode.Small, true);
 		return total;
 	}
 

@@ -10,7 +10,7 @@ internal class UncompressedPixelData : PixelDataExtractor
     protected override uint TransferFrames(DataElementCodec codec, ScanMode mode, DicomDataSet dataSet)
     {
         var offset = 0;
-        return codec.WriteArray(mode, pixelData, ref offset, GetFrameOffset(dataSet, codec.transferSyntaxUid), LoadState.Unloaded, GetPixelStride());
+        return codec.WriteArray(mode, pixelData, ref offset, GetFrameOffset(dataSet, codec.transferSyntaxUid), TagKind.Default2, GetPixelStride());
     }
 
     internal override uint GetFrameOffset(DicomDataSet dataSet, string transferSyntax) => (uint)(((long)dataSet.BasicExpandedFrameLengthInBits * dataSet.FrameCount + 15) / 8 & ~1L);
@@ -43,12 +43,12 @@ internal class UncompressedPixelData : PixelDataExtractor
         {
             ProcessFrames(frameCount, dataSet);
             pixelData = DicomHelpers.CreateArray<byte>(length);
-            num += codec.WriteArray(mode, pixelData, ref offset, expected, LoadState.Unloaded, codec.isBigEndian ? (uint)GetFrameLength(dataSet) : 0u);
+            num += codec.WriteArray(mode, pixelData, ref offset, expected, TagKind.Default2, codec.isBigEndian ? (uint)GetFrameLength(dataSet) : 0u);
             if (expected < length)
             {
                 byte[] padding = DicomHelpers.CreateArray<byte>(length - expected);
                 offset = 0;
-                num += codec.WriteArray(mode, padding, ref offset, length - expected, LoadState.Unloaded, 0u);
+                num += codec.WriteArray(mode, padding, ref offset, length - expected, TagKind.Default2, 0u);
             }
         }
         else if (mode == ScanMode.Small || mode == ScanMode.Large)
@@ -65,6 +65,12 @@ internal class UncompressedPixelData : PixelDataExtractor
     protected override void ProcessFrames(int frameCount, DicomDataSet dataSet) => frames = new Array[frameCount];
 
     protected override void ProcessFrame(Array frame, int index, DicomDataSet dataSet) => frames[index] = frame;
+
+    // Frames split from a native-length buffer need nothing more.
+    protected override void ProcessUncompressed(DicomDataSet dataSet) {
+    }
+
+    protected override void ProcessFrameArrays(Array[] frameArrays, DicomDataSet dataSet) => frames = frameArrays;
 
     internal override PixelData2 CreateFrame(int frame, DicomDataSet dataSet, PixelRequest request, bool copy)
     {

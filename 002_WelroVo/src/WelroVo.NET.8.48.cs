@@ -19,7 +19,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     else
     {
       // The colour table is prepared on this renderer before the colour-table shader samples it.
-      image.PrepareColourTable(this);
+      image.UploadColourTable(this);
       texture = this.RenderToSize(new Size?(view.GetSize()), this.GetDeviceState().psColourTable, texture, state, GraphicsDevice.GetDisplayFormat(), null, true, 1, 1, false);
     }
   }

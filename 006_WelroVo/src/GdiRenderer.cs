@@ -22,6 +22,22 @@ internal class GdiRenderer : IGraphicsContext, IDisposable
         this.graphics = graphics;
     }
 
+    /// <summary>
+    /// GDI+ draws straight into the Graphics, so a draw needs no opening or closing.
+    /// </summary>
+    public void BeginDraw()
+    {
+    }
+
+    public void EndDraw()
+    {
+    }
+
+    public void Clear(Color color)
+    {
+        graphics.Clear(color);
+    }
+
     public void Save()
     {
         this.states.Push(graphics.Save());

@@ -52,6 +52,9 @@ internal interface IViewerSurface : IDisposable
 
 internal interface IGraphicsContext : IDisposable
 {
+    void BeginDraw();
+    void EndDraw();
+    void Clear(Color color);
     void DrawString(string text, Font font, Brush brush, RectangleF layout, StringFormat format);
     void DrawRectangle(Pen pen, RectangleF rectangle);
     void DrawLine(Pen pen, float x1, float y1, float x2, float y2);

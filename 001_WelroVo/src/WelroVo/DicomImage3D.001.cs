@@ -1,4 +1,5 @@
 using System.Drawing;
+using WelroVo.Enums;
 using System.Windows.Media.Media3D;
 
 namespace WelroVo

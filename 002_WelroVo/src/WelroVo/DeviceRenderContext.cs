@@ -50,6 +50,16 @@ namespace WelroVo
             return renderTarget;
         }
 
+        public void BeginDraw()
+        {
+            renderTarget.BeginDraw();
+        }
+
+        public void EndDraw()
+        {
+            renderTarget.EndDraw();
+        }
+
         /// <inheritdoc />
         public void DrawString(string text, Font font, Brush brush, RectangleF layoutRectangle, StringFormat format)
         {

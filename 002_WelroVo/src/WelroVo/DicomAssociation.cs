@@ -1691,7 +1691,7 @@ namespace WelroVo
 					}
 
 					handler.label = dataSet.InstanceUID;
-					string transferSyntax = UidString.ToStringValue(handler.PresentationContexts[handler.PresentationContextId].e.m);
+					string transferSyntax = UidString.ToStringValue(handler.PresentationContexts[handler.PresentationContextId].TransferSyntax.SyntaxUid);
 					object quality;
 					handler.properties.TryGetValue(transferSyntax, out quality);
 					// Sending over a JPEG syntax that differs from the one the instance was read

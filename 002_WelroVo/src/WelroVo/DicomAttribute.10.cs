@@ -33,18 +33,18 @@ namespace WelroVo
                         while (total < length && element == 57344)
                         {
                             int tagIndex = 0;
-                            total += codec.WriteArray(mode, tag, ref tagIndex, 2u, LoadState.Unloaded, codec.isBigEndian ? 2u : 0u);
+                            total += codec.WriteArray(mode, tag, ref tagIndex, 2u, TagKind.Default2, codec.isBigEndian ? 2u : 0u);
                             if (checkForNonSequence && group != 65534 && itemCount == 0)
                             {
-                                codec.ReleaseSegment(LoadState.Unloaded);
-                                codec.ReleaseSegment(LoadState.Unloaded);
+                                codec.ReleaseSegment(TagKind.Default2);
+                                codec.ReleaseSegment(TagKind.Default2);
                                 VRType = CVRType.OB;
                                 notSequence = true;
                                 return 0;
                             }
-                            total += codec.WriteArray(mode, tag, ref tagIndex, 2u, LoadState.Unloaded, codec.isBigEndian ? 2u : 0u);
+                            total += codec.WriteArray(mode, tag, ref tagIndex, 2u, TagKind.Default2, codec.isBigEndian ? 2u : 0u);
                             int lengthIndex = 0;
-                            total += codec.WriteArray(mode, lengthValue, ref lengthIndex, 4u, LoadState.Unloaded, codec.isBigEndian ? 4u : 0u);
+                            total += codec.WriteArray(mode, lengthValue, ref lengthIndex, 4u, TagKind.Default2, codec.isBigEndian ? 4u : 0u);
                             if (mode == ScanMode.Default)
                             {
                                 group = tag[0];
@@ -107,7 +107,7 @@ namespace WelroVo
                     SourceOffset = codec.bytesRead;
                     byte[] data = DicomHelpers.CreateByteArray((long)valueLength);
                     int dataIndex = 0;
-                    uint read = codec.WriteArray(mode, data, ref dataIndex, valueLength, LoadState.Unloaded, 0u);
+                    uint read = codec.WriteArray(mode, data, ref dataIndex, valueLength, TagKind.Default2, 0u);
                     if ((valueLength & 1u) != 0u & codec.ResolveReadBehaviours().TolerateDelayedSequenceOddLength)
                     {
                         byte[] shortDelimiter = { 0xfe, 0xff, 0xdd, 0xe0, 0, 0, 0 };
@@ -116,7 +116,7 @@ namespace WelroVo
                         {
                             byte[] extra = DicomHelpers.CreateByteArray(1L);
                             dataIndex = 0;
-                            read += codec.WriteArray(mode, extra, ref dataIndex, 1u, LoadState.Unloaded, 0u);
+                            read += codec.WriteArray(mode, extra, ref dataIndex, 1u, TagKind.Default2, 0u);
                             Array.Resize(ref data, data.Length + 1);
                             data[data.Length - 1] = extra[0];
                             Logger.LogMessage(codec, LogLevel.L_WARN, string.Format("Odd sequence Length {0} possibily 1 byte too short, attempt to fix",
@@ -129,7 +129,7 @@ namespace WelroVo
                             if (DicomHelpers.EndsWithBeforeTrailer(data, longDelimiter) || DicomHelpers.EndsWithBeforeTrailer(data, longDelimiterBigEndian))
                             {
                                 Array.Resize(ref data, data.Length - 1);
-                                codec.ReleaseSegment(LoadState.Unloaded);
+                                codec.ReleaseSegment(TagKind.Default2);
                                 Logger.LogMessage(codec, LogLevel.L_WARN, string.Format("Odd sequence Length {0} possibily 1 byte too long, attempt to fix",
                                     valueLength));
                             }
@@ -147,18 +147,18 @@ namespace WelroVo
             {
                 uint itemOffset = (uint)codec.bytesRead;
                 int tagIndex = 0;
-                total += codec.WriteArray(mode, tag, ref tagIndex, 2u, LoadState.Unloaded, codec.isBigEndian ? 2u : 0u);
+                total += codec.WriteArray(mode, tag, ref tagIndex, 2u, TagKind.Default2, codec.isBigEndian ? 2u : 0u);
                 if (checkForNonSequence && group != 65534 && items.Count == 0)
                 {
-                    codec.ReleaseSegment(LoadState.Unloaded);
-                    codec.ReleaseSegment(LoadState.Unloaded);
+                    codec.ReleaseSegment(TagKind.Default2);
+                    codec.ReleaseSegment(TagKind.Default2);
                     VRType = CVRType.OB;
                     notSequence = true;
                     return 0;
                 }
-                total += codec.WriteArray(mode, tag, ref tagIndex, 2u, LoadState.Unloaded, codec.isBigEndian ? 2u : 0u);
+                total += codec.WriteArray(mode, tag, ref tagIndex, 2u, TagKind.Default2, codec.isBigEndian ? 2u : 0u);
                 int lengthIndex = 0;
-                total += codec.WriteArray(mode, lengthValue, ref lengthIndex, 4u, LoadState.Unloaded, codec.isBigEndian ? 4u : 0u);
+                total += codec.WriteArray(mode, lengthValue, ref lengthIndex, 4u, TagKind.Default2, codec.isBigEndian ? 4u : 0u);
                 if (mode == ScanMode.Default)
                 {
                     group = tag[0];
@@ -213,7 +213,7 @@ namespace WelroVo
                 }
                 else if (codec.GetNestingLevel() == 1 && !(group == 65534 && element == 57565))
                 {
-                    codec.SkipSegments(LoadState.Unloaded, 8);
+                    codec.SkipSegments(TagKind.Default2, 8);
                 }
             }
             return total;

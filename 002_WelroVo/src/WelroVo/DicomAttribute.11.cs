@@ -232,7 +232,7 @@ namespace WelroVo
             }
             // BlockCopy fills a multidimensional array in row-major order, so the flat buffer must
             // already be laid out to match [Step, Start, frame].
-            Buffer.BlockCopy(dimensions.Value2, 0, array, 0, Buffer.ByteLength(dimensions.Value2));
+            Buffer.BlockCopy((Array)dimensions.Value2, 0, array, 0, Buffer.ByteLength((Array)dimensions.Value2));
             return array;
         }
      }

@@ -176,7 +176,7 @@ namespace WelroVo
 
 		internal void ValidateText(string value, ValidationTypes types, ValidationOptions options)
 		{
-			ValidationContext dicomValidationHandler = new ValidationContext(relativeLocations: true, types, options);
+			ValidationContext dicomValidationHandler = new ValidationContext(true, types, options);
 			ValidateValues2(dicomValidationHandler, value, new Stack<ItemLocation>());
 		}
 
@@ -230,7 +230,7 @@ namespace WelroVo
 
 		internal void ValidateTagValue(int count, string value, ValidationTypes types, ValidationOptions options)
 		{
-			ValidationContext dicomValidationHandler = new ValidationContext(relativeLocations: true, types, options);
+			ValidationContext dicomValidationHandler = new ValidationContext(true, types, options);
 			ValidateMultiplicity(dicomValidationHandler, count, value, new Stack<ItemLocation>());
 		}
 	}

@@ -50,15 +50,15 @@ namespace WelroVo
                 while (bytesActuallyRead < maxLength && itemElement == 57344)
                 {
                     int tagIndex = 0;
-                    bytesActuallyRead += reader.WriteArray(mode, shortValues, ref tagIndex, 2u, LoadState.Unloaded, (uint)(reader.isBigEndian ? 2 : 0));
+                    bytesActuallyRead += reader.WriteArray(mode, shortValues, ref tagIndex, 2u, TagKind.Default2, (uint)(reader.isBigEndian ? 2 : 0));
 
                     // A first tag that is not in group 65534 means the first item is malformed;
                     // when readIcons is set, the element is then treated as raw OB and 0 is
                     // returned.
                     if (readIcons && itemGroup != 65534 && itemCount == 0)
                     {
-                        reader.ReleaseSegment(LoadState.Unloaded);
-                        reader.ReleaseSegment(LoadState.Unloaded);
+                        reader.ReleaseSegment(TagKind.Default2);
+                        reader.ReleaseSegment(TagKind.Default2);
                         VRType = CVRType.OB;
                         done = true;
                         return 0;
@@ -66,9 +66,9 @@ namespace WelroVo
 
                     // The element number and then the 4-byte item length follow the group, with
                     // byte offsets that depend on endianness.
-                    bytesActuallyRead += reader.WriteArray(mode, shortValues, ref tagIndex, 2u, LoadState.Unloaded, (uint)(reader.isBigEndian ? 2 : 0));
+                    bytesActuallyRead += reader.WriteArray(mode, shortValues, ref tagIndex, 2u, TagKind.Default2, (uint)(reader.isBigEndian ? 2 : 0));
                     int lengthIndex = 0;
-                    bytesActuallyRead += reader.WriteArray(mode, intValues, ref lengthIndex, 4u, LoadState.Unloaded, (uint)(reader.isBigEndian ? 4 : 0));
+                    bytesActuallyRead += reader.WriteArray(mode, intValues, ref lengthIndex, 4u, TagKind.Default2, (uint)(reader.isBigEndian ? 4 : 0));
 
                     // Decoded values are taken only in the default scan mode; in other modes the
                     // loop variables keep their old values.
@@ -154,7 +154,7 @@ namespace WelroVo
             }
 
             SourceOffset = reader.bytesRead;
-            FileSizeType result = reader.ReadValue(valueLength, LoadState.Unloaded, true);
+            FileSizeType result = reader.ReadValue(valueLength, TagKind.Default2, true);
             TransferSyntaxUID = (UID)ds.OriginalTS;
             return result;
         }

@@ -59,7 +59,7 @@ namespace WelroVo
 			{
 				try
 				{
-					total += codec.WriteArray(mode, HeaderWords, ref headerOffset, 2u, LoadState.Unloaded, codec.isBigEndian ? 2u : 0u);
+					total += codec.WriteArray(mode, HeaderWords, ref headerOffset, 2u, TagKind.Default2, codec.isBigEndian ? 2u : 0u);
 				}
 				catch
 				{
@@ -70,13 +70,13 @@ namespace WelroVo
 				}
 				if (codec.isDirty && _Group != 2)
 				{
-					codec.SkipSegments(LoadState.Unloaded, 2);
+					codec.SkipSegments(TagKind.Default2, 2);
 					_Group = 0;
 					_Element = 0;
 					codec.MarkComplete();
 					return 0u;
 				}
-				total += codec.WriteArray(mode, HeaderWords, ref headerOffset, 2u, LoadState.Unloaded, codec.isBigEndian ? 2u : 0u);
+				total += codec.WriteArray(mode, HeaderWords, ref headerOffset, 2u, TagKind.Default2, codec.isBigEndian ? 2u : 0u);
 			}
 			catch (DicomException ex)
 			{
@@ -142,8 +142,8 @@ namespace WelroVo
 			if (mode == ScanMode.Default && codec.GetNestingLevel() > 0 && !codec.isEncapsulated)
 			{
 				CVRType peekedVr = (CVRType)VR2;
-				codec.WriteArray(mode, HeaderWords, ref headerOffset, 2u, LoadState.Unloaded, 2u);
-				codec.SkipSegments(LoadState.Unloaded, 2);
+				codec.WriteArray(mode, HeaderWords, ref headerOffset, 2u, TagKind.Default2, 2u);
+				codec.SkipSegments(TagKind.Default2, 2);
 				if (DicomHelpers.IsValidVrCode(peekedVr))
 				{
 					Logger.LogDirectional(codec, ScanMode.Default, LogLevel.L_WARN, "Possible change of explicitness in implicit sequence item(s) - trying to correct");
@@ -165,19 +165,19 @@ namespace WelroVo
 				if (mode != ScanMode.Default && codec.GetWriteBehaviours().OverwriteWithCorrectVR && Keyword != null)
 				{
 					VR2 = (ushort)LookupVR(dataSet, codec.transferSyntaxUid);
-					total += codec.WriteArray(mode, HeaderWords, ref headerOffset, 2u, LoadState.Unloaded, 2u);
+					total += codec.WriteArray(mode, HeaderWords, ref headerOffset, 2u, TagKind.Default2, 2u);
 					VR2 = (ushort)VRType;
 				}
 				else
 				{
 					VR2 = (ushort)VRType;
-					total += codec.WriteArray(mode, HeaderWords, ref headerOffset, 2u, LoadState.Unloaded, 2u);
+					total += codec.WriteArray(mode, HeaderWords, ref headerOffset, 2u, TagKind.Default2, 2u);
 					VRType = (CVRType)VR2;
 				}
 
 				if (mode == ScanMode.Default && codec.GetNestingLevel() > 0 && !DicomHelpers.IsValidVrCode((CVRType)VR2))
 				{
-					codec.SkipSegments(LoadState.Unloaded, 2);
+					codec.SkipSegments(TagKind.Default2, 2);
 					codec.isEncapsulated = !codec.isEncapsulated;
 					VRType = CDataDict.FindVR(_Group, _Element, dataSet);
 					vrCorrected = true;
@@ -191,7 +191,7 @@ namespace WelroVo
 				if (mode == ScanMode.Default && codec.isLoaded && !DicomHelpers.IsValidVrCode(VRType)
 					&& codec.transferSyntaxUid == (string)DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian)
 				{
-					codec.SkipSegments(LoadState.Unloaded, 2);
+					codec.SkipSegments(TagKind.Default2, 2);
 					codec.SetTransferSyntax((string)DicomUIDs.TransferSyntaxes.ImplicitVRLittleEndian);
 					wasEncapsulated = false;
 					VRType = CDataDict.FindVR(_Group, _Element, dataSet);
@@ -202,7 +202,7 @@ namespace WelroVo
 					longLength = ValidateVr(VRType);
 					if (longLength)
 					{
-						total += codec.WriteItem<ushort>(mode, ref reserved, LoadState.Unloaded, 0u);
+						total += codec.WriteItem<ushort>(mode, ref reserved, TagKind.Default2, 0u);
 						if (codec.GetReadBehaviours().ZeissBug && VRType == VrUT && mode == ScanMode.Default && reserved == 0)
 						{
 							Logger.LogDirectional(codec, ScanMode.Default, LogLevel.L_WARN, "Zeiss bad UT data - trying to correct");
@@ -239,7 +239,7 @@ namespace WelroVo
 
 			if (!codec.isEncapsulated | longLength)
 			{
-				total += codec.WriteArray(mode, Lengths, ref lengthOffset, 4u, LoadState.Unloaded, codec.isBigEndian ? 4u : 0u);
+				total += codec.WriteArray(mode, Lengths, ref lengthOffset, 4u, TagKind.Default2, codec.isBigEndian ? 4u : 0u);
 			}
 			else
 			{
@@ -248,7 +248,7 @@ namespace WelroVo
 					throw new DicomException(codec, 498, _Group, _Element, _WriteLength);
 				}
 				_WriteLength = (ushort)_WriteLength;
-				total += codec.WriteArray(mode, Lengths, ref lengthOffset, 2u, LoadState.Unloaded, codec.isBigEndian ? 2u : 0u);
+				total += codec.WriteArray(mode, Lengths, ref lengthOffset, 2u, TagKind.Default2, codec.isBigEndian ? 2u : 0u);
 			}
 
 			uint tag = MakeTag(_Group, _Element);
@@ -279,7 +279,7 @@ namespace WelroVo
 								chunkSize = _WriteLength % chunkSize;
 							}
 							int offset = 0;
-							codec.WriteArray(mode, buffer, ref offset, chunkSize, LoadState.Unloaded, 0u);
+							codec.WriteArray(mode, buffer, ref offset, chunkSize, TagKind.Default2, 0u);
 							total += _WriteLength;
 						}
 						DicomHelpers.ReturnArray<byte>(buffer);
@@ -307,7 +307,7 @@ namespace WelroVo
 								chunkSize = _WriteLength % chunkSize;
 							}
 							int offset = 0;
-							codec.WriteArray(mode, buffer, ref offset, chunkSize, LoadState.Unloaded, 0u);
+							codec.WriteArray(mode, buffer, ref offset, chunkSize, TagKind.Default2, 0u);
 							total += _WriteLength;
 						}
 						return total;
@@ -575,7 +575,7 @@ namespace WelroVo
 							{
 								byte[] chunkBytes = chunks[chunk];
 								valueOffset = 0;
-								total += codec.WriteArray(mode, chunkBytes, ref valueOffset, (uint)chunkBytes.Length, LoadState.Unloaded, codec.isBigEndian ? swapSize : 0u);
+								total += codec.WriteArray(mode, chunkBytes, ref valueOffset, (uint)chunkBytes.Length, TagKind.Default2, codec.isBigEndian ? swapSize : 0u);
 							}
 						}
 						else
@@ -584,13 +584,13 @@ namespace WelroVo
 							{
 								data = DicomHelpers.CreateByteArray(valueLength);
 							}
-							total += codec.WriteArray(mode, data, ref valueOffset, valueLength, LoadState.Unloaded, codec.isBigEndian ? swapSize : 0u);
+							total += codec.WriteArray(mode, data, ref valueOffset, valueLength, TagKind.Default2, codec.isBigEndian ? swapSize : 0u);
 						}
 
 						if (valueLength != _WriteLength)
 						{
 							byte padding = (byte)(VRType.IsString && VRType != VrUI ? 32 : 0);
-							total += codec.WriteByte(mode, ref padding, LoadState.Unloaded);
+							total += codec.WriteByte(mode, ref padding, TagKind.Default2);
 						}
 
 						if (mode == ScanMode.Default && (_WriteLength & 1u) == 1u)

@@ -14,12 +14,12 @@ namespace WelroVo
 		internal AssociationHandler.ConformanceItem TransferSyntax;				// Accepted transfer syntax
 		internal List<AssociationHandler.ConformanceItem> OfferedSyntaxes;	// Offered transfer syntaxes
 		internal byte ItemType;				// Item type
-		internal Alignment2 State;				// Context state
+		internal RenderMode State;				// Context state
 		internal byte PresentationContextId;				// Context ID
 		private AssociationHandler.UserInformationItem userInformation;		// User information of the association
 		private object tag;
 
-		internal DicomContext(byte itemType, Alignment2 state, AssociationHandler.UserInformationItem userInfo)
+		internal DicomContext(byte itemType, RenderMode state, AssociationHandler.UserInformationItem userInfo)
 		{
 			ItemType = itemType;
 			RejectReason = 0x00;
@@ -58,7 +58,7 @@ namespace WelroVo
 			get { return UidString.ToStringValue(TransferSyntax.SyntaxUid); }
 			set 
 			{
-				if(State==Alignment2.Start)
+				if(State==RenderMode.Fast)
 				{
 					TransferSyntax.SyntaxUid = UidString.FromString(value);
 					RejectReason = 0x00;
@@ -86,7 +86,7 @@ namespace WelroVo
 				// Offered syntaxes can only be set in the default state. The list is cleared
 				// before it is filled, so the value given replaces the old list rather than adding
 				// to it.
-				if(State==default(Alignment2))
+				if(State==default(RenderMode))
 				{
 					OfferedSyntaxes.Clear();
 					foreach(string i in value)
@@ -131,12 +131,12 @@ namespace WelroVo
 			{
 				// An extended negotiation item is created on demand only in the None state. In
 				// other states, if no item matches, the getter returns null and the setter throws.
-				AssociationHandler.ExtendedNegotiationItem temp = GetExtendedItem(State==Alignment2.None);
+				AssociationHandler.ExtendedNegotiationItem temp = GetExtendedItem(State==RenderMode.Default2);
 				return temp == null ? null : temp.Data;
 			}
 			set 
 			{
-				AssociationHandler.ExtendedNegotiationItem temp = GetExtendedItem(State==Alignment2.None);
+				AssociationHandler.ExtendedNegotiationItem temp = GetExtendedItem(State==RenderMode.Default2);
 				if(temp == null) throw new DicomException(540);
 				temp.Data = value;
 			}
@@ -159,7 +159,7 @@ namespace WelroVo
 		/// <param name="Reason"></param>
 		public void Reject(byte Reason)
 		{
-			if(State==Alignment2.Start) 
+			if(State==RenderMode.Fast) 
 			{
 				RejectReason = Reason;
 				// A rejected context clears its accepted transfer syntax, and setting AcceptedTS
@@ -214,16 +214,16 @@ namespace WelroVo
 				// 16-bit values and the reason byte), leaving only the length of the nested items.
 				header.Length = (ushort)(WriteItem(codec,ScanMode.Medium,log) - 4);
 			}
-			header.a(codec,mode);
-			temp += codec.WriteByte(mode,ref PresentationContextId,LoadState.Failed);
-			temp += codec.WriteUInt16Value(mode,(ushort)1,LoadState.Failed);
+			header.AddToPDU(codec,mode);
+			temp += codec.WriteByte(mode,ref PresentationContextId,TagKind.PdvHeaderSegment);
+			temp += codec.WriteUInt16Value(mode,(ushort)1,TagKind.PdvHeaderSegment);
 			// For item type 0x20 the reject-reason byte is forced to zero both before and after it
 			// goes through the codec, so a request item never writes, and never keeps, a nonzero
 			// reason.
 			if(ItemType == 0x20) RejectReason = 0x00;
-			temp += codec.WriteByte(mode,ref RejectReason,LoadState.Failed);
+			temp += codec.WriteByte(mode,ref RejectReason,TagKind.PdvHeaderSegment);
 			if(ItemType == 0x20) RejectReason = 0x00;
-			temp += codec.WriteUInt16Value(mode,(ushort)1,LoadState.Failed);
+			temp += codec.WriteUInt16Value(mode,(ushort)1,TagKind.PdvHeaderSegment);
 			Logger.LogFormatted(codec,mode,LogLevel.L_DETAILED,"  Presentation Context {0:G}",PresentationContextId);
 			if(log != null) log.LogFormatInt(codec,mode,LogLevel.L_DETAILED,"  Presentation Context {0:G}",PresentationContextId);
 
@@ -246,29 +246,29 @@ namespace WelroVo
 				byte itemCode = 0x40;
 				// The 0x40 item code is only read from the stream in the default mode. In every
 				// other mode itemCode stays 0x40, so only a read can reach the error path.
-				if(mode == default(ScanMode)) codec.WriteByte(mode,ref itemCode,LoadState.Failed);
+				if(mode == default(ScanMode)) codec.WriteByte(mode,ref itemCode,TagKind.PdvHeaderSegment);
 				if(itemCode != 0x40)
 				{
 					Logger.LogFormatted(null,mode,LogLevel.L_ERROR,"Unknown type (should be Transfer Context item- {0:X})",itemCode);
 					if(log != null) log.LogFormatInt(null,mode,LogLevel.L_ERROR,"Unknown type (should be Transfer Context item- {0:X})",itemCode);
-					codec.ReleaseSegment(LoadState.Failed);
+					codec.ReleaseSegment(TagKind.PdvHeaderSegment);
 				}
 				else
 				{
-					temp += TransferSyntax.a(codec,mode);
+					temp += TransferSyntax.AddToPDU(codec,mode);
 					Logger.LogDirectional(codec,mode,LogLevel.L_DETAILED,"      Transfer Syntax=" + UidString.ToStringValue(TransferSyntax.SyntaxUid));
 					if(log != null) log.LogDirection(codec,mode,LogLevel.L_DETAILED,"      Transfer Syntax=" + UidString.ToStringValue(TransferSyntax.SyntaxUid));
 				}
-				// Once a response item has been handled, State becomes End2. From then on
-				// AcceptedTS and Reject throw, because they require Start.
-				State = Alignment2.End2;
+				// Once a response item has been handled, State becomes Precise. From then on
+				// AcceptedTS and Reject throw, because they require Fast.
+				State = RenderMode.Precise;
 				return (ushort)(temp + 4);
 			}
 
 			if(mode == default(ScanMode))
 			{
 				byte abstractCode = 0;
-				codec.WriteByte(mode,ref abstractCode,LoadState.Failed);
+				codec.WriteByte(mode,ref abstractCode,TagKind.PdvHeaderSegment);
 				if(abstractCode != 0x30)
 				{
 					Logger.LogDirectional(codec,mode,LogLevel.L_WARN,"Non Abst - value = " + abstractCode.ToString());
@@ -278,7 +278,7 @@ namespace WelroVo
 			// An empty abstract syntax is replaced with Secondary Capture before the item goes
 			// through the codec, so the written item never carries an empty UID.
 			if(UidString.MatchesString(AbstractSyntaxItem.SyntaxUid,"")) AbstractSyntaxItem.SyntaxUid = UidString.FromString(DicomUIDs.SOPClasses.SecondaryCapture);
-			temp += AbstractSyntaxItem.a(codec,mode);
+			temp += AbstractSyntaxItem.AddToPDU(codec,mode);
 			Logger.LogDirectional(codec,mode,LogLevel.L_DETAILED,"    Abst Syntax=" + UidString.ToStringValue(AbstractSyntaxItem.SyntaxUid));
 			if(log != null) log.LogDirection(codec,mode,LogLevel.L_DETAILED,"    Abst Syntax=" + UidString.ToStringValue(AbstractSyntaxItem.SyntaxUid));
 
@@ -288,7 +288,7 @@ namespace WelroVo
 				{
 					Logger.LogDirectional(codec,mode,LogLevel.L_DETAILED,"      Transfer Syntax=" + UidString.ToStringValue(i.SyntaxUid));
 					if(log != null) log.LogDirection(codec,mode,LogLevel.L_DETAILED,"      Transfer Syntax=" + UidString.ToStringValue(i.SyntaxUid));
-					temp += i.a(codec,mode);
+					temp += i.AddToPDU(codec,mode);
 				}
 			}
 			else
@@ -299,14 +299,14 @@ namespace WelroVo
 				while(temp < header.Length)
 				{
 					byte itemCode = 0;
-					codec.WriteByte(mode,ref itemCode,LoadState.Failed);
+					codec.WriteByte(mode,ref itemCode,TagKind.PdvHeaderSegment);
 					if(itemCode != 0x40)
 					{
 						Logger.LogFormatted(null,mode,LogLevel.L_ERROR,"Unknown type (should be Transfer Contect item- {0:X})",itemCode);
 						if(log != null) log.LogFormatInt(null,mode,LogLevel.L_ERROR,"Unknown type (should be Transfer Contect item- {0:X})",itemCode);
 					}
 					AssociationHandler.ConformanceItem syntax = new AssociationHandler.ConformanceItem();
-					temp += syntax.a(codec,mode);
+					temp += syntax.AddToPDU(codec,mode);
 					Logger.LogDirectional(codec,mode,LogLevel.L_DETAILED,"      Transfer Syntax=" + UidString.ToStringValue(syntax.SyntaxUid));
 					if(log != null) log.LogDirection(codec,mode,LogLevel.L_DETAILED,"      Transfer Syntax=" + UidString.ToStringValue(syntax.SyntaxUid));
 					OfferedSyntaxes.Add(syntax);

@@ -82,7 +82,7 @@ namespace WelroVo
 
         internal DicomContext AddContext(UidString abstractSyntax, UidString transferSyntax, bool separateMarked)
         {
-            DicomContext dicomContext = new DicomContext(32, Alignment2.None, this.Registry);
+            DicomContext dicomContext = new DicomContext(32, RenderMode.Default2, this.Registry);
             bool flag = false;
             foreach (string text in AssociationHandler.GetOfferedTransferSyntaxes(abstractSyntax, transferSyntax))
             {
@@ -94,7 +94,7 @@ namespace WelroVo
                     // to keep values in range.
                     byte contextID = (byte)this.NextContextId;
                     this.NextContextId += 2;
-                    DicomContext separateContext = new DicomContext(32, Alignment2.None, this.Registry)
+                    DicomContext separateContext = new DicomContext(32, RenderMode.Default2, this.Registry)
                     {
                         PresentationContextId = contextID
                     };
@@ -176,7 +176,7 @@ namespace WelroVo
                 {
                     // True as soon as any context's abstract syntax matches; an empty collection
                     // returns false.
-                    if (enumerator.Current.AbstractSyntaxItem.a(UidString.FromString(SOPClass)))
+                    if (UidString.MatchesString(enumerator.Current.AbstractSyntaxItem.SyntaxUid, SOPClass))
                     {
                         return true;
                     }

@@ -115,14 +115,14 @@ namespace WelroVo {
                     // Offset 0 and scale 1 leave values unchanged. Any other pair rewrites pixel
                     // values, so the rescale or window values must be adjusted to keep the
                     // displayed result.
-                    if (arguments.Offset != 0d || arguments.Scale != 1d) {
+                    if (arguments.offset != 0d || arguments.scale != 1d) {
                         // A Modality LUT Sequence cannot be adjusted this way, so the conversion
                         // is refused.
                         if (copy.GetAttributeByKeyword(Keyword.ModalityLUTSequence).ExistsWithValue)
                             throw new DicomException(state.SourceFile, 435);
 
-                        options.Offset = arguments.Offset;
-                        options.Scale = arguments.Scale;
+                        options.Offset = arguments.offset;
+                        options.Scale = arguments.scale;
                         // Values written after the offset is applied are stored as unsigned.
                         copy.Add(Keyword.PixelRepresentation, (ushort)0);
 
@@ -131,8 +131,8 @@ namespace WelroVo {
                         GetRescaleSlopeAndIntercept(out slope, out intercept, true, 1);
                         // Slope 1, intercept -1024, scale 2 and offset 100 give slope 0.5 and
                         // intercept -1024 - 100*0.5 = -1074.
-                        slope = (float)(slope / arguments.Scale);
-                        intercept = (float)(intercept - arguments.Offset * slope);
+                        slope = (float)(slope / arguments.scale);
+                        intercept = (float)(intercept - arguments.offset * slope);
 
                         bool rescalable = copy[Keyword.SOPClassUID].String.StartsWith((string)DicomUIDs.SOPClasses.CT)
                             || copy[Keyword.RescaleSlope].Exists;
@@ -167,7 +167,7 @@ namespace WelroVo {
                                 copy.Remove(Keyword.RescaleSlope);
                                 copy.Remove(Keyword.RescaleType);
                             }
-                            copy.BuildVoiLut(arguments.BitsStored, (float)arguments.Scale, (float)arguments.Offset);
+                            copy.BuildVoiLut(arguments.BitsStored, (float)arguments.scale, (float)arguments.offset);
                         }
 
                         copy.SetPlanarConfiguration(0);

@@ -330,6 +330,11 @@ namespace WelroVo
             }
         }
 
+        private static bool HasConceptModifier(DicomDataSet item)
+        {
+            return item.GetAttributeByKeyword(Keyword.RelationshipType).String == "HAS CONCEPT MOD";
+        }
+
         /// <summary>
         /// Returns the first child whose attribute for the given keyword equals the value, or
         /// appends a new empty child and reports it through isNew. Lookup is a linear scan, and the

@@ -32,9 +32,9 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
 				// error, while the ignore-list variant records it only as a warning.
 				if (context.Types == ValidationTypes.ForQuery && dicomDataSetCollection.Count > 1)
 				{
-					context.AddError(new DicomValidationException(600, item, locations));
+					context.AddError(new DicomValidationException(600, item, locations, 0));
 				}
-				itemLocation = new ItemLocation(item);
+				itemLocation = new ItemLocation(item, 0);
 				// The pushed location is shared by every item, so its Index is updated in place
 				// before each recursion and popped afterwards, keeping the stack depth equal to
 				// the nesting depth.
@@ -91,9 +91,9 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
 				DicomDataSetCollection dicomDataSetCollection = (DicomDataSetCollection)item.Value;
 				if (context.Types == ValidationTypes.ForQuery && dicomDataSetCollection.Count > 1)
 				{
-					context.AddWarning(new DicomValidationException(600, item, locations));
+					context.AddWarning(new DicomValidationException(600, item, locations, 0));
 				}
-				itemLocation = new ItemLocation(item);
+				itemLocation = new ItemLocation(item, 0);
 				locations.Push(itemLocation);
 				for (int i = 0; i < dicomDataSetCollection.Count; i++)
 				{
@@ -171,7 +171,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
 			if (enumerable.Any())
 			{
 				new DicomDataSet(enumerable).WriteDataSet(elementSource, ScanMode.Small, logger);
-				elementSource.WriteValue(LoadState.Unloaded, ScanMode.Small, false);
+				elementSource.WriteValue(TagKind.Default2, ScanMode.Small, false);
 			}
 		}
 		// The pixel provider is reset even when no private attributes are written.

@@ -260,11 +260,12 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     /// <keywords internal="true" />
     internal void RemoveMatchingAttributes(bool newVal)
     {
-        // When newVal is true, overlay attributes that are not original ones are removed. When it
-        // is false, the original ones are removed.
+        // Removes the overlay attributes (groups 0x6000 to 0x601F): with newVal all of them,
+        // otherwise those of the overlays that hold their own Overlay Data.
+        ElementFilter filter = new ElementFilter { IncludeAll = newVal, Owner = this };
         IEnumerable<Keyword> overlayKeywords = from at in this
-            where at.Keyword.IsOverlayAttribute() && newVal != (at.Keyword.IsOrigOverlayAttribute())
-            select at.Keyword;
+            where filter.Include(at)
+            select at.KeywordCode;
         // ToList materialises the matching keywords before any removal, because removing while the
         // query is still enumerating the dataset would change the collection under it.
         foreach (Keyword k in overlayKeywords.ToList())

@@ -18,7 +18,7 @@ namespace WelroVo
             {
                 // A frame-options provider wraps another dataset, so the decompressor comes from
                 // that source dataset and its cache.
-                return (Pixels as PixelDataProvider.IFrameOptionsProvider).GetOptions().SourceDataSet.GetFrameDecompressor(TransferSyntax, Frame, FrameOnly);
+                return (Pixels as PixelDataProvider.IFrameOptionsProvider).GetOptions().DataSet.GetFrameDecompressor(TransferSyntax, Frame, FrameOnly);
             }
 
             // Transcoding decodes the whole pixel stream, so every frame shares cache slot 1.

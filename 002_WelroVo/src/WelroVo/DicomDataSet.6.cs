@@ -271,10 +271,10 @@ namespace WelroVo
 				// compressed bytes still buffered could be lost.
 				if (Mode == ScanMode.Small)
 				{
-					inflatedCodec.WriteValue(LoadState.Unloaded, Mode, false);
+					inflatedCodec.WriteValue(TagKind.Default2, Mode, false);
 					deflateStream.Flush();
 					deflateStream.Close();
-					Codec.WriteValue(LoadState.Unloaded, Mode, false);
+					Codec.WriteValue(TagKind.Default2, Mode, false);
 				}
 				return inflatedLength;
 			}

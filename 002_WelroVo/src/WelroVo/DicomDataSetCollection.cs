@@ -376,7 +376,7 @@ namespace WelroVo
 			// Writing an empty collection is rejected rather than producing empty MINT output.
 			if (this.Count == 0)
 				throw new DicomException(DicomExceptionCode.CollectionContainsZeroDatasets);
-			return StudyMetaConverter.WriteMetaXml(MintOutputStream, this);
+			return StudyMetaSerializer.ExportBidMaps(MintOutputStream, this);
 		}
 
 		/// <summary>
@@ -401,7 +401,7 @@ namespace WelroVo
 			// the DICOM exception.
 			if (MintInputStream == null || MintInputStream.Length == 0L)
 				throw new DicomException(DicomExceptionCode.EmptyMintFile);
-			StudyMetaConverter.ReadMetaXml(MintInputStream, this, GetBinaryDataAsStream);
+			StudyMetaSerializer.ImportStudy(MintInputStream, this, GetBinaryDataAsStream);
 		}
 
 		/// <summary>
@@ -413,7 +413,7 @@ namespace WelroVo
 		{
 			if (Reader == null)
 				throw new DicomException(DicomExceptionCode.EmptyMintFile);
-			StudyMetaConverter.ReadMetaXml(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Reader.ReadToEnd())), this, GetBinaryDataAsStream);
+			StudyMetaSerializer.ImportStudy(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(Reader.ReadToEnd())), this, GetBinaryDataAsStream);
 		}
 		#endregion
 

@@ -314,8 +314,8 @@ namespace WelroVo
                     break;
                 }
                 ushort[] array = (ushort[])item2.Value;
-                ushort[] array2 = ArrayFactory.CreateUShortArray(3L);
-                ushort[] array3 = ArrayFactory.CreateUShortArray((long)num);
+                ushort[] array2 = DicomHelpers.CreateUShortArray(3L);
+                ushort[] array3 = DicomHelpers.CreateUShortArray((long)num);
                 ushort[] array4 = (ushort[])item3.Value;
                 ushort num2 = array[1];
                 for (int i = 0; i < num; i++)

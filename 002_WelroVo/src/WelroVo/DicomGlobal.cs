@@ -191,7 +191,7 @@ public static partial class DicomGlobal
     private static AddressFamily addressFamily = AddressFamily.InterNetwork;
     private static Font defaultFont;
     private static TimeSpan connectionTimeout = new TimeSpan(0, 0, 25);
-    private static IColourConverter colourConverter = new DefaultColourConverter();
+    private static IColourConverter colourConverter = new ColourConverter2();
     private static bool legacyMode = false;
     private static DateTime earliestDate = DateTime.MinValue;
     private static DateTime latestDate = DateTime.MaxValue;

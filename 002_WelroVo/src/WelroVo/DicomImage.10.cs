@@ -264,7 +264,7 @@ namespace WelroVo
 
         public Array RawPixelValuesByFrame(int Frame)
         {
-            return DataSet.Pixels.DecodeFrame(Frame, DataSet, null, true).v();
+            return DataSet.Pixels.DecodeFrame(Frame, DataSet, null, true).Pixels;
         }
     }
 }

@@ -182,7 +182,7 @@ namespace WelroVo
 				context.TargetType = DrawType.MONO16; bytesPerSample = 2; imageMatrix = new System.Drawing.Drawing2D.Matrix(); smooth = false; imageMatrix.Translate(left, top); rowStride = context.Length; sampleStride = 1; context.Stride = 1; masked = true; scaledSize = new Size(context.Length, height); if (context.SourceType == DrawType.UNCHANGED) context.SourceType = DataSet.DetermineDrawType();
 			}
 
-			System.Drawing.Drawing2D.Matrix inverse = MatrixExtensions.GetInverse(imageMatrix); if (!CineSmoothing && CineMode != CineMode.None) smooth = false;
+			System.Drawing.Drawing2D.Matrix inverse = MatrixExtensions.GetInverse(imageMatrix); if (!CineSmoothing && CineMode != CineMode.Static) smooth = false;
 			if (smooth && DrawFiltered(context.ByteData, context.UShortData, imageMatrix, visibleRect, target, targetRect, context.TargetType, context.SourceType, context.X, context.Y, context.Flags, context.Width2, colourTable, smooth, applyMask, request))
 				return context.ByteData;
 
@@ -191,9 +191,9 @@ namespace WelroVo
 			// drawn when the visible width or height is zero.
 			context.RowOffset = context.Stride * 2; if (context.Length == 0 || height == 0) return context.ByteData;
 			context.Options = BuildLut(context.SourceType, context.Flags, colourTable, target, bytesPerSample, presentationState, masked);
-			// When the built options report false for ar, mono output is rendered as the matching
-			// palette type, so the lookup path is used.
-			if (!context.Options.ar() && context.TargetType == DrawType.MONO8) context.TargetType = DrawType.PALETTE8; if (!context.Options.ar() && context.TargetType == DrawType.MONO16) context.TargetType = DrawType.PALETTE16;
+			// When the built options do not share one table (UseLutSequence false), mono output is
+			// rendered as the matching palette type, so the lookup path is used.
+			if (!context.Options.UseLutSequence() && context.TargetType == DrawType.MONO8) context.TargetType = DrawType.PALETTE8; if (!context.Options.UseLutSequence() && context.TargetType == DrawType.MONO16) context.TargetType = DrawType.PALETTE16;
 			// The request zoom applies only to unmasked data, because the masked buffer was
 			// already drawn at display scale. The half-pixel prepend for nearest sampling moves
 			// lookups to pixel centres.

@@ -53,7 +53,7 @@ namespace WelroVo
 
 			var importer = CodecGlobal.GetImporter(TransferSyntax, true);
 			var m = (DataSet.Pixels as StreamCache).OpenFrameStream(1, DataSet);
-			var args = new ImportArguments(DataSet, m, TransferSyntax)
+			var args = new ImportArguments(DataSet, m, null, TransferSyntax)
 							   {
 								   ImportPixelData = false
 							   };

@@ -35,7 +35,7 @@ namespace WelroVo
             {
                 string horizontalFlip = presentationState[Enums.Keyword.ImageHorizontalFlip].String;
                 int rotation = presentationState[Enums.Keyword.ImageRotation].ReadUInt16();
-                flipState = horizontalFlip == "Y" ? Enums.FlipState.Horizontal : Enums.FlipState.None;
+                flipState = horizontalFlip == "Y" ? Enums.FlipState.Horizontal : Enums.FlipState.Normal;
                 if (rotation % 90 == 0)
                 {
                     // The stored rotation is clockwise, but the enum value is counted the other

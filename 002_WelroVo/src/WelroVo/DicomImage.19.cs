@@ -63,9 +63,9 @@ public partial class DicomImage : IDisposable
                 else if (name.ToUpper() == "$PARENTLENGTH" || name.ToUpper() == "$PARENTUNITS")
                 {
                     // The transform list is indexed by the label's resolved scale mode.
-                    Matrix labelTransform = CreateTransforms(new Rectangle(Point.Empty, size), transform)[(int)label.ResolveScaleMode()];
+                    Matrix labelTransform = CreateTransforms(new Rectangle(Point.Empty, size), transform)[(int)label.GetEffectiveScaleMode()];
                     string units;
-                    float length = label.ComputeTickSize(DicomLabel.ChildLabelState.Done, this, labelTransform, transform, default(Size), out units);
+                    float length = label.MeasureScaledLength(DicomLabel.ExecutionStep.End, this, labelTransform, transform, default(Size), out units);
                     if (name.ToUpper() == "$PARENTLENGTH")
                     {
                         value = length;

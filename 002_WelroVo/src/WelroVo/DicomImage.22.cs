@@ -85,15 +85,13 @@ namespace WelroVo
                                     using (TextureWrapper combined = renderer.CombineColour(FinalArea.Size, pixels, annotations, 1f, SharpDX.Color4.Black))
                                     using (TextureWrapper texture = renderer.CopyTexture(combined, SharpDX.DXGI.Format.Unknown))
                                     {
-                                        var newImage = ConvertToDicom(texture, Bits, renderer, Matrix);
-                                        return newImage;
+                                        return ConvertToDicom(texture, Bits, renderer, Matrix);
                                     }
                                 }
 
                                 using (TextureWrapper texture = renderer.CopyTexture(pixels, SharpDX.DXGI.Format.Unknown))
                                 {
-                                    var newImage = ConvertToDicom(texture, Bits, renderer, Matrix);
-                                    return newImage;
+                                    return ConvertToDicom(texture, Bits, renderer, Matrix);
                                 }
                             }
                         }
@@ -114,8 +112,7 @@ namespace WelroVo
                             using (TextureWrapper pixels = RenderPixels(renderer, request, state))
                             using (TextureWrapper texture = renderer.CopyTexture(pixels, SharpDX.DXGI.Format.Unknown))
                             {
-                                var newImage = ConvertToDicom(texture, Bits, renderer, Matrix);
-                                return newImage;
+                                return ConvertToDicom(texture, Bits, renderer, Matrix);
                             }
                         }
                         default:

@@ -125,7 +125,7 @@ public partial class DicomImage : IDisposable
             angle = ds.GetAttributeByKeyword(Keyword.ImageRotation).AsInt();
             flipState = ds.GetAttributeByKeyword(Keyword.ImageHorizontalFlip).ToString() == "Y"
                 ? FlipState.doFlipHorizontal
-                : FlipState.doFlipNone;
+                : FlipState.doFlipNormal;
         }
 
         if (UseAspect && aspect != 1f)

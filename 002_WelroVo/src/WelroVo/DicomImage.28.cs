@@ -263,7 +263,7 @@ namespace WelroVo
                     // The importer is handed the picture re-saved as JPEG, and that stream's
                     // length is what is later recorded with the lossy compression.
                     Image.Save(memoryStream, ImageFormat.Jpeg);
-                    ImportArguments importArguments = new ImportArguments(this.DataSet, memoryStream, Image.RawFormat.Guid.ToString());
+                    ImportArguments importArguments = new ImportArguments(this.DataSet, memoryStream, null, Image.RawFormat.Guid.ToString());
                     flag = importer.Import(importArguments);
                     text = importArguments.LossyType;
                     length = memoryStream.Length;

@@ -67,7 +67,7 @@ namespace WelroVo
 			IImporter importer = DicomCodecs.CodecGlobal.GetImporter(Format, false);
 			if (importer != null)
 			{
-				ImportArguments importArguments = new ImportArguments(DataSet, Stream, Format);
+				ImportArguments importArguments = new ImportArguments(DataSet, Stream, null, Format);
 				imported = importer.Import(importArguments);
 				if (imported && DataSet.Pixels != null)
 				{

@@ -68,7 +68,7 @@ namespace WelroVo
                         if (annotation[Keyword.GraphicLayer].String != matcher.Name || !IsFrameReferenced(annotation, true))
                             continue;
 
-                        var references = annotation.GetAttributeByKeyword(Keyword.ReferencedImageSequence).AsSequence();
+                        var references = annotation.GetAttributeByKeyword(Keyword.ReferencedImageSequence).ToDataSetCollection();
                         if (references == null || references.Count <= 0)
                             continue;
 
@@ -79,7 +79,7 @@ namespace WelroVo
                             if (reference[Keyword.ReferencedSOPInstanceUID].String == InstanceUID
                                 && reference[Keyword.ReferencedFrameNumber] != null
                                 && reference[Keyword.ReferencedFrameNumber].ExistsWithValue)
-                                frames.AddRange(reference[Keyword.ReferencedFrameNumber].IntValues());
+                                frames.AddRange(reference[Keyword.ReferencedFrameNumber].ParseInt32Values());
                         }
                     }
                 }

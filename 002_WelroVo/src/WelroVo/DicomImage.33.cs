@@ -121,9 +121,9 @@ namespace WelroVo
         {
           dicomImage3D.triangleIndices = new int[65536];
           dicomImage3D.pixelCount = 0;
-          foreach (ImageSlice slice in dicomImage3D.Volume.Slices)
+          foreach (DicomVolume.Slice slice in dicomImage3D.Volume.Slices)
           {
-            Array pixels = this.DataSet.BitsAllocated != 8 ? (Array) slice.GetUShortPixels() : slice.GetBytePixels();
+            Array pixels = this.DataSet.BitsAllocated != 8 ? (Array) slice.UShortPixels : slice.BytePixels;
             for (int index = 0; index < pixels.Length - 4; index += 4)
             {
               int value = this.DataSet.BitsAllocated != 8

@@ -135,7 +135,7 @@ namespace WelroVo
 			public uint[] TargetUInts;
 			public int Stride;
 			public int RowOffset;
-			public RenderBuffer Options;
+			public PresentationLutState Options;
 			public int[] Indices;
 			public int[] Weights;
 			public int Start;

@@ -25,7 +25,7 @@ namespace WelroVo
             long retval = 0;
             if (DataSet != null)
             {
-                if ((cacheType & CacheTypes.Pixels) != 0)
+                if ((cacheType & CacheTypes.CompressedData) != 0)
                 {
                     if (DataSet.Pixels != null)
                     {
@@ -51,7 +51,7 @@ namespace WelroVo
                     }
                 }
             }
-            if (pixelSource != null && (cacheType & CacheTypes.FrameCaches) != 0)
+            if (pixelSource != null && (cacheType & CacheTypes.PixelData) != 0)
             {
                 retval += pixelSource.GetSize();
             }
@@ -89,7 +89,7 @@ namespace WelroVo
         {
             if (DataSet != null)
             {
-                if ((types & CacheTypes.Pixels) != 0)
+                if ((types & CacheTypes.CompressedData) != 0)
                 {
                     if (DataSet.Pixels != null)
                     {
@@ -99,7 +99,7 @@ namespace WelroVo
                     }
                 }
             }
-            if ((types & CacheTypes.FrameCaches) != 0)
+            if ((types & CacheTypes.PixelData) != 0)
             {
                 ResetPixelSource();
             }

@@ -120,7 +120,7 @@ namespace WelroVo
             {
                 // An explicit display mode wins; otherwise images with uncompressed data are shown
                 // as monochrome and all others as RGB.
-                if (DisplayMode != DisplayMode.Default) { return DisplayMode; }
+                if (DisplayMode != DisplayMode.Auto) { return DisplayMode; }
                 if (HasUncompressedData()) { return DisplayMode.Monochrome; }
                 return DisplayMode.RGB;
             }

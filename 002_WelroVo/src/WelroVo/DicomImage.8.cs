@@ -47,7 +47,7 @@ namespace WelroVo
             {
                 Brush = brush,
                 Pen = Pens.Transparent,
-                IsShutter = true,
+                isShutter = true,
                 ScaleMode = ScaleMode.doLabelScaleImage
             };
             labels.Add(label);

@@ -319,7 +319,7 @@ namespace WelroVo
 			float num3 = 2f * ((float)Offset.Height) / ((float)num);
 			// Post-multiplying applies the shift after the view transform, so it moves in screen
 			// space.
-			_matrix3D *= Matrix.Translation(num2,num3, 0);
+			_matrix3D *= SharpDX.Matrix.Translation(num2,num3, 0);
 			ChangeView();
 		}
 
@@ -329,7 +329,7 @@ namespace WelroVo
 		public void Rotate(float Angle, Vector3D Axis, DicomViewer Viewer = null)
 		{
 			Axis.Normalize();
-			_matrix3D *= Matrix.RotationAxis(GraphicsExtensions.ToVector3(Axis), DicomHelpers.DegreesToRadians(Angle));
+			_matrix3D *= SharpDX.Matrix.RotationAxis(GraphicsExtensions.ToVector3(Axis), DicomHelpers.DegreesToRadians(Angle));
 			ChangeView();
 		}
 		/// <summary>
@@ -337,7 +337,7 @@ namespace WelroVo
 		/// </summary>
 		public void Scale(float Scale)
 		{
-			_matrix3D *= Matrix.Scaling(Scale);
+			_matrix3D *= SharpDX.Matrix.Scaling(Scale);
 			ChangeView();
 		}
 
@@ -350,7 +350,7 @@ namespace WelroVo
 		{ 
 			// Pre-multiplying applies the offset before the view transform, so it is in world
 			// (patient) millimetres.
-			_matrix3D = Matrix.Translation(GraphicsExtensions.ToVector3(Offset)) * _matrix3D;
+			_matrix3D = SharpDX.Matrix.Translation(GraphicsExtensions.ToVector3(Offset)) * _matrix3D;
 			ChangeView();
 		}
 
@@ -476,10 +476,10 @@ namespace WelroVo
 			Vector3 val2 = GraphicsExtensions.ToVector3(Axis);
 			// The rotation is built as T^-1, then R, then T, then the existing matrix. This
 			// rotates about the world pivot rather than the display centre.
-			Matrix val3 = Matrix.Translation(val);
+			Matrix val3 = SharpDX.Matrix.Translation(val);
 			val3.Invert();
-			val3 *= Matrix.RotationAxis(val2, DicomHelpers.DegreesToRadians(Angle));
-			val3 *= Matrix.Translation(val);
+			val3 *= SharpDX.Matrix.RotationAxis(val2, DicomHelpers.DegreesToRadians(Angle));
+			val3 *= SharpDX.Matrix.Translation(val);
 			val3 *= _matrix3D;
 			_matrix3D = val3;
 			ChangeView();
@@ -1209,7 +1209,7 @@ namespace WelroVo
 				var val4 = new PixelRequest(new RectangleF(PointF.Empty, imgSize), Magnification, RequestType.Synchronous, 1, 1);
 				using (TextureWrapper val5 = RenderFrameAtNegativeOffset(val, val2, 1, val4, val3, null, offset))
 				{
-					val5.Description;
+					_ = val5.Description;
 					DataBox val7;
 					using (global::RenderContext val6 = val3.State)
 					{
@@ -1354,10 +1354,10 @@ namespace WelroVo
 		/// </summary>
 		internal void RenderLabelMask(DicomLabel label, out RectangleF area, out float[] pixels, float scale)
 		{
-			var val2 = label.ComputeTransform(out area, scale);
+			var val2 = label.GetTransform(out area, scale);
 			// Scaling by 2/min(height, width) maps the label's shorter side onto the NDC span of
 			// 2.
-			val2 *= Matrix.Scaling(1f / Math.Min(area.Height, area.Width) * 2);
+			val2 *= SharpDX.Matrix.Scaling(1f / Math.Min(area.Height, area.Width) * 2);
 			Size size = area.Size.ToSize();
 			pixels = new float[size.Height * size.Width];
 			// A zero-sized area returns an empty array without creating a renderer.

@@ -337,7 +337,7 @@ public class DicomImageCollection : System.Collections.ObjectModel.Collection<Di
                 else if (sz != Image.Size)
                     throw new DicomException(704);
 
-                pds[i - 1] = Image.DataSet.Pixels.CreateFrame(1, Image.DataSet, null, true).v();
+                pds[i - 1] = Image.DataSet.Pixels.CreateFrame(1, Image.DataSet, null, true).Pixels;
                 // When removing, index 0 is always the next image, so j stays 0. With 3 images,
                 // base[0] is read three times and the collection ends empty.
                 if (!remove)

@@ -324,7 +324,7 @@ namespace WelroVo
 					frameDelay = CineRate;
 					SetFrame(thisFrame, true, !RealTimeCine);
 					// We change the caching state here
-					CacheMode &= ~Enums.CacheTypes.doCacheCine;
+					CacheMode &= ~Enums.CacheTypes.DisplayCine;
 				}
 			}
 		}

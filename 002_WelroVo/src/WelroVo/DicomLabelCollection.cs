@@ -551,7 +551,7 @@ namespace WelroVo
 
 					// Shutters are written as attributes on Root, not drawn, and only labels
 					// marked for the presentation state get here.
-					if (Label.IsShutter == true)
+					if (Label.isShutter == true)
 
 					{
 
@@ -712,13 +712,13 @@ namespace WelroVo
 								// drawn item. LayerIndex is passed by reference, so layer
 								// numbering keeps counting across all labels rather than
 								// restarting per label.
-								Label.Traverse((Target, Item, ItemMatrices) =>
+								Label.VisitLabelTree((Target, Item, ItemMatrices) =>
 
 								{
 
-									Item.AppendLayer(Parent, psDefinitionFileList, RenderOverlays, ref LayerIndex, ItemMatrices, ClippingArea, Image, ImageSize, Label, Matrices);
+									Item.RenderLabel(Parent, psDefinitionFileList, RenderOverlays, ref LayerIndex, ItemMatrices, ClippingArea, Image, ImageSize, Label, Matrices);
 
-									return Item.Render(Renderer, ItemMatrices, ClippingArea, Image, false, Target, false);
+									return Item.RenderLabel(Renderer, ItemMatrices, ClippingArea, Image, false, Target);
 
 								}, Matrices, null, ref Bounds);
 
@@ -769,7 +769,7 @@ namespace WelroVo
 
 					{
 
-						Label.Layout(Context, Matrices, ClippingArea, Image != null ? Image.LabelImage(Label) : null, Redraw);
+						Label.ProcessLabels(Context, Matrices, ClippingArea, Image != null ? Image.LabelImage(Label) : null);
 
 					}
 

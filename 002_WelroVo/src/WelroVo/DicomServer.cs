@@ -215,7 +215,7 @@ namespace WelroVo
         public void Listen(int Port, string Address, AddressFamily IpAddressFamily, TlsAcceptor AcceptTls, ThreadPriority threadPriority = ThreadPriority.Normal)
         {
             LicenseEnforcer.EnsureAcceptorLicensed();
-            IPAddress ipAddress = ArrayFactory.GetAnyAddress(IpAddressFamily);
+            IPAddress ipAddress = DicomHelpers.GetAnyAddress(IpAddressFamily);
 
             // A named address is only resolved when the address family has a wildcard address; if
             // no resolved address has that family, the address becomes null.
@@ -243,7 +243,7 @@ namespace WelroVo
 
         public void Unlisten(int Port, string Address, AddressFamily IpAddressFamily = AddressFamily.InterNetwork)
         {
-            IPAddress ipAddress = ArrayFactory.GetAnyAddress(IpAddressFamily);
+            IPAddress ipAddress = DicomHelpers.GetAnyAddress(IpAddressFamily);
 
             // Resolution here must give the same key as Listen did, or the listener is not found
             // and nothing is stopped.
@@ -280,7 +280,7 @@ namespace WelroVo
             var worker = new AssociationWorker(new SocketConnection(Socket, Stream), this, (stream, host, port) => stream);
             var thread = new Thread(worker.NextMessageId);
             worker.Worker = thread;
-            ArrayFactory.SetThreadName(thread, "Incoming Association Thread");
+            DicomHelpers.SetThreadName(thread, "Incoming Association Thread");
             thread.Start();
         }
 
@@ -426,7 +426,7 @@ namespace WelroVo
                         LicenseEnforcer.EnsureNormalisedSCPLicensed();
                         // The SOP class is stored on the association before the normalised handler
                         // runs.
-                        association.metaSopUid = UidConverter.FromString(sopClass);
+                        association.metaSopUid = UidString.FromString(sopClass);
                         Logger.LogDirectional(association.socket, ScanMode.Default, LogLevel.L_LOG, "Normalised request received");
                         logger?.LogDirection(association.socket, ScanMode.Default, LogLevel.L_LOG, "Normalised request received");
                         args = TriggerNormalisedReceived(association, operation, command, status);

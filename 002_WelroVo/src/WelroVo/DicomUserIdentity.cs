@@ -104,9 +104,9 @@ namespace WelroVo
 				byte[] itemType = new byte[1];
 				// The item type byte tells a request (Nearest) apart from a reply.
 				itemType[0] = pduType == Priority2.Lowest ? (byte) 88 : (byte) 89;
-				length += handler.WriteArray(mode, (Array) itemType, ref typeOffset, 1U, LoadState.Failed, 0U);
+				length += handler.WriteArray(mode, (Array) itemType, ref typeOffset, 1U, TagKind.PdvHeaderSegment, 0U);
 			}
-			length += handler.WriteUInt16Value(mode, (ushort) 1, LoadState.Failed);
+			length += handler.WriteUInt16Value(mode, (ushort) 1, TagKind.PdvHeaderSegment);
 
 			if (pduType == Priority2.Lowest)
 			{
@@ -124,21 +124,21 @@ namespace WelroVo
 						itemLength = (ushort) (itemLength + SecondaryField.Length);
 					}
 				}
-				length += handler.WriteItem<ushort>(mode, ref itemLength, LoadState.Failed, 2U);
-				length += handler.WriteByte(mode, ref this.identityType, LoadState.Failed);
-				length += handler.WriteByte(mode, ref this.responseType, LoadState.Failed);
+				length += handler.WriteItem<ushort>(mode, ref itemLength, TagKind.PdvHeaderSegment, 2U);
+				length += handler.WriteByte(mode, ref this.identityType, TagKind.PdvHeaderSegment);
+				length += handler.WriteByte(mode, ref this.responseType, TagKind.PdvHeaderSegment);
 
 				ushort primaryLength = PrimaryField != null ? (ushort) PrimaryField.Length : (ushort) 0;
-				length += handler.WriteItem<ushort>(mode, ref primaryLength, LoadState.Failed, 2U);
+				length += handler.WriteItem<ushort>(mode, ref primaryLength, TagKind.PdvHeaderSegment, 2U);
 				if (mode == ScanMode.Default && primaryLength > 0 && this.primaryField == null)
 					this.primaryField = new byte[primaryLength];
-				length += handler.WriteArray(mode, (Array) this.primaryField, ref primaryOffset, (UInt32) primaryLength, LoadState.Failed, 0U);
+				length += handler.WriteArray(mode, (Array) this.primaryField, ref primaryOffset, (UInt32) primaryLength, TagKind.PdvHeaderSegment, 0U);
 
 				ushort secondaryLength = SecondaryField != null ? (ushort) SecondaryField.Length : (ushort) 0;
-				length += handler.WriteItem<ushort>(mode, ref secondaryLength, LoadState.Failed, 2U);
+				length += handler.WriteItem<ushort>(mode, ref secondaryLength, TagKind.PdvHeaderSegment, 2U);
 				if (mode == ScanMode.Default && secondaryLength > 0 && this.secondaryField == null)
 					this.secondaryField = new byte[secondaryLength];
-				length += handler.WriteArray(mode, (Array) this.secondaryField, ref secondaryOffset, (UInt32) secondaryLength, LoadState.Failed, 0U);
+				length += handler.WriteArray(mode, (Array) this.secondaryField, ref secondaryOffset, (UInt32) secondaryLength, TagKind.PdvHeaderSegment, 0U);
 				return length;
 			}
 
@@ -149,11 +149,11 @@ namespace WelroVo
 				? (ushort) ServerResponse.Length
 				: (ushort) 0;
 			itemLength = (ushort) (2 + responseLength);
-			length += handler.WriteItem<ushort>(mode, ref itemLength, LoadState.Failed, 2U);
-			length += handler.WriteItem<ushort>(mode, ref responseLength, LoadState.Failed, 2U);
+			length += handler.WriteItem<ushort>(mode, ref itemLength, TagKind.PdvHeaderSegment, 2U);
+			length += handler.WriteItem<ushort>(mode, ref responseLength, TagKind.PdvHeaderSegment, 2U);
 			if (mode == ScanMode.Default && responseLength > 0 && this.serverResponse == null)
 				this.serverResponse = new byte[responseLength];
-			length += handler.WriteArray(mode, (Array) this.serverResponse, ref responseOffset, (UInt32) responseLength, LoadState.Failed, 0U);
+			length += handler.WriteArray(mode, (Array) this.serverResponse, ref responseOffset, (UInt32) responseLength, TagKind.PdvHeaderSegment, 0U);
 			// An empty response that was read is stored as null, not as an empty array.
 			if (mode == ScanMode.Default && this.serverResponse != null && this.serverResponse.Length == 0)
 				this.serverResponse = null;

@@ -104,7 +104,7 @@ namespace WelroVo
 
                                 labelT.ShowTextBox = DicomGlobal.ShowTextBoxForPresentationStates;
 
-                                SizeF sizeC = labelT.ReadLabelAttributes(ds3);
+                                SizeF sizeC = labelT.LoadSettings(ds3);
                                 DicomAttribute DA = ds3.GetAttributeByKeyword(Keyword.AnchorPoint);
                                 DicomAttribute DA2 = ds3.GetAttributeByKeyword(Keyword.AnchorPointVisibility);     // 'Y' => Visible
 
@@ -275,7 +275,7 @@ namespace WelroVo
                                 gFS.Brush = new SolidBrush(layers.Color);
                             }
 
-                            SizeF gRC = gFS.ReadLabelAttributes(gFDS);
+                            SizeF gRC = gFS.LoadSettings(gFDS);
                             DicomAttribute gDA0 = gFDS.GetAttributeByKeyword(Keyword.GraphicData);
 
                             // GraphicData holds X/Y pairs of 4-byte floats, so each point takes 8
@@ -316,7 +316,7 @@ namespace WelroVo
 
                                 if (ft == "INTERPOLATED")
                                 {
-                                    gFS.IsInterpolated = true;
+                                    gFS.isInterpolated = true;
                                 }
                             }
                             else if (ft == "CIRCLE" && gFS.Points.Length >= 2)

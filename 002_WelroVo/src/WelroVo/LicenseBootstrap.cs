@@ -8,7 +8,7 @@ using WelroVo.Enums;
 
 namespace WelroVo
 {
-static class LicenseBootstrap
+class LicenseBootstrap
 {
     static LicenseBootstrap()
     {

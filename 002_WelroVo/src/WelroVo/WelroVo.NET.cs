@@ -65,8 +65,8 @@ namespace WelroVo
                 }
             }
 
-            // The new table is cached only when the DrawLUT bit is set in CacheMode.
-            if (((int)CacheMode & (int)CacheTypes.DrawLUT) > 0)
+            // The new table is cached only when the LookupTables bit is set in CacheMode.
+            if (((int)CacheMode & (int)CacheTypes.LookupTables) > 0)
                 pixelSource = lut;
 
             return lut;

@@ -41,16 +41,4 @@ namespace WelroVo
         void SetViewPlane(Enums.Plane Plane, bool Recentre, float Zoom);
     }
 
-    /// <summary>
-    /// Explicit values fix each mode's number, so members can be reordered without changing them.
-    /// </summary>
-    public enum RenderMode3D
-    {
-        MPR = 0,
-        Maximum = 1,
-        Minimum = 2,
-        VR = 3,
-        Average = 4
-    }
-
 }

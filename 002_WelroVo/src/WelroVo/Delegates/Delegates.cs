@@ -24,4 +24,6 @@ namespace WelroVo.Delegates
 	/// Returns the window width and centre for the given low and high values of a PET image.
 	/// </summary>
 	public delegate void CustomPETWindowingFunctionDelegate(float Low, float High, out float Width, out float Center);
+	public delegate void CStoreRequestHandler(object Sender, WelroVo.EventArguments.CStoreRequestArgs e);
+	public delegate void InstanceFrameReceivedHandler(object Sender, WelroVo.EventArguments.FrameReceivedArgs e);
 }

@@ -51,7 +51,7 @@ namespace WelroVo.DicomCodecs
 				// When the array type does not match the byte width, decoding goes into a
 				// temporary ushort buffer holding half as many elements as the destination, and
 				// the result is then copied back byte for byte.
-				ushort[] array = ArrayFactory.CreateUShortArray(destinationArray.Length / 2);
+				ushort[] array = DicomHelpers.CreateUShortArray(destinationArray.Length / 2);
 				decoder = new JpegLosslessDecoder(args.SourceStream, (Array)array, args.ReadBehaviour);
 				decoder.bufferRewound = UseSlowerDecoding(args);
 				decoder.TryDecodeScan();
@@ -76,7 +76,7 @@ namespace WelroVo.DicomCodecs
 			}
 			else
 			{
-				ushort[] array = ArrayFactory.CreateUShortArray(sourceArray.Length / 2);
+				ushort[] array = DicomHelpers.CreateUShortArray(sourceArray.Length / 2);
 				Buffer.BlockCopy(sourceArray, 0, array, 0, sourceArray.Length);
 				codec = new JpegLosslessDecoder((Array)array, args.DestinationStream, args.WriteBehaviour);
 			}

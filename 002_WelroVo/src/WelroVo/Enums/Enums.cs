@@ -594,7 +594,11 @@ namespace WelroVo.Enums
 	public enum ViewerMode
 	{
 		Gdi,
-		DirectX
+		DirectX,
+		/// <summary>
+		/// The name that the test application's designer gives the GDI mode.
+		/// </summary>
+		StackMode = Gdi
 	}
 
 	public enum VoiLUTFunction : int

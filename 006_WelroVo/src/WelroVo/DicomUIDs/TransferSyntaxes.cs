@@ -72,6 +72,8 @@ namespace WelroVo.DicomUIDs {
 		public static readonly UID MPEG2_HL;
 		public static readonly UID MPEG4;
 		public static readonly UID MPEG4_BD;
+		public static readonly UID HEVCMP51;
+		public static readonly UID HEVCM10P51;
 		public static readonly UID RLELossless;
 		public static readonly UID RFC2557MIMEencapsulation;
 		public static readonly UID XMLEncoding;
@@ -117,6 +119,8 @@ namespace WelroVo.DicomUIDs {
 			MPEG2_HL = new UID("1.2.840.10008.1.2.4.101", WelroVo.Enums.UIDType.TransferSyntax, "MPEG2 Main Profile @ High Level", false);
 			MPEG4 = new UID("1.2.840.10008.1.2.4.102", WelroVo.Enums.UIDType.TransferSyntax, "MPEG-4 AVC/H.264 High Profile / Level 4.1", false);
 			MPEG4_BD = new UID("1.2.840.10008.1.2.4.103", WelroVo.Enums.UIDType.TransferSyntax, "MPEG-4 AVC/H.264 BD-compatible High Profile / Level 4.1", false);
+			HEVCMP51 = new UID("1.2.840.10008.1.2.4.107", WelroVo.Enums.UIDType.TransferSyntax, "HEVC/H.265 Main Profile / Level 5.1", false);
+			HEVCM10P51 = new UID("1.2.840.10008.1.2.4.108", WelroVo.Enums.UIDType.TransferSyntax, "HEVC/H.265 Main 10 Profile / Level 5.1", false);
 			RLELossless = new UID("1.2.840.10008.1.2.5", WelroVo.Enums.UIDType.TransferSyntax, "RLE Lossless", false);
 			RFC2557MIMEencapsulation = new UID("1.2.840.10008.1.2.6.1", WelroVo.Enums.UIDType.TransferSyntax, "RFC 2557 MIME encapsulation", false);
 			XMLEncoding = new UID("1.2.840.10008.1.2.6.2", WelroVo.Enums.UIDType.TransferSyntax, "XML Encoding", false);

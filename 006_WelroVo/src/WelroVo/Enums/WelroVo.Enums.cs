@@ -35,6 +35,7 @@ namespace WelroVo.Enums
         Display = 1,
         PixelData = 2,
         LookupTables = 4,
+        DisplayCine = 8,
         CompressedData = 16,
         Texture = 32,
         All = 255

@@ -89,7 +89,7 @@ namespace WelroVo.DicomWeb.WebClient
             
             // Only the root part gets TransferSyntax as its content type. Any other part gets an
             // empty string.
-            WebContent Content = WebContent.CreateFromDataSets(new DicomDataSetCollection { WorkItem }, (DataSet) => { return CreateAcceptTypes(Encoding, TransferSyntax); }, (bool IsRoot, string Dummy) => { return new ContentTypeList(ContentType.ParseMulti(IsRoot ? TransferSyntax : "")); }, null, Encoder.Encode);
+            WebContent Content = WebContent.CreateFromDataSets(new DicomDataSetCollection { WorkItem }, (DataSet) => { return CreateAcceptTypes(Encoding, TransferSyntax); }, (bool IsRoot, string Dummy) => { return new ContentTypeList(ContentType.ParseMulti(IsRoot ? TransferSyntax : "")); }, null, Encoder.BuildPath);
             
             HttpClientHandler Handler = null;
 
@@ -253,7 +253,7 @@ namespace WelroVo.DicomWeb.WebClient
                 { Keyword.ProcedureStepState, State }
             };
 
-            WebContent Content = WebContent.CreateFromDataSets(new DicomDataSetCollection { Workitem }, (WorkItem) => { return CreateAcceptTypes(Encoding, DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian); }, (bool IsRoot, string Dummy) => { return new ContentTypeList(ContentType.ParseMulti(IsRoot ? DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian : "")); }, null, Encoder.Encode);
+            WebContent Content = WebContent.CreateFromDataSets(new DicomDataSetCollection { Workitem }, (WorkItem) => { return CreateAcceptTypes(Encoding, DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian); }, (bool IsRoot, string Dummy) => { return new ContentTypeList(ContentType.ParseMulti(IsRoot ? DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian : "")); }, null, Encoder.BuildPath);
             
             HttpClientHandler Handler = null;
 
@@ -304,7 +304,7 @@ namespace WelroVo.DicomWeb.WebClient
             
             DicomDataSetCollection UpdatedWorkitems = new DicomDataSetCollection();
             UpdatedWorkitems.Add(WorkItem);
-            WebContent Content = WebContent.CreateFromDataSets(UpdatedWorkitems, (DataSet) => { return CreateAcceptTypes(Encoding, TransferSyntax); }, (bool IsRoot, string Dummy) => { return new ContentTypeList(ContentType.ParseMulti(IsRoot ? TransferSyntax : "")); }, null, Encoder.Encode);
+            WebContent Content = WebContent.CreateFromDataSets(UpdatedWorkitems, (DataSet) => { return CreateAcceptTypes(Encoding, TransferSyntax); }, (bool IsRoot, string Dummy) => { return new ContentTypeList(ContentType.ParseMulti(IsRoot ? TransferSyntax : "")); }, null, Encoder.BuildPath);
             
             HttpClientHandler Handler = null;
 
@@ -406,7 +406,7 @@ namespace WelroVo.DicomWeb.WebClient
             
             DicomDataSetCollection DataSetCollection = new DicomDataSetCollection();
             DataSetCollection.Add(ReasonForCancellation);
-            WebContent Content = WebContent.CreateFromDataSets(DataSetCollection, (DataSet) => { return CreateAcceptTypes(Encoding, TransferSyntax); }, (bool IsRoot, string Dummy) => { return new ContentTypeList(ContentType.ParseMulti(IsRoot ? TransferSyntax : "")); }, null, Encoder.Encode);
+            WebContent Content = WebContent.CreateFromDataSets(DataSetCollection, (DataSet) => { return CreateAcceptTypes(Encoding, TransferSyntax); }, (bool IsRoot, string Dummy) => { return new ContentTypeList(ContentType.ParseMulti(IsRoot ? TransferSyntax : "")); }, null, Encoder.BuildPath);
             
             HttpClientHandler Handler = null;
 
