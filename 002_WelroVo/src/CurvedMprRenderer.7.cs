@@ -73,14 +73,14 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
             state.Offset = 0f;
         }
 
-        state.Transform = image.Volume.WorldToTexture;
+        state.Transform = image.Volume.WorldToVoxel;
         state.Transform.Transpose();
         Vector3 step = image.ScreenNormal();
         // The ray step in world units is the smallest voxel size times the step and voxel scale.
         // It is converted to texture space so the shader can march in texture coordinates.
         step *= image.Volume.MinVoxelSize * image.Step * image.VoxelScale;
         state.Shift = step.Length();
-        state.Origin = Vector3.TransformNormal(step, image.Volume.WorldToTexture);
+        state.Origin = Vector3.TransformNormal(step, image.Volume.WorldToVoxel);
         state.Rotation = Vector3.TransformNormal(image.LightDirection, image.DisplayToWorld);
         state.Rotation.Normalize();
         Vector3 stepDirection = state.Origin;

@@ -100,7 +100,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
     // example, width 400 and centre 40 give 0.0025 and 0.4.
     state.Opacity = 1f / windowWidth;
     state.Offset = 0.5f - windowCenter / windowWidth;
-    state.Transform = curvedImage.Volume.TextureTransform;
+    state.Transform = curvedImage.Volume.WorldToVoxel;
     // The volume transform is transposed to match the matrix layout the shader reads.
     state.Transform.Transpose();
     using (RenderContext context = this.State)

@@ -177,7 +177,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     // The six planes above are axis bounds expressed directly in texture space. User cut planes
     // arrive in world space, so they are converted before being appended after those six.
     foreach (SharpDX.Vector4 plane in image3D.CutPlanes)
-      planes.Add(TransformPlane(plane, image3D.Volume.WorldToTexture));
+      planes.Add(TransformPlane(plane, image3D.Volume.WorldToVoxel));
     planes.AddRange(image3D.GetSlabPlanes());
     float frontOffset = 50f;
     // A perspective view gets one extra plane facing away from the screen, placed frontOffset
@@ -188,7 +188,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       SharpDX.Vector4 origin = SharpDX.Vector3.Transform(SharpDX.Vector3.Zero, image3D.DisplayToWorld);
       // With normal n and origin o, distance = n·(o − 50n); for a unit n this is n·o − 50.
       float distance = SharpDX.Vector3.Dot(normal, (SharpDX.Vector3) origin - normal * frontOffset);
-      planes.Add(TransformPlane(new SharpDX.Vector4(normal, distance), image3D.Volume.WorldToTexture));
+      planes.Add(TransformPlane(new SharpDX.Vector4(normal, distance), image3D.Volume.WorldToVoxel));
     }
     using (RenderContext context = this.State)
     {
@@ -204,11 +204,11 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
         new SharpDX.Vector4(0.0f, 1f, 0.0f, 10000f)
       };
       foreach (SharpDX.Vector4 plane in image3D.InvertPlanes)
-        invertPlanes.Add(TransformPlane(plane, image3D.Volume.WorldToTexture));
+        invertPlanes.Add(TransformPlane(plane, image3D.Volume.WorldToVoxel));
       this.UploadLookupTable<SharpDX.Vector4>(invertPlanes, 11, SharpDX.DXGI.Format.R32G32B32A32_Float, context.d3dContext.PixelShader);
       List<SharpDX.Vector4> polygonPlanes = new List<SharpDX.Vector4>();
       foreach (SharpDX.Vector4 plane in image3D.CutPolygon)
-        polygonPlanes.Add(TransformPlane(plane, image3D.Volume.WorldToTexture));
+        polygonPlanes.Add(TransformPlane(plane, image3D.Volume.WorldToVoxel));
       this.UploadLookupTable<SharpDX.Vector4>(polygonPlanes, 12, SharpDX.DXGI.Format.R32G32B32A32_Float, context.d3dContext.PixelShader);
     }
   }

@@ -4,6 +4,7 @@ using WelroVo;
 using WelroVo.EventArguments;
 using WelroVo.Delegates;
 using System.IO;
+using DicomUIDs = WelroVo.DicomUIDs;
 
 namespace TestApplication
 {

@@ -167,6 +167,8 @@ namespace WelroVo
 
 			public Slice(DicomImage image, bool multiFrame, int frame)
 			{
+				Image = image;
+				FrameIndex = multiFrame ? frame + 1 : 1;
 				// Pixels, geometry and pixel data are read in the constructor, so a slice is only
 				// usable once LoadFromImage has completed without throwing.
 				LoadFromImage(image, multiFrame, frame);

@@ -335,17 +335,18 @@ namespace WelroVo
 						// can load it.
 						bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
 
-						previewImage = new BitmapImage();
-						previewImage.BeginInit();
+						BitmapImage image = new BitmapImage();
+						image.BeginInit();
 						// OnLoad makes the decoder read the whole stream during EndInit. Without
 						// it, the image would later try to read from the MemoryStream that the
 						// using block has already disposed.
-						previewImage.CacheOption = BitmapCacheOption.OnLoad;
-						previewImage.StreamSource = ms;
-						previewImage.EndInit();
+						image.CacheOption = BitmapCacheOption.OnLoad;
+						image.StreamSource = ms;
+						image.EndInit();
+						previewImage = image;
 					}
 				}
-				return previewImage;
+				return (BitmapImage)previewImage;
 			}
 			catch (Exception ex)
 			{

@@ -103,7 +103,8 @@ namespace WelroVo
         private List<float> floatValues;
         private float downSampleFactor;
 
-        private BitmapImage previewImage;
+        // A BitmapImage, held as object so that DicomImage also loads where WPF is missing (Mono).
+        private object previewImage;
         internal SharpDX.Direct3D11.PixelShader externalShader;
 
         private WelroVo.Delegates.CustomPETWindowingFunctionDelegate customWindowingFunction;

@@ -9,20 +9,11 @@ using System.Threading.Tasks;
 
 public class DicomVolume : SharpDX.DisposeCollector
 {
-    private const int MaxTextureSize = 2048;
-    private static readonly object LockObject = new object();
-
     public DicomVolume(DicomImage Image) : this(Image, 1)
     {
     }
 
     internal SharpDX.Vector3 VoxelScale;
-    internal SharpDX.Direct3D11.Texture3D[] VolumeTextures;
-    internal SharpDX.Matrix VoxelToWorld;
-    internal int ColumnCount;
-    internal int RowCount;
-    internal int SliceCount;
-    internal SharpDX.Matrix WorldToVoxel;
 
     /// <include file='.\WelroVo.net.xml' path='//NewInV8.41[@name="DicomVolume-DicomVolume(IEnumerable-Boolean-Single)"]/*'/>
     public DicomVolume(IEnumerable<DicomImage> Images, bool EvenSpacing, float Spacing)
@@ -43,7 +34,6 @@ public class DicomVolume : SharpDX.DisposeCollector
 
     internal int workerCount = DicomGlobal.NextIdentifier();
     internal List<ImageSlice> slices = new List<ImageSlice>();
-    private Media3D.Point3D _Centre;
     private Media3D.Point3D _BoundingBox;
 
     /// <exclude />
@@ -77,27 +67,6 @@ public class DicomVolume : SharpDX.DisposeCollector
     }
 
     #region HTML documentation
-    /// <summary>Indicates the centre point of the volume.</summary>
-    /// 
-    /// <dominoapi/>
-    /// <csmember> 
-    /// <attribution>
-    /// <para> Public Property Centre As Media3D.Point3D
-    /// </para>
-    /// </attribution> 
-    /// <para> [C#] public Media3D.Point3D Centre {get; set;}
-    /// </para>
-    /// <para>
-    /// </para>
-    /// </csmember>
-    #endregion
-    public Media3D.Point3D Centre
-    {
-        get { return _Centre; }
-        set { _Centre = value; }
-    }
-
-    #region HTML documentation
     /// <summary>Represents the X,Y,Z extents from the centre.</summary>
     /// 
     /// <dominoapi/>
@@ -119,73 +88,6 @@ public class DicomVolume : SharpDX.DisposeCollector
     }
 
     #region HTML documentation
-    /// <summary>Specifies the colouring to use for each border of the volume.</summary>
-    /// <param name="Top">Top colour.</param>
-    /// <param name="Bottom">Bottom colour.</param>
-    /// <param name="Left">Left colour.</param>
-    /// <param name="Right">Right colour.</param>
-    /// <remarks>
-    ///     <para>Please see <see cref="WelroVo.DicomVolume"/> for additional information.
-    ///     </para>
-    /// </remarks>
-    /// 
-    /// <dominoapi/>
-    /// <csmember> 
-    /// <attribution>
-    /// <para> Public Function SetBorderColour(Top As Color, Bottom As Color, Left As Color, Right As Color) As Void
-    /// </para>
-    /// </attribution> 
-    /// <para> [C#] public void SetBorderColour(Color Top, Color Bottom, Color Left, Color Right);
-    /// </para>
-    /// <para>
-    /// </para>
-    /// </csmember>
-    #endregion
-    public void SetBorderColour(Color Top, Color Bottom, Color Left, Color Right)
-    {
-        VolumeTopColour = Top;
-        VolumeBottomColour = Bottom;
-        VolumeLeftColour = Left;
-        VolumeRightColour = Right;
-    }
-
-    #region HTML documentation
-    /// <summary>With optional parameters set, represents colour to draw volume border.</summary>
-    /// 
-    /// <dominoapi/>
-    /// <internalmember> 
-    /// </internalmember>
-    #endregion
-    internal Color? VolumeTopColour { get; set; }
-
-    #region HTML documentation
-    /// <summary>With optional parameters set, represents colour to draw volume border.</summary>
-    /// 
-    /// <dominoapi/>
-    /// <internalmember> 
-    /// </internalmember>
-    #endregion
-    internal Color? VolumeBottomColour { get; set; }
-
-    #region HTML documentation
-    /// <summary>With optional parameters set, represents colour to draw volume border.</summary>
-    /// 
-    /// <dominoapi/>
-    /// <internalmember> 
-    /// </internalmember>
-    #endregion
-    internal Color? VolumeLeftColour { get; set; }
-
-    #region HTML documentation
-    /// <summary>With optional parameters set, represents colour to draw volume border.</summary>
-    /// 
-    /// <dominoapi/>
-    /// <internalmember> 
-    /// </internalmember>
-    #endregion
-    internal Color? VolumeRightColour { get; set; }
-
-    #region HTML documentation
     /// <summary>After building data volume, this is the minimum size of a voxel.</summary>
     /// 
     /// <dominoapi/>
@@ -203,115 +105,6 @@ public class DicomVolume : SharpDX.DisposeCollector
     }
 
     internal DicomImage PrimaryImage { get; private set; }
-
-    internal float MaxExtent
-    {
-        get { return (float)Math.Max(Extent.X, Math.Max(Extent.Y, Extent.Z)); }
-    }
-
-    void LoadTo3DTexture()
-    {
-        using(var renderer = new CurvedMprRenderer())
-        {
-            // Error 719 is raised when the renderer is not attached.
-            if(!renderer.IsAttached(null))
-                throw new DicomException((DataElementCodec)null, 719);
-
-            // Ceiling division gives the number of texture blocks needed along each axis. For
-            // example, 3000 columns need 2 blocks because each texture is at most 2048 wide.
-            int nX = (ColumnCount + MaxTextureSize - 1) / MaxTextureSize;
-            int nY = (RowCount + MaxTextureSize - 1) / MaxTextureSize;
-            int nZ = (SliceCount + MaxTextureSize - 1) / MaxTextureSize;
-            int n3DTextures = nX * nY * nZ;
-            VolumeTextures = new SharpDX.Direct3D11.Texture3D[n3DTextures];
-            var sliceTextures = new TextureWrapper[SliceCount];
-
-            // The first slice is rendered once here to find the pixel format that every volume
-            // texture must share.
-            var request = new ImageFrame(slices[0].Image, slices[0].FrameIndex, null);
-            var sampler = RenderState.CreateFromImage(request.Image, null);
-
-            int Height = Math.Min(RowCount, MaxTextureSize);
-            int Width = Math.Min(ColumnCount, MaxTextureSize);
-            int slicesPerChunk = Math.Min(SliceCount, MaxTextureSize);
-
-            using(var items = renderer.RenderFrame(request, sampler, RenderOptions.Left, false, null, false))
-            {
-                sliceTextures[0] = ((IEnumerable<RectangleHandle>)items).Single().GetInner();
-                for(int i = 0; i < VolumeTextures.Length; ++i)
-                {
-                    // Collect registers each texture with the DisposeCollector base. Dispose below
-                    // also releases them.
-                    VolumeTextures[i] = Collect(new SharpDX.Direct3D11.Texture3D((SharpDX.Direct3D11.Device)renderer.GetDevice(), new SharpDX.Direct3D11.Texture3DDescription
-                    {
-                        Height = Height,
-                        Width = Width,
-                        Depth = slicesPerChunk,
-                        Format = sliceTextures[0].Description().Format,
-                        MipLevels = 0,
-                        Usage = SharpDX.Direct3D11.ResourceUsage.Default,
-                        BindFlags = SharpDX.Direct3D11.BindFlags.ShaderResource | SharpDX.Direct3D11.BindFlags.RenderTarget,
-                        CpuAccessFlags = SharpDX.Direct3D11.CpuAccessFlags.None,
-                        OptionFlags = SharpDX.Direct3D11.ResourceOptionFlags.GenerateMipMaps
-                    }));
-                }
-            }
-
-            // This scales source pixels to the target texture size used by the filter when frames
-            // are larger than the texture limit.
-            var transform = new System.Drawing.Drawing2D.Matrix((float)ColumnCount / Width, 0f, 0f, (float)Height / RowCount, 0f, 0f);
-            // Resampling happens only when a frame exceeds the texture limit in either direction.
-            // In that case slice 0 must also go through the filter, so its unfiltered texture is
-            // released and the loop starts at 0.
-            bool resample = Height != RowCount || Width != ColumnCount;
-            // Without resampling, slice 0 reuses the texture rendered above to find the format, so
-            // it is not rendered twice.
-            int firstSlice = 1;
-            if(resample)
-            {
-                firstSlice = 0;
-                sliceTextures[0].Dispose();
-            }
-
-            // Each iteration writes only its own index of sliceTextures, so no locking is needed
-            // here.
-            Parallel.For(firstSlice, SliceCount, new ParallelOptions { MaxDegreeOfParallelism = DicomGlobal.ThreadCount }, i =>
-            {
-                var sliceRequest = new ImageFrame(slices[i].Image, slices[i].FrameIndex, null);
-                var sliceState = RenderState.CreateFromImage(sliceRequest.Image, null);
-                using(var sliceItems = renderer.RenderFrame(sliceRequest, sliceState, RenderOptions.Left, false, null, false))
-                {
-                    if(resample)
-                        sliceTextures[i] = renderer.ApplyFilter(sliceItems, sliceRequest, new Size(Width, Height), sampler, transform, false);
-                    else
-                        sliceTextures[i] = ((IEnumerable<RectangleHandle>)sliceItems).Single().GetInner();
-                }
-            });
-
-            using(var context = renderer.State())
-            {
-                int textureIndex = -1;
-                int depthIndex = 0;
-                for(int slice = 0; slice < SliceCount; ++slice)
-                {
-                    // Every 2048 slices, copying moves on to the next volume texture and restarts
-                    // at depth 0.
-                    if(slice % MaxTextureSize == 0)
-                    {
-                        textureIndex++;
-                        depthIndex = 0;
-                    }
-                    ((SharpDX.Direct3D11.DeviceContext)context.Context).CopySubresourceRegion(
-                        TextureWrapper.ToTexture2D(sliceTextures[slice]), 0, null,
-                        VolumeTextures[textureIndex], 0, 0, 0, depthIndex++);
-                    // Each slice texture is released as soon as it has been copied into the
-                    // volume, so only one full copy is kept.
-                    sliceTextures[slice].Dispose();
-                }
-                renderer.BindVolumeTextures(context, VolumeTextures);
-            }
-        }
-    }
 
     void CreateDataTransformationMatrices()
     {
@@ -470,33 +263,6 @@ public class DicomVolume : SharpDX.DisposeCollector
             if(DicomHelpers.FloatsDiffer((float)slices[idx].Width, (float)slices[0].Width))
                 throw new DicomException(536);
         }
-    }
-
-    internal IEnumerable<Media3D.Point3D> Points()
-    {
-        var transform = VoxelToWorld;
-        for(int col = 0; col < 2; ++col)
-            for(int row = 0; row < 2; ++row)
-                for(int slice = 0; slice < 2; ++slice)
-                {
-                    var corner = SharpDX.Vector3.TransformCoordinate(new SharpDX.Vector3(col, row, slice), transform);
-                    yield return new Media3D.Point3D(corner.X, corner.Y, corner.Z);
-                }
-    }
-
-    #region HTML documentation
-    /// <exclude/>
-    #endregion
-    protected override void Dispose(bool disposing)
-    {
-        // The lock is static, so texture release is serialised across all volumes.
-        lock(LockObject)
-        {
-            if(VolumeTextures != null)
-                foreach(var i in VolumeTextures)
-                    i.Dispose();
-        }
-        base.Dispose(disposing);
     }
 
     #region HTML documentation
