@@ -108,6 +108,9 @@ internal partial class BitPlaneCoder
 	internal List<ChunkEntry> GetJppStream()
 	{
 		List<ChunkEntry> list = new List<ChunkEntry>();
+		// Packet headers start from an empty bit buffer, also after a codestream was read.
+		bitBuffer = 0;
+		bitCount = 8;
 		foreach (CodeBlock[] precincts in Component2.CodeBlocks)
 		{
 			if (precincts == null)

@@ -17,8 +17,8 @@ internal class SegmentHeader
 		// The top two bits of the varint give the kind, and the third bit flags an extension.
 		result.Kind = (Direction)(int)(cha.Value >> cha.BitCount - 2);
 		result.HasExtension = ((cha.Value >> cha.BitCount - 3) & 0x01) == 1;
-		// A zero value or a 7-bit varint marks the last segment.
-		result.IsTerminal = (cha.Value == 0) || (cha.BitCount == 7);
+		// A single zero byte (the end-of-response message) marks the last segment.
+		result.IsTerminal = (cha.Value == 0) && (cha.BitCount == 7);
 		result.Payload = cha.Value & ~(7 << cha.BitCount - 3);	// clear the kind and extension bits
 
 		return result;

@@ -115,7 +115,7 @@ namespace WelroVo
         /// </summary>
         private bool ValidateValue(DataElementCodec codec, uint length, ScanMode mode)
         {
-            if (mode != ScanMode.Small)
+            if (mode != ScanMode.Default)
             {
                 return pixels != null;
             }

@@ -124,7 +124,7 @@ namespace WelroVo
 
 			int bitsAllocated = dataSet[WelroVo.Enums.Keyword.BitsAllocated].ExistsWithValue ? dataSet.BitsAllocated : 8;
 
-			if (mode == ScanMode.Small && VRType == VrOB && bitsAllocated > 8 && _Group == 32736 && Element == 16)
+			if (mode == ScanMode.Small && VRType == VrOB && bitsAllocated > 8 && _Group == 32736 && Element == 16 && !DicomHelpers.IsNonNativeSyntax(codec.transferSyntaxUid))
 			{
 				VRType = (CVRType)VrOW;
 			}

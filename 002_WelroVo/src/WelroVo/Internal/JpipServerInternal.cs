@@ -239,10 +239,11 @@ namespace WelroVo.Internal
                         // Write out the codeblocks
                         foreach (ChunkEntry item in Packets)
                         {
-                            // A block whose cached offset already reaches its full length has been
-                            // sent completely and is skipped before any other test, so it neither
-                            // consumes the limit nor changes the status byte.
-                            if (IsCached(item) && GetCachedOffset(item) >= item.DataLength)
+                            // The cache holds the bytes of each data-bin already sent, and a piece
+                            // starts at offset Layer of its bin. A piece whose end is already sent
+                            // is skipped before any other test, so it neither consumes the limit
+                            // nor changes the status byte.
+                            if (IsCached(item) && GetCachedOffset(item) >= item.Layer + item.DataLength)
                                 continue;
 
                             // The limit ran out with unsent blocks still pending, so the response
@@ -262,7 +263,7 @@ namespace WelroVo.Internal
                             if (components != null && !components.Contains(item.Tier))
                                 continue;
 
-                            int current = GetCachedOffset(item);
+                            int current = Math.Max(0, GetCachedOffset(item) - item.Layer);
                             // Sends at most what remains of this block from its cached offset,
                             // trimmed to the remaining byte limit, so a block can be split across
                             // several requests.
@@ -276,11 +277,11 @@ namespace WelroVo.Internal
                             VarInt.WriteFields(output, Level2.Zero, item.Id, segmentOrMQ, item.Layer + current, canSend, item.Data, current, flags);
                             // Record the new offset before the next block so a later request
                             // resumes exactly where this one stopped.
-                            SetCachedOffset(item, current + canSend);
+                            SetCachedOffset(item, item.Layer + current + canSend);
 
                             // A partially sent block leaves the response incomplete, so status 4
                             // is reported.
-                            if (GetCachedOffset(item) != item.DataLength)
+                            if (!finished)
                             {
                                 magic = 4;
                             }
