@@ -59,8 +59,13 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 	/// </summary>
 	public bool ConnectUsing(string host, int port, Socket socket, Stream stream, string callingAeTitle, string calledAeTitle, UidString contexts, AddressFamily addressFamily, TlsInitiator tlsInitiator, string localAddress = "")
 	{
-		bool result = false;
 		LicenseEnforcer.EnsureInitiatorLicensed();
+		return Connect(host, port, socket, stream, callingAeTitle, calledAeTitle, contexts, addressFamily, tlsInitiator, localAddress);
+	}
+
+	internal bool Connect(string host, int port, Socket socket, Stream stream, string callingAeTitle, string calledAeTitle, UidString contexts, AddressFamily addressFamily, TlsInitiator tlsInitiator, string localAddress)
+	{
+		bool result = false;
 		try
 		{
 			AssociationParameters.Title = host;

@@ -280,7 +280,7 @@ namespace WelroVo
 
 		public System.IO.Stream SslStream
 		{
-			get { return socket.NetworkStream; }
+			get { return socket.GetTransport().Stream(); }
 		}
 
 		/// <summary>
@@ -1499,7 +1499,7 @@ namespace WelroVo
 			}
 		}
 
-		private OutgoingConnection PrepareConnection()
+		internal OutgoingConnection PrepareConnection()
 		{
 			WeakReference reference = this.serverReference;
 			object server = reference != null ? reference.Target : null;

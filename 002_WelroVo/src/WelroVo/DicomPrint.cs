@@ -350,7 +350,7 @@ namespace WelroVo
             {
                 return m_association;
             }
-            private set
+            internal set
             {
                 m_association = value;
             }
@@ -425,6 +425,11 @@ namespace WelroVo
             requestedContexts.Add((string)WelroVo.DicomUIDs.SOPClasses.BasicAnnotationBox);
 
             Connection.Open(Node, Port, CallingAE, CalledAE, "");
+            OpenSession();
+        }
+
+        internal void OpenSession()
+        {
             // This is the default class used for later DIMSE requests, and the annotation N-SET in
             // PrintImage restores it.
             Connection.MetaSOPClass = MetaSOPClass;

@@ -215,6 +215,11 @@ namespace WelroVo
         public void Listen(int Port, string Address, AddressFamily IpAddressFamily, TlsAcceptor AcceptTls, ThreadPriority threadPriority = ThreadPriority.Normal)
         {
             LicenseEnforcer.EnsureAcceptorLicensed();
+            StartListening(Port, Address, IpAddressFamily, AcceptTls, threadPriority);
+        }
+
+        internal void StartListening(int Port, string Address, AddressFamily IpAddressFamily, TlsAcceptor AcceptTls, ThreadPriority threadPriority)
+        {
             IPAddress ipAddress = DicomHelpers.GetAnyAddress(IpAddressFamily);
 
             // A named address is only resolved when the address family has a wildcard address; if
@@ -289,10 +294,6 @@ namespace WelroVo
             string sopClass;
             ushort status;
             OperationBaseArgs args;
-            QueryRoot root;
-            QueryLevel level;
-            RetrieveType retrieveType;
-            List<string> patientRootClasses, studyRootClasses, patientStudyOnlyClasses, compositeInstanceClasses;
 
             DicomDataSet commandSet = command.DataSet;
             DicomOperation operation = (DicomOperation)commandSet.GetAttributeByKeyword(Keyword.CommandField).ReadUInt16();
@@ -340,111 +341,7 @@ namespace WelroVo
 
             try
             {
-                switch (operation)
-                {
-                    case DicomOperation.C_STORE:
-                        // The move originator message ID is stored so the store can be tied to the
-                        // C-MOVE that caused it.
-                        ushort moveOriginatorId = commandSet.GetAttributeByKeyword(Keyword.MoveOriginatorMessageID).ReadUInt16();
-                        association.SetMoveOriginator(moveOriginatorId);
-                        Logger.LogDirectional(association.socket, ScanMode.Default, LogLevel.L_DETAILED, "Store request received");
-                        logger?.LogDirection(association.socket, ScanMode.Default, LogLevel.L_DETAILED, "Store request received");
-                        args = TriggerCStoreReceived(association, command, status);
-                        break;
-
-                    case DicomOperation.C_FIND:
-                    case DicomOperation.C_GET:
-                    case DicomOperation.C_MOVE:
-                        LicenseEnforcer.EnsureQuerySCPLicensed();
-                        root = QueryRoot.None;
-                        level = QueryLevel.NONE;
-                        retrieveType = RetrieveType.Full;
-                        patientRootClasses = new List<string> { DicomUIDs.SOPClasses.PatientRootQR_FIND.Value, DicomUIDs.SOPClasses.PatientRootQR_GET.Value, DicomUIDs.SOPClasses.PatientRootQR_MOVE.Value };
-                        studyRootClasses = new List<string> { DicomUIDs.SOPClasses.StudyRootQR_FIND.Value, DicomUIDs.SOPClasses.StudyRootQR_GET.Value, DicomUIDs.SOPClasses.StudyRootQR_MOVE.Value };
-                        patientStudyOnlyClasses = new List<string> { DicomUIDs.SOPClasses.PatientStudyOnlyQR_FIND.Value, DicomUIDs.SOPClasses.PatientStudyOnlyQR_GET.Value, DicomUIDs.SOPClasses.PatientStudyOnlyQR_MOVE.Value };
-                        compositeInstanceClasses = new List<string> { DicomUIDs.SOPClasses.CompositeInstanceRootRetrieve_GET.Value, DicomUIDs.SOPClasses.CompositeInstanceRootRetrieve_MOVE.Value };
-
-                        // Worklist and UPS roots are picked by their FIND class alone, and no
-                        // QueryRetrieveLevel is read for them, so level stays NONE.
-                        if (sopClass == (string)DicomUIDs.SOPClasses.ModalityWorklistQRFIND)
-                            root = QueryRoot.ModalityWorklist;
-                        else if (sopClass == (string)DicomUIDs.SOPClasses.GeneralPurposeWorklistQRFIND)
-                            root = QueryRoot.GeneralPurposeWorklist;
-                        else if (sopClass == (string)DicomUIDs.SOPClasses.UnifiedProcedureStepPull)
-                            root = QueryRoot.UnifiedProcedureStep;
-                        else
-                        {
-                            if (patientRootClasses.Contains(sopClass))
-                                root = QueryRoot.Patient;
-                            else if (studyRootClasses.Contains(sopClass))
-                                root = QueryRoot.Study;
-                            else if (patientStudyOnlyClasses.Contains(sopClass))
-                                root = QueryRoot.PatientStudyOnly;
-                            else if (compositeInstanceClasses.Contains(sopClass))
-                                root = QueryRoot.CompositeInstance;
-                            else if (sopClass.Equals(DicomUIDs.SOPClasses.CompositeInstanceRootRetrieveWithoutBulkData_GET.Value))
-                            {
-                                root = QueryRoot.CompositeInstance;
-                                retrieveType = RetrieveType.NoBulkData;
-                            }
-
-                            // A missing, short or unrecognised QueryRetrieveLevel leaves level as
-                            // NONE; any parse failure is swallowed so the query still reaches the
-                            // handler.
-                            try
-                            {
-                                if (commandSet.IdentifierDataSet[Keyword.QueryRetrieveLevel].Exists)
-                                {
-                                    string levelText = commandSet.IdentifierDataSet[Keyword.QueryRetrieveLevel].String;
-                                    // Level text of four characters or fewer is not parsed and
-                                    // leaves level as NONE.
-                                    if (levelText.Length > 4)
-                                        level = (QueryLevel)Enum.Parse(typeof(QueryLevel), levelText);
-                                }
-                            }
-                            catch
-                            {
-                            }
-                        }
-
-                        Logger.LogDirectional(association.socket, ScanMode.Default, LogLevel.L_DETAILED, "Q/R request received");
-                        logger?.LogDirection(association.socket, ScanMode.Default, LogLevel.L_DETAILED, "Q/R request received");
-                        args = TriggerQueryReceived(association, root, level, operation, retrieveType, command, ref status);
-                        break;
-
-                    case DicomOperation.C_ECHO:
-                        Logger.LogDirectional(association.socket, ScanMode.Default, LogLevel.L_LOG, "Verification request Received");
-                        logger?.LogDirection(association.socket, ScanMode.Default, LogLevel.L_LOG, "Verification request Received");
-                        args = TriggerVerificationReceived(association, command, status);
-                        break;
-
-                    case DicomOperation.N_GET:
-                    case DicomOperation.N_SET:
-                    case DicomOperation.N_ACTION:
-                    case DicomOperation.N_CREATE:
-                    case DicomOperation.N_DELETE:
-                        LicenseEnforcer.EnsureNormalisedSCPLicensed();
-                        // The SOP class is stored on the association before the normalised handler
-                        // runs.
-                        association.metaSopUid = UidString.FromString(sopClass);
-                        Logger.LogDirectional(association.socket, ScanMode.Default, LogLevel.L_LOG, "Normalised request received");
-                        logger?.LogDirection(association.socket, ScanMode.Default, LogLevel.L_LOG, "Normalised request received");
-                        args = TriggerNormalisedReceived(association, operation, command, status);
-                        break;
-
-                    case DicomOperation.N_EVENT_REPORT:
-                        Logger.LogDirectional(association.socket, ScanMode.Default, LogLevel.L_LOG, "N-Event-Report received");
-                        logger?.LogDirection(association.socket, ScanMode.Default, LogLevel.L_LOG, "N-Event-Report received");
-                        // N-EVENT-REPORT args come from the socket rather than from a Trigger
-                        // method, so the N_Event_Report event is raised by that code, not here.
-                        args = association.socket.CreateEventArgs(command, association, this);
-                        break;
-
-                    // Unknown commands are still answered, using DefaultStatus.
-                    default:
-                        args = new OperationBaseArgs(association, operation, command, status);
-                        break;
-                }
+                args = ReceiveCommand(association, operation, command, sopClass, status);
 
                 // One response per command is sent here after the handler returns; a handler that
                 // throws falls through to the catch instead.
@@ -478,6 +375,138 @@ namespace WelroVo
 
                 RaiseInfoMessage(1, ex.Message, association);
             }
+        }
+
+        /// <summary>
+        /// Hands the command to the handler of its operation and returns the args the response is
+        /// made from.
+        /// </summary>
+        internal virtual OperationBaseArgs ReceiveCommand(DicomAssociation association, DicomOperation operation, DicomCommand command, string sopClass, ushort status)
+        {
+            DicomDataSet commandSet = command.DataSet;
+            OperationBaseArgs args;
+            switch (operation)
+            {
+                case DicomOperation.C_STORE:
+                    // The move originator message ID is stored so the store can be tied to the
+                    // C-MOVE that caused it.
+                    ushort moveOriginatorId = commandSet.GetAttributeByKeyword(Keyword.MoveOriginatorMessageID).ReadUInt16();
+                    association.SetMoveOriginator(moveOriginatorId);
+                    Logger.LogDirectional(association.socket, ScanMode.Default, LogLevel.L_DETAILED, "Store request received");
+                    logger?.LogDirection(association.socket, ScanMode.Default, LogLevel.L_DETAILED, "Store request received");
+                    args = TriggerCStoreReceived(association, command, status);
+                    break;
+
+                case DicomOperation.C_FIND:
+                case DicomOperation.C_GET:
+                case DicomOperation.C_MOVE:
+                    LicenseEnforcer.EnsureQuerySCPLicensed();
+                    args = ReceiveQuery(association, operation, command, sopClass, status);
+                    break;
+
+                case DicomOperation.C_ECHO:
+                    Logger.LogDirectional(association.socket, ScanMode.Default, LogLevel.L_LOG, "Verification request Received");
+                    logger?.LogDirection(association.socket, ScanMode.Default, LogLevel.L_LOG, "Verification request Received");
+                    args = TriggerVerificationReceived(association, command, status);
+                    break;
+
+                case DicomOperation.N_GET:
+                case DicomOperation.N_SET:
+                case DicomOperation.N_ACTION:
+                case DicomOperation.N_CREATE:
+                case DicomOperation.N_DELETE:
+                    LicenseEnforcer.EnsureNormalisedSCPLicensed();
+                    args = ReceiveNormalised(association, operation, command, sopClass, status);
+                    break;
+
+                case DicomOperation.N_EVENT_REPORT:
+                    Logger.LogDirectional(association.socket, ScanMode.Default, LogLevel.L_LOG, "N-Event-Report received");
+                    logger?.LogDirection(association.socket, ScanMode.Default, LogLevel.L_LOG, "N-Event-Report received");
+                    // N-EVENT-REPORT args come from the socket rather than from a Trigger
+                    // method, so the N_Event_Report event is raised by that code, not here.
+                    args = association.socket.CreateEventArgs(command, association, this);
+                    break;
+
+                // Unknown commands are still answered, using DefaultStatus.
+                default:
+                    args = new OperationBaseArgs(association, operation, command, status);
+                    break;
+            }
+            return args;
+        }
+
+        internal OperationBaseArgs ReceiveQuery(DicomAssociation association, DicomOperation operation, DicomCommand command, string sopClass, ushort status)
+        {
+            DicomDataSet commandSet = command.DataSet;
+            QueryRoot root;
+            QueryLevel level;
+            RetrieveType retrieveType;
+            List<string> patientRootClasses, studyRootClasses, patientStudyOnlyClasses, compositeInstanceClasses;
+
+            root = QueryRoot.None;
+            level = QueryLevel.NONE;
+            retrieveType = RetrieveType.Full;
+            patientRootClasses = new List<string> { DicomUIDs.SOPClasses.PatientRootQR_FIND.Value, DicomUIDs.SOPClasses.PatientRootQR_GET.Value, DicomUIDs.SOPClasses.PatientRootQR_MOVE.Value };
+            studyRootClasses = new List<string> { DicomUIDs.SOPClasses.StudyRootQR_FIND.Value, DicomUIDs.SOPClasses.StudyRootQR_GET.Value, DicomUIDs.SOPClasses.StudyRootQR_MOVE.Value };
+            patientStudyOnlyClasses = new List<string> { DicomUIDs.SOPClasses.PatientStudyOnlyQR_FIND.Value, DicomUIDs.SOPClasses.PatientStudyOnlyQR_GET.Value, DicomUIDs.SOPClasses.PatientStudyOnlyQR_MOVE.Value };
+            compositeInstanceClasses = new List<string> { DicomUIDs.SOPClasses.CompositeInstanceRootRetrieve_GET.Value, DicomUIDs.SOPClasses.CompositeInstanceRootRetrieve_MOVE.Value };
+
+            // Worklist and UPS roots are picked by their FIND class alone, and no
+            // QueryRetrieveLevel is read for them, so level stays NONE.
+            if (sopClass == (string)DicomUIDs.SOPClasses.ModalityWorklistQRFIND)
+                root = QueryRoot.ModalityWorklist;
+            else if (sopClass == (string)DicomUIDs.SOPClasses.GeneralPurposeWorklistQRFIND)
+                root = QueryRoot.GeneralPurposeWorklist;
+            else if (sopClass == (string)DicomUIDs.SOPClasses.UnifiedProcedureStepPull)
+                root = QueryRoot.UnifiedProcedureStep;
+            else
+            {
+                if (patientRootClasses.Contains(sopClass))
+                    root = QueryRoot.Patient;
+                else if (studyRootClasses.Contains(sopClass))
+                    root = QueryRoot.Study;
+                else if (patientStudyOnlyClasses.Contains(sopClass))
+                    root = QueryRoot.PatientStudyOnly;
+                else if (compositeInstanceClasses.Contains(sopClass))
+                    root = QueryRoot.CompositeInstance;
+                else if (sopClass.Equals(DicomUIDs.SOPClasses.CompositeInstanceRootRetrieveWithoutBulkData_GET.Value))
+                {
+                    root = QueryRoot.CompositeInstance;
+                    retrieveType = RetrieveType.NoBulkData;
+                }
+
+                // A missing, short or unrecognised QueryRetrieveLevel leaves level as
+                // NONE; any parse failure is swallowed so the query still reaches the
+                // handler.
+                try
+                {
+                    if (commandSet.IdentifierDataSet[Keyword.QueryRetrieveLevel].Exists)
+                    {
+                        string levelText = commandSet.IdentifierDataSet[Keyword.QueryRetrieveLevel].String;
+                        // Level text of four characters or fewer is not parsed and
+                        // leaves level as NONE.
+                        if (levelText.Length > 4)
+                            level = (QueryLevel)Enum.Parse(typeof(QueryLevel), levelText);
+                    }
+                }
+                catch
+                {
+                }
+            }
+
+            Logger.LogDirectional(association.socket, ScanMode.Default, LogLevel.L_DETAILED, "Q/R request received");
+            logger?.LogDirection(association.socket, ScanMode.Default, LogLevel.L_DETAILED, "Q/R request received");
+            return TriggerQueryReceived(association, root, level, operation, retrieveType, command, ref status);
+        }
+
+        internal OperationBaseArgs ReceiveNormalised(DicomAssociation association, DicomOperation operation, DicomCommand command, string sopClass, ushort status)
+        {
+            // The SOP class is stored on the association before the normalised handler
+            // runs.
+            association.metaSopUid = UidString.FromString(sopClass);
+            Logger.LogDirectional(association.socket, ScanMode.Default, LogLevel.L_LOG, "Normalised request received");
+            logger?.LogDirection(association.socket, ScanMode.Default, LogLevel.L_LOG, "Normalised request received");
+            return TriggerNormalisedReceived(association, operation, command, status);
         }
 
         internal static DicomDataSet CreateResponse(DicomDataSet commandSet)

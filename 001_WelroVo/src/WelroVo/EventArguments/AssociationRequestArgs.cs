@@ -50,8 +50,7 @@ namespace WelroVo.EventArguments
         [System.ComponentModel.EditorBrowsable(System.ComponentModel.EditorBrowsableState.Never)]
         public void Reject(byte Reason)
         {
-            // Sets Result and Source to 1 but leaves Rejected false, so calling only this overload
-            // does not raise the internal Rejected flag.
+            this.m_Rejected = true;
             this.m_reason = Reason;
             this.m_source = 1;
             this.m_result = 1;

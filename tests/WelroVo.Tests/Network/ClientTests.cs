@@ -1,0 +1,158 @@
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using WelroVo.Enums;
+using Xunit;
+
+namespace WelroVo.Tests.Network
+{
+    // The library as a client of dcmtk peers (issue 17).
+    public class ClientTests
+    {
+        private const string QrConfig = "NetworkTCPPort = {port}\nMaxPDUSize = 16384\nMaxAssociations = 16\nHostTable BEGIN\ndest = (DEST, localhost, {dest})\nHostTable END\nVendorTable BEGIN\nVendorTable END\nAETable BEGIN\nQRSCP {dir} RW (10, 100mb) {peers}\nAETable END\n";
+
+        private static Peer Archive(string peers = "ANY", int destination = 1)
+        {
+            Peer archive = new Peer();
+            string config = archive.File("qr.cfg", QrConfig.Replace("{peers}", peers).Replace("{dest}", destination.ToString()));
+            return archive.Start("dcmqrscp", "-c " + config);
+        }
+
+        private static DicomDataSet Store(Peer peer, string calledAe)
+        {
+            DicomDataSet image = Net.Image();
+            using (DicomAssociation association = Net.Open(peer.Port, calledAe, Net.CT))
+            {
+                association.SendInstances(image);
+                Assert.Equal(0, association.LastStatus);
+            }
+            return image;
+        }
+
+        [Fact]
+        public void EchoSucceedsAndClosedPortFails()
+        {
+            using (Peer storescp = new Peer().Start("storescp", "{port}"))
+            using (DicomAssociation association = Net.Open(storescp.Port, "ANY", (string)DicomUIDs.SOPClasses.Verification))
+                Assert.Equal(0, association.Echo());
+
+            DicomAssociation closed = new DicomAssociation();
+            SocketException error = Assert.Throws<SocketException>(() => Net.Open(closed, Peer.FreePort(), "ANY"));
+            Assert.Equal(SocketError.ConnectionRefused, error.SocketErrorCode);
+        }
+
+        [Fact]
+        public void CompressedInstanceStoredToUncompressedPeerReadsBackTheSame()
+        {
+            using (Peer storescp = new Peer().Start("storescp", "-od {dir} {port}"))
+            {
+                string plain = Net.Write(Net.Image(), Path.Combine(storescp.Dir, "plain.dcm"));
+                string jpeg = Path.Combine(storescp.Dir, "jpeg.dcm"), expected = Path.Combine(storescp.Dir, "expected.dcm");
+                int exitCode;
+                Peer.Run("dcmcjpeg", "+el " + plain + " " + jpeg, out exitCode);
+                Peer.Run("dcmdjpeg", jpeg + " " + expected, out exitCode);
+                DicomDataSet compressed = Net.Read(jpeg);
+                Assert.Equal("1.2.840.10008.1.2.4.57", compressed.OriginalTS);
+
+                using (DicomAssociation association = Net.Open(storescp.Port, "ANY", Net.CT))
+                {
+                    association.SendInstances(compressed);
+                    Assert.Equal(0, association.LastStatus);
+                }
+
+                string received = Directory.GetFiles(storescp.Dir, "CT.*").Single();
+                Assert.Equal(Peer.Dump(expected), Peer.Dump(received));
+            }
+        }
+
+        [Fact]
+        public void FindReturnsTheStoredPatient()
+        {
+            using (Peer archive = Archive())
+            {
+                DicomDataSet image = Store(archive, "QRSCP");
+                DicomQuery query = new DicomQuery { Root = QueryRoot.Study, Level = QueryLevel.STUDY };
+
+                using (DicomAssociation association = Net.Open(archive.Port, "QRSCP", (string)DicomUIDs.SOPClasses.StudyRootQR_FIND))
+                {
+                    association.Find(QueryRoot.Study, query.QueryDataSet());
+
+                    Assert.Equal(0, association.LastStatus);
+                    DicomDataSet match = association.ReturnedIdentifiers.Single();
+                    Assert.Equal("Net^Patient", match[Keyword.PatientName].String);
+                    Assert.Equal(image.StudyUID, match[Keyword.StudyInstanceUID].String);
+                }
+            }
+        }
+
+        [Fact]
+        public void MoveToTheLibrarysServerAndGetBringTheInstanceBack()
+        {
+            int destination = Peer.FreePort();
+            using (TestServer server = Net.Listen(new TestServer(), destination))
+            using (Peer archive = Archive("ANY", destination))
+            {
+                string moved = null;
+                server.InstanceReceived += (s, e) => { moved = e.Instance.InstanceUID; e.Status = 0; };
+                DicomDataSet image = Store(archive, "QRSCP");
+                DicomDataSet request = new DicomDataSet();
+                request.Add(Keyword.QueryRetrieveLevel, "STUDY");
+                request.Add(Keyword.StudyInstanceUID, image.StudyUID);
+
+                using (DicomAssociation association = Net.Open(archive.Port, "QRSCP", (string)DicomUIDs.SOPClasses.StudyRootQR_MOVE))
+                {
+                    association.Move(QueryRoot.Study, "DEST", request);
+                    Assert.Equal(0, association.LastStatus);
+                }
+                Assert.Equal(image.InstanceUID, moved);
+
+                DicomAssociation get = new DicomAssociation();
+                get.RequestedContexts.Add((string)DicomUIDs.SOPClasses.StudyRootQR_GET);
+                get.RequestedContexts.Add(Net.CT).RequestorSCPRole = true;
+                using (Net.Open(get, archive.Port, "QRSCP"))
+                {
+                    get.Get(QueryRoot.Study, request);
+                    Assert.Equal(0, get.LastStatus);
+                    Assert.Equal(image.InstanceUID, get.ReturnedInstances.Single().InstanceUID);
+                }
+            }
+        }
+
+        [Fact]
+        public void PrintJobReachesDcmprscp()
+        {
+            Peer printer = new Peer();
+            using (printer.Start("dcmprscp", "-c " + printer.File("print.cfg", "[[GENERAL]]\n[PRINT]\nDirectory = {dir}\n[DATABASE]\nDirectory = {dir}\n[[COMMUNICATION]]\n[PRINTSCP]\nAetitle = PRINTSCP\nHostname = localhost\nPort = {port}\nType = LOCALPRINTER\nDisplayFormat = 1,1\nFilmSizeID = 8INX10IN\nMaxPDU = 32768\nSupports12Bit = true\n")))
+            {
+                DicomPrint print = new DicomPrint();
+                DicomDataSet image = Net.Image();
+                foreach (Keyword keyword in new[] { Keyword.SOPClassUID, Keyword.SOPInstanceUID, Keyword.StudyInstanceUID, Keyword.SeriesInstanceUID, Keyword.PatientName, Keyword.PatientID, Keyword.Modality })
+                    image.Remove(keyword);
+                print.Connection = Net.Open(printer.Port, "PRINTSCP", print.MetaSOPClass, (string)DicomUIDs.SOPClasses.BasicAnnotationBox);
+                print.OpenSession();
+
+                print.PrintImage(new DicomImage(image), true, false);
+                print.Close();
+
+                Assert.Equal(0, print.Connection.LastStatus);
+                Assert.Single(Directory.GetFiles(printer.Dir, "HG_*.dcm"));
+            }
+        }
+
+        [Fact]
+        public void AssociationRefusedForItsCallingAeReportsTheRejection()
+        {
+            using (Peer archive = Archive("dest"))
+            using (DicomAssociation association = new DicomAssociation())
+            {
+                association.RequestedContexts.Add((string)DicomUIDs.SOPClasses.Verification);
+
+                DicomException error = Assert.Throws<DicomException>(() => Net.Open(association, archive.Port, "QRSCP", "STRANGER"));
+
+                Assert.Equal(49, error.Code);
+                Assert.Contains("Permanent rejection", error.Message);
+                Assert.Equal(0, Net.Open(association, archive.Port, "QRSCP", "DEST").Echo());
+            }
+        }
+    }
+}
