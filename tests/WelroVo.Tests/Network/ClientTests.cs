@@ -1,6 +1,8 @@
 using System.IO;
 using System.Linq;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using WelroVo.Enums;
 using Xunit;
 
@@ -39,6 +41,28 @@ namespace WelroVo.Tests.Network
             DicomAssociation closed = new DicomAssociation();
             SocketException error = Assert.Throws<SocketException>(() => Net.Open(closed, Peer.FreePort(), "ANY"));
             Assert.Equal(SocketError.ConnectionRefused, error.SocketErrorCode);
+        }
+
+        [Fact]
+        public void EchoOverTlsWithACertificateMadeByTheTest()
+        {
+            Peer storescp = new Peer();
+            int exitCode;
+            Peer.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=localhost -keyout " + storescp.Dir + "/key.pem -out " + storescp.Dir + "/cert.pem", out exitCode);
+            using (storescp.Start("storescp", "+tls {dir}/key.pem {dir}/cert.pem -ic {port}"))
+            using (DicomAssociation association = new DicomAssociation())
+            {
+                association.RequestedContexts.Add((string)DicomUIDs.SOPClasses.Verification);
+                association.InitiateTls += (stream, host, port) =>
+                {
+                    SslStream tls = new SslStream(stream, false, (sender, certificate, chain, errors) => true);
+                    tls.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
+                    return tls;
+                };
+
+                Assert.Equal(0, Net.Open(association, storescp.Port, "ANY").Echo());
+                Assert.IsType<SslStream>(association.SslStream);
+            }
         }
 
         [Fact]

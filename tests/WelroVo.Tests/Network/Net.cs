@@ -76,8 +76,9 @@ namespace WelroVo.Tests.Network
         private static Process Launch(string tool, string args, StringBuilder output)
         {
             Process started = new Process { StartInfo = new ProcessStartInfo(tool, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true } };
-            started.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
-            started.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
+            DataReceivedEventHandler append = (s, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+            started.OutputDataReceived += append;
+            started.ErrorDataReceived += append;
             started.Start();
             started.BeginOutputReadLine();
             started.BeginErrorReadLine();
