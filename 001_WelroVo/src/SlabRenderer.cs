@@ -3,8 +3,9 @@ using System.Drawing;
 using WelroVo;
 
 /// <summary>
-/// The renderer of DicomImageSlab: the ray casting of VolumeRaycaster, limited in depth to a slab
-/// of the given thickness centred on the view plane (the whole depth when the thickness is 0).
+/// The renderer of DicomImageSlab: each pixel is the average of the voxels sampled along its ray
+/// (clipped to the volume like the MIP rays of VolumeRaycaster) inside a slab of the given
+/// thickness centred on the view plane, or along the whole depth when the thickness is 0.
 /// </summary>
 internal class SlabRenderer : VolumeRaycaster
 {
@@ -27,6 +28,54 @@ internal class SlabRenderer : VolumeRaycaster
             Array.Copy(this.fullRange, this.Offset2, 2);
         }
         this.SetDepthRange(this.Offset2[0], this.Offset2[1]);
-        this.RenderVolume(output, size, lookup, colors, scale, stride, pixelSize, expandToRgb);
+        base.AllocateBuffer(size);
+        base.Scale = scale;
+        base.Volume.ApplyVolumeFlags(DicomVolume.ImageFlags.Alpha);
+        this.UpdateMatrices();
+        this.AverageRays();
+        this.CopySliceWithPalette(output, lookup, colors, stride, pixelSize, expandToRgb);
+    }
+
+    private void AverageRays()
+    {
+        int[] size = new int[] { this.Dimensions[0], this.Dimensions[1] };
+        float[] center = new float[] { size[0] / 2f, size[1] / 2f };
+        float[] start = new float[3];
+        float[] end = new float[3];
+        float[] step = new float[] { this.InverseViewProjection[8], this.InverseViewProjection[9], this.InverseViewProjection[10] };
+        GeometryMath.Normalize3(step);
+        for (int k = 0; k < 3; k++)
+        {
+            step[k] *= base.Scale;
+        }
+        Array voxels = base.Volume.RawData;
+        Type element = this.VoxelBuffer.GetType().GetElementType();
+        int steps = 0;
+        for (int row = 0; row < size[1]; row++)
+        {
+            for (int column = 0; column < size[0]; column++)
+            {
+                this.UnprojectPoint(column, row, -1f, start, center, center);
+                this.UnprojectPoint(column, row, 1f, end, center, center);
+                // Rays that miss the volume or the clips get the background value, as in the MIP.
+                double mean = this.SliceIndex;
+                if (this.ClipRay(start, end, ref steps, step))
+                {
+                    double sum = 0;
+                    // Each sample sits in the middle of its step (+0.5 rounds to the nearest
+                    // voxel), so a slab of n slice spacings takes those n slices.
+                    float x = start[0] + step[0] / 2f + 0.5f, y = start[1] + step[1] / 2f + 0.5f, z = start[2] + step[2] / 2f + 0.5f;
+                    for (int i = 0; i < steps; i++)
+                    {
+                        sum += Convert.ToDouble(voxels.GetValue((int)z * base.Volume.ColumnStride + (int)y * base.Volume.RowStride + (int)x));
+                        x += step[0];
+                        y += step[1];
+                        z += step[2];
+                    }
+                    mean = sum / steps;
+                }
+                this.VoxelBuffer.SetValue(Convert.ChangeType(mean, element), row * size[0] + column);
+            }
+        }
     }
 }

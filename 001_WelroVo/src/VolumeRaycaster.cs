@@ -654,7 +654,7 @@ internal class VolumeRaycaster : VolumeSliceLoader
         return max;
     }
 
-    private bool ClipRay(float[] start, float[] end, ref int steps, float[] step)
+    protected bool ClipRay(float[] start, float[] end, ref int steps, float[] step)
     {
         // The clip planes may shorten start and end in place. A false result means the ray misses
         // the kept region altogether.
