@@ -27,13 +27,12 @@ namespace WelroVo
 			// geometry.
 			if (resampler.Volume.Slices.Count == 1)
 			{
-				// The horizontal and vertical centre both use Size.Width, so the point is (W/2,
-				// W/2). For a 512-wide image this is (256, 256).
-				Point3D loc = ImageToWorld(new PointF(Size.Width / 2f, Size.Width / 2f)).Value;
+				// The view is centred on the centre of the image, (W/2, H/2).
+				Point3D loc = ImageToWorld(new PointF(Size.Width / 2f, Size.Height / 2f)).Value;
 				Point3D targ = ImageToWorld(new PointF(Size.Width / 2f, 0)).Value;
 				// The view direction is the cross product of the vectors from the centre to the
 				// left-edge midpoint and to the top-edge midpoint.
-				Vector3D vi = Vector3D.CrossProduct(ImageToWorld(new PointF(0, Size.Width / 2f)).Value - loc, targ - loc);
+				Vector3D vi = Vector3D.CrossProduct(ImageToWorld(new PointF(0, Size.Height / 2f)).Value - loc, targ - loc);
 				vi.Normalize();
 
 				// The up vector points from the top-edge midpoint toward the centre.

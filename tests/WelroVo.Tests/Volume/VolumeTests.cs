@@ -76,6 +76,40 @@ namespace WelroVo.Tests.Volume
             Assert.Equal(1000, volume.Slices[5].UShortPixels[9 * 12 + 6]);
         }
 
+        static DicomDataSetCollection Sequence(Keyword keyword, string value)
+        {
+            DicomDataSet item = new DicomDataSet();
+            item.Add(keyword, value);
+            return new DicomDataSetCollection { item };
+        }
+
+        [Fact]
+        public void MultiFrameImageStacksItsFramesByPlanePosition()
+        {
+            DicomImage image = Slice(0, "0\\0\\0", columns: 4, rows: 4);
+            DicomDataSet ds = image.DataSet;
+            ds.Add(Keyword.NumberOfFrames, "3");
+            DicomDataSet shared = new DicomDataSet();
+            shared.Add(Keyword.PlaneOrientationSequence, Sequence(Keyword.ImageOrientationPatient, "1\\0\\0\\0\\1\\0"));
+            shared.Add(Keyword.PixelMeasuresSequence, Sequence(Keyword.PixelSpacing, "1\\1"));
+            ds.Add(Keyword.SharedFunctionalGroupsSequence, new DicomDataSetCollection { shared });
+            DicomDataSetCollection frames = new DicomDataSetCollection();
+            for (int f = 0; f < 3; f++)
+            {
+                frames.Add(new DicomDataSet());
+                frames[f].Add(Keyword.PlanePositionSequence, Sequence(Keyword.ImagePositionPatient, "0\\0\\" + (10 - 2 * f)));
+            }
+            ds.Add(Keyword.PerFrameFunctionalGroupsSequence, frames);
+            ds.Add(Keyword.PixelData, Enumerable.Range(0, 48).Select(i => (ushort)(i / 16 + 1)).ToArray());
+
+            DicomVolume volume = new DicomVolume(image);
+
+            // Frame 3 lies lowest, so it becomes slice 0; the slices are 2 mm apart.
+            Assert.Equal(new[] { 3, 2, 1 }, volume.Slices.Select(s => s.FrameIndex));
+            Assert.Equal(new[] { 3, 2, 1 }, volume.Slices.Select(s => (int)s.UShortPixels[0]));
+            Assert.Equal(new[] { 0f, 0, 2, 0, 0, 0, 6, 1 }, volume.OrientationMatrix.Skip(8));
+        }
+
         [Theory]
         [InlineData("0\\1\\0\\0\\0\\-1", null, 532)]
         [InlineData(null, "-1\\-8\\26", 533)]
@@ -104,6 +138,10 @@ namespace WelroVo.Tests.Volume
             mpr.RenderColorSlice(image, new[] { 20, 20 }, Lut, null, 20, 1, false);
 
             AssertCube(image, left, right, top, bottom);
+            // The image plane (DicomImageMPR.ImagePlane) passes through the view point.
+            float[] world = new float[3];
+            mpr.ScreenToWorldReverse(10f, 10f, new[] { 20, 20 }, world);
+            Assert.True(Math.Abs(world[0] - x) + Math.Abs(world[1] - y) + Math.Abs(world[2] - z) < 1e-4f, string.Join(",", world));
         }
 
         [Fact]
@@ -142,6 +180,30 @@ namespace WelroVo.Tests.Volume
             AssertCube(rayTrace, left, right, top, bottom);
             AssertCube(native, left, right, top, bottom);
             Assert.Equal(110 / 4, shearWarp[axis == 1 ? 15 * 20 + 5 : 5 * 20 + 5]);
+        }
+
+        [Fact]
+        public void ClipCutsTheProjectionUntilReleased()
+        {
+            float[] centre = { 0f, 0f, 26f }, normal = { 0f, 0f, 1f }, up = { 1f, 0f, 0f };
+            int[] size = { 20, 20 };
+            // What DicomImage3DVolume.Clip adds: the half-space of voxel columns up to 5.5.
+            ConvexVolume clip = new ConvexVolume(1);
+            clip.SetPlane(new[] { 5.5f, 0f, 0f }, new[] { 1f, 0f, 0f }, 0);
+            VolumeRaycaster shearWarp = Looking(new VolumeRaycaster(Cube()), centre, normal, up), rayTrace = Looking(new VolumeRaycaster(Cube()), centre, normal, up);
+            shearWarp.AddSlice(clip);
+            rayTrace.AddSlice(clip);
+            byte[] image = new byte[400];
+
+            shearWarp.RenderMasked(image, Lut, null, size, 20, 1, false);
+            AssertCube(image, 7, 10, 8, 9);
+            Assert.Equal(0, image[15 * 20 + 5]);
+            rayTrace.RenderVolume(image, size, Lut, null, 1f, 20, 1, false);
+            AssertCube(image, 7, 10, 8, 9);
+
+            shearWarp.Release();
+            shearWarp.RenderMasked(image, Lut, null, size, 20, 1, false);
+            AssertCube(image, 7, 10, 8, 11);
         }
 
         [Fact]
