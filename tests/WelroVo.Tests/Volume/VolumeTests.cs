@@ -12,7 +12,7 @@ namespace WelroVo.Tests.Volume
     // point; the test LUT maps a value v to v / 4.
     public class VolumeTests
     {
-        internal static DicomImage Slice(int k, string position, string orientation = "1\\0\\0\\0\\1\\0", string spacing = "1\\1", int columns = 12, int rows = 16)
+        static DicomImage Slice(int k, string position, string orientation = "1\\0\\0\\0\\1\\0", string spacing = "1\\1", int columns = 12, int rows = 16)
         {
             DicomImage image = new DicomImage();
             DicomDataSet ds = image.DataSet;
@@ -37,7 +37,7 @@ namespace WelroVo.Tests.Volume
         }
 
         // The slices are added out of order; the volume sorts them along the normal.
-        internal static DicomVolume Cube(string spacing = "1\\1")
+        static DicomVolume Cube(string spacing = "1\\1")
         {
             DicomImageCollection images = new DicomImageCollection();
             for (int n = 0; n < 12; n++)
@@ -234,6 +234,8 @@ namespace WelroVo.Tests.Volume
             Vector3 mapped = Vector3.TransformCoordinate(texture, fine.VoxelToWorld * coarse.WorldToVoxel);
 
             Assert.True(Vector3.Distance(new Vector3(-1, 1, 25), patient) < 1e-4f, patient.ToString());
+            // The 16 mm of rows is the longest side that a zoom of 1 fits to the view.
+            Assert.Equal(16f, fine.MaxExtent, 3);
             // Voxel (2, 4, 2) of the coarse series.
             Assert.True(Vector3.Distance(new Vector3(2.5f / 6, 4.5f / 8, 2.5f / 6), mapped) < 1e-5f, mapped.ToString());
         }
