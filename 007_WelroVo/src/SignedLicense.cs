@@ -56,7 +56,6 @@ internal class SignedLicense : WelroVo.LicenseManager
     private static byte[] FindSignedLicense()
     {
         List<string> checkedPaths = new List<string>();
-        RSACryptoServiceProvider provider = CreatePublicKeyProvider();
         try
         {
             // Dynamic assemblies have no file on disk to hash, so they are skipped.
@@ -68,7 +67,7 @@ internal class SignedLicense : WelroVo.LicenseManager
                 {
                     if (checkedPaths.Contains(path))
                         continue;
-                    byte[] payload = VerifyLicenseFile(provider, path);
+                    byte[] payload = VerifyLicenseFile(path);
                     checkedPaths.Add(path);
                     if (payload != null)
                         return payload;
@@ -101,7 +100,7 @@ internal class SignedLicense : WelroVo.LicenseManager
                     // phases. The file name and the code base often resolve to the same file.
                     if (checkedPaths.Contains(path))
                         continue;
-                    byte[] payload = VerifyLicenseFile(provider, path);
+                    byte[] payload = VerifyLicenseFile(path);
                     checkedPaths.Add(path);
                     if (payload != null)
                         return payload;
@@ -150,7 +149,7 @@ internal class SignedLicense : WelroVo.LicenseManager
     /// signature covers the hash of the file, the licence text and the payload.
     /// Returns the decoded payload, or null if no valid licence file was found.
     /// </summary>
-    private static byte[] VerifyLicenseFile(RSACryptoServiceProvider provider, string path)
+    private static byte[] VerifyLicenseFile(string path)
     {
         if (string.IsNullOrEmpty(path))
             return null;
@@ -260,7 +259,7 @@ internal class SignedLicense : WelroVo.LicenseManager
             }
             reader.Close();
 
-            if (!provider.VerifyData(signedData, new SHA1CryptoServiceProvider(), signature))
+            if (!CreatePublicKeyProvider().VerifyData(signedData, new SHA1CryptoServiceProvider(), signature))
             {
                 Logger.LogConfigValue("Licence file verification", "Failed");
                 return null;
