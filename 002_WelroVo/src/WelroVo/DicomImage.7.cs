@@ -232,7 +232,7 @@ namespace WelroVo
         private Bitmap RenderBitmap(bool Interpolate, Matrix ViewMatrix, Rectangle ScaledRectangle, int DisplayCapability)
         {
             bool Monochrome = DisplayModeUsed == DisplayMode.Monochrome;
-            int ColourPixelWidth = DicomGlobal.GetRegWord("ColourPixelWidth", DicomGlobal.MultimediaTimer == Corner.East ? 4 : 3);
+            int ColourPixelWidth = DicomGlobal.GetRegWord("ColourPixelWidth", DicomGlobal.MultimediaTimer == Corner.West ? 4 : 3);
             int BytesPerPixel = Monochrome ? 1 : ColourPixelWidth;
             PixelFormat ColourFormat = DicomGlobal.MultimediaTimer == Corner.East ? PixelFormat.Format24bppRgb : PixelFormat.Format32bppArgb;
             // A registry value of 3 bytes per pixel forces a 24-bit format even when a 32-bit
@@ -255,6 +255,9 @@ namespace WelroVo
             {
                 byte[] rendered = RenderImage(null, null, ScaledRectangle, DrawType, ViewMatrix, ScaledRectangle, rawStride, BytesPerPixel,
                     8, null, true, DrawTarget.Lowest, DisplayCapability, true, true, Interpolate, true);
+                // The render writes colour bytes only, so 4-byte rows get an opaque alpha here.
+                if (BytesPerPixel == 4)
+                    for (int i = 3; i < rendered.Length; i += 4) rendered[i] = 255;
                 // The rendered array is pinned so the GDI+ bitmap built over its address can read
                 // it without the garbage collector moving it; the finally block frees the pin on
                 // every path.
