@@ -87,6 +87,9 @@ namespace WelroVo
                 // land on the stored pixel grid. The last two arguments pass signedness and
                 // whether MONOCHROME1 inversion applies.
                 RenderToBuffer(bitsAllocated, samplesPerPixel, new Matrix(), bounds, frame, pixelData0, bytesPerSample, PixelRepresentation > 0, DataSet.EffectivePhotometricInterpretation == "MONOCHROME1");
+                // A copied 16- or 32-bit frame is written back, so the frame held by RawPixels is burned too.
+                if (pixelData0 != pixelData1)
+                    Buffer.BlockCopy(pixelData0, 0, (Array)pixels, 0, pixelData0.Length);
                 var p = new PixelData2(pixelData0, DataSet);
                 // The burned buffer replaces the cached frame, so later reads see the annotations.
                 DataSet.Pixels.CacheFrames(p, frame, FrameCount, DataSet, null, true);
