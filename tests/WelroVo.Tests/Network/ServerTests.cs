@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Threading;
 using WelroVo.Enums;
 using Xunit;
 
@@ -29,7 +30,7 @@ namespace WelroVo.Tests.Network
                 Assert.Contains("Received Echo Response (Success)", Client("echoscu", "127.0.0.1 " + port));
 
                 Assert.True(verified);
-                Assert.True(closed);
+                Assert.True(SpinWait.SpinUntil(() => closed, 5000));
             }
         }
 
