@@ -243,7 +243,8 @@ namespace WelroVo
             }
             PixelFormat Format = Monochrome ? PixelFormat.Format8bppIndexed : ColourFormat;
 
-            DrawType DrawType = Monochrome ? DrawType.MONO8 : DrawType.RGB;
+            // GDI+ keeps colour rows in blue, green, red order.
+            DrawType DrawType = Monochrome ? DrawType.MONO8 : DrawType.BGR;
 
             int rawStride = ScaledRectangle.Width * BytesPerPixel;
             // Rounds the stride up to a multiple of 4 bytes, as GDI+ requires for bitmap rows;

@@ -110,6 +110,7 @@ namespace WelroVo
                         // The path is built from the point list as given. Polygons need their
                         // points in drawing order.
                         path.AddLines(Points);
+                        path.CloseFigure();
                         Roi = new Region(path);
                         break;
                     }

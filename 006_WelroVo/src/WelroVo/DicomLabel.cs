@@ -80,7 +80,8 @@ namespace WelroVo
 
 		private object tag;
 
-		private Plane3D plane;
+		// A Plane3D, held as object so that DicomLabel also loads where WPF is missing (Mono).
+		private object plane;
 
 		[NonSerialized]
 		private Delegates.LabelChangedHandler invalidateHandler;
@@ -475,7 +476,7 @@ namespace WelroVo
 		{
 			get
 			{
-				return plane;
+				return (Plane3D)(plane ?? default(Plane3D));
 			}
 			// Only Create3DLabel sets the plane, and only together with the Image3D scale mode.
 			private set
