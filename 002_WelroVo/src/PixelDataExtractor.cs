@@ -223,7 +223,8 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 			{
 				// Each frame gets its own array of num2 / elementSize elements; for example a
 				// 512-byte frame of ushort gives 256 elements, starting at element i * 256.
-				T[] array = DicomHelpers.CreateArray<T>((long)num2 / elementSize);
+				// The frame keeps the caller's element type, so short[] data read as ushort[] stays short[].
+				T[] array = (T[])Array.CreateInstance(pixels.GetType().GetElementType(), (long)num2 / elementSize);
 				DicomHelpers.CopyElements<T>(pixels, i * (long)num2 / elementSize, array, 0, (long)num2 / elementSize);
 				this.ProcessFrame(array, i, dataSet);
 			}

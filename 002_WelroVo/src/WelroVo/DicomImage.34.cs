@@ -151,12 +151,13 @@ namespace WelroVo
         }
 
         /// <summary>
-        /// This converts a frame count to seconds. For example, 30 at a rate of 15 gives 2. A zero
-        /// rate gives infinity, or NaN when value is also zero.
+        /// This converts a frame time in seconds to the milliseconds the cine clock counts, sped
+        /// up by the rate. For example, 0.04 at a rate of 2 gives 20. A zero rate gives infinity,
+        /// or NaN when value is also zero.
         /// </summary>
         private float ToCineTime(float value)
         {
-            return value / CineRate;
+            return value * 1000f / CineRate;
         }
 
         internal class ImageGeometry

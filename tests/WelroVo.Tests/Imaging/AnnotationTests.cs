@@ -1,0 +1,60 @@
+using System.Drawing;
+using System.Linq;
+using WelroVo.Enums;
+using WelroVo.Tests.Support;
+using Xunit;
+
+namespace WelroVo.Tests.Imaging
+{
+    public class AnnotationTests
+    {
+        private static DicomLabel Label(LabelType type, RectangleF area)
+        {
+            return new DicomLabel { LabelType = type, ScaleMode = ScaleMode.doLabelScaleImage, Area = area };
+        }
+
+        [Fact]
+        public void RectangleLabelMeasuresThePatchUnderIt()
+        {
+            // A 3 x 3 patch of 50, 60, 70 in rows, on a background of 0.
+            DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => x >= 2 && x < 5 && y >= 3 && y < 6 ? 50 + 10 * (y - 3) : 0);
+            DicomLabel label = Label(LabelType.Rectangle, new RectangleF(2, 3, 3, 3));
+
+            Assert.Equal(9f, label.ROIArea(image));
+            Assert.Equal(60.0, label.ROIMean(image, false), 6);
+            Assert.Equal(50.0, label.ROIMin(image, false));
+            Assert.Equal(70.0, label.ROIMax(image, false));
+            Assert.Equal(8.660254, label.ROIStandardDeviation(image, false), 5);
+            Assert.Equal(9, label.ROIValues(image, false).Length);
+        }
+
+        [Fact]
+        public void ShapesMeasureTheirOwnArea()
+        {
+            DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => x);
+            DicomLabel polygon = Label(LabelType.Polygon, RectangleF.Empty);
+            polygon.Points = new[] { new PointF(0, 0), new PointF(4, 0), new PointF(4, 4), new PointF(0, 4) };
+
+            Assert.Equal(16f, polygon.ROIArea(image));
+            Assert.Equal(16f * 3.1415927f, Label(LabelType.Ellipse, new RectangleF(0, 0, 8, 8)).ROIArea(image), 3);
+            Assert.Equal(5f, Label(LabelType.Line, new RectangleF(0, 0, 3, 4)).ROILength(image));
+            Assert.Equal(0.0, Label(LabelType.Line, new RectangleF(0, 0, 3, 4)).ROIMean(image, false));
+        }
+
+        [Fact]
+        public void BurnedLabelsBecomePixelValues()
+        {
+            DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => 100);
+            DicomLabel label = Label(LabelType.Rectangle, new RectangleF(1, 1, 5, 5));
+            label.Pen = new Pen(Color.White, 1);
+            image.Labels.Add(label);
+
+            image.BurnAnnotations();
+
+            float[] pixels = image.PixelValuesByFrame(1, false);
+            Assert.Equal(65025f, pixels[1 * 8 + 3]);
+            Assert.Equal(100f, pixels[3 * 8 + 3]);
+            Assert.Equal(100f, pixels[0]);
+        }
+    }
+}

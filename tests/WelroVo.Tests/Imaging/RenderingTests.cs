@@ -1,0 +1,134 @@
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Linq;
+using WelroVo.Enums;
+using WelroVo.Tests.Support;
+using Xunit;
+
+namespace WelroVo.Tests.Imaging
+{
+    public class RenderingTests
+    {
+        private static int[] Row(Bitmap bitmap, int y)
+        {
+            return Enumerable.Range(0, bitmap.Width).Select(x => (int)bitmap.GetPixel(x, y).R).ToArray();
+        }
+
+        [Fact]
+        public void WindowMapsPixelValuesToGreyLevels()
+        {
+            DicomImage image = SyntheticImages.Mono16(1, 5, 1, (x, y, z) => x * 100);
+            image.Width = 200;
+            image.Level = 200;
+
+            using (Bitmap bitmap = image.Bitmap())
+            {
+                Assert.Equal(new[] { 0, 0, 127, 255, 255 }, Row(bitmap, 0));
+                Assert.Equal(255, bitmap.GetPixel(2, 0).A);
+            }
+            image.Invert = true;
+            using (Bitmap bitmap = image.Bitmap())
+                Assert.Equal(new[] { 255, 255, 127, 0, 0 }, Row(bitmap, 0));
+        }
+
+        [Fact]
+        public void SignedPixelsAndRescaleAreWindowedAfterTheModalityTransform()
+        {
+            // Stored -200, -100, 0, 100 rescale to -300, -100, 100, 300.
+            DicomImage image = SyntheticImages.Mono16(1, 4, 1, (x, y, z) => x * 100 - 200, signed: true);
+            image.DataSet.Add(Keyword.RescaleSlope, 2);
+            image.DataSet.Add(Keyword.RescaleIntercept, 100);
+            image.Width = 400;
+            image.Level = 0;
+
+            using (Bitmap bitmap = image.Bitmap())
+                Assert.Equal(new[] { 0, 63, 191, 255 }, Row(bitmap, 0));
+        }
+
+        // An 8-bit image of one row, samplesPerPixel samples a pixel.
+        private static DicomImage Colour(string photometric, int samplesPerPixel, byte[] pixels)
+        {
+            DicomImage image = new DicomImage();
+            DicomDataSet data = image.DataSet;
+            data.ValidationTypes = ValidationTypes.None;
+            data.Add(Keyword.Rows, 1);
+            data.Add(Keyword.Columns, pixels.Length / samplesPerPixel);
+            data.Add(Keyword.SamplesPerPixel, samplesPerPixel);
+            data.Add(Keyword.PhotometricInterpretation, photometric);
+            data.Add(Keyword.BitsAllocated, 8);
+            data.Add(Keyword.BitsStored, 8);
+            data.Add(Keyword.HighBit, 7);
+            data.Add(Keyword.PixelRepresentation, 0);
+            data.Add(Keyword.PlanarConfiguration, 0);
+            data.Add(Keyword.PixelData, pixels);
+            return image;
+        }
+
+        private static string Colours(DicomImage image)
+        {
+            using (Bitmap bitmap = image.Bitmap())
+                return string.Join(" ", Enumerable.Range(0, bitmap.Width).Select(x => bitmap.GetPixel(x, 0)).Select(c => c.R / 32 + "" + c.G / 32 + c.B / 32));
+        }
+
+        [Fact]
+        public void ColourImagesKeepTheirChannels()
+        {
+            Assert.Equal("700 070 007", Colours(Colour("RGB", 3, new byte[] { 255, 0, 0, 0, 255, 0, 0, 0, 255 })));
+            // Red, green and blue in full-range YCbCr.
+            Assert.Equal("700 070 007", Colours(Colour("YBR_FULL", 3, new byte[] { 76, 85, 255, 150, 44, 21, 29, 255, 107 })));
+
+            // A palette running from green (index 0) to red (index 255).
+            DicomImage palette = Colour("PALETTE COLOR", 1, new byte[] { 0, 255 });
+            foreach (Keyword descriptor in new[] { Keyword.RedPaletteColorLookupTableDescriptor, Keyword.GreenPaletteColorLookupTableDescriptor, Keyword.BluePaletteColorLookupTableDescriptor })
+                palette.DataSet.Add(descriptor, new ushort[] { 256, 0, 16 });
+            palette.DataSet.Add(Keyword.RedPaletteColorLookupTableData, Enumerable.Range(0, 256).Select(i => (ushort)(i * 257)).ToArray());
+            palette.DataSet.Add(Keyword.GreenPaletteColorLookupTableData, Enumerable.Range(0, 256).Select(i => (ushort)(65535 - i * 257)).ToArray());
+            palette.DataSet.Add(Keyword.BluePaletteColorLookupTableData, new ushort[256]);
+            Assert.Equal("070 700", Colours(palette));
+        }
+
+        [Fact]
+        public void RotateAndFlipMoveThePixels()
+        {
+            // Quadrants 10 20 over 30 40.
+            DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => 10 + 10 * (x / 4) + 20 * (y / 4));
+            image.Width = 256;
+            image.Level = 128;
+            Size size = new Size(8, 8);
+            image.RotateState = RotateState.Right;
+            using (Bitmap bitmap = image.Bitmap(size, PixelFormat.Format32bppArgb, image.Matrix(size)))
+                Assert.Equal(new[] { 29, 9 }, new[] { bitmap.GetPixel(1, 1).R, bitmap.GetPixel(6, 1).R }.Select(v => (int)v));
+
+            image.RotateState = RotateState.Normal;
+            image.FlipState = FlipState.Horizontal;
+            using (Bitmap bitmap = image.Bitmap(size, PixelFormat.Format32bppArgb, image.Matrix(size)))
+                Assert.Equal(new[] { 19, 9 }, new[] { bitmap.GetPixel(1, 1).R, bitmap.GetPixel(6, 1).R }.Select(v => (int)v));
+        }
+
+        [Fact]
+        public void ImageAndScreenPointsConvertThroughTheViewer()
+        {
+            DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => x);
+            using (DicomViewer viewer = new DicomViewer { Size = new Size(100, 100) })
+            {
+                viewer.Images.Add(image);
+
+                Assert.Equal(new PointF(12.5f, 12.5f), image.ImageToScreen(new PointF(1, 1), viewer));
+                Assert.Equal(new PointF(4, 4), image.ScreenToImage(new PointF(50, 50), viewer));
+            }
+        }
+
+        [Fact]
+        public void RenderToArrayGivesTheFramesGreyLevels()
+        {
+            DicomImage image = SyntheticImages.Mono16(1, 3, 2, (x, y, z) => x * 100 + z * 200);
+            image.Width = 400;
+            image.Level = 200;
+            byte[] grey = new byte[3];
+
+            image.RenderToArray(grey, false, 8, 2);
+
+            Assert.Equal(new byte[] { 127, 191, 255 }, grey);
+        }
+    }
+}
