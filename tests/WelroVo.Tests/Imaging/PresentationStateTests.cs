@@ -26,6 +26,8 @@ namespace WelroVo.Tests.Imaging
             DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => x * 60 + y * 5);
             image.Width = 300;
             image.Level = 250;
+            image.Zoom = 2;
+            image.Scroll = new PointF(1, 2);
             image.RotateState = RotateState.Right;
             image.FlipState = FlipState.Horizontal;
             image.Labels.Add(new DicomLabel { LabelType = LabelType.Rectangle, ScaleMode = ScaleMode.doLabelScaleImage, Area = new RectangleF(1, 1, 3, 3) });

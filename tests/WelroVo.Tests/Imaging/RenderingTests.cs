@@ -115,7 +115,30 @@ namespace WelroVo.Tests.Imaging
 
                 Assert.Equal(new PointF(12.5f, 12.5f), image.ImageToScreen(new PointF(1, 1), viewer));
                 Assert.Equal(new PointF(4, 4), image.ScreenToImage(new PointF(50, 50), viewer));
+                image.StretchMode = StretchModes.NoStretch;
+                image.Zoom = 2;
+                image.Scroll = new PointF(10, 20);
+
+                Assert.Equal(new PointF(12, 22), image.ImageToScreen(new PointF(1, 1), viewer));
+                Assert.Equal(new PointF(20, 15), image.ScreenToImage(new PointF(50, 50), viewer));
             }
+        }
+
+        [Fact]
+        public void VoiLutSequenceItemReplacesTheWindow()
+        {
+            DicomImage image = SyntheticImages.Mono16(1, 4, 1, (x, y, z) => x);
+            DicomDataSet item = new DicomDataSet();
+            item.Add(Keyword.LUTDescriptor, new ushort[] { 4, 0, 8 });
+            item.Add(Keyword.LUTData, new ushort[] { 0, 50, 100, 255 });
+            image.DataSet.Add(Keyword.VOILUTSequence, new DicomDataSetCollection { item });
+
+            image.VoiLUT = 1;
+            using (Bitmap bitmap = image.Bitmap())
+                Assert.Equal(new[] { 0, 50, 100, 255 }, Row(bitmap, 0));
+            image.VoiLUT = 0;
+            using (Bitmap bitmap = image.Bitmap())
+                Assert.Equal(new[] { 0, 85, 170, 255 }, Row(bitmap, 0));
         }
 
         [Fact]
