@@ -54,16 +54,14 @@ namespace WelroVo.Tests.Imaging
             image.DataSet.Add(Keyword.Modality, "OT");
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            DicomDataSet state = new DicomDataSet();
+            DicomDataSet state;
             try
             {
-                // The file is written and read through the code behind Write's and Read's licence checks.
                 using (FileStream file = File.Create(Path.Combine(dir, "image.dcm")))
-                    new StreamSourceEntry(file, true, ScanMode.Small, true, image.DataSet.CompressedFrameStream, 0L).BeginStore(ScanMode.Small, image.DataSet, true, DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian, null, null);
+                    Part10.WriteTo(file, image.DataSet);
                 using (Process dcmpsmk = Process.Start(new ProcessStartInfo("dcmpsmk", "+Vw image.dcm state.dcm") { WorkingDirectory = dir, UseShellExecute = false }))
                     dcmpsmk.WaitForExit();
-                using (FileStream file = File.OpenRead(Path.Combine(dir, "state.dcm")))
-                    new StreamSourceEntry(file, false, ScanMode.Default, true, null, 0L).ReadFrom(state, ScanMode.Default);
+                state = Part10.Read(Path.Combine(dir, "state.dcm"));
             }
             finally
             {
