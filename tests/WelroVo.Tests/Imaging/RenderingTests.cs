@@ -29,6 +29,10 @@ namespace WelroVo.Tests.Imaging
             image.Invert = true;
             using (Bitmap bitmap = image.Bitmap())
                 Assert.Equal(new[] { 255, 255, 127, 0, 0 }, Row(bitmap, 0));
+            // The 8-bit grey bitmap gives the same levels.
+            image.DisplayMode = DisplayMode.Monochrome;
+            using (Bitmap bitmap = image.Bitmap())
+                Assert.Equal(new[] { 255, 255, 127, 0, 0 }, Row(bitmap, 0));
         }
 
         [Fact]
