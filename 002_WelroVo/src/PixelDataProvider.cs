@@ -602,7 +602,15 @@ internal abstract class PixelDataProvider : IDisposable
         Parallel.For(0, frameCount, index =>
         {
             DicomHelpers.ValidateFrameIndex(index + 1, dataSet);
-            frames[index] = this.CreateFrame(index + 1, dataSet, null, true).Pixels;
+            PixelData2 pixels = this.CreateFrame(index + 1, dataSet, null, true);
+            frames[index] = pixels.Pixels;
+            // A frame cached earlier can sit in a longer pooled array; the frame array holds only
+            // its own samples.
+            if (frames[index].Length > pixels.SampleCount)
+            {
+                frames[index] = Array.CreateInstance(pixels.PixelType.GetElementType(), pixels.SampleCount);
+                Array.Copy(pixels.Pixels, frames[index], pixels.SampleCount);
+            }
         });
         DicomGlobal.ReuseOnlyExactArraySize = reuseOnlyExact;
         return frames;

@@ -7,16 +7,16 @@ namespace WelroVo.Tests.Support
     // licence checks (StreamSourceEntry.ReadFrom and BeginStore).
     internal static class Part10
     {
-        internal static byte[] Write(DicomDataSet ds, string transferSyntax = "1.2.840.10008.1.2.1", bool part10 = true, DicomDataSet meta = null)
+        internal static byte[] Write(DicomDataSet ds, string transferSyntax = "1.2.840.10008.1.2.1", bool part10 = true, DicomDataSet meta = null, object quality = null)
         {
             MemoryStream ms = new MemoryStream();
-            WriteTo(ms, ds, transferSyntax, part10, meta);
+            WriteTo(ms, ds, transferSyntax, part10, meta, quality);
             return ms.ToArray();
         }
 
-        internal static void WriteTo(Stream stream, DicomDataSet ds, string transferSyntax = "1.2.840.10008.1.2.1", bool part10 = true, DicomDataSet meta = null)
+        internal static void WriteTo(Stream stream, DicomDataSet ds, string transferSyntax = "1.2.840.10008.1.2.1", bool part10 = true, DicomDataSet meta = null, object quality = null)
         {
-            new StreamSourceEntry(stream, true, ScanMode.Small, true, ds.CompressedFrameStream, 0L).BeginStore(ScanMode.Small, ds, part10, transferSyntax, null, meta);
+            new StreamSourceEntry(stream, true, ScanMode.Small, true, ds.CompressedFrameStream, 0L).BeginStore(ScanMode.Small, ds, part10, transferSyntax, quality, meta);
         }
 
         internal static DicomDataSet Read(Stream stream, DicomDataSet into = null)
