@@ -51,8 +51,8 @@ class ContentTypeList : List<ContentType>
     {
         return new ContentTypeList()
         {
-            {new ContentType(ContentTypes.JsonSinglePart.MainType, DicomUIDs.TransferSyntaxes.ImplicitVRLittleEndian)},
-            {new ContentType(ContentTypes.JsonSinglePart.MainType, DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian)},
+            {new ContentType(ContentTypes.JsonSinglePart.MainType, DicomUIDs.TransferSyntaxes.ImplicitVRLittleEndian, null, false)},
+            {new ContentType(ContentTypes.JsonSinglePart.MainType, DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian, null, false)},
             {new ContentType(ContentTypes.DicomXML.SubType, DicomUIDs.TransferSyntaxes.ImplicitVRLittleEndian, null, true)},
             {new ContentType(ContentTypes.DicomXML.SubType, DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian, null, true)}
         };
@@ -76,7 +76,7 @@ class ContentTypeList : List<ContentType>
         var list = new ContentTypeList();
         foreach (string ts in configurationSettings)
         {
-            list.Add(new ContentType(ContentTypes.JsonSinglePart.MainType, ts));
+            list.Add(new ContentType(ContentTypes.JsonSinglePart.MainType, ts, null, false));
             // Each syntax yields three entries, so n settings give 3n types.
             list.Add(new ContentType(ContentTypes.JsonMultiPart.SubType, ts, null, true));
             list.Add(new ContentType(ContentTypes.DicomXML.SubType, ts, null, true));

@@ -216,10 +216,6 @@ namespace WelroVo.DicomWeb
           return true;
       }
 
-      if (string.IsNullOrEmpty(TransferSyntax))
-        return false;
-      if (TransferSyntax.Equals("*"))
-        return false;
       if (Multi != other.Multi)
         return false;
       if (Type.Split('/').Length != 2)
@@ -237,7 +233,9 @@ namespace WelroVo.DicomWeb
 
       if (!sameType && !wildcardMatch)
         return false;
-      // An empty or "*" transfer syntax on the other side accepts any syntax on this side.
+      // An empty or "*" transfer syntax on either side accepts any syntax on the other.
+      if (string.IsNullOrEmpty(TransferSyntax) || TransferSyntax.Equals("*"))
+        return true;
       if (string.IsNullOrEmpty(other.TransferSyntax))
         return true;
       if (other.TransferSyntax == "*")

@@ -77,6 +77,11 @@ namespace WelroVo.DicomWeb
             bool Async = false, bool streamResponse = false)
         {
             useAsync = Async;
+            // Only this library's own controllers are taken from its assembly: testing the others
+            // (e.g. DicomImage3D, whose WPF signatures Mono cannot load) would stop the lookup.
+            Configuration.Services.Replace(typeof(IHttpControllerTypeResolver), new DefaultHttpControllerTypeResolver(t =>
+                (t.Assembly != typeof(DicomWebServer).Assembly || t.Namespace == typeof(Internal.RestfulController).Namespace)
+                && t.IsClass && t.IsVisible && !t.IsAbstract && typeof(IHttpController).IsAssignableFrom(t) && t.Name.EndsWith("Controller")));
 
             // Streamed responses can only be set on a self-host configuration. Other hosts ignore
             // streamResponse.
@@ -140,13 +145,13 @@ namespace WelroVo.DicomWeb
             // and WADO routes.
             Configuration.Routes.MapHttpRoute("Stow",
                 StowPrefix + "/studies/{studyuid}",
-                new { option = "stow", instanceRef, action = "Post", studyuid = RouteParameter.Optional },
+                new { controller = "stow", ServerIndex = instanceRef, action = "Post", studyuid = RouteParameter.Optional },
                 new { httpMethod = new HttpMethodConstraint(new HttpMethod[] { HttpMethod.Post }) }
             );
 
             Configuration.Routes.MapHttpRoute("StowOptions",
                 StowPrefix,
-                new { option = "option", instanceRef }
+                new { controller = "option", ServerIndex = instanceRef }
             );
         }
 
@@ -181,41 +186,41 @@ namespace WelroVo.DicomWeb
 
             Configuration.Routes.MapHttpRoute("QidoPatient",
                 QidoPrefix + "/patients",
-                new { option = "qido", instanceRef, qidoType = "patients", studyuid = "", seriesuid = "", action = "Get" }
+                new { controller = "qido", ServerIndex = instanceRef, level = "patients", studyuid = "", seriesuid = "", action = "Get" }
             );
             // The defaults give studyuid and seriesuid as empty strings when the path has no such
             // segment. Handlers therefore see "" rather than a missing value for the levels the
             // URL leaves out.
             Configuration.Routes.MapHttpRoute("QidoStudy",
                 QidoPrefix + "/studies",
-                new { option = "qido", instanceRef, qidoType = "studies", studyuid = "", seriesuid = "", action = "Get" }
+                new { controller = "qido", ServerIndex = instanceRef, level = "studies", studyuid = "", seriesuid = "", action = "Get" }
             );
             Configuration.Routes.MapHttpRoute("QidoSeries",
                 QidoPrefix + "/studies/{studyuid}/series",
-                new { option = "qido", instanceRef, qidoType = "series" }
+                new { controller = "qido", ServerIndex = instanceRef, level = "series" }
             );
             Configuration.Routes.MapHttpRoute("QidoSeries1",
                 QidoPrefix + "/series",
-                new { option = "qido", instanceRef, qidoType = "series", studyuid = "" }
+                new { controller = "qido", ServerIndex = instanceRef, level = "series", studyuid = "" }
             );
 
             Configuration.Routes.MapHttpRoute("QidoInstance",
                 QidoPrefix + "/studies/{studyuid}/series/{seriesuid}/instances",
-                new { option = "qido", instanceRef, qidoType = "instances" }
+                new { controller = "qido", ServerIndex = instanceRef, level = "instances" }
             );
             Configuration.Routes.MapHttpRoute("QidoInstance1",
                 QidoPrefix + "/studies/{studyuid}/instances",
-                new { option = "qido", instanceRef, qidoType = "instances", seriesuid = "" }
+                new { controller = "qido", ServerIndex = instanceRef, level = "instances", seriesuid = "" }
             );
             Configuration.Routes.MapHttpRoute("QidoInstance2",
                 QidoPrefix + "/instances",
-                new { option = "qido", instanceRef, qidoType = "instances", studyuid = "", seriesuid = "" }
+                new { controller = "qido", ServerIndex = instanceRef, level = "instances", studyuid = "", seriesuid = "" }
             );
 
 
             Configuration.Routes.MapHttpRoute("QidoOptions",
                 QidoPrefix,
-                new { option = "qido", instanceRef}
+                new { controller = "qido", ServerIndex = instanceRef}
             );
         }
 
@@ -244,12 +249,12 @@ namespace WelroVo.DicomWeb
             // slashes included, becomes one value.
             Configuration.Routes.MapHttpRoute("BulkData",
                 BulkPrefix + "/{studyuid}/{seriesuid}/{instanceuid}/{*attributes}",
-                new { option = "bulkdata", instanceRef }
+                new { controller = "bulkdata", ServerIndex = instanceRef }
             );
 
             Configuration.Routes.MapHttpRoute("BulkDataOptions",
                 BulkPrefix,
-                new { option = "bulkdata", instanceRef }
+                new { controller = "bulkdata", ServerIndex = instanceRef }
             );
 
             // Web API tries routes in the order they are added, and the first match wins. Rendered
@@ -257,85 +262,85 @@ namespace WelroVo.DicomWeb
             // handler.
             Configuration.Routes.MapHttpRoute("WadoFrameRendered",
                 WadoPrefix + "/studies/{studyuid}/series/{seriesuid}/instances/{instanceuid}/frames/{frames}/rendered",
-                new { option = "wadoRendered", instanceRef, wadoLevel = "frames" }
+                new { controller = "wadoRendered", ServerIndex = instanceRef, level = "frames" }
             );
             Configuration.Routes.MapHttpRoute("WadoInstanceRendered",
                 WadoPrefix + "/studies/{studyuid}/series/{seriesuid}/instances/{instanceuid}/rendered",
-                new { option = "wadoRendered", instanceRef, wadoLevel = "instances" }
+                new { controller = "wadoRendered", ServerIndex = instanceRef, level = "instances" }
             );
             Configuration.Routes.MapHttpRoute("WadoSeriesRendered",
                 WadoPrefix + "/studies/{studyuid}/series/{seriesuid}/rendered",
-                new { option = "wadoRendered", instanceRef, wadoLevel = "series" }
+                new { controller = "wadoRendered", ServerIndex = instanceRef, level = "series" }
             );
             Configuration.Routes.MapHttpRoute("WadoStudyRendered",
                 WadoPrefix + "/studies/{studyuid}/rendered",
-                new { option = "wadoRendered", instanceRef, wadoLevel = "studies" }
+                new { controller = "wadoRendered", ServerIndex = instanceRef, level = "studies" }
             );
 
             Configuration.Routes.MapHttpRoute("WadoFrame",
                 WadoPrefix + "/studies/{studyuid}/series/{seriesuid}/instances/{instanceuid}/frames/{frames}/",
-                new { option = "wadoRS", instanceRef, wadoLevel = "frames" }
+                new { controller = "wadoRS", ServerIndex = instanceRef, level = "frames" }
             );
             Configuration.Routes.MapHttpRoute("WadoInstance",
                 WadoPrefix + "/studies/{studyuid}/series/{seriesuid}/instances/{instanceuid}/",
-                new { option = "wadoRS", instanceRef, wadoLevel = "instances" }
+                new { controller = "wadoRS", ServerIndex = instanceRef, level = "instances" }
             );
             Configuration.Routes.MapHttpRoute("WadoSeries",
                 WadoPrefix + "/studies/{studyuid}/series/{seriesuid}/",
-                new { option = "wadoRS", instanceRef, wadoLevel = "series" }
+                new { controller = "wadoRS", ServerIndex = instanceRef, level = "series" }
             );
             Configuration.Routes.MapHttpRoute("WadoStudy",
                 WadoPrefix + "/studies/{studyuid}/",
-                new { option = "wadoRS", instanceRef, wadoLevel = "studies" }
+                new { controller = "wadoRS", ServerIndex = instanceRef, level = "studies" }
             );
 
             Configuration.Routes.MapHttpRoute("WadoInstanceMetaData",
                 WadoPrefix + "/studies/{studyuid}/series/{seriesuid}/instances/{instanceuid}/metadata",
-                new { option = "wadoRSMetaData", instanceRef, wadoLevel = "instances" }
+                new { controller = "wadoRSMetaData", ServerIndex = instanceRef, level = "instances" }
             );
             Configuration.Routes.MapHttpRoute("WadoSeriesMetaData",
                 WadoPrefix + "/studies/{studyuid}/series/{seriesuid}/metadata",
-                new { option = "wadoRSMetaData", instanceRef, wadoLevel = "series" }
+                new { controller = "wadoRSMetaData", ServerIndex = instanceRef, level = "series" }
             );
             Configuration.Routes.MapHttpRoute("WadoStudyMetaData",
                 WadoPrefix + "/studies/{studyuid}/metadata",
-                new { option = "wadoRSMetaData", instanceRef, wadoLevel = "studies" }
+                new { controller = "wadoRSMetaData", ServerIndex = instanceRef, level = "studies" }
             );
 
             // These three routes share the bare prefix as their template, so the one added first
             // is the one that matches.
             Configuration.Routes.MapHttpRoute("WadoOptions",
                 WadoPrefix,
-                new { option = "wadoRS", instanceRef }
+                new { controller = "wadoRS", ServerIndex = instanceRef }
             );
 
             Configuration.Routes.MapHttpRoute("WadoMetadataOptions",
                 WadoPrefix,
-                new { option = "WadoRSMetaData", instanceRef }
+                new { controller = "WadoRSMetaData", ServerIndex = instanceRef }
             );
 
             Configuration.Routes.MapHttpRoute("WadoRenderedOptions",
                 WadoPrefix,
-                new { option = "WadoRendered", instanceRef }
+                new { controller = "WadoRendered", ServerIndex = instanceRef }
             );
 
             // thumbnails must come after rendered
 
             Configuration.Routes.MapHttpRoute("WadoStudyThumbnail",
                 WadoPrefix + "/studies/{studyuid}/thumbnail",
-                new { option = "wadoThumbnail", instanceRef, wadoLevel = "studies" }
+                new { controller = "wadoThumbnail", ServerIndex = instanceRef, level = "studies" }
             );
             Configuration.Routes.MapHttpRoute("WadoSeriesThumbnail",
                 WadoPrefix + "/studies/{studyuid}/series/{seriesuid}/thumbnail",
-                new { option = "wadoThumbnail", instanceRef, wadoLevel = "series" }
+                new { controller = "wadoThumbnail", ServerIndex = instanceRef, level = "series" }
             );
             Configuration.Routes.MapHttpRoute("WadoInstanceThumbnail",
                 WadoPrefix + "/studies/{studyuid}/series/{seriesuid}/instances/{instanceuid}/thumbnail",
-                new { option = "wadoThumbnail", instanceRef, wadoLevel = "instances" }
+                new { controller = "wadoThumbnail", ServerIndex = instanceRef, level = "instances" }
             );
             Configuration.Routes.MapHttpRoute("WadoFrameThumbnail",
                 WadoPrefix + "/studies/{studyuid}/series/{seriesuid}/instances/{instanceuid}/frames/{frames}/thumbnail",
-                new { option = "wadoThumbnail", instanceRef, wadoLevel = "frames" }
+                new { controller = "wadoThumbnail", ServerIndex = instanceRef, level = "frames" }
             );
         }
 
@@ -359,34 +364,34 @@ namespace WelroVo.DicomWeb
             // worklist 
             Configuration.Routes.MapHttpRoute("CreateWorkItem",
                 "workitems/",
-                new { option = "Worklist", instanceRef, action = "CreateWorkItem" }
+                new { controller = "Worklist", ServerIndex = instanceRef, action = "CreateWorkItem" }
             );
 
             Configuration.Routes.MapHttpRoute("GetWorkitems",
                 WorklistPrefix + "/",
-                new { option = "Worklist", instanceRef }
+                new { controller = "Worklist", ServerIndex = instanceRef }
             );
 
             Configuration.Routes.MapHttpRoute("ChangeWorkitemState",
                 WorklistPrefix + "/{transactionUID}/state",
-                new { option = "Worklist", instanceRef }
+                new { controller = "Worklist", ServerIndex = instanceRef }
             );
 
             Configuration.Routes.MapHttpRoute("UpdateWorkitemState",
                 WorklistPrefix + "/{transactionUID}/update",
-                new { option = "Worklist", instanceRef }
+                new { controller = "Worklist", ServerIndex = instanceRef }
             );
 
             // {workitemUID} matches any single segment, so longer paths such as ".../{uid}/state"
             // can only match routes with more segments.
             Configuration.Routes.MapHttpRoute("RetrieveWorkitem",
                 WorklistPrefix + "/{workitemUID}",
-                new { option = "Worklist", instanceRef }
+                new { controller = "Worklist", ServerIndex = instanceRef }
             );
 
             Configuration.Routes.MapHttpRoute("CancelWorkItem",
                 WorklistPrefix + "/{workitemUID}/cancelrequest",
-                new { option = "Worklist", instanceRef }
+                new { controller = "Worklist", ServerIndex = instanceRef }
             );
         }
 
@@ -394,12 +399,12 @@ namespace WelroVo.DicomWeb
         {
             Configuration.Routes.MapHttpRoute("SubscribeWorkItem",
                 WorklistPrefix + "/{resource}/subscribers/{subcriberAETitle}",
-                new { option = "Subscription", instanceRef }
+                new { controller = "Subscription", ServerIndex = instanceRef }
             );
 
             Configuration.Routes.MapHttpRoute("SuspendSubscribeWorkitem",
                 WorklistPrefix + "/{resource}/subscribers/{suspendAETitle}/suspend",
-                new { option = "Subscription", instanceRef }
+                new { controller = "Subscription", ServerIndex = instanceRef }
             );
 
         }

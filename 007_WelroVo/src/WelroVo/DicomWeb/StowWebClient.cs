@@ -34,21 +34,21 @@ namespace WelroVo.DicomWeb
     {
       // Every dataset gets the same content type from the chosen encoding and transfer syntax;
       // paths are built through Encoder.
-      WebContent content = WebContent.Create(DataSets, dataSet => CreateContentTypes(Encoding, TransferSyntax),
-          (multipart, name) => new ContentTypeList(ContentType.Parse(multipart ? TransferSyntax : "")),
+      WebContent content = WebContent.CreateFromDataSets(DataSets, dataSet => CreateContentTypes(Encoding, TransferSyntax),
+          (multipart, name) => new ContentTypeList(ContentType.ParseMulti(multipart ? TransferSyntax : "")),
           null, path => Encoder.BuildPath(path));
 
       using (HttpClient client = new HttpClient())
       {
         // Passing null means the Accept header carries no transfer syntax.
-        ApplyAcceptHeaders(client, RestfulResponse.XMLResponseMultiPart, null);
+        ConfigureAcceptHeaders(client, RestfulResponse.XMLResponseMultiPart, null);
         // Assigning Result throws on an unsuccessful reply, so the response is never read in that
         // case.
-        Result = client.PostAsync(BaseUrl + "/studies",
+        Result = client.PostAsync(BaseAddress + "/studies",
             RestfulRequest.BuildContent(content) as MultipartContent).Result;
         // Only the first dataset of the parsed reply is returned, as the status of the whole
         // upload.
-        return DicomDataSetCollection.a(Result.Content.
+        return DicomDataSetCollection.ParseByMediaType(Result.Content.
             ReadAsStreamAsync().Result, Result.Content.
             Headers.ContentType.MediaType)[0];
       }

@@ -47,7 +47,7 @@ namespace WelroVo.DicomWeb
             {
                 // Native retrieval sends only the weighted native-DICOM types built from
                 // TransferSyntaxes.
-                this.BuildAcceptList().AddAcceptHeaders(response); HttpResponseMessage Result;
+                this.BuildAcceptList().AddAcceptHeaders(response);
                 Result = response.GetAsync(sPath).Result;
                 results = new RestfulResponse(Result.Content).results;
             }
@@ -60,7 +60,7 @@ namespace WelroVo.DicomWeb
             string sPath = this.BuildPath(StudyUID, SeriesUID, InstanceUID, (IEnumerable<int>)null);
             using (HttpClient response = new HttpClient())
             {
-                this.ApplyAcceptHeaders(response, WelroVo.DicomWeb.RestfulResponse.XMLResponseMultiPart, this.TransferSyntaxes); HttpResponseMessage Result;
+                this.ConfigureAcceptHeaders(response, WelroVo.DicomWeb.RestfulResponse.XMLResponseMultiPart, this.TransferSyntaxes);
                 // The metadata and rendered calls append their suffix to the path built from the
                 // same UIDs, so frames are never part of a metadata request.
                 Result = response.GetAsync(sPath + "/metadata").Result;
@@ -77,9 +77,9 @@ namespace WelroVo.DicomWeb
             {
                 // Rendered output accepts any media type; each part is returned as raw bytes keyed
                 // by its content headers.
-                response.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("*/*")); HttpResponseMessage Result;
+                response.DefaultRequestHeaders.Accept.Add(new System.Net.Http.Headers.MediaTypeWithQualityHeaderValue("*/*"));
                 Result = response.GetAsync(sPath + "/rendered").Result;
-                results = WelroVo.DicomWeb.RestfulResponse.ReadHeaderBytes(Result.Content);
+                results = WelroVo.DicomWeb.RestfulResponse.CollectHeaderBytes(Result.Content);
             }
             return results;
         }
@@ -134,8 +134,7 @@ namespace WelroVo.DicomWeb
                 // The accept list keeps content types whose transfer syntax is in
                 // TransferSyntaxes, plus those with no transfer syntax at all, so that syntax-free
                 // types stay acceptable.
-                new ContentTypeList(Enumerable.Where<ContentType>(ContentTypeCatalog.GetAll(), new Func<ContentType, bool>(this.IsAcceptedTransferSyntax))).AddAcceptHeaders(response);
-                HttpResponseMessage Result;
+                new ContentTypeList(Enumerable.Where<ContentType>(ContentTypeProvider.BulkDataTypes(), new Func<ContentType, bool>(this.IsAcceptedTransferSyntax))).AddAcceptHeaders(response);
                 Result = response.GetAsync(sPath).Result;
                 holder.Response = new RestfulResponse(Result.Content);
                 IEnumerator<DicomDataSet> enumerator = DataSets.GetEnumerator();
@@ -176,7 +175,7 @@ namespace WelroVo.DicomWeb
 
         private string BuildPath(string studyUid, string seriesUid, string instanceUid, IEnumerable<int> frames)
         {
-            string sPath = BaseUrl + "/studies/" + studyUid;
+            string sPath = BaseAddress + "/studies/" + studyUid;
             // A null or whitespace-only series UID leaves the path at study level, and the
             // instance segment below is then added straight after the study.
             if (!string.IsNullOrWhiteSpace(seriesUid))
