@@ -181,7 +181,24 @@ namespace WelroVo
         /// </summary>
         public void GetAllBulkData()
         {
+            ForEachAttribute(ResolveDelayedData);
             MergeBulkData(FetchContent, true);
+        }
+
+        // Values whose loading was deferred (e.g. MINT binary items) are fetched through their loader.
+        private void ResolveDelayedData(SequencePath Path)
+        {
+            DicomAttribute attribute = Path.TargetAttribute;
+            if (attribute.DelayedData == null)
+                return;
+            byte[] data = attribute.DelayedData(this);
+            if (data != null)
+            {
+                attribute.SetBytes(data, false);
+                attribute.DelayedData = null;
+                return;
+            }
+            Logger.LogMessage(null, LogLevel.L_WARN, string.Format("No BulkData obtained from DelayedData for attribute ({0},{1})", attribute._Group.ToString("X4"), attribute._Element.ToString("X4")));
         }
 
         /// <summary>

@@ -77,7 +77,7 @@ namespace WelroVo
 				// The path is pushed before descending and popped after, so the action always sees
 				// the full chain from this set down to the current leaf.
 				sequencePath.AddParentAttribute(item);
-				if (item.Value != null && item.VR == "SQ")
+				if (item.VR == "SQ" && item.Value != null)
 				{
 					DicomDataSetCollection obj = item.Value as DicomDataSetCollection;
 					for (int i = 0; i < obj.Count; i++)

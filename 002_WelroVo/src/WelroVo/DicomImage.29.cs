@@ -28,25 +28,7 @@ namespace WelroVo
 			global::Logger.LogMessage((ILoggable)null, LogLevel.L_WARN, "No codec found for file extension: '" + format + "'");
 			if (format == "PNG" && DicomGlobal.GetRegWord("WpfPngImport", 0) > 0)
 			{
-				Windows.Media.Imaging.BitmapSource bitmapSource = new Windows.Media.Imaging.PngBitmapDecoder(new IO.FileStream(FileName, IO.FileMode.Open, IO.FileAccess.Read, IO.FileShare.Read), Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, Windows.Media.Imaging.BitmapCacheOption.Default).Frames[0];
-				int[] supportedDepths = new int[4] { 8, 16, 24, 48 };
-				if (!supportedDepths.Contains(bitmapSource.Format.BitsPerPixel))
-				{
-					Windows.Media.PixelFormat pixelFormat = Windows.Media.PixelFormats.Rgb24;
-					if (bitmapSource.Format.BitsPerPixel == 64)
-					{
-						pixelFormat = Windows.Media.PixelFormats.Rgb48;
-					}
-					bitmapSource = new Windows.Media.Imaging.FormatConvertedBitmap(bitmapSource, pixelFormat, null, 0.0);
-				}
-				bool has_encoded_pixels = bitmapSource.Format.BitsPerPixel < 20;
-				DataSet.SetColorModel(has_encoded_pixels);
-				int bitsPerPixel = bitmapSource.Format.BitsPerPixel;
-				DataSet.AddBitmapAttributes(bitmapSource.PixelWidth, bitmapSource.PixelHeight, 1, bitsPerPixel / DataSet.Planes);
-				int bytes_per_pixel = Bytes * DataSet.Planes;
-				byte[] array = new byte[bytes_per_pixel * bitmapSource.PixelWidth * bitmapSource.PixelHeight];
-				bitmapSource.CopyPixels(array, bytes_per_pixel * bitmapSource.PixelWidth, 0);
-				Pixels = array;
+				ImportWpfPng(FileName);
 				return;
 			}
 			if (DicomHelpers.IsVideoFileName(format))
@@ -57,6 +39,30 @@ namespace WelroVo
 			{
 				Import(image);
 			}
+		}
+
+		// Kept apart so that Import(string) compiles where WPF (PresentationCore) is missing.
+		private void ImportWpfPng(string FileName)
+		{
+			Windows.Media.Imaging.BitmapSource bitmapSource = new Windows.Media.Imaging.PngBitmapDecoder(new IO.FileStream(FileName, IO.FileMode.Open, IO.FileAccess.Read, IO.FileShare.Read), Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, Windows.Media.Imaging.BitmapCacheOption.Default).Frames[0];
+			int[] supportedDepths = new int[4] { 8, 16, 24, 48 };
+			if (!supportedDepths.Contains(bitmapSource.Format.BitsPerPixel))
+			{
+				Windows.Media.PixelFormat pixelFormat = Windows.Media.PixelFormats.Rgb24;
+				if (bitmapSource.Format.BitsPerPixel == 64)
+				{
+					pixelFormat = Windows.Media.PixelFormats.Rgb48;
+				}
+				bitmapSource = new Windows.Media.Imaging.FormatConvertedBitmap(bitmapSource, pixelFormat, null, 0.0);
+			}
+			bool has_encoded_pixels = bitmapSource.Format.BitsPerPixel < 20;
+			DataSet.SetColorModel(has_encoded_pixels);
+			int bitsPerPixel = bitmapSource.Format.BitsPerPixel;
+			DataSet.AddBitmapAttributes(bitmapSource.PixelWidth, bitmapSource.PixelHeight, 1, bitsPerPixel / DataSet.Planes);
+			int bytes_per_pixel = Bytes * DataSet.Planes;
+			byte[] array = new byte[bytes_per_pixel * bitmapSource.PixelWidth * bitmapSource.PixelHeight];
+			bitmapSource.CopyPixels(array, bytes_per_pixel * bitmapSource.PixelWidth, 0);
+			Pixels = array;
 		}
 
 		public void Import(IO.Stream Stream, string Format)

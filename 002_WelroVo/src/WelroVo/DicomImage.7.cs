@@ -69,7 +69,8 @@ namespace WelroVo
         /// </summary>
         public void Copy()
         {
-            Clipboard.SetDataObject(Bitmap());
+            // Wrapped as .NET does itself; Mono's clipboard keeps only an IDataObject's formats.
+            Clipboard.SetDataObject(new DataObject(Bitmap()));
         }
 
         /// <summary>

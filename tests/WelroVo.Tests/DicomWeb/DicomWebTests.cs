@@ -1,0 +1,159 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Web.Http.SelfHost;
+using WelroVo.DicomWeb;
+using WelroVo.Enums;
+using Xunit;
+
+namespace WelroVo.Tests.DicomWeb
+{
+    // The library's clients against its own DicomWebServer, hosted as the README's example does.
+    // Paths that write or read Part 10 (DicomDataSet.Write/Read) meet the licence check, so the
+    // instances travel as DICOM JSON, and native retrieval answers from a file (ReturnData(paths)).
+    public class DicomWebTests
+    {
+        private static DicomDataSet Instance(string sop)
+        {
+            DicomDataSet ds = new DicomDataSet();
+            ds.Add(Keyword.SOPClassUID, "1.2.840.10008.5.1.4.1.1.7");
+            ds.Add(Keyword.SOPInstanceUID, sop);
+            ds.Add(Keyword.StudyInstanceUID, "1.2.3");
+            ds.Add(Keyword.SeriesInstanceUID, "1.2.3.1");
+            ds.Add(Keyword.PatientID, "PID1");
+            ds.Add(Keyword.PatientName, "Doe^John");
+            ds.Add(Keyword.Rows, 4);
+            ds.Add(Keyword.Columns, 4);
+            ds.Add(Keyword.SamplesPerPixel, 1);
+            ds.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
+            ds.Add(Keyword.BitsAllocated, 8);
+            ds.Add(Keyword.BitsStored, 8);
+            ds.Add(Keyword.HighBit, 7);
+            ds.Add(Keyword.PixelRepresentation, 0);
+            ds.Add(Keyword.PixelData, Enumerable.Range(0, 16).Select(i => (byte)(i * 16)).ToArray());
+            return ds;
+        }
+
+        private static void Host(Action<DicomWebServer> handlers, Action<string> run)
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string baseUri = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            HttpSelfHostConfiguration config = new HttpSelfHostConfiguration(baseUri);
+            DicomWebServer server = new DicomWebServer();
+            server.Configure(config, baseUri, "dicomweb", "dicomweb", "dicomweb", "workitems", "bulk");
+            handlers(server);
+            using (HttpSelfHostServer host = new HttpSelfHostServer(config))
+            {
+                host.OpenAsync().Wait();
+                run(baseUri + "/dicomweb");
+            }
+        }
+
+        [Fact]
+        public void StowHandsPostedInstancesToTheHandlerAndAnswersTheirReferences()
+        {
+            DicomDataSetCollection received = null;
+            Host(server => server.StowReceived += e =>
+            {
+                received = e.DataSets;
+                foreach (DicomDataSet ds in e.DataSets)
+                    e.SetSuccess(ds);
+            }, url =>
+            {
+                WebContent body = WebContent.CreateFromDataSets(new[] { Instance("1.2.3.1.1"), Instance("1.2.3.1.2") },
+                    ds => new ContentTypeList(new ContentType("application/dicom+json", null, null, true)), null, null, null);
+                HttpClient client = new HttpClient();
+                client.DefaultRequestHeaders.Accept.ParseAdd("application/dicom+json");
+                HttpResponseMessage response = client.PostAsync(url + "/studies", RestfulRequest.BuildContent(body)).Result;
+
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+                DicomDataSet answer = DicomDataSetCollection.ParseByMediaType(response.Content.ReadAsStreamAsync().Result, "application/dicom+json")[0];
+                Assert.Equal(new[] { "1.2.3.1.1", "1.2.3.1.2" }, ((DicomDataSetCollection)answer[Keyword.ReferencedSOPSequence].Value).Select(d => d[Keyword.ReferencedSOPInstanceUID].Value));
+            });
+            Assert.Equal(new[] { "1.2.3.1.1", "1.2.3.1.2" }, received.Select(d => d.InstanceUID));
+            Assert.Equal("Doe^John", received[1][Keyword.PatientName].Value);
+        }
+
+        [Fact]
+        public void QidoFindsStudiesByPatientIdAsDicomJson()
+        {
+            string asked = null;
+            Host(server => server.QidoReceived += e =>
+            {
+                asked = e.QueryDataSet()[Keyword.PatientID].Value as string;
+                e.ReturnData(new DicomDataSetCollection { Instance("1.2.3.1.1"), Instance("1.2.3.1.2") });
+            }, url =>
+            {
+                QidoWebClient client = new QidoWebClient(url);
+                DicomDataSet query = new DicomDataSet();
+                query.Add(Keyword.PatientID, "PID1");
+
+                DicomDataSetCollection found = client.Query(query, QueryLevel.STUDY);
+
+                Assert.Equal("application/dicom+json", client.Result.Content.Headers.ContentType.MediaType);
+                Assert.Equal(new[] { "1.2.3.1.1", "1.2.3.1.2" }, found.Select(d => d.InstanceUID));
+            });
+            Assert.Equal("PID1", asked);
+        }
+
+        [Fact]
+        public void WadoRetrievesAnInstanceAsMultipartDicom()
+        {
+            string file = Path.GetTempFileName();
+            using (FileStream stream = File.Create(file))
+                new StreamSourceEntry(stream, true, ScanMode.Small, true, null, 0L).BeginStore(ScanMode.Small, Instance("1.2.3.1.1"), true, "1.2.840.10008.1.2.1", null, null);
+            try
+            {
+                Host(server => server.WadoReceived += e => e.ReturnData(new[] { file }), url =>
+                {
+                    HttpClient client = new HttpClient();
+                    client.DefaultRequestHeaders.Accept.ParseAdd("multipart/related; type=\"application/dicom\"");
+                    HttpResponseMessage response = client.GetAsync(url + "/studies/1.2.3/series/1.2.3.1/instances/1.2.3.1.1").Result;
+                    List<HttpContent> parts = new List<HttpContent>();
+                    RestfulResponse.ForEachPart(response.Content, parts.Add);
+
+                    Assert.Equal("multipart/related", response.Content.Headers.ContentType.MediaType);
+                    Assert.Equal("application/dicom", parts.Single().Headers.ContentType.MediaType);
+                    byte[] part10 = parts[0].ReadAsByteArrayAsync().Result;
+                    Assert.Equal("DICM", System.Text.Encoding.ASCII.GetString(part10, 128, 4));
+                    Assert.Equal(File.ReadAllBytes(file), part10);
+                });
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
+        public void RenderedRequestReturnsAnImage()
+        {
+            Host(server => server.WadoReceived += e => e.ReturnData(new[] { Instance(e.InstanceUID) }, false), url =>
+            {
+                Dictionary<System.Net.Http.Headers.HttpContentHeaders, byte[]> parts = new WadoWebClient(url).RetrieveRendered("1.2.3", "1.2.3.1", "1.2.3.1.1");
+
+                Assert.Equal("image/jpeg", parts.Single().Key.ContentType.MediaType);
+                using (Bitmap image = new Bitmap(new MemoryStream(parts.Single().Value)))
+                    Assert.Equal(new Size(4, 4), image.Size);
+            });
+        }
+
+        [Fact]
+        public void UnknownStudyAnswersTheStatusTheHandlerSets()
+        {
+            Host(server => server.WadoReceived += e => e.ReturnError(HttpStatusCode.NotFound, "no study " + e.StudyUID), url =>
+            {
+                DicomException error = Assert.Throws<DicomException>(() => new WadoWebClient(url).RetrieveMetaData("9.9"));
+                Assert.Contains("NotFound", error.Message);
+            });
+        }
+    }
+}
