@@ -1,0 +1,232 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using WelroVo.Enums;
+using WelroVo.Mint;
+using Xunit;
+
+namespace WelroVo.Tests.Conversion
+{
+    public class ConversionTests
+    {
+        // A 4 x 4 8-bit MONOCHROME2 image, pixel i = 16 i, with a coded sequence and a person name.
+        private static DicomDataSet Instance(string sop = "1.2.3.1.1")
+        {
+            DicomDataSet ds = new DicomDataSet();
+            ds.Add(Keyword.SOPClassUID, "1.2.840.10008.5.1.4.1.1.7");
+            ds.Add(Keyword.SOPInstanceUID, sop);
+            ds.Add(Keyword.StudyInstanceUID, "1.2.3");
+            ds.Add(Keyword.SeriesInstanceUID, "1.2.3.1");
+            ds.Add(Keyword.PatientName, "Doe^John=Yamada^Taro");
+            ds.Add(Keyword.PixelSpacing, new[] { 0.5, 0.25 });
+            DicomDataSet item = new DicomDataSet();
+            item.Add(Keyword.CodeValue, "T-D1100");
+            ds.Add(Keyword.AnatomicRegionSequence, new DicomDataSetCollection { item });
+            ds.Add(Keyword.Rows, 4);
+            ds.Add(Keyword.Columns, 4);
+            ds.Add(Keyword.SamplesPerPixel, 1);
+            ds.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
+            ds.Add(Keyword.BitsAllocated, 8);
+            ds.Add(Keyword.BitsStored, 8);
+            ds.Add(Keyword.HighBit, 7);
+            ds.Add(Keyword.PixelRepresentation, 0);
+            ds.Add(Keyword.PixelData, Pixels);
+            return ds;
+        }
+
+        private static readonly byte[] Pixels = Enumerable.Range(0, 16).Select(i => (byte)(i * 16)).ToArray();
+
+        private static void AssertSameContent(DicomDataSet expected, DicomDataSet actual)
+        {
+            Assert.Equal(expected.InstanceUID, actual.InstanceUID);
+            Assert.Equal("Doe^John=Yamada^Taro", actual[Keyword.PatientName].Value);
+            Assert.Equal(new[] { "0.5", "0.25" }, ((Array)actual[Keyword.PixelSpacing].Value).Cast<object>().Select(v => Convert.ToDouble(v).ToString(System.Globalization.CultureInfo.InvariantCulture)));
+            Assert.Equal("T-D1100", ((DicomDataSetCollection)actual[Keyword.AnatomicRegionSequence].Value)[0][Keyword.CodeValue].Value);
+            Assert.Equal(expected[Keyword.PixelData].ByteArrayData, actual[Keyword.PixelData].ByteArrayData);
+        }
+
+        private static string Run(string tool, string arguments)
+        {
+            using (Process process = Process.Start(new ProcessStartInfo(tool, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                return output;
+            }
+        }
+
+        [Fact]
+        public void XmlWrittenByTheLibraryReadsBackToTheSameDataSet()
+        {
+            MemoryStream xml = new MemoryStream();
+            Instance().WriteXml(xml);
+            xml.Position = 0;
+            DicomDataSet back = new DicomDataSet();
+            back.ReadXml(xml);
+
+            AssertSameContent(Instance(), back);
+        }
+
+        [Fact]
+        public void DcmtkNativeXmlReadsToTheValuesDcmtkWrote()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            try
+            {
+                File.WriteAllText(Path.Combine(dir, "in.dump"), "(0008,0018) UI [1.2.3.9]\n(0010,0010) PN [Doe^John=Yamada^Taro]\n(0028,0030) DS [0.5\\0.25]\n"
+                    + "(0008,2218) SQ (Sequence with explicit length #=1)\n(fffe,e000) na (Item with explicit length #=1)\n(0008,0100) SH [T-D1100]\n(fffe,e00d) na (ItemDelimitationItem)\n(fffe,e0dd) na (SequenceDelimitationItem)\n"
+                    + "(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0010) US 4\n(0028,0011) US 4\n(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n(0028,0103) US 0\n"
+                    + "(7fe0,0010) OB " + string.Join("\\", Pixels.Select(p => p.ToString("x2"))) + "\n");
+                Run("dump2dcm", "in.dump in.dcm".Replace("in.", Path.Combine(dir, "in.")));
+                string xml = Run("dcm2xml", "-nat +Xn +Eb " + Path.Combine(dir, "in.dcm"));
+                DicomDataSet read = new DicomDataSet();
+                read.ReadXml(new MemoryStream(Encoding.UTF8.GetBytes(xml)));
+
+                AssertSameContent(Instance("1.2.3.9"), read);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void JsonCollectionRoundTripsSequencesAndPersonNames()
+        {
+            MemoryStream json = new MemoryStream();
+            new DicomDataSetCollection { Instance("1.2.3.1.1"), Instance("1.2.3.1.2") }.WriteJson(json);
+            json.Position = 0;
+            DicomDataSetCollection back = new DicomDataSetCollection();
+            back.ReadJson(json);
+
+            Assert.Equal(2, back.Count);
+            AssertSameContent(Instance("1.2.3.1.2"), back[1]);
+        }
+
+        [Fact]
+        public void JsonBulkDataUriIsFilledByMergeBulkDataAndInlineBinaryIsRead()
+        {
+            string json = "{\"00420011\":{\"vr\":\"OB\",\"BulkDataURI\":\"http://127.0.0.1/bulk/1\"},\"00091010\":{\"vr\":\"OB\",\"InlineBinary\":\"AQID\"}}";
+            DicomDataSet ds = new DicomDataSet();
+            ds.ReadJson(new MemoryStream(Encoding.UTF8.GetBytes(json)));
+            string asked = null;
+
+            ds.MergeBulkData((uri, type) => { asked = uri.ToString(); return new ByteArrayContent(new byte[] { 9, 8, 7, 6 }); }, true);
+
+            Assert.Equal("http://127.0.0.1/bulk/1", asked);
+            Assert.Equal(new byte[] { 9, 8, 7, 6 }, ds[Keyword.EncapsulatedDocument].ByteArrayData);
+            Assert.Equal(new byte[] { 1, 2, 3 }, ds[(Keyword)0x00091010].ByteArrayData.Take(3));
+        }
+
+        [Fact]
+        public void MintRoundTripsWithItsBinaryItems()
+        {
+            MemoryStream mint = new MemoryStream();
+            BidMap map = new DicomDataSetCollection { Instance() }.WriteMint(mint).Single();
+            mint.Position = 0;
+            DicomDataSetCollection back = new DicomDataSetCollection();
+            back.ReadMint(mint, (study, bid) => study == "1.2.3" && bid == map.bid ? Pixels : null);
+            back[0].GetAllBulkData();
+
+            AssertSameContent(Instance(), back[0]);
+        }
+
+        [Fact]
+        public void BitmapImportsToAnImageWithTheSamePixels()
+        {
+            Bitmap bitmap = new Bitmap(4, 3);
+            for (int y = 0; y < 3; y++)
+                for (int x = 0; x < 4; x++)
+                    bitmap.SetPixel(x, y, Color.FromArgb(x * 60, y * 100, 10));
+            DicomImage image = new DicomImage();
+
+            image.Import(bitmap);
+
+            Assert.Equal("RGB", image.DataSet[Keyword.PhotometricInterpretation].Value);
+            Assert.Equal(new[] { 3, 4 }, new[] { image.DataSet[Keyword.Rows].Value, image.DataSet[Keyword.Columns].Value }.Select(Convert.ToInt32));
+            byte[] rgb = image.DataSet[Keyword.PixelData].ByteArrayData;
+            Assert.Equal(new byte[] { 180, 200, 10 }, rgb.Skip((2 * 4 + 3) * 3).Take(3));
+        }
+
+        [Theory]
+        [InlineData("PGX", "PG ML + 8 4 1\n")]
+        [InlineData("TGA", null)]
+        [InlineData("J2K", null)]
+        public void PictureFilesImportToTheirPixels(string format, string header)
+        {
+            byte[] row = { 0, 60, 120, 180 };
+            byte[] file;
+            if (format == "PGX")
+                file = Encoding.ASCII.GetBytes(header).Concat(row).ToArray();
+            else if (format == "TGA")
+                file = new byte[] { 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 4, 0, 1, 0, 32, 0x28 }.Concat(row.SelectMany(v => new byte[] { v, v, v, 255 })).ToArray();
+            else // a lossless codestream of the same row, made with OpenJPEG's opj_compress
+                file = Convert.FromBase64String("/0//UQApAAAAAAAEAAAAAQAAAAAAAAAAAAAABAAAAAEAAAAAAAAAAAABBwEB/1IADAAAAAEAAAQEAAH/XAAEQED/ZAAlAAFDcmVhdGVkIGJ5IE9wZW5KUEVHIHZlcnNpb24gMi41LjD/kAAKAAAAAAAWAAH/k9+AKAZ7iIi//9k=");
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + "." + format.ToLower());
+            File.WriteAllBytes(path, file);
+            DicomImage image = new DicomImage();
+            try
+            {
+                image.Import(path);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+
+            byte[] pixels = image.DataSet[Keyword.PixelData].ByteArrayData;
+            int planes = Convert.ToInt32(image.DataSet[Keyword.SamplesPerPixel].Value);
+            Assert.Equal(row, Enumerable.Range(0, 4).Select(i => pixels[i * planes]));
+        }
+
+        [Fact]
+        public void ExportedPngHoldsTheWindowedPixelValues()
+        {
+            DicomImage image = new DicomImage(Instance());
+            image.Width = 256;
+            image.Level = 128;
+            MemoryStream png = new MemoryStream();
+
+            image.Export(png, "PNG", null);
+
+            using (Bitmap bitmap = new Bitmap(png))
+            {
+                Assert.Equal(ImageFormat.Png, bitmap.RawFormat);
+                Assert.Equal(Pixels, Enumerable.Range(0, 16).Select(i => bitmap.GetPixel(i % 4, i / 4).R));
+            }
+        }
+
+        [Fact]
+        public void CopyAndPasteGoThroughTheClipboard()
+        {
+            DicomImage pasted = new DicomImage();
+            Exception error = null;
+            Thread sta = new Thread(() =>
+            {
+                try
+                {
+                    new DicomImage(Instance()).Copy();
+                    pasted.Paste();
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            sta.SetApartmentState(ApartmentState.STA);
+            sta.Start();
+            sta.Join();
+
+            Assert.Null(error);
+            Assert.Equal(new[] { 4, 4 }, new[] { pasted.DataSet[Keyword.Rows].Value, pasted.DataSet[Keyword.Columns].Value }.Select(Convert.ToInt32));
+        }
+    }
+}
