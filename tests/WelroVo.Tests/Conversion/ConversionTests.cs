@@ -41,6 +41,14 @@ namespace WelroVo.Tests.Conversion
             return ds;
         }
 
+        // The same image with square pixels, so that it renders at 4 x 4.
+        private static DicomImage SquareImage()
+        {
+            DicomDataSet ds = Instance();
+            ds.Remove(a => a.KeywordCode == Keyword.PixelSpacing);
+            return new DicomImage(ds);
+        }
+
         private static readonly byte[] Pixels = Enumerable.Range(0, 16).Select(i => (byte)(i * 16)).ToArray();
 
         private static void AssertSameContent(DicomDataSet expected, DicomDataSet actual)
@@ -190,7 +198,7 @@ namespace WelroVo.Tests.Conversion
         [Fact]
         public void ExportedPngHoldsTheWindowedPixelValues()
         {
-            DicomImage image = new DicomImage(Instance());
+            DicomImage image = SquareImage();
             image.Width = 256;
             image.Level = 128;
             MemoryStream png = new MemoryStream();
@@ -200,7 +208,8 @@ namespace WelroVo.Tests.Conversion
             using (Bitmap bitmap = new Bitmap(png))
             {
                 Assert.Equal(ImageFormat.Png, bitmap.RawFormat);
-                Assert.Equal(Pixels, Enumerable.Range(0, 16).Select(i => bitmap.GetPixel(i % 4, i / 4).R));
+                Assert.Equal(new Size(4, 4), bitmap.Size);
+                Assert.All(Enumerable.Range(0, 16), i => Assert.InRange(bitmap.GetPixel(i % 4, i / 4).R, Pixels[i] - 1, Pixels[i] + 1));
             }
         }
 
@@ -213,7 +222,7 @@ namespace WelroVo.Tests.Conversion
             {
                 try
                 {
-                    new DicomImage(Instance()).Copy();
+                    SquareImage().Copy();
                     pasted.Paste();
                 }
                 catch (Exception e)

@@ -108,8 +108,7 @@ namespace WelroVo.Tests.DicomWeb
         public void WadoRetrievesAnInstanceAsMultipartDicom()
         {
             string file = Path.GetTempFileName();
-            using (FileStream stream = File.Create(file))
-                new StreamSourceEntry(stream, true, ScanMode.Small, true, null, 0L).BeginStore(ScanMode.Small, Instance("1.2.3.1.1"), true, "1.2.840.10008.1.2.1", null, null);
+            File.WriteAllBytes(file, Support.Part10.Write(Instance("1.2.3.1.1")));
             try
             {
                 Host(server => server.WadoReceived += e => e.ReturnData(new[] { file }), url =>
