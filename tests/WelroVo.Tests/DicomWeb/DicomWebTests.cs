@@ -53,7 +53,7 @@ namespace WelroVo.Tests.DicomWeb
             using (HttpSelfHostServer host = new HttpSelfHostServer(config))
             {
                 host.OpenAsync().Wait();
-                run(baseUri + "/dicomweb");
+                run(baseUri);
             }
         }
 
@@ -72,7 +72,7 @@ namespace WelroVo.Tests.DicomWeb
                     ds => new ContentTypeList(new ContentType("application/dicom+json", null, null, true)), null, null, null);
                 HttpClient client = new HttpClient();
                 client.DefaultRequestHeaders.Accept.ParseAdd("application/dicom+json");
-                HttpResponseMessage response = client.PostAsync(url + "/studies", RestfulRequest.BuildContent(body)).Result;
+                HttpResponseMessage response = client.PostAsync(url + "/dicomweb/studies", RestfulRequest.BuildContent(body)).Result;
 
                 Assert.Equal(HttpStatusCode.OK, response.StatusCode);
                 DicomDataSet answer = DicomDataSetCollection.ParseByMediaType(response.Content.ReadAsStreamAsync().Result, "application/dicom+json")[0];
@@ -92,7 +92,7 @@ namespace WelroVo.Tests.DicomWeb
                 e.ReturnData(new DicomDataSetCollection { Instance("1.2.3.1.1"), Instance("1.2.3.1.2") });
             }, url =>
             {
-                QidoWebClient client = new QidoWebClient(url);
+                QidoWebClient client = new QidoWebClient(url + "/dicomweb");
                 DicomDataSet query = new DicomDataSet();
                 query.Add(Keyword.PatientID, "PID1");
 
@@ -102,6 +102,28 @@ namespace WelroVo.Tests.DicomWeb
                 Assert.Equal(new[] { "1.2.3.1.1", "1.2.3.1.2" }, found.Select(d => d.InstanceUID));
             });
             Assert.Equal("PID1", asked);
+        }
+
+        [Fact]
+        public void WorklistQueryReturnsTheHandlersWorkItems()
+        {
+            Host(server => server.WorklistReceived += e =>
+            {
+                DicomDataSet item = new DicomDataSet();
+                item.Add(Keyword.SOPInstanceUID, "1.2.9");
+                item.Add(Keyword.PatientID, e.QueryDataSet()[Keyword.PatientID].Value);
+                e.Results = new DicomDataSetCollection { item };
+                e.SetSuccess();
+            }, url =>
+            {
+                DicomDataSet query = new DicomDataSet();
+                query.Add(Keyword.PatientID, "PID1");
+
+                DicomDataSet found = new WelroVo.DicomWeb.WebClient.WorkItemWebClient(url).Query(query).Single();
+
+                Assert.Equal("1.2.9", found.InstanceUID);
+                Assert.Equal("PID1", found[Keyword.PatientID].Value);
+            });
         }
 
         [Fact]
@@ -115,7 +137,7 @@ namespace WelroVo.Tests.DicomWeb
                 {
                     HttpClient client = new HttpClient();
                     client.DefaultRequestHeaders.Accept.ParseAdd("multipart/related; type=\"application/dicom\"");
-                    HttpResponseMessage response = client.GetAsync(url + "/studies/1.2.3/series/1.2.3.1/instances/1.2.3.1.1").Result;
+                    HttpResponseMessage response = client.GetAsync(url + "/dicomweb/studies/1.2.3/series/1.2.3.1/instances/1.2.3.1.1").Result;
                     List<HttpContent> parts = new List<HttpContent>();
                     RestfulResponse.ForEachPart(response.Content, parts.Add);
 
@@ -137,7 +159,7 @@ namespace WelroVo.Tests.DicomWeb
         {
             Host(server => server.WadoReceived += e => e.ReturnData(new[] { Instance(e.InstanceUID) }, false), url =>
             {
-                Dictionary<System.Net.Http.Headers.HttpContentHeaders, byte[]> parts = new WadoWebClient(url).RetrieveRendered("1.2.3", "1.2.3.1", "1.2.3.1.1");
+                Dictionary<System.Net.Http.Headers.HttpContentHeaders, byte[]> parts = new WadoWebClient(url + "/dicomweb").RetrieveRendered("1.2.3", "1.2.3.1", "1.2.3.1.1");
 
                 Assert.Equal("image/jpeg", parts.Single().Key.ContentType.MediaType);
                 using (Bitmap image = new Bitmap(new MemoryStream(parts.Single().Value)))
@@ -150,7 +172,7 @@ namespace WelroVo.Tests.DicomWeb
         {
             Host(server => server.WadoReceived += e => e.ReturnError(HttpStatusCode.NotFound, "no study " + e.StudyUID), url =>
             {
-                DicomException error = Assert.Throws<DicomException>(() => new WadoWebClient(url).RetrieveMetaData("9.9"));
+                DicomException error = Assert.Throws<DicomException>(() => new WadoWebClient(url + "/dicomweb").RetrieveMetaData("9.9"));
                 Assert.Contains("NotFound", error.Message);
             });
         }

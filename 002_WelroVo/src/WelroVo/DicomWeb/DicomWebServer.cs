@@ -362,9 +362,11 @@ namespace WelroVo.DicomWeb
         internal void MapWorklistRoutes(HttpConfiguration Configuration, string WorklistPrefix)
         {
             // worklist 
+            // As for STOW, only POST matches, so a GET on the same path reaches GetWorkitems.
             Configuration.Routes.MapHttpRoute("CreateWorkItem",
                 "workitems/",
-                new { controller = "Worklist", ServerIndex = instanceRef, action = "CreateWorkItem" }
+                new { controller = "Worklist", ServerIndex = instanceRef, action = "CreateWorkItem" },
+                new { httpMethod = new HttpMethodConstraint(new HttpMethod[] { HttpMethod.Post }) }
             );
 
             Configuration.Routes.MapHttpRoute("GetWorkitems",
