@@ -89,6 +89,9 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
     switch (args.OutputTransferSyntax) {
       case "J2K":
       case "JPC": {
+          // An exporter is handed the image alone: the codestream is made from its frame's pixels.
+          if (args.SourceArray == null)
+            args = new CompressionArguments(args.Image, args.Image.RawPixelValuesByFrame(args.Image.Frame), args.DestinationStream, args.OutputTransferSyntax, args.Quality, args.WriteBehaviour);
           this.Compress(args);
           return;
         }

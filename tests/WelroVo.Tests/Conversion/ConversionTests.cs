@@ -214,6 +214,19 @@ namespace WelroVo.Tests.Conversion
         }
 
         [Fact]
+        public void J2kExportOfTheStoredPixelsImportsBackLossless()
+        {
+            MemoryStream j2k = new MemoryStream();
+            new DicomImage(Instance()).Export(j2k, "J2K", null);
+            j2k.Position = 0;
+            DicomImage back = new DicomImage();
+
+            back.Import(j2k, "J2K");
+
+            Assert.Equal(Pixels, back.DataSet[Keyword.PixelData].ByteArrayData);
+        }
+
+        [Fact]
         public void CopyAndPasteGoThroughTheClipboard()
         {
             DicomImage pasted = new DicomImage();
