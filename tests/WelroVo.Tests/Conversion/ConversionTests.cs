@@ -84,6 +84,27 @@ namespace WelroVo.Tests.Conversion
         }
 
         [Fact]
+        public void XmlWithDescriptionsForTagsReadsBack()
+        {
+            MemoryStream xml = new MemoryStream();
+            DicomDataSet back = new DicomDataSet();
+            DicomGlobal.DescriptionAsSerializationTag = true;
+            try
+            {
+                Instance().WriteXml(xml);
+                xml.Position = 0;
+                back.ReadXml(xml);
+            }
+            finally
+            {
+                DicomGlobal.DescriptionAsSerializationTag = false;
+            }
+
+            Assert.Contains("tag=\"PatientName\"", Encoding.UTF8.GetString(xml.ToArray()));
+            AssertSameContent(Instance(), back);
+        }
+
+        [Fact]
         public void DcmtkNativeXmlReadsToTheValuesDcmtkWrote()
         {
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
