@@ -52,9 +52,9 @@ namespace ECGControl
             { "Lead V4", ChannelID.V4 },
             { "Lead V5", ChannelID.V5 },
             { "Lead V6", ChannelID.V6 },
-            { "Lead aVf", ChannelID.aVF },
-            { "Lead aVl", ChannelID.aVL },
-            { "Lead aVr", ChannelID.aVR }
+            { "Lead aVF", ChannelID.aVF },
+            { "Lead aVL", ChannelID.aVL },
+            { "Lead aVR", ChannelID.aVR }
         };
 
         internal class Waveform

@@ -217,6 +217,9 @@ namespace WelroVo
                         DrawParams.GetImageSource().DrawImage(Drawing, ScaledRectangle.Location, PointF.Empty);
                     }
 
+                    // Labels blend over the image: SourceCopy is for the clear and the image only
+                    // (Mono's GDI+ also keeps the last mode set past Restore).
+                    DrawParams.GetImageSource().SetCompositingMode(CompositingMode.SourceOver);
                     RenderWithTransform(DrawParams, Renderer, ClipRectangle, new Matrix());
                     DrawParams.GetImageSource().ResetClip();
                     DrawParams.GetImageSource().Restore();
@@ -250,20 +253,18 @@ namespace WelroVo
             // e.g. a width of 101 at 3 bytes per pixel gives 303, padded to 304.
             rawStride = (rawStride + 3) & ~3;
 
-            GCHandle renderedPinned = default(GCHandle);
-            try
             {
                 byte[] rendered = RenderImage(null, null, ScaledRectangle, DrawType, ViewMatrix, ScaledRectangle, rawStride, BytesPerPixel,
                     8, null, true, DrawTarget.Lowest, DisplayCapability, true, true, Interpolate, true);
-                // The rendered array is pinned so the GDI+ bitmap built over its address can read
-                // it without the garbage collector moving it; the finally block frees the pin on
-                // every path.
-                renderedPinned = GCHandle.Alloc(rendered, GCHandleType.Pinned);
-                IntPtr renderedIntPtr = renderedPinned.AddrOfPinnedObject();
                 lock (DicomHelpers.GdiSyncRoot)
                 {
-                    using (Bitmap drawing = new Bitmap(ScaledRectangle.Width, ScaledRectangle.Height, rawStride, Format, renderedIntPtr))
+                    // The rows are copied in through LockBits: Mono's GDI+ misreads a 24bpp bitmap
+                    // built over the caller's buffer.
+                    using (Bitmap drawing = new Bitmap(ScaledRectangle.Width, ScaledRectangle.Height, Format))
                     {
+                        BitmapData bits = drawing.LockBits(new Rectangle(Point.Empty, drawing.Size), ImageLockMode.WriteOnly, Format);
+                        Marshal.Copy(rendered, 0, bits.Scan0, rawStride * ScaledRectangle.Height);
+                        drawing.UnlockBits(bits);
                         // Resolution is set to 96 dpi whenever either axis reports zero, since
                         // GDI+ would otherwise scale the image unpredictably when drawing it.
                         if (drawing.VerticalResolution == 0)
@@ -283,18 +284,8 @@ namespace WelroVo
                             drawing.Palette = ApplyGrayPalette(drawing.Palette);
                         }
 
-                        // The bitmap wrapping the pinned buffer only borrows that memory, so a
-                        // copy is returned that owns its pixels and stays valid after the pin is
-                        // freed.
                         return new Bitmap(drawing);
                     }
-                }
-            }
-            finally
-            {
-                if (renderedPinned.IsAllocated)
-                {
-                    renderedPinned.Free();
                 }
             }
         }

@@ -430,38 +430,43 @@ namespace WelroVo
                         break;
                     }
                 case LabelType.ReferenceLine:
-                    {
-                        if (image == null || RefImage == null)
-                        {
-                            break;
-                        }
-                        Plane3D? imagePlane = image.ImagePlane(image.Frame);
-                        Plane3D? refPlane = RefImage.ImagePlane(RefImage.Frame);
-                        if (!imagePlane.HasValue || !refPlane.HasValue)
-                        {
-                            break;
-                        }
-                        // Parallel planes have no intersection, so no line is built.
-                        Line3D? intersection = Plane3D.PlaneIntersection(imagePlane.Value, refPlane.Value);
-                        if (!intersection.HasValue)
-                        {
-                            break;
-                        }
-                        Line3D line = intersection.Value;
-                        // Pushes both ends 10000 units along the intersection line so the line
-                        // reaches across any displayed image.
-                        Point3D lineStart = line.Anchor + line.Direction * 10000d;
-                        Point3D lineEnd = line.Anchor - line.Direction * 10000d;
-                        nResult = 2;
-                        boundsCoords = new PointF[] { image.WorldToScreen(lineStart, size), image.WorldToScreen(lineEnd, size) };
-                        break;
-                    }
+                    // A method of its own: Mono cannot compile a body that uses Point3D
+                    // (PresentationCore), and the other label types must not need it.
+                    nResult = BuildReferenceLinePoints(image, size, ref boundsCoords);
+                    break;
                 default:
                     nResult = 0;
                     boundsCoords = new PointF[0];
                     break;
             }
             return nResult;
+        }
+
+        private int BuildReferenceLinePoints(DicomImage image, Size size, ref PointF[] boundsCoords)
+        {
+            if (image == null || RefImage == null)
+            {
+                return 0;
+            }
+            Plane3D? imagePlane = image.ImagePlane(image.Frame);
+            Plane3D? refPlane = RefImage.ImagePlane(RefImage.Frame);
+            if (!imagePlane.HasValue || !refPlane.HasValue)
+            {
+                return 0;
+            }
+            // Parallel planes have no intersection, so no line is built.
+            Line3D? intersection = Plane3D.PlaneIntersection(imagePlane.Value, refPlane.Value);
+            if (!intersection.HasValue)
+            {
+                return 0;
+            }
+            Line3D line = intersection.Value;
+            // Pushes both ends 10000 units along the intersection line so the line
+            // reaches across any displayed image.
+            Point3D lineStart = line.Anchor + line.Direction * 10000d;
+            Point3D lineEnd = line.Anchor - line.Direction * 10000d;
+            boundsCoords = new PointF[] { image.WorldToScreen(lineStart, size), image.WorldToScreen(lineEnd, size) };
+            return 2;
         }
 
         bool IsRulerOrSpecial()

@@ -15,7 +15,13 @@ namespace WelroVo
             angle = Angle;
             points = Points;
 
-            if (ScaleMode == ScaleMode.Image3D)
+            // The 3D layout is a method of its own: Mono cannot compile a body that holds a Plane3D
+            // (PresentationCore), and 2D labels must not need it.
+            return ScaleMode != ScaleMode.Image3D || TryGetLayout3D(image, viewportSize, ref area, ref points, ref angle);
+        }
+
+        private bool TryGetLayout3D(DicomImage image, Size viewportSize, ref RectangleF area, ref PointF[] points, ref float angle)
+        {
             {
                 var image3D = image as DicomImage3D;
                 if (image3D == null) return false;
