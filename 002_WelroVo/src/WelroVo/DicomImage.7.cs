@@ -235,7 +235,7 @@ namespace WelroVo
         private Bitmap RenderBitmap(bool Interpolate, Matrix ViewMatrix, Rectangle ScaledRectangle, int DisplayCapability)
         {
             bool Monochrome = DisplayModeUsed == DisplayMode.Monochrome;
-            int ColourPixelWidth = DicomGlobal.GetRegWord("ColourPixelWidth", DicomGlobal.MultimediaTimer == Corner.East ? 4 : 3);
+            int ColourPixelWidth = DicomGlobal.GetRegWord("ColourPixelWidth", DicomGlobal.MultimediaTimer == Corner.West ? 4 : 3);
             int BytesPerPixel = Monochrome ? 1 : ColourPixelWidth;
             PixelFormat ColourFormat = DicomGlobal.MultimediaTimer == Corner.East ? PixelFormat.Format24bppRgb : PixelFormat.Format32bppArgb;
             // A registry value of 3 bytes per pixel forces a 24-bit format even when a 32-bit
@@ -246,25 +246,31 @@ namespace WelroVo
             }
             PixelFormat Format = Monochrome ? PixelFormat.Format8bppIndexed : ColourFormat;
 
-            DrawType DrawType = Monochrome ? DrawType.MONO8 : DrawType.RGB;
+            // GDI+ keeps colour rows in blue, green, red order.
+            DrawType DrawType = Monochrome ? DrawType.MONO8 : DrawType.BGR;
 
             int rawStride = ScaledRectangle.Width * BytesPerPixel;
             // Rounds the stride up to a multiple of 4 bytes, as GDI+ requires for bitmap rows;
             // e.g. a width of 101 at 3 bytes per pixel gives 303, padded to 304.
             rawStride = (rawStride + 3) & ~3;
 
+            GCHandle renderedPinned = default(GCHandle);
+            try
             {
                 byte[] rendered = RenderImage(null, null, ScaledRectangle, DrawType, ViewMatrix, ScaledRectangle, rawStride, BytesPerPixel,
                     8, null, true, DrawTarget.Lowest, DisplayCapability, true, true, Interpolate, true);
+                // The render writes colour bytes only, so 4-byte rows get an opaque alpha here.
+                if (BytesPerPixel == 4)
+                    for (int i = 3; i < rendered.Length; i += 4) rendered[i] = 255;
+                // The rendered array is pinned so the GDI+ bitmap built over its address can read
+                // it without the garbage collector moving it; the finally block frees the pin on
+                // every path.
+                renderedPinned = GCHandle.Alloc(rendered, GCHandleType.Pinned);
+                IntPtr renderedIntPtr = renderedPinned.AddrOfPinnedObject();
                 lock (DicomHelpers.GdiSyncRoot)
                 {
-                    // The rows are copied in through LockBits: Mono's GDI+ misreads a 24bpp bitmap
-                    // built over the caller's buffer.
-                    using (Bitmap drawing = new Bitmap(ScaledRectangle.Width, ScaledRectangle.Height, Format))
+                    using (Bitmap drawing = new Bitmap(ScaledRectangle.Width, ScaledRectangle.Height, rawStride, Format, renderedIntPtr))
                     {
-                        BitmapData bits = drawing.LockBits(new Rectangle(Point.Empty, drawing.Size), ImageLockMode.WriteOnly, Format);
-                        Marshal.Copy(rendered, 0, bits.Scan0, rawStride * ScaledRectangle.Height);
-                        drawing.UnlockBits(bits);
                         // Resolution is set to 96 dpi whenever either axis reports zero, since
                         // GDI+ would otherwise scale the image unpredictably when drawing it.
                         if (drawing.VerticalResolution == 0)
@@ -284,8 +290,18 @@ namespace WelroVo
                             drawing.Palette = ApplyGrayPalette(drawing.Palette);
                         }
 
+                        // The bitmap wrapping the pinned buffer only borrows that memory, so a
+                        // copy is returned that owns its pixels and stays valid after the pin is
+                        // freed.
                         return new Bitmap(drawing);
                     }
+                }
+            }
+            finally
+            {
+                if (renderedPinned.IsAllocated)
+                {
+                    renderedPinned.Free();
                 }
             }
         }
