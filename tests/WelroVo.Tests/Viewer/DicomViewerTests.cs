@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Writer;
 using WelroVo.Enums;
+using WelroVo.Tests.Support;
 using Xunit;
 
 namespace WelroVo.Tests.Viewer
@@ -16,18 +17,7 @@ namespace WelroVo.Tests.Viewer
         // A 2 x 2 checkerboard, black top-left (or white top-left when inverted).
         internal static DicomImage Checker(bool invert)
         {
-            DicomDataSet data = new DicomDataSet();
-            data.Add(Keyword.SOPClassUID, "1.2.840.10008.5.1.4.1.1.7");
-            data.Add(Keyword.Rows, 2);
-            data.Add(Keyword.Columns, 2);
-            data.Add(Keyword.SamplesPerPixel, 1);
-            data.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
-            data.Add(Keyword.BitsAllocated, 8);
-            data.Add(Keyword.BitsStored, 8);
-            data.Add(Keyword.HighBit, 7);
-            data.Add(Keyword.PixelRepresentation, 0);
-            data.Add(Keyword.PixelData, invert ? new byte[] { 255, 0, 0, 255 } : new byte[] { 0, 255, 255, 0 });
-            return new DicomImage(data);
+            return SyntheticImages.Mono16(2, 2, 1, (x, y, z) => ((x + y) % 2 == 1) != invert ? 1000 : 0);
         }
 
         // A 200 x 100 viewer in GDI+ mode, in a shown form, holding the given images.
