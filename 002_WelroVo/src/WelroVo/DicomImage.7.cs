@@ -218,6 +218,9 @@ namespace WelroVo
                         DrawParams.GetImageSource().DrawImage(Drawing, ScaledRectangle.Location, PointF.Empty);
                     }
 
+                    // Labels blend over the image: SourceCopy is for the clear and the image only
+                    // (Mono's GDI+ also keeps the last mode set past Restore).
+                    DrawParams.GetImageSource().SetCompositingMode(CompositingMode.SourceOver);
                     RenderWithTransform(DrawParams, Renderer, ClipRectangle, new Matrix());
                     DrawParams.GetImageSource().ResetClip();
                     DrawParams.GetImageSource().Restore();
