@@ -16,28 +16,15 @@ namespace WelroVo.Tests.Conversion
 {
     public class ConversionTests
     {
-        // A 4 x 4 8-bit MONOCHROME2 image, pixel i = 16 i, with a coded sequence and a person name.
+        // A 4 x 4 8-bit image, pixel i = 16 i, with a coded sequence, a person name and pixel spacing.
         private static DicomDataSet Instance(string sop = "1.2.3.1.1")
         {
-            DicomDataSet ds = new DicomDataSet();
-            ds.Add(Keyword.SOPClassUID, "1.2.840.10008.5.1.4.1.1.7");
-            ds.Add(Keyword.SOPInstanceUID, sop);
-            ds.Add(Keyword.StudyInstanceUID, "1.2.3");
-            ds.Add(Keyword.SeriesInstanceUID, "1.2.3.1");
+            DicomDataSet ds = Support.SyntheticImages.Mono8(4, 4, Pixels, sop);
             ds.Add(Keyword.PatientName, "Doe^John=Yamada^Taro");
             ds.Add(Keyword.PixelSpacing, new[] { 0.5, 0.25 });
             DicomDataSet item = new DicomDataSet();
             item.Add(Keyword.CodeValue, "T-D1100");
             ds.Add(Keyword.AnatomicRegionSequence, new DicomDataSetCollection { item });
-            ds.Add(Keyword.Rows, 4);
-            ds.Add(Keyword.Columns, 4);
-            ds.Add(Keyword.SamplesPerPixel, 1);
-            ds.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
-            ds.Add(Keyword.BitsAllocated, 8);
-            ds.Add(Keyword.BitsStored, 8);
-            ds.Add(Keyword.HighBit, 7);
-            ds.Add(Keyword.PixelRepresentation, 0);
-            ds.Add(Keyword.PixelData, Pixels);
             return ds;
         }
 

@@ -20,22 +20,9 @@ namespace WelroVo.Tests.DicomWeb
     {
         private static DicomDataSet Instance(string sop)
         {
-            DicomDataSet ds = new DicomDataSet();
-            ds.Add(Keyword.SOPClassUID, "1.2.840.10008.5.1.4.1.1.7");
-            ds.Add(Keyword.SOPInstanceUID, sop);
-            ds.Add(Keyword.StudyInstanceUID, "1.2.3");
-            ds.Add(Keyword.SeriesInstanceUID, "1.2.3.1");
+            DicomDataSet ds = Support.SyntheticImages.Mono8(4, 4, Enumerable.Range(0, 16).Select(i => (byte)(i * 16)).ToArray(), sop);
             ds.Add(Keyword.PatientID, "PID1");
             ds.Add(Keyword.PatientName, "Doe^John");
-            ds.Add(Keyword.Rows, 4);
-            ds.Add(Keyword.Columns, 4);
-            ds.Add(Keyword.SamplesPerPixel, 1);
-            ds.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
-            ds.Add(Keyword.BitsAllocated, 8);
-            ds.Add(Keyword.BitsStored, 8);
-            ds.Add(Keyword.HighBit, 7);
-            ds.Add(Keyword.PixelRepresentation, 0);
-            ds.Add(Keyword.PixelData, Enumerable.Range(0, 16).Select(i => (byte)(i * 16)).ToArray());
             return ds;
         }
 

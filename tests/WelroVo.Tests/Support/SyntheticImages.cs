@@ -33,5 +33,25 @@ namespace WelroVo.Tests.Support
             data.Add(Keyword.PixelData, pixels);
             return image;
         }
+
+        // An 8-bit MONOCHROME2 data set of study 1.2.3, series 1.2.3.1, with the given pixels.
+        internal static DicomDataSet Mono8(int rows, int columns, byte[] pixels, string sop)
+        {
+            DicomDataSet data = new DicomDataSet();
+            data.Add(Keyword.SOPClassUID, "1.2.840.10008.5.1.4.1.1.7");
+            data.Add(Keyword.SOPInstanceUID, sop);
+            data.Add(Keyword.StudyInstanceUID, "1.2.3");
+            data.Add(Keyword.SeriesInstanceUID, "1.2.3.1");
+            data.Add(Keyword.Rows, rows);
+            data.Add(Keyword.Columns, columns);
+            data.Add(Keyword.SamplesPerPixel, 1);
+            data.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
+            data.Add(Keyword.BitsAllocated, 8);
+            data.Add(Keyword.BitsStored, 8);
+            data.Add(Keyword.HighBit, 7);
+            data.Add(Keyword.PixelRepresentation, 0);
+            data.Add(Keyword.PixelData, pixels);
+            return data;
+        }
     }
 }
