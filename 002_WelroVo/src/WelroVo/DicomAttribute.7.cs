@@ -22,10 +22,16 @@ namespace WelroVo
 
             string offending = string.Concat("Offending Attribute: [", _Group.ToString("X4"), ",", _Element.ToString("X4"), "]. Value:  ", value);
 
-            // Under query validation, a long-length VR with more than one value is rejected
-            // outright, before the dictionary VM is consulted. VR 0x5549 and group 8 elements
-            // 0x1161 to 0x1163 are exempt.
-            if (HasLongLength(VRType) && count > 1 && VRType != (ushort)0x5549
+            // Long-length VRs (a byte array counts each byte as a value) skip multiplicity checks.
+            if (HasLongLength(VRType))
+            {
+                return;
+            }
+
+            // Under query validation, more than one value is rejected outright, before the
+            // dictionary VM is consulted. VR 0x5549 and group 8 elements 0x1161 to 0x1163 are
+            // exempt.
+            if (count > 1 && VRType != (ushort)0x5549
                 && (DataSet.HasValidationType(ValidationTypes.ForQuery) || DataSet.ValidationOptions.ForQuery)
                 && (_Group != 8 || _Element < 0x1161 || _Element > 0x1163))
             {

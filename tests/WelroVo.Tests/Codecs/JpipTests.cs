@@ -1,0 +1,64 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using WelroVo;
+using WelroVo.DicomCodecs;
+using WelroVo.Tests.Support;
+using Xunit;
+
+namespace WelroVo.Tests.Codecs
+{
+    public class JpipTests
+    {
+        // Serves the image over JPIP on a free loopback port and returns it as a JPIP Referenced
+        // data set, written and read back as a caller would get it.
+        private static void Serve(DicomDataSet image, Action<JpipServer, DicomDataSet> fetch)
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            using (JpipServer server = new JpipServer("http://127.0.0.1:" + port + "/"))
+            {
+                server.GetDataSet += (path, uri) => path == image.InstanceUID ? image : null;
+                Jpip.JpipUriBase = "http://127.0.0.1:" + port + "/jpip";
+                try
+                {
+                    fetch(server, Part10.Read(Part10.Write(image, "1.2.840.10008.1.2.4.94")));
+                }
+                finally
+                {
+                    Jpip.JpipUriBase = null;
+                }
+            }
+        }
+
+        [Fact]
+        public void ServedImageIsFetchedBackByTheJpipClient()
+        {
+            DicomDataSet image = CodecTests.Image(12);
+
+            Serve(image, (server, referenced) =>
+            {
+                Assert.False(referenced[Enums.Keyword.PixelData].Exists);
+                Assert.Equal(CodecTests.Samples(image), CodecTests.Samples(referenced));
+            });
+        }
+
+        [Fact]
+        public void RefusedRequestReachesTheClientAsAnError()
+        {
+            Serve(CodecTests.Image(8), (server, referenced) =>
+            {
+                server.CheckRequest += context =>
+                {
+                    context.Response.StatusCode = 403;
+                    context.Response.Close();
+                };
+
+                WebException error = Assert.Throws<WebException>(() => referenced.GetRawFrame(1, false));
+                Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)error.Response).StatusCode);
+            });
+        }
+    }
+}
