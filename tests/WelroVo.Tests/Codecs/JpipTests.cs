@@ -1,6 +1,8 @@
 using System;
+using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using WelroVo;
 using WelroVo.DicomCodecs;
 using WelroVo.Tests.Support;
@@ -40,6 +42,12 @@ namespace WelroVo.Tests.Codecs
 
             Serve(image, (server, referenced) =>
             {
+                DicomImage viewed = new DicomImage(referenced);
+                RectangleF whole = new RectangleF(0, 0, 1, 1);
+                viewed.ExplicitJpipRequest(whole, 1f, 1, 0);
+                SpinWait.SpinUntil(() => viewed.DownloadStatus(whole, 1f, 1) == Enums.ProgressiveStatus.WholeImage, 20000);
+
+                Assert.Equal(Enums.ProgressiveStatus.WholeImage, viewed.DownloadStatus(whole, 1f, 1));
                 Assert.False(referenced[Enums.Keyword.PixelData].Exists);
                 Assert.Equal(CodecTests.Samples(image), CodecTests.Samples(referenced));
             });
