@@ -69,8 +69,9 @@ namespace WelroVo
 					// entries are matched even when the data set has no creator value.
 					if (!string.IsNullOrEmpty(cr) || DicomGlobal.GetRegWord("DontRequirePrivateCreator", 0) > 0)
 					{
-						// Find element in private dictionary list
-						pi = PrivateDictionary.Where(d => d.group == g && d.element == e).FirstOrDefault();
+						// Private entries hold the element's low byte; with a creator value, its
+						// creator must match too.
+						pi = PrivateDictionary.Where(d => d.group == g && d.element == (e & 0xFF) && (string.IsNullOrEmpty(cr) || d.PrivateCreator == cr)).FirstOrDefault();
 						if (pi != null)
 							return pi;
 					}

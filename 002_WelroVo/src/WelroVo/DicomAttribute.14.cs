@@ -108,14 +108,14 @@ namespace WelroVo
         }
 
         /// <summary>
-        /// Outside Small scan mode only the presence of pixels matters. In Small mode only a clean
+        /// Outside Default (read) mode only the presence of pixels matters. In Default mode only a clean
         /// (7FE0,0010) element qualifies. At nesting level 0 or with an undefined length
         /// (uint.MaxValue), the length is trusted. When nested, a zero length or IgnoreIconLengths
         /// rejects it.
         /// </summary>
         private bool ValidateValue(DataElementCodec codec, uint length, ScanMode mode)
         {
-            if (mode != ScanMode.Small)
+            if (mode != ScanMode.Default)
             {
                 return pixels != null;
             }
