@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using WelroVo.Enums;
+using WelroVo.Tests.Network;
 using WelroVo.Tests.Support;
 using Xunit;
 
@@ -31,7 +32,7 @@ namespace WelroVo.Tests.Core
             string path = Path.Combine(Dcmtk.TempDir(), "a.dcm");
             File.WriteAllBytes(path, Part10.Write(ds, transferSyntax));
 
-            Assert.Contains("# Used TransferSyntax: " + dcmtkName, Dcmtk.Run("dcmdump", path));
+            Assert.Contains("# Used TransferSyntax: " + dcmtkName, Peer.Dump(path));
             DicomDataSet back = Part10.Read(path);
             // A deflated file reads as its inflated syntax.
             Assert.Equal(transferSyntax.Replace(".99", ""), back.OriginalTS);
@@ -163,7 +164,7 @@ namespace WelroVo.Tests.Core
             string path = Path.Combine(Dcmtk.TempDir(), "DICOMDIR");
             File.WriteAllBytes(path, Part10.Write(dir));
 
-            string dump = Dcmtk.Run("dcmdump", path);
+            string dump = Peer.Dump(path);
             Assert.Equal(new[] { 1, 2, 2, 3 }, new[] { "PATIENT", "STUDY", "SERIES", "IMAGE" }.Select(t => dump.Split('\n').Count(l => l.Contains("\"Directory Record\" " + t + " "))));
             Assert.Contains("refFileID=\"IMG2\"", dump);
             Assert.Contains("IconImageSequence", dump);

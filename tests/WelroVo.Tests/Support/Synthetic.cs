@@ -6,12 +6,11 @@ namespace WelroVo.Tests.Support
     // Small synthetic data sets for tests.
     internal static class Synthetic
     {
-        // A MONOCHROME2 16-bit CT image of rows x columns pixels, pixel i = seed + i.
+        // A one-frame SyntheticImages.Mono16 image (pixel (x, y) = seed + y * columns + x) of a CT
+        // patient, study and series, placed at z = seed.
         internal static DicomDataSet Image(int rows = 4, int columns = 4, int seed = 0, string study = "1.2.3.1", string series = "1.2.3.1.1")
         {
-            DicomDataSet ds = new DicomDataSet();
-            ds.Add(Keyword.SOPClassUID, "1.2.840.10008.5.1.4.1.1.2");
-            ds.Add(Keyword.SOPInstanceUID, DicomGlobal.NewUID());
+            DicomDataSet ds = SyntheticImages.Mono16(rows, columns, 1, (x, y, z) => seed + y * columns + x).DataSet;
             ds.Add(Keyword.StudyInstanceUID, study);
             ds.Add(Keyword.SeriesInstanceUID, series);
             ds.Add(Keyword.Modality, "CT");
@@ -21,18 +20,6 @@ namespace WelroVo.Tests.Support
             ds.Add(Keyword.ImagePositionPatient, new double[] { 0, 0, seed });
             ds.Add(Keyword.ImageOrientationPatient, new double[] { 1, 0, 0, 0, 1, 0 });
             ds.Add(Keyword.PixelSpacing, new double[] { 1, 1 });
-            ds.Add(Keyword.SamplesPerPixel, 1);
-            ds.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
-            ds.Add(Keyword.Rows, rows);
-            ds.Add(Keyword.Columns, columns);
-            ds.Add(Keyword.BitsAllocated, 16);
-            ds.Add(Keyword.BitsStored, 16);
-            ds.Add(Keyword.HighBit, 15);
-            ds.Add(Keyword.PixelRepresentation, 0);
-            ushort[] pixels = new ushort[rows * columns];
-            for (int i = 0; i < pixels.Length; i++)
-                pixels[i] = (ushort)(seed + i);
-            ds.Add(Keyword.PixelData, pixels);
             return ds;
         }
     }
