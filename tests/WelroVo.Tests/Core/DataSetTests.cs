@@ -45,12 +45,13 @@ namespace WelroVo.Tests.Core
         [Fact]
         public void DcmtkImplicitFileReadsVRsFromDictionary()
         {
-            string path = Dcmtk.FromDump("(0010,0030) DA [19700101]\n(0018,0050) DS [1.5]\n(0028,0010) US 2\n(0029,0010) LO [NOBODY]\n(0029,1001) LO [x]\n" +
-                "(0008,1115) SQ (Sequence with undefined length #=1)\n(fffe,e000) na (Item with undefined length #=1)\n(0008,1155) UI [1.2.3.9]\n(fffe,e00d) na\n(fffe,e0dd) na\n", "+ti");
+            // A raw data set (no Part 10 header), implicit VR little endian.
+            string path = Dcmtk.FromDump("(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.826.0.1.3680043.2.1143.1]\n(0008,1030) LO [implicit study]\n(0010,0030) DA [19700101]\n(0018,0050) DS [1.5]\n(0028,0010) US 2\n(0029,0010) LO [NOBODY]\n(0029,1001) LO [x]\n" +
+                "(0008,1115) SQ (Sequence with undefined length #=1)\n(fffe,e000) na (Item with undefined length #=1)\n(0008,1155) UI [1.2.3.9]\n(fffe,e00d) na\n(fffe,e0dd) na\n", "-F +ti");
 
             DicomDataSet ds = Part10.Read(path);
 
-            Assert.Equal("1.2.840.10008.1.2", ds.OriginalTS);
+            Assert.Equal("DA", Part10.Read(Part10.Write(ds))[Keyword.PatientBirthDate].VR);
             Assert.Equal(new[] { "DA", "DS", "US", "SQ", "LO", "UN" },
                 new[] { Keyword.PatientBirthDate, Keyword.SliceThickness, Keyword.Rows, Keyword.ReferencedSeriesSequence }.Select(k => ds[k].VR).Concat(new[] { ds[0x29, 0x10].VR, ds[0x29, 0x1001].VR }));
             Assert.Equal(new DateTime(1970, 1, 1), ds[Keyword.PatientBirthDate].Value);
