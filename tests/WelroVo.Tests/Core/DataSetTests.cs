@@ -218,6 +218,8 @@ namespace WelroVo.Tests.Core
             File.WriteAllBytes(Path.Combine(dir, "plain.dcm"), Part10.Write(Synthetic.Image()));
             DicomGlobal.Encrypt(Path.Combine(dir, "plain.dcm"), Path.Combine(dir, "enc"), "pw");
             DicomGlobal.Decrypt(Path.Combine(dir, "enc"), Path.Combine(dir, "dec.dcm"), "pw");
+            Assert.True(DicomGlobal.IsEncrypted(Path.Combine(dir, "enc")));
+            Assert.False(DicomGlobal.IsEncrypted(Path.Combine(dir, "dec.dcm")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "plain.dcm")), File.ReadAllBytes(Path.Combine(dir, "dec.dcm")));
         }
 

@@ -33,7 +33,8 @@ namespace WelroVo.Tests.Support
 
         internal static DicomDataSet Read(string path, DicomDataSet into = null)
         {
-            return Read(File.ReadAllBytes(path), into);
+            // As DicomDataSet.Read(string): the file stays open for pixel data read later.
+            return Read(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read), into);
         }
     }
 }
