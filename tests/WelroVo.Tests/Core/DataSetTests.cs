@@ -196,6 +196,7 @@ namespace WelroVo.Tests.Core
             DicomDataSet frame = multi.FrameSubSet(new uint[] { 2 });
 
             Assert.Equal(3, multi.FrameCount);
+            Assert.Equal("20", ((string[])multi.FindAttribute(Keyword.PlanePositionSequence, Keyword.ImagePositionPatient, 3).Value)[2]);
             Assert.Equal(1, frame.FrameCount);
             Assert.Equal("10", ((string[])frame.FunctionalGroupOrRootLevelAttribute(Keyword.PlanePositionSequence, 1, Keyword.ImagePositionPatient).Value)[2]);
             AssertPixels(frame, 0, 10);
