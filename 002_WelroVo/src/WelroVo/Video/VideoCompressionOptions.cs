@@ -55,9 +55,9 @@ namespace WelroVo.Video
 			var mask = 4 - 1;
 			OutputSize = new Size((Image.Size.Width + mask) & ~mask, (Image.Size.Height + mask) & ~mask);
 			FrameDurations = Image.GetFrameTimes();
-			// Frame rate is derived from the mean frame duration in milliseconds, e.g. an average
-			// of 40 ms gives 25 fps; an empty duration array throws here.
-			InputFrameRate = (int)Math.Round(1000.0 / FrameDurations.Average());
+			// Frame rate is derived from the mean frame duration in seconds, e.g. an average of
+			// 0.04 s gives 25 fps; an empty duration array throws here.
+			InputFrameRate = (int)Math.Round(1.0 / FrameDurations.Average());
 			OutputFrameRate = InputFrameRate;
 			PaddingColour = Color.Black;
 			Scale = false;
