@@ -54,7 +54,6 @@ namespace WelroVo.Tests.Imaging
         {
             DicomImage image = new DicomImage();
             DicomDataSet data = image.DataSet;
-            data.ValidationTypes = ValidationTypes.None;
             data.Add(Keyword.Rows, 1);
             data.Add(Keyword.Columns, pixels.Length / samplesPerPixel);
             data.Add(Keyword.SamplesPerPixel, samplesPerPixel);
