@@ -821,7 +821,7 @@ internal abstract class JpegCodec {
 
 	protected virtual void WriteScanComponents(byte A_0, byte A_1)
 	{
-		WriteMarkerHeader (JpegMarker.StartOfScan, 6 + ComponentCount * 2);
+		WriteMarkerHeader (JpegMarker.StartOfScan, 6 + (A_1 - A_0 + 1) * 2);
 		WriteByte ((byte)(A_1 - A_0 + 1));
 		for (int i = A_0; i <= A_1; i++)
 		{

@@ -119,7 +119,7 @@ internal class JpegLSCodec : JpegCodec
         for (byte index = 0; index < FrameComponentCount; index++)
         {
             ScanComponentIds[index] = index;
-            DcTableIds[index] = index;
+            DcTableIds[index] = 0;
             AcTableIds[index] = 0;
         }
     }
