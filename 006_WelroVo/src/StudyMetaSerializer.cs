@@ -359,8 +359,9 @@ internal class StudyMetaSerializer
 		return $"{attribute.Group:X4}{attribute.Element:X4}";
 	}
 	/// <summary>
-	/// Each instance is rebuilt by laying down study, series, shared and then instance attributes
-	/// in that order.
+	/// Each instance is rebuilt by laying down its Specific Character Set (stored at the shared or
+	/// instance level), so that text values are encoded and checked in it, and then study, series,
+	/// shared and instance attributes in that order.
 	/// </summary>
 	internal static void ExportStudy(StudyMetaType studyMeta, DicomDataSetCollection dataSets, Func<string, int, byte[]> loader)
 	{
@@ -371,6 +372,7 @@ internal class StudyMetaSerializer
 			{
 				DicomDataSet dicomDataSet = new DicomDataSet();
 
+				AddAttributes(dicomDataSet, series.NormalizedInstanceAttributes.Attributes.Concat(instance.Attributes).Where((AttrType attr) => attr.tag == "00080005").ToList(), loader);
 				AddAttributes(dicomDataSet, studyMeta.Attributes, loader);
 				AddAttributes(dicomDataSet, series.Attributes, loader);
 				AddAttributes(dicomDataSet, series.NormalizedInstanceAttributes.Attributes, loader);

@@ -297,6 +297,7 @@ namespace WelroVo
 					_Element = 0;
 					if (_WriteLength > 0u && _WriteLength != uint.MaxValue)
 					{
+						codec.offset = codec.bytesRead;
 						uint chunkSize = MaxChunkSize;
 						long chunkCount = _WriteLength / chunkSize + (_WriteLength % chunkSize != 0u ? 1 : 0);
 						byte[] buffer = DicomHelpers.CreateByteArray(Math.Min(chunkSize, _WriteLength));

@@ -364,7 +364,8 @@ namespace WelroVo
             if (reader.GetReadBehaviours().CloseFilesAfterReading)
                 stream?.Dispose();
 
-            // The returned offset is the stream position reached by the reader.
+            // The returned offset is where the reader met the pixel data: the start of a native
+            // value, or the first item after the header of an encapsulated one.
             return reader.offset;
         }
     }

@@ -156,6 +156,22 @@ namespace WelroVo.Tests.Conversion
         }
 
         [Fact]
+        public void MintRoundTripsANonAsciiNameWithItsCharacterSet()
+        {
+            DicomDataSet ds = Instance();
+            ds.Add(Keyword.SpecificCharacterSet, "ISO_IR 192");
+            ds.Add(Keyword.PatientName, "Öberg^Lena");
+            MemoryStream mint = new MemoryStream();
+            new DicomDataSetCollection { ds }.WriteMint(mint);
+            mint.Position = 0;
+            DicomDataSetCollection back = new DicomDataSetCollection();
+            back.ReadMint(mint);
+
+            Assert.Equal("Öberg^Lena", back[0][Keyword.PatientName].Value);
+            Assert.Equal(new[] { "ISO_IR 192" }, back[0][Keyword.SpecificCharacterSet].Value);
+        }
+
+        [Fact]
         public void BitmapImportsToAnImageWithTheSamePixels()
         {
             Bitmap bitmap = new Bitmap(4, 3);

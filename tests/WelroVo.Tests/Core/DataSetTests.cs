@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using WelroVo.Enums;
 using WelroVo.Tests.Network;
@@ -222,6 +224,34 @@ namespace WelroVo.Tests.Core
             Assert.True(DicomGlobal.IsEncrypted(Path.Combine(dir, "enc")));
             Assert.False(DicomGlobal.IsEncrypted(Path.Combine(dir, "dec.dcm")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "plain.dcm")), File.ReadAllBytes(Path.Combine(dir, "dec.dcm")));
+        }
+
+        [Fact]
+        public void NativePixelDataIsOneTileFragmentAtTheValueDcmdumpWrites()
+        {
+            string path = Dcmtk.FromDump("(0008,0016) UI [1.2.840.10008.5.1.4.1.1.7]\n(0008,0018) UI [1.2.3.9]\n(0028,0002) US 1\n(0028,0004) CS [MONOCHROME2]\n(0028,0010) US 2\n(0028,0011) US 4\n"
+                + "(0028,0100) US 8\n(0028,0101) US 8\n(0028,0102) US 7\n(0028,0103) US 0\n(7fe0,0010) OB 11\\22\\33\\44\\55\\66\\77\\88\n", "+te");
+            string dir = Dcmtk.TempDir();
+            int exitCode;
+            Peer.Run("dcmdump", "+W \"" + dir + "\" \"" + path + "\"", out exitCode);
+            byte[] value = File.ReadAllBytes(Directory.GetFiles(dir, "*.raw").Single());
+
+            IList<WsiTile> tiles;
+            // What GenerateWsiTileOffsets does for native pixel data after the Read check in ReadDataSet.
+            using (FileStream stream = File.OpenRead(path))
+            {
+                StreamSourceEntry reader = new StreamSourceEntry(stream, false, ScanMode.Default, true, null, 0L)
+                {
+                    ReadOptionsCache = new ReadBehaviours { IgnorePrivateSequences = true, DelayedSequenceLoad = true, DontReadPixels = true }
+                };
+                reader.ReadFrom(new DicomDataSet(), ScanMode.Default);
+                stream.Position = reader.offset;
+                tiles = (IList<WsiTile>)typeof(DicomGlobal).GetMethod("ReadSingleFragmentTile", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { stream, 0L });
+            }
+
+            WsiTileFragment fragment = tiles.Single().Fragments.Single();
+            Assert.Equal((uint)value.Length, fragment.Length);
+            Assert.Equal(value, File.ReadAllBytes(path).Skip((int)fragment.Offset).Take(value.Length));
         }
 
         [Fact]
