@@ -153,12 +153,13 @@ internal class FrameIndexReader : FragmentedFrames, IImageReceiver
                 }
                 int current;
                 long position;
-                // A frame covered by the offset table is read from its own offset. Otherwise
-                // scanning resumes from the last frame read.
+                // A frame covered by the offset table is read from the offset of the first frame
+                // not yet indexed, as frames decoded in parallel may ask for frame 3 before frame
+                // 2. Otherwise scanning resumes from the last frame read.
                 if (index >= 0 && Offsets.Length > index)
                 {
-                    current = index;
-                    position = Offsets[index] + dataStart;
+                    current = Math.Min(index, Fragments.Count);
+                    position = Offsets[current] + dataStart;
                 }
                 else
                 {
@@ -188,8 +189,7 @@ internal class FrameIndexReader : FragmentedFrames, IImageReceiver
                             segments.Add(segment);
                         }
                     }
-                    // Frames are appended in read order, so the list index matches the frame index
-                    // only when frames are indexed in sequence.
+                    // Frames are appended in read order, which is frame order.
                     Fragments.Add(segments);
                     current++;
                 }

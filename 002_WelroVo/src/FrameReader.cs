@@ -159,8 +159,10 @@ internal class FrameReader : FragmentedFrames
 			long position;
 			if (index >= 0 && Offsets.Length > index)
 			{
-				current = index;
-				position = Offsets[index] + this.basePosition;
+				// Frames are appended in order, so the scan starts at the first frame not yet read
+				// (frames decoded in parallel may ask for frame 3 before frame 2).
+				current = Math.Min(index, Fragments.Count);
+				position = Offsets[current] + this.basePosition;
 			}
 			else
 			{
