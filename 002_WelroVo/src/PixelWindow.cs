@@ -296,7 +296,7 @@ internal class PixelWindow
 
     public void ResetScale()
     {
-        SetMapping(MaxValue, -1.0, 0.0, MaxValue);
+        SetMapping(MaxValue + MinValue, -1.0, MinValue, MaxValue);
     }
 
     public bool IsPassThrough()
@@ -459,7 +459,8 @@ internal class PixelWindow
 
     public void SetRange(int low, int high)
     {
-        SetMapping(0.0, (high - low) / (MaxValue - MinValue), low, high);
+        double factor = (high - low) / (MaxValue - MinValue);
+        SetMapping(low - MinValue * factor, factor, low, high);
     }
 
     public void CopyFrom(PixelWindow other)

@@ -52,8 +52,8 @@ namespace WelroVo
 					if (elapsedMsConsumed > floatValues.Last())
 					{
 						// The timeline ends before the elapsed time
-						// The maximum distance we can move is either back to frame zero, or forward to the last frame
-						newFrame = countback ? CineIndex : frameCount - CineIndex - 1;
+						// The distance we move is one step past either frame zero or the last frame, so the end of the timeline is handled below
+						newFrame = countback ? CineIndex + 1 : frameCount - CineIndex;
 					}
 					else
 					{
@@ -154,7 +154,7 @@ namespace WelroVo
 						}
 						break;
 					case Enums.CineMode.doCineRepeat:
-						if (newFrame >= frameCount - 1)
+						if (newFrame >= frameCount)
 						{
 							newFrame = 0;   // End of the loop, restart from zero
 							// The tick threshold and the wall clock are both reset so the next
@@ -164,7 +164,7 @@ namespace WelroVo
 						}
 						break;
 					case Enums.CineMode.doCineRepeatReverse:
-						if (newFrame <= 0)
+						if (newFrame < 0)
 						{
 							newFrame = frameCount - 1;   // End of the loop, restart from max
 							downSampleFactor = DicomGlobal.ElapsedMillseconds;   // Restart clock ticks
@@ -216,10 +216,10 @@ namespace WelroVo
 		{
 			// Advance once the elapsed time passes the accumulated frame time
 			float latestCineFrameTime = axisValues.ElementAt(CineIndex);
-			// Fires CineTimer only once the clock passes the accumulated frame time, then pushes
-			// the threshold on by the current frame's duration, so pacing follows each frame's own
-			// time.
-			if (elapsedMsConsumed > downSampleFactor)
+			// Fires CineTimer only once the clock passes the accumulated frame time plus the current
+			// frame's duration, then pushes the threshold on by that duration, so each frame, the
+			// first included, lasts its own time.
+			if (elapsedMsConsumed > downSampleFactor + latestCineFrameTime)
 			{
 				downSampleFactor += latestCineFrameTime;     // Accumulate the time since start of cine
 				CineTimer(null);

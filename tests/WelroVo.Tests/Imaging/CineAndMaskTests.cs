@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using WelroVo.Enums;
@@ -44,7 +45,7 @@ namespace WelroVo.Tests.Imaging
                 image.CineRate = 1;
                 image.CineMode = CineMode.Repeat;
 
-                for (int tick = 0; tick < 15; tick++)
+                for (int tick = 0; tick < 25; tick++)
                     DicomGlobal.RaiseMillisecondTick(null);
                 int frame = image.Frame;
                 image.CineMode = CineMode.Static;
@@ -54,6 +55,37 @@ namespace WelroVo.Tests.Imaging
                 Assert.Equal(3, frame);
                 Assert.Equal(3, image.Frame);
             }
+        }
+
+        // The frames a 4-frame image at 10 frames a second shows over one second of ticks.
+        private static int[] Played(CineMode mode)
+        {
+            DicomImage image = SyntheticImages.Mono16(2, 2, 4, (x, y, z) => z);
+            image.DataSet.Add(Keyword.RecommendedDisplayFrameRate, 10);
+            using (DicomViewer viewer = new DicomViewer { Size = new Size(20, 20) })
+            {
+                viewer.Images.Add(image);
+                image.RealTimeCine = false;
+                image.CineRate = 1;
+                image.CineMode = mode;
+
+                var frames = new List<int> { image.Frame };
+                for (int tick = 0; tick < 1000; tick++)
+                {
+                    DicomGlobal.RaiseMillisecondTick(null);
+                    if (image.Frame != frames.Last())
+                        frames.Add(image.Frame);
+                }
+                image.CineMode = CineMode.Static;
+                return frames.ToArray();
+            }
+        }
+
+        [Fact]
+        public void CineRepeatShowsEveryFrameInOrder()
+        {
+            Assert.Equal(new[] { 1, 2, 3, 4, 1, 2, 3, 4, 1, 2 }, Played(CineMode.Repeat));
+            Assert.Equal(new[] { 1, 4, 3, 2, 1, 4, 3, 2, 1, 4 }, Played(CineMode.RepeatReverse));
         }
     }
 }

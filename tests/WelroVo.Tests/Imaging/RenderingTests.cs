@@ -145,6 +145,24 @@ namespace WelroVo.Tests.Imaging
         }
 
         [Fact]
+        public void VoiLutDataNotStartingAtZeroSpansTheDisplayRange()
+        {
+            // The table's data runs from 255 down to 15, so 15 maps to 0 and 255 to 255.
+            DicomImage image = SyntheticImages.Mono16(1, 5, 1, (x, y, z) => x * 2);
+            DicomDataSet item = new DicomDataSet();
+            item.Add(Keyword.LUTDescriptor, new ushort[] { 9, 0, 8 });
+            item.Add(Keyword.LUTData, Enumerable.Range(0, 9).Select(i => (ushort)(255 - i * 30)).ToArray());
+            image.DataSet.Add(Keyword.VOILUTSequence, new DicomDataSetCollection { item });
+            image.VoiLUT = 1;
+
+            using (Bitmap bitmap = image.Bitmap())
+                Assert.Equal(new[] { 255, 191, 127, 63, 0 }, Row(bitmap, 0));
+            image.Invert = true;
+            using (Bitmap bitmap = image.Bitmap())
+                Assert.Equal(new[] { 0, 63, 127, 191, 255 }, Row(bitmap, 0));
+        }
+
+        [Fact]
         public void RenderToArrayGivesTheFramesGreyLevels()
         {
             DicomImage image = SyntheticImages.Mono16(1, 3, 2, (x, y, z) => x * 100 + z * 200);
