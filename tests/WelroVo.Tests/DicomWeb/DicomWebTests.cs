@@ -155,6 +155,22 @@ namespace WelroVo.Tests.DicomWeb
         }
 
         [Fact]
+        public void BulkDataRouteReturnsThePixelDataPutIn()
+        {
+            Host(server => server.WadoReceived += e => e.ReturnData(new[] { Instance(e.InstanceUID) }, false), url =>
+            {
+                HttpClient client = new HttpClient();
+                client.DefaultRequestHeaders.Accept.ParseAdd("multipart/related; type=\"application/octet-stream\"");
+                HttpResponseMessage response = client.GetAsync(url + "/bulk/1.2.3/1.2.3.1/1.2.3.1.1/7FE00010").Result;
+                List<HttpContent> parts = new List<HttpContent>();
+                RestfulResponse.ForEachPart(response.Content, parts.Add);
+
+                Assert.Equal("application/octet-stream", parts.Single().Headers.ContentType.MediaType);
+                Assert.Equal(Enumerable.Range(0, 16).Select(i => (byte)(i * 16)), parts[0].ReadAsByteArrayAsync().Result);
+            });
+        }
+
+        [Fact]
         public void UnknownStudyAnswersTheStatusTheHandlerSets()
         {
             Host(server => server.WadoReceived += e => e.ReturnError(HttpStatusCode.NotFound, "no study " + e.StudyUID), url =>
