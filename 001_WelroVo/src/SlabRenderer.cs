@@ -48,6 +48,7 @@ internal class SlabRenderer : VolumeRaycaster
         {
             step[k] *= base.Scale;
         }
+        float squared = GeometryMath.Dot3(step, step);
         Array voxels = base.Volume.RawData;
         Type element = this.VoxelBuffer.GetType().GetElementType();
         int steps = 0;
@@ -57,14 +58,23 @@ internal class SlabRenderer : VolumeRaycaster
             {
                 this.UnprojectPoint(column, row, -1f, start, center, center);
                 this.UnprojectPoint(column, row, 1f, end, center, center);
-                // Rays that miss the volume or the clips get the background value, as in the MIP.
+                // Rays that miss the volume or the clips get the background value, as in the MIP:
+                // ClipRay leaves steps at -1 for them, and at 0 for a slab thinner than a step.
                 double mean = this.SliceIndex;
-                if (this.ClipRay(start, end, ref steps, step))
+                steps = -1;
+                this.ClipRay(start, end, ref steps, step);
+                // The samples sit on the whole steps from the volume's origin that lie inside the
+                // slab (+0.5 rounds to the nearest voxel), so it takes the slices whose centres
+                // it holds, however thick it is.
+                float from = GeometryMath.Dot3(start, step) / squared, lead = (float)Math.Ceiling(from) - from;
+                if (steps >= 0)
+                {
+                    steps = (int)Math.Floor(GeometryMath.Dot3(end, step) / squared) - (int)Math.Ceiling(from) + 1;
+                }
+                if (steps > 0)
                 {
                     double sum = 0;
-                    // Each sample sits in the middle of its step (+0.5 rounds to the nearest
-                    // voxel), so a slab of n slice spacings takes those n slices.
-                    float x = start[0] + step[0] / 2f + 0.5f, y = start[1] + step[1] / 2f + 0.5f, z = start[2] + step[2] / 2f + 0.5f;
+                    float x = start[0] + step[0] * lead + 0.5f, y = start[1] + step[1] * lead + 0.5f, z = start[2] + step[2] * lead + 0.5f;
                     for (int i = 0; i < steps; i++)
                     {
                         sum += Convert.ToDouble(voxels.GetValue((int)z * base.Volume.ColumnStride + (int)y * base.Volume.RowStride + (int)x));

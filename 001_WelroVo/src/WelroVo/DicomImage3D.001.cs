@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using WelroVo.Enums;
 using System.Windows.Media.Media3D;
@@ -29,6 +30,38 @@ namespace WelroVo
 		}
 
 		/// <summary>
+		/// An image with a CPU renderer renders its frame with Render, into the buffer or a new one
+		/// of stride by the area's height; the others render as 2-D images.
+		/// </summary>
+		internal override byte[] RenderImage(byte[] buffer, ushort[] buffer16, Rectangle targetRect, DrawType drawType, System.Drawing.Drawing2D.Matrix matrix, Rectangle clipRect, int stride, int pixelStep, int bitDepth, IList<Color> colourTable, bool smooth, DrawTarget target, int frame, bool applyMask, bool reserved, bool forDisplay, bool drawOverlays = true)
+		{
+			if (renderer == null)
+			{
+				return base.RenderImage(buffer, buffer16, targetRect, drawType, matrix, clipRect, stride, pixelStep, bitDepth, colourTable, smooth, target, frame, applyMask, reserved, forDisplay, drawOverlays);
+			}
+			if (buffer == null)
+			{
+				buffer = DicomHelpers.CreateByteArray(stride * targetRect.Height);
+			}
+			// Render writes packed grey, or packed RGB for frames of 3 bytes a pixel or more, which is
+			// then laid out at the frame's stride and pixel step (blue, green, red for GDI+).
+			int samples = pixelStep < 3 ? 1 : 3;
+			byte[] rendered = new byte[targetRect.Width * targetRect.Height * samples];
+			Render(targetRect, targetRect.Width * samples, rendered, samples == 3);
+			for (int y = 0; y < targetRect.Height; y++)
+			{
+				for (int x = 0; x < targetRect.Width; x++)
+				{
+					for (int c = 0; c < samples; c++)
+					{
+						buffer[y * stride + x * pixelStep + (drawType == DrawType.BGR ? samples - 1 - c : c)] = rendered[(y * targetRect.Width + x) * samples + c];
+					}
+				}
+			}
+			return buffer;
+		}
+
+		/// <summary>
 		/// The plane the CPU renderer currently shows, in patient co-ordinates, from three corners
 		/// of a 100 by 100 view.
 		/// </summary>
@@ -47,6 +80,18 @@ namespace WelroVo
 		/// </summary>
 		protected virtual void Clear3DLUTs()
 		{
+		}
+
+		/// <summary>
+		/// Clearing the look-up tables of the image clears those of the volume as well.
+		/// </summary>
+		internal override void ClearSelectedCaches(CacheTypes types, bool doPixelTransformation, bool keepPixelData)
+		{
+			base.ClearSelectedCaches(types, doPixelTransformation, keepPixelData);
+			if ((types & CacheTypes.LookupTables) != 0)
+			{
+				Clear3DLUTs();
+			}
 		}
 	}
 }

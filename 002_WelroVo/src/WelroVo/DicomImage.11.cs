@@ -116,7 +116,7 @@ namespace WelroVo
 		/// The buffer is created as stride x target height when neither output buffer is supplied.
 		/// An empty image returns an empty array. Early exits return the buffer unchanged.
 		/// </summary>
-		internal byte[] RenderImage(byte[] buffer, ushort[] buffer16, Rectangle targetRect, DrawType drawType, System.Drawing.Drawing2D.Matrix matrix, Rectangle clipRect, int stride, int pixelStep, int bitDepth, IList<Color> colourTable, bool smooth, DrawTarget target, int frame, bool applyMask, bool reserved, bool forDisplay, bool drawOverlays = true)
+		internal virtual byte[] RenderImage(byte[] buffer, ushort[] buffer16, Rectangle targetRect, DrawType drawType, System.Drawing.Drawing2D.Matrix matrix, Rectangle clipRect, int stride, int pixelStep, int bitDepth, IList<Color> colourTable, bool smooth, DrawTarget target, int frame, bool applyMask, bool reserved, bool forDisplay, bool drawOverlays = true)
 		{
 			RenderContext context = new RenderContext();
 			// A frame of -1 means the current Frame.

@@ -85,7 +85,7 @@ namespace WelroVo
             ClearSelectedCaches(Types, false, false);
         }
 
-        internal void ClearSelectedCaches(CacheTypes types, bool doPixelTransformation, bool keepPixelData)
+        internal virtual void ClearSelectedCaches(CacheTypes types, bool doPixelTransformation, bool keepPixelData)
         {
             if (DataSet != null)
             {

@@ -451,11 +451,16 @@ namespace WelroVo
 		}
 
 		/// <summary>
-		/// this is not supported as GDI drawing of 3D images is not possible, use the ToBitmap method.
+		/// Images with a CPU renderer draw as 2-D images, with the frame that Render makes; for the
+		/// others this is not supported as GDI drawing of 3D images is not possible, use the ToBitmap method.
 		/// </summary>
 		internal override void DrawGdi(ViewState DrawParams, IViewerSurface Renderer)
 		{
-			throw new DicomException(557);
+			if (renderer == null)
+			{
+				throw new DicomException(557);
+			}
+			base.DrawGdi(DrawParams, Renderer);
 		}
 		internal override TextureWrapper MainDxRender(CurvedMprRenderer Renderer, ImageFrame iaf, ViewState DrawParams)
 		{
@@ -1389,7 +1394,8 @@ namespace WelroVo
 
 		internal override ViewerMode CaptureMode()
 		{
-			return ViewerMode.DirectX;
+			// Images with a CPU renderer are captured through GDI, where their frame is drawn.
+			return renderer == null ? ViewerMode.DirectX : ViewerMode.Gdi;
 		}
 
 		internal void BuildDefaultTransferFunction()

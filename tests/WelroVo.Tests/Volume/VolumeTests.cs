@@ -219,6 +219,26 @@ namespace WelroVo.Tests.Volume
             Assert.Equal((70 + 80 + 90) / 3 / 4, image[5 * 20 + 5]);
         }
 
+        [Theory]
+        // Slices 3 mm apart: 6.5 mm about z = 39 holds the centres of slices 36, 39 and 42 (slice
+        // index 3, 4 and 5), 2.9 mm only that of 39.
+        [InlineData(6.5f, (1000 + 1000 + 30) / 3 / 4, (30 + 40 + 50) / 3 / 4)]
+        [InlineData(2.9f, 1000 / 4, 40 / 4)]
+        public void SlabTakesTheSlicesWhoseCentresLieInsideIt(float thickness, int cube, int background)
+        {
+            DicomImageCollection images = new DicomImageCollection();
+            for (int k = 0; k < 8; k++)
+                images.Add(Slice(k, "-6\\-8\\" + (27 + 3 * k)));
+            SlabRenderer slab = Looking(new SlabRenderer(new DicomVolume(images)), new[] { 0f, 0f, 39f }, new[] { 0f, 0f, 1f }, new[] { 1f, 0f, 0f });
+            byte[] image = new byte[400];
+
+            slab.RenderSlab(image, new[] { 20, 20 }, Lut, null, 1f, 20, 1, false, thickness);
+
+            // The 24 mm deep volume fits the view at about 1.4 mm a pixel.
+            AssertCube(image, 8, 10, 9, 11, (byte)cube);
+            Assert.Equal(background, image[7 * 20 + 7]);
+        }
+
         [Fact]
         public void FusedVolumesMapOneSeriesOntoTheOther()
         {
