@@ -156,6 +156,9 @@ namespace WelroVo
 		private static IList<string> CollectMachineIds(
 		int digits)
 		{
+			// Read before the lock: the read waits for DicomGlobal's static constructor, which may
+			// itself ask for the IDs (an activation file read at start-up).
+			Corner platform = DicomGlobal.MultimediaTimer;
 			lock (typeof(LicenseManager))
 			{
 				// A cached list is returned on roughly 99 of 100 calls. On the rest the IDs are
@@ -167,7 +170,7 @@ namespace WelroVo
 				}
 
 				var ids = new List<string>();
-				if (DicomGlobal.MultimediaTimer == Corner.West)
+				if (platform == Corner.West)
 				{
 					if (DicomGlobal.GetRegWord("UseHDSerial", 1) > 0)
 					{

@@ -1,9 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using WelroVo.Stubs;
+using WelroVo.Tests.Codecs;
 using Xunit;
 
 namespace WelroVo.Tests.Licensing
@@ -74,6 +77,34 @@ namespace WelroVo.Tests.Licensing
                 Assert.Null(DicomLicense.ActivateOnLine("TEST-AUTH-0002", "customer", "site", out result));
                 Assert.Contains(LicenseServerStandIn.Refusal, result);
                 Assert.Null(DicomLicense.CurrentLicense);
+            }
+        }
+
+        // A program whose WelroVo.Activation asks to activate on-line: start-up reads the file in
+        // DicomGlobal's static constructor while warm-up threads ask for the machine IDs.
+        [Fact]
+        public void StartUpWithActivationFileIsRefusedAndFinishes()
+        {
+            using (LicenseServerStandIn server = new LicenseServerStandIn())
+            {
+                string dir = CodecTests.TempDir();
+                foreach (string file in Directory.GetFiles(Path.GetDirectoryName(typeof(DicomGlobal).Assembly.Location)).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
+                    File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+                File.WriteAllText(Path.Combine(dir, "WelroVo.Config"), "DicomLicense.LicenseServer = \"" + server.Url + "\"\nDicomLicense.LicenseServerCount = 0\n");
+                File.WriteAllText(Path.Combine(dir, "WelroVo.Activation"), "ActivateOnLine TRY-AUTH-0009, \"Try Customer\", try@example.invalid\n");
+                File.WriteAllText(Path.Combine(dir, "Start.cs"), "class Start { static void Main() { using (var form = new TestApplication.Form1()) { form.Show(); System.Console.WriteLine(WelroVo.DicomLicense.CurrentLicense == null ? \"no licence\" : \"licensed\"); } } }");
+                CodecTests.Tool("mcs", "-r:TestApplication.exe -r:WelroVo.dll -r:System.Windows.Forms.dll Start.cs", dir);
+                using (Process child = Process.Start(new ProcessStartInfo("mono", "Start.exe") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true }))
+                {
+                    Task<string> report = child.StandardOutput.ReadLineAsync();
+                    bool started = report.Wait(60000);
+                    if (!child.HasExited) child.Kill();
+                    child.WaitForExit();
+                    Directory.Delete(dir, true);
+                    Assert.True(started, "start-up did not finish");
+                    Assert.Equal("no licence", report.Result);
+                    Assert.Equal(1, server.Requests);
+                }
             }
         }
 
