@@ -55,8 +55,10 @@ internal class PixelDataReader : PixelDataSource
 
         dargs = new DecompressionArguments(dataset, null, frameData, dataset.OriginalTS, request, frame);
         var internalDecompressor = decompressor as CodecRequestHandler;
+        bool decodedInBackground = false;
         if (request.Synchronous == RequestType.Synchronous && !internalDecompressor.CanDecompressSynchronously(request))
         {
+            decodedInBackground = true;
             // Asynchronous operation, but we need to wait for it to complete
             DecodeHost.Enqueue(new FrameRequest(dataset, request, 20000, true, true, frame));
             request.Event.WaitOne();
@@ -68,7 +70,14 @@ internal class PixelDataReader : PixelDataSource
             throw request.Errors.Exception;
         }
 
-        decompressor.Decompress(dargs);
+        if (!decodedInBackground)
+        {
+            decompressor.Decompress(dargs);
+        }
+        else if (TryGetCachedFrame(frame, out fragment, request, dataset))
+        {
+            return fragment;
+        }
 
         return new DecodedFrame(frameData, dataset, request);
     }
