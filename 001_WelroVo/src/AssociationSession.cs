@@ -387,7 +387,7 @@ internal abstract class AssociationSession : DicomCodec, IDisposable
                         else
                         {
                             if (dataSet.IdentifierSet.Count == 0)
-                                dataSet.Add(new DicomAttribute(DicomUtilities.MakeKeyword(8, 0), 0u, dataSet));
+                                dataSet.IdentifierSet.Add(new DicomAttribute(DicomUtilities.MakeKeyword(8, 0), 0u, dataSet.IdentifierSet));
 
                             if (!DicomGlobal.CombinePDVs)
                                 ProcessSlot(ReadOptions.Pdu, category, false);
