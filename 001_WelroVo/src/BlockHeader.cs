@@ -19,7 +19,7 @@ internal class BlockHeader
 			Type = (FrameType)(int)(varInt.Value >> varInt.BitCount - 2),
 			IsExtended = ((varInt.Value >> varInt.BitCount - 3 & 1L) == 1L),
 			IsTerminal = (varInt.Value == 0L && varInt.BitCount == 7),
-			Payload = varInt.Value & ~(7 << varInt.BitCount - 3)
+			Payload = varInt.Value & ~(7L << varInt.BitCount - 3)
 		};
 	}
 }
