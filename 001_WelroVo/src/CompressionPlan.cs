@@ -88,7 +88,7 @@ internal class CompressionPlan
 		IsSourceCompressed = DicomUtilities.IsNativeTransferSyntax(SourceSyntax);
 		if (IsCompressible)
 		{
-			Compressor = CodecGlobal.GetTranscoder(CodecOperation.Compress, SourceSyntax, true);
+			Compressor = CodecGlobal.GetTranscoder(CodecOperation.Compress, TargetSyntax, true);
 		}
 	}
 }
