@@ -135,7 +135,7 @@ internal abstract class DicomCodec: Loggable {
           {
             if (!strict) return requested - count;
             if (count != 1) throw new DicomException(this, 58);
-            buffers.AppendByte(slot, 0);
+            buffers.AppendByte(source, 0);
           }
         }
         catch (DicomException ex)
