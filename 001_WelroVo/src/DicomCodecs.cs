@@ -198,7 +198,7 @@ internal class EncapsulatedFrames2 : EncapsulatedFrames, IFragmentContainer
             args.Fragments[i] = GetFragments()[i].ac();
         }
 
-        if (args.BasicOffsetTable != null)
+        if (FrameOffsets != null)
         {
             args.BasicOffsetTable = FrameOffsets.Clone() as uint[];
         }
