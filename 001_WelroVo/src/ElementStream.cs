@@ -68,7 +68,12 @@ internal class ElementStream : Stream
 		{
 			return 0;
 		}
-		this.codec.ReadBytesChecked(buffer, (uint)count, ReadOptions.Default, false);
+		byte[] target = offset == 0 ? buffer : new byte[count];
+		this.codec.ReadBytesChecked(target, (uint)count, ReadOptions.Default, false);
+		if (offset != 0)
+		{
+			Buffer.BlockCopy(target, 0, buffer, offset, count);
+		}
 		return count;
 	}
 	public override long Seek(long offset, SeekOrigin origin)
@@ -81,6 +86,11 @@ internal class ElementStream : Stream
 	}
 	public override void Write(byte[] buffer, int offset, int count)
 	{
-		this.codec.WriteByteArray(buffer, (uint)count, ReadOptions.Default, this.direction);
+		byte[] source = offset == 0 ? buffer : new byte[count];
+		if (offset != 0)
+		{
+			Buffer.BlockCopy(buffer, offset, source, 0, count);
+		}
+		this.codec.WriteByteArray(source, (uint)count, ReadOptions.Default, this.direction);
 	}
 }
