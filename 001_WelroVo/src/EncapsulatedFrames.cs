@@ -181,7 +181,7 @@ internal abstract partial class EncapsulatedFrames : PixelDataSource
 			SetFragmentOffset(i + 1) ;
 			ol[i] = total ;
 			for (int n = 0 ; n < FragmentCounts[(int)i] ; n++) {
-				total += DicomUtilities.RoundUpToEven(GetFragmentLength((int)(i + n))) + 8 ;
+				total += DicomUtilities.RoundUpToEven(GetFragmentLength(SumFragmentsBefore((int)i) + n)) + 8 ;
 			}
 		}
 	}
