@@ -23,7 +23,7 @@ internal class EncapsulatedFrames3 : EncapsulatedFrames {
  　　　　　　　　result.fragmentCache.Add(null);
  　　　　　　}
  　　　　}
- 　　　　result.stream = this.stream;
+ 　　　　result.stream = this.stream != null ? this.stream.Retain() : null;
  　　　　return result;
  　　}
  　　internal override uint GetFragmentLength(int index) {
@@ -190,6 +190,7 @@ internal class EncapsulatedFrames3 : EncapsulatedFrames {
  　　　　　　　　uint itemLength = BitConverter.ToUInt32(this.stream.ReadBytes(itemStart + 4L, 4u), 0);
  　　　　　　　　EncapsulatedFrames3.FrameEntry entry = new EncapsulatedFrames3.FrameEntry();
  　　　　　　　　entries.Insert(index, entry);
+ 　　　　　　　　fragmentCache.Insert(index, null);
  　　　　　　　　entry.Offset = itemStart + 8L;
  　　　　　　　　entry.Length = itemLength;
  　　　　　　　　FragmentCounts[(int)frame - 1] = FragmentCounts[(int)frame - 1] + 1;
