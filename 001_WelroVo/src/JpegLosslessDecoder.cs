@@ -350,10 +350,10 @@ internal class JpegLosslessDecoder : JpegCodecBase
             {
                 for (int i = 0; i < componentsPerSample; i++)
                     predictions[i] = hitSegment ? (ushort)(1 << rawBitsPerSample - pointTransform - 1) : words[(row - 1) * rowLength + i];
-                // Row 0 is always decoded with predictor 1, since there is no row above it. Later
-                // rows use the frame's selector.
+                // Row 0 and the first row after a restart boundary are decoded with predictor 1,
+                // since there is no row above them in the interval. Later rows use the frame's selector.
                 DecodeRow(words, tables, rowLength, row * rowLength, leftDistance, rowLength, selector, predictions, row == imageHeight - 1);
-                selector = GetPredictionSelector();
+                selector = hitSegment ? (byte)1 : GetPredictionSelector();
             }
             return;
         }
@@ -363,7 +363,7 @@ internal class JpegLosslessDecoder : JpegCodecBase
             for (int i = 0; i < componentsPerSample; i++)
                 predictions[i] = hitSegment ? (ushort)(1 << rawBitsPerSample - pointTransform - 1) : bytes[(row - 1) * rowLength + i];
             DecodeRow(bytes, tables, rowLength, row * rowLength, leftDistance, rowLength, selector, predictions, row == imageHeight - 1);
-            selector = GetPredictionSelector();
+            selector = hitSegment ? (byte)1 : GetPredictionSelector();
         }
     }
 
