@@ -473,6 +473,8 @@ internal class JpipPixelDecompressor : PixelDecoderBase, CodecRequestHandler, We
 					buffer.Write(chunk, 0, read);
 					received += read;
 				}
+				responseStream.Close();
+				response.Close();
 				buffer.Position = 0L;
 				result = ReadMessages(buffer);
 				LogMessage(string.Format("JPIP: {0} Bytes received - Status={1}", received, result));
@@ -498,10 +500,14 @@ internal class JpipPixelDecompressor : PixelDecoderBase, CodecRequestHandler, We
 			return;
 		}
 		// Headers are parsed only until headerReady is set. If the main header is still incomplete
-		// at that point, Codestream is null at the next line.
+		// at that point, Codestream is null and nothing more is done.
 		if (!headerReady.WaitOne(0))
 		{
 			UpdateHeaders();
+		}
+		if (Codestream == null)
+		{
+			return;
 		}
 		Codestream.LoadPrecincts(dataBins[ChunkKind.Precinct]);
 		hasNewData = false;
@@ -511,7 +517,7 @@ internal class JpipPixelDecompressor : PixelDecoderBase, CodecRequestHandler, We
 	{
 		if (restart)
 		{
-			return "?type=jpp-stream&tid=0&cnew=http&stream=" + request.Frame + "&len=" + DicomImage.JpipInitialSize;
+			return "type=jpp-stream&tid=0&cnew=http&stream=" + request.Frame + "&len=" + DicomImage.JpipInitialSize;
 		}
 		int length;
 		if (request.Synchronous == RequestType.Synchronous)
