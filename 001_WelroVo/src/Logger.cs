@@ -25,6 +25,8 @@ internal class Logger
     private static LogLevel logLevel;
     internal static bool StartedFromConfig;
     private static bool configLogRunning;
+    [ThreadStatic]
+    private static bool inWriteFailure;
 
     static Logger()
     {
@@ -75,7 +77,7 @@ internal class Logger
             {
                 s_wr.Close();
                 s_wr = null;
-                timer.Dispose();
+                if (timer != null) timer.Dispose();
                 timer = null;
             }
         }
@@ -546,7 +548,16 @@ internal class Logger
         }
         catch (Exception e)
         {
-            LogException(e);
+            if (inWriteFailure) return;
+            inWriteFailure = true;
+            try
+            {
+                LogException(e);
+            }
+            finally
+            {
+                inWriteFailure = false;
+            }
         }
     }
 
@@ -640,6 +651,7 @@ internal class Logger
                     // it the config guard would refuse. This runs on the timer thread while the
                     // lock is already held, and re-entry is allowed.
                     StartLogging(logPath, logLevel, currentLogTimerPeriod, true);
+                    if (s_wr == null) return;
                     s_wr.WriteLine("Continuation Log .......");
                 }
             }
