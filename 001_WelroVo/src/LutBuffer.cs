@@ -218,13 +218,13 @@ internal class LutBuffer
     {
         int start = Math.Max(0, first);
         this.SetSamples(source, start, last, false);
-        this.offset = 0;
+        this.offset = start;
         this.endIndex = last;
         // A bits-deep output spans 0..2^bits-1, e.g. 12 bits gives 0..4095.
         this.windowMax = (1 << bits) - 1;
         this.windowMin = 0;
         this.firstEntry = 0;
-        this.lastEntry = last;
+        this.lastEntry = last - start;
     }
 
     public void LoadColors(Color[] colors, int channel)
@@ -272,7 +272,7 @@ internal class LutBuffer
         {
             count = 65536;
         }
-        if (count > unsignedData.Length)
+        if (count > unsignedData.Length && !(data.ValueLength == descriptorValues[0] && descriptorValues[2] == 8))
         {
             count = unsignedData.Length;
         }
@@ -373,6 +373,11 @@ internal class LutBuffer
         {
             return;
         }
+        if (source.samples == null)
+        {
+            source = (LutBuffer)source.Clone();
+            source.BuildLookup();
+        }
         // The entry count is this table's own Offset..EndIndex span.
         uint count = (uint)(this.endIndex - this.offset + 1);
         int[] result = DicomUtilities.AllocateInts(count);
@@ -384,7 +389,7 @@ internal class LutBuffer
         {
             for (uint n = 0; n < count; n++)
             {
-                int index = (int)(n * this.Slope + this.Intercept) - source.Offset;
+                int index = (int)((n + this.offset) * this.Slope + this.Intercept) - source.Offset;
                 if (index < 0)
                 {
                     result[n] = source.samples[0];
@@ -432,7 +437,7 @@ internal class LutBuffer
     internal void BuildLookup()
     {
         int lowBound = this.offset;
-        int highBound = this.endIndex - this.offset + 1;
+        int highBound = this.endIndex + 1;
         int[] result = DicomUtilities.AllocateInts(this.endIndex - this.offset + 1);
         double currentSlope = this.slope;
         double currentIntercept = this.intercept;
@@ -539,7 +544,7 @@ internal class LutBuffer
         {
             for (int value = this.offset; value <= this.endIndex; value++)
             {
-                this.samples[value] = ((value << valueShift) & mask) >> maskShift;
+                this.samples[value - this.offset] = ((value << valueShift) & mask) >> maskShift;
             }
             // In the signed case the entries run from the most negative pattern, 1 << highBit, to
             // the most positive, (1 << highBit) - 1.
