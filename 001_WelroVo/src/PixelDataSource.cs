@@ -274,9 +274,9 @@ internal abstract class PixelDataSource : System.IDisposable
                     var cache = caches[i];
                     if (cache != null)
                     {
-                        // The same frame is cleared at every level. The index is passed as given,
-                        // with no conversion from one-based.
-                        cache.SetItem(frame, null);
+                        // The same frame is cleared at every level. The one-based frame number is
+                        // converted to the zero-based cache index.
+                        cache.SetItem(frame - 1, null);
                     }
                 }
             }
@@ -385,7 +385,7 @@ internal abstract class PixelDataSource : System.IDisposable
         var val = (request != null) ? request.Area : WelroVo.Internal.PixelRequest.FullArea;
         val.Intersect(WelroVo.Internal.PixelRequest.FullArea);
         val.Inflate(new System.Drawing.SizeF(-0.0001f, -0.0001f));
-        var containsArea = decoded.Request.Area;
+        var containsArea = (decoded.Request != null) ? decoded.Request.Area : WelroVo.Internal.PixelRequest.FullArea;
         // A cached frame is used only if its own area covers the requested one. Otherwise the
         // caller decodes again.
         if (!containsArea.Contains(val))
