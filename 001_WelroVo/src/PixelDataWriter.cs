@@ -42,9 +42,9 @@ internal abstract class PixelDataWriter : PixelDataCodec, IFragmentContainer
 		}
 		else
 		{
-			// Otherwise the input must match a single native frame, rounded up to even. This test
-			// ignores frameCount.
-			flag = (long)((nativeFrameLength + 1U) & ~1UL) == (long)(val.Length * sampleSize + 1 & -2);
+			// Otherwise the input must match the native size of all frames, with both sides
+			// rounded up to even.
+			flag = (frameCount * (long)nativeFrameLength + 1L & -2L) == (long)(val.Length * sampleSize + 1 & -2);
 			frameLength = nativeFrameLength;
 			isNative = true;
 		}
