@@ -194,8 +194,8 @@ internal class PixelRenderState : CacheItem, IComparable<PixelRenderState>
 		}
 		this.BuildLuts(image, drawType, minimum, maximum, outputBits, applyModality, applyVoi, applyPresentation, applyColours, colours, fixedRange, presentationState);
 		this.LoadFromImage(image, drawType, outputBits, quality, fixedRange, presentationState);
-		// The caller's cacheable value replaces whatever BuildLuts decided.
-		this.cacheable = cacheable;
+		// The caller's cacheable value can only narrow what BuildLuts decided.
+		this.cacheable = this.cacheable && cacheable;
 		if (this.cacheable)
 		{
 			this.UpdateCache();
@@ -230,10 +230,9 @@ internal class PixelRenderState : CacheItem, IComparable<PixelRenderState>
 		int modalityIndex = image.ModalityLUT;
 		int voiIndex = image.VoiLUT;
 		int presentationIndex = image.PresentationLUT;
-		// Presentation state settings apply only while the table set is still combined. BuildLuts
-		// calls Reset first, which sets combined to true, so this check reads the state left by
-		// the previous build.
-		bool usePresentationState = this.IsCombined() && presentationState != null;
+		// Presentation state settings apply whenever a presentation state is given. BuildLuts
+		// calls Reset first, which sets combined to true, so the combined flag does not limit them.
+		bool usePresentationState = presentationState != null;
 		string pixelInterpretation = image.UncompressedPI;
 		bool hasColours = colours != null;
 		bool useModality = applyModality && modalityIndex > 0;
