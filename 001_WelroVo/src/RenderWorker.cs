@@ -51,8 +51,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
                 }
 
                 int rowShift;
-                // The row is handled the same way as the column. rowShift moves the inner grid
-                // rows down by one when y was rounded down.
+                // The row is handled the same way as the column. rowShift is 1 when y was rounded
+                // down; otherwise the inner rows read from one source row further on.
                 if (row < y)
                 {
                     weights[1] = row + 1 - y;
@@ -82,11 +82,11 @@ internal partial class VolumeRenderer : VolumeSliceLoader
                 }
 
                 // Inner rows: edge samples plus bilinear blends.
-                index = slice * sliceSize;
-                nextIndex = slice * sliceSize + width;
+                index = slice * sliceSize + (1 - rowShift) * width;
+                nextIndex = index + width;
                 for (int r = 0; r < height - 2; r++)
                 {
-                    gridRow = row + r + rowShift;
+                    gridRow = row + r + 1;
                     // Each worker renders only grid rows whose (gridRow + rowOffset) is a multiple
                     // of workerCount. Skipped rows must still advance both source indices by a
                     // full row so that later rows stay aligned.
