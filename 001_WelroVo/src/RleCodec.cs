@@ -124,10 +124,10 @@ internal class RleCodec : SimpleCodec {
         uint planeOffset;
         if (args.Planarconfig == 0) {
             stride = segmentCount;
-            planeOffset = 1u;
+            planeOffset = bytesPerSample;
         } else {
             stride = bytesPerSample;
-            planeOffset = (uint)(width * height);
+            planeOffset = (uint)(width * height) * bytesPerSample;
         }
 
         for (uint plane = 0u; plane < args.Planes; plane++) {
