@@ -68,11 +68,16 @@ internal class ServerConfig : TcpListener, IDisposable
 					this.OnConnectionReceived(new SocketTransport(base.AcceptSocket()));
 				}
 			}
-			catch
+			catch (ObjectDisposedException)
 			{
-				// Any exception ends the loop, including one thrown from OnConnectionReceived. The
-				// listener is then closed.
+				// The listening socket is gone, so the loop ends and the listener is then closed.
 				running = false;
+			}
+			catch (Exception ex)
+			{
+				// Any other exception, including one thrown from OnConnectionReceived, is logged and
+				// the loop keeps listening.
+				Logger.LogDirectional(null, LogCategory.Incoming, LogLevel.L_DETAILED, "Error accepting TCP connection: " + ex.ToString());
 			}
 		}
 		while (running && !this.StopRequested);
