@@ -338,12 +338,12 @@ class Camera
         Rotation[3] = offset2[3];
         // The translation is conjugated by the same quaternion (q * t * q^-1, with t as a pure
         // quaternion whose scalar slot is 0), so the eye stays fixed relative to the rotated axes;
-        // the conjugate is made by negating axe[3] and restored right after, because axe is
+        // the conjugate is made by negating axe[1..3] and restored right after, because axe is
         // reused.
         float[] offset = {0, ViewMatrix[12], ViewMatrix[13], ViewMatrix[14]};
-        axe[3] = -axe[3];
+        axe[1] = -axe[1]; axe[2] = -axe[2]; axe[3] = -axe[3];
         GeometryMath.QuaternionMultiply(offset, axe, offset2);
-        axe[3] = -axe[3];
+        axe[1] = -axe[1]; axe[2] = -axe[2]; axe[3] = -axe[3];
         GeometryMath.QuaternionMultiply(axe, offset2, offset);
         ViewMatrix[12] = offset[1];
         ViewMatrix[13] = offset[2];
@@ -414,9 +414,9 @@ class Camera
     {
         ScaleFrustum(wh);
         UpdateMatrices();
-        // Half of one pixel's NDC width (2/w), taken as a direction only, with no translation
+        // One pixel's NDC width (2/w), taken as a direction only, with no translation
         // term.
-        float[] offsetZero = { 1f / wh[0] / 2f, 0f, 0f };
+        float[] offsetZero = { 2f / wh[0], 0f, 0f };
         float[] a = new float[4];
         float[] b = new float[4];
         float[] c = new float[4];
@@ -425,7 +425,7 @@ class Camera
         a[2] = InverseViewProjection[2] * offsetZero[0] + InverseViewProjection[6] * offsetZero[1];
         a[3] = 0;
         GeometryMath.TransformVector4(ViewportMatrix, a, b);
-        offsetZero[1] = 1f / wh[1] / 2f;
+        offsetZero[1] = 2f / wh[1];
         offsetZero[0] = 0;
         a[0] = InverseViewProjection[0] * offsetZero[0] + InverseViewProjection[4] * offsetZero[1];
         a[1] = InverseViewProjection[1] * offsetZero[0] + InverseViewProjection[5] * offsetZero[1];
