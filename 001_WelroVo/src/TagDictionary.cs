@@ -96,7 +96,7 @@ internal partial class TagDictionary
         entry = Registry.Find(MaskGroup(group), element, dataSet);
         if (entry != null)
         {
-            return entry.VR;
+            return entry.Vr;
         }
         // Fallbacks apply only when no entry is found: private creator elements get LO, group
         // length (element 0) gets UL, and anything else gets UN.
@@ -119,7 +119,7 @@ internal partial class TagDictionary
         entry = Registry.Find(MaskGroup(group), element, dataSet);
         if (entry != null)
         {
-            return entry.Name;
+            return entry.Description;
         }
         // This matches any odd group with an element up to 0xFF, including 0x00 to 0x0F, which
         // IsPrivateCreator excludes.
@@ -138,7 +138,7 @@ internal partial class TagDictionary
         entry = Registry.Find(MaskGroup(group), element, dataSet);
         if (entry != null)
         {
-            return entry.Multiplicity;
+            return entry.ValueMultiplicity;
         }
         // A private creator holds one value, and any other unknown element accepts any count.
         if (IsPrivateCreator(group, element))
