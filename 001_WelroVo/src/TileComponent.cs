@@ -189,6 +189,16 @@ class TileComponent : ICloneable
             this.stepHeights[layer] = new int[levelCount];
             this.resolutionPrecinctHeights[layer] = new int[levelCount];
             this.resolutionPrecinctWidths[layer] = new int[levelCount];
+
+            for (var level = 0; level < edgeCount; level++)
+            {
+                var size = 1 << this.DecompositionLevels[layer] - BitStream.v(level);
+                this.bandLefts[layer][level] = CeilDiv(this.ResolutionLeft[layer], size);
+                this.bandRights[layer][level] = CeilDiv(this.ResolutionRight[layer], size);
+                this.bandTops[layer][level] = CeilDiv(this.ResolutionTop[layer], size);
+                this.bandBottoms[layer][level] = CeilDiv(this.ResolutionBottom[layer], size);
+            }
+
             var band = this.Bands[layer];
 
             for (var level = 0; level < levelCount; level++)
@@ -230,22 +240,13 @@ class TileComponent : ICloneable
                 {
                     this.precinctLefts[layer][level][precinct] = (this.GetBandLeft(layer, level) / this.GetBandStepWidth(layer, level) + precinct % countX) * this.GetBandStepWidth(layer, level);
                     this.precinctRights[layer][level][precinct] = this.precinctLefts[layer][level][precinct] + this.GetBandStepWidth(layer, level);
-                    this.precinctTops[layer][level][precinct] = (this.GetBandTop(layer, level) / this.GetBandStepWidth(layer, level) + precinct / countX) * this.GetBandStepHeight(layer, level);
+                    this.precinctTops[layer][level][precinct] = (this.GetBandTop(layer, level) / this.GetBandStepHeight(layer, level) + precinct / countX) * this.GetBandStepHeight(layer, level);
                     this.precinctBottoms[layer][level][precinct] = this.precinctTops[layer][level][precinct] + this.GetBandStepHeight(layer, level);
                     this.cellLefts[layer][level][precinct] = this.GetPrecinctLeftAt(level, layer, precinct) * scale;
                     this.cellRights[layer][level][precinct] = this.GetPrecinctRightAt(level, layer, precinct) * scale;
                     this.cellTops[layer][level][precinct] = this.GetPrecinctTopAt(level, layer, precinct) * scale;
                     this.cellBottoms[layer][level][precinct] = this.GetPrecinctBottomAt(level, layer, precinct) * scale;
                 }
-            }
-
-            for (var level = 0; level < edgeCount; level++)
-            {
-                var size = 1 << this.DecompositionLevels[layer] - BitStream.v(level);
-                this.bandLefts[layer][level] = CeilDiv(this.ResolutionLeft[layer], size);
-                this.bandRights[layer][level] = CeilDiv(this.ResolutionRight[layer], size);
-                this.bandTops[layer][level] = CeilDiv(this.ResolutionTop[layer], size);
-                this.bandBottoms[layer][level] = CeilDiv(this.ResolutionBottom[layer], size);
             }
         }
     }
