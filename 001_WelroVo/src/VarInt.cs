@@ -15,6 +15,10 @@ internal class VarInt
 		while (!flag)
 		{
 			long num = stream.ReadByte();
+			if (num < 0)
+			{
+				throw new EndOfStreamException();
+			}
 			varInt.Value = (varInt.Value << 7) + (num & 0x7F);
 			varInt.BitCount += 7;
 			flag = ((num & 0x80) == 0L);
