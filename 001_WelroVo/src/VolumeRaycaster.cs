@@ -1339,7 +1339,13 @@ internal class VolumeRaycaster : VolumeSliceLoader
                         // therefore keeps the maximum.
                         if (slice >= this.Spans[target].Low && slice <= this.Spans[target].High && this.maskBuffer[target] < this.planeValues[value])
                         {
-                            this.maskBuffer[target] = this.planeValues[value];
+                            lock (this.syncRoot)
+                            {
+                                if (this.maskBuffer[target] < this.planeValues[value])
+                                {
+                                    this.maskBuffer[target] = this.planeValues[value];
+                                }
+                            }
                         }
                         target++;
                         value++;
