@@ -265,7 +265,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			if (lastX != x || lastY != y || lastZ != z)
 			{
 				index = z * sliceStride + y * rowStride + x;
-				sample = this.Palette[indices[index]];
+				sample = this.Palette[(byte) indices[index]];
 				opacity = sample.Alpha;
 				lastX = x;
 				lastY = y;
