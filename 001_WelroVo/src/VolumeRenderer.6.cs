@@ -5,6 +5,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 {
 	internal sealed partial class RenderWorker : VolumeRaycaster.RaycastBase
 	{
+		private Exception workerError;
+
 		private float ShadeSample(float[] A_0, float[] A_1)
 		{
 			return GeometryMath.Magnitude3(new float[3]
@@ -35,6 +37,12 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			{
 				events[i].WaitOne();
 			}
+			if (workerError != null)
+			{
+				Exception error = workerError;
+				workerError = null;
+				throw error;
+			}
 		}
 
 		internal void StartBack()
@@ -55,12 +63,20 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			{
 				events[i].WaitOne();
 			}
+			if (workerError != null)
+			{
+				Exception error = workerError;
+				workerError = null;
+				throw error;
+			}
 		}
 
 		public void ProcessFront(object A_0)
 		{
 			int index = (int)A_0;
 			int format = Owner.PixelFormat;
+			try
+			{
 			switch (format)
 			{
 			case 1:
@@ -75,17 +91,29 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			case 3:
 			case 6:
 			case 7:
-				// An unsupported format throws before Set, so a pooled worker leaves its event
-				// unsignalled.
+				// An unsupported format throws; a pooled worker records the error for the caller
+				// and still signals its event.
 				throw new Exception("BitType not supported");
 			}
-			WorkerEvents[index].Set();
+			}
+			catch (Exception ex)
+			{
+				if (Owner.WorkerCount == 1)
+				{
+					throw;
+				}
+				workerError = ex;
+			}
+			if (WorkerEvents[index] != null)
+				WorkerEvents[index].Set();
 		}
 
 		public void ProcessBack(object A_0)
 		{
 			int index = (int)A_0;
 			int format = Owner.PixelFormat;
+			try
+			{
 			switch (format)
 			{
 			case 1:
@@ -102,7 +130,17 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			case 7:
 				throw new Exception("BitType not supported");
 			}
-			WorkerEvents[index].Set();
+			}
+			catch (Exception ex)
+			{
+				if (Owner.WorkerCount == 1)
+				{
+					throw;
+				}
+				workerError = ex;
+			}
+			if (WorkerEvents[index] != null)
+				WorkerEvents[index].Set();
 		}
 
 		internal void RenderScanline(int A_0)
