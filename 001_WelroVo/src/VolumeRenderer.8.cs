@@ -235,8 +235,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 				this.ShadePixels(start, end);
 			}
 			// Set is signalled even when the worker claimed no rows, so the dispatcher's wait
-			// never blocks on it.
-			WorkerEvents[worker].Set();
+			// never blocks on it. The null check covers the single-worker inline call.
+			if (WorkerEvents[worker] != null)
+				WorkerEvents[worker].Set();
 		}
 
 		internal void RenderRow(object state)
