@@ -58,8 +58,11 @@ internal class WeakList<T> : CacheBase<T>, IList<T> where T : CacheItem
     /// </summary>
     public void Insert(int index, T item)
     {
-        // Stores only a weak entry; the item is not passed to TrackItem.
-        Observers.Insert(index, new WeakReference(item));
+        lock (GetSyncRoot())
+        {
+            // Stores only a weak entry; the item is not passed to TrackItem.
+            Observers.Insert(index, new WeakReference(item));
+        }
     }
 
     /// <summary>
@@ -68,7 +71,10 @@ internal class WeakList<T> : CacheBase<T>, IList<T> where T : CacheItem
     /// </summary>
     public void RemoveAt(int index)
     {
-        Observers.RemoveAt(index);
+        lock (GetSyncRoot())
+        {
+            Observers.RemoveAt(index);
+        }
     }
 
     /// <summary>
