@@ -69,9 +69,10 @@ internal abstract class DicomRequestBase
     {
         get
         {
-            if (this.DataSet == null)
+            DicomDataSet dataSet = this.DataSet;
+            if (dataSet == null)
                 return null;
-            return this.DataSet.GetDecompressor(this.DataSet.OriginalTS, this.frame, false) as CodecRequestHandler;
+            return dataSet.GetDecompressor(dataSet.OriginalTS, this.frame, false) as CodecRequestHandler;
         }
     }
 
@@ -124,9 +125,10 @@ internal abstract class DicomRequestBase
 
     internal void Dispatch()
     {
-        if (this.Payload != null)
+        CodecRequestHandler payload = this.Payload;
+        if (payload != null)
         {
-            this.Payload.bg(this.GetReserved(), this.GetPinned());
+            payload.bg(this.GetReserved(), this.GetPinned());
         }
     }
 }
