@@ -182,7 +182,7 @@ namespace WelroVo
       if (Reader == (ushort) 21581)
         return string.Format(timeFormat, Value, (object) String);
 
-      if (Reader == (ushort) 21833 && Reader != null && DicomGlobal.m.ContainsKey(Value.ToString()))
+      if (Reader == (ushort) 21833 && Value != null && DicomGlobal.m.ContainsKey(Value.ToString()))
         return string.Concat(new object[] { Value, " (", DicomGlobal.m[Value.ToString()], ")" });
 
       if (Value == null)
