@@ -32,7 +32,7 @@ namespace WelroVo
         {
             // Trailing bytes that do not fill a whole 8-byte value are ignored, e.g. 20 bytes give
             // 2 doubles.
-            int count = RawData2.Length / 8;
+            int count = RawData2 == null ? 0 : RawData2.Length / 8;
             double[] values = new double[count];
             for (int i = 0; i < count; i++)
             {
@@ -365,10 +365,10 @@ namespace WelroVo
             }
 
             int part = 0;
-            while (index < parts.Length)
+            while (part < parts.Length)
             {
                 ValidateItem(collector, parts[part], location, index + 1);
-                index++;
+                part++;
             }
         }
 
