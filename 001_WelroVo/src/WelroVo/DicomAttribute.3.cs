@@ -375,11 +375,21 @@ namespace WelroVo
             {
                 Stream stream = (Stream) value;
 
-                // The whole stream is read from its current position into a buffer sized by its
-                // full length.
-                Byte[] buffer = new Byte[stream.Length];
+                // The stream is read from its current position to its end into a buffer sized by
+                // the bytes that remain.
+                Byte[] buffer = new Byte[stream.Length - stream.Position];
 
-                stream.Read(buffer,0,(Int32) stream.Length);
+                Int32 total = 0;
+
+                while (total < buffer.Length)
+                {
+                    Int32 read = stream.Read(buffer, total, buffer.Length - total);
+
+                    if (read <= 0)
+                        break;
+
+                    total += read;
+                }
 
                 return buffer;
             }
