@@ -126,9 +126,7 @@ namespace WelroVo
                     {
                         return GetDoubles().Length;
                     }
-                    // Unlike the other numeric cases, this one returns the whole array whenever
-                    // IsValueRequired is true, even for an index greater than 0.
-                    if (allValues)
+                    if (allValues && index == 0)
                     {
                         return GetDoubles();
                     }
