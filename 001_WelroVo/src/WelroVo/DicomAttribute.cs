@@ -61,7 +61,7 @@ namespace WelroVo
 		static DicomAttribute()
 		{
 			uidPattern = new Regex(@"^(0\.|[1-9][0-9]*\.)+(0|[1-9][0-9]*)$");
-			dottedNumberPattern = new Regex(@"^([0-9]*.)+([0-9]*)$");
+			dottedNumberPattern = new Regex(@"^([0-9]*\.)+([0-9]*)$");
 			codeStringPattern = new Regex(@"^[0-9A-Z _]*$");
 			wildcardCodeStringPattern = new Regex(@"^[0-9A-Z _\*\?]*$");
 			shortTextPattern = new Regex(@"^[^\r\n\e\f]*$");
