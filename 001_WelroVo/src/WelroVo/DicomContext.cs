@@ -51,11 +51,12 @@ namespace WelroVo
         /// </summary>
         internal DicomContext CloneWith(AssociationSession.UserInformationItem NegotiationInfo)
         {
-            // MemberwiseClone shares every reference field, so the offered list is copied to keep
-            // the clones independent; the accepted and abstract syntax items stay shared with the
-            // original.
+            // MemberwiseClone shares every reference field, so the offered list and the accepted
+            // syntax item are copied to keep the clones independent; the abstract syntax item
+            // stays shared with the original.
             DicomContext mc = MemberwiseClone() as DicomContext;
             mc.OfferedSyntaxes = new List<AssociationSession.TransferSyntaxItem>(this.OfferedSyntaxes);
+            mc.AcceptedSyntax = new AssociationSession.TransferSyntaxItem(DicomUid.ToText(this.AcceptedSyntax.Uid));
             mc.negotiationInfo = NegotiationInfo;
             return mc;
         }
