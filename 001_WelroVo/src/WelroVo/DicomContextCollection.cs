@@ -86,9 +86,10 @@ namespace WelroVo
             foreach (DicomContext dc in this)
             {
                 // Add keys by ContextNumber, so the copies keep their numbers. nextContextId is
-                // not copied and stays 1 in the new collection.
+                // copied below so new contexts continue after them.
                 DicomContextCollection2.Add(dc.CloneWith(DicomContextCollection2.syntaxLookup));
             }
+            DicomContextCollection2.nextContextId = nextContextId;
             return DicomContextCollection2;
         }
 
