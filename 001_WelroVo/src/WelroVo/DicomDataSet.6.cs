@@ -143,7 +143,7 @@ namespace WelroVo
             // RescaleSlope, and only when RescaleCTs is set; otherwise the window adjustment below
             // applies.
             if ((r[Enums.Keyword.SOPClassUID].String.StartsWith(DicomUIDs.SOPClasses.CT) || r[Enums.Keyword.RescaleSlope].Exists)
-              && A_0.Context.writeBehaviours.RescaleCTs == true)
+              && A_0.Context != null && A_0.Context.writeBehaviours.RescaleCTs == true)
             {
               r.Add(Enums.Keyword.RescaleIntercept, RescaleInterceptForMod);
               r.Add(Enums.Keyword.RescaleSlope, RescaleSlopeForMod);
@@ -155,7 +155,7 @@ namespace WelroVo
               float lowValue = DicomUtilities.ParseFloat(r.LookupAttribute(Enums.Keyword.WindowCenter).GetValueAt(1));
               float highValue = DicomUtilities.ParseFloat(r.LookupAttribute(Enums.Keyword.WindowWidth).GetValueAt(1));
               highValue /= RescaleSlopeForMod;
-              lowValue = lowValue / RescaleSlopeForMod - RescaleInterceptForMod;
+              lowValue = (lowValue - RescaleInterceptForMod) / RescaleSlopeForMod;
               r.Add(Enums.Keyword.WindowCenter, lowValue);
               r.Add(Enums.Keyword.WindowWidth, highValue);
               // Once the window has been moved into stored-value units, the rescale fields are
