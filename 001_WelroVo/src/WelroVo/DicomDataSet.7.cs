@@ -116,9 +116,9 @@ namespace WelroVo
 			while (enumerator.MoveNext())
 			{
 				DicomAttribute current = enumerator.Current;
-				// Without pixels, every attribute of the pixel data group is skipped except
-				// element 16.
-				if (includePixels || current.Group != 32736 || current.Element == 16)
+				// Without pixels, element 16 of the pixel data group is skipped and every other
+				// attribute is copied.
+				if (includePixels || current.Group != 32736 || current.Element != 16)
 				{
 					DicomAttribute dicomAttribute = current.CloneFor(deep, target);
 					target.Add(dicomAttribute);
