@@ -142,6 +142,7 @@ namespace WelroVo
                     var frameIndex = (int)frame;
                     selectedItems.Add(perFrameItems[frameIndex]);
                 }
+                result.Add(Keyword.PerFrameFunctionalGroupsSequence, selectedItems);
             }
 
             result.RemovePrivateAttributes();
