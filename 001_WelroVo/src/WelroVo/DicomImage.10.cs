@@ -356,13 +356,13 @@ namespace WelroVo
         // For internal use only
         internal bool HasReferenceToFrame(DicomDataSet dataSet, bool ignoreFrames)
         {
-            return this.HasReferenceToFrame(dataSet, this.bitDepth, ignoreFrames);
+            return this.HasReferenceToFrame(dataSet, Frame, ignoreFrames);
         }
 
         // For internal use only
         internal DicomDataSet ResolveDataSet(DicomAttribute attribute, bool flag)
         {
-            return this.ResolveDataSet(attribute, this.bitDepth, flag);
+            return this.ResolveDataSet(attribute, Frame, flag);
         }
     }
 }
