@@ -61,7 +61,7 @@ namespace WelroVo
 			DicomImage		dicomImage = PrinterImage(8, mode, true, 1F, new Rectangle(new Point(0, 0), DisplaySize(Matrix())), true, Frame, 0);
 			// The rendered image is read as its first frame and handed to the codec with the
 			// target stream.
-			Byte[]			bytes = dicomImage.DataSet.Pixels.ReadFrameAsUInt16(1, DataSet, null).ToByteArray();
+			Byte[]			bytes = dicomImage.DataSet.Pixels.ReadFrameAsUInt16(1, dicomImage.DataSet, null).ToByteArray();
 			CompressionArguments	compressionArguments = new CompressionArguments((DicomDataSet)dicomImage, bytes, Stream, Format, Quality);
 
 			compressor.Compress(compressionArguments);
@@ -169,8 +169,8 @@ namespace WelroVo
 		public void				Import(String FileName)
 		{
 			// The extension without its dot, upper-cased, selects the importer. A name with no
-			// extension makes Substring(1) throw.
-			String				format = Path.GetExtension(FileName).ToUpper().Substring(1);
+			// extension gives an empty format.
+			String				format = Path.GetExtension(FileName).ToUpper().TrimStart('.');
 
 			if (CodecGlobal.FindImporter(CodecOperation.Import, format, false) != null)
 			{
@@ -346,14 +346,15 @@ namespace WelroVo
 		    		String	text = "";
 		    		String	value;
 
-		    		// Shutter values are row/column pairs, so odd (1-based) indices are rows and
+		    		// Shutter values are row/column pairs (vertical edges are single columns and
+		    		// take Offset.X), so odd (1-based) indices are rows and
 		    		// take Offset.Y, even ones are columns and take Offset.X. Scaling happens
 		    		// before the offset is subtracted, so Offset is in magnified coordinates; e.g.
 		    		// row 100 at 2x with Offset.Y 50 becomes 150.
 		    		for (Int32 j = 1; (value = dicomAttribute.GetValueAt(j)) != ""; j++)
 		    		{
 		    			Int32	coordinate = Int32.Parse(value);
-		    			Int32	offset = j % 2 == 0 ? Offset.X : Offset.Y;
+		    			Int32	offset = (j % 2 == 0 || keyword == Keyword.ShutterLeftVerticalEdge || keyword == Keyword.ShutterRightVerticalEdge) ? Offset.X : Offset.Y;
 		    			coordinate = (Int32)(coordinate * Magnification - offset);
 
 		    			if (j != 1) text += "\\";
