@@ -71,6 +71,7 @@ namespace WelroVo
                 try
                 {
                     // Any exception during cleanup is swallowed, so Dispose never throws.
+                    DicomGlobal.MilliSecondEvent -= new DicomGlobal.MilliSecondHandler(AwaitFrameTime);
                     ClearCaches();
                     if (Labels != null)
                     {
@@ -104,7 +105,7 @@ namespace WelroVo
         {
             if (!RenderRequest)
                 return;
-            if (!isDisposed)
+            if (isDisposed)
                 return;
             InvalidateLabel(label, area);
         }
@@ -459,8 +460,7 @@ namespace WelroVo
             range.MaskFrames = Frames;
             // Simple masking replaces any existing ranges with a single range holding the given
             // mask frames.
-            MaskRanges = new DicomMaskRange[1];
-            MaskRanges[0] = range;
+            MaskRanges = new DicomMaskRange[] { range };
         }
 
         public void SetSimpleMasking(int Frame)
