@@ -445,7 +445,7 @@ namespace WelroVo
         PixelRenderState lut = null;
         // The look-up table from the previous call is reused when its settings compare equal to
         // the new request.
-        if (this.cachedBuffer != null && this.cachedBuffer.CompareTo(candidate) == 0)
+        if (colourTable == null && this.cachedBuffer != null && this.cachedBuffer.CompareTo(candidate) == 0)
         {
             return this.cachedBuffer;
         }
@@ -456,7 +456,7 @@ namespace WelroVo
         else
         {
             // Maximum stored value for the sample size, e.g. 2 bytes give 65535.
-            int maximum = (1 << bytes * 8) - 1;
+            int maximum = (int)Math.Min((1L << bytes * 8) - 1, int.MaxValue);
             bool shareable = this.CanShareLookup(outType, 0, maximum, bits, colourTable, x16, subtracted, presentationState);
             if (shareable)
             {
