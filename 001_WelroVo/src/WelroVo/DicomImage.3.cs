@@ -636,10 +636,10 @@ namespace WelroVo
                                         {
                                             int offset = columnOffsets[col];
                                             int src = rowBase + offset;
-                                            // Here the word tables are indexed by the pixel
-                                            // position src and not by a sample value. The grey
-                                            // byte is then widened to 16 bits.
-                                            byte[] bytes = System.BitConverter.GetBytes((short)(DicomUtilities.GrayscaleByte((byte)redWords[src + thirdOffset], (byte)greenWords[src + secondOffset], (byte)blueWords[src])));
+                                            // Here the word tables are indexed by each sample
+                                            // value, red taken from src + thirdOffset and blue
+                                            // from src, then combined into one grey word.
+                                            byte[] bytes = System.BitConverter.GetBytes(DicomUtilities.GrayscaleUShort(redWords[sourceBytes[src + thirdOffset]], greenWords[sourceBytes[src + secondOffset]], blueWords[sourceBytes[src]]));
                                             System.Array.Copy(bytes, 0, output, dest, 2);
                                             dest += pixelStride;
                                         }
@@ -652,9 +652,9 @@ namespace WelroVo
                                         {
                                             int offset = columnOffsets[col];
                                             int src = rowBase + offset;
-                                            // The byte returned by GrayscaleByte is widened to a
-                                            // ushort, so the word holds a value from 0 to 255.
-                                            outputWords[dest] = DicomUtilities.GrayscaleByte((byte)redWords[src + thirdOffset], (byte)greenWords[src + secondOffset], (byte)blueWords[src]);
+                                            // Each sample is widened through its channel's word
+                                            // table before the three words are combined.
+                                            outputWords[dest] = DicomUtilities.GrayscaleUShort(redWords[sourceBytes[src + thirdOffset]], greenWords[sourceBytes[src + secondOffset]], blueWords[sourceBytes[src]]);
                                             dest += wordStep;
                                         }
                                     }
