@@ -189,7 +189,7 @@ namespace WelroVo
             {
                 DicomDataSet lutItem = new DicomDataSet(ValidationTypes.Basic);
                 lutItem.AddItem(Keyword.LUTDescriptor, presentationLut);
-                state.AddItem(Keyword.PresentationLUTSequence, lutItem);
+                state.AddItem(Keyword.PresentationLUTSequence, presentationLut);
             }
             else
             {
