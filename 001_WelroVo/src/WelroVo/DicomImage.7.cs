@@ -178,7 +178,8 @@ namespace WelroVo
         private WelroVo.Enums.StretchModes GetStretchMode(DicomDataSet dataSet)
         {
             // Any presentation size mode other than "SCALE TO FIT" gives no stretching.
-            if (this.ResolveDataSet(dataSet[Keyword.DisplayedAreaSelectionSequence], true)[Keyword.PresentationSizeMode].ToString() == "SCALE TO FIT")
+            DicomDataSet displayedArea = this.ResolveDataSet(dataSet[Keyword.DisplayedAreaSelectionSequence], true);
+            if (displayedArea != null && displayedArea[Keyword.PresentationSizeMode].ToString() == "SCALE TO FIT")
             {
                 return WelroVo.Enums.StretchModes.StretchCentred;
             }
