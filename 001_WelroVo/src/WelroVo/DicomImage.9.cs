@@ -32,9 +32,8 @@ namespace WelroVo
                     for (int index = 0; index < prefixes.Length; index++)
                     {
                         string prefix = prefixes[index];
-                        // After a match the string is shortened but the loop keeps going through
-                        // the remaining prefixes. This means several prefixes can be consumed in
-                        // one pass, in list order.
+                        // After a match the string is shortened and the scan starts again from
+                        // the first prefix, so longer codes are tried first on the remainder.
                         if (A_0.StartsWith(prefix))
                         {
                             string part;
@@ -51,6 +50,7 @@ namespace WelroVo
                             parts.Add(part);
                             A_0 = A_0.Substring(prefix.Length);
                             found = true;
+                            break;
                         }
                     }
                 }
@@ -227,12 +227,13 @@ namespace WelroVo
             DrawType drawType;
             int bytesPerSample;
 
-            // RGB output always uses one byte per sample, whatever Bits is. Grey output uses two
+            // RGB output always uses one byte per sample, so Bits is set to 8. Grey output uses two
             // bytes once Bits is above 8.
             if (Planes == 3)
             {
                 drawType = DrawType.RGB;
                 bytesPerSample = 1;
+                Bits = 8;
             }
             else if (Bits == 8)
             {
