@@ -47,7 +47,10 @@ namespace WelroVo
                 string text = GetDisplayText(image, imageMatrix, cellBounds.Size);
                 bool fixedWidth = DicomGlobal.GetRegWord("FixedAutoWidth", 0) > 0 && m_AutoSize;
                 if (text == "")
+                {
+                    graphics.Restore(state);
                     return area;
+                }
 
                 if (FontIndex != -1 && Fonts != null && FontIndex < Fonts.Count && Font != Fonts[FontIndex])
                     Font = Fonts[FontIndex];
