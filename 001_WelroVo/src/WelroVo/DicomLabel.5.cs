@@ -105,9 +105,8 @@ namespace WelroVo
 
 
             float xNew = (float)((point.X - center.X) * cos + (point.Y - center.Y) * sin + center.X);
-            // The negated Y term flips the axis as well as rotating, matching how the region is
-            // drawn.
-            float yNew = (float)((point.X - center.X) * sin - (point.Y - center.Y) * cos + center.Y);
+            // The inverse rotation keeps the axis orientation, matching the unrotated case.
+            float yNew = (float)(-(point.X - center.X) * sin + (point.Y - center.Y) * cos + center.Y);
 
 
             return region.IsVisible(xNew,yNew);
