@@ -59,7 +59,7 @@ namespace WelroVo
             // label's own centre.
             PointF centre = new PointF(bounds.Left + bounds.Width / 2, bounds.Top + bounds.Height / 2);
 
-            bounds.Intersect(new Rectangle(0, 0, image.Size.Width - 1, image.Size.Height - 1));
+            bounds.Intersect(new Rectangle(0, 0, image.Size.Width, image.Size.Height));
 
             if (wantValues)
             {
