@@ -58,8 +58,7 @@ namespace WelroVo
             if (modality == "PIXEL") {
                 newMode = ScaleMode.doLabelScaleImage;
             }
-            // With DISPLAY units the divisor stays 1. With PIXEL units it is the image size, so
-            // for a 512x512 image a centre of (256,256) becomes (0.5,0.5) in the rotation step.
+            // With DISPLAY units the size stays 1. With PIXEL units it is the image size.
             SizeF winSiz = new SizeF(1f, 1f);
             if (modality == "PIXEL") {
                 winSiz = (SizeF)image.Size;
@@ -116,7 +115,7 @@ namespace WelroVo
                     if (anchorMode == "PIXEL") {
                         anchorScale = ScaleMode.doLabelScaleImage;
                     }
-                    Matrix invData = textMatrix[(Int32)anchorScale].Clone();
+                    Matrix invData = viewPort[(Int32)anchorScale].Clone();
                     invData.Invert();
                     var pt1 = DicomUtilities.TransformPoint(anchorMatrix, Anchor);
                     var pt2 = DicomUtilities.TransformPoint(invData, pt1);
@@ -258,16 +257,15 @@ namespace WelroVo
                         double cs = Math.Cos(DicomUtilities.DegreesToRadians(Angle));
                         double sn = Math.Sin(DicomUtilities.DegreesToRadians(this.Angle));
                         for (int i = 0; i < size; i = i + 2) {
-                            // The centre is divided by winSiz so it matches the units the
-                            // coordinates are in. The points turn about that centre by Angle
-                            // degrees.
+                            // The centre is in the same units the coordinates are in. The
+                            // points turn about that centre by Angle degrees.
                             PointF cntr = DicomUtilities.Center(RectangleF.FromLTRB(left, top, right, bottom));
                             double ownX = data[i];
                             double ownY = data[i + 1];
-                            double dX = cntr.X / winSiz.Width;
-                            double dY = cntr.Y / winSiz.Height;
-                            double outX = (ownX - dX) * cs + (ownY - dY) * sn + dX;
-                            double outY = (ownX - dX) * sn - (ownY - dY) * cs + dY;
+                            double dX = cntr.X;
+                            double dY = cntr.Y;
+                            double outX = (ownX - dX) * cs - (ownY - dY) * sn + dX;
+                            double outY = (ownX - dX) * sn + (ownY - dY) * cs + dY;
                             data[i] = (Single)outX;
                             data[i + 1] = (Single)outY;
                         }
