@@ -115,6 +115,7 @@ namespace WelroVo
         private List<Point3D> m_Points3D = new List<Point3D>();
         [NonSerialized()]
         private LabelChangedHandler invalidateDelegate;
+        [NonSerialized()]
         private LabelChangedHandler labelChangedDelegate;
         private static string[] Align = new string[] {
           "Near",
@@ -384,7 +385,7 @@ namespace WelroVo
             // given, and the whole viewer size otherwise.
             this.Draw(Area, out Pts, Image, null, null, true, Image == null ? Viewer.Size : Image.CellSize(Viewer), 1);
 
-            PointF Loc = Image.CellLocation(Viewer);
+            PointF Loc = Image == null ? PointF.Empty : Image.CellLocation(Viewer);
 
             SizeF LocF = new SizeF(Loc);
 
