@@ -73,16 +73,16 @@ namespace WelroVo
 
 					if (codeOut == code0)
 					{
-						// The clipped point is truncated to whole pixels before its outcode is
+						// The clipped point keeps its exact position while its outcode is
 						// recomputed.
-						x0 = (int)x;
-						y0 = (int)y;
+						x0 = x;
+						y0 = y;
 						this.ComputeEdges(x0, y0, ref code0, bounds);
 					}
 					else
 					{
-						x1 = (int)x;
-						y1 = (int)y;
+						x1 = x;
+						y1 = y;
 						this.ComputeEdges(x1, y1, ref code1, bounds);
 					}
 				}
