@@ -580,7 +580,7 @@ namespace WelroVo
 	            // unknown and PrintImage range-checks it later.
 	            while ( !mFirstPrint )
 	            {
-		            if ( value <= mImageUIDs.Count )
+		            if ( value < mImageUIDs.Count )
 	                    break;
 		            throw(new DicomException(default(DicomCodec),420));
 	            } // End While
