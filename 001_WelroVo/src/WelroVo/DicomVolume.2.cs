@@ -104,7 +104,6 @@ namespace WelroVo {
 					}
 				}
 			}
-			LineLengthsA = new int[AxisCountsX[2] * 2];
 			// Trims the shared scratch buffers to the used length.
 			CodeBytesA = new byte[is_];
 			PackedPlaneA = new byte[in_];
@@ -208,7 +207,6 @@ namespace WelroVo {
 					}
 				}
 			}
-			SegmentOffsetsF = new int[AxisCountsZ[2] * 2];
 			CodeBytesC = new byte[is_];
 			PackedPlaneC = new byte[in_];
 			for (ahh = 0; ahh < is_; ahh++) {
@@ -310,7 +308,6 @@ namespace WelroVo {
 					}
 				}
 			}
-			SegmentOffsetsE = new int[AxisCountsY[2] * 2];
 			CodeBytesB = new byte[is_];
 			PackedPlaneB = new byte[in_];
 			for (ahh = 0; ahh < is_; ahh++) {
@@ -409,7 +406,6 @@ namespace WelroVo {
 					}
 				}
 			}
-			LineLengthsA = new int[AxisCountsX[2] * 2];
 			CodeBytesA = new byte[is_];
 			PackedPlaneA = new byte[in_];
 			for (ahh = 0; ahh < is_; ahh++) {
