@@ -323,9 +323,9 @@ namespace WelroVo
                     for (int step = 0; step < AxisCountsY[0]; step++)
                     {
                         offset = step * sliceStride + slice * rowStride + line;
-                        // The value keeps the sign of the sbyte, so negative values index the
-                        // palette as negative numbers.
-                        value = pixels[offset];
+                        // The sbyte bits are read as an unsigned byte, so negative values index
+                        // the palette from 128 to 255.
+                        value = (byte)pixels[offset];
                         if (palette[value].Alpha > threshold)
                         {
                             if (transparent)
