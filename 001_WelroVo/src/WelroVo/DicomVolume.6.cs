@@ -310,12 +310,11 @@ namespace WelroVo
 							else
 								runLength++;
 							
-							// Scales channels by 128 rather than 255.5, so an input of 1.0 becomes
-							// 128 instead of 255.
-							this.ColorSamples[colorCount].Red=(byte)(colors[value].Alpha*128f);
-							this.ColorSamples[colorCount].Blue=(byte)(colors[value].Green*128f);
-							this.ColorSamples[colorCount].Alpha=(byte)(colors[value].Blue*128f);
-							this.ColorSamples[colorCount].Green=(byte)(colors[value].Red*128f);
+							// Scales channels by 255.5, so an input of 1.0 becomes 255.
+							this.ColorSamples[colorCount].Red=(byte)(colors[value].Alpha*255.5f);
+							this.ColorSamples[colorCount].Blue=(byte)(colors[value].Green*255.5f);
+							this.ColorSamples[colorCount].Alpha=(byte)(colors[value].Blue*255.5f);
+							this.ColorSamples[colorCount].Green=(byte)(colors[value].Red*255.5f);
 							this.ColorSamples[colorCount].Index=this.Intensities[slice*sliceSize+row*rowStride+column];
 							colorCount++;
 						}
