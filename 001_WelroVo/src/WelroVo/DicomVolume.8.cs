@@ -196,12 +196,12 @@ namespace WelroVo
 				{
 					// Integer division drops any remainder, so with Width 512 and factor 2 the new
 					// buffer holds 256 by 256 pixels, taking every second row and column.
-					ushort[] newPixels = new ushort[pixelData.Length / factor / factor];
-					for (int row = 0; row < Height; row += factor)
+					ushort[] newPixels = new ushort[Width / factor * (Height / factor)];
+					for (int row = 0; row < Height / factor * factor; row += factor)
 					{
 						int target = row / factor * (Width / factor);
 						int source = row * Width;
-						for (int column = 0; column < Width; column += factor)
+						for (int column = 0; column < Width / factor * factor; column += factor)
 						{
 							newPixels[target++] = UShortPixels[source];
 							source += factor;
@@ -211,12 +211,12 @@ namespace WelroVo
 				}
 				else if (pixelData is byte[])
 				{
-					byte[] newPixels = new byte[pixelData.Length / factor / factor];
-					for (int row = 0; row < Height; row += factor)
+					byte[] newPixels = new byte[Width / factor * (Height / factor)];
+					for (int row = 0; row < Height / factor * factor; row += factor)
 					{
 						int target = row / factor * (Width / factor);
 						int source = row * Width;
-						for (int column = 0; column < Width; column += factor)
+						for (int column = 0; column < Width / factor * factor; column += factor)
 						{
 							newPixels[target++] = BytePixels[source];
 							source += factor;
