@@ -322,7 +322,7 @@ namespace WelroVo {
                     }
                 }
             }
-            SegmentOffsetsF = new int[AxisCountsZ[2] * 2];
+            Array.Resize(ref SegmentOffsetsF, AxisCountsZ[2] * 2);
             // The results are copied into arrays cut to the exact counts, because the scratch
             // buffers are sized to BufferLength and are released by the caller afterwards.
             CodeBytesC = new byte[codeCount];
@@ -407,7 +407,7 @@ namespace WelroVo {
                     }
                 }
             }
-            SegmentOffsetsE = new int[AxisCountsY[2] * 2];
+            Array.Resize(ref SegmentOffsetsE, AxisCountsY[2] * 2);
             CodeBytesB = new byte[codeCount];
             PackedPlaneB = new byte[payloadCount];
             for (int index = 0; index < codeCount; index++) {
