@@ -82,6 +82,7 @@ namespace WelroVo
             if (v.VR == "SS" || da[1] > short.MaxValue + 1)
             {
                 MinValue = (short)da[1];
+                SignedInput = true;
             }
             else
             {
