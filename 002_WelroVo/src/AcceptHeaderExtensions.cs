@@ -56,7 +56,7 @@ internal static class AcceptHeaderExtensions
         expression = expression.Replace(@"\*/", ".*/");
         expression = expression.Replace(@"/\*", "/.*");
 
-        return Regex.IsMatch(value, expression);
+        return Regex.IsMatch(value, "^" + expression + "$");
     }
 
     private static string Unquote(string text)
