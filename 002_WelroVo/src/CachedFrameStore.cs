@@ -79,7 +79,9 @@ internal class CachedFrameStore : PixelFrameStore {
     }
 
     internal override PixelDataProvider Wrap(bool deep) {
-        // Shallow copy only: both copies share the factory and the cached stream dictionary.
-        return MemberwiseClone() as CachedFrameStore;
+        // Shallow copy only: both copies share the factory; the copy opens and caches its own streams.
+        CachedFrameStore copy = MemberwiseClone() as CachedFrameStore;
+        copy.cachedStreams = null;
+        return copy;
     }
 }
