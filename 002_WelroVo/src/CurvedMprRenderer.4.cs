@@ -70,7 +70,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
                             // With no LUT, the linear rescale is carried to the shader in Opacity
                             // and Offset.
                             state.Opacity = slope;
-                            state.Offset = intercept + 0.2f;
+                            state.Offset = intercept;
                             // The range is rescaled the same way. For example, slope 1 and
                             // intercept -1024 turn 0..4095 into -1024..3071.
                             low = low * slope + intercept;
