@@ -130,13 +130,14 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
         left = (1f - 1f / aspect) / 2f;
         right = 1f - left;
       }
-      using (SharpDX.Direct3D11.Buffer buffer = this.vertexBuffer = SharpDX.Direct3D11.Buffer.Create<float>(this.GetDevice(), BindFlags.VertexBuffer, new float[48]
+      this.RemoveAndDispose(ref this.vertexBuffer);
+      this.vertexBuffer = this.Collect(SharpDX.Direct3D11.Buffer.Create<float>(this.GetDevice(), BindFlags.VertexBuffer, new float[48]
       {
         corners[0].X, corners[0].Y, depth, 1f, left, top, 0f, 1f, 0f, 0f, 0f, 0f,
         corners[1].X, corners[1].Y, depth, 1f, right, top, 0f, 1f, 0f, 0f, 0f, 0f,
         corners[2].X, corners[2].Y, depth, 1f, left, bottom, 0f, 1f, 0f, 0f, 0f, 0f,
         corners[3].X, corners[3].Y, depth, 1f, right, bottom, 0f, 1f, 0f, 0f, 0f, 0f
-      }, 0, ResourceUsage.Default, CpuAccessFlags.None, ResourceOptionFlags.None, 0))
+      }, 0, ResourceUsage.Default, CpuAccessFlags.None, ResourceOptionFlags.None, 0));
       {
         // Each vertex is 12 floats, so the stride is 48 bytes.
         VertexBufferBinding binding = new VertexBufferBinding(this.vertexBuffer, Utilities.SizeOf<float>() * 12, 0);
