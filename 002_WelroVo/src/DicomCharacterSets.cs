@@ -186,6 +186,9 @@ internal class DicomCharacterSets
         Encoding secondaryEncoding = GetEncoding(characterSet.SecondaryCodePage);
         Decoder primaryDecoder = primaryEncoding.GetDecoder();
         Decoder secondaryDecoder = secondaryEncoding.GetDecoder();
+        // Whether each active decoder takes the high-bit-stripped copy of the value
+        bool primaryStripped = characterSet.PrimaryCodePage != characterSet.SecondaryCodePage;
+        bool secondaryStripped = primaryStripped;
 
         // Bounds the loop at three passes per input byte, so a decoder that consumes nothing on
         // some byte cannot spin forever; a value of 10 bytes gets at most 30 passes.
@@ -208,6 +211,7 @@ internal class DicomCharacterSets
                         Encoding encoding = Encoding.GetEncoding(escape.CodePage);
                         secondaryDecoder.Reset();
                         secondaryDecoder = encoding.GetDecoder();
+                        secondaryStripped = escape.CodePage == 50225;
                         // Feeding the escape sequence itself lets the ISO 2022 decoder set its own
                         // internal state, with the shift out that follows selecting the G1 set for
                         // later high-bit bytes.
@@ -225,7 +229,10 @@ internal class DicomCharacterSets
                         // UTF-8 is selected as both decoders, because its multi-byte sequences set
                         // the high bit and would otherwise be routed to the secondary decoder.
                         if (escape.IsUtf8())
+                        {
                             secondaryDecoder = primaryDecoder;
+                            primaryStripped = secondaryStripped = false;
+                        }
                         else
                             primaryDecoder.Convert(bytes, start, j - start, scratch, 0, 1, false, out bytesUsed, out charsUsed, out completed);
                     }
@@ -243,10 +250,10 @@ internal class DicomCharacterSets
             bool done;
             try
             {
-                // The high-bit-stripped copy is used only when the two code pages differ, so 7 bit
-                // ISO 2022 decoders receive GL form bytes; single code page sets need the original
+                // The high-bit-stripped copy is used only for a decoder marked as stripped, so 7 bit
+                // ISO 2022 decoders receive GL form bytes; other sets need the original
                 // bytes intact.
-                pc.Convert(characterSet.PrimaryCodePage == characterSet.SecondaryCodePage ? bytes : noEscapes, j, bytes.Length - j, va, k, 1, false, out consumed, out produced, out done);
+                pc.Convert((pc == secondaryDecoder ? secondaryStripped : primaryStripped) ? noEscapes : bytes, j, bytes.Length - j, va, k, 1, false, out consumed, out produced, out done);
             }
             catch (Exception e) when (e.Message.Contains("The output char buffer is too small to contain the decoded characters"))
             {
