@@ -18,7 +18,7 @@ internal static partial class DicomHelpers
 
         if (skipPadding)
         {
-            for (int i = 0; i < values.Length - 1; i++)
+            for (int i = 0; i < values.Length; i++)
             {
                 ushort value = (ushort)(values[i] & mask);
                 // Padding is compared after masking, so paddingValue must be given in masked form
@@ -49,7 +49,7 @@ internal static partial class DicomHelpers
         }
         else
         {
-            for (int i = 1; i < values.Length - 1; i++)
+            for (int i = 0; i < values.Length; i++)
             {
                 ushort value = (ushort)(values[i] & mask);
                 if (value > half)
