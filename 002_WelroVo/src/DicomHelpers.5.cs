@@ -89,7 +89,10 @@ internal static partial class DicomHelpers
             {
                 // The byte swap runs on the buffer frameLength bytes at a time once each frame has
                 // been copied.
-                SwapSampleBytes(buffer, bytesPerSample, frameLength);
+                var frameBytes = new byte[frameLength];
+                Array.Copy(buffer, offset - frameLength, frameBytes, 0, frameLength);
+                SwapSampleBytes(frameBytes, bytesPerSample, frameLength);
+                Array.Copy(frameBytes, 0, buffer, offset - frameLength, frameLength);
             }
 
             var entries = image.Palette.Entries;
@@ -159,7 +162,7 @@ internal static partial class DicomHelpers
 
             if (isDate)
             {
-                result = FormatDateTime(date, vr);
+                result = FormatDateTime(date, vr) ?? (value is DateTime ? null : value.ToString().Trim());
             }
             else
             {
@@ -189,8 +192,8 @@ internal static partial class DicomHelpers
                 return value.ToString("HHmmss.ffffff");
         }
 
-        // Any VR other than DA, DT or TM gives null, so FormatValue returns null for dates under
-        // other VRs.
+        // Any VR other than DA, DT or TM gives null, so FormatValue returns null for DateTime
+        // values under other VRs.
         return null;
     }
 
