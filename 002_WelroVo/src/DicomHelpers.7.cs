@@ -145,11 +145,12 @@ internal static partial class DicomHelpers
         // Estimates the outline length from the two radii and divides by 40 to set the point count
         // per quarter. A larger ellipse therefore gets proportionally more points.
         int quarter = (int)Math.Round((double)((float)(Math.PI * (3f * radiusX + radiusY) - Math.Sqrt((double)((3f * radiusX + radiusY) * (radiusX + 3f * radiusY)))) / 40f));
-        // When quarter rounds to 0, the array holds a single element and none of the loops run.
+        // When quarter rounds to 0, the array holds a single point at angle 0 and the mirroring
+        // loops do not run.
         int half = quarter * 2;
         int full = quarter * 4;
         PointF[] points = new PointF[full + 1];
-        float step = (float)(2 * Math.PI / full);
+        float step = full == 0 ? 0f : (float)(2 * Math.PI / full);
 
         // Only the first quarter, 0 to 90 degrees inclusive, is computed with trigonometry. The
         // rest is mirrored from it.
@@ -177,7 +178,7 @@ internal static partial class DicomHelpers
 
         // The centre offset is added only after mirroring, because the reflections assume an
         // origin-centred outline.
-        for (int i = 0; i < full; i++)
+        for (int i = 0; i <= full; i++)
         {
             points[i].X += center.X;
             points[i].Y += center.Y;
