@@ -37,6 +37,7 @@ internal class DicomJsonSerializer
                 tw.Formatting = Newtonsoft.Json.Formatting.Indented;
             else
                 tw.Formatting = Newtonsoft.Json.Formatting.None;
+            tw.AutoCompleteOnClose = false;
             var serializer = new JsonSerializer();
             serializer.NullValueHandling = NullValueHandling.Ignore;
 
@@ -53,7 +54,8 @@ internal class DicomJsonSerializer
             // text.
             tw.Flush();
 
-            if (dataset[Keyword.PixelData].ExistsWithValue)
+            if (WelroVo.DicomGlobal.GetRegWord("WriteJsonInlineBinaryManually", 0) > 0 &&
+                dataset[Keyword.PixelData].ExistsWithValue)
             {
                 // A comma is needed only when at least one other attribute was written before the
                 // pixel element.
@@ -163,7 +165,12 @@ internal class DicomJsonSerializer
                 // spliced in as its last member. If no brace is found the text cannot be extended,
                 // so the code throws.
                 int insertPos = jsonPart.LastIndexOf('}');
-                if (insertPos >= 0)
+                if (WelroVo.DicomGlobal.GetRegWord("WriteJsonInlineBinaryManually", 0) <= 0)
+                {
+                    sw.Write(jsonPart);
+                    sw.Flush();
+                }
+                else if (insertPos >= 0)
                 {
                     sw.Write(jsonPart.Substring(0, insertPos));
                     // The leading comma is always written, so this assumes the object already has
