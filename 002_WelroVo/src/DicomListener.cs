@@ -81,11 +81,15 @@ internal class DicomListener : TcpListener, IDisposable
 					OnConnectionReceived(connection);
 				}
 			}
-			catch
+			catch (ObjectDisposedException)
 			{
-				// Any error, including one from the accept, ends the loop for good and stops
-				// listening.
+				// The listening socket has been closed, so listening ends.
 				flag = false;
+			}
+			catch (Exception ex)
+			{
+				// An error with one connection is logged and listening goes on.
+				Logger.LogDirectional(null, ScanMode.Default, LogLevel.L_DETAILED, "Error accepting TCP connection: " + ex.Message);
 			}
 		}
 		while (flag && !StopRequested);
