@@ -132,7 +132,7 @@ internal abstract class DicomReaderBase : DataElementCodec
 
     private void SelectTransferSyntax(string transferSyntax)
     {
-        if (TransferSyntax == "")
+        if (transferSyntax == "")
         {
             TransferSyntax = DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian;
             return;
