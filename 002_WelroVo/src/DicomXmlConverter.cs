@@ -169,12 +169,12 @@ internal class DicomXmlConverter
                 {
                   string[] us = API.Value as string[];
                   if (us != null)
-                    value2.content = string.Format("{0:X8}", string.Format("{0:X8}", uint.Parse(us[0])));
+                    value2.content = string.Format("{0:X8}", string.Format("{0:X8}", uint.Parse(us[number - 1])));
                   else
                   {
                     uint[] v1 = API.Value as uint[];
                     if (v1 != null)
-                      value2.content = string.Format("{0:X8}", v1[0]);
+                      value2.content = string.Format("{0:X8}", v1[number - 1]);
                     else
                       value2.content = string.Format("{0:X8}", string.Format("{0:X8}", uint.Parse(API.Value.ToString())));
                   }
@@ -235,7 +235,7 @@ internal class DicomXmlConverter
                 }
                 else
                 {
-                  value2.content = item.ToString();
+                  value2.content = Convert.ToString(item, CultureInfo.InvariantCulture);
                 }
 
                 value2.number = number++;
