@@ -40,7 +40,7 @@ internal class EncapsulatedDocumentCodec : IImporter, ICodecBase, IExporter
                 break;
             case "STL":
                 args.DataSet.Add<string>(Keyword.SOPClassUID, DicomUIDs.SOPClasses.EncapsulatedSTL);
-                args.DataSet.Add<string>(Keyword.MIMETypeOfEncapsulatedDocument, "application/stl");
+                args.DataSet.Add<string>(Keyword.MIMETypeOfEncapsulatedDocument, "model/stl");
                 break;
             case "CDA":
                 args.DataSet.Add<string>(Keyword.SOPClassUID, DicomUIDs.SOPClasses.EncapsulatedCDA);
