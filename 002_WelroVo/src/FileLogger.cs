@@ -293,9 +293,15 @@ internal class FileLogger
 				}
 			}
 		}
-		catch
+		catch (Exception e)
 		{
 			WriteEntry("Local system information: ", "Unobtainable");
+			LogException(null, e, "StartLog");
+			lock (typeof(FileLogger))
+			{
+				if (Stream != null && Timer == null)
+					Timer = new Timer(Refresh, null, 1000, 1000);
+			}
 		}
 	}
 
@@ -586,9 +592,15 @@ internal class FileLogger
 		string source = "WelroVo.NET";
 		string logName = "Application";
 		// Registering a new event source normally requires administrative rights.
-		if (!EventLog.SourceExists(source))
-			EventLog.CreateEventSource(source, logName);
-		EventLog.WriteEntry(source, text, EventLogEntryType.Error);
+		try
+		{
+			if (!EventLog.SourceExists(source))
+				EventLog.CreateEventSource(source, logName);
+			EventLog.WriteEntry(source, text, EventLogEntryType.Error);
+		}
+		catch (Exception)
+		{
+		}
 	}
 
 	bool ShouldLogToFile(ILoggable LogTarget, WelroVo.Enums.LogLevel lev)
@@ -679,10 +691,10 @@ internal class FileLogger
 				// Monitor locks are re-entrant. Afterwards Stream refers to the new file, so the
 				// "Continuation" line goes there.
 				StartLog(FullLogFilename, null, _Level, MaxSecs, true, Suffix);
-				Stream.WriteLine("Continuation Log .......");
+				Stream?.WriteLine("Continuation Log .......");
 			}
 
-			Stream.Flush();
+			Stream?.Flush();
 		}
 	}
 
