@@ -133,7 +133,7 @@ internal class FragmentReaderBase : FragmentedFrames, IImageReceiver
     ValidateFragmentsArgs args = new ValidateFragmentsArgs() { Fragments = fragments };
     // The handler only receives a copy of the offset table when one is already set, so it cannot
     // change the live table in place.
-    if (args.BasicOffsetTable != null)
+    if (Offsets != null)
       args.BasicOffsetTable = Offsets.Clone() as uint[];
 
     args.DataSet = dataSet;
