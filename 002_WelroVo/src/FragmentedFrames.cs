@@ -174,7 +174,7 @@ internal abstract class FragmentedFrames : PixelDataProvider
             total += source.EncodeTagPair(mode, ref tag, ref itemLength);
             if ((tag == 0xE000) && (itemLength > 0))
             {
-                total += TransferFragmentBytes(source, mode, total, itemLength);
+                total += TransferFragmentBytes(source, mode, 0u, itemLength);
             }
         }
         return total;
