@@ -188,15 +188,19 @@ internal class FrameReader : FragmentedFrames
 						}
 						else
 						{
-							// A zero-length fragment is kept as its own single-segment entry so
+							// A zero-length fragment is kept in the frame's segment list so
 							// that an empty frame still occupies an index.
-							Fragments.Add(new List<StreamSegment> { segment });
+							segments.Add(segment);
 						}
 					}
 				}
 				if (segments.Any())
 				{
-					Fragments.Add(segments);
+					while (Fragments.Count <= current)
+					{
+						Fragments.Add(new List<StreamSegment>());
+					}
+					Fragments[current] = segments;
 				}
 			}
 			this.lastPosition = position;
