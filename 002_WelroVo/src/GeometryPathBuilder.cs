@@ -78,9 +78,12 @@ internal class GeometryPathBuilder : IRenderTarget,  System.IDisposable
 		{
 			this.sink.AddBezier(this.CreateBezierSegment(curvePoints[(i + curvePoints.Length - 1) % curvePoints.Length], curvePoints[i], curvePoints[(i + 1) % curvePoints.Length], curvePoints[(i + 2) % curvePoints.Length], tension));
 		}
-		// Mirrors the first span: the last point stands in for its missing successor, and Math.Max
-		// keeps the predecessor index non-negative for two-point input.
-		this.sink.AddBezier(this.CreateBezierSegment(curvePoints[Math.Max(0, curvePoints.Length - 3)], curvePoints[curvePoints.Length - 2], curvePoints[curvePoints.Length - 1], curvePoints[curvePoints.Length - 1], tension));
+		// Mirrors the first span: the last point stands in for its missing successor. With only
+		// two points the first span already covers the whole curve, so this span is skipped.
+		if (curvePoints.Length > 2)
+		{
+			this.sink.AddBezier(this.CreateBezierSegment(curvePoints[Math.Max(0, curvePoints.Length - 3)], curvePoints[curvePoints.Length - 2], curvePoints[curvePoints.Length - 1], curvePoints[curvePoints.Length - 1], tension));
+		}
 		this.sink.EndFigure(FigureEnd.Open);
 		this.points.AddRange(curvePoints);
 	}
