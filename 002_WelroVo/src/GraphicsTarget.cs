@@ -93,7 +93,7 @@ internal class GraphicsTarget : IGraphicsContext, IDisposable
 
 	public void SetTransform(Matrix matrix)
 	{
-		this.graphics.MultiplyTransform(matrix, MatrixOrder.Append);
+		this.graphics.Transform = matrix;
 	}
 
 	public RectangleF MeasureString(string text, Font font, RectangleF layout, StringFormat format)
@@ -131,7 +131,7 @@ internal class GraphicsTarget : IGraphicsContext, IDisposable
 	{
 		using (Region region = new Region(rect))
 		{
-			this.graphics.Clip = region;
+			this.graphics.IntersectClip(region);
 		}
 	}
 
