@@ -280,11 +280,11 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
           case WaveletTransform.Reversible: {
               for (int y = 0; y < SourceHeight; y++) {
                 for (int x = 0; x < SourceWidth; x++) {
-                  // In the signed planar path the samples are masked but not sign-extended, unlike
+                  // In the signed planar path the samples are masked and sign-extended, like
                   // the single-plane and interleaved branches.
-                  int pixel = TranslationArrayUshort[Translated++] & NormalQuantum;
-                  int blue = TranslationArrayUshort[Translated++] & NormalQuantum;
-                  int red = TranslationArrayUshort[Translated++] & NormalQuantum;
+                  int pixel = ((TranslationArrayUshort[Translated++] & NormalQuantum) ^ TranslationArrayOffsetUshort) - TranslationArrayOffsetUshort;
+                  int blue = ((TranslationArrayUshort[Translated++] & NormalQuantum) ^ TranslationArrayOffsetUshort) - TranslationArrayOffsetUshort;
+                  int red = ((TranslationArrayUshort[Translated++] & NormalQuantum) ^ TranslationArrayOffsetUshort) - TranslationArrayOffsetUshort;
                   TranslatedP[0][0][0][x, y] = (2 * blue + pixel + red) >> 2;
                   TranslatedP[1][0][0][x, y] = red - blue;
                   TranslatedP[2][0][0][x, y] = pixel - blue;
