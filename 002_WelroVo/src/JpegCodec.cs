@@ -488,7 +488,7 @@ internal abstract partial class JpegCodec : IDisposable
 	protected void WriteHuffmanSymbol(HuffmanTable table, byte symbol)
 	{
 		ushort value = symbol;
-		if (value > 128)
+		if (value >= 128)
 		{
 			value |= 65280;
 		}
@@ -639,7 +639,7 @@ internal abstract partial class JpegCodec : IDisposable
 
 	protected virtual void WriteScanHeader(byte first, byte last)
 	{
-		this.WriteMarkerHeader(JpegMarker.StartOfScan, 6 + this.componentCount * 2);
+		this.WriteMarkerHeader(JpegMarker.StartOfScan, 6 + (last - first + 1) * 2);
 		this.WriteByte((byte)(last - first + 1));
 
 		for (int n = first; n <= last; n++)
@@ -1099,7 +1099,7 @@ internal abstract partial class JpegCodec : IDisposable
 				continue;
 			}
 
-			if (length < 2)
+			if (index + 1 >= length)
 			{
 				byte next = (byte)stream.ReadByte();
 				if (this.CheckMarker(next))
