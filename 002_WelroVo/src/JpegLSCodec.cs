@@ -190,13 +190,13 @@ internal class JpegLSCodec : JpegCodec
 					continue;
 				if (sourceWords != null)
 				{
-					for (int index = 0; index < words.Length; index++)
-						sourceWords[index * 3 + target] = words[index];
+					for (int index = 0; index < imageWidth * imageHeight; index++)
+						sourceWords[index * planeCount + target] = words[index * componentCount + scan];
 				}
 				else
 				{
-					for (int index = 0; index < bytes.Length; index++)
-						sourceBytes[index * 3 + target] = bytes[index];
+					for (int index = 0; index < imageWidth * imageHeight; index++)
+						sourceBytes[index * planeCount + target] = bytes[index * componentCount + scan];
 				}
 			}
 		}
@@ -777,7 +777,8 @@ internal class JpegLSCodec : JpegCodec
 		}
 		if (destination != null)
 			Array.Copy(Array.ConvertAll(output, value => (byte)value), 0, destination, 0, destination.Length);
-		DicomHelpers.ReturnArray<ushort>(output);
+		if (output != destination16)
+			DicomHelpers.ReturnArray<ushort>(output);
 		DicomHelpers.ReturnArray<ContextModel>(contexts);
 	}
 
@@ -987,7 +988,8 @@ internal class JpegLSCodec : JpegCodec
 		}
 		if (destination != null)
 			Array.Copy(Array.ConvertAll(output, value => (byte)value), 0, destination, 0, destination.Length);
-		DicomHelpers.ReturnArray<ushort>(output);
+		if (output != destination16)
+			DicomHelpers.ReturnArray<ushort>(output);
 		DicomHelpers.ReturnArray<ContextModel>(contexts);
 	}
 
