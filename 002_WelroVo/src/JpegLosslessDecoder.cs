@@ -377,7 +377,7 @@ internal class JpegLosslessDecoder : JpegCodec
             this.DecodeWordRow(words, tables, lineLength, row * lineLength, count, lineLength, predictor, predictors, row == imageHeight - 1);
             // The first row of the image and of each restart interval uses predictor 1. Later rows
             // use the scan predictor, possibly remapped by SampleBits.
-            predictor = this.SampleBits();
+            predictor = this.restartPending ? (byte)1 : this.SampleBits();
          }
       }
       else
@@ -389,7 +389,7 @@ internal class JpegLosslessDecoder : JpegCodec
                predictors[i] = this.restartPending ? (ushort)(1 << precision - successiveLow - 1) : bytes[(row - 1) * lineLength + i];
             }
             this.DecodeByteRow(bytes, tables, lineLength, row * lineLength, count, lineLength, predictor, predictors, row == imageHeight - 1);
-            predictor = this.SampleBits();
+            predictor = this.restartPending ? (byte)1 : this.SampleBits();
          }
       }
    }
