@@ -394,8 +394,7 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
             if (Image == null) return;
 
             SetTransferSyntax("About to Do decompression");
-            // A false result still clears needsDecode and records the request as decoded when
-            // queued.
+            // A false result still records the request as decoded when queued.
             if (Image.DecodeTile(true, pixelRequest))
             {
                 SetTransferSyntax("Result was true");
@@ -408,7 +407,6 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
 
             lock (OLock)
             {
-                needsDecode = false;
                 if (queued)
                     DecodedRequests.Add(pixelRequest);
             }
@@ -478,6 +476,8 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
                     }
                 }
                 while (L_0 > 0);
+                L_2.Close();
+                response.Close();
 
                 // The whole body is buffered first, so ParseResponse can check lengths against the
                 // stream's length.
@@ -523,7 +523,7 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
         {
             // A new channel asks for a fixed initial length from stream Frame and ignores the
             // requested region.
-            return "?type=jpp-stream&tid=0&cnew=http&stream=" + request.Frame.ToString() + "&len=" + DicomImage.JpipInitialSize.ToString();
+            return "type=jpp-stream&tid=0&cnew=http&stream=" + request.Frame.ToString() + "&len=" + DicomImage.JpipInitialSize.ToString();
         }
 
         int length = DicomImage.JpipInitialSize;
