@@ -91,7 +91,7 @@ internal class PixelDataWrapper : UncompressedPixelData2, PixelDataProvider.IFra
     {
         if (this.state.DataSet.BitsAllocated <= 8)
             return 1;
-        return 2;
+        return this.state.DataSet.BitsAllocated > 16 ? 4U : 2U;
     }
 
     internal override void ReleaseFrame(int frameNumber, DicomDataSet dataSet) => this.state.Decoder.ReleaseFrame(frameNumber, dataSet);
