@@ -198,9 +198,9 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		}
 		else
 		{
-			// The fallback accepts a buffer sized for one native frame, and the frames are then
+			// The fallback accepts a buffer sized for all native frames, and the frames are then
 			// split by native length, after which ProcessUncompressed is called.
-			flag = ((long)(num + 1u) & -2L) == (pixels.Length * elementSize + 1 & -2);
+			flag = ((long)frameCount * num + 1L & -2L) == (pixels.Length * elementSize + 1 & -2);
 			num2 = num;
 			flag2 = true;
 		}
