@@ -201,7 +201,20 @@ internal class PixelDataTranscoder : FragmentedFrames, PixelDataProvider.IFrameO
 							throw;
 						}
 					}
-					Task.WaitAll(tasks);
+					try
+					{
+						Task.WaitAll(tasks);
+					}
+					catch (AggregateException ex)
+					{
+						Logger.LogMessage(null, LogLevel.L_ERROR, string.Format("Error compressing fragment batch from #{0}\t{1}", j, ex.InnerException?.Message));
+						for (k = 0; k < limit; k++)
+						{
+							compressedFragments.TryAdd(j + k, null);
+						}
+						done.Set();
+						return;
+					}
 					j += limit;
 					done.Set();
 				}
