@@ -18,6 +18,7 @@ class PooledArray<T> : IDisposable
     internal PooledArray(T[] arr)
     {
         Data = arr;
+        originalLength = arr?.Length ?? 0;
     }
 
     /// <summary>
@@ -37,11 +38,11 @@ class PooledArray<T> : IDisposable
             // Either get the smallest possible weakreference to an array,
             // or one that matches exactly
             if (DicomGlobal.ReuseOnlyExactArraySize)
-               arrayref = refarrays.Where(wref => wref.IsAlive && (((T[])wref.Target).Length ==lenParam))
-                   .OrderBy(wref => ((T[])wref.Target).Length).FirstOrDefault();
+               arrayref = refarrays.Where(wref => wref.IsAlive && ((wref.Target as T[])?.Length ==lenParam))
+                   .OrderBy(wref => (wref.Target as T[])?.Length ?? 0).FirstOrDefault();
             else
-                arrayref = refarrays.Where(wref => wref.IsAlive && (((T[])wref.Target).Length >= lenParam))
-                    .OrderBy(wref => ((T[])wref.Target).Length).FirstOrDefault();
+                arrayref = refarrays.Where(wref => wref.IsAlive && ((wref.Target as T[])?.Length >= lenParam))
+                    .OrderBy(wref => (wref.Target as T[])?.Length ?? 0).FirstOrDefault();
 
             // No live candidate was found, so allocate; with OverallocateArrays set, 1000 elements
             // gives 1250 so later slightly larger requests can reuse it.
