@@ -297,7 +297,7 @@ class PresentationLutState : CacheItem, IComparable<PresentationLutState>
 		modalityLutIndex = image.ModalityLUT;
 		voiLutIndex = image.VoiLUT;
 		presentationLutIndex = image.PresentationLUT;
-		image.DataSet.GetRescaleSlopeAndIntercept( out rescaleSlope, out rescaleIntercept, true, 1 );
+		image.DataSet.GetRescaleSlopeAndIntercept( out rescaleSlope, out rescaleIntercept, true, image.Frame );
 		photometric = image.UncompressedPI;
 		bitsStored = image.DataSet.BitsStored;
 		bitsAllocated = image.DataSet.BitsAllocated;
@@ -319,9 +319,8 @@ class PresentationLutState : CacheItem, IComparable<PresentationLutState>
 		int voiIndex = image.VoiLUT;
 		int presentationIndex = image.PresentationLUT;
 
-		// Only true after an earlier call left the shared-table mode set; ResetLuts below switches
-		// it back on, so this reads the mode from before this call.
-		bool usePresentationState = UseLutSequence() && presentationState != null;
+		// True whenever a presentation state is given, whatever mode an earlier call left set.
+		bool usePresentationState = presentationState != null;
 		string pi = image.UncompressedPI;
 		bool hasColours = colours != null;
 
