@@ -32,7 +32,11 @@ internal class RawPixelData : PixelDataExtractor {
         }
         // Frame numbers are 1-based here, so frame 1 starts at element 0; length is already in
         // elements, e.g. a 1000-byte ushort frame gives 500 elements and frame 3 starts at 1000.
-        Array.Copy(buffer, (frame - 1) * length, buffers.GetArray(), 0L, (long)length);
+        if (buffer is short[]) {
+            Buffer.BlockCopy(buffer, (int)((frame - 1) * (long)length * 2L), buffers.GetArray(), 0, (int)(length * 2u));
+        } else {
+            Array.Copy(buffer, (frame - 1) * length, buffers.GetArray(), 0L, (long)length);
+        }
         return new PixelData2(buffers, dataSet);
     }
 
@@ -126,6 +130,6 @@ internal class RawPixelData : PixelDataExtractor {
             return 0L;
         }
         // Counts whole frames held, not bytes; zero when nothing has been loaded.
-        return data.Length / (long)dataSet.ExpandedFrameLength;
+        return (long)Buffer.ByteLength(data) / (long)dataSet.ExpandedFrameLength;
     }
 }
