@@ -259,6 +259,16 @@ internal class Resolution : ICloneable, IDisposable
             cellHeights[i] = new int[levels];
             cellStepsX[i] = new int[levels];
             cellStepsY[i] = new int[levels];
+            for (int level = 0; level < precincts; level++)
+            {
+                // The scale halves per level towards the finest one. With BandLevels 3 and
+                // ClampedDecrement(level) 1, the scale is 4.
+                int scale = 1 << BandLevels[i] - BitPlaneCoder.ClampedDecrement(level);
+                precinctLeft[i][level] = CeilDiv(BandLeft[i], scale);
+                precinctRight[i][level] = CeilDiv(BandRight[i], scale);
+                precinctTop[i][level] = CeilDiv(BandTop[i], scale);
+                precinctBottom[i][level] = CeilDiv(BandBottom[i], scale);
+            }
             Band band = Bands[i];
             for (int level = 0; level < levels; level++)
             {
@@ -301,7 +311,7 @@ internal class Resolution : ICloneable, IDisposable
                 {
                     sampleLeft[i][level][n] = (PrecinctLeftAt(i, level) / GetCellWidth(i, level) + n % stride) * GetCellWidth(i, level);
                     sampleRight[i][level][n] = sampleLeft[i][level][n] + GetCellWidth(i, level);
-                    sampleTop[i][level][n] = (PrecinctTopAt(i, level) / GetCellWidth(i, level) + n / stride) * GetCellHeight(i, level);
+                    sampleTop[i][level][n] = (PrecinctTopAt(i, level) / GetCellHeight(i, level) + n / stride) * GetCellHeight(i, level);
                     sampleBottom[i][level][n] = sampleTop[i][level][n] + GetCellHeight(i, level);
                     // The context bounds read the sample bounds written just above for the same n,
                     // so these lines must stay after them.
@@ -310,16 +320,6 @@ internal class Resolution : ICloneable, IDisposable
                     topContext[i][level][n] = GetSampleTop(level, i, n) * size;
                     bottomContext[i][level][n] = GetSampleBottom(level, i, n) * size;
                 }
-            }
-            for (int level = 0; level < precincts; level++)
-            {
-                // The scale halves per level towards the finest one. With BandLevels 3 and
-                // ClampedDecrement(level) 1, the scale is 4.
-                int scale = 1 << BandLevels[i] - BitPlaneCoder.ClampedDecrement(level);
-                precinctLeft[i][level] = CeilDiv(BandLeft[i], scale);
-                precinctRight[i][level] = CeilDiv(BandRight[i], scale);
-                precinctTop[i][level] = CeilDiv(BandTop[i], scale);
-                precinctBottom[i][level] = CeilDiv(BandBottom[i], scale);
             }
         }
     }
