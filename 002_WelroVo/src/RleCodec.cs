@@ -49,7 +49,7 @@ class RleCodec : SimpleCodec
 
         if (numSegments > 15)
             throw new DicomException(61);
-        segmentLength = (uint)(args.Size.Width * args.Size.Height * (long)outputBytesPerVector);
+        segmentLength = (uint)(args.Size.Width * args.Size.Height);
 
         if (numSegments != args.Planes * (long)outputBytesPerVector)
         {
@@ -60,8 +60,9 @@ class RleCodec : SimpleCodec
             segmentLength *= 2;
         }
 
+        segmentLength *= outputBytesPerVector;
         numPlanes = numSegments / outputBytesPerVector;
-        bytesPerSample = (uint)((args.BitsAllocated + 7) / 8);
+        bytesPerSample = outputBytesPerVector;
 
         if (args.Planarconfig != 0)
         {
@@ -145,7 +146,7 @@ class RleCodec : SimpleCodec
         else
             inp = DicomHelpers.IntsToByteCopy(source as int[]);
 
-        outp = DicomHelpers.RentBytes((uint)(inp.Length * 1.2));
+        outp = DicomHelpers.RentBytes((uint)(inp.Length * 2L + 65));
         width = args.Size.Width;
         height = args.Size.Height;
         segmentOffset = 64;
@@ -155,7 +156,7 @@ class RleCodec : SimpleCodec
         if (args.Planarconfig != 0)
         {
             inputStride = bytesPerSample;
-            planeStride = (uint)(width * height);
+            planeStride = (uint)(width * height * (long)bytesPerSample);
         }
         else
         {
