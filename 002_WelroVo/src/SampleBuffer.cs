@@ -129,7 +129,14 @@ internal class SampleBuffer
 			iA = 65536;
 		}
 
-		if (this.HasSignedLut)
+		if (tTE.DataLength == descriptorData[0] && descriptorData[2] == 8)
+		{
+			if (iA > tTE.ByteArrayData.Length)
+			{
+				iA = tTE.ByteArrayData.Length;
+			}
+		}
+		else if (this.HasSignedLut)
 		{
 			if (iA > signedData.Length)
 			{
