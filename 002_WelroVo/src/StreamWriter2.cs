@@ -23,7 +23,7 @@ internal class StreamWriter2 : FrameReader
 		{
 			if (mode == ScanMode.Small || mode == ScanMode.Large)
 			{
-				base.ReadFrame(codec, mode, dataSet, length);
+				total = base.ReadFrame(codec, mode, dataSet, length);
 			}
 			return total;
 		}
