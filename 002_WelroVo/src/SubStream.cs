@@ -133,9 +133,9 @@ class SubStream : Stream
                 pos += offset;
                 break;
             case SeekOrigin.End:
-                // The offset is subtracted from Length here, so a positive value moves backwards
+                // The offset is added to Length here, so a negative value moves backwards
                 // from the end.
-                pos = Length - offset;
+                pos = Length + offset;
                 break;
         }
         return pos;
