@@ -32,7 +32,7 @@ internal class UncompressedPixelData : PixelDataExtractor
             truncated = available < length;
             if (!truncated)
             {
-                expected = available;
+                expected = length;
             }
         }
         if (length < expected && truncated)
@@ -131,13 +131,14 @@ internal class UncompressedPixelData : PixelDataExtractor
             case DrawType.YBR:
             case DrawType.YBR_ICT:
                 {
-                    var rgb = DicomHelpers.CreateByteArray(pixelCount);
+                    var rgb = DicomHelpers.CreateByteArray(pixelCount * 3);
                     var i = 0;
-                    while (i < pixelCount - 3)
+                    var start = pixelCount * 3 * (frame - 1);
+                    while (i < pixelCount * 3)
                     {
-                        var luma = pixelData[i + 0];
-                        var blue = pixelData[i + 1] - 128;
-                        var red = pixelData[i + 2] - 128;
+                        var luma = pixelData[start + i + 0];
+                        var blue = pixelData[start + i + 1] - 128;
+                        var red = pixelData[start + i + 2] - 128;
                         rgb[i + 0] = DicomHelpers.ClampToByte(luma + red * 1402 / 1000);
                         rgb[i + 1] = DicomHelpers.ClampToByte(luma - 344 * blue / 1000 - 714 * red / 1000);
                         rgb[i + 2] = DicomHelpers.ClampToByte(luma + 1772 * blue / 1000);
