@@ -30,10 +30,11 @@ internal class ViewerRequest : ImageRequest
     {
       var entry = Entry;
       var image = Image;
-      if (entry == null || image == null)
+      var viewer = Viewer;
+      if (entry == null || image == null || viewer == null)
         return int.MinValue;
       // A status of 0 ranks highest at 10000; otherwise the result is at least 1000.
-      if (entry.DownloadStatus(Request) == 0)
+      if (entry.DownloadStatus(viewer.CreatePixelRequest(image)) == 0)
         return 10000;
       return Math.Max(entry.GetFrameCount(), 1000);
     }
