@@ -49,15 +49,15 @@ namespace WelroVo
 					save (BitmapImg, OutputStream, encoder);
 					break;
 
-				// Unknown formats throw, unlike encoding failures, which are only logged.
+				// Unknown formats throw, as do encoding failures, which are also logged.
 				default:
 					throw new System.NotSupportedException ("File format not supported");
 			}
 		}
 
 		/// <summary>
-		/// Encodes the image as a single frame. Any exception is logged and swallowed, so a caller
-		/// cannot tell from this call whether the stream was written, fully or in part.
+		/// Encodes the image as a single frame. Any exception is logged and rethrown, so a caller
+		/// learns when the stream was not written, fully or in part.
 		/// </summary>
 		private static void save (BitmapImage image, Stream stream, BitmapEncoder encoder)
 		{
@@ -72,6 +72,7 @@ namespace WelroVo
 			} catch (Exception e) {
 				Logger.LogMessage (null, LogLevel.L_ERROR, "Exception while saving BitmapImage");
 				Logger.LogMessage (null, LogLevel.L_ERROR, e.Message);
+				throw;
 			}
 
 		}
