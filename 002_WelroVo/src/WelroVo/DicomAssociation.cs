@@ -1378,11 +1378,14 @@ namespace WelroVo
 
 		internal void SetMoveOriginator(ushort messageId)
 		{
-			// This lookup is done without taking the moveOriginators lock that SendQuery uses.
-			if (moveOriginators.ContainsKey(messageId))
-				this.MoveOriginator = moveOriginators[messageId];
-			else
-				this.MoveOriginator = null;
+			// This lookup takes the same moveOriginators lock that SendQuery uses.
+			lock (moveOriginators)
+			{
+				if (moveOriginators.ContainsKey(messageId))
+					this.MoveOriginator = moveOriginators[messageId];
+				else
+					this.MoveOriginator = null;
+			}
 		}
 
 		/// <summary>
