@@ -30,7 +30,7 @@ namespace WelroVo
                     if (length == uint.MaxValue || codec.GetNestingLevel() > 1)
                     {
                         int itemCount = 0;
-                        while (total < length && element == 57344)
+                        while (total < length && element == 57344 && !codec.isComplete)
                         {
                             int tagIndex = 0;
                             total += codec.WriteArray(mode, tag, ref tagIndex, 2u, TagKind.Default2, codec.isBigEndian ? 2u : 0u);
