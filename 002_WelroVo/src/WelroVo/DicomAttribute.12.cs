@@ -124,7 +124,7 @@ namespace WelroVo
                     case 0x4644: // FD
                         if (index == -1)
                             return GetDoubles().Length;
-                        if (arrayMode)
+                        if (arrayMode && index == 0)
                             return GetDoubles();
                         return GetDoubleAt(index - 1);
 
