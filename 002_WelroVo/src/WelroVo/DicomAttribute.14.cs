@@ -204,7 +204,7 @@ namespace WelroVo
 
         public string ToString(string Format)
         {
-            return FormatValue(Format, "d", "t");
+            return FormatValue(Format, "{0:d}", "{0:t}");
         }
     }
 }
