@@ -50,7 +50,7 @@ namespace WelroVo
     internal double[] GetDoubles()
     {
       // Likewise 20 bytes give 2 doubles.
-      int count = data.Length / 8;
+      int count = data == null ? 0 : data.Length / 8;
       double[] result = new double[count];
       for (int i = 0; i < count; i++)
         result[i] = GetDoubleAt(i);
@@ -165,6 +165,7 @@ namespace WelroVo
         return;
       }
 
+      keywordText = null;
       int num = value.Length;
       // Rounds the length up to an even byte count, e.g. 5 bytes become 6 and 4 stay 4, so stored
       // values always have even length.
