@@ -116,14 +116,20 @@ namespace WelroVo
 			{
 				Logger.LogCharCodes(null, ScanMode.Default, LogLevel.L_ERROR, "Faulty Attribute:", value);
 				int errorCode = ResolveErrorCode(validator.Position);
-				context.AddError(new DicomValidationException(errorCode, "Faulty Attribute: [" + _Group.ToString("X4") + "," + _Element.ToString("X4") + "]. Value:  " + value, this, locations, position));
 
 				List<DicomValidationException> errors = context.Errors;
 				// A failed pattern check replaces errors 460 and 461 already held in the context.
-				// SingleOrDefault throws if more than one entry matches a predicate. When none
-				// matches it passes null to Remove, which removes nothing.
-				errors.Remove(errors.SingleOrDefault(PredicateCache.FirstErrorPredicate ?? (PredicateCache.FirstErrorPredicate = PredicateCache.Instance.HasErrorCode460)));
-				errors.Remove(errors.SingleOrDefault(PredicateCache.SecondErrorPredicate ?? (PredicateCache.SecondErrorPredicate = PredicateCache.Instance.HasErrorCode461)));
+				// Every matching entry is removed before the new error is added.
+				foreach (DicomValidationException held in errors.Where(PredicateCache.FirstErrorPredicate ?? (PredicateCache.FirstErrorPredicate = PredicateCache.Instance.HasErrorCode460)).ToList())
+				{
+					errors.Remove(held);
+				}
+				foreach (DicomValidationException held in errors.Where(PredicateCache.SecondErrorPredicate ?? (PredicateCache.SecondErrorPredicate = PredicateCache.Instance.HasErrorCode461)).ToList())
+				{
+					errors.Remove(held);
+				}
+
+				context.AddError(new DicomValidationException(errorCode, "Faulty Attribute: [" + _Group.ToString("X4") + "," + _Element.ToString("X4") + "]. Value:  " + value, this, locations, position));
 			}
 
 			if (VRType == (ushort)20558)
