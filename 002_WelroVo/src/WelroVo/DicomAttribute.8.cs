@@ -40,7 +40,7 @@ namespace WelroVo
             // Each pass raises the precision while the text is still in exponent form. The loop
             // stops once the text no longer changes or fixed notation appears, so precision ends
             // one past the last form tried.
-            s1 = Convert.ToDouble(attribute_value).ToString(string.Format("G{0}", (object) precision));
+            s1 = Convert.ToDouble(attribute_value).ToString(string.Format("G{0}", (object) precision), (IFormatProvider) NumberFormatInfo.InvariantInfo);
             if (s1 == previous)
               break;
             previous = s1;
@@ -50,9 +50,9 @@ namespace WelroVo
           }
           // The digit count comes from the last form tried, and is used as the G width when no
           // decimal point appeared.
-          int length = Convert.ToDouble(attribute_value).ToString(string.Format("G{0}", (object) (precision - 1))).Length;
+          int length = Convert.ToDouble(attribute_value).ToString(string.Format("G{0}", (object) (precision - 1)), (IFormatProvider) NumberFormatInfo.InvariantInfo).Length;
           string format = s1.Contains(".") ? "0.0###########################" : string.Format("G{0}", (object) length);
-          s1 = Convert.ToDouble(attribute_value).ToString(format);
+          s1 = Convert.ToDouble(attribute_value).ToString(format, (IFormatProvider) NumberFormatInfo.InvariantInfo);
           // The text is cut to 16 characters. Trailing zeros are trimmed only when a decimal
           // separator is present, so integers like "1000" keep their zeros; "1.500" becomes "1.5".
           if (s1.Contains(".") || s1.Contains(","))
