@@ -139,7 +139,7 @@ namespace WelroVo {
                         // CT or already-rescaled images keep their output units through new
                         // rescale values when the write behaviours allow it. Otherwise the window
                         // is converted instead.
-                        if (rescalable && state.SourceFile.GetWriteBehaviours().RescaleCTs) {
+                        if (rescalable && state.SourceFile != null && state.SourceFile.GetWriteBehaviours().RescaleCTs) {
                             copy.Add(Keyword.RescaleIntercept, intercept);
                             copy.Add(Keyword.RescaleSlope, slope);
                         } else if (copy.GetAttributeByKeyword(Keyword.WindowCenter).ExistsWithValue
