@@ -37,8 +37,8 @@ namespace WelroVo
                     int num = 0;
                     while (num < ft.VM - 1)
                     {
-                        float height = DicomHelpers.ParseFloatInvariant(ft.GetValueAt(1));
-                        float width = DicomHelpers.ParseFloatInvariant(ft.GetValueAt(2));
+                        float height = DicomHelpers.ParseFloatInvariant(ft.GetValueAt(num + 1));
+                        float width = DicomHelpers.ParseFloatInvariant(ft.GetValueAt(num + 2));
                         SizeF sizeF = new SizeF(width, height);
                         if (fs.Handler == KeywordAction.Tertiary)
                         {
