@@ -23,7 +23,7 @@ namespace WelroVo
 
             // Transcoding decodes the whole pixel stream, so every frame shares cache slot 1.
             // Otherwise each frame gets its own slot.
-            var f = DicomHelpers.NeedsPixelTranscoding(TransferSyntax) ? 1 : Frame;
+            var f = DicomHelpers.NeedsPixelTranscoding(TransferSyntax) ? 1 : (Frame == 0 ? 1 : Frame);
 
             lock (syncRoot)            
             {
@@ -32,8 +32,8 @@ namespace WelroVo
                     Decompressors = new IDecompressor[FrameCount];
                 }
 
-                // A frame of 0 opens the first frame's stream. The cache index f was already taken
-                // from the original value.
+                // A frame of 0 opens the first frame's stream. The cache index f also treats a
+                // frame of 0 as the first frame.
                 if (Frame == 0)
                 {
                     Frame = 1;
