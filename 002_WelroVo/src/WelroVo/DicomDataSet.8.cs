@@ -35,6 +35,10 @@ namespace WelroVo
                            dataSet.Add(current.Group, current.Element, current.VR, (object)raw);
                         }
                      }
+                     else
+                     {
+                        dataSet.Add(current.Group, current.Element, current.VR, current.Value);
+                     }
                      continue;
                   }
 
