@@ -71,9 +71,8 @@ namespace WelroVo
         public virtual object Clone(bool Deep)
         {
             DicomDataSetCollection result;
-            // The lock covers only the copying. The shallow copy made by MemberwiseClone shares
-            // the underlying item list and both key dictionaries with this instance, so changes
-            // made to either collection are visible through the other.
+            // The lock covers only the copying. The shallow copy has its own item list and key
+            // dictionaries, but refers to the same data sets as this instance.
             lock (this.SyncRoot)
             {
                 if (Deep)
@@ -85,7 +84,14 @@ namespace WelroVo
                         result.Add(item.Clone(Deep) as DicomDataSet);
                 }
                 else
-                    result = (this.MemberwiseClone() as DicomDataSetCollection);
+                {
+                    result = new DicomDataSetCollection();
+                    result.Tag = this.Tag;
+                    foreach (DicomDataSet item in this)
+                        result.Add(item);
+                    result.DataSetKeys = new Dictionary<DicomDataSet, long>(this.DataSetKeys);
+                    result.DataSetsByKey = new Dictionary<long, DicomDataSet>(this.DataSetsByKey);
+                }
                 return result;
             }
         }
