@@ -246,7 +246,7 @@ namespace WelroVo
 					{
 						new WsiTileFragment
 						{
-							Index = 1,
+							Index = 0,
 							Length = length,
 							Offset = stream.Position
 						}
