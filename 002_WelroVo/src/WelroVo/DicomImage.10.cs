@@ -162,7 +162,7 @@ namespace WelroVo
                 eDrawType = DrawType.RGB;
             else
                 eDrawType = DrawType.MONO8;
-            int num3 = Colour ? 3 : 1;
+            int num3 = eDrawType == DrawType.RGB ? 3 : 1;
             int num4 = num * num3;
             // This is the row stride in bytes per line. For example, RGB at 8 bits over 512 pixels
             // gives 3 * 1 * 512 = 1536.
