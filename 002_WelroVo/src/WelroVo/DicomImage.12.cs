@@ -617,10 +617,10 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        // Here the word tables are indexed by pixel position, not
-                                        // by sample value, and each entry is narrowed to a byte
-                                        // before Luma8 combines them.
-                                        Array.Copy(BitConverter.GetBytes((short)DicomHelpers.Luma8((byte)redWords[index + plane2Offset], (byte)greenOrCustomWords[index + plane1Offset], (byte)blueWords[index])), 0, target, dest, 2);
+                                        // The word tables are indexed by the 8-bit sample values,
+                                        // with red taken from the third sample and blue from the
+                                        // first.
+                                        Array.Copy(BitConverter.GetBytes(DicomHelpers.Luma16(redWords[(int)source8[index + plane2Offset]], greenOrCustomWords[(int)source8[index + plane1Offset]], blueWords[(int)source8[index]])), 0, target, dest, 2);
                                         dest += pixelStride;
                                     }
                                 }
@@ -632,7 +632,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        target16[dest] = DicomHelpers.Luma8((byte)redWords[index + plane2Offset], (byte)greenOrCustomWords[index + plane1Offset], (byte)blueWords[index]);
+                                        target16[dest] = DicomHelpers.Luma16(redWords[(int)source8[index + plane2Offset]], greenOrCustomWords[(int)source8[index + plane1Offset]], blueWords[(int)source8[index]]);
                                         dest += step;
                                     }
                                 }
