@@ -215,8 +215,7 @@ namespace WelroVo
 
 			if (lut != null)
 			{
-				DicomDataSet presLUT = DicomDataSet.CreateBasic();
-				presLUT.AddSequenceItem(Keyword.LUTDescriptor, lut);
+				DicomDataSet presLUT = lut;
 				presState.AddSequenceItem(Keyword.PresentationLUTSequence, presLUT);
 			}
 			else
