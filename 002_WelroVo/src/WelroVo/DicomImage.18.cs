@@ -158,7 +158,8 @@ namespace WelroVo
             ApplyDefaultPresentation(ImageSequence);
             // Only the exact value "SCALE TO FIT" selects centred stretching. Every other size
             // mode, or a missing one, gives NoStretch.
-            if (FindReferencedFrame(ImageSequence[Enums.Keyword.DisplayedAreaSelectionSequence], true)[Enums.Keyword.PresentationSizeMode].ToString() == "SCALE TO FIT")
+            DicomDataSet displayedArea = FindReferencedFrame(ImageSequence[Enums.Keyword.DisplayedAreaSelectionSequence], true);
+            if (displayedArea != null && displayedArea[Enums.Keyword.PresentationSizeMode].ToString() == "SCALE TO FIT")
             {
                 return Enums.StretchModes.StretchCentred;
             }
