@@ -206,9 +206,9 @@ namespace WelroVo
         private Control CdaViewRenderer()
         {
             byte[] byteArrayData = this[Keyword.EncapsulatedDocument].ByteArrayData;
-            // GetRandomFileName returns a bare name, so the file is written relative to the
-            // current working directory.
-            var path = Path.GetRandomFileName();
+            // GetRandomFileName returns a bare name, so it is placed in the user's temporary
+            // folder.
+            var path = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
 
             // A null resolver stops the loaded XML from fetching external DTDs or entities.
             var xmlDocument = new XmlDocument() { XmlResolver = null };
