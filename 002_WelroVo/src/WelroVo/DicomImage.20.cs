@@ -227,6 +227,7 @@ namespace WelroVo
                             result.Add(term);
                             text = text.Substring(word.Length);
                             found = true;
+                            break;
                         }
                     }
                 }
