@@ -60,9 +60,12 @@ bool SquarePixels, int Frame, int PlanarConfig)
 			Matrix matrix = CoreMatrix(display_area.Size, SquarePixels, StretchModes.NoStretch, Zoom, null, PointF.Empty, true, true);
 			matrix.Translate(-Area.Left, -Area.Top, MatrixOrder.Prepend);
 
-			// Outside DirectX capture the matrix is rebuilt, dropping the area offset translation.
+			// Outside DirectX capture the matrix is rebuilt and the area offset translation is applied again.
 			if (CaptureMode() != ViewerMode.DirectX)
+			{
 				matrix = CoreMatrix(display_area.Size, SquarePixels, StretchModes.NoStretch, Zoom, null, PointF.Empty, true, true);
+				matrix.Translate(-Area.Left, -Area.Top, MatrixOrder.Prepend);
+			}
 
 			return this.PrinterImage(Bits, Planes, ShowAnnotations, matrix, display_area, Frame, PlanarConfig);
 		}
