@@ -150,9 +150,9 @@ namespace WelroVo
                 pixelSize = 4;
             }
 
-            // Whole bytes per sample, rounded up. For example, Bits = 12 gives 2 bytes, so
-            // BitsAllocated is 16.
-            int pixelBytes = (Bits + 7) / 8;
+            // Whole bytes per sample, rounded up, with anything above 16 bits held in 4 bytes.
+            // For example, Bits = 12 gives 2 bytes, so BitsAllocated is 16.
+            int pixelBytes = Bits > 16 ? 4 : (Bits + 7) / 8;
 
             ds.AddUShortAttribute(Keyword.BitsAllocated, (ushort)(pixelBytes * 8));
 
