@@ -78,9 +78,8 @@ namespace WelroVo
             int columns = area.Width;
             int rowLength = area.Width * bytesPerSample * samplesPerPixel;
 
-            // The locked rectangle is the area itself, so area must start inside the bitmap, which
-            // is area-sized.
-            var data = bitmap.LockBits(area, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            // The locked rectangle covers the whole bitmap, which is area-sized.
+            var data = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, area.Width, area.Height), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
             byte[] argb = DicomHelpers.CreateByteArray(data.Stride * data.Height);
 
