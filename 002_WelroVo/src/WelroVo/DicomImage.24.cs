@@ -24,7 +24,7 @@ namespace WelroVo
             var format = description.Format;
             int samples = format == Format.R10G10B10A2_UNorm || format == Format.B8G8R8A8_UNorm || format == Format.R8G8B8A8_UNorm ? 3 : 1;
             var dataSet = new DicomDataSet();
-            dataSet.AddUShortAttribute(Keyword.BitsAllocated, (ushort)((bitsStored + 7) / 8 * 8));
+            dataSet.AddUShortAttribute(Keyword.BitsAllocated, (ushort)(bitsStored > 16 ? 32 : (bitsStored + 7) / 8 * 8));
             dataSet.SetFrameAttributes(bitsStored, samples, transform, new Size(description.Width, description.Height), ComputeScaledSize(false, false, -1));
             dataSet.Add(Keyword.PixelData, ReadPixels(texture, bitsStored, renderer, transform));
             return new DicomImage(dataSet);
@@ -41,8 +41,9 @@ namespace WelroVo
             var samples = 1;
             var swapChannels = false;
             var format = description.Format;
-            // These two formats hold their channels in an order that must be reversed to give R,
-            // G, B output; R8G8B8A8 is already in that order.
+            // B8G8R8A8 holds its channels in an order that must be reversed, and R10G10B10A2 packs
+            // 10-bit channels that must be unpacked, to give R, G, B output; R8G8B8A8 is already in
+            // that order.
             if (format == Format.R10G10B10A2_UNorm || format == Format.B8G8R8A8_UNorm)
             {
                 samples = 3;
@@ -73,6 +74,16 @@ namespace WelroVo
                         {
                             var pixel = DicomHelpers.AddOffset(box.DataPointer, row * box.RowPitch + column * 4);
                             var index = row * description.Width * samples + column * 3;
+                            if (format == Format.R10G10B10A2_UNorm)
+                            {
+                                // The top 8 bits of each 10-bit channel become output R, G, B; the
+                                // 2-bit alpha is dropped.
+                                var packed = (uint)Marshal.ReadInt32(pixel, 0);
+                                colourBytes[index] = (byte)(packed >> 2);
+                                colourBytes[index + 1] = (byte)(packed >> 12);
+                                colourBytes[index + 2] = (byte)(packed >> 22);
+                                continue;
+                            }
                             // Source bytes 2, 1, 0 become output R, G, B; the fourth source byte
                             // is dropped.
                             colourBytes[index] = Marshal.ReadByte(pixel, 2);
@@ -139,9 +150,9 @@ namespace WelroVo
                 for (var column = 0; column < description.Width; column++)
                 {
                     var pixel = DicomHelpers.AddOffset(box.DataPointer, row * box.RowPitch + column * 2);
-                    // Shifting right by 32 - bitsStored keeps the top bitsStored bits of the
-                    // 32-bit value read.
-                    values[row * description.Width + column] = (uint)Marshal.ReadInt32(pixel, 0) >> (32 - bitsStored);
+                    // The grey texture holds 16 bits per pixel, so the value read is shifted left
+                    // by bitsStored - 16 to span the stored range.
+                    values[row * description.Width + column] = (uint)(ushort)Marshal.ReadInt16(pixel, 0) << (bitsStored - 16);
                 }
             }
 
