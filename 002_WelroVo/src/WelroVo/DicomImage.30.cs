@@ -50,7 +50,7 @@ namespace WelroVo
 				{
 					for (var index = 0; index < workMask.MaskFrames.Length; index++)
 					{
-						workMask.MaskFrames[0] = workMask.ApplicableFrames[index] - (workMask.TIDOffset + index * 2);
+						workMask.MaskFrames[index] = workMask.ApplicableFrames[index] - (workMask.TIDOffset + index * 2);
 					}
 				}
 
