@@ -35,7 +35,7 @@ namespace WelroVo
                 try
                 {
                     // Pixel spacing is stored row spacing first, so a spacing of 0.5\0.25 mm gives
-                    // a width of 0.25, a height of 0.5 and a ratio of 0.25 / 0.5 = 0.5. Only
+                    // a width of 0.25, a height of 0.5 and a ratio of 0.5 / 0.25 = 2. Only
                     // millimetre units count here; any other unit falls through to the aspect
                     // ratio attribute.
                     if (DataSet.TryGetPixelSpacing(out float firstSpacing, out float secondSpacing, out string units, RectangleF.Empty, frame) && units.Contains("mm"))
@@ -221,7 +221,7 @@ namespace WelroVo
 
             DicomDataSetCollection states = GetStatesForFrame(frame);
             if (states.Count == 0)
-                return DicomDataSet.Empty;
+                return null;
             return states[0];
         }
 
