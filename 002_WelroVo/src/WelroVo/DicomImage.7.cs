@@ -238,7 +238,7 @@ namespace WelroVo
             bool Monochrome = DisplayModeUsed == DisplayMode.Monochrome;
             int ColourPixelWidth = DicomGlobal.GetRegWord("ColourPixelWidth", DicomGlobal.MultimediaTimer == Corner.West ? 4 : 3);
             int BytesPerPixel = Monochrome ? 1 : ColourPixelWidth;
-            PixelFormat ColourFormat = DicomGlobal.MultimediaTimer == Corner.East ? PixelFormat.Format24bppRgb : PixelFormat.Format32bppArgb;
+            PixelFormat ColourFormat = PixelFormat.Format32bppArgb;
             // A registry value of 3 bytes per pixel forces a 24-bit format even when a 32-bit
             // format was chosen, so the stride and the pixel format stay consistent.
             if (BytesPerPixel == 3)
