@@ -87,8 +87,8 @@ namespace WelroVo
 			if(request.Zoom != 1)
 			{
 				// When zoomed out, magnification is the whole-number reduction factor; for example
-				// Zoom 0.25 gives 4. For Zoom > 1 the cast yields 0.
-				magification = (int)(1 / request.Zoom);
+				// Zoom 0.25 gives 4. For Zoom > 1 it stays 1.
+				magification = Math.Max(1, (int)(1 / request.Zoom));
 				yscale /= request.Zoom;
 				xscale /= request.Zoom;
 			}
