@@ -687,6 +687,7 @@ namespace WelroVo
 		public void Clip(DicomLabel Label, Rectangle DisplayRect)
 		{
 			RectangleF area = Label.Area;
+			RectangleF originalArea = area;
 			// The area is moved into display-relative coordinates and written back to the label
 			// before the Size overload reads it.
 			area.Offset(-DisplayRect.Left, -DisplayRect.Top);
@@ -697,7 +698,14 @@ namespace WelroVo
 			Size displayArea = new Size(DisplayRect.Width, DisplayRect.Height);
 			DicomLabel label = Label;
 			Label.Area = area;
-			Clip(label, displayArea);
+			try
+			{
+				Clip(label, displayArea);
+			}
+			finally
+			{
+				Label.Area = originalArea;
+			}
 		}
 
 		/// <summary>
@@ -1413,7 +1421,7 @@ namespace WelroVo
 				{
 					int num4 = num3 - i / 2;
 					// The top table entry is forced to opaque white.
-					colourTable2[i] = new SharpDX.Color(4278255615L - num4 * 512);
+					colourTable2[i] = new SharpDX.Color((uint)(4278255615L - num4 * 512));
 				}
 				if (i == num3 - 1)
 				{
