@@ -216,6 +216,9 @@ namespace WelroVo {
 			}
 			case LabelType.Ruler: {
 				// A ruler needs a viewer; the image-only overload passes null here.
+				if(viewer == null) {
+					throw new DicomException((DataElementCodec)null, 479);
+				}
 				int cellIndex = viewer.Images.IndexOf(image);
 				Matrix viewerMatrix = image.Matrix(viewer);
 				Rectangle cell = viewer.b(cellIndex, image);
