@@ -33,10 +33,9 @@ namespace WelroVo
                 AreaClosure closure = new AreaClosure();
                 closure.Owner = this;
                 closure.Value = value;
-                // The NaN check reads the current stored area, not the incoming value, so a NaN in
-                // the new value is not caught here, and once the stored Left is NaN every later
-                // assignment throws.
-                if (float.IsNaN(this.m_Area.Left))
+                // The NaN check reads the incoming value, so a NaN Left is rejected before it is
+                // stored.
+                if (float.IsNaN(closure.Value.Left))
                     throw new DicomException(999, "Area Left = NAN");
                 // Equal values skip UpdateWith entirely, so assigning the current area triggers no
                 // update work.
