@@ -191,15 +191,18 @@ namespace WelroVo
             else
             {
                 graphics.RotateAt(rotation, DicomHelpers.GetCenter(area));
-                // For formatted labels that rotate, the angle is applied twice: here and again in
-                // the next step.
+                // For formatted labels that rotate, the angle is applied here instead of in the
+                // next step.
                 if (IsFormatted() && GetEffectiveRotationMode() != RotationMode.NoRotate)
                 {
                     graphics.RotateAt(angle, centre);
                 }
-                // In NoRotate mode the view rotation applied just above is cancelled, which keeps
-                // the label upright on screen.
-                graphics.RotateAt(angle - (GetEffectiveRotationMode() == RotationMode.NoRotate ? rotation : 0f), centre);
+                else
+                {
+                    // In NoRotate mode the view rotation applied just above is cancelled, which keeps
+                    // the label upright on screen.
+                    graphics.RotateAt(angle - (GetEffectiveRotationMode() == RotationMode.NoRotate ? rotation : 0f), centre);
+                }
             }
             // The bounds are taken after rotation so they match where the text and box are
             // painted. A shutter adds infinite bounds so it covers the whole view.
@@ -249,9 +252,10 @@ namespace WelroVo
                                 attributes.SetColorMatrix(colorMatrix);
                                 bitmapGraphics.DrawImage(Image, new Rectangle(0, 0, bitmap.Width, bitmap.Height), 0, 0, Image.Width, Image.Height, GraphicsUnit.Pixel, attributes);
                             }
-                            // image is read here without a null check, unlike the earlier checks.
+                            // image is checked for null here, as in the earlier checks.
                             // A vertical flip of the picture is done as a 180-degree turn plus an
                             // X flip.
+                            if (image != null)
                             switch (image.FlipState)
                             {
                                 case FlipState.doFlipHorizontal:
