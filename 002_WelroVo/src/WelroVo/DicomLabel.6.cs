@@ -173,9 +173,9 @@ namespace WelroVo
             return
                 RectangleF.FromLTRB(
                     points.Min(p => p.X),
-                    Points.Min(p => p.Y),
-                    Points.Max(p => p.X),
-                    Points.Max(p => p.Y)
+                    points.Min(p => p.Y),
+                    points.Max(p => p.X),
+                    points.Max(p => p.Y)
                 );
         }
         private bool IsLineType()
