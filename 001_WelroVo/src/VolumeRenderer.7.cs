@@ -80,11 +80,11 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			}
 
 			// Inner rows, smoothed between neighbouring voxels
-			voxel = slice * sliceSize;
-			int nextVoxel = slice * sliceSize + width;
+			voxel = slice * sliceSize + (1 - rowShift) * width;
+			int nextVoxel = voxel + width;
 			for (int r = 0; r < height - 2; r++)
 			{
-				imageRow = row + r + rowShift;
+				imageRow = row + r + 1;
 				// A skipped row still advances both voxel pointers by one row, so the rows a
 				// worker does handle stay aligned.
 				if ((imageRow + workerOffset) % workerCount != 0)
