@@ -19,7 +19,7 @@ internal class SegmentHeader
 		result.HasExtension = ((cha.Value >> cha.BitCount - 3) & 0x01) == 1;
 		// A single zero byte (the end-of-response message) marks the last segment.
 		result.IsTerminal = (cha.Value == 0) && (cha.BitCount == 7);
-		result.Payload = cha.Value & ~(7 << cha.BitCount - 3);	// clear the kind and extension bits
+		result.Payload = cha.Value & ~(7L << cha.BitCount - 3);	// clear the kind and extension bits
 
 		return result;
 	}
