@@ -305,7 +305,7 @@ internal abstract class DataElementCodec : ILoggable
                         // odd-length value can still finish.
                         if (length == 1u)
                         {
-                            segments.AppendByte(segment, (byte)0);
+                            segments.AppendByte(source, (byte)0);
                         }
                         else
                         {
@@ -586,7 +586,7 @@ internal abstract class DataElementCodec : ILoggable
                             return requested - length;
                         if (length == 1u)
                         {
-                            segments.AppendByte(segment, (byte)0);
+                            segments.AppendByte(source, (byte)0);
                         }
                         else
                         {
