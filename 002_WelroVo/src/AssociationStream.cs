@@ -59,7 +59,7 @@ internal class AssociationStream : Stream
 		{
 			return 0;
 		}
-		int pos = 0;
+		int pos = offset;
 		codec.TransferArray(buffer, ref pos, (uint)count, TagKind.Default2, false, 0u);
 		return count;
 	}
@@ -79,7 +79,7 @@ internal class AssociationStream : Stream
 	/// </summary>
 	public override void Write(byte[] buffer, int offset, int count)
 	{
-		int pos = 0;
+		int pos = offset;
 		codec.WriteArrayRange(buffer, ref pos, (uint)count, TagKind.Default2, mode, 0u);
 	}
 }
