@@ -389,7 +389,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
                         {
                             if (dataSet.IdentifierDataSet.Count == 0)
                             {
-                                dataSet.Add(new DicomAttribute((Keyword)0x00080000, 0u, dataSet));
+                                dataSet.IdentifierDataSet.Add(new DicomAttribute((Keyword)0x00080000, 0u, dataSet.IdentifierDataSet));
                             }
                             if (!DicomGlobal.CombinePDVs)
                             {
