@@ -247,8 +247,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			}
 
 			// Signalled only after every slice has been composited, so a waiter sees this worker's
-			// rows complete.
-			WorkerEvents[index].Set();
+			// rows complete. The null check covers the single-worker inline call.
+			if (WorkerEvents[index] != null)
+				WorkerEvents[index].Set();
 		}
 	}
 }
