@@ -142,7 +142,7 @@ namespace WelroVo
                 return string.Format(timeFormat, this.Value, (object)this.String);
             // UIDs found in the global lookup table get their table text appended in parentheses;
             // others fall through to plain text.
-            if (this.VRType == (ushort)(('U' << 8) | 'I') && DicomGlobal.LookupTable.ContainsKey(this.Value.ToString()))
+            if (this.VRType == (ushort)(('U' << 8) | 'I') && this.Value != null && DicomGlobal.LookupTable.ContainsKey(this.Value.ToString()))
                 return this.Value?.ToString() + " (" + DicomGlobal.LookupTable[this.Value.ToString()] + ")";
             // Reached only after the checks above, so null values of UN, SQ or pixel data never
             // arrive here.
