@@ -163,16 +163,23 @@ namespace WelroVo
         #endregion
 
         /// <summary>
-        /// Streams are read from their current position for their full Length, so a stream already
-        /// partly read yields a buffer whose tail stays zero.
+        /// Streams are read from their current position to their end, in as many reads as they
+        /// need.
         /// </summary>
         private byte[] ConvertToBytes(object value, TypeCode typeCode, bool swapWords)
         {
             if (value is Stream)
             {
                 Stream stream = (Stream)value;
-                byte[] buffer = new byte[stream.Length];
-                stream.Read(buffer, 0, (int)stream.Length);
+                byte[] buffer = new byte[stream.Length - stream.Position];
+                int total = 0;
+                while (total < buffer.Length)
+                {
+                    int read = stream.Read(buffer, total, buffer.Length - total);
+                    if (read <= 0)
+                        break;
+                    total += read;
+                }
                 return buffer;
             }
 
