@@ -18,10 +18,9 @@ namespace WelroVo
 		static DicomAttribute()
 		{
 			// A strict identifier is dot-separated numbers where no component other than a lone
-			// zero begins with zero. The loose pattern below leaves the dot unescaped, so it
-			// accepts far more.
+			// zero begins with zero. The loose pattern below allows any digits between the dots.
 			OidPattern = new Regex(@"^(0\.|[1-9][0-9]*\.)+(0|[1-9][0-9]*)$");
-			LooseOidPattern = new Regex(@"^([0-9]*.)+([0-9]*)$");
+			LooseOidPattern = new Regex(@"^([0-9]*\.)+([0-9]*)$");
 			CodeStringPattern = new Regex(@"^[0-9A-Z _]*$");
 			ValuePatternFour = new Regex(@"^[0-9A-Z _\*\?]*$");
 			// Character 0x1B, escape, is left out of the banned range so that character-set escape
