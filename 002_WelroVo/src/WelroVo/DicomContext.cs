@@ -145,10 +145,11 @@ namespace WelroVo
 		internal DicomContext CopyWithNegotiation(AssociationHandler.UserInformationItem userInfo)
 		{
 			DicomContext temp = this.MemberwiseClone() as DicomContext;
-			// MemberwiseClone shares reference fields with the original, so the offered list is
-			// copied here to keep the two lists apart. TransferSyntax and AbstractSyntaxItem are
-			// still shared between both objects.
+			// MemberwiseClone shares reference fields with the original, so the offered list and
+			// the accepted TransferSyntax are copied here to keep the two apart. AbstractSyntaxItem
+			// is still shared between both objects.
 			temp.OfferedSyntaxes = new List<AssociationHandler.ConformanceItem>(OfferedSyntaxes);
+			temp.TransferSyntax = new AssociationHandler.ConformanceItem(UidString.ToStringValue(TransferSyntax.SyntaxUid));
 			temp.userInformation=userInfo;
 			return temp;
 		}
