@@ -77,6 +77,7 @@ namespace WelroVo
                     dicomContextCollection.Add(item.CopyWithNegotiation(dicomContextCollection.Registry));
                 }
             }
+            dicomContextCollection.NextContextId = this.NextContextId;
             return dicomContextCollection;
         }
 
