@@ -126,7 +126,7 @@ namespace WelroVo
                 // The compressor is fed a rendered 8-bit copy at display size for the current
                 // frame, not the raw stored pixels.
                 DicomImage dicomImage = this.PrinterImage(8, num, true, 1f, new Rectangle(new Point(0, 0), DisplaySize(this.CreateScrollMatrix(true))), true, this.Frame, 0);
-                byte[] array = dicomImage.DataSet.Pixels.DecodeMixedWidth(1, this.DataSet, null, true).Bytes;
+                byte[] array = dicomImage.DataSet.Pixels.DecodeMixedWidth(1, dicomImage.DataSet, null, true).Bytes;
                 CompressionArguments compressionArguments = new CompressionArguments(dicomImage, array, stream, format, quality, new WriteBehaviours
                 {
                 });
