@@ -171,6 +171,7 @@ namespace WelroVo
                 if (disposing)
                 {
                     // remove event handler
+                    DicomGlobal.MilliSecondEvent -= OnTimerTick;
                     if (Labels != null)
                     {
                         // The handler is detached before Clear, so clearing does not call
