@@ -33,10 +33,10 @@ namespace WelroVo
             request.Initialize(this, drawType, bits, target, flag, presentationState);
             PresentationLutState lut = null;
 
-            // A cached table is reused only when it compares equal to a request built from the
-            // same inputs, so any change in draw type, bits, target or presentation state forces a
-            // rebuild.
-            if (pixelSource != null && pixelSource.CompareTo(request) == 0)
+            // A cached table is reused only for the image's own colours and when it compares equal
+            // to a request built from the same inputs, so any change in draw type, bits, target or
+            // presentation state forces a rebuild.
+            if (colors == null && pixelSource != null && pixelSource.CompareTo(request) == 0)
             {
                 lut = pixelSource;
                 return lut;
@@ -65,8 +65,9 @@ namespace WelroVo
                 }
             }
 
-            // The new table is cached only when the LookupTables bit is set in CacheMode.
-            if (((int)CacheMode & (int)CacheTypes.LookupTables) > 0)
+            // The new table is cached only for the image's own colours and when the LookupTables
+            // bit is set in CacheMode.
+            if (colors == null && ((int)CacheMode & (int)CacheTypes.LookupTables) > 0)
                 pixelSource = lut;
 
             return lut;
