@@ -78,7 +78,7 @@ namespace WelroVo
                 // against the unrotated region. The identity case above skips this work when there
                 // is no rotation.
                 x4 = (float)((A.X - Origin.X) * CosTheta + (A.Y - Origin.Y) * SinTheta + Origin.X);
-                y = (float)((A.X - Origin.X) * SinTheta - (A.Y - Origin.Y) * CosTheta + Origin.Y);
+                y = (float)(-(A.X - Origin.X) * SinTheta + (A.Y - Origin.Y) * CosTheta + Origin.Y);
             }
 
             return roi.IsVisible(x4, y);
