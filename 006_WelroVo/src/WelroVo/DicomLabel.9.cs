@@ -83,9 +83,8 @@ namespace WelroVo
 					string anchorUnits = GetScaleModeName(AnchorScaleMode);
 					Matrix anchorTransform = transforms[(int)AnchorScaleMode];
 					ScaleMode anchorOutputMode = (anchorUnits == "PIXEL") ? ScaleMode.doLabelScaleImage : ScaleMode.doLabelScaleCell1000;
-					// This inverse uses transforms, whereas the bounding box inverse uses
-					// outputTransforms.
-					Matrix anchorInverse = MatrixExtensions.GetInverse(transforms[(int)anchorOutputMode]);
+					// Like the bounding box inverse, this inverse uses outputTransforms.
+					Matrix anchorInverse = MatrixExtensions.GetInverse(outputTransforms[(int)anchorOutputMode]);
 					PointF anchorPoint = MatrixExtensions.TransformPoint(anchorTransform, Anchor);
 					anchorPoint = MatrixExtensions.TransformPoint(anchorInverse, anchorPoint);
 					float[] array = DicomHelpers.CreateFloatArray(2L);
