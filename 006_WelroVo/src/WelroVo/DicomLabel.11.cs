@@ -68,18 +68,18 @@ namespace WelroVo
 						x = area.Left;
 					}
 					// The intersection replaces whichever endpoint was outside and its outcode is
-					// recomputed. Truncating to int each pass keeps the loop on whole pixels;
-					// because the outcode changes each time, the loop always ends.
+					// recomputed. The exact point lies on the edge, so the outcode changes each
+					// time and the loop always ends.
 					if (outside == code1)
 					{
-						x1 = (int)x;
-						y1 = (int)y;
+						x1 = x;
+						y1 = y;
 						ComputeOutCode(x1, y1, ref code1, area);
 					}
 					else
 					{
-						x2 = (int)x;
-						y2 = (int)y;
+						x2 = x;
+						y2 = y;
 						ComputeOutCode(x2, y2, ref code2, area);
 					}
 				}
@@ -230,9 +230,8 @@ namespace WelroVo
 				size = image.CellSize(viewer);
 			}
 			BuildOutlinePoints(area, out array, image, transform, inverse, size, Points, 1f);
-			// image is dereferenced here even though the size branch above allows null, so a null
-			// image throws at this point.
-			SizeF offset = new SizeF((PointF)image.CellLocation(viewer));
+			// Without an image the points are already in viewer coordinates.
+			SizeF offset = image == null ? SizeF.Empty : new SizeF((PointF)image.CellLocation(viewer));
 			return new PointF[2]
 			{
 				array[0] + offset,
