@@ -86,6 +86,7 @@ namespace WelroVo
 		[NonSerialized]
 		private Delegates.LabelChangedHandler invalidateHandler;
 
+		[NonSerialized]
 		private Delegates.LabelChangedHandler labelChangedHandler;
 
 		private static Delegates.PSLabelCreatedHandler presentationStateLabelCreated;
