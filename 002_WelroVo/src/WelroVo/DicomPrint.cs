@@ -330,10 +330,10 @@ namespace WelroVo
             }
             set
             {
-                // Negative positions are rejected. Positions past the current box count are
+                // Negative positions are rejected. Positions at or past the current box count are
                 // rejected only while a film box exists; before one is created, any non-negative
                 // value is accepted and wrapped later.
-                if (value < 0 || (value > m_instances.Count && !m_bDoFilm))
+                if (value < 0 || (value >= m_instances.Count && !m_bDoFilm))
                 {
                     throw new DicomException((DataElementCodec)null, 420);
                 }
