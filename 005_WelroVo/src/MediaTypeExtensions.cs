@@ -56,7 +56,7 @@ internal static class MediaTypeExtensions
         pattern = pattern.Replace(@"\*/", ".*/");
         pattern = pattern.Replace(@"/\*", "/.*");
 
-        return Regex.IsMatch(stringToMatch, pattern);
+        return Regex.IsMatch(stringToMatch, "^" + pattern + "$");
     }
 
     private static string RemoveQuotes(string targetString)
