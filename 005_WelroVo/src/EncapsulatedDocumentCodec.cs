@@ -56,7 +56,7 @@ internal class EncapsulatedDocumentCodec : IImporter, ICodecBase, IExporter
 		else if (args.InputTransferSyntax == "STL")
 		{
 			args.DataSet.Add(0x0008, 0x0016, WelroVo.DicomUIDs.SOPClasses.EncapsulatedSTL);
-			args.DataSet.Add(0x0042, 0x0012, "application/stl");
+			args.DataSet.Add(0x0042, 0x0012, "model/stl");
 		}
 		return true;
 	}
