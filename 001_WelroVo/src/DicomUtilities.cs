@@ -960,9 +960,8 @@ internal static class DicomUtilities
 		}
 		if (skipPadding)
 		{
-			// The last element is never examined, because the bound is Length - 1. For an array of
-			// length 0 or 1, minimum stays 65535 and maximum stays 0.
-			for (int i = 0; i < values.Length - 1; i++)
+			// For an empty array, or one holding only padding, minimum stays 65535 and maximum stays 0.
+			for (int i = 0; i < values.Length; i++)
 			{
 				ushort value = (ushort)(values[i] & mask);
 				if (value == padding)
@@ -985,9 +984,8 @@ internal static class DicomUtilities
 		}
 		else
 		{
-			// Without padding skipping, the scan also starts at index 1, so the first and last
-			// elements are left out.
-			for (int j = 1; j < values.Length - 1; j++)
+			// Without padding skipping, every element is examined.
+			for (int j = 0; j < values.Length; j++)
 			{
 				ushort value = (ushort)(values[j] & mask);
 				if (value > threshold)
