@@ -330,9 +330,17 @@ internal class Logger
                 }
             }
         }
-        catch
+        catch (Exception exception)
         {
             WriteKeyValue("Local system information: ", "Unobtainable");
+            LogException(null, exception, "StartLogging");
+            lock (typeof(Logger))
+            {
+                if (Writer != null && flushTimer == null)
+                {
+                    flushTimer = new Timer(state => FlushLog(), null, 1000, 1000);
+                }
+            }
         }
     }
 
@@ -660,11 +668,17 @@ internal class Logger
     {
         string source = "WelroVo.NET";
         string logName = "Application";
-        if (!EventLog.SourceExists(source))
+        try
         {
-            EventLog.CreateEventSource(source, logName);
+            if (!EventLog.SourceExists(source))
+            {
+                EventLog.CreateEventSource(source, logName);
+            }
+            EventLog.WriteEntry(source, message, EventLogEntryType.Error);
         }
-        EventLog.WriteEntry(source, message, EventLogEntryType.Error);
+        catch (Exception)
+        {
+        }
     }
 
     private static bool ShouldWriteToFile(ILoggable source, LogLevel level)
@@ -754,10 +768,10 @@ internal class Logger
                 // file, so the next line goes into the new file. The lock is re-entrant, so taking
                 // it again inside StartLogging does not block this thread.
                 StartLogging(logPath, null, logLevel, rollMinutes, true);
-                Writer.WriteLine("Continuation Log .......");
+                Writer?.WriteLine("Continuation Log .......");
             }
 
-            Writer.Flush();
+            Writer?.Flush();
         }
     }
 
