@@ -185,7 +185,7 @@ internal abstract class JpegCodec {
 			{
 				continue;
 			}
-			if (A_1 < 2)
+			if (num2 + 1 >= A_1)
 			{
 				byte next = (byte)A_0.ReadByte();
 				if (IsKnownMarker(next))
@@ -580,7 +580,7 @@ internal abstract class JpegCodec {
 	protected void EncodeSymbol(HuffmanTable A_0, byte A_1)
 	{
 		ushort num = A_1;
-		if (num > 128)
+		if (num >= 128)
 		{
 			num = (ushort)(num | 65280);
 		}
