@@ -189,13 +189,13 @@ internal class JpegLSCodec : JpegCodec
                     continue;
                 if (ReadShorts != null)
                 {
-                    for (int index = 0; index < shorts.Length; index++)
-                        ReadShorts[index * 3 + target] = shorts[index];
+                    for (int index = 0; index < this.Width * Height; index++)
+                        ReadShorts[index * FrameComponentCount + target] = shorts[index * ComponentCount + scanIndex];
                 }
                 else
                 {
-                    for (int index = 0; index < bytes.Length; index++)
-                        ReadBytes[index * 3 + target] = bytes[index];
+                    for (int index = 0; index < this.Width * Height; index++)
+                        ReadBytes[index * FrameComponentCount + target] = bytes[index * ComponentCount + scanIndex];
                 }
             }
         }
