@@ -400,9 +400,9 @@ internal class JpegLosslessCodec : JpegCodec
                 for (int c = 0; c < ComponentCount; c++)
                     predictors[c] = IsEncoded ? (ushort)(1 << (SamplePrecision - SuccessiveLow - 1)) : shorts[(row - 1) * lineLength + c];
                 DecodeLine(shorts, tables, lineLength, row * lineLength, components, lineLength, predictor, predictors, row == Height - 1);
-                // Only the first row is decoded with predictor 1; every later row uses the scan
-                // predictor.
-                predictor = Precision;
+                // The first row of the image and of each restart interval is decoded with
+                // predictor 1; every later row uses the scan predictor.
+                predictor = IsEncoded ? (byte)1 : Precision;
             }
         }
         else
@@ -412,7 +412,7 @@ internal class JpegLosslessCodec : JpegCodec
                 for (int c = 0; c < ComponentCount; c++)
                     predictors[c] = IsEncoded ? (ushort)(1 << (SamplePrecision - SuccessiveLow - 1)) : bytes[(row - 1) * lineLength + c];
                 DecodeLine(bytes, tables, lineLength, row * lineLength, components, lineLength, predictor, predictors, row == Height - 1);
-                predictor = Precision;
+                predictor = IsEncoded ? (byte)1 : Precision;
             }
         }
     }
