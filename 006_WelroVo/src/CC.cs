@@ -190,6 +190,7 @@ internal class PooledArray<T> : IDisposable
   internal PooledArray(T[] buffer)
   {
     this.Buffer = buffer;
+    this.length = buffer?.Length ?? 0;
   }
 
   internal PooledArray(int requestedLength)
@@ -200,9 +201,9 @@ internal class PooledArray<T> : IDisposable
       // two requests never claim the same array.
       pool.ConvertAll(weak => weak.Target); System.WeakReference candidate;
       if (WelroVo.DicomGlobal.ReuseOnlyExactArraySize)
-        candidate = pool.Where(weak => weak.IsAlive && ((weak.Target as T[]).Length == requestedLength)).OrderBy(weak => (weak.Target as T[]).Length).FirstOrDefault();
+        candidate = pool.Where(weak => weak.IsAlive && ((weak.Target as T[])?.Length == requestedLength)).OrderBy(weak => (weak.Target as T[])?.Length ?? 0).FirstOrDefault();
       else
-        candidate = pool.Where(weak => weak.IsAlive && ((weak.Target as T[]).Length >= requestedLength)).OrderBy(weak => (weak.Target as T[]).Length).FirstOrDefault();
+        candidate = pool.Where(weak => weak.IsAlive && ((weak.Target as T[])?.Length >= requestedLength)).OrderBy(weak => (weak.Target as T[])?.Length ?? 0).FirstOrDefault();
       if (candidate == null)
       {
         // Over-allocation adds a quarter: a request for 1000 elements allocates 1250, so a later
