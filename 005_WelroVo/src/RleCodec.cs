@@ -55,8 +55,8 @@ class RleCodec : SimpleCodec
             encoding = DicomHelpers.IntsToByteCopy(source as int[]);
         }
 
-        // The output buffer is sized at 1.2 times the unencoded byte count.
-        byte[] buffer = DicomHelpers.CreateByteArray((uint)(encoding.Length * 1.2));
+        // The output buffer holds the worst case: two bytes per input byte plus the header and a pad.
+        byte[] buffer = DicomHelpers.CreateByteArray((uint)(encoding.Length * 2L + 65));
 
         var size = args.Size;
         int w = size.Width;
@@ -84,7 +84,7 @@ class RleCodec : SimpleCodec
         else
         {
             stride = sizebytes;
-            planeStride = (uint)(w * h);
+            planeStride = (uint)(w * h * (long)sizebytes);
         }
 
         for (uint plane = 0; plane < args.Planes; plane++)
@@ -291,7 +291,7 @@ class RleCodec : SimpleCodec
 
         uint numSeg    = BitConverter.ToUInt32(encoded, 0);
         Size size      = args.Size;
-        uint sizebytes = (uint)size.Width * (uint)size.Height * numBytes;
+        uint sizebytes = (uint)size.Width * (uint)size.Height;
 
         if (numSeg != args.Planes * numBytes)
         {
@@ -310,8 +310,9 @@ class RleCodec : SimpleCodec
         if ((long)encoded.Length < ((long)numSeg + 1) * 4)
             throw new DicomException(61);
 
+        sizebytes *= numBytes;
         uint numPlanes = numSeg / numBytes;
-        uint sampleBytes = (uint)((args.BitsAllocated + 7) / 8);
+        uint sampleBytes = numBytes;
 
         uint val_stride;
         uint planeStride;
