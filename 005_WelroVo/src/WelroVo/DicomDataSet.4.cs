@@ -305,7 +305,7 @@ LogWriter.LogMessage(null, LogLevel.L_LOG, ("Writing to File:\t" + fileName));
       }
       else
       {
-        t = frame;
+        t = frame == 0 ? 1 : frame;
       }
 
       // The cache array and DecodedFrameCount are shared between threads, so lookup, creation and
