@@ -27,7 +27,7 @@ namespace WelroVo
 
             // Special transfer syntaxes share one decompressor in slot 0 for every frame;
             // otherwise each 1-based frame number gets its own slot.
-            int index = DicomUtilities.IsSpecialTransferSyntax(transferSyntax) ? 1 : frame;
+            int index = DicomUtilities.IsSpecialTransferSyntax(transferSyntax) ? 1 : (frame == 0 ? 1 : frame);
 
             lock (this)
             {
@@ -35,7 +35,7 @@ namespace WelroVo
                 // therefore stay between 1 and FrameCount.
                 if (Decompressors == null) Decompressors = new IDecompressor[FrameCount];
                 // A frame number of 0 is treated as frame 1 when the fragment stream is opened,
-                // but the cache slot index was already computed from the original value.
+                // as it already was for the cache slot index.
                 if (frame == 0) frame = 1;
                 if (Decompressors[index - 1] != null) return Decompressors[index - 1];
 
