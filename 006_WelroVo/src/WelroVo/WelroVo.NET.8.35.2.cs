@@ -117,7 +117,7 @@ namespace WelroVo
 
             // Video transfer syntaxes decode every frame from one stream, so they all share the
             // first cache slot while other syntaxes get one slot per frame.
-            int frameIndex = ImageUtilities.IsVideoSyntax(transferSyntax) ? 1 : frame;
+            int frameIndex = ImageUtilities.IsVideoSyntax(transferSyntax) ? 1 : (frame == 0 ? 1 : frame);
             // Locking the data set keeps concurrent callers from creating the cache array twice or
             // filling the same slot twice.
             lock (this)
