@@ -49,8 +49,8 @@ namespace WelroVo
 
 				for (int i = 0; i < attribute.VM - 1; i += 2)
 				{
-					float first = ImageUtilities.ParseFloat(attribute.GetValueAt(1));
-					float second = ImageUtilities.ParseFloat(attribute.GetValueAt(2));
+					float first = ImageUtilities.ParseFloat(attribute.GetValueAt(i + 1));
+					float second = ImageUtilities.ParseFloat(attribute.GetValueAt(i + 2));
 					// Values are stored row first and column first, so the pair is swapped into a
 					// width and height before the transform and swapped back when stored below.
 					SizeF size = new SizeF(second, first);
