@@ -43,7 +43,7 @@ namespace WelroVo
             // above 8 bits renders as MONO16, even when Colour is requested.
             int bytes = (BitsPerSample + 7) / 8;
             DrawType drawType = (bytes == 1 ? (Colour ? DrawType.RGB : DrawType.MONO8) : DrawType.MONO16);
-            int destComponents = bytes * (Colour ? 3 : 1);
+            int destComponents = bytes * (drawType == DrawType.RGB ? 3 : 1);
             // Row stride in the destination, in bytes per row for byte arrays: a 512-pixel-wide
             // RGB render needs 3 * 512 = 1536 bytes per row.
             int destStride = destComponents * targetBounds.Width;
