@@ -733,7 +733,7 @@ namespace WelroVo
             {
                 destinationPixelFormat = DrawType.MONO8;
             }
-            int samples = Colour ? 3 : 1;
+            int samples = destinationPixelFormat == DrawType.RGB ? 3 : 1;
             int inc = num3 * samples;
             // The row length in bytes is the number of bytes per pixel times the width of the
             // display rectangle.
