@@ -361,7 +361,7 @@ namespace WelroVo
             {
                 drawType = DrawType.RGB;
             }
-            int samples = Colour ? 3 : 1;
+            int samples = drawType == DrawType.RGB ? 3 : 1;
             int depth = samples * bytesPerSample;
             // The row stride in bytes is the whole rect width times bytes per pixel, so the
             // destination must hold at least width*rect.Height bytes.
