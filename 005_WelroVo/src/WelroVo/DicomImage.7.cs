@@ -265,7 +265,6 @@ public partial class DicomImage : IDisposable
         DicomDataSet voiLut;
         float windowWidth;
         DicomDataSet presentationLutItem;
-        DicomDataSet lutItem;
         DicomDataSetCollection layers;
         int overlay;
         string layerName;
@@ -464,9 +463,7 @@ public partial class DicomImage : IDisposable
         // window width sets no shape.
         if (presentationLutItem != null)
         {
-            lutItem = new DicomDataSet(WelroVo.Enums.ValidationTypes.Basic);
-            lutItem.AddSequenceItem(WelroVo.Enums.Keyword.LUTDescriptor, presentationLutItem);
-            state.AddSequenceItem(WelroVo.Enums.Keyword.PresentationLUTSequence, lutItem);
+            state.AddSequenceItem(WelroVo.Enums.Keyword.PresentationLUTSequence, presentationLutItem);
         }
         else
         {
