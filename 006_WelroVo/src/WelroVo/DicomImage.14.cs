@@ -165,9 +165,7 @@ namespace WelroVo {
          
          DicomDataSet presentationLutItem = DataSet.GetSequenceItem(Enums.Keyword.PresentationLUTSequence, presentationLut);
          if (presentationLutItem != null) {
-            DicomDataSet presentationLutSequenceItem = new DicomDataSet(Enums.ValidationTypes.Basic);
-            presentationLutSequenceItem.AddSequenceItem(Enums.Keyword.LUTDescriptor, presentationLutItem);
-            presentation.AddSequenceItem(Enums.Keyword.PresentationLUTSequence, presentationLutSequenceItem);
+            presentation.AddSequenceItem(Enums.Keyword.PresentationLUTSequence, presentationLutItem);
          }
          else {
             // Each source of inversion toggles the flag, so a negative width, the Invert setting
