@@ -293,9 +293,7 @@ public partial class DicomImage : IDisposable
         // the inversion flag is not used.
         if (presentationLutItem != null)
         {
-            DicomDataSet lutSequenceItem = DicomDataSet.CreateBasic();
-            lutSequenceItem.AddSequenceItem(Keyword.LUTDescriptor, presentationLutItem);
-            presentationState.AddSequenceItem(Keyword.PresentationLUTSequence, lutSequenceItem);
+            presentationState.AddSequenceItem(Keyword.PresentationLUTSequence, presentationLutItem);
         }
         else
         {
