@@ -49,9 +49,14 @@ namespace WelroVo {
       DicomDataSetCollection Result;
       lock ( SyncRoot ) {
         if ( ! Deep ) {
-          // A shallow clone copies the fields, so the copy can share the underlying item list and
-          // lookup dictionaries with this collection.
-          Result = this.MemberwiseClone() as DicomDataSetCollection;
+          // A shallow clone has its own item list and lookup dictionaries, but refers to the same
+          // data sets as this collection.
+          Result = new DicomDataSetCollection();
+          Result.Tag = this.Tag;
+          foreach ( DicomDataSet DS in this )
+            Result.Add( DS );
+          Result.positionByDataSet = new Dictionary<DicomDataSet, long>( this.positionByDataSet );
+          Result.dataSetByPosition = new Dictionary<long, DicomDataSet>( this.dataSetByPosition );
         } else {
           Result = new DicomDataSetCollection();
           // A deep clone builds a new collection and clones each dataset, so changes to the copy
