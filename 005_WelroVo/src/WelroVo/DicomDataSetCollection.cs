@@ -111,7 +111,14 @@ namespace WelroVo
                     }
                 }
                 else
-                    setCollection = this.MemberwiseClone() as DicomDataSetCollection;
+                {
+                    setCollection = new DicomDataSetCollection();
+                    setCollection.Tag = this.Tag;
+                    foreach (DicomDataSet item in this)
+                        setCollection.Add(item);
+                    setCollection.dataSetPositions = new Dictionary<DicomDataSet, long>(this.dataSetPositions);
+                    setCollection.dataSetsByPosition = new Dictionary<long, DicomDataSet>(this.dataSetsByPosition);
+                }
                 return (object)setCollection;
             }
         }
