@@ -150,10 +150,15 @@ namespace WelroVo
             enumerator.Dispose();
           }
         }
-        // MemberwiseClone copies field references, so the shallow copy shares the same underlying
-        // item list, offset dictionaries and Tag as this collection, and changes made through
-        // either are seen by both.
-        result = this.MemberwiseClone() as DicomDataSetCollection;
+        // The shallow copy has its own item list and offset dictionaries, but shares the data
+        // sets and Tag with this collection.
+        DicomDataSetCollection copy = new DicomDataSetCollection();
+        copy.Tag = this.Tag;
+        foreach (DicomDataSet item in this)
+          copy.Add(item);
+        copy.offsetByDataSet = new Dictionary<DicomDataSet, long>(this.offsetByDataSet);
+        copy.dataSetByOffset = new Dictionary<long, DicomDataSet>(this.dataSetByOffset);
+        result = copy;
         return result;
       }
     }
