@@ -32,6 +32,7 @@ namespace WelroVo
 							result.Add(text);
 							A_0 = A_0.Substring(token.Length);
 							matched = true;
+							break;
 						}
 					}
 				}
