@@ -34,6 +34,7 @@ namespace WelroVo
                             list.Add(s.Length == 1 ? s + s : s);
                             Format = Format.Substring(s.Length);
                             delimiter = true;
+                            break;
                         }
                     }
                 }
