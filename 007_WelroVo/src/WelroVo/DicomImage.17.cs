@@ -36,7 +36,7 @@ namespace WelroVo
             {
                 Matched = true;
 
-                // Each pass strips every matching code from the front; the loop ends when the text
+                // Each pass strips one matching code from the front; the loop ends when the text
                 // is used up or a pass finds nothing, and any unmatched remainder is dropped.
                 while (S != "" && Matched)
                 {
@@ -55,6 +55,7 @@ namespace WelroVo
                             S = S.Substring(Rep.Length);
 
                             Matched = true;
+                            break;
                         }
                     }
                 }
