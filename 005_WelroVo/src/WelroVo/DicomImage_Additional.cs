@@ -223,7 +223,8 @@ namespace WelroVo
       if (Data != null && HasFeature(PresentationStateFeatures.DisplayArea))
       {
         // Any mode other than SCALE TO FIT, including TRUE SIZE and MAGNIFY, maps to NoStretch.
-        string PresSizeMode = FindFrameDataSet(Data[Keyword.DisplayedAreaSelectionSequence], true)[Keyword.PresentationSizeMode].ToString();
+        DicomDataSet DisplayedArea = FindFrameDataSet(Data[Keyword.DisplayedAreaSelectionSequence], true);
+        string PresSizeMode = DisplayedArea == null ? "" : DisplayedArea[Keyword.PresentationSizeMode].ToString();
         switch (PresSizeMode)
         {
           case "SCALE TO FIT":
