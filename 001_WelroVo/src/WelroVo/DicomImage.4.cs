@@ -158,12 +158,12 @@ namespace WelroVo
                         panY = 1;
                 }
             }
-            else if (DataSet.EffectivePhotometricInterpretation == "PALETTE COLOR")
+            else if (!fp && DataSet.EffectivePhotometricInterpretation == "PALETTE COLOR")
             {
                 level = 128;
                 panY = 256;
             }
-            else
+            else if (!fp)
             {
                 level = 1 << (DataSet.BitsStored - 1);
                 panY = (1 << DataSet.BitsStored) - 1;
