@@ -187,12 +187,12 @@ namespace WelroVo
                             width = 1.0f;
                     }
                 }
-                else if (DataSet.EffectivePhotometricInterpretation == "PALETTE COLOR")
+                else if (!found && DataSet.EffectivePhotometricInterpretation == "PALETTE COLOR")
                 {
                     center = 256 / 2;
                     width = 256;
                 }
-                else
+                else if (!found)
                 {
                     center = 1 << DataSet.BitsStored - 1;
                     width = (1 << DataSet.BitsStored) - 1;
