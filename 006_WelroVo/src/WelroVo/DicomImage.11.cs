@@ -95,12 +95,12 @@ namespace WelroVo
 							width = 1;
 					}
 				}
-				else if (DataSet.EffectivePhotometricInterpretation == "PALETTE COLOR")
+				else if (!fromDataSet && DataSet.EffectivePhotometricInterpretation == "PALETTE COLOR")
 				{
 					center = 128;
 					width = 256;
 				}
-				else
+				else if (!fromDataSet)
 				{
 					center = 1 << DataSet.BitsStored - 1;
 					width = (1 << DataSet.BitsStored) - 1;
