@@ -153,7 +153,7 @@ namespace WelroVo
                         // CT images, or any with an existing rescale slope, keep the adjusted
                         // values in the rescale attributes when the write behaviour allows it.
                         if ((result[Keyword.SOPClassUID].String.StartsWith(DicomUIDs.SOPClasses.CT) || result[Keyword.RescaleSlope].Exists)
-                            && planner.metaInfo.GetWriteBehaviours().RescaleCTs)
+                            && planner.metaInfo != null && planner.metaInfo.GetWriteBehaviours().RescaleCTs)
                         {
                             result.Add(Keyword.RescaleIntercept, intercept);
                             result.Add(Keyword.RescaleSlope, slope);
