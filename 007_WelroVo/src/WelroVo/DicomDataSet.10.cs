@@ -154,7 +154,7 @@ namespace WelroVo
                         // CT data, or data that already has a RescaleSlope, keeps the adjusted
                         // rescale values when the write behaviours allow it. Otherwise the change
                         // is folded into the window and a LUT sequence.
-                        if ((copy[Keyword.SOPClassUID].String.StartsWith(DicomUIDs.SOPClasses.CT) || copy[Keyword.RescaleSlope].Exists) && transcode.SourceFile.GetWriteBehaviours().RescaleCTs)
+                        if ((copy[Keyword.SOPClassUID].String.StartsWith(DicomUIDs.SOPClasses.CT) || copy[Keyword.RescaleSlope].Exists) && transcode.SourceFile != null && transcode.SourceFile.GetWriteBehaviours().RescaleCTs)
                         {
                             copy.Add(Keyword.RescaleIntercept, intercept);
                             copy.Add(Keyword.RescaleSlope, slope);
