@@ -575,9 +575,9 @@ namespace WelroVo
                                     for (int i = startColumn; i < endColumn; i++)
                                     {
                                         int iind = jind + columnOffsets[i];
-                                        Array.Copy(BitConverter.GetBytes((short)DicomUtilities.ComputeLuminance(
-                                            (byte)red[iind + thirdPlane],
-                                            (byte)green[iind + secondPlane], (byte)blue[iind])),
+                                        Array.Copy(BitConverter.GetBytes(DicomUtilities.ComputeLuminance(
+                                            red[source[iind + thirdPlane]],
+                                            green[source[iind + secondPlane]], blue[source[iind]])),
                                             0, destination, jpos, 2);
                                         jpos += pixelStride;
                                     }
@@ -589,8 +589,8 @@ namespace WelroVo
                                     for (int i = startColumn; i < endColumn; i++)
                                     {
                                         int iind = jind + columnOffsets[i];
-                                        destinationWords[jpos] = DicomUtilities.ComputeLuminance((byte)red[iind + thirdPlane],
-                                            (byte)green[iind + secondPlane], (byte)blue[iind]);
+                                        destinationWords[jpos] = DicomUtilities.ComputeLuminance(red[source[iind + thirdPlane]],
+                                            green[source[iind + secondPlane]], blue[source[iind]]);
                                         jpos += itojump16;
                                     }
                                 }
