@@ -93,6 +93,10 @@ namespace WelroVo
 				}
 				case LabelType.Ruler:
 				{
+					if (viewer == null)
+					{
+						throw new DicomException((DataElementCodec)null, 479);
+					}
 					int imageIndex = viewer.Images.IndexOf(image);
 					Matrix matrix = image.Matrix(viewer);
 					Rectangle bounds = viewer.GetCellRectangle(imageIndex, image);
