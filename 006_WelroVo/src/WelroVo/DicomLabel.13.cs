@@ -117,10 +117,9 @@ namespace WelroVo
                 AreaSetter setter = new AreaSetter();
                 setter.Owner = this;
                 setter.Value = value;
-                // The NaN test looks at the current area, not the incoming value, so a NaN in the
-                // new value is not rejected here; it only throws on the next assignment after the
-                // stored Left has become NaN.
-                if (float.IsNaN(this.m_Area.Left))
+                // The NaN test looks at the incoming value, so a NaN Left is rejected before it is
+                // stored.
+                if (float.IsNaN(value.Left))
                 {
                     throw new Exception("NAN");
                 }
