@@ -74,6 +74,18 @@ namespace WelroVo.Tests.Core
         }
 
         [Fact]
+        public void StreamValueStoresTheBytesFromItsPosition()
+        {
+            MemoryStream document = new MemoryStream(new byte[] { 9, 9, 1, 2, 3, 4 });
+            document.Position = 2;
+            DicomDataSet ds = new DicomDataSet();
+
+            ds.Add(Keyword.EncapsulatedDocument, document);
+
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, ds[Keyword.EncapsulatedDocument].ByteArrayData);
+        }
+
+        [Fact]
         public void SequenceSurvivesRoundTrip()
         {
             DicomDataSet ds = new DicomDataSet();

@@ -36,6 +36,24 @@ namespace WelroVo.Tests.Imaging
         }
 
         [Fact]
+        public void ColourTableAppliesAfterARenderWithTheImagesOwnColours()
+        {
+            DicomImage image = SyntheticImages.Mono16(1, 5, 1, (x, y, z) => x * 100);
+            image.Width = 200;
+            image.Level = 200;
+            using (Bitmap bitmap = image.Bitmap())
+                Assert.Equal(new[] { 0, 0, 127, 255, 255 }, Row(bitmap, 0));
+
+            image.SetColourTable(Enumerable.Range(0, 256).Select(i => Color.FromArgb(0, i, 0)).ToList());
+
+            using (Bitmap bitmap = image.Bitmap())
+            {
+                Assert.Equal(new[] { 0, 0, 0, 0, 0 }, Row(bitmap, 0));
+                Assert.Equal(new[] { 0, 0, 127, 255, 255 }, Enumerable.Range(0, 5).Select(x => (int)bitmap.GetPixel(x, 0).G));
+            }
+        }
+
+        [Fact]
         public void SignedPixelsAndRescaleAreWindowedAfterTheModalityTransform()
         {
             // Stored -200, -100, 0, 100 rescale to -300, -100, 100, 300.
