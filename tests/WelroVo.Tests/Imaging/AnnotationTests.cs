@@ -42,6 +42,17 @@ namespace WelroVo.Tests.Imaging
         }
 
         [Fact]
+        public void LineClippedToAFractionalRectangleStartsOnItsEdge()
+        {
+            // The line (-5, 2) to (5, 5) enters the rectangle at (0.5, 3.65).
+            DicomLabel label = Label(LabelType.Line, new RectangleF(-5, 2, 10, 3));
+
+            label.ClipTo(new RectangleF(0.5f, 0.5f, 10, 10));
+
+            Assert.Equal(new RectangleF(0, 3, 5, 2), label.Area);
+        }
+
+        [Fact]
         public void BurnedLabelsBecomePixelValues()
         {
             DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => 100);

@@ -122,6 +122,21 @@ namespace WelroVo.Tests.Volume
             Assert.Equal(code, Assert.Throws<DicomException>(() => new DicomVolume(images)).Code);
         }
 
+        [Fact]
+        public void DecimatedVolumeKeepsEverySecondPixelOfOddSizedSlices()
+        {
+            DicomImageCollection images = new DicomImageCollection();
+            for (int k = 0; k < 12; k++)
+                images.Add(Slice(k, "-6\\-8\\" + (20 + k), columns: 13, rows: 15));
+
+            DicomVolume volume = new DicomVolume(images, 2);
+
+            // Slices 0, 2, ..., 10 of 6 x 7 pixels; slice 4 keeps cube voxel (4, 8) as (2, 4).
+            Assert.Equal(new[] { 6, 7, 6 }, volume.Dimensions);
+            Assert.Equal(1000, volume.Slices[2].UShortPixels[4 * 6 + 2]);
+            Assert.Equal(40, volume.Slices[2].UShortPixels[4 * 6 + 5]);
+        }
+
         [Theory]
         // Axial through slice 6: screen x along +x, screen y along +y.
         [InlineData(0f, 0f, 26f, 0f, 0f, 1f, 0f, 1f, 0f, 8, 11, 10, 13)]
