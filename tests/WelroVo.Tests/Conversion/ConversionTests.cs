@@ -92,6 +92,19 @@ namespace WelroVo.Tests.Conversion
         }
 
         [Fact]
+        public void XmlKeepsEveryTagOfAnAttributeTagElement()
+        {
+            DicomDataSet ds = Instance();
+            ds.Add(Keyword.FrameIncrementPointer, new uint[] { 0x00181063, 0x00181065 });
+            MemoryStream xml = new MemoryStream();
+            ds.WriteXml(xml);
+
+            string text = Encoding.UTF8.GetString(xml.ToArray());
+            Assert.Contains("00181063", text);
+            Assert.Contains("00181065", text);
+        }
+
+        [Fact]
         public void DcmtkNativeXmlReadsToTheValuesDcmtkWrote()
         {
             string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
@@ -125,6 +138,28 @@ namespace WelroVo.Tests.Conversion
 
             Assert.Equal(2, back.Count);
             AssertSameContent(Instance("1.2.3.1.2"), back[1]);
+        }
+
+        [Fact]
+        public void JsonWithPixelDataWrittenInlineReadsBack()
+        {
+            MemoryStream json = new MemoryStream();
+            DicomGlobal.SetRegWord("WriteJsonInlineBinaryManually", 1);
+            try
+            {
+                Instance().WriteJson(json);
+            }
+            finally
+            {
+                DicomGlobal.SetRegWord("WriteJsonInlineBinaryManually", 0);
+            }
+            // The text must be one JSON object with nothing after it.
+            global::Newtonsoft.Json.Linq.JToken.Parse(new StreamReader(new MemoryStream(json.ToArray())).ReadToEnd());
+            json.Position = 0;
+            DicomDataSet back = new DicomDataSet();
+            back.ReadJson(json);
+
+            AssertSameContent(Instance(), back);
         }
 
         [Fact]
