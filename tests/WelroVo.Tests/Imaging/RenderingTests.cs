@@ -192,5 +192,33 @@ namespace WelroVo.Tests.Imaging
 
             Assert.Equal(new byte[] { 127, 191, 255 }, grey);
         }
+
+        [Fact]
+        public void RenderToArrayInColourAbove8BitsGivesTheGreyWords()
+        {
+            DicomImage image = SyntheticImages.Mono16(1, 3, 1, (x, y, z) => x * 100);
+            image.Width = 400;
+            image.Level = 100;
+            ushort[] grey = new ushort[3];
+            ushort[] colour = new ushort[3];
+
+            image.RenderToArray(grey, false, 16, 1);
+            image.RenderToArray(colour, true, 16, 1);
+
+            Assert.Equal(3, grey.Distinct().Count());
+            Assert.Equal(grey, colour);
+        }
+
+        [Fact]
+        public void PrinterImageOfAnAreaPrintsThatArea()
+        {
+            DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => x * 10 + y * 80);
+            image.Width = 1024;
+            image.Level = 512;
+            float[] whole = image.PrinterImage(8, 1, false, 1f, new Rectangle(0, 0, 8, 8), true).PixelValuesByFrame(1, false);
+            float[] area = image.PrinterImage(8, 1, false, 1f, new Rectangle(2, 3, 4, 4), true).PixelValuesByFrame(1, false);
+
+            Assert.Equal(Enumerable.Range(0, 16).Select(i => whole[(3 + i / 4) * 8 + 2 + i % 4]), area);
+        }
     }
 }
