@@ -220,5 +220,18 @@ namespace WelroVo.Tests.Imaging
 
             Assert.Equal(Enumerable.Range(0, 16).Select(i => whole[(3 + i / 4) * 8 + 2 + i % 4]), area);
         }
+
+        [Fact]
+        public void PrinterImageAbove16BitsKeepsItsGreyLevels()
+        {
+            DicomImage image = SyntheticImages.Mono16(1, 5, 1, (x, y, z) => x * 100);
+            image.Width = 200;
+            image.Level = 200;
+
+            DicomImage printed = image.PrinterImage(20, 1, false, image.Matrix(new Size(5, 1)), new Rectangle(0, 0, 5, 1), 1, 0);
+
+            // Grey levels 0, 0, 127, 255, 255 spread over 20 bits.
+            Assert.Equal(new[] { 0f, 0f, 522231f, 1048575f, 1048575f }, printed.PixelValuesByFrame(1, false));
+        }
     }
 }
