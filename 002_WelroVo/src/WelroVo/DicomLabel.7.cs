@@ -116,7 +116,7 @@ namespace WelroVo
                         Matrix anchorMatrix = labelMatrices[(int)AnchorScaleMode];
 
                         ScaleMode anchorMode = anchorUnits == "PIXEL" ? ScaleMode.doLabelScaleImage : ScaleMode.doLabelScaleOutput;
-                        Matrix inverse = MatrixExtensions.GetInverse(labelMatrices[(int)anchorMode]);
+                        Matrix inverse = MatrixExtensions.GetInverse(exportMatrices[(int)anchorMode]);
 
                         PointF normalised = MatrixExtensions.TransformPoint(anchorMatrix, Anchor);
                         PointF anchorPoint = MatrixExtensions.TransformPoint(inverse, normalised);
