@@ -178,14 +178,14 @@ namespace WelroVo
 
 					if (outside == ref1)
 					{
-						// Intersections are cut to whole pixels before the ends are coded again,
-						// so the result matches the integer Point output.
-						p1 = (int)x; p2 = (int)y;
+						// Intersections keep their fractions while the ends are coded again; they
+						// are cut to whole pixels only for the integer Point output.
+						p1 = x; p2 = y;
 						SetEdgeFlags(p1, p2, ref ref1, A_2);
 					}
 					else
 					{
-						p3 = (int)x; p4 = (int)y;
+						p3 = x; p4 = y;
 						SetEdgeFlags(p3, p4, ref ref2, A_2);
 					}
 				}
@@ -227,7 +227,7 @@ namespace WelroVo
 			// Only Line-style points are produced here: Geom and Matrix are null, so a Ruler would
 			// throw, and the first two points are assumed to exist.
 			this.BuildLabelPoints(Area, out points, A_0, null, null, A_0 == null ? A_1.Size : A_0.CellSize(A_1), this.Points);
-			cellLoc = new SizeF((PointF)A_0.CellLocation(A_1));
+			cellLoc = A_0 == null ? SizeF.Empty : new SizeF((PointF)A_0.CellLocation(A_1));
 
 			return new PointF[2] { points[0] + cellLoc, points[1] + cellLoc };
 		}
