@@ -113,15 +113,15 @@ namespace WelroVo
 				{
 					// V is flipped because OBJ texture coordinates start at the bottom and
 					// Direct3D textures start at the top.
-					texCoords.Add(new Vector3(float.Parse(values[1]), 1 - float.Parse(values[2]), 0));
+					texCoords.Add(new Vector3(float.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), 1 - float.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), 0));
 				}
 				else if (str.StartsWith("vn"))
 				{
-					normals.Add(new Vector3(float.Parse(values[1]), float.Parse(values[2]), float.Parse(values[3])));
+					normals.Add(new Vector3(float.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), float.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(values[3], System.Globalization.CultureInfo.InvariantCulture)));
 				}
 				else if (str.StartsWith("v"))
 				{
-					vectors.Add(new Vector3(float.Parse(values[1]), float.Parse(values[2]), float.Parse(values[3])));
+					vectors.Add(new Vector3(float.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), float.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(values[3], System.Globalization.CultureInfo.InvariantCulture)));
 				}
 				else if (str.StartsWith("f"))
 				{
@@ -195,7 +195,7 @@ namespace WelroVo
 
 		private Vector3 ColorFromStringArray(string[] values)
 		{
-			return new Vector3(float.Parse(values[1]), float.Parse(values[2]), float.Parse(values[3]));
+			return new Vector3(float.Parse(values[1], System.Globalization.CultureInfo.InvariantCulture), float.Parse(values[2], System.Globalization.CultureInfo.InvariantCulture), float.Parse(values[3], System.Globalization.CultureInfo.InvariantCulture));
 		}
 
 		private static TextureWrapper Import2DImage(DicomImage image)
