@@ -47,6 +47,7 @@ namespace WelroVo
         private readonly DicomDataSet m_image;
         private readonly DicomDataSetCollection m_annotations;
         private int m_iBitDepth = 0;
+        private bool m_bSessionHasFilm = false;
 
         /// <summary>
         ///		Create an instance of the DicomPrint class with the default values.
@@ -447,6 +448,7 @@ namespace WelroVo
             CheckStatus("Failed to Create Film Session");
             // The session UID is kept for the film box reference and for PrintSession.
             m_session = Connection.LastInstanceUID;
+            m_bSessionHasFilm = false;
         }
 
         /// <summary>
@@ -454,9 +456,9 @@ namespace WelroVo
         /// </summary>
         public void Close()
         {
-            // In SessionPrinting mode Close neither prints nor closes the association;
-            // PrintSession is expected to finish the session. The position is reset in every mode.
-            if (Connection != null && PrintMode == PrintingMode.FilmBoxPrinting)
+            // In SessionPrinting mode Close does not print; PrintSession is expected to finish the
+            // session. The association is closed and the position is reset in every mode.
+            if (Connection != null)
             {
                 this.PrintFilm();
                 Connection.Close();
@@ -493,6 +495,7 @@ namespace WelroVo
 				this.Connection.NCreate((string)WelroVo.DicomUIDs.SOPClasses.BasicFilmBox, "", this.FilmBox);
 				this.CheckStatus("Failed to Create Film Box");
 				this.m_filmBox = this.Connection.LastInstanceUID;
+				this.m_bSessionHasFilm = true;
 				DicomDataSet returnedIdentifier = this.Connection.ReturnedIdentifier;
 				DicomDataSetCollection refImageBoxSeq = returnedIdentifier.GetAttributeByKeyword(Enums.Keyword.ReferencedImageBoxSequence).ToDataSetCollection();
 				// The printer's reply must list at least one image box. Otherwise there is nowhere
@@ -603,10 +606,9 @@ namespace WelroVo
             {
                 throw new DicomException(999, "PrintMode must be set to SessionPrinting");
             }
-            // The session is printed only if the current film holds images. Because PrintImage
-            // resets the position after printing a full film, a session whose last film was filled
-            // exactly is not printed here.
-            if (this.Connection != null && this.m_iFilmPosition != 0)
+            // The session is printed only if a film box has been created in it, including one
+            // whose last film was filled exactly.
+            if (this.Connection != null && (this.m_iFilmPosition != 0 || this.m_bSessionHasFilm))
             {
                 var reply_attributes = new DicomDataSet(Enums.ValidationTypes.None);
                 this.Connection.NAction((string)WelroVo.DicomUIDs.SOPClasses.BasicFilmSession, this.m_session, 1, reply_attributes);
@@ -616,6 +618,7 @@ namespace WelroVo
             }
             this.m_iFilmPosition = 0;
             this.m_bDoFilm = true;
+            this.m_bSessionHasFilm = false;
             this.m_sopClasses.Clear();
             this.m_instances.Clear();
         }
