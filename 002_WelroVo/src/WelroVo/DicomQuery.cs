@@ -41,7 +41,7 @@ public class DicomQuery
 		InstanceUID = TransferSyntaxes = "";
 		Destination = InstanceUID;
 		Sex = Destination;
-		DateOfBirth = Sex;
+		StudyDate = DateOfBirth = Sex;
 		SeriesUID = DateOfBirth;
 		StudyUID = SeriesUID;
 		PatientID = StudyUID;
