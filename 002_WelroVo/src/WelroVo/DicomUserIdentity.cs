@@ -134,7 +134,10 @@ namespace WelroVo
 					this.primaryField = new byte[primaryLength];
 				length += handler.WriteArray(mode, (Array) this.primaryField, ref primaryOffset, (UInt32) primaryLength, TagKind.PdvHeaderSegment, 0U);
 
-				ushort secondaryLength = SecondaryField != null ? (ushort) SecondaryField.Length : (ushort) 0;
+				// Only a name-and-password identity carries a secondary field.
+				ushort secondaryLength = SecondaryField != null && IdentityType == UserIdentityType.UserNameAndPassword
+					? (ushort) SecondaryField.Length
+					: (ushort) 0;
 				length += handler.WriteItem<ushort>(mode, ref secondaryLength, TagKind.PdvHeaderSegment, 2U);
 				if (mode == ScanMode.Default && secondaryLength > 0 && this.secondaryField == null)
 					this.secondaryField = new byte[secondaryLength];
