@@ -20,7 +20,7 @@ namespace WelroVo.DicomWeb.Internal
         public HttpResponseMessage Get(int ServerIndex, string level, string studyuid, string seriesuid = null, string instanceuid = null, string frames = null)
         {
             // This blocks on the async handler and returns its reply synchronously.
-            return HandleWadoMetadataAsync(ServerIndex, level, studyuid, seriesuid, instanceuid, frames).Result;
+            return System.Threading.Tasks.Task.Run(() => HandleWadoMetadataAsync(ServerIndex, level, studyuid, seriesuid, instanceuid, frames)).Result;
         }
 
         /// <summary>
