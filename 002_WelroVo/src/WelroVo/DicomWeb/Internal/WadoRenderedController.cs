@@ -19,7 +19,7 @@ namespace WelroVo.DicomWeb.Internal {
 		public HttpResponseMessage Get(int ServerIndex, string level, string studyuid, string seriesuid = null, string instanceuid = null, string frames = null)
 		{
 			// Blocks on the async work so the action can return a plain response.
-			return GetRendered(ServerIndex, level, studyuid, seriesuid, instanceuid, frames).Result;
+			return Task.Run(() => GetRendered(ServerIndex, level, studyuid, seriesuid, instanceuid, frames)).Result;
 		}
 
 		private async Task<HttpResponseMessage> GetRendered(int ServerIndex, string level, string studyuid, string seriesuid = null, string instanceuid = null, string frames = null)
