@@ -129,10 +129,11 @@ namespace WelroVo.DicomWeb.WebClient
         // Recursively walk the dataset paths
         QueryDataSet.Paths.WalkPaths(delegate (SequencePath path)
         {
-          // Attributes in this list are never sent as query parameters, whatever value they hold
-          // in the dataset.
+          // Attributes in this list are sent as query parameters with the value they hold in the
+          // dataset.
           if (lstKeywords.Contains(path.TargetAttribute.KeywordCode))
           {
+            DicomWebClient.AppendQueryParameter(ref strQuery, DicomWebClient.BuildSequenceQuery(path, this.UseNamesInQuery));
             return;
           }
 
@@ -150,7 +151,12 @@ namespace WelroVo.DicomWeb.WebClient
       {
         HttpClient connection = new HttpClient();
 
-        queryUri = new UriBuilder(uri){Query = strQuery}.Uri;
+        var builder = new UriBuilder(uri);
+        string strExisting = builder.Query.TrimStart('?');
+        // AppendQueryParameter starts strQuery with '?', and the Query setter adds its own.
+        string strAdded = strQuery.TrimStart('?');
+        builder.Query = (strExisting.Length > 0 && strAdded.Length > 0) ? strExisting + "&" + strAdded : strExisting + strAdded;
+        queryUri = builder.Uri;
 
         // Each transfer syntax sends its own request. Every OK response is appended to the same
         // collection, so the same match can appear once per syntax.
