@@ -306,9 +306,16 @@ namespace WelroVo.DicomWeb.WebClient
                     new ContentTypeList(contentType).AddAcceptHeaders(client);
                 }
 
-                // This blocks on the request. The status code is never checked, so a failed
-                // response is parsed as if it held bulk data.
+                // This blocks on the request. A failed response that the Result setter lets
+                // through (ThrowExceptionOnNonSuccessHttpStatusCode = 0) is logged and nothing is
+                // merged, as RetrieveThumbnail does.
                 Result = client.GetAsync(url).Result;
+
+                if (!Result.IsSuccessStatusCode)
+                {
+                    LogResponse(Result);
+                    return;
+                }
 
                 RestfulResponse response = new RestfulResponse(Result.Content);
 
@@ -318,7 +325,7 @@ namespace WelroVo.DicomWeb.WebClient
                     // syntax of that one part rather than of its own data.
                     var bulkUrl = response.BulkData.FirstOrDefault();
 
-                    var transferSyntax = (from x in bulkUrl.Value.Headers.ContentType.Parameters where x.Name.Equals("transfer-syntax") select x.Value).FirstOrDefault();
+                    var transferSyntax = bulkUrl.Value == null ? null : (from x in bulkUrl.Value.Headers.ContentType.Parameters where x.Name.Equals("transfer-syntax") select x.Value).FirstOrDefault();
 
                     // With no transfer-syntax parameter, the first configured syntax is assumed.
                     // When one is present, its surrounding quotes are removed before it is stored.
