@@ -118,10 +118,10 @@ namespace WelroVo.DicomWeb
 
                         if (!MultiPart)
                         {
-                            // Non-multipart JSON reuses the first existing part. Nothing has been
-                            // added at this point, so First() throws InvalidOperationException on
-                            // this path.
-                            Part = Parts.First();
+                            // Non-multipart JSON writes the whole collection as one part.
+                            Part = new ContentPart(ContentTypes.JsonSinglePart,
+                                s => { DataSets.WriteJson(s, ParseOptions.ParseThrow); });
+                            Parts.Add(Part);
                         }
                         else
                         {
@@ -347,8 +347,7 @@ namespace WelroVo.DicomWeb
         }
 
         /// <summary>
-        /// Does the same as CreateFromDataSets for one data set, except that "*" is not resolved
-        /// before the copy is written.
+        /// Does the same as CreateFromDataSets for one data set.
         /// </summary>
         internal static WebContent CreateFromDataSet(DicomDataSet DataSet,
             Func<DicomDataSet, ContentTypeList> DataSetTypes, Func<bool, string, ContentTypeList> BulkDataTypes,
@@ -389,7 +388,7 @@ namespace WelroVo.DicomWeb
                 {
                     using (var ms = new MemoryStream())
                     {
-                        DataSet.Write(ms, TransferSyntax);
+                        DataSet.Write(ms, TransferSyntax.Equals("*") ? DataSet.OriginalTS : TransferSyntax);
                         ms.Position = 0;
                         Output.Read(ms);
                         Output.InstanceUID = DataSet.InstanceUID;
@@ -446,9 +445,9 @@ namespace WelroVo.DicomWeb
                         {
                             MakeBulkData = false;
                             var type = SelectType(DataSetTypes(Output));
-                            // Unlike the collection path, a "*" transfer syntax is passed to Write
-                            // unchanged.
-                            Content.Add(type, s => Output.Write(s, type.TransferSyntax));
+                            // As in the collection path, a "*" transfer syntax resolves to the data
+                            // set's original syntax.
+                            Content.Add(type, s => Output.Write(s, type.TransferSyntax.Equals("*") ? Output.OriginalTS : type.TransferSyntax));
                         }
                         break;
                 }
