@@ -26,7 +26,7 @@ namespace WelroVo.DicomWeb.Internal
         {
             // This blocks on the async work. Anything thrown outside its try block surfaces here
             // wrapped in an AggregateException.
-            return DoSubscribeWorkItem(ServerIndex, resource, subcriberAETitle).Result;
+            return Task.Run(() => DoSubscribeWorkItem(ServerIndex, resource, subcriberAETitle)).Result;
         }
         private async Task<HttpResponseMessage> DoSubscribeWorkItem(int ServerIndex, string resource, string subcriberAETitle)
         {
@@ -110,7 +110,7 @@ namespace WelroVo.DicomWeb.Internal
         [ActionName("UnsubscribeWorkitem")]
         public HttpResponseMessage UnsubscribeWorkitem(int ServerIndex, string resource, string subcriberAETitle)
         {
-            return DoUnsubscribeWorkitem(ServerIndex, resource, subcriberAETitle).Result;
+            return Task.Run(() => DoUnsubscribeWorkitem(ServerIndex, resource, subcriberAETitle)).Result;
         }
         private async Task<HttpResponseMessage> DoUnsubscribeWorkitem(int ServerIndex, string resource, string subcriberAETitle)
         {
@@ -161,7 +161,7 @@ namespace WelroVo.DicomWeb.Internal
         [HttpPost]
         public HttpResponseMessage SuspendSubscribeWorkitem(int ServerIndex, string resource, string suspendAETitle)
         {
-            return DoSuspendSubscribeWorkitem(ServerIndex, resource, suspendAETitle).Result;
+            return Task.Run(() => DoSuspendSubscribeWorkitem(ServerIndex, resource, suspendAETitle)).Result;
         }
 
         private async Task<HttpResponseMessage> DoSuspendSubscribeWorkitem(int ServerIndex, string resource, string suspendAETitle)
