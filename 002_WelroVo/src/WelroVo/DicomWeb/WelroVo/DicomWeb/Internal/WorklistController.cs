@@ -170,11 +170,11 @@ namespace WelroVo.DicomWeb.Internal
             if (string.IsNullOrEmpty(transactionUID) && !ds[global::WelroVo.Enums.Keyword.TransactionUID].ExistsWithValue)
                 return CreateTextResponse(HttpStatusCode.BadRequest, "TransactionUID missing");
 
-            // The payload's TransactionUID must have a value even when the URL supplies one. When
+            // When the payload's TransactionUID has no value, the URL value is used. When
             // both are given they must match exactly, using an ordinal, case-sensitive comparison.
-            string keyTransactionUID = ds[global::WelroVo.Enums.Keyword.TransactionUID]?.Value.ToString();
+            string keyTransactionUID = ds[global::WelroVo.Enums.Keyword.TransactionUID]?.Value?.ToString();
             if (string.IsNullOrEmpty(keyTransactionUID))
-                return CreateTextResponse(HttpStatusCode.BadRequest, "TransactionUID missing");
+                keyTransactionUID = transactionUID;
             if (!string.IsNullOrEmpty(transactionUID) &&
                 !string.Equals(transactionUID, keyTransactionUID))
                 return CreateTextResponse(HttpStatusCode.BadRequest, "TransactionUID missing");
