@@ -16,7 +16,7 @@ namespace WelroVo
         private DicomLabelCollection BuildLabels(PresentationStateFeatures features)
         {
             DicomLabelCollection DLC = new DicomLabelCollection();
-            DicomDataSet gpsDS = ApplyPresentationState(GetPresentationStateFor(Frame), PresentationStateFeatures.All);
+            DicomDataSet gpsDS = ApplyPresentationState(GetPresentationStateFor(Frame), features);
             DataSetReader layers = new DataSetReader(gpsDS);
 
             // Annotations and curves are gathered once for each layer, so the labels are added in
