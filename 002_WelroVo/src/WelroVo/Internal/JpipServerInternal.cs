@@ -223,7 +223,7 @@ namespace WelroVo.Internal
                     // requested frame size; each halving drops one resolution level. For example,
                     // 1000x800 with a requested 300x300 stops at 500x400 with minlevel two below
                     // Levels.
-                    while ((encodedSize.Width + 1) / 2 >= fsiz.Width && (encodedSize.Height + 1) / 2 >= fsiz.Height)
+                    while ((encodedSize.Width > 1 || encodedSize.Height > 1) && (encodedSize.Width + 1) / 2 >= fsiz.Width && (encodedSize.Height + 1) / 2 >= fsiz.Height)
                     {
                         encodedSize = new Size((encodedSize.Width + 1) / 2, (encodedSize.Height + 1) / 2);
                         minlevel -= 1;
