@@ -217,10 +217,9 @@ namespace WelroVo
 			Vector3D originVector = new (line.Anchor.X, line.Anchor.Y, line.Anchor.Z);
 			double lN = Vector3D.DotProduct(Plane3.Normal, originVector);
 			double num2 = (-Plane3.Distance - lN) / num1;
-			// A parameter near zero also gives null, so an intersection at the line's anchor point
-			// is reported as no intersection.
+			// A parameter near zero means the intersection is the line's anchor point itself.
 			if (Math.Abs(num2) < (double)epsilon)
-				return null;
+				return originVector;
 
 			return originVector + num2 * line.Direction;
 		}
