@@ -131,6 +131,8 @@ internal class StreamPixelData : UncompressedPixelData2
     protected SynchronizedStream Source;
     private long frameStride;
     private long startOffset;
+    // Explicit VR Big Endian files hold their 16- and 32-bit samples high byte first.
+    private bool bigEndian;
 
     internal override PixelDataProvider Wrap(bool detach)
     {
@@ -150,6 +152,7 @@ internal class StreamPixelData : UncompressedPixelData2
     {
         FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         this.SetStream(stream, offset, stride);
+        this.bigEndian = transferSyntax == (string)DicomUIDs.TransferSyntaxes.ExplicitVRBigEndian;
     }
 
     /// <summary>
@@ -180,12 +183,12 @@ internal class StreamPixelData : UncompressedPixelData2
             array = DicomHelpers.ReadBytes(this.Source, this.startOffset + (frameNumber - 1) * this.frameStride, dataSet.NativeFrameLength);
         else if (dataSet.BitsAllocated <= 16)
             array = unsigned
-                ? (Array)DicomHelpers.ReadUInt16Array(this.Source, this.startOffset + (frameNumber - 1) * this.frameStride, dataSet.NativeFrameLength / 2U, 0U)
-                : DicomHelpers.ReadInt16Array(this.Source, this.startOffset + (frameNumber - 1) * this.frameStride, dataSet.NativeFrameLength / 2U, 0U);
+                ? (Array)DicomHelpers.ReadUInt16Array(this.Source, this.startOffset + (frameNumber - 1) * this.frameStride, dataSet.NativeFrameLength / 2U, this.bigEndian ? 2U : 0U)
+                : DicomHelpers.ReadInt16Array(this.Source, this.startOffset + (frameNumber - 1) * this.frameStride, dataSet.NativeFrameLength / 2U, this.bigEndian ? 2U : 0U);
         else
             array = unsigned
-                ? (Array)DicomHelpers.ReadUInt32Array(this.Source, this.startOffset + (frameNumber - 1) * this.frameStride, dataSet.NativeFrameLength / 4U, 0U)
-                : DicomHelpers.ReadInt32Array(this.Source, this.startOffset + (frameNumber - 1) * this.frameStride, dataSet.NativeFrameLength / 4U, 0U);
+                ? (Array)DicomHelpers.ReadUInt32Array(this.Source, this.startOffset + (frameNumber - 1) * this.frameStride, dataSet.NativeFrameLength / 4U, this.bigEndian ? 4U : 0U)
+                : DicomHelpers.ReadInt32Array(this.Source, this.startOffset + (frameNumber - 1) * this.frameStride, dataSet.NativeFrameLength / 4U, this.bigEndian ? 4U : 0U);
         if (dataSet.ShouldBe422)
         {
             // Only 8-bit samples can be expanded from 4:2:2, so wider samples are rejected with

@@ -27,7 +27,7 @@ namespace WelroVo
 				return;
 			}
 			StreamPixelData streamPixels = new StreamPixelData();
-			streamPixels.OpenFile(source.FilePath, InitialOffset, FrameOffset, (string)WelroVo.DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian);
+			streamPixels.OpenFile(source.FilePath, InitialOffset, FrameOffset, TransferSyntax);
 			Add(new DicomAttribute(this, (PixelDataProvider)streamPixels));
 		}
 
