@@ -94,7 +94,25 @@ namespace WelroVo
 					break;
 				}
 				if (m_CheckRequest != null)
-					m_CheckRequest(l_Context);
+				{
+					try
+					{
+						m_CheckRequest(l_Context);
+					}
+					catch (Exception e)
+					{
+						try
+						{
+							DicomLog.Log(new JpipLoggable(), LogLevel.L_ERROR, e.Message);
+							l_Context.Response.StatusCode = 400;
+							l_Context.Response.StatusDescription = e.Message;
+							l_Context.Response.Close();
+						}
+						catch
+						{ }
+						continue;
+					}
+				}
 				ThreadPool.QueueUserWorkItem(HandleRequest, l_Context);
 			}
 		}
