@@ -371,11 +371,11 @@ namespace ceTe.BelleTor.Viewer
         }
         /// <summary>
         /// History holds views for back and forward. Once it has more than 30 entries the oldest is
-        /// dropped. An equal view is not added again.
+        /// dropped unless it is the current one. An equal view is not added again.
         /// </summary>
         internal void PushView(View rview)
         {
-            if (history.Count > 30)
+            if (history.Count > 30 && history.First != historyNode)
                 history.RemoveFirst();
             if (!historyNode.Value.Equals(rview))
             {
