@@ -564,7 +564,7 @@ internal abstract class AssociationBase : DicomElementCodec, IDisposable
                         {
                             if (dataSet.Parent.Count == 0)
                             {
-                                dataSet.Add(new DicomAttribute((Keyword)0x00080000, 0u, dataSet));
+                                dataSet.Parent.Add(new DicomAttribute((Keyword)0x00080000, 0u, dataSet.Parent));
                             }
 
                             if (!DicomGlobal.CombinePDVs)
