@@ -90,7 +90,7 @@ internal class CodecSelector
             this.SourceIsLossy = ArrayFactory.s(this.SourceSyntax);
             if (this.TargetIsLossy)
             {
-                this.Compressor = CodecGlobal.CreateCompressor(CodecOperation.Compress, this.SourceSyntax, true);
+                this.Compressor = CodecGlobal.CreateCompressor(CodecOperation.Compress, this.TargetSyntax, true);
             }
         }
     }
