@@ -64,13 +64,6 @@ internal partial class CurvedMprRenderer : SharpDX.Component, IRenderer, System.
                             }
 
                             if (mask.Mode == MaskMode.Minimum || mask.Mode == MaskMode.Maximum) {
-                                if (mask.Mode == MaskMode.Minimum) {
-                                    FrameList source = viewport != null ? viewport.Source() : null;
-                                    // In minimum mode the layers are taken again from the viewport
-                                    // source or a fresh tiled texture before each combine, not
-                                    // from the result of the previous range.
-                                    layers = source ?? CreateTiledTexture(frame, tiled);
-                                }
                                 // Gain +1 selects maximum and -1 selects minimum in the shared
                                 // min/max shader.
                                 layout.Gain = mask.Mode == MaskMode.Maximum ? 1 : -1;
@@ -153,7 +146,7 @@ internal partial class CurvedMprRenderer : SharpDX.Component, IRenderer, System.
                     // These are defaults used only when Flag8 is off; when the VOI build runs, its
                     // out values replace them.
                     float windowWidth = maximum - minimum;
-                    float windowCentre = (maximum + 2f) / 2f;
+                    float windowCentre = (maximum + minimum) / 2f;
                     VoiLUTFunction function = VoiLUTFunction.Linear;
                     LookupTableBuffer voiLut = null;
                     if (flags.HasFlag(ComponentFlags.Flag8)) {
