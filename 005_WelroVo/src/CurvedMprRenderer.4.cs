@@ -1,7 +1,9 @@
 internal partial class CurvedMprRenderer : SharpDX.Component, IRenderer, System.IDisposable {
     private void RenderLayers(FrameList layers, SharpDX.DXGI.Format format, SharpDX.Color4 background) {
         foreach (ScopedRegion region in layers) {
-            region.Attach(CreateColourLayer(region.bounds.Size, format, false, (SharpDX.Vector4)background, false));
+            using (Texture2DHandle created = CreateColourLayer(region.bounds.Size, format, false, (SharpDX.Vector4)background, false)) {
+                region.Attach(created);
+            }
         }
     }
     private void BindLayerTextures(SharpDX.Direct3D11.DeviceContext1 context, FrameList layers) {
