@@ -269,7 +269,7 @@ internal partial class CurvedMprRenderer : Component, IRenderer, IDisposable
                 this.DrawQuad(screenBounds, ref transformData,
                     rv,
                     new SharpDX.Rectangle(0, 0,
-                        viewport.ScreenBounds().Width, viewport.ScreenBounds().Height));
+                        screenBounds.Width, screenBounds.Height));
             }
             // A post-pass converts the float result to the viewport's output format; each helper
             // returns at once if the texture is already in overlay format.
