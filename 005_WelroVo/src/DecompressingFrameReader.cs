@@ -43,7 +43,7 @@ internal class DecompressingFrameReader : PixelDataSource
 		DecompressionArguments arguments = new DecompressionArguments(dataSet, null, numArray, dataSet.OriginalTS, request, frame);
 		DownloadMonitor monitor = decompressor as DownloadMonitor;
 		// Blocks until the queued load signals the request's event.
-		if (request.Synchronous == RequestType.Synchronous && !monitor.jb(request))
+		if (request.Synchronous == RequestType.Synchronous && monitor != null && !monitor.jb(request))
 		{
 			JpipWorkers.Enqueue(new FrameLoadRequest(dataSet, request, 20000, true, true, frame));
 			request.Event.WaitOne();
