@@ -194,10 +194,10 @@ internal class DicomJsonFormatter : BulkDataUriRewriter
                                 {
                                     for (int i = 0; i < values.Length; i++)
                                     {
-                                        // DS values go through float, so a decimal string like
-                                        // "0.1234567891" loses digits beyond single precision when
-                                        // written.
-                                        values[i] = float.Parse(values[i].ToString());
+                                        // DS values go through double, parsed with the invariant
+                                        // culture, so a decimal string like "0.1234567891" keeps
+                                        // its digits when written.
+                                        values[i] = double.Parse(Convert.ToString(values[i], CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
                                     }
                                 }
                                 jsonAttribute.Value = values;
