@@ -152,7 +152,8 @@ internal class DicomMintConverter {
             }
             // Candidates that differed between instances are dropped here, so they survive only in
             // the instance lists. Tags that stayed shared are then removed from every instance.
-            series.NormalizedInstanceAttributes.Attributes.RemoveAll((x) => !x.normalised);
+            series.NormalizedInstanceAttributes.Attributes.RemoveAll((x) => !x.normalised ||
+                series.Instances.Any((i) => i.Attributes == null || !i.Attributes.Any((a) => a.tag == x.tag)));
             foreach (var attrType in series.NormalizedInstanceAttributes.Attributes) {
                 foreach (var instance in series.Instances) {
                     instance.Attributes.RemoveAll((x) => x.tag == attrType.tag);
@@ -194,9 +195,10 @@ internal class DicomMintConverter {
     }
 
     private static void AddNormalisedAttribute(List<AttrType> attributes, DicomAttribute attribute, string instanceUid, string tag, List<BidMap> maps) {
-        // Only existing entries with a non-empty val count. An earlier empty value for the same
-        // tag does not block adding another copy.
-        var attrTypes = attributes.Where((x) => x.tag == tag && !string.IsNullOrEmpty(x.val));
+        // Any existing entry for the same tag blocks adding another copy. Only entries with a
+        // non-empty val take part in the conflict check, and an entry that so far holds only an
+        // empty text value is replaced by the first non-empty one.
+        var attrTypes = attributes.Where((x) => x.tag == tag);
 
         if (!attrTypes.Any()) {
             AddAttribute(attribute, attributes);
@@ -210,7 +212,11 @@ internal class DicomMintConverter {
         }
 
         AttrType converted = ConvertTextAttribute(attribute);
-        var conflicts = attrTypes.Where((x) => x.val != converted.val);
+        if (attribute.VR != "OB" && attribute.VR != "OW" && !string.IsNullOrEmpty(converted.val) && !attrTypes.Any((x) => !string.IsNullOrEmpty(x.val))) {
+            attributes[attributes.IndexOf(attrTypes.First())] = converted;
+            return;
+        }
+        var conflicts = attrTypes.Where((x) => !string.IsNullOrEmpty(x.val) && x.val != converted.val);
 
         if (conflicts.Any()) {
             throw new DicomException(724, converted.tag + ": " + converted.val + " VS " + conflicts.First().tag + ": " + conflicts.First().val);
