@@ -1120,7 +1120,7 @@ internal abstract partial class DicomPixelCodec2
 
 	protected virtual void WriteScanHeader(byte first,byte last)
 	{
-		WriteMarker(ColourSpace.StartOfScan,6+scanComponentCount*2);
+		WriteMarker(ColourSpace.StartOfScan,6+(last-first+1)*2);
 		WriteByte((byte)(last-first+1));
 
 		for(int i=first;i<=last;i++)
