@@ -139,7 +139,7 @@ using System.Xml.Serialization;
                                 if (dicomAttribute.VR == "DA" || dicomAttribute.VR == "DT" || dicomAttribute.VR == "TM")
                                     item.content = dicomAttribute.GetValueAt(index);
                                 else
-                                    item.content = obj.ToString();
+                                    item.content = Convert.ToString(obj, CultureInfo.InvariantCulture);
                                 item.number = index++;
                                 att.Values.Add(item);
                             }
