@@ -488,7 +488,7 @@ internal class DisplayLutState : CacheItem2, IComparable<DisplayLutState>
             if (hasState && image.HasFeature(PresentationStateFeatures.PresentationTransform))
             {
                 cacheable = false;
-                usePresentation &= presentationTable.TryLoadFromDataSet(features, Keyword.PresentationLUTSequence, voiIndex);
+                usePresentation &= presentationTable.TryLoadFromDataSet(features, Keyword.PresentationLUTSequence, presentationIndex);
             }
             else if (image.ExplicitPresentationLUT != null)
             {
@@ -496,7 +496,7 @@ internal class DisplayLutState : CacheItem2, IComparable<DisplayLutState>
             }
             else
             {
-                usePresentation &= presentationTable.TryLoadFromDataSet(features, Keyword.PresentationLUTSequence, voiIndex);
+                usePresentation &= presentationTable.TryLoadFromDataSet(features, Keyword.PresentationLUTSequence, presentationIndex);
             }
 
             cacheable &= !usePresentation;
