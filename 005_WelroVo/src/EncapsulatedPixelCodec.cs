@@ -99,7 +99,7 @@ internal class EncapsulatedPixelCodec : EncapsulatedFrameSource, IFrameCache
     ValidateFragmentsArgs args = new ValidateFragmentsArgs();
     args.Fragments = huh;
 
-    if (args.BasicOffsetTable != null)
+    if (this.FrameOffsets != null)
     {
       args.BasicOffsetTable = this.FrameOffsets.Clone() as UInt32[];
     }
