@@ -145,7 +145,11 @@ internal class FragmentReader : EncapsulatedFrameSource
 						group.Add(fragment);
 					}
 				}
-				FragmentGroups.Add(group);
+				while (FragmentGroups.Count <= current)
+				{
+					FragmentGroups.Add(new List<ChunkReader>());
+				}
+				FragmentGroups[current] = group;
 			}
 			lastOffset = position;
 			lastFrame = frameNumber;
