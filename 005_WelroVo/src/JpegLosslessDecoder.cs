@@ -437,7 +437,7 @@ internal class JpegLosslessDecoder : DicomPixelCodec2
             case 4:
                 return data[offset - step] + data[offset - lineLength] - data[offset - step - lineLength];
             case 5:
-                return data[offset - step] + (((ushort)(sbyte)data[offset - lineLength] - (ushort)(sbyte)data[offset - step - lineLength]) >> 1);
+                return data[offset - step] + ((data[offset - lineLength] - data[offset - step - lineLength]) >> 1);
             case 6:
                 return data[offset - lineLength] + ((data[offset - step] - data[offset - step - lineLength]) >> 1);
             case 7:
