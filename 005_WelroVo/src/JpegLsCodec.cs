@@ -78,6 +78,8 @@ internal class JpegLsCodec : DicomPixelCodec2
             threshold2 = ReadUInt16();
             threshold3 = ReadUInt16();
             resetValue = ReadUInt16();
+            if (resetValue == 0)
+                resetValue = 64;
         }
         else if (id == 2)
         {
@@ -228,13 +230,13 @@ internal class JpegLsCodec : DicomPixelCodec2
                     continue;
                 if (readShorts != null)
                 {
-                    for (var index = 0; index < samples.Length; index++)
-                        readShorts[index * 3 + frameIndex] = samples[index];
+                    for (var index = 0; index < samples.Length / scanComponentCount; index++)
+                        readShorts[index * frameComponentCount + frameIndex] = samples[index * scanComponentCount + scanIndex];
                 }
                 else
                 {
-                    for (var index = 0; index < pixels.Length; index++)
-                        readBytes[index * 3 + frameIndex] = pixels[index];
+                    for (var index = 0; index < pixels.Length / scanComponentCount; index++)
+                        readBytes[index * frameComponentCount + frameIndex] = pixels[index * scanComponentCount + scanIndex];
                 }
             }
         }
