@@ -377,6 +377,13 @@ internal class JpipDecompressor : PixelDecompressor, DownloadMonitor, IDecompres
 			{
 				this.LogMessage("unpacking");
 				this.ResetState();
+				if (this.CodecContext != null)
+				{
+					lock (this.requestLock)
+					{
+						this.NeedsRefresh = false;
+					}
+				}
 			}
 			if (this.CodecContext == null)
 			{
@@ -394,7 +401,6 @@ internal class JpipDecompressor : PixelDecompressor, DownloadMonitor, IDecompres
 			}
 			lock (this.requestLock)
 			{
-				this.NeedsRefresh = false;
 				// Only requests that were queued when the decode began are recorded as complete,
 				// so HasMatchingRequest matches only downloaded data.
 				if (queued)
@@ -453,10 +459,18 @@ internal class JpipDecompressor : PixelDecompressor, DownloadMonitor, IDecompres
 				MemoryStream received = new MemoryStream();
 				byte[] buffer = new byte[4096];
 				int read;
-				while ((read = responseStream.Read(buffer, 0, buffer.Length)) > 0)
+				try
 				{
-					received.Write(buffer, 0, read);
-					total += read;
+					while ((read = responseStream.Read(buffer, 0, buffer.Length)) > 0)
+					{
+						received.Write(buffer, 0, read);
+						total += read;
+					}
+				}
+				finally
+				{
+					responseStream.Close();
+					response.Close();
 				}
 				received.Position = 0L;
 				result = this.ReadMessages(received);
@@ -502,7 +516,7 @@ internal class JpipDecompressor : PixelDecompressor, DownloadMonitor, IDecompres
 	{
 		if (newChannel)
 		{
-			return "?type=jpp-stream&tid=0&cnew=http&stream=" + request.Frame + "&len=" + DicomImage.JpipInitialSize;
+			return "type=jpp-stream&tid=0&cnew=http&stream=" + request.Frame + "&len=" + DicomImage.JpipInitialSize;
 		}
 		int length;
 		if (request.Synchronous == RequestType.Synchronous)
