@@ -15,6 +15,8 @@ internal static class JpipWorkers
 {
 	// The queue of pending jobs
 	internal static List<DecodeJob> PendingJobs;
+	// Serialises job selection so that a job is handed to one worker only
+	private static readonly object SelectLock = new object();
 	static JpipWorkers()
 	{
 		PendingJobs = new List<DecodeJob>();
@@ -58,24 +60,27 @@ internal static class JpipWorkers
 		DecodeJob found = null;
 		int priority = int.MinValue;
 
-		FindJob(PendingJobs, ref found, ref priority, worker);
-		// Viewers already collected give a null Target and are skipped.
-		foreach (WeakReference wr in DicomGlobal.weakReferences)
+		lock (SelectLock)
 		{
-			DicomViewer v = wr.Target as DicomViewer;
-			if (v != null)
+			FindJob(PendingJobs, ref found, ref priority, worker);
+			// Viewers already collected give a null Target and are skipped.
+			foreach (WeakReference wr in DicomGlobal.weakReferences)
 			{
-				FindJob(v.Queue(), ref found, ref priority, worker);
+				DicomViewer v = wr.Target as DicomViewer;
+				if (v != null)
+				{
+					FindJob(v.Queue(), ref found, ref priority, worker);
+				}
 			}
-		}
 
-		lock (PendingJobs)
-		{
-			// The job may have come from a viewer's queue, so it is removed only if it sits in the
-			// shared queue.
-			if (PendingJobs.Contains(found))
+			lock (PendingJobs)
 			{
-				PendingJobs.Remove(found);
+				// The job may have come from a viewer's queue, so it is removed only if it sits in
+				// the shared queue.
+				if (PendingJobs.Contains(found))
+				{
+					PendingJobs.Remove(found);
+				}
 			}
 		}
 
