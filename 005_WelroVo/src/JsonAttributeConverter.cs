@@ -8,6 +8,14 @@ internal class JsonAttributeConverter : JsonConverter
 	{
 		get
 		{
+			return true;
+		}
+	}
+
+	public override bool CanWrite
+	{
+		get
+		{
 			return false;
 		}
 	}
