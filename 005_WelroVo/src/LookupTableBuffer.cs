@@ -136,7 +136,7 @@ class LookupTableBuffer
 
         // Eight-bit data is recognised only when the attribute's byte length equals the descriptor
         // count and the descriptor's third value is 8.
-        bool isByteData = dataAttribute.ByteLength == descriptor[0] && descriptor[2] == 8;
+        bool isByteData = dataAttribute.ByteLength == num && descriptor[2] == 8;
 
         byte[] byteArray = isByteData ? dataAttribute.ByteArrayData : null;
 
@@ -310,10 +310,9 @@ class LookupTableBuffer
 
         this.Maximum = max;
         this.Minimum = min;
-        // The scanned minimum is overwritten with 0, and LastIndex below is reset to count from 0
-        // instead of from MinValue.
-        this.Minimum = 0;
-        this.LastIndex = length - 1;
+        // The scanned minimum is kept, and LastIndex below counts from MinValue.
+        this.Minimum = min;
+        this.LastIndex = this.FirstIndex + length - 1;
         return true;
     }
 
