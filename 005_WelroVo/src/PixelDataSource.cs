@@ -625,7 +625,7 @@ internal abstract class PixelDataSource : IDisposable
             }
 
             packed = output.Items;
-            mask = (byte)(1 << dataSet.BitsAllocated - 1);
+            mask = (byte)((1 << dataSet.BitsAllocated) - 1);
             bits = dataSet.BitsAllocated;
             pixelCount = dataSet.Size.Width * dataSet.Size.Height;
             // With 1 bit per pixel and 100 pixels per frame, frame 2 starts at bit 100. Its pixel
@@ -639,7 +639,10 @@ internal abstract class PixelDataSource : IDisposable
             int shift = bitOffset + index - byteIndex * 8;
             // Only the low `bits` of each source byte are kept. The OR relies on the shared buffer
             // starting zeroed and on no two frames sharing a bit.
-            packed[byteIndex] |= (byte)((source[index] & mask) << shift);
+            lock (this)
+            {
+                packed[byteIndex] |= (byte)((source[index] & mask) << shift);
+            }
         }
 
         if (Interlocked.Increment(ref completed) != dataSet.FrameCount)
