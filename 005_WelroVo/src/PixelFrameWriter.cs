@@ -222,9 +222,8 @@ internal abstract class PixelFrameWriter : NativePixelReaderBase, IFrameCache
 		}
 		else
 		{
-			// The native check compares against one frame's native length, not that length times
-			// the frame count.
-			matches = (long)(nativeLength + 1u & 18446744073709551614ul) == (pixels.Length * elementSize + 1 & -2);
+			// The native check compares against one frame's native length times the frame count.
+			matches = (frameCount * (long)(ulong)nativeLength + 1L & -2L) == (pixels.Length * elementSize + 1 & -2);
 			frameLength = nativeLength;
 			isNative = true;
 		}
