@@ -27,7 +27,7 @@ internal class Pyramid
         copy.Computed = (this.Computed.Clone() as bool[,]);
         if (this.coarser != null)
         {
-            this.coarser = this.coarser.Clone();
+            copy.coarser = this.coarser.Clone();
         }
         return copy;
     }
