@@ -212,13 +212,13 @@ internal class RangeDecoder
     internal bool SwitchStream(bool raw)
     {
         // Advances before reading, so the first call from the constructor starts at index 0.
-        stream = streams[++streamIndex];
-        stream.Position = 0L;
+        stream = ++streamIndex < streams.Length ? streams[streamIndex] : null;
         if (stream == null)
         {
             return false;
         }
 
+        stream.Position = 0L;
         rawMode = raw;
         if (raw)
         {
