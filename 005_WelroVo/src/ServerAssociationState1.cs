@@ -338,7 +338,7 @@ internal sealed class OutgoingAssociation : AssociationBase, IDisposable
             lock (ActiveAssociations)
             { ActiveAssociations.Add(Connection); }
 
-            int localPort = ((IPEndPoint)Connection.Socket.LocalEndPoint).Port;
+            int localPort = Connection.Socket != null ? ((IPEndPoint)Connection.Socket.LocalEndPoint).Port : 0;
             LogWriter.LogFormat(this, Alignment2.Center, LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", localPort);
 
             if (Connection.Socket != null)
@@ -502,9 +502,13 @@ internal class AssociationListener : TcpListener, IDisposable
                     AcceptConnection(new SocketStream(AcceptSocket()));
                 }
             }
-            catch
+            catch (ObjectDisposedException)
             {
                 runflag = false;
+            }
+            catch (Exception x)
+            {
+                LogWriter.LogDirection(null, Alignment2.Left, LogLevel.L_ERROR, "Accept failed - message=" + x.Message);
             }
 
             if (StopRequested)
