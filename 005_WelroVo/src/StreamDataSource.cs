@@ -57,7 +57,7 @@ internal class StreamDataSource : DataSourceBase
             return false;
         if (!stream.CanSeek)
             return false;
-        if (ba().CloseFilesAfterReading)
+        if (!ba().CloseFilesAfterReading)
             return false;
         return p() == 0;
     }
