@@ -28,7 +28,7 @@ internal class StreamFrameCodec : FragmentReader
     {
       if (mode == Alignment2.Center || mode == Alignment2.Justify)
       {
-        base.GetDataLength(reader, mode, ds, length);
+        count = base.GetDataLength(reader, mode, ds, length);
       }
 
       return count;
