@@ -43,8 +43,8 @@ internal class SubStream : Stream
 
     public override int Read(byte[] buffer, int offset, int count)
     {
-        // Clamps reads to the window end; at or past the end count becomes zero or negative.
-        count = (int)Math.Min(count, Length - Position);
+        // Clamps reads to the window end; at or past the end count becomes zero.
+        count = (int)Math.Max(0, Math.Min(count, Length - Position));
         // Seek and Read on the shared base stream must happen together, since several windows may
         // read one stream and each moves its position.
         lock (this.baseStream)
