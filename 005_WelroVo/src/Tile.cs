@@ -669,7 +669,12 @@ internal class Tile : ICloneable
 
 	public void CreateCodeBlocks(Archive.ReadMode mode)
 	{
-		CodeBlockGrid = new CodeBlock[Components[0].DecompositionLevels + 1, sizeParams.ComponentCount][];
+		int maxLevels = 0;
+		for (int c = 0; c < sizeParams.ComponentCount; c++)
+		{
+			maxLevels = Math.Max(maxLevels, (int)Components[c].DecompositionLevels);
+		}
+		CodeBlockGrid = new CodeBlock[maxLevels + 1, sizeParams.ComponentCount][];
 		for (int i = 0; i < sizeParams.ComponentCount; i++)
 		{
 			byte b = Components[i].DecompositionLevels;
