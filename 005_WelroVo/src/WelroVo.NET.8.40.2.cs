@@ -212,6 +212,11 @@ internal class SingleArrayPixelData : PixelFrameWriter, IFrameCache
         }
 
         // Frames are 1-based and stored back to back, so frame n starts at (n - 1) * sz elements.
+        if (this.pixelArray is short[])
+        {
+            Buffer.BlockCopy(this.pixelArray, (int)((frame - 1) * sz * 2), buffers.ResolveArray(), 0, (int)(sz * 2));
+            return new PixelSurface(buffers, dataSet);
+        }
         Array.Copy(
             this.pixelArray,
             (frame - 1) * sz,
