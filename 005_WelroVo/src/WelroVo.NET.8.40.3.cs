@@ -1107,9 +1107,10 @@ internal abstract class DicomElementCodec : Loggable
 	{
 		byte[] array = GetCopyBuffer();
 		uint num = length;
+		uint num2;
 		for (; num > 0; num -= num2)
 		{
-			uint num2 = System.Math.Min((uint)array.Length, num);
+			num2 = System.Math.Min((uint)array.Length, num);
 			ReadBytes(array, num2, ByteOrder.a);
 			target.WriteBytes(array, num2, ByteOrder.a, Alignment2.Center);
 		}
