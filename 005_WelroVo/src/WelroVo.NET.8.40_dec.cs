@@ -7,6 +7,7 @@ using WelroVo;
 internal class DicomPixelCodec : EncapsulatedFrameSource, PixelDataSource.IRenderOptionsProvider
 {
   internal System.IO.Stream CachedStream;
+  private readonly object cacheLock = new object();
 
   public PixelDataSource.RenderOptions Options()
   {
@@ -193,8 +194,11 @@ internal class DicomPixelCodec : EncapsulatedFrameSource, PixelDataSource.IRende
   {
     release = null;
     // Reuses the last encoded frame when the same frame is asked for again.
-    if (this.CachedStream != null && frame == this.CurrentFrame)
-      return this.CachedStream;
+    lock (this.cacheLock)
+    {
+      if (this.CachedStream != null && frame == this.CurrentFrame)
+        return this.CachedStream;
+    }
     // Same syntax with no forced recompression copies the stored fragment as it is, without
     // decoding.
     if (selector.SourceSyntax == selector.TargetSyntax && this.Context.Source is EncapsulatedFrameSource && !selector.NeedsRecompression)
@@ -242,8 +246,11 @@ internal class DicomPixelCodec : EncapsulatedFrameSource, PixelDataSource.IRende
     memoryStream.Seek(0L, SeekOrigin.End);
     if ((memoryStream.Position & 1L) > 0L)
       memoryStream.WriteByte((byte) 0);
-    this.CachedStream = memoryStream;
-    this.CurrentFrame = frame;
+    lock (this.cacheLock)
+    {
+      this.CachedStream = memoryStream;
+      this.CurrentFrame = frame;
+    }
     return memoryStream;
   }
 
