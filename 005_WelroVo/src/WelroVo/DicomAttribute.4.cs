@@ -109,13 +109,21 @@ namespace WelroVo {
 		}
 
 		/// <summary>
-		/// A Stream is copied whole into a new buffer, whatever the type code is.
+		/// A Stream is copied from its current position to its end into a new buffer, whatever the
+		/// type code is.
 		/// </summary>
 		private byte[] ToBytes(object value, TypeCode typeCode, bool isTag) {
 			if (value is System.IO.Stream) {
 				System.IO.Stream stream = ((System.IO.Stream) value);
-				byte[] bytes = new Byte[stream.Length];
-				stream.Read(bytes, 0, (Int32) stream.Length);
+				byte[] bytes = new Byte[stream.Length - stream.Position];
+				int offset = 0;
+				while (offset < bytes.Length) {
+					int read = stream.Read(bytes, offset, bytes.Length - offset);
+					if (read <= 0) {
+						break;
+					}
+					offset += read;
+				}
 				return bytes;
 			}
 			switch (typeCode) {
