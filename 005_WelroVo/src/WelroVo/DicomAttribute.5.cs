@@ -218,7 +218,7 @@ namespace WelroVo
 						codec.TransferBytes(mode, ref skipped, chunk, ByteOrder.a);
 						remaining -= chunk;
 					}
-					size = length;
+					size += length;
 					return size;
 				}
 			}
@@ -346,6 +346,7 @@ namespace WelroVo
 					{
 						LogWriter.LogAttribute(this, codec, mode, LogWriter.LogDetail.Brief);
 						codec.Depth++;
+						var sequenceTransferSyntax = codec.TransferSyntax;
 
 						// Some sequences, such as icons, cannot go inside compressed or swapped
 						// streams, so they are written as explicit little endian.
@@ -436,6 +437,7 @@ namespace WelroVo
 							}
 							size += itemsSize;
 							codec.Depth--;
+							codec.TransferSyntax = sequenceTransferSyntax;
 						}
 					}
 
