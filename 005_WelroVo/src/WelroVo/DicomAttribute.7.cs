@@ -104,7 +104,7 @@ namespace WelroVo
 				case 0x4644: // FD
 					if (index == -1)
 						return ToDoubleArray().Length;
-					if (multiple)
+					if (multiple && index == 0)
 						return ToDoubleArray();
 					return GetDouble(index - 1);
 
