@@ -114,7 +114,7 @@ public partial class DicomAttribute : IDisposable
 		{
 			return string.Format(timeFormat,Value, String);
 		}
-		if(ValueRepresentation==0x5549 && ValueRepresentation!=null && DicomGlobal.uidNames.ContainsKey(Value.ToString()))
+		if(ValueRepresentation==0x5549 && Value!=null && DicomGlobal.uidNames.ContainsKey(Value.ToString()))
 		{
 			return Value + " (" + DicomGlobal.uidNames[Value.ToString()] + ")";
 		}
