@@ -141,8 +141,9 @@ namespace WelroVo.DicomCodecs
         internal static string FindDecompressTransferSyntax(Stream Data)
         {
             // The first factory and syntax whose CheckStart accepts the stream wins. The result
-            // therefore follows dictionary order. Every probe reads the same stream, so a
-            // CheckStart that advances its position can affect later probes.
+            // therefore follows dictionary order. Every probe reads the same stream, so a seekable
+            // stream is rewound to its starting position before each probe.
+            long startPosition = Data.CanSeek ? Data.Position : 0;
             foreach (CodecFactory codec in CodecRegistry[CodecOperation.Decompress].Values)
             {
                 string[] supported = codec.SupportedTransferSyntaxes(CodecOperation.Decompress);
@@ -151,6 +152,8 @@ namespace WelroVo.DicomCodecs
                 // against it.
                 foreach (string TransferSyntax in supported)
                 {
+                    if (Data.CanSeek)
+                        Data.Position = startPosition;
                     if (codec.CheckStart(Data, TransferSyntax))
                     {
                         return TransferSyntax;
