@@ -61,7 +61,8 @@ namespace WelroVo.DicomCodecs
             {
                 // convert array to ushort[]
                 ushort[] o = new ushort[outputBytes.Length / 2];
-                new JpegLsCodec(args.SourceStream, o, args.ReadBehaviour);
+                JpegLsCodec look = new JpegLsCodec(args.SourceStream, o, args.ReadBehaviour);
+                look.ReadImageData(false);
                 Buffer.BlockCopy(o, 0, outputBytes, 0, outputBytes.Length);
             }
 
