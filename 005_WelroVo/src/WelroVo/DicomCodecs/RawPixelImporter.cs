@@ -88,7 +88,14 @@ namespace WelroVo.DicomCodecs
 				int length = (int)requiredLength;
 
 				byte[] pixels = new byte[(length + 1) & (~1)];
-				args.SourceStream.Read(pixels, 0, length);
+				int offset = 0;
+				while (offset < length)
+				{
+					int read = args.SourceStream.Read(pixels, offset, length - offset);
+					if (read <= 0)
+						throw new DicomException(DicomExceptionType.UnrecognizedPGM);
+					offset += read;
+				}
 
 				if (bytesPerSample == 2)
 				{
