@@ -86,6 +86,7 @@ namespace WelroVo
             // The clone gets its own user information, and every copied context is bound to that
             // copy, so changes do not reach the original.
             clone.userInformation = this.userInformation.Clone();
+            clone.nextContextId = this.nextContextId;
             foreach (DicomContext context in this)
                 clone.Add(context.CloneWith(clone.userInformation));
             return clone;
