@@ -85,7 +85,7 @@ namespace WelroVo
             Children = Original.Children;
             InstanceUid = Original.InstanceUid;
             ValidationTypes = Original.ValidationTypes;
-            ValidationDataSet = Original.ValidationDataSet;
+            ValidationDataSet = Original.parentSet;
         }
 
         /// <summary>
