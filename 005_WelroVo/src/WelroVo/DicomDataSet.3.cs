@@ -353,7 +353,7 @@ namespace WelroVo
                 // NumberOfFrames is only written when the data set is or was multi-frame, so
                 // setting 1 on a single-frame set adds no attribute, but going from many frames
                 // back to 1 updates it.
-                if (value > 1 || DecodedFrameCount > 1)
+                if (value > 1 || FrameCount > 1)
                     AddString(Keyword.NumberOfFrames, value.ToString());
                 DecodedFrameCount = value;
             }
