@@ -427,7 +427,7 @@ namespace WelroVo
 
             // The subset pixels are built from this record's pixels with the frames given. They
             // are then added as a new pixel attribute on the result.
-            PixelDataSource pixels = result.Pixels.CreateSubset(frames, this);
+            PixelDataSource pixels = Pixels.CreateSubset(frames, this);
             result.Add(new DicomAttribute(result, pixels));
             return result;
         }
