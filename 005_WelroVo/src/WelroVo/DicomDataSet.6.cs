@@ -226,10 +226,13 @@ namespace WelroVo
                 // Subtracting low and masking maps a signed padding value onto its bucket. With
                 // low -2048 and mask 0xFFF, padding 0 maps to index 2048.
                 long paddingIndex = (paddingValue - low) & mask;
-                // Only the single padding value is taken out of the total. The padding range below
-                // is only zeroed in the histogram.
+                // The padding value is taken out of the total here. The padding range below is
+                // taken out of both the total and the histogram.
                 if (paddingIndex < histogram.Length)
+                {
                     total -= (uint)histogram[paddingIndex];
+                    histogram[paddingIndex] = 0;
+                }
                 ushort paddingStart, paddingEnd;
                 paddingStart = paddingEnd = padding.FirstUInt16();
                 DicomAttribute rangeLimit = GetAttribute(Keyword.PixelPaddingRangeLimit);
@@ -245,7 +248,10 @@ namespace WelroVo
                 {
                     long index = (value - low) & mask;
                     if (index < histogram.Length)
+                    {
+                        total -= (uint)histogram[index];
                         histogram[index] = 0;
+                    }
                 }
             }
 
