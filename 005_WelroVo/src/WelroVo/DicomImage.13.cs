@@ -99,7 +99,7 @@ namespace WelroVo
                 return;
             System.Int32 rows = source.GetAttributeByTag(group, (System.UInt16)0x0010).FirstUInt16();
             System.Int32 columns = source.GetAttributeByTag(group, (System.UInt16)0x0011).FirstUInt16();
-            this.RenderOverlayPixels(drawType, buffer, offset, rowMap, columnMap, rowPoints, columnPoints, outputWidth, outputHeight, rowStride, pixelStep, overlayBits, pixelWords, value, colour, bytesPerPixel, embedded, bitPosition, columns, rows, (System.Int32)group, overlaySource);
+            this.RenderOverlayPixels(drawType, buffer, offset, rowMap, columnMap, rowPoints, columnPoints, outputWidth, outputHeight, rowStride, pixelStep, overlayBits, pixelWords, value, colour, bytesPerPixel, embedded, bitPosition, columns, rows, (System.Int32)group, source);
         }
         private void RenderOverlayPixels(WelroVo.Enums.DrawType drawType, System.Byte[] buffer, System.Int32 offset, System.Int32[] rowMap, System.Int32[] columnMap, System.Drawing.Point[] rowPoints, System.Drawing.Point[] columnPoints, System.Int32 outputWidth, System.Int32 outputHeight, System.Int32 rowStride, System.Int32 pixelStep, System.Byte[] overlayBits, System.UInt16[] pixelWords, System.Int32 value, System.Drawing.Color colour, System.Int32 bytesPerPixel, System.Boolean embedded, System.Int32 bitPosition, System.Int32 columns, System.Int32 rows, System.Int32 group, WelroVo.DicomDataSet dataSet) {
             System.Int32 left = 0;
