@@ -39,9 +39,9 @@ namespace WelroVo
                 
                 cineMode = value;
 
-                // The handler is removed only when a non-zero rate sequence exists, so a timer
-                // subscription is dropped only if a previous start could have added one.
-                if (cineSequence != null && cineSequence.Any(x => x != 0.0f))
+                // The handler is removed whenever a sequence exists, so a timer subscription is
+                // dropped whenever a previous start could have added one.
+                if (cineSequence != null)
                 {
                     DicomGlobal.MilliSecondEvent -= new DicomGlobal.TimerTickHandler(this.CineTick);
                 }
@@ -95,9 +95,11 @@ namespace WelroVo
             {
                 // The rate is stored in GraphicsContext, which CineMode also reads as the rate.
                 GraphicsContext = value;
-                // Assigning the current mode to itself hits the early return in the CineMode
-                // setter, so the new rate takes effect only when the mode itself is next changed.
-                CineMode = CineMode;
+                // The current mode is stopped and set again so a running cine picks up the new rate
+                // at once.
+                var mode = CineMode;
+                CineMode = Enums.CineMode.doCineStop;
+                CineMode = mode;
             }
         }
 
