@@ -380,11 +380,11 @@ namespace WelroVo
 		                {
 		                    // When the destination is a byte array, the value is written with
 		                    // BitConverter, so the byte order follows the machine.
-		                    Array.Copy(BitConverter.GetBytes(value), 0, destinationBytes, n * stride + column * pixelStride, 2);
+		                    Array.Copy(BitConverter.GetBytes(value), 0, destinationBytes, (n + areaToDraw.Y - mapArea.Y) * stride + (areaToDraw.X - mapArea.X + column) * pixelStride, 2);
 		                }
 		                else
 		                {
-		                    destinationWords[(n * stride + column * pixelStride) / 2] = value;
+		                    destinationWords[((n + areaToDraw.Y - mapArea.Y) * stride + (areaToDraw.X - mapArea.X + column) * pixelStride) / 2] = value;
 		                }
 		            }
 		        }
