@@ -179,7 +179,7 @@ namespace WelroVo
                     if (width == 0f)
                     {
                         float min, max;
-                        DataSet.ComputeMinAndMax(out min, out max, (float)(DicomGlobal.GetRegWord("HistogramTail", 0) / 1000), (this.modalityLut > 0), true, DataSet.CreateFitRequest(RequestType.Synchronous));
+                        DataSet.ComputeMinAndMax(out min, out max, (float)DicomGlobal.GetRegWord("HistogramTail", 0) / 1000f, (this.modalityLut > 0), true, DataSet.CreateFitRequest(RequestType.Synchronous));
                         DataSet.GetAttribute(Keyword.RescaleSlope);
                         center = (min + max) / 2f;
                         width = Math.Abs(max - min);
