@@ -245,7 +245,11 @@ namespace WelroVo
             {
                 if (this.HasFeature(PresentationStateFeatures.DisplayArea))
                 {
-                    rect = GetDisplayedArea(context);
+                    Rectangle area = GetDisplayedArea(context);
+                    if (!area.IsEmpty)
+                    {
+                        rect = area;
+                    }
                 }
             }
             // Matrix applies zoom, rotation and flip, so the result can have a different width and
