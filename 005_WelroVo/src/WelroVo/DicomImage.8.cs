@@ -34,9 +34,9 @@ namespace WelroVo
 
 				//retrieve value for macro
 				object val = "???";
-				// An empty macro "[]" cannot match, since the pattern needs at least one character
-				// inside the brackets.
-				char first = pattern.ToCharArray()[0];
+				// An empty macro "[]" cannot match, but the pattern can still be empty when only a
+				// format part is given, as in "[/fmt]".
+				char first = pattern.Length > 0 ? pattern[0] : '\0';
 				if (first == '$')
 				{
 					if (pattern.ToUpper().StartsWith("$MAG"))
