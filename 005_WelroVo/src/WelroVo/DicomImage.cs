@@ -85,9 +85,9 @@ namespace WelroVo
         private void CopyState(DicomImage source, DicomImage target)
         {
             // After MemberwiseClone the target still holds the source's dataset, so cloning it
-            // yields an independent copy; the field is set directly, not through the DataSet
-            // setter.
-            target.dataSet = target.DataSet.Clone(true) as DicomDataSet;
+            // yields an independent copy; it is set through the DataSet setter so updates to the
+            // copy clear the target's pixel cache.
+            target.DataSet = target.DataSet.Clone(true) as DicomDataSet;
 
             lock (BufferAllocator.GetLock())
             {
