@@ -2,6 +2,7 @@ using WelroVo.Enums;
 using SharpDX;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using Matrix = System.Drawing.Drawing2D.Matrix;
 using System.Windows.Media.Media3D;
 
 namespace WelroVo
