@@ -152,20 +152,20 @@ namespace WelroVo
                     if (Axis == new Vector3D(0, 0, 1))
                     {
                         // Angle % 180 == 0 lets 360 degrees through as a no-op. Only an odd
-                        // multiple of 180, where Angle % 360 == 180, toggles the flip, so a 360 or
-                        // a 0 turn changes nothing. A negative -180 gives -180 and does not flip.
+                        // multiple of 180, where Math.Abs(Angle % 360) == 180, toggles the flip, so a 360 or
+                        // a 0 turn changes nothing. A negative -180 flips as well.
                         im.Angle += Angle;   // just a 2D rotate
                     }
                     else if (Axis == new Vector3D(1, 0, 0) && Angle % 180 == 0)
                     {
                         // a half turn around X is a vertical flip
-                        if (Angle % 360 == 180)
+                        if (Math.Abs(Angle % 360) == 180)
                             im.FlipState ^= WelroVo.Enums.FlipState.doFlipVertical;
                     }
                     else if (Axis == new Vector3D(0, 1, 0) && Angle % 180 == 0)
                     {
                         // a half turn around Y is a horizontal flip
-                        if (Angle % 360 == 180)
+                        if (Math.Abs(Angle % 360) == 180)
                             im.FlipState ^= WelroVo.Enums.FlipState.doFlipHorizontal;
                     }
                     else
