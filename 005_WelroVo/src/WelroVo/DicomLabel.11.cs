@@ -88,17 +88,16 @@ namespace WelroVo
                     }
                     if (outsideCode == startCode)
                     {
-                        // The clipped point is truncated before its code is recomputed. The
-                        // out-code therefore reflects the integer point that will be returned, not
-                        // the exact intersection.
-                        x1 = (int)x;
-                        y1 = (int)y;
+                        // The exact intersection is kept while its code is recomputed. The point
+                        // is truncated to int only when the result is built.
+                        x1 = x;
+                        y1 = y;
                         ComputeOutCode(x1, y1, ref startCode, area);
                     }
                     else
                     {
-                        x2 = (int)x;
-                        y2 = (int)y;
+                        x2 = x;
+                        y2 = y;
                         ComputeOutCode(x2, y2, ref endCode, area);
                     }
                 }
@@ -255,9 +254,9 @@ namespace WelroVo
             }
             PointF[] points;
             this.BuildGeometry(area, out points, image, null, null, size, this.Points, 1f);
-            // This adds the cell origin so the points become viewer coordinates. It dereferences
-            // image even when image is null, the case in which the viewer size was used above.
-            SizeF sizeF = new SizeF((PointF)image.CellLocation(viewer));
+            // This adds the cell origin so the points become viewer coordinates. When image is
+            // null, the case in which the viewer size was used above, no offset is added.
+            SizeF sizeF = image != null ? new SizeF((PointF)image.CellLocation(viewer)) : SizeF.Empty;
             return new PointF[]
             {
                 points[0] + sizeF,
