@@ -342,6 +342,7 @@ namespace WelroVo
         projector.Origin = ArrayFactory.GetCenter(labelBounds);
          
         Array.ConvertAll<PointF, Point3D>(corners, projector.ProjectTo3D);
+        corners = Array.ConvertAll<PointF, PointF>(corners, c => new PointF(c.X - projector.Origin.X, c.Y - projector.Origin.Y));
 
         plane = Plane;
 
