@@ -116,9 +116,9 @@ namespace WelroVo
                         // positive before the modulo, so the sweep lands in [0, 2*pi). Example:
                         // start 3.0, end -3.0 gives (-6.0 + 31.416) % 6.283 = 0.283.
                         sweepAngle = (float)(((double)sweepAngle - (double)startAngle + 31.415926535897931) % 6.2831853071795862);
-                        // AddArc is handed the radian values computed above as its start and sweep
-                        // angles.
-                        path.AddArc(rct, startAngle, sweepAngle);
+                        // AddArc is handed the values computed above, converted to degrees, as its
+                        // start and sweep angles.
+                        path.AddArc(rct, ArrayFactory.ToDegrees(startAngle), ArrayFactory.ToDegrees(sweepAngle));
                     }
                     break;
                 case LabelType.Ruler:
@@ -271,9 +271,9 @@ namespace WelroVo
             {
                 SizeF sizeF = ArrayFactory.GetAlignmentFactors(Where);
                 // The offset is turned into the label's own rotated frame: its polar angle,
-                // measured from the Y axis, is combined with the label angle so width and height
+                // measured from the X axis, is combined with the label angle so width and height
                 // grow along the label's axes.
-                float angle = 90f - Angle + ArrayFactory.ToDegrees(Math.Atan2((double)Offset.Width, (double)Offset.Height));
+                float angle = ArrayFactory.ToDegrees(Math.Atan2((double)Offset.Height, (double)Offset.Width)) - Angle;
                 float deltaWidth = ArrayFactory.GetLength(Offset) * CosineOfAngle(angle);
                 float deltaHeight = ArrayFactory.GetLength(Offset) * SineOfAngle(angle);
                 RectangleF value = rectangle;
