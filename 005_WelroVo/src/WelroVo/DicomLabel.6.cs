@@ -124,7 +124,8 @@ namespace WelroVo
 				break;
 			case LabelType.Bitmap:
 				// A bitmap label is a set of single pixels; each point adds a 1x1 cell to the
-				// region. poly must hold at least one point.
+				// region. With no points the region is empty.
+				if (poly.Length == 0) { tmpRegion.MakeEmpty(); break; }
 				tmpRegion = new Region(new RectangleF(poly[0].X, poly[0].Y, 1, 1));
 				i=1;
         while (i < poly.Length)
@@ -256,14 +257,13 @@ namespace WelroVo
 						// it.
 						if (LabelType == LabelType.Rectangle || IsPointInRegion(tmpRegion, new PointF (x*PixelSpacing, y*PixelSpacing), centre, cosOMEGA, sinOMEGA))
 						{
-							if (Mean)
 							{
 								float value = cropValues[(y - cropRect.Top)*w + (x - cropRect.Left)];
 								// NaN marks crop samples outside the volume; they are neither
 								// counted nor returned.
 								if (!float.IsNaN(value))
 								{
-									Values.Add(value);
+									if (Mean) Values.Add(value);
 									if (retpts) ROIPositions.Add(new PointF(x,y));
 									Count = Count + 1;
 								}
