@@ -166,9 +166,9 @@ namespace WelroVo
 
 		private RectangleF GetBounds(RectangleF A_0, PointF[] A_1)
 		{
-			return !UsesPolygonArea() ? A_0 : Points != null && Points.Any() ?
-				RectangleF.FromLTRB(A_1.Min(p => p.X), Points.Min(p => p.Y),
-					Points.Max(p => p.X), Points.Max(p => p.Y)) : RectangleF.Empty;
+			return !UsesPolygonArea() ? A_0 : A_1 != null && A_1.Any() ?
+				RectangleF.FromLTRB(A_1.Min(p => p.X), A_1.Min(p => p.Y),
+					A_1.Max(p => p.X), A_1.Max(p => p.Y)) : RectangleF.Empty;
 		}
 
 		private bool IsLinear()
