@@ -81,6 +81,7 @@ namespace WelroVo
 
     [NonSerialized]
     private LabelChangedHandler LabelChanging;
+    [NonSerialized]
     private LabelChangedHandler LabelChanged2;
     private static PSLabelCreatedHandler PsLabelCreated;
 
