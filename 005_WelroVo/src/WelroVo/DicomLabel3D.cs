@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using WelroVo.Enums;
@@ -76,15 +77,15 @@ namespace WelroVo
 				{
 					// V is flipped because OBJ texture coordinates start at the bottom, while
 					// texture rows start at the top. For example, v = 0.25 becomes 0.75.
-					texcoords.Add(new Vector3(float.Parse(parts[1]), 1 - float.Parse(parts[2]), 0));
+					texcoords.Add(new Vector3(float.Parse(parts[1], CultureInfo.InvariantCulture), 1 - float.Parse(parts[2], CultureInfo.InvariantCulture), 0));
 				}
 				else if (line.StartsWith("vn"))
 				{
-					normals.Add(new Vector3(float.Parse(parts[1]), float.Parse(parts[2]), float.Parse(parts[3])));
+					normals.Add(new Vector3(float.Parse(parts[1], CultureInfo.InvariantCulture), float.Parse(parts[2], CultureInfo.InvariantCulture), float.Parse(parts[3], CultureInfo.InvariantCulture)));
 				}
 				else if (line.StartsWith("v"))
 				{
-					positions.Add(new Vector3(float.Parse(parts[1]), float.Parse(parts[2]), float.Parse(parts[3])));
+					positions.Add(new Vector3(float.Parse(parts[1], CultureInfo.InvariantCulture), float.Parse(parts[2], CultureInfo.InvariantCulture), float.Parse(parts[3], CultureInfo.InvariantCulture)));
 				}
 				else if (line.StartsWith("usemtl"))
 				{
@@ -193,8 +194,8 @@ namespace WelroVo
 			{
 				// Only indices with ind % 12 below 3 are position components. The bounds are taken
 				// over all meshes, so the whole model is framed together.
-				var temp3 = labelMeshDict.Values.Select(m => m.vertices.Where((p, ind) => (ind % 12) == i1).Max()).Max();
-				var temp4 = labelMeshDict.Values.Select(m => m.vertices.Where((p, ind) => (ind % 12) == i1).Min()).Min();
+				var temp3 = labelMeshDict.Values.Where(m => m.vertices.Count > 0).Select(m => m.vertices.Where((p, ind) => (ind % 12) == i1).Max()).Max();
+				var temp4 = labelMeshDict.Values.Where(m => m.vertices.Count > 0).Select(m => m.vertices.Where((p, ind) => (ind % 12) == i1).Min()).Min();
 				temp2[i1] = (temp4 + temp3) / 2;
 				temp[i1] = temp3 - temp4;
 			}
@@ -212,7 +213,7 @@ namespace WelroVo
 
 		Vector3 readColor(string[] Parts)
 		{
-			return new Vector3(float.Parse(Parts[1]), float.Parse(Parts[2]), float.Parse(Parts[3]));
+			return new Vector3(float.Parse(Parts[1], CultureInfo.InvariantCulture), float.Parse(Parts[2], CultureInfo.InvariantCulture), float.Parse(Parts[3], CultureInfo.InvariantCulture));
 		}
 
 		static DxTexture convertToDxImage(DicomImage Image)
