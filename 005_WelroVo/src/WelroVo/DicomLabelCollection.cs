@@ -125,6 +125,8 @@ namespace WelroVo
 
         protected override void ClearItems()
         {
+            foreach (DicomLabel item in this)
+                item.Invalidate -= new LabelChangedHandler(OnLabelsChanged);
             lock( this )
                 base.ClearItems();
             // Clearing reports a null label, since no single label stands for the change.
@@ -205,7 +207,8 @@ namespace WelroVo
                     // runs on across every such label.
                     if (!Label.isShutter)
                     {
-                        using (Graphics g = new Control().CreateGraphics())
+                        using (Control c = new Control())
+                        using (Graphics g = c.CreateGraphics())
                         {
 
                             using (GraphicsContext GW = new GraphicsContext(g))
