@@ -245,7 +245,7 @@ namespace WelroVo
             }
             set
             {
-                if (Connection != null)
+                if (Connection != null && Connection.IsOpen)
                 {
                     throw new DicomException(514);
                 }
@@ -315,7 +315,7 @@ namespace WelroVo
             if (Connection != null)
             {
                 // Any partly filled sheet is printed before the association closes. Connection is
-                // not cleared, so the object still counts as connected afterwards.
+                // kept, so its last status can still be read, but it no longer counts as open.
                 PrintFilm();
                 Connection.Close();
             }
@@ -328,7 +328,7 @@ namespace WelroVo
         {
             DicomImage printImage;
 
-            if (Connection == null)
+            if (Connection == null || !Connection.IsOpen)
             {
                 throw new DicomException((DicomErrorSource)null, 438);
             }
