@@ -315,7 +315,7 @@ namespace WelroVo
 			// Strings start empty, not null, so the dataset builders never receive null for an
 			// unset criterion.
 			InstanceUID = (TransferSyntaxes = "");
-			Destination = (CalledAE = (Node = (Name = (PatientID = (StudyUID = (SeriesUID = (DateOfBirth = (Sex = (CallingAE = "")))))))));
+			Destination = (CalledAE = (Node = (Name = (PatientID = (StudyUID = (SeriesUID = (DateOfBirth = (StudyDate = (Sex = (CallingAE = ""))))))))));
 			Root = QueryRoot.None;
 			Level = QueryLevel.NONE;
 			NoBulkData = false;
@@ -442,7 +442,7 @@ namespace WelroVo
 		}
 
 		/// <summary>
-		/// Only this overload validates nothing itself and attaches the TLS handlers to the new
+		/// Only this overload validates nothing itself. It attaches the TLS handlers to the new
 		/// association. The association is disposed on return.
 		/// </summary>
 		public DicomDataSetCollection Find(DicomDataSet Request)
@@ -518,6 +518,7 @@ namespace WelroVo
 			ValidateQuery();
 			using (DicomAssociation dicomAssociation = new DicomAssociation())
 			{
+				dicomAssociation.InitiateTls += InitiateTlsEvent;
 				OpenAssociation(dicomAssociation, DicomOperation.C_GET);
 				dicomAssociation.Get(Root, Request, NoBulkData);
 				CloseAssociation(dicomAssociation);
@@ -539,6 +540,7 @@ namespace WelroVo
 			ValidateQuery();
 			using (DicomAssociation dicomAssociation = new DicomAssociation())
 			{
+				dicomAssociation.InitiateTls += InitiateTlsEvent;
 				OpenAssociation(dicomAssociation, DicomOperation.C_MOVE);
 				dicomAssociation.Move(Root, Destination, Request);
 				CloseAssociation(dicomAssociation);
