@@ -297,7 +297,21 @@ namespace WelroVo
 			if (Address == "")
 				IpAddress = System.Net.IPAddress.Any;
 			else
-				IpAddress = Dns.GetHostEntry(Address).AddressList[0];
+			{
+				IPAddress[] candidates = Dns.GetHostAddresses(Address);
+				IpAddress = candidates[0];
+				lock (m_Sockets)
+				{
+					foreach (IPAddress candidate in candidates)
+					{
+						if (m_Sockets.ContainsKey(CreateDictionaryKey(Port, candidate)))
+						{
+							IpAddress = candidate;
+							break;
+						}
+					}
+				}
+			}
 
             string key = CreateDictionaryKey(Port, IpAddress);
         	LogWriter.LogFormat(null, Alignment2.Left, LogLevel.L_DETAILED, "Stopping listening on Port {0:D}", Port);
