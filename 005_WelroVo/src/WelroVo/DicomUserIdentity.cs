@@ -58,7 +58,7 @@ namespace WelroVo
             }
             else
             {
-                on += A_0.TransferByteValue(A_1, (byte)0x58, ByteOrder.Default);
+                on += A_0.TransferByteValue(A_1, (byte)(value == 1 ? 0x58 : 0x59), ByteOrder.Default);
             }
 
             on += A_0.ClearBytes(A_1, (ushort)1, ByteOrder.Default);
