@@ -120,11 +120,11 @@ namespace WelroVo
         private void CreatePath(Stack<ItemLocation> path)
         {
             Path = new List<ItemLocation>();
-            // Enumerating a Stack yields the most recently pushed location first, so the list runs
-            // in pop order. Each location is cloned so later changes to the caller's stack or its
+            // Enumerating a Stack yields the most recently pushed location first, so each location
+            // is inserted at the front and the list runs outermost first. Each location is cloned so later changes to the caller's stack or its
             // entries do not alter the recorded path.
             foreach (ItemLocation location in path)
-                Path.Add(location.Clone());
+                Path.Insert(0, location.Clone());
         }
     }
 }
