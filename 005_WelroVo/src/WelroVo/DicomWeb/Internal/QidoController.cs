@@ -55,9 +55,9 @@ namespace WelroVo.DicomWeb.Internal
             }
             catch (Exception e)
             {
-                // Any failure, including one raised by a handler, is reported as 400 with its
-                // message and stack trace.
-                return Error(HttpStatusCode.BadRequest, e.Message + NewLine + e.StackTrace);
+                // Any failure, including one raised by a handler, is reported as 400 with a
+                // general message.
+                return Error(HttpStatusCode.BadRequest, "The search request could not be processed.");
             }
         }
     }
