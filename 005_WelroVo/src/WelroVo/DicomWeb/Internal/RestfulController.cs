@@ -211,7 +211,7 @@ namespace WelroVo.DicomWeb.Internal
 
             Int32 number;
 
-            if (Enum.TryParse(text, true, out keyword))
+            if (!(text ?? String.Empty).All(Char.IsDigit) && Enum.TryParse(text, true, out keyword))
                 return keyword;
 
             // Text that is not a keyword name is read as a hexadecimal tag, e.g. "00100010"
