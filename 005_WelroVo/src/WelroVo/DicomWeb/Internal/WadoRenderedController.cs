@@ -22,8 +22,8 @@ namespace WelroVo.DicomWeb.Internal
             IEnumerable<DicomDataSet> results = e.ResultDataSets;
             // The first result's type selection decides whether every part is produced as a
             // preview.
-            MediaTypeInfo firstType = SelectMediaType(MediaTypesFor(results.First(), true, true));
-            var preview = results.Any() || (firstType != null && firstType.IsPreview);
+            MediaTypeInfo firstType = results.Any() ? SelectMediaType(MediaTypesFor(results.First(), true, true)) : null;
+            var preview = results.Any() && (firstType != null && firstType.IsPreview);
             MultipartBuilder multipart = new MultipartBuilder();
             multipart.Add(results, ds => SelectMediaType(MediaTypesFor(ds, !preview, preview)));
             return new HttpResponseMessage(HttpStatusCode.OK) { Content = MultipartContentFactory.Create(multipart) };
