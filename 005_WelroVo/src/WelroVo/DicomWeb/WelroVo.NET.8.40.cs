@@ -128,12 +128,13 @@ namespace WelroVo.DicomWeb
 				instance = this.instanceIndex,
 				level = "series"
 			});
-			// This route has no study in its path, so only seriesuid gets an empty default here.
+			// This route has no study in its path, so studyuid and seriesuid get empty defaults here.
 			configuration.Routes.MapHttpRoute("QidoSeries1", prefix + "/series", (object)new
 			{
 				controller = "qido",
 				instance = this.instanceIndex,
 				level = "series",
+				studyuid = "",
 				seriesuid = ""
 			});
 			configuration.Routes.MapHttpRoute("QidoInstance", prefix + "/studies/{studyuid}/series/{seriesuid}/instances", (object)new
