@@ -108,8 +108,9 @@ namespace WelroVo.EventArguments
         [Obsolete("Please use Overload with 3 parameters for more accurate reporting")]
         public void Reject(byte Reason)
         {
-            // This obsolete overload sets Result and Source to 1 but never sets Rejected, so it
-            // leaves Rejected false.
+            // This obsolete overload sets Result and Source to 1 and marks the request as
+            // rejected.
+            Rejected = true;
             this.Reason = Reason;
             Source = 1;
             Result = 1;
