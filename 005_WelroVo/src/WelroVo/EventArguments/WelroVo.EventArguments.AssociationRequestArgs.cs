@@ -55,12 +55,13 @@ namespace WelroVo.EventArguments
         internal byte Result { get { return _Result; } private set { _Result = value; } }
 
         /// <summary>
-        /// This overload fills in Source and Result as 1 but leaves Rejected false.
+        /// This overload marks the request rejected and fills in Source and Result as 1.
         /// </summary>
         [Obsolete("Please use Overload with 3 parameters for more accurate reporting")]
         [EditorBrowsable(EditorBrowsableState.Never)]
         public void Reject(byte Reason)
         {
+            Rejected = true;
             this.Reason = Reason;
             Source = 1;
             Result = 1;
