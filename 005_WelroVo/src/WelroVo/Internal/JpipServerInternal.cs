@@ -148,7 +148,7 @@ namespace WelroVo.Internal {
 					// Halve the size, rounding up, while the halved image still covers the
 					// requested frame; each halving drops one resolution level, e.g. 2048 to a 512
 					// frame gives two halvings.
-					while ((s.Width + 1) / 2 >= sz.Width && (s.Height + 1) / 2 >= sz.Height) {
+					while ((s.Width > 1 || s.Height > 1) && (s.Width + 1) / 2 >= sz.Width && (s.Height + 1) / 2 >= sz.Height) {
 						s = new Size((s.Width + 1) / 2, (s.Height + 1) / 2);
 						zml--;
 						type = 2;
