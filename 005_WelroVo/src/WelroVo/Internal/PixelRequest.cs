@@ -108,7 +108,7 @@ namespace WelroVo.Internal {
 			var siz = dataSet.Size;
 			var a = Area;
 			// Rounded outward so a partly covered pixel is included.
-			return Rectangle.Ceiling(RectangleF.FromLTRB(siz.Width * a.Left, siz.Height * a.Top, siz.Width * a.Right, siz.Height * a.Bottom));
+			return Rectangle.FromLTRB((int)Math.Floor(siz.Width * a.Left), (int)Math.Floor(siz.Height * a.Top), (int)Math.Ceiling(siz.Width * a.Right), (int)Math.Ceiling(siz.Height * a.Bottom));
 		}
 		
 		/// <summary>
