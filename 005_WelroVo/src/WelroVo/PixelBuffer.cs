@@ -34,6 +34,8 @@ namespace WelroVo
 		private void SetSamples(int[] value)
 		{
 			this.samples = value;
+			this.unsignedSamples = null;
+			this.byteSamples = null;
 		}
 
 		// A 16 bit table for use by all systems that cannot use 32-bit LUTs
@@ -327,10 +329,11 @@ namespace WelroVo
 
 			// The count is clamped to the data actually present, so a descriptor that claims more
 			// entries than exist cannot index past the arrays.
-			if (count > unsignedData.Length)
+			bool packedBytes = dataAttribute.ByteLength == descriptor[0] && descriptor[2] == 8;
+			if (!packedBytes && count > unsignedData.Length)
 				count = unsignedData.Length;
 
-			if (count > signedData.Length)
+			if (!packedBytes && count > signedData.Length)
 				count = signedData.Length;
 
 			this.SetStartIndex((int)descriptor[1]);
@@ -428,7 +431,7 @@ namespace WelroVo
 			{
 				for (uint n = 0u; n < count; n++)
 				{
-					int sourceIndex = (int)(n * this.GetSlope() + this.GetIntercept()) - source.GetStartIndex();
+					int sourceIndex = (int)(((long)n + this.GetStartIndex()) * this.GetSlope() + this.GetIntercept()) - source.GetStartIndex();
 
 					// Indices that fall outside the source table are clamped to its first or last
 					// entry, never wrapped.
@@ -573,7 +576,7 @@ namespace WelroVo
 			else
 			{
 				for (int n = this.GetStartIndex(); n <= this.GetEndIndex(); n++)
-					this.GetSamples()[n] = ((n << leftShift) & mask) >> rightShift;
+					this.GetSamples()[n - this.GetStartIndex()] = ((n << leftShift) & mask) >> rightShift;
 
 				// In two's complement the lowest value sits at index 1<<highBit and the highest at
 				// (1<<highBit)-1. For highBit 11, those are -2048 and 2047, and GetScaledEndpoints
