@@ -194,9 +194,9 @@ namespace WelroVo
             // Solves Dot(N3, Anchor + t*Dir) + Distance3 = 0 for t.
             double t = (-Plane3.Distance - temp2) / isIntersect;
 
-            // This also returns null when the crossing falls within Epsilon of the anchor.
+            // The anchor itself is returned when the crossing falls within Epsilon of it.
             if (Math.Abs(t) < Epsilon)
-                return null;
+                return LineAnchor;
 
             Vector3D Return = LineAnchor + Line.Direction * (t);
 
