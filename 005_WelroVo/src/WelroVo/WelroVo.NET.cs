@@ -1075,6 +1075,7 @@ public class DicomAssociation : IDisposable
 		statuses.Clear();
 		ReturnedCommands.Clear();
 		returnedIdentifiers.Clear();
+		returnedInstances.Clear();
 	}
 
 	private AssociationSettings GetParameters()
@@ -1127,13 +1128,16 @@ public class DicomAssociation : IDisposable
 	{
 		DicomAssociation dicomAssociation;
 		// An unknown message ID leaves MoveOriginator null.
-		if (pendingOperations.ContainsKey(messageId))
+		lock (pendingOperations)
 		{
-			dicomAssociation = pendingOperations[messageId];
-		}
-		else
-		{
-			dicomAssociation = null;
+			if (pendingOperations.ContainsKey(messageId))
+			{
+				dicomAssociation = pendingOperations[messageId];
+			}
+			else
+			{
+				dicomAssociation = null;
+			}
 		}
 		MoveOriginator = dicomAssociation;
 	}
@@ -1515,7 +1519,7 @@ public class DicomAssociation : IDisposable
 			Keyword.OtherByteVRPixelData,
 			Keyword.SpectroscopyData
 		};
-		bool hasWaveform = source[Keyword.WaveformData].ExistsWithValue;
+		bool hasWaveform = source[Keyword.WaveformSequence].ExistsWithValue;
 		// The clone is deep only when waveform data is present, because the waveform items are
 		// edited below. Otherwise the original items could be altered.
 		DicomDataSet copy = source.Clone(hasWaveform) as DicomDataSet;
@@ -1531,13 +1535,13 @@ public class DicomAssociation : IDisposable
 			copy.Remove(0x5000 + offset, 0x3000);
 			copy.Remove(0x6000 + offset, 0x200C);
 		}
-		// Inside each waveform item, only the WaveformSequence is removed. The rest of the
+		// Inside each waveform item, only the WaveformData is removed. The rest of the
 		// waveform description is kept.
 		if (hasWaveform)
 		{
-			foreach (DicomDataSet waveform in copy[Keyword.WaveformData].Value as DicomDataSetCollection)
+			foreach (DicomDataSet waveform in copy[Keyword.WaveformSequence].Value as DicomDataSetCollection)
 			{
-				waveform.Remove(Keyword.WaveformSequence);
+				waveform.Remove(Keyword.WaveformData);
 			}
 		}
 		copy.RemovePrivateAttributes();
