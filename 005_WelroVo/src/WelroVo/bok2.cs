@@ -107,8 +107,8 @@ class GraphicsContext : IDrawingSurface, IDisposable
 	{
 		using (Region region = new Region(rectangle)) 
 		{
-			// Setting Clip copies the region, so it can be disposed when the using block ends.
-			this.graphics.Clip = region;
+			// IntersectClip copies the region, so it can be disposed when the using block ends.
+			this.graphics.IntersectClip(region);
 		}
 	}
 	public void SetCompositingMode(CompositingMode mode) 
@@ -226,7 +226,7 @@ class ProfileTimer
 			str = string.Concat(new object[] { str, "(", (int)(totalProcessorTime - timer.startProcessorTime).TotalMilliseconds, "/", (int)(userProcessorTime - timer.startUserTime).TotalMilliseconds, ")" });
 		}
 		LogWriter.LogMessage(null, LogLevel.L_PROFILE, ProfileTimer.Prefix() + str);
-		timer.startTime = TimeSpan.MinValue;
+		timer.startTime = ProfileTimer.clock.Elapsed;
 	}
 	internal static void Mark(ProfileTimer timer, string note) 
 	{
