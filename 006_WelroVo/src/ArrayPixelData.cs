@@ -39,7 +39,14 @@ internal class ArrayPixelData : PixelDataDecoder2, IStatusSink
 
         // Frames sit back to back in one flat array, so frame n starts at (n-1) times the frame's
         // element count.
-        Array.Copy(this.FrameArray, (frame - 1) * frameLength, buffers.GetArray(), 0L, (long)frameLength);
+        if (this.FrameArray is short[])
+        {
+            Buffer.BlockCopy(this.FrameArray, (int)((frame - 1) * frameLength * 2L), buffers.GetArray(), 0, (int)(frameLength * 2L));
+        }
+        else
+        {
+            Array.Copy(this.FrameArray, (frame - 1) * frameLength, buffers.GetArray(), 0L, (long)frameLength);
+        }
         return new PixelImageData(buffers, dataSet);
     }
 
