@@ -342,9 +342,9 @@ internal class BitMath : ICloneable
 				scaledPrecinctBottom[i][num10] = new int[num15 * num16];
 				for (int num18 = 0; num18 < num15 * num16; num18++)
 				{
-					precinctLeft[i][num10][num18] = (GetResolutionLeft(i, num10) / GetPrecinctWidth(i, num10) + num18 % num15) * GetPrecinctWidth(i, num10);
+					precinctLeft[i][num10][num18] = (ComputeResolutionLeft(i, num10) / GetPrecinctWidth(i, num10) + num18 % num15) * GetPrecinctWidth(i, num10);
 					precinctRight[i][num10][num18] = precinctLeft[i][num10][num18] + GetPrecinctWidth(i, num10);
-					precinctTop[i][num10][num18] = (GetResolutionTop(i, num10) / GetPrecinctWidth(i, num10) + num18 / num15) * GetPrecinctHeight(i, num10);
+					precinctTop[i][num10][num18] = (ComputeResolutionTop(i, num10) / GetPrecinctHeight(i, num10) + num18 / num15) * GetPrecinctHeight(i, num10);
 					precinctBottom[i][num10][num18] = precinctTop[i][num10][num18] + GetPrecinctHeight(i, num10);
 					scaledPrecinctLeft[i][num10][num18] = GetPrecinctLeft(num10, i, num18) * num13;
 					scaledPrecinctRight[i][num10][num18] = GetPrecinctRight(num10, i, num18) * num13;
@@ -680,7 +680,12 @@ internal class BitMath : ICloneable
 
 	public void BuildCodeBlocks(ByteStream.AccessMode mode)
 	{
-		CodeBlocks = new BlockSet[Resolutions[0].DecompositionLevels + 1, (int)codingParams.ComponentCount][];
+		int maxLevels = 0;
+		for (int c = 0; c < codingParams.ComponentCount; c++)
+		{
+			maxLevels = Math.Max(maxLevels, Resolutions[c].DecompositionLevels);
+		}
+		CodeBlocks = new BlockSet[maxLevels + 1, (int)codingParams.ComponentCount][];
 		for (int component = 0; component < codingParams.ComponentCount; component++)
 		{
 			byte levels = Resolutions[component].DecompositionLevels;
