@@ -96,6 +96,6 @@ internal class CompressionPlanner
         if (!targetIsLossy)
             return;
 
-        compressor = CodecGlobal.CreateCompressor(CodecOperation.Compress, sourceSyntax, true);
+        compressor = CodecGlobal.CreateCompressor(CodecOperation.Compress, targetSyntax, true);
     }
 }
