@@ -176,9 +176,9 @@ internal class DicomJsonStreams : BulkDataUriLinker
 					{
 						for (int i = 0; i < new_array.Length; i++)
 						{
-							// Parsed as float, so a DS value keeps only single precision, and the
-							// parse uses the current culture.
-							new_array[i] = float.Parse(new_array[i].ToString());
+							// Parsed as double with the invariant culture, so '.' is the decimal
+							// separator whatever the machine's settings.
+							new_array[i] = double.Parse(Convert.ToString(new_array[i], CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture);
 						}
 					}
 
