@@ -195,7 +195,7 @@ internal abstract class FragmentedValueCodec : Loggable
 						{
 							throw new DicomException(this, 58);
 						}
-						Fragments.AppendByte(segment, (byte)0);
+						Fragments.AppendByte(source, (byte)0);
 					}
 				}
 				catch (DicomException exception)
