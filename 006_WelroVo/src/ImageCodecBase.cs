@@ -542,7 +542,7 @@ internal abstract partial class ImageCodecBase
 	protected void WriteCoefficient(HuffmanTable table, byte value)
 	{
 		ushort extended = value;
-		if (extended > 128)
+		if (extended >= 128)
 		{
 			extended = (ushort)(extended | 65280);
 		}
@@ -789,7 +789,7 @@ internal abstract partial class ImageCodecBase
 
 	protected virtual void WriteScanHeader(byte first, byte last)
 	{
-		this.WriteMarker(JpegMarker.StartOfScan, 6 + (scanComponentCount * 2));
+		this.WriteMarker(JpegMarker.StartOfScan, 6 + ((last - first + 1) * 2));
 		WriteByte((byte)(last - first + 1));
 		int index = first;
 
