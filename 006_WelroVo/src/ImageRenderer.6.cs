@@ -236,7 +236,8 @@ internal partial class ImageRenderer
                 Usage = ResourceUsage.Default
             },
             new DataRectangle(stream.DataPointer, width * Marshal.SizeOf(typeof(T))));
-            using (ShaderResourceView view = new ShaderResourceView(this.Device(), Texture2DResource.ToTexture2D(texture)))
+            using (var texture2D = Texture2DResource.ToTexture2D(texture))
+            using (ShaderResourceView view = new ShaderResourceView(this.Device(), texture2D))
             {
                 stage.SetShaderResource(slot, view);
             }
@@ -262,7 +263,8 @@ internal partial class ImageRenderer
             }
 
             Texture2DResource texture = this.CreateTextureFromData(new Texture2DDescription() { ArraySize = 1, Format = format, BindFlags = BindFlags.ShaderResource, Width = grid.GetLength(0), Height = grid.GetLength(1), CpuAccessFlags = CpuAccessFlags.None, MipLevels = 1, SampleDescription = new SampleDescription(1, 0), Usage = ResourceUsage.Default }, new DataRectangle(stream.DataPointer, grid.GetLength(0) * Marshal.SizeOf(typeof(T))));
-            using (var view = new ShaderResourceView(this.Device(), Texture2DResource.ToTexture2D(texture)))
+            using (var texture2D = Texture2DResource.ToTexture2D(texture))
+            using (var view = new ShaderResourceView(this.Device(), texture2D))
             {
                 using (RenderContext context = this.Owner())
                 {
