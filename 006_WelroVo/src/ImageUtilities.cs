@@ -977,12 +977,12 @@ internal static class ImageUtilities
 
     public static bool IsJpegLosslessOrExtended(string syntax)
     {
-        if (syntax == (string)TransferSyntaxes.JPEGBaseline)
+        if (syntax == (string)TransferSyntaxes.JPEGLossless)
         {
             return true;
         }
 
-        return syntax == (string)TransferSyntaxes.JPEGExtended;
+        return syntax == (string)TransferSyntaxes.JPEGLosslessFirstOrder;
     }
 
     public static bool IsJpeg2000(string syntax)
@@ -1036,19 +1036,19 @@ internal static class ImageUtilities
         ushort signThreshold = (ushort)(mask / 2);
         if (!signed)
         {
-            signThreshold = 32767;
+            signThreshold = ushort.MaxValue;
         }
 
         if (hasPadding)
         {
-            for (int i = 0; i < data.Length - 1; i++)
+            for (int i = 0; i < data.Length; i++)
             {
-                ushort value = (ushort)(data[i] & mask);
+                int value = data[i] & mask;
                 if (value == paddingValue)
                     continue;
 
                 if (value > signThreshold)
-                    value = (ushort)(value - mask - 1);
+                    value = value - mask - 1;
 
                 if (value < min)
                     min = value;
@@ -1059,11 +1059,11 @@ internal static class ImageUtilities
         }
         else
         {
-            for (int i = 1; i < data.Length - 1; i++)
+            for (int i = 0; i < data.Length; i++)
             {
-                ushort value = (ushort)(data[i] & mask);
+                int value = data[i] & mask;
                 if (value > signThreshold)
-                    value = (ushort)(value - mask - 1);
+                    value = value - mask - 1;
 
                 if (value < min)
                     min = value;
@@ -1226,7 +1226,10 @@ internal static class ImageUtilities
             bitmap.UnlockBits(data);
             if (swapChannels)
             {
-                SwapRedBlue(destination, bytesPerSample, frameLength);
+                byte[] frameBytes = NewByteArray(frameLength);
+                Buffer.BlockCopy(destination, destinationOffset - frameLength, frameBytes, 0, frameLength);
+                SwapRedBlue(frameBytes, bytesPerSample, frameLength);
+                Buffer.BlockCopy(frameBytes, 0, destination, destinationOffset - frameLength, frameLength);
             }
 
             Color[] paletteEntries = image.Palette.Entries;
@@ -1235,7 +1238,7 @@ internal static class ImageUtilities
             // level.
             if (samplesPerPixel == 1 && (image.Palette?.Entries?.Any()).Value)
             {
-                for (int i = 0; i < frameLength; i++)
+                for (int i = destinationOffset - frameLength; i < destinationOffset; i++)
                 {
                     destination[i] = paletteEntries[destination[i]].G;
                 }
