@@ -369,8 +369,8 @@ internal class JpegLosslessCodec : ImageCodecBase
 		}
 
 		this.SkipBits(0);
-		// Only the first row is decoded with predictor 1. Every row after it uses Selection, even
-		// a row that follows a restart.
+		// The first row, and the first row after each restart, is decoded with predictor 1. Every
+		// other row uses Selection.
 		byte predictor = 1;
 
 		if (words == null)
@@ -384,7 +384,7 @@ internal class JpegLosslessCodec : ImageCodecBase
 				}
 
 				this.DecodeByteRow(bytes, tables, rowStride, row * rowStride, pixelStride, rowStride, predictor, initial, (row == frameHeight - 1));
-				predictor = this.Selection;
+				predictor = awf ? (byte)1 : this.Selection;
 			}
 		}
 		else
@@ -397,7 +397,7 @@ internal class JpegLosslessCodec : ImageCodecBase
 				}
 
 				this.DecodeWordRow(words, tables, rowStride, row * rowStride, pixelStride, rowStride, predictor, initial, (row == frameHeight - 1));
-				predictor = this.Selection;
+				predictor = awf ? (byte)1 : this.Selection;
 			}
 		}
 	}
@@ -605,9 +605,9 @@ internal class JpegLosslessCodec : ImageCodecBase
 			}
 		}
 
-		// avq counts the samples decoded so far. A restart is therefore only detected at the end
+		// avq counts the pixels decoded so far. A restart is therefore only detected at the end
 		// of a row, so the restart interval has to be a whole number of rows to line up.
-		avq += (length - 1);
+		avq += (length / pixelStride - 1);
 
 		// No restart is expected after the final row.
 		awf = (restartInterval != 0 && avq % restartInterval == 0 && !(lastRow));
@@ -716,7 +716,7 @@ internal class JpegLosslessCodec : ImageCodecBase
 				break;
 		}
 
-		avq += (length - 1);
+		avq += (length / pixelStride - 1);
 
 		awf = (restartInterval != 0 && avq % restartInterval == 0 && !(lastRow));
 
