@@ -214,13 +214,13 @@ internal class JpegLsCodec : ImageCodecBase
 
                 if (bufferWords != null)
                 {
-                    for (int i = 0; i < words.Length; i++)
-                        bufferWords[i * 3 + frameIndex] = words[i];
+                    for (int i = 0; i < frameWidth * frameHeight; i++)
+                        bufferWords[i * frameComponentCount + frameIndex] = words[i * scanComponentCount + scanIndex];
                 }
                 else
                 {
-                    for (int i = 0; i < bytes.Length; i++)
-                        bufferBytes[i * 3 + frameIndex] = bytes[i];
+                    for (int i = 0; i < frameWidth * frameHeight; i++)
+                        bufferBytes[i * frameComponentCount + frameIndex] = bytes[i * scanComponentCount + scanIndex];
                 }
             }
         }
