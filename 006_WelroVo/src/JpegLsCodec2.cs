@@ -48,7 +48,8 @@ internal class JpegLsCodec2 : SimpleCodec
 		else
 		{
 			ushort[] buffer = ImageUtilities.NewUShortArray((long)(destinationArray.Length / 2));
-			new JpegLsCodec(args.SourceStream, buffer, args.ReadBehaviour);
+			JpegLsCodec decoder = new JpegLsCodec(args.SourceStream, buffer, args.ReadBehaviour);
+			decoder.ParseNextMarker(false);
 			Buffer.BlockCopy(buffer, 0, destinationArray, 0, destinationArray.Length);
 		}
 		object value = null;
