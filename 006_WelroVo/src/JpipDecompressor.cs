@@ -376,7 +376,6 @@ internal class JpipDecompressor : PixelDecompressor, IDecodeSession, IDecompress
             }
             lock (this.queueLock)
             {
-                this.needsRefresh = false;
                 // A request is recorded as decoded only if its data had been fetched when decoding
                 // began. That way a decode of partial data does not satisfy later IsReady checks.
                 if (queued)
@@ -435,10 +434,13 @@ internal class JpipDecompressor : PixelDecompressor, IDecodeSession, IDecompress
                 int count;
                 // The whole body is buffered before parsing, because ParseMessages checks lengths
                 // against the stream length.
-                while ((count = responseStream.Read(chunk, 0, chunk.Length)) > 0)
+                using (response)
                 {
-                    buffer.Write(chunk, 0, count);
-                    received += count;
+                    while ((count = responseStream.Read(chunk, 0, chunk.Length)) > 0)
+                    {
+                        buffer.Write(chunk, 0, count);
+                        received += count;
+                    }
                 }
                 buffer.Position = 0L;
                 result = this.ParseMessages(buffer);
