@@ -15,6 +15,11 @@ internal static class JpipWorkerPool
     internal static List<FrameSourceBase> PendingItems;
 
     /// <summary>
+    /// Serialises picking a job so that only one worker can take it
+    /// </summary>
+    private static readonly object DequeueLock = new object();
+
+    /// <summary>
     /// Starts two workers per configured thread count: ordinary workers take any job, primary
     /// workers only take jobs whose result is cached. All are background threads so they never keep
     /// the process alive.
@@ -63,28 +68,31 @@ internal static class JpipWorkerPool
         FrameSourceBase job = null;
         int priority = int.MinValue;
 
-        // Queued jobs are scanned first, then each live viewer's own list; only strictly higher
-        // priority replaces a candidate, so on ties the earliest one found wins.
-        SelectJob(PendingItems, ref job, ref priority, A_0);
-
-        foreach (WeakReference reference in DicomGlobal.weakReferences)
+        lock (DequeueLock)
         {
-            DicomViewer viewer = reference.Target as DicomViewer;
-            if (viewer != null)
-                SelectJob(viewer.p(), ref job, ref priority, A_0);
-        }
+            // Queued jobs are scanned first, then each live viewer's own list; only strictly higher
+            // priority replaces a candidate, so on ties the earliest one found wins.
+            SelectJob(PendingItems, ref job, ref priority, A_0);
 
-        // The chosen job may come from a viewer list rather than the pending list, so removal only
-        // happens when it is actually present there.
-        lock (PendingItems)
-        {
-            if (PendingItems.Contains(job))
-                PendingItems.Remove(job);
-        }
+            foreach (WeakReference reference in DicomGlobal.weakReferences)
+            {
+                DicomViewer viewer = reference.Target as DicomViewer;
+                if (viewer != null)
+                    SelectJob(viewer.p(), ref job, ref priority, A_0);
+            }
 
-        // Null when nothing is eligible; the caller then sleeps and polls again.
-        if (job != null)
-            job.Commit();
+            // The chosen job may come from a viewer list rather than the pending list, so removal only
+            // happens when it is actually present there.
+            lock (PendingItems)
+            {
+                if (PendingItems.Contains(job))
+                    PendingItems.Remove(job);
+            }
+
+            // Null when nothing is eligible; the caller then sleeps and polls again.
+            if (job != null)
+                job.Commit();
+        }
         return job;
     }
 
