@@ -735,17 +735,23 @@ internal class Logger
     // This is a low level last resort method to write to Windows Event Log
     private static void WriteToEventLog(string message)
     {
-        // Creating an event source needs administrative rights. If this throws, the exception goes
-        // back to the caller of WriteMessage.
+        // Creating an event source needs administrative rights. If this throws, the message is
+        // dropped.
         string console = "WelroVo.NET";
         string text = "Application";
-        if (!EventLog.SourceExists(console))
+        try
         {
-            EventLog.CreateEventSource(console, text);
-        }
+            if (!EventLog.SourceExists(console))
+            {
+                EventLog.CreateEventSource(console, text);
+            }
 
-        // Errors in the whole Loggeing process are written here...
-        EventLog.WriteEntry(console, message, EventLogEntryType.Error);
+            // Errors in the whole Loggeing process are written here...
+            EventLog.WriteEntry(console, message, EventLogEntryType.Error);
+        }
+        catch (Exception)
+        {
+        }
     }
 
     private static bool IsFileEnabled(Loggable source, LogLevel level)
@@ -856,7 +862,7 @@ internal class Logger
                 // origin, so cycle boundaries line up across restarts.
                 int num = cycleStart/cycleMinutes;
                 int num2 = ImageUtilities.MinutesSince2000()/cycleMinutes;
-                if (num != num2)
+                if (num != num2 && startPath != null)
                 {
                     // Time has rolled over a Log Cycle - so start a new log, pushing this one down.
                     Writer.WriteLine("Log continues .......");
