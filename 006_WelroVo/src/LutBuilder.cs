@@ -52,6 +52,8 @@ internal class LutBuilder
     private void SetTable(int[] table)
     {
         m_Table = table;
+        m_Table16 = null;
+        m_Bytes = null;
     }
 
     /// <summary> Gets the table entries as unsigned 16-bit values. </summary>
@@ -365,7 +367,7 @@ internal class LutBuilder
         if (count == 0)
             count = 65536;
 
-        if (count > unsignedData.Length)
+        if (count > unsignedData.Length && !(dataAttribute.DataLength == descriptor[0] && descriptor[2] == 8))
             count = unsignedData.Length;
 
         SetMinIndex((int)descriptor[1]);
