@@ -264,10 +264,10 @@ internal class LutData
 
         MaxValue = num4;
         MinValue = num3;
-        // MinValue is forced to 0 and LastIndex rebased to num - 1, so after this load the range
-        // starts at zero whatever table.MinValue was.
-        MinValue = 0;
-        LastIndex = num - 1;
+        // MinValue keeps the smallest entry seen and LastIndex stays relative to FirstIndex, so
+        // after this load the range starts at table.MinValue.
+        MinValue = num3;
+        LastIndex = FirstIndex + num - 1;
         return true;
     }
 }
