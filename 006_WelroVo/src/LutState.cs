@@ -526,7 +526,7 @@ internal class LutState : Timestamped, IComparable<LutState>
             if (hasPresentationState && image.HasFeature(PresentationStateFeatures.PresentationTransform))
             {
                 cacheable = false;
-                applyPresentation &= presentationTable.LoadFromDataSet(state, Keyword.PresentationLUTSequence, voiSetting);
+                applyPresentation &= presentationTable.LoadFromDataSet(state, Keyword.PresentationLUTSequence, presentationSetting);
             }
             else if (image.ExplicitPresentationLUT != null)
             {
@@ -534,7 +534,7 @@ internal class LutState : Timestamped, IComparable<LutState>
             }
             else
             {
-                applyPresentation &= presentationTable.LoadFromDataSet(state, Keyword.PresentationLUTSequence, voiSetting);
+                applyPresentation &= presentationTable.LoadFromDataSet(state, Keyword.PresentationLUTSequence, presentationSetting);
             }
 
             cacheable &= !applyPresentation;
