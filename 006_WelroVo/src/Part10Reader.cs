@@ -263,7 +263,7 @@ internal abstract class Part10Reader : FragmentedValueCodec
 		{
 			if (phase == Phase.First)
 			{
-				ByteCount = prefixAtStart ? 132 : 0;
+				ByteCount = prefixAtStart ? 4 : 0;
 				Fragments.yg(TagKind.Default2, (uint)ByteCount);
 			}
 			if (!string.IsNullOrEmpty(dataSet.OverrideTS))
