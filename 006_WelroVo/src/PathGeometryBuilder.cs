@@ -69,14 +69,16 @@ internal class PathGeometryBuilder : IRenderTarget, IDisposable {
                 line[(j + 2) % line.Length],
                 tension));
         }
-        // The last segment repeats the final point as its successor; Math.Max keeps a two-point
-        // line at index 0.
-        sink.AddBezier(CreateBezier(
-            line[Math.Max(0, line.Length - 3)],
-            line[line.Length - 2],
-            line[line.Length - 1],
-            line[line.Length - 1],
-            tension));
+        // The last segment repeats the final point as its successor; a two-point line is already
+        // covered by the first segment, so it is skipped there.
+        if (line.Length > 2) {
+            sink.AddBezier(CreateBezier(
+                line[Math.Max(0, line.Length - 3)],
+                line[line.Length - 2],
+                line[line.Length - 1],
+                line[line.Length - 1],
+                tension));
+        }
         sink.EndFigure(SharpDX.Direct2D1.FigureEnd.Open);
         points.AddRange(line);
     }
