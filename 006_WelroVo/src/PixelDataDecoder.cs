@@ -177,9 +177,11 @@ internal abstract class PixelDataDecoder : IDisposable
                 // The padding range is inclusive. Without a range limit it covers only the single
                 // padding value.
                 short paddingEnd = paddingLimit.ExistsWithValue ? paddingLimit.ReadInt16() : paddingStart;
+                // The scaled output is unsigned (the caller sets PixelRepresentation 0), so padding
+                // becomes 0, or 2^BitsStored - 1 under MONOCHROME1, as for unsigned data.
                 ushort replacement = dataSet.EffectivePhotometricInterpretation == "MONOCHROME1"
                     ? (ushort)(Math.Pow(2d, options.Source.BitsStored) - 1d)
-                    : (ushort)(Math.Pow(2d, options.Source.BitsStored) * -1d);
+                    : (ushort)0;
                 for (var index = 0u; index < count; index++)
                 {
                     var value = (short)words[(int)index];
@@ -561,11 +563,14 @@ internal abstract class PixelDataDecoder : IDisposable
         var bitsAllocated = dataSet.BitsAllocated;
         var pixelCount = dataSet.Size.Width * dataSet.Size.Height;
         var offset = (frame - 1) * pixelCount * bitsAllocated;
-        for (var index = 0; index < pixelCount; index++)
+        lock (target)
         {
-            var byteIndex = (offset + index) * bitsAllocated / 8;
-            var shift = offset + index - byteIndex * 8;
-            target[byteIndex] |= (byte)((source[index] & mask) << shift);
+            for (var index = 0; index < pixelCount; index++)
+            {
+                var byteIndex = (offset + index) * bitsAllocated / 8;
+                var shift = offset + index - byteIndex * 8;
+                target[byteIndex] |= (byte)((source[index] & mask) << shift);
+            }
         }
         // The counter is shared by all frames, so only the call that completes the final frame
         // returns the packed buffer.
