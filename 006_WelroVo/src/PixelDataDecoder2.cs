@@ -225,7 +225,7 @@ internal abstract class PixelDataDecoder2 : PixelDecoderBase, IStatusSink
     {
       // If the array does not fit the expanded size, it is checked against the packed native size,
       // and those frames are expanded afterwards.
-      matches = (long)((native_length + 1u) & 0xfffffffeu) == ((value.Length * elem_size + 1) & -2);
+      matches = ((frame_count * (long)native_length + 1L) & -2L) == ((value.Length * elem_size + 1) & -2);
       frame_length = native_length;
       needs_decoding = true;
     }
