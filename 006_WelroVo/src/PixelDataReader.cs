@@ -146,7 +146,7 @@ internal class PixelDataReader : PixelDataCodec
             if (fragment >= 0 && FrameOffsets.Length > fragment)
             {
                 index = fragment;
-                position = FrameOffsets[fragment];
+                position = FrameOffsets[fragment] + dataOffset;
             }
             else
             {
