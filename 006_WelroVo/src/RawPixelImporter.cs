@@ -15,10 +15,14 @@ internal class RawPixelImporter : IImporter
 	public bool Import(ImportArguments args)
 	{
 		StringBuilder stringBuilder = new StringBuilder();
-		byte value;
-		while ((value = (byte)args.SourceStream.ReadByte()) != 10)
+		int value;
+		while ((value = args.SourceStream.ReadByte()) != 10)
 		{
-			stringBuilder.Append(Encoding.ASCII.GetString(new byte[1] { value }));
+			if (value < 0)
+			{
+				throw new InvalidDataException("Unexpected end of header");
+			}
+			stringBuilder.Append(Encoding.ASCII.GetString(new byte[1] { (byte)value }));
 		}
 		string[] array = stringBuilder.ToString().Split(' ', '\t');
 		int index = 0;
@@ -74,7 +78,16 @@ internal class RawPixelImporter : IImporter
 			throw new InvalidDataException("Pixel data size exceeds the available data");
 		}
 		byte[] pixels = DicomHelpers.CreateByteArray(((long)count + 1) & -2L);
-		args.SourceStream.Read(pixels, 0, count);
+		int offset = 0;
+		while (offset < count)
+		{
+			int read = args.SourceStream.Read(pixels, offset, count - offset);
+			if (read <= 0)
+			{
+				break;
+			}
+			offset += read;
+		}
 		if (wide == 2)
 		{
 			for (int i = 0; i < count / 2; i++)
