@@ -79,7 +79,7 @@ internal class RleCodec : SimpleCodec
             throw new DicomException(61);
 
         planes = segments / bytesPerSample;
-        sampleSize = (uint)((args.BitsAllocated + 7) / 8);
+        sampleSize = bytesPerSample;
         if (args.Planarconfig == 0)
         {
             pixelStride = (uint)(args.Planes * (long)sampleSize);
@@ -166,8 +166,8 @@ internal class RleCodec : SimpleCodec
         else
             source = ImageUtilities.IntsToBytesCopy((int[])o); // default image type Int32
 
-        // max size of compressed segment +20%, plus the segment header
-        writer = ImageUtilities.NewByteArray((long)(uint)(source.Length * 1.2) + 64);
+        // max size of compressed segments is twice the input, plus the segment header
+        writer = ImageUtilities.NewByteArray((long)source.Length * 2 + 64);
         Size s = args.Size;
         int width = s.Width;
         s = args.Size;
@@ -190,7 +190,7 @@ internal class RleCodec : SimpleCodec
         {
             // individual color bands are stored separately
             step = bytesPerPixel;
-            planeLength = (uint)(width * height);
+            planeLength = (uint)(width * height * bytesPerPixel);
         }
 
         for (uint plane = 0; plane < args.Planes; plane++)
