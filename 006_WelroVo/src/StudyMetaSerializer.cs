@@ -173,7 +173,7 @@ internal class StudyMetaSerializer
 			}
 			// Only tags equal in every instance stay shared; those are then removed from each
 			// instance so each value is stored once.
-			series.NormalizedInstanceAttributes.Attributes.RemoveAll((AttrType attr) => !attr.normalised);
+			series.NormalizedInstanceAttributes.Attributes.RemoveAll((AttrType attr) => !attr.normalised || series.Instances.Any((InstanceType instance) => instance.Attributes == null || !instance.Attributes.Any((AttrType a) => a.tag == attr.tag)));
 			foreach (AttrType normalized in series.NormalizedInstanceAttributes.Attributes)
 			{
 				foreach (InstanceType instance in series.Instances)
@@ -214,7 +214,7 @@ internal class StudyMetaSerializer
 		// Study-level values must agree across instances; a second, different non-empty value
 		// raises an error instead of being dropped.
 		IEnumerable<AttrType> enumerable = from attr in attributes
-		                                   where attr.tag == tag && !string.IsNullOrEmpty(attr.val)
+		                                   where attr.tag == tag
 		                                   select attr;
 		if (!enumerable.Any())
 		{
@@ -223,8 +223,17 @@ internal class StudyMetaSerializer
 		else if (attribute.VR != "SQ")
 		{
 			AttrType converted = ConvertPrimitiveAttribute(attribute);
+			if (string.IsNullOrEmpty(converted.val))
+			{
+				return;
+			}
+			if (!enumerable.Any((AttrType attr) => !string.IsNullOrEmpty(attr.val)))
+			{
+				attributes[attributes.IndexOf(enumerable.First())] = converted;
+				return;
+			}
 			IEnumerable<AttrType> enumerable2 = from attr in enumerable
-			                                    where attr.val != converted.val
+			                                    where !string.IsNullOrEmpty(attr.val) && attr.val != converted.val
 			                                    select attr;
 			if (enumerable2.Any())
 			{
@@ -456,10 +465,10 @@ internal class StudyMetaSerializer
 			dataSet.Add(keyword, attr.vr, attr.val);
 			return;
 		}
-		// Empty parts between backslashes are dropped, so "a\\\\b" gives two values; a value made
+		// Empty parts between backslashes are kept, so each value stays at its position; a value made
 		// only of separators gives nothing and is logged.
-		string[] values = attr.val.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
-		if (!values.Any())
+		string[] values = attr.val.Split(new char[] { '\\' }, StringSplitOptions.None);
+		if (!values.Any((string v) => v.Length > 0))
 		{
 			LogWarning("NULL value in tag = " + attr.tag);
 			return;
