@@ -61,8 +61,8 @@ internal class SubStream : System.IO.Stream
 			this.position += offset;
 			break;
 		case System.IO.SeekOrigin.End:
-			// Offset is subtracted from Length, so a positive value moves back from the end.
-			this.position = Length - offset;
+			// Offset is added to Length, so a negative value moves back from the end.
+			this.position = Length + offset;
 			break;
 		}
 		return this.position;
