@@ -13,9 +13,13 @@ internal class VarintCodec
         bool flag;
         do
         {
-            // ReadByte returns -1 at end of stream, which has bit 7 set, so the loop keeps reading
-            // past the end.
+            // ReadByte returns -1 at end of stream, which has bit 7 set, so the end of the stream
+            // is rejected before decoding.
             long num = (long)stream.ReadByte();
+            if (num < 0L)
+            {
+                throw new EndOfStreamException();
+            }
             // Big-endian base-128: each byte adds 7 bits below those already read, e.g. 0x81 0x00
             // gives 128.
             codec.Value = (codec.Value << 7) + (num & 127L);
