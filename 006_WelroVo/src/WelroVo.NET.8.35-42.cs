@@ -50,7 +50,7 @@ internal class EncapsulatedPixelReader : PixelDataCodec, IStatusSink {
         }
         WelroVo.EventArguments.ValidateFragmentsArgs args = new WelroVo.EventArguments.ValidateFragmentsArgs();
         args.Fragments = fragments;
-        if (args.BasicOffsetTable != null) {
+        if (FrameOffsets != null) {
             args.BasicOffsetTable = FrameOffsets.Clone() as uint[];
         }
         args.DataSet = dataSet;
@@ -114,7 +114,7 @@ internal class StreamPixelReader : PixelDataReader {
         uint total = 0u;
         if (phase != Phase.First) {
             if (phase == Phase.Second || phase == Phase.Last) {
-                base.GetEncodedLength(source, phase, dataSet, length);
+                total = base.GetEncodedLength(source, phase, dataSet, length);
             }
             return total;
         }
