@@ -155,7 +155,7 @@ internal partial class ImageRenderer : SharpDX.Component, IViewerRenderer, IDisp
                     float windowWidth = maxValue - minValue;
                     // Default window when no VOI is built; for a 0..4095 range it gives width 4095
                     // and centre 2048.5.
-                    float windowCenter = (maxValue + 2f) / 2f;
+                    float windowCenter = (maxValue + minValue + 2f) / 2f;
                     VoiLUTFunction voiFunction = VoiLUTFunction.Linear;
                     LutData voiLut = null;
                     if (EnumHelper.a(flags, ViewFlags.Selected))
