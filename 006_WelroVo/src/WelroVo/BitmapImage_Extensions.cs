@@ -54,8 +54,8 @@ namespace WelroVo
 
         private static void Save(BitmapImage BitmapImage, Stream OutputStream, BitmapEncoder Encoder)
         {
-            // Errors while encoding or writing are logged and swallowed, so the caller gets no
-            // exception and the stream may hold partial output.
+            // Errors while encoding or writing are logged and rethrown to the caller; the stream
+            // may hold partial output.
             try
             {
                 BitmapFrame outputFrame = BitmapFrame.Create(BitmapImage);
@@ -66,6 +66,7 @@ namespace WelroVo
             {
                 Logger.LogMessage(null, LogLevel.L_ERROR, "Exception while saving BitmapImage");
                 Logger.LogMessage(null, LogLevel.L_ERROR, Ex.Message);
+                throw;
             }
         }
     }
