@@ -461,8 +461,8 @@ namespace WelroVo
             else if (operation == DicomOperation.N_CREATE)
             {
                 // For N-CREATE, when the request carried no instance UID, the UID from the result
-                // dataset is echoed back. This path reads result without a null check.
-                if (command.GetAttributeByKeyword(Keyword.AffectedSOPInstanceUID).String == "" && result.GetAttributeByKeyword(Keyword.SOPInstanceUID).String != "")
+                // dataset is echoed back.
+                if (command.GetAttributeByKeyword(Keyword.AffectedSOPInstanceUID).String == "" && result != null && result.GetAttributeByKeyword(Keyword.SOPInstanceUID).String != "")
                     response.AddText(Keyword.AffectedSOPInstanceUID, result.GetAttributeByKeyword(Keyword.SOPInstanceUID).String);
             }
             if ((status >> 8 == 167 || status >> 8 == 169 || status >> 12 == 12) && errors != null)
@@ -1020,7 +1020,7 @@ namespace WelroVo
             // Bulk data is stripped only for a NoBulkData retrieve; any other retrieve type sends
             // the dataset as it was supplied.
             if (RequestingQuery.RetrieveType != RetrieveType.NoBulkData) return dataSet;
-            bool hasWaveforms = dataSet[Keyword.WaveformData].ExistsWithValue;
+            bool hasWaveforms = dataSet[Keyword.WaveformSequence].ExistsWithValue;
             // The dataset is cloned before anything is removed, so the caller's dataset keeps its
             // pixel and overlay data.
             DicomDataSet result = dataSet.Clone(hasWaveforms) as DicomDataSet;
@@ -1037,8 +1037,8 @@ namespace WelroVo
             }
             if (hasWaveforms)
             {
-                foreach (DicomDataSet item in result[Keyword.WaveformData].Value as DicomDataSetCollection)
-                    item.Remove(Keyword.WaveformSequence);
+                foreach (DicomDataSet item in result[Keyword.WaveformSequence].Value as DicomDataSetCollection)
+                    item.Remove(Keyword.WaveformData);
             }
             result.RemovePrivateAttributes();
             return result;
