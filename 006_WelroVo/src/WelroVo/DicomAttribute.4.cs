@@ -141,11 +141,15 @@ namespace WelroVo
 			if (value is Stream)
 			{
 				Stream stream = (Stream)value;
-				// This reads from the stream's current position and reads only once. The buffer is
-				// sized from the total Length, so a stream not at its start, or a short read,
-				// leaves trailing zeros.
-				byte[] buffer = new byte[stream.Length];
-				stream.Read(buffer, 0, (int)stream.Length);
+				// This reads from the stream's current position to its end, repeating reads until
+				// the buffer, sized from the bytes that remain, is filled or the stream ends.
+				byte[] buffer = new byte[stream.Length - stream.Position];
+				int offset = 0;
+				int read;
+				while (offset < buffer.Length && (read = stream.Read(buffer, offset, buffer.Length - offset)) > 0)
+				{
+					offset += read;
+				}
 				return buffer;
 			}
 			switch (typeCode)
