@@ -168,7 +168,7 @@ namespace WelroVo {
 						codec.ReadByteArrayValue(phase, ref skipped, chunk, TagKind.Default2);
 						remaining -= chunk;
 					}
-					size = length;
+					size += length;
 					return size;
 				}
 			}
@@ -284,6 +284,7 @@ namespace WelroVo {
 						// Stream offset counts nesting depth here and is checked against
 						// MaximumNesting on entry; every path below must decrement it again.
 						codec.SetStreamOffset(codec.GetStreamOffset() + 1);
+						var savedSequenceSyntax = codec.TransferSyntax;
 						if (codec.IsExplicitLength && phase != Phase.First
 							&& (codec.GetWriteBehaviours().DontCompressIcons
 								|| ImageUtilities.IsLossySyntax(codec.TransferSyntax)
@@ -350,6 +351,8 @@ namespace WelroVo {
 								sequenceSize += codec.WriteUInt16(phase, (ushort)0xE0DD);
 							size += sequenceSize;
 							codec.SetStreamOffset(codec.GetStreamOffset() - 1);
+							if (phase != Phase.First)
+								codec.TransferSyntax = savedSequenceSyntax;
 						}
 					}
 
