@@ -85,7 +85,7 @@ namespace WelroVo
                 case 17988: // FD
                     if (index == -1)
                         return ToDoubleArray().Length;
-                    if (whole)
+                    if (whole && index == 0)
                         return ToDoubleArray();
                     return GetDouble(index - 1);
                 case 17996: // FL
