@@ -165,13 +165,12 @@ namespace WelroVo
             if (Value == null)
                 return "";
 
-            // US goes through integerFormat only when a format is given. UL, OL, SS and SL always
-            // go through it.
-            if ((integerFormat != "" && ValueRepresentation == VrUS)
+            // US, UL, OL, SS and SL go through integerFormat only when a format is given.
+            if (integerFormat != "" && (ValueRepresentation == VrUS
                 || ValueRepresentation == VrUL
                 || ValueRepresentation == VrOL
                 || ValueRepresentation == VrSS
-                || ValueRepresentation == VrSL)
+                || ValueRepresentation == VrSL))
                 return string.Format(integerFormat, Value);
 
             return Value.ToString();
