@@ -105,7 +105,7 @@ namespace WelroVo
                                 if (State == RenderMode.Default2)
                                 {
                                         OfferedSyntaxes.Clear();
-                                        foreach (string v in value)
+                                        foreach (string v in value ?? new string[0])
                                         {
                                                 if (v != null && v != "")
                                                         OfferedSyntaxes.Add(new AssociationProtocol.PresentationContextAcItem(DicomUid.Format(DicomUid.Parse(v))));
