@@ -164,6 +164,28 @@ namespace WelroVo.Tests.Network
         }
 
         [Fact]
+        public void SessionWhoseLastFilmIsFullIsPrinted()
+        {
+            Peer printer = new Peer();
+            using (printer.Start("dcmprscp", "-c " + printer.File("print.cfg", "[[GENERAL]]\n[PRINT]\nDirectory = {dir}\n[DATABASE]\nDirectory = {dir}\n[[COMMUNICATION]]\n[PRINTSCP]\nAetitle = PRINTSCP\nHostname = localhost\nPort = {port}\nType = LOCALPRINTER\nDisplayFormat = 1,1\nFilmSizeID = 8INX10IN\nMaxPDU = 32768\nSupports12Bit = true\n")))
+            {
+                DicomPrint print = new DicomPrint { PrintMode = DicomPrint.PrintingMode.SessionPrinting };
+                DicomDataSet image = Net.Image();
+                foreach (Keyword keyword in new[] { Keyword.SOPClassUID, Keyword.SOPInstanceUID, Keyword.StudyInstanceUID, Keyword.SeriesInstanceUID, Keyword.PatientName, Keyword.PatientID, Keyword.Modality })
+                    image.Remove(keyword);
+                print.Connection = Net.Open(printer.Port, "PRINTSCP", print.MetaSOPClass, (string)DicomUIDs.SOPClasses.BasicAnnotationBox);
+                print.OpenSession();
+
+                print.PrintImage(new DicomImage(image), true, false);
+                print.PrintSession();
+                print.Close();
+
+                Assert.Equal(0, print.Connection.LastStatus);
+                Assert.Single(Directory.GetFiles(printer.Dir, "SP_*.dcm"));
+            }
+        }
+
+        [Fact]
         public void AssociationRefusedForItsCallingAeReportsTheRejection()
         {
             using (Peer archive = Archive("dest"))
