@@ -96,7 +96,7 @@ namespace WelroVo
 				// Strings start empty rather than null. An empty value is sent in the request,
 				// which typically matches any value.
 				this.InstanceUID		=	this.TransferSyntaxes =	"";
-				this.Destination		=	this.Sex =	this.DateOfBirth   = this.SeriesUID =
+				this.Destination		=	this.Sex =	this.DateOfBirth   = this.StudyDate = this.SeriesUID =
 												this.StudyUID =	this.PatientID = this.Name	=	
 													this.Node =	this.CalledAE = this.CallingAE  = "";
 				// None/NONE is not in the allowed combination list, so Root and Level must be set
