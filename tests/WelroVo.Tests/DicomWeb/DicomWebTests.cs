@@ -171,6 +171,19 @@ namespace WelroVo.Tests.DicomWeb
         }
 
         [Fact]
+        public void SinglePartJsonContentWritesTheDataSets()
+        {
+            WebContent content = new WebContent(new DicomDataSetCollection { Instance("1.2.3.1.1") }, new ContentType("application/json", null), null, false, null);
+            MemoryStream json = new MemoryStream();
+            content.WriteData(json);
+            json.Position = 0;
+            DicomDataSetCollection written = new DicomDataSetCollection();
+            written.ReadJson(json);
+
+            Assert.Equal("1.2.3.1.1", written.Single().InstanceUID);
+        }
+
+        [Fact]
         public void UnknownStudyAnswersTheStatusTheHandlerSets()
         {
             Host(server => server.WadoReceived += e => e.ReturnError(HttpStatusCode.NotFound, "no study " + e.StudyUID), url =>
