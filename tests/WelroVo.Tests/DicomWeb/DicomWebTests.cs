@@ -114,6 +114,29 @@ namespace WelroVo.Tests.DicomWeb
         }
 
         [Fact]
+        public void StateChangeTakesTheTransactionUidFromTheUrl()
+        {
+            string transaction = null;
+            Host(server => server.WorklistReceived += e =>
+            {
+                transaction = e.WorkItem[Keyword.TransactionUID].Value as string;
+                e.SetSuccess();
+            }, url =>
+            {
+                DicomDataSet state = new DicomDataSet();
+                state.Add(Keyword.ProcedureStepState, "IN PROGRESS");
+                WebContent body = WebContent.CreateFromDataSets(new[] { state },
+                    ds => new ContentTypeList(new ContentType("application/dicom+json", null, null, true)), null, null, null);
+                HttpClient client = new HttpClient();
+                client.DefaultRequestHeaders.Accept.ParseAdd("application/dicom+json");
+                HttpResponseMessage response = client.PutAsync(url + "/workitems/1.2.9.1/state", RestfulRequest.BuildContent(body)).Result;
+
+                Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            });
+            Assert.Equal("1.2.9.1", transaction);
+        }
+
+        [Fact]
         public void WadoRetrievesAnInstanceAsMultipartDicom()
         {
             string file = Path.GetTempFileName();
