@@ -30,7 +30,7 @@ namespace WelroVo
 			else
 			{
 				var internalpt = new StreamPixelData();
-				internalpt.OpenFile(FileName, InitialOffset, FrameOffset, TransferSyntaxes.ExplicitVRLittleEndian);
+				internalpt.OpenFile(FileName, InitialOffset, FrameOffset, TransferSyntax);
 				DataSet.Add(new DicomAttribute((DicomDataSet)this, internalpt));
 			}
 		}
