@@ -36,6 +36,24 @@ namespace WelroVo.Tests.Imaging
         }
 
         [Fact]
+        public void BigEndianPixelFileIsReadInItsByteOrder()
+        {
+            DicomImage image = SyntheticImages.Mono16(2, 2, 1, (x, y, z) => 0);
+            string file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(file, new byte[] { 0, 1, 0, 2, 1, 0, 1, 2 });
+                image.DataSet.SetPixelFile(file, DicomUIDs.TransferSyntaxes.ExplicitVRBigEndian, 0, 0);
+
+                Assert.Equal(new float[] { 1, 2, 256, 258 }, image.PixelValuesByFrame(1, false));
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void PixelDataIsReadFromAFileOrAStreamAFrameAtATime()
         {
             DicomImage image = SyntheticImages.Mono16(2, 2, 2, (x, y, z) => 0);
