@@ -392,7 +392,7 @@ internal abstract class AssociationProtocol : FragmentedValueCodec, IDisposable
 						{
 							if (command.ParentDataSet.Count == 0)
 							{
-								command.Add(new DicomAttribute((Keyword)0x00080000u, 0u, command));
+								command.ParentDataSet.Add(new DicomAttribute((Keyword)0x00080000u, 0u, command.ParentDataSet));
 							}
 							if (!DicomGlobal.CombinePDVs)
 							{
