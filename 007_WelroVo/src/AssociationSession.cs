@@ -429,7 +429,7 @@ internal abstract class AssociationSession : DicomDataCodec, IDisposable
                      // encoded.
                      if( A_0.IdentifierParent.Count == 0)
                      {
-                        A_0.Add( new DicomAttribute( IdentifyingGroupLength, 0U, A_0));
+                        A_0.IdentifierParent.Add( new DicomAttribute( IdentifyingGroupLength, 0U, A_0.IdentifierParent));
                      }
                      // Unless PDVs are combined, the command PDU is flushed on its own before the
                      // data set starts in a new PDU.
