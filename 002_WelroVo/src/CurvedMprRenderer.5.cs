@@ -75,7 +75,8 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     {
         foreach (var handle in layers)
         {
-            handle.ReplaceInner(this.ConvertToBackground(handle.Bounds.Size, format, false, (SharpDX.Vector4)colour, false));
+            using (var background = this.ConvertToBackground(handle.Bounds.Size, format, false, (SharpDX.Vector4)colour, false))
+                handle.ReplaceInner(background);
         }
     }
 
