@@ -49,7 +49,7 @@ internal class CompressedPixelData : PixelDataProvider
 
             // When a synchronous decode is not ready, a background request is queued and the call
             // blocks until its event fires, with a 20000 timeout.
-            if (request.Synchronous == RequestType.Synchronous && !decoder.TryDecode(request))
+            if (request.Synchronous == RequestType.Synchronous && decoder != null && !decoder.TryDecode(request))
             {
                 JpipWorkers.Register(new FrameRequest2(dataSet, request, 20000, true, true, frameNumber));
                 request.Event.WaitOne();
