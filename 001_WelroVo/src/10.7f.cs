@@ -56,7 +56,7 @@ internal class PixelDataReader : PixelDataSource
         dargs = new DecompressionArguments(dataset, null, frameData, dataset.OriginalTS, request, frame);
         var internalDecompressor = decompressor as CodecRequestHandler;
         bool decodedInBackground = false;
-        if (request.Synchronous == RequestType.Synchronous && !internalDecompressor.CanDecompressSynchronously(request))
+        if (request.Synchronous == RequestType.Synchronous && internalDecompressor != null && !internalDecompressor.CanDecompressSynchronously(request))
         {
             decodedInBackground = true;
             // Asynchronous operation, but we need to wait for it to complete
