@@ -46,7 +46,7 @@ internal class RawPixelDecoder : PixelDataDecoder
         }
         // A synchronous request whose session is not ready is queued to the worker pool and blocks
         // until the request's event is signalled, with 20000 passed to the frame source.
-        if (pr.Synchronous == RequestType.Synchronous && !session.IsReady(pr))
+        if (pr.Synchronous == RequestType.Synchronous && session != null && !session.IsReady(pr))
         {
             JpipWorkerPool.EnqueueItem(new PixelFrameSource(ds, pr, 20000, true, true, frame));
             pr.Event.WaitOne();
