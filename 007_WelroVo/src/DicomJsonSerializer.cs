@@ -257,9 +257,9 @@ internal class DicomJsonSerializer
 							{
 								for( int i = 0; i < values.Length; i++ )
 								{
-									// DS values are converted to float, so digits beyond float
-									// precision are not kept in the JSON.
-									values[i] = float.Parse( values[i].ToString(), CultureInfo.InvariantCulture );
+									// DS values are converted to double, parsed with the
+									// invariant culture, so their digits are kept in the JSON.
+									values[i] = double.Parse( Convert.ToString( values[i], CultureInfo.InvariantCulture ), CultureInfo.InvariantCulture );
 								}
 							}
 
