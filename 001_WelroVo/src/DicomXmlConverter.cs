@@ -132,7 +132,7 @@ static class DicomXmlConverter
                             if (vr == "DA" || vr == "DT" || vr == "TM")
                                 v.content = a.GetValueAt(i);
                             else
-                                v.content = item.ToString();
+                                v.content = Convert.ToString(item, System.Globalization.CultureInfo.InvariantCulture);
                             v.number = i++;
                             da.Values.Add(v);
                         }
