@@ -175,7 +175,7 @@ internal class NativeModelConverter
       }
       else
       {
-        valueExport.content = value.ToString();
+        valueExport.content = Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
       }
 
       valueExport.number = i++;
