@@ -112,7 +112,7 @@ internal class DicomWebConverter : BulkDataUriLinker
               if (attribute1.VR == "DA" || attribute1.VR == "DT" || attribute1.VR == "TM")
                 item.content = attribute1.GetValueAt(index2);
               else
-                item.content = element.ToString();
+                item.content = Convert.ToString(element, CultureInfo.InvariantCulture);
               item.number = index2++;
               attribute2.Values.Add(item);
             }
