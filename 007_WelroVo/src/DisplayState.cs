@@ -428,14 +428,13 @@ internal class DisplayState : BaseCode, IComparable<DisplayState>
       if (usePresentationState && image.IsPresentationFeatureUsed(PresentationStateFeatures.PresentationTransform))
       {
         this.cacheable = false;
-        // The presentation table load is passed the VOI setting rather than the presentation
-        // setting, on both paths.
-        presentation &= presentationLut.LoadFromDataSet(presentationData, Keyword.PresentationLUTSequence, voiSetting);
+        // The presentation table load is passed the presentation setting on both paths.
+        presentation &= presentationLut.LoadFromDataSet(presentationData, Keyword.PresentationLUTSequence, presentationSetting);
       }
       else if (image.ExplicitPresentationLUT != null)
         presentationLut.LoadLookupTable(image.ExplicitPresentationLUT);
       else
-        presentation &= presentationLut.LoadFromDataSet(presentationData, Keyword.PresentationLUTSequence, voiSetting);
+        presentation &= presentationLut.LoadFromDataSet(presentationData, Keyword.PresentationLUTSequence, presentationSetting);
       this.cacheable &= !presentation;
     }
 
