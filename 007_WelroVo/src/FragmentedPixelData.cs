@@ -80,7 +80,7 @@ class FragmentedPixelData: FragmentCodec, ISetObserver
     }
     args = new ValidateFragmentsArgs();
     args.Fragments = fragments;
-    if(args.BasicOffsetTable != null)
+    if(FragmentOffsets != null)
       args.BasicOffsetTable = FragmentOffsets.Clone() as uint[];
     args.DataSet = dataSet;
     validate(args);
