@@ -180,7 +180,11 @@ internal class PixelDataReader : PixelDataCodec
                     }
                 }
 
-                FragmentGroups.Add(group);
+                while (FragmentGroups.Count <= index)
+                {
+                    FragmentGroups.Add(new List<ChunkReader>());
+                }
+                FragmentGroups[index] = group;
                 index++;
             }
 
