@@ -523,7 +523,7 @@ internal class JpegLosslessDecoder : JpegCodec
       for (int i = componentCount; i < sampleCount; i++, position++)
       {
          int prediction = (predictor == 5)
-            ? inputBytes[position - leftStride] + ((ushort)(sbyte)inputBytes[position - lineStride] - (ushort)(sbyte)inputBytes[position - leftStride - lineStride] >> 1)
+            ? inputBytes[position - leftStride] + (inputBytes[position - lineStride] - inputBytes[position - leftStride - lineStride] >> 1)
             : PredictByte(inputBytes, position, leftStride, lineStride, predictor);
          base.WriteHuffmanCode(tables[i % componentCount], (ushort)(inputBytes[position] - prediction));
       }
@@ -561,7 +561,7 @@ internal class JpegLosslessDecoder : JpegCodec
       for (int i = componentCount; i < sampleCount; i++, position++)
       {
          int prediction = (predictor == 5)
-            ? inputBytes[position - leftStride] + ((ushort)(sbyte)inputBytes[position - lineStride] - (ushort)(sbyte)inputBytes[position - leftStride - lineStride] >> 1)
+            ? inputBytes[position - leftStride] + (inputBytes[position - lineStride] - inputBytes[position - leftStride - lineStride] >> 1)
             : PredictByte(inputBytes, position, leftStride, lineStride, predictor);
          histograms[i % componentCount][HuffmanTable.ExpandBuffer[(ushort)(inputBytes[position] - prediction)]]++;
       }
