@@ -59,6 +59,8 @@ internal class JpegLSCodec : JpegCodec
                 this.threshold2 = ReadUInt16();
                 this.threshold3 = ReadUInt16();
                 this.resetThreshold = ReadUInt16();
+                if (this.resetThreshold == 0)
+                    this.resetThreshold = 64;
             }
             else if (id == 2)
             {
