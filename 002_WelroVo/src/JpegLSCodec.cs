@@ -73,6 +73,8 @@ internal class JpegLSCodec : JpegCodec
 			t2 = ReadUInt16();
 			t3 = ReadUInt16();
 			reset = ReadUInt16();
+			if (reset == 0)
+				reset = 64;
 			return;
 		}
 		if (id == 2)
