@@ -129,7 +129,7 @@ internal class SampleBuffer
 			iA = 65536;
 		}
 
-		if (tTE.DataLength == descriptorData[0] && descriptorData[2] == 8)
+		if (tTE.DataLength == iA && descriptorData[2] == 8)
 		{
 			if (iA > tTE.ByteArrayData.Length)
 			{
@@ -170,7 +170,7 @@ internal class SampleBuffer
 
 		// When the data length equals the entry count and the descriptor gives 8 bits, each entry
 		// is taken as one byte, and the range is fixed at 0 to 255 rather than scanned.
-		if (tTE.DataLength == descriptorData[0] && descriptorData[2] == 8)
+		if (tTE.DataLength == iA && descriptorData[2] == 8)
 		{
 			int byteCount = System.Math.Min(iA, tTE.ByteArrayData.Length);
 
