@@ -397,7 +397,7 @@ internal class PixelWindow
         int minimum = int.MaxValue;
         int maximum = int.MinValue;
 
-        if (data.DataLength == descriptorValues[0] && descriptorValues[2] == 8)
+        if (data.DataLength == (descriptorValues[0] == 0 ? 65536 : descriptorValues[0]) && descriptorValues[2] == 8)
         {
             for (int j = 0; j < count && j < data.ByteArrayData.Length; j++)
             {
