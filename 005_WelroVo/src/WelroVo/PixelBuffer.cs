@@ -329,7 +329,7 @@ namespace WelroVo
 
 			// The count is clamped to the data actually present, so a descriptor that claims more
 			// entries than exist cannot index past the arrays.
-			bool packedBytes = dataAttribute.ByteLength == descriptor[0] && descriptor[2] == 8;
+			bool packedBytes = dataAttribute.ByteLength == (descriptor[0] == 0 ? 65536 : descriptor[0]) && descriptor[2] == 8;
 			if (!packedBytes && count > unsignedData.Length)
 				count = unsignedData.Length;
 
@@ -352,7 +352,7 @@ namespace WelroVo
 			// This is 8-bit table data packed one entry per byte: the byte length equals the entry
 			// count and the descriptor gives 8 bits. Each byte is copied as one entry, and the
 			// range is fixed at 0..255.
-			if (dataAttribute.ByteLength == descriptor[0] && descriptor[2] == 8)
+			if (dataAttribute.ByteLength == (descriptor[0] == 0 ? 65536 : descriptor[0]) && descriptor[2] == 8)
 			{
 				for (int n = 0; n < count; n++)
 					this.GetSamples()[n] = dataAttribute.ByteArrayData[n];
