@@ -272,7 +272,7 @@ internal class LutBuffer
         {
             count = 65536;
         }
-        if (count > unsignedData.Length && !(data.ValueLength == descriptorValues[0] && descriptorValues[2] == 8))
+        if (count > unsignedData.Length && !(data.ValueLength == (descriptorValues[0] == 0 ? 65536 : descriptorValues[0]) && descriptorValues[2] == 8))
         {
             count = unsignedData.Length;
         }
@@ -294,7 +294,7 @@ internal class LutBuffer
         int max = int.MinValue;
         // The data length matches the entry count and the descriptor gives 8 bits, so the table is
         // taken one byte per entry with an output range of 0..255.
-        if (data.ValueLength == descriptorValues[0] && descriptorValues[2] == 8)
+        if (data.ValueLength == (descriptorValues[0] == 0 ? 65536 : descriptorValues[0]) && descriptorValues[2] == 8)
         {
             for (int n = 0; n < count; n++)
             {
