@@ -367,7 +367,7 @@ internal class LutBuilder
         if (count == 0)
             count = 65536;
 
-        if (count > unsignedData.Length && !(dataAttribute.DataLength == descriptor[0] && descriptor[2] == 8))
+        if (count > unsignedData.Length && !(dataAttribute.DataLength == (descriptor[0] == 0 ? 65536 : descriptor[0]) && descriptor[2] == 8))
             count = unsignedData.Length;
 
         SetMinIndex((int)descriptor[1]);
@@ -381,7 +381,7 @@ internal class LutBuilder
         int minValue = int.MaxValue;
         int maxValue = int.MinValue;
 
-        if (dataAttribute.DataLength == descriptor[0] && descriptor[2] == 8)
+        if (dataAttribute.DataLength == (descriptor[0] == 0 ? 65536 : descriptor[0]) && descriptor[2] == 8)
         {
             for (int i = 0; i < count; i++)
                 GetTable()[i] = dataAttribute.ByteArrayData[i];
