@@ -151,7 +151,7 @@ internal class LutData
 
         // When the data byte length equals the declared count and bits stored is 8, each byte is
         // one entry and the range is fixed at 0..255 without scanning.
-        if (lutData.DataLength == descriptor[0] && descriptor[2] == 8)
+        if (lutData.DataLength == (descriptor[0] == 0 ? 65536 : descriptor[0]) && descriptor[2] == 8)
         {
             byte[] bytes = lutData.ByteArrayData;
             int byteCount = bytes == null ? 0 : System.Math.Min(count, bytes.Length);
