@@ -321,7 +321,7 @@ internal class LookupMapper
         int max = int.MinValue;
         // When the data length in bytes equals the entry count and entries are 8 bits, each byte
         // is one entry. The range is then fixed at 0..255 rather than measured.
-        if (data.DataLength == descriptorValues[0] && descriptorValues[2] == 8)
+        if (data.DataLength == (descriptorValues[0] == 0 ? 65536 : descriptorValues[0]) && descriptorValues[2] == 8)
         {
             for (int i = 0; i < count; i++)
             {
