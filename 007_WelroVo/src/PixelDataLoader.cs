@@ -123,7 +123,7 @@ internal class PixelDataLoader
         // When the stored byte length equals the entry count and the descriptor's third value is
         // 8, each entry is one byte, so entries are read from the raw bytes and the range is fixed
         // at 0 to 255.
-        if (dataAttribute.DataLength == descriptor[0] && descriptor[2] == 8)
+        if (dataAttribute.DataLength == (descriptor[0] == 0 ? 65536 : descriptor[0]) && descriptor[2] == 8)
         {
             for (int index = 0; index < count; index++)
             {
