@@ -205,10 +205,6 @@ internal class PixelDataLoader
 
         MaximumValue = maximum;
         MinimumValue = minimum;
-        // MinimumValue is set to 0 whatever the scan found, and LastIndex becomes count - 1, so
-        // afterwards LastIndex is measured from zero rather than from FirstIndex.
-        MinimumValue = 0;
-        LastIndex = count - 1;
         return true;
     }
 }
