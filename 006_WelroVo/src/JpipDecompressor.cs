@@ -487,7 +487,7 @@ internal class JpipDecompressor : PixelDecompressor, IDecodeSession, IDecompress
         {
             // A new channel always asks for the initial size of the given frame, whatever the
             // requested area.
-            return "?type=jpp-stream&tid=0&cnew=http&stream=" + request.Frame + "&len=" + DicomImage.JpipInitialSize;
+            return "type=jpp-stream&tid=0&cnew=http&stream=" + request.Frame + "&len=" + DicomImage.JpipInitialSize;
         }
         int length;
         if (request.Synchronous == RequestType.Synchronous)
