@@ -434,7 +434,6 @@ internal class JpipDecompressor : PixelDecoderBase, IPixelSource, IDecompressor,
             }
             lock (syncObject)
             {
-                hasReceivedData = false;
                 // A request is recorded as decoded only if it was already marked ready before
                 // unpacking started.
                 if (queued)
@@ -497,6 +496,8 @@ internal class JpipDecompressor : PixelDecoderBase, IPixelSource, IDecompressor,
                     ms.Write(buffer, 0, numBytes);
                     size += numBytes;
                 }
+                st.Close();
+                webResponse.Close();
                 ms.Position = 0;
                 status = Process(ms);
                 LogMessage(string.Format("JPIP: {0} Bytes received - Status={1}", size, status));
@@ -534,7 +535,7 @@ internal class JpipDecompressor : PixelDecoderBase, IPixelSource, IDecompressor,
     {
         if (newSession)
         {
-            return "?type=jpp-stream&tid=0&cnew=http&stream=" + Request.Frame.ToString() + "&len=" + DicomImage.JpipInitialSize.ToString();
+            return "type=jpp-stream&tid=0&cnew=http&stream=" + Request.Frame.ToString() + "&len=" + DicomImage.JpipInitialSize.ToString();
         }
         int reqLen;
         if (Request.Synchronous == RequestType.Synchronous)
