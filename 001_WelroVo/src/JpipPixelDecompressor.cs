@@ -410,7 +410,6 @@ internal class JpipPixelDecompressor : PixelDecoderBase, CodecRequestHandler, We
 			}
 			lock (requestLock)
 			{
-				hasNewData = false;
 				if (pending)
 				{
 					// A request counts as decoded only if its data had actually been fetched.
