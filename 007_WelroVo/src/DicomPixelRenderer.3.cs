@@ -172,7 +172,7 @@ internal partial class DicomPixelRenderer : SharpDX.DisposeCollector, IRenderTar
                 // Used only when windowing is off or BuildVoiLut gives no window. The width spans
                 // the whole pixel range.
                 float windowWidth = maxPixel - minPixel;
-                float windowCentre = (maxPixel + 2f) / 2f;
+                float windowCentre = (maxPixel + minPixel) / 2f;
                 VoiLUTFunction voiFunction = VoiLUTFunction.Linear;
                 PixelDataLoader voiLut = null;
 
