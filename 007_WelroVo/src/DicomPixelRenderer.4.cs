@@ -87,7 +87,8 @@ internal partial class DicomPixelRenderer : DisposeCollector, IRenderTarget, IDi
     {
         foreach (var item in shaderResource)
         {
-            item.SetInner(CreateColourToBackground(item.Bounds.Size, outputFormat, false, (Vector4)background, false));
+            using (Texture2DWrapper texture = CreateColourToBackground(item.Bounds.Size, outputFormat, false, (Vector4)background, false))
+                item.SetInner(texture);
         }
     }
 
