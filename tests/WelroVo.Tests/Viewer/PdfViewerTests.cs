@@ -40,6 +40,28 @@ namespace WelroVo.Tests.Viewer
             }
         }
 
+        // With more than 30 views in the history, going back to the oldest and then taking a new
+        // view puts the new view after the oldest and ends the forward history.
+        [Fact]
+        public void NewViewAfterGoingBackToTheOldestOfAFullHistory()
+        {
+            using (PdfViewer viewer = new PdfViewer())
+            {
+                viewer.Open(TwoPages());
+                ViewerPanel panel = viewer.Panel;
+                for (int i = 1; i <= 40; i++)
+                    panel.PushView(new ceTe.BelleTor.Viewer.View(1, 1f + i / 10f, Point.Empty));
+                while (panel.HistoryNode.Previous != null)
+                    panel.OnTenthCommand(null, EventArgs.Empty);
+                var oldest = panel.HistoryNode;
+
+                panel.PushView(new ceTe.BelleTor.Viewer.View(2, 1f, Point.Empty));
+
+                Assert.Same(oldest, panel.HistoryNode.Previous);
+                Assert.Null(panel.HistoryNode.Next);
+            }
+        }
+
         [Fact]
         public void BookmarksPaneListsOutlineAndGoesToItsPage()
         {
