@@ -53,6 +53,27 @@ namespace WelroVo.Tests.Codecs
             });
         }
 
+        // A CheckRequest handler that throws refuses only that request: the client's retry is
+        // served.
+        [Fact]
+        public void ThrowingCheckRequestRefusesOnlyThatRequest()
+        {
+            DicomDataSet image = CodecTests.Image(8);
+
+            Serve(image, (server, referenced) =>
+            {
+                int requests = 0;
+                server.CheckRequest += context =>
+                {
+                    if (Interlocked.Increment(ref requests) == 1)
+                        throw new InvalidOperationException("refused");
+                };
+
+                Assert.Equal(CodecTests.Samples(image), CodecTests.Samples(referenced));
+                Assert.True(requests > 1);
+            });
+        }
+
         [Fact]
         public void RefusedRequestReachesTheClientAsAnError()
         {
