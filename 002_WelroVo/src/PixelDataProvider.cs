@@ -441,7 +441,7 @@ internal abstract class PixelDataProvider : IDisposable
     }
 
     /// <summary>
-    /// Packs the low bit of each 8-bit sample into one buffer shared by all frames, frame f
+    /// Packs the low bits of each 8-bit sample into one buffer shared by all frames, frame f
     /// starting at bit (f - 1) * pixelCount * bitsAllocated. Tasks call this in parallel; only the
     /// caller that finishes the last frame, counted by packedCount, gets the full buffer, and every
     /// other caller gets an empty array so nothing is written twice.
@@ -457,7 +457,7 @@ internal abstract class PixelDataProvider : IDisposable
                 buffer = new PooledArray<byte>(length);
         }
         byte[] target = buffer.Buffer;
-        byte mask = (byte) (1 << dataSet.BitsAllocated - 1);
+        byte mask = (byte) ((1 << dataSet.BitsAllocated) - 1);
         int bitsAllocated = dataSet.BitsAllocated;
         int pixelCount = dataSet.Size.Width * dataSet.Size.Height;
         int start = (frame - 1) * pixelCount * bitsAllocated;
@@ -465,7 +465,8 @@ internal abstract class PixelDataProvider : IDisposable
         {
             int byteIndex = (start + index) * bitsAllocated / 8;
             int shift = start + index - byteIndex * 8;
-            target[byteIndex] |= (byte) ((bytes[index] & mask) << shift);
+            lock (this)
+                target[byteIndex] |= (byte) ((bytes[index] & mask) << shift);
         }
         if (Interlocked.Increment(ref packedCount) != dataSet.FrameCount)
             return new PixelData2((Array) new byte[0], dataSet);
