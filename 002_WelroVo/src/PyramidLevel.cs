@@ -21,7 +21,7 @@ internal class PyramidLevel
     level.Marked = this.Marked.Clone() as bool[,];
     level.Filled = this.Filled.Clone() as bool[,];
     if (this.coarser != null)
-      this.coarser = this.coarser.Duplicate();
+      level.coarser = this.coarser.Duplicate();
     return level;
   }
 
