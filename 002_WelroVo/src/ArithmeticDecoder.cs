@@ -204,8 +204,8 @@ internal class ArithmeticDecoder
 
 	internal bool LoadNextStream(bool rawMode)
 	{
-		// The stream array must end with a null entry, or reading past the last stream throws.
-		stream = streams[++streamIndex];
+		// A null entry or a read past the last stream returns false.
+		stream = ++streamIndex < streams.Length ? streams[streamIndex] : null;
 		if (stream == null)
 		{
 			return false;
