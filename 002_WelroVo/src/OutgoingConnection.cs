@@ -113,9 +113,8 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 			{
 				GetActiveAssociations().Add(Transport);
 			}
-			// Throws if the transport has no socket, as when only a stream was passed in. The
-			// catch below then closes the transport and rethrows.
-			int num = ((IPEndPoint)Transport.Socket.LocalEndPoint).Port;
+			// With only a stream passed in, the transport has no socket and the port logged is 0.
+			int num = Transport.Socket != null ? ((IPEndPoint)Transport.Socket.LocalEndPoint).Port : 0;
 			Logger.LogFormatted(this, ScanMode.Small, LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", num);
 			CurrentServer()?.logger?.LogFormatInt(this, ScanMode.Small, LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", num);
 
