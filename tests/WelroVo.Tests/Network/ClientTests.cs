@@ -44,6 +44,19 @@ namespace WelroVo.Tests.Network
         }
 
         [Fact]
+        public void EchoOverAStreamWithNoSocket()
+        {
+            using (Peer storescp = new Peer().Start("storescp", "{port}"))
+            using (TcpClient client = new TcpClient("127.0.0.1", storescp.Port))
+            using (DicomAssociation association = new DicomAssociation())
+            {
+                association.RequestedContexts.Add((string)DicomUIDs.SOPClasses.Verification);
+                association.PrepareConnection().Connect("", 0, null, client.GetStream(), "SCU", "ANY", UidString.FromString(""), AddressFamily.InterNetwork, association.OnInitiateTls, "");
+                Assert.Equal(0, association.Echo());
+            }
+        }
+
+        [Fact]
         public void EchoOverTlsWithACertificateMadeByTheTest()
         {
             Peer storescp = new Peer();
