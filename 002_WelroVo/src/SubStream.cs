@@ -104,7 +104,7 @@ class SubStream : Stream
 
         // Stream can be read-only, but Decompress may not be able to deal exact length (even if it's limited itself within)
         // and we hence need to adapt.. This was the issue with the SampleType2GrayCharLS image
-        count = (int)Math.Min(count, Length - Position);
+        count = (int)Math.Max(0, Math.Min(count, Length - Position));
         // A predictable way to support multithreaded accesses - Streams can e.g be FileStreams, which is not threadsafe
         lock(stream)
         {
