@@ -569,12 +569,15 @@ internal class Resolution : ICloneable, IDisposable
         return (int)((value + divisor - 1L) / divisor);
     }
     /// <summary>
-    /// The first dimension is sized from component 0's g. Each component's g must not exceed it, or
-    /// the level index goes out of range.
+    /// The first dimension is sized from the most decomposition levels of any component; slots
+    /// above a component's own levels stay null.
     /// </summary>
     public void BuildCodeBlocks(BitPlaneCoder.ProcessingMode mode)
     {
-        CodeBlocks = new CodeBlock[Bands[0].DecompositionLevels + 1, geometry.ComponentCount][];
+        int maxLevels = 0;
+        for (int c = 0; c < geometry.ComponentCount; c++)
+            maxLevels = Math.Max(maxLevels, (int)Bands[c].DecompositionLevels);
+        CodeBlocks = new CodeBlock[maxLevels + 1, geometry.ComponentCount][];
         for (int i = 0; i < geometry.ComponentCount; i++)
         {
             byte maxLevel = Bands[i].DecompositionLevels;
