@@ -442,6 +442,7 @@ namespace WelroVo
 							logger.LogElement(this, codec, mode, FileLogger.LogPhase.Begin);
 						}
 						codec.SetNestingLevel(codec.GetNestingLevel() + 1);
+						string sequenceTransferSyntax = codec.transferSyntaxUid;
 
 						if (codec.isExplicitVr && mode != ScanMode.Default
 							&& (codec.GetWriteBehaviours().DontCompressIcons
@@ -551,6 +552,7 @@ namespace WelroVo
 							}
 							total += sequenceBytes;
 							codec.SetNestingLevel(codec.GetNestingLevel() - 1);
+							codec.transferSyntaxUid = sequenceTransferSyntax;
 						}
 					}
 
