@@ -105,7 +105,8 @@ internal class JpegLSCodec2 : SimpleCodec
             // Any other array type is decoded through a ushort buffer and copied byte for byte, so
             // destination.Length is treated as a byte count.
             ushort[] buffer = DicomUtilities.AllocateUShorts((long)(destination.Length / 2));
-            new JpegLSCodec(args.SourceStream, buffer, args.ReadBehaviour);
+            JpegLSCodec codec = new JpegLSCodec(args.SourceStream, buffer, args.ReadBehaviour);
+            codec.ReadSegments(false);
             Buffer.BlockCopy(buffer, 0, destination, 0, destination.Length);
         }
 
