@@ -367,7 +367,7 @@ namespace WelroVo
 				// NumberOfFrames is only written when the image is or was multi-frame, so a
 				// single-frame data set does not gain the attribute, while going from several
 				// frames down to one still overwrites the old count.
-				if (value > 1 || CachedFrameCount > 1)
+				if (value > 1 || FrameCount > 1)
 				{
 					AddStringAttribute(WelroVo.Enums.Keyword.NumberOfFrames, value.ToString());
 				}
