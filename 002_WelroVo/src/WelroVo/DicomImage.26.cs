@@ -309,7 +309,7 @@ namespace WelroVo
             // the size matches the bits being drawn.
             int rows = source.GetAttributeByTag (group, 0x0010).ReadUInt16 ();
             int columns = source.GetAttributeByTag (group, 0x0011).ReadUInt16 ();
-            this.RenderOverlayPixels (drawType, buffer, bufferOffset, sourcePoints, targetPoints, left, top, width, height, overlayBytes, pixelValues, overlayIndex, colour, mode, fromPixelData, bitPosition, columns, rows, (int)group, presentationState);
+            this.RenderOverlayPixels (drawType, buffer, bufferOffset, sourcePoints, targetPoints, left, top, width, height, overlayBytes, pixelValues, overlayIndex, colour, mode, fromPixelData, bitPosition, columns, rows, (int)group, source);
         }
     }
 }
