@@ -44,6 +44,34 @@ namespace WelroVo.Tests.Imaging
             Assert.Equal(shown, Render(copy));
         }
 
+        // A state that turns on an overlay held in the image draws it at the image's Overlay
+        // Origin (row 5, column 5), not at the top left.
+        [Fact]
+        public void StateShowsAnImageOverlayAtItsOrigin()
+        {
+            DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => 0);
+            image.Width = 100;
+            image.Level = 50;
+            image.DataSet.Add(0x6000, 0x0010, "US", (ushort)2);
+            image.DataSet.Add(0x6000, 0x0011, "US", (ushort)2);
+            image.DataSet.Add(0x6000, 0x0040, "CS", "G");
+            image.DataSet.Add(0x6000, 0x0050, "SS", new short[] { 5, 5 });
+            image.DataSet.Add(0x6000, 0x0100, "US", (ushort)1);
+            image.DataSet.Add(0x6000, 0x0102, "US", (ushort)0);
+            image.DataSet.Add(0x6000, 0x3000, "OW", new byte[] { 0x0F, 0 });
+            Size size = new Size(8, 8);
+            image.CurrentToPresentationState(size, false);
+            DicomDataSet layer = new DicomDataSet();
+            layer.Add(Keyword.GraphicLayer, "L");
+            layer.Add(Keyword.GraphicLayerOrder, 1);
+            layer.Add(Keyword.GraphicLayerRecommendedDisplayGrayscaleValue, (ushort)0xFFFF);
+            image.PresentationState.AddSequenceItem(Keyword.GraphicLayerSequence, layer);
+            image.PresentationState.Add(0x6000, 0x1001, "CS", "L");
+
+            using (Bitmap bitmap = image.Bitmap(size, PixelFormat.Format32bppArgb, image.Matrix(size)))
+                Assert.Equal(new[] { 36, 37, 44, 45 }, Enumerable.Range(0, 64).Where(i => bitmap.GetPixel(i % 8, i / 8).R > 128));
+        }
+
         [Fact]
         public void DcmpsmkStateAppliesItsWindowToItsImageOnly()
         {
