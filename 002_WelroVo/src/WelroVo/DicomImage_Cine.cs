@@ -242,7 +242,7 @@ namespace WelroVo
 				cineMode = value;
 
 				// Detach from the millisecond event before building a new timeline
-				if (axisValues != null && axisValues.Any(f => f != 0))
+				if (axisValues != null)
 					DicomGlobal.MilliSecondEvent -= OnTimerTick;
 
 				if (cineMode != Enums.CineMode.doCineStatic && CineRate > 0)
