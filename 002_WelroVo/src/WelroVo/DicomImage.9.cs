@@ -368,16 +368,16 @@ namespace WelroVo
 							sum = maxGrey;
 						var s = (ushort)sum;
 						if(pixels != null)
-							Array.Copy(BitConverter.GetBytes(s), 0, pixels, z1 * destinationWidth + j * bytesPerRow, 2);
+							Array.Copy(BitConverter.GetBytes(s), 0, pixels, (z1 + areaToDraw.Y - mapArea.Y) * destinationWidth + (areaToDraw.X - mapArea.X + j) * bytesPerRow, 2);
 						else
-							words[(z1 * destinationWidth + j * bytesPerRow) / 2] = s;
+							words[((z1 + areaToDraw.Y - mapArea.Y) * destinationWidth + (areaToDraw.X - mapArea.X + j) * bytesPerRow) / 2] = s;
 					}
 				}
 				else
 				{
-					// Non-MONO16 output is addressed in the full destination buffer, so the row
-					// and column are shifted by the offset of the drawn area inside the map area;
-					// MONO16 output is written at the unshifted row and column.
+					// Output is addressed in the full destination buffer, so the row and column
+					// are shifted by the offset of the drawn area inside the map area, as for
+					// MONO16 above.
 					int q = (z1 + areaToDraw.Y - mapArea.Y) * destinationWidth + (areaToDraw.X - mapArea.X + startX) * bytesPerRow;
 					if(doWires)
 					{
