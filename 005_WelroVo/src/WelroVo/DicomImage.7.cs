@@ -492,11 +492,11 @@ public partial class DicomImage : IDisposable
             if (this.OverlayVisible[overlay])
             {
                 layers.Add(this.CreateGraphicLayer(layerName, overlay, this.OverlayColour[overlay]));
-            }
 
-            // The activation layer is written whether or not the overlay is visible, so a hidden
-            // overlay still names its layer; only visible overlays get a layer item added above.
-            state.Add((ushort)(0x6000 + overlay * 2), 0x1001, layerName);
+                // The activation layer is written only for a visible overlay, so it always names
+                // a layer item added above.
+                state.Add((ushort)(0x6000 + overlay * 2), 0x1001, layerName);
+            }
         }
 
         state.AddSequence(WelroVo.Enums.Keyword.GraphicAnnotationSequence, annotations);
