@@ -233,8 +233,8 @@ namespace WelroVo
 			// overlay layers are added, and both collections are written at the end.
 			Labels.AddShutterAttributes(graphics, layers, presState, usePrivate, this, DisplaySize);
 
-			// Overlays use the 16 even groups 6000 to 601E. An overlay gets an activation layer
-			// whenever its data exists, but a graphic layer is created only when it is visible.
+			// Overlays use the 16 even groups 6000 to 601E. Only a visible overlay gets a graphic
+			// layer and an activation layer naming it.
 			for (int i = 0; i < 16; i++)
 			{
 				if (!this[0x6000 + i * 2, 0x0100].ExistsWithValue) continue;
@@ -242,8 +242,8 @@ namespace WelroVo
 				if (OverlayVisible[i])
 				{
 					layers.Add(CreateGraphicLayer(cgrp, i, OverlayColour[i]));
+					presState.Add(0x6000 + i * 2, 0x1001, cgrp); // Overlay Activation Layer
 				}
-				presState.Add(0x6000 + i * 2, 0x1001, cgrp); // Overlay Activation Layer
 			}
 
 			presState.AddSequence(Keyword.GraphicAnnotationSequence, graphics);
