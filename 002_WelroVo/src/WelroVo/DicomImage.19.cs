@@ -29,9 +29,9 @@ public partial class DicomImage : IDisposable
 
             // Any token that nothing below resolves is shown as "???".
             object value = "???";
-            // The pattern requires at least one character between the brackets, so name is never
-            // empty here.
-            char first = name[0];
+            // The pattern requires at least one character between the brackets, but name is
+            // still empty when only a format part is given, as in "[/fmt]".
+            char first = name.Length > 0 ? name[0] : '\0';
 
             if (first == '$')
             {
