@@ -454,7 +454,8 @@ namespace WelroVo
         /// </summary>
         private static void CopyState(DicomImage source, DicomImage target)
         {
-            target.dataSet = (target.DataSet.Clone(true) as DicomDataSet);
+            // Set through the DataSet setter, so updates to the copy clear the target's pixel cache.
+            target.DataSet = (target.DataSet.Clone(true) as DicomDataSet);
             object syncRoot = DicomHelpers.GdiSyncRoot;
             bool lockTaken = false;
             try
