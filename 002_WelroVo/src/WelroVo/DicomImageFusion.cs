@@ -145,14 +145,14 @@ namespace WelroVo
 				}
 				else if (Axis == new Vector3D(1.0, 0.0, 0.0) && Angle % 180f == 0f)
 				{
-					if (Angle % 360f == 180f)
+					if (Math.Abs(Angle % 360f) == 180f)
 					{
 						image.FlipState ^= FlipState.doFlipVertical;
 					}
 				}
 				else if (Axis == new Vector3D(0.0, 1.0, 0.0) && Angle % 180f == 0f)
 				{
-					if (Angle % 360f == 180f)
+					if (Math.Abs(Angle % 360f) == 180f)
 					{
 						image.FlipState ^= FlipState.doFlipHorizontal;
 					}
