@@ -270,7 +270,7 @@ namespace WelroVo
                 SizeF sizeF = DicomHelpers.GetAlignmentFactors(Where);
                 // This projects the drag offset onto the label's own axes, rotated by Angle, so a
                 // rotated label resizes along its sides rather than the screen axes.
-                float direction = 90f - Angle + DicomHelpers.RadiansToDegrees(Math.Atan2((double)Offset.Width, (double)Offset.Height));
+                float direction = DicomHelpers.RadiansToDegrees(Math.Atan2((double)Offset.Height, (double)Offset.Width)) - Angle;
                 float delta = DicomHelpers.Diagonal(Offset) * CosineOfDegrees(direction);
                 float delta2 = DicomHelpers.Diagonal(Offset) * SineOfDegrees(direction);
                 RectangleF area = rectangleF;
