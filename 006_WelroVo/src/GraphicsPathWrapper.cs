@@ -64,10 +64,10 @@ class GraphicsPathWrapper : IRenderTarget, IDisposable {
 	}
 
 	public void DrawEllipse(System.Drawing.RectangleF rectangle, float startAngle, float sweepAngle) {
-		// Angles are negated, so positive angles run counter-clockwise here, against the GDI+
-		// clockwise default.
-		var start=Convert.ToSingle((double)(-startAngle));
-		var sweep=Convert.ToSingle((double)(-sweepAngle));
+		// Angles come in radians and are turned into the degrees AddArc takes. They are negated,
+		// so positive angles run counter-clockwise here, against the GDI+ clockwise default.
+		var start=DicomHelpers.RadiansToDegrees(-startAngle);
+		var sweep=DicomHelpers.RadiansToDegrees(-sweepAngle);
 		Path.AddArc(rectangle, start, sweep);
 	}
 
