@@ -117,6 +117,8 @@ namespace WelroVo
                 case LabelType.Bitmap:
                     {
                         // A bitmap region is the union of one-pixel squares, one at each point.
+                        // With no points the region is empty.
+                        if (Points.Length == 0) { Roi.MakeEmpty(); break; }
                         Roi = new Region(new RectangleF(Points[0].X, Points[0].Y, 1f, 1f));
                         for (int i = 1; i < Points.Length; i++)
                         {
@@ -323,11 +325,6 @@ namespace WelroVo
                         continue;
                     }
 
-                    if (!returnROIValues)
-                    {
-                        continue;
-                    }
-
                     float val = subSampledRoi[(num2 - rectf.Top) * PW + (num3 - rectf.Left)];
                     // NaN marks cells with no volume data, and these are left out of both values
                     // and count.
@@ -336,7 +333,10 @@ namespace WelroVo
                         continue;
                     }
 
-                    roivalues.Add(val);
+                    if (returnROIValues)
+                    {
+                        roivalues.Add(val);
+                    }
                     if (returnROIPoints)
                     {
                         roipoints.Add(new PointF((float)num3, (float)num2));
