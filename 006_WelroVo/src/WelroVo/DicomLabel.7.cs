@@ -94,17 +94,16 @@ namespace WelroVo
                 return BoundingBox;
             // Empty or null points give RectangleF.Empty, so Min and Max never run on an empty
             // sequence.
-            if (this.Points == null)
+            if (Points == null)
                 return RectangleF.Empty;
-            if (!this.Points.Any())
+            if (!Points.Any())
                 return RectangleF.Empty;
 
-            // Only the minimum X comes from the Points parameter; the other three edges come from
-            // the Points property.
+            // All four edges come from the Points parameter.
             return RectangleF.FromLTRB(Points.Min(o => o.X),
-                this.Points.Min(o => o.Y),
-                this.Points.Max(o => o.X),
-                this.Points.Max(o => o.Y));
+                Points.Min(o => o.Y),
+                Points.Max(o => o.X),
+                Points.Max(o => o.Y));
 
         }
 
