@@ -174,10 +174,10 @@ namespace WelroVo
 			float[] extent = new float[3], centre = new float[3];
 			for (int axis = 0; axis < 3; axis++)
 			{
-				// Max and Min throw on an empty sequence, so every part, including each material
-				// and each of the six image parts, must own at least one face.
-				float vmax = groups.Values.Select(g => g.Vertices.Where((x, i) => i % 12 == axis).Max()).Max();
-				float vmin = groups.Values.Select(g => g.Vertices.Where((x, i) => i % 12 == axis).Min()).Min();
+				// Max and Min throw on an empty sequence, so parts that own no face, such as a
+				// material no face uses, are left out.
+				float vmax = groups.Values.Where(g => g.Vertices.Count > 0).Select(g => g.Vertices.Where((x, i) => i % 12 == axis).Max()).Max();
+				float vmin = groups.Values.Where(g => g.Vertices.Count > 0).Select(g => g.Vertices.Where((x, i) => i % 12 == axis).Min()).Min();
 				centre[axis] = (vmin + vmax) / 2;
 				extent[axis] = vmax - vmin;
 			}
