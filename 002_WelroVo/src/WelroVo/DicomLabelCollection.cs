@@ -314,6 +314,11 @@ namespace WelroVo
 
 		{
 
+			// Unsubscribe first so the removed labels no longer report changes through this
+			// collection.
+			foreach (DicomLabel Item in this)
+				Item.Invalidate -= new WelroVo.Delegates.LabelChangedHandler(this.RaiseLabelsChanged);
+
 			lock (lockObj)
 
 			{
@@ -697,7 +702,8 @@ namespace WelroVo
 
 					{
 
-						using (Graphics BitmapGraphics = new Control().CreateGraphics())
+						using (Control BitmapControl = new Control())
+						using (Graphics BitmapGraphics = BitmapControl.CreateGraphics())
 
 						{
 
