@@ -541,6 +541,7 @@ namespace WelroVo
 					this.ValidateQueryCombination();
 					using (DicomAssociation dicomAssociation = new DicomAssociation())
 					{
+						dicomAssociation.InitiateTls += this.InitiateTls;
 						this.Association_Open(dicomAssociation, DicomOperation.C_GET);
 						dicomAssociation.Get(this.Root, Request, this.NoBulkData);
 						this.Association_Close(dicomAssociation);
@@ -580,6 +581,7 @@ namespace WelroVo
 					this.ValidateQueryCombination();
 					using (DicomAssociation dicomAssociation = new DicomAssociation())
 					{
+						dicomAssociation.InitiateTls += this.InitiateTls;
 						this.Association_Open(dicomAssociation, DicomOperation.C_MOVE);
 						dicomAssociation.Move(this.Root, this.Destination, Request);
 						this.Association_Close(dicomAssociation);
