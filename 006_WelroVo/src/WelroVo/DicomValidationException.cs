@@ -132,13 +132,13 @@ namespace WelroVo
             // path list.
             Path = new List<ItemLocation>();
 
-            // Enumerating a Stack yields the most recently pushed location first, so the list
-            // order follows the stack's pop order rather than the order the locations were pushed.
+            // Enumerating a Stack yields the most recently pushed location first, so each
+            // location is inserted at the front and the list runs outermost first.
             foreach (ItemLocation itemLocation in path)
             {
                 // Each location is cloned so that later pushes, pops or changes to the caller's
                 // stack during validation do not alter the path recorded in this exception.
-                Path.Add(itemLocation.CloneLocation());
+                Path.Insert(0, itemLocation.CloneLocation());
             }
         }
     }
