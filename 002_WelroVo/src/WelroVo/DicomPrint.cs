@@ -371,9 +371,9 @@ namespace WelroVo
             }
             set
             {
-                // Colour selects the meta SOP class proposed in Open, so it is locked once a
-                // connection exists.
-                if ((Connection != null))
+                // Colour selects the meta SOP class proposed in Open, so it is locked while a
+                // connection is open.
+                if ((Connection != null && Connection.IsOpen))
                 {
                     throw new DicomException(514);
                 }
@@ -479,7 +479,7 @@ namespace WelroVo
 		/// </remarks>
 		public void PrintImage(DicomImage Image, bool Raw, bool UseLabels)
         {
-			if (this.Connection == null)
+			if (this.Connection == null || !this.Connection.IsOpen)
 				throw new DicomException((DataElementCodec)null, 438);
 
 			// A film box is created lazily on the first image after construction or after
