@@ -53,6 +53,36 @@ namespace WelroVo.Tests.Imaging
         }
 
         [Fact]
+        public void ThresholdMatchingNoPixelGivesAnEmptyBitmapLabel()
+        {
+            DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => 10);
+            DicomLabel bitmap = Label(LabelType.Rectangle, new RectangleF(1, 1, 4, 4)).Threshold(100, 200, image, false);
+
+            Assert.Empty(bitmap.Points);
+            Assert.Equal(0f, bitmap.ROIArea(image));
+        }
+
+        [Fact]
+        public void ArcLabelIsDrawnFromItsFirstPointToItsSecond()
+        {
+            DicomImage image = SyntheticImages.Mono16(64, 64, 1, (x, y, z) => 0);
+            image.Width = 10;
+            image.Level = 100;
+            DicomLabel arc = Label(LabelType.Arc, new RectangleF(8, 8, 48, 48));
+            arc.Points = new[] { new PointF(56, 32), new PointF(32, 56) };
+            arc.Pen = new Pen(Color.White, 1);
+            image.Labels.Add(arc);
+
+            using (Bitmap bitmap = image.Bitmap())
+            {
+                int[] lit = Enumerable.Range(0, 64 * 64).Where(i => bitmap.GetPixel(i % 64, i / 64).R > 100).ToArray();
+                // A quarter of a circle of radius 24 runs about 38 pixels, all in the lower right.
+                Assert.True(lit.Length > 30);
+                Assert.All(lit, i => Assert.True(i % 64 >= 30 && i / 64 >= 30));
+            }
+        }
+
+        [Fact]
         public void BurnedLabelsBecomePixelValues()
         {
             DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => 100);
