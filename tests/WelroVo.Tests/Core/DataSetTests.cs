@@ -168,6 +168,16 @@ namespace WelroVo.Tests.Core
         }
 
         [Fact]
+        public void ValidationPathRunsFromTheOuterSequenceToTheAttribute()
+        {
+            string path = Dcmtk.FromDump("(0008,1115) SQ (Sequence with undefined length)\n(fffe,e000) na (Item with undefined length)\n(0008,1140) SQ (Sequence with undefined length)\n(fffe,e000) na (Item with undefined length)\n(0008,0020) DA [20201345]\n(fffe,e00d) na\n(fffe,e0dd) na\n(fffe,e00d) na\n(fffe,e0dd) na\n", "+te");
+
+            DicomValidationException error = Assert.Single(Part10.Read(path).ValidateAll(ValidationOptions.Basic));
+
+            Assert.Equal(new[] { "ReferencedSeriesSequence", "ReferencedImageSequence", "StudyDate" }, error.Path.Select(l => l.Attribute.Keyword));
+        }
+
+        [Fact]
         public void AddToDirectoryRecordsAreListedByDcmdump()
         {
             DicomDataSet dir = new DicomDataSet();

@@ -73,6 +73,29 @@ namespace WelroVo.Tests.Imaging
         }
 
         [Fact]
+        public void HiddenOverlayIsNotActivatedInTheState()
+        {
+            DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => x);
+            foreach (int group in new[] { 0x6000, 0x6002 })
+            {
+                image.DataSet.Add(group, 0x0010, 8);
+                image.DataSet.Add(group, 0x0011, 8);
+                image.DataSet.Add(group, 0x0040, "G");
+                image.DataSet.Add(group, 0x0050, new short[] { 1, 1 });
+                image.DataSet.Add(group, 0x0100, 1);
+                image.DataSet.Add(group, 0x0102, 0);
+                image.DataSet.Add(group, 0x3000, new byte[8]);
+            }
+            image.OverlayVisible[0] = true;
+            image.OverlayVisible[1] = false;
+
+            image.CurrentToPresentationState(Display, false);
+
+            Assert.Equal("OVERLAY0", image.PresentationState[0x6000, 0x1001].String);
+            Assert.False(image.PresentationState[0x6002, 0x1001].Exists);
+        }
+
+        [Fact]
         public void DcmpsmkStateAppliesItsWindowToItsImageOnly()
         {
             DicomImage image = SyntheticImages.Mono16(4, 4, 1, (x, y, z) => x * 100 + 4);
