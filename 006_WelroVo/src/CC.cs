@@ -24,10 +24,10 @@ internal class SharedHandle<T> : IDisposable where T : class, IDisposable
 
   public void CopyFrom(SharedHandle<T> other)
   {
-    // Release comes before AddRef, so copying a handle onto one that shares its counter could drop
-    // it to zero and dispose the value first. other must not be null, because its reference is
+    // AddRef comes before Release, so copying a handle onto one that shares its counter never drops
+    // it to zero and disposes the value first. other must not be null, because its reference is
     // read after the null-conditional calls.
-    reference?.Release(); other?.reference?.AddRef(); reference = other.reference;
+    other?.reference?.AddRef(); reference?.Release(); reference = other.reference;
   }
 }
 
