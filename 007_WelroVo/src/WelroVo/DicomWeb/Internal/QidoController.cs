@@ -61,7 +61,7 @@ namespace WelroVo.DicomWeb.Internal {
                 }
                 return response;
             } catch (Exception e) {
-                return CreateTextResponse(HttpStatusCode.BadRequest, e.Message + Environment.NewLine + e.StackTrace);
+                return CreateTextResponse(HttpStatusCode.BadRequest, "The search request could not be processed.");
             }
         }
     }
