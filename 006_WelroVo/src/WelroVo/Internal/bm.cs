@@ -114,9 +114,9 @@ namespace WelroVo.Internal
 			Size size = dataSet.Size;
 			// Area fractions are mapped to pixels and rounded outward, so the bounds always cover
 			// the whole requested area.
-			return Rectangle.Ceiling( RectangleF.FromLTRB( size.Width*Area.Left
-			                                               , size.Height*Area.Top, size.Width*Area.Right
-			                                               , size.Height*Area.Bottom ) );
+			return Rectangle.FromLTRB( (int)Math.Floor( size.Width*Area.Left )
+			                           , (int)Math.Floor( size.Height*Area.Top ), (int)Math.Ceiling( size.Width*Area.Right )
+			                           , (int)Math.Ceiling( size.Height*Area.Bottom ) );
 		}
 
 		internal void ApplyTransform( Size imageSize, Size viewSize, Matrix transform )
