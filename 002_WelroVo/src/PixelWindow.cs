@@ -36,6 +36,8 @@ internal class PixelWindow
         private set
         {
             pixels = value;
+            shortPixels = null;
+            bytePixels = null;
         }
     }
 
@@ -379,7 +381,9 @@ internal class PixelWindow
             count = 65536;
         }
 
-        if (count > unsignedData.Length)
+        bool packedBytes = data.DataLength == count && descriptorValues[2] == 8;
+
+        if (!packedBytes && count > unsignedData.Length)
         {
             count = unsignedData.Length;
         }
@@ -397,7 +401,7 @@ internal class PixelWindow
         int minimum = int.MaxValue;
         int maximum = int.MinValue;
 
-        if (data.DataLength == (descriptorValues[0] == 0 ? 65536 : descriptorValues[0]) && descriptorValues[2] == 8)
+        if (packedBytes)
         {
             for (int j = 0; j < count && j < data.ByteArrayData.Length; j++)
             {
@@ -482,7 +486,7 @@ internal class PixelWindow
         {
             for (uint index = 0; index < count; index++)
             {
-                int sourceIndex = (int)(index * Scale + Intercept) - other.FirstIndex;
+                int sourceIndex = (int)(((long)index + FirstIndex) * Scale + Intercept) - other.FirstIndex;
 
                 if (sourceIndex < 0)
                 {
@@ -637,7 +641,7 @@ internal class PixelWindow
         {
             for (int i = FirstIndex; i <= LastIndex; i++)
             {
-                Pixels[i] = ((i << fieldShift) & mask) >> valueShift;
+                Pixels[i - FirstIndex] = ((i << fieldShift) & mask) >> valueShift;
             }
 
             lowEndpointIndex = 1 << highBit;
