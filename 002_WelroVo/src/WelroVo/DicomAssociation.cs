@@ -1330,14 +1330,15 @@ namespace WelroVo
 		}
 
 		/// <summary>
-		/// returnedInstances is not cleared here, so instances received during a C-GET accumulate
-		/// across operations.
+		/// returnedInstances is cleared too, so instances received during a C-GET belong to that
+		/// operation only.
 		/// </summary>
 		private void ClearResults()
 		{
 			this.statuses.Clear();
 			this.ReturnedCommands.Clear();
 			this.returnedIdentifiers.Clear();
+			this.returnedInstances.Clear();
 		}
 
 		private global::ViewerState GetParameters()
@@ -1865,10 +1866,10 @@ namespace WelroVo
 				(Enums.Keyword)2145386784u,
 				Enums.Keyword.SpectroscopyData
 			};
-			bool hasWaveform = dataSet[Enums.Keyword.WaveformData].ExistsWithValue;
+			bool hasWaveform = dataSet[Enums.Keyword.WaveformSequence].ExistsWithValue;
 			// The waveform flag is passed to Clone, which decides how the copy is made when
 			// waveform data is present. After that, each waveform item loses its Waveform
-			// Sequence.
+			// Data.
 			DicomDataSet copy = dataSet.Clone(hasWaveform) as DicomDataSet;
 			foreach (Enums.Keyword keyword in bulkKeywords)
 			{
@@ -1885,9 +1886,9 @@ namespace WelroVo
 			}
 			if (hasWaveform)
 			{
-				foreach (DicomDataSet item in copy[Enums.Keyword.WaveformData].Value as DicomDataSetCollection)
+				foreach (DicomDataSet item in copy[Enums.Keyword.WaveformSequence].Value as DicomDataSetCollection)
 				{
-					item.Remove(Enums.Keyword.WaveformSequence);
+					item.Remove(Enums.Keyword.WaveformData);
 				}
 			}
 			copy.RemovePrivateAttributes(false);
