@@ -48,7 +48,8 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       }, new DataRectangle(dataStream.DataPointer, values.GetLength(0) * Marshal.SizeOf(typeof (T))));
       // The view is disposed once it is bound, so the binding relies on the texture and the
       // context keeping their own references.
-      using (ShaderResourceView resourceView = new ShaderResourceView((Device) this.GetDevice(), (SharpDX.Direct3D11.Resource) TextureWrapper.ToTexture2D(texture)))
+      using (Texture2D texture2D = TextureWrapper.ToTexture2D(texture))
+      using (ShaderResourceView resourceView = new ShaderResourceView((Device) this.GetDevice(), (SharpDX.Direct3D11.Resource) texture2D))
       {
         using (RenderContext context = this.State)
           context.d3dContext.PixelShader.SetShaderResource(slot, resourceView);

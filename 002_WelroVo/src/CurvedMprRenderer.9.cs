@@ -298,7 +298,8 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 			}, new DataRectangle((IntPtr)(data.DataPointer), width * Marshal.SizeOf(typeof(T))));
 
 			// create the shader resource view
-			using (var resv = new ShaderResourceView(this.GetDevice(), TextureWrapper.ToTexture2D(resource)))
+			using (var texture2D = TextureWrapper.ToTexture2D(resource))
+			using (var resv = new ShaderResourceView(this.GetDevice(), texture2D))
 			{  // prepare to sample the array of points
 				stage.SetShaderResource(count, resv);
 			}
