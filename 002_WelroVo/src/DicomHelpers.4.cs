@@ -11,16 +11,15 @@ internal static partial class DicomHelpers
         ushort half = (ushort)(mask / 2);
         if (!halfOfMask)
         {
-            // Without halfOfMask the threshold is fixed at 32767, the top of the signed 16-bit
-            // range, whatever the mask.
-            half = 32767;
+            // Without halfOfMask no value is treated as negative, whatever the mask.
+            half = ushort.MaxValue;
         }
 
         if (skipPadding)
         {
             for (int i = 0; i < values.Length; i++)
             {
-                ushort value = (ushort)(values[i] & mask);
+                int value = values[i] & mask;
                 // Padding is compared after masking, so paddingValue must be given in masked form
                 // to match.
                 if (value == paddingValue)
@@ -30,10 +29,9 @@ internal static partial class DicomHelpers
 
                 if (value > half)
                 {
-                    // Subtracting mask + 1 maps the value into the negative range, but the cast
-                    // back to ushort wraps it; for mask 4095, value 4095 gives -1, stored as
-                    // 65535.
-                    value = (ushort)(value - mask - 1);
+                    // Subtracting mask + 1 maps the value into the negative range; for mask
+                    // 4095, value 4095 gives -1.
+                    value = value - mask - 1;
                 }
 
                 if (value < min)
@@ -51,10 +49,10 @@ internal static partial class DicomHelpers
         {
             for (int i = 0; i < values.Length; i++)
             {
-                ushort value = (ushort)(values[i] & mask);
+                int value = values[i] & mask;
                 if (value > half)
                 {
-                    value = (ushort)(value - mask - 1);
+                    value = value - mask - 1;
                 }
 
                 if (value < min)
