@@ -163,6 +163,21 @@ namespace WelroVo.Tests.Imaging
         }
 
         [Fact]
+        public void VoiLutDataPackedOneEntryPerByteKeepsEveryEntry()
+        {
+            // Four 8-bit entries packed one per byte: the data is 4 bytes, not 4 words.
+            DicomImage image = SyntheticImages.Mono16(1, 4, 1, (x, y, z) => x);
+            DicomDataSet item = new DicomDataSet();
+            item.Add(Keyword.LUTDescriptor, new ushort[] { 4, 0, 8 });
+            item.Add(Keyword.LUTData, new byte[] { 0, 50, 100, 255 });
+            image.DataSet.Add(Keyword.VOILUTSequence, new DicomDataSetCollection { item });
+
+            image.VoiLUT = 1;
+            using (Bitmap bitmap = image.Bitmap())
+                Assert.Equal(new[] { 0, 50, 100, 255 }, Row(bitmap, 0));
+        }
+
+        [Fact]
         public void VoiLutDataNotStartingAtZeroSpansTheDisplayRange()
         {
             // The table's data runs from 255 down to 15, so 15 maps to 0 and 255 to 255.
