@@ -156,6 +156,29 @@ namespace WelroVo.Tests.Network
         }
 
         [Fact]
+        public void SecondGetOnOneAssociationReturnsOnlyItsOwnInstances()
+        {
+            using (Peer archive = Archive())
+            {
+                DicomDataSet image = Store(archive, "QRSCP");
+                DicomDataSet request = new DicomDataSet();
+                request.Add(Keyword.QueryRetrieveLevel, "STUDY");
+                request.Add(Keyword.StudyInstanceUID, image.StudyUID);
+
+                DicomAssociation get = new DicomAssociation();
+                get.RequestedContexts.Add((string)DicomUIDs.SOPClasses.StudyRootQR_GET);
+                get.RequestedContexts.Add(Net.CT).RequestorSCPRole = true;
+                using (Net.Open(get, archive.Port, "QRSCP"))
+                {
+                    get.Get(QueryRoot.Study, request);
+                    get.Get(QueryRoot.Study, request);
+                    Assert.Equal(0, get.LastStatus);
+                    Assert.Equal(image.InstanceUID, get.ReturnedInstances.Single().InstanceUID);
+                }
+            }
+        }
+
+        [Fact]
         public void PrintJobReachesDcmprscp()
         {
             Peer printer = new Peer();
