@@ -429,9 +429,9 @@ internal class JpegLosslessCodec : JpegCodec
     // Handles the restart interval after a decoded line.
     private void FinishLine(int count, bool isLast)
     {
-        // PendingCount already had one added for the line's first pixel, so count - 1 brings it to
-        // the full number of samples decoded.
-        PendingCount += count - 1;
+        // PendingCount already had one added for the line's first pixel, so count / ComponentCount
+        // - 1 brings it to the full number of pixels decoded; the restart interval counts pixels.
+        PendingCount += count / ComponentCount - 1;
         // A restart falls where the running count is a whole number of intervals. None is read
         // after the last line, and an interval of 0 turns restarts off.
         IsEncoded = RestartInterval != 0 && PendingCount % RestartInterval == 0 && !isLast;
