@@ -9,6 +9,7 @@ using WelroVo.Internal;
 internal static class JpipWorkers
 {
     internal static List<ImageRequest> registry;
+    private static readonly object AcquireLock = new object();
 
     static JpipWorkers()
     {
@@ -58,30 +59,35 @@ internal static class JpipWorkers
         ImageRequest best = null;
         int bestPriority = int.MinValue;
 
-        SelectBest(registry, ref best, ref bestPriority, worker);
-
-        foreach (WeakReference reference in DicomGlobal.WeakInstances)
+        // Selection, removal and Refresh run as one step, so two workers cannot take the same
+        // request.
+        lock (AcquireLock)
         {
-            DicomViewer viewer = reference.Target as DicomViewer;
-            if (viewer != null)
+            SelectBest(registry, ref best, ref bestPriority, worker);
+
+            foreach (WeakReference reference in DicomGlobal.WeakInstances)
             {
-                SelectBest(viewer.BuildPixelJobs(), ref best, ref bestPriority, worker);
+                DicomViewer viewer = reference.Target as DicomViewer;
+                if (viewer != null)
+                {
+                    SelectBest(viewer.BuildPixelJobs(), ref best, ref bestPriority, worker);
+                }
             }
-        }
 
-        // Only registry entries are removed here. A request chosen from a viewer stays in that
-        // viewer's pending list.
-        lock (registry)
-        {
-            if (registry.Contains(best))
+            // Only registry entries are removed here. A request chosen from a viewer stays in that
+            // viewer's pending list.
+            lock (registry)
             {
-                registry.Remove(best);
+                if (registry.Contains(best))
+                {
+                    registry.Remove(best);
+                }
             }
-        }
 
-        if (best != null)
-        {
-            best.Refresh();
+            if (best != null)
+            {
+                best.Refresh();
+            }
         }
         return best;
     }
