@@ -295,11 +295,6 @@ internal class SampleBuffer
 		this.Maximum = iE;
 		this.Minimum = iD;
 
-		// The range starts at zero after loading, so Minimum is always 0 and LastIndex is the last
-		// array position, whatever MinValue or the scanned minimum were.
-		this.Minimum = 0;
-		this.LastIndex = iA - 1;
-
 		return true;
 	}
 }
