@@ -369,8 +369,8 @@ internal abstract class DicomReaderBase : DataElementCodec
         {
             if (mode == ScanMode.Default)
             {
-                // A bare "DICM" marker with no meta group means the body starts at byte 132.
-                bytesRead = leadingMagic ? 132 : 0;
+                // A bare "DICM" marker at the start with no meta group means the body starts at byte 4.
+                bytesRead = leadingMagic ? 4 : 0;
                 segments.SetReadOffset(TagKind.Default2, (uint)bytesRead);
             }
             if (!string.IsNullOrEmpty(dataSet.OverrideTS))
