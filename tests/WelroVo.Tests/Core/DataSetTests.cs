@@ -61,6 +61,17 @@ namespace WelroVo.Tests.Core
         }
 
         [Fact]
+        public void DataSetAfterALeadingDicmMarkerReads()
+        {
+            // "DICM" at byte 0, no preamble and no meta group: the data set starts at byte 4.
+            byte[] body = Part10.Write(Synthetic.Image(), "1.2.840.10008.1.2", part10: false);
+
+            DicomDataSet back = Part10.Read(Encoding.ASCII.GetBytes("DICM").Concat(body).ToArray());
+
+            Assert.Equal("Test^Patient", back[Keyword.PatientName].Value);
+        }
+
+        [Fact]
         public void KeywordGivenAsStringFindsItsTag()
         {
             DicomDataSet ds = new DicomDataSet();
