@@ -163,9 +163,11 @@ internal abstract class PixelDataProvider : IDisposable
                 // With no range limit, only the single padding value is masked; pixels with low <=
                 // value <= high get the replacement value.
                 short high = paddingLimit.ExistsWithValue ? paddingLimit.ReadInt16() : low;
+                // The scaled output is unsigned (PixelRepresentation is set to 0), so padding
+                // becomes 0, or 2^BitsStored - 1 under MONOCHROME1, as for unsigned data.
                 ushort replacement = dataSet.EffectivePhotometricInterpretation == "MONOCHROME1"
                     ? (ushort) (Math.Pow(2.0, (double) options.DataSet.BitsStored) - 1.0)
-                    : (ushort) (Math.Pow(2.0, (double) options.DataSet.BitsStored) * -1.0);
+                    : (ushort) 0;
                 for (uint index = 0; index < count; ++index)
                 {
                     short value = (short) source[index];
@@ -461,12 +463,14 @@ internal abstract class PixelDataProvider : IDisposable
         int bitsAllocated = dataSet.BitsAllocated;
         int pixelCount = dataSet.Size.Width * dataSet.Size.Height;
         int start = (frame - 1) * pixelCount * bitsAllocated;
-        for (int index = 0; index < pixelCount; ++index)
+        lock (target)
         {
-            int byteIndex = (start + index) * bitsAllocated / 8;
-            int shift = start + index - byteIndex * 8;
-            lock (this)
+            for (int index = 0; index < pixelCount; ++index)
+            {
+                int byteIndex = (start + index) * bitsAllocated / 8;
+                int shift = start + index - byteIndex * 8;
                 target[byteIndex] |= (byte) ((bytes[index] & mask) << shift);
+            }
         }
         if (Interlocked.Increment(ref packedCount) != dataSet.FrameCount)
             return new PixelData2((Array) new byte[0], dataSet);
