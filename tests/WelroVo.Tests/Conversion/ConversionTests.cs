@@ -254,6 +254,24 @@ namespace WelroVo.Tests.Conversion
             Assert.Equal(row, Enumerable.Range(0, 4).Select(i => pixels[i * planes]));
         }
 
+        // A stream that hands over one byte a call, as a network stream may.
+        private class TrickleStream : MemoryStream
+        {
+            public TrickleStream(byte[] bytes) : base(bytes) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
+        }
+
+        [Fact]
+        public void PgxFromAStreamThatReturnsShortReadsImportsEveryPixel()
+        {
+            byte[] row = { 0, 60, 120, 180 };
+            DicomImage image = new DicomImage();
+
+            image.Import(new TrickleStream(Encoding.ASCII.GetBytes("PG ML + 8 4 1\n").Concat(row).ToArray()), "PGX");
+
+            Assert.Equal(row, image.DataSet[Keyword.PixelData].ByteArrayData.Take(4));
+        }
+
         [Fact]
         public void ExportedPngHoldsTheWindowedPixelValues()
         {
