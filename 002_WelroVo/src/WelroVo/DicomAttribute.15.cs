@@ -148,13 +148,12 @@ namespace WelroVo
             // arrive here.
             if (this.Value == null)
                 return "";
-            // The empty-format guard covers only US; for UL, OL, SS and SL an empty numberFormat
-            // yields an empty string.
-            if ((numberFormat != "" && this.VRType == (ushort)(('U' << 8) | 'S'))
+            // US, UL, OL, SS and SL go through numberFormat only when a format is given.
+            if (numberFormat != "" && (this.VRType == (ushort)(('U' << 8) | 'S')
                 || this.VRType == (ushort)(('U' << 8) | 'L')
                 || this.VRType == (ushort)(('O' << 8) | 'L')
                 || this.VRType == (ushort)(('S' << 8) | 'S')
-                || this.VRType == (ushort)(('S' << 8) | 'L'))
+                || this.VRType == (ushort)(('S' << 8) | 'L')))
                 return string.Format(numberFormat, this.Value);
             return this.Value.ToString();
         }
