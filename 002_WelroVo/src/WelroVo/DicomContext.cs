@@ -85,11 +85,11 @@ namespace WelroVo
 			{
 				// Offered syntaxes can only be set in the default state. The list is cleared
 				// before it is filled, so the value given replaces the old list rather than adding
-				// to it.
+				// to it; null leaves no offers.
 				if(State==default(RenderMode))
 				{
 					OfferedSyntaxes.Clear();
-					foreach(string i in value)
+					foreach(string i in value ?? new string[0])
                     {
 						if(i != null)
 						{
