@@ -206,6 +206,52 @@ namespace WelroVo.Tests.Conversion
             Assert.Equal(new[] { "ISO_IR 192" }, back[0][Keyword.SpecificCharacterSet].Value);
         }
 
+        // Reads back what WriteMint made of the given instances.
+        private static DicomDataSetCollection MintRoundTrip(params DicomDataSet[] instances)
+        {
+            MemoryStream mint = new MemoryStream();
+            DicomDataSetCollection study = new DicomDataSetCollection();
+            foreach (DicomDataSet ds in instances)
+                study.Add(ds);
+            study.WriteMint(mint);
+            mint.Position = 0;
+            DicomDataSetCollection back = new DicomDataSetCollection();
+            back.ReadMint(mint);
+            return back;
+        }
+
+        [Fact]
+        public void MintGivesAnAttributeOnlyToTheInstancesThatHadIt()
+        {
+            DicomDataSet first = Instance("1.2.3.1.1");
+            first.Add(Keyword.ImageComments, "seen");
+
+            DicomDataSetCollection back = MintRoundTrip(first, Instance("1.2.3.1.2"));
+
+            Assert.Equal("seen", back.Single(ds => ds.InstanceUID == "1.2.3.1.1")[Keyword.ImageComments].Value);
+            Assert.False(back.Single(ds => ds.InstanceUID == "1.2.3.1.2")[Keyword.ImageComments].Exists);
+        }
+
+        [Fact]
+        public void MintWritesAStudyWhoseLaterInstanceLeavesAStudyValueEmpty()
+        {
+            DicomDataSet second = Instance("1.2.3.1.2");
+            second.Add(Keyword.PatientName, "");
+
+            DicomDataSetCollection back = MintRoundTrip(Instance("1.2.3.1.1"), second);
+
+            Assert.Equal("Doe^John=Yamada^Taro", back.Single(ds => ds.InstanceUID == "1.2.3.1.1")[Keyword.PatientName].Value);
+        }
+
+        [Fact]
+        public void MintKeepsAnEmptyValueInItsPlace()
+        {
+            DicomDataSet ds = Instance();
+            ds.Add(Keyword.ImageType, new[] { "ORIGINAL", "", "AXIAL" });
+
+            Assert.Equal(new[] { "ORIGINAL", "", "AXIAL" }, MintRoundTrip(ds)[0][Keyword.ImageType].Value);
+        }
+
         [Fact]
         public void BitmapImportsToAnImageWithTheSamePixels()
         {
