@@ -145,14 +145,21 @@ namespace WelroVo.Tests.Imaging
             }
         }
 
-        [Fact]
-        public void VoiLutSequenceItemReplacesTheWindow()
+        // A 1x4 ramp 0..3 with one 4-entry, 8-bit VOI LUT item holding the given data.
+        static DicomImage WithVoiLut(object lutData)
         {
             DicomImage image = SyntheticImages.Mono16(1, 4, 1, (x, y, z) => x);
             DicomDataSet item = new DicomDataSet();
             item.Add(Keyword.LUTDescriptor, new ushort[] { 4, 0, 8 });
-            item.Add(Keyword.LUTData, new ushort[] { 0, 50, 100, 255 });
+            item.Add(Keyword.LUTData, lutData);
             image.DataSet.Add(Keyword.VOILUTSequence, new DicomDataSetCollection { item });
+            return image;
+        }
+
+        [Fact]
+        public void VoiLutSequenceItemReplacesTheWindow()
+        {
+            DicomImage image = WithVoiLut(new ushort[] { 0, 50, 100, 255 });
 
             image.VoiLUT = 1;
             using (Bitmap bitmap = image.Bitmap())
@@ -166,11 +173,7 @@ namespace WelroVo.Tests.Imaging
         public void VoiLutDataPackedOneEntryPerByteKeepsEveryEntry()
         {
             // Four 8-bit entries packed one per byte: the data is 4 bytes, not 4 words.
-            DicomImage image = SyntheticImages.Mono16(1, 4, 1, (x, y, z) => x);
-            DicomDataSet item = new DicomDataSet();
-            item.Add(Keyword.LUTDescriptor, new ushort[] { 4, 0, 8 });
-            item.Add(Keyword.LUTData, new byte[] { 0, 50, 100, 255 });
-            image.DataSet.Add(Keyword.VOILUTSequence, new DicomDataSetCollection { item });
+            DicomImage image = WithVoiLut(new byte[] { 0, 50, 100, 255 });
 
             image.VoiLUT = 1;
             using (Bitmap bitmap = image.Bitmap())

@@ -178,20 +178,30 @@ namespace WelroVo.Tests.Network
             }
         }
 
+        // dcmprscp with one 1x1 film format; PrintOneImage prints one image to it in a new session.
+        static Peer StartPrinter(Peer printer)
+        {
+            return printer.Start("dcmprscp", "-c " + printer.File("print.cfg", "[[GENERAL]]\n[PRINT]\nDirectory = {dir}\n[DATABASE]\nDirectory = {dir}\n[[COMMUNICATION]]\n[PRINTSCP]\nAetitle = PRINTSCP\nHostname = localhost\nPort = {port}\nType = LOCALPRINTER\nDisplayFormat = 1,1\nFilmSizeID = 8INX10IN\nMaxPDU = 32768\nSupports12Bit = true\n"));
+        }
+
+        static void PrintOneImage(Peer printer, DicomPrint print)
+        {
+            DicomDataSet image = Net.Image();
+            foreach (Keyword keyword in new[] { Keyword.SOPClassUID, Keyword.SOPInstanceUID, Keyword.StudyInstanceUID, Keyword.SeriesInstanceUID, Keyword.PatientName, Keyword.PatientID, Keyword.Modality })
+                image.Remove(keyword);
+            print.Connection = Net.Open(printer.Port, "PRINTSCP", print.MetaSOPClass, (string)DicomUIDs.SOPClasses.BasicAnnotationBox);
+            print.OpenSession();
+            print.PrintImage(new DicomImage(image), true, false);
+        }
+
         [Fact]
         public void PrintJobReachesDcmprscp()
         {
             Peer printer = new Peer();
-            using (printer.Start("dcmprscp", "-c " + printer.File("print.cfg", "[[GENERAL]]\n[PRINT]\nDirectory = {dir}\n[DATABASE]\nDirectory = {dir}\n[[COMMUNICATION]]\n[PRINTSCP]\nAetitle = PRINTSCP\nHostname = localhost\nPort = {port}\nType = LOCALPRINTER\nDisplayFormat = 1,1\nFilmSizeID = 8INX10IN\nMaxPDU = 32768\nSupports12Bit = true\n")))
+            using (StartPrinter(printer))
             {
                 DicomPrint print = new DicomPrint();
-                DicomDataSet image = Net.Image();
-                foreach (Keyword keyword in new[] { Keyword.SOPClassUID, Keyword.SOPInstanceUID, Keyword.StudyInstanceUID, Keyword.SeriesInstanceUID, Keyword.PatientName, Keyword.PatientID, Keyword.Modality })
-                    image.Remove(keyword);
-                print.Connection = Net.Open(printer.Port, "PRINTSCP", print.MetaSOPClass, (string)DicomUIDs.SOPClasses.BasicAnnotationBox);
-                print.OpenSession();
-
-                print.PrintImage(new DicomImage(image), true, false);
+                PrintOneImage(printer, print);
                 print.Close();
 
                 Assert.Equal(0, print.Connection.LastStatus);
@@ -203,16 +213,10 @@ namespace WelroVo.Tests.Network
         public void SessionWhoseLastFilmIsFullIsPrinted()
         {
             Peer printer = new Peer();
-            using (printer.Start("dcmprscp", "-c " + printer.File("print.cfg", "[[GENERAL]]\n[PRINT]\nDirectory = {dir}\n[DATABASE]\nDirectory = {dir}\n[[COMMUNICATION]]\n[PRINTSCP]\nAetitle = PRINTSCP\nHostname = localhost\nPort = {port}\nType = LOCALPRINTER\nDisplayFormat = 1,1\nFilmSizeID = 8INX10IN\nMaxPDU = 32768\nSupports12Bit = true\n")))
+            using (StartPrinter(printer))
             {
                 DicomPrint print = new DicomPrint { PrintMode = DicomPrint.PrintingMode.SessionPrinting };
-                DicomDataSet image = Net.Image();
-                foreach (Keyword keyword in new[] { Keyword.SOPClassUID, Keyword.SOPInstanceUID, Keyword.StudyInstanceUID, Keyword.SeriesInstanceUID, Keyword.PatientName, Keyword.PatientID, Keyword.Modality })
-                    image.Remove(keyword);
-                print.Connection = Net.Open(printer.Port, "PRINTSCP", print.MetaSOPClass, (string)DicomUIDs.SOPClasses.BasicAnnotationBox);
-                print.OpenSession();
-
-                print.PrintImage(new DicomImage(image), true, false);
+                PrintOneImage(printer, print);
                 print.PrintSession();
                 print.Close();
 
