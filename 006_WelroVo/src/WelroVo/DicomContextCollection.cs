@@ -68,6 +68,8 @@ namespace WelroVo
             foreach (DicomContext Context in this)
                 Clone.Add(Context.Clone(Clone.Options));
 
+            Clone.NextContextId = NextContextId;
+
             return Clone;
         }
 
@@ -85,6 +87,8 @@ namespace WelroVo
                 // entry gets 1 and the main context gets 3.
                 if (TS.StartsWith("*") && UseReverseProxy)
                 {
+                    if (NextContextId > 255)
+                        throw new DicomException((ErrorContext)null, 89);
                     byte ttl = (byte)NextContextId;
                     NextContextId += 2;
 
@@ -114,6 +118,8 @@ namespace WelroVo
             // spent on an empty context. Even then it is returned, with no id set.
             if (SyntaxAdded)
             {
+                if (NextContextId > 255)
+                    throw new DicomException((ErrorContext)null, 89);
                 byte ContextID = (byte)NextContextId;
                 NextContextId += 2;
 
