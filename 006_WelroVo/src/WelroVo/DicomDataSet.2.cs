@@ -232,7 +232,7 @@ namespace WelroVo
             Items = Original.Items;
             sourceLabel = Original.sourceLabel;
             ValidationTypes = Original.ValidationTypes;
-            ValidationDataSet = Original.ValidationDataSet;
+            ValidationDataSet = Original.previousDataSet;
 			}
 
 		/// <summary>
