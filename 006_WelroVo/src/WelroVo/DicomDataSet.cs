@@ -114,9 +114,9 @@ namespace WelroVo
             // see a dataset with its attributes partly removed.
             using (new WriterLockScope(this))
             {
-                // Unless forced, a dataset that is not encapsulated, or that has no pixel data, is
-                // left as it is.
-                if (!force && (!ImageUtilities.IsEncapsulatedSyntax(OriginalTS) || Pixels == null))
+                // A dataset that has no pixel data, or unless forced one that is not encapsulated,
+                // is left as it is.
+                if (Pixels == null || (!force && !ImageUtilities.IsEncapsulatedSyntax(OriginalTS)))
                 {
                     return;
                 }
