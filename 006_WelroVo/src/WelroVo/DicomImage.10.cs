@@ -270,7 +270,7 @@ namespace WelroVo
 					{
 						// The window comes from the image's Level and Width, not from lut. Width
 						// is the divisor below, so it must be non-zero.
-						uint minValue = (uint)(this.Level - (this.Width / 2));
+						long minValue = (long)(this.Level - (this.Width / 2));
 						uint range = (uint)this.Width;
 
 						switch (targetType)
