@@ -245,7 +245,10 @@ namespace WelroVo
 			RectangleF bounds = new Rectangle(Point.Empty, Size);
 
 			if (presentationState != null && HasFeature(PresentationStateFeatures.DisplayArea))
-				bounds = GetDisplayedArea(presentationState);
+			{
+				Rectangle area = GetDisplayedArea(presentationState);
+				if (!area.IsEmpty) bounds = area;
+			}
 
 			// The rectangle is transformed after it is chosen, so the result is in display
 			// coordinates rather than image pixels.
