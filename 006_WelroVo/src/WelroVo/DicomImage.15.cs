@@ -187,7 +187,7 @@ public partial class DicomImage : IDisposable
         DicomDataSet displayedArea = this.FindDataSet(dataSet[Keyword.DisplayedAreaSelectionSequence], true);
         // Anything other than SCALE TO FIT, including an absent attribute, is treated as no
         // stretch.
-        if (displayedArea[Keyword.PresentationSizeMode].ToString() == "SCALE TO FIT")
+        if (displayedArea != null && displayedArea[Keyword.PresentationSizeMode].ToString() == "SCALE TO FIT")
         {
             return StretchModes.StretchCentred;
         }
@@ -349,7 +349,7 @@ public partial class DicomImage : IDisposable
                                 || attribute.Value is double
                                 || (attribute.ValueRepresentation == DecimalStringVr && attribute.Value is string))
                             {
-                                value = Convert.ToSingle(attribute.Value);
+                                value = Convert.ToSingle(attribute.Value, CultureInfo.InvariantCulture);
                             }
                         }
                     }
