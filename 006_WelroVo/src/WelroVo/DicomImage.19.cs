@@ -120,7 +120,7 @@ namespace WelroVo
 
             // True size scales by the ratio of the smaller image pixel side to the smaller screen
             // pixel side; pixels of 0.5 mm on a 0.25 mm screen double the zoom.
-            if (Mode.Value == StretchModes.TrueSize && ScreenPixelSize.HasValue && pixelSize != SizeF.Empty)
+            if (Mode.Value == StretchModes.TrueSize && ScreenPixelSize.HasValue && ScreenPixelSize.Value != SizeF.Empty && pixelSize != SizeF.Empty)
             {
                 LocalZoom = LocalZoom * Math.Min(pixelSize.Height, pixelSize.Width) / Math.Min(ScreenPixelSize.Value.Height, ScreenPixelSize.Value.Width);
             }
