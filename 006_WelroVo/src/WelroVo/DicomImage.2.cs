@@ -347,7 +347,7 @@ namespace WelroVo
         {
             // target comes from MemberwiseClone, so target.DataSet is still the source's data set.
             // Cloning it here breaks that sharing.
-            target.baseDataSet = target.DataSet.Clone(true) as WelroVo.DicomDataSet;
+            target.DataSet = target.DataSet.Clone(true) as WelroVo.DicomDataSet;
             // Pen cloning is done under the shared sync root from ImageUtilities, the same lock
             // the copy constructor takes around its pen clone.
             object syncRoot = ImageUtilities.GetSyncRoot();
