@@ -35,7 +35,8 @@ namespace WelroVo
                 result = range.Clone() as DicomMaskRange;
                 if (range.Mode == MaskMode.TimeDifference)
                 {
-                    for (maskIndex = 0; maskIndex < range.MaskFrames.Length; maskIndex++) range.MaskFrames[maskIndex] -= frame;
+                    result.MaskFrames = ImageUtilities.NewIntArray(range.MaskFrames.Length);
+                    for (maskIndex = 0; maskIndex < range.MaskFrames.Length; maskIndex++) result.MaskFrames[maskIndex] = range.MaskFrames[maskIndex] - frame;
                 }
                 result.ContrastFrames = ImageUtilities.NewIntArray(1);
                 result.ContrastFrames[0] = frame;
