@@ -35,10 +35,9 @@ namespace WelroVo
                 cineMode = value;
 
                 // stop any timing driven cine that is currently running
-                if (frameIntervals != null && frameIntervals.Any(f => f > 0F))
                 {
-                    // Unsubscribes only when timed intervals were active, matching the
-                    // subscription made below when cine starts with a positive CineRate.
+                    // Unsubscribes the handler added below when cine starts with a positive
+                    // CineRate; removing a handler that is not subscribed has no effect.
                     DicomGlobal.MilliSecondEvent -= UpdateCineTimer;
                 }
 
@@ -100,7 +99,12 @@ namespace WelroVo
             set
             {
                 ColorPresets = value;
-                CineMode = CineMode;
+                var mode = CineMode;
+                if (mode != CineMode.noCine)
+                {
+                    CineMode = CineMode.noCine;
+                    CineMode = mode;
+                }
             }
         }
 
