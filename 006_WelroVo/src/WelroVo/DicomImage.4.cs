@@ -90,8 +90,9 @@ namespace WelroVo
             // The result is written as BMP into memory and read back from the start as a GDI+
             // bitmap.
             MemoryStream stream = new MemoryStream();
-            BitmapEncoder encoder = new BitmapEncoder(DirectXContext.GetInstance().ImagingFactory, ContainerFormatGuids.Bmp);
-            WICStream stream1 = new WICStream(DirectXContext.GetInstance().ImagingFactory, stream);
+            using (BitmapEncoder encoder = new BitmapEncoder(DirectXContext.GetInstance().ImagingFactory, ContainerFormatGuids.Bmp))
+            using (WICStream stream1 = new WICStream(DirectXContext.GetInstance().ImagingFactory, stream))
+            {
             encoder.Initialize(stream1);
             using (BitmapFrameEncode frame = new BitmapFrameEncode(encoder))
             {
@@ -110,6 +111,7 @@ namespace WelroVo
             }
             stream.Position = 0;
             return ImageUtilities.LoadBitmap(stream);
+            }
         }
 
         /// <summary>
@@ -136,7 +138,8 @@ namespace WelroVo
                     // The staging copy is cloned before the using block disposes the rendered
                     // texture, so the caller owns a texture that outlives both the render result
                     // and the device scope.
-                    return renderer.CreateStagingCopy(result, SharpDX.DXGI.Format.Unknown).Clone();
+                    using (Texture2DResource staging = renderer.CreateStagingCopy(result, SharpDX.DXGI.Format.Unknown))
+                        return staging.Clone();
                 }
             }
         }
