@@ -152,6 +152,7 @@ namespace WelroVo
                     this.DrawWithState(DrawParams, Renderer, rectangle, new System.Drawing.Drawing2D.Matrix());
                     DrawParams.Source().ResetClip();
                     DrawParams.Source().Restore();
+                    bitmap.Dispose();
                 }
             }
         }
@@ -214,7 +215,7 @@ namespace WelroVo
         {
             bool flag = this.DisplayModeUsed == DisplayMode.Monochrome;
             int num = flag ? 1 : DicomGlobal.GetRegWord("ColourPixelWidth", (DicomGlobal.platform == CacheMode2.Direct2D) ? 4 : 3);
-            PixelFormat pixelFormat = flag ? PixelFormat.Format8bppIndexed : PixelFormat.Format32bppArgb;
+            PixelFormat pixelFormat = flag ? PixelFormat.Format8bppIndexed : ((num == 3) ? PixelFormat.Format24bppRgb : PixelFormat.Format32bppArgb);
             byte[] scan0;
 
             Bitmap bitmap ;
@@ -222,7 +223,7 @@ namespace WelroVo
             bitmap = new Bitmap(area.Width, area.Height, pixelFormat);
             // The stride returned by LockBits is passed to RenderPixels so each rendered row lines
             // up with the bitmap's own padding.
-            BitmapData bitmapData = bitmap.LockBits(area, ImageLockMode.ReadWrite, pixelFormat);
+            BitmapData bitmapData = bitmap.LockBits(new Rectangle(Point.Empty, area.Size), ImageLockMode.ReadWrite, pixelFormat);
             int stride = bitmapData.Stride;
             scan0 = this.RenderPixels(null, null, area, num3, transform, area, stride, num, 8, null, true, DicomImage.DrawOptions.Level0, borderWidth, true, true, offscreen);
             Marshal.Copy(scan0, 0, bitmapData.Scan0, scan0.Length);
