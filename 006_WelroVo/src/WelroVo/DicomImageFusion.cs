@@ -115,12 +115,12 @@ namespace WelroVo
                 }
                 else if (Axis == new Vector3D(1, 0, 0) && Angle % 180 == 0)
                 {
-                    if (Angle % 360 == 180)
+                    if (Math.Abs(Angle % 360) == 180)
                         image.FlipState ^= FlipState.doFlipVertical;
                 }
                 else if (Axis == new Vector3D(0, 1, 0) && Angle % 180 == 0)
                 {
-                    if (Angle % 360 == 180)
+                    if (Math.Abs(Angle % 360) == 180)
                         image.FlipState ^= FlipState.doFlipHorizontal;
                 }
                 else
