@@ -34,8 +34,8 @@ namespace WelroVo
             if (Format == "MP4") Format = "VIDEO/MP4/MPEG4";
             if (Format == "AVI") Format = "VIDEO/AVI/MPEG4";
             // A native MPEG-2 transfer syntax is copied out as stored, with no re-encoding; MP4
-            // checks the pixel type first, MPEG-2 does not.
-            if ((Format == "VIDEO/MPEG/MPEG2VIDEO") && ImageUtilities.IsMpeg2Syntax(DataSet.OriginalTS))
+            // and MPEG-2 both check the pixel type first.
+            if ((Format == "VIDEO/MPEG/MPEG2VIDEO") && ImageUtilities.IsMpeg2Syntax(DataSet.OriginalTS) && (DataSet.Pixels is PixelDataCodec))
             {
                 ImageUtilities.CopyStream((DataSet.Pixels as PixelDataCodec).GetFrameStream(1, DataSet), Stream);
                 return;
@@ -64,7 +64,7 @@ namespace WelroVo
                 // frame, not the stored pixel data.
                 var b = PrinterImage(8, type, true, 1.0f, new Rectangle(new Point(0, 0),
                   DisplaySize(CreateScrollMatrix(true))), true, Frame, 0);
-                byte[] pixels = b.DataSet.Pixels.GetPixelData(1, DataSet, null, true).Packed();
+                byte[] pixels = b.DataSet.Pixels.GetPixelData(1, b.DataSet, null, true).Packed();
                 var arguments = new CompressionArguments(b, pixels, Stream, Format, Quality, new WriteBehaviours());
                 compressor.Compress(arguments);
                 return;
@@ -277,12 +277,12 @@ namespace WelroVo
             }
             source = new PngBitmapDecoder(new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.Read), BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default).Frames[0];
             // 64-bit PNGs are reduced to 48-bit RGB, dropping alpha; depths other than 8, 16, 24
-            // or 48 become 24-bit RGB.
+            // or 48, and palette images, become 24-bit RGB.
             if (source.Format.BitsPerPixel == 64)
             {
                 source = new FormatConvertedBitmap(source, PixelFormats.Rgb48, null, 0);
             }
-            else if ((new int[] { 8, 16, 24, 48 }).Contains(source.Format.BitsPerPixel) == false)
+            else if (((new int[] { 8, 16, 24, 48 }).Contains(source.Format.BitsPerPixel) == false) || (source.Palette != null))
             {
                 source = new FormatConvertedBitmap(source, PixelFormats.Rgb24, null, 0);
             }
