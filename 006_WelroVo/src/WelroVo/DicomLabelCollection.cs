@@ -278,7 +278,7 @@ namespace WelroVo {
 				lock (Item) {
 					// A label with an empty frame list is drawn on every frame; otherwise only on
 					// the frames it lists.
-					if ( (Item.FrameList.Count == 0) || Item.FrameList.Contains(Image.Frame) ) {
+					if ( (Item.FrameList.Count == 0) || (Image != null && Item.FrameList.Contains(Image.Frame)) ) {
 						Item.ProcessLabels(Graphics, Matrix, Area, Image == null ? null : Image.LabelImage(Item));
 					}
 				}
