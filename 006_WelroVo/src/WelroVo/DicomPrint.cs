@@ -183,7 +183,7 @@ namespace WelroVo {
 			set {
 				// The meta SOP class is negotiated in Open, so switching colour mode on an open
 				// connection is refused.
-				if (Connection != null) throw new DicomException(514);
+				if (Connection != null && Connection.isOpen) throw new DicomException(514);
 				colour = value;
 			}
 		}
@@ -255,7 +255,7 @@ namespace WelroVo {
 			DicomDataSetCollection e;
 			string f;
 			string g;
-			if (Connection == null) throw new DicomException((ErrorContext)null, 438);
+			if (Connection == null || !Connection.isOpen) throw new DicomException((ErrorContext)null, 438);
 			if (newFilm) {
 				newFilm = false;
 				// The film box must reference the film session created in Open before N-CREATE.
