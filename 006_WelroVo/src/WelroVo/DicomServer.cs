@@ -174,15 +174,19 @@ namespace WelroVo
             IPAddress ipa = null;
             string key;
             DicomListener lsn;
-            if (Address == "")
+            ipa = ImageUtilities.AnyAddress(DicomGlobal.DefaultIpAddressFamily);
+            if (Address != "" && ipa == IPAddress.Any)
             {
-                ipa = IPAddress.Any;
-            }
-            else
-            {
-                // Unlisten takes the first resolved address, which may not match the address
-                // Listen chose, and then the key lookup throws.
-                ipa = Dns.GetHostEntry(Address).AddressList[0];
+                // The address is chosen the same way Listen chooses it, so the key matches.
+                IPAddress[] addrs = Dns.GetHostAddresses(Address);
+                for (int i = 0; i < addrs.Length; i++)
+                {
+                    if (addrs[i].AddressFamily == DicomGlobal.DefaultIpAddressFamily)
+                    {
+                        ipa = addrs[i];
+                        break;
+                    }
+                }
             }
             key = ListenerKey(Port, ipa);
             Logger.LogFormattedInt(null, Phase.First, LogLevel.L_DETAILED, "Stopping listening on Port {0:D}", Port);
