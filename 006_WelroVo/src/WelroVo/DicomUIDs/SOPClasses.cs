@@ -565,7 +565,7 @@ namespace WelroVo.DicomUIDs
         public static readonly UID BasicStructuredDisplay = new UID("1.2.840.10008.5.1.4.1.1.131", UIDType.NonImageObject, 
             "Basic Structured Display Storage");
 
-        public static readonly UID RT = new UID("1.2.840.10008.5.1.4.1.1.481.1", UIDType.NonImageObject,  "RT Image Storage");
+        public static readonly UID RT = new UID("1.2.840.10008.5.1.4.1.1.481.1", UIDType.Image16Bit,  "RT Image Storage");
 
         /// <summary>
         /// RT Dose is the only entry typed Image32Bit.
