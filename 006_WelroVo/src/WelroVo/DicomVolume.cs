@@ -176,9 +176,9 @@ namespace WelroVo
                   }));
             }
 
-            // This scale maps the capped texture size back to the source size and is applied only
+            // This scale maps the source size onto the capped texture size and is applied only
             // when rescaling is in use.
-            var transform = new System.Drawing.Drawing2D.Matrix((Single) Width / textureWidth, 0, 0, (Single) textureHeight / Height, 0, 0);
+            var transform = new System.Drawing.Drawing2D.Matrix((Single) textureWidth / Width, 0, 0, (Single) textureHeight / Height, 0, 0);
             var useRescaling = textureHeight != Height || textureWidth != Width;
             // Without rescaling, the first frame's render from above is copied as it is, so the
             // loop starts at frame 1. With rescaling, that buffer is discarded and frame 0 is
@@ -260,7 +260,7 @@ namespace WelroVo
          // the far corner.
          SliceTransform.Row1 = (new SharpDX.Vector4(Slices[0].RowDirection * VoxelSize.X * (Width - 1), 0));
          SliceTransform.Row2 = (new SharpDX.Vector4(Slices[0].ColumnDirection * VoxelSize.Y * (Height - 1), 0));
-         SliceTransform.Row3 = (new SharpDX.Vector4((Slices[Slices.Count - 1].ImagePosition - Slices[0].ImagePosition), 0));
+         SliceTransform.Row3 = (new SharpDX.Vector4(Slices.Count == 1 ? normalisedNormal * VoxelSize.Z : (Slices[Slices.Count - 1].ImagePosition - Slices[0].ImagePosition), 0));
          SliceTransform.Row4 = (new SharpDX.Vector4(Slices[0].ImagePosition, 1));
 
          InverseTransform = MatrixHelper.InvertInPlace(SliceTransform); 
