@@ -55,6 +55,7 @@ namespace WelroVo.EventArguments
             this.Reason = Reason;
             this.Source = 1; // User
             this.Result = 1; // Rejected
+            this.Rejected = true;
         }
 
         /// <summary>Rejects the Association - reason as per the standard</summary>
