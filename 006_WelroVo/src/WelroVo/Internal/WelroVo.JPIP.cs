@@ -24,7 +24,7 @@ namespace WelroVo.Internal {
                 Codec.x(true);
             } else {
                 CacheItem.compressionOptions=Options.Clone() as Jpeg2000CompressionOptions;
-                WelroVo.DicomCodecs.CompressionArguments args=new WelroVo.DicomCodecs.CompressionArguments(new DicomImage(Data), Data.Pixels.b(CacheItem.frame, Data, null, true).v(), null, WelroVo.DicomUIDs.TransferSyntaxes.JPEG2000Lossless, Options, new WriteBehaviours());
+                WelroVo.DicomCodecs.CompressionArguments args=new WelroVo.DicomCodecs.CompressionArguments(new DicomImage(Data), Data.Pixels.b(CacheItem.frame, Data, null, true).v(), null, WelroVo.DicomUIDs.TransferSyntaxes.JPEG2000Lossless, CacheItem.compressionOptions, new WriteBehaviours());
                 Codec=new ByteStream(args);
                 Codec.ayt=ErrorLevel.b;
                 Jpeg2000Codec.FillComponents(args, Codec);
