@@ -112,7 +112,7 @@ namespace WelroVo.Video
 					case "1.2.840.10008.1.2.4.102" :
 					case "1.2.840.10008.1.2.4.103" :
 						Container = "mp4";
-						ExplicitCodec = "mpeg4";
+						ExplicitCodec = "libx264";
 						OutputSize = new Size( 1280, 720 );
 						BitsPerSecond = 15000000;
 						OutputFrameRate = 25;
