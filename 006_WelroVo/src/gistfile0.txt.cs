@@ -9,7 +9,7 @@ internal class QuantizationTable
         if (flag)
         {
             byte[] buffer = new byte[128];
-            stream.Read(buffer, 0, 128);
+            ReadFully(stream, buffer, 128);
             // With nonzero precision each entry is two bytes, high byte first, e.g. 0x01,0x2C
             // gives 300.
             for (int i = 0; i < 64; i++)
@@ -20,7 +20,7 @@ internal class QuantizationTable
         else
         {
             byte[] buffer = new byte[64];
-            stream.Read(buffer, 0, 64);
+            ReadFully(stream, buffer, 64);
             for (int j = 0; j < 64; j++)
             {
                 this.Values[j] = (ushort)buffer[j];
@@ -50,6 +50,20 @@ internal class QuantizationTable
             {
                 this.Values[i] = maxValue;
             }
+        }
+    }
+
+    private static void ReadFully(System.IO.Stream stream, byte[] buffer, int count)
+    {
+        int offset = 0;
+        while (offset < count)
+        {
+            int read = stream.Read(buffer, offset, count - offset);
+            if (read <= 0)
+            {
+                throw new System.IO.EndOfStreamException();
+            }
+            offset += read;
         }
     }
 
