@@ -21,8 +21,8 @@ internal class FragmentAssembler
                     flag = false;
                     break;
                 }
-                // A fragment that starts before writePosition overlaps data already written. It is
-                // skipped and the stream is marked not final.
+                // A fragment that starts before writePosition overlaps data already written. Only the
+                // part past writePosition is written.
                 bool flag3 = fragment.Offset >= this.writePosition;
                 if (flag3)
                 {
@@ -36,7 +36,18 @@ internal class FragmentAssembler
                 }
                 else
                 {
-                    flag = false;
+                    long end = fragment.Offset + fragment.Length;
+                    if (end > this.writePosition)
+                    {
+                        this.output.Position = this.writePosition;
+                        this.output.Write(fragment.Data, (int)(this.writePosition - fragment.Offset), (int)(end - this.writePosition));
+                        this.writePosition = end;
+                    }
+                    if (end >= this.writePosition)
+                    {
+                        flag = fragment.IsLast;
+                        index = fragment.Index;
+                    }
                 }
             }
         }
