@@ -18,15 +18,16 @@ internal class ViewerFrameSource : FrameSourceBase
     }
 
     /// <summary>
-    /// Sources whose image or decoder is gone rank lowest. Frames not yet started rank 10000;
+    /// Sources whose image, decoder or viewer is gone rank lowest. Frames not yet started rank 10000;
     /// others get the frame count, but at least 1000.
     /// </summary>
     public override int Priority()
     {
         IDecodeSession cache = base.Cache();
         DicomImage dicomImage = base.Image();
+        DicomViewer viewer = this.Viewer();
         int result;
-        if (cache == null || dicomImage == null)
+        if (cache == null || dicomImage == null || viewer == null)
         {
             result = int.MinValue;
         }
@@ -42,6 +43,7 @@ internal class ViewerFrameSource : FrameSourceBase
                 result = Math.Max(cache.FrameCount(), 1000);
             }
         }
+        GC.KeepAlive(viewer);
         return result;
     }
 
