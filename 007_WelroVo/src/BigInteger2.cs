@@ -256,8 +256,7 @@ internal class BigInteger2 : IComparable
 	public static BigInteger2 DivideQuotient(BigInteger2 dividend, BigInteger2 divisor)
 	{
 		BigInteger2 remainder;
-		DivideWithRemainder(dividend, divisor, out remainder);
-		return remainder;
+		return DivideWithRemainder(dividend, divisor, out remainder);
 	}
 
 	public static BigInteger2 Negate(BigInteger2 value)
