@@ -1372,7 +1372,20 @@ internal abstract class DicomDataCodec : Loggable
 			case Priority2.Low:
 			case Priority2.Highest:
 			{
-				this.WriteRaw(asciiEncoding.GetBytes(value), length, segment, direction);
+				byte[] text = asciiEncoding.GetBytes(value);
+				if (text.Length < length)
+				{
+					byte[] padded = DicomUtilities.CreateByteArray((long) length);
+					System.Array.Copy(text, padded, text.Length);
+					for (int index = text.Length; index < length; index++)
+					{
+						padded[index] = padding;
+					}
+
+					text = padded;
+				}
+
+				this.WriteRaw(text, length, segment, direction);
 				break;
 			}
 		}
