@@ -67,7 +67,7 @@ partial class DicomPixelRenderer : SharpDX.DisposeCollector, IRenderTarget, IDis
 		ImageLayout layout = default(ImageLayout);
 		// This is a one-bit mask of the overlay bit, so bit position 12 gives 4096. It is 0 when
 		// the attribute is absent.
-		layout.Index = ds[overlayBase, 0x0102].ExistsWithValue ? 1 << image[overlayBase, 0x0102].o() : 0;
+		layout.Index = ds[overlayBase, 0x0102].ExistsWithValue ? 1 << ds[overlayBase, 0x0102].o() : 0;
 		layout.Count = ds[overlayBase, 0x0102].o();
 		layout.BackgroundColor = pickLayer;
 		// A window width of zero gives an infinite scale rather than an exception, because this is
