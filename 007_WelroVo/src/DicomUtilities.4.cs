@@ -126,7 +126,7 @@ internal static partial class DicomUtilities
 	{
 		return IsJpegBaselineOrExtended(ts) ||
 			   IsJpegLossyBaselineOrExtended(ts) ||
-			   IsJpeg2000Family(ts);
+			   ts == TransferSyntaxes.JPEG2000Lossy;
 	}
 
 
@@ -195,7 +195,7 @@ internal static partial class DicomUtilities
 		maxPixelVal = 0;
 
 
-		ushort tmpVal;
+		int tmpVal;
 		// For signed data, half the mask is the highest positive value. For a 12-bit mask (4095)
 		// that is 2047; higher masked values have the sign bit set.
 		ushort uiMax = (ushort)(mask / 2);
@@ -206,7 +206,7 @@ internal static partial class DicomUtilities
 
 		if (hasPadding)
 		{
-			for (int i = 0; i < data.Length - 1; i++)
+			for (int i = 0; i < data.Length; i++)
 			{
 				tmpVal = (ushort)(data[i] & mask);
 
@@ -215,8 +215,8 @@ internal static partial class DicomUtilities
 				if (tmpVal == paddingValue)
 					continue;
 
-				if (tmpVal > uiMax)
-					tmpVal = (ushort)(tmpVal - mask - 1);
+				if (isSigned && tmpVal > uiMax)
+					tmpVal = tmpVal - mask - 1;
 
 				if (tmpVal < minPixelVal)
 					minPixelVal = tmpVal;
@@ -227,12 +227,12 @@ internal static partial class DicomUtilities
 		}
 		else
 		{
-			for (int i = 1; i < data.Length - 1; i++)
+			for (int i = 0; i < data.Length; i++)
 			{
 				tmpVal = (ushort)(data[i] & mask);
 
-				if (tmpVal > uiMax)
-					tmpVal = (ushort)(tmpVal - mask - 1);
+				if (isSigned && tmpVal > uiMax)
+					tmpVal = tmpVal - mask - 1;
 
 				if (tmpVal < minPixelVal)
 					minPixelVal = tmpVal;
