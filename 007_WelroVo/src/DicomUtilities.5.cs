@@ -217,7 +217,12 @@ static partial class DicomUtilities
                 // GDI+ stores RGB pixels in blue, green, red order, so the channels are reordered
                 // after each frame is copied.
                 if (isColour == true)
-                    SwapChannelOrder(buffer, bytesPerSample, frameLength);
+                {
+                    byte[] frameBuffer = new byte[frameLength];
+                    Array.Copy(buffer, offset - frameLength, frameBuffer, 0, frameLength);
+                    SwapChannelOrder(frameBuffer, bytesPerSample, frameLength);
+                    Array.Copy(frameBuffer, 0, buffer, offset - frameLength, frameLength);
+                }
 
                 Color[] entries = image.Palette.Entries;
 
@@ -229,10 +234,9 @@ static partial class DicomUtilities
                     // green value of its palette entry.
                     if (hasEntries.Value)
                     {
-                        // Only the first frameLength bytes are remapped. With frameLength 512 *
-                        // 512 = 262144, later frames start at offset 262144 but this loop covers
-                        // the first frame only.
-                        for (int i = 0; i < frameLength; i++)
+                        // Only the frameLength bytes of the frame just copied, ending at offset,
+                        // are remapped.
+                        for (int i = offset - frameLength; i < offset; i++)
                         {
                             buffer[i] = entries[buffer[i]].G;
                         }
@@ -290,12 +294,12 @@ static partial class DicomUtilities
             {
                 // Any other object is parsed from its text form. Text that parses as a date is
                 // reformatted by value type, and anything else is returned unchanged.
-                tryDone = DateTime.TryParse(value.ToString(), out dt);
+                tryDone = DateTime.TryParse(value.ToString(), out dt) && FormatDateTime(dt, vr) != null;
             }
             if (tryDone == true)
             {
-                // For value types other than DA, TM and DT, FormatDateTime gives null, so a parsed
-                // date can come back as null here.
+                // For value types other than DA, TM and DT, FormatDateTime gives null, so a
+                // DateTime value can come back as null here.
                 returnstring = FormatDateTime(dt, vr);
             }
             else
