@@ -54,7 +54,7 @@ internal static partial class DicomUtilities
 			flip = "Y";
 			// For a flipped matrix a quarter turn is shifted by 180, so a reading of 90 becomes
 			// 270 and -90 becomes 90 before the wrap below.
-			if (angle % 180 == 90)
+			if (Math.Abs(angle % 180) == 90)
 			{
 				angle += 180;
 			}
