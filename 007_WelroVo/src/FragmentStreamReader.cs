@@ -134,10 +134,10 @@ internal class FragmentStreamReader : FragmentCodec
 
             int iThisElement;
             long lPosition;
-            if (FragmentOffsets.Length <= le)
+            if (le >= 0 && FragmentOffsets.Length > le)
             {
-                iThisElement = le;
-                lPosition = FragmentOffsets[le];
+                iThisElement = Math.Min(le, FragmentGroups.Count);
+                lPosition = FragmentOffsets[iThisElement] + this.basePosition;
             }
             else
             {
