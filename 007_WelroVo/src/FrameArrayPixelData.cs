@@ -152,7 +152,7 @@ internal class FrameArrayPixelData : PixelDataCopier
 
         if (deep)
         {
-            data.NativeData = NativeData.Clone() as byte[];
+            data.NativeData = NativeData?.Clone() as byte[];
         }
 
         return data;
