@@ -402,12 +402,12 @@ internal class Jpeg2000Codec : PixelDecoderBase, ICompressor, ICodecBase, IDecom
                     {
                         for (Int32 X = 0; X < Width; X++)
                         {
-                            // The signed reversible colour branch masks the samples but does not
-                            // sign-extend them, unlike the single-plane and per-component signed
+                            // The signed reversible colour branch masks and sign-extends the
+                            // samples, like the single-plane and per-component signed
                             // branches.
-                            Int32 R = Sbuf[Rk++] & theMask;
-                            Int32 G = Sbuf[Rk++] & theMask;
-                            Int32 B = Sbuf[Rk++] & theMask;
+                            Int32 R = ((Sbuf[Rk++] & theMask) ^ SignBit) - SignBit;
+                            Int32 G = ((Sbuf[Rk++] & theMask) ^ SignBit) - SignBit;
+                            Int32 B = ((Sbuf[Rk++] & theMask) ^ SignBit) - SignBit;
                             Buffers[0][0][0][X, Y] = (R + (G * 2) + B) >> 2;
                             Buffers[1][0][0][X, Y] = B - G;
                             Buffers[2][0][0][X, Y] = R - G;
