@@ -5,7 +5,7 @@ using System.IO;
 using WelroVo.Enums;
 
 /// <summary>
-/// Both lossless JPEG syntaxes are listed for compress and export; decompress and import return an
+/// Both lossless JPEG syntaxes are listed for compress and decompress; export and import return an
 /// empty list.
 /// </summary>
 class JpegLosslessCodecFactory : CodecFactory
@@ -13,7 +13,7 @@ class JpegLosslessCodecFactory : CodecFactory
 	public override string[] SupportedTransferSyntaxes(CodecOperation Operation) {
 		switch (Operation) {
 			case CodecOperation.Compress:
-			case CodecOperation.Export:
+			case CodecOperation.Decompress:
 				return new string[] { DicomUIDs.TransferSyntaxes.JPEGLosslessFirstOrder,
 										DicomUIDs.TransferSyntaxes.JPEGLossless };
 			default:
