@@ -5,7 +5,7 @@ using System.IO;
 using WelroVo.Enums;
 
 /// <summary>
-/// Both JPEG-LS syntaxes, lossless and near-lossless, are listed for compress and export only.
+/// Both JPEG-LS syntaxes, lossless and near-lossless, are listed for compress and decompress only.
 /// </summary>
 class JpegLsCodecFactory : CodecFactory
 {
@@ -14,7 +14,7 @@ class JpegLsCodecFactory : CodecFactory
         switch (Operation)
         {
             case CodecOperation.Compress:
-            case CodecOperation.Export:
+            case CodecOperation.Decompress:
                 return new string[] { DicomUIDs.TransferSyntaxes.JPEGLSLossless,
 										DicomUIDs.TransferSyntaxes.JPEGLSLossy };
             default:
