@@ -5,8 +5,8 @@ using System.IO;
 using WelroVo.Enums;
 
 /// <summary>
-/// Import and export list both JPIP referenced syntaxes, plain and deflated; compress and
-/// decompress are not advertised.
+/// Compress and decompress list both JPIP referenced syntaxes, plain and deflated; import and
+/// export are not advertised.
 /// </summary>
 class JpipCodecFactory : CodecFactory
 {
@@ -14,8 +14,8 @@ class JpipCodecFactory : CodecFactory
 	{
 		switch (Operation)
 		{
-			case CodecOperation.Import:
-			case CodecOperation.Export:
+			case CodecOperation.Decompress:
+			case CodecOperation.Compress:
 				return new string[] { DicomUIDs.TransferSyntaxes.JPIPReferenced,
 									  DicomUIDs.TransferSyntaxes.JPIPReferencedDeflate };
 			default:
