@@ -584,9 +584,15 @@ internal class Logger
         string source = "WelroVo.NET";
         string log = "Application";
 
-        if (!EventLog.SourceExists(source)) EventLog.CreateEventSource(source, log);
+        try
+        {
+            if (!EventLog.SourceExists(source)) EventLog.CreateEventSource(source, log);
 
-        EventLog.WriteEntry(source, message, EventLogEntryType.Error);
+            EventLog.WriteEntry(source, message, EventLogEntryType.Error);
+        }
+        catch (Exception)
+        {
+        }
     }
 
     private static bool IsFileLoggable(Loggable source, LogLevel entryLevel)
@@ -669,6 +675,7 @@ internal class Logger
                 // old writer. After this call Writer is the new file, so the next line goes into
                 // the new log.
                 StartLogging(logName, null, logLevel, rollMinutes, true);
+                if (Writer == null) return;
                 Writer.WriteLine("Continuation Log .......");
             }
 
