@@ -202,6 +202,8 @@ internal class LookupMapper
         LowIndex = 0;
         HighIndex = 0;
         Values = null;
+        unsignedPixels = null;
+        pixelBytes = null;
     }
 
     public virtual object Clone()
@@ -254,7 +256,7 @@ internal class LookupMapper
         MaxValue = (double)((1 << bits) - 1);
         MinValue = 0.0;
         firstEntry = 0;
-        lastEntry = high;
+        lastEntry = high - first;
     }
 
     public void LoadColors(IList<Color> colors, int channel)
@@ -304,7 +306,7 @@ internal class LookupMapper
         }
         // Never reads past the supplied data: a descriptor claiming 4096 entries with 1000 data
         // words yields 1000 entries.
-        if (count > unsignedData.Length)
+        if (count > unsignedData.Length && !(data.DataLength == count && descriptorValues[2] == 8))
         {
             count = unsignedData.Length;
         }
@@ -384,8 +386,9 @@ internal class LookupMapper
     public void SetRange(int min, int max)
     {
         // Rescales the output span onto min..max. For example, 0..4095 to 0..255 gives a factor of
-        // 255/4095. No offset is added, so MinValue is assumed to map onto min without shifting.
-        SetWindow(0.0, (max - min) / (MaxValue - MinValue), (double)min, (double)max);
+        // 255/4095. An offset is added so that MinValue maps onto min.
+        double factor = (max - min) / (MaxValue - MinValue);
+        SetWindow(min - MinValue * factor, factor, (double)min, (double)max);
     }
 
     /// <summary>
@@ -399,6 +402,11 @@ internal class LookupMapper
         {
             return;
         }
+        if (source.Values == null)
+        {
+            source = (LookupMapper)source.Clone();
+            source.FillLookupTable();
+        }
         uint count = (uint)(EndValue - StartValue + 1);
         int[] mapped = DicomUtilities.CreateIntArray((long)count);
         // Any pending scale and offset are baked into Values first, so the lookup below sees final
@@ -411,7 +419,7 @@ internal class LookupMapper
         {
             for (uint i = 0u; i < count; i++)
             {
-                int position = (int)(i * Scale + Offset) - source.StartValue;
+                int position = (int)((StartValue + i) * Scale + Offset) - source.StartValue;
                 if (position < 0)
                 {
                     mapped[(int)i] = source.Values[0];
@@ -459,7 +467,7 @@ internal class LookupMapper
     internal void FillLookupTable()
     {
         int first = StartValue;
-        int count = EndValue - StartValue + 1;
+        int count = EndValue + 1;
         int[] table = DicomUtilities.CreateIntArray((long)(EndValue - StartValue + 1));
         double factor = Scale;
         double shift = Offset;
