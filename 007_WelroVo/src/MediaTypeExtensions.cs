@@ -61,12 +61,12 @@ internal static class MediaTypeExtensions
         {
             return true;
         }
-        // Only a '*' next to '/' becomes a wildcard; the regex is unanchored, so a pattern found
-        // inside the value also counts.
+        // Only a '*' next to '/' becomes a wildcard; the regex is anchored, so the pattern must
+        // cover the whole value.
         pattern = Regex.Escape(pattern);
         pattern = pattern.Replace("\\*/", ".*/");
         pattern = pattern.Replace("/\\*", "/.*");
-        return Regex.IsMatch(value, pattern);
+        return Regex.IsMatch(value, "\\A" + pattern + "\\z");
     }
 
     private static string Unquote(string value)
