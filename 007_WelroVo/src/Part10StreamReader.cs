@@ -319,9 +319,9 @@ internal abstract class Part10StreamReader : DicomDataCodec
         {
             if (direction == Priority2.Lowest)
             {
-                // With a bare "DICM" start the data set is read from byte 132, otherwise from byte
+                // With a bare "DICM" start the data set is read from byte 4, otherwise from byte
                 // 0.
-                this.BytesRead = hasDicmAtStart ? 132 : 0;
+                this.BytesRead = hasDicmAtStart ? 4 : 0;
                 ChunkStore.to(global::ReadOptions.a, (uint)this.BytesRead);
             }
 
