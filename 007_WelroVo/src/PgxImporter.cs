@@ -71,7 +71,10 @@ class PgxImporter : IImporter
 			var npixels=width*height;
 			// The buffer length is rounded up to even, so 3 x 3 x 1 = 9 bytes allocates 10.
 			var buf=DicomUtilities.CreateByteArray(npixels*bytespp+1&~1);
-			args.SourceStream.Read(buf, 0, npixels*bytespp);
+			int total=npixels*bytespp, done=0, n;
+			while(done<total && (n=args.SourceStream.Read(buf, done, total-done))>0)
+				done+=n;
+			if(done<total) throw new DicomException(522);
             switch(bytespp) {
 			case 2:
 				// Two-byte samples are swapped from the file's byte order, so bytes 0x12 0x34 are
@@ -80,6 +83,11 @@ class PgxImporter : IImporter
 				{
 					var tmp=buf[k*2]; buf[k*2]=buf[k*2+1]; buf[k*2+1]=tmp;
 				}
+				break;
+			case 3:
+			case 4:
+				for(int k=0; k<npixels; k++)
+					Array.Reverse(buf, k*bytespp, bytespp);
 				break;
 			}
 			args.DataSet.Add(Keyword.PixelData, buf);
