@@ -229,9 +229,9 @@ internal abstract class PixelDataCopier : FrameReaderBase, ISetObserver
 		else
 		{
 			// This is the fallback when the data does not fit frameCount expanded frames. The
-			// whole array must then equal one native frame length, rounded up to even, and the
+			// whole array must then equal frameCount native frame lengths, rounded up to even, and the
 			// frames are cut at nativeFrameLength.
-			lengthMatches = (nativeFrameLength + 1u & ~1u) == (data.Length * elementSize + 1 & -2);
+			lengthMatches = (frameCount * (long)nativeFrameLength + 1L & -2L) == (data.Length * elementSize + 1 & -2);
 			frameLength = nativeFrameLength;
 			isNative = true;
 		}
