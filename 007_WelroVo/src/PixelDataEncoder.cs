@@ -58,6 +58,8 @@ internal class PixelDataEncoder : FragmentCodec, PixelDataReader.IPixelOptionsPr
 
     internal Stream OutputStream;
 
+    private readonly object cacheLock = new object();
+
     public PixelDataReader.PixelOptions GetOptions()
     {
         return this.Options;
@@ -236,10 +238,10 @@ internal class PixelDataEncoder : FragmentCodec, PixelDataReader.IPixelOptionsPr
                     throw new DicomException(561, limit);
                 }
             }
-            // Encoded frames are kept only for the cache-based table modes on their first pass. A
+            // Encoded frames are kept only for the cache-based table mode on its first pass. A
             // later pass then finds the slot filled and writes it without compressing the frame
             // again.
-            if (writeDirect || (state.Source.GetBasicOffsetTableHandling() != BasicOffsetTableHandling.CompressAndCache && state.Source.GetBasicOffsetTableHandling() != BasicOffsetTableHandling.CompressTwice))
+            if (writeDirect || state.Source.GetBasicOffsetTableHandling() != BasicOffsetTableHandling.CompressAndCache)
             {
                 state.Frames[i].BaseStream.Close();
                 state.Frames[i] = null;
@@ -275,9 +277,17 @@ internal class PixelDataEncoder : FragmentCodec, PixelDataReader.IPixelOptionsPr
         release = null;
         // Asking again for the last frame returned gives back the same stream without compressing
         // it again.
-        if (this.OutputStream != null && frameIndex == this.CachedFrame)
+        Stream cached = null;
+        lock (this.cacheLock)
         {
-            return this.OutputStream;
+            if (this.OutputStream != null && frameIndex == this.CachedFrame && this.OutputStream.CanRead)
+            {
+                cached = this.OutputStream;
+            }
+        }
+        if (cached != null)
+        {
+            return cached;
         }
         // When no transcoding is needed, the already-encoded fragment is passed through unchanged.
         if (state.TargetTransferSyntax == state.SourceTransferSyntax && this.Options.Reader is FragmentCodec && !state.RequiresTranscode)
@@ -343,8 +353,11 @@ internal class PixelDataEncoder : FragmentCodec, PixelDataReader.IPixelOptionsPr
                 stream.WriteByte(0);
             }
         }
-        this.OutputStream = stream;
-        this.CachedFrame = frameIndex;
+        lock (this.cacheLock)
+        {
+            this.OutputStream = stream;
+            this.CachedFrame = frameIndex;
+        }
         return stream;
     }
 
