@@ -101,7 +101,7 @@ internal class PixelDataLoader
             count = 65536;
         // The count is capped at the data length so the copy loops never read past the end of the
         // table data.
-        if (count > dataLength)
+        if (count > dataLength && !(dataAttribute.DataLength == count && descriptor[2] == 8))
             count = dataLength;
 
         FirstIndex = descriptor[1];
