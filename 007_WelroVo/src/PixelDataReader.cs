@@ -572,8 +572,8 @@ internal abstract class PixelDataReader : IDisposable
     internal PixelFrame PackBits(int frame, uint size, PixelFrame source, DicomDataSet ds, ref int counter, ref ArrayHandle<byte> buffer)
     {
         byte[] input = source.x();
-        // Only the allocation is locked. After that, frames write disjoint bit ranges, but a byte
-        // shared by two frames can be ORed concurrently.
+        // The allocation and the ORing are both locked. Frames write disjoint bit ranges, but a
+        // byte shared by two frames must not be ORed concurrently.
         lock (this)
         {
             if (buffer == null)
@@ -587,11 +587,14 @@ internal abstract class PixelDataReader : IDisposable
         int bitsAllocated = ds.BitsAllocated;
         int pixelCount = ds.Size.Width * ds.Size.Height;
         int start = (frame - 1) * pixelCount * bitsAllocated;
-        for (int i = 0; i < pixelCount; i++)
+        lock (this)
         {
-            int byteIndex = (start + i) * bitsAllocated / 8;
-            int shift = start + i - byteIndex * 8;
-            output[byteIndex] |= (byte)((input[i] & mask) << shift);
+            for (int i = 0; i < pixelCount; i++)
+            {
+                int byteIndex = (start + i) * bitsAllocated / 8;
+                int shift = start + i - byteIndex * 8;
+                output[byteIndex] |= (byte)((input[i] & mask) << shift);
+            }
         }
 
         // Every caller except the last receives an empty frame, so the packed data is written
@@ -742,7 +745,7 @@ internal abstract class PixelDataReader : IDisposable
             RectangleF areaToFrame = pr != null ? pr.Area : PixelRequest.asl;
             areaToFrame.Intersect(PixelRequest.asl);
             areaToFrame.Inflate(new SizeF(-0.0001f, -0.0001f));
-            RectangleF cachedArea = im.d.Area;
+            RectangleF cachedArea = im.d != null ? im.d.Area : PixelRequest.asl;
             // A cached frame covering only part of the requested area is a miss.
             if (!cachedArea.Contains(areaToFrame))
             {
