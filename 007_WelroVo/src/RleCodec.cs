@@ -161,9 +161,9 @@ internal class RleCodec : SimpleCodec
       r = DicomUtilities.CopyIntsToBytes(data as int[]);
     }
 
-    // The output buffer is sized at 1.2 times the input to leave room for literal packet overhead
-    // on poorly compressing data.
-    byte[] encodedPixels = DicomUtilities.CreateByteArray((long)(uint)(r.Length * 1.2));
+    // The output buffer is sized at twice the input plus the 64-byte header and one padding byte,
+    // since no packet emits more than two bytes per input byte.
+    byte[] encodedPixels = DicomUtilities.CreateByteArray((long)r.Length * 2 + 65);
     int width = args.Size.Width;
     int height = args.Size.Height;
     // Encoding starts after the fixed 64-byte header; this running position also becomes each
@@ -176,7 +176,7 @@ internal class RleCodec : SimpleCodec
     if (args.Planarconfig != 0)
     {
       step = bytesAlloc;
-      planeStride = (uint)(width * height);
+      planeStride = (uint)(width * height) * bytesAlloc;
     }
     else
     {
