@@ -7,7 +7,7 @@ using WelroVo.Macros;
 using WelroVo.Enums;
 
 /// <summary>
-/// Factory for run-length data: it lists RLELossless only for Import and Compress and hands out a
+/// Factory for run-length data: it lists RLELossless only for Decompress and Compress and hands out a
 /// new RleCodec for both decompression and compression requests.
 /// </summary>
 internal class RleCodecFactory : CodecFactory
@@ -20,12 +20,12 @@ internal class RleCodecFactory : CodecFactory
     {
         switch (Operation)
         {
-            // Import and Compress name the same single syntax; Export and Decompress get empty
+            // Decompress and Compress name the same single syntax; Export and Import get empty
             // lists rather than null.
-            case CodecOperation.Import: return new string[] { DicomUIDs.TransferSyntaxes.RLELossless };
+            case CodecOperation.Import: return new string[0];
             case CodecOperation.Compress: return new string[] { DicomUIDs.TransferSyntaxes.RLELossless };
             case CodecOperation.Export: return new string[0];
-            case CodecOperation.Decompress: return new string[0]; 
+            case CodecOperation.Decompress: return new string[] { DicomUIDs.TransferSyntaxes.RLELossless }; 
             default: return new string[0];
         }
     }
