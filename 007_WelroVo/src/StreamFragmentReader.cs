@@ -51,7 +51,7 @@ class StreamFragmentReader: FragmentStreamReader
     }
     else if(priority == Priority2.Low || priority == Priority2.Highest)
     {
-      base.CopyFrameBytes(codec, priority, dataSet, frame);
+      length = base.CopyFrameBytes(codec, priority, dataSet, frame);
     }
     return length;
   }
