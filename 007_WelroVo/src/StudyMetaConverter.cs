@@ -183,6 +183,9 @@ internal class StudyMetaConverter
                 continue;
 
             // Attributes which differ between instances stay at the instance level
+            foreach (AttrType candidate in series.NormalizedInstanceAttributes.Attributes)
+                if (series.Instances.Count(i => i.Attributes != null && i.Attributes.Any(x => x.tag == candidate.tag)) < series.instanceCount)
+                    candidate.normalised = false;
             series.NormalizedInstanceAttributes.Attributes.RemoveAll(x => !x.normalised);
 
             foreach (AttrType normalised in series.NormalizedInstanceAttributes.Attributes)
@@ -208,7 +211,7 @@ internal class StudyMetaConverter
         // value throws 724. A repeated sequence keeps only its first occurrence.
         var existing = list.Where(x => x.tag == tag && !string.IsNullOrEmpty(x.val));
 
-        if (!existing.Any())
+        if (!list.Any(x => x.tag == tag))
         {
             ProcessItemTag(att, list);
             return;
@@ -218,6 +221,14 @@ internal class StudyMetaConverter
             return;
 
         AttrType current = ProcessValue(att);
+
+        // A first entry without a text value gives way to a later text value.
+        if (!existing.Any() && !string.IsNullOrEmpty(current.val) && att.VR != "OB" && att.VR != "OW")
+        {
+            list[list.FindIndex(x => x.tag == tag)] = current;
+            return;
+        }
+
         var conflicts = existing.Where(x => x.val != current.val);
 
         if (conflicts.Any())
