@@ -93,8 +93,8 @@ internal class SubStream : Stream
         try
         {
             // Never reads past the view's end; a position at or beyond Length gives a count of
-            // zero or less.
-            count = (int)Math.Min(count,Length - Position);
+            // zero.
+            count = (int)Math.Max(0, Math.Min(count,Length - Position));
             // Views share one base stream, so seek and read must happen under the same lock or
             // another view could move it in between.
             Monitor.Enter(_baseStream);
@@ -126,8 +126,8 @@ internal class SubStream : Stream
                 _position = offset;
                 break;
             case SeekOrigin.End:
-                // The offset is subtracted, so a positive offset counts back from the end.
-                _position = Length - offset;
+                // The offset is added, so a negative offset counts back from the end.
+                _position = Length + offset;
                 break;
             default:
                 break;
