@@ -24,14 +24,15 @@ class TgaCodec : IImporter
 		if(colourmaptype>0)
 			throw new Exception("Colour maps not suported");
 
-		fs.ReadByte(); // image type
+		byte imagetype=(byte)fs.ReadByte(); // image type
 		fs.Position+=5; // colour map specification
 		ReadUInt16(fs); // x origin
 		ReadUInt16(fs); // y origin
 		ushort width=ReadUInt16(fs); 
 		ushort height=ReadUInt16(fs);
 		byte pixeldepth=(byte)fs.ReadByte();
-		fs.ReadByte(); // image descriptor
+		byte descriptor=(byte)fs.ReadByte(); // image descriptor
+		bool topdown=(descriptor&0x20)!=0;
 		// Skips the image ID field so that reading continues at the pixel data.
 		fs.Position+=idlength;
 		if(pixeldepth!=32)
@@ -49,18 +50,41 @@ class TgaCodec : IImporter
 		dataset.Add(Keyword.PlanarConfiguration,0);
 
 		byte[] im=new byte[width*height*3];
+		byte b=0,g=0,r=0;
+		int run=0;
+		bool repeat=false;
 		for(int h=0; h<height; h++)
 		{
 			for(int w=0; w<width; w++)
 			{
-				// Rows are stored bottom-up, so file row h goes to image row height-h-1; for
-				// height 4, file row 0 becomes image row 3.
-				int i=(w+(height-h-1)*width)*3;
-				im[i+2]=(byte)fs.ReadByte(); // BGR2RGB
-				im[i+1]=(byte)fs.ReadByte();
-				im[i+0]=(byte)fs.ReadByte();
-				// Discards the fourth (alpha) byte of each 32-bit pixel.
-				fs.ReadByte();
+				// Rows are stored bottom-up unless the descriptor marks a top-left origin; when
+				// bottom-up, file row h goes to image row height-h-1; for height 4, file row 0
+				// becomes image row 3.
+				int i=(w+(topdown?h:height-h-1)*width)*3;
+				bool fresh=true;
+				if(imagetype==10)
+				{
+					if(run==0)
+					{
+						int p=fs.ReadByte();
+						repeat=(p&0x80)!=0;
+						run=(p&0x7f)+1;
+					}
+					else
+						fresh=!repeat;
+					run--;
+				}
+				if(fresh)
+				{
+					b=(byte)fs.ReadByte();
+					g=(byte)fs.ReadByte();
+					r=(byte)fs.ReadByte();
+					// Discards the fourth (alpha) byte of each 32-bit pixel.
+					fs.ReadByte();
+				}
+				im[i+2]=b; // BGR2RGB
+				im[i+1]=g;
+				im[i+0]=r;
 			}
 		}
 		dataset.Add(Keyword.PixelData,im);
