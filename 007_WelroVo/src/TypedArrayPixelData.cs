@@ -180,7 +180,7 @@ internal class TypedArrayPixelData : PixelDataCopier, ISetObserver
         if (PixelArray != null)
         {
             // Integer division counts whole frames only; a partial trailing frame is not counted.
-            return PixelArray.Length / (long)dataSet.ExpandedFrameLength;
+            return PixelArray.Length * (long)Marshal.SizeOf(PixelArray.GetType().GetElementType()) / (long)dataSet.ExpandedFrameLength;
         }
         else
         {
