@@ -95,10 +95,10 @@ internal partial class WaveletReconstructor
                     if (region.Left % 2 == 1) {
                         // Single-column case mirrors the single-row case: odd positions are
                         // doubled into the high band, even ones copied to the low band.
-                        highBand[0, y] = input[region.Left, row] * 2;
+                        highBand[0, row] = input[0, y] * 2;
                     }
                     else {
-                        lowBand[0, y] = input[region.Left, row];
+                        lowBand[0, row] = input[0, y];
                     }
                 }
                 continue;
