@@ -48,8 +48,8 @@ namespace WelroVo
 		}
 
 		/// <summary>
-		/// Exceptions raised while encoding are logged and swallowed, so callers get no error and
-		/// the stream may hold partial output.
+		/// Exceptions raised while encoding are logged and rethrown to the caller; the stream may
+		/// hold partial output.
 		/// </summary>
 		static void Save(BitmapImage BitmapImg, Stream OutputStream, BitmapEncoder Encoder)
 		{
@@ -65,6 +65,7 @@ namespace WelroVo
 			{
 				Logger.Log(null, LogLevel.L_ERROR, "Exception while saving BitmapImage");
 				Logger.Log(null, LogLevel.L_ERROR, ex.Message);
+				throw;
 			}
 		}
 	}
