@@ -889,6 +889,7 @@ namespace WelroVo
             statuses.Clear();
             ReturnedCommands.Clear();
             returnedIdentifiers.Clear();
+            returnedInstances.Clear();
         }
 
         private ViewerState GetParameters()
