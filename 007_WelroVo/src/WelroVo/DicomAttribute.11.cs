@@ -48,7 +48,7 @@ namespace WelroVo
 					return null;
 				return 0L;
 			}
-			multiple = ResolveVrForElement(VRType, dataSet);
+			multiple = RequiresVrLookup(VRType, dataSet);
 			// A single-valued element treats index 0 as its first value, so it yields the value
 			// rather than an array; sequences keep index 0 to return the whole sequence.
 			if (!multiple && index == 0 && VRType != VrSQ) {
@@ -178,7 +178,8 @@ namespace WelroVo
 			T[] result = new T[values.Length];
 			int i = 0;
 			while (i < values.Length) {
-				result[i] = (T)ParseValue(values[i], type);
+				object parsed = ParseValue(values[i], type);
+				result[i] = parsed is T ? (T)parsed : default(T);
 				i++;
 			}
 			return result;
