@@ -61,9 +61,11 @@ public partial class DicomAttribute: IDisposable
 		bool rawText = val is byte[] && VRType.isString;
 
 		// A plain array with more than one value is refused unless the element allows several
-		// values; pixel data is exempt because it may hold many frames.
-		if (isList && !rawText && val is System.Array && !multiple
-			&& (val as System.Array).GetLongLength(0) > 1 && VRType.Value != 0x5044)
+		// values; pixel data is exempt because it may hold many frames, and byte arrays and
+		// sequences because their entries are bytes or items rather than values.
+		if (isList && !(val is byte[]) && val is System.Array && !multiple
+			&& (val as System.Array).GetLongLength(0) > 1 && VRType.Value != 0x5044
+			&& VRType.Value != 0x5351)
 			throw new DicomException ((DicomDataCodec)null, 18);
 
 		switch (VRType.Value)
