@@ -136,6 +136,7 @@ namespace WelroVo
 					frame = reordered;
 				}
 				System.Buffer.BlockCopy(frame.x(), 0, array, (int)((long)num2 * (long)nativeFrameLength), (int)nativeFrameLength);
+				frame.Dispose();
 			}
 			return array;
 		}
