@@ -242,7 +242,7 @@ namespace WelroVo
                         stream.ReadByteArrayFixed(direction, ref skipped, chunk, ReadOptions.a);
                         remaining -= chunk;
                     }
-                    return length;
+                    return total + length;
                 }
             }
 
