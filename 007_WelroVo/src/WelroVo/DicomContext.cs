@@ -111,10 +111,13 @@ namespace WelroVo
         }
         internal DicomContext CloneFor(AssociationSession.UserInformation information)
         {
-            // MemberwiseClone shares AbstractSyntaxItem and AcceptedTransferSyntax with the
-            // source; only the offered list is copied, so edits to the list do not reach the
-            // original.
+            // AbstractSyntaxItem, AcceptedTransferSyntax and the offered list are copied, so
+            // edits to them do not reach the original.
             var fp = (MemberwiseClone() as DicomContext);
+            fp.AbstractSyntaxItem = new AssociationSession.AbstractSyntaxItem("");
+            fp.AbstractSyntaxItem.Uid = AbstractSyntaxItem.Uid;
+            fp.AcceptedTransferSyntax = new AssociationSession.PresentationContextAcceptItem("");
+            fp.AcceptedTransferSyntax.Uid = AcceptedTransferSyntax.Uid;
             fp.OfferedTransferSyntaxes = new System.Collections.Generic.List<AssociationSession.PresentationContextAcceptItem>(OfferedTransferSyntaxes);
             fp.userInformation = information;
             return fp;
