@@ -102,6 +102,7 @@ namespace WelroVo
       // reference to this collection's registry; Add then files it under its existing context
       // number.
       cl.registry = this.registry.Clone();
+      cl.NextContextId = this.NextContextId;
 
       foreach(DicomContext Context in this)
       {
