@@ -207,7 +207,7 @@ namespace WelroVo
 
 			// Image details are filled in only when the size is still unknown, by decoding frame 1
 			// as JPEG and copying whichever pixel-description attributes that decode provides.
-			if (Size != Size.Empty)
+			if ((Size != Size.Empty) || ! (Pixels is FragmentCodec))
 				return;
 
 			image = new DicomImage();
@@ -250,7 +250,12 @@ namespace WelroVo
 				accept.Parameters.Add(new NameValueHeaderValue("transfer-syntax", "\"" + OriginalTS + "\""));
 				client.DefaultRequestHeaders.Accept.Add(accept);
 
-				content = client.GetAsync(uri).Result.Content;
+				HttpResponseMessage response = client.GetAsync(uri).Result;
+
+				if ( ! response.IsSuccessStatusCode)
+					return null;
+
+				content = response.Content;
 
 				if (content.IsMimeMultipartContent())
 				{
