@@ -26,6 +26,7 @@ namespace WelroVo
 
         // Frame numbers are 1-based, while the sequence items are indexed from zero.
         foreach (int I in Frames) FunctGrp.Add(SourceEquipmentSeq[I - 1]);
+        Result.Add(Keyword.PerFrameFunctionalGroupsSequence, FunctGrp);
       }
 
       Result.RemovePrivateAttributes();
