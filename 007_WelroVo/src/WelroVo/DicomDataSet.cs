@@ -265,14 +265,15 @@ namespace WelroVo
             {
                 if (!Simplify)
                 {
-                    // A plain decompress does nothing for standard syntaxes or when there is no
-                    // pixel data. Simplify always rebuilds the data set.
+                    // A plain decompress does nothing for standard syntaxes. Simplify rebuilds
+                    // the data set whatever its syntax.
                     if (!DicomUtilities.IsNonStandardSyntax(OriginalTS))
                         return;
-
-                    if (Pixels == null)
-                        return;
                 }
+
+                // Without pixel data there is nothing to decompress or simplify.
+                if (Pixels == null)
+                    return;
 
                 var state = new TranscodeState();
                 state.ConfigureFromSyntax(Pixels, (string)DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian);
