@@ -164,7 +164,7 @@ namespace WelroVo
 						// whole stream, then block-copied as raw bytes into the ushort array.
 						byte[] src = new byte[args.SourceStream.Length];
 						args.SourceStream.Read(src, 0, (int)args.DataSet.NativeFrameLength);
-						Buffer.BlockCopy(src, 0, args.DestinationArray, 0, (int)args.SourceStream.Length);
+						Buffer.BlockCopy(src, 0, args.DestinationArray, 0, (int)args.DataSet.NativeFrameLength);
 						break;
 				}
 			}
