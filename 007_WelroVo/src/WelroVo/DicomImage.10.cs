@@ -78,7 +78,7 @@ namespace WelroVo
 
             DicomDataSet value = GetPresentationState(PresentationState, PresentationStateFeatures.ModalityTransform);
             LookupMapper bx = new LookupMapper();
-            flag2 = flag2 && value != null && bx.LoadFromDataSet(value, Keyword.ModalityLUTSequence, num2);
+            flag2 = flag2 && value != null && bx.LoadFromDataSet(value, Keyword.ModalityLUTSequence, num);
             if (useModality && flag2)
             {
                 return false;
@@ -92,9 +92,8 @@ namespace WelroVo
                 return false;
             }
 
-            // Gamma other than 1 changes the table per image; with an uncompressed image and a
-            // presentation state this check is skipped.
-            if (!flag5 && Gamma != 1f)
+            // Gamma other than 1 changes the table per image.
+            if (Gamma != 1f)
             {
                 return false;
             }
