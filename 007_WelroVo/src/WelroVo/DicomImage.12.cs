@@ -146,8 +146,8 @@ namespace WelroVo
                     return false;
                 // Interpolates from prev up to pos in cc steps, so the segment ends exactly on
                 // pos. For example, prev 100, pos 200 and cc 4 give 125, 150, 175, 200. The
-                // product stays within int because both values are at most 65535.
-                Lut[Index++] = (ushort)(prev + (pos - prev) * d2 / cc);
+                // product is computed as long because it can exceed the int range.
+                Lut[Index++] = (ushort)(prev + (long)(pos - prev) * d2 / cc);
             }
             return true;
         }
