@@ -84,7 +84,7 @@ namespace WelroVo
                             {
                                 // 0x4453 is the DS (decimal string) value representation
                                 if (attribute.Value is float || attribute.Value is double || (attribute.VRType == 0x4453 && attribute.Value is string))
-                                    value = Convert.ToSingle(attribute.Value);
+                                    value = Convert.ToSingle(attribute.Value, CultureInfo.InvariantCulture);
                             }
                         }
                         catch
