@@ -136,7 +136,7 @@ namespace WelroVo
 		{
 			// are we overriding a presentation state, or the default matrix?
 			if (UserMatrix != null)
-				return UserMatrix;
+				return UserMatrix.Clone();
 
 			DicomDataSet psDataSet = GetPresentationStateFor(Frame);
 			SizeF pixelSize;
