@@ -41,6 +41,11 @@ namespace WelroVo
 
 			foreach (var item in viewerControls)
 			{
+				if (IsInViewer(item.Key))
+				{
+					continue;
+				}
+
 				remove.Add(item);
 				item.Key.Controls.Remove(item.Value);
 				item.Value.Dispose();

@@ -137,22 +137,27 @@ namespace WelroVo
 		protected override void RemoveItem(int index)
 		{
 			// Unhooks the image before removal so it stops raising this collection's DataChanged.
-			base[index].Invalidate -= RaiseDataChanged;
-			base[index].DetachViewers();
+			DicomImage image = base[index];
+			image.Invalidate -= RaiseDataChanged;
 
 			lock (SyncRoot)
 				base.RemoveItem(index);
+
+			// Detached once removed, so a viewer that still shows the image keeps its control.
+			image.DetachViewers();
 
 			RaiseDataChanged(Count, false);
 		}
 
 		protected override void SetItem(int index, DicomImage item)
 		{
-			base[index].Invalidate -= RaiseDataChanged;
-			base[index].DetachViewers();
+			DicomImage image = base[index];
+			image.Invalidate -= RaiseDataChanged;
 
 			lock (SyncRoot)
 				base.SetItem(index, item);
+
+			image.DetachViewers();
 
 			item.Invalidate += new DicomImage.CineClock(RaiseDataChanged);
 			RaiseDataChanged(Count, false);
