@@ -31,6 +31,7 @@ namespace WelroVo
                     try
                     {
                         bitmap.Save(memoryStream, ImageFormat.Bmp);
+                        memoryStream.Position = 0;
                         Logger = new BitmapImage();
                         Logger.BeginInit();
                         // OnLoad makes the decoder read the whole stream during EndInit, so the
