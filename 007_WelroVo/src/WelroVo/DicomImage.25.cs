@@ -106,7 +106,7 @@ namespace WelroVo
                     Rectangle bltArea = DicomUtilities.Normalize(new Rectangle(bltAreaOffset, outputSize));
                     if (bltArea.Right == 0 || bltArea.Bottom == 0)
                     {
-                        bltArea.Size = sourceImage.DisplaySize(CreateScrollMatrix(true));
+                        bltArea.Size = sourceImage.DisplaySize(sourceImage.CreateScrollMatrix(true));
                     }
                     // Guards the source image in the same way as this image, and also updates its
                     // Zoom.
