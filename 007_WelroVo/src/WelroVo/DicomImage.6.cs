@@ -218,6 +218,7 @@ namespace WelroVo
 				{
 					bitmap = this.BuildPinnedBitmap(noViewer, DrawParams.Transform(), displayRect, DrawParams.GridSize());
 				}
+				using (bitmap)
 				lock (DicomUtilities.GetGdiLock())
 				{
 					DrawParams.Source().Save();
