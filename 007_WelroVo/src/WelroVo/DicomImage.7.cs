@@ -75,12 +75,12 @@ namespace WelroVo
         {
             bool mono = DisplayModeUsed == DisplayMode.Monochrome;
             int pixelWidthUsed = mono ? 1 : DicomGlobal.GetRegWord("ColourPixelWidth", DicomGlobal.RunningPlatform == ColourSpace.Bgra ? 4 : 3);
-            PixelFormat pixelFormatUsed = mono ? PixelFormat.Format8bppIndexed : PixelFormat.Format32bppArgb;
+            PixelFormat pixelFormatUsed = mono ? PixelFormat.Format8bppIndexed : (pixelWidthUsed == 3 ? PixelFormat.Format24bppRgb : PixelFormat.Format32bppArgb);
             DrawType drawType = mono ? DrawType.MONO8 : DrawType.RGB;
             Bitmap bitmap = new Bitmap(gdiRectEntityBoundary.Width, gdiRectEntityBoundary.Height, pixelFormatUsed);
             // The stride comes from the locked bitmap rather than being computed, so the rendered
             // rows match GDI's own padding.
-            BitmapData data1 = bitmap.LockBits(gdiRectEntityBoundary, ImageLockMode.ReadWrite, pixelFormatUsed);
+            BitmapData data1 = bitmap.LockBits(new Rectangle(0, 0, gdiRectEntityBoundary.Width, gdiRectEntityBoundary.Height), ImageLockMode.ReadWrite, pixelFormatUsed);
             int stride = data1.Stride;
             byte[] src = RenderPixels(null, null, gdiRectEntityBoundary, drawType, gdiMatrix, gdiRectEntityBoundary, stride, pixelWidthUsed, 8, null, true, RenderSource.Nearest, index, true, true, bUseDicomPalette);
             // Copies the whole rendered buffer into the locked bits, which assumes its length
