@@ -84,7 +84,7 @@ namespace WelroVo
                         // 4-byte pixel.
                         if (X > samples)
                         {
-                            for (int j = startS; j < endS * samples; j++)
+                            for (int j = startS * samples; j < endS * samples; j++)
                             {
                                 int o = offsets[i] * skip + j;
                                 float res = 0;
@@ -102,7 +102,7 @@ namespace WelroVo
                         }
                         else
                         {
-                            for (int j = startS; j < endS * samples; j++)
+                            for (int j = startS * samples; j < endS * samples; j++)
                             {
                                 int o = offsets[i] * skip + j;
                                 float res = 0;
