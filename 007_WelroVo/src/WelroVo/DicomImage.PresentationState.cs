@@ -119,7 +119,7 @@ namespace WelroVo
                     if (voiDS[Keyword.VOILUTSequence].Exists)
                     {
                         lutc = voiDS[Keyword.VOILUTSequence].Value as DicomDataSetCollection;
-                        if (lutc.Count > 0)
+                        if (lutc != null && lutc.Count > 0)
                         {
                             ExplicitVOILUT = new LookupTable(lutc[0]);
                         }
