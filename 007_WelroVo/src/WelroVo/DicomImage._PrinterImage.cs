@@ -181,7 +181,7 @@ namespace WelroVo
 			// Destination row length has no padding, while the bitmap rows use bitmapData.Stride,
 			// so each side is indexed by its own row length.
 			int num = FinalArea.Width * BytesPerSample * Planes;
-			System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(FinalArea, System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+			System.Drawing.Imaging.BitmapData bitmapData = bitmap.LockBits(new Rectangle(Point.Empty, FinalArea.Size), System.Drawing.Imaging.ImageLockMode.ReadWrite, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 			byte[] array = DicomUtilities.CreateByteArray((long)(bitmapData.Stride * bitmapData.Height));
 			System.Runtime.InteropServices.Marshal.Copy(bitmapData.Scan0, array, 0, bitmapData.Stride * bitmapData.Height);
 			if (Planes == 3)
