@@ -393,8 +393,9 @@ namespace WelroVo
 			// Attributes moved into functional groups are stripped from the top level so they are
 			// not duplicated.
 			foreach (EnhancedMacros.Macro Group in EnhancedMacros.Macros)
-				foreach (EnhancedMacros.MacroAttribute A in Group.Attributes)
-					DataSet.Remove(A.GetKeyword());
+				if (Group.AppliesTo(Modality))
+					foreach (EnhancedMacros.MacroAttribute A in Group.Attributes)
+						DataSet.Remove(A.GetKeyword());
 
 			foreach (EnhancedMacros.MacroAttribute A in EnhancedMacros.RemovedAttributes)
 				DataSet.Remove(A.GetKeyword());
