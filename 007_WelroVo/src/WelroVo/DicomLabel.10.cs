@@ -109,7 +109,7 @@ namespace WelroVo
                     var text4 = GetScaleModeName(AnchorScaleMode);
                     var matrix3 = matrices[(int) AnchorScaleMode];
                     var mode2 = text4 == "PIXEL" ? 1 : 2;
-                    var matrix5 = MatrixExtensions.GetGdiInverse(matrices[mode2]);
+                    var matrix5 = MatrixExtensions.GetGdiInverse(outputMatrices[mode2]);
                     var point = MatrixExtensions.TransformPoint(matrix3, Anchor);
                     var point2 = MatrixExtensions.TransformPoint(matrix5, point);
                     var numArray3 = DicomUtilities.CreateFloatArray(2L);
