@@ -185,15 +185,15 @@ namespace WelroVo {
 					fx = clip.Left;
 				}
 				if (ft == st) {
-					// Truncation to int here can leave a point just outside a fractional edge; the
-					// loop then clips it again.
-					x1 = (int)fx;
-					y1 = (int)fy;
+					// The point keeps its fractional position so it lands on the edge; the loop then
+					// clips any end still outside.
+					x1 = fx;
+					y1 = fy;
 					this.SetRegionFlags(x1, y1, ref st, clip);
 				}
 				else {
-					x2 = (int)fx;
-					y2 = (int)fy;
+					x2 = fx;
+					y2 = fy;
 					this.SetRegionFlags(x2, y2, ref et, clip);
 				}
 			}
