@@ -16,7 +16,7 @@ namespace WelroVo
          Matrix matrix1 = null;
          Size size = (image != null ? image.CellSize(viewer) : viewer.Size);
          BuildGraphicPoints(area, out pF, image, matrix, matrix1, size, Points, 1f);
-         sF = new SizeF(image.CellLocation(viewer));
+         sF = (image != null ? new SizeF(image.CellLocation(viewer)) : SizeF.Empty);
          return new PointF[] { pF[0] + sF, pF[1] + sF };
       }
       
