@@ -44,8 +44,8 @@ namespace WelroVo
         }
 
         /// <summary>
-        /// Setting throws while the current Left is NaN, even when the new value is valid, so a
-        /// label whose area has become NaN can no longer be repositioned through this property.
+        /// Setting throws when the new area's Left is NaN, so such an area is never stored through
+        /// this property.
         /// </summary>
         public RectangleF Area
         {
@@ -55,9 +55,8 @@ namespace WelroVo
             }
             set
             {
-                // The check reads the stored area, not the incoming value, so a NaN value is still
-                // accepted once and only the next assignment is refused.
-                if (float.IsNaN(m_Area.Left))
+                // The check reads the incoming value, so a NaN area is refused before it is stored.
+                if (float.IsNaN(value.Left))
                     throw new Exception("NAN");
 
                 // Runs before the equality test, so it is called even when the assigned area
