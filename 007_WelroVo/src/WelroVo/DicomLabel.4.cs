@@ -96,6 +96,8 @@ namespace WelroVo
                 if (FontIndex != -1 && Fonts != null && FontIndex < Fonts.Count && !ReferenceEquals(Font, Fonts[FontIndex]))
                     Font = Fonts[FontIndex];
 
+                font = Font;
+
                 // A zero-width label would wrap every character, so it falls back to half the cell
                 // width.
                 if (labelRect.Width == 0f)
@@ -243,6 +245,7 @@ namespace WelroVo
 
                             // The picture is flipped to cancel the image flip, so it stays
                             // readable. A vertical flip is done as a 180° turn plus an X flip.
+                            if (image != null)
                             switch (image.FlipState)
                             {
                                 case FlipState.doFlipHorizontal:
