@@ -193,7 +193,7 @@ namespace WelroVo
             // A polygon whose last point repeats its first drops that duplicate, since the closed
             // drawing supplies the final edge itself.
             if (LabelType == WelroVo.Enums.LabelType.Polygon && label_points.Length > 1 &&
-                label_points[0] == label_points[Points.Length - 1])
+                label_points[0] == label_points[label_points.Length - 1])
             {
                 Array.Resize(ref label_points, label_points.Length - 1);
             }
