@@ -191,7 +191,7 @@ namespace WelroVo
 					pointFArray[kept++] = points[i];
 			}
 			dicomLabel.Points = new PointF[kept];
-			pointFArray.CopyTo(dicomLabel.Points, 0);
+			Array.Copy(pointFArray, dicomLabel.Points, kept);
 			return dicomLabel;
 		}
 
