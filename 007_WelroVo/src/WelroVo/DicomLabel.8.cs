@@ -237,13 +237,13 @@ namespace WelroVo
 			{
 				return rect;
 			}
-			// An empty or null Points collection yields an empty rectangle rather than letting Min
+			// An empty or null points array yields an empty rectangle rather than letting Min
 			// or Max throw on an empty sequence.
-			if (Points == null || !Points.Any())
+			if (points == null || !points.Any())
 			{
 				return RectangleF.Empty;
 			}
-			return RectangleF.FromLTRB(points.Min(p => p.X), Points.Min(p => p.Y), Points.Max(p => p.X), Points.Max(p => p.Y));
+			return RectangleF.FromLTRB(points.Min(p => p.X), points.Min(p => p.Y), points.Max(p => p.X), points.Max(p => p.Y));
 		}
 
 		/// <summary>
