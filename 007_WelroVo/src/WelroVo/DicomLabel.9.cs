@@ -151,7 +151,7 @@ namespace WelroVo
 			float[] temp = DicomUtilities.CreateFloatArray(from.Length);
 			from.CopyTo(temp, 0);
 			from = DicomUtilities.CreateFloatArray(count);
-			for (int i=0; i<count; i++)
+			for (int i=0; i<Math.Min(count, temp.Length); i++)
 				from[i] = temp[i];
 		}
 
