@@ -231,7 +231,7 @@ namespace WelroVo {
 				// The Meta SOP class is chosen from Colour when Open requests the presentation
 				// contexts, so changing it on an open connection would not match the negotiated
 				// contexts.
-				if (connection != null) {
+				if (connection != null && connection.isOpen) {
 					throw new DicomException(514);
 				}
 
@@ -310,7 +310,7 @@ namespace WelroVo {
 		/// a printer image is rendered from the Image and sent.</param>
 		/// <param name="UseLabels">if <b>true</b> the DICOM image label string is used on the printed output; if <b>false</b> the DICOM image label string is not used.</param>
 		public void PrintImage(DicomImage Image, bool Raw, bool UseLabels) {
-			if (connection == null) {
+			if (connection == null || !connection.isOpen) {
 				throw new DicomException((DicomDataCodec)null, 438);
 			}
 
