@@ -543,6 +543,7 @@ namespace WelroVo
 				if (showLabels == value)
 					return;
 				showLabels = value;
+				Invalidate();
 				Update();
 			}
 		}
