@@ -220,7 +220,7 @@ namespace WelroVo
 
 				// Scale factors between full image size and tile size, used when slices are
 				// re-rendered to fit the texture.
-				var tileMatrix = new System.Drawing.Drawing2D.Matrix(Width / (float)tileWidth, 0, 0, tileHeight / (float)Height, 0, 0);
+				var tileMatrix = new System.Drawing.Drawing2D.Matrix(tileWidth / (float)Width, 0, 0, tileHeight / (float)Height, 0, 0);
 				// When the slice size differs from the texture size, every slice, including the
 				// first, has to be rendered again at the reduced size. The first full-size render
 				// is then discarded.
@@ -255,7 +255,8 @@ namespace WelroVo
 					// after, so only one GPU copy of each slice remains.
 					for (var i = 0; i < Depth; i++)
 					{
-						((DeviceContext)Context.Context3D).CopySubresourceRegion((Resource)Texture2DWrapper.ToTexture(tiles[i]), 0, null, Texture, 0, 0, 0, i);
+						if (i < maxz)
+							((DeviceContext)Context.Context3D).CopySubresourceRegion((Resource)Texture2DWrapper.ToTexture(tiles[i]), 0, null, Texture, 0, 0, 0, i);
 						tiles[i].Dispose();
 					}
 					renderEngine.BindVolumeResource(Texture, Context);
@@ -292,8 +293,11 @@ namespace WelroVo
 			VolumeMatrix.Row2 = new Vector4(Slices[0].ColumnCosine * VoxelSize.Y * this.Height, 0);
 			// The first-to-last offset spans Depth-1 gaps, so scaling by Depth/(Depth-1) stretches
 			// it to Depth slice thicknesses. With 3 slices from z=0 to z=10, this row becomes
-			// (0,0,15). One slice would divide by zero here.
-			VolumeMatrix.Row3 = new Vector4((Slices[Slices.Count - 1].ImagePosition - Slices[0].ImagePosition) * this.Depth / (this.Depth - 1), 0);
+			// (0,0,15). One slice uses the slice normal scaled by its column spacing instead.
+			if (this.Depth == 1)
+				VolumeMatrix.Row3 = new Vector4(dirCos * Slices[0].ColumnSpacing, 0);
+			else
+				VolumeMatrix.Row3 = new Vector4((Slices[Slices.Count - 1].ImagePosition - Slices[0].ImagePosition) * this.Depth / (this.Depth - 1), 0);
 			VolumeMatrix.Row4 = new Vector4(Slices[0].ImagePosition, 1);
 			// Shifts by half a voxel so that texture coordinate 0..1 covers voxel edges while each
 			// slice position stays at a voxel centre. With Width=512, x moves by -0.5/512.
