@@ -53,7 +53,7 @@ namespace WelroVo.DicomWeb
 				return Weight - Type.Count(c => c == '*');
 			}
 		}
-		internal ContentType(MediaTypeHeaderValue mediaType) : this(mediaType.MediaType, DicomUtilities.GetMediaTypeParameter(mediaType, "type"), DicomUtilities.GetMediaTypeParameter(mediaType, "transfer-syntax"))
+		internal ContentType(MediaTypeHeaderValue mediaType) : this(mediaType.MediaType, DicomUtilities.GetMediaTypeParameter(mediaType, "type"), DicomUtilities.GetMediaTypeParameter(mediaType, "transfer-syntax"), (float?)null)
 		{
 			// Plain MediaTypeHeaderValue carries no quality, and a missing q means full weight 1.
 			Weight = (mediaType as MediaTypeWithQualityHeaderValue)?.Quality ?? 1;
