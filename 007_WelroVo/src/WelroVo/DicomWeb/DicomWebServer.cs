@@ -160,7 +160,7 @@ namespace WelroVo.DicomWeb
             {
                 Controller = "qido",
                 Guid = serverIndex,
-                Action = "instancse",
+                Action = "instances",
                 Seriesuid = ""
             });
             configuration.Routes.MapHttpRoute("QidoInstance2", qidoPrefix + "/instances", new
