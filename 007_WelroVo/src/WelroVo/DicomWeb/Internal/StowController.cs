@@ -43,7 +43,9 @@ namespace WelroVo.DicomWeb.Internal {
             httpResponse.StatusCode = e.GetStatusCode();
             DicomDataSetCollection dicomDataSetCollection = new DicomDataSetCollection();
             dicomDataSetCollection.Add(e.ResponseDataset);
-            return CreateMultipartResponse(dicomDataSetCollection, dataset => ContentTypeList.CreateFromDefaultStrings(), null, SelectContentType, null);
+            httpResponse = CreateMultipartResponse(dicomDataSetCollection, dataset => ContentTypeList.CreateFromDefaultStrings(), null, SelectContentType, null);
+            httpResponse.StatusCode = e.GetStatusCode();
+            return httpResponse;
         }
     }
 }
