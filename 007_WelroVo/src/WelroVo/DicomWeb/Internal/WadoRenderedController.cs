@@ -35,9 +35,11 @@ namespace WelroVo.DicomWeb.Internal
             // only on what they returned.
             server.RaiseWadoReceived(e);
 
+            if (e.Results == null || !e.Results.Any())
+                return new HttpResponseMessage(HttpStatusCode.NotFound);
             var ds = e.Results.First();
             var destContentType = SelectContentType(BuildContentList(ds, true, true));
-            var multi = e.Results.Any() ? true : destContentType == null ? false : destContentType.Multi;
+            var multi = e.Results.Count() > 1 ? true : destContentType == null ? false : destContentType.Multi;
             var content = new WebContent();
             // Each dataset gets its own content type from its own candidate list. The single and
             // multi flags are passed as opposites, so the list matches the response shape chosen
