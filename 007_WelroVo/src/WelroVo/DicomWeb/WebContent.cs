@@ -130,10 +130,10 @@ namespace WelroVo.DicomWeb
                 throw new HttpResponseException(HttpStatusCode.NotAcceptable);
             }
 
-            // URIs are assigned when no single-part type was negotiated, or when the body is not
-            // native DICOM and a resolver is supplied. Native DICOM without a single type is still
+            // URIs are assigned only when a resolver is supplied, and then when no single-part type
+            // was negotiated or the body is not native DICOM. Native DICOM without a single type is still
             // given URIs because the bulk data must then travel as separate parts.
-            bool assignUris = singleType == null || (singleType.Type != ContentTypes.NativeDicom.MainType && GetBulkDataUri != null);
+            bool assignUris = GetBulkDataUri != null && (singleType == null || singleType.Type != ContentTypes.NativeDicom.MainType);
 
             Dictionary<string, DicomAttribute> bulkData = new Dictionary<string, DicomAttribute>();
             DicomDataSetCollection output = new DicomDataSetCollection();
@@ -374,7 +374,7 @@ namespace WelroVo.DicomWeb
                         var stream = new MemoryStream();
                         image.Bitmap().Save(stream, format);
                         WriteData = new Action<Stream>(delegate (Stream s) { stream.WriteTo(s); });
-                        Parts.Add(new ContentPart(ContentTypes.Image_JPEG, WriteData));
+                        Parts.Add(new ContentPart(type == "image/jpeg" ? ContentTypes.Image_JPEG : ContentTypes.Image_PNG, WriteData));
                     }
                     break;
 
@@ -407,9 +407,9 @@ namespace WelroVo.DicomWeb
                         }
                         else
                         {
-                            // For a single-part JSON body there must already be a part, or First
-                            // throws.
-                            part = Parts.First();
+                            // A single-part JSON body holds one part with all data sets.
+                            part = new ContentPart(ContentTypes.JsonSinglePart, new Action<Stream>(DataSets.WriteJson));
+                            Parts.Add(part);
                         }
                         part.ContentType2.SubType = type;
                     }
