@@ -93,7 +93,7 @@ namespace WelroVo.Internal
 					{
 						curSize = new Size((curSize.Width + 1) / 2, (curSize.Height + 1) / 2);
 						temp--;
-						extra = 2;
+						extra = Math.Max(extra, (byte)2);
 					}
 
 					// Status 1 is kept only when the request covers the whole image at full scale
