@@ -190,7 +190,7 @@ namespace WelroVo {
                         frameIndex = 0;
                         while (frameIndex < mrm.MaskFrames.Length)
                         {
-                            mrm.MaskFrames[0] = mrm.ApplicableFrames[frameIndex] - (mrm.TIDOffset + (frameIndex * 2));
+                            mrm.MaskFrames[frameIndex] = mrm.ApplicableFrames[frameIndex] - (mrm.TIDOffset + (frameIndex * 2));
                             ++frameIndex;
                         }
                         break;
