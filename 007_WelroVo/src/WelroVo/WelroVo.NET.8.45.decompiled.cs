@@ -66,7 +66,7 @@ public partial class DicomImage : IDisposable
 		switch (cineMode)
 		{
 		case Enums.CineMode.doCineForward:
-			if (index > frameCount - 1)
+			if (index >= frameCount - 1)
 			{
 				index = frameCount - 1;
 				// Assigning the property rather than the field unhooks the tick handler when rates
@@ -181,8 +181,8 @@ public partial class DicomImage : IDisposable
 		}
 		set
 		{
-			// Setting the same mode again is a no-op. This means the CineRate setter's
-			// self-assignment does not restart playback.
+			// Setting the same mode again is a no-op. The CineRate setter clears the field first
+			// so that its reassignment restarts playback.
 			if (cineMode == value)
 			{
 				return;
@@ -191,7 +191,7 @@ public partial class DicomImage : IDisposable
 			cineMode = value;
 			// The handler is unhooked before any re-hook, so a mode change never leaves two
 			// subscriptions in place.
-			if (cineFrameRates != null && global::System.Linq.Enumerable.Any(cineFrameRates, (float rate) => rate > 0f))
+			if (cineFrameRates != null)
 			{
 				DicomGlobal.MilliSecondEvent -= OnMilliSecondTick;
 			}
@@ -232,7 +232,9 @@ public partial class DicomImage : IDisposable
 		set
 		{
 			contrast = value;
-			CineMode = CineMode;
+			Enums.CineMode mode = cineMode;
+			cineMode = Enums.CineMode.doCineStatic;
+			CineMode = mode;
 		}
 	}
 
