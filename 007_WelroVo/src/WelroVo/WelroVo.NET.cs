@@ -24,7 +24,7 @@ namespace WelroVo
 			DicomDataSet presentationState = this.GetPresentationStateFor(Frame);
 			if (presentationState != null && presentationState[Keyword.MaskSubtractionSequence].Exists)
 			{
-				DicomDataSet dicomDataSet = (PresentationState[Keyword.MaskSubtractionSequence].Value as DicomDataSetCollection).FirstOrDefault();
+				DicomDataSet dicomDataSet = (presentationState[Keyword.MaskSubtractionSequence].Value as DicomDataSetCollection).FirstOrDefault();
 				// Only the first item of the presentation state sequence is used, so this path
 				// yields at most one range.
 				if (dicomDataSet != null && dicomDataSet.Count > 0)
