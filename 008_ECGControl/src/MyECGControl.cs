@@ -41,7 +41,7 @@ namespace ECGControl
 
         public int ChannelSpacing { get; set; }
 
-        static Dictionary<string, ChannelID> mapping = new Dictionary<string, ChannelID>
+        static Dictionary<string, ChannelID> mapping = new Dictionary<string, ChannelID>(StringComparer.OrdinalIgnoreCase)
         {
             { "Lead I",  ChannelID.I },
             { "Lead II", ChannelID.II }, 
@@ -241,7 +241,7 @@ namespace ECGControl
                                 sb[Keyword.CodingSchemeVersion].Value.ToString(),
                                 sb[Keyword.CodeMeaning].Value.ToString());
 
-                            // The lookup is by the exact CodeMeaning text. A meaning missing from
+                            // The lookup is by the CodeMeaning text, ignoring case. A meaning missing from
                             // mapping throws KeyNotFoundException, which stops the whole load.
                             ch.channelID = mapping[ch.source.CodeMeaning];
                         }
@@ -342,8 +342,8 @@ namespace ECGControl
                     }
 
                     //infer missing leads (III, aVR, aVL, aVF)
-                    if (res.Channels[ChannelID.I] is not null &&
-                        res.Channels[ChannelID.II] is not null)
+                    if (res.Channels.ContainsKey(ChannelID.I) &&
+                        res.Channels.ContainsKey(ChannelID.II))
                     {
                         ChannelID[] inferedChannels = new ChannelID[] { ChannelID.III, ChannelID.aVL, ChannelID.aVR, ChannelID.aVF };
                         for (int i = 0; i < inferedChannels.Length; i++)
