@@ -527,6 +527,10 @@ internal class JpipDecompressor : PixelDecoderBase, IPixelSource, IDecompressor,
         {
             LoadTiles();
         }
+        if (tile == null)
+        {
+            return;
+        }
         tile.ReadData(dataBins[BoxType.a]);
         hasReceivedData = false;
     }
