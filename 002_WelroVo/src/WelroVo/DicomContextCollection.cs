@@ -93,6 +93,10 @@ namespace WelroVo
                 {
                     // Ids are taken as 1, 3, 5...; the byte cast relies on the limit check below
                     // to keep values in range.
+                    if (this.NextContextId > 255)
+                    {
+                        throw new DicomException((DataElementCodec)null, 89);
+                    }
                     byte contextID = (byte)this.NextContextId;
                     this.NextContextId += 2;
                     DicomContext separateContext = new DicomContext(32, RenderMode.Default2, this.Registry)
@@ -127,6 +131,10 @@ namespace WelroVo
                 // The shared context takes its id only if at least one unmarked syntax was
                 // offered, so an empty offer list consumes no id and the returned context is not
                 // in the collection.
+                if (this.NextContextId > 255)
+                {
+                    throw new DicomException((DataElementCodec)null, 89);
+                }
                 byte contextID = (byte)this.NextContextId;
                 this.NextContextId += 2;
                 dicomContext.PresentationContextId = contextID;
