@@ -240,5 +240,22 @@ namespace WelroVo.Tests.Network
                 Assert.Equal(0, Net.Open(association, archive.Port, "QRSCP", "DEST").Echo());
             }
         }
+
+        // Ids run 1, 3, ... 255; the 129th context is refused with error 89 instead of wrapping to
+        // id 1.
+        [Fact]
+        public void ContextPastId255IsRefusedNotWrapped()
+        {
+            using (DicomAssociation association = new DicomAssociation())
+            {
+                for (int i = 0; i < 128; i++)
+                    association.RequestedContexts.Add((string)DicomUIDs.SOPClasses.Verification);
+
+                DicomException error = Assert.Throws<DicomException>(() => association.RequestedContexts.Add((string)DicomUIDs.SOPClasses.Verification));
+
+                Assert.Equal(89, error.Code);
+                Assert.Equal(128, association.RequestedContexts.Count);
+            }
+        }
     }
 }
