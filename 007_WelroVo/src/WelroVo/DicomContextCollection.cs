@@ -139,6 +139,8 @@ namespace WelroVo
 
           // Numbers run 1, 3, 5, ... and stay odd because the counter starts at 1 and always steps
           // by 2; the highest number that fits the Byte key is 255, the 128th context.
+          if(this.NextContextId > 255)
+            throw new DicomException((DicomDataCodec)null, 89);
           ContextId = (Byte)this.NextContextId;
           this.NextContextId += 2;
 
@@ -177,6 +179,8 @@ namespace WelroVo
       {
         Byte ContextId;
 
+        if(this.NextContextId > 255)
+          throw new DicomException((DicomDataCodec)null, 89);
         ContextId = (Byte)this.NextContextId;
         this.NextContextId += 2;
 
