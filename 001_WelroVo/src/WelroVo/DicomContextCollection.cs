@@ -105,6 +105,10 @@ namespace WelroVo
                 {
                     // Marked syntaxes each get a context of their own, taking the next odd number
                     // before the shared context is numbered.
+                    if (nextContextId > 255)
+                    {
+                        throw new DicomException(null, 89);
+                    }
                     byte id = (byte)nextContextId;
                     nextContextId += 2;
                     DicomContext separateContext = new DicomContext(32, AssociationPhase.DefaultSyntax, syntaxLookup);
@@ -135,6 +139,10 @@ namespace WelroVo
                 // The shared context is numbered and added only if at least one unmarked syntax
                 // went into it; otherwise the returned object stays outside the collection with no
                 // number set.
+                if (nextContextId > 255)
+                {
+                    throw new DicomException(null, 89);
+                }
                 byte b2 = (byte)nextContextId;
                 nextContextId += 2;
                 DicomContext2.ContextNumber = b2;
