@@ -110,6 +110,8 @@ namespace WelroVo
                 {
                     // Each split-off context takes its id at once, so it gets a lower odd id than
                     // the shared context added after the loop.
+                    if (this.nextContextId > 255)
+                        throw new DicomException((DicomElementCodec)null, 89);
                     Byte id = (Byte)this.nextContextId;
                     this.nextContextId += 2;
 
@@ -138,6 +140,8 @@ namespace WelroVo
             // not in the collection.
             if (hasTransferSyntax)
             {
+                if (nextContextId > 255)
+                    throw new DicomException((DicomElementCodec)null, 89);
                 Byte id = (Byte)nextContextId;
                 nextContextId += 2;
                 context.contextId = id;
