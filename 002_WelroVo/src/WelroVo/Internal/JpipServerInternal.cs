@@ -33,7 +33,7 @@ namespace WelroVo.Internal
                 // The options are cloned so later changes to the caller's object do not affect
                 // this item.
                 CacheItem.CompressionOptions = Options.Clone() as Jpeg2000CompressionOptions;
-                var args = new CompressionArguments(new DicomImage(Data), Data.Pixels.DecodeFrame(CacheItem.FrameIndex, Data, null, true).Pixels, null, DicomUIDs.TransferSyntaxes.JPEG2000Lossless, Options, new WriteBehaviours());
+                var args = new CompressionArguments(new DicomImage(Data), Data.Pixels.DecodeFrame(CacheItem.FrameIndex, Data, null, true).Pixels, null, DicomUIDs.TransferSyntaxes.JPEG2000Lossless, CacheItem.CompressionOptions, new WriteBehaviours());
                 j2kCodestream = new BitPlaneCoder(args) { Header = Kind.Second };
                 Jpeg2000Codec.FillComponentArrays(args, j2kCodestream);
                 j2kCodestream.isInitialized = true;
