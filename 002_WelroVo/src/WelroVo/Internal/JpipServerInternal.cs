@@ -227,7 +227,7 @@ namespace WelroVo.Internal
                     {
                         encodedSize = new Size((encodedSize.Width + 1) / 2, (encodedSize.Height + 1) / 2);
                         minlevel -= 1;
-                        magic = 2;
+                        magic = Math.Max(magic, (byte)2);
                     }
 
                     // Status 1 only when the request is at or above full resolution and the region
