@@ -89,5 +89,22 @@ namespace WelroVo.Tests.Codecs
                 Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)error.Response).StatusCode);
             });
         }
+
+        // A first response whose byte limit the header uses up ends with status 4 (byte limit),
+        // also when the requested frame size is smaller than the image.
+        [Fact]
+        public void FirstResponseSpentOnTheHeaderReportsByteLimitAtAReducedFrameSize()
+        {
+            DicomDataSet image = CodecTests.Image(8);
+            Jpeg2000CompressionOptions options = new Jpeg2000CompressionOptions { Levels = 5, Layers = 10, PrecinctSize = 32, ForJpip = true, Rate = 1 };
+            var item = new WelroVo.Internal.JpipServerInternal.JpipCacheItem(1, image, options);
+            WelroVo.Internal.JpipServerInternal.PrepareJPIP(image, item, options);
+
+            var response = new System.IO.MemoryStream();
+            item.GetData(response, new Size(item.ImageSize.Width / 2, item.ImageSize.Height / 2), null, null, 1, null);
+
+            byte[] bytes = response.ToArray();
+            Assert.Equal(4, bytes[bytes.Length - 2]);
+        }
     }
 }
