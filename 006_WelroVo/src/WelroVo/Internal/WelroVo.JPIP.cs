@@ -162,7 +162,7 @@ namespace WelroVo.Internal {
                     while((levelSize.Width+1)/2>=frameSize.Width && (levelSize.Height+1)/2>=frameSize.Height) {
                         levelSize=new Size((levelSize.Width+1)/2, (levelSize.Height+1)/2);
                         levels--;
-                        reason=2;
+                        reason=Math.Max(reason, (byte)2);
                     }
                     // The completion reason is 1 only when full resolution is requested and the
                     // region covers the whole unit square. Any smaller scale or sub-region can
