@@ -151,7 +151,7 @@ namespace WelroVo.Internal {
 					while ((s.Width > 1 || s.Height > 1) && (s.Width + 1) / 2 >= sz.Width && (s.Height + 1) / 2 >= sz.Height) {
 						s = new Size((s.Width + 1) / 2, (s.Height + 1) / 2);
 						zml--;
-						type = 2;
+						type = Math.Max(type, (byte)2);
 					}
 					byte complete = 2;
 					// Whole image at full zoom or above.
