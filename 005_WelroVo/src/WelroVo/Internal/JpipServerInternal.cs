@@ -23,7 +23,7 @@ namespace WelroVo.Internal {
 				decode.Terminate(true);
 			} else {
 				CacheItem.compressionOptions = Options.Clone() as Jpeg2000CompressionOptions;
-				var args = new CompressionArguments(new DicomImage(Data), Data.Pixels.Get(CacheItem.frameIndex, Data, null, true).DecodeFrame(), null, TransferSyntaxes.JPEG2000Lossless, Options, new WriteBehaviours());
+				var args = new CompressionArguments(new DicomImage(Data), Data.Pixels.Get(CacheItem.frameIndex, Data, null, true).DecodeFrame(), null, TransferSyntaxes.JPEG2000Lossless, CacheItem.compressionOptions, new WriteBehaviours());
 				decode = new Archive(args);
 				decode.Mode = CodecSettings.Synchronous;
 				Jpeg2000Codec.Create(args, decode);
