@@ -176,7 +176,7 @@ namespace WelroVo.Internal
 				CacheItem.Options = Options.Clone() as Jpeg2000CompressionOptions;
 				CompressionArguments comp_args = new CompressionArguments(new DicomImage(Data),
 				Data.Pixels.GetLowLevelPixels(CacheItem.Frame, Data, null, true).AsBitmap(),
-				null, TransferSyntaxes.JPEG2000Lossless, Options, new WriteBehaviours());
+				null, TransferSyntaxes.JPEG2000Lossless, CacheItem.Options, new WriteBehaviours());
 				codec = new WaveletReconstructor(comp_args);
 				codec.Header = CodecDefaults.Compress;
 				Jpeg2000Codec.FillComponentBuffers(comp_args, codec);
