@@ -870,6 +870,11 @@ internal class Logger
                     // NB, Direct call intended
                     Start(startPath, null, startLevel, cycleMinutes, true);
 
+                    if (Writer == null)
+                    {
+                        return;
+                    }
+
                     Writer.WriteLine("Continuation Log .......");
                 }
             }
