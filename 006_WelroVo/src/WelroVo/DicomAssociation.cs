@@ -649,8 +649,7 @@ namespace WelroVo
 
         private void ResetResults()
         {
-            // returnedInstances is not cleared, so instances keep building up across operations.
-            statuses.Clear(); ReturnedCommands.Clear(); returnedIdentifiers.Clear();
+            statuses.Clear(); ReturnedCommands.Clear(); returnedIdentifiers.Clear(); returnedInstances.Clear();
         }
 
         private FieldSpec GetParameters()
