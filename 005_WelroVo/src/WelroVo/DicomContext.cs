@@ -116,6 +116,10 @@ namespace WelroVo
 		/// </summary>
 		internal DicomContext CloneWith (AssociationBase.UserInformation userInformation) {
 			DicomContext clone = MemberwiseClone () as DicomContext;
+			clone.abstractSyntax = new AssociationBase.AbstractSyntaxItem ("");
+			clone.abstractSyntax.Uid = abstractSyntax.Uid;
+			clone.transferSyntax = new AssociationBase.TransferSyntaxItem ("");
+			clone.transferSyntax.Uid = transferSyntax.Uid;
 			clone.offeredTransferSyntaxes = new List<AssociationBase.TransferSyntaxItem> (offeredTransferSyntaxes);
 			clone.userInformation = userInformation;
 			return clone;
