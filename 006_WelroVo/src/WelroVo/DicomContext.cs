@@ -180,11 +180,14 @@ namespace WelroVo
 
                 internal DicomContext MakeCopy(AssociationProtocol.UserInformation info)
                 {
-                    // MemberwiseClone shares AcceptedSyntax, AbstractSyntaxValue and the list
-                    // items themselves, so changing an item in the copy also changes the source.
-                    // Only the list container is new, so adding or removing entries affects just
-                    // the copy.
+                    // AcceptedSyntax and AbstractSyntaxValue are copied, so accepting, rejecting
+                    // or rewriting them in the copy leaves the source alone. The list container is
+                    // new, but the offered items themselves are still shared.
                     DicomContext newone = this.MemberwiseClone() as DicomContext;
+                    newone.AbstractSyntaxValue = new AssociationProtocol.AbstractSyntaxItem("");
+                    newone.AbstractSyntaxValue.Value = AbstractSyntaxValue.Value;
+                    newone.AcceptedSyntax = new AssociationProtocol.PresentationContextAcItem("");
+                    newone.AcceptedSyntax.Value = AcceptedSyntax.Value;
                     newone.OfferedSyntaxes = new List<AssociationProtocol.PresentationContextAcItem>(this.OfferedSyntaxes);
                     newone.userInformation = info;
                     return newone;
