@@ -249,7 +249,7 @@ internal class DicomJsonSerializer
 									// IS and DS text is parsed with the invariant culture so that
 									// the result does not depend on the machine's locale. Text
 									// that is not a valid number throws here.
-									values[i] = int.Parse( values[i].ToString(), CultureInfo.InvariantCulture );
+									values[i] = values[i] == null ? null : (object)int.Parse( values[i].ToString(), CultureInfo.InvariantCulture );
 								}
 							}
 
@@ -259,7 +259,7 @@ internal class DicomJsonSerializer
 								{
 									// DS values are converted to double, parsed with the
 									// invariant culture, so their digits are kept in the JSON.
-									values[i] = double.Parse( Convert.ToString( values[i], CultureInfo.InvariantCulture ), CultureInfo.InvariantCulture );
+									values[i] = values[i] == null ? null : (object)double.Parse( Convert.ToString( values[i], CultureInfo.InvariantCulture ), CultureInfo.InvariantCulture );
 								}
 							}
 
