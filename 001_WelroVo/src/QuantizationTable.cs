@@ -13,7 +13,7 @@ internal class QuantizationTable
 		if (precision != 0)
 		{
 			byte[] array = DicomUtilities.AllocateBytes(128L);
-			stream.Read(array, 0, 128);
+			ReadFully(stream, array, 128);
 			for (int i = 0; i < 64; i++)
 			{
 				// High byte first: bytes 0x01,0x00 give 256.
@@ -23,7 +23,7 @@ internal class QuantizationTable
 		else
 		{
 			byte[] array2 = DicomUtilities.AllocateBytes(64L);
-			stream.Read(array2, 0, 64);
+			ReadFully(stream, array2, 64);
 			for (int j = 0; j < 64; j++)
 			{
 				this.Values[j] = (ushort)array2[j];
@@ -57,6 +57,20 @@ internal class QuantizationTable
 			{
 				this.Values[i] = num;
 			}
+		}
+	}
+
+	private static void ReadFully(Stream stream, byte[] buffer, int count)
+	{
+		int offset = 0;
+		while (offset < count)
+		{
+			int read = stream.Read(buffer, offset, count - offset);
+			if (read <= 0)
+			{
+				throw new EndOfStreamException();
+			}
+			offset += read;
 		}
 	}
 
