@@ -19,10 +19,22 @@ internal class FragmentAssembler
         // SortedList keys enumerate in ascending order, so fragments are visited by key.
         foreach (var container in Fragments.Values)
         {
-            // A fragment that begins before the written end was already copied.
+            // A fragment that begins before the written end was already copied, up to the
+            // written end; only a part past it is written.
             if (container.Offset < _outputPosition)
             {
-                fullyDecoded = false;
+                long end = container.Offset + container.Size;
+                if (end > _outputPosition)
+                {
+                    _assembly.Position = _outputPosition;
+                    _assembly.Write(container.Data, (int)(_outputPosition - container.Offset), (int)(end - _outputPosition));
+                    _outputPosition = end;
+                }
+                if (end >= _outputPosition)
+                {
+                    fullyDecoded = container.IsFinal;
+                    numlayers = container.Index;
+                }
                 continue;
             }
 
