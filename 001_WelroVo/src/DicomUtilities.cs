@@ -950,9 +950,8 @@ internal static class DicomUtilities
 	{
 		minimum = 65535;
 		maximum = 0;
-		// Values above threshold are taken as negative two's complement within the mask and have
-		// mask+1 subtracted. Because the result is cast back to ushort, the wraparound is undone,
-		// so the signed branch has no effect on the stored value.
+		// For signed data, values above threshold are taken as negative two's complement within
+		// the mask and have mask+1 subtracted.
 		ushort threshold = (ushort)(mask / 2);
 		if (!signed)
 		{
@@ -963,14 +962,14 @@ internal static class DicomUtilities
 			// For an empty array, or one holding only padding, minimum stays 65535 and maximum stays 0.
 			for (int i = 0; i < values.Length; i++)
 			{
-				ushort value = (ushort)(values[i] & mask);
+				int value = values[i] & mask;
 				if (value == padding)
 				{
 					continue;
 				}
-				if (value > threshold)
+				if (signed && value > threshold)
 				{
-					value = (ushort)(value - mask - 1);
+					value = value - mask - 1;
 				}
 				if (value < minimum)
 				{
@@ -987,10 +986,10 @@ internal static class DicomUtilities
 			// Without padding skipping, every element is examined.
 			for (int j = 0; j < values.Length; j++)
 			{
-				ushort value = (ushort)(values[j] & mask);
-				if (value > threshold)
+				int value = values[j] & mask;
+				if (signed && value > threshold)
 				{
-					value = (ushort)(value - mask - 1);
+					value = value - mask - 1;
 				}
 				if (value < minimum)
 				{
