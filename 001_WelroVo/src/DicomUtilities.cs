@@ -1180,7 +1180,7 @@ internal static class DicomUtilities
 			{
 				// Non-DateTime values are parsed with the current culture before being formatted
 				// as DICOM text.
-				parsed = DateTime.TryParse(value.ToString(), out dateTime);
+				parsed = DateTime.TryParse(value.ToString(), out dateTime) && DicomUtilities.FormatDateTime(dateTime, vr) != null;
 			}
 			if (parsed)
 			{
