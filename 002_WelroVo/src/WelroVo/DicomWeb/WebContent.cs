@@ -97,7 +97,7 @@ namespace WelroVo.DicomWeb
                             // bytes already sit in memory before the response is sent.
                             var ms = new MemoryStream();
                             img.Bitmap().Save(ms, ImageType);
-                            Parts.Add(new ContentPart(ContentTypes.Image_JPEG, WriteData = s => { ms.WriteTo(s); }));
+                            Parts.Add(new ContentPart(SubType == "image/jpeg" ? ContentTypes.Image_JPEG : ContentTypes.Image_PNG, WriteData = s => { ms.WriteTo(s); }));
                         }
                     }
                     break;
@@ -220,12 +220,12 @@ namespace WelroVo.DicomWeb
             // When MainType is null, BulkType is non-null here because of the check above.
             var TransferSyntax = MainType?.TransferSyntax ?? BulkType.TransferSyntax;
 
-            // Rewriting means bulk values are replaced with URIs. With no main type every value
-            // must go out as bulk, native DICOM never rewrites, and other types rewrite only when
-            // a URI builder exists.
+            // Rewriting means bulk values are replaced with URIs, which needs a URI builder. With
+            // no main type every value must go out as bulk, native DICOM never rewrites, and other
+            // types rewrite only when a URI builder exists.
             bool Rewrite;
             if (MainType == null)
-                Rewrite = true;
+                Rewrite = GetBulkDataUri != null;
             else if (MainType.Type == ContentTypes.NativeDicom.MainType)
                 Rewrite = false;
             else
@@ -266,8 +266,6 @@ namespace WelroVo.DicomWeb
                     ((Collection<DicomDataSet>)Output).Add(Target);
                     Target.ForEachAttribute(sp =>
                     {
-                        // GetBulkDataUri is called without a null check; reaching this point with
-                        // MainType null and no builder throws NullReferenceException.
                         var Location = GetBulkDataUri(sp);
                         if (Location == null)
                             return;
@@ -370,7 +368,7 @@ namespace WelroVo.DicomWeb
 
             bool Rewrite;
             if (MainType == null)
-                Rewrite = true;
+                Rewrite = GetBulkDataUri != null;
             else if (MainType.Type == ContentTypes.NativeDicom.MainType)
                 Rewrite = false;
             else
