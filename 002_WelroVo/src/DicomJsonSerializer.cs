@@ -399,6 +399,7 @@ internal class DicomJsonSerializer
                                     {
                                         for (int i = 0; i < values.Length; i++)
                                         {
+                                            if (values[i] == null) continue;
                                             string text;
                                             // Both '.' and ',' count as decimal marks. "12.7" and
                                             // "12,7" are cut to "12" with a warning rather than
@@ -438,6 +439,7 @@ internal class DicomJsonSerializer
                                     {
                                         for (int i = 0; i < values.Length; i++)
                                         {
+                                            if (values[i] == null) continue;
                                             string text = values[i].ToString();
 
                                             // The same strictness rules apply as for IS. Text is
