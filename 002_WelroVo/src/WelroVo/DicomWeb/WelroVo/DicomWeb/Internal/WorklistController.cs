@@ -127,7 +127,7 @@ namespace WelroVo.DicomWeb.Internal
             catch (Exception e)
             {
 
-                return CreateTextResponse(HttpStatusCode.BadRequest, e.Message + System.Environment.NewLine + e.StackTrace);
+                return CreateTextResponse(HttpStatusCode.BadRequest, "The search request could not be processed.");
             }
         }
 
