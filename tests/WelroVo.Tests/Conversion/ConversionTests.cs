@@ -141,6 +141,21 @@ namespace WelroVo.Tests.Conversion
         }
 
         [Fact]
+        public void JsonWritesAnEmptyNumberStringValueAsNull()
+        {
+            DicomDataSet ds = Instance();
+            ds.Add(Keyword.ReferencedFrameNumber, new[] { "1", "", "3" });
+            ds.Add(Keyword.ImagePositionPatient, new[] { "1.5", "", "3" });
+            MemoryStream json = new MemoryStream();
+
+            ds.WriteJson(json);
+
+            global::Newtonsoft.Json.Linq.JToken written = global::Newtonsoft.Json.Linq.JToken.Parse(Encoding.UTF8.GetString(json.ToArray()));
+            Assert.Equal("[1,null,3]", written["00081160"]["Value"].ToString(global::Newtonsoft.Json.Formatting.None));
+            Assert.Equal("[1.5,null,3.0]", written["00200032"]["Value"].ToString(global::Newtonsoft.Json.Formatting.None));
+        }
+
+        [Fact]
         public void JsonWithPixelDataWrittenInlineReadsBack()
         {
             MemoryStream json = new MemoryStream();
@@ -316,6 +331,16 @@ namespace WelroVo.Tests.Conversion
             image.Import(new TrickleStream(Encoding.ASCII.GetBytes("PG ML + 8 4 1\n").Concat(row).ToArray()), "PGX");
 
             Assert.Equal(row, image.DataSet[Keyword.PixelData].ByteArrayData.Take(4));
+        }
+
+        [Fact]
+        public void QuantizationTableFromAStreamThatReturnsShortReadsReadsEveryEntry()
+        {
+            byte[] entries = Enumerable.Range(1, 64).Select(i => (byte)i).ToArray();
+
+            global::QuantizationTable table = new global::QuantizationTable(new TrickleStream(entries), 0);
+
+            Assert.Equal(entries.Select(b => (ushort)b), table.Values.Take(64));
         }
 
         [Fact]
