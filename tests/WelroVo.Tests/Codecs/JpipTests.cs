@@ -74,6 +74,23 @@ namespace WelroVo.Tests.Codecs
             });
         }
 
+        // A data-bin increment that overlaps what was received and runs past it adds its tail, and
+        // assembling again without new data keeps the stream complete.
+        [Fact]
+        public void OverlappingIncrementIsAppendedAndAssemblingAgainStaysComplete()
+        {
+            FragmentAssembler assembler = new FragmentAssembler();
+            assembler.Fragments[0] = new Fragment(new byte[] { 1, 2, 3, 4 }, 0, 4, false, 0);
+            assembler.Assemble();
+            assembler.Fragments[2] = new Fragment(new byte[] { 3, 4, 5, 6 }, 2, 4, true, 1);
+
+            SegmentBuffer whole = assembler.Assemble();
+
+            Assert.True(whole.IsComplete);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, whole.ToArray());
+            Assert.True(assembler.Assemble().IsComplete);
+        }
+
         [Fact]
         public void RefusedRequestReachesTheClientAsAnError()
         {
