@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -204,6 +205,18 @@ namespace WelroVo.Tests.DicomWeb
             written.ReadJson(json);
 
             Assert.Equal("1.2.3.1.1", written.Single().InstanceUID);
+        }
+
+        [Fact]
+        public void PngContentLabelsItsPartsPng()
+        {
+            WebContent content = new WebContent(new DicomDataSetCollection { Instance("1.2.3.1.1") }, new ContentType("multipart/related", "image/png"), null, false, null);
+            List<HttpContent> parts = new List<HttpContent>();
+            RestfulResponse.ForEachPart(RestfulRequest.BuildContent(content), parts.Add);
+
+            Assert.Equal("image/png", parts.Single().Headers.ContentType.MediaType);
+            using (Bitmap image = new Bitmap(new MemoryStream(parts[0].ReadAsByteArrayAsync().Result)))
+                Assert.Equal(ImageFormat.Png.Guid, image.RawFormat.Guid);
         }
 
         [Fact]
