@@ -238,9 +238,9 @@ namespace WelroVo
 			// half emptied.
 			using (WriterLockScope writerLockScope = new WriterLockScope(this))
 			{
-				// Returns without work unless forced, or when the original syntax is already
-				// native or there is no pixel data.
-				if (!force && (!DicomHelpers.IsNonNativeSyntax(OriginalTS) || Pixels == null))
+				// Returns without work when there is no pixel data, or unless forced when the
+				// original syntax is already native.
+				if (Pixels == null || (!force && !DicomHelpers.IsNonNativeSyntax(OriginalTS)))
 				{
 					return;
 				}
