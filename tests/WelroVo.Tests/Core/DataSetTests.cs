@@ -302,5 +302,16 @@ namespace WelroVo.Tests.Core
             DicomException ex = Assert.Throws<DicomException>(() => Synthetic.Image().Write(new MemoryStream(), "1.2.abc"));
             Assert.Equal(529, ex.Code);
         }
+
+        [Fact]
+        public void SimplifyOverlaysLeavesADataSetWithoutPixelDataAsItIs()
+        {
+            DicomDataSet ds = new DicomDataSet();
+            ds.Add(Keyword.PatientName, "Doe^John");
+
+            ds.SimplifyOverlays();
+
+            Assert.Equal("Doe^John", ds[Keyword.PatientName].Value);
+        }
     }
 }
