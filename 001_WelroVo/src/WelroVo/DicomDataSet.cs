@@ -153,11 +153,10 @@ namespace WelroVo
 
             using (WriterLockScope writeLock = new WriterLockScope(this))
             {
-                // Only overlay simplification proceeds for encapsulated or missing pixel data;
-                // plain decompression leaves native data untouched and returns when there are no
-                // pixels.
-                if (!suppressOverlayData
-                    && (!DicomUtilities.IsNativeTransferSyntax(this.OriginalTS) || this.Pixels == null))
+                // Without pixels nothing is converted; plain decompression also leaves native
+                // data untouched, while overlay simplification proceeds for it.
+                if (this.Pixels == null
+                    || (!suppressOverlayData && !DicomUtilities.IsNativeTransferSyntax(this.OriginalTS)))
                 {
                     return;
                 }
