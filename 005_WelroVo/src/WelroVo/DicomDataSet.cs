@@ -213,9 +213,9 @@ namespace WelroVo
         {
             using (var scope = new WriterLockScope(this))
             {
-                // A partial conversion is skipped when the data is already uncompressed or has no
-                // pixels; a full conversion always rebuilds.
-                if (!FullDecompression && (!BufferAllocator.IsCompressedSyntax(this.OriginalTS) || this.Pixels == null))
+                // Nothing is converted when there are no pixels; a partial conversion is also
+                // skipped when the data is already uncompressed.
+                if (this.Pixels == null || (!FullDecompression && !BufferAllocator.IsCompressedSyntax(this.OriginalTS)))
                     return;
 
                 // Decompress the data to a new pixel set object
