@@ -10,10 +10,13 @@ namespace WelroVo
     {
       VR_Base[] results;
       int i;
-      // Results keep the order and count of the input values. Each one is either a parsed value or
-      // the raw string.
+      // Results keep the order and count of the input values. Each one is the parsed value, or the
+      // type's default where a part is empty or does not parse.
       for (results = new VR_Base[values.Length], i = 0; i < values.Length; ++i)
-        results[i] = (VR_Base) this.ParseValue(values[i], vr);
+      {
+        object parsed = this.ParseValue(values[i], vr);
+        results[i] = parsed is VR_Base ? (VR_Base) parsed : default (VR_Base);
+      }
       return results;
     }
 
