@@ -313,5 +313,14 @@ namespace WelroVo.Tests.Core
 
             Assert.Equal("Doe^John", ds[Keyword.PatientName].Value);
         }
+
+        [Fact]
+        public void MultiValuedDateWithAnEmptyPartReadsItsDates()
+        {
+            DicomDataSet ds = new DicomDataSet();
+            ds.Add(Keyword.CalibrationDate, "20200101\\");
+
+            Assert.Equal(new[] { new DateTime(2020, 1, 1), default(DateTime) }, ds[Keyword.CalibrationDate].Value);
+        }
     }
 }
