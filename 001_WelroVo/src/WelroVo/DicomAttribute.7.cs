@@ -231,7 +231,8 @@ namespace WelroVo
             Int32 i = 0;
             while (i < values.Length)
             {
-                result[i] = (T)ConvertValue(values[i], vr);
+                object converted = ConvertValue(values[i], vr);
+                result[i] = converted is T ? (T)converted : default(T);
                 i++;
             }
             return result;
