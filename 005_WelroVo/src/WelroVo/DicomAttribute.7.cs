@@ -185,7 +185,8 @@ namespace WelroVo
 			T[] ret = new T[values.Length];
 			for (int i = 0; i < values.Length; i++)
 			{
-				ret[i] = (T)ParseValue(values[i], vr);
+				object parsed = ParseValue(values[i], vr);
+				ret[i] = parsed is T ? (T)parsed : default(T);
 			}
 			return ret;
 		}
