@@ -149,13 +149,16 @@ namespace WelroVo
         }
 
         /// <summary>
-        /// Any one element that cannot be cast to T makes the whole conversion throw.
+        /// An element that is empty or cannot be parsed to T gives the default of T.
         /// </summary>
         private T[] GetValues<T>(CVRType vr, string[] texts)
         {
             T[] values = new T[texts.Length];
             for (int index = 0; index < texts.Length; index++)
-                values[index] = (T)ParseValue(texts[index], vr);
+            {
+                object parsed = ParseValue(texts[index], vr);
+                values[index] = parsed is T ? (T)parsed : default(T);
+            }
             return values;
         }
 
