@@ -319,7 +319,7 @@ namespace WelroVo
         /// <returns>The converted string</returns>
         public string ToString(string Format)
         {
-            return FormatValue(Format, "d", "t");
+            return FormatValue(Format, "{0:d}", "{0:t}");
         }
     }
 }
