@@ -296,7 +296,7 @@ namespace WelroVo
         /// </summary>
         public string ToString(string Format)
         {
-            return this.FormatValue(Format, "d", "t");
+            return this.FormatValue(Format, "{0:d}", "{0:t}");
         }
 
 
