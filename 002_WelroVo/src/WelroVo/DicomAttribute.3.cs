@@ -47,8 +47,9 @@ namespace WelroVo
 			GetVRTypeInfo(out convertOption, out itemSize, out typeCode);
 			bool rawString = value is byte[] && VRType.IsString;
 			// A multi-element array is rejected when the element allows only one value, except for
-			// pixel data, which takes whole arrays; raw bytes for string types bypass this check.
-			if (isList && !rawString && value is Array && !allowsMultiple && ((Array)value).GetLongLength(0) > 1 && VRType != (ushort)('P' << 8 | 'D'))
+			// pixel data, which takes whole arrays; byte arrays and sequences bypass this check,
+			// since their entries are bytes or items rather than values.
+			if (isList && !(value is byte[]) && value is Array && !allowsMultiple && ((Array)value).GetLongLength(0) > 1 && VRType != (ushort)('P' << 8 | 'D') && VRType != (ushort)('S' << 8 | 'Q'))
 			{
 				throw new DicomException((DataElementCodec)null, 18);
 			}
