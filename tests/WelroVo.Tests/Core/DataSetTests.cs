@@ -322,5 +322,20 @@ namespace WelroVo.Tests.Core
 
             Assert.Equal(new[] { new DateTime(2020, 1, 1), default(DateTime) }, ds[Keyword.CalibrationDate].Value);
         }
+
+        [Fact]
+        public void SingleValuedElementsTakeArraysOfItemsAndOfBytes()
+        {
+            DicomDataSet first = new DicomDataSet(), second = new DicomDataSet();
+            first.Add(Keyword.SeriesInstanceUID, "1.2.3.1");
+            second.Add(Keyword.SeriesInstanceUID, "1.2.3.2");
+            DicomDataSet ds = new DicomDataSet(ValidationTypes.None);
+
+            ds.Add(Keyword.ReferencedSeriesSequence, new[] { first, second });
+            ds.Add(Keyword.Rows, new byte[] { 2, 1 });
+
+            Assert.Equal(new[] { "1.2.3.1", "1.2.3.2" }, ((IEnumerable<DicomDataSet>)ds[Keyword.ReferencedSeriesSequence].Value).Select(item => item[Keyword.SeriesInstanceUID].Value));
+            Assert.Equal(0x0102, Convert.ToInt32(ds[Keyword.Rows].Value));
+        }
     }
 }
