@@ -82,8 +82,8 @@ namespace WelroVo
             bool isRaw = value is Byte[] && Reader.IsLongLength();
 
             // Several values are refused when the tag does not call for them, with pixel data
-            // exempt.
-            if (isArray && !isRaw && !required && values.GetLongLength(0) > 1L && Reader != (ushort)20548)
+            // exempt, and byte arrays and sequences, whose entries are bytes or items.
+            if (isArray && !(value is Byte[]) && !required && values.GetLongLength(0) > 1L && Reader != (ushort)20548 && Reader != (ushort)21329)
                 throw new DicomException((DicomCodec)null, 18);
 
             // Dispatch is on the two-character value type code; the numbers are those characters
