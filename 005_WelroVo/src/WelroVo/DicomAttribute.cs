@@ -459,8 +459,9 @@ namespace WelroVo
             bool isStringBytes = value is byte[] && ValueRepresentation.isString;
 
             // A typed array with more than one entry is refused when ValidateVr fails. PD is
-            // exempt because pixel data is handed whole to PixelDataSource.
-            if (isList && !isStringBytes && value is Array && !validVr && (value as Array).GetLongLength(0) > 1 && ValueRepresentation != VrPD)
+            // exempt because pixel data is handed whole to PixelDataSource, and byte arrays and
+            // SQ because their entries are bytes or items rather than values.
+            if (isList && !(value is byte[]) && value is Array && !validVr && (value as Array).GetLongLength(0) > 1 && ValueRepresentation != VrPD && ValueRepresentation != VrSQ)
                 {
                 throw new DicomException((DicomErrorSource)null, 18);
                 }
