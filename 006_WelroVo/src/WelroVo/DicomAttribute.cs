@@ -394,11 +394,12 @@ namespace WelroVo
             bool isTextBytes = value is byte[] && ValueRepresentation.isString;
 
             // Binary VRs store a multi-element array as several values, so this check runs before
-            // the switch. It rejects arrays longer than one unless the value is text bytes, the VR
-            // is skipped for this data set, or the VR is PD.
-            if (isMultiple && !isTextBytes && value is Array && !skipped
+            // the switch. It rejects arrays longer than one unless the value is a byte array, the
+            // VR is skipped for this data set, or the VR is PD or SQ.
+            if (isMultiple && !(value is byte[]) && value is Array && !skipped
                 && (value as Array).GetLongLength(0) > 1L
-                && ValueRepresentation != (ushort)('P' << 8 | 'D'))
+                && ValueRepresentation != (ushort)('P' << 8 | 'D')
+                && ValueRepresentation != (ushort)('S' << 8 | 'Q'))
             {
                 throw new DicomException((ErrorContext)null, 18);
             }
