@@ -235,6 +235,7 @@ namespace WelroVo
                 // Exactly one native frame length is copied per frame, so the decoded bytes must
                 // hold at least that many or BlockCopy throws.
                 System.Buffer.BlockCopy(temp.Bytes, 0, B, (int)(i * (long)length), (int)length);
+                temp.Dispose();
             }
 
             return B;
