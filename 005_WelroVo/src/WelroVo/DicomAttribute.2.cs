@@ -143,6 +143,7 @@ namespace WelroVo
                 // The destination offset is widened to long before the cast back to int. Each
                 // frame fills exactly len bytes at slot i.
                 System.Buffer.BlockCopy(surface.BytePixels(), 0, all, (int)(i * (long)len), (int)len);
+                surface.Dispose();
             }
 
             return all;
