@@ -160,6 +160,7 @@ namespace WelroVo
                 // Each frame lands at frame times fl and copies exactly fl bytes, so every
                 // retrieved frame, or its 4:2:2 conversion, must supply at least fl bytes.
                 Buffer.BlockCopy(image.ByteData(), 0, bytes, (int)(frame * (long)fl), (int)fl);
+                image.Dispose();
             }
             return bytes;
         }
