@@ -123,9 +123,14 @@ namespace WelroVo
 
                 DicomGlobal.Log(string.Format("Get {0} Bulk Data from Uri: {1}", Type, URI));
 
-                // The request blocks until the response arrives; the status code is not checked
-                // before the content is used.
-                content = client.GetAsync(URI).Result.Content;
+                // The request blocks until the response arrives; an error status gives null, which
+                // ResolveBulkData treats as no data obtained.
+                HttpResponseMessage response = client.GetAsync(URI).Result;
+
+                if (!response.IsSuccessStatusCode)
+                    return null;
+
+                content = response.Content;
 
                 if (content.IsMimeMultipartContent())
                 {
