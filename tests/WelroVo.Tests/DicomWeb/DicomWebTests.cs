@@ -195,6 +195,19 @@ namespace WelroVo.Tests.DicomWeb
         }
 
         [Fact]
+        public void BulkDataAnsweredWithAnErrorStatusIsNotTakenAsTheValue()
+        {
+            Host(server => server.WadoReceived += e => e.ReturnError(HttpStatusCode.NotFound, "no instance " + e.InstanceUID), url =>
+            {
+                DicomDataSet ds = new DicomDataSet();
+                ds.Add(Keyword.EncapsulatedDocument, new byte[0]);
+                ds[Keyword.EncapsulatedDocument].BulkDataUri = url + "/bulk/1.2.3/1.2.3.1/1.2.3.1.1/00420011";
+
+                Assert.Equal(714, Assert.Throws<DicomException>(() => ds.GetAllURIBulkData()).Code);
+            });
+        }
+
+        [Fact]
         public void SinglePartJsonContentWritesTheDataSets()
         {
             WebContent content = new WebContent(new DicomDataSetCollection { Instance("1.2.3.1.1") }, new ContentType("application/json", null), null, false, null);
