@@ -193,14 +193,14 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
 		bulkDataImporter.BulkUriFetcher = GetData;
 		bulkDataImporter.NeedsImport = RequireBulkData;
 		ForEachAttribute(bulkDataImporter.ImportBulkData);
-		// Image size fields are filled only when no size is known yet and pixel data exists; frame
-		// 1 is then decoded as JPG and only attributes it actually supplies are copied.
-		if (Size != Size.Empty || Pixels == null)
+		// Image size fields are filled only when no size is known yet and the pixel data is
+		// fragmented; frame 1 is then decoded as JPG and only attributes it actually supplies are
+		// copied.
+		if (Size != Size.Empty || !(Pixels is FragmentedFrames))
 		{
 			return;
 		}
 		DicomImage dicomImage = new DicomImage();
-		// This cast assumes the merged pixel data is fragmented.
 		dicomImage.Import(((FragmentedFrames)Pixels).OpenFrameStream(1, this), "JPG");
 		using (List<Keyword>.Enumerator enumerator = new List<Keyword>
 		{
