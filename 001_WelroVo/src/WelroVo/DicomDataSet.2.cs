@@ -151,9 +151,9 @@ namespace WelroVo
       ChildSets = Original.ChildSets;
       label = Original.label;
       ValidationTypes = Original.ValidationTypes;
-      // Assigns through the property, so an original without its own validation dataset passes
-      // itself as the validation dataset of the copy.
-      ValidationDataSet = Original.ValidationDataSet;
+      // The field is copied rather than the property, so an original without its own validation
+      // dataset leaves the copy validating against itself.
+      ValidationDataSet = Original.ownerDataSet;
     }
 
     /// <summary>
