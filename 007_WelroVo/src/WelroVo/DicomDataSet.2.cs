@@ -66,7 +66,7 @@ namespace WelroVo
             ChildRecords = Original.ChildRecords;
             sourceName = Original.sourceName;
             ValidationTypes = Original.ValidationTypes;
-            ValidationDataSet = Original.ValidationDataSet;
+            ValidationDataSet = Original.owner;
         }//DicomDataSet
 
         public DicomDataSet(string Filename, ReadBehaviours ReadBehaviour = null)
