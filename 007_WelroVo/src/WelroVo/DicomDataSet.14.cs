@@ -77,10 +77,10 @@ namespace WelroVo
 					// odd trailing value is never read and stays at its default.
 					while (llp < (attribute.VM - 1))
 					{
-						// Values are read from positions 1 and 2 on every pass, so every pair
-						// written back holds the transformed first pair.
-						float height = DicomUtilities.ParseFloat(attribute.GetValueAt(1));
-						float width = DicomUtilities.ParseFloat(attribute.GetValueAt(2));
+						// Values are numbered from 1, so the pair at llp is read from positions
+						// llp + 1 and llp + 2.
+						float height = DicomUtilities.ParseFloat(attribute.GetValueAt(llp + 1));
+						float width = DicomUtilities.ParseFloat(attribute.GetValueAt(llp + 2));
 						SizeF size = new SizeF(width, height);
 
 						if (entry.Owner != SpacingKind.Offset)
