@@ -43,8 +43,8 @@ namespace WelroVo {
                 int[] ints = ArrayFactory.IntArray(attribute.VM);
                 float[] floats = ArrayFactory.FloatArray(attribute.VM);
                 for (int i = 0; i < attribute.VM - 1; i += 2) {
-                    float first = ArrayFactory.ToFloat(attribute.GetValueAt(1));
-                    float second = ArrayFactory.ToFloat(attribute.GetValueAt(2));
+                    float first = ArrayFactory.ToFloat(attribute.GetValueAt(i + 1));
+                    float second = ArrayFactory.ToFloat(attribute.GetValueAt(i + 2));
                     // The first stored value is the vertical (row) component and the second is
                     // horizontal, so they are swapped into width and height here. They are written
                     // back in the same row-first order below.
