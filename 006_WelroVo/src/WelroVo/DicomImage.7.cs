@@ -46,7 +46,7 @@ namespace WelroVo
             {
                 // For zoom factors below one, the picture is oversampled by the integer part of
                 // the reciprocal. For example, zoom 0.5 gives ovsamp 2.
-                ovsamp = (int)(1f / request.Zoom);
+                ovsamp = Math.Max(1, (int)(1f / request.Zoom));
                 scaleY /= request.Zoom;
                 scaleX /= request.Zoom;
             }
