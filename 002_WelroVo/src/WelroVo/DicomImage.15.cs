@@ -49,7 +49,10 @@ namespace WelroVo
 			// image is used.
 			var res = new RectangleF(Point.Empty, Size);
 			if (ds != null && IsFeatureUsed(Enums.PresentationStateFeatures.DisplayArea))
-				res = GetDisplayedArea(ds);
+			{
+				var area = GetDisplayedArea(ds);
+				if (!area.IsEmpty) res = area;
+			}
 
 			// The chosen area is mapped through M into display coordinates.
 			return DicomHelpers.TransformBounds(M, res);
