@@ -108,11 +108,11 @@ public partial class DicomImage : IDisposable
 
                                 if (value is double && preserveDouble)
                                 {
-                                    value = Convert.ToDouble(attribute.Value);
+                                    value = Convert.ToDouble(attribute.Value, CultureInfo.InvariantCulture);
                                 }
                                 else
                                 {
-                                    value = Convert.ToSingle(attribute.Value);
+                                    value = Convert.ToSingle(attribute.Value, CultureInfo.InvariantCulture);
                                 }
                             }
                         }
