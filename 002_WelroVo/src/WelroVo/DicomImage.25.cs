@@ -179,7 +179,7 @@ public partial class DicomImage : IDisposable
         if (useBounding)
             resultMatrixWithoutFlips = resultMatrix.Clone();
 
-        if (Mode.Value == StretchModes.TrueSize && ScreenPixelSize.HasValue && basicSize != SizeF.Empty)
+        if (Mode.Value == StretchModes.TrueSize && ScreenPixelSize.HasValue && ScreenPixelSize.Value != SizeF.Empty && basicSize != SizeF.Empty)
         {
             // True size converts image pixel spacing to screen pixel spacing using the smaller
             // side of each, so a physical length is shown at its real size.
