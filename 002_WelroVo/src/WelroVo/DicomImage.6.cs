@@ -107,8 +107,9 @@ namespace WelroVo
         private Bitmap EncodeFrameBitmap(Size ManagerSize, Matrix RenderMatrix, int Frame, PixelRequest PixelRequest, RenderItemList Cache)
         {
             var stream    = new MemoryStream();
-            var encoder   = new SharpDX.WIC.BitmapEncoder(GraphicsDevice.Instance().WicFactory, SharpDX.WIC.ContainerFormatGuids.Bmp);
-            var wicStream = new SharpDX.WIC.WICStream(GraphicsDevice.Instance().WicFactory, stream);
+            using (var encoder   = new SharpDX.WIC.BitmapEncoder(GraphicsDevice.Instance().WicFactory, SharpDX.WIC.ContainerFormatGuids.Bmp))
+            using (var wicStream = new SharpDX.WIC.WICStream(GraphicsDevice.Instance().WicFactory, stream))
+            {
             encoder.Initialize(wicStream);
 
             using (var frameEncode = new SharpDX.WIC.BitmapFrameEncode(encoder))
@@ -131,6 +132,7 @@ namespace WelroVo
             // The stream is rewound so the loader reads the BMP from its start.
             stream.Position = 0;
             return DicomHelpers.LoadBitmap(stream);
+            }
         }
 
         #endregion
@@ -155,7 +157,8 @@ namespace WelroVo
                 {
                     // The result is cloned because the texture returned by c is read after the
                     // render context and source texture are disposed.
-                    return Manager.CopyTexture(Texture, SharpDX.DXGI.Format.Unknown).Clone();
+                    using (TextureWrapper staging = Manager.CopyTexture(Texture, SharpDX.DXGI.Format.Unknown))
+                        return staging.Clone();
                 }
             }
         }
