@@ -81,13 +81,13 @@ namespace WelroVo
 
             // Stored MPEG-2 video is copied out as-is from frame 1, with no decode or re-encode,
             // so the output keeps the original stream bytes and quality is ignored.
-            if (format == "VIDEO/MPEG/MPEG2VIDEO" && DicomHelpers.IsMpeg2Syntax(this.DataSet.OriginalTS))
+            if (format == "VIDEO/MPEG/MPEG2VIDEO" && DicomHelpers.IsMpeg2Syntax(this.DataSet.OriginalTS) && this.DataSet.Pixels is FragmentedFrames)
             {
                 DicomHelpers.CopyStream((this.DataSet.Pixels as FragmentedFrames).OpenFrameStream(1, this.DataSet), stream);
                 return;
             }
 
-            // Unlike the MPEG-2 branch, this pass-through also checks that Pixels is
+            // Like the MPEG-2 branch, this pass-through also checks that Pixels is
             // FragmentedFrames, so MPEG-4 data held any other way falls through to re-encoding.
             if (format == "VIDEO/MP4/MPEG4" && DicomHelpers.IsMpeg4Syntax(this.DataSet.OriginalTS) && this.DataSet.Pixels is FragmentedFrames)
             {
