@@ -46,7 +46,7 @@ namespace WelroVo
 		{
 			Windows.Media.Imaging.BitmapSource bitmapSource = new Windows.Media.Imaging.PngBitmapDecoder(new IO.FileStream(FileName, IO.FileMode.Open, IO.FileAccess.Read, IO.FileShare.Read), Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, Windows.Media.Imaging.BitmapCacheOption.Default).Frames[0];
 			int[] supportedDepths = new int[4] { 8, 16, 24, 48 };
-			if (!supportedDepths.Contains(bitmapSource.Format.BitsPerPixel))
+			if (!supportedDepths.Contains(bitmapSource.Format.BitsPerPixel) || bitmapSource.Palette != null)
 			{
 				Windows.Media.PixelFormat pixelFormat = Windows.Media.PixelFormats.Rgb24;
 				if (bitmapSource.Format.BitsPerPixel == 64)
