@@ -223,7 +223,7 @@ public partial class DicomVolume : SharpDX.DisposeCollector
 
             // This scales source pixels to the target texture size used by the filter when frames
             // are larger than the texture limit.
-            var transform = new System.Drawing.Drawing2D.Matrix((float)frameWidth / Width, 0f, 0f, (float)Height / frameHeight, 0f, 0f);
+            var transform = new System.Drawing.Drawing2D.Matrix((float)Width / frameWidth, 0f, 0f, (float)Height / frameHeight, 0f, 0f);
             // Resampling happens only when a frame differs from the texture size in either
             // direction. In that case slice 0 must also go through the filter, so its unfiltered
             // texture is released and the loop starts at 0.
