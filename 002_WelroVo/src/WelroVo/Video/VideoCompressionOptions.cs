@@ -115,7 +115,7 @@ namespace WelroVo.Video
 				else if (Format.ToUpper().Equals("1.2.840.10008.1.2.4.102") || Format.ToUpper().Equals("1.2.840.10008.1.2.4.103"))
 				{
 					Container = "mp4";
-					ExplicitCodec = "mpeg4";
+					ExplicitCodec = "libx264";
 					OutputSize = new Size(1280, 720);
 					BitsPerSecond = 15 * 1000 * 1000;
 					OutputFrameRate = 25;
