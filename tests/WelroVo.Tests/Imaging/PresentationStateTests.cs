@@ -95,6 +95,22 @@ namespace WelroVo.Tests.Imaging
             Assert.False(image.PresentationState[0x6002, 0x1001].Exists);
         }
 
+        // A state whose only displayed area names another image leaves this image its whole
+        // bounds instead of an empty area.
+        [Fact]
+        public void DisplayedAreaForAnotherImageLeavesTheWholeImage()
+        {
+            DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => x);
+            image.CurrentToPresentationState(Display, false);
+            DicomDataSet reference = new DicomDataSet();
+            reference.Add(Keyword.ReferencedSOPClassUID, image.SOPClass);
+            reference.Add(Keyword.ReferencedSOPInstanceUID, DicomGlobal.NewUID());
+            foreach (DicomDataSet area in (DicomDataSetCollection)image.PresentationState[Keyword.DisplayedAreaSelectionSequence].Value)
+                area.AddSequenceItem(Keyword.ReferencedImageSequence, reference);
+
+            Assert.Equal(new Size(8, 8), image.DisplaySize(new System.Drawing.Drawing2D.Matrix()));
+        }
+
         [Fact]
         public void DcmpsmkStateAppliesItsWindowToItsImageOnly()
         {
