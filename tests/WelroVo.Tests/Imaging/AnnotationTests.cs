@@ -1,5 +1,7 @@
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using WelroVo.Enums;
 using WelroVo.Tests.Support;
 using Xunit;
@@ -39,6 +41,25 @@ namespace WelroVo.Tests.Imaging
             Assert.Equal(16f * 3.1415927f, Label(LabelType.Ellipse, new RectangleF(0, 0, 8, 8)).ROIArea(image), 3);
             Assert.Equal(5f, Label(LabelType.Line, new RectangleF(0, 0, 3, 4)).ROILength(image));
             Assert.Equal(0.0, Label(LabelType.Line, new RectangleF(0, 0, 3, 4)).ROIMean(image, false));
+        }
+
+        // A label token for a decimal string reads the value the DICOM way, whatever the
+        // machine's decimal separator.
+        [Fact]
+        public void DecimalStringTokenReadsTheSameUnderACommaCulture()
+        {
+            DicomImage image = SyntheticImages.Mono16(2, 2, 1, (x, y, z) => 0);
+            image.DataSet.Add(0x0018, 0x0050, "DS", "1.5");
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal("1.50", image.FormatText("[(0018,0050)/0.00]", new System.Drawing.Drawing2D.Matrix(), new Size(2, 2), null));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
