@@ -270,7 +270,7 @@ namespace WelroVo
                     // below 1 makes WW32 zero, and the long division below then throws
                     // DivideByZeroException.
                     float WCC = this.Level - this.Width / 2.0f;
-                    uint WC = (uint)WCC;
+                    long WC = (long)WCC;
                     float WW = this.Width;
                     uint WW32 = (uint)WW;
                     switch (outputType)
