@@ -180,7 +180,7 @@ public partial class DicomImage : IDisposable
             topLeft[1] = firstCorner.Y;
             bottomRight[0] = secondCorner.X;
             bottomRight[1] = secondCorner.Y;
-            sizeMode = "";
+            sizeMode = "TRUE SIZE";
         }
         else
         {
@@ -316,14 +316,12 @@ public partial class DicomImage : IDisposable
             }
 
             string layerName = "OVERLAY" + j;
-            // Every present overlay is given an activation layer name, but a graphic layer is
-            // created only for visible ones.
+            // Only visible overlays are given an activation layer name and a graphic layer.
             if (OverlayVisible[j])
             {
                 layers.Add(CreateGraphicLayer(layerName, j, OverlayColour[j]));
+                presentationState.Add(0x6000 + j * 2, 0x1001, layerName);
             }
-
-            presentationState.Add(0x6000 + j * 2, 0x1001, layerName);
         }
 
         presentationState.AddSequence(Keyword.GraphicAnnotationSequence, annotations);
