@@ -58,7 +58,7 @@ namespace WelroVo
 		/// <summary>
 		/// Returns true only when the frame can be drawn with no lookup table at all. Any colour
 		/// table, palette colour image, active presentation-state transform, loaded LUT, gamma
-		/// other than 1 without a state, or explicit LUT forces the lookup path.
+		/// other than 1, or explicit LUT forces the lookup path.
 		/// </summary>
 		internal bool PrepareRender(DrawType drawType, int bitDepth, int bytesPerPixel, int frame, IList<Color> colourTable, DrawTarget target, bool skipModality, DicomDataSet presentationState)
 		{
@@ -101,7 +101,7 @@ namespace WelroVo
 			hasVoi = hasVoi && voiState != null && voiWindow.TryLoadFromDataSet(voiState, Keyword.VOILUTSequence, voiIndex);
 			if (applyVoi && hasVoi) return false;
 
-			if (!hasState && Gamma != 1) return false;
+			if (Gamma != 1) return false;
 
 			DicomDataSet presentationLutState = ApplyPresentationState(presentationState, PresentationStateFeatures.PresentationTransform); PixelWindow presentationWindow = new PixelWindow();
 			hasPresentation = hasPresentation && presentationWindow.TryLoadFromDataSet(presentationLutState, Keyword.PresentationLUTSequence, presentationIndex);
