@@ -225,10 +225,8 @@ namespace WelroVo
                     // windowLow = Level - Width/2. For example, Level 1000 and Width 400 give
                     // windowLow 800, so stored values from 800 to 1200 span the whole output
                     // range.
-                    uint windowLow = (uint)((float)((Level) - (((float)Width) / 2)));
-                    // The unsigned result is read back as a signed int, so a window that starts
-                    // below zero is clamped to 0 and does not stay a huge unsigned number.
-                    windowLow = ((int)windowLow < 0) ? 0u : windowLow;
+                    // Held signed, so a window that starts below zero keeps its offset.
+                    long windowLow = (long)((float)((Level) - (((float)Width) / 2)));
                     // Width is forced to at least 1, so the divisions below never divide by zero.
                     uint windowWidth = (uint)(((int)Width < 1) ? 1f : Width);
                     switch (outputType)
