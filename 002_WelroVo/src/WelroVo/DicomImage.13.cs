@@ -153,7 +153,7 @@ namespace WelroVo
 							int currentValue = Aa_bits[Aa_bits_n++];
 							int lastValue = Ba_bits[n - 1];
 							for (var bucks = 1; bucks <= length && n < Ba_length; bucks++)
-								Ba_bits[n++] = (ushort)(lastValue + (currentValue - lastValue) * bucks / length);
+								Ba_bits[n++] = (ushort)(lastValue + (long)(currentValue - lastValue) * bucks / length);
 						}
 						break;
 
