@@ -67,6 +67,31 @@ namespace WelroVo.Tests.Imaging
                 Assert.Equal(new[] { 0, 63, 191, 255 }, Row(bitmap, 0));
         }
 
+        [Fact]
+        public void GammaAppliesWhenAnotherImageSharesAStateWithoutLuts()
+        {
+            DicomImage plain = SyntheticImages.Mono16(1, 5, 1, (x, y, z) => x * 100);
+            DicomImage gamma = new DicomImage((DicomDataSet)plain.DataSet.Clone(true));
+            gamma.Width = plain.Width = 400;
+            gamma.Level = plain.Level = 200;
+            gamma.Gamma = 2;
+            int[] own;
+            using (Bitmap bitmap = gamma.Bitmap())
+                own = Row(bitmap, 0);
+            plain.CurrentToPresentationState(new Size(5, 1), false);
+            foreach (DicomImage image in new[] { plain, gamma })
+            {
+                image.PresentationState = plain.PresentationState;
+                image.PresentationStateFeaturesUsed = PresentationStateFeatures.SpatialTransform;
+            }
+
+            using (Bitmap bitmap = plain.Bitmap())
+                Assert.Equal(new[] { 0, 63, 127, 191, 255 }, Row(bitmap, 0));
+            using (Bitmap bitmap = gamma.Bitmap())
+                Assert.Equal(own, Row(bitmap, 0));
+            Assert.NotEqual(new[] { 0, 63, 127, 191, 255 }, own);
+        }
+
         // An 8-bit image of one row, samplesPerPixel samples a pixel.
         private static DicomImage Colour(string photometric, int samplesPerPixel, byte[] pixels)
         {
