@@ -92,6 +92,22 @@ namespace WelroVo.Tests.Imaging
             Assert.NotEqual(new[] { 0, 63, 127, 191, 255 }, own);
         }
 
+        [Fact]
+        public void Mono32WindowStartingBelowZeroKeepsItsOffset()
+        {
+            // Window 400 wide at level 100 runs from -100 to 300.
+            DicomImage image = SyntheticImages.Mono16(1, 4, 1, (x, y, z) => 0);
+            image.DataSet.Add(Keyword.BitsAllocated, 32);
+            image.DataSet.Add(Keyword.BitsStored, 32);
+            image.DataSet.Add(Keyword.HighBit, 31);
+            image.DataSet.Add(Keyword.PixelData, new uint[] { 0, 100, 200, 300 });
+            image.Width = 400;
+            image.Level = 100;
+
+            using (Bitmap bitmap = image.Bitmap())
+                Assert.Equal(new[] { 64, 128, 192, 255 }, Row(bitmap, 0));
+        }
+
         // An 8-bit image of one row, samplesPerPixel samples a pixel.
         private static DicomImage Colour(string photometric, int samplesPerPixel, byte[] pixels)
         {
