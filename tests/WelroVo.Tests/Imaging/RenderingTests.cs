@@ -108,6 +108,33 @@ namespace WelroVo.Tests.Imaging
                 Assert.Equal(new[] { 64, 128, 192, 255 }, Row(bitmap, 0));
         }
 
+        // A 16-bit palette image of pixels 0, 20000 and 39999 over a 40000-entry table.
+        private static DicomImage Palette16(Keyword red, Keyword green, Keyword blue, ushort[] data)
+        {
+            DicomImage palette = SyntheticImages.Mono16(1, 3, 1, (x, y, z) => new[] { 0, 20000, 39999 }[x]);
+            palette.DataSet.Add(Keyword.PhotometricInterpretation, "PALETTE COLOR");
+            foreach (Keyword descriptor in new[] { Keyword.RedPaletteColorLookupTableDescriptor, Keyword.GreenPaletteColorLookupTableDescriptor, Keyword.BluePaletteColorLookupTableDescriptor })
+                palette.DataSet.Add(descriptor, new ushort[] { 40000, 0, 16 });
+            foreach (Keyword keyword in new[] { red, green, blue })
+                palette.DataSet.Add(keyword, data);
+            return palette;
+        }
+
+        [Fact]
+        public void SegmentedPaletteGivesTheColoursOfTheTableItStandsFor()
+        {
+            // 0, then a linear segment of 39999 steps up to 65535.
+            DicomImage segmented = Palette16(Keyword.SegmentedRedPaletteColorLookupTableData, Keyword.SegmentedGreenPaletteColorLookupTableData, Keyword.SegmentedBluePaletteColorLookupTableData, new ushort[] { 0, 1, 0, 1, 39999, 65535 });
+            DicomImage plain = Palette16(Keyword.RedPaletteColorLookupTableData, Keyword.GreenPaletteColorLookupTableData, Keyword.BluePaletteColorLookupTableData, Enumerable.Range(0, 40000).Select(i => (ushort)(i * 65535L / 39999)).ToArray());
+
+            using (Bitmap expected = plain.Bitmap())
+            using (Bitmap bitmap = segmented.Bitmap())
+            {
+                Assert.Equal(Row(expected, 0), Row(bitmap, 0));
+                Assert.True(Row(bitmap, 0)[2] > 250);
+            }
+        }
+
         // An 8-bit image of one row, samplesPerPixel samples a pixel.
         private static DicomImage Colour(string photometric, int samplesPerPixel, byte[] pixels)
         {
