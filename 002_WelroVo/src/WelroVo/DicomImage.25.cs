@@ -77,7 +77,7 @@ public partial class DicomImage : IDisposable
         SizeF? ScreenPixelSize, PointF Offset, bool ForceBounding = false, bool allowRotation = true)
     {
         if (UserMatrix != null)
-            return UserMatrix;
+            return UserMatrix.Clone();
 
         var ds = GetPresentationStateFor(Frame);
 
