@@ -308,6 +308,20 @@ namespace WelroVo.Tests.Imaging
         }
 
         [Fact]
+        public void PrinterImageOfAnAreaLeavesTheUserMatrixAsSet()
+        {
+            DicomImage image = SyntheticImages.Mono16(8, 8, 1, (x, y, z) => x * 10 + y * 80);
+            image.Width = 1024;
+            image.Level = 512;
+            image.UserMatrix = new System.Drawing.Drawing2D.Matrix();
+            float[] whole = image.PrinterImage(8, 1, false, 1f, new Rectangle(0, 0, 8, 8), true).PixelValuesByFrame(1, false);
+            float[] area = image.PrinterImage(8, 1, false, 1f, new Rectangle(2, 3, 4, 4), true).PixelValuesByFrame(1, false);
+
+            Assert.Equal(Enumerable.Range(0, 16).Select(i => whole[(3 + i / 4) * 8 + 2 + i % 4]), area);
+            Assert.True(image.UserMatrix.IsIdentity);
+        }
+
+        [Fact]
         public void PrinterImageAbove16BitsKeepsItsGreyLevels()
         {
             DicomImage image = SyntheticImages.Mono16(1, 5, 1, (x, y, z) => x * 100);
