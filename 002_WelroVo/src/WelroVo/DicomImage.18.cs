@@ -91,7 +91,7 @@ namespace WelroVo
                     if (voiItem[Enums.Keyword.VOILUTSequence].Exists)
                     {
                         DicomDataSetCollection voiSequence = voiItem[Enums.Keyword.VOILUTSequence].Value as DicomDataSetCollection;
-                        if (voiSequence.Count > 0)
+                        if (voiSequence != null && voiSequence.Count > 0)
                         {
                             ExplicitVOILUT = new LookupTable(voiSequence[0]);
                         }
