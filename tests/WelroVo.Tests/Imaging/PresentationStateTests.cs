@@ -112,6 +112,23 @@ namespace WelroVo.Tests.Imaging
         }
 
         [Fact]
+        public void VoiItemWithAnEmptyLutSequenceStillGivesItsWindow()
+        {
+            DicomImage image = SyntheticImages.Mono16(4, 4, 1, (x, y, z) => x * 100);
+            image.Width = 300;
+            image.Level = 250;
+            image.CurrentToPresentationState(Display, false);
+            ((DicomDataSetCollection)image.PresentationState[Keyword.SoftcopyVOILUTSequence].Value)[0].Add(Keyword.VOILUTSequence, new DicomDataSetCollection());
+            DicomImage fresh = new DicomImage((DicomDataSet)image.DataSet.Clone(true));
+            fresh.PresentationState = Part10.Read(Part10.Write(image.PresentationState));
+
+            fresh.PresentationStateToCurrent((DicomViewer)null);
+
+            Assert.Equal(300f, fresh.Width);
+            Assert.Equal(250f, fresh.Level);
+        }
+
+        [Fact]
         public void DcmpsmkStateAppliesItsWindowToItsImageOnly()
         {
             DicomImage image = SyntheticImages.Mono16(4, 4, 1, (x, y, z) => x * 100 + 4);
