@@ -461,6 +461,9 @@ public class DicomImageCollection : System.Collections.ObjectModel.Collection<Di
         // groups.
         foreach (var m in sourceMacros)
         {
+            // Macros that do not apply to this modality were not moved, so their values stay.
+            if (!m.MatchesModality(Modality))
+                continue;
             foreach (var element in m.KeywordEntries)
                 result.Remove(element.PrimaryKeyword);
         }
