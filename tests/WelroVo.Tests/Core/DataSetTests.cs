@@ -239,6 +239,24 @@ namespace WelroVo.Tests.Core
         }
 
         [Fact]
+        public void EnhancedMultiFrameOfAnotherModalityKeepsAttributesOfCtOnlyGroups()
+        {
+            DicomImageCollection images = new DicomImageCollection();
+            for (int i = 0; i < 2; i++)
+            {
+                DicomDataSet ds = Synthetic.Image(3, 4, 10 * i);
+                ds.Add(Keyword.Modality, "XA");
+                ds.Add(Keyword.KVP, "80");
+                images.Add(new DicomImage(ds));
+            }
+
+            DicomDataSet multi = images.MakeEnhancedMultiFrame(false).DataSet;
+
+            Assert.Equal("80", multi[Keyword.KVP].Value);
+            Assert.False(multi[Keyword.PixelSpacing].Exists);
+        }
+
+        [Fact]
         public void EncryptedFileDecryptsOnlyWithPassword()
         {
             MemoryStream ms = new MemoryStream();
