@@ -334,6 +334,7 @@ namespace WelroVo
 						// The GDI+ bitmap is encoded as BMP into memory so that the WPF decoder
 						// can load it.
 						bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
+						ms.Position = 0;
 
 						BitmapImage image = new BitmapImage();
 						image.BeginInit();
