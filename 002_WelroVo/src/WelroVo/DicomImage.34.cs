@@ -78,7 +78,7 @@ namespace WelroVo
                 {
                     Rectangle bltArea = DicomHelpers.Normalize(new Rectangle(bltAreaOffset, outputSize));
                     if (bltArea.Right == 0 || bltArea.Bottom == 0)
-                        bltArea.Size = sourceImage.DisplaySize(CreateScrollMatrix(true));
+                        bltArea.Size = sourceImage.DisplaySize(sourceImage.CreateScrollMatrix(true));
                     // The same zero-zoom replacement applies to the source image, and it also
                     // changes the caller's object.
                     if (sourceImage.Zoom == 0)
