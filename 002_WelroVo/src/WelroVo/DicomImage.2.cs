@@ -136,7 +136,8 @@ namespace WelroVo
         internal void RemoveViewerControls()
         {
             // If more than one viewer holding a control still shows this image, leave the controls
-            // alone; otherwise every viewer's control is detached and disposed.
+            // alone; otherwise the controls of viewers that no longer show it are detached and
+            // disposed.
             if (viewerControls.Keys.Count(IsInViewer) > 1)
                 return;
 
@@ -146,6 +147,10 @@ namespace WelroVo
 
             foreach (var viewer in viewerControls)
             {
+                // A viewer that still shows this image keeps its control.
+                if (IsInViewer(viewer.Key))
+                    continue;
+
                 remove.Add(viewer);
                 // The control is taken off the viewer before disposal so the viewer never keeps a
                 // disposed child.
