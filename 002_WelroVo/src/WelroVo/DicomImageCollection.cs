@@ -138,11 +138,14 @@ public class DicomImageCollection : System.Collections.ObjectModel.Collection<Di
     /// </summary>
     protected override void RemoveItem(int index)
     {
-        base[index].Invalidate -= ForwardDisplayChanged;
-        base[index].RemoveViewerControls();
+        DicomImage image = base[index];
+        image.Invalidate -= ForwardDisplayChanged;
 
         lock (SyncRoot)
             base.RemoveItem(index);
+
+        // Removed first, so a viewer that still shows the image keeps its control.
+        image.RemoveViewerControls();
 
         RaiseDataChanged(Count, false);
     }
@@ -152,11 +155,13 @@ public class DicomImageCollection : System.Collections.ObjectModel.Collection<Di
     /// </summary>
     protected override void SetItem(int index, DicomImage item)
     {
-        base[index].Invalidate -= ForwardDisplayChanged;
-        base[index].RemoveViewerControls();
+        DicomImage image = base[index];
+        image.Invalidate -= ForwardDisplayChanged;
 
         lock (SyncRoot)
             base.SetItem(index, item);
+
+        image.RemoveViewerControls();
 
         item.Invalidate += ForwardDisplayChanged;
         RaiseDataChanged(Count, false);
