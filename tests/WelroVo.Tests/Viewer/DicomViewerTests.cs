@@ -132,6 +132,38 @@ namespace WelroVo.Tests.Viewer
         }
 
         [Fact]
+        public void LeavingOneViewerKeepsTheHostControlOfTheOther()
+        {
+            using (Form form = new Form())
+            {
+                DicomImage image = Checker(false);
+                DicomViewer second = new DicomViewer { Size = new Size(100, 100), ViewerMode = ViewerMode.StackMode };
+                form.Controls.Add(second);
+                second.Images.Add(image);
+                DicomViewer first = Show(form, 1, image);
+                first.MakeControl += e => new Panel();
+                second.MakeControl += e => new Panel();
+                Draw(first).Dispose();
+                Draw(second).Dispose();
+                Control kept = second.Controls.Cast<Control>().Single();
+
+                first.Images.Clear();
+
+                Assert.Empty(first.Controls.Cast<Control>());
+                Assert.False(kept.IsDisposed);
+                Assert.Same(second, kept.Parent);
+
+                first.Images.Add(image);
+                Draw(first).Dispose();
+                Control left = first.Controls.Cast<Control>().Single();
+                first.Images.RemoveAt(0);
+
+                Assert.True(left.IsDisposed);
+                Assert.False(kept.IsDisposed);
+            }
+        }
+
+        [Fact]
         public void AnEncapsulatedPdfShowsInThePdfViewer()
         {
             PdfDocumentBuilder builder = new PdfDocumentBuilder();
