@@ -87,10 +87,8 @@ namespace WelroVo
         {
             set
             {
-                // Only the current area is checked, not the incoming value: once Left is NaN every
-                // Area assignment throws, including the one Anchor makes, so the area cannot be
-                // reset through this setter.
-                if (float.IsNaN(m_Area.Left))
+                // The incoming value is checked, so a NaN area is refused before it is stored.
+                if (float.IsNaN(value.Left))
                     throw new Exception("NAN");
                 Refresh();
                 if (value != m_Area)
