@@ -98,6 +98,7 @@ namespace WelroVo
                 if (FontIndex != -1 && Fonts != null && FontIndex < Fonts.Count && !ReferenceEquals(Font, Fonts[FontIndex]))
                 {
                     Font = Fonts[FontIndex];
+                    font = Font;
                 }
                 if (labelRect.Width == 0f)
                 {
