@@ -155,10 +155,10 @@ namespace WelroVo
 
 		private void ApplySmoothing(IRenderTarget target, PointF[] points)
 		{
-			// The first point is compared against Points, not the points argument, so this test
-			// assumes both arrays have the same length. A duplicated closing point is dropped
-			// because the polygon is closed by the drawing call anyway.
-			if (LabelType == LabelType.Polygon && points.Length > 1 && points[0] == points[Points.Length - 1])
+			// The first point is compared against the last point of the points argument. A
+			// duplicated closing point is dropped because the polygon is closed by the drawing call
+			// anyway.
+			if (LabelType == LabelType.Polygon && points.Length > 1 && points[0] == points[points.Length - 1])
 			{
 				Array.Resize(ref points, points.Length - 1);
 			}
