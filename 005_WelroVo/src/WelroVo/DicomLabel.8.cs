@@ -127,7 +127,7 @@ namespace WelroVo
 		internal void ResizeArray(ref float[] values, int length) {
 			float[] previous = values;
 			values = new float[length];
-			for(int index = 0; index < length; index ++) {
+			for(int index = 0; index < length && index < previous.Length; index ++) {
 				values[index] = previous[index];
 			}
 		}
