@@ -625,6 +625,7 @@ namespace WelroVo
                 if (showLabels != value)
                 {
                     showLabels = value;
+                    Invalidate();
                     Update();
                 }
             }
