@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
@@ -100,6 +102,32 @@ namespace WelroVo.Tests.Imaging
                 // A quarter of a circle of radius 24 runs about 38 pixels, all in the lower right.
                 Assert.True(lit.Length > 30);
                 Assert.All(lit, i => Assert.True(i % 64 >= 30 && i / 64 >= 30));
+            }
+        }
+
+        [Fact]
+        public void TextLabelIsMeasuredInTheFontItsFontIndexPicks()
+        {
+            List<Font> fonts = DicomLabel.Fonts;
+            try
+            {
+                Font big = new Font(FontFamily.GenericSansSerif, 40f);
+                DicomLabel.Fonts = new List<Font> { big };
+                Matrix[] identity = Enumerable.Range(0, 5).Select(i => new Matrix()).ToArray();
+                Rectangle Bounds(Font font, int fontIndex)
+                {
+                    DicomLabel text = new DicomLabel { LabelType = LabelType.Text, ScaleMode = ScaleMode.Output, Area = new RectangleF(0, 0, 10, 10), Text = "W", Font = font, FontIndex = fontIndex, ScaleFontSize = false };
+                    using (Bitmap bitmap = new Bitmap(100, 100))
+                    using (GdiRenderer canvas = new GdiRenderer(Graphics.FromImage(bitmap)))
+                        return text.GetBounds(identity, new Rectangle(0, 0, 100, 100), null, canvas);
+                }
+
+                // The first measure already takes the font that FontIndex picks.
+                Assert.Equal(Bounds(big, -1), Bounds(new Font(FontFamily.GenericSansSerif, 4f), 0));
+            }
+            finally
+            {
+                DicomLabel.Fonts = fonts;
             }
         }
 
