@@ -99,6 +99,21 @@ namespace WelroVo.Tests.Viewer
         }
 
         [Fact]
+        public void ShowLabelsInvalidatesTheViewer()
+        {
+            using (Form form = new Form())
+            {
+                DicomViewer viewer = Show(form, 1, Checker(false));
+                int invalidated = 0;
+                viewer.Invalidated += (sender, e) => invalidated++;
+
+                viewer.ShowLabels = false;
+
+                Assert.True(invalidated > 0);
+            }
+        }
+
+        [Fact]
         public void MouseSelectsALabelWithinTheHitMargin()
         {
             using (Form form = new Form())
