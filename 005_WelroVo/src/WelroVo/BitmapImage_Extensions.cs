@@ -42,8 +42,8 @@ namespace WelroVo
 
     private static void Save(BitmapImage Source, Stream outputStream, BitmapEncoder Encoder)
     {
-      // Encoding failures are logged and swallowed, so callers never see an exception and may get
-      // a partly written stream.
+      // Encoding failures are logged and rethrown to the caller; the stream may hold partial
+      // output.
       try
       {
         BitmapFrame frame = BitmapFrame.Create(Source);
@@ -56,6 +56,7 @@ namespace WelroVo
       {
         LogWriter.LogMessage((Loggable)null, LogLevel.L_ERROR, "Exception while saving BitmapImage");
         LogWriter.LogMessage((Loggable)null, LogLevel.L_ERROR, Ex.Message);
+        throw;
       }
     }
   }
