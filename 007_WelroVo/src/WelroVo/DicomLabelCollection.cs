@@ -384,7 +384,7 @@ namespace WelroVo
 				lock (label)
 				{
 					// An empty FrameList means the label is shown on every frame.
-					if (label != null && (label.FrameList.Count == 0 || label.FrameList.Contains(image.Frame)))
+					if (label != null && (label.FrameList.Count == 0 || (image != null && label.FrameList.Contains(image.Frame))))
 					{
 						label.Draw(surface, matrixList, rect, (image != null) ? image.LabelImage(label) : null);
 					}
