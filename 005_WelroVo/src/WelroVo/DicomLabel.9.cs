@@ -102,7 +102,7 @@ namespace WelroVo
             Matrix anchorFromMatrix = Matrices[(int)AnchorScaleMode];
             ScaleMode anchorRenderScale = anchorUnit == "PIXEL" ? ScaleMode.doLabelScaleImage : ScaleMode.doLabelScaleOutput;
 
-            Matrix anchorToMatrix = MatrixExtensions.GetInverse(Matrices[(int)anchorRenderScale]);
+            Matrix anchorToMatrix = MatrixExtensions.GetInverse(matrices[(int)anchorRenderScale]);
 
             PointF anchorPointSource = MatrixExtensions.TransformPoint(anchorFromMatrix, Anchor);
             PointF anchorPointScaled = MatrixExtensions.TransformPoint(anchorToMatrix, anchorPointSource);
