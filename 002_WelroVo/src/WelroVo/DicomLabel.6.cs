@@ -168,7 +168,7 @@ namespace WelroVo
             if (!IsBoundingBoxArea())
                 return a;
             // A label with no points has empty bounds.
-            if (Points == null || !Points.Any())
+            if (points == null || !points.Any())
                 return RectangleF.Empty;
             return
                 RectangleF.FromLTRB(
