@@ -11,7 +11,7 @@ namespace WelroVo
             // pixel values unchanged.
             slope = 1F;
             intercept = 0F;
-            if (!IsMonochrome1())
+            if (!IsMonochrome1() && !EffectivePhotometricInterpretation.StartsWith("MONOCHROME2"))
                 return;
             // Intercept and slope are read in separate try blocks, so a bad intercept does not
             // stop the slope being read; a failed parse keeps the default.
