@@ -469,9 +469,18 @@ internal abstract class DataElementCodec : ILoggable
             case ScanMode.Small:
             case ScanMode.Large:
                 int position = 0;
-                // The value is written at length bytes, so its encoded form must be at least that
-                // long.
-                this.WriteArrayRange(encoding.GetBytes(value), ref position, length, segment, mode, 0u);
+                // The value is written at length bytes; a shorter encoded form is filled up with
+                // the padding byte.
+                byte[] text = encoding.GetBytes(value);
+                if (text.Length < length)
+                {
+                    byte[] padded = DicomHelpers.CreateByteArray(length);
+                    Array.Copy(text, padded, text.Length);
+                    for (int index = text.Length; index < length; index++)
+                        padded[index] = padding;
+                    text = padded;
+                }
+                this.WriteArrayRange(text, ref position, length, segment, mode, 0u);
                 break;
             case ScanMode.Default:
                 byte[] buffer = this.ReadBytes(length, segment);
