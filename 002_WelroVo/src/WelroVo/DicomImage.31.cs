@@ -29,9 +29,8 @@ namespace WelroVo
 
             if (presentationState != null && presentationState[Keyword.MaskSubtractionSequence].Exists)
             {
-                // Only the first sequence item is used. It is read from PresentationState, while
-                // the existence check above uses the state found for Frame.
-                var thisItem = (PresentationState[Keyword.MaskSubtractionSequence].Value as DicomDataSetCollection).FirstOrDefault();
+                // Only the first sequence item is used, read from the state found for Frame.
+                var thisItem = (presentationState[Keyword.MaskSubtractionSequence].Value as DicomDataSetCollection).FirstOrDefault();
                 if (thisItem == null || thisItem.Count <= 0)
                     return result.ToArray();
 
