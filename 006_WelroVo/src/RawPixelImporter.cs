@@ -84,7 +84,7 @@ internal class RawPixelImporter : IImporter
 			int read = args.SourceStream.Read(pixels, offset, count - offset);
 			if (read <= 0)
 			{
-				break;
+				throw new InvalidDataException("Pixel data size exceeds the available data");
 			}
 			offset += read;
 		}
@@ -95,6 +95,13 @@ internal class RawPixelImporter : IImporter
 				byte swap = pixels[i * 2];
 				pixels[i * 2] = pixels[i * 2 + 1];
 				pixels[i * 2 + 1] = swap;
+			}
+		}
+		else if (wide > 2)
+		{
+			for (int i = 0; i < count / wide; i++)
+			{
+				Array.Reverse(pixels, i * wide, wide);
 			}
 		}
 		args.DataSet.Add(Keyword.PixelData, pixels);
