@@ -192,7 +192,7 @@ internal abstract class StoreWriterBase : DicomElementCodec
             else if (prefixAt0)
             {
                 // The prefix is present but not followed by group 2, so the dataset is read from
-                // offset 132 without a meta group.
+                // offset 4 without a meta group.
                 prefixOnly = true;
             }
             else if (buffer[0] == 0 && buffer[1] == 8)
@@ -337,9 +337,9 @@ internal abstract class StoreWriterBase : DicomElementCodec
         {
             if (direction == Alignment2.Left)
             {
-                // With only a prefix the dataset starts after the 132 bytes; otherwise it starts
+                // With only a prefix the dataset starts after its 4 bytes; otherwise it starts
                 // at zero.
-                Position = prefixOnly ? 132 : 0;
+                Position = prefixOnly ? 4 : 0;
                 BinaryHelper.Reserve(ByteOrder.a, (uint)Position);
             }
 
