@@ -344,6 +344,16 @@ namespace WelroVo.Tests.Conversion
         }
 
         [Fact]
+        public void PgxWithThreeByteSamplesImportsThemMostSignificantByteLast()
+        {
+            DicomImage image = new DicomImage();
+
+            image.Import(new MemoryStream(Encoding.ASCII.GetBytes("PG ML + 24 2 1\n").Concat(new byte[] { 1, 2, 3, 10, 11, 12 }).ToArray()), "PGX");
+
+            Assert.Equal(new byte[] { 3, 2, 1, 12, 11, 10 }, image.DataSet[Keyword.PixelData].ByteArrayData.Take(6));
+        }
+
+        [Fact]
         public void ExportedPngHoldsTheWindowedPixelValues()
         {
             DicomImage image = SquareImage();
