@@ -353,6 +353,33 @@ namespace WelroVo.Tests.Conversion
             Assert.Equal(new byte[] { 3, 2, 1, 12, 11, 10 }, image.DataSet[Keyword.PixelData].ByteArrayData.Take(6));
         }
 
+        // The red values of a 4 x 2 TGA, 32 bits a pixel, row by row as the image shows them.
+        private static int[] TgaRows(byte type, byte descriptor, byte[] body)
+        {
+            byte[] header = { 0, 0, type, 0, 0, 0, 0, 0, 0, 0, 0, 0, 4, 0, 2, 0, 32, descriptor };
+            DicomImage image = new DicomImage();
+            image.Import(new MemoryStream(header.Concat(body).ToArray()), "TGA");
+            byte[] rgb = image.DataSet[Keyword.PixelData].ByteArrayData;
+            return Enumerable.Range(0, 8).Select(i => (int)rgb[i * 3]).ToArray();
+        }
+
+        private static byte[] Bgra(params byte[] values) => values.SelectMany(v => new byte[] { v, v, v, 255 }).ToArray();
+
+        [Fact]
+        public void TgaWithRunLengthPacketsImportsTheirPixels()
+        {
+            // Bottom-up: a run of four 10s, then a raw packet of four pixels.
+            byte[] body = new byte[] { 0x83 }.Concat(Bgra(10)).Concat(new byte[] { 0x03 }).Concat(Bgra(0, 60, 120, 180)).ToArray();
+
+            Assert.Equal(new[] { 0, 60, 120, 180, 10, 10, 10, 10 }, TgaRows(10, 0x08, body));
+        }
+
+        [Fact]
+        public void TgaWithATopLeftOriginKeepsItsRowOrder()
+        {
+            Assert.Equal(new[] { 0, 60, 120, 180, 10, 10, 10, 10 }, TgaRows(2, 0x28, Bgra(0, 60, 120, 180, 10, 10, 10, 10)));
+        }
+
         [Fact]
         public void ExportedPngHoldsTheWindowedPixelValues()
         {
