@@ -267,10 +267,10 @@ internal class PixelDataTranscoder : FragmentedFrames, PixelDataProvider.IFrameO
 					throw new DicomException(561, togo);
 				}
 			}
-			// Pieces are kept only in the CompressAndCache and CompressTwice modes, unless they
-			// are being joined. In every other case the stream is closed and its slot is cleared
-			// as soon as it has been measured.
-			if (forJoin || ((dataset.GetBasicOffsetTableHandling() != BasicOffsetTableHandling.CompressAndCache) && (dataset.GetBasicOffsetTableHandling() != BasicOffsetTableHandling.CompressTwice)))
+			// Pieces are kept only in the CompressAndCache mode, unless they are being joined. In
+			// every other case the stream is closed and its slot is cleared as soon as it has been
+			// measured.
+			if (forJoin || (dataset.GetBasicOffsetTableHandling() != BasicOffsetTableHandling.CompressAndCache))
 			{
 				imageBytes[i].BaseStream.Close();
 				imageBytes[i] = null;
