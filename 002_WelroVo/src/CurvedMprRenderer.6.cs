@@ -106,7 +106,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 		if (dataSet[(int)group, 258].ExistsWithValue)
 		{
 			// This is a mask for the overlay bit: a position of 12 gives 1 << 12 = 4096.
-			tag.Index = 1 << image[(int)group, 258].AsInt();
+			tag.Index = 1 << dataSet[(int)group, 258].AsInt();
 		}
 		else
 		{
