@@ -167,7 +167,7 @@ internal partial class CurvedMprRenderer : SharpDX.Component, IRenderer, System.
         PixelRegion region = default(PixelRegion);
         // This is a mask for the overlay bit. A bit position of 12 gives 1 << 12 = 4096. It is
         // zero when there is no bit position, as for stand-alone overlay data.
-        region.X = dataSet[group, 258].ExistsWithValue ? 1 << image[group, 258].n() : 0;
+        region.X = dataSet[group, 258].ExistsWithValue ? 1 << dataSet[group, 258].n() : 0;
         region.Y = dataSet[group, 258].n();
         region.Color = colour;
         region.Height = dataSet[group, 16].n();
