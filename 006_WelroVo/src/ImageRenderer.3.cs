@@ -231,7 +231,7 @@ internal partial class ImageRenderer
 		TileVertex tileVertex = default(TileVertex);
 		// For an embedded overlay at bit position 12, this gives the mask 1 << 12 = 4096; without
 		// a bit position the mask is 0.
-		tileVertex.Index = (dataSet[(int)num, 258].ExistsWithValue ? (1 << image[(int)num, 258].AsInt()) : 0);
+		tileVertex.Index = (dataSet[(int)num, 258].ExistsWithValue ? (1 << dataSet[(int)num, 258].AsInt()) : 0);
 		tileVertex.Offset = dataSet[(int)num, 258].AsInt();
 		tileVertex.Color = colour;
 		tileVertex.Length = dataSet[(int)num, 16].AsInt();
