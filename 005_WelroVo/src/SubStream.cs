@@ -72,8 +72,8 @@ internal class SubStream : Stream
                 this.position = offset;
                 break;
             case SeekOrigin.End:
-                // Offset counts back from the end: Length 100 and offset 10 give position 90.
-                this.position = Length - offset;
+                // Offset is added to the end: Length 100 and offset -10 give position 90.
+                this.position = Length + offset;
                 break;
         }
         return this.position;
