@@ -33,7 +33,7 @@ internal class SubStream : System.IO.Stream
 	public override int Read(byte[] buffer, int offset, int count)
 	{
 		// Clamps the read so it never runs past the window end.
-		count = (int)System.Math.Min((long)count, Length - Position);
+		count = (int)System.Math.Max(0L, System.Math.Min((long)count, Length - Position));
 		// The base stream is shared, so seek and read must happen together under its lock.
 		lock (this.baseStream)
 		{
