@@ -26,23 +26,30 @@ namespace WelroVo.Tests.Ecg
         // A 12-lead ECG of 2000 samples at 500 Hz; lead k steps from 0 to (k + 1) * 100 uV halfway.
         internal static DicomDataSet TwelveLeads()
         {
+            return Ecg(Leads.Select(lead => "Lead " + lead).ToArray());
+        }
+
+        // An ECG with one channel per code meaning, laid out as TwelveLeads.
+        private static DicomDataSet Ecg(params string[] meanings)
+        {
             const int samples = 2000;
+            int n = meanings.Length;
             DicomDataSetCollection channels = new DicomDataSetCollection();
-            short[] data = new short[samples * 12];
-            for (int k = 0; k < 12; k++)
+            short[] data = new short[samples * n];
+            for (int k = 0; k < n; k++)
             {
                 DicomDataSet channel = new DicomDataSet();
-                channel.Add(Keyword.ChannelSourceSequence, new DicomDataSetCollection { Code("Lead " + Leads[k]) });
+                channel.Add(Keyword.ChannelSourceSequence, new DicomDataSetCollection { Code(meanings[k]) });
                 channel.Add(Keyword.ChannelSensitivity, "1");
                 channel.Add(Keyword.ChannelSensitivityUnitsSequence, new DicomDataSetCollection { Code("microvolt") });
                 channel.Add(Keyword.ChannelSensitivityCorrectionFactor, "1");
                 channel.Add(Keyword.WaveformBitsStored, 16);
                 channels.Add(channel);
                 for (int j = samples / 2; j < samples; j++)
-                    data[j * 12 + k] = (short)((k + 1) * 100);
+                    data[j * n + k] = (short)((k + 1) * 100);
             }
             DicomDataSet waveform = new DicomDataSet(ValidationTypes.None);
-            waveform.Add(Keyword.NumberOfWaveformChannels, 12);
+            waveform.Add(Keyword.NumberOfWaveformChannels, n);
             waveform.Add(Keyword.NumberOfWaveformSamples, samples);
             waveform.Add(Keyword.SamplingFrequency, "500");
             waveform.Add(Keyword.ChannelDefinitionSequence, channels);
@@ -75,6 +82,28 @@ namespace WelroVo.Tests.Ecg
                     Assert.NotEqual(Color.Blue.ToArgb(), drawn.GetPixel(150, baseline).ToArgb());
                 }
             }
+        }
+
+        [Fact]
+        public void LoadEcgTakesAugmentedLeadsWrittenInCapitals()
+        {
+            using (MyECGControl control = new MyECGControl { Size = new Size(200, 390) })
+            using (Bitmap drawn = new Bitmap(200, 390))
+            {
+                control.LoadECG(Ecg(Leads.Select(lead => "Lead " + (lead.StartsWith("a") ? lead.ToUpperInvariant() : lead)).ToArray()));
+                control.DrawToBitmap(drawn, new Rectangle(0, 0, 200, 390));
+
+                // aVR, aVL and aVF (k = 3, 4, 5) are drawn in their rows as in the test above.
+                for (int k = 3; k < 6; k++)
+                    Assert.Equal(Color.Blue.ToArgb(), drawn.GetPixel(196, 30 * (k + 1) - 2 * (k + 1)).ToArgb());
+            }
+        }
+
+        [Fact]
+        public void LoadEcgWithoutLimbLeadsIAndIILoadsTheChestLeads()
+        {
+            using (MyECGControl control = new MyECGControl { Size = new Size(200, 390) })
+                control.LoadECG(Ecg("Lead V1", "Lead V2", "Lead V3", "Lead V4", "Lead V5", "Lead V6"));
         }
 
         [Fact]
