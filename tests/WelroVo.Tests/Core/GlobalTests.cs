@@ -111,5 +111,12 @@ namespace WelroVo.Tests.Core
             Assert.Equal("CT Image Storage", DicomUIDs.SOPClasses.CT.Description);
             Assert.Equal("1.2.840.10008.5.1.4.1.1.2 (CT)", ds[Keyword.SOPClassUID].ToString());
         }
+
+        [Fact]
+        public void RtImageIsAcceptedWithTheCompressedSyntaxesOfAnImage()
+        {
+            Assert.Contains((string)DicomUIDs.TransferSyntaxes.JPEGLossless,
+                AssociationHandler.GetAcceptedTransferSyntaxes(UidString.FromString((string)DicomUIDs.SOPClasses.RT), UidString.FromString("")));
+        }
     }
 }
