@@ -91,7 +91,7 @@ internal partial class DicomPixelRenderer : SharpDX.DisposeCollector, IRenderTar
                         else
                         {
                             state.Opacity = rescaleSlope;
-                            state.Bias = rescaleIntercept + 0.2f;
+                            state.Bias = rescaleIntercept;
                             // Carry the stored range through the linear rescale so default
                             // windowing covers output values. For example slope 1, intercept -1024
                             // on 0..4095 gives -1024..3071.
@@ -453,7 +453,7 @@ internal partial class DicomPixelRenderer : SharpDX.DisposeCollector, IRenderTar
                         // and colour.
                         pImage = Render(image, dicomImage.DataSet, context, Device(), pImage, state, overlay, VectorConverter.ToColor4(dicomImage.OverlayColour[overlay]), sourceImage, zoom);
                     }
-                    else if ((separateSource && overlaySource[group, 0x0010].ExistsWithValue) || overlaySource[group, 0x1001].ExistsWithValue)
+                    else if (separateSource && (overlaySource[group, 0x0010].ExistsWithValue || overlaySource[group, 0x1001].ExistsWithValue))
                     {
                         SharpDX.Color4 overlayColour;
                         if (group == shutterGroup)
