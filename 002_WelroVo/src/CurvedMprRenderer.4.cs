@@ -395,7 +395,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
                     {
                         layers = this.BuildOverlay(request, image.DataSet, deviceContext, this.GetDevice(), layers, state, overlay, GraphicsExtensions.ToColor4(image.OverlayColour[overlay]), original, scale);
                     }
-                    else if ((fromPresentationState && overlaySource[group, 0x0010].ExistsWithValue) || overlaySource[group, 0x1001].ExistsWithValue)
+                    else if (fromPresentationState && (overlaySource[group, 0x0010].ExistsWithValue || overlaySource[group, 0x1001].ExistsWithValue))
                     {
                         // The overlay group named as a bitmap shutter is drawn in the shutter
                         // grey. All other overlays are drawn white.
