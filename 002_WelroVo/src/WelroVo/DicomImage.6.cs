@@ -107,9 +107,8 @@ namespace WelroVo
         private Bitmap EncodeFrameBitmap(Size ManagerSize, Matrix RenderMatrix, int Frame, PixelRequest PixelRequest, RenderItemList Cache)
         {
             var stream    = new MemoryStream();
-            using (var encoder   = new SharpDX.WIC.BitmapEncoder(GraphicsDevice.Instance().WicFactory, SharpDX.WIC.ContainerFormatGuids.Bmp))
-            using (var wicStream = new SharpDX.WIC.WICStream(GraphicsDevice.Instance().WicFactory, stream))
-            {
+            using var encoder   = new SharpDX.WIC.BitmapEncoder(GraphicsDevice.Instance().WicFactory, SharpDX.WIC.ContainerFormatGuids.Bmp);
+            using var wicStream = new SharpDX.WIC.WICStream(GraphicsDevice.Instance().WicFactory, stream);
             encoder.Initialize(wicStream);
 
             using (var frameEncode = new SharpDX.WIC.BitmapFrameEncode(encoder))
@@ -132,7 +131,6 @@ namespace WelroVo
             // The stream is rewound so the loader reads the BMP from its start.
             stream.Position = 0;
             return DicomHelpers.LoadBitmap(stream);
-            }
         }
 
         #endregion
