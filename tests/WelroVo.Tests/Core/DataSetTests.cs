@@ -11,7 +11,7 @@ using Xunit;
 
 namespace WelroVo.Tests.Core
 {
-    // Issue 12 (read, write and edit data sets) and the tests of issue 3.
+    // Reading, writing and editing data sets.
     public class DataSetTests
     {
         private static void AssertPixels(DicomDataSet ds, int frame, int seed)

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace WelroVo.Tests.Core
 {
-    // Issue 21: logging, settings, the data dictionary at run time, UIDs.
+    // Logging, settings, the data dictionary at run time, UIDs.
     public class GlobalTests
     {
         [Fact]

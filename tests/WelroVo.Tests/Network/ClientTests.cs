@@ -8,7 +8,7 @@ using Xunit;
 
 namespace WelroVo.Tests.Network
 {
-    // The library as a client of dcmtk peers (issue 17).
+    // The library as a client of dcmtk peers.
     public class ClientTests
     {
         private const string QrConfig = "NetworkTCPPort = {port}\nMaxPDUSize = 16384\nMaxAssociations = 16\nHostTable BEGIN\ndest = (DEST, localhost, {dest})\nHostTable END\nVendorTable BEGIN\nVendorTable END\nAETable BEGIN\nQRSCP {dir} RW (10, 100mb) {peers}\nAETable END\n";

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace WelroVo.Tests.Network
 {
-    // DicomServer answering dcmtk clients (issue 18).
+    // DicomServer answering dcmtk clients.
     public class ServerTests
     {
         private static string Client(string tool, string args, int expectedExit = 0)
