@@ -33,12 +33,12 @@ namespace WelroVo.Newtonsoft.Json
 		}
 
 		/// <summary>
-		/// The message is passed through MessageFormatter.a with the line info and path, so that
+		/// The message is passed through JsonMessageFormatter.FormatMessage with the line info and path, so that
 		/// context exists only in the message text.
 		/// </summary>
 		internal static JsonException Create(global::Newtonsoft.Json.IJsonLineInfo lineInfo, string path, string message)
 		{
-			message = MessageFormatter.a(lineInfo, path, message);
+			message = JsonMessageFormatter.FormatMessage(lineInfo, path, message);
 			return new JsonException(message);
 		}
 	}

@@ -46,7 +46,7 @@ namespace WelroVo.Newtonsoft.Json
 		/// </summary>
 		internal static JsonSerializationException Create(global::Newtonsoft.Json.IJsonLineInfo lineInfo, string path, string message, Exception ex)
 		{
-			message = MessageFormatter.a(lineInfo, path, message);
+			message = JsonMessageFormatter.FormatMessage(lineInfo, path, message);
 			return new JsonSerializationException(message, ex);
 		}
 	}

@@ -77,7 +77,7 @@ namespace WelroVo.Newtonsoft.Json
 
 		internal static WelroVo.Newtonsoft.Json.JsonReaderException Create(global::Newtonsoft.Json.IJsonLineInfo lineInfo, string path, string message, Exception innerException)
 		{
-			message = MessageFormatter.a(lineInfo, path, message);
+			message = JsonMessageFormatter.FormatMessage(lineInfo, path, message);
 			int lineNumber;
 			int linePosition;
 			// When line info is null or HasLineInfo() is false, LineNumber and LinePosition are both

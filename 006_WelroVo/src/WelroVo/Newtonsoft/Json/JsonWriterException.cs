@@ -50,7 +50,7 @@ namespace WelroVo.Newtonsoft.Json
 		/// </summary>
 		internal static WelroVo.Newtonsoft.Json.JsonWriterException Create(string path, string message, Exception innerException)
 		{
-			message = MessageFormatter.a(null, path, message);
+			message = JsonMessageFormatter.FormatMessage(null, path, message);
 			return new WelroVo.Newtonsoft.Json.JsonWriterException(message, path, innerException);
 		}
 	}

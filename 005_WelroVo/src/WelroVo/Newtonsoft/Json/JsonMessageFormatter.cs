@@ -7,9 +7,9 @@ namespace WelroVo.Newtonsoft.Json
 	/// Adds the JSON path, and the line and position where the reader has them, to an error
 	/// message: "Bad value. Path 'a.b', line 2, position 7."
 	/// </summary>
-	internal static class MessageFormatter
+	internal static class JsonMessageFormatter
 	{
-		internal static string a(global::Newtonsoft.Json.IJsonLineInfo lineInfo, string path, string message)
+		internal static string FormatMessage(global::Newtonsoft.Json.IJsonLineInfo lineInfo, string path, string message)
 		{
 			if (!message.EndsWith(Environment.NewLine, StringComparison.Ordinal))
 			{
