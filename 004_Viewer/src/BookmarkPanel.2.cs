@@ -27,7 +27,7 @@ internal partial class BookmarkPanel {
         this.Enter += new EventHandler(this.OnEnterFocus);
     }
 
-    private void a() {
+    private void ReleaseManaged() {
         this.scrollBar.Scroll -= new ScrollEventHandler(this.OnScroll);
         this.Resize -= new EventHandler(this.PositionScrollBar);
         this.MouseWheel -= new MouseEventHandler(this.OnMouseWheel);
@@ -41,7 +41,7 @@ internal partial class BookmarkPanel {
     /// <summary>
     /// Scrolls the rows to the scroll bar's value, in pixels.
     /// </summary>
-    private void a(int value) {
+    private void ScrollTo(int value) {
         this.position = value;
         this.Invalidate();
     }

@@ -62,7 +62,7 @@ internal partial class BookmarkPanel : System.Windows.Forms.UserControl {
             // Counted before scrolling so code that reads the volatile counter from another thread
             // sees that a scroll happened.
             this.scrollCount++;
-            this.a(e.NewValue);
+            this.ScrollTo(e.NewValue);
         } catch (System.Exception ex) {
             exception = ex;
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
@@ -90,7 +90,7 @@ internal partial class BookmarkPanel : System.Windows.Forms.UserControl {
                 }
                 // Setting Value from code raises no Scroll event, so the content is moved
                 // explicitly.
-                this.a(this.scrollBar.Value);
+                this.ScrollTo(this.scrollBar.Value);
             }
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
@@ -219,7 +219,7 @@ internal partial class BookmarkPanel : System.Windows.Forms.UserControl {
         // that release throws.
         if (disposing) {
             try {
-                this.a();
+                this.ReleaseManaged();
             } finally {
                 base.Dispose(true);
             }

@@ -8,7 +8,7 @@ internal partial class PagePrinter
     /// Prints the current page. PagePrinting is raised first; a handler that cancels it stops the
     /// job before this page is drawn.
     /// </summary>
-    private unsafe void a(PrintPageEventArgs e)
+    private unsafe void PrintCurrentPage(PrintPageEventArgs e)
     {
         PageItem item = this.pages[this.currentIndex];
         PagePrintingEventArgs args = new PagePrintingEventArgs(this.loader.Document, item.Index);
@@ -33,7 +33,7 @@ internal partial class PagePrinter
     /// <summary>
     /// Moves to the next page; after the last one DocumentPrinted is raised and false returned.
     /// </summary>
-    private bool a()
+    private bool MoveToNextPage()
     {
         this.currentIndex++;
         if (this.currentIndex < this.pages.Length)
@@ -77,21 +77,21 @@ internal enum PrintMode
 }
 
 /// <summary>
-/// a: right, b: centre, c: left.
+/// Where a page lies across the area.
 /// </summary>
 internal enum HorizontalAlignment
 {
-    a,
-    b,
-    c
+    Right,
+    Centre,
+    Left
 }
 
 /// <summary>
-/// a: bottom, b: centre, c: top.
+/// Where a page lies down the area.
 /// </summary>
 internal enum VerticalAlignment
 {
-    a,
-    b,
-    c
+    Bottom,
+    Centre,
+    Top
 }

@@ -30,25 +30,24 @@ internal partial class PagePrinter
         this.expandToFit = expandToFit;
         this.renderOption = renderOption;
         this.printMode = printMode;
-        // Both alignments start at the b member, which the placement code treats as centring.
-        this.horizontalAlignment = HorizontalAlignment.b;
-        this.verticalAlignment = VerticalAlignment.b;
+        // Both alignments start centred.
+        this.horizontalAlignment = HorizontalAlignment.Centre;
+        this.verticalAlignment = VerticalAlignment.Centre;
     }
 
     internal void OnPrintPage(object sender, PrintPageEventArgs e)
     {
-        bool flag = true;
-        this.a(e);
+        this.PrintCurrentPage(e);
         // A stop request ends the job after the current page and is then cleared so the next job
         // starts fresh.
-        if (this.stopRequested == flag)
+        if (this.stopRequested)
         {
             this.stopRequested = false;
             e.HasMorePages = false;
         }
         else
         {
-            e.HasMorePages = this.a();
+            e.HasMorePages = this.MoveToNextPage();
         }
     }
 
@@ -116,13 +115,13 @@ internal partial class PagePrinter
         int height = (int)((NativeMethods.GetDeviceCaps(page, 90) * scaleY) / 72.0);
         switch (this.horizontalAlignment)
         {
-            case HorizontalAlignment.c:
-                // For the c alignment the origin is shifted back by the hard margin, so the page
+            case HorizontalAlignment.Left:
+                // For Left alignment the origin is shifted back by the hard margin, so the page
                 // lands at the physical paper edge.
                 x = -marginX;
                 break;
 
-            case HorizontalAlignment.b:
+            case HorizontalAlignment.Centre:
                 // Centring: with an area of 800 and a width of 600 the free 200 is split, giving x
                 // = 100 - marginX.
                 x = ((areaWidth - width) / 2) - marginX;
@@ -134,11 +133,11 @@ internal partial class PagePrinter
         }
         switch (this.verticalAlignment)
         {
-            case VerticalAlignment.c:
+            case VerticalAlignment.Top:
                 y = -marginY;
                 break;
 
-            case VerticalAlignment.b:
+            case VerticalAlignment.Centre:
                 y = ((areaHeight - height) / 2) - marginY;
                 break;
 
@@ -146,12 +145,12 @@ internal partial class PagePrinter
                 y = (areaHeight - height) - marginY;
                 break;
         }
-        int flag = 0;
+        int options = 0;
         if (this.renderOption)
         {
-            flag = 1;
+            options = 1;
         }
-        this.cache[index].a(page, x, y, width, height, 0, flag);
+        this.cache[index].a(page, x, y, width, height, 0, options);
         // The page was pinned for rendering; unpinning afterwards lets Trim evict it.
         this.cache.Unpin(index);
     }
@@ -169,11 +168,11 @@ internal partial class PagePrinter
         int height = (int)((NativeMethods.GetDeviceCaps(page, 90) * scaleY) / 72.0);
         switch (this.horizontalAlignment)
         {
-            case HorizontalAlignment.c:
+            case HorizontalAlignment.Left:
                 x = -marginX;
                 break;
 
-            case HorizontalAlignment.b:
+            case HorizontalAlignment.Centre:
                 x = ((areaWidth - width) / 2) - marginX;
                 break;
 
@@ -183,11 +182,11 @@ internal partial class PagePrinter
         }
         switch (this.verticalAlignment)
         {
-            case VerticalAlignment.c:
+            case VerticalAlignment.Top:
                 y = -marginY;
                 break;
 
-            case VerticalAlignment.b:
+            case VerticalAlignment.Centre:
                 y = ((areaHeight - height) / 2) - marginY;
                 break;
 
@@ -195,12 +194,12 @@ internal partial class PagePrinter
                 y = (areaHeight - height) - marginY;
                 break;
         }
-        int flag = 0;
+        int options = 0;
         if (this.renderOption)
         {
-            flag = 1;
+            options = 1;
         }
-        this.cache[index].a(page, x, y, width, height, rotation, flag);
+        this.cache[index].a(page, x, y, width, height, rotation, options);
         this.cache.Unpin(index);
     }
 
@@ -286,11 +285,11 @@ internal partial class PagePrinter
         int marginY = NativeMethods.GetDeviceCaps(page, 113);
         switch (this.horizontalAlignment)
         {
-            case HorizontalAlignment.c:
+            case HorizontalAlignment.Left:
                 x = -marginX;
                 break;
 
-            case HorizontalAlignment.b:
+            case HorizontalAlignment.Centre:
                 x = ((areaWidth - fitWidth) / 2) - marginX;
                 break;
 
@@ -302,11 +301,11 @@ internal partial class PagePrinter
         }
         switch (this.verticalAlignment)
         {
-            case VerticalAlignment.c:
+            case VerticalAlignment.Top:
                 y = -marginY;
                 break;
 
-            case VerticalAlignment.b:
+            case VerticalAlignment.Centre:
                 y = ((areaHeight - fitHeight) / 2) - marginY;
                 break;
 
@@ -314,12 +313,12 @@ internal partial class PagePrinter
                 y = (areaHeight - marginY) - fitHeight;
                 break;
         }
-        int flag = 0;
+        int options = 0;
         if (this.renderOption)
         {
-            flag = 1;
+            options = 1;
         }
-        this.cache[index].a(page, x, y, fitWidth, fitHeight, rotation, flag);
+        this.cache[index].a(page, x, y, fitWidth, fitHeight, rotation, options);
         this.cache.Unpin(index);
     }
 
@@ -340,11 +339,11 @@ internal partial class PagePrinter
         int fitHeight = (int)(sourceHeight * scale);
         switch (this.horizontalAlignment)
         {
-            case HorizontalAlignment.c:
+            case HorizontalAlignment.Left:
                 x = 0;
                 break;
 
-            case HorizontalAlignment.b:
+            case HorizontalAlignment.Centre:
                 // The fitted page is centred in the leftover space with no margin adjustment,
                 // because this mode uses the printable area.
                 x = (areaWidth - fitWidth) / 2;
@@ -356,11 +355,11 @@ internal partial class PagePrinter
         }
         switch (this.verticalAlignment)
         {
-            case VerticalAlignment.c:
+            case VerticalAlignment.Top:
                 y = 0;
                 break;
 
-            case VerticalAlignment.b:
+            case VerticalAlignment.Centre:
                 y = (areaHeight - fitHeight) / 2;
                 break;
 
@@ -368,12 +367,12 @@ internal partial class PagePrinter
                 y = areaHeight - fitHeight;
                 break;
         }
-        int flag = 0;
+        int options = 0;
         if (this.renderOption)
         {
-            flag = 1;
+            options = 1;
         }
-        this.cache[index].a(page, x, y, fitWidth, fitHeight, rotation, flag);
+        this.cache[index].a(page, x, y, fitWidth, fitHeight, rotation, options);
         this.cache.Unpin(index);
     }
 
@@ -385,11 +384,11 @@ internal partial class PagePrinter
         int marginY = NativeMethods.GetDeviceCaps(page, 113);
         switch (this.horizontalAlignment)
         {
-            case HorizontalAlignment.c:
+            case HorizontalAlignment.Left:
                 x = -marginX;
                 break;
 
-            case HorizontalAlignment.b:
+            case HorizontalAlignment.Centre:
                 x = ((areaWidth - width) / 2) - marginX;
                 break;
 
@@ -399,11 +398,11 @@ internal partial class PagePrinter
         }
         switch (this.verticalAlignment)
         {
-            case VerticalAlignment.c:
+            case VerticalAlignment.Top:
                 y = -marginY;
                 break;
 
-            case VerticalAlignment.b:
+            case VerticalAlignment.Centre:
                 y = ((areaHeight - height) / 2) - marginY;
                 break;
 
@@ -411,12 +410,12 @@ internal partial class PagePrinter
                 y = (areaHeight - marginY) - height;
                 break;
         }
-        int flag = 0;
+        int options = 0;
         if (this.renderOption)
         {
-            flag = 1;
+            options = 1;
         }
-        this.cache[index].a(page, x, y, width, height, rotation, flag);
+        this.cache[index].a(page, x, y, width, height, rotation, options);
         this.cache.Unpin(index);
     }
 
@@ -426,11 +425,11 @@ internal partial class PagePrinter
         int y;
         switch (this.horizontalAlignment)
         {
-            case HorizontalAlignment.c:
+            case HorizontalAlignment.Left:
                 x = 0;
                 break;
 
-            case HorizontalAlignment.b:
+            case HorizontalAlignment.Centre:
                 // When the page is larger than the area, centring gives a negative offset and the
                 // page overhangs both sides equally.
                 x = (areaWidth - width) / 2;
@@ -442,11 +441,11 @@ internal partial class PagePrinter
         }
         switch (this.verticalAlignment)
         {
-            case VerticalAlignment.c:
+            case VerticalAlignment.Top:
                 y = 0;
                 break;
 
-            case VerticalAlignment.b:
+            case VerticalAlignment.Centre:
                 y = (areaHeight - height) / 2;
                 break;
 
@@ -454,12 +453,12 @@ internal partial class PagePrinter
                 y = areaHeight - height;
                 break;
         }
-        int flag = 0;
+        int options = 0;
         if (this.renderOption)
         {
-            flag = 1;
+            options = 1;
         }
-        this.cache[index].a(page, x, y, width, height, rotation, flag);
+        this.cache[index].a(page, x, y, width, height, rotation, options);
         this.cache.Unpin(index);
     }
 }

@@ -28,7 +28,7 @@ internal class ThumbnailPanel : Panel {
         this.Invalidate();
     }
 
-    internal void a(System.Windows.Forms.MouseEventArgs e) {
+    internal void GoToClickedPage(System.Windows.Forms.MouseEventArgs e) {
         if (e.Button == MouseButtons.Left) {
             this.viewer.Panel.GoToPage((e.Y - this.AutoScrollPosition.Y) / (this.thumbnailSize.Height + 20));
         }
@@ -36,7 +36,7 @@ internal class ThumbnailPanel : Panel {
 
     protected override void OnMouseDown(MouseEventArgs e) {
         base.OnMouseDown(e);
-        this.a(e);
+        this.GoToClickedPage(e);
     }
 
     /// <summary>

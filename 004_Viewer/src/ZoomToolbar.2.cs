@@ -9,27 +9,27 @@ internal partial class ZoomToolbar {
     /// area with a title bar and a close button. The content area opens on a button click; its
     /// right 4 pixels are the splitter.
     /// </summary>
-    private void b() {
+    private void BuildLayout() {
         this.thumbnailSize = new Size(150, 200);
         this.toolTip = new ToolTip();
         this.buttonPanel = new Panel();
         this.buttonPanel.Dock = DockStyle.Left;
         this.buttonPanel.Width = 28;
-        this.firstButton = this.AddButton("B", "Bookmarks", 0);
-        this.secondButton = this.AddButton("P", "Pages", 1);
-        this.firstButtonVisible = true;
+        this.bookmarksButton = this.AddButton("B", "Bookmarks", 0);
+        this.pagesButton = this.AddButton("P", "Pages", 1);
+        this.bookmarksButtonVisible = true;
         this.titleLabel = new Label();
         this.titleLabel.Dock = DockStyle.Fill;
         this.titleLabel.TextAlign = ContentAlignment.MiddleLeft;
-        this.thirdButton = new Button();
-        this.thirdButton.Text = "x";
-        this.thirdButton.Dock = DockStyle.Right;
-        this.thirdButton.Width = 22;
+        this.closeButton = new Button();
+        this.closeButton.Text = "x";
+        this.closeButton.Dock = DockStyle.Right;
+        this.closeButton.Width = 22;
         this.headerPanel = new Panel();
         this.headerPanel.Dock = DockStyle.Top;
         this.headerPanel.Height = 22;
         this.headerPanel.Controls.Add(this.titleLabel);
-        this.headerPanel.Controls.Add(this.thirdButton);
+        this.headerPanel.Controls.Add(this.closeButton);
         this.contentPanel = new Panel();
         this.contentPanel.Dock = DockStyle.Fill;
         this.contentPanel.Padding = new Padding(0, 0, 4, 0);
@@ -37,27 +37,27 @@ internal partial class ZoomToolbar {
         this.contentPanel.Controls.Add(this.headerPanel);
         this.enlargeMenuItem = new MenuItem("Enlarge Page Thumbnails");
         this.shrinkMenuItem = new MenuItem("Reduce Page Thumbnails");
-        this.menuItem3 = new MenuItem("Go to Bookmark");
-        this.menuItem4 = new MenuItem("-");
-        this.menuItem5 = new MenuItem("Expand All Bookmarks");
-        this.menuItem6 = new MenuItem("Collapse All Bookmarks");
-        this.menuItem7 = new MenuItem("Hide Pane");
-        this.contextMenu = new ContextMenu(new MenuItem[] { this.enlargeMenuItem, this.shrinkMenuItem, this.menuItem3, this.menuItem4, this.menuItem5, this.menuItem6, this.menuItem7 });
+        this.goToBookmarkMenuItem = new MenuItem("Go to Bookmark");
+        this.separatorMenuItem = new MenuItem("-");
+        this.expandAllMenuItem = new MenuItem("Expand All Bookmarks");
+        this.collapseAllMenuItem = new MenuItem("Collapse All Bookmarks");
+        this.hidePaneMenuItem = new MenuItem("Hide Pane");
+        this.contextMenu = new ContextMenu(new MenuItem[] { this.enlargeMenuItem, this.shrinkMenuItem, this.goToBookmarkMenuItem, this.separatorMenuItem, this.expandAllMenuItem, this.collapseAllMenuItem, this.hidePaneMenuItem });
         this.Controls.Add(this.contentPanel);
         this.Controls.Add(this.buttonPanel);
         this.Width = this.buttonPanel.Width;
 
         this.Resize += new System.EventHandler(this.OnResize);
-        this.firstButton.Click += new System.EventHandler(this.OnFirstButtonClick);
-        this.secondButton.Click += new System.EventHandler(this.OnSecondButtonClick);
-        this.thirdButton.Click += new System.EventHandler(this.k);
+        this.bookmarksButton.Click += new System.EventHandler(this.OnBookmarksButtonClick);
+        this.pagesButton.Click += new System.EventHandler(this.OnPagesButtonClick);
+        this.closeButton.Click += new System.EventHandler(this.OnCloseClick);
         this.enlargeMenuItem.Click += new System.EventHandler(this.OnEnlargeThumbnails);
         this.shrinkMenuItem.Click += new System.EventHandler(this.OnShrinkThumbnails);
-        this.menuItem3.Click += new System.EventHandler(this.a);
-        this.menuItem5.Click += new System.EventHandler(this.d);
-        this.menuItem6.Click += new System.EventHandler(this.c);
-        this.menuItem7.Click += new System.EventHandler(this.b);
-        this.contentPanel.MouseMove += new System.Windows.Forms.MouseEventHandler(this.b);
+        this.goToBookmarkMenuItem.Click += new System.EventHandler(this.OnGoToBookmark);
+        this.expandAllMenuItem.Click += new System.EventHandler(this.OnExpandAll);
+        this.collapseAllMenuItem.Click += new System.EventHandler(this.OnCollapseAll);
+        this.hidePaneMenuItem.Click += new System.EventHandler(this.OnHidePane);
+        this.contentPanel.MouseMove += new System.Windows.Forms.MouseEventHandler(this.OnContentMouseMove);
         this.contentPanel.MouseLeave += new System.EventHandler(this.OnContentMouseLeave);
     }
 
@@ -73,7 +73,7 @@ internal partial class ZoomToolbar {
     /// <summary>
     /// Opens the bookmarks, made from the open document's outline on first use.
     /// </summary>
-    private void f() {
+    private void ShowBookmarks() {
         if (this.bookmarkPanel == null) {
             this.bookmarkPanel = new BookmarkPanel(this, this.viewerPanel, this.viewer);
             this.AddContent(this.bookmarkPanel);
@@ -87,7 +87,7 @@ internal partial class ZoomToolbar {
     /// <summary>
     /// Opens the page thumbnails, made again at the current size after they were disposed.
     /// </summary>
-    private void g() {
+    private void ShowThumbnails() {
         if (this.thumbnailPanel == null) {
             this.thumbnailPanel = new ThumbnailPanel(this.viewer, this.thumbnailSize);
             this.thumbnailPanel.MouseDown += new System.Windows.Forms.MouseEventHandler(this.OnThumbnailMouseDown);
@@ -124,45 +124,45 @@ internal partial class ZoomToolbar {
     /// <summary>
     /// While the pane is open its width is the width it opens at next time.
     /// </summary>
-    private void e() {
+    private void RememberWidth() {
         if (this.panelOpen) {
             this.preferredWidth = this.Width;
         }
     }
 
-    private void k(object sender, System.EventArgs e) {
+    private void OnCloseClick(object sender, System.EventArgs e) {
         this.contentPanel.Visible = false;
         this.panelOpen = false;
         this.Width = this.buttonPanel.Width;
     }
 
-    private void a(object sender, System.EventArgs e) {
+    private void OnGoToBookmark(object sender, System.EventArgs e) {
         if (this.bookmarkPanel != null && this.bookmarkPanel.SelectedBookmark != null) {
             this.bookmarkPanel.GoToBookmark(this.bookmarkPanel.SelectedBookmark);
         }
     }
 
-    private void d(object sender, System.EventArgs e) {
+    private void OnExpandAll(object sender, System.EventArgs e) {
         if (this.bookmarkPanel != null) {
             this.bookmarkPanel.ExpandAll(true);
         }
     }
 
-    private void c(object sender, System.EventArgs e) {
+    private void OnCollapseAll(object sender, System.EventArgs e) {
         if (this.bookmarkPanel != null) {
             this.bookmarkPanel.ExpandAll(false);
         }
     }
 
-    private void b(object sender, System.EventArgs e) {
-        this.k(sender, e);
+    private void OnHidePane(object sender, System.EventArgs e) {
+        this.OnCloseClick(sender, e);
     }
 
     /// <summary>
     /// Over the splitter the cursor turns to VSplit, and dragging it sets the pane's width, at
     /// least 100 pixels.
     /// </summary>
-    private void b(object sender, System.Windows.Forms.MouseEventArgs e) {
+    private void OnContentMouseMove(object sender, System.Windows.Forms.MouseEventArgs e) {
         if (e.X < this.contentPanel.Width - 4) {
             return;
         }

@@ -3,9 +3,9 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
     // Fields
     private ceTe.BelleTor.Viewer.PdfViewer viewer;
     private ViewerPanel viewerPanel;
-    private System.Windows.Forms.Button firstButton;
-    private System.Windows.Forms.Button secondButton;
-    private System.Windows.Forms.Button thirdButton;
+    private System.Windows.Forms.Button bookmarksButton;
+    private System.Windows.Forms.Button pagesButton;
+    private System.Windows.Forms.Button closeButton;
     private System.Windows.Forms.ToolTip toolTip;
     private System.Windows.Forms.Label titleLabel;
     private System.Windows.Forms.Panel headerPanel;
@@ -14,7 +14,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
     private bool panelOpen;
     private bool thumbnailsCreated;
     private bool thumbnailsVisible;
-    private bool firstButtonVisible;
+    private bool bookmarksButtonVisible;
     private bool bookmarksVisible;
     private int splitPosition;
     private BookmarkPanel bookmarkPanel;
@@ -22,11 +22,11 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
     private System.Windows.Forms.ContextMenu contextMenu;
     private System.Windows.Forms.MenuItem enlargeMenuItem;
     private System.Windows.Forms.MenuItem shrinkMenuItem;
-    private System.Windows.Forms.MenuItem menuItem3;
-    private System.Windows.Forms.MenuItem menuItem4;
-    private System.Windows.Forms.MenuItem menuItem5;
-    private System.Windows.Forms.MenuItem menuItem6;
-    private System.Windows.Forms.MenuItem menuItem7;
+    private System.Windows.Forms.MenuItem goToBookmarkMenuItem;
+    private System.Windows.Forms.MenuItem separatorMenuItem;
+    private System.Windows.Forms.MenuItem expandAllMenuItem;
+    private System.Windows.Forms.MenuItem collapseAllMenuItem;
+    private System.Windows.Forms.MenuItem hidePaneMenuItem;
     private int preferredWidth;
     private System.Drawing.Size thumbnailSize;
 
@@ -37,8 +37,8 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         bool succeeded = false;
         try {
             this.viewer = viewer;
-            this.b();
-            // Default panel width of 400 pixels, set after the layout code in b() has run.
+            this.BuildLayout();
+            // Default panel width of 400 pixels, set after the layout code in BuildLayout() has run.
             this.preferredWidth = 400;
             succeeded = true;
         }
@@ -52,7 +52,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
     internal void HandleFindShortcut(object sender, System.Windows.Forms.KeyEventArgs e) {
         // Ctrl+F is matched exactly; any extra modifier such as Shift makes it not match.
         if ((e.KeyData) == (System.Windows.Forms.Keys.F | System.Windows.Forms.Keys.Control)) {
-            this.viewerPanel.a2();
+            this.viewerPanel.ShowSearch();
         }
     }
 
@@ -63,15 +63,15 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         }
     }
 
-    internal System.Windows.Forms.Button SecondButton {
+    internal System.Windows.Forms.Button PagesButton {
         get {
-            return this.secondButton;
+            return this.pagesButton;
         }
     }
 
-    internal System.Windows.Forms.Button FirstButton {
+    internal System.Windows.Forms.Button BookmarksButton {
         get {
-            return this.firstButton;
+            return this.bookmarksButton;
         }
     }
 
@@ -113,15 +113,15 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         }
     }
 
-    internal bool FirstButtonVisible {
+    internal bool BookmarksButtonVisible {
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         get {
-            return this.firstButtonVisible;
+            return this.bookmarksButtonVisible;
         }
         [param: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         set {
-            this.firstButtonVisible = value;
-            this.firstButton.Visible = value;
+            this.bookmarksButtonVisible = value;
+            this.bookmarksButton.Visible = value;
         }
     }
 
@@ -130,14 +130,14 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         // Every handler is detached before the children are disposed so no event reaches a
         // half-disposed panel.
         this.Resize -= new System.EventHandler(this.OnResize);
-        if (this.firstButton != null) {
-            this.firstButton.Click -= new System.EventHandler(this.OnFirstButtonClick);
+        if (this.bookmarksButton != null) {
+            this.bookmarksButton.Click -= new System.EventHandler(this.OnBookmarksButtonClick);
         }
-        if (this.secondButton != null) {
-            this.secondButton.Click -= new System.EventHandler(this.OnSecondButtonClick);
+        if (this.pagesButton != null) {
+            this.pagesButton.Click -= new System.EventHandler(this.OnPagesButtonClick);
         }
-        if (this.thirdButton != null) {
-            this.thirdButton.Click -= new System.EventHandler(this.k);
+        if (this.closeButton != null) {
+            this.closeButton.Click -= new System.EventHandler(this.OnCloseClick);
         }
         if (this.enlargeMenuItem != null) {
             this.enlargeMenuItem.Click -= new System.EventHandler(this.OnEnlargeThumbnails);
@@ -145,20 +145,20 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         if (this.shrinkMenuItem != null) {
             this.shrinkMenuItem.Click -= new System.EventHandler(this.OnShrinkThumbnails);
         }
-        if (this.menuItem3 != null) {
-            this.menuItem3.Click -= new System.EventHandler(this.a);
+        if (this.goToBookmarkMenuItem != null) {
+            this.goToBookmarkMenuItem.Click -= new System.EventHandler(this.OnGoToBookmark);
         }
-        if (this.menuItem5 != null) {
-            this.menuItem5.Click -= new System.EventHandler(this.d);
+        if (this.expandAllMenuItem != null) {
+            this.expandAllMenuItem.Click -= new System.EventHandler(this.OnExpandAll);
         }
-        if (this.menuItem6 != null) {
-            this.menuItem6.Click -= new System.EventHandler(this.c);
+        if (this.collapseAllMenuItem != null) {
+            this.collapseAllMenuItem.Click -= new System.EventHandler(this.OnCollapseAll);
         }
-        if (this.menuItem7 != null) {
-            this.menuItem7.Click -= new System.EventHandler(this.b);
+        if (this.hidePaneMenuItem != null) {
+            this.hidePaneMenuItem.Click -= new System.EventHandler(this.OnHidePane);
         }
         if (this.contentPanel != null) {
-            this.contentPanel.MouseMove -= new System.Windows.Forms.MouseEventHandler(this.b);
+            this.contentPanel.MouseMove -= new System.Windows.Forms.MouseEventHandler(this.OnContentMouseMove);
         }
         if (this.contentPanel != null) {
             this.contentPanel.MouseLeave -= new System.EventHandler(this.OnContentMouseLeave);
@@ -191,7 +191,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
     internal void ForwardMouseDown(System.Windows.Forms.MouseEventArgs e) {
         ThumbnailPanel thumbnails = this.thumbnailPanel;
         if (thumbnails != null) {
-            thumbnails.a(e);
+            thumbnails.GoToClickedPage(e);
         }
     }
 
@@ -206,9 +206,9 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         }
     }
 
-    private void OnFirstButtonClick(object sender, System.EventArgs e) {
+    private void OnBookmarksButtonClick(object sender, System.EventArgs e) {
         try {
-            this.f();
+            this.ShowBookmarks();
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
@@ -217,9 +217,9 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
         }
     }
 
-    private void OnSecondButtonClick(object sender, System.EventArgs e) {
+    private void OnPagesButtonClick(object sender, System.EventArgs e) {
         try {
-            this.g();
+            this.ShowThumbnails();
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
@@ -230,7 +230,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
 
     private void OnResize(object sender, System.EventArgs e) {
         try {
-            this.e();
+            this.RememberWidth();
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
@@ -251,11 +251,11 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
                 this.thumbnailSize = size;
             }
             // Thumbnails have to be rebuilt at the new size, so the flag is cleared and the panel
-            // disposed before g() recreates it.
+            // disposed before ShowThumbnails() recreates it.
             this.thumbnailsCreated = false;
             this.thumbnailPanel.Dispose();
             this.thumbnailPanel = null;
-            this.g();
+            this.ShowThumbnails();
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {
@@ -278,7 +278,7 @@ internal partial class ZoomToolbar : System.Windows.Forms.UserControl {
             this.thumbnailsCreated = false;
             this.thumbnailPanel.Dispose();
             this.thumbnailPanel = null;
-            this.g();
+            this.ShowThumbnails();
         } catch (System.Exception ex) {
             ceTe.BelleTor.Viewer.PdfViewer viewer = this.viewer;
             if (viewer != null) {

@@ -32,8 +32,8 @@ namespace WelroVo.Tests.Viewer
             using (PdfViewer viewer = new PdfViewer())
             {
                 viewer.Open(TwoPages());
-                viewer.Panel.OnThirdCommand(null, EventArgs.Empty);
-                viewer.Panel.OnSeventhCommand(null, EventArgs.Empty);
+                viewer.Panel.OnNextPage(null, EventArgs.Empty);
+                viewer.Panel.OnZoomIn(null, EventArgs.Empty);
 
                 Assert.Equal(1, viewer.Panel.CurrentPageInfo.Index);
                 Assert.Equal(new Size(450, 300), viewer.Panel.CurrentPageInfo.Bounds.Size);
@@ -52,7 +52,7 @@ namespace WelroVo.Tests.Viewer
                 for (int i = 1; i <= 40; i++)
                     panel.PushView(new ceTe.BelleTor.Viewer.View(1, 1f + i / 10f, Point.Empty));
                 while (panel.HistoryNode.Previous != null)
-                    panel.OnTenthCommand(null, EventArgs.Empty);
+                    panel.OnPreviousView(null, EventArgs.Empty);
                 var oldest = panel.HistoryNode;
 
                 panel.PushView(new ceTe.BelleTor.Viewer.View(2, 1f, Point.Empty));
@@ -73,7 +73,7 @@ namespace WelroVo.Tests.Viewer
                 form.Show();
                 viewer.Open(TwoPages());
                 ZoomToolbar pane = viewer.Controls.OfType<ZoomToolbar>().Single();
-                pane.FirstButton.PerformClick();
+                pane.BookmarksButton.PerformClick();
                 Bookmark bookmark = pane.Bookmarks.Bookmarks.Single();
 
                 pane.Bookmarks.GoToBookmark(bookmark);

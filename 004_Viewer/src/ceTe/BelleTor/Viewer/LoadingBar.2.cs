@@ -10,7 +10,7 @@ namespace ceTe.BelleTor.Viewer
         private void CloseBar()
         {
             Visible = false;
-            BackgroundWorker worker = _serviceProblem.Panel.SearchWorker;
+            BackgroundWorker worker = _viewer.Panel.SearchWorker;
             if (worker != null && worker.IsBusy)
                 worker.CancelAsync();
         }

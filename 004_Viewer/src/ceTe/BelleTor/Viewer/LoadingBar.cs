@@ -12,17 +12,17 @@ namespace ceTe.BelleTor.Viewer
         private Button closeButton;
         private Label statusLabel;
         private ResourceManager _rscManager;
-        private PdfViewer _serviceProblem;
+        private PdfViewer _viewer;
 
         /// <summary>
         /// If building the child controls throws, the control is disposed before the exception is
         /// rethrown, so no half-built window handle or resource lingers.
         /// </summary>
-        internal LoadingBar(PdfViewer ap)
+        internal LoadingBar(PdfViewer viewer)
         {
             try
             {
-                _serviceProblem = ap;
+                _viewer = viewer;
                 InitializeComponent();
             }
             catch
@@ -44,10 +44,10 @@ namespace ceTe.BelleTor.Viewer
             }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = _serviceProblem;
-                if (serviceProblem != null)
+                PdfViewer owner = _viewer;
+                if (owner != null)
                 {
-                    serviceProblem.HandleException(ex);
+                    owner.HandleException(ex);
                 }
             }
         }

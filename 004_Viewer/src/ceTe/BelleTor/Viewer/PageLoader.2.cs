@@ -9,9 +9,9 @@ namespace ceTe.BelleTor.Viewer
         private void Initialize()
         {
             syncRoot = new object();
-            _viewer = _dviewer.Viewer;
-            _dviewer.Renderer = new PageRenderer(_prefixToPdf);
-            _textLayer = new TextLayer(_prefixToPdf);
+            _viewer = _panel.Viewer;
+            _panel.Renderer = new PageRenderer(_document);
+            _textLayer = new TextLayer(_document);
             _resourceCache = new ResourceCache(this, 8);
         }
 

@@ -7,8 +7,8 @@ namespace ceTe.BelleTor.Viewer
     internal partial class PageLoader : IDisposable
     {
         internal object syncRoot;
-        private ViewerPanel _dviewer;
-        private PdfDocument _prefixToPdf;
+        private ViewerPanel _panel;
+        private PdfDocument _document;
         private Rectangle _bounds;
         private ResourceCache _resourceCache;
         private TextLayer _textLayer;
@@ -31,10 +31,10 @@ namespace ceTe.BelleTor.Viewer
         /// <summary>
         /// The panel passed in is kept for the loader's threads and events.
         /// </summary>
-        internal PageLoader(PdfDocument rdocument, ViewerPanel rpdfimager)
+        internal PageLoader(PdfDocument document, ViewerPanel panel)
         {
-            _prefixToPdf = rdocument;
-            _dviewer = rpdfimager;
+            _document = document;
+            _panel = panel;
             Initialize();
         }
 
@@ -51,11 +51,11 @@ namespace ceTe.BelleTor.Viewer
 
         internal PdfDocument Document
         {
-            get { return _prefixToPdf; }
+            get { return _document; }
         }
         internal ViewerPanel Panel
         {
-            get { return _dviewer; }
+            get { return _panel; }
         }
 
         internal TextLayer TextLayer

@@ -43,33 +43,33 @@ namespace ceTe.BelleTor.Viewer
             toolStrip = new ToolStrip();
             pageBox = new ToolStripTextBox();
             pageBox.TextBox.MinimumSize = new Size(40, 0);
-            pageBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) viewerPanel.OnFifthCommand(s, e); };
+            pageBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) viewerPanel.OnTypedPage(s, e); };
             pageCountLabel = new ToolStripLabel("/ 0");
             zoomBox = new ToolStripComboBox();
             zoomBox.AutoSize = false;
             zoomBox.Width = 70;
             zoomBox.Items.AddRange(new object[] { "25%", "50%", "75%", "100%", "150%", "200%", "400%" });
-            zoomBox.SelectedIndexChanged += viewerPanel.OnSixthCommand;
-            zoomBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) viewerPanel.OnSixthCommand(s, e); };
+            zoomBox.SelectedIndexChanged += viewerPanel.OnTypedZoom;
+            zoomBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) viewerPanel.OnTypedZoom(s, e); };
 
-            AddButton("|<", "First page", viewerPanel.OnFirstCommand);
-            AddButton("<", "Previous page", viewerPanel.OnSecondCommand);
+            AddButton("|<", "First page", viewerPanel.OnFirstPage);
+            AddButton("<", "Previous page", viewerPanel.OnPreviousPage);
             toolStrip.Items.Add(pageBox);
             toolStrip.Items.Add(pageCountLabel);
-            AddButton(">", "Next page", viewerPanel.OnThirdCommand);
-            AddButton(">|", "Last page", viewerPanel.OnFourthCommand);
+            AddButton(">", "Next page", viewerPanel.OnNextPage);
+            AddButton(">|", "Last page", viewerPanel.OnLastPage);
             toolStrip.Items.Add(new ToolStripSeparator());
-            AddButton("-", "Zoom out", viewerPanel.OnEighthCommand);
+            AddButton("-", "Zoom out", viewerPanel.OnZoomOut);
             toolStrip.Items.Add(zoomBox);
-            AddButton("+", "Zoom in", viewerPanel.OnSeventhCommand);
-            AddButton("Fit", "Fit width", viewerPanel.OnNinthCommand);
+            AddButton("+", "Zoom in", viewerPanel.OnZoomIn);
+            AddButton("Fit", "Fit width", viewerPanel.OnFitToWidth);
             toolStrip.Items.Add(new ToolStripSeparator());
-            AddButton("Back", "Previous view", viewerPanel.OnTenthCommand);
-            AddButton("Forward", "Next view", viewerPanel.OnEleventhCommand);
+            AddButton("Back", "Previous view", viewerPanel.OnPreviousView);
+            AddButton("Forward", "Next view", viewerPanel.OnNextView);
             toolStrip.Items.Add(new ToolStripSeparator());
             AddButton("Pan", "Panning tool", viewerPanel.OnPanningClicked);
             AddButton("Select", "Text selection tool", viewerPanel.OnTextSelectionClicked);
-            AddButton("Find", "Find text (Ctrl+F)", (s, e) => viewerPanel.a2());
+            AddButton("Find", "Find text (Ctrl+F)", (s, e) => viewerPanel.ShowSearch());
             AddButton("Print", "Print", OnPrintClick);
 
             // Docking runs from the last control added: the toolbar takes the top, then the pane
@@ -87,14 +87,14 @@ namespace ceTe.BelleTor.Viewer
 
         public bool ShowBookmarkIcon
         {
-            get { return navigationPane.FirstButtonVisible; }
-            set { navigationPane.FirstButtonVisible = value; }
+            get { return navigationPane.BookmarksButtonVisible; }
+            set { navigationPane.BookmarksButtonVisible = value; }
         }
 
         public bool ShowThumbnailIcon
         {
             get { return showThumbnailIcon; }
-            set { showThumbnailIcon = value; navigationPane.SecondButton.Visible = value; }
+            set { showThumbnailIcon = value; navigationPane.PagesButton.Visible = value; }
         }
 
         public ZoomMode ZoomMode

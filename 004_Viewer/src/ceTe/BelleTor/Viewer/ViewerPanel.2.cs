@@ -29,8 +29,8 @@ namespace ceTe.BelleTor.Viewer
 
         internal Rectangle Selection
         {
-            get { return rectangle1; }
-            set { rectangle1 = value; Invalidate(); }
+            get { return selection; }
+            set { selection = value; Invalidate(); }
         }
 
         private void InitializeSearchStrip()
@@ -135,40 +135,40 @@ namespace ceTe.BelleTor.Viewer
         /// <summary>
         /// Shows the search strip with the cursor in its box.
         /// </summary>
-        internal void a2()
+        internal void ShowSearch()
         {
             searchToolStrip.Visible = true;
             searchBox.Focus();
         }
 
-        private void FirstCommand() { GoToPage(0); }
-        private void SecondCommand() { GoToPage(renderState.Page - 1); }
-        private void ThirdCommand() { GoToPage(renderState.Page + 1); }
-        private void FourthCommand() { if (pageLoader != null) GoToPage(pageLoader.Document.PageCount - 1); }
+        private void GoFirstPage() { GoToPage(0); }
+        private void GoPreviousPage() { GoToPage(renderState.Page - 1); }
+        private void GoNextPage() { GoToPage(renderState.Page + 1); }
+        private void GoLastPage() { if (pageLoader != null) GoToPage(pageLoader.Document.PageCount - 1); }
 
         /// <summary>
         /// Goes to the one-based page number typed in the toolbar's page box.
         /// </summary>
-        private void FifthCommand()
+        private void GoTypedPage()
         {
             int number;
             if (int.TryParse(viewer.PageText, out number))
                 GoToPage(number - 1);
         }
 
-        private void SixthCommand() { SetZoom(ParseZoomPercent(viewer.ZoomText)); }
+        private void ApplyTypedZoom() { SetZoom(ParseZoomPercent(viewer.ZoomText)); }
 
         /// <summary>
         /// Zooms in to the next preset above the zoom shown; past the last preset nothing changes.
         /// </summary>
-        private void SeventhCommand() { SetZoom(zoomLevels.Find(level => level > renderState.Zoom)); }
-        private void EighthCommand() { SetZoom(zoomLevels.FindLast(level => level < renderState.Zoom)); }
-        private void NinthCommand() { SetZoomMode(ZoomMode.FitWidth); }
+        private void ZoomIn() { SetZoom(zoomLevels.Find(level => level > renderState.Zoom)); }
+        private void ZoomOut() { SetZoom(zoomLevels.FindLast(level => level < renderState.Zoom)); }
+        private void FitToWidth() { SetZoomMode(ZoomMode.FitWidth); }
 
         /// <summary>
         /// Back in the view history.
         /// </summary>
-        private void TenthCommand()
+        private void GoPreviousView()
         {
             if (historyNode != null && historyNode.Previous != null)
             {
@@ -177,7 +177,7 @@ namespace ceTe.BelleTor.Viewer
             }
         }
 
-        private void EleventhCommand()
+        private void GoNextView()
         {
             if (historyNode != null && historyNode.Next != null)
             {
@@ -257,7 +257,7 @@ namespace ceTe.BelleTor.Viewer
         /// </summary>
         private void AfterPaint()
         {
-            flag1 = true;
+            selectionDrawPending = true;
             ViewChangedEventArgs args = viewChangedArgs;
             viewChangedArgs = null;
             if (args != null)
@@ -289,11 +289,11 @@ namespace ceTe.BelleTor.Viewer
             Graphics graphics = (Graphics)state;
             while (cursorThreadRunning)
             {
-                if (flag1 && !rectangle1.IsEmpty)
+                if (selectionDrawPending && !selection.IsEmpty)
                 {
-                    flag1 = false;
+                    selectionDrawPending = false;
                     lock (bufferLock)
-                        graphics.DrawRectangle(Pens.DodgerBlue, rectangle1);
+                        graphics.DrawRectangle(Pens.DodgerBlue, selection);
                 }
                 Thread.Sleep(20);
             }

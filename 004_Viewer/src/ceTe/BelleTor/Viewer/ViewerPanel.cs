@@ -15,7 +15,7 @@ namespace ceTe.BelleTor.Viewer
     {
         private PageRenderer renderer;
         private int value1;
-        private bool flag1;
+        private bool selectionDrawPending;
         private int value2;
         private bool flag2;
         private bool flag3;
@@ -51,7 +51,7 @@ namespace ceTe.BelleTor.Viewer
         private int value11;
         private int value12;
         private int value13;
-        private Rectangle rectangle1;
+        private Rectangle selection;
         private string searchText;
         private string text1;
         private int matchMode;
@@ -254,84 +254,84 @@ namespace ceTe.BelleTor.Viewer
         }
         internal void SignalDraw() { drawEvent.Set(); }
 
-        internal void OnFirstCommand(object sender, EventArgs e)
+        internal void OnFirstPage(object sender, EventArgs e)
         {
-            try { FirstCommand(); }
+            try { GoFirstPage(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
-        internal void OnSecondCommand(object sender, EventArgs e)
+        internal void OnPreviousPage(object sender, EventArgs e)
         {
 
-            try { SecondCommand(); }
+            try { GoPreviousPage(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
-        internal void OnThirdCommand(object sender, EventArgs e)
+        internal void OnNextPage(object sender, EventArgs e)
         {
 
-            try { ThirdCommand(); }
+            try { GoNextPage(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
-        internal void OnFourthCommand(object sender, EventArgs e)
+        internal void OnLastPage(object sender, EventArgs e)
         {
-            try { FourthCommand(); }
+            try { GoLastPage(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
-        internal void OnFifthCommand(object sender, EventArgs e)
+        internal void OnTypedPage(object sender, EventArgs e)
         {
-            try { FifthCommand(); }
+            try { GoTypedPage(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
-        internal void OnSixthCommand(object sender, EventArgs e)
+        internal void OnTypedZoom(object sender, EventArgs e)
         {
-            try { SixthCommand(); }
+            try { ApplyTypedZoom(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer;
-                if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer;
+                if (owner != null) { owner.HandleException(ex); }
             }
         }
         /// <summary>
         /// Strips "%" and spaces before parsing; text that does not parse gives 0, so "150 %" gives
         /// 150 and "abc" gives 0. Parsing uses the current culture.
         /// </summary>
-        internal float ParseZoomPercent(string rzoomtxt)
+        internal float ParseZoomPercent(string text)
         {
-            rzoomtxt = rzoomtxt.Replace("%", "").Trim();
+            text = text.Replace("%", "").Trim();
             float result = 0;
-            float.TryParse(rzoomtxt, out result);
+            float.TryParse(text, out result);
             return result;
         }
-        internal void OnSeventhCommand(object sender, EventArgs e)
+        internal void OnZoomIn(object sender, EventArgs e)
         {
 
-            try { SeventhCommand(); }
+            try { ZoomIn(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
-        internal void OnEighthCommand(object sender, EventArgs e)
+        internal void OnZoomOut(object sender, EventArgs e)
         {
 
-            try { EighthCommand(); }
+            try { ZoomOut(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
         internal void OnPanningClicked(object sender, EventArgs e)
@@ -340,7 +340,7 @@ namespace ceTe.BelleTor.Viewer
             try { ActivatePanning(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
         internal void OnTextSelectionClicked(object sender, EventArgs e)
@@ -349,7 +349,7 @@ namespace ceTe.BelleTor.Viewer
             try { ActivateTextSelection(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
         /// <summary>
@@ -360,82 +360,82 @@ namespace ceTe.BelleTor.Viewer
 
             forceRefresh = true; RefreshView();
         }
-        internal void OnNinthCommand(object sender, EventArgs e)
+        internal void OnFitToWidth(object sender, EventArgs e)
         {
 
-            try { NinthCommand(); }
+            try { FitToWidth(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
         /// <summary>
         /// History holds views for back and forward. Once it has more than 30 entries the oldest is
         /// dropped unless it is the current one. An equal view is not added again.
         /// </summary>
-        internal void PushView(View rview)
+        internal void PushView(View view)
         {
             if (history.Count > 30 && history.First != historyNode)
                 history.RemoveFirst();
-            if (!historyNode.Value.Equals(rview))
+            if (!historyNode.Value.Equals(view))
             {
                 // A view at the same location as the current one, which is not the first node,
                 // replaces it when on the same start page; otherwise it is inserted after it.
                 // Either way forward entries are discarded first.
-                if (historyNode.Previous != null && historyNode.Value.IsSameLocation(rview))
+                if (historyNode.Previous != null && historyNode.Value.IsSameLocation(view))
                 {
-                    if (historyNode.Value.StartPageNumber == rview.StartPageNumber)
+                    if (historyNode.Value.StartPageNumber == view.StartPageNumber)
                     {
                         RemoveHistoryAfter(historyNode);
                         history.Remove(historyNode);
-                        historyNode = history.AddLast(rview);
+                        historyNode = history.AddLast(view);
                     }
                     else
                     {
                         RemoveHistoryAfter(historyNode);
-                        historyNode = history.AddAfter(historyNode, rview);
+                        historyNode = history.AddAfter(historyNode, view);
                     }
                 }
                 else
                 {
                     RemoveHistoryAfter(historyNode);
-                    historyNode = history.AddAfter(historyNode, rview);
+                    historyNode = history.AddAfter(historyNode, view);
                 }
             }
         }
         /// <summary>
-        /// Removes every node after cur, ending the forward history; the next node is read before
+        /// Removes every node after the given one, ending the forward history; the next node is read before
         /// each removal since a removed node's Next is null.
         /// </summary>
-        internal void RemoveHistoryAfter(LinkedListNode<View> cur)
+        internal void RemoveHistoryAfter(LinkedListNode<View> node)
         {
-            if (cur.Next != null)
+            if (node.Next != null)
             {
-                LinkedListNode<View> curnext = cur.Next;
-                LinkedList<View> list = cur.List;
-                while (curnext != null)
+                LinkedListNode<View> current = node.Next;
+                LinkedList<View> list = node.List;
+                while (current != null)
                 {
-                    LinkedListNode<View> next = curnext.Next;
-                    list.Remove(curnext);
-                    curnext = next;
+                    LinkedListNode<View> next = current.Next;
+                    list.Remove(current);
+                    current = next;
                 }
             }
         }
-        internal void OnTenthCommand(object sender, EventArgs e)
+        internal void OnPreviousView(object sender, EventArgs e)
         {
 
-            try { TenthCommand(); }
+            try { GoPreviousView(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
-        internal void OnEleventhCommand(object sender, EventArgs e)
+        internal void OnNextView(object sender, EventArgs e)
         {
-            try { EleventhCommand(); }
+            try { GoNextView(); }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer; if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
         /// <summary>
@@ -606,8 +606,8 @@ namespace ceTe.BelleTor.Viewer
             }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer;
-                if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer;
+                if (owner != null) { owner.HandleException(ex); }
             }
         }
         private void OnNextButtonClick(object sender, EventArgs e)
@@ -620,8 +620,8 @@ namespace ceTe.BelleTor.Viewer
             }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer;
-                if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer;
+                if (owner != null) { owner.HandleException(ex); }
             }
         }
         private void OnSearchButtonClick(object sender, EventArgs e)
@@ -633,8 +633,8 @@ namespace ceTe.BelleTor.Viewer
             }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer;
-                if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer;
+                if (owner != null) { owner.HandleException(ex); }
             }
         }
         private void OnToolButtonClick(object sender, EventArgs e)
@@ -645,8 +645,8 @@ namespace ceTe.BelleTor.Viewer
             }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer;
-                if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer;
+                if (owner != null) { owner.HandleException(ex); }
             }
         }
         /// <summary>
@@ -674,8 +674,8 @@ namespace ceTe.BelleTor.Viewer
             }
             catch (Exception ex)
             {
-                PdfViewer serviceProblem = viewer;
-                if (serviceProblem != null) { serviceProblem.HandleException(ex); }
+                PdfViewer owner = viewer;
+                if (owner != null) { owner.HandleException(ex); }
             }
         }
 
