@@ -2,419 +2,419 @@ namespace WelroVo {
 	public partial class DicomVolume {
 		/// <summary>
 		/// Run-length encodes the volume along the x axis, after mapping each voxel through the
-		/// lookup table A_0. Per line, code bytes come in pairs (zero run, nonzero run), starting
+		/// lookup table. Per line, code bytes come in pairs (zero run, nonzero run), starting
 		/// with a zero run that may be 0. Nonzero bytes go to Payload. Example: mapped 0,0,5,7,0
 		/// gives codes 2,2,1,0 and payload 5,7.
 		/// </summary>
-		private void EncodeRleByteSlices(byte[] A_0) {
-			byte on = 1, pe = 0;
-			bool or = false;
-			int im = Dimensions[0];
-			// is_ and in_ are running write positions in CodeBuffer and Payload across the whole
+		private void EncodeRleByteSlices(byte[] lookup) {
+			byte runLength = 1, mapped = 0;
+			bool inZeroRun = false;
+			int width = Dimensions[0];
+			// codePos and payloadPos are running write positions in CodeBuffer and Payload across the whole
 			// volume. Both buffers must be large enough for the worst case.
-			int add = 0, sz = 0, ahh = 0, ahi = 0, in_, is_;
-			in_ = is_ = 0;
-			int vr;
+			int column = 0, slice = 0, codeIndex = 0, payloadIndex = 0, payloadPos, codePos;
+			payloadPos = codePos = 0;
+			int row;
 			AxisCountsX[0] = Dimensions[0];
 			AxisCountsX[1] = Dimensions[1];
 			AxisCountsX[2] = Dimensions[2];
 			LineLengthsA = new int[AxisCountsX[2] * 2];
 			LineLengthsB = new int[AxisCountsX[2] * 2 * AxisCountsX[1]];
 
-			byte[] tmpi;
+			byte[] pixels;
 
-			for (sz = 0; sz < AxisCountsX[2]; ++sz) {
-				tmpi = Slices[sz].BytePixels;
-				LineLengthsA[sz * 2] = is_;
-				LineLengthsA[sz * 2 + 1] = in_;
-				for (vr = 0; vr < AxisCountsX[1]; ++vr) {
-					or = true;
+			for (slice = 0; slice < AxisCountsX[2]; ++slice) {
+				pixels = Slices[slice].BytePixels;
+				LineLengthsA[slice * 2] = codePos;
+				LineLengthsA[slice * 2 + 1] = payloadPos;
+				for (row = 0; row < AxisCountsX[1]; ++row) {
+					inZeroRun = true;
 					// Each line starts in a zero run with count 0. A line beginning with a nonzero
 					// voxel therefore emits a leading 0.
-					on = 0;
+					runLength = 0;
 					// Records where this line starts in both streams, so a renderer can jump
-					// straight to row vr of slice sz.
-					LineLengthsB[(sz * AxisCountsX[1] + vr) * 2] = is_;
-					LineLengthsB[(sz * AxisCountsX[1] + vr) * 2 + 1] = in_;
-					for (add = 0; add < AxisCountsX[0]; ++add) {
+					// straight to this row of this slice.
+					LineLengthsB[(slice * AxisCountsX[1] + row) * 2] = codePos;
+					LineLengthsB[(slice * AxisCountsX[1] + row) * 2 + 1] = payloadPos;
+					for (column = 0; column < AxisCountsX[0]; ++column) {
 						// The lookup result is a byte, so any nonzero mapped value counts as
 						// visible.
-						pe = A_0[tmpi[vr * im + add]];
-						if (or) {
-							if (pe == 0) {
+						mapped = lookup[pixels[row * width + column]];
+						if (inZeroRun) {
+							if (mapped == 0) {
 								// A count byte holds at most 255. A longer run is split into 255,
 								// then a 0-length run of the other kind, and counting restarts at
 								// 1, so the pairs stay aligned.
-								if (on > 254) {
-									CodeBuffer[is_] = 255;
-									++is_;
-									CodeBuffer[is_] = 0;
-									on = 1;
-									++is_;
+								if (runLength > 254) {
+									CodeBuffer[codePos] = 255;
+									++codePos;
+									CodeBuffer[codePos] = 0;
+									runLength = 1;
+									++codePos;
 								}
 								else {
-									++on;
+									++runLength;
 								}
 							}
 							else {
-								CodeBuffer[is_] = on;
-								++is_;
-								on = 1;
-								Payload[in_] = pe;
-								++in_;
-								or = false;
+								CodeBuffer[codePos] = runLength;
+								++codePos;
+								runLength = 1;
+								Payload[payloadPos] = mapped;
+								++payloadPos;
+								inZeroRun = false;
 							}
 						}
 						else {
-							if (pe != 0) {
-								if (on > 254) {
-									CodeBuffer[is_] = 255;
-									++is_;
-									CodeBuffer[is_] = 0;
-									on = 1;
-									++is_;
-									Payload[in_] = pe;
-									++in_;
+							if (mapped != 0) {
+								if (runLength > 254) {
+									CodeBuffer[codePos] = 255;
+									++codePos;
+									CodeBuffer[codePos] = 0;
+									runLength = 1;
+									++codePos;
+									Payload[payloadPos] = mapped;
+									++payloadPos;
 								}
 								else {
-									++on;
-									Payload[in_] = pe;
-									++in_;
+									++runLength;
+									Payload[payloadPos] = mapped;
+									++payloadPos;
 								}
 							}
 							else {
-								CodeBuffer[is_] = on;
-								++is_;
-								on = 1;
-								or = true;
+								CodeBuffer[codePos] = runLength;
+								++codePos;
+								runLength = 1;
+								inZeroRun = true;
 							}
 						}
 					}
 					// A line ending in a zero run gets a 0 nonzero count, so every line emits an
 					// even number of code bytes.
-					if (or) {
-						CodeBuffer[is_] = on;
-						++is_;
-						CodeBuffer[is_] = 0;
-						++is_;
+					if (inZeroRun) {
+						CodeBuffer[codePos] = runLength;
+						++codePos;
+						CodeBuffer[codePos] = 0;
+						++codePos;
 					}
 					else {
-						CodeBuffer[is_] = on;
-						++is_;
+						CodeBuffer[codePos] = runLength;
+						++codePos;
 					}
 				}
 			}
 			// Trims the shared scratch buffers to the used length.
-			CodeBytesA = new byte[is_];
-			PackedPlaneA = new byte[in_];
-			for (ahh = 0; ahh < is_; ahh++) {
-				CodeBytesA[ahh] = CodeBuffer[ahh];
+			CodeBytesA = new byte[codePos];
+			PackedPlaneA = new byte[payloadPos];
+			for (codeIndex = 0; codeIndex < codePos; codeIndex++) {
+				CodeBytesA[codeIndex] = CodeBuffer[codeIndex];
 			}
-			for (ahi = 0; ahi < in_; ahi++) {
-				PackedPlaneA[ahi] = Payload[ahi];
+			for (payloadIndex = 0; payloadIndex < payloadPos; payloadIndex++) {
+				PackedPlaneA[payloadIndex] = Payload[payloadIndex];
 			}
 			// Accumulates across all encodings, so the total covers every axis encoded.
-			EncodedSize += in_ + is_;
+			EncodedSize += payloadPos + codePos;
 		}
 		/// <summary>
-		/// Encodes with runs along the y axis (Dimensions[1]). Each line is one column sz within
-		/// slice vr, and the outer loop walks x. The code and payload format is the same as the
+		/// Encodes with runs along the y axis (Dimensions[1]). Each line is one column within
+		/// a slice, and the outer loop walks x. The code and payload format is the same as the
 		/// x-axis encoding.
 		/// </summary>
-		private void EncodeRleWordSlicesB(byte[] A_0) {
-			byte on = 1, pe = 0;
-			bool or = false;
-			ushort[] tmpi;
-			int im = Dimensions[0];
-			int add = 0, sz = 0, ahh = 0, ahi = 0, in_, is_;
-			in_ = is_ = 0;
-			int vr;
+		private void EncodeRleWordSlicesB(byte[] lookup) {
+			byte runLength = 1, mapped = 0;
+			bool inZeroRun = false;
+			ushort[] pixels;
+			int width = Dimensions[0];
+			int row = 0, column = 0, codeIndex = 0, payloadIndex = 0, payloadPos, codePos;
+			payloadPos = codePos = 0;
+			int slice;
 			AxisCountsZ[0] = Dimensions[1];
 			AxisCountsZ[1] = Dimensions[2];
 			AxisCountsZ[2] = Dimensions[0];
 			SegmentOffsetsF = new int[AxisCountsZ[2] * 2];
 			BlockOffsetsF = new int[AxisCountsZ[2] * 2 * AxisCountsZ[1]];
 
-			for (sz = 0; sz < AxisCountsZ[2]; ++sz) {
-				SegmentOffsetsF[sz * 2] = is_;
-				SegmentOffsetsF[sz * 2 + 1] = in_;
-				for (vr = 0; vr < AxisCountsZ[1]; ++vr) {
+			for (column = 0; column < AxisCountsZ[2]; ++column) {
+				SegmentOffsetsF[column * 2] = codePos;
+				SegmentOffsetsF[column * 2 + 1] = payloadPos;
+				for (slice = 0; slice < AxisCountsZ[1]; ++slice) {
 					// One line visits a single slice, so the pixel array is fetched per line.
-					tmpi = Slices[vr].UShortPixels;
-					or = true;
-					on = 0;
-					BlockOffsetsF[(sz * AxisCountsZ[1] + vr) * 2] = is_;
-					BlockOffsetsF[(sz * AxisCountsZ[1] + vr) * 2 + 1] = in_;
-					for (add = 0; add < AxisCountsZ[0]; ++add) {
-						// Row add, column sz of the slice, with row stride Dimensions[0].
-						pe = A_0[tmpi[add * im + sz]];
-						if (or) {
-							if (pe == 0) {
-								if (on > 254) {
-									CodeBuffer[is_] = 255;
-									++is_;
-									CodeBuffer[is_] = 0;
-									on = 1;
-									++is_;
+					pixels = Slices[slice].UShortPixels;
+					inZeroRun = true;
+					runLength = 0;
+					BlockOffsetsF[(column * AxisCountsZ[1] + slice) * 2] = codePos;
+					BlockOffsetsF[(column * AxisCountsZ[1] + slice) * 2 + 1] = payloadPos;
+					for (row = 0; row < AxisCountsZ[0]; ++row) {
+						// Element (row, column) of the slice, with row stride Dimensions[0].
+						mapped = lookup[pixels[row * width + column]];
+						if (inZeroRun) {
+							if (mapped == 0) {
+								if (runLength > 254) {
+									CodeBuffer[codePos] = 255;
+									++codePos;
+									CodeBuffer[codePos] = 0;
+									runLength = 1;
+									++codePos;
 								}
 								else {
-									++on;
+									++runLength;
 								}
 							}
 							else {
-								CodeBuffer[is_] = on;
-								++is_;
-								on = 1;
-								Payload[in_] = pe;
-								++in_;
-								or = false;
+								CodeBuffer[codePos] = runLength;
+								++codePos;
+								runLength = 1;
+								Payload[payloadPos] = mapped;
+								++payloadPos;
+								inZeroRun = false;
 							}
 						}
 						else {
-							if (pe != 0) {
-								if (on > 254) {
-									CodeBuffer[is_] = 255;
-									++is_;
-									CodeBuffer[is_] = 0;
-									on = 1;
-									++is_;
-									Payload[in_] = pe;
-									++in_;
+							if (mapped != 0) {
+								if (runLength > 254) {
+									CodeBuffer[codePos] = 255;
+									++codePos;
+									CodeBuffer[codePos] = 0;
+									runLength = 1;
+									++codePos;
+									Payload[payloadPos] = mapped;
+									++payloadPos;
 								}
 								else {
-									++on;
-									Payload[in_] = pe;
-									++in_;
+									++runLength;
+									Payload[payloadPos] = mapped;
+									++payloadPos;
 								}
 							}
 							else {
-								CodeBuffer[is_] = on;
-								++is_;
-								on = 1;
-								or = true;
+								CodeBuffer[codePos] = runLength;
+								++codePos;
+								runLength = 1;
+								inZeroRun = true;
 							}
 						}
 					}
-					if (or) {
-						CodeBuffer[is_] = on;
-						++is_;
-						CodeBuffer[is_] = 0;
-						++is_;
+					if (inZeroRun) {
+						CodeBuffer[codePos] = runLength;
+						++codePos;
+						CodeBuffer[codePos] = 0;
+						++codePos;
 					}
 					else {
-						CodeBuffer[is_] = on;
-						++is_;
+						CodeBuffer[codePos] = runLength;
+						++codePos;
 					}
 				}
 			}
-			CodeBytesC = new byte[is_];
-			PackedPlaneC = new byte[in_];
-			for (ahh = 0; ahh < is_; ahh++) {
-				CodeBytesC[ahh] = CodeBuffer[ahh];
+			CodeBytesC = new byte[codePos];
+			PackedPlaneC = new byte[payloadPos];
+			for (codeIndex = 0; codeIndex < codePos; codeIndex++) {
+				CodeBytesC[codeIndex] = CodeBuffer[codeIndex];
 			}
-			for (ahi = 0; ahi < in_; ahi++) {
-				PackedPlaneC[ahi] = Payload[ahi];
+			for (payloadIndex = 0; payloadIndex < payloadPos; payloadIndex++) {
+				PackedPlaneC[payloadIndex] = Payload[payloadIndex];
 			}
-			EncodedSize += in_ + is_;
+			EncodedSize += payloadPos + codePos;
 		}
 		/// <summary>
-		/// Encodes with runs across slices (z axis). Each line is the voxel at row sz, column vr
+		/// Encodes with runs across slices (z axis). Each line is the voxel at one row and column
 		/// traced through every slice.
 		/// </summary>
-		private void EncodeRleWordSlicesC(byte[] A_0) {
-			byte on = 1, pe = 0;
-			bool or = false;
-			int im = Dimensions[0];
-			int add = 0, sz = 0, ahh = 0, ahi = 0, in_, is_;
-			in_ = is_ = 0;
-			int vr;
+		private void EncodeRleWordSlicesC(byte[] lookup) {
+			byte runLength = 1, mapped = 0;
+			bool inZeroRun = false;
+			int width = Dimensions[0];
+			int slice = 0, row = 0, codeIndex = 0, payloadIndex = 0, payloadPos, codePos;
+			payloadPos = codePos = 0;
+			int column;
 			AxisCountsY[0] = Dimensions[2];
 			AxisCountsY[1] = Dimensions[0];
 			AxisCountsY[2] = Dimensions[1];
 			SegmentOffsetsE = new int[AxisCountsY[2] * 2];
 			BlockOffsetsE = new int[AxisCountsY[2] * 2 * AxisCountsY[1]];
 
-			ushort[] tmpi;
+			ushort[] pixels;
 
-			for (sz = 0; sz < AxisCountsY[2]; ++sz) {
-				SegmentOffsetsE[sz * 2] = is_;
-				SegmentOffsetsE[sz * 2 + 1] = in_;
-				for (vr = 0; vr < AxisCountsY[1]; ++vr) {
-					or = true;
-					on = 0;
-					BlockOffsetsE[(sz * AxisCountsY[1] + vr) * 2] = is_;
-					BlockOffsetsE[(sz * AxisCountsY[1] + vr) * 2 + 1] = in_;
-					for (add = 0; add < AxisCountsY[0]; ++add) {
+			for (row = 0; row < AxisCountsY[2]; ++row) {
+				SegmentOffsetsE[row * 2] = codePos;
+				SegmentOffsetsE[row * 2 + 1] = payloadPos;
+				for (column = 0; column < AxisCountsY[1]; ++column) {
+					inZeroRun = true;
+					runLength = 0;
+					BlockOffsetsE[(row * AxisCountsY[1] + column) * 2] = codePos;
+					BlockOffsetsE[(row * AxisCountsY[1] + column) * 2 + 1] = payloadPos;
+					for (slice = 0; slice < AxisCountsY[0]; ++slice) {
 						// Each step moves to another slice, so the pixel array is fetched per
 						// voxel.
-						tmpi = Slices[add].UShortPixels;
-						pe = A_0[(int)tmpi[sz * im + vr]];
-						if (or) {
-							if (pe == 0) {
-								if (on > 254) {
-									CodeBuffer[is_] = 255;
-									++is_;
-									CodeBuffer[is_] = 0;
-									on = 1;
-									++is_;
+						pixels = Slices[slice].UShortPixels;
+						mapped = lookup[(int)pixels[row * width + column]];
+						if (inZeroRun) {
+							if (mapped == 0) {
+								if (runLength > 254) {
+									CodeBuffer[codePos] = 255;
+									++codePos;
+									CodeBuffer[codePos] = 0;
+									runLength = 1;
+									++codePos;
 								}
 								else {
-									++on;
+									++runLength;
 								}
 							}
 							else {
-								CodeBuffer[is_] = on;
-								++is_;
-								on = 1;
-								Payload[in_] = pe;
-								++in_;
-								or = false;
+								CodeBuffer[codePos] = runLength;
+								++codePos;
+								runLength = 1;
+								Payload[payloadPos] = mapped;
+								++payloadPos;
+								inZeroRun = false;
 							}
 						}
 						else {
-							if (pe != 0) {
-								if (on > 254) {
-									CodeBuffer[is_] = 255;
-									++is_;
-									CodeBuffer[is_] = 0;
-									on = 1;
-									++is_;
-									Payload[in_] = pe;
-									++in_;
+							if (mapped != 0) {
+								if (runLength > 254) {
+									CodeBuffer[codePos] = 255;
+									++codePos;
+									CodeBuffer[codePos] = 0;
+									runLength = 1;
+									++codePos;
+									Payload[payloadPos] = mapped;
+									++payloadPos;
 								}
 								else {
-									++on;
-									Payload[in_] = pe;
-									++in_;
+									++runLength;
+									Payload[payloadPos] = mapped;
+									++payloadPos;
 								}
 							}
 							else {
-								CodeBuffer[is_] = on;
-								++is_;
-								on = 1;
-								or = true;
+								CodeBuffer[codePos] = runLength;
+								++codePos;
+								runLength = 1;
+								inZeroRun = true;
 							}
 						}
 					}
-					if (or) {
-						CodeBuffer[is_] = on;
-						++is_;
-						CodeBuffer[is_] = 0;
-						++is_;
+					if (inZeroRun) {
+						CodeBuffer[codePos] = runLength;
+						++codePos;
+						CodeBuffer[codePos] = 0;
+						++codePos;
 					}
 					else {
-						CodeBuffer[is_] = on;
-						++is_;
+						CodeBuffer[codePos] = runLength;
+						++codePos;
 					}
 				}
 			}
-			CodeBytesB = new byte[is_];
-			PackedPlaneB = new byte[in_];
-			for (ahh = 0; ahh < is_; ahh++) {
-				CodeBytesB[ahh] = CodeBuffer[ahh];
+			CodeBytesB = new byte[codePos];
+			PackedPlaneB = new byte[payloadPos];
+			for (codeIndex = 0; codeIndex < codePos; codeIndex++) {
+				CodeBytesB[codeIndex] = CodeBuffer[codeIndex];
 			}
-			for (ahi = 0; ahi < in_; ahi++) {
-				PackedPlaneB[ahi] = Payload[ahi];
+			for (payloadIndex = 0; payloadIndex < payloadPos; payloadIndex++) {
+				PackedPlaneB[payloadIndex] = Payload[payloadIndex];
 			}
-			EncodedSize += in_ + is_;
+			EncodedSize += payloadPos + codePos;
 		}
 		/// <summary>
-		/// Same as the byte x-axis encoding, but reads 16-bit pixels. A_0 must therefore cover
+		/// Same as the byte x-axis encoding, but reads 16-bit pixels. lookup must therefore cover
 		/// every ushort value that occurs.
 		/// </summary>
-		private void EncodeRleMixedSlices(byte[] A_0) {
-			byte on = 1, pe = 0;
-			bool or = false;
-			int im = Dimensions[0];
-			int add = 0, sz = 0, ahh = 0, ahi = 0, in_, is_;
-			in_ = is_ = 0;
-			int vr;
+		private void EncodeRleMixedSlices(byte[] lookup) {
+			byte runLength = 1, mapped = 0;
+			bool inZeroRun = false;
+			int width = Dimensions[0];
+			int column = 0, slice = 0, codeIndex = 0, payloadIndex = 0, payloadPos, codePos;
+			payloadPos = codePos = 0;
+			int row;
 			AxisCountsX[0] = Dimensions[0];
 			AxisCountsX[1] = Dimensions[1];
 			AxisCountsX[2] = Dimensions[2];
 			LineLengthsA = new int[AxisCountsX[2] * 2];
 			LineLengthsB = new int[AxisCountsX[2] * 2 * AxisCountsX[1]];
 
-			ushort[] tmpi;
-			for (sz = 0; sz < AxisCountsX[2]; ++sz) {
-				tmpi = Slices[sz].UShortPixels;
-				LineLengthsA[sz * 2] = is_;
-				LineLengthsA[sz * 2 + 1] = in_;
-				for (vr = 0; vr < AxisCountsX[1]; ++vr) {
-					or = true;
-					on = 0;
-					LineLengthsB[(sz * AxisCountsX[1] + vr) * 2] = is_;
-					LineLengthsB[(sz * AxisCountsX[1] + vr) * 2 + 1] = in_;
-					for (add = 0; add < AxisCountsX[0]; ++add) {
-						pe = A_0[tmpi[vr * im + add]];
-						if (or) {
-							if (pe == 0) {
-								if (on > 254) {
-									CodeBuffer[is_] = 255;
-									++is_;
-									CodeBuffer[is_] = 0;
-									on = 1;
-									++is_;
+			ushort[] pixels;
+			for (slice = 0; slice < AxisCountsX[2]; ++slice) {
+				pixels = Slices[slice].UShortPixels;
+				LineLengthsA[slice * 2] = codePos;
+				LineLengthsA[slice * 2 + 1] = payloadPos;
+				for (row = 0; row < AxisCountsX[1]; ++row) {
+					inZeroRun = true;
+					runLength = 0;
+					LineLengthsB[(slice * AxisCountsX[1] + row) * 2] = codePos;
+					LineLengthsB[(slice * AxisCountsX[1] + row) * 2 + 1] = payloadPos;
+					for (column = 0; column < AxisCountsX[0]; ++column) {
+						mapped = lookup[pixels[row * width + column]];
+						if (inZeroRun) {
+							if (mapped == 0) {
+								if (runLength > 254) {
+									CodeBuffer[codePos] = 255;
+									++codePos;
+									CodeBuffer[codePos] = 0;
+									runLength = 1;
+									++codePos;
 								}
 								else {
-									++on;
+									++runLength;
 								}
 							}
 							else {
-								CodeBuffer[is_] = on;
-								++is_;
-								on = 1;
-								Payload[in_] = pe;
-								++in_;
-								or = false;
+								CodeBuffer[codePos] = runLength;
+								++codePos;
+								runLength = 1;
+								Payload[payloadPos] = mapped;
+								++payloadPos;
+								inZeroRun = false;
 							}
 						}
 						else {
-							if (pe != 0) {
-								if (on > 254) {
-									CodeBuffer[is_] = 255;
-									++is_;
-									CodeBuffer[is_] = 0;
-									on = 1;
-									++is_;
-									Payload[in_] = pe;
-									++in_;
+							if (mapped != 0) {
+								if (runLength > 254) {
+									CodeBuffer[codePos] = 255;
+									++codePos;
+									CodeBuffer[codePos] = 0;
+									runLength = 1;
+									++codePos;
+									Payload[payloadPos] = mapped;
+									++payloadPos;
 								}
 								else {
-									++on;
-									Payload[in_] = pe;
-									++in_;
+									++runLength;
+									Payload[payloadPos] = mapped;
+									++payloadPos;
 								}
 							}
 							else {
-								CodeBuffer[is_] = on;
-								++is_;
-								on = 1;
-								or = true;
+								CodeBuffer[codePos] = runLength;
+								++codePos;
+								runLength = 1;
+								inZeroRun = true;
 							}
 						}
 					}
-					if (or) {
-						CodeBuffer[is_] = on;
-						++is_;
-						CodeBuffer[is_] = 0;
-						++is_;
+					if (inZeroRun) {
+						CodeBuffer[codePos] = runLength;
+						++codePos;
+						CodeBuffer[codePos] = 0;
+						++codePos;
 					}
 					else {
-						CodeBuffer[is_] = on;
-						++is_;
+						CodeBuffer[codePos] = runLength;
+						++codePos;
 					}
 				}
 			}
-			CodeBytesA = new byte[is_];
-			PackedPlaneA = new byte[in_];
-			for (ahh = 0; ahh < is_; ahh++) {
-				CodeBytesA[ahh] = CodeBuffer[ahh];
+			CodeBytesA = new byte[codePos];
+			PackedPlaneA = new byte[payloadPos];
+			for (codeIndex = 0; codeIndex < codePos; codeIndex++) {
+				CodeBytesA[codeIndex] = CodeBuffer[codeIndex];
 			}
-			for (ahi = 0; ahi < in_; ahi++) {
-				PackedPlaneA[ahi] = Payload[ahi];
+			for (payloadIndex = 0; payloadIndex < payloadPos; payloadIndex++) {
+				PackedPlaneA[payloadIndex] = Payload[payloadIndex];
 			}
-			EncodedSize += in_ + is_;
+			EncodedSize += payloadPos + codePos;
 		}
 		/// <summary>
 		/// AxisCountsY and AxisCountsZ must already hold the permuted dimensions before this is
