@@ -41,65 +41,65 @@ internal partial class VolumeRenderer : VolumeSliceLoader
     /// <summary>
     /// Sets all three axes to one interpolation mode.
     /// </summary>
-    public void SetInterpolation(InterpolationType3D A)
+    public void SetInterpolation(InterpolationType3D mode)
     {
-        this.InterpolationX = A;
-        this.InterpolationY = A;
-        this.InterpolationZ = A;
+        this.InterpolationX = mode;
+        this.InterpolationY = mode;
+        this.InterpolationZ = mode;
     }
 
-    public void SetInterpolationX(InterpolationType3D A)
+    public void SetInterpolationX(InterpolationType3D mode)
     {
-        this.InterpolationX = A;
+        this.InterpolationX = mode;
     }
 
-    public void SetInterpolationY(InterpolationType3D A)
+    public void SetInterpolationY(InterpolationType3D mode)
     {
-        this.InterpolationY = A;
+        this.InterpolationY = mode;
     }
 
-    public void SetInterpolationZ(InterpolationType3D A)
+    public void SetInterpolationZ(InterpolationType3D mode)
     {
-        this.InterpolationZ = A;
+        this.InterpolationZ = mode;
     }
 
     /// <summary>
-    /// Only the first three bytes of A are copied; A must hold at least three.
+    /// Only the first three bytes of color are copied; color must hold at least three.
     /// </summary>
-    public void SetColor(byte[] A)
+    public void SetColor(byte[] color)
     {
-        this.ColorBuffer[0] = A[0];
-        this.ColorBuffer[1] = A[1];
-        this.ColorBuffer[2] = A[2];
+        this.ColorBuffer[0] = color[0];
+        this.ColorBuffer[1] = color[1];
+        this.ColorBuffer[2] = color[2];
     }
 
-    public void SetScaleVector(float[] A)
+    public void SetScaleVector(float[] scale)
     {
-        this.ScaleVector[0] = A[0];
-        this.ScaleVector[1] = A[1];
-        this.ScaleVector[2] = A[2];
+        this.ScaleVector[0] = scale[0];
+        this.ScaleVector[1] = scale[1];
+        this.ScaleVector[2] = scale[2];
     }
 
-    public void SetViewNormal(float[] A)
+    public void SetViewNormal(float[] normal)
     {
-        this.ViewNormal[0] = A[0];
-        this.ViewNormal[1] = A[1];
-        this.ViewNormal[2] = A[2];
+        this.ViewNormal[0] = normal[0];
+        this.ViewNormal[1] = normal[1];
+        this.ViewNormal[2] = normal[2];
     }
 
     /// <summary>
     /// OpacityLimit and the worker's high threshold are set together so they always hold the same
     /// value.
     /// </summary>
-    internal void SetZoom2(float A)
+    internal void SetZoom2(float limit)
     {
-        this.OpacityLimit = A;
-        this.Reader.SetHighThreshold(A);
+        this.OpacityLimit = limit;
+        this.Reader.SetHighThreshold(limit);
     }
 
-    public void SetWorkerThickness(float A)
+    public void SetWorkerThickness(float threshold)
     {
-        this.Reader.SetLowThreshold(A);
+        this.Reader.SetLowThreshold(threshold);
     }
 
     public bool GetIsVisible()
@@ -107,9 +107,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         return this.IsVisible;
     }
 
-    public void SetIsVisible(bool A)
+    public void SetIsVisible(bool visible)
     {
-        this.IsVisible = A;
+        this.IsVisible = visible;
     }
 
     public float GetThickness()
@@ -117,9 +117,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         return this.Thickness;
     }
 
-    public void SetThickness(float A)
+    public void SetThickness(float thickness)
     {
-        this.Thickness = A;
+        this.Thickness = thickness;
     }
 
     public float GetOpacity()
@@ -127,9 +127,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         return this.Opacity;
     }
 
-    public void SetOpacity(float A)
+    public void SetOpacity(float opacity)
     {
-        this.Opacity = A;
+        this.Opacity = opacity;
     }
 
     public bool GetIsEnabled()
@@ -137,21 +137,21 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         return this.Enabled;
     }
 
-    public void SetIsEnabled(bool A)
+    public void SetIsEnabled(bool enabled)
     {
-        this.Enabled = A;
+        this.Enabled = enabled;
     }
 
-    public void ApplyStep(ColorTable A, float A_8)
+    public void ApplyStep(ColorTable colorTable, float level)
     {
-        this.Volume.Initialize(A, A_8);
+        this.Volume.Initialize(colorTable, level);
     }
 
     /// <summary>
     /// The worker is built last, because it reads the state set up before it.
     /// </summary>
-    public VolumeRenderer(DicomVolume A)
-        : base(A)
+    public VolumeRenderer(DicomVolume volume)
+        : base(volume)
     {
         this.OpacityLimit = 0.95f;
         BuildPlanes();
@@ -163,7 +163,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         GetDepthRange(this.RangeBounds);
         this.Reader = new RenderWorker(this);
         // The smallest spacing is the unit that ComputeVoxelSize divides by.
-        this.MinSpacing = (float)Math.Min(A.Spacing[0], Math.Min(A.Spacing[1], A.Spacing[2]));
+        this.MinSpacing = (float)Math.Min(volume.Spacing[0], Math.Min(volume.Spacing[1], volume.Spacing[2]));
     }
 
     /// <summary>
@@ -173,94 +173,94 @@ internal partial class VolumeRenderer : VolumeSliceLoader
     /// </summary>
     protected void BuildPlanes()
     {
-        float[] pe = new float[3]
+        float[] minZPoint = new float[3]
         {
             0f,
             0f,
             0f
         };
-        float[] A = new float[3]
+        float[] minZNormal = new float[3]
         {
             0f,
             0f,
             -1f
         };
-        float[] A_0 = new float[3];
-        float[] A_1 = new float[3]
+        float[] minXPoint = new float[3];
+        float[] minXNormal = new float[3]
         {
             -1f,
             0f,
             0f
         };
-        float[] A_2 = new float[3];
-        float[] A_3 = new float[3]
+        float[] minYPoint = new float[3];
+        float[] minYNormal = new float[3]
         {
             0f,
             -1f,
             0f
         };
-        float[] A_4 = new float[3]
+        float[] maxZPoint = new float[3]
         {
             0f,
             0f,
             this.Volume.Dimensions[2] - 1.01f
         };
-        float[] A_5 = new float[3]
+        float[] maxZNormal = new float[3]
         {
             0f,
             0f,
             1f
         };
-        float[] A_6 = new float[3]
+        float[] maxXPoint = new float[3]
         {
             this.Volume.Dimensions[0] - 1.01f,
             0f,
             0f
         };
-        float[] A_7 = new float[3]
+        float[] maxXNormal = new float[3]
         {
             1f,
             0f,
             0f
         };
-        float[] A_8 = new float[3]
+        float[] maxYPoint = new float[3]
         {
             0f,
             this.Volume.Dimensions[1] - 1.01f,
             0f
         };
-        float[] _A_ = new float[3]
+        float[] maxYNormal = new float[3]
         {
             0f,
             1f,
             0f
         };
         this.ClipPlanes = new ConvexVolume(6);
-        this.ClipPlanes.SetPlane(pe, A, 0);
-        this.ClipPlanes.SetPlane(A_0, A_1, 1);
-        this.ClipPlanes.SetPlane(A_2, A_3, 2);
-        this.ClipPlanes.SetPlane(A_4, A_5, 3);
-        this.ClipPlanes.SetPlane(A_6, A_7, 4);
-        this.ClipPlanes.SetPlane(A_8, _A_, 5);
+        this.ClipPlanes.SetPlane(minZPoint, minZNormal, 0);
+        this.ClipPlanes.SetPlane(minXPoint, minXNormal, 1);
+        this.ClipPlanes.SetPlane(minYPoint, minYNormal, 2);
+        this.ClipPlanes.SetPlane(maxZPoint, maxZNormal, 3);
+        this.ClipPlanes.SetPlane(maxXPoint, maxXNormal, 4);
+        this.ClipPlanes.SetPlane(maxYPoint, maxYNormal, 5);
         this.PlanesReady = true;
     }
 
     /// <summary>
-    /// Clips the ray from A to A_1 against the volume box and any extra slices, then counts whole
-    /// steps of A_3 along its dominant axis. Returns false when the ray misses or gives no whole
+    /// Clips the ray from start to end against the volume box and any extra slices, then counts whole
+    /// steps along its dominant axis. Returns false when the ray misses or gives no whole
     /// step.
     /// </summary>
-    private bool ComputeSliceCount(float[] A, float[] A_1, ref int A_2, float[] A_3)
+    private bool ComputeSliceCount(float[] start, float[] end, ref int count, float[] step)
     {
-        if (!this.ClipPlanes.Validate(A, A_1))
+        if (!this.ClipPlanes.Validate(start, end))
         {
             return false;
         }
         if (HasSlices)
         {
-            for (int num2 = 0; num2 < slices.Count; num2++)
+            for (int i = 0; i < slices.Count; i++)
             {
-                if (!slices[num2].Validate(A, A_1))
+                if (!slices[i].Validate(start, end))
                 {
                     return false;
                 }
@@ -269,32 +269,32 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         // The axis with the largest step component is used so the division is never by the
         // smallest component.
         int index = 0;
-        float num = Math.Abs(A_3[0]);
-        if (Math.Abs(A_3[1]) > num)
+        float largest = Math.Abs(step[0]);
+        if (Math.Abs(step[1]) > largest)
         {
-            num = Math.Abs(A_3[1]);
+            largest = Math.Abs(step[1]);
             index = 1;
         }
-        if (Math.Abs(A_3[2]) > num)
+        if (Math.Abs(step[2]) > largest)
         {
-            num = Math.Abs(A_3[2]);
+            largest = Math.Abs(step[2]);
             index = 2;
         }
         // Example: start 2, end 12, step 3 on that axis gives floor(10/3) = 3 steps.
-        A_2 = (int)Math.Floor((double)((A_1[index] - A[index]) / A_3[index]));
-        return A_2 > 0;
+        count = (int)Math.Floor((double)((end[index] - start[index]) / step[index]));
+        return count > 0;
     }
 
     /// <summary>
-    /// Rotates ViewNormal by angle A about axis A_1 and keeps it unit length.
+    /// Rotates ViewNormal by angle about axis and keeps it unit length.
     /// </summary>
-    public void RotateNormal(float A, float[] A_1)
+    public void RotateNormal(float angle, float[] axis)
     {
-        float[] array = new float[4];
-        GeometryMath.QuaternionFromAxisAngle(A_1, A, array);
-        float[] array2 = new float[9];
-        GeometryMath.QuaternionToMatrix3(array2, array);
-        float[] array3 = new float[4]
+        float[] vector = new float[4];
+        GeometryMath.QuaternionFromAxisAngle(axis, angle, vector);
+        float[] rotation = new float[9];
+        GeometryMath.QuaternionToMatrix3(rotation, vector);
+        float[] normal = new float[4]
         {
             this.ViewNormal[0],
             this.ViewNormal[1],
@@ -304,28 +304,28 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         // The 3x3 rotation is placed in a 4x4 matrix with w=0, so only the direction is rotated.
         GeometryMath.TransformVector4(new float[16]
         {
-            array2[0],
-            array2[1],
-            array2[2],
+            rotation[0],
+            rotation[1],
+            rotation[2],
             0f,
-            array2[3],
-            array2[4],
-            array2[5],
+            rotation[3],
+            rotation[4],
+            rotation[5],
             0f,
-            array2[6],
-            array2[7],
-            array2[8],
+            rotation[6],
+            rotation[7],
+            rotation[8],
             0f,
             0f,
             0f,
             0f,
             1f
-        }, array3, array);
+        }, normal, vector);
         // Normalizing removes the drift that builds up over repeated rotations.
-        GeometryMath.Normalize3(array);
-        this.ViewNormal[0] = array[0];
-        this.ViewNormal[1] = array[1];
-        this.ViewNormal[2] = array[2];
+        GeometryMath.Normalize3(vector);
+        this.ViewNormal[0] = vector[0];
+        this.ViewNormal[1] = vector[1];
+        this.ViewNormal[2] = vector[2];
     }
 
     /// <summary>
@@ -358,173 +358,173 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         }
     }
 
-    public void RenderSlices(byte[] A, int[] A_1, ColorTable A_2, int A_3)
+    public void RenderSlices(byte[] pixels, int[] size, ColorTable colorTable, int stride)
     {
         this.Volume.ApplyVolumeFlags(DicomVolume.ImageFlags.Gamma);
         this.Volume.BuildResampledCopies();
         PrepareState();
         // The render works on a copy, so the caller's table is not changed.
-        ColorTable w2 = new ColorTable(A_2);
+        ColorTable table = new ColorTable(colorTable);
         lock (this.LockHandle)
         {
-            Reader.RenderFrame(A, A_1, A_3, w2);
+            Reader.RenderFrame(pixels, size, stride, table);
         }
     }
 
-    public void RenderPlanes(byte[] A, int[] A_1, ColorTable A_2, int A_3)
+    public void RenderPlanes(byte[] pixels, int[] size, ColorTable colorTable, int stride)
     {
-        this.Volume.Initialize(A_2, Reader.AlphaCutoff);
+        this.Volume.Initialize(colorTable, Reader.AlphaCutoff);
         PrepareState();
         lock (this.LockHandle)
         {
-            Reader.Configure(A, A_1, A_3);
+            Reader.Configure(pixels, size, stride);
         }
     }
 
     /// <summary>
-    /// Returns the world length of a step of A voxels along the view direction, in units of the
-    /// smallest spacing. Example: spacing (1,1,2), view along z, A=1 gives 2.
+    /// Returns the world length of a step of step voxels along the view direction, in units of the
+    /// smallest spacing. Example: spacing (1,1,2), view along z, step=1 gives 2.
     /// </summary>
-    internal float ComputeVoxelSize(float A)
+    internal float ComputeVoxelSize(float step)
     {
-        float[] array = new float[3]
+        float[] direction = new float[3]
         {
             this.InverseViewProjection[8],
             this.InverseViewProjection[9],
             this.InverseViewProjection[10]
         };
-        GeometryMath.Normalize3(array);
-        array[0] *= this.Volume.Spacing[0] * A;
-        array[1] *= this.Volume.Spacing[1] * A;
-        array[2] *= this.Volume.Spacing[2] * A;
+        GeometryMath.Normalize3(direction);
+        direction[0] *= this.Volume.Spacing[0] * step;
+        direction[1] *= this.Volume.Spacing[1] * step;
+        direction[2] *= this.Volume.Spacing[2] * step;
         // Dividing by MinSpacing makes the result 1 when the step equals the finest voxel size.
-        return GeometryMath.Magnitude3(array) / this.MinSpacing;
+        return GeometryMath.Magnitude3(direction) / this.MinSpacing;
     }
 
-    public void RenderTimed(byte[] A, int[] A_1, float A_2, ColorTable A_3, int A_4)
+    public void RenderTimed(byte[] pixels, int[] size, float step, ColorTable colorTable, int stride)
     {
         this.Volume.ApplyVolumeFlags(DicomVolume.ImageFlags.Alpha);
-        ColorTable table = new ColorTable(A_3);
+        ColorTable table = new ColorTable(colorTable);
         // Opacity is corrected for the step length, so a longer step gives each sample more
         // opacity.
-        float scale = ComputeVoxelSize(A_2);
+        float scale = ComputeVoxelSize(step);
         table.ApplyGammaToA(scale);
         PrepareState();
         lock (this.LockHandle)
         {
-            ProcessSlices(A, A_1, A_2, table.GetValues(), A_4);
+            ProcessSlices(pixels, size, step, table.GetValues(), stride);
         }
     }
 
-    private void ProcessSlices(byte[] A, int[] A_1, float A_2, ColorRgba[] A_3, int A_4)
+    private void ProcessSlices(byte[] pixels, int[] size, float step, ColorRgba[] palette, int stride)
     {
         // Width is the shared row cursor, so it must be 0 before any worker is queued or rows
         // would be skipped.
         this.Width = 0;
-        OutputBuffer = A;
-        Palette = A_3;
-        Dimensions3 = A_1;
-        Height = A_4;
-        this.Scale = A_2;
+        OutputBuffer = pixels;
+        Palette = palette;
+        Dimensions3 = size;
+        Height = stride;
+        this.Scale = step;
         // Each event is created before its worker is queued, because the worker sets
         // Signals[index] when it finishes.
-        for (int num4 = 0; num4 < WorkerCount; num4++)
+        for (int i = 0; i < WorkerCount; i++)
         {
-            Signals[num4] = new ManualResetEvent(false);
+            Signals[i] = new ManualResetEvent(false);
             // The worker kind depends only on InterpolationX: a nonzero value takes the row
             // decoder, zero the alternate decoder.
             if (this.InterpolationX != 0)
             {
-                ThreadPool.QueueUserWorkItem(RunRowWorker, num4);
+                ThreadPool.QueueUserWorkItem(RunRowWorker, i);
             }
             else
             {
-                ThreadPool.QueueUserWorkItem(RunColumnWorker, num4);
+                ThreadPool.QueueUserWorkItem(RunColumnWorker, i);
             }
         }
         // Blocks until every worker has finished, so the output buffer is complete when this
         // method returns.
-        for (int num2 = 0; num2 < WorkerCount; num2++)
+        for (int i = 0; i < WorkerCount; i++)
         {
-            Signals[num2].WaitOne();
+            Signals[i].WaitOne();
         }
-        for (int num3 = 0; num3 < WorkerCount; num3++)
+        for (int i = 0; i < WorkerCount; i++)
         {
-            Signals[num3] = null;
+            Signals[i] = null;
         }
     }
 
-    private void RunRowWorker(object A_0)
+    private void RunRowWorker(object state)
     {
-        int num4 = (int)A_0;
+        int index = (int)state;
         // Each worker claims rows in blocks of 8 under SyncLock, so every row range is taken by
         // exactly one worker; Width doubles as the shared next-row cursor and must be reset before
         // workers start.
-        bool num5 = true;
-        int num6 = 8;
-        while (num5)
+        bool working = true;
+        int blockSize = 8;
+        while (working)
         {
-            int num2;
+            int start;
             lock (SyncLock)
             {
-                num2 = Width;
-                Width += num6;
+                start = Width;
+                Width += blockSize;
             }
             // A claim past Dimensions3[1] means every row is taken. Example with 20 rows: blocks
             // 0-8, 8-16, 16-20; the next claim gets 24 and the worker stops.
-            if (num2 < Dimensions3[1])
+            if (start < Dimensions3[1])
             {
-                int num3 = num2 + num6;
+                int stop = start + blockSize;
                 // The last block is cut to the row count, and the worker that takes it stops
                 // without claiming again.
-                if (num3 >= Dimensions3[1])
+                if (stop >= Dimensions3[1])
                 {
-                    num3 = Dimensions3[1];
-                    num5 = false;
+                    stop = Dimensions3[1];
+                    working = false;
                 }
-                DecodeBlockDispatch(num2, num3);
+                DecodeBlockDispatch(start, stop);
             }
             else
             {
-                num5 = false;
+                working = false;
             }
         }
         // ProcessSlices waits on this event, so it must be set on every exit path or the render
         // never returns.
-        if (Signals[num4] != null)
+        if (Signals[index] != null)
         {
-            Signals[num4].Set();
+            Signals[index].Set();
         }
     }
 
-    private void RunColumnWorker(object A_0)
+    private void RunColumnWorker(object state)
     {
-        int num5 = (int)A_0;
-        bool num4 = true;
-        int num2 = 8;
-        while (num4)
+        int index = (int)state;
+        bool working = true;
+        int blockSize = 8;
+        while (working)
         {
-            int num;
+            int start;
             lock (SyncLock)
             {
-                num = Width;
-                Width += num2;
+                start = Width;
+                Width += blockSize;
             }
-            if (num < Dimensions3[1])
+            if (start < Dimensions3[1])
             {
-                int num3 = num + num2;
-                if (num3 >= Dimensions3[1])
+                int stop = start + blockSize;
+                if (stop >= Dimensions3[1])
                 {
-                    num3 = Dimensions3[1];
-                    num4 = false;
+                    stop = Dimensions3[1];
+                    working = false;
                 }
-                DecodeBlockDispatchAlt(num, num3);
+                DecodeBlockDispatchAlt(start, stop);
             }
             else
             {
-                num4 = false;
+                working = false;
             }
         }
-        Signals[num5].Set();
+        Signals[index].Set();
     }
 }
