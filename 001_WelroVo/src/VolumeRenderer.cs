@@ -163,7 +163,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         GetDepthRange(this.RangeBounds);
         this.Reader = new RenderWorker(this);
         // The smallest spacing is the unit that ComputeVoxelSize divides by.
-        this.MinSpacing = (float)Math.Min(volume.Spacing[0], Math.Min(volume.Spacing[1], volume.Spacing[2]));
+        this.MinSpacing = Math.Min(volume.Spacing[0], Math.Min(volume.Spacing[1], volume.Spacing[2]));
     }
 
     /// <summary>
