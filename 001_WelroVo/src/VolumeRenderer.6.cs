@@ -7,13 +7,13 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 	{
 		private Exception workerError;
 
-		private float ShadeSample(float[] A_0, float[] A_1)
+		private float ShadeSample(float[] vector, float[] scale)
 		{
 			return GeometryMath.Magnitude3(new float[3]
 			{
-				A_1[0] * A_0[0],
-				A_1[1] * A_0[1],
-				A_0[2]
+				scale[0] * vector[0],
+				scale[1] * vector[1],
+				vector[2]
 			}) / Owner.MinSpacing;
 		}
 
@@ -71,9 +71,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			}
 		}
 
-		public void ProcessFront(object A_0)
+		public void ProcessFront(object state)
 		{
-			int index = (int)A_0;
+			int index = (int)state;
 			int format = Owner.PixelFormat;
 			try
 			{
@@ -108,9 +108,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 				WorkerEvents[index].Set();
 		}
 
-		public void ProcessBack(object A_0)
+		public void ProcessBack(object state)
 		{
-			int index = (int)A_0;
+			int index = (int)state;
 			int format = Owner.PixelFormat;
 			try
 			{
@@ -143,7 +143,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 				WorkerEvents[index].Set();
 		}
 
-		internal void RenderScanline(int A_0)
+		internal void RenderScanline(int index)
 		{
 			int width = Dimensions2[0];
 			int depth = Dimensions2[2];
@@ -166,7 +166,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 					int row = rowOffset + y;
 					// Rows are interleaved among workers by (row + index) mod count, so no two
 					// workers write the same cell and the accumulators need no locks.
-					if ((row + A_0) % workerCount != 0)
+					if ((row + index) % workerCount != 0)
 					{
 						// A skipped row still advances the voxel index by one row width, keeping
 						// it aligned with the slice.
