@@ -25,9 +25,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         /// index) modulo WorkerCount is zero, so no two workers write the same output row of a
         /// slice.
         /// </summary>
-        internal void RenderRays(Object A_0)
+        internal void RenderRays(Object state)
         {
-            int index = (int)A_0;
+            int index = (int)state;
             int sliceCount = this.Dimensions2[2];
 
             for (int step = 0; step < sliceCount; step++)
@@ -122,11 +122,11 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         /// Workers take blocks of BlockSize2 starting positions from the shared CompletedCount
         /// under SyncLock, so each block goes to one worker only.
         /// </summary>
-        public void RunWorker(object A_0)
+        public void RunWorker(object state)
         {
             bool working = true;
             int step = RenderWorker.BlockSize2;
-            int index = (int)A_0; // signals which worker event to raise when done
+            int index = (int)state; // signals which worker event to raise when done
             int size = this.BlockSize;
 
             while (working)
@@ -160,10 +160,10 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         }
 
         /// <summary>
-        /// A_1 gives the per-slice shift and A_0 the constant offset that RenderRays reads from
+        /// shift gives the per-slice shift and offset the constant offset that RenderRays reads from
         /// elements 8, 9, 12 and 13.
         /// </summary>
-        internal void SetScaleTranslation(float[] A_0, float[] A_1)
+        internal void SetScaleTranslation(float[] offset, float[] shift)
         {
             this.ViewMatrix[0] = 1.0f;
             this.ViewMatrix[1] = 0;
@@ -173,19 +173,19 @@ internal partial class VolumeRenderer : VolumeSliceLoader
             this.ViewMatrix[5] = 1.0f;
             this.ViewMatrix[6] = 0;
             this.ViewMatrix[7] = 0;
-            this.ViewMatrix[8] = A_1[0];
-            this.ViewMatrix[9] = A_1[1];
+            this.ViewMatrix[8] = shift[0];
+            this.ViewMatrix[9] = shift[1];
 
             this.ViewMatrix[10] = 1;
             this.ViewMatrix[11]=0;
-            this.ViewMatrix[12]=A_0[0];
-            this.ViewMatrix[13]=A_0[1];
+            this.ViewMatrix[12]=offset[0];
+            this.ViewMatrix[13]=offset[1];
 
             this.ViewMatrix[14] = 0;
             this.ViewMatrix[15] = 1.0f;
         }
 
-        internal void ComputeTransform(float [] A_0)
+        internal void ComputeTransform(float [] translation)
         {
             this.TransformMatrix[0]=this.SourceMatrix[0];
             this.TransformMatrix[1]=this.SourceMatrix[1];
@@ -193,33 +193,33 @@ internal partial class VolumeRenderer : VolumeSliceLoader
             this.TransformMatrix[3]=this.SourceMatrix[4];
             this.TransformMatrix[4]=this.SourceMatrix[5];
             this.TransformMatrix[5]=0;
-            // Folds the translation A_0 into the 3x3 affine, so the result matches SourceMatrix
-            // applied after moving by minus A_0.
-            this.TransformMatrix[6]=this.SourceMatrix[12]-A_0[0]*this.SourceMatrix[0]-A_0[1]*this.SourceMatrix[4];
-            this.TransformMatrix[7]=this.SourceMatrix[13]-A_0[0]*this.SourceMatrix[1]-A_0[1]*this.SourceMatrix[5];
+            // Folds the translation into the 3x3 affine, so the result matches SourceMatrix
+            // applied after moving by minus translation.
+            this.TransformMatrix[6]=this.SourceMatrix[12]-translation[0]*this.SourceMatrix[0]-translation[1]*this.SourceMatrix[4];
+            this.TransformMatrix[7]=this.SourceMatrix[13]-translation[0]*this.SourceMatrix[1]-translation[1]*this.SourceMatrix[5];
             this.TransformMatrix[8]=1.0f;
         }
         
-        internal void MapPoint(float [] A_0, float A_1, float A_2, float [] A_3, float [] A_4)  // Dealing with transforming coords
+        internal void MapPoint(float [] result, float x, float y, float [] origin, float [] scale)  // Dealing with transforming coords
         {
-            A_1 -= A_3[0];
-            A_1 /= A_4[0];
-            A_2 -= A_3[1];
-            A_2 /= A_4[1];
+            x -= origin[0];
+            x /= scale[0];
+            y -= origin[1];
+            y /= scale[1];
             
-            A_0[0]=this.InverseMatrix[0]*A_1+this.InverseMatrix[3]*A_2+this.InverseMatrix[6];
-            A_0[1]=this.InverseMatrix[1]*A_1+this.InverseMatrix[4]*A_2+this.InverseMatrix[7];
+            result[0]=this.InverseMatrix[0]*x+this.InverseMatrix[3]*y+this.InverseMatrix[6];
+            result[1]=this.InverseMatrix[1]*x+this.InverseMatrix[4]*y+this.InverseMatrix[7];
         }
 
-        internal void ComputeInverse(float[] A_0)
+        internal void ComputeInverse(float[] result)
         {
-            // E is the determinant of the in-plane 2x2 part. When E is zero, both outputs divide
+            // The determinant is that of the in-plane 2x2 part. When it is zero, both outputs divide
             // by zero.
-            float E = SourceMatrix[0]*SourceMatrix[5]-SourceMatrix[1]*SourceMatrix[4];
-            A_0[0] = (SourceMatrix[5]*SourceMatrix[8]-SourceMatrix[4]*SourceMatrix[9])/E;
-            A_0[1] = (SourceMatrix[0]*SourceMatrix[9]-SourceMatrix[1]*SourceMatrix[8])/E;
+            float determinant = SourceMatrix[0]*SourceMatrix[5]-SourceMatrix[1]*SourceMatrix[4];
+            result[0] = (SourceMatrix[5]*SourceMatrix[8]-SourceMatrix[4]*SourceMatrix[9])/determinant;
+            result[1] = (SourceMatrix[0]*SourceMatrix[9]-SourceMatrix[1]*SourceMatrix[8])/determinant;
 
-            if (E>0)
+            if (determinant>0)
             {
                 this.IsInvertible=true;
             }
@@ -233,9 +233,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         /// Each case must also copy the matching axis counts into Dimensions2, because RenderRays
         /// takes slice, row and column counts from it.
         /// </summary>
-        internal void LoadMatrix(int A_0)
+        internal void LoadMatrix(int orientation)
         {            
-            switch (A_0)
+            switch (orientation)
             {
             case 0:
                 ReadOrientationA();
@@ -254,22 +254,22 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 
         internal void ReadOrientationA()
         {
-            float[] f0 = { 0, 1, 0, 0,
+            float[] permutation = { 0, 1, 0, 0,
                            0, 0, 1, 0,
                            1, 0, 0, 0,
                            0, 0, 0, 1 };
             
-            GeometryMath.MultiplyMatrix4(this.SourceMatrix, this.Owner.ViewProjection, f0);
+            GeometryMath.MultiplyMatrix4(this.SourceMatrix, this.Owner.ViewProjection, permutation);
         }
 
         internal void ReadOrientationB()
         {
-            float[] f0 = { 0, 0, 1, 0,
+            float[] permutation = { 0, 0, 1, 0,
                            1, 0, 0, 0,
                            0, 1, 0, 0,
                            0, 0, 0, 1 };
 
-            GeometryMath.MultiplyMatrix4(SourceMatrix, this.Owner.ViewProjection, f0);
+            GeometryMath.MultiplyMatrix4(SourceMatrix, this.Owner.ViewProjection, permutation);
         }
 
         internal void CopyHardwareMatrix()
@@ -284,14 +284,14 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         /// </summary>
         internal int PrepareVolume()
         {
-            float f0,f1,f2,f3;
+            float minorA,minorB,minorC,largest;
 
-            f0=Math.Abs(Owner.ViewProjection[4]*Owner.ViewProjection[9]-Owner.ViewProjection[5]*Owner.ViewProjection[8]);
-            f1=Math.Abs(Owner.ViewProjection[1]*Owner.ViewProjection[8]-Owner.ViewProjection[0]*Owner.ViewProjection[9]);
-            f2=Math.Abs(Owner.ViewProjection[0]*Owner.ViewProjection[5]-Owner.ViewProjection[1]*Owner.ViewProjection[4]);
-            f3=Math.Max(f0,Math.Max(f1,f2));
+            minorA=Math.Abs(Owner.ViewProjection[4]*Owner.ViewProjection[9]-Owner.ViewProjection[5]*Owner.ViewProjection[8]);
+            minorB=Math.Abs(Owner.ViewProjection[1]*Owner.ViewProjection[8]-Owner.ViewProjection[0]*Owner.ViewProjection[9]);
+            minorC=Math.Abs(Owner.ViewProjection[0]*Owner.ViewProjection[5]-Owner.ViewProjection[1]*Owner.ViewProjection[4]);
+            largest=Math.Max(minorA,Math.Max(minorB,minorC));
 
-            if (f3==f0)
+            if (largest==minorA)
             {
                 this.SliceVoxels = Owner.Volume.FrameSetC;
                 this.ColorSamples = Owner.Volume.ColorTable;
@@ -301,7 +301,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
                 this.Indices = Owner.Volume.LookupB;
                 return 0;
             }
-            if (f3==f1)
+            if (largest==minorB)
             {
                 this.SliceVoxels = Owner.Volume.SliceRanges;
                 this.ColorSamples = Owner.Volume.ColumnSlices;
@@ -311,7 +311,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
                 this.Indices = Owner.Volume.LookupC;
                 return 1;
             }
-            if (f3==f2)
+            if (largest==minorC)
             {
                 this.SliceVoxels = Owner.Volume.FrameSetA;
                 this.ColorSamples = Owner.Volume.CompactVoxelsByte;
@@ -333,27 +333,27 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         /// <summary>
         /// Case 2 keeps the identity axis order, so the stages are not called.
         /// </summary>
-        internal void BuildIndexTable(int A_0)
+        internal void BuildIndexTable(int orientation)
         {
-            int[] A_1 = new int[3];
-            switch (A_0)
+            int[] axisOrder = new int[3];
+            switch (orientation)
             {
             case 0:
-                A_1[0] = 1;
-                A_1[1] = 2;
-                A_1[2] = 0;
+                axisOrder[0] = 1;
+                axisOrder[1] = 2;
+                axisOrder[2] = 0;
                 break;
             case 1:
-                A_1[0] = 2;
-                A_1[1] = 0;
-                A_1[2] = 1;
+                axisOrder[0] = 2;
+                axisOrder[1] = 0;
+                axisOrder[2] = 1;
                 break;
             case 2:
                 return;
             }
 
-            for (int num = 0; num < Stages.Count; num++)
-                Stages[num].SetViewport(A_1);
+            for (int i = 0; i < Stages.Count; i++)
+                Stages[i].SetViewport(axisOrder);
         }
 
         internal void ApplyTransferFunctions()
