@@ -12,16 +12,16 @@ abstract class VolumeSliceLoader : VolumeSlicer
     protected List<CameraBase> slices = new List<CameraBase>();
     internal int WorkerCount = 1;
 
-    protected VolumeSliceLoader(WelroVo.DicomVolume A_0) : base(A_0)
+    protected VolumeSliceLoader(WelroVo.DicomVolume volume) : base(volume)
     {
     }
 
 	internal abstract VolumeRaycaster.RaycastBase Processor { get; }
 
-	public int AddSlice(CameraBase A_0)
+	public int AddSlice(CameraBase slice)
 	{
-		slices.Add(A_0);
-		Processor.AddStage(A_0);
+		slices.Add(slice);
+		Processor.AddStage(slice);
 		HasSlices = true;
 		// Returns the new count, so the first slice added yields 1.
 		return slices.Count;
@@ -38,12 +38,12 @@ abstract class VolumeSliceLoader : VolumeSlicer
 		HasSlices = slices.Count > 0;
 	}
 
-	public void SetWorkerCount(int A_0)
+	public void SetWorkerCount(int count)
 	{
-		WorkerCount = A_0;
+		WorkerCount = count;
 		// Replaces the wait-signal array with one empty slot per worker; earlier signals are
 		// dropped, not disposed.
 		Signals = new System.Threading.ManualResetEvent[WorkerCount];
-		Processor.AllocateEvents(A_0);
+		Processor.AllocateEvents(count);
 	}
 }
