@@ -10,22 +10,22 @@ internal struct ColorRgba
     /// <summary>
     /// Each byte channel is divided by 255, so 255 gives 1.0 and 128 gives about 0.502.
     /// </summary>
-    public ColorRgba(Color A_0)
+    public ColorRgba(Color color)
     {
-        this.Alpha=(float)A_0.A/(float)255;
-        this.Red=(float)A_0.R/(float)255;
-        this.Green=(float)A_0.G/(float)255;
-        this.Blue=(float)A_0.B/(float)255;
+        this.Alpha=(float)color.A/(float)255;
+        this.Red=(float)color.R/(float)255;
+        this.Green=(float)color.G/(float)255;
+        this.Blue=(float)color.B/(float)255;
     }
 
     /// <summary>
     /// The argument order is alpha, red, green, blue.
     /// </summary>
-    public ColorRgba(float A_0, float A_1, float A_2, float A_3)
+    public ColorRgba(float alpha, float red, float green, float blue)
     {
-        this.Alpha=A_0;
-        this.Red=A_1;
-        this.Green=A_2;
-        this.Blue=A_3;
+        this.Alpha=alpha;
+        this.Red=red;
+        this.Green=green;
+        this.Blue=blue;
     }
 }
