@@ -146,10 +146,10 @@ internal static class FunctionalGroupTemplates
         /// Shorthand for an attribute that is its own context and is required, the same as
         /// PerFrameEntry(k, k, true).
         /// </summary>
-        public PerFrameEntry(Keyword A_0)
+        public PerFrameEntry(Keyword keyword)
         {
-            ContextKeyword = A_0;
-            PrimaryKeyword = A_0;
+            ContextKeyword = keyword;
+            PrimaryKeyword = keyword;
             IsRequired = true;
         }
 
@@ -157,11 +157,11 @@ internal static class FunctionalGroupTemplates
         /// The argument order differs from the assignment order: the first argument is the primary
         /// keyword and the second the context keyword.
         /// </summary>
-        public PerFrameEntry(Keyword A_0, Keyword A_1, bool A_2)
+        public PerFrameEntry(Keyword primary, Keyword context, bool required)
         {
-            ContextKeyword = A_1;
-            PrimaryKeyword = A_0;
-            IsRequired = A_2;
+            ContextKeyword = context;
+            PrimaryKeyword = primary;
+            IsRequired = required;
         }
     }
 
@@ -194,24 +194,24 @@ internal static class FunctionalGroupTemplates
             private set { modality = value; }
         }
 
-        public SharedEntry(Keyword A_0, bool A_1, string A_2, List<PerFrameEntry> A_3)
+        public SharedEntry(Keyword sequence, bool perFrame, string modalityFilter, List<PerFrameEntry> entries)
         {
-            SequenceKeyword = A_0;
+            SequenceKeyword = sequence;
             // The caller's list is stored by reference, replacing the empty list from the field
             // initializer, so later changes to that list show up here. Passing null leaves
             // KeywordEntries null.
-            KeywordEntries = A_3;
-            IsPerFrame = A_1;
-            Modality = A_2;
+            KeywordEntries = entries;
+            IsPerFrame = perFrame;
+            Modality = modalityFilter;
         }
 
-        internal bool MatchesModality(string A_0)
+        internal bool MatchesModality(string modalityName)
         {
             // A null Modality means the sequence applies to every modality, so a null argument
             // only matches such entries. Otherwise the match is an exact, case-sensitive string
             // comparison: "CT" matches but "ct" does not.
             if (Modality != null)
-                return Modality == A_0;
+                return Modality == modalityName;
             return true;
         }
     }
