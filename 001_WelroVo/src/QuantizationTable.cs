@@ -12,21 +12,21 @@ internal class QuantizationTable
 		this.Values = DicomUtilities.AllocateUShorts(80L);
 		if (precision != 0)
 		{
-			byte[] array = DicomUtilities.AllocateBytes(128L);
-			ReadFully(stream, array, 128);
+			byte[] entries = DicomUtilities.AllocateBytes(128L);
+			ReadFully(stream, entries, 128);
 			for (int i = 0; i < 64; i++)
 			{
 				// High byte first: bytes 0x01,0x00 give 256.
-				this.Values[i] = (ushort)(((int)array[i * 2] << 8) + (int)array[i * 2 + 1]);
+				this.Values[i] = (ushort)(((int)entries[i * 2] << 8) + (int)entries[i * 2 + 1]);
 			}
 		}
 		else
 		{
-			byte[] array2 = DicomUtilities.AllocateBytes(64L);
-			ReadFully(stream, array2, 64);
+			byte[] entries = DicomUtilities.AllocateBytes(64L);
+			ReadFully(stream, entries, 64);
 			for (int j = 0; j < 64; j++)
 			{
-				this.Values[j] = (ushort)array2[j];
+				this.Values[j] = (ushort)entries[j];
 			}
 		}
 	}
@@ -35,14 +35,14 @@ internal class QuantizationTable
 	{
 		this.Precision = precision;
 		this.Values = DicomUtilities.AllocateUShorts(64L);
-		ushort num;
+		ushort maxValue;
 		if (precision == 0)
 		{
-			num = byte.MaxValue;
+			maxValue = byte.MaxValue;
 		}
 		else
 		{
-			num = ushort.MaxValue;
+			maxValue = ushort.MaxValue;
 		}
 		for (int i = 0; i < 64; i++)
 		{
@@ -53,9 +53,9 @@ internal class QuantizationTable
 			{
 				this.Values[i] = 1;
 			}
-			if (this.Values[i] > num)
+			if (this.Values[i] > maxValue)
 			{
-				this.Values[i] = num;
+				this.Values[i] = maxValue;
 			}
 		}
 	}
