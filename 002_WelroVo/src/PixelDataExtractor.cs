@@ -16,153 +16,153 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 
 	public void Receive(object pixels, string syntax, WelroVo.DicomDataSet dataSet, bool copy)
 	{
-		Array[] array = pixels as Array[];
-		if (array != null)
+		Array[] frames = pixels as Array[];
+		if (frames != null)
 		{
 			// A frame array must hold exactly one entry per frame; any other count raises error
 			// 503.
-			if (array.Length == dataSet.FrameCount)
+			if (frames.Length == dataSet.FrameCount)
 			{
-				this.ProcessFrameArrays(array, dataSet);
+				this.ProcessFrameArrays(frames, dataSet);
 				return;
 			}
 			throw new DicomException((DataElementCodec)null, 503);
 		}
-		byte[] array14 = pixels as byte[];
-		if (array14 != null)
+		byte[] bytes = pixels as byte[];
+		if (bytes != null)
 		{
 			// A byte buffer is copied only when copy is set; ushort and uint buffers are passed on
 			// as they are.
 			if (!copy)
 			{
-				this.ProcessTypedFrames<byte>(array14, dataSet);
+				this.ProcessTypedFrames<byte>(bytes, dataSet);
 				return;
 			}
-			int num16 = array14.Length;
-			byte[] array15 = DicomHelpers.CreateByteArray((long)num16);
-			Array.Copy(array14, array15, num16);
-			this.ProcessTypedFrames<byte>(array15, dataSet);
+			int length = bytes.Length;
+			byte[] duplicate = DicomHelpers.CreateByteArray((long)length);
+			Array.Copy(bytes, duplicate, length);
+			this.ProcessTypedFrames<byte>(duplicate, dataSet);
 			return;
 		}
-		byte[,] array2 = pixels as byte[,];
-		if (array2 != null)
+		byte[,] byteMatrix = pixels as byte[,];
+		if (byteMatrix != null)
 		{
-			byte[] array3 = DicomHelpers.CreateByteArray((long)array2.Length);
-			uint num = 0u;
+			byte[] flatBytes = DicomHelpers.CreateByteArray((long)byteMatrix.Length);
+			uint position = 0u;
 			// The first index varies fastest, so the buffer is filled in column-major order rather
 			// than the row-major order of a C# array.
-			for (int i = array2.GetLowerBound(1); i <= array2.GetUpperBound(1); i++)
+			for (int i = byteMatrix.GetLowerBound(1); i <= byteMatrix.GetUpperBound(1); i++)
 			{
-				for (int j = array2.GetLowerBound(0); j <= array2.GetUpperBound(0); j++)
+				for (int j = byteMatrix.GetLowerBound(0); j <= byteMatrix.GetUpperBound(0); j++)
 				{
-					array3[num] = array2[j, i];
-					num += 1u;
+					flatBytes[position] = byteMatrix[j, i];
+					position += 1u;
 				}
 			}
-			this.ProcessTypedFrames<byte>(array3, dataSet);
+			this.ProcessTypedFrames<byte>(flatBytes, dataSet);
 			return;
 		}
-		byte[,,] array4 = pixels as byte[,,];
-		if (array4 != null)
+		byte[,,] byteCube = pixels as byte[,,];
+		if (byteCube != null)
 		{
-			byte[] array5 = DicomHelpers.CreateByteArray((long)array4.Length);
-			uint num2 = 0u;
+			byte[] flatBytes = DicomHelpers.CreateByteArray((long)byteCube.Length);
+			uint position = 0u;
 			// For three dimensions the last index is the outermost and the first is the innermost,
 			// matching the two-dimensional case.
-			for (int k = array4.GetLowerBound(2); k <= array4.GetUpperBound(2); k++)
+			for (int k = byteCube.GetLowerBound(2); k <= byteCube.GetUpperBound(2); k++)
 			{
-				for (int l = array4.GetLowerBound(1); l <= array4.GetUpperBound(1); l++)
+				for (int l = byteCube.GetLowerBound(1); l <= byteCube.GetUpperBound(1); l++)
 				{
-					for (int m = array4.GetLowerBound(0); m <= array4.GetUpperBound(0); m++)
+					for (int m = byteCube.GetLowerBound(0); m <= byteCube.GetUpperBound(0); m++)
 					{
-						array5[num2] = array4[m, l, k];
-						num2 += 1u;
+						flatBytes[position] = byteCube[m, l, k];
+						position += 1u;
 					}
 				}
 			}
-			this.ProcessTypedFrames<byte>(array5, dataSet);
+			this.ProcessTypedFrames<byte>(flatBytes, dataSet);
 			return;
 		}
-		ushort[] array16 = pixels as ushort[];
-		if (array16 != null)
+		ushort[] words = pixels as ushort[];
+		if (words != null)
 		{
-			this.ProcessTypedFrames<ushort>(array16, dataSet);
+			this.ProcessTypedFrames<ushort>(words, dataSet);
 			return;
 		}
-		ushort[,] array8 = pixels as ushort[,];
-		if (array8 != null)
+		ushort[,] wordMatrix = pixels as ushort[,];
+		if (wordMatrix != null)
 		{
-			ushort[] array9 = DicomHelpers.CreateUShortArray((long)array8.Length);
-			uint num6 = 0u;
-			for (int num7 = array8.GetLowerBound(1); num7 <= array8.GetUpperBound(1); num7++)
+			ushort[] flatWords = DicomHelpers.CreateUShortArray((long)wordMatrix.Length);
+			uint position = 0u;
+			for (int i = wordMatrix.GetLowerBound(1); i <= wordMatrix.GetUpperBound(1); i++)
 			{
-				for (int num8 = array8.GetLowerBound(0); num8 <= array8.GetUpperBound(0); num8++)
+				for (int j = wordMatrix.GetLowerBound(0); j <= wordMatrix.GetUpperBound(0); j++)
 				{
-					array9[num6] = array8[num8, num7];
-					num6 += 1u;
+					flatWords[position] = wordMatrix[j, i];
+					position += 1u;
 				}
 			}
-			this.ProcessTypedFrames<ushort>(array9, dataSet);
+			this.ProcessTypedFrames<ushort>(flatWords, dataSet);
 			return;
 		}
-		ushort[,,] array6 = pixels as ushort[,,];
-		if (array6 != null)
+		ushort[,,] wordCube = pixels as ushort[,,];
+		if (wordCube != null)
 		{
-			ushort[] array7 = DicomHelpers.CreateUShortArray((long)array6.Length);
-			uint num3 = 0u;
-			for (int n = array6.GetLowerBound(2); n <= array6.GetUpperBound(2); n++)
+			ushort[] flatWords = DicomHelpers.CreateUShortArray((long)wordCube.Length);
+			uint position = 0u;
+			for (int k = wordCube.GetLowerBound(2); k <= wordCube.GetUpperBound(2); k++)
 			{
-				for (int num4 = array6.GetLowerBound(1); num4 <= array6.GetUpperBound(1); num4++)
+				for (int l = wordCube.GetLowerBound(1); l <= wordCube.GetUpperBound(1); l++)
 				{
-					for (int num5 = array6.GetLowerBound(0); num5 <= array6.GetUpperBound(0); num5++)
+					for (int m = wordCube.GetLowerBound(0); m <= wordCube.GetUpperBound(0); m++)
 					{
-						array7[num3] = array6[num5, num4, n];
-						num3 += 1u;
+						flatWords[position] = wordCube[m, l, k];
+						position += 1u;
 					}
 				}
 			}
-			this.ProcessTypedFrames<ushort>(array7, dataSet);
+			this.ProcessTypedFrames<ushort>(flatWords, dataSet);
 			return;
 		}
-		uint[] array17 = pixels as uint[];
-		if (array17 != null)
+		uint[] ints = pixels as uint[];
+		if (ints != null)
 		{
-			this.ProcessTypedFrames<uint>(array17, dataSet);
+			this.ProcessTypedFrames<uint>(ints, dataSet);
 			return;
 		}
-		uint[,] array12 = pixels as uint[,];
-		if (array12 != null)
+		uint[,] intMatrix = pixels as uint[,];
+		if (intMatrix != null)
 		{
-			uint[] array13 = DicomHelpers.CreateUIntArray((long)array12.Length);
-			uint num13 = 0u;
-			for (int num14 = array12.GetLowerBound(1); num14 <= array12.GetUpperBound(1); num14++)
+			uint[] flatInts = DicomHelpers.CreateUIntArray((long)intMatrix.Length);
+			uint position = 0u;
+			for (int i = intMatrix.GetLowerBound(1); i <= intMatrix.GetUpperBound(1); i++)
 			{
-				for (int num15 = array12.GetLowerBound(0); num15 <= array12.GetUpperBound(0); num15++)
+				for (int j = intMatrix.GetLowerBound(0); j <= intMatrix.GetUpperBound(0); j++)
 				{
-					array13[num13] = array12[num15, num14];
-					num13 += 1u;
+					flatInts[position] = intMatrix[j, i];
+					position += 1u;
 				}
 			}
-			this.ProcessTypedFrames<uint>(array13, dataSet);
+			this.ProcessTypedFrames<uint>(flatInts, dataSet);
 			return;
 		}
-		uint[,,] array10 = pixels as uint[,,];
-		if (array10 != null)
+		uint[,,] intCube = pixels as uint[,,];
+		if (intCube != null)
 		{
-			uint[] array11 = DicomHelpers.CreateUIntArray((long)array10.Length);
-			uint num9 = 0u;
-			for (int num10 = array10.GetLowerBound(2); num10 <= array10.GetUpperBound(2); num10++)
+			uint[] flatInts = DicomHelpers.CreateUIntArray((long)intCube.Length);
+			uint position = 0u;
+			for (int k = intCube.GetLowerBound(2); k <= intCube.GetUpperBound(2); k++)
 			{
-				for (int num11 = array10.GetLowerBound(1); num11 <= array10.GetUpperBound(1); num11++)
+				for (int l = intCube.GetLowerBound(1); l <= intCube.GetUpperBound(1); l++)
 				{
-					for (int num12 = array10.GetLowerBound(0); num12 <= array10.GetUpperBound(0); num12++)
+					for (int m = intCube.GetLowerBound(0); m <= intCube.GetUpperBound(0); m++)
 					{
-						array11[num9] = array10[num12, num11, num10];
-						num9 += 1u;
+						flatInts[position] = intCube[m, l, k];
+						position += 1u;
 					}
 				}
 			}
-			this.ProcessTypedFrames<uint>(array11, dataSet);
+			this.ProcessTypedFrames<uint>(flatInts, dataSet);
 			return;
 		}
 		// Only byte, ushort and uint arrays of rank 1 to 3, or an Array[] of frames, are accepted.
@@ -182,29 +182,29 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 
 	internal virtual void ProcessTypedFrames<T>(T[] pixels, WelroVo.DicomDataSet dataSet) where T : struct
 	{
-		uint num = dataSet.NativeFrameLength;
+		uint nativeFrameLength = dataSet.NativeFrameLength;
 		uint expandedFrameLength = dataSet.ExpandedFrameLength;
 		int frameCount = dataSet.FrameCount;
 		int elementSize = Marshal.SizeOf(typeof(T));
 		// The length check compares byte counts rounded up to even, because pixel data is padded
 		// to an even length; for example 3 frames of 5 bytes (15) match a 16-byte buffer.
-		bool flag = ((long)frameCount * expandedFrameLength + 1L & -2L) == (pixels.Length * elementSize + 1 & -2);
-		uint num2;
-		bool flag2;
-		if (flag)
+		bool matches = ((long)frameCount * expandedFrameLength + 1L & -2L) == (pixels.Length * elementSize + 1 & -2);
+		uint frameLength;
+		bool isNative;
+		if (matches)
 		{
-			num2 = expandedFrameLength;
-			flag2 = false;
+			frameLength = expandedFrameLength;
+			isNative = false;
 		}
 		else
 		{
 			// The fallback accepts a buffer sized for all native frames, and the frames are then
 			// split by native length, after which ProcessUncompressed is called.
-			flag = ((long)frameCount * num + 1L & -2L) == (pixels.Length * elementSize + 1 & -2);
-			num2 = num;
-			flag2 = true;
+			matches = ((long)frameCount * nativeFrameLength + 1L & -2L) == (pixels.Length * elementSize + 1 & -2);
+			frameLength = nativeFrameLength;
+			isNative = true;
 		}
-		if (!flag)
+		if (!matches)
 		{
 			// This is raised only when the buffer matches neither the expanded size of all frames
 			// nor the native frame length.
@@ -221,15 +221,15 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		{
 			for (int i = 0; i < frameCount; i++)
 			{
-				// Each frame gets its own array of num2 / elementSize elements; for example a
+				// Each frame gets its own array of frameLength / elementSize elements; for example a
 				// 512-byte frame of ushort gives 256 elements, starting at element i * 256.
 				// The frame keeps the caller's element type, so short[] data read as ushort[] stays short[].
-				T[] array = (T[])Array.CreateInstance(pixels.GetType().GetElementType(), (long)num2 / elementSize);
-				DicomHelpers.CopyElements<T>(pixels, i * (long)num2 / elementSize, array, 0, (long)num2 / elementSize);
-				this.ProcessFrame(array, i, dataSet);
+				T[] frame = (T[])Array.CreateInstance(pixels.GetType().GetElementType(), (long)frameLength / elementSize);
+				DicomHelpers.CopyElements<T>(pixels, i * (long)frameLength / elementSize, frame, 0, (long)frameLength / elementSize);
+				this.ProcessFrame(frame, i, dataSet);
 			}
 		}
-		if (flag2)
+		if (isNative)
 		{
 			this.ProcessUncompressed(dataSet);
 		}
@@ -238,12 +238,12 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 	internal override uint ReadFrame(DataElementCodec codec, ScanMode mode, WelroVo.DicomDataSet dataSet, uint length)
 	{
 		bool shouldBe = dataSet.ShouldBe422;
-		uint num2 = dataSet.NativeFrameLength;
+		uint frameLength = dataSet.NativeFrameLength;
 		// A zero native length is replaced by the stated element length only when the
 		// "UseStatedPixelLength" setting is enabled.
-		if (num2 == 0u && DicomGlobal.GetRegWord("UseStatedPixelLength") > 0)
+		if (frameLength == 0u && DicomGlobal.GetRegWord("UseStatedPixelLength") > 0)
 		{
-			num2 = length;
+			frameLength = length;
 		}
 		int frameCount = dataSet.FrameCount;
 		uint expectedLength;
@@ -255,7 +255,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		}
 		else
 		{
-			expectedLength = (uint)((long)num2 * frameCount + 1L & -2L);
+			expectedLength = (uint)((long)frameLength * frameCount + 1L & -2L);
 		}
 		if (length < expectedLength)
 		{
@@ -267,57 +267,57 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 				throw new DicomException(502);
 			}
 			Logger.LogMessage((ILoggable)codec, LogLevel.L_WARN, "Pixel data appears short");
-			num2 = length;
+			frameLength = length;
 			frameCount = 1;
 		}
-		uint num = 0u;
+		uint total = 0u;
 		// Any mode other than Default reads the data without building per-frame arrays, so
 		// ProcessFrames and ProcessFrame are not called.
 		if (mode != ScanMode.Default)
 		{
 			if (mode == ScanMode.Small || mode == ScanMode.Large)
 			{
-				num += this.TransferFrames(codec, mode, dataSet);
+				total += this.TransferFrames(codec, mode, dataSet);
 			}
 			else
 			{
-				num += length;
+				total += length;
 			}
-			return num;
+			return total;
 		}
 		this.ProcessFrames(frameCount, dataSet);
 		// PixelRepresentation 0 marks unsigned samples, so the buffers use unsigned element types.
-		bool flag = dataSet.PixelRepresentation == 0;
+		bool unsigned = dataSet.PixelRepresentation == 0;
 		for (int i = 0; i < frameCount; i++)
 		{
-			Array array;
+			Array frame;
 			if (dataSet.BitsAllocated <= 8)
 			{
-				array = DicomHelpers.CreateArray<byte>((long)num2);
+				frame = DicomHelpers.CreateArray<byte>((long)frameLength);
 			}
 			else if (dataSet.BitsAllocated <= 16)
 			{
-				if (flag)
+				if (unsigned)
 				{
-					array = DicomHelpers.CreateArray<ushort>((long)(num2 / 2u));
+					frame = DicomHelpers.CreateArray<ushort>((long)(frameLength / 2u));
 				}
 				else
 				{
-					array = DicomHelpers.CreateArray<short>((long)(num2 / 2u));
+					frame = DicomHelpers.CreateArray<short>((long)(frameLength / 2u));
 				}
 			}
-			else if (flag)
+			else if (unsigned)
 			{
-				array = DicomHelpers.CreateArray<uint>((long)(num2 / 4u));
+				frame = DicomHelpers.CreateArray<uint>((long)(frameLength / 4u));
 			}
 			else
 			{
-				array = DicomHelpers.CreateArray<int>((long)(num2 / 4u));
+				frame = DicomHelpers.CreateArray<int>((long)(frameLength / 4u));
 			}
 			int position = 0;
 			uint frameOffset = codec.isBigEndian ? (uint)this.GetFrameLength(dataSet) : 0u;
-			num += codec.WriteArray(mode, array, ref position, num2, TagKind.Default2, frameOffset);
-			this.ProcessFrame(array, i, dataSet);
+			total += codec.WriteArray(mode, frame, ref position, frameLength, TagKind.Default2, frameOffset);
+			this.ProcessFrame(frame, i, dataSet);
 			AssociationWorker worker = codec as AssociationWorker;
 			// Frame events are raised only for the outer data set, and numbering starts at 1.
 			if (worker != null && codec.GetNestingLevel() == 0)
@@ -331,17 +331,17 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		}
 		// Bytes left beyond the frames, such as padding, are still read so that the stream stays
 		// aligned with the next element.
-		if ((long)num2 * frameCount < (long)length)
+		if ((long)frameLength * frameCount < (long)length)
 		{
-			long remaining = (long)length - (long)num2 * frameCount;
+			long remaining = (long)length - (long)frameLength * frameCount;
 			byte[] buffer = DicomHelpers.CreateArray<byte>(remaining);
 			int bufferPosition = 0;
-			num += codec.WriteArray(mode, buffer, ref bufferPosition, (uint)remaining, TagKind.Default2, 0u);
+			total += codec.WriteArray(mode, buffer, ref bufferPosition, (uint)remaining, TagKind.Default2, 0u);
 		}
 		if (shouldBe)
 		{
 			this.ProcessUncompressed(dataSet);
 		}
-		return num;
+		return total;
 	}
 }
