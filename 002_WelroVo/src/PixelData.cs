@@ -12,34 +12,34 @@ internal abstract class UncompressedPixelData2 : PixelDataProvider
     internal override PixelDataProvider Subset(IEnumerable<uint> frameNumbers, DicomDataSet dataSet)
     {
         PixelFrameStore store = new PixelFrameStore();
-        List<Array> arrayList = new List<Array>();
+        List<Array> frames = new List<Array>();
         foreach (uint frameNumber in frameNumbers)
-            arrayList.Add(this.CreateFrame((int)frameNumber, dataSet, null, true).Pixels);
-        store.Frames = arrayList.ToArray();
+            frames.Add(this.CreateFrame((int)frameNumber, dataSet, null, true).Pixels);
+        store.Frames = frames.ToArray();
         return store;
     }
 
     protected byte[] ReorderColorBytes(byte[] source, DicomDataSet dataSet)
     {
         int length = (int)dataSet.ExpandedFrameLength;
-        int index1 = 0;
-        int index2 = 0;
-        byte[] numArray = DicomHelpers.CreateByteArray((long)length);
+        int sourceIndex = 0;
+        int targetIndex = 0;
+        byte[] result = DicomHelpers.CreateByteArray((long)length);
         // Each pass turns 4 source bytes (Y1, Cb, Cr, Y2 by position) into 6 output bytes, two
         // full pixels sharing one colour pair. With an expanded length of 600 that is 100 passes
         // reading 400 source bytes; the source must hold at least two thirds of the expanded
         // length.
-        for (uint num = 0; num < length / 6; num++)
+        for (uint pass = 0; pass < length / 6; pass++)
         {
-            numArray[index2++] = source[index1];
-            numArray[index2++] = source[index1 + 2];
-            numArray[index2++] = source[index1 + 3];
-            numArray[index2++] = source[index1 + 1];
-            numArray[index2++] = source[index1 + 2];
-            numArray[index2++] = source[index1 + 3];
-            index1 += 4;
+            result[targetIndex++] = source[sourceIndex];
+            result[targetIndex++] = source[sourceIndex + 2];
+            result[targetIndex++] = source[sourceIndex + 3];
+            result[targetIndex++] = source[sourceIndex + 1];
+            result[targetIndex++] = source[sourceIndex + 2];
+            result[targetIndex++] = source[sourceIndex + 3];
+            sourceIndex += 4;
         }
-        return numArray;
+        return result;
     }
 
     internal override uint GetFrameLength(DicomDataSet dataSet)
@@ -51,12 +51,12 @@ internal abstract class UncompressedPixelData2 : PixelDataProvider
 
     internal override uint GetFrameOffset(DicomDataSet dataSet, string transferSyntax)
     {
-        long num = dataSet.NativeFrameLength * dataSet.FrameCount;
-        if (num >= 4294967296L)
+        long total = dataSet.NativeFrameLength * dataSet.FrameCount;
+        if (total >= 4294967296L)
             throw new DicomException((DataElementCodec)null, 706);
         // Rounds the total up to an even byte count, so 3 frames of 5 bytes give 16. Totals of 4
         // GiB or more cannot fit the 32-bit result and raise error 706 instead.
-        return (uint)(num + 1L & -2L);
+        return (uint)(total + 1L & -2L);
     }
 
     protected UncompressedPixelData2()
@@ -98,16 +98,16 @@ internal class PixelDataWrapper : UncompressedPixelData2, PixelDataProvider.IFra
 
     internal override uint GetFrameOffset(DicomDataSet dataSet, string transferSyntax)
     {
-        long num;
+        long total;
         // For bit depths that are not whole bytes the frames are packed as bits: 3 frames of 100
         // bits give (300 + 15) / 8 = 39, masked down to 38.
         if ((dataSet.BitsAllocated & 7) != 0)
-            num = ((long)dataSet.BasicExpandedFrameLengthInBits * dataSet.FrameCount + 15L) / 8L & -2L;
+            total = ((long)dataSet.BasicExpandedFrameLengthInBits * dataSet.FrameCount + 15L) / 8L & -2L;
         else
-            num = dataSet.NativeFrameLength * dataSet.FrameCount;
-        if (num >= 4294967296L)
+            total = dataSet.NativeFrameLength * dataSet.FrameCount;
+        if (total >= 4294967296L)
             throw new DicomException((DataElementCodec)null, 706);
-        return (uint)(num + 1L & -2L);
+        return (uint)(total + 1L & -2L);
     }
 
     internal override string GetPhotometricInterpretation(DicomDataSet dataSet) => this.state.GetText(dataSet);
@@ -208,7 +208,7 @@ internal class StreamPixelData : UncompressedPixelData2
       DicomDataSet dataSet,
       uint length)
     {
-        uint num1 = 0;
+        uint total = 0;
         // Pixel data values occupy an even number of bytes, so an odd length is padded by one
         // before it is skipped or recorded.
         if ((length & 1U) != 0U)
@@ -219,22 +219,22 @@ internal class StreamPixelData : UncompressedPixelData2
             // The pixel bytes are not loaded here: the stream is remembered with the reader's
             // current position as the start offset, and the reader skips past the value.
             this.SetStream(dataSet.OurFileStream ?? reader.OpenStream(), reader.bytesRead, 0L);
-            uint num2 = length;
-            reader.bytesRead += num2;
+            uint valueLength = length;
+            reader.bytesRead += valueLength;
             if (reader.HasMoreData())
             {
                 // Reading resumes after the pixel data so that any following elements are still
                 // parsed.
-                reader.ReadFrom(this.startOffset + num2, mode);
+                reader.ReadFrom(this.startOffset + valueLength, mode);
                 reader.ReserveSegment(TagKind.Default2, 16U);
             }
-            num1 += num2;
+            total += valueLength;
         }
         else if (mode == ScanMode.Small || mode == ScanMode.Large)
-            num1 += this.TransferFrames(codec, mode, dataSet);
+            total += this.TransferFrames(codec, mode, dataSet);
         else
-            num1 += length;
-        return num1;
+            total += length;
+        return total;
     }
 
     internal void SetStream(Stream stream, long offset, long stride)
