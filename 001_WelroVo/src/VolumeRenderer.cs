@@ -407,8 +407,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
         ColorTable table = new ColorTable(colorTable);
         // Opacity is corrected for the step length, so a longer step gives each sample more
         // opacity.
-        float scale = ComputeVoxelSize(step);
-        table.ApplyGammaToA(scale);
+        table.ApplyGammaToA(ComputeVoxelSize(step));
         PrepareState();
         lock (this.LockHandle)
         {
