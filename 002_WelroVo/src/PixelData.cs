@@ -150,8 +150,7 @@ internal class StreamPixelData : UncompressedPixelData2
 
     internal void OpenFile(string path, long offset, long stride, string transferSyntax)
     {
-        FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-        this.SetStream(stream, offset, stride);
+        this.SetStream(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read), offset, stride);
         this.bigEndian = transferSyntax == (string)DicomUIDs.TransferSyntaxes.ExplicitVRBigEndian;
     }
 
