@@ -1,10 +1,10 @@
 /// <summary>
-/// Lighting factors of one encoded surface normal for the red (a), green (b) and blue (c)
+/// Lighting factors of one encoded surface normal for the red, green and blue
 /// channels, used by the CPU volume renderers.
 /// </summary>
 internal struct ChannelScale
 {
-    public float a;
-    public float b;
-    public float c;
+    public float Red;
+    public float Green;
+    public float Blue;
 }

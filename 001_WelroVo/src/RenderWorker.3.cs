@@ -98,9 +98,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 
                             // Stored channels are bytes scaled to 0..1, then multiplied per index
                             // by the colour table and offset by a bias.
-                            this.Accumulators[pixel].Red += weight * (this.ColorSamples[sample].Green / 255f * scale.a + bias);
-                            this.Accumulators[pixel].Green += weight * (this.ColorSamples[sample].Blue / 255f * scale.b + bias);
-                            this.Accumulators[pixel].Blue += weight * (this.ColorSamples[sample].Alpha / 255f * scale.c + bias);
+                            this.Accumulators[pixel].Red += weight * (this.ColorSamples[sample].Green / 255f * scale.Red + bias);
+                            this.Accumulators[pixel].Green += weight * (this.ColorSamples[sample].Blue / 255f * scale.Green + bias);
+                            this.Accumulators[pixel].Blue += weight * (this.ColorSamples[sample].Alpha / 255f * scale.Blue + bias);
                             this.Accumulators[pixel].Opacity += weight;
                         }
 

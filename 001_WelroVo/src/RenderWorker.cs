@@ -182,9 +182,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
                 // the per-channel factors and one bias for all three channels.
                 ushort lutIndex = Indices[index];
                 float bias = Biases[lutIndex];
-                Accumulators[cell].Red += contribution * (Colors[colorIndex].Red * ColorLut[lutIndex].a + bias);
-                Accumulators[cell].Green += contribution * (Colors[colorIndex].Green * ColorLut[lutIndex].b + bias);
-                Accumulators[cell].Blue += contribution * (Colors[colorIndex].Blue * ColorLut[lutIndex].c + bias);
+                Accumulators[cell].Red += contribution * (Colors[colorIndex].Red * ColorLut[lutIndex].Red + bias);
+                Accumulators[cell].Green += contribution * (Colors[colorIndex].Green * ColorLut[lutIndex].Green + bias);
+                Accumulators[cell].Blue += contribution * (Colors[colorIndex].Blue * ColorLut[lutIndex].Blue + bias);
                 Accumulators[cell].Opacity += contribution;
             }
         }
@@ -198,9 +198,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
             // The output is premultiplied: each channel is (colour * factor + bias) * weight, so
             // the bilinear blend mixes colours in proportion to opacity.
             target.Alpha = Colors[colorIndex].Alpha;
-            target.Red = (Colors[colorIndex].Red * scale.a + bias) * target.Alpha;
-            target.Green = (Colors[colorIndex].Green * scale.b + bias) * target.Alpha;
-            target.Blue = (Colors[colorIndex].Blue * scale.c + bias) * target.Alpha;
+            target.Red = (Colors[colorIndex].Red * scale.Red + bias) * target.Alpha;
+            target.Green = (Colors[colorIndex].Green * scale.Green + bias) * target.Alpha;
+            target.Blue = (Colors[colorIndex].Blue * scale.Blue + bias) * target.Alpha;
         }
     }
 }

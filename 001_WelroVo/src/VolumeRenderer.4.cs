@@ -83,9 +83,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
                     // Each corner's colour uses its own label's scale and offset. It is weighted
                     // by that corner's alpha before blending, so transparent corners do not tint
                     // the result.
-                    cornerRed[k] = (cornerColor[k].Red * scale.a + offset) * cornerAlpha[k];
-                    cornerGreen[k] = (cornerColor[k].Green * scale.b + offset) * cornerAlpha[k];
-                    cornerBlue[k] = (cornerColor[k].Blue * scale.c + offset) * cornerAlpha[k];
+                    cornerRed[k] = (cornerColor[k].Red * scale.Red + offset) * cornerAlpha[k];
+                    cornerGreen[k] = (cornerColor[k].Green * scale.Green + offset) * cornerAlpha[k];
+                    cornerBlue[k] = (cornerColor[k].Blue * scale.Blue + offset) * cornerAlpha[k];
                 }
                 float sampleRed = TrilinearBlend(cornerRed, fx, fy, fz);
                 float sampleGreen = TrilinearBlend(cornerGreen, fx, fy, fz);
@@ -171,9 +171,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
                 int label = labels[voxelIndex];
                 ChannelScale scale = this.Slabs[label];
                 float offset = this.ScratchBuffer[label];
-                float sampleRed = (voxel.Red * scale.a + offset) * alpha;
-                float sampleGreen = (voxel.Green * scale.b + offset) * alpha;
-                float sampleBlue = (voxel.Blue * scale.c + offset) * alpha;
+                float sampleRed = (voxel.Red * scale.Red + offset) * alpha;
+                float sampleGreen = (voxel.Green * scale.Green + offset) * alpha;
+                float sampleBlue = (voxel.Blue * scale.Blue + offset) * alpha;
                 float remaining = 1f - accumulated;
                 blue += remaining * sampleBlue;
                 green += remaining * sampleGreen;

@@ -78,9 +78,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader {
             Slabs = new ChannelScale[32768];
         }
         for (int i = 0; i < 32768; i++) {
-            Slabs[i].a = 1f;
-            Slabs[i].b = 1f;
-            Slabs[i].c = 1f;
+            Slabs[i].Red = 1f;
+            Slabs[i].Green = 1f;
+            Slabs[i].Blue = 1f;
         }
     }
 
@@ -119,14 +119,14 @@ internal partial class VolumeRenderer : VolumeSliceLoader {
                 float diffuse = GeometryMath.Dot3(direction, light);
                 // The diffuse term is scaled per channel and offset by 1, so a normal facing the
                 // light brightens the sample and one facing away darkens it.
-                Slabs[front].a = diffuse * ScaleVector[0] + 1f;
-                Slabs[front].b = diffuse * ScaleVector[1] + 1f;
-                Slabs[front].c = diffuse * ScaleVector[2] + 1f;
+                Slabs[front].Red = diffuse * ScaleVector[0] + 1f;
+                Slabs[front].Green = diffuse * ScaleVector[1] + 1f;
+                Slabs[front].Blue = diffuse * ScaleVector[2] + 1f;
                 direction[2] = -direction[2];
                 diffuse = GeometryMath.Dot3(direction, light);
-                Slabs[back].a = diffuse * ScaleVector[0] + 1f;
-                Slabs[back].b = diffuse * ScaleVector[1] + 1f;
-                Slabs[back].c = diffuse * ScaleVector[2] + 1f;
+                Slabs[back].Red = diffuse * ScaleVector[0] + 1f;
+                Slabs[back].Green = diffuse * ScaleVector[1] + 1f;
+                Slabs[back].Blue = diffuse * ScaleVector[2] + 1f;
                 direction[0] += step;
                 front++;
                 back++;
@@ -135,10 +135,10 @@ internal partial class VolumeRenderer : VolumeSliceLoader {
         // Entries whose first channel fell below 1 are reset to 1 in all three channels. Only
         // channel a is tested, so unlit normals never darken the image.
         for (int i = 0; i < 32768; i++) {
-            if (Slabs[i].a < 1f) {
-                Slabs[i].a = 1f;
-                Slabs[i].b = 1f;
-                Slabs[i].c = 1f;
+            if (Slabs[i].Red < 1f) {
+                Slabs[i].Red = 1f;
+                Slabs[i].Green = 1f;
+                Slabs[i].Blue = 1f;
             }
         }
     }

@@ -189,9 +189,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 							float weight = (1f - Accumulators[cell].Opacity) * alpha;
 							ushort normal = Indices[voxel];
 							float bias = Biases[normal];
-							Accumulators[cell].Red += weight * (Colors[colorIndex].Red * ColorLut[normal].a + bias);
-							Accumulators[cell].Green += weight * (Colors[colorIndex].Green * ColorLut[normal].b + bias);
-							Accumulators[cell].Blue += weight * (Colors[colorIndex].Blue * ColorLut[normal].c + bias);
+							Accumulators[cell].Red += weight * (Colors[colorIndex].Red * ColorLut[normal].Red + bias);
+							Accumulators[cell].Green += weight * (Colors[colorIndex].Green * ColorLut[normal].Green + bias);
+							Accumulators[cell].Blue += weight * (Colors[colorIndex].Blue * ColorLut[normal].Blue + bias);
 							Accumulators[cell].Opacity += weight;
 						}
 					}

@@ -154,9 +154,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 				float weight = transparency * alpha;
 				int lutIndex = Indices[voxel];
 				float bias = Biases[lutIndex];
-				Accumulators[cell].Red += weight * (Colors[colorIndex].Red * ColorLut[lutIndex].a + bias);
-				Accumulators[cell].Green += weight * (Colors[colorIndex].Green * ColorLut[lutIndex].b + bias);
-				Accumulators[cell].Blue += weight * (Colors[colorIndex].Blue * ColorLut[lutIndex].c + bias);
+				Accumulators[cell].Red += weight * (Colors[colorIndex].Red * ColorLut[lutIndex].Red + bias);
+				Accumulators[cell].Green += weight * (Colors[colorIndex].Green * ColorLut[lutIndex].Green + bias);
+				Accumulators[cell].Blue += weight * (Colors[colorIndex].Blue * ColorLut[lutIndex].Blue + bias);
 				Accumulators[cell].Opacity += weight;
 			}
 		}
@@ -192,9 +192,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			float bias = Biases[lutIndex];
 			ColorRgba sample = default(ColorRgba);
 			sample.Alpha = Colors[colorIndex].Alpha;
-			sample.Red = (Colors[colorIndex].Red * scale.a + bias) * sample.Alpha;
-			sample.Green = (Colors[colorIndex].Green * scale.b + bias) * sample.Alpha;
-			sample.Blue = (Colors[colorIndex].Blue * scale.c + bias) * sample.Alpha;
+			sample.Red = (Colors[colorIndex].Red * scale.Red + bias) * sample.Alpha;
+			sample.Green = (Colors[colorIndex].Green * scale.Green + bias) * sample.Alpha;
+			sample.Blue = (Colors[colorIndex].Blue * scale.Blue + bias) * sample.Alpha;
 			return sample;
 		}
 	}

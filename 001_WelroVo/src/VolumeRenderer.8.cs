@@ -59,9 +59,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 							float weight = (1f - Accumulators[cell].Opacity) * alpha;
 							ushort index = Indices[voxel];
 							float bias = Biases[index];
-							Accumulators[cell].Red += weight * (Colors[colorIndex].Red * ColorLut[index].a + bias);
-							Accumulators[cell].Green += weight * (Colors[colorIndex].Green * ColorLut[index].b + bias);
-							Accumulators[cell].Blue += weight * (Colors[colorIndex].Blue * ColorLut[index].c + bias);
+							Accumulators[cell].Red += weight * (Colors[colorIndex].Red * ColorLut[index].Red + bias);
+							Accumulators[cell].Green += weight * (Colors[colorIndex].Green * ColorLut[index].Green + bias);
+							Accumulators[cell].Blue += weight * (Colors[colorIndex].Blue * ColorLut[index].Blue + bias);
 							Accumulators[cell].Opacity += weight;
 						}
 					}

@@ -94,9 +94,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 							weight = remaining * opacity;
 							scale = ColorLut[(int)cell.ColorIndex];
 							bias = Biases[(int)cell.ColorIndex];
-							this.Accumulators[target].Red += weight * (cell.Weight * scale.a + bias);
-							this.Accumulators[target].Green += weight * (cell.Red * scale.b + bias);
-							this.Accumulators[target].Blue += weight * (cell.Green * scale.c + bias);
+							this.Accumulators[target].Red += weight * (cell.Weight * scale.Red + bias);
+							this.Accumulators[target].Green += weight * (cell.Red * scale.Green + bias);
+							this.Accumulators[target].Blue += weight * (cell.Green * scale.Blue + bias);
 							this.Accumulators[target].Opacity += weight;
 						}
 					}
@@ -124,9 +124,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 						weight = remaining * opacity;
 						scale = ColorLut[(int)cell.ColorIndex];
 						bias = Biases[(int)cell.ColorIndex];
-						this.Accumulators[target].Red += weight * (cell.Weight * scale.a + bias);
-						this.Accumulators[target].Green += weight * (cell.Red * scale.b + bias);
-						this.Accumulators[target].Blue += weight * (cell.Green * scale.c + bias);
+						this.Accumulators[target].Red += weight * (cell.Weight * scale.Red + bias);
+						this.Accumulators[target].Green += weight * (cell.Red * scale.Green + bias);
+						this.Accumulators[target].Blue += weight * (cell.Green * scale.Blue + bias);
 						this.Accumulators[target].Opacity += weight;
 					}
 					target++;
@@ -155,33 +155,33 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 						// is why the accumulation below adds remaining * colour without
 						// multiplying by alpha again.
 						nearLeft.Alpha = cell.Blue;
-						nearLeft.Red = (cell.Weight * scale.a + bias) * nearLeft.Alpha;
-						nearLeft.Green = (cell.Red * scale.b + bias) * nearLeft.Alpha;
-						nearLeft.Blue = (cell.Green * scale.c + bias) * nearLeft.Alpha;
+						nearLeft.Red = (cell.Weight * scale.Red + bias) * nearLeft.Alpha;
+						nearLeft.Green = (cell.Red * scale.Green + bias) * nearLeft.Alpha;
+						nearLeft.Blue = (cell.Green * scale.Blue + bias) * nearLeft.Alpha;
 
 						cell = this.VectorMath[near + 1];
 						scale = ColorLut[(int)cell.ColorIndex];
 						bias = Biases[(int)cell.ColorIndex];
 						nearRight.Alpha = cell.Blue;
-						nearRight.Red = (cell.Weight * scale.a + bias) * nearRight.Alpha;
-						nearRight.Green = (cell.Red * scale.b + bias) * nearRight.Alpha;
-						nearRight.Blue = (cell.Green * scale.c + bias) * nearRight.Alpha;
+						nearRight.Red = (cell.Weight * scale.Red + bias) * nearRight.Alpha;
+						nearRight.Green = (cell.Red * scale.Green + bias) * nearRight.Alpha;
+						nearRight.Blue = (cell.Green * scale.Blue + bias) * nearRight.Alpha;
 
 						cell = this.VectorMath[far];
 						scale = ColorLut[(int)cell.ColorIndex];
 						bias = Biases[(int)cell.ColorIndex];
 						farLeft.Alpha = cell.Blue;
-						farLeft.Red = (cell.Weight * scale.a + bias) * farLeft.Alpha;
-						farLeft.Green = (cell.Red * scale.b + bias) * farLeft.Alpha;
-						farLeft.Blue = (cell.Green * scale.c + bias) * farLeft.Alpha;
+						farLeft.Red = (cell.Weight * scale.Red + bias) * farLeft.Alpha;
+						farLeft.Green = (cell.Red * scale.Green + bias) * farLeft.Alpha;
+						farLeft.Blue = (cell.Green * scale.Blue + bias) * farLeft.Alpha;
 
 						cell = this.VectorMath[far + 1];
 						scale = ColorLut[(int)cell.ColorIndex];
 						bias = Biases[(int)cell.ColorIndex];
 						farRight.Alpha = cell.Blue;
-						farRight.Red = (cell.Weight * scale.a + bias) * farRight.Alpha;
-						farRight.Green = (cell.Red * scale.b + bias) * farRight.Alpha;
-						farRight.Blue = (cell.Green * scale.c + bias) * farRight.Alpha;
+						farRight.Red = (cell.Weight * scale.Red + bias) * farRight.Alpha;
+						farRight.Green = (cell.Red * scale.Green + bias) * farRight.Alpha;
+						farRight.Blue = (cell.Green * scale.Blue + bias) * farRight.Alpha;
 
 						// Bilinear sampling: blend across columns in both rows, then blend the two
 						// results across rows.
@@ -212,9 +212,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 						weight = remaining * opacity;
 						scale = ColorLut[(int)cell.ColorIndex];
 						bias = Biases[(int)cell.ColorIndex];
-						this.Accumulators[target].Red += weight * (cell.Weight * scale.a + bias);
-						this.Accumulators[target].Green += weight * (cell.Red * scale.b + bias);
-						this.Accumulators[target].Blue += weight * (cell.Green * scale.c + bias);
+						this.Accumulators[target].Red += weight * (cell.Weight * scale.Red + bias);
+						this.Accumulators[target].Green += weight * (cell.Red * scale.Green + bias);
+						this.Accumulators[target].Blue += weight * (cell.Green * scale.Blue + bias);
 						this.Accumulators[target].Opacity += weight;
 					}
 				}
@@ -237,9 +237,9 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 							weight = remaining * opacity;
 							scale = ColorLut[(int)cell.ColorIndex];
 							bias = Biases[(int)cell.ColorIndex];
-							this.Accumulators[target].Red += weight * (cell.Weight * scale.a + bias);
-							this.Accumulators[target].Green += weight * (cell.Red * scale.b + bias);
-							this.Accumulators[target].Blue += weight * (cell.Green * scale.c + bias);
+							this.Accumulators[target].Red += weight * (cell.Weight * scale.Red + bias);
+							this.Accumulators[target].Green += weight * (cell.Red * scale.Green + bias);
+							this.Accumulators[target].Blue += weight * (cell.Green * scale.Blue + bias);
 							this.Accumulators[target].Opacity += weight;
 						}
 					}
