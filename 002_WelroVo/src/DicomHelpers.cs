@@ -61,253 +61,253 @@ internal static partial class DicomHelpers
 		}
 	}
 
-	internal static float GetPenJoinExtent(this System.Drawing.Pen A_0)
+	internal static float GetPenJoinExtent(this System.Drawing.Pen pen)
 	{
-		if (A_0.LineJoin != System.Drawing.Drawing2D.LineJoin.MiterClipped && A_0.LineJoin != System.Drawing.Drawing2D.LineJoin.Miter)
+		if (pen.LineJoin != System.Drawing.Drawing2D.LineJoin.MiterClipped && pen.LineJoin != System.Drawing.Drawing2D.LineJoin.Miter)
 		{
-			return GraphicsExtensions.PenWidth(A_0);
+			return GraphicsExtensions.PenWidth(pen);
 		}
 		// Only miter joins reach past the pen width. For example, width 2 with MiterLimit 10 gives
 		// 10 * 2 / 2 = 10.
-		return A_0.MiterLimit * GraphicsExtensions.PenWidth(A_0) / 2f;
+		return pen.MiterLimit * GraphicsExtensions.PenWidth(pen) / 2f;
 	}
 
-	internal static string GetComRefCount(nint A_0)
+	internal static string GetComRefCount(nint comPointer)
 	{
 		int count = -1;
-		if (A_0 != System.IntPtr.Zero)
+		if (comPointer != System.IntPtr.Zero)
 		{
 			// Calling AddRef and then Release leaves the COM count as it was. Release returns that
 			// count, so it can be reported without changing it. A null pointer reports "-1".
-			System.Runtime.InteropServices.Marshal.AddRef(A_0);
-			count = System.Runtime.InteropServices.Marshal.Release(A_0);
+			System.Runtime.InteropServices.Marshal.AddRef(comPointer);
+			count = System.Runtime.InteropServices.Marshal.Release(comPointer);
 		}
 		return count.ToString();
 	}
 
-	internal static System.Drawing.PointF GetAlignedPoint(this System.Drawing.RectangleF A_0, System.Drawing.ContentAlignment A_1)
+	internal static System.Drawing.PointF GetAlignedPoint(this System.Drawing.RectangleF rect, System.Drawing.ContentAlignment alignment)
 	{
-		System.Drawing.SizeF sizeF = GetAlignmentFactors(A_1);
+		System.Drawing.SizeF factors = GetAlignmentFactors(alignment);
 		// The alignment factors are fractions of the size. For example, a factor of 0.5 puts the
 		// point at the centre of that axis.
-		return new System.Drawing.PointF(A_0.X + A_0.Width * sizeF.Width, A_0.Y + A_0.Height * sizeF.Height);
+		return new System.Drawing.PointF(rect.X + rect.Width * factors.Width, rect.Y + rect.Height * factors.Height);
 	}
 
-	internal static bool IsIdentityMatrix(this System.Drawing.Drawing2D.Matrix A_0)
+	internal static bool IsIdentityMatrix(this System.Drawing.Drawing2D.Matrix matrix)
 	{
-		float[] array = A_0.Elements;
+		float[] elements = matrix.Elements;
 		// Exact float comparison is used, so a matrix that is only close to identity does not
 		// count as identity.
-		if (array[0] == 1f && array[1] == 0f && array[2] == 0f && array[3] == 1f && array[4] == 0f)
+		if (elements[0] == 1f && elements[1] == 0f && elements[2] == 0f && elements[3] == 1f && elements[4] == 0f)
 		{
-			return array[5] == 0f;
+			return elements[5] == 0f;
 		}
 		return false;
 	}
 
-	internal static System.Reflection.Assembly LoadPlatformAssembly(string A_0, string A_1, string A_2, bool A_3)
+	internal static System.Reflection.Assembly LoadPlatformAssembly(string locationKey, string baseName, string platformTag, bool throwIfMissing)
 	{
-		string directory = WelroVo.DicomGlobal.GetRegString(A_0, WelroVo.DicomGlobal.AssemblyDirectory);
-		string text = A_1;
+		string directory = WelroVo.DicomGlobal.GetRegString(locationKey, WelroVo.DicomGlobal.AssemblyDirectory);
+		string assemblyName = baseName;
 		// Each tag is tried both before and after the base name, and the first file that exists
 		// wins. A 64-bit process uses the x64 tags instead.
-		string[] array = new string[8] { "", "x86", "_x86", ".x86", A_2, A_2 + "32", A_2 + ".32", A_2 + "_x86" };
+		string[] tags = new string[8] { "", "x86", "_x86", ".x86", platformTag, platformTag + "32", platformTag + ".32", platformTag + "_x86" };
 		if (IntPtr.Size == 8)
 		{
-			text = A_1;
-			array = new string[8] { "", "x64", "_x64", ".x64", A_2, A_2 + "64", A_2 + ".64", A_2 + "_x64" };
+			assemblyName = baseName;
+			tags = new string[8] { "", "x64", "_x64", ".x64", platformTag, platformTag + "64", platformTag + ".64", platformTag + "_x64" };
 		}
-		string[] array2 = array;
-		int num = 0;
-		while (num < array2.Length)
+		string[] tagsToTry = tags;
+		int index = 0;
+		while (index < tagsToTry.Length)
 		{
-			string text2 = array2[num];
-			string text3 = System.IO.Path.Combine(directory, text2 + text + ".dll");
-			string text4 = System.IO.Path.Combine(directory, text + text2 + ".dll");
-			if (System.IO.File.Exists(text3))
+			string tag = tagsToTry[index];
+			string prefixedPath = System.IO.Path.Combine(directory, tag + assemblyName + ".dll");
+			string suffixedPath = System.IO.Path.Combine(directory, assemblyName + tag + ".dll");
+			if (System.IO.File.Exists(prefixedPath))
 			{
-				Logger.LogMessage(null, WelroVo.Enums.LogLevel.L_DEBUG, "Loading assembly - " + text3);
-				return System.Reflection.Assembly.LoadFrom(text3);
+				Logger.LogMessage(null, WelroVo.Enums.LogLevel.L_DEBUG, "Loading assembly - " + prefixedPath);
+				return System.Reflection.Assembly.LoadFrom(prefixedPath);
 			}
-			if (System.IO.File.Exists(text4))
+			if (System.IO.File.Exists(suffixedPath))
 			{
-				Logger.LogMessage(null, WelroVo.Enums.LogLevel.L_DEBUG, "Loading assembly - " + text4);
-				return System.Reflection.Assembly.LoadFrom(text4);
+				Logger.LogMessage(null, WelroVo.Enums.LogLevel.L_DEBUG, "Loading assembly - " + suffixedPath);
+				return System.Reflection.Assembly.LoadFrom(suffixedPath);
 			}
-			num++;
+			index++;
 		}
-		// When A_3 is false a missing assembly gives null instead of an exception.
-		if (A_3)
+		// When throwIfMissing is false a missing assembly gives null instead of an exception.
+		if (throwIfMissing)
 		{
-			throw new WelroVo.DicomException(999, "Missing assembly - " + text);
+			throw new WelroVo.DicomException(999, "Missing assembly - " + assemblyName);
 		}
 		return null;
 	}
 
-	internal static byte[] ReadBytes(this System.IO.Stream A_0, long A_1, uint A_2)
+	internal static byte[] ReadBytes(this System.IO.Stream stream, long position, uint length)
 	{
-		byte[] array = CreateByteArray(A_2);
+		byte[] buffer = CreateByteArray(length);
 		// The stream is locked so that setting Position and the Read that follows stay together
 		// when several threads share one stream.
-		lock (A_0)
+		lock (stream)
 		{
-			A_0.Position = A_1;
-			// A short read throws error 504 rather than returning a partly filled array.
-			if (A_0.Read(array, 0, (int)A_2) != A_2)
+			stream.Position = position;
+			// A short read throws error 504 rather than returning a partly filled buffer.
+			if (stream.Read(buffer, 0, (int)length) != length)
 			{
 				throw new WelroVo.DicomException(504);
 			}
 		}
-		return array;
+		return buffer;
 	}
 
-	internal static short[] ReadInt16Array(this System.IO.Stream A_0, long A_1, uint A_2, uint A_3)
+	internal static short[] ReadInt16Array(this System.IO.Stream stream, long position, uint count, uint unitSize)
 	{
-		short[] array = CreateShortArray(A_2);
-		int num = 0;
+		short[] result = CreateShortArray(count);
+		int offset = 0;
 		// Locking the stream keeps the seek and all chunked reads together, so another reader
 		// cannot move Position between chunks.
-		lock (A_0)
+		lock (stream)
 		{
-			A_0.Position = A_1;
+			stream.Position = position;
 			// The rented buffer is at least 64 KiB and each read is capped at 65536 bytes, so a
 			// chunk always fits. Because 65536 is a multiple of 2, 4 and 8, a chunk never splits a
 			// sample before byte swapping.
-			byte[] array2 = RentBytes(System.Math.Max(65536u, A_2 * 2));
-			uint num2 = A_2 * 2;
-			while (num2 > 0)
+			byte[] buffer = RentBytes(System.Math.Max(65536u, count * 2));
+			uint remaining = count * 2;
+			while (remaining > 0)
 			{
-				int num3 = System.Math.Min((int)num2, 65536);
-				if (A_0.Read(array2, 0, num3) != num3)
+				int chunkLength = System.Math.Min((int)remaining, 65536);
+				if (stream.Read(buffer, 0, chunkLength) != chunkLength)
 				{
 					throw new WelroVo.DicomException(504);
 				}
 				// Bytes are swapped only when the unit size is above 1. A unit size of 0 or 1
 				// leaves the data in file order.
-				if (A_3 > 1)
+				if (unitSize > 1)
 				{
-					DataElementCodec.ReverseBytes(array2, (uint)num3, A_3);
+					DataElementCodec.ReverseBytes(buffer, (uint)chunkLength, unitSize);
 				}
-				System.Buffer.BlockCopy(array2, 0, array, num, num3);
-				num += num3;
-				num2 -= (uint)num3;
+				System.Buffer.BlockCopy(buffer, 0, result, offset, chunkLength);
+				offset += chunkLength;
+				remaining -= (uint)chunkLength;
 			}
-			ReturnArray(array2);
+			ReturnArray(buffer);
 		}
-		return array;
+		return result;
 	}
 
-	internal static ushort[] ReadUInt16Array(this System.IO.Stream A_0, long A_1, uint A_2, uint A_3)
+	internal static ushort[] ReadUInt16Array(this System.IO.Stream stream, long position, uint count, uint unitSize)
 	{
-		ushort[] array = CreateUShortArray(A_2);
-		int num = 0;
-		lock (A_0)
+		ushort[] result = CreateUShortArray(count);
+		int offset = 0;
+		lock (stream)
 		{
-			A_0.Position = A_1;
-			byte[] array2 = RentBytes(System.Math.Max(65536u, A_2 * 2));
-			uint num2 = A_2 * 2;
-			while (num2 > 0)
+			stream.Position = position;
+			byte[] buffer = RentBytes(System.Math.Max(65536u, count * 2));
+			uint remaining = count * 2;
+			while (remaining > 0)
 			{
-				int num3 = System.Math.Min((int)num2, 65536);
-				if (A_0.Read(array2, 0, num3) != num3)
+				int chunkLength = System.Math.Min((int)remaining, 65536);
+				if (stream.Read(buffer, 0, chunkLength) != chunkLength)
 				{
 					throw new WelroVo.DicomException(504);
 				}
-				if (A_3 > 1)
+				if (unitSize > 1)
 				{
-					DataElementCodec.ReverseBytes(array2, (uint)num3, A_3);
+					DataElementCodec.ReverseBytes(buffer, (uint)chunkLength, unitSize);
 				}
-				System.Buffer.BlockCopy(array2, 0, array, num, num3);
-				num += num3;
-				num2 -= (uint)num3;
+				System.Buffer.BlockCopy(buffer, 0, result, offset, chunkLength);
+				offset += chunkLength;
+				remaining -= (uint)chunkLength;
 			}
-			ReturnArray(array2);
+			ReturnArray(buffer);
 		}
-		return array;
+		return result;
 	}
 
-	internal static bool EndsWithBytes(byte[] A_0, byte[] A_1)
+	internal static bool EndsWithBytes(byte[] data, byte[] suffix)
 	{
-		if (A_0.Length >= A_1.Length)
+		if (data.Length >= suffix.Length)
 		{
-			return System.MemoryExtensions.AsSpan<byte>(A_0, A_0.Length - A_1.Length).SequenceEqual(A_1);
+			return System.MemoryExtensions.AsSpan<byte>(data, data.Length - suffix.Length).SequenceEqual(suffix);
 		}
 		return false;
 	}
 
-	internal static bool EndsWithBeforeTrailer(byte[] A_0, byte[] A_1)
+	internal static bool EndsWithBeforeTrailer(byte[] data, byte[] suffix)
 	{
 		// At least one trailing byte must exist beyond the suffix.
-		if (A_0.Length < A_1.Length + 1)
+		if (data.Length < suffix.Length + 1)
 		{
 			return false;
 		}
-		// The match ends one byte before the last byte. For A_0 of length 10 and A_1 of length 3,
+		// The match ends one byte before the last byte. For data of length 10 and suffix of length 3,
 		// bytes 6 to 8 are compared.
-		return System.MemoryExtensions.AsSpan<byte>(A_0, A_0.Length - A_1.Length - 1, A_1.Length).SequenceEqual(A_1);
+		return System.MemoryExtensions.AsSpan<byte>(data, data.Length - suffix.Length - 1, suffix.Length).SequenceEqual(suffix);
 	}
 
-	internal static bool FloatsDiffer(float A_0, float A_1)
+	internal static bool FloatsDiffer(float value, float other)
 	{
 		// Values within 0.001 of each other count as equal.
-		return System.Math.Abs(A_0 - A_1) > 0.001f;
+		return System.Math.Abs(value - other) > FloatTolerance;
 	}
 
-	internal static int[] ReadInt32Array(this System.IO.Stream A_0, long A_1, uint A_2, uint A_3)
+	internal static int[] ReadInt32Array(this System.IO.Stream stream, long position, uint count, uint unitSize)
 	{
-		int[] array = CreateIntArray(A_2);
-		int num = 0;
-		lock (A_0)
+		int[] result = CreateIntArray(count);
+		int offset = 0;
+		lock (stream)
 		{
-			A_0.Position = A_1;
-			byte[] array2 = RentBytes(System.Math.Max(65536u, A_2 * 2));
-			uint num2 = A_2 * 4;
-			while (num2 > 0)
+			stream.Position = position;
+			byte[] buffer = RentBytes(System.Math.Max(65536u, count * 2));
+			uint remaining = count * 4;
+			while (remaining > 0)
 			{
-				int num3 = System.Math.Min((int)num2, 65536);
-				if (A_0.Read(array2, 0, num3) != num3)
+				int chunkLength = System.Math.Min((int)remaining, 65536);
+				if (stream.Read(buffer, 0, chunkLength) != chunkLength)
 				{
 					throw new WelroVo.DicomException(504);
 				}
-				if (A_3 > 1)
+				if (unitSize > 1)
 				{
-					DataElementCodec.ReverseBytes(array2, (uint)num3, A_3);
+					DataElementCodec.ReverseBytes(buffer, (uint)chunkLength, unitSize);
 				}
-				System.Buffer.BlockCopy(array2, 0, array, num, num3);
-				num += num3;
-				num2 -= (uint)num3;
+				System.Buffer.BlockCopy(buffer, 0, result, offset, chunkLength);
+				offset += chunkLength;
+				remaining -= (uint)chunkLength;
 			}
-			ReturnArray(array2);
+			ReturnArray(buffer);
 		}
-		return array;
+		return result;
 	}
 
-	internal static uint[] ReadUInt32Array(this System.IO.Stream A_0, long A_1, uint A_2, uint A_3)
+	internal static uint[] ReadUInt32Array(this System.IO.Stream stream, long position, uint count, uint unitSize)
 	{
-		uint[] array = CreateUIntArray(A_2);
-		int num = 0;
-		lock (A_0)
+		uint[] result = CreateUIntArray(count);
+		int offset = 0;
+		lock (stream)
 		{
-			A_0.Position = A_1;
-			byte[] array2 = RentBytes(System.Math.Max(65536u, A_2 * 2));
-			uint num2 = A_2 * 4;
-			while (num2 > 0)
+			stream.Position = position;
+			byte[] buffer = RentBytes(System.Math.Max(65536u, count * 2));
+			uint remaining = count * 4;
+			while (remaining > 0)
 			{
-				int num3 = System.Math.Min((int)num2, 65536);
-				if (A_0.Read(array2, 0, num3) != num3)
+				int chunkLength = System.Math.Min((int)remaining, 65536);
+				if (stream.Read(buffer, 0, chunkLength) != chunkLength)
 				{
 					throw new WelroVo.DicomException(504);
 				}
-				if (A_3 > 1)
+				if (unitSize > 1)
 				{
-					DataElementCodec.ReverseBytes(array2, (uint)num3, A_3);
+					DataElementCodec.ReverseBytes(buffer, (uint)chunkLength, unitSize);
 				}
-				System.Buffer.BlockCopy(array2, 0, array, num, num3);
-				num += num3;
-				num2 -= (uint)num3;
+				System.Buffer.BlockCopy(buffer, 0, result, offset, chunkLength);
+				offset += chunkLength;
+				remaining -= (uint)chunkLength;
 			}
-			ReturnArray(array2);
+			ReturnArray(buffer);
 		}
-		return array;
+		return result;
 	}
 }
