@@ -37,19 +37,19 @@ namespace WelroVo
             public static Func<DicomValidationException, bool> FirstErrorPredicate;
             public static Func<DicomValidationException, bool> SecondErrorPredicate;
 
-            internal Boolean IsEqualsSign(char A_0)
+            internal Boolean IsEqualsSign(char character)
             {
-                return A_0 == '=';
+                return character == '=';
             }
 
-            internal Boolean HasErrorCode460(DicomValidationException A_0)
+            internal Boolean HasErrorCode460(DicomValidationException exception)
             {
-                return A_0.Code == 460;
+                return exception.Code == 460;
             }
 
-            internal Boolean HasErrorCode461(DicomValidationException A_0)
+            internal Boolean HasErrorCode461(DicomValidationException exception)
             {
-                return A_0.Code == 461;
+                return exception.Code == 461;
             }
         }
 
@@ -66,7 +66,7 @@ namespace WelroVo
                 return "Pixel data";
             // Representations are compared as two ASCII characters packed into a ushort, first
             // letter in the high byte.
-            if (this.VRType == (ushort)(('S' << 8) | 'Q'))
+            if (this.VRType == CVRType.SQ)
             {
                 if (this.sequence == null)
                     return "Sequence";
@@ -74,30 +74,30 @@ namespace WelroVo
                     return string.Format("Sequence of {0} datasets", (this.sequence as DicomDataSetCollection).Count);
                 return "Sequence of datasets";
             }
-            if (this.VRType == (ushort)(('U' << 8) | 'N'))
+            if (this.VRType == CVRType.UN)
             {
-                int num1 = this.data.Length;
+                int dataLength = this.data.Length;
                 // Example: 3 bytes 01 02 FF give "Unknown data type : 3 bytes :  (01, 02, FF)"; at
                 // most the first 10 bytes are shown, followed by "..." when more exist.
-                StringBuilder stringBuilder1 = new StringBuilder(string.Format("Unknown data type : {0} bytes : ", (object)num1));
-                if (num1 > 0)
+                StringBuilder stringBuilder = new StringBuilder(string.Format("Unknown data type : {0} bytes : ", (object)dataLength));
+                if (dataLength > 0)
                 {
-                    int num2 = Math.Min(num1, 10);
-                    stringBuilder1.Append(" (");
-                    for (int index = 0; index < num2; ++index)
+                    int shownCount = Math.Min(dataLength, 10);
+                    stringBuilder.Append(" (");
+                    for (int index = 0; index < shownCount; ++index)
                     {
-                        stringBuilder1.Append(this.data[index].ToString("X2"));
+                        stringBuilder.Append(this.data[index].ToString("X2"));
                         // The separator test compares with the full length rather than the shown
                         // count, so a truncated list ends as "xx, ...", while a complete one has
                         // no trailing comma.
-                        if (index != num1 - 1)
-                            stringBuilder1.Append(", ");
+                        if (index != dataLength - 1)
+                            stringBuilder.Append(", ");
                     }
-                    if (num1 != num2)
-                        stringBuilder1.Append("...");
-                    stringBuilder1.Append(")");
+                    if (dataLength != shownCount)
+                        stringBuilder.Append("...");
+                    stringBuilder.Append(")");
                 }
-                return stringBuilder1.ToString();
+                return stringBuilder.ToString();
             }
             // Multi-valued attributes are handled before the AT, DA, TM and UI branches, so those
             // branches only see single values.
@@ -110,50 +110,50 @@ namespace WelroVo
                 StringBuilder stringBuilder = new StringBuilder(string.Format("Array of {0} elements", (object)length));
                 if (length > 0)
                 {
-                    int num = Math.Min(length, 5);
+                    int shownCount = Math.Min(length, 5);
                     stringBuilder.Append(" (");
-                    for (int index = 0; index < num; ++index)
+                    for (int index = 0; index < shownCount; ++index)
                     {
-                        object obj = array.GetValue(index);
-                        if (obj == null)
+                        object item = array.GetValue(index);
+                        if (item == null)
                             stringBuilder.Append("{null}");
-                        else if (this.VRType == (ushort)(('A' << 8) | 'T'))
-                            stringBuilder.Append(FormatTag((uint)obj));
+                        else if (this.VRType == CVRType.AT)
+                            stringBuilder.Append(FormatTag((uint)item));
                         else
-                            stringBuilder.Append(obj);
+                            stringBuilder.Append(item);
                         // Same rule as the byte preview: a trailing ", " before "..." marks a
                         // truncated list of more than 5 values.
                         if (index != length - 1)
                             stringBuilder.Append(", ");
                     }
-                    if (length != num)
+                    if (length != shownCount)
                         stringBuilder.Append("...");
                     stringBuilder.Append(")");
                 }
                 return stringBuilder.ToString();
             }
-            if (this.VRType == (ushort)(('A' << 8) | 'T'))
+            if (this.VRType == CVRType.AT)
                 return FormatTag((uint)this.Value);
             // The format string receives the parsed value as {0} and the raw text as {1}, so the
             // caller chooses which to show.
-            if (this.VRType == (ushort)(('D' << 8) | 'A'))
+            if (this.VRType == CVRType.DA)
                 return string.Format(dateFormat, this.Value, (object)this.String);
-            if (this.VRType == (ushort)(('T' << 8) | 'M'))
+            if (this.VRType == CVRType.TM)
                 return string.Format(timeFormat, this.Value, (object)this.String);
             // UIDs found in the global lookup table get their table text appended in parentheses;
             // others fall through to plain text.
-            if (this.VRType == (ushort)(('U' << 8) | 'I') && this.Value != null && DicomGlobal.LookupTable.ContainsKey(this.Value.ToString()))
+            if (this.VRType == CVRType.UI && this.Value != null && DicomGlobal.LookupTable.ContainsKey(this.Value.ToString()))
                 return this.Value?.ToString() + " (" + DicomGlobal.LookupTable[this.Value.ToString()] + ")";
             // Reached only after the checks above, so null values of UN, SQ or pixel data never
             // arrive here.
             if (this.Value == null)
                 return "";
             // US, UL, OL, SS and SL go through numberFormat only when a format is given.
-            if (numberFormat != "" && (this.VRType == (ushort)(('U' << 8) | 'S')
-                || this.VRType == (ushort)(('U' << 8) | 'L')
-                || this.VRType == (ushort)(('O' << 8) | 'L')
-                || this.VRType == (ushort)(('S' << 8) | 'S')
-                || this.VRType == (ushort)(('S' << 8) | 'L')))
+            if (numberFormat != "" && (this.VRType == CVRType.US
+                || this.VRType == CVRType.UL
+                || this.VRType == CVRType.OL
+                || this.VRType == CVRType.SS
+                || this.VRType == CVRType.SL))
                 return string.Format(numberFormat, this.Value);
             return this.Value.ToString();
         }
@@ -173,8 +173,7 @@ namespace WelroVo
                 {
                     while (enumerator.MoveNext())
                     {
-                        DicomDataSet current = enumerator.Current;
-                        dicomDataSetCollection.Add(current);
+                        dicomDataSetCollection.Add(enumerator.Current);
                     }
                 }
                 // Replacing the field means the original enumerable is not enumerated again.
@@ -209,15 +208,15 @@ namespace WelroVo
             public byte[] Bytes;
 
             /// <summary>
-            /// Copies Start bytes spaced Step apart, beginning at A_0, into the target array at
-            /// index A_0*Start*Count2 + num*Count2 + Offset; the target is accessed dynamically, so
+            /// Copies Start bytes spaced Step apart, beginning at column, into the target array at
+            /// index column*Start*Count2 + row*Count2 + Offset; the target is accessed dynamically, so
             /// its element type is resolved at run time.
             /// </summary>
-            internal void SetBytes(int A_0)
+            internal void SetBytes(int column)
             {
-                int num = 0;
-                for (; num < this.State.Bounds.Start; ++num)
-                    ((dynamic)this.State.Bounds.Value2)[A_0 * this.State.Bounds.Start * this.State.Bounds.Count2 + num * this.State.Bounds.Count2 + this.State.Offset] = this.Bytes[num * this.State.Bounds.Step + A_0];
+                int row = 0;
+                for (; row < this.State.Bounds.Start; ++row)
+                    ((dynamic)this.State.Bounds.Value2)[column * this.State.Bounds.Start * this.State.Bounds.Count2 + row * this.State.Bounds.Count2 + this.State.Offset] = this.Bytes[row * this.State.Bounds.Step + column];
             }
         }
         private sealed partial class WordWriter
@@ -255,62 +254,62 @@ namespace WelroVo
             private readonly bool Invert;
             internal int Position;
 
-            internal Validator(Func<string, bool> A_0, int A_1)
+            internal Validator(Func<string, bool> predicate, int position)
             {
-                this.Position = A_1;
-                this.Predicate = A_0;
+                this.Position = position;
+                this.Predicate = predicate;
             }
 
-            internal Validator(Regex A_0, int A_1, bool A_2 = false)
+            internal Validator(Regex pattern, int position, bool invert = false)
             {
-                this.Pattern = A_0;
-                this.Position = A_1;
-                this.Invert = A_2;
+                this.Pattern = pattern;
+                this.Position = position;
+                this.Invert = invert;
             }
 
-            internal Validator(Func<string, bool> A_0, Regex A_1, int A_2, bool A_3 = false)
+            internal Validator(Func<string, bool> predicate, Regex pattern, int position, bool invert = false)
             {
-                this.Position = A_2;
-                this.Pattern = A_1;
-                this.Predicate = A_0;
-                this.Invert = A_3;
+                this.Position = position;
+                this.Pattern = pattern;
+                this.Predicate = predicate;
+                this.Invert = invert;
             }
 
             /// <summary>
             /// Without a pattern this returns false, even when Invert is set.
             /// </summary>
-            internal bool MatchesPattern(string A_0)
+            internal bool MatchesPattern(string value)
             {
-                bool flag = false;
+                bool matched = false;
                 if (this.Pattern != null)
                 {
-                    flag = this.Pattern.IsMatch(A_0);
+                    matched = this.Pattern.IsMatch(value);
                     if (this.Invert)
-                        flag = !flag;
+                        matched = !matched;
                 }
-                return flag;
+                return matched;
             }
 
             /// <summary>
             /// True when either the pattern test (after any inversion) or the predicate accepts the
             /// string.
             /// </summary>
-            internal bool Matches(string A_0)
+            internal bool Matches(string value)
             {
-                bool flag = this.MatchesPattern(A_0);
+                bool matched = this.MatchesPattern(value);
                 if (this.Predicate != null)
-                    flag |= this.Predicate(A_0);
-                return flag;
+                    matched |= this.Predicate(value);
+                return matched;
             }
 
             /// <summary>
             /// Opposite in sense to MatchesPattern: with no pattern nothing is excluded, and Invert
             /// is ignored here.
             /// </summary>
-            internal bool IsExcluded(string A_0)
+            internal bool IsExcluded(string value)
             {
                 if (this.Pattern != null)
-                    return !this.Pattern.IsMatch(A_0);
+                    return !this.Pattern.IsMatch(value);
                 else
                     return false;
             }
