@@ -53,15 +53,15 @@ namespace WelroVo
         {
             // The dictionary answer may itself be ambiguous; the switch below narrows it to one
             // type.
-            CVRType cVRType = CDataDict.FindVR(this._Group, this._Element, dataSet);
-            bool flag = false;
+            CVRType dictionaryVR = CDataDict.FindVR(this._Group, this._Element, dataSet);
+            bool isSigned = false;
             if (dataSet != null)
             {
                 // A pixel representation above zero means signed samples. A null dataSet is
                 // treated as unsigned.
-                flag = dataSet.PixelRepresentation > 0;
+                isSigned = dataSet.PixelRepresentation > 0;
             }
-            switch (cVRType)
+            switch (dictionaryVR)
             {
                 case CVRType.PD:
                     {
@@ -75,7 +75,7 @@ namespace WelroVo
                     }
                 case CVRType.Z2:
                     {
-                        return (!flag ? CVRType.US : CVRType.SS);
+                        return (!isSigned ? CVRType.US : CVRType.SS);
                     }
                 case CVRType.Z3:
                     {
@@ -92,7 +92,7 @@ namespace WelroVo
                     }
                 default:
                     {
-                        return cVRType;
+                        return dictionaryVR;
                     }
             }
         }
@@ -122,27 +122,27 @@ namespace WelroVo
         {
             Array array;
             Type elementType;
-            int length;
+            int bytesPerSample;
             DicomAttribute.ArrayDimensions dimensions = new DicomAttribute.ArrayDimensions();
-            // Over 16 bits gives uint, 9 to 16 gives ushort, and 8 or fewer gives byte. The length
+            // Over 16 bits gives uint, 9 to 16 gives ushort, and 8 or fewer gives byte. The bytesPerSample
             // value chooses the matching decode branch below.
             if (dataSet.BitsAllocated > 8)
             {
                 if (dataSet.BitsAllocated > 16)
                 {
                     elementType = typeof(uint);
-                    length = 4;
+                    bytesPerSample = 4;
                 }
                 else
                 {
                     elementType = typeof(ushort);
-                    length = 2;
+                    bytesPerSample = 2;
                 }
             }
             else
             {
                 elementType = typeof(byte);
-                length = 1;
+                bytesPerSample = 1;
             }
             dimensions.Start = dataSet.Size.Height;
             dimensions.Step = dataSet.Size.Width;
@@ -164,7 +164,7 @@ namespace WelroVo
             }
             array = Array.CreateInstance(elementType, dimensions.Step, dimensions.Start, dimensions.Count2);
             dimensions.Value2 = null;
-            switch (length)
+            switch (bytesPerSample)
             {
                 case 1:
                     {
@@ -186,8 +186,7 @@ namespace WelroVo
                             // Frame numbers passed to the decoder are 1-based, hence Offset + 1.
                             byteItem.Bytes = this.pixels.DecodeMixedWidth(byteItem.State.Offset + 1, dataSet, null, true).Bytes;
                             Parallel.For(0, byteItem.State.Bounds.Step, new Action<int>(byteItem.SetBytes));
-                            int num2 = byteState.Offset;
-                            byteState.Offset = num2 + 1;
+                            byteState.Offset = byteState.Offset + 1;
                         }
                         break;
                     }
@@ -205,8 +204,7 @@ namespace WelroVo
                             wordWriter.State = wordState;
                             wordWriter.Words = this.pixels.DecodeNarrow(wordWriter.State.Index + 1, dataSet, null, true).UShorts;
                             Parallel.For(0, wordWriter.State.Range.Step, new Action<int>(wordWriter.WriteWords));
-                            int num3 = wordState.Index;
-                            wordState.Index = num3 + 1;
+                            wordState.Index = wordState.Index + 1;
                         }
                         break;
                     }
@@ -224,8 +222,7 @@ namespace WelroVo
                             dwordWriter.Cursor = dwordState;
                             dwordWriter.DWords = this.pixels.DecodeUshort(dwordWriter.Cursor.Offset + 1, dataSet, null, true).UInts;
                             Parallel.For(0, dwordWriter.Cursor.Dimensions.Step, new Action<int>(dwordWriter.WriteDWords));
-                            int num4 = dwordState.Offset;
-                            dwordState.Offset = num4 + 1;
+                            dwordState.Offset = dwordState.Offset + 1;
                         }
                         break;
                     }
