@@ -77,31 +77,31 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
     }
 
     /// <summary>Whether the request has not been received yet and no download is running.</summary>
-    /// <param name="A_0">The plane request</param>
+    /// <param name="request">The plane request</param>
     /// <returns>The <see cref="bool"/>.</returns>
-    public bool CanDecode(PixelRequest A_0)
+    public bool CanDecode(PixelRequest request)
     {
-        // True only when no completed request covers A_0 and no download is counted.
-        if (!HasQueuedRequest(A_0)) return SyncDownload == 0;
+        // True only when no completed request covers the request and no download is counted.
+        if (!HasQueuedRequest(request)) return SyncDownload == 0;
         return false;
     }
 
     /// <summary>Whether the request still needs decoding and no decompression is running.</summary>
-    /// <param name="A_0">The plane request</param>
+    /// <param name="request">The plane request</param>
     /// <returns>The <see cref="bool"/>.</returns>
-    public bool IsReady(PixelRequest A_0)
+    public bool IsReady(PixelRequest request)
     {
-        // False when a decoded request already covers A_0 or no new data is pending.
-        if (TryDecode(A_0)) return false;
+        // False when a decoded request already covers the request or no new data is pending.
+        if (TryDecode(request)) return false;
         if (!needsDecode) return false;
         return SyncDecompress == 0;
     }
 
     /// <summary>Writes a status update to the log.</summary>
-    /// <param name="A_0">The string to output</param>
-    public void SetTransferSyntax(string A_0)
+    /// <param name="text">The string to output</param>
+    public void SetTransferSyntax(string text)
     {
-        string message = $"{Thread.CurrentThread.Name}({parent.InternalID}):{A_0}";
+        string message = $"{Thread.CurrentThread.Name}({parent.InternalID}):{text}";
         Logger.LogMessage(null, LogLevel.L_JPIP, message);
     }
 
@@ -169,13 +169,13 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
         return true;
     }
 
-    public bool TryDecode(PixelRequest A_0)
+    public bool TryDecode(PixelRequest request)
     {
         lock (OLock)
         {
-            foreach (PixelRequest L_0 in DecodedRequests)
+            foreach (PixelRequest decoded in DecodedRequests)
             {
-                if (L_0.IsCompatibleWith(A_0))
+                if (decoded.IsCompatibleWith(request))
                 {
                     return true;
                 }
@@ -231,10 +231,10 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
         }
 
         bool OneIncomplete = false;
-        Resolution[] L_0 = Image.tiles;
-        for (var L_1 = 0; L_1 < L_0.Length; ++L_1)
+        Resolution[] tiles = Image.tiles;
+        for (var index = 0; index < tiles.Length; ++index)
         {
-            Resolution tile = L_0[L_1];
+            Resolution tile = tiles[index];
             // Tiles that already have a DefaultBand were built on an earlier pass and are skipped.
             if (tile.DefaultBand != null) continue;
 
@@ -292,21 +292,21 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
     /// <summary>
     /// Splits the received data into its fragments and stores them by data-bin class.
     /// </summary>
-    /// <param name="A_0">The received data.</param>
+    /// <param name="stream">The received data.</param>
     /// <returns>The status byte that ends the response.</returns>
-    private byte ParseResponse(Stream A_0)
+    private byte ParseResponse(Stream stream)
     {
         Level2 segment = Level2.Zero;
-        while (A_0.Position < A_0.Length)
+        while (stream.Position < stream.Length)
         {
-            SegmentHeader header = SegmentHeader.Read(A_0);
+            SegmentHeader header = SegmentHeader.Read(stream);
             if (header.IsTerminal) break;
 
             bool hasAux = false;
             int aux = int.MaxValue;
             if (header.Kind == Direction.Medium || header.Kind == Direction.High)
             {
-                VarInt classId = VarInt.ReadVarint(A_0);
+                VarInt classId = VarInt.ReadVarint(stream);
                 // The class id packs the data-bin class in its upper bits and an aux flag in bit
                 // 0; for example, id 5 gives class 2 with an aux value following the length.
                 segment = (Level2)(int)(classId.Value / 2);
@@ -314,25 +314,25 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
             }
             if (header.Kind == Direction.High)
             {
-                _ = VarInt.ReadVarint(A_0).Value;
+                _ = VarInt.ReadVarint(stream).Value;
             }
 
-            long offset = VarInt.ReadVarint(A_0).Value;
-            long length = VarInt.ReadVarint(A_0).Value;
+            long offset = VarInt.ReadVarint(stream).Value;
+            long length = VarInt.ReadVarint(stream).Value;
             if (hasAux)
             {
-                aux = (int)VarInt.ReadVarint(A_0).Value;
+                aux = (int)VarInt.ReadVarint(stream).Value;
             }
 
             if (!Segments.ContainsKey(segment))
                 throw new InvalidDataException("Unsupported JPIP data-bin class in response");
             // The range is checked before the buffer is allocated, so a length past the remaining
             // bytes throws instead of causing a short read or a huge allocation.
-            if (offset < 0 || offset > int.MaxValue || length < 0 || length > A_0.Length - A_0.Position)
+            if (offset < 0 || offset > int.MaxValue || length < 0 || length > stream.Length - stream.Position)
                 throw new InvalidDataException("Invalid JPIP message range in response");
 
             byte[] data = DicomHelpers.CreateByteArray(length);
-            A_0.Read(data, 0, (int)length);
+            stream.Read(data, 0, (int)length);
             Segments[segment].EnsureAssembler((int)header.Payload);
             // Fragments are keyed by offset, so a repeated offset for the same bin replaces the
             // earlier fragment.
@@ -342,7 +342,7 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
         LastActivity = DateTime.Now;
         // The status byte follows the terminal header; if the stream has ended, ReadByte's -1
         // becomes 255.
-        return (byte)A_0.ReadByte();
+        return (byte)stream.ReadByte();
     }
 
     internal override bool IsReady()
@@ -350,13 +350,13 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
         return true;
     }
 
-    public bool HasQueuedRequest(PixelRequest A_0)
+    public bool HasQueuedRequest(PixelRequest request)
     {
         lock (OLock)
         {
-            foreach (PixelRequest L_0 in CompletedRequests)
+            foreach (PixelRequest completed in CompletedRequests)
             {
-                if (L_0.IsCompatibleWith(A_0))
+                if (completed.IsCompatibleWith(request))
                 {
                     return true;
                 }
@@ -461,36 +461,36 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
                 if (response.Headers["JPIP-cnew"] != null)
                     channelId = response.Headers["JPIP-cnew"].Split(',')[0];
 
-                Stream L_2 = response.GetResponseStream();
-                long L_3 = 0;
+                Stream responseStream = response.GetResponseStream();
+                long totalBytes = 0;
                 MemoryStream fullDataStream = new MemoryStream();
-                byte[] L_5 = new byte[4096];
-                int L_0;
+                byte[] chunk = new byte[4096];
+                int bytesRead;
                 do
                 {
-                    L_0 = L_2.Read(L_5, 0, L_5.Length);
-                    if (L_0 > 0)
+                    bytesRead = responseStream.Read(chunk, 0, chunk.Length);
+                    if (bytesRead > 0)
                     {
-                        fullDataStream.Write(L_5, 0, L_0);
-                        L_3 += L_0;
+                        fullDataStream.Write(chunk, 0, bytesRead);
+                        totalBytes += bytesRead;
                     }
                 }
-                while (L_0 > 0);
-                L_2.Close();
+                while (bytesRead > 0);
+                responseStream.Close();
                 response.Close();
 
                 // The whole body is buffered first, so ParseResponse can check lengths against the
                 // stream's length.
                 fullDataStream.Position = 0;
                 status = ParseResponse(fullDataStream);
-                SetTransferSyntax(string.Format("JPIP: {0} Bytes received - Status={1}", L_3, status));
+                SetTransferSyntax(string.Format("JPIP: {0} Bytes received - Status={1}", totalBytes, status));
                 SetTransferSyntax("Status = " + status.ToString());
 
                 lock (OLock)
                 {
                     // A response of 3 bytes or fewer carries no fragment data, so it does not
                     // trigger a decode.
-                    needsDecode |= L_3 > 3;
+                    needsDecode |= totalBytes > 3;
                 }
             }
 
@@ -562,12 +562,12 @@ internal class JpipPixelLoader : PixelDecoder, IPixelDecoder, IDecompressor, ICo
 
     private HttpWebResponse GetResponse(string url)
     {
-        HttpWebRequest L_0 = (HttpWebRequest)WebRequest.Create(url);
+        HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
         if (Jpip.ClientCertificate != null)
         {
-            L_0.ClientCertificates.Add(Jpip.ClientCertificate);
+            webRequest.ClientCertificates.Add(Jpip.ClientCertificate);
         }
-        return L_0.GetResponse() as HttpWebResponse;
+        return webRequest.GetResponse() as HttpWebResponse;
     }
 
     private void UpdateStatus(PixelRequest request, int status)
