@@ -72,66 +72,66 @@ internal class Geometry2
 		}
 	}
 
-	public void Initialize(DicomDataSet A_0, BitPlaneCoder A_1, Jpeg2000CompressionOptions A_2)
+	public void Initialize(DicomDataSet dataSet, BitPlaneCoder coder, Jpeg2000CompressionOptions options)
 	{
-		codec = A_1;
-		ComponentCount = (ushort)A_0.Planes;
+		codec = coder;
+		ComponentCount = (ushort)dataSet.Planes;
 		// Fixed part of the header plus three bytes per component, e.g. 3 components give 38 + 9 =
 		// 47.
 		headerLength = (ushort)(38 + ComponentCount * 3);
 		flags = 0;
 		// The step equals the full size, so the image is coded as a single tile.
-		width = (stepX = (ushort)A_0.Size.Width);
-		height = (stepY = (ushort)A_0.Size.Height);
+		width = (stepX = (ushort)dataSet.Size.Width);
+		height = (stepY = (ushort)dataSet.Size.Height);
 		originXEnd = (originX = 0u);
 		originYEnd = (blockOriginX = 0u);
 		bitDepths = DicomHelpers.CreateByteArray(ComponentCount);
 		steps = DicomHelpers.CreateByteArray(ComponentCount);
 		blockSteps = DicomHelpers.CreateByteArray(ComponentCount);
-		for (int num = 0; num < ComponentCount; num++)
+		for (int component = 0; component < ComponentCount; component++)
 		{
 			// Stored as depth minus one; the top bit marks signed samples, e.g. 12 signed bits
 			// give 11 + 128 = 139.
-			bitDepths[num] = (byte)(A_0.BitsStored - 1);
-			if (A_0.PixelRepresentation > 0)
+			bitDepths[component] = (byte)(dataSet.BitsStored - 1);
+			if (dataSet.PixelRepresentation > 0)
 			{
-				bitDepths[num] += 128;
+				bitDepths[component] += 128;
 			}
-			steps[num] = 1;
-			blockSteps[num] = 1;
+			steps[component] = 1;
+			blockSteps[component] = 1;
 		}
 	}
 
-	public void Read(BitPlaneCoder A_0)
+	public void Read(BitPlaneCoder coder)
 	{
 		// Encode path writes the marker itself; the decode path expects the caller to have
 		// consumed it already.
-		A_0.WriteMarker(ChunkTag.Siz);
-		Transfer(A_0, BitPlaneCoder.ProcessingMode.Write);
+		coder.WriteMarker(ChunkTag.Siz);
+		Transfer(coder, BitPlaneCoder.ProcessingMode.Write);
 	}
 
-	public void Write(BitPlaneCoder A_0)
+	public void Write(BitPlaneCoder coder)
 	{
-		codec = A_0;
-		Transfer(A_0, BitPlaneCoder.ProcessingMode.Read);
+		codec = coder;
+		Transfer(coder, BitPlaneCoder.ProcessingMode.Read);
 	}
 
-	public void Transfer(BitPlaneCoder A_0, BitPlaneCoder.ProcessingMode A_1)
+	public void Transfer(BitPlaneCoder coder, BitPlaneCoder.ProcessingMode mode)
 	{
-		codec.TransferUShort(ref headerLength, A_1);
-		codec.TransferUShort(ref flags, A_1);
-		codec.ReadUInt32Into(ref width, A_1);
-		codec.ReadUInt32Into(ref height, A_1);
-		codec.ReadUInt32Into(ref originX, A_1);
-		codec.ReadUInt32Into(ref blockOriginX, A_1);
-		codec.ReadUInt32Into(ref stepX, A_1);
-		codec.ReadUInt32Into(ref stepY, A_1);
-		codec.ReadUInt32Into(ref originXEnd, A_1);
-		codec.ReadUInt32Into(ref originYEnd, A_1);
-		codec.TransferUShort(ref ComponentCount, A_1);
+		codec.TransferUShort(ref headerLength, mode);
+		codec.TransferUShort(ref flags, mode);
+		codec.ReadUInt32Into(ref width, mode);
+		codec.ReadUInt32Into(ref height, mode);
+		codec.ReadUInt32Into(ref originX, mode);
+		codec.ReadUInt32Into(ref blockOriginX, mode);
+		codec.ReadUInt32Into(ref stepX, mode);
+		codec.ReadUInt32Into(ref stepY, mode);
+		codec.ReadUInt32Into(ref originXEnd, mode);
+		codec.ReadUInt32Into(ref originYEnd, mode);
+		codec.TransferUShort(ref ComponentCount, mode);
 		// Checks run before the per-component arrays are sized, so a zero step never reaches the
 		// count properties.
-		if (A_1 == BitPlaneCoder.ProcessingMode.Read)
+		if (mode == BitPlaneCoder.ProcessingMode.Read)
 		{
 			if (stepX == 0 || stepY == 0 || width <= originXEnd || height <= originYEnd)
 			{
@@ -141,68 +141,68 @@ internal class Geometry2
 			steps = DicomHelpers.CreateByteArray(ComponentCount);
 			blockSteps = DicomHelpers.CreateByteArray(ComponentCount);
 		}
-		for (int num = 0; num < ComponentCount; num++)
+		for (int component = 0; component < ComponentCount; component++)
 		{
-			codec.TransferByte(ref bitDepths[num], A_1);
-			codec.TransferByte(ref steps[num], A_1);
-			codec.TransferByte(ref blockSteps[num], A_1);
+			codec.TransferByte(ref bitDepths[component], mode);
+			codec.TransferByte(ref steps[component], mode);
+			codec.TransferByte(ref blockSteps[component], mode);
 			// A zero sampling step would divide by zero in the per-component origin and end
 			// getters.
-			if (A_1 == BitPlaneCoder.ProcessingMode.Read && (steps[num] == 0 || blockSteps[num] == 0))
+			if (mode == BitPlaneCoder.ProcessingMode.Read && (steps[component] == 0 || blockSteps[component] == 0))
 			{
 				throw new InvalidDataException("Invalid JPEG 2000 component sampling.");
 			}
 		}
 	}
 
-	public int GetTileOriginX(int A_0)
+	public int GetTileOriginX(int component)
 	{
-		return Resolution.CeilDivLong(originX, steps[A_0]);
+		return Resolution.CeilDivLong(originX, steps[component]);
 	}
 
-	public int GetTileOriginY(int A_0)
+	public int GetTileOriginY(int component)
 	{
-		return Resolution.CeilDivLong(width, steps[A_0]);
+		return Resolution.CeilDivLong(width, steps[component]);
 	}
 
-	public int GetTileEndX(int A_0)
+	public int GetTileEndX(int component)
 	{
-		return Resolution.CeilDivLong(blockOriginX, blockSteps[A_0]);
+		return Resolution.CeilDivLong(blockOriginX, blockSteps[component]);
 	}
 
-	public int GetTileEndY(int A_0)
+	public int GetTileEndY(int component)
 	{
-		return Resolution.CeilDivLong(height, blockSteps[A_0]);
+		return Resolution.CeilDivLong(height, blockSteps[component]);
 	}
 
-	public int GetBlockOriginX(int A_0)
+	public int GetBlockOriginX(int component)
 	{
-		return Resolution.CeilDivLong(originX, steps[A_0]);
+		return Resolution.CeilDivLong(originX, steps[component]);
 	}
 
-	public int GetBlockEndX(int A_0)
+	public int GetBlockEndX(int component)
 	{
-		return Resolution.CeilDivLong(blockOriginX, blockSteps[A_0]);
+		return Resolution.CeilDivLong(blockOriginX, blockSteps[component]);
 	}
 
-	public int GetBlockOriginY(int A_0)
+	public int GetBlockOriginY(int component)
 	{
-		return Resolution.CeilDivLong(width, steps[A_0]);
+		return Resolution.CeilDivLong(width, steps[component]);
 	}
 
-	public int GetBlockEndY(int A_0)
+	public int GetBlockEndY(int component)
 	{
-		return Resolution.CeilDivLong(height, blockSteps[A_0]);
+		return Resolution.CeilDivLong(height, blockSteps[component]);
 	}
 
-	public int GetBitDepth(int A_0)
+	public int GetBitDepth(int component)
 	{
 		// Masks off the sign flag and undoes the minus-one storage.
-		return (bitDepths[A_0] & 0x7F) + 1;
+		return (bitDepths[component] & 0x7F) + 1;
 	}
 
-	public bool IsSigned(int A_0)
+	public bool IsSigned(int component)
 	{
-		return (bitDepths[A_0] & 0x80) > 0;
+		return (bitDepths[component] & 0x80) > 0;
 	}
 }
