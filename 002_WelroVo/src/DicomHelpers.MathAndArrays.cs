@@ -47,32 +47,32 @@ internal static partial class DicomHelpers
 		throw new DicomException(553);
 	}
 
-	static public int ReciprocalLog2(float num)
+	static public int ReciprocalLog2(float value)
 	{
-		if (num >= 1) return 0;
-		// Truncating 1/num floors the reciprocal, so 0.3 gives 3 and then 1. Zero or a negative
-		// num does not yield a positive count and returns 0.
-		return Log2Int((int)(1 / num));
+		if (value >= 1) return 0;
+		// Truncating 1/value floors the reciprocal, so 0.3 gives 3 and then 1. Zero or a negative
+		// value does not yield a positive count and returns 0.
+		return Log2Int((int)(1 / value));
 	}
 
-	static public int Log2Int(int num)
+	static public int Log2Int(int value)
 	{
-		if (num <= 1) return 0;
+		if (value <= 1) return 0;
 		// Gives floor(log2) by counting halvings. Example: 10 gives 5, 2, 1, so the result is 3.
 		// Zero and negative values give 0.
-		return (Log2Int(num >> 1) + 1);
+		return (Log2Int(value >> 1) + 1);
 	}
 
-	static public int Log2Long(long num)
+	static public int Log2Long(long value)
 	{
-		if (num <= 1) return 0;
-		return (Log2Long(num >> 1) + 1);
+		if (value <= 1) return 0;
+		return (Log2Long(value >> 1) + 1);
 	}
 
-	static public int Log2UInt(uint num)
+	static public int Log2UInt(uint value)
 	{
-		if (num <= 1) return 0;
-		return (Log2UInt(num >> 1) + 1);
+		if (value <= 1) return 0;
+		return (Log2UInt(value >> 1) + 1);
 	}
 
 	internal static float Diagonal(this SizeF size)
@@ -181,32 +181,32 @@ internal static partial class DicomHelpers
 		return CreateArray<int>(count);
 	}
 
-	static public int Clamp(int val1, int val2, int val3)
+	static public int Clamp(int value, int min, int max)
 	{
-		// Assumes val2 <= val3. When they are reversed, the result is val2 for values below val2
-		// and otherwise val3.
-		if (val1 < val2)
-			return val2;
-		if (val1 > val3)
-			return val3;
-		return val1;
+		// Assumes min <= max. When they are reversed, the result is min for values below min
+		// and otherwise max.
+		if (value < min)
+			return min;
+		if (value > max)
+			return max;
+		return value;
 	}
 
-	static public float Clamp(float val1, float val2, float val3)
+	static public float Clamp(float value, float min, float max)
 	{
-		if (val1 < val2)
-			return val2;
-		if (val1 > val3)
-			return val3;
-		return val1;
+		if (value < min)
+			return min;
+		if (value > max)
+			return max;
+		return value;
 	}
 
-	static public double Clamp(double val1, double val2, double val3)
+	static public double Clamp(double value, double min, double max)
 	{
-		if (val1 < val2)
-			return val2;
-		if (val1 > val3)
-			return val3;
-		return val1;
+		if (value < min)
+			return min;
+		if (value > max)
+			return max;
+		return value;
 	}
 }
