@@ -21,24 +21,24 @@ internal class SampleBuffer
 	}
 
 	/// <summary>
-	/// Entries are copied from A_0 starting at index A_1, so A_0 must hold at least A_2 + 1 values
-	/// when given; a null A_0 leaves every entry at zero.
+	/// Entries are copied from source starting at index firstIndex, so source must hold at least lastIndex + 1 values
+	/// when given; a null source leaves every entry at zero.
 	/// </summary>
-	private void Allocate(ushort[] A_0, int A_1, int A_2)
+	private void Allocate(ushort[] source, int firstIndex, int lastIndex)
 	{
-		int iz;
+		int index;
 
 		Reset();
-		LastIndex = A_2;
-		FirstIndex = A_1;
+		LastIndex = lastIndex;
+		FirstIndex = firstIndex;
 
-		Values = DicomHelpers.CreateIntArray((long)(A_2 - A_1 + 1));
+		Values = DicomHelpers.CreateIntArray((long)(lastIndex - firstIndex + 1));
 
-		if (A_0 != null)
+		if (source != null)
 		{
-			for (iz = 0; iz < A_2 - A_1 + 1; iz++)
+			for (index = 0; index < lastIndex - firstIndex + 1; index++)
 			{
-				Values[iz] = A_0[A_1 + iz];
+				Values[index] = source[firstIndex + index];
 			}
 		}
 	}
@@ -75,43 +75,43 @@ internal class SampleBuffer
 	}
 
 	/// <summary>
-	/// Loads the table from item A_2 of sequence A_1. It returns false, leaving earlier fields as
+	/// Loads the table from item itemIndex of sequence sequenceKeyword. It returns false, leaving earlier fields as
 	/// they were, when the item, descriptor or data is missing, or when the descriptor has fewer
 	/// than three values.
 	/// </summary>
-	public bool TryLoadElement(DicomDataSet A_0, Keyword A_1, int A_2)
+	public bool TryLoadElement(DicomDataSet dataSet, Keyword sequenceKeyword, int itemIndex)
 	{
-		int iA, iC, iE, iF;
+		int entryCount, index, minimum, maximum;
 		DicomDataSet dicomDataSetToUse;
-		DicomAttribute rVA, tTE;
+		DicomAttribute descriptor, lutData;
 		ushort[] descriptorData, unsignedData;
 		short[] signedData;
 
-		dicomDataSetToUse = A_0.GetSequenceItem(A_1, A_2);
+		dicomDataSetToUse = dataSet.GetSequenceItem(sequenceKeyword, itemIndex);
 		if (dicomDataSetToUse == null)
 		{
 			return false;
 		}
 
-		rVA = dicomDataSetToUse.GetAttributeByKeyword(Keyword.LUTDescriptor);
-		tTE = dicomDataSetToUse.GetAttributeByKeyword(Keyword.LUTData);
+		descriptor = dicomDataSetToUse.GetAttributeByKeyword(Keyword.LUTDescriptor);
+		lutData = dicomDataSetToUse.GetAttributeByKeyword(Keyword.LUTData);
 
-		if (!rVA.ExistsWithValue || !tTE.ExistsWithValue)
+		if (!descriptor.ExistsWithValue || !lutData.ExistsWithValue)
 		{
 			return false;
 		}
 
-		descriptorData = rVA.Value as ushort[];
+		descriptorData = descriptor.Value as ushort[];
 
 		if (descriptorData == null || descriptorData.Length < 3)
 		{
 			return false;
 		}
 
-		this.HasSignedSamples = rVA.VR == "SS";
-		unsignedData = tTE.Value as ushort[];
-		signedData = tTE.Value as short[];
-		this.HasSignedLut = tTE.VR == "SS";
+		this.HasSignedSamples = descriptor.VR == "SS";
+		unsignedData = lutData.Value as ushort[];
+		signedData = lutData.Value as short[];
+		this.HasSignedLut = lutData.VR == "SS";
 
 		// The data must match the declared VR; a signed table stored as unsigned, or the reverse,
 		// is rejected.
@@ -122,30 +122,30 @@ internal class SampleBuffer
 
 		// A descriptor value of 0 stands for 65536 entries; the count is then clipped to the data
 		// actually present so the copy loops never read past the array.
-		iA = descriptorData[0]; // First element gives the number of entries - may be 0 meaning a full 2^16
+		entryCount = descriptorData[0]; // First element gives the number of entries - may be 0 meaning a full 2^16
 
-		if (iA == 0)
+		if (entryCount == 0)
 		{
-			iA = 65536;
+			entryCount = 65536;
 		}
 
-		if (tTE.DataLength == iA && descriptorData[2] == 8)
+		if (lutData.DataLength == entryCount && descriptorData[2] == 8)
 		{
-			if (iA > tTE.ByteArrayData.Length)
+			if (entryCount > lutData.ByteArrayData.Length)
 			{
-				iA = tTE.ByteArrayData.Length;
+				entryCount = lutData.ByteArrayData.Length;
 			}
 		}
 		else if (this.HasSignedLut)
 		{
-			if (iA > signedData.Length)
+			if (entryCount > signedData.Length)
 			{
-				iA = signedData.Length;
+				entryCount = signedData.Length;
 			}
 		}
-		else if (iA > unsignedData.Length)
+		else if (entryCount > unsignedData.Length)
 		{
-			iA = unsignedData.Length;
+			entryCount = unsignedData.Length;
 		}
 
 		this.FirstIndex = descriptorData[1];
@@ -159,68 +159,68 @@ internal class SampleBuffer
 			this.FirstIndex = (short)descriptorData[1];
 		}
 
-		this.LastIndex = FirstIndex + iA - 1;
+		this.LastIndex = FirstIndex + entryCount - 1;
 
 		// Values gets LastIndex - FirstIndex + 1 slots, which equals the clipped entry count, so
 		// the loops below index it from 0, not from FirstIndex.
 		Allocate(null, FirstIndex, LastIndex);
 
-		iE = int.MaxValue;
-		iF = int.MinValue;
+		minimum = int.MaxValue;
+		maximum = int.MinValue;
 
 		// When the data length equals the entry count and the descriptor gives 8 bits, each entry
 		// is taken as one byte, and the range is fixed at 0 to 255 rather than scanned.
-		if (tTE.DataLength == iA && descriptorData[2] == 8)
+		if (lutData.DataLength == entryCount && descriptorData[2] == 8)
 		{
-			int byteCount = System.Math.Min(iA, tTE.ByteArrayData.Length);
+			int byteCount = System.Math.Min(entryCount, lutData.ByteArrayData.Length);
 
-			for (iC = 0; iC < byteCount; iC++)
+			for (index = 0; index < byteCount; index++)
 			{
-				Values[iC] = tTE.ByteArrayData[iC];
+				Values[index] = lutData.ByteArrayData[index];
 			}
 
-			iE = 0;
-			iF = 255;
+			minimum = 0;
+			maximum = 255;
 		}
 		else if (this.HasSignedLut)
 		{
-			for (iC = 0; iC < iA; iC++)
+			for (index = 0; index < entryCount; index++)
 			{
 				// Signed entries are stored through a ushort cast, so -1 is held as 65535, while
 				// Minimum and Maximum are tracked from the signed values.
-				Values[iC] = (ushort)signedData[iC];
+				Values[index] = (ushort)signedData[index];
 
-				if (signedData[iC] > iF)
+				if (signedData[index] > maximum)
 				{
-					iF = signedData[iC];
+					maximum = signedData[index];
 				}
 
-				if (signedData[iC] < iE)
+				if (signedData[index] < minimum)
 				{
-					iE = signedData[iC];
+					minimum = signedData[index];
 				}
 			}
 		}
 		else
 		{
-			for (iC = 0; iC < iA; iC++)
+			for (index = 0; index < entryCount; index++)
 			{
-				Values[iC] = unsignedData[iC];
+				Values[index] = unsignedData[index];
 
-				if (unsignedData[iC] > iF)
+				if (unsignedData[index] > maximum)
 				{
-					iF = unsignedData[iC];
+					maximum = unsignedData[index];
 				}
 
-				if (unsignedData[iC] < iE)
+				if (unsignedData[index] < minimum)
 				{
-					iE = unsignedData[iC];
+					minimum = unsignedData[index];
 				}
 			}
 		}
 
-		Maximum = iF;
-		Minimum = iE;
+		Maximum = maximum;
+		Minimum = minimum;
 
 		return true;
 	}
@@ -228,15 +228,15 @@ internal class SampleBuffer
 	/// <summary>
 	/// Loads from a table object whose data must be ushort[] or short[]; any other type throws.
 	/// </summary>
-	internal bool TryLoadLookupTable(LookupTable A_0)
+	internal bool TryLoadLookupTable(LookupTable table)
 	{
-		int iA, iB, iD, iE;
+		int entryCount, index, minimum, maximum;
 		bool isSigned;
 		ushort[] unsignedData;
 		short[] signedData;
 
-		unsignedData = A_0.Data as ushort[];
-		signedData = A_0.Data as short[];
+		unsignedData = table.Data as ushort[];
+		signedData = table.Data as short[];
 
 		if (unsignedData == null && signedData == null)
 		{
@@ -244,56 +244,56 @@ internal class SampleBuffer
 		}
 
 		// Checked by the runtime type so that a short[] is never treated as unsigned data.
-		isSigned = A_0.Data.GetType() == typeof(short[]);
+		isSigned = table.Data.GetType() == typeof(short[]);
 
-		iA = A_0.Data.GetLength(0);
+		entryCount = table.Data.GetLength(0);
 
-		this.FirstIndex = A_0.MinValue;
+		this.FirstIndex = table.MinValue;
 
-		this.LastIndex = FirstIndex + iA - 1;
+		this.LastIndex = FirstIndex + entryCount - 1;
 
 		Allocate(null, FirstIndex, LastIndex);
 
-		iD = int.MaxValue;
-		iE = int.MinValue;
+		minimum = int.MaxValue;
+		maximum = int.MinValue;
 
 		if (isSigned)
 		{
-			for (iB = 0; iB < iA; iB++)
+			for (index = 0; index < entryCount; index++)
 			{
-				Values[iB] = (ushort)signedData[iB];
+				Values[index] = (ushort)signedData[index];
 
-				if (signedData[iB] > iE)
+				if (signedData[index] > maximum)
 				{
-					iE = signedData[iB];
+					maximum = signedData[index];
 				}
 
-				if (signedData[iB] < iD)
+				if (signedData[index] < minimum)
 				{
-					iD = signedData[iB];
+					minimum = signedData[index];
 				}
 			}
 		}
 		else
 		{
-			for (iB = 0; iB < iA; iB++)
+			for (index = 0; index < entryCount; index++)
 			{
-				Values[iB] = unsignedData[iB];
+				Values[index] = unsignedData[index];
 
-				if (unsignedData[iB] > iE)
+				if (unsignedData[index] > maximum)
 				{
-					iE = unsignedData[iB];
+					maximum = unsignedData[index];
 				}
 
-				if (unsignedData[iB] < iD)
+				if (unsignedData[index] < minimum)
 				{
-					iD = unsignedData[iB];
+					minimum = unsignedData[index];
 				}
 			}
 		}
 
-		this.Maximum = iE;
-		this.Minimum = iD;
+		this.Maximum = maximum;
+		this.Minimum = minimum;
 
 		return true;
 	}
@@ -315,9 +315,9 @@ internal class ShaderSet : SharpDX.DisposeCollector
 	public SharpDX.Direct3D11.PixelShader psYBR_FULLToRGB, psYBR_FULL_422ToRGB, psYBR_PARTIAL_422ToRGB, psYBR_PARTIAL_420ToRGB, psYBR_ICTToRGB, psYBR_RCTToRGB;
 	public SharpDX.Direct3D11.PixelShader psGrid, ps3DLabelGrey, psExternalShader, psBltCombine;
 
-	internal ShaderSet(GraphicsDevice A_0) // Constructor
+	internal ShaderSet(GraphicsDevice device) // Constructor
 	{
-		this.graphicsDevice = A_0;
+		this.graphicsDevice = device;
 		CreateShaders();
 	}
 
@@ -433,14 +433,14 @@ internal class ShaderSet : SharpDX.DisposeCollector
 				}));
 	}
 
-	private byte[] LoadResource(string A_0)
+	private byte[] LoadResource(string resourceName)
 	{
 		System.IO.Stream st;
 		byte[] returnData;
 
 		// The resource name is looked up as given, with no namespace prefix, and a missing
 		// resource yields a null stream.
-		st = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(A_0);
+		st = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName);
 
 		returnData = new byte[st.Length];
 		st.Read(returnData, 0, (int)st.Length);
@@ -448,15 +448,15 @@ internal class ShaderSet : SharpDX.DisposeCollector
 		return returnData;
 	}
 
-	private SharpDX.Direct3D11.PixelShader CreatePixelShader(byte[] A_0)
+	private SharpDX.Direct3D11.PixelShader CreatePixelShader(byte[] bytecode)
 	{
 		// Collected objects are disposed along with this set, so callers must not dispose them
 		// separately.
-		return base.Collect<SharpDX.Direct3D11.PixelShader>(new SharpDX.Direct3D11.PixelShader(this.graphicsDevice.D3dDevice, A_0));
+		return base.Collect<SharpDX.Direct3D11.PixelShader>(new SharpDX.Direct3D11.PixelShader(this.graphicsDevice.D3dDevice, bytecode));
 	}
 
-	private SharpDX.Direct3D11.VertexShader CreateVertexShader(byte[] A_0)
+	private SharpDX.Direct3D11.VertexShader CreateVertexShader(byte[] bytecode)
 	{
-		return base.Collect<SharpDX.Direct3D11.VertexShader>(new SharpDX.Direct3D11.VertexShader(this.graphicsDevice.D3dDevice, A_0));
+		return base.Collect<SharpDX.Direct3D11.VertexShader>(new SharpDX.Direct3D11.VertexShader(this.graphicsDevice.D3dDevice, bytecode));
 	}
 }
