@@ -1,8 +1,8 @@
 internal class Band2
 {
-	public Band2(ChunkTag codestream)
+	public Band2(ChunkTag marker)
 	{
-		this.codestream = codestream;
+		this.marker = marker;
 	}
 
 	public void Read(BitPlaneCoder stream)
@@ -12,7 +12,7 @@ internal class Band2
 
 	public void Write(BitPlaneCoder stream)
 	{
-		stream.WriteMarker(this.codestream);
+		stream.WriteMarker(this.marker);
 		this.ReadBody(stream, BitPlaneCoder.ProcessingMode.Write);
 	}
 
@@ -20,49 +20,48 @@ internal class Band2
 	{
 		this.stream = stream;
 		this.stream.TransferUShort(ref this.segmentLength, mode);
-		int num = this.segmentLength - 3;
-		if (this.codestream == ChunkTag.Qcc)
+		int valueCount = this.segmentLength - 3;
+		if (this.marker == ChunkTag.Qcc)
 		{
 			if (this.stream.ComponentCount >= 257)
 			{
 				this.stream.TransferUShort(ref this.Length, mode);
-				num -= 2;
+				valueCount -= 2;
 			}
 			else
 			{
 				this.stream.TransferUShortAsByte(ref this.Length, mode);
-				num--;
+				valueCount--;
 			}
 		}
 		this.stream.TransferByte(ref this.style, mode);
-		int num2 = this.style & 31;
-		int num3;
-		switch (num2)
+		int count;
+		switch (this.style & 31)
 		{
 			case 0:
 				if (mode == BitPlaneCoder.ProcessingMode.Read)
 				{
-					this.values = DicomHelpers.CreateUShortArray((long)num);
+					this.values = DicomHelpers.CreateUShortArray((long)valueCount);
 				}
-				for (int i = 0; i < num; i++)
+				for (int i = 0; i < valueCount; i++)
 				{
 					this.stream.TransferUShortAsByte(ref this.values[i], mode);
 				}
 				return;
 			case 1:
-				num3 = 1;
+				count = 1;
 				break;
 			case 2:
-				num3 = num / 2;
+				count = valueCount / 2;
 				break;
 			default:
 				return;
 		}
 		if (mode == BitPlaneCoder.ProcessingMode.Read)
 		{
-			this.values = DicomHelpers.CreateUShortArray((long)num3);
+			this.values = DicomHelpers.CreateUShortArray((long)count);
 		}
-		for (int j = 0; j < num3; j++)
+		for (int j = 0; j < count; j++)
 		{
 			this.stream.TransferUShort(ref this.values[j], mode);
 		}
@@ -77,7 +76,7 @@ internal class Band2
 		this.segmentLength = (ushort)(4 + options.ActualLevels * 3);
 		for (int i = 0; i < this.values.Length; i++)
 		{
-			int[] array = new int[]
+			int[] bandGains = new int[]
 			{
 				1,
 				1,
@@ -86,7 +85,7 @@ internal class Band2
 			int exponent;
 			if (i != 0)
 			{
-				exponent = stream.bitsStored + array[(i - 1) % 3];
+				exponent = stream.bitsStored + bandGains[(i - 1) % 3];
 			}
 			else
 			{
@@ -105,32 +104,31 @@ internal class Band2
 	{
 		get
 		{
-			return (int)(this.style >> 5);
+			return this.style >> 5;
 		}
 	}
 
 	public int GetExponent(Resolution tile, int resolution, int component, int band)
 	{
-		int num;
+		int bandOffset;
 		if (resolution == 0)
 		{
-			num = 0;
+			bandOffset = 0;
 		}
 		else
 		{
-			num = 3;
+			bandOffset = 3;
 		}
-		byte b = (byte)(resolution * 3 + band - num);
-		int num3 = (int)(this.style & 31);
-		switch (num3)
+		byte index = (byte)(resolution * 3 + band - bandOffset);
+		switch (this.style & 31)
 		{
 			case 0:
-				return (int)(this.values[(int)b] >> 3);
+				return this.values[(int)index] >> 3;
 			case 1:
 				// Scalar derived: the exponent drops by one for each level above resolution 1.
-				return (int)(this.values[0] >> 11) - (resolution == 0 ? 0 : resolution - 1);
+				return (this.values[0] >> 11) - (resolution == 0 ? 0 : resolution - 1);
 			case 2:
-				return (int)(this.values[(int)b] >> 11);
+				return this.values[(int)index] >> 11;
 			default:
 				return 0;
 		}
@@ -138,25 +136,24 @@ internal class Band2
 
 	public int GetMantissa(Resolution tile, int resolution, int component, int band)
 	{
-		int num;
+		int bandOffset;
 		if (resolution == 0)
 		{
-			num = 0;
+			bandOffset = 0;
 		}
 		else
 		{
-			num = 3;
+			bandOffset = 3;
 		}
-		byte b = (byte)(resolution * 3 + band - num);
-		int num2 = (int)(this.style & 31);
-		switch (num2)
+		byte index = (byte)(resolution * 3 + band - bandOffset);
+		switch (this.style & 31)
 		{
 			case 0:
 				return 0;
 			case 1:
-				return (int)(this.values[0] & 2047);
+				return this.values[0] & 2047;
 			case 2:
-				return (int)(this.values[(int)b] & 2047);
+				return this.values[(int)index] & 2047;
 			default:
 				return 0;
 		}
@@ -164,7 +161,7 @@ internal class Band2
 
 	private BitPlaneCoder stream;
 
-	private ChunkTag codestream;
+	private ChunkTag marker;
 
 	public ushort Length;
 
