@@ -36,25 +36,24 @@ internal class RegionSlice
         Rectangle r = owner.Parameters.GetBlockRegion(this.Zoom, owner.Column, owner.Depth, this.X, this.Y, this.Layer);
         // Scale from the region's level grid up to full-resolution coordinates; with 5 levels and
         // Zoom clamped to 3 the factor is 1 << 2 = 4.
-        int num = 1 << owner.Parameters.BandLevels[owner.Column] - BitPlaneCoder.ClampedDecrement(this.Zoom);
+        int scale = 1 << owner.Parameters.BandLevels[owner.Column] - BitPlaneCoder.ClampedDecrement(this.Zoom);
         this.Bounds = Rectangle.FromLTRB(
-            r.Left * num, 
-            r.Top * num,
-            r.Right * num, 
-            r.Bottom * num);
+            r.Left * scale, 
+            r.Top * scale,
+            r.Right * scale, 
+            r.Bottom * scale);
     }
 
     [System.Runtime.CompilerServices.SpecialName]
     public int Sum()
     {
-        int num = 0;
-        int[] array = this.Sums;
-        for (int i = 0; i < array.Length; i++)
+        int total = 0;
+        int[] sums = this.Sums;
+        for (int i = 0; i < sums.Length; i++)
         {
-            int num2 = array[i];
-            num += num2;
+            total += sums[i];
         }
-        return num;
+        return total;
     }
 
     public override string ToString()
@@ -67,12 +66,12 @@ internal class RegionSlice
     /// </summary>
     internal int SumFirst(int count)
     {
-        int num = 0;
+        int total = 0;
         for (int i = 0; i < count; i++)
         {
-            num += this.Sums[i];
+            total += this.Sums[i];
         }
-        return num;
+        return total;
     }
 
     /// <summary>
@@ -81,14 +80,14 @@ internal class RegionSlice
     /// </summary>
     internal int SumFirstValues(int count)
     {
-        int num = 0;
+        int total = 0;
         for (int i = 0; i < count; i++)
         {
             if (this.Rows[i] != null)
             {
-                num += this.Rows[i][0];
+                total += this.Rows[i][0];
             }
         }
-        return num;
+        return total;
     }
 }
