@@ -47,30 +47,30 @@ internal class TileDataCodec
         }
         // Field order inside each entry is fixed by the segment layout and must match on both read
         // and write.
-        for (int num = 0; num < count; num++)
+        for (int entry = 0; entry < count; entry++)
         {
-            currentCoder.TransferByte(ref this.Marks[num], mode);
+            currentCoder.TransferByte(ref this.Marks[entry], mode);
             // Below 257 components a component index fits in one byte, so the field width follows
             // the component count.
             if (coder.Layout.ComponentCount >= 257)
             {
-                currentCoder.TransferUShort(ref this.Tiles[num], mode);
+                currentCoder.TransferUShort(ref this.Tiles[entry], mode);
             }
             else
             {
-                currentCoder.TransferUShortAsByte(ref this.Tiles[num], mode);
+                currentCoder.TransferUShortAsByte(ref this.Tiles[entry], mode);
             }
-            currentCoder.TransferUShort(ref this.Offsets[num], mode);
-            currentCoder.TransferByte(ref this.Extras[num], mode);
+            currentCoder.TransferUShort(ref this.Offsets[entry], mode);
+            currentCoder.TransferByte(ref this.Extras[entry], mode);
             if (coder.Layout.ComponentCount >= 257)
             {
-                currentCoder.TransferUShort(ref this.Attributes[num], mode);
+                currentCoder.TransferUShort(ref this.Attributes[entry], mode);
             }
             else
             {
-                currentCoder.TransferUShortAsByte(ref this.Attributes[num], mode);
+                currentCoder.TransferUShortAsByte(ref this.Attributes[entry], mode);
             }
-            currentCoder.TransferByte(ref this.Bytes[num], mode);
+            currentCoder.TransferByte(ref this.Bytes[entry], mode);
         }
     }
 }
