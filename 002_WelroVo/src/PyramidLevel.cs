@@ -43,18 +43,18 @@ internal class PyramidLevel
       {
         for (int j = 0; j < (height + 1) / 2; ++j)
         {
-          bool flag1 = i * 2 + 1 < width;
-          bool flag2 = j * 2 + 1 < height;
+          bool hasRightChild = i * 2 + 1 < width;
+          bool hasLowerChild = j * 2 + 1 < height;
           // Each coarser cell keeps the minimum of its up to four children, so no child can fall
           // below its parent.
-          int num = bounds[i * 2, j * 2];
-          if (flag1)
-            num = Math.Min(num, bounds[i * 2 + 1, j * 2]);
-          if (flag2)
-            num = Math.Min(num, bounds[i * 2, j * 2 + 1]);
-          if (flag1 & flag2)
-            num = Math.Min(num, bounds[i * 2 + 1, j * 2 + 1]);
-          reduced[i, j] = num;
+          int minimum = bounds[i * 2, j * 2];
+          if (hasRightChild)
+            minimum = Math.Min(minimum, bounds[i * 2 + 1, j * 2]);
+          if (hasLowerChild)
+            minimum = Math.Min(minimum, bounds[i * 2, j * 2 + 1]);
+          if (hasRightChild & hasLowerChild)
+            minimum = Math.Min(minimum, bounds[i * 2 + 1, j * 2 + 1]);
+          reduced[i, j] = minimum;
         }
       }
       level.coarser = PyramidLevel.Create((width + 1) / 2, (height + 1) / 2, reduced, coder);
@@ -129,8 +129,8 @@ internal class PyramidLevel
         this.Values[x, y] = this.coarser.Resolve(x / 2, y / 2);
         this.Filled[x, y] = true;
       }
-      ref int local = ref this.Values[x, y];
-      local += this.coder.CountMatchingBits((byte) 1);
+      ref int cell = ref this.Values[x, y];
+      cell += this.coder.CountMatchingBits((byte) 1);
       this.Marked[x, y] = true;
     }
     return this.Values[x, y];
