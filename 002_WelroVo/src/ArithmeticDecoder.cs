@@ -62,9 +62,9 @@ internal class ArithmeticDecoder
 
 	private void Initialize()
 	{
-		byte b = ReadByte();
-		codeRegister = (uint)(b << 16);
-		lastByteWasFF = b == byte.MaxValue;
+		byte nextByte = ReadByte();
+		codeRegister = (uint)(nextByte << 16);
+		lastByteWasFF = nextByte == byte.MaxValue;
 		ByteIn();
 		codeRegister <<= 7;
 		bitCounter -= 7;
@@ -73,20 +73,20 @@ internal class ArithmeticDecoder
 
 	private void ByteIn()
 	{
-		byte b = ReadByte();
+		byte nextByte = ReadByte();
 		if (!lastByteWasFF)
 		{
-			lastByteWasFF = b == byte.MaxValue;
-			codeRegister += (uint)(b << 8);
+			lastByteWasFF = nextByte == byte.MaxValue;
+			codeRegister += (uint)(nextByte << 8);
 			bitCounter = 8;
 			return;
 		}
 		lastByteWasFF = false;
 		// After an 0xFF byte, a value up to 143 is a stuffed byte carrying 7 bits, so it goes in
 		// one bit higher; larger values end the data.
-		if (b <= 143)
+		if (nextByte <= 143)
 		{
-			codeRegister += (uint)(b << 9);
+			codeRegister += (uint)(nextByte << 9);
 			bitCounter = 7;
 			return;
 		}
@@ -133,15 +133,15 @@ internal class ArithmeticDecoder
 
 	public int DecodeBits(BitContext state, int count)
 	{
-		int num = 0;
-		int num2 = 0;
-		while (num2 < count)
+		int value = 0;
+		int decoded = 0;
+		while (decoded < count)
 		{
 			// Bits come most significant first, e.g. decisions 1,0,1 give 5.
-			num = num * 2 + (DecodeDecision(state) ? 1 : 0);
-			num2++;
+			value = value * 2 + (DecodeDecision(state) ? 1 : 0);
+			decoded++;
 		}
-		return num;
+		return value;
 	}
 
 	private bool LpsExchange(BitContext state)
