@@ -111,8 +111,8 @@ internal class ArithmeticDecoder
 			rawBitsLeft--;
 			return (rawByte & (1 << rawBitsLeft)) > 0;
 		}
-		interval -= state.g;
-		uint num = state.g << 16;
+		interval -= state.probability;
+		uint num = state.probability << 16;
 		if (codeRegister < num)
 		{
 			bool lpsResult = LpsExchange(state);
@@ -124,7 +124,7 @@ internal class ArithmeticDecoder
 		// adapted.
 		if ((interval & 0x8000) != 0)
 		{
-			return state.f;
+			return state.mps;
 		}
 		bool mpsResult = MpsExchange(state);
 		Renormalize();
@@ -147,38 +147,38 @@ internal class ArithmeticDecoder
 	private bool LpsExchange(BitContext state)
 	{
 		bool result;
-		if (interval < state.g)
+		if (interval < state.probability)
 		{
-			interval = state.g;
-			result = state.f;
-			state.d();
+			interval = state.probability;
+			result = state.mps;
+			state.NextMps();
 			return result;
 		}
-		interval = state.g;
-		result = !state.f;
-		if (state.b())
+		interval = state.probability;
+		result = !state.mps;
+		if (state.SwitchesMpsOnLps())
 		{
-			state.f = !state.f;
+			state.mps = !state.mps;
 		}
-		state.c();
+		state.NextLps();
 		return result;
 	}
 
 	private bool MpsExchange(BitContext state)
 	{
 		bool result;
-		if (interval < state.g)
+		if (interval < state.probability)
 		{
-			result = !state.f;
-			if (state.b())
+			result = !state.mps;
+			if (state.SwitchesMpsOnLps())
 			{
-				state.f = !state.f;
+				state.mps = !state.mps;
 			}
-			state.c();
+			state.NextLps();
 			return result;
 		}
-		result = state.f;
-		state.d();
+		result = state.mps;
+		state.NextMps();
 		return result;
 	}
 

@@ -114,13 +114,13 @@ internal abstract class BlockDecoderBase
 	/// </summary>
 	protected static void CreateContexts(out BitContext runLength, out BitContext uniform, out BitContext[] contexts)
 	{
-		runLength = new BitContext(BitContext.a.b);
-		uniform = new BitContext(BitContext.a.a);
+		runLength = new BitContext(BitContext.InitialState.RunLength);
+		uniform = new BitContext(BitContext.InitialState.Uniform);
 		contexts = new BitContext[17];
-		contexts[0] = new BitContext(BitContext.a.c);
+		contexts[0] = new BitContext(BitContext.InitialState.ZeroNeighbours);
 		for (int i = 1; i < 17; i++)
 		{
-			contexts[i] = new BitContext(BitContext.a.d);
+			contexts[i] = new BitContext(BitContext.InitialState.Other);
 		}
 	}
 

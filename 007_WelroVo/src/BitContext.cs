@@ -6,16 +6,16 @@
 internal class BitContext
 {
     /// <summary>
-    /// Starting states of ITU-T T.800 Table D.7: a is the uniform context (state 46), b the
-    /// run-length context (state 3), c the all-zero-neighbour context (state 4) and d every other
+    /// Starting states of ITU-T T.800 Table D.7: Uniform is the uniform context (state 46), RunLength the
+    /// run-length context (state 3), ZeroNeighbours the all-zero-neighbour context (state 4) and Other every other
     /// context (state 0).
     /// </summary>
-    internal enum a
+    internal enum InitialState
     {
-        a,
-        b,
-        c,
-        d,
+        Uniform,
+        RunLength,
+        ZeroNeighbours,
+        Other,
     }
 
     private static readonly uint[] qe = {
@@ -37,24 +37,24 @@ internal class BitContext
     /// <summary>
     /// Probability estimate Qe of the less probable symbol in the current state.
     /// </summary>
-    internal uint g;
+    internal uint probability;
 
     /// <summary>
     /// The more probable symbol.
     /// </summary>
-    internal bool f;
+    internal bool mps;
 
-    internal BitContext(a initial)
+    internal BitContext(InitialState initial)
     {
         switch (initial)
         {
-            case a.a:
+            case InitialState.Uniform:
                 this.SetState(46);
                 break;
-            case a.b:
+            case InitialState.RunLength:
                 this.SetState(3);
                 break;
-            case a.c:
+            case InitialState.ZeroNeighbours:
                 this.SetState(4);
                 break;
             default:
@@ -66,13 +66,13 @@ internal class BitContext
     private void SetState(int index)
     {
         this.state = index;
-        this.g = qe[index];
+        this.probability = qe[index];
     }
 
     /// <summary>
     /// Whether the more probable symbol swaps when a less probable symbol is coded in this state.
     /// </summary>
-    internal bool b()
+    internal bool SwitchesMpsOnLps()
     {
         return this.state == 0 || this.state == 6 || this.state == 14;
     }
@@ -80,7 +80,7 @@ internal class BitContext
     /// <summary>
     /// Moves to the next state after a less probable symbol.
     /// </summary>
-    internal void c()
+    internal void NextLps()
     {
         this.SetState(nextLps[this.state]);
     }
@@ -88,7 +88,7 @@ internal class BitContext
     /// <summary>
     /// Moves to the next state after a more probable symbol.
     /// </summary>
-    internal void d()
+    internal void NextMps()
     {
         this.SetState(nextMps[this.state]);
     }

@@ -36,8 +36,8 @@ internal class RangeEncoder
 
     public void EncodeBit(BitContext context, bool bit)
     {
-        uint num = context.g;
-        bool mps = context.f;
+        uint num = context.probability;
+        bool mps = context.mps;
         this.interval -= num;
         if (bit == mps)
         {
@@ -59,7 +59,7 @@ internal class RangeEncoder
                 this.code += num;
             }
             // The context is only touched on symbols that go on to renormalize.
-            context.d();
+            context.NextMps();
         }
         else
         {
@@ -71,8 +71,8 @@ internal class RangeEncoder
             {
                 this.interval = num;
             }
-            context.f ^= context.b();
-            context.c();
+            context.mps ^= context.SwitchesMpsOnLps();
+            context.NextLps();
         }
         // Same loop as Renormalize: doubles until bit 15 is set, writing a byte each time counter
         // reaches zero.
@@ -91,41 +91,41 @@ internal class RangeEncoder
 
     public void EncodeBitAdaptive(BitContext context, bool bit)
     {
-        if (bit ^ context.f)
+        if (bit ^ context.mps)
         {
-            this.interval -= context.g;
-            if (this.interval >= context.g)
+            this.interval -= context.probability;
+            if (this.interval >= context.probability)
             {
-                this.interval = context.g;
+                this.interval = context.probability;
             }
             else
             {
-                this.code += context.g;
+                this.code += context.probability;
             }
-            if (context.b())
+            if (context.SwitchesMpsOnLps())
             {
-                context.f = !context.f;
+                context.mps = !context.mps;
             }
-            context.c();
+            context.NextLps();
             this.Renormalize();
         }
         else
         {
-            this.interval -= context.g;
+            this.interval -= context.probability;
             if ((this.interval & 32768u) != 0u)
             {
-                this.code += context.g;
+                this.code += context.probability;
                 return;
             }
-            if (this.interval >= context.g)
+            if (this.interval >= context.probability)
             {
-                this.code += context.g;
+                this.code += context.probability;
             }
             else
             {
-                this.interval = context.g;
+                this.interval = context.probability;
             }
-            context.d();
+            context.NextMps();
             this.Renormalize();
         }
     }
