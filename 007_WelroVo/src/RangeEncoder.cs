@@ -36,40 +36,40 @@ internal class RangeEncoder
 
     public void EncodeBit(BitContext context, bool bit)
     {
-        uint num = context.probability;
+        uint qe = context.probability;
         bool mps = context.mps;
-        this.interval -= num;
+        this.interval -= qe;
         if (bit == mps)
         {
             // An interval still at or above 32768 needs no renormalization, so the context is left
             // unchanged.
             if (this.interval >= 32768u)
             {
-                this.code += num;
+                this.code += qe;
                 return;
             }
-            // When the remaining part is smaller than num, the two sub-intervals swap, so the
+            // When the remaining part is smaller than qe, the two sub-intervals swap, so the
             // likelier outcome always gets the larger one.
-            if (this.interval < num)
+            if (this.interval < qe)
             {
-                this.interval = num;
+                this.interval = qe;
             }
             else
             {
-                this.code += num;
+                this.code += qe;
             }
             // The context is only touched on symbols that go on to renormalize.
             context.NextMps();
         }
         else
         {
-            if (this.interval < num)
+            if (this.interval < qe)
             {
-                this.code += num;
+                this.code += qe;
             }
             else
             {
-                this.interval = num;
+                this.interval = qe;
             }
             context.mps ^= context.SwitchesMpsOnLps();
             context.NextLps();
@@ -188,15 +188,15 @@ internal class RangeEncoder
     {
         // Sets the low 16 bits to ones and backs off by 32768 if that passes code + interval, so
         // the final value stays inside the interval.
-        uint num = this.code + this.interval;
+        uint limit = this.code + this.interval;
         this.code |= 65535u;
-        if (this.code >= num)
+        if (this.code >= limit)
         {
             this.code -= 32768u;
         }
-        this.code <<= (int)this.counter;
+        this.code <<= this.counter;
         this.ByteOut();
-        this.code <<= (int)this.counter;
+        this.code <<= this.counter;
         this.ByteOut();
         // A trailing 255 is left out of the stream.
         if (this.buffer != 255)
@@ -211,13 +211,13 @@ internal class RangeEncoder
     /// </summary>
     public void EncodeDirectBits(BitContext context, uint value, int bitCount)
     {
-        uint num = 1u << bitCount;
-        int num2 = 0;
-        while (num2 < bitCount)
+        uint mask = 1u << bitCount;
+        int i = 0;
+        while (i < bitCount)
         {
-            num >>= 1;
-            this.EncodeBit(context, (value & num) != 0u);
-            num2++;
+            mask >>= 1;
+            this.EncodeBit(context, (value & mask) != 0u);
+            i++;
         }
     }
 }
