@@ -3,13 +3,13 @@
 /// </summary>
 internal static class BufferFactory
 {
-	internal static uint[] CreateUIntArray(int A_0)
+	internal static uint[] CreateUIntArray(int length)
 	{
-		return new uint[A_0];
+		return new uint[length];
 	}
 
-	internal static byte[] CreateByteArray(int A_0)
+	internal static byte[] CreateByteArray(int length)
 	{
-		return new byte[A_0];
+		return new byte[length];
 	}
 }
