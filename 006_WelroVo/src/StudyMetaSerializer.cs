@@ -111,34 +111,34 @@ internal class StudyMetaSerializer
 				{
 					continue;
 				}
-				SeriesType seriesType2 = studyMetaType.SeriesList.First((SeriesType series) => series.seriesInstanceUID == current.SeriesUID);
-				if (seriesType2.NormalizedInstanceAttributes.Attributes == null)
+				SeriesType instanceSeries = studyMetaType.SeriesList.First((SeriesType series) => series.seriesInstanceUID == current.SeriesUID);
+				if (instanceSeries.NormalizedInstanceAttributes.Attributes == null)
 				{
-					seriesType2.NormalizedInstanceAttributes.Attributes = new List<AttrType>();
+					instanceSeries.NormalizedInstanceAttributes.Attributes = new List<AttrType>();
 				}
 				AttrType attrType = ConvertAttribute(cur);
 				// Sequences and bulk-referenced values never become shared candidates; they always
 				// stay with the instance.
 				if (cur.VR != "SQ" && !attrType.bidSpecified)
 				{
-					if (!seriesType2.NormalizedInstanceAttributes.Attributes.Any((AttrType attr) => attr.tag == tag))
+					if (!instanceSeries.NormalizedInstanceAttributes.Attributes.Any((AttrType attr) => attr.tag == tag))
 					{
-						seriesType2.NormalizedInstanceAttributes.Attributes.Add(attrType);
+						instanceSeries.NormalizedInstanceAttributes.Attributes.Add(attrType);
 					}
 					else
 					{
-						AttrType attrType2 = seriesType2.NormalizedInstanceAttributes.Attributes.First((AttrType attr) => attr.tag == tag);
+						AttrType sharedAttr = instanceSeries.NormalizedInstanceAttributes.Attributes.First((AttrType attr) => attr.tag == tag);
 						// Any difference from the first instance's value marks the tag as not
 						// shared; it then stays with each instance after cleanup.
-						if (attrType2.val != attrType.val || attrType2.bytes != attrType.bytes)
+						if (sharedAttr.val != attrType.val || sharedAttr.bytes != attrType.bytes)
 						{
-							attrType2.normalised = false;
+							sharedAttr.normalised = false;
 						}
 					}
 				}
 				// The first kept attribute of an instance creates its InstanceType; later ones
 				// append to it.
-				if (!seriesType2.Instances.Any((InstanceType instance) => instance.sopInstanceUID == current.InstanceUID))
+				if (!instanceSeries.Instances.Any((InstanceType instance) => instance.sopInstanceUID == current.InstanceUID))
 				{
 					InstanceType instanceType = new InstanceType
 					{
@@ -147,15 +147,15 @@ internal class StudyMetaSerializer
 					};
 					instanceType.Attributes = new List<AttrType>();
 					instanceType.Attributes.Add(attrType);
-					seriesType2.Instances.Add(instanceType);
+					instanceSeries.Instances.Add(instanceType);
 					continue;
 				}
-				InstanceType instanceType2 = seriesType2.Instances.First((InstanceType instance) => instance.sopInstanceUID == current.InstanceUID);
-				if (instanceType2.Attributes == null)
+				InstanceType existingInstance = instanceSeries.Instances.First((InstanceType instance) => instance.sopInstanceUID == current.InstanceUID);
+				if (existingInstance.Attributes == null)
 				{
-					instanceType2.Attributes = new List<AttrType>();
+					existingInstance.Attributes = new List<AttrType>();
 				}
-				instanceType2.Attributes.Add(attrType);
+				existingInstance.Attributes.Add(attrType);
 			}
 			int seriesIndex = studyMetaType.SeriesList.FindIndex((SeriesType series) => series.seriesInstanceUID == current.SeriesUID);
 			if (seriesIndex >= 0)
@@ -213,10 +213,10 @@ internal class StudyMetaSerializer
 	{
 		// Study-level values must agree across instances; a second, different non-empty value
 		// raises an error instead of being dropped.
-		IEnumerable<AttrType> enumerable = from attr in attributes
+		IEnumerable<AttrType> tagMatches = from attr in attributes
 		                                   where attr.tag == tag
 		                                   select attr;
-		if (!enumerable.Any())
+		if (!tagMatches.Any())
 		{
 			AddConverted(attribute, attributes);
 		}
@@ -227,17 +227,17 @@ internal class StudyMetaSerializer
 			{
 				return;
 			}
-			if (!enumerable.Any((AttrType attr) => !string.IsNullOrEmpty(attr.val)))
+			if (!tagMatches.Any((AttrType attr) => !string.IsNullOrEmpty(attr.val)))
 			{
-				attributes[attributes.IndexOf(enumerable.First())] = converted;
+				attributes[attributes.IndexOf(tagMatches.First())] = converted;
 				return;
 			}
-			IEnumerable<AttrType> enumerable2 = from attr in enumerable
+			IEnumerable<AttrType> conflicting = from attr in tagMatches
 			                                    where !string.IsNullOrEmpty(attr.val) && attr.val != converted.val
 			                                    select attr;
-			if (enumerable2.Any())
+			if (conflicting.Any())
 			{
-				throw new DicomException(724, converted.tag + ": " + converted.val + " VS " + enumerable2.First().tag + ": " + enumerable2.First().val);
+				throw new DicomException(724, converted.tag + ": " + converted.val + " VS " + conflicting.First().tag + ": " + conflicting.First().val);
 			}
 		}
 	}
@@ -259,12 +259,12 @@ internal class StudyMetaSerializer
 			tag = FormatTag(attribute),
 			vr = attribute.VR
 		};
-		string vR = attribute.VR;
-		if (vR != "OB" && vR != "OW" && vR != "UN")
+		string vr = attribute.VR;
+		if (vr != "OB" && vr != "OW" && vr != "UN")
 		{
 			return attrType;
 		}
-		if (vR == "OB" && (attribute.KeywordCode != Keyword.PixelData || !attribute.ExistsWithValue))
+		if (vr == "OB" && (attribute.KeywordCode != Keyword.PixelData || !attribute.ExistsWithValue))
 		{
 			byte[] array = attribute.Value as byte[];
 			if (array != null)
@@ -281,32 +281,32 @@ internal class StudyMetaSerializer
 		// Bulk values are numbered 1, 2, 3 in the order they are met across the whole export, so
 		// the number equals the BidMap's position in the returned list plus one.
 		attrType.bid = bidMap.bid;
-		long num = attribute.RawData.Length;
+		long size = attribute.RawData.Length;
 		// Pixel data can arrive as a single element holding a nested array (for example, frames);
 		// its size is then the outer length of that inner array, not 1.
-		if (attribute.KeywordCode == Keyword.PixelData && num == 1L)
+		if (attribute.KeywordCode == Keyword.PixelData && size == 1L)
 		{
-			num = (attribute.RawData.GetValue(0) as Array).GetLongLength(0);
+			size = (attribute.RawData.GetValue(0) as Array).GetLongLength(0);
 		}
-		attrType.bsize = num.ToString();
+		attrType.bsize = size.ToString();
 		attrType.bidSpecified = true;
 		bidMaps.Add(bidMap);
 		return attrType;
 	}
 	private static AttrType ConvertPrimitiveAttribute(DicomAttribute attribute)
 	{
-		string text = FormatTag(attribute);
+		string tag = FormatTag(attribute);
 		if (!attribute.IsMultiple)
 		{
-			return new AttrType(text, attribute.VR, attribute.Value);
+			return new AttrType(tag, attribute.VR, attribute.Value);
 		}
 		StringBuilder stringBuilder = new StringBuilder();
 		if (attribute.ExistsWithValue)
 		{
 			Array array = attribute.Value as Array;
-			for (int num = 0; num < array.Length; num++)
+			for (int i = 0; i < array.Length; i++)
 			{
-				object value = array.GetValue(num);
+				object value = array.GetValue(i);
 				if (value != null)
 				{
 					stringBuilder.Append(value.ToString().Trim());
@@ -317,13 +317,13 @@ internal class StudyMetaSerializer
 					// position of each value.
 					stringBuilder.Append("");
 				}
-				if (num != array.Length - 1)
+				if (i != array.Length - 1)
 				{
 					stringBuilder.Append("\\");
 				}
 			}
 		}
-		return new AttrType(text, attribute.VR, stringBuilder);
+		return new AttrType(tag, attribute.VR, stringBuilder);
 	}
 	internal static AttrType ConvertSequenceAttribute(DicomAttribute attribute)
 	{
@@ -341,21 +341,21 @@ internal class StudyMetaSerializer
 			// The depth pushed is the stack count before the push, so the outermost sequence gets
 			// depth 0; the pop below keeps push and pop paired for each sequence.
 			sequenceStack.Push(new BinaryDataAttribute((ushort)attribute.Group, (ushort)attribute.Element, sequenceStack.Count, attribute.Tag));
-			int num2 = 0;
-			while (num2 < dicomDataSetCollection.Count)
+			int itemIndex = 0;
+			while (itemIndex < dicomDataSetCollection.Count)
 			{
-				DicomDataSet itemDataSet = dicomDataSetCollection[num2];
+				DicomDataSet itemDataSet = dicomDataSetCollection[itemIndex];
 				ItemType itemType = new ItemType();
 				itemType.Attributes = new List<AttrType>();
 				foreach (DicomAttribute item in itemDataSet)
 				{
 					// Reuses the attribute Tag field to hold the 1-based item index, which
 					// BinaryDataAttribute later picks up for bulk values inside this item.
-					item.Tag = num2 + 1;
+					item.Tag = itemIndex + 1;
 					AddConverted(item, itemType.Attributes);
 				}
 				attrType.Item.Add(itemType);
-				num2++;
+				itemIndex++;
 			}
 			sequenceStack.Pop();
 		}
@@ -437,8 +437,7 @@ internal class StudyMetaSerializer
 		// through the loader.
 		if (vr == "OB" && keyword != Keyword.PixelData && !string.IsNullOrEmpty(attr.bytes))
 		{
-			byte[] array = Convert.FromBase64String(attr.bytes);
-			dataSet.Add(keyword, array);
+			dataSet.Add(keyword, Convert.FromBase64String(attr.bytes));
 			return;
 		}
 		if (vr != "OB" && vr != "OW" && vr != "UN")
