@@ -13,14 +13,14 @@ namespace WelroVo
         public PointF[] ROIPoints(DicomImage Image)
         {
             this.ValidateScaleMode();
-            float num = 1f;
+            float area = 1f;
             if (this.IsLinear() || this.HasText())
             {
                 // Lines and text have no interior, so they return null rather than an array.
                 return null;
             }
 
-            this.SampleRegionPixels(out _, out _, returnROIValues: false, scale: false, out List<PointF> roipoints, returnROIPoints: true, Image, ref num);
+            this.SampleRegionPixels(out _, out _, returnROIValues: false, scale: false, out List<PointF> roipoints, returnROIPoints: true, Image, ref area);
             return roipoints.ToArray();
         }
 
@@ -63,25 +63,25 @@ namespace WelroVo
             return result;
         }
 
-        private bool ContainsRotatedPoint(Region roi, PointF A, PointF Origin, double CosTheta, double SinTheta)
+        private bool ContainsRotatedPoint(Region roi, PointF Pixel, PointF Origin, double CosTheta, double SinTheta)
         {
-            float x4;
+            float x;
             float y;
             if (CosTheta == 1.0 && SinTheta == 0.0)
             {
-                x4 = A.X;
-                y = A.Y;
+                x = Pixel.X;
+                y = Pixel.Y;
             }
             else
             {
                 // Maps the pixel through the label angle about the centre before testing it
                 // against the unrotated region. The identity case above skips this work when there
                 // is no rotation.
-                x4 = (float)((A.X - Origin.X) * CosTheta + (A.Y - Origin.Y) * SinTheta + Origin.X);
-                y = (float)(-(A.X - Origin.X) * SinTheta + (A.Y - Origin.Y) * CosTheta + Origin.Y);
+                x = (float)((Pixel.X - Origin.X) * CosTheta + (Pixel.Y - Origin.Y) * SinTheta + Origin.X);
+                y = (float)(-(Pixel.X - Origin.X) * SinTheta + (Pixel.Y - Origin.Y) * CosTheta + Origin.Y);
             }
 
-            return roi.IsVisible(x4, y);
+            return roi.IsVisible(x, y);
         }
 
         private void BuildRegion(out Region Roi, out RectangleF roiArea, RectangleF area, PointF[] Points)
@@ -99,9 +99,9 @@ namespace WelroVo
                     break;
                 case LabelType.Ellipse:
                     {
-                        GraphicsPath path2 = new GraphicsPath();
-                        path2.AddEllipse(area);
-                        Roi = new Region(path2);
+                        GraphicsPath ellipsePath = new GraphicsPath();
+                        ellipsePath.AddEllipse(area);
+                        Roi = new Region(ellipsePath);
                         break;
                     }
                 case LabelType.Polygon:
@@ -122,8 +122,8 @@ namespace WelroVo
                         Roi = new Region(new RectangleF(Points[0].X, Points[0].Y, 1f, 1f));
                         for (int i = 1; i < Points.Length; i++)
                         {
-                            Region roi = new Region(new RectangleF(Points[i].X, Points[i].Y, 1f, 1f));
-                            Roi.Union(roi);
+                            Region pixelRegion = new Region(new RectangleF(Points[i].X, Points[i].Y, 1f, 1f));
+                            Roi.Union(pixelRegion);
                         }
 
                         break;
@@ -176,15 +176,14 @@ namespace WelroVo
                 // When neither values nor points are wanted, only the area matters. It is the
                 // summed area of the region scans, truncated to an int.
                 RectangleF[] regionScans = roi.GetRegionScans(new Matrix());
-                float rectWidth = 0f;
-                RectangleF[] array = regionScans;
-                for (int i = 0; i < array.Length; i++)
+                float scannedArea = 0f;
+                for (int i = 0; i < regionScans.Length; i++)
                 {
-                    RectangleF rect = array[i];
-                    rectWidth += rect.Width * rect.Height;
+                    RectangleF rect = regionScans[i];
+                    scannedArea += rect.Width * rect.Height;
                 }
 
-                pixelCount = (int)rectWidth;
+                pixelCount = (int)scannedArea;
                 return;
             }
 
@@ -212,23 +211,23 @@ namespace WelroVo
                 PixelRequest req = new PixelRequest(DicomHelpers.NormalizeRectangle(bounds, Image.Size), 1f, RequestType.Synchronous, Image.Frame, 1);
                 if (bytes == 1)
                 {
-                    byte[] array2 = Image.GetPixelBytes(-1, req);
-                    for (int j = bounds.Top; j < bounds.Bottom; j++)
+                    byte[] bytePixels = Image.GetPixelBytes(-1, req);
+                    for (int y = bounds.Top; y < bounds.Bottom; y++)
                     {
-                        for (int k = bounds.Left; k < bounds.Right; k++)
+                        for (int x = bounds.Left; x < bounds.Right; x++)
                         {
-                            if (this.ContainsRotatedPoint(roi, new PointF(k, j), centre, cosTheta, sinTheta))
+                            if (this.ContainsRotatedPoint(roi, new PointF(x, y), centre, cosTheta, sinTheta))
                             {
                                 if (returnROIValues)
                                 {
                                     // The index assumes rows of the full image width PW, not the
                                     // width of the request rectangle.
-                                    rawValues.Add(array2[j * PW + k]);
+                                    rawValues.Add(bytePixels[y * PW + x]);
                                 }
 
                                 if (returnROIPoints)
                                 {
-                                    roipoints.Add(new PointF(k, j));
+                                    roipoints.Add(new PointF(x, y));
                                 }
                             }
                         }
@@ -236,21 +235,21 @@ namespace WelroVo
                 }
                 else if (bytes == 2)
                 {
-                    ushort[] array3 = Image.GetPixelUShorts(-1, req);
-                    for (int l = bounds.Top; l < bounds.Bottom; l++)
+                    ushort[] ushortPixels = Image.GetPixelUShorts(-1, req);
+                    for (int y = bounds.Top; y < bounds.Bottom; y++)
                     {
-                        for (int m = bounds.Left; m < bounds.Right; m++)
+                        for (int x = bounds.Left; x < bounds.Right; x++)
                         {
-                            if (this.ContainsRotatedPoint(roi, new PointF(m, l), centre, cosTheta, sinTheta))
+                            if (this.ContainsRotatedPoint(roi, new PointF(x, y), centre, cosTheta, sinTheta))
                             {
                                 if (returnROIValues)
                                 {
-                                    rawValues.Add(array3[l * PW + m]);
+                                    rawValues.Add(ushortPixels[y * PW + x]);
                                 }
 
                                 if (returnROIPoints)
                                 {
-                                    roipoints.Add(new PointF(m, l));
+                                    roipoints.Add(new PointF(x, y));
                                 }
                             }
                         }
@@ -258,21 +257,21 @@ namespace WelroVo
                 }
                 else if (bytes == 4)
                 {
-                    uint[] array4 = Image.GetPixelUInts(-1, req);
-                    for (int n = bounds.Top; n < bounds.Bottom; n++)
+                    uint[] uintPixels = Image.GetPixelUInts(-1, req);
+                    for (int y = bounds.Top; y < bounds.Bottom; y++)
                     {
-                        for (int num = bounds.Left; num < bounds.Right; num++)
+                        for (int x = bounds.Left; x < bounds.Right; x++)
                         {
-                            if (this.ContainsRotatedPoint(roi, new PointF(num, n), centre, cosTheta, sinTheta))
+                            if (this.ContainsRotatedPoint(roi, new PointF(x, y), centre, cosTheta, sinTheta))
                             {
                                 if (returnROIValues)
                                 {
-                                    rawValues.Add((int)array4[n * PW + num]);
+                                    rawValues.Add((int)uintPixels[y * PW + x]);
                                 }
 
                                 if (returnROIPoints)
                                 {
-                                    roipoints.Add(new PointF(num, n));
+                                    roipoints.Add(new PointF(x, y));
                                 }
                             }
                         }
@@ -313,19 +312,19 @@ namespace WelroVo
             PW = rectf.Width;
             // The loop walks the subsampled grid. Hit tests scale grid indices by res back to
             // label coordinates, while the stored points stay in grid units.
-            for (int num2 = rectf.Top; num2 < rectf.Bottom; num2++)
+            for (int y = rectf.Top; y < rectf.Bottom; y++)
             {
-                for (int num3 = rectf.Left; num3 < rectf.Right; num3++)
+                for (int x = rectf.Left; x < rectf.Right; x++)
                 {
                     // Rectangles skip the hit test, so every cell of the subsampled rectangle
                     // counts.
                     if (this.LabelType != LabelType.Rectangle &&
-                        !this.ContainsRotatedPoint(roi, new PointF((float)num3 * res, (float)num2 * res), centre, cosTheta, sinTheta))
+                        !this.ContainsRotatedPoint(roi, new PointF((float)x * res, (float)y * res), centre, cosTheta, sinTheta))
                     {
                         continue;
                     }
 
-                    float val = subSampledRoi[(num2 - rectf.Top) * PW + (num3 - rectf.Left)];
+                    float val = subSampledRoi[(y - rectf.Top) * PW + (x - rectf.Left)];
                     // NaN marks cells with no volume data, and these are left out of both values
                     // and count.
                     if (float.IsNaN(val))
@@ -339,7 +338,7 @@ namespace WelroVo
                     }
                     if (returnROIPoints)
                     {
-                        roipoints.Add(new PointF((float)num3, (float)num2));
+                        roipoints.Add(new PointF((float)x, (float)y));
                     }
 
                     pixelCount++;
