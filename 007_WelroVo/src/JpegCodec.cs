@@ -50,28 +50,28 @@ internal abstract class JpegCodec {
 
 	protected abstract void ReadEndOfData ();
 
-	protected abstract void WriteSample (byte A_0);
+	protected abstract void WriteSample (byte value);
 
 	protected abstract JpegCodec.JpegMarker[] SupportedMarkers ();
 
-	protected JpegCodec (Stream A_0, Array A_1, ReadBehaviours A_2)
+	protected JpegCodec (Stream input, Array destination, ReadBehaviours behaviours)
 	{
-		Input = A_0;
-		if (A_1 is byte[])
-			ReadBytes = (A_1 as byte[]);
+		Input = input;
+		if (destination is byte[])
+			ReadBytes = (destination as byte[]);
 		else
-			ReadShorts = (A_1 as ushort[]);
-		readBehaviours = A_2;
+			ReadShorts = (destination as ushort[]);
+		readBehaviours = behaviours;
 	}
 
-	protected JpegCodec (Array A_0, Stream A_1, WriteBehaviours A_2)
+	protected JpegCodec (Array source, Stream output, WriteBehaviours behaviours)
 	{
-		Output = new BinaryWriter (A_1);
-		if (A_0 is byte[])
-			SourceBytes = (A_0 as byte[]);
+		Output = new BinaryWriter (output);
+		if (source is byte[])
+			SourceBytes = (source as byte[]);
 		else
-			SourceShorts = (A_0 as ushort[]);
-		writeBehaviours = A_2;
+			SourceShorts = (source as ushort[]);
+		writeBehaviours = behaviours;
 	}
 
 	protected virtual void ReadReservedSegment ()
@@ -157,65 +157,65 @@ internal abstract class JpegCodec {
 	{
 	}
 
-	protected virtual void ReadJfifSegment(JpegCodec.JpegMarker A_0)
+	protected virtual void ReadJfifSegment(JpegCodec.JpegMarker marker)
 	{
-		ushort num = (ushort)(ReadUInt16() - 2);
-		num = FindMarkerOffset(Input, num);
-		byte[] numArray = new byte[num];
-		Input.Read(numArray, 0, num);
-		if (num >= 6 && numArray[0] == 74 && numArray[1] == 70 && numArray[2] == 73 && numArray[3] == 70)
+		ushort length = (ushort)(ReadUInt16() - 2);
+		length = FindMarkerOffset(Input, length);
+		byte[] segment = new byte[length];
+		Input.Read(segment, 0, length);
+		if (length >= 6 && segment[0] == 74 && segment[1] == 70 && segment[2] == 73 && segment[3] == 70)
 		{
 			IsRestartPending = true;
 		}
 	}
 
-	private ushort FindMarkerOffset(Stream A_0, ushort A_1)
+	private ushort FindMarkerOffset(Stream stream, ushort length)
 	{
 		if (DicomGlobal.GetRegWord("TolerateFaultyJpegMarkers", 0) < 1)
 		{
-			return A_1;
+			return length;
 		}
-		ushort num = A_1;
-		long num1 = A_0.Position;
-		byte[] numArray = new byte[A_1];
-		A_0.Read(numArray, 0, (int)A_1);
-		for (ushort num2 = 0; num2 < A_1; num2 = (ushort)(num2 + 1))
+		ushort offset = length;
+		long start = stream.Position;
+		byte[] segment = new byte[length];
+		stream.Read(segment, 0, (int)length);
+		for (ushort i = 0; i < length; i = (ushort)(i + 1))
 		{
-			if (numArray[num2] != 255)
+			if (segment[i] != 255)
 			{
 				continue;
 			}
-			if (num2 + 1 >= A_1)
+			if (i + 1 >= length)
 			{
-				byte next = (byte)A_0.ReadByte();
+				byte next = (byte)stream.ReadByte();
 				if (IsKnownMarker(next))
 				{
 					return 0;
 				}
 			}
-			else if (IsKnownMarker(numArray[num2 + 1]))
+			else if (IsKnownMarker(segment[i + 1]))
 			{
-				num = num2;
+				offset = i;
 				break;
 			}
 		}
-		A_0.Position = num1;
-		return num;
+		stream.Position = start;
+		return offset;
 	}
 
-	private bool IsKnownMarker(byte A_0)
+	private bool IsKnownMarker(byte marker)
 	{
-		return A_0 == 216 || A_0 == 225 || A_0 == 192 || A_0 == 219 || A_0 == 196 || A_0 == 218;
+		return marker == (byte)JpegMarker.StartOfImage || marker == (byte)JpegMarker.AppSegment1 || marker == (byte)JpegMarker.StartOfFrameBaseline || marker == (byte)JpegMarker.DefineQuantizationTable || marker == (byte)JpegMarker.DefineHuffmanTable || marker == (byte)JpegMarker.StartOfScan;
 	}
 
 	protected virtual void ReadAdobeSegment ()
 	{
-		int num = ReadUInt16();
-		byte[] numArray = new byte[num - 2];
-		Input.Read(numArray, 0, num - 2);
-		if (numArray.Length >= 12 && numArray[0] == 65 && numArray[1] == 100 && numArray[2] == 111 && numArray[3] == 98 && numArray[4] == 101)
+		int length = ReadUInt16();
+		byte[] segment = new byte[length - 2];
+		Input.Read(segment, 0, length - 2);
+		if (segment.Length >= 12 && segment[0] == 65 && segment[1] == 100 && segment[2] == 111 && segment[3] == 98 && segment[4] == 101)
 		{
-			UseColorTransform = numArray[11] == 0;
+			UseColorTransform = segment[11] == 0;
 			HasAdobeMarker = true;
 		}
 	}
@@ -236,17 +236,17 @@ internal abstract class JpegCodec {
 	protected virtual void ReadQuantizationTables ()
 	{
 		ushort length = ReadUInt16();
-		long num = Input.Position + length - 2L;
-		while (Input.Position < num)
+		long end = Input.Position + length - 2L;
+		while (Input.Position < end)
 		{
-			int num1 = Input.ReadByte();
-			byte num2 = (byte)(num1 >> 4);
-			byte num3 = (byte)(num1 & 15);
-			if (num1 < 0 || num3 >= ScanComponents.Length)
+			int header = Input.ReadByte();
+			byte precision = (byte)(header >> 4);
+			byte tableId = (byte)(header & 15);
+			if (header < 0 || tableId >= ScanComponents.Length)
 			{
 				throw new InvalidDataException();
 			}
-			ScanComponents[num3] = new QuantizationTable(Input, num2);
+			ScanComponents[tableId] = new QuantizationTable(Input, precision);
 		}
 	}
 
@@ -266,26 +266,26 @@ internal abstract class JpegCodec {
 			ScanComponentIds = DicomUtilities.AllocateBytes(ComponentCount);
 			DcTableIds = DicomUtilities.AllocateBytes(ComponentCount);
 			AcTableIds = DicomUtilities.AllocateBytes(ComponentCount);
-			int num = 0;
+			int i = 0;
 			while (true)
 			{
-				if (num >= ComponentCount)
+				if (i >= ComponentCount)
 				{
 					SpectralStart = (byte)Input.ReadByte();
 					SpectralEnd = (byte)Input.ReadByte();
-					byte num1 = (byte)Input.ReadByte();
-					SuccessiveHigh = (byte)(num1 >> 4);
-					SuccessiveLow = (byte)(num1 & 15);
+					byte approximation = (byte)Input.ReadByte();
+					SuccessiveHigh = (byte)(approximation >> 4);
+					SuccessiveLow = (byte)(approximation & 15);
 					ResetBitBuffer();
 					return true;
 				}
 				else
 				{
-					ScanComponentIds[num] = (byte)Input.ReadByte();
-					byte num2 = (byte)Input.ReadByte();
-					DcTableIds[num] = (byte)(num2 >> 4);
-					AcTableIds[num] = (byte)(num2 & 15);
-					num++;
+					ScanComponentIds[i] = (byte)Input.ReadByte();
+					byte tableIds = (byte)Input.ReadByte();
+					DcTableIds[i] = (byte)(tableIds >> 4);
+					AcTableIds[i] = (byte)(tableIds & 15);
+					i++;
 				}
 			}
 		}
@@ -295,13 +295,13 @@ internal abstract class JpegCodec {
 		}
 	}
 
-	protected virtual void ReadStartOfFrame (JpegCodec.JpegMarker A_0)
+	protected virtual void ReadStartOfFrame (JpegCodec.JpegMarker marker)
 	{
 		if (DicomGlobal.GetRegWord("SkipSOFMarkerCheck", 0) == 0)
 		{
-			ValidateMarker(A_0);
+			ValidateMarker(marker);
 		}
-		FrameMarker = A_0;
+		FrameMarker = marker;
 		ReadUInt16();
 		SamplePrecision = (byte)Input.ReadByte();
 		Height = ReadUInt16();
@@ -316,75 +316,74 @@ internal abstract class JpegCodec {
 		for (byte i = 0; i < FrameComponentCount; i = (byte)(i + 1))
 		{
 			ComponentIds[i] = (byte)Input.ReadByte();
-			byte num = (byte)Input.ReadByte();
-			HorizontalSampling[i] = (byte)(num >> 4);
-			VerticalSampling[i] = (byte)(num & 15);
+			byte sampling = (byte)Input.ReadByte();
+			HorizontalSampling[i] = (byte)(sampling >> 4);
+			VerticalSampling[i] = (byte)(sampling & 15);
 			QuantTableIds[i] = (byte)Input.ReadByte();
 			MaxHorizontalSampling = Math.Max(MaxHorizontalSampling, HorizontalSampling[i]);
 			MaxVerticalSampling = Math.Max(MaxVerticalSampling, VerticalSampling[i]);
 		}
 	}
 
-	protected virtual void ValidateMarker (JpegCodec.JpegMarker A_0)
+	protected virtual void ValidateMarker (JpegCodec.JpegMarker marker)
 	{
-		if (!SupportedMarkers().Contains(A_0))
+		if (!SupportedMarkers().Contains(marker))
 		{
-			throw new DicomException(732, (long)A_0);
+			throw new DicomException(732, (long)marker);
 		}
 	}
 
 	protected virtual void ReadCommentSegment ()
 	{
-		string str = ReadSegmentText();
-		Comments.Add(str);
+		Comments.Add(ReadSegmentText());
 	}
 
 	protected virtual void ReadHuffmanTables ()
 	{
-		ushort num = ReadUInt16();
-		long num1 = Input.Position + num - 2L;
-		while (Input.Position < num1)
+		ushort length = ReadUInt16();
+		long end = Input.Position + length - 2L;
+		while (Input.Position < end)
 		{
-			byte num2 = (byte)Input.ReadByte();
-			int num3 = num2 >> 4;
-			int num4 = num2 & 15;
-			if (num4 >= DcTables.Length || num4 >= AcTables.Length)
+			byte header = (byte)Input.ReadByte();
+			int tableClass = header >> 4;
+			int tableId = header & 15;
+			if (tableId >= DcTables.Length || tableId >= AcTables.Length)
 			{
 				throw new DicomException(740);
 			}
-			byte[] numArray = DicomUtilities.AllocateBytes(17);
-			Input.Read(numArray, 1, 16);
-			int num5 = 0;
+			byte[] counts = DicomUtilities.AllocateBytes(17);
+			Input.Read(counts, 1, 16);
+			int symbolCount = 0;
 			for (int i = 1; i <= 16; i++)
 			{
-				byte num6 = numArray[i];
-				if (num6 <= 0)
+				byte count = counts[i];
+				if (count <= 0)
 				{
 					continue;
 				}
-				num5 = num6 + num5;
+				symbolCount = count + symbolCount;
 			}
-			if (numArray.Length + num5 > num - 2)
+			if (counts.Length + symbolCount > length - 2)
 			{
 				throw new DicomException(740);
 			}
-			byte[] numArray1 = DicomUtilities.AllocateBytes(num5);
-			Input.Read(numArray1, 0, num5);
-			SetHuffmanTable((num3 == 0), num4, numArray, numArray1);
-			if (num3 != 0)
-				DcTables[num4] = HuffmanTable.Create(numArray, numArray1, true);
+			byte[] symbols = DicomUtilities.AllocateBytes(symbolCount);
+			Input.Read(symbols, 0, symbolCount);
+			SetHuffmanTable((tableClass == 0), tableId, counts, symbols);
+			if (tableClass != 0)
+				DcTables[tableId] = HuffmanTable.Create(counts, symbols, true);
 			else
-				AcTables[num4] = HuffmanTable.Create(numArray, numArray1, false);
+				AcTables[tableId] = HuffmanTable.Create(counts, symbols, false);
 		}
 	}
 
-	public void SetHuffmanTable(bool A_0, int A_1, byte[] A_2, byte[] A_3)
+	public void SetHuffmanTable(bool isClassZero, int tableId, byte[] codes, byte[] data)
 	{
-		HuffmanTable cyVar = HuffmanTable.Create(A_2, A_3, !A_0);
-		if (!A_0)
-			DcTables[A_1] = cyVar;
+		HuffmanTable table = HuffmanTable.Create(codes, data, !isClassZero);
+		if (!isClassZero)
+			DcTables[tableId] = table;
 		else
-			AcTables[A_1] = cyVar;
+			AcTables[tableId] = table;
 	}
 
 	protected ushort ReadUInt16 ()
@@ -394,57 +393,57 @@ internal abstract class JpegCodec {
 
 	private string ReadSegmentText ()
 	{
-		ushort num = (ushort)(ReadUInt16() - 2);
-		byte[] numArray = new byte[num];
-		Input.Read(numArray, 0, num);
-		return Encoding.ASCII.GetString(numArray);
+		ushort length = (ushort)(ReadUInt16() - 2);
+		byte[] bytes = new byte[length];
+		Input.Read(bytes, 0, length);
+		return Encoding.ASCII.GetString(bytes);
 	}
 
-	public static Nullable<JpegCodec.JpegMarker> FindMarker(byte[] A_0)
+	public static Nullable<JpegCodec.JpegMarker> FindMarker(byte[] data)
 	{
-		if (A_0.Length < 2)
+		if (data.Length < 2)
 		{
 			return null;
 		}
-		int num = 2;
-		JpegCodec.JpegMarker[] jmArray = new JpegCodec.JpegMarker[] { JpegMarker.StartOfFrameBaseline, JpegMarker.StartOfFrameExtended, JpegMarker.StartOfFrameProgressive, JpegMarker.StartOfFrameLossless, JpegMarker.StartOfFrameDifferentialSequential, JpegMarker.StartOfFrameDifferentialProgressive, JpegMarker.StartOfFrameDifferentialLossless, JpegMarker.StartOfFrameArithmeticExtended, JpegMarker.StartOfFrameArithmeticProgressive, JpegMarker.StartOfFrameArithmeticLossless, JpegMarker.StartOfFrameDifferentialArithmeticSequential, JpegMarker.StartOfFrameDifferentialArithmeticProgressive, JpegMarker.StartOfFrameDifferentialArithmeticLossless };
+		int offset = 2;
+		JpegCodec.JpegMarker[] frameMarkers = new JpegCodec.JpegMarker[] { JpegMarker.StartOfFrameBaseline, JpegMarker.StartOfFrameExtended, JpegMarker.StartOfFrameProgressive, JpegMarker.StartOfFrameLossless, JpegMarker.StartOfFrameDifferentialSequential, JpegMarker.StartOfFrameDifferentialProgressive, JpegMarker.StartOfFrameDifferentialLossless, JpegMarker.StartOfFrameArithmeticExtended, JpegMarker.StartOfFrameArithmeticProgressive, JpegMarker.StartOfFrameArithmeticLossless, JpegMarker.StartOfFrameDifferentialArithmeticSequential, JpegMarker.StartOfFrameDifferentialArithmeticProgressive, JpegMarker.StartOfFrameDifferentialArithmeticLossless };
 		do
 		{
-			if (A_0[num] != 255)
+			if (data[offset] != 255)
 			{
 				return null;
 			}
-			JpegCodec.JpegMarker jm = (JpegCodec.JpegMarker)A_0[num + 1];
-			if (jmArray.Contains(jm))
+			JpegCodec.JpegMarker marker = (JpegCodec.JpegMarker)data[offset + 1];
+			if (frameMarkers.Contains(marker))
 			{
-				return new Nullable<JpegCodec.JpegMarker>(jm);
+				return new Nullable<JpegCodec.JpegMarker>(marker);
 			}
-			num = num + (A_0[num + 2] << 8) + A_0[num + 3] + 2;
-			if (num <= 2)
+			offset = offset + (data[offset + 2] << 8) + data[offset + 3] + 2;
+			if (offset <= 2)
 			{
 				return null;
 			}
 		}
-		while (num < A_0.Length - 4);
+		while (offset < data.Length - 4);
 		return null;
 	}
 
-	public bool ReadSegments(bool A_0)
+	public bool ReadSegments(bool stopAtScan)
 	{
 		while (true)
 		{
-			int num = Input.ReadByte();
-			if (num == -1)
+			int value = Input.ReadByte();
+			if (value == -1)
 			{
 				throw new EndOfStreamException();
 			}
-			byte num1 = (byte)num;
-			if (num1 == 255)
+			byte code = (byte)value;
+			if (code == 255)
 			{
 				continue;
 			}
-			JpegCodec.JpegMarker jm = (JpegCodec.JpegMarker)num1;
-			switch (jm)
+			JpegCodec.JpegMarker marker = (JpegCodec.JpegMarker)code;
+			switch (marker)
 			{
 				case JpegMarker.Temporary:
 					ReadTemporarySegment();
@@ -463,7 +462,7 @@ internal abstract class JpegCodec {
 				case JpegMarker.StartOfFrameDifferentialArithmeticProgressive:
 				case JpegMarker.StartOfFrameDifferentialArithmeticLossless:
 				case JpegMarker.ReservedF7:
-					ReadStartOfFrame(jm);
+					ReadStartOfFrame(marker);
 					break;
 				case JpegMarker.StartOfFrameProgressive:
 					return false;
@@ -509,7 +508,7 @@ internal abstract class JpegCodec {
 				case JpegMarker.StartOfScan:
 					if (ReadScanHeader())
 					{
-						if (A_0)
+						if (stopAtScan)
 						{
 							return true;
 						}
@@ -550,7 +549,7 @@ internal abstract class JpegCodec {
 				case JpegMarker.AppSegment12:
 				case JpegMarker.AppSegment13:
 				case JpegMarker.AppSegment15:
-					ReadJfifSegment(jm);
+					ReadJfifSegment(marker);
 					break;
 				case JpegMarker.AppSegment14:
 					ReadAdobeSegment();
@@ -577,119 +576,119 @@ internal abstract class JpegCodec {
 		}
 	}
 
-	protected void EncodeSymbol(HuffmanTable A_0, byte A_1)
+	protected void EncodeSymbol(HuffmanTable table, byte value)
 	{
-		ushort num = A_1;
-		if (num >= 128)
+		ushort extended = value;
+		if (extended >= 128)
 		{
-			num = (ushort)(num | 65280);
+			extended = (ushort)(extended | 65280);
 		}
-		EncodeCoefficient(A_0, num);
+		EncodeCoefficient(table, extended);
 	}
 
-	protected void EncodeCoefficient(HuffmanTable A_0, ushort A_1)
+	protected void EncodeCoefficient(HuffmanTable table, ushort value)
 	{
-		byte num = HuffmanTable.ReverseLookup[A_1];
-		ushort num1 = A_0.Values[num];
-		byte num2 = A_0.Sizes[num];
-		PutCodeBits(num1, num2);
-		if (num == 16)
+		byte category = HuffmanTable.ReverseLookup[value];
+		ushort code = table.Values[category];
+		byte size = table.Sizes[category];
+		PutCodeBits(code, size);
+		if (category == 16)
 		{
 			return;
 		}
-		if (A_1 > 32768)
+		if (value > 32768)
 		{
-			A_1 = (ushort)(A_1 - HuffmanTable.Offsets[num]);
+			value = (ushort)(value - HuffmanTable.Offsets[category]);
 		}
-		PutBits(A_1, num);
+		PutBits(value, category);
 	}
 
-	protected void EncodeRun (HuffmanTable A_0, ushort A_1, byte A_2)
+	protected void EncodeRun (HuffmanTable table, ushort value, byte run)
 	{
-		byte num = HuffmanTable.ReverseLookup[A_1];
-		byte num1 = (byte)(num + (A_2 << 4));
-		ushort num2 = A_0.Values[num1];
-		byte num3 = A_0.Sizes[num1];
-		PutCodeBits(num2, num3);
-		if (A_1 > 32768)
+		byte category = HuffmanTable.ReverseLookup[value];
+		byte symbol = (byte)(category + (run << 4));
+		ushort code = table.Values[symbol];
+		byte size = table.Sizes[symbol];
+		PutCodeBits(code, size);
+		if (value > 32768)
 		{
-			A_1 = (ushort)(A_1 - HuffmanTable.Offsets[num]);
+			value = (ushort)(value - HuffmanTable.Offsets[category]);
 		}
-		PutCodeBits(A_1, num);
+		PutCodeBits(value, category);
 	}
 
-	protected ushort DecodeSymbol(HuffmanTable A_0)
+	protected ushort DecodeSymbol(HuffmanTable table)
 	{
-		uint num = (BitBuffer >> 16);
-		byte num1 = A_0.SymbolBits[num];
-		if (num1 <= 16)
+		uint peek = (BitBuffer >> 16);
+		byte bits = table.SymbolBits[peek];
+		if (bits <= 16)
 		{
-			this.FillBitBuffer(num1);
-			return A_0.Table[num];
+			this.FillBitBuffer(bits);
+			return table.Table[peek];
 		}
 		else
 		{
-			return this.DecodeLongSymbol(A_0, (ushort)num, num1);
+			return this.DecodeLongSymbol(table, (ushort)peek, bits);
 		}
 	}
 
-	protected ushort DecodeValue(HuffmanTable A_0)
+	protected ushort DecodeValue(HuffmanTable table)
 	{
-		uint num = (BitBuffer >> 16);
-		this.FillBitBuffer(A_0.SymbolBits[num]);
-		return A_0.Table[num];
+		uint peek = (BitBuffer >> 16);
+		this.FillBitBuffer(table.SymbolBits[peek]);
+		return table.Table[peek];
 	}
 
-	private ushort DecodeLongSymbol(HuffmanTable A_0, ushort A_1, byte A_2)
+	private ushort DecodeLongSymbol(HuffmanTable table, ushort peek, byte bits)
 	{
-		ushort num1;
-		byte num = A_0.SymbolIndex[A_1];
-		if (A_2 > 24)
+		ushort value;
+		byte category = table.SymbolIndex[peek];
+		if (bits > 24)
 		{
-			int num2 = A_2 - num - 1;
-			FillBitBuffer(num2);
-			num1 = (ushort)((BitBuffer >> (32 - num - 1)) & HuffmanTable.Masks[num]);
-			if (num1 < HuffmanTable.Bases[num])
+			int prefixBits = bits - category - 1;
+			FillBitBuffer(prefixBits);
+			value = (ushort)((BitBuffer >> (32 - category - 1)) & HuffmanTable.Masks[category]);
+			if (value < HuffmanTable.Bases[category])
 			{
-				num1 = (ushort)(num1 + HuffmanTable.Offsets[num]);
+				value = (ushort)(value + HuffmanTable.Offsets[category]);
 			}
-			FillBitBuffer(num + 1);
-			return num1;
+			FillBitBuffer(category + 1);
+			return value;
 		}
-		num1 = (ushort)((BitBuffer >> (32 - A_2)) & HuffmanTable.Masks[num]);
-		if (num1 < HuffmanTable.Bases[num])
+		value = (ushort)((BitBuffer >> (32 - bits)) & HuffmanTable.Masks[category]);
+		if (value < HuffmanTable.Bases[category])
 		{
-			num1 = (ushort)(num1 + HuffmanTable.Offsets[num]);
+			value = (ushort)(value + HuffmanTable.Offsets[category]);
 		}
-		FillBitBuffer(A_2);
-		return num1;
+		FillBitBuffer(bits);
+		return value;
 	}
 
-	protected short DecodeRun(HuffmanTable A_0, out byte A_1)
+	protected short DecodeRun(HuffmanTable table, out byte run)
 	{
-		ushort num = (ushort)(BitBuffer >> 16);
-		byte num4 = A_0.SymbolValues[num];
-		byte num5 = A_0.SymbolIndex[num];
-		A_1 = (byte)(num5 >> 4);
-		byte num2 = (byte)(num5 & 15);
-		ushort num3 = (ushort)((BitBuffer >> (32 - num4 - num2)) & HuffmanTable.Limits[num2]);
-		if (num3 < HuffmanTable.Bases[num2])
+		ushort peek = (ushort)(BitBuffer >> 16);
+		byte codeLength = table.SymbolValues[peek];
+		byte symbol = table.SymbolIndex[peek];
+		run = (byte)(symbol >> 4);
+		byte category = (byte)(symbol & 15);
+		ushort value = (ushort)((BitBuffer >> (32 - codeLength - category)) & HuffmanTable.Limits[category]);
+		if (value < HuffmanTable.Bases[category])
 		{
-			num3 = (ushort)(num3 + HuffmanTable.Offsets[num2]);
+			value = (ushort)(value + HuffmanTable.Offsets[category]);
 		}
-		this.FillBitBuffer(num4 + num2);
-		return (short)num3;
+		this.FillBitBuffer(codeLength + category);
+		return (short)value;
 	}
 
-	protected void PutBits(ushort A_0, byte A_1)
+	protected void PutBits(ushort value, byte count)
 	{
-		BitBuffer = BitBuffer | (((uint)A_0 & (uint)HuffmanTable.Masks[A_1]) << (32 - BitCount - A_1));
-		BitCount = BitCount + A_1;
+		BitBuffer = BitBuffer | (((uint)value & (uint)HuffmanTable.Masks[count]) << (32 - BitCount - count));
+		BitCount = BitCount + count;
 		while (BitCount >= 8)
 		{
-			byte num = (byte)(BitBuffer >> 24);
-			Output.Write(num);
-			if (num == 255)
+			byte outByte = (byte)(BitBuffer >> 24);
+			Output.Write(outByte);
+			if (outByte == 255)
 			{
 				Output.Write((byte)0);
 			}
@@ -698,19 +697,19 @@ internal abstract class JpegCodec {
 		}
 	}
 
-	protected void PutCodeBits (ushort A_0, byte A_1)
+	protected void PutCodeBits (ushort value, byte count)
 	{
-		BitBuffer = BitBuffer | (((uint)A_0 & (uint)HuffmanTable.Limits[(int)A_1]) << (32 - BitCount - A_1));
-		BitCount = BitCount + (byte)A_1;
+		BitBuffer = BitBuffer | (((uint)value & (uint)HuffmanTable.Limits[(int)count]) << (32 - BitCount - count));
+		BitCount = BitCount + count;
 		while (true)
 		{
 			if (BitCount < 8)
 			{
 				break;
 			}
-			byte num = (byte)(BitBuffer >> 24);
-			Output.Write(num);
-			if (num == 255)
+			byte outByte = (byte)(BitBuffer >> 24);
+			Output.Write(outByte);
+			if (outByte == 255)
 			{
 				Output.Write((byte)0);
 			}
@@ -719,32 +718,32 @@ internal abstract class JpegCodec {
 		}
 	}
 
-	protected void FlushBits(ushort A_0)
+	protected void FlushBits(ushort fill)
 	{
 		if (BitCount > 0)
 		{
-			PutCodeBits(A_0, (byte)(8 - BitCount));
+			PutCodeBits(fill, (byte)(8 - BitCount));
 		}
 	}
 
-	internal virtual void FillBitBuffer (int A_0)
+	internal virtual void FillBitBuffer (int count)
 	{
-		BitBuffer = BitBuffer << A_0;
-		BitShift = BitShift + A_0;
+		BitBuffer = BitBuffer << count;
+		BitShift = BitShift + count;
 		while (BitShift > 0)
 		{
-			int num = Input.ReadByte();
-			if (num == 255 && Input.ReadByte() != 0)
+			int next = Input.ReadByte();
+			if (next == 255 && Input.ReadByte() != 0)
 			{
 				Input.Position = Input.Position - 2L;
-				num = 0;
+				next = 0;
 			}
-			BitBuffer = (uint)(BitBuffer + (num << (BitShift & 31)));
+			BitBuffer = (uint)(BitBuffer + (next << (BitShift & 31)));
 			BitShift = BitShift - 8;
 		}
 	}
 
-	protected void SkipSegment(int A_0)
+	protected void SkipSegment(int marker)
 	{
 		Input.ReadByte();
 		Input.ReadByte();
@@ -758,36 +757,36 @@ internal abstract class JpegCodec {
 		this.FillBitBuffer(0);
 	}
 
-	protected void CountSymbol (int[] A_0, ushort A_1)
+	protected void CountSymbol (int[] counts, ushort value)
 	{
-		byte num = HuffmanTable.ReverseLookup[A_1];
-		A_0[num] = A_0[num] + 1;
+		byte category = HuffmanTable.ReverseLookup[value];
+		counts[category] = counts[category] + 1;
 	}
 
-	protected void CountSymbolExtended (int[] A_0, ushort A_1, byte A_2)
+	protected void CountSymbolExtended (int[] counts, ushort value, byte run)
 	{
-		byte num = (byte)(HuffmanTable.ReverseLookup[A_1] + (A_2 << 4));
-		A_0[num] = A_0[num] + 1;
+		byte symbol = (byte)(HuffmanTable.ReverseLookup[value] + (run << 4));
+		counts[symbol] = counts[symbol] + 1;
 	}
 
-	protected void WriteByte (byte A_0)
+	protected void WriteByte (byte value)
 	{
-		Output.Write(A_0);
+		Output.Write(value);
 	}
 
-	protected void WriteUInt16 (ushort A_0)
+	protected void WriteUInt16 (ushort value)
 	{
-		Output.Write((byte)(A_0 >> 8));
-		Output.Write((byte)(A_0 & 255));
+		Output.Write((byte)(value >> 8));
+		Output.Write((byte)(value & 255));
 	}
 
-	protected void WriteMarkerHeader (JpegCodec.JpegMarker A_0, int A_1)
+	protected void WriteMarkerHeader (JpegCodec.JpegMarker marker, int length)
 	{
 		WriteByte (255);
-		WriteByte ((byte)A_0);
-		if (A_1 != 0)
+		WriteByte ((byte)marker);
+		if (length != 0)
 		{
-			WriteUInt16 ((ushort)A_1);
+			WriteUInt16 ((ushort)length);
 		}
 	}
 
@@ -796,12 +795,12 @@ internal abstract class JpegCodec {
 		WriteMarkerHeader(JpegMarker.StartOfImage, 0);
 	}
 
-	private void WriteComment(string A_0)
+	private void WriteComment(string comment)
 	{
-		byte[] bytes = Encoding.ASCII.GetBytes(A_0);
-		ushort length = (ushort)(2 + (ushort)A_0.Length);
+		byte[] bytes = Encoding.ASCII.GetBytes(comment);
+		ushort length = (ushort)(2 + (ushort)comment.Length);
 		WriteMarkerHeader(JpegMarker.Comment, length);
-		Output.BaseStream.Write(bytes, 0, (int)bytes.Length);
+		Output.BaseStream.Write(bytes, 0, bytes.Length);
 	}
 
 	protected virtual void WriteStartOfFrame ()
@@ -819,11 +818,11 @@ internal abstract class JpegCodec {
 		}
 	}
 
-	protected virtual void WriteScanComponents(byte A_0, byte A_1)
+	protected virtual void WriteScanComponents(byte first, byte last)
 	{
-		WriteMarkerHeader (JpegMarker.StartOfScan, 6 + (A_1 - A_0 + 1) * 2);
-		WriteByte ((byte)(A_1 - A_0 + 1));
-		for (int i = A_0; i <= A_1; i++)
+		WriteMarkerHeader (JpegMarker.StartOfScan, 6 + (last - first + 1) * 2);
+		WriteByte ((byte)(last - first + 1));
+		for (int i = first; i <= last; i++)
 		{
 			WriteByte (ScanComponentIds[i]);
 			WriteByte ((byte)((DcTableIds[i] << 4) + AcTableIds[i]));
@@ -835,101 +834,101 @@ internal abstract class JpegCodec {
 
 	protected virtual void WriteTableData ()
 	{
-		ushort num = 2;
-		foreach (QuantizationTable c2 in ScanComponents)
+		ushort length = 2;
+		foreach (QuantizationTable table in ScanComponents)
 		{
-			if (c2 == null)
+			if (table == null)
 			{
 				continue;
 			}
-			num = (ushort)(num + (ushort)(65 + 64 * c2.Precision));
+			length = (ushort)(length + (ushort)(65 + 64 * table.Precision));
 		}
-		WriteMarkerHeader (JpegMarker.DefineQuantizationTable, num);
-		for (int num1 = 0; num1 < 4; num1++)
+		WriteMarkerHeader (JpegMarker.DefineQuantizationTable, length);
+		for (int tableId = 0; tableId < 4; tableId++)
 		{
-			QuantizationTable c21 = ScanComponents[num1];
-			if (c21 == null)
+			QuantizationTable table = ScanComponents[tableId];
+			if (table == null)
 			{
 				continue;
 			}
-			byte num2 = (byte)((c21.Precision << 4) + num1);
-			WriteByte (num2);
-			if (c21.Precision != 0)
+			byte header = (byte)((table.Precision << 4) + tableId);
+			WriteByte (header);
+			if (table.Precision != 0)
 			{
-				byte[] arrray = DicomUtilities.AllocateBytes (128);
+				byte[] values = DicomUtilities.AllocateBytes (128);
 				for (int j = 0; j < 64; j++)
 				{
-					arrray[j * 2] = (byte)(c21.Values[j] >> 8);
-					arrray[j * 2 + 1] = (byte)(c21.Values[j] & 255);
+					values[j * 2] = (byte)(table.Values[j] >> 8);
+					values[j * 2 + 1] = (byte)(table.Values[j] & 255);
 				}
-				Output.BaseStream.Write(arrray, 0, 128);
+				Output.BaseStream.Write(values, 0, 128);
 			}
 			else
 			{
-				byte[] arrray = DicomUtilities.AllocateBytes (64);
+				byte[] values = DicomUtilities.AllocateBytes (64);
 				for (int j = 0; j < 64; j++)
 				{
-					arrray[j] = (byte)c21.Values[j];
+					values[j] = (byte)table.Values[j];
 				}
-				Output.BaseStream.Write(arrray, 0, 64);
+				Output.BaseStream.Write(values, 0, 64);
 			}
 		}
 	}
 
 	protected virtual void WriteHuffmanTables ()
 	{
-		int num = 2;
+		int length = 2;
 		for (byte i = 0; i < 4; i++)
 		{
-			HuffmanTable cy = AcTables[i];
-			if (cy != null)
+			HuffmanTable table = AcTables[i];
+			if (table != null)
 			{
-				num += 17 + cy.CountCodes ();
+				length += 17 + table.CountCodes ();
 			}
-			cy = DcTables[i];
-			if (cy != null)
+			table = DcTables[i];
+			if (table != null)
 			{
-				num += 17 + cy.CountCodes ();
+				length += 17 + table.CountCodes ();
 			}
 		}
-		WriteMarkerHeader (JpegMarker.DefineHuffmanTable, num);
-		for (byte num2 = 0; num2 < 4; num2++)
+		WriteMarkerHeader (JpegMarker.DefineHuffmanTable, length);
+		for (byte tableId = 0; tableId < 4; tableId++)
 		{
-			HuffmanTable cy1 = AcTables[num2];
-			if (cy1 != null)
+			HuffmanTable acTable = AcTables[tableId];
+			if (acTable != null)
 			{
-				this.WriteByte (num2);
-				Output.BaseStream.Write(cy1.Codes, 1, 16);
-				Output.BaseStream.Write(cy1.Data, 0, cy1.CountCodes ());
+				this.WriteByte (tableId);
+				Output.BaseStream.Write(acTable.Codes, 1, 16);
+				Output.BaseStream.Write(acTable.Data, 0, acTable.CountCodes ());
 			}
-			HuffmanTable cy2 = DcTables[num2];
-			if (cy2 != null)
+			HuffmanTable dcTable = DcTables[tableId];
+			if (dcTable != null)
 			{
-				this.WriteByte ((byte)(16 + num2));
-				Output.BaseStream.Write(cy2.Codes, 1, 16);
-				Output.BaseStream.Write(cy2.Data, 0, cy2.CountCodes ());
+				this.WriteByte ((byte)(16 + tableId));
+				Output.BaseStream.Write(dcTable.Codes, 1, 16);
+				Output.BaseStream.Write(dcTable.Data, 0, dcTable.CountCodes ());
 			}
 		}
 	}
 
-	public void LoadDataSet(WelroVo.DicomDataSet A_0)
+	public void LoadDataSet(WelroVo.DicomDataSet dataSet)
 	{
-		this.Width = (ushort)A_0.Size.Width;
-		Height = (ushort)A_0.Size.Height;
-		this.ComponentCount = (this.FrameComponentCount = (byte)A_0.Planes);
+		this.Width = (ushort)dataSet.Size.Width;
+		Height = (ushort)dataSet.Size.Height;
+		this.ComponentCount = (this.FrameComponentCount = (byte)dataSet.Planes);
 		if (this is JpegLosslessCodec)
 		{
-			this.SamplePrecision = (byte)A_0.BitsStored;
+			this.SamplePrecision = (byte)dataSet.BitsStored;
 			return;
 		}
 		else if (this is JpegLSCodec)
 		{
-			this.SamplePrecision = (byte)A_0.BitsStored;
+			this.SamplePrecision = (byte)dataSet.BitsStored;
 			return;
 		}
 		else
 		{
-			this.SamplePrecision = (byte)((A_0.BitsStored > 8 ? 12 : 8));
+			this.SamplePrecision = (byte)((dataSet.BitsStored > 8 ? 12 : 8));
 			return;
 		}
 	}
@@ -951,9 +950,9 @@ internal abstract class JpegCodec {
 		}
 	}
 
-	protected void WriteEndMarker (bool A_0)
+	protected void WriteEndMarker (bool padToEven)
 	{
-		if (A_0 && this.Output.BaseStream.CanSeek && (this.Output.BaseStream.Position & (long)1) == (long)1)
+		if (padToEven && this.Output.BaseStream.CanSeek && (this.Output.BaseStream.Position & (long)1) == (long)1)
 		{
 			WriteByte (255);
 		}
