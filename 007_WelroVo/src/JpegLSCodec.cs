@@ -36,15 +36,15 @@ internal class JpegLSCodec : JpegCodec
     private readonly ContextState[] contexts = new ContextState[367];
     private int resetThreshold = 64;
 
-    public JpegLSCodec(Stream A_0, Array A_1, ReadBehaviours A_2) : base(A_0, A_1, A_2)
+    public JpegLSCodec(Stream input, Array destination, ReadBehaviours behaviours) : base(input, destination, behaviours)
     { }
 
-    public JpegLSCodec(Array A_0, Stream A_1, JpegLSCompressionOptions A_2, WriteBehaviours A_3) : base(A_0, A_1, A_3)
+    public JpegLSCodec(Array source, Stream output, JpegLSCompressionOptions options, WriteBehaviours behaviours) : base(source, output, behaviours)
     {
-        this.near = SpectralStart = A_2.Near;
-        this.threshold1 = (ushort)A_2.Threshold1;
-        this.threshold2 = (ushort)A_2.Threshold2;
-        this.threshold3 = (ushort)A_2.Threshold3;
+        this.near = SpectralStart = options.Near;
+        this.threshold1 = (ushort)options.Threshold1;
+        this.threshold2 = (ushort)options.Threshold2;
+        this.threshold3 = (ushort)options.Threshold3;
     }
 
     protected override void ReadExtensionSegment()
@@ -95,9 +95,9 @@ internal class JpegLSCodec : JpegCodec
         base.WriteEndMarker(true);
     }
 
-    protected override void WriteSample(byte A_0)
+    protected override void WriteSample(byte component)
     {
-        this.EncodeComponent(SourceBytes, SourceShorts, A_0);
+        this.EncodeComponent(SourceBytes, SourceShorts, component);
         base.FlushBits(0);
     }
 
@@ -218,15 +218,15 @@ internal class JpegLSCodec : JpegCodec
         }
     }
 
-    internal override void FillBitBuffer(int A_0)
+    internal override void FillBitBuffer(int count)
     {
-        this.FillBitBuffer2(A_0);
+        this.FillBitBuffer2(count);
     }
 
-    internal void FillBitBuffer2(int A_0)
+    internal void FillBitBuffer2(int count)
     {
-        BitBuffer <<= A_0;
-        BitShift += A_0;
+        BitBuffer <<= count;
+        BitShift += count;
         while (BitShift > 0)
         {
             int value = Input.ReadByte();
@@ -560,11 +560,11 @@ internal class JpegLSCodec : JpegCodec
     /// <summary> 
     /// Writes the given number of low bits of a value, inserting a zero bit after each 0xFF byte.
     /// </summary>
-    protected void WriteBits(uint A_0, int A_1)
+    protected void WriteBits(uint bits, int count)
     {
-        if ((32 - BitCount) - A_1 < 0)
+        if ((32 - BitCount) - count < 0)
         {
-            A_1 -= (8 - BitCount);
+            count -= (8 - BitCount);
             BitCount = 8;
             byte value = (byte)(BitBuffer >> 24);
             Output.Write(value);
@@ -576,8 +576,8 @@ internal class JpegLSCodec : JpegCodec
                 BitCount++;
             }
         }
-        BitBuffer |= A_0 << (32 - BitCount - A_1);
-        BitCount += A_1;
+        BitBuffer |= bits << (32 - BitCount - count);
+        BitCount += count;
         while (BitCount >= 8)
         {
             byte value = (byte)(BitBuffer >> 24);
@@ -1628,13 +1628,13 @@ internal class JpegLSCodec : JpegCodec
 
     /// <summary> Quantizes three local gradients into a context index, taking the near value into account.
     /// </summary>
-    private int GetContext(int A_0, int A_1, int A_2, out bool A_3)
+    private int GetContext(int d1, int d2, int d3, out bool negative)
     {
-        int q1 = QuantizeGradient(A_0);
-        int q2 = QuantizeGradient(A_1);
-        int q3 = QuantizeGradient(A_2);
+        int q1 = QuantizeGradient(d1);
+        int q2 = QuantizeGradient(d2);
+        int q3 = QuantizeGradient(d3);
         int index = q1 * 81 + q2 * 9 + q3 + 364;
-        if ((A_3 = index < 364))
+        if ((negative = index < 364))
         {
             return index;
         }
@@ -1647,13 +1647,13 @@ internal class JpegLSCodec : JpegCodec
     /// <summary> 
     /// Quantizes three local gradients into a context index for lossless coding.
     /// </summary>
-    private int GetLosslessContext(int A_0, int A_1, int A_2, out bool A_3)
+    private int GetLosslessContext(int d1, int d2, int d3, out bool negative)
     {
-        int q1 = QuantizeLosslessGradient(A_0);
-        int q2 = QuantizeLosslessGradient(A_1);
-        int q3 = QuantizeLosslessGradient(A_2);
+        int q1 = QuantizeLosslessGradient(d1);
+        int q2 = QuantizeLosslessGradient(d2);
+        int q3 = QuantizeLosslessGradient(d3);
         int index = q1 * 81 + q2 * 9 + q3 + 364;
-        if ((A_3 = index < 364))
+        if ((negative = index < 364))
         {
             return index;
         }
@@ -1663,60 +1663,60 @@ internal class JpegLSCodec : JpegCodec
         }
     }
 
-    private int QuantizeGradient(int A_0)
+    private int QuantizeGradient(int gradient)
     {
-        if (A_0 <= -this.threshold3)
+        if (gradient <= -this.threshold3)
         {
             return -4;
         }
-        if (A_0 <= -this.threshold2)
+        if (gradient <= -this.threshold2)
         {
             return -3;
         }
-        if (A_0 <= -this.threshold1)
+        if (gradient <= -this.threshold1)
         {
             return -2;
         }
-        if (A_0 < -this.near)
+        if (gradient < -this.near)
         {
             return -1;
         }
-        if (A_0 <= this.near)
+        if (gradient <= this.near)
         {
             return 0;
         }
-        if (A_0 < this.threshold1)
+        if (gradient < this.threshold1)
         {
             return 1;
         }
-        if (A_0 < this.threshold2)
+        if (gradient < this.threshold2)
         {
             return 2;
         }
-        if (A_0 < this.threshold3)
+        if (gradient < this.threshold3)
         {
             return 3;
         }
         return 4;
     }
 
-    private int QuantizeLosslessGradient(int A_0)
+    private int QuantizeLosslessGradient(int gradient)
     {
-        if (A_0 == 0)
+        if (gradient == 0)
         {
             return 0;
         }
-        if (A_0 < 0)
+        if (gradient < 0)
         {
-            if (A_0 > -this.threshold1)
+            if (gradient > -this.threshold1)
             {
                 return -1;
             }
-            if (A_0 > -this.threshold2)
+            if (gradient > -this.threshold2)
             {
                 return -2;
             }
-            if (A_0 > -this.threshold3)
+            if (gradient > -this.threshold3)
             {
                 return -3;
             }
@@ -1724,15 +1724,15 @@ internal class JpegLSCodec : JpegCodec
         }
         else
         {
-            if (A_0 < this.threshold1)
+            if (gradient < this.threshold1)
             {
                 return 1;
             }
-            if (A_0 < this.threshold2)
+            if (gradient < this.threshold2)
             {
                 return 2;
             }
-            if (A_0 < this.threshold3)
+            if (gradient < this.threshold3)
             {
                 return 3;
             }
@@ -1740,18 +1740,18 @@ internal class JpegLSCodec : JpegCodec
         }
     }
 
-    private int CountLeadingZeros(uint A_0)
+    private int CountLeadingZeros(uint value)
     {
-        A_0 |= A_0 >> 1;
-        A_0 |= A_0 >> 2;
-        A_0 |= A_0 >> 4;
-        A_0 |= A_0 >> 8;
-        A_0 |= A_0 >> 16;
-        A_0 = (A_0 << 3) - A_0;
-        A_0 = (A_0 << 8) - A_0;
-        A_0 = (A_0 << 8) - A_0;
-        A_0 = (A_0 << 8) - A_0;
-        return LeadingZeroTable[A_0 >> 26];
+        value |= value >> 1;
+        value |= value >> 2;
+        value |= value >> 4;
+        value |= value >> 8;
+        value |= value >> 16;
+        value = (value << 3) - value;
+        value = (value << 8) - value;
+        value = (value << 8) - value;
+        value = (value << 8) - value;
+        return LeadingZeroTable[value >> 26];
     }
 
     /// <summary>
@@ -1809,17 +1809,17 @@ internal class JpegLSCodec : JpegCodec
         public int ErrorSum;
         public int Bias;
 
-        public ContextState(int A_0)
+        public ContextState(int initialSum)
         {
-            this.AbsoluteSum = A_0;
+            this.AbsoluteSum = initialSum;
             this.OccurrenceCount = 1;
         }
 
-        internal void UpdateStatistics(int A_0, int A_1, int A_2)
+        internal void UpdateStatistics(int error, int quantStep, int resetThreshold)
         {
-            this.ErrorSum += A_0 * A_1;
-            this.AbsoluteSum += Math.Abs(A_0);
-            if (this.OccurrenceCount == A_2)
+            this.ErrorSum += error * quantStep;
+            this.AbsoluteSum += Math.Abs(error);
+            if (this.OccurrenceCount == resetThreshold)
             {
                 this.AbsoluteSum >>= 1;
                 if (this.ErrorSum >= 0)
@@ -1836,7 +1836,7 @@ internal class JpegLSCodec : JpegCodec
             if (this.ErrorSum <= -this.OccurrenceCount)
             {
                 this.ErrorSum += this.OccurrenceCount;
-                if (this.Bias > -128)
+                if (this.Bias > MinBias)
                 {
                     this.Bias--;
                 }
@@ -1851,7 +1851,7 @@ internal class JpegLSCodec : JpegCodec
                 if (this.ErrorSum > 0)
                 {
                     this.ErrorSum -= this.OccurrenceCount;
-                    if (this.Bias < 127)
+                    if (this.Bias < MaxBias)
                     {
                         this.Bias++;
                     }
@@ -1878,19 +1878,19 @@ internal class JpegLSCodec : JpegCodec
     {
         public int NegativeCount;
 
-        public RunContextState(int A_0)
-            : base(A_0)
+        public RunContextState(int initialSum)
+            : base(initialSum)
         {
         }
 
-        internal void UpdateRunStatistics(int A_0, uint A_1, int A_2, int A_3)
+        internal void UpdateRunStatistics(int error, uint mapped, int interruptionType, int resetThreshold)
         {
-            if (A_0 < 0)
+            if (error < 0)
             {
                 this.NegativeCount++;
             }
-            this.AbsoluteSum += (int)(A_1 + 1 - A_2 >> 1);
-            if (this.OccurrenceCount == A_3)
+            this.AbsoluteSum += (int)(mapped + 1 - interruptionType >> 1);
+            if (this.OccurrenceCount == resetThreshold)
             {
                 this.AbsoluteSum >>= 1;
                 this.OccurrenceCount >>= 1;
@@ -1899,10 +1899,10 @@ internal class JpegLSCodec : JpegCodec
             this.OccurrenceCount++;
         }
 
-        internal int ComputeRunGolombParameter(int A_0)
+        internal int ComputeRunGolombParameter(int sum)
         {
             int k = 0;
-            for (k = 0; (uint)(this.OccurrenceCount << k) < A_0; k++)
+            for (k = 0; (uint)(this.OccurrenceCount << k) < sum; k++)
             {
             }
             return k;
