@@ -380,19 +380,19 @@ internal class JpegLSCodec : JpegCodec
                         {
                             error -= this.range;
                         }
-                        int temp;
+                        int runSum;
                         RunContextState context;
                         if (interruptionType == 0)
                         {
-                            temp = runContext.AbsoluteSum;
+                            runSum = runContext.AbsoluteSum;
                             context = runContext;
                         }
                         else
                         {
-                            temp = equalRunContext.AbsoluteSum + (equalRunContext.OccurrenceCount >> 1);
+                            runSum = equalRunContext.AbsoluteSum + (equalRunContext.OccurrenceCount >> 1);
                             context = equalRunContext;
                         }
-                        int k = context.ComputeRunGolombParameter(temp);
+                        int k = context.ComputeRunGolombParameter(runSum);
                         int map = 0;
                         if (k == 0 && error > 0 && 2 * context.NegativeCount < context.OccurrenceCount)
                         {
@@ -679,23 +679,23 @@ internal class JpegLSCodec : JpegCodec
                             rb = previous[position];
                             int interruptionType;
                             int prediction;
-                            int temp;
+                            int runSum;
                             RunContextState context;
                             if (Math.Abs(ra - rb) <= this.near)
                             {
                                 interruptionType = 1;
                                 prediction = ra;
-                                temp = equalRunContext.AbsoluteSum + (equalRunContext.OccurrenceCount >> 1);
+                                runSum = equalRunContext.AbsoluteSum + (equalRunContext.OccurrenceCount >> 1);
                                 context = equalRunContext;
                             }
                             else
                             {
                                 interruptionType = 0;
                                 prediction = rb;
-                                temp = runContext.AbsoluteSum;
+                                runSum = runContext.AbsoluteSum;
                                 context = runContext;
                             }
-                            int k = context.ComputeRunGolombParameter(temp);
+                            int k = context.ComputeRunGolombParameter(runSum);
                             uint value = this.DecodeGolombValue(k, this.limit - RunBits[this.runIndex] - this.qbpp - 2);
                             uint mapped = (uint)(value + interruptionType);
                             int error;
@@ -952,9 +952,9 @@ internal class JpegLSCodec : JpegCodec
                         int ra = current[position * components + component - components];
                         int rb = previous[position * components + component];
                         int prediction = rb;
-                        int temp = runContext.AbsoluteSum;
+                        int runSum = runContext.AbsoluteSum;
                         RunContextState context = runContext;
-                        int k = context.ComputeRunGolombParameter(temp);
+                        int k = context.ComputeRunGolombParameter(runSum);
                         uint value = this.DecodeGolombValue(k, this.limit - RunBits[this.runIndex] - this.qbpp - 2);
                         uint mapped = value;
                         int error;
@@ -1198,23 +1198,23 @@ internal class JpegLSCodec : JpegCodec
                     rb = previous[position];
                     int interruptionType;
                     int prediction;
-                    int temp;
+                    int runSum;
                     RunContextState context;
                     if (Math.Abs(ra - rb) <= this.near)
                     {
                         interruptionType = 1;
                         prediction = ra;
-                        temp = equalRunContext.AbsoluteSum + (equalRunContext.OccurrenceCount >> 1);
+                        runSum = equalRunContext.AbsoluteSum + (equalRunContext.OccurrenceCount >> 1);
                         context = equalRunContext;
                     }
                     else
                     {
                         interruptionType = 0;
                         prediction = rb;
-                        temp = runContext.AbsoluteSum;
+                        runSum = runContext.AbsoluteSum;
                         context = runContext;
                     }
-                    int k = context.ComputeRunGolombParameter(temp);
+                    int k = context.ComputeRunGolombParameter(runSum);
                     uint value = this.DecodeGolombValue(k, this.limit - RunBits[this.runIndex] - this.qbpp - 2);
                     uint mapped = (uint)(value + interruptionType);
                     int error;
@@ -1448,23 +1448,23 @@ internal class JpegLSCodec : JpegCodec
                     rb = previous[position];
                     int interruptionType;
                     int prediction;
-                    int temp;
+                    int runSum;
                     RunContextState context;
                     if (Math.Abs(ra - rb) <= this.near)
                     {
                         interruptionType = 1;
                         prediction = ra;
-                        temp = equalRunContext.AbsoluteSum + (equalRunContext.OccurrenceCount >> 1);
+                        runSum = equalRunContext.AbsoluteSum + (equalRunContext.OccurrenceCount >> 1);
                         context = equalRunContext;
                     }
                     else
                     {
                         interruptionType = 0;
                         prediction = rb;
-                        temp = runContext.AbsoluteSum;
+                        runSum = runContext.AbsoluteSum;
                         context = runContext;
                     }
-                    int k = context.ComputeRunGolombParameter(temp);
+                    int k = context.ComputeRunGolombParameter(runSum);
                     uint value = this.DecodeGolombValue(k, this.limit - RunBits[this.runIndex] - this.qbpp - 2);
                     uint mapped = (uint)(value + interruptionType);
                     int error;
