@@ -5,7 +5,7 @@ using System.IO;
 /// <summary>
 /// A stream that keeps its bytes in chunks of a fixed size, so a large attribute value or a
 /// written data set never needs one large array. The constructor sets the length and allocates
-/// the chunks; a value is read straight into the chunks that h() returns, and written data comes
+/// the chunks; a value is read straight into the chunks that GetChunks() returns, and written data comes
 /// back from GetData in chunks, up to the furthest byte written.
 /// </summary>
 internal class ValueBuffer : Stream
@@ -26,7 +26,7 @@ internal class ValueBuffer : Stream
 	/// <summary>
 	/// The chunks, each chunkSize bytes long except the last.
 	/// </summary>
-	internal byte[][] h()
+	internal byte[][] GetChunks()
 	{
 		return chunks.ToArray();
 	}
@@ -34,7 +34,7 @@ internal class ValueBuffer : Stream
 	/// <summary>
 	/// The number of chunks.
 	/// </summary>
-	internal int i()
+	internal int ChunkCount()
 	{
 		return chunks.Count;
 	}

@@ -573,8 +573,8 @@ namespace WelroVo
 							{
 								buffer = storedValue as ValueBuffer;
 							}
-							byte[][] chunks = buffer.h();
-							for (int chunk = 0; chunk < buffer.i(); chunk++)
+							byte[][] chunks = buffer.GetChunks();
+							for (int chunk = 0; chunk < buffer.ChunkCount(); chunk++)
 							{
 								byte[] chunkBytes = chunks[chunk];
 								valueOffset = 0;
