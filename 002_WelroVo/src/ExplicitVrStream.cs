@@ -20,14 +20,14 @@ internal class ExplicitVrStream : DicomReaderBase
 		return 0L;
 	}
 
-	internal override void ReserveSegment(TagKind A_0, uint A_1)
+	internal override void ReserveSegment(TagKind segment, uint size)
 	{
 	}
 
-	internal override void FinishSegment(TagKind A_0)
+	internal override void FinishSegment(TagKind segment)
 	{
 		// Finishing always resets the write offset to zero, whatever segment was reserved.
-		segments.SetWriteOffset(A_0, 0U);
+		segments.SetWriteOffset(segment, 0U);
 	}
 
 	internal override Stream OpenStream()
@@ -35,12 +35,12 @@ internal class ExplicitVrStream : DicomReaderBase
 		throw new NotImplementedException("Internal Error - StreamCopy");
 	}
 
-	internal override void ReadFrom(long A_0, ScanMode A_1)
+	internal override void ReadFrom(long limit, ScanMode mode)
 	{
 		throw new NotImplementedException("Internal Error - Seek");
 	}
 
-	internal override void SetLength(long A_0)
+	internal override void SetLength(long length)
 	{
 		throw new NotImplementedException();
 	}
