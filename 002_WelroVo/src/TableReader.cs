@@ -8,35 +8,35 @@ internal class TableReader
 
 	private ushort[] secondEntries;
 
-	public void ReadTable(BitPlaneCoder A_0)
+	public void ReadTable(BitPlaneCoder codec)
 	{
-		TransferTable(A_0, BitPlaneCoder.ProcessingMode.Read);
+		TransferTable(codec, BitPlaneCoder.ProcessingMode.Read);
 	}
 
-	public void ResetAndReadTable(BitPlaneCoder A_0)
+	public void ResetAndReadTable(BitPlaneCoder codec)
 	{
 		// The marker is written before the length and the pairs.
-		A_0.WriteMarker(ChunkTag.Crg);
-		TransferTable(A_0, BitPlaneCoder.ProcessingMode.Write);
+		codec.WriteMarker(ChunkTag.Crg);
+		TransferTable(codec, BitPlaneCoder.ProcessingMode.Write);
 	}
 
-	public void TransferTable(BitPlaneCoder A_0, BitPlaneCoder.ProcessingMode A_1)
+	public void TransferTable(BitPlaneCoder codec, BitPlaneCoder.ProcessingMode mode)
 	{
-		coder = A_0;
-		coder.TransferUShort(ref tableLength, A_1);
+		coder = codec;
+		coder.TransferUShort(ref tableLength, mode);
 		// Stored length counts its own 2 bytes plus 4 per pair: a length of 18 gives 4 pairs; a
 		// length below 6 gives zero pairs.
-		int num2 = (tableLength - 2) / 4;
-		// Arrays are allocated only in mode a, so other modes need them already filled.
-		if (A_1 == BitPlaneCoder.ProcessingMode.Read)
+		int pairCount = (tableLength - 2) / 4;
+		// Arrays are allocated only in Read mode, so other modes need them already filled.
+		if (mode == BitPlaneCoder.ProcessingMode.Read)
 		{
-			firstEntries = DicomHelpers.CreateUShortArray((long)num2);
-			secondEntries = DicomHelpers.CreateUShortArray((long)num2);
+			firstEntries = DicomHelpers.CreateUShortArray((long)pairCount);
+			secondEntries = DicomHelpers.CreateUShortArray((long)pairCount);
 		}
-		for (int num = 0; num < num2; num++)
+		for (int pair = 0; pair < pairCount; pair++)
 		{
-			coder.TransferUShort(ref firstEntries[num], A_1);
-			coder.TransferUShort(ref secondEntries[num], A_1);
+			coder.TransferUShort(ref firstEntries[pair], mode);
+			coder.TransferUShort(ref secondEntries[pair], mode);
 		}
 	}
 
