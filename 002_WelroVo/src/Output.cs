@@ -18,9 +18,9 @@ internal class Output
 
 	private byte partCount = 1;
 
-	public Output(BitPlaneCoder A_0)
+	public Output(BitPlaneCoder coder)
 	{
-		codec = A_0;
+		codec = coder;
 	}
 
 	public uint ComputedIndex
@@ -40,14 +40,14 @@ internal class Output
 		}
 	}
 
-	public void Transfer(BitPlaneCoder A_0, BitPlaneCoder.ProcessingMode A_1)
+	public void Transfer(BitPlaneCoder coder, BitPlaneCoder.ProcessingMode mode)
 	{
-		A_0.TransferUShort(ref segmentLength, A_1);
-		A_0.TransferUShort(ref index, A_1);
-		A_0.ReadUInt32Into(ref tilePartLength, A_1);
-		A_0.TransferByte(ref layer, A_1);
-		A_0.TransferByte(ref partCount, A_1);
-		if (A_1 != BitPlaneCoder.ProcessingMode.Read)
+		coder.TransferUShort(ref segmentLength, mode);
+		coder.TransferUShort(ref index, mode);
+		coder.ReadUInt32Into(ref tilePartLength, mode);
+		coder.TransferByte(ref layer, mode);
+		coder.TransferByte(ref partCount, mode);
+		if (mode != BitPlaneCoder.ProcessingMode.Read)
 		{
 			return;
 		}
@@ -63,16 +63,16 @@ internal class Output
 		}
 	}
 
-	public void Read(BitPlaneCoder A_0)
+	public void Read(BitPlaneCoder coder)
 	{
 		startPosition = codec.StreamPosition;
-		A_0.WriteMarker(ChunkTag.Sot);
-		Transfer(A_0, BitPlaneCoder.ProcessingMode.Write);
+		coder.WriteMarker(ChunkTag.Sot);
+		Transfer(coder, BitPlaneCoder.ProcessingMode.Write);
 	}
 
-	public void Write(BitPlaneCoder A_0)
+	public void Write(BitPlaneCoder coder)
 	{
-		Transfer(A_0, BitPlaneCoder.ProcessingMode.Read);
+		Transfer(coder, BitPlaneCoder.ProcessingMode.Read);
 	}
 
 	public void UpdateLength()
