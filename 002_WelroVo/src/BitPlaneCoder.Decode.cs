@@ -15,7 +15,7 @@ internal partial class BitPlaneCoder
 		InitializeTileState();
 		ProcessTileComponents();
 		SetTileFlags(false);
-		Component2.Output.Read(this);
+		Component2.Output.WriteHeader(this);
 		WriteMarker(ChunkTag.Sod);
 		OrderPrecincts();
 		WriteFlag(false);

@@ -34,7 +34,7 @@ internal partial class BitPlaneCoder
                 if (marker == ChunkTag.Sot)
                 {
                     var tilePart = new Output(this);
-                    tilePart.Write(this);
+                    tilePart.ReadHeader(this);
                     Component2 = tiles[(int)tilePart.index];
                     Component2.Output = tilePart;
                 }

@@ -63,14 +63,14 @@ internal class Output
 		}
 	}
 
-	public void Read(BitPlaneCoder coder)
+	public void WriteHeader(BitPlaneCoder coder)
 	{
 		startPosition = codec.StreamPosition;
 		coder.WriteMarker(ChunkTag.Sot);
 		Transfer(coder, BitPlaneCoder.ProcessingMode.Write);
 	}
 
-	public void Write(BitPlaneCoder coder)
+	public void ReadHeader(BitPlaneCoder coder)
 	{
 		Transfer(coder, BitPlaneCoder.ProcessingMode.Read);
 	}

@@ -13,7 +13,7 @@ internal class TableReader
 		TransferTable(codec, BitPlaneCoder.ProcessingMode.Read);
 	}
 
-	public void ResetAndReadTable(BitPlaneCoder codec)
+	public void WriteTable(BitPlaneCoder codec)
 	{
 		// The marker is written before the length and the pairs.
 		codec.WriteMarker(ChunkTag.Crg);
