@@ -185,9 +185,9 @@ namespace WelroVo
         /// Keys are the code padded to at least three digits, so 557 looks up "ID_ERR_557" and 5
         /// looks up "ID_ERR_005"; a code with no entry yields a null message.
         /// </summary>
-        internal static string LookupMessage(int A_0)
+        internal static string LookupMessage(int code)
         {
-            return Errors.ResourceManager.GetString(string.Format("ID_ERR_{0:D3}", A_0));
+            return Errors.ResourceManager.GetString(string.Format("ID_ERR_{0:D3}", code));
         }
     }
 }
