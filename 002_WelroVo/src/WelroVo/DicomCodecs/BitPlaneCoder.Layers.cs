@@ -169,20 +169,20 @@ using WelroVo.DicomCodecs;
         /// <summary>
         /// Writes a marker to the codestream.
         /// </summary>
-        /// <param name="A_0">Marker to write.</param>
-        public void WriteMarker(ChunkTag A_0)
+        /// <param name="marker">Marker to write.</param>
+        public void WriteMarker(ChunkTag marker)
         {
             stream.WriteByte((byte)255);
-            stream.WriteByte((byte)A_0);
+            stream.WriteByte((byte)marker);
         }
 
         /// <summary>
         /// Writes a marker to the codestream and pads it to an even position.
         /// </summary>
-        /// <param name="A_0">Marker to write.</param>
-        public void WriteAligned(ChunkTag A_0)
+        /// <param name="marker">Marker to write.</param>
+        public void WriteAligned(ChunkTag marker)
         {
-            WriteMarker(A_0);
+            WriteMarker(marker);
             // An odd position after the marker gets one 0xFF byte of padding.
             if ((stream.Position & 1L) > 0L)
                 stream.WriteByte((byte)255);
