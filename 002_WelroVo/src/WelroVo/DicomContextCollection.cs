@@ -44,8 +44,7 @@ namespace WelroVo
 		{
             foreach (string current in AssociationHandler.GetAbstractSyntaxes())
 			{
-				UidString abstractSyntax = UidString.FromString(current);
-				this.AddContext(abstractSyntax, UidString.FromString(TransferSyntax), true);
+				this.AddContext(UidString.FromString(current), UidString.FromString(TransferSyntax), true);
 			}
 		}
 
@@ -63,7 +62,7 @@ namespace WelroVo
 
         internal DicomContextCollection Copy()
         {
-            DicomContextCollection dicomContextCollection = new DicomContextCollection
+            DicomContextCollection copy = new DicomContextCollection
             {
                 Registry = this.Registry.Clone()
             };
@@ -71,25 +70,24 @@ namespace WelroVo
             {
                 while (enumerator.MoveNext())
                 {
-                    DicomContext item = enumerator.Current;
                     // Each copied context is tied to the copy's own Registry rather than the
                     // source's.
-                    dicomContextCollection.Add(item.CopyWithNegotiation(dicomContextCollection.Registry));
+                    copy.Add(enumerator.Current.CopyWithNegotiation(copy.Registry));
                 }
             }
-            dicomContextCollection.NextContextId = this.NextContextId;
-            return dicomContextCollection;
+            copy.NextContextId = this.NextContextId;
+            return copy;
         }
 
         internal DicomContext AddContext(UidString abstractSyntax, UidString transferSyntax, bool separateMarked)
         {
-            DicomContext dicomContext = new DicomContext(32, RenderMode.Default2, this.Registry);
-            bool flag = false;
-            foreach (string text in AssociationHandler.GetOfferedTransferSyntaxes(abstractSyntax, transferSyntax))
+            DicomContext sharedContext = new DicomContext(32, RenderMode.Default2, this.Registry);
+            bool hasShared = false;
+            foreach (string syntax in AssociationHandler.GetOfferedTransferSyntaxes(abstractSyntax, transferSyntax))
             {
                 // A "*"-marked syntax gets its own context only when separateMarked is set;
                 // otherwise the marker is stripped and the syntax joins the shared context below.
-                if (text.StartsWith("*") & separateMarked)
+                if (syntax.StartsWith("*") & separateMarked)
                 {
                     // Ids are taken as 1, 3, 5...; the byte cast relies on the limit check below
                     // to keep values in range.
@@ -106,27 +104,27 @@ namespace WelroVo
                     separateContext.AbstractSyntaxItem.SyntaxUid = abstractSyntax;
                     AssociationHandler.ConformanceItem separateItem = new AssociationHandler.ConformanceItem
                     {
-                        SyntaxUid = UidString.FromString(text.Substring(1))
+                        SyntaxUid = UidString.FromString(syntax.Substring(1))
                     };
                     separateContext.OfferedSyntaxes.Add(separateItem);
                     base.Add(separateContext);
                 }
                 else
                 {
-                    string text2 = text;
-                    if (text2.StartsWith("*"))
+                    string sharedSyntax = syntax;
+                    if (sharedSyntax.StartsWith("*"))
                     {
-                        text2 = text2.Substring(1);
+                        sharedSyntax = sharedSyntax.Substring(1);
                     }
-                    AssociationHandler.ConformanceItem hs = new AssociationHandler.ConformanceItem
+                    AssociationHandler.ConformanceItem sharedItem = new AssociationHandler.ConformanceItem
                     {
-                        SyntaxUid = UidString.FromString(text2)
+                        SyntaxUid = UidString.FromString(sharedSyntax)
                     };
-                    dicomContext.OfferedSyntaxes.Add(hs);
-                    flag = true;
+                    sharedContext.OfferedSyntaxes.Add(sharedItem);
+                    hasShared = true;
                 }
             }
-            if (flag)
+            if (hasShared)
             {
                 // The shared context takes its id only if at least one unmarked syntax was
                 // offered, so an empty offer list consumes no id and the returned context is not
@@ -137,9 +135,9 @@ namespace WelroVo
                 }
                 byte contextID = (byte)this.NextContextId;
                 this.NextContextId += 2;
-                dicomContext.PresentationContextId = contextID;
-                dicomContext.AbstractSyntaxItem.SyntaxUid = abstractSyntax;
-                base.Add(dicomContext);
+                sharedContext.PresentationContextId = contextID;
+                sharedContext.AbstractSyntaxItem.SyntaxUid = abstractSyntax;
+                base.Add(sharedContext);
             }
             // NextContextId starts at 1 and steps by 2, so the last id that fits in a byte is 255;
             // once it passes 257 the limit is exceeded and an exception is thrown, after the
@@ -148,7 +146,7 @@ namespace WelroVo
             {
                 throw new DicomException((DataElementCodec)null, 89);
             }
-            return dicomContext;
+            return sharedContext;
 		}
 
 		public DicomContext Add(string AbstractSyntax)
@@ -168,10 +166,9 @@ namespace WelroVo
             {
                 while (enumerator.MoveNext())
                 {
-                    string current = enumerator.Current;
                     // Syntaxes are joined with trailing spaces into one string, e.g. "A B ", which
                     // the two-argument Add passes on as a single transfer syntax value.
-                    stringBuilder.Append(current + " ");
+                    stringBuilder.Append(enumerator.Current + " ");
                 }
             }
             return this.Add(AbstractSyntax, stringBuilder.ToString());
