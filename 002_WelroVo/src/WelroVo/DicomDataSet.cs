@@ -39,8 +39,7 @@ namespace WelroVo
 
 		public void ForEachAttribute(Action<SequencePath> action)
 		{
-			SequencePath sequencePath = new SequencePath(this);
-			VisitAttributes(sequencePath, action);
+			VisitAttributes(new SequencePath(this), action);
 		}
 
 		internal void DisposeFrames()
@@ -79,12 +78,12 @@ namespace WelroVo
 				sequencePath.AddParentAttribute(item);
 				if (item.VR == "SQ" && item.Value != null)
 				{
-					DicomDataSetCollection obj = item.Value as DicomDataSetCollection;
-					for (int i = 0; i < obj.Count; i++)
+					DicomDataSetCollection items = item.Value as DicomDataSetCollection;
+					for (int i = 0; i < items.Count; i++)
 					{
 						// Sequence item numbers in the path are 1-based.
 						sequencePath.AddParentSequenceItem(i + 1);
-						obj[i].VisitAttributes(sequencePath, action);
+						items[i].VisitAttributes(sequencePath, action);
 						sequencePath.RemoveLastParentSequenceItem();
 					}
 				}
@@ -104,22 +103,21 @@ namespace WelroVo
 			// Output always uses Explicit VR Little Endian pixels, so compressed frames are
 			// converted on a copy first.
 			codecState.Reconfigure(Pixels, DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian);
-			DicomDataSet dicomDataSet = CompressPixelData(codecState);
-			DicomXmlConverter.WriteXml(Stream, dicomDataSet, Options);
+			DicomXmlConverter.WriteXml(Stream, CompressPixelData(codecState), Options);
 		}
 
 		public void WriteJson(Stream Stream, ParseOptions Options = ParseOptions.ParseThrow)
 		{
 			CodecState codecState = new CodecState();
 			codecState.Reconfigure(Pixels, DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian);
-			DicomDataSet dicomDataSet = CompressPixelData(codecState);
+			DicomDataSet converted = CompressPixelData(codecState);
 			if (DicomGlobal.GetRegWord("WriteJsonInlineBinaryManually", 0) > 0)
 			{
-				DicomJsonSerializer.WriteJsonWithBulkData(Stream, dicomDataSet, Options);
+				DicomJsonSerializer.WriteJsonWithBulkData(Stream, converted, Options);
 			}
 			else
 			{
-				DicomJsonSerializer.WriteJson(Stream, dicomDataSet, Options);
+				DicomJsonSerializer.WriteJson(Stream, converted, Options);
 			}
 		}
 
@@ -146,14 +144,14 @@ namespace WelroVo
 				{
 					try
 					{
-						string text = item.GetString(this);
-						DicomCharacterSets.CharacterSet2 obj = DicomCharacterSets.FindCharacterSet(characterSet, item.VRType, null);
-						if (obj == null)
+						string value = item.GetString(this);
+						DicomCharacterSets.CharacterSet2 found = DicomCharacterSets.FindCharacterSet(characterSet, item.VRType, null);
+						if (found == null)
 						{
 							throw new DicomException(537);
 						}
 						// Only the primary code page of the found set is used for the new bytes.
-						item.SetBytes(DicomCharacterSets.GetEncoding(obj.PrimaryCodePage).GetBytes(text), false);
+						item.SetBytes(DicomCharacterSets.GetEncoding(found.PrimaryCodePage).GetBytes(value), false);
 					}
 					catch (Exception ex)
 					{
@@ -249,13 +247,13 @@ namespace WelroVo
 				// Forces the codec pass to actually convert the pixels; without it the target
 				// syntax alone may not trigger decoding.
 				codecState.NeedsRecompression = true;
-				DicomDataSet dicomDataSet = CompressPixelData(codecState);
+				DicomDataSet converted = CompressPixelData(codecState);
 				// Frame arrays are taken from the converted copy before Clear() empties this set,
 				// so the uncompressed data survives the rebuild.
-				Array obj = dicomDataSet.Pixels.GetFrameArrays(dicomDataSet);
+				Array frameArrays = converted.Pixels.GetFrameArrays(converted);
 				Clear();
 				SetTransferSyntax(DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian);
-				foreach (DicomAttribute item in dicomDataSet)
+				foreach (DicomAttribute item in converted)
 				{
 					// Group 0x7FE0, element 16 (0x0010) is Pixel Data; it is skipped here and
 					// restored through RawPixels so the old compressed value is not copied back.
@@ -264,7 +262,7 @@ namespace WelroVo
 						Add(item);
 					}
 				}
-				RawPixels = obj;
+				RawPixels = frameArrays;
 			}
 		}
 	}
