@@ -9,46 +9,46 @@ namespace WelroVo
 {
     public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
     {
-        internal void ApplyShutters(Matrix A_0, DicomImage A_1)
+        internal void ApplyShutters(Matrix transform, DicomImage image)
         {
-            Matrix matrix2 = MatrixExtensions.CopyMatrix(A_0, true);
-            // A singular matrix cannot be inverted, so matrix2 then stays a plain copy of A_0 and
+            Matrix inverse = MatrixExtensions.CopyMatrix(transform, true);
+            // A singular matrix cannot be inverted, so inverse then stays a plain copy of transform and
             // later steps use the forward mapping.
-            if (matrix2.IsInvertible)
+            if (inverse.IsInvertible)
             {
-                matrix2.Invert();
+                inverse.Invert();
             }
-            ElementEntry[] fq = this.elements;
-            int fr = 0;
-            while (fr < fq.Length)
+            ElementEntry[] entries = this.elements;
+            int index = 0;
+            while (index < entries.Length)
             {
-                ElementEntry fs = fq[fr];
-                DicomAttribute ft = this.GetAttributeByKeyword(fs.Key);
+                ElementEntry entry = entries[index];
+                DicomAttribute attribute = this.GetAttributeByKeyword(entry.Key);
                 // Tertiary values are rounded to whole numbers. Primary values keep four decimals.
-                int decimals = fs.Handler == KeywordAction.Tertiary ? 0 : 4;
-                if (ft.ExistsWithValue)
+                int decimals = entry.Handler == KeywordAction.Tertiary ? 0 : 4;
+                if (attribute.ExistsWithValue)
                 {
                     // Primary entries are mapped with the inverse matrix and all others with the
                     // forward one. Handler type therefore sets both the direction and the
                     // rounding.
-                    Matrix matrix = fs.Handler == KeywordAction.Primary ? matrix2 : A_0;
-                    int[] array = DicomHelpers.CreateIntArray((long)ft.VM);
-                    float[] array2 = DicomHelpers.CreateFloatArray((long)ft.VM);
-                    int num = 0;
-                    while (num < ft.VM - 1)
+                    Matrix mapping = entry.Handler == KeywordAction.Primary ? inverse : transform;
+                    int[] intValues = DicomHelpers.CreateIntArray((long)attribute.VM);
+                    float[] floatValues = DicomHelpers.CreateFloatArray((long)attribute.VM);
+                    int i = 0;
+                    while (i < attribute.VM - 1)
                     {
-                        float height = DicomHelpers.ParseFloatInvariant(ft.GetValueAt(num + 1));
-                        float width = DicomHelpers.ParseFloatInvariant(ft.GetValueAt(num + 2));
+                        float height = DicomHelpers.ParseFloatInvariant(attribute.GetValueAt(i + 1));
+                        float width = DicomHelpers.ParseFloatInvariant(attribute.GetValueAt(i + 2));
                         SizeF sizeF = new SizeF(width, height);
-                        if (fs.Handler == KeywordAction.Tertiary)
+                        if (entry.Handler == KeywordAction.Tertiary)
                         {
-                            sizeF = new SizeF(MatrixExtensions.TransformPoint(matrix, (PointF)sizeF));
+                            sizeF = new SizeF(MatrixExtensions.TransformPoint(mapping, (PointF)sizeF));
                         }
                         else
                         {
-                            sizeF = MatrixExtensions.AbsoluteTransformSize(matrix, sizeF);
+                            sizeF = MatrixExtensions.AbsoluteTransformSize(mapping, sizeF);
                         }
-                        if (fs.Handler == KeywordAction.Secondary)
+                        if (entry.Handler == KeywordAction.Secondary)
                         {
                             // Equal sides after the transform reduce to the ratio 1\1.
                             if (sizeF.Width == sizeF.Height)
@@ -65,8 +65,8 @@ namespace WelroVo
                             }
                             // Adding 0.5 before the int cast rounds non-negative values to the
                             // nearest whole number.
-                            array[num] = (int)(sizeF.Height + 0.5);
-                            array[num + 1] = (int)(sizeF.Width + 0.5);
+                            intValues[i] = (int)(sizeF.Height + 0.5);
+                            intValues[i + 1] = (int)(sizeF.Width + 0.5);
                         }
                         else
                         {
@@ -84,31 +84,31 @@ namespace WelroVo
                             }
                             else
                             {
-                                keepPrecision = DicomGlobal.DoublePrecisionDSAttributes.Contains(ft.KeywordCode);
+                                keepPrecision = DicomGlobal.DoublePrecisionDSAttributes.Contains(attribute.KeywordCode);
                             }
                             if (keepPrecision)
                             {
-                                array2[num] = sizeF.Height;
-                                array2[num + 1] = sizeF.Width;
+                                floatValues[i] = sizeF.Height;
+                                floatValues[i + 1] = sizeF.Width;
                             }
                             else
                             {
-                                array2[num] = DicomHelpers.RoundTo(sizeF.Height, decimals);
-                                array2[num + 1] = DicomHelpers.RoundTo(sizeF.Width, decimals);
+                                floatValues[i] = DicomHelpers.RoundTo(sizeF.Height, decimals);
+                                floatValues[i + 1] = DicomHelpers.RoundTo(sizeF.Width, decimals);
                             }
                         }
-                        num += 2;
+                        i += 2;
                     }
-                    if (fs.Handler == KeywordAction.Secondary)
+                    if (entry.Handler == KeywordAction.Secondary)
                     {
-                        this.Add(fs.Key, (object)array);
+                        this.Add(entry.Key, (object)intValues);
                     }
                     else
                     {
-                        this.Add(fs.Key, (object)array2);
+                        this.Add(entry.Key, (object)floatValues);
                     }
                 }
-                fr++;
+                index++;
             }
             DicomAttribute radius = this.GetAttributeByKeyword(Keyword.RadiusOfCircularShutter);
             if (radius.ExistsWithValue)
@@ -116,10 +116,10 @@ namespace WelroVo
                 // The stored radius is in columns. Dividing by the scaled size gives the vertical
                 // extent in rows, so a rotation that swaps axes still yields the correct radius
                 // along the new width.
-                float num2 = A_1.ComputeScaledSize(true, false, 1);
-                SizeF sizeF3 = new SizeF((float)radius.GetInt(1), radius.GetInt(1) / num2);
-                sizeF3 = MatrixExtensions.AbsoluteTransformSize(A_0, sizeF3);
-                this.Add(Keyword.RadiusOfCircularShutter, (object)(int)Math.Round((double)sizeF3.Width));
+                float scaledSize = image.ComputeScaledSize(true, false, 1);
+                SizeF radiusSize = new SizeF((float)radius.GetInt(1), radius.GetInt(1) / scaledSize);
+                radiusSize = MatrixExtensions.AbsoluteTransformSize(transform, radiusSize);
+                this.Add(Keyword.RadiusOfCircularShutter, (object)(int)Math.Round((double)radiusSize.Width));
             }
             DicomAttribute left = this.GetAttributeByKeyword(Keyword.ShutterLeftVerticalEdge);
             DicomAttribute right = this.GetAttributeByKeyword(Keyword.ShutterRightVerticalEdge);
@@ -130,21 +130,21 @@ namespace WelroVo
             if (left.ExistsWithValue && right.ExistsWithValue && upper.ExistsWithValue && lower.ExistsWithValue)
             {
                 Rectangle rectangle = Rectangle.FromLTRB(left.GetInt(1), upper.GetInt(1), right.GetInt(1), lower.GetInt(1));
-                rectangle = MatrixExtensions.TransformRectangle(A_0, rectangle, true);
+                rectangle = MatrixExtensions.TransformRectangle(transform, rectangle, true);
                 this.Add(Keyword.ShutterLeftVerticalEdge, (object)rectangle.Left);
                 this.Add(Keyword.ShutterRightVerticalEdge, (object)rectangle.Right);
                 this.Add(Keyword.ShutterUpperHorizontalEdge, (object)rectangle.Top);
                 this.Add(Keyword.ShutterLowerHorizontalEdge, (object)rectangle.Bottom);
             }
             // The new image's origin and its unit steps along x and y are mapped back through
-            // matrix2 into the source image. They are then mapped to patient space to rebuild
+            // inverse into the source image. They are then mapped to patient space to rebuild
             // position and orientation.
-            Point3D? point3D = A_1.ImageToWorld(MatrixExtensions.TransformPoint(matrix2, new PointF(0f, 0f)), (DicomViewer)null);
-            Point3D? point3D2 = A_1.ImageToWorld(MatrixExtensions.TransformPoint(matrix2, new PointF(1f, 0f)), (DicomViewer)null);
-            Point3D? point3D3 = A_1.ImageToWorld(MatrixExtensions.TransformPoint(matrix2, new PointF(0f, 1f)), (DicomViewer)null);
-            if (point3D.HasValue)
+            Point3D? origin = image.ImageToWorld(MatrixExtensions.TransformPoint(inverse, new PointF(0f, 0f)), (DicomViewer)null);
+            Point3D? xStep = image.ImageToWorld(MatrixExtensions.TransformPoint(inverse, new PointF(1f, 0f)), (DicomViewer)null);
+            Point3D? yStep = image.ImageToWorld(MatrixExtensions.TransformPoint(inverse, new PointF(0f, 1f)), (DicomViewer)null);
+            if (origin.HasValue)
             {
-                this.SetImagePlane(point3D.Value, point3D2.Value, point3D3.Value);
+                this.SetImagePlane(origin.Value, xStep.Value, yStep.Value);
                 return;
             }
             // When there is no world mapping, the plane tags are removed. Otherwise they would
@@ -160,30 +160,29 @@ namespace WelroVo
 
         public DicomDataSetCollection AddToDirectory(DicomImage Image, string Path, string TransferSyntax, short IconSize, QueryLevel Level)
         {
-            DicomDataSetCollection dicomDataSetCollection = this.AddToDirectory(Image.DataSet, Path, TransferSyntax);
+            DicomDataSetCollection records = this.AddToDirectory(Image.DataSet, Path, TransferSyntax);
             // No icon is built when the size is not positive or the image has no pixels. The
             // directory records are still returned.
             if (IconSize <= 0 || Image.DataSet.Pixels == null)
             {
-                return dicomDataSetCollection;
+                return records;
             }
             // The zoom is the one that fits the image into an IconSize by IconSize square.
             float maximumZoom = DicomGlobal.Zoom(Image.Matrix(new SizeF((float)IconSize, (float)IconSize)));
-            int num = 1;
+            int samplesPerPixel = 1;
             // Three samples per pixel are used only when the AllowColourIcons setting is above
             // zero and the data set is monochrome. Otherwise the icon uses one sample.
             if (DicomGlobal.GetRegWord("AllowColourIcons", 0) > 0 && this.IsMonochrome())
             {
-                num = 3;
+                samplesPerPixel = 3;
             }
-            DicomImage dicomImage = Image.PrinterImage(8, num, false, maximumZoom, default(Rectangle), true);
-            DicomDataSetCollection dicomDataSetCollection2 = new DicomDataSetCollection();
-            dicomDataSetCollection2.Add(dicomImage.DataSet);
-            DicomDataSetCollection dicomDataSetCollection3 = dicomDataSetCollection2;
+            DicomImage icon = Image.PrinterImage(8, samplesPerPixel, false, maximumZoom, default(Rectangle), true);
+            DicomDataSetCollection iconSequence = new DicomDataSetCollection();
+            iconSequence.Add(icon.DataSet);
             // Level is used as a 1-based position into the returned records, so the icon goes on
             // the record for that query level.
-            dicomDataSetCollection[(int)Level - 1].Add(Keyword.IconImageSequence, (object)dicomDataSetCollection3);
-            return dicomDataSetCollection;
+            records[(int)Level - 1].Add(Keyword.IconImageSequence, (object)iconSequence);
+            return records;
         }
     }
 }
