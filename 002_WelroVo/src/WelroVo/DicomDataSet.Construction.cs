@@ -47,10 +47,10 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
     /// </summary>
     public long GetCacheSize(CacheTypes cacheType)
     {
-        long num = 0L;
+        long total = 0L;
         if (Pixels == null)
         {
-            return num;
+            return total;
         }
         if (cacheType.HasFlag(CacheTypes.PixelData) || cacheType.HasFlag(CacheTypes.CompressedData))
         {
@@ -61,23 +61,23 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
             {
                 if (streamCache.Streams2 != null)
                 {
-                    num += streamCache.Streams2.Sum((KeyValuePair<int, Stream> o) => o.Value.Length);
+                    total += streamCache.Streams2.Sum((KeyValuePair<int, Stream> o) => o.Value.Length);
                 }
-                return num;
+                return total;
             }
             CachedFrameStore frameStore = Pixels as CachedFrameStore;
             if (frameStore != null)
             {
                 if (frameStore.cachedStreams != null)
                 {
-                    num += frameStore.cachedStreams.Sum((KeyValuePair<int, Stream> o) => o.Value.Length);
+                    total += frameStore.cachedStreams.Sum((KeyValuePair<int, Stream> o) => o.Value.Length);
                 }
-                return num;
+                return total;
             }
             // Other pixel stores report their full length.
-            num += Pixels.GetTotalLength();
+            total += Pixels.GetTotalLength();
         }
-        return num;
+        return total;
     }
 
     internal static DicomDataSet CreateBasic()
@@ -289,7 +289,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
 
         // The clone is taken only after a successful read and only when the Hologic fix is
         // requested; it is the snapshot restored if applying the fix throws partway.
-        DicomDataSet dicomDataSet = Clone(true) as DicomDataSet;
+        DicomDataSet beforeFix = Clone(true) as DicomDataSet;
         try
         {
             DicomGlobal.HologicCompressedDataAttributeElements.ForEach(ApplyTag);
@@ -299,7 +299,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
             Logger.LogDirectional(null, ScanMode.Default, LogLevel.L_ERROR, "Error attempting to fix Hologic data: " + ex.Message);
             // Rolls back to the attributes captured before the fix so a failed repair leaves the
             // dataset as it was read. The error is logged and not rethrown.
-            attributes = dicomDataSet?.attributes;
+            attributes = beforeFix?.attributes;
         }
     }
 
@@ -336,8 +336,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
     {
         // The MemoryStream wraps the caller's array, so later changes to the array can show up in
         // pixel data that has not been read yet.
-        MemoryStream stream = new MemoryStream(Array);
-        Read(stream, Behaviour);
+        Read(new MemoryStream(Array), Behaviour);
     }
 
     public void ReadURL(string URL)
@@ -427,10 +426,10 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
     /// </summary>
     internal void AddSilentStringAttribute(Enums.Keyword keyword, string value)
     {
-        ValidationTypes val = ValidationTypes;
+        ValidationTypes previous = ValidationTypes;
         ValidationTypes = ValidationTypes.None;
         Add(new DicomAttribute(keyword, value, this));
-        ValidationTypes = val;
+        ValidationTypes = previous;
     }
 
     internal void AddUShortAttribute(Enums.Keyword keyword, ushort value)
@@ -444,11 +443,11 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
     /// </summary>
     internal void AddReferencePair(Enums.Keyword keyword, UidString classUid, UidString instanceUid)
     {
-        DicomDataSet dicomDataSet = new DicomDataSet(ValidationTypes.None);
-        dicomDataSet.AddStringAttribute(Enums.Keyword.ReferencedSOPClassUID, UidString.ToStringValue(classUid));
-        dicomDataSet.AddStringAttribute(Enums.Keyword.ReferencedSOPInstanceUID, UidString.ToStringValue(instanceUid));
+        DicomDataSet item = new DicomDataSet(ValidationTypes.None);
+        item.AddStringAttribute(Enums.Keyword.ReferencedSOPClassUID, UidString.ToStringValue(classUid));
+        item.AddStringAttribute(Enums.Keyword.ReferencedSOPInstanceUID, UidString.ToStringValue(instanceUid));
 
-        AddSequenceItem(keyword, dicomDataSet);
+        AddSequenceItem(keyword, item);
     }
 
     /// <summary>
@@ -456,10 +455,10 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
     /// </summary>
     internal void AddSequenceItem(Enums.Keyword keyword, DicomDataSet item)
     {
-        DicomDataSetCollection dicomDataSetCollection = new DicomDataSetCollection();
-        dicomDataSetCollection.Add(item);
+        DicomDataSetCollection sequence = new DicomDataSetCollection();
+        sequence.Add(item);
 
-        AddSequence(keyword, dicomDataSetCollection);
+        AddSequence(keyword, sequence);
     }
 
     internal void AddSequence(Enums.Keyword keyword, IEnumerable<DicomDataSet> items)
@@ -480,13 +479,11 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
         if (DicomHelpers.IsNonNativeSyntax(TransferSyntax))
         {
             // GetData is called with an int key when data is needed, not at this point.
-            StreamCache streamCache = new StreamCache(TransferSyntax, GetData, CacheMode);
-            Add(new DicomAttribute(this, streamCache));
+            Add(new DicomAttribute(this, new StreamCache(TransferSyntax, GetData, CacheMode)));
         }
         else
         {
-            CachedFrameStore frameStore = new CachedFrameStore(TransferSyntax, GetData, CacheMode);
-            Add(new DicomAttribute(this, frameStore));
+            Add(new DicomAttribute(this, new CachedFrameStore(TransferSyntax, GetData, CacheMode)));
         }
 
         // The transfer syntax field is set directly, so unlike SetTransferSyntax this does not
