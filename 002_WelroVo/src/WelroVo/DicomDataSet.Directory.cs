@@ -61,13 +61,13 @@ namespace WelroVo
             Remove(Keyword.OffsetOfTheLastDirectoryRecordOfTheRootDirectoryEntity);
             Add(Keyword.OffsetOfTheFirstDirectoryRecordOfTheRootDirectoryEntity, 0);
             Add(Keyword.OffsetOfTheLastDirectoryRecordOfTheRootDirectoryEntity, 0);
-            DicomDataSetCollection dicomDataSetCollection = new DicomDataSetCollection();
-            AddSequence(Keyword.DirectoryRecordSequence, dicomDataSetCollection);
+            DicomDataSetCollection records = new DicomDataSetCollection();
+            AddSequence(Keyword.DirectoryRecordSequence, records);
             if (ChildSets == null)
             {
                 ChildSets = new DicomDataSetCollection();
             }
-            ResetOffsets(ChildSets, dicomDataSetCollection);
+            ResetOffsets(ChildSets, records);
             new ExplicitVrStream
             {
                 DataSet = header
@@ -77,7 +77,7 @@ namespace WelroVo
             // With no root children the last offset stays 0.
             if (ChildSets.Count > 0)
             {
-                lastOffset = IndexOfSet(dicomDataSetCollection, ChildSets[ChildSets.Count - 1]);
+                lastOffset = IndexOfSet(records, ChildSets[ChildSets.Count - 1]);
             }
             else
             {
@@ -86,7 +86,7 @@ namespace WelroVo
             Add(Keyword.OffsetOfTheFirstDirectoryRecordOfTheRootDirectoryEntity, 0);
             Add(Keyword.OffsetOfTheLastDirectoryRecordOfTheRootDirectoryEntity, lastOffset);
             // Links the root chain, starting from the first-record offset attribute.
-            AddChildSequences(this, dicomDataSetCollection, GetAttributeByKeyword(Keyword.OffsetOfTheFirstDirectoryRecordOfTheRootDirectoryEntity), 0);
+            AddChildSequences(this, records, GetAttributeByKeyword(Keyword.OffsetOfTheFirstDirectoryRecordOfTheRootDirectoryEntity), 0);
         }
 
         /// <summary>
@@ -168,15 +168,14 @@ namespace WelroVo
         /// </summary>
         internal void AddSourceImageSequence()
         {
-            DicomDataSet dicomDataSet = new DicomDataSet(ValidationTypes.None);
-            dicomDataSet.AddStringAttribute(Keyword.ReferencedSOPClassUID, GetAttributeByKeyword(Keyword.SOPClassUID).String);
-            dicomDataSet.AddStringAttribute(Keyword.ReferencedSOPInstanceUID, GetAttributeByKeyword(Keyword.SOPInstanceUID).String);
-            DicomDataSetCollection value = new DicomDataSetCollection
+            DicomDataSet item = new DicomDataSet(ValidationTypes.None);
+            item.AddStringAttribute(Keyword.ReferencedSOPClassUID, GetAttributeByKeyword(Keyword.SOPClassUID).String);
+            item.AddStringAttribute(Keyword.ReferencedSOPInstanceUID, GetAttributeByKeyword(Keyword.SOPInstanceUID).String);
+            DicomDataSetCollection sequence = new DicomDataSetCollection
             {
-                dicomDataSet
+                item
             };
-            DicomAttribute dicomAttribute = new DicomAttribute(Keyword.SourceImageSequence, value, this);
-            Add(dicomAttribute);
+            Add(new DicomAttribute(Keyword.SourceImageSequence, sequence, this));
             Remove(Keyword.MaskSubtractionSequence);
             Remove(Keyword.ShutterShape);
             Remove(Keyword.ShutterLeftVerticalEdge);
@@ -296,8 +295,8 @@ namespace WelroVo
             {
                 return;
             }
-            DicomDataSetCollection dicomDataSetCollection = new DicomDataSetCollection();
-            int num = 1 << bits;
+            DicomDataSetCollection rebuilt = new DicomDataSetCollection();
+            int entryCount = 1 << bits;
             foreach (DicomDataSet item in sequence)
             {
                 // Processing stops at the first null item, or at the first item missing a
@@ -307,46 +306,46 @@ namespace WelroVo
                     break;
                 }
                 DicomDataSet clone = item.Clone(true) as DicomDataSet;
-                DicomAttribute item2 = item[Keyword.LUTDescriptor];
-                DicomAttribute item3 = item[Keyword.LUTData];
-                if (!item2.Exists || !item3.Exists)
+                DicomAttribute descriptorAttribute = item[Keyword.LUTDescriptor];
+                DicomAttribute dataAttribute = item[Keyword.LUTData];
+                if (!descriptorAttribute.Exists || !dataAttribute.Exists)
                 {
                     break;
                 }
-                ushort[] array = (ushort[])item2.Value;
-                ushort[] array2 = DicomHelpers.CreateUShortArray(3L);
-                ushort[] array3 = DicomHelpers.CreateUShortArray((long)num);
-                ushort[] array4 = (ushort[])item3.Value;
-                ushort num2 = array[1];
-                for (int i = 0; i < num; i++)
+                ushort[] descriptor = (ushort[])descriptorAttribute.Value;
+                ushort[] newDescriptor = DicomHelpers.CreateUShortArray(3L);
+                ushort[] newData = DicomHelpers.CreateUShortArray((long)entryCount);
+                ushort[] data = (ushort[])dataAttribute.Value;
+                ushort firstMapped = descriptor[1];
+                for (int i = 0; i < entryCount; i++)
                 {
                     // Undoes the scale and offset, rounds half up, then subtracts the first mapped
                     // value held in the descriptor. Example: i=100, offset=20, scale=2 and a first
                     // mapped value of 10 give (80/2+0.5)=40, minus 10, so index 30.
-                    int num3 = (int)((i - offset) / scale + 0.5) - num2;
+                    int index = (int)((i - offset) / scale + 0.5) - firstMapped;
                     // Inputs outside the original table repeat its first or last entry rather than
                     // failing.
-                    if (num3 < 0)
+                    if (index < 0)
                     {
-                        num3 = 0;
+                        index = 0;
                     }
-                    if (num3 >= array4.Length)
+                    if (index >= data.Length)
                     {
-                        num3 = array4.Length - 1;
+                        index = data.Length - 1;
                     }
-                    array3[i] = array4[num3];
+                    newData[i] = data[index];
                 }
 
                 // The descriptor's entry count becomes the new table length; its third value (bit
                 // depth) is carried over from the source.
-                array2[0] = (ushort)num;
-                array2[2] = array[2];
-                clone.Add(Keyword.LUTDescriptor, array2);
-                clone.Add(Keyword.LUTData, array3);
-                dicomDataSetCollection.Add(clone);
+                newDescriptor[0] = (ushort)entryCount;
+                newDescriptor[2] = descriptor[2];
+                clone.Add(Keyword.LUTDescriptor, newDescriptor);
+                clone.Add(Keyword.LUTData, newData);
+                rebuilt.Add(clone);
             }
             // Replaces the original sequence with the rebuilt one.
-            Add(Keyword.VOILUTSequence, dicomDataSetCollection);
+            Add(Keyword.VOILUTSequence, rebuilt);
         }
     }
 }
