@@ -143,14 +143,14 @@ internal class DicomCharacterSets
             byte[] bytes = GetEncoding(characterSet.SecondaryCodePage).GetBytes(set);
             for (int i = 0; i < bytes.Length; i++)
             {
-                byte b2 = bytes[i];
+                byte b = bytes[i];
                 // Each SO (14) or SI (15) adds 128 to the shift, wrapping in a byte, so SO sets it
                 // to 128 and SI returns it to 0; with strict alternation bytes between them get
                 // the high bit.
-                if (b2 == 14 || b2 == 15)
+                if (b == 14 || b == 15)
                     shift += 128;
                 else
-                    list.Add((byte)(b2 | shift));
+                    list.Add((byte)(b | shift));
             }
             return list.ToArray();
         }
@@ -181,7 +181,7 @@ internal class DicomCharacterSets
         int j = 0, k = 0;
         // Holds up to two chars per byte plus one, which covers surrogate pairs from multi-byte
         // sets; decoding stops writing past this only through the catch below.
-        char[] va = new char[bytes.Length * 2 + 1];
+        char[] chars = new char[bytes.Length * 2 + 1];
         Encoding primaryEncoding = GetEncoding(characterSet.PrimaryCodePage);
         Encoding secondaryEncoding = GetEncoding(characterSet.SecondaryCodePage);
         Decoder primaryDecoder = primaryEncoding.GetDecoder();
@@ -245,7 +245,7 @@ internal class DicomCharacterSets
 
             // Bytes with the high bit set go to the secondary decoder, all others to the primary,
             // mirroring the high-bit encoding produced by EncodeText.
-            Decoder pc = (bytes[j] & 0x80) > 0 ? secondaryDecoder : primaryDecoder;
+            Decoder decoder = (bytes[j] & 0x80) > 0 ? secondaryDecoder : primaryDecoder;
             int consumed = 1, produced = 0;
             bool done;
             try
@@ -253,18 +253,18 @@ internal class DicomCharacterSets
                 // The high-bit-stripped copy is used only for a decoder marked as stripped, so 7 bit
                 // ISO 2022 decoders receive GL form bytes; other sets need the original
                 // bytes intact.
-                pc.Convert((pc == secondaryDecoder ? secondaryStripped : primaryStripped) ? noEscapes : bytes, j, bytes.Length - j, va, k, 1, false, out consumed, out produced, out done);
+                decoder.Convert((decoder == secondaryDecoder ? secondaryStripped : primaryStripped) ? noEscapes : bytes, j, bytes.Length - j, chars, k, 1, false, out consumed, out produced, out done);
             }
             catch (Exception e) when (e.Message.Contains("The output char buffer is too small to contain the decoded characters"))
             {
                 try
                 {
-                    pc.Reset();
-                    // Decodes the whole value again from its start into va, then recounts k up to
+                    decoder.Reset();
+                    // Decodes the whole value again from its start into chars, then recounts k up to
                     // the first zero char, discarding what was built so far.
-                    pc.GetChars(bytes, 0, bytes.Length, va, 0, true);
+                    decoder.GetChars(bytes, 0, bytes.Length, chars, 0, true);
                     k = 0;
-                    while (k < va.Length && va[k] != 0)
+                    while (k < chars.Length && chars[k] != 0)
                         k++;
                 }
                 catch
@@ -275,7 +275,7 @@ internal class DicomCharacterSets
             j += consumed;
             k += produced;
         }
-        return new string(va, 0, k);
+        return new string(chars, 0, k);
     }
 
     /// <summary>
@@ -365,13 +365,13 @@ internal class DicomCharacterSets
     /// <summary>
     /// Return the Encoding for a code page, throwing on unencodable characters and replacing undecodable ones
     /// </summary>
-    /// <param name="a"></param>
+    /// <param name="codePage"></param>
     /// <returns></returns>
-    internal static Encoding GetEncoding(int a)
+    internal static Encoding GetEncoding(int codePage)
     {
         // Decoding replaces bytes it cannot map rather than throwing, so reading never fails on
         // bad bytes while writing does.
-        return Encoding.GetEncoding(a, EncoderFallback.ExceptionFallback, DecoderFallback.ReplacementFallback);
+        return Encoding.GetEncoding(codePage, EncoderFallback.ExceptionFallback, DecoderFallback.ReplacementFallback);
     }
 
     private class EscapeSequence
@@ -379,11 +379,11 @@ internal class DicomCharacterSets
         internal readonly int CodePage;
         internal readonly bool Is2022;
         internal readonly byte[] Bytes;
-        internal EscapeSequence(byte[] A_0, bool A_1, int A_2)
+        internal EscapeSequence(byte[] bytes, bool is2022, int codePage)
         {
-            this.Bytes = A_0;
-            this.Is2022 = A_1;
-            this.CodePage = A_2;
+            this.Bytes = bytes;
+            this.Is2022 = is2022;
+            this.CodePage = codePage;
         }
 
         internal bool IsUtf8()
@@ -391,29 +391,29 @@ internal class DicomCharacterSets
             return this.CodePage == 65001;
         }
 
-        internal static DicomCharacterSets.EscapeSequence MatchEscape(byte[] A_0, ref int A_1)
+        internal static DicomCharacterSets.EscapeSequence MatchEscape(byte[] bytes, ref int position)
         {
-            // A_1 is advanced past the escape character even when no sequence matches, so the
+            // position is advanced past the escape character even when no sequence matches, so the
             // caller never retries on the same byte.
-            A_1++;      // Skip the escape character
+            position++;      // Skip the escape character
             // The first matching entry wins, so the order of EscapeSequences matters where one
             // sequence is a prefix of another.
             foreach (DicomCharacterSets.EscapeSequence escape in DicomCharacterSets.EscapeSequences)
             {
-                bool ax = true;
+                bool matches = true;
                 for (int i = 0; i < escape.Bytes.Length; i++)
                 {
                     // A sequence cut short by the end of the value counts as no match rather than
                     // reading past the array.
-                    if (A_1 + i >= A_0.Length || A_0[A_1 + i] != escape.Bytes[i])
+                    if (position + i >= bytes.Length || bytes[position + i] != escape.Bytes[i])
                     {
-                        ax = false;
+                        matches = false;
                         break;
                     }
                 }
-                if (ax)
+                if (matches)
                 {
-                    A_1 += escape.Bytes.Length;   // Move past the escape sequence
+                    position += escape.Bytes.Length;   // Move past the escape sequence
                     return escape;
                 }
             }
@@ -427,28 +427,28 @@ internal class DicomCharacterSets
         internal string Name;
         internal bool Is2022;
 
-        internal CharacterSet2(string A_0, int A_1, int A_2, bool A_3)
+        internal CharacterSet2(string name, int primaryCodePage, int secondaryCodePage, bool is2022)
         {
-            this.Name = A_0;
-            this.PrimaryCodePage = A_1;
-            this.SecondaryCodePage = A_2;
-            this.Is2022 = A_3;
+            this.Name = name;
+            this.PrimaryCodePage = primaryCodePage;
+            this.SecondaryCodePage = secondaryCodePage;
+            this.Is2022 = is2022;
         }
 
         /// <summary>
-        /// A_0 selects the write settings over the read ones, and A_1 the interpreted settings over
+        /// forWrite selects the write settings over the read ones, and interpreted the interpreted settings over
         /// the non-interpreted ones.
         /// </summary>
-        internal static DicomCharacterSets.CharacterSet2 Select(bool A_0, bool A_1)
+        internal static DicomCharacterSets.CharacterSet2 Select(bool forWrite, bool interpreted)
         {
-            string text;
-            if (A_0)
-                text = A_1 ? "ForceASCIIInterpretedWrite" : "ForceASCIINonInterpretedWrite";
+            string settingName;
+            if (forWrite)
+                settingName = interpreted ? "ForceASCIIInterpretedWrite" : "ForceASCIINonInterpretedWrite";
             else
-                text = A_1 ? "ForceASCIIInterpretedRead" : "ForceASCIINonInterpretedRead";
+                settingName = interpreted ? "ForceASCIIInterpretedRead" : "ForceASCIINonInterpretedRead";
             // A registry value above zero selects ASCII (20127); zero or absent selects code page
             // 1252.
-            return WelroVo.DicomGlobal.GetRegWord(text, 0) > 0 ? Ascii : Windows1252;
+            return WelroVo.DicomGlobal.GetRegWord(settingName, 0) > 0 ? Ascii : Windows1252;
         }
         private static readonly DicomCharacterSets.CharacterSet2 Windows1252, Ascii;
         static CharacterSet2()
