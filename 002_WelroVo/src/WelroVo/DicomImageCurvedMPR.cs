@@ -188,7 +188,7 @@ namespace WelroVo
             return PixelToWorld(ScreenLocation, Size);
         }
 
-        internal static PointF ScreenToImage2(PointF A_0, Size A_1) { throw new DicomException((DataElementCodec)null, 716); }
+        internal static PointF ScreenToImage2(PointF location, Size size) { throw new DicomException((DataElementCodec)null, 716); }
         public Point3D PixelToWorld(System.Drawing.PointF Point, Size DisplaySize) { throw new DicomException((DataElementCodec)null, 716); }
 
         internal override DicomImage.ImageGeometry CalculatePosInfo(System.Drawing.Size sz, int Frame1)
@@ -211,9 +211,9 @@ namespace WelroVo
             // Measures the world distance covered by one pixel step in X and uses it for both
             // axes. With PixelToWorld throwing as shown, this method throws too.
             Point3D location = PixelToWorld(new PointF(0f, 0f), DisplaySize);
-            var ac = (PixelToWorld(new PointF(1f, 0f), DisplaySize) - location);
-            var scale = (float)ac.Length;
-            return new SizeF((float)scale, (float)scale);
+            var step = (PixelToWorld(new PointF(1f, 0f), DisplaySize) - location);
+            var scale = (float)step.Length;
+            return new SizeF(scale, scale);
         }
         #endregion
 
