@@ -26,7 +26,7 @@ namespace WelroVo
             // miss and then add duplicate entries for the same key.
             lock (cacheEntries)
             {
-                string text = left.ToString() + "/" + top.ToString() + "/" + pixelStride.ToString() + "/" + lineStride.ToString() + "/" + columns.ToString() + "/" + rows.ToString() + "/" + variant.ToString();
+                string key = left.ToString() + "/" + top.ToString() + "/" + pixelStride.ToString() + "/" + lineStride.ToString() + "/" + columns.ToString() + "/" + rows.ToString() + "/" + variant.ToString();
                 if (cacheEntries != null)
                 {
                     rowOffsets = null;
@@ -37,7 +37,7 @@ namespace WelroVo
                         // size share an entry, and that entry was clamped against the first size.
                         // A match also requires an equal Matrix, and the Matrix is compared by its
                         // elements.
-                        if (entry.Key == text && entry.Transform.Equals(transform))
+                        if (entry.Key == key && entry.Transform.Equals(transform))
                         {
                             rowOffsets = entry.TargetIndices;
                             columnOffsets = entry.SourceIndices;
@@ -54,20 +54,20 @@ namespace WelroVo
                 columnOffsets = DicomHelpers.CreateIntArray((long)columns);
                 rowPoints = new Point[rows];
                 columnPoints = new Point[columns];
-                PointF[] array = new PointF[columns];
+                PointF[] columnSources = new PointF[columns];
                 for (int i = 0; i < columns; i++)
                 {
-                    array[i].X = (float)(i + left);
-                    array[i].Y = (float)top;
+                    columnSources[i].X = (float)(i + left);
+                    columnSources[i].Y = (float)top;
                 }
-                DicomHelpers.TransformPoints(transform, array);
+                DicomHelpers.TransformPoints(transform, columnSources);
                 int height = size.Height;
                 int width = size.Width;
                 for (int k = 0; k < columns; k++)
                 {
                     // Truncation rounds toward zero. A value such as -0.5 becomes 0 rather than
                     // -1, and the clamp below handles whatever is still out of range.
-                    Point point = Point.Truncate(array[k]);
+                    Point point = Point.Truncate(columnSources[k]);
                     if (point.X < 0)
                         point.X = 0;
                     if (point.Y < 0)
@@ -82,29 +82,29 @@ namespace WelroVo
                     columnOffsets[k] = point.X * pixelStride + point.Y * lineStride;
                 }
 
-                PointF[] array2 = new PointF[rows];
+                PointF[] rowSources = new PointF[rows];
                 for (int j = 0; j < rows; j++)
                 {
-                    array2[j].Y = (float)(j + top);
-                    array2[j].X = (float)left;
+                    rowSources[j].Y = (float)(j + top);
+                    rowSources[j].X = (float)left;
                 }
-                DicomHelpers.TransformPoints(transform, array2);
+                DicomHelpers.TransformPoints(transform, rowSources);
                 for (int l = 0; l < rows; l++)
                 {
-                    Point point2 = DicomHelpers.ToPointTruncated(array2[l]);
-                    if (point2.X < 0)
-                        point2.X = 0;
-                    if (point2.Y < 0)
-                        point2.Y = 0;
-                    if (point2.X >= width)
-                        point2.X = width - 1;
-                    if (point2.Y >= height)
-                        point2.Y = height - 1;
+                    Point rowPoint = DicomHelpers.ToPointTruncated(rowSources[l]);
+                    if (rowPoint.X < 0)
+                        rowPoint.X = 0;
+                    if (rowPoint.Y < 0)
+                        rowPoint.Y = 0;
+                    if (rowPoint.X >= width)
+                        rowPoint.X = width - 1;
+                    if (rowPoint.Y >= height)
+                        rowPoint.Y = height - 1;
                     // Row offsets are stored relative to the first column's offset, so a sample's
                     // offset is rowOffsets[row] + columnOffsets[col]. This breaks when columns is
                     // zero, because columnOffsets[0] does not exist.
-                    rowOffsets[l] = point2.X * pixelStride + point2.Y * lineStride - columnOffsets[0];
-                    rowPoints[l] = point2;
+                    rowOffsets[l] = rowPoint.X * pixelStride + rowPoint.Y * lineStride - columnOffsets[0];
+                    rowPoints[l] = rowPoint;
                 }
 
                 // The stored Matrix is the caller's own instance, so the caller must not change it
@@ -113,7 +113,7 @@ namespace WelroVo
                 {
                     SourceIndices = columnOffsets,
                     TargetIndices = rowOffsets,
-                    Key = text,
+                    Key = key,
                     CachedAt = DateTime.Now,
                     Transform = transform,
                     TargetPoints = rowPoints,
@@ -126,8 +126,7 @@ namespace WelroVo
         {
             get
             {
-                Matrix matrix = CoreMatrix(Size, true, StretchModes.NoStretch, null, null, Scroll, false, true);
-                return DisplaySize(matrix);
+                return DisplaySize(CoreMatrix(Size, true, StretchModes.NoStretch, null, null, Scroll, false, true));
             }
         }
 
@@ -155,22 +154,22 @@ namespace WelroVo
             Rectangle rectangle = GetRoundedDisplayRect(matrix);
             // This rounds bits up to whole bytes. 8 bits gives 1 byte, 12 or 16 bits give 2, and
             // any width above one byte renders as MONO16 even when Colour is set.
-            int num = (BitsPerSample + 7) / 8;
-            if (num != 1)
+            int bytesPerSample = (BitsPerSample + 7) / 8;
+            if (bytesPerSample != 1)
                 eDrawType = DrawType.MONO16;
             else if (Colour)
                 eDrawType = DrawType.RGB;
             else
                 eDrawType = DrawType.MONO8;
-            int num3 = eDrawType == DrawType.RGB ? 3 : 1;
-            int num4 = num * num3;
+            int samplesPerPixel = eDrawType == DrawType.RGB ? 3 : 1;
+            int bytesPerPixel = bytesPerSample * samplesPerPixel;
             // This is the row stride in bytes per line. For example, RGB at 8 bits over 512 pixels
             // gives 3 * 1 * 512 = 1536.
-            int num5 = num4 * rectangle.Width;
+            int lineStride = bytesPerPixel * rectangle.Width;
             // Exactly one of the two casts is non-null, depending on whether destination is a
             // byte[] or a ushort[].
-            RenderImage(destination as byte[], destination as ushort[], rectangle, eDrawType, matrix, rectangle, num5, num4, BitsPerSample, null, true, DrawTarget.Low, frame, false, false, false, true);
-            RenderToBuffer(BitsPerSample, num3, matrix, rectangle, frame, destination as byte[], num, false, false);
+            RenderImage(destination as byte[], destination as ushort[], rectangle, eDrawType, matrix, rectangle, lineStride, bytesPerPixel, BitsPerSample, null, true, DrawTarget.Low, frame, false, false, false, true);
+            RenderToBuffer(BitsPerSample, samplesPerPixel, matrix, rectangle, frame, destination as byte[], bytesPerSample, false, false);
         }
 
         /// <summary>Get presented pixel values as an array of single-precision floating point values, with one element per pixel, by frame.</summary>
@@ -182,11 +181,11 @@ namespace WelroVo
             Array pixelArray = PixelValuesByFrameGeneric(frame, modalityTransform);
             // The length comes from dimension 0 only, so the raw array is expected to be
             // one-dimensional.
-            float[] Values = new float[pixelArray.GetLength(0)];
-            int S = 0;
+            float[] values = new float[pixelArray.GetLength(0)];
+            int i = 0;
             foreach (object o in pixelArray)
-                Values[S++] = Convert.ToSingle(o);
-            return Values;
+                values[i++] = Convert.ToSingle(o);
+            return values;
         }
 
         public Array PixelValuesByFrameGeneric(int frame, bool modalityTransform)
@@ -200,18 +199,18 @@ namespace WelroVo
             float[] values;
             bool loaded;
             ScaleContext context = new ScaleContext();
-            bool flag = this.PixelRepresentation > 0;
+            bool signed = this.PixelRepresentation > 0;
             // Mask keeps the low BitsStored bits. Shift is 2^(BitsStored-1) for signed data, so 12
             // signed bits give mask 4095 and shift 2048.
             context.Mask = (1 << this.DataSet.BitsStored) - 1;
-            context.Shift = flag ? 1 << (this.DataSet.BitsStored - 1) : 0;
+            context.Shift = signed ? 1 << (this.DataSet.BitsStored - 1) : 0;
             context.Source = new PixelWindow();
-            DicomDataSet dicomDataSet = this.GetPresentationStateFor(Frame1);
+            DicomDataSet presentationState = this.GetPresentationStateFor(Frame1);
             // The lookup source is chosen in priority order: the presentation state's modality LUT
             // when that feature is used, then an explicit LUT, then the dataset's own sequence.
-            if (dicomDataSet != null && this.IsFeatureUsed(PresentationStateFeatures.ModalityTransform))
+            if (presentationState != null && this.IsFeatureUsed(PresentationStateFeatures.ModalityTransform))
             {
-                loaded = context.Source.TryLoadFromDataSet(dicomDataSet, Keyword.ModalityLUTSequence, this.ModalityLUT);
+                loaded = context.Source.TryLoadFromDataSet(presentationState, Keyword.ModalityLUTSequence, this.ModalityLUT);
             }
             else if (this.ExplicitModalityLUT != null)
             {
@@ -242,9 +241,9 @@ namespace WelroVo
                 }
                 else
                 {
-                    LinearScale mv = new LinearScale();
-                    this.DataSet.GetRescaleSlopeAndIntercept(out mv.Slope, out mv.Intercept, false, Frame1);
-                    values = Array.ConvertAll<int, float>(pixels, new Converter<int, float>(mv.Apply));
+                    LinearScale rescale = new LinearScale();
+                    this.DataSet.GetRescaleSlopeAndIntercept(out rescale.Slope, out rescale.Intercept, false, Frame1);
+                    values = Array.ConvertAll<int, float>(pixels, new Converter<int, float>(rescale.Apply));
                 }
             }
             else
