@@ -14,13 +14,11 @@ namespace WelroVo
         public byte[] Export(string Format, object Quality)
         {
 
-            byte[] result;
             using (MemoryStream memoryStream = new MemoryStream())
             {
                 this.ExportToStream(Format, Quality, memoryStream);
-                result = memoryStream.ToArray();
+                return memoryStream.ToArray();
             }
-            return result;
         }
 
         public void Export(Stream Stream, string Format, object Quality)
@@ -118,19 +116,18 @@ namespace WelroVo
             {
                 // One sample per pixel by default; three when the image is to be rendered, so
                 // colour display state survives into the compressed output.
-                int num = 1;
+                int samplesPerPixel = 1;
                 if (this.ShouldRender(true))
                 {
-                    num = 3;
+                    samplesPerPixel = 3;
                 }
                 // The compressor is fed a rendered 8-bit copy at display size for the current
                 // frame, not the raw stored pixels.
-                DicomImage dicomImage = this.PrinterImage(8, num, true, 1f, new Rectangle(new Point(0, 0), DisplaySize(this.CreateScrollMatrix(true))), true, this.Frame, 0);
-                byte[] array = dicomImage.DataSet.Pixels.DecodeMixedWidth(1, dicomImage.DataSet, null, true).Bytes;
-                CompressionArguments compressionArguments = new CompressionArguments(dicomImage, array, stream, format, quality, new WriteBehaviours
+                DicomImage rendered = this.PrinterImage(8, samplesPerPixel, true, 1f, new Rectangle(new Point(0, 0), DisplaySize(this.CreateScrollMatrix(true))), true, this.Frame, 0);
+                byte[] pixels = rendered.DataSet.Pixels.DecodeMixedWidth(1, rendered.DataSet, null, true).Bytes;
+                compressor.Compress(new CompressionArguments(rendered, pixels, stream, format, quality, new WriteBehaviours
                 {
-                });
-                compressor.Compress(compressionArguments);
+                }));
                 return;
             }
 
@@ -138,8 +135,7 @@ namespace WelroVo
             // saves with GDI+ defaults.
             if (quality is int)
             {
-                int qualityValue = (int)quality;
-                this.Export(stream, DicomHelpers.ImageFormatFromExtension(format), qualityValue);
+                this.Export(stream, DicomHelpers.ImageFormatFromExtension(format), (int)quality);
                 return;
             }
             this.Bitmap().Save(stream, DicomHelpers.ImageFormatFromExtension(format));
@@ -158,78 +154,78 @@ namespace WelroVo
         /// </summary>
         private byte[] ConvertPixels(System.Drawing.Image image, int frameCount)
         {
-            bool flag = false;
-            byte[] array = null;
+            bool isGray = false;
+            byte[] grayBytes = null;
             // An indexed or 16-bit gray format counts as grayscale only if every palette entry has
             // R == G == B.
             if (image.PixelFormat == PixelFormat.Format16bppGrayScale || image.PixelFormat == PixelFormat.Format1bppIndexed || image.PixelFormat == PixelFormat.Format8bppIndexed || image.PixelFormat == PixelFormat.Format4bppIndexed)
             {
-                flag = true;
+                isGray = true;
                 Color[] entries = image.Palette.Entries;
-                int num = 0;
-                while (num < entries.Length)
+                int index = 0;
+                while (index < entries.Length)
                 {
-                    Color color = entries[num];
+                    Color color = entries[index];
                     if (color.R != color.B)
                     {
-                        flag = false;
+                        isGray = false;
                         break;
                     }
                     if (color.R != color.G)
                     {
-                        flag = false;
+                        isGray = false;
                         break;
                     }
-                    num++;
+                    index++;
                 }
             }
             else if (this.DataSet.BitsAllocated <= 8)
             {
-                flag = true;
+                isGray = true;
                 this.DataSet.SetColorModel(false);
                 byte[] rgb = DicomHelpers.CreateByteArray((long)(this.DataSet.ExpandedFrameLength * frameCount));
                 DicomHelpers.CopyPixelData(image, rgb, 3, frameCount, this.DataSet.Bytes, this.DataSet.Size);
-                array = DicomHelpers.CreateByteArray((long)(rgb.Length / 3));
-                int num2 = 0;
+                grayBytes = DicomHelpers.CreateByteArray((long)(rgb.Length / 3));
+                int grayIndex = 0;
                 int i = 0;
                 while (i < rgb.Length)
                 {
-                    array[num2++] = rgb[i];
-                    // The loop stops at the first non-gray pixel, leaving array only partly
-                    // filled, but that array is then discarded because flag is false.
+                    grayBytes[grayIndex++] = rgb[i];
+                    // The loop stops at the first non-gray pixel, leaving grayBytes only partly
+                    // filled, but that array is then discarded because isGray is false.
                     if (rgb[i] != rgb[i + 1] || rgb[i] != rgb[i + 2])
                     {
-                        flag = false;
+                        isGray = false;
                         break;
                     }
                     i += 3;
                 }
             }
-            if (!flag)
+            if (!isGray)
             {
                 return this.CopyBitmapBytes(image, frameCount);
             }
             this.DataSet.SetColorModel(true);
-            // Indexed images never fill array, and an all-zero result is also recopied, so
+            // Indexed images never fill grayBytes, and an all-zero result is also recopied, so
             // grayscale pixels come from a fresh one-sample copy in both cases.
-            if (array == null || !array.Any((byte mc) => mc != 0))
+            if (grayBytes == null || !grayBytes.Any((byte b) => b != 0))
             {
-                array = DicomHelpers.CreateByteArray((long)(this.DataSet.ExpandedFrameLength * frameCount));
-                DicomHelpers.CopyPixelData(image, array, 1, frameCount, this.DataSet.Bytes, this.DataSet.Size);
+                grayBytes = DicomHelpers.CreateByteArray((long)(this.DataSet.ExpandedFrameLength * frameCount));
+                DicomHelpers.CopyPixelData(image, grayBytes, 1, frameCount, this.DataSet.Bytes, this.DataSet.Size);
             }
             // A window of width 255 centred on 128 spans the full 8-bit range, so imported gray
             // pixels display unaltered.
             this.DataSet.Add(Keyword.WindowWidth, 255);
             this.DataSet.Add(Keyword.WindowCenter, 128);
-            return array;
+            return grayBytes;
         }
 
         private byte[] CopyBitmapBytes(System.Drawing.Image image, int frameCount)
         {
             this.DataSet.SetColorModel(false);
-            byte[] array = DicomHelpers.CreateByteArray((long)(this.DataSet.ExpandedFrameLength * frameCount));
-            DicomHelpers.CopyPixelData(image, array, 3, frameCount, this.DataSet.Bytes, this.DataSet.Size);
-            return array;
+            byte[] bytes = DicomHelpers.CreateByteArray((long)(this.DataSet.ExpandedFrameLength * frameCount));
+            DicomHelpers.CopyPixelData(image, bytes, 3, frameCount, this.DataSet.Bytes, this.DataSet.Size);
+            return bytes;
         }
 
         public void Import(System.Drawing.Image Image)
@@ -246,16 +242,16 @@ namespace WelroVo
                 bitsAllocated = 16;
             }
             this.DataSet.AddBitmapAttributes(Image.Width, Image.Height, frameCount, bitsAllocated);
-            string text = "";
+            string lossyType = "";
             long length = 0L;
-            bool flag = false;
-            object obj = DicomHelpers.GdiSyncRoot;
-            bool flag2 = false;
+            bool imported = false;
+            object gdiLock = DicomHelpers.GdiSyncRoot;
+            bool lockTaken = false;
             try
             {
-                // GDI+ work is serialised on a shared lock; flag2 ensures Monitor.Exit runs only
+                // GDI+ work is serialised on a shared lock; lockTaken ensures Monitor.Exit runs only
                 // if the lock was actually taken.
-                Monitor.Enter(obj, ref flag2);
+                Monitor.Enter(gdiLock, ref lockTaken);
                 IImporter importer = CodecGlobal.GetImporter(Image.RawFormat.Guid.ToString().ToUpper(), false);
                 if (importer != null)
                 {
@@ -264,40 +260,40 @@ namespace WelroVo
                     // length is what is later recorded with the lossy compression.
                     Image.Save(memoryStream, ImageFormat.Jpeg);
                     ImportArguments importArguments = new ImportArguments(this.DataSet, memoryStream, null, Image.RawFormat.Guid.ToString());
-                    flag = importer.Import(importArguments);
-                    text = importArguments.LossyType;
+                    imported = importer.Import(importArguments);
+                    lossyType = importArguments.LossyType;
                     length = memoryStream.Length;
                 }
                 // Raw pixel copying runs when there is no importer or the importer declines, in
-                // which case text stays empty and length stays zero.
-                if (!flag)
+                // which case lossyType stays empty and length stays zero.
+                if (!imported)
                 {
-                    byte[] array;
+                    byte[] pixels;
                     // A positive registry setting skips grayscale detection and always stores RGB.
                     if (DicomGlobal.GetRegWord("ForceRGBForBitmapImport", 0) > 0)
                     {
-                        array = this.CopyBitmapBytes(Image, frameCount);
+                        pixels = this.CopyBitmapBytes(Image, frameCount);
                     }
                     else
                     {
-                        array = this.ConvertPixels(Image, frameCount);
+                        pixels = this.ConvertPixels(Image, frameCount);
                     }
                     if (this.Bytes == 1)
                     {
-                        this.Pixels = array;
+                        this.Pixels = pixels;
                     }
                     else
                     {
                         // Multi-byte samples are converted to ushort values before assignment.
-                        this.Pixels = DicomHelpers.BytesToUShortCopy(array);
+                        this.Pixels = DicomHelpers.BytesToUShortCopy(pixels);
                     }
                 }
             }
             finally
             {
-                if (flag2)
+                if (lockTaken)
                 {
-                    Monitor.Exit(obj);
+                    Monitor.Exit(gdiLock);
                 }
             }
             // Pixel data of 8 bits or fewer is marked as OB.
@@ -305,7 +301,7 @@ namespace WelroVo
             {
                 this.DataSet.Pixels.SetCvrType(CVRType.OB);
             }
-            this.AddLossyCompression(text, length);
+            this.AddLossyCompression(lossyType, length);
         }
     }
 }
