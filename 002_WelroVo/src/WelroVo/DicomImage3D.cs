@@ -139,9 +139,9 @@ namespace WelroVo
 			get
 			{
 				// The matrix is copied before Invert so _matrix3D itself is left unchanged.
-				Matrix md = _matrix3D;
-				md.Invert();
-				return md;
+				Matrix inverse = _matrix3D;
+				inverse.Invert();
+				return inverse;
 			}
 		}
 
@@ -157,12 +157,12 @@ namespace WelroVo
 				// The value is clamped to at least 1 and at most the "Max3DDownSample" registry
 				// value, which defaults to 20. Rendering is redone only when the clamped value
 				// changes.
-				float v = Math.Max(1, value);
-				v = Math.Min((float)DicomGlobal.GetRegWord("Max3DDownSample", 20), v);
+				float clamped = Math.Max(1, value);
+				clamped = Math.Min((float)DicomGlobal.GetRegWord("Max3DDownSample", 20), clamped);
 
-				if (v != _downSample)
+				if (clamped != _downSample)
 				{
-					_downSample = v;
+					_downSample = clamped;
 					Update();
 				}
 			}
@@ -193,12 +193,12 @@ namespace WelroVo
 			set
 			{
 				// Steps below 0.1 voxel are raised to 0.1.
-				float v = Math.Max(value, 0.1f);
+				float clamped = Math.Max(value, 0.1f);
 				if (_step == value)
 				{
 					return;
 				}
-				_step = v;
+				_step = clamped;
 				Update();
 			}
 		}
@@ -314,12 +314,12 @@ namespace WelroVo
 		{
 			// NDC spans 2 units across the shorter side, so pixels are scaled by 2/min. For
 			// example, 50 px on a 500x800 view becomes 0.2.
-			int num = Math.Min(Size.Width, Size.Height);
-			float num2 = 2f * ((float)Offset.Width) / ((float)num);
-			float num3 = 2f * ((float)Offset.Height) / ((float)num);
+			int shortSide = Math.Min(Size.Width, Size.Height);
+			float dx = 2f * Offset.Width / ((float)shortSide);
+			float dy = 2f * Offset.Height / ((float)shortSide);
 			// Post-multiplying applies the shift after the view transform, so it moves in screen
 			// space.
-			_matrix3D *= SharpDX.Matrix.Translation(num2,num3, 0);
+			_matrix3D *= SharpDX.Matrix.Translation(dx,dy, 0);
 			ChangeView();
 		}
 
@@ -359,8 +359,8 @@ namespace WelroVo
 		/// </summary>
 		public void TranslateNormal(float Offset)
 		{
-			Vector3 val = ScreenNormal() * Offset;
-			TranslateMm(new Vector3D(val.X, val.Y, val.Z));
+			Vector3 shift = ScreenNormal() * Offset;
+			TranslateMm(new Vector3D(shift.X, shift.Y, shift.Z));
 		}
 
 		/// <summary>
@@ -371,17 +371,17 @@ namespace WelroVo
 		/// <param name="Zoom">The zoom factor, where a value of 1 corresponds to a matrix the size of the volume</param>
 		public void SetViewPlane(Plane Plane, bool Recentre, float Zoom)
 		{
-			Vector3 val;
+			Vector3 pivot;
 			if (Recentre)
 			{
-				val = GraphicsExtensions.ToVector3(Volume.Centre);
+				pivot = GraphicsExtensions.ToVector3(Volume.Centre);
 			}
 			else
 			{
 				// Without recentring, the pivot is the world point currently at the screen centre,
 				// which is the NDC origin mapped back to world.
 				Matrix displayToWorld = DisplayToWorld;
-				val = displayToWorld.TranslationVector;
+				pivot = displayToWorld.TranslationVector;
 			}
 			if (Zoom != 0f)
 			{
@@ -401,18 +401,18 @@ namespace WelroVo
 				{
 					// Plane.Unchanged keeps the current normal and takes "up" from the screen Y
 					// axis mapped back into world space.
-					Vector3 val6 = (Vector3)Vector4.Transform(Vector4.UnitY, DisplayToWorld);
-					SetViewMatrix(val, ScreenNormal(), val6, Zoom);
+					Vector3 up = (Vector3)Vector4.Transform(Vector4.UnitY, DisplayToWorld);
+					SetViewMatrix(pivot, ScreenNormal(), up, Zoom);
 					break;
 				}
 				case Plane.Coronal:
-					SetViewMatrix(val, Vector3.UnitY, -Vector3.UnitZ, Zoom);
+					SetViewMatrix(pivot, Vector3.UnitY, -Vector3.UnitZ, Zoom);
 					break;
 				case Plane.Sagittal:
-					SetViewMatrix(val, -Vector3.UnitX, -Vector3.UnitZ, Zoom);
+					SetViewMatrix(pivot, -Vector3.UnitX, -Vector3.UnitZ, Zoom);
 					break;
 				case Plane.Axial:
-					SetViewMatrix(val, Vector3.UnitZ, Vector3.UnitY, Zoom);
+					SetViewMatrix(pivot, Vector3.UnitZ, Vector3.UnitY, Zoom);
 					break;
 			}
 		}
@@ -477,16 +477,16 @@ namespace WelroVo
 		public void RotateWorld(float Angle, Vector3D Axis, Vector3D Centre)
 		{
 			Axis.Normalize();
-			Vector3 val = GraphicsExtensions.ToVector3(Centre);
-			Vector3 val2 = GraphicsExtensions.ToVector3(Axis);
+			Vector3 pivot = GraphicsExtensions.ToVector3(Centre);
+			Vector3 axis = GraphicsExtensions.ToVector3(Axis);
 			// The rotation is built as T^-1, then R, then T, then the existing matrix. This
 			// rotates about the world pivot rather than the display centre.
-			Matrix val3 = SharpDX.Matrix.Translation(val);
-			val3.Invert();
-			val3 *= SharpDX.Matrix.RotationAxis(val2, DicomHelpers.DegreesToRadians(Angle));
-			val3 *= SharpDX.Matrix.Translation(val);
-			val3 *= _matrix3D;
-			_matrix3D = val3;
+			Matrix rotation = SharpDX.Matrix.Translation(pivot);
+			rotation.Invert();
+			rotation *= SharpDX.Matrix.RotationAxis(axis, DicomHelpers.DegreesToRadians(Angle));
+			rotation *= SharpDX.Matrix.Translation(pivot);
+			rotation *= _matrix3D;
+			_matrix3D = rotation;
 			ChangeView();
 		}
 
@@ -502,8 +502,7 @@ namespace WelroVo
 			// returns the largest; otherwise it returns the most negative value, negated to make
 			// it positive.
 			IEnumerable<double> distances = Volume.Points().Select((Point3D i) => plane.Value.GetDistance(i));
-			double num = Forward ? distances.Max() : -distances.Min();
-			return (float)num;
+			return (float)(Forward ? distances.Max() : -distances.Min());
 		}
 
 		internal void SetViewMatrix(Vector3 centre, Vector3 normal, Vector3 up, float zoom)
@@ -525,21 +524,21 @@ namespace WelroVo
 		{
 			// The centre of any square display is the NDC origin, so the 100x100 size only locates
 			// the screen centre. The frame argument is not used.
-			Point3D point3D = PixelToWorld(new PointF(50f, 50f), new Size(100, 100));
+			Point3D centre = PixelToWorld(new PointF(50f, 50f), new Size(100, 100));
 			Vector3 normal = new Vector3(0f, 0f, 1f);
 			normal = Vector3.TransformNormal(normal, DisplayToWorld);
 			normal.Normalize();
-			return new Plane3D(new Vector3D(normal.X, normal.Y, normal.Z), point3D);
+			return new Plane3D(new Vector3D(normal.X, normal.Y, normal.Z), centre);
 		}
 
 		private static PointF NdcToScreen(Vector4 ndc, Size size)
 		{
 			// This is the inverse of ScreenToNdc. For 200x100, ndc.X=1 gives 1*100/2*2... that is,
 			// (1+1)*100/2 + 50 = 150.
-			float num = Math.Min(size.Width, size.Height);
-			float num2 = ((float)size.Width - num) / 2f;
-			float num3 = ((float)size.Height - num) / 2f;
-			return new PointF(((ndc.X + 1f) * num / 2f) + num2, ((ndc.Y + 1f) * num / 2f) + num3);
+			float side = Math.Min(size.Width, size.Height);
+			float left = ((float)size.Width - side) / 2f;
+			float top = ((float)size.Height - side) / 2f;
+			return new PointF(((ndc.X + 1f) * side / 2f) + left, ((ndc.Y + 1f) * side / 2f) + top);
 		}
 
 		protected override System.Drawing.Drawing2D.Matrix CoreMatrix(SizeF OutputSize, bool UseAspect, StretchModes? Mode, float? LocalZoom, SizeF? ScreenPixelSize, PointF Offset, bool ForceBounding = false, bool allowRotation = true)
@@ -564,11 +563,11 @@ namespace WelroVo
 
 		internal float WorldSizeOfPixel(Size size)
 		{
-			Point3D? point3D = ScreenToWorld(new PointF(0f, 0f), size);
-			Point3D value = point3D.Value;
-			point3D = ScreenToWorld(new PointF(1f, 0f), size);
-			Vector3D val = point3D.Value - value;
-			return (float)val.Length;
+			Point3D? point = ScreenToWorld(new PointF(0f, 0f), size);
+			Point3D origin = point.Value;
+			point = ScreenToWorld(new PointF(1f, 0f), size);
+			Vector3D step = point.Value - origin;
+			return (float)step.Length;
 		}
 
 		/// <summary>
@@ -605,55 +604,55 @@ namespace WelroVo
 			// Sorting by key lets the loop below walk consecutive key pairs. At least two keys are
 			// needed: one key gives an empty lookup for the next key, and an empty list makes
 			// First() throw.
-			IOrderedEnumerable<KeyValuePair<int, Color>> source = ColourList.OrderBy((KeyValuePair<int, Color> ka) => ka.Key);
-			int num = source.First().Key;
-			int num2 = source.Last().Key;
-			float num3 = 1f;
+			IOrderedEnumerable<KeyValuePair<int, Color>> source = ColourList.OrderBy((KeyValuePair<int, Color> pair) => pair.Key);
+			int firstKey = source.First().Key;
+			int lastKey = source.Last().Key;
+			float keyStep = 1f;
 			// The table holds one entry per integer key, capped at 1024 entries. For keys 0..2047,
-			// num4 is 2048, so num3 becomes 2 and entry i samples key 2*i.
-			int num4 = num2 - num + 1;
-			if (num4 > 1024)
+			// entryCount is 2048, so keyStep becomes 2 and entry i samples key 2*i.
+			int entryCount = lastKey - firstKey + 1;
+			if (entryCount > 1024)
 			{
-				num3 = ((float)num4) / 1024f;
-				num4 = 1024;
+				keyStep = ((float)entryCount) / 1024f;
+				entryCount = 1024;
 			}
-			Color[] array = new Color[num4];
-			int num5 = -1;
-			Color val = Color.Transparent;
-			Color val2 = Color.Transparent;
-			int num6 = 0;
-			int num7 = 0;
-			for (int i = 0; i < num4; i++)
+			Color[] colours = new Color[entryCount];
+			int keyIndex = -1;
+			Color lowColour = Color.Transparent;
+			Color highColour = Color.Transparent;
+			int lowKey = 0;
+			int highKey = 0;
+			for (int i = 0; i < entryCount; i++)
 			{
-				float num8 = ((float)i) * num3 + (float)num;
-				// Moves to the next key pair until the sample lies between key num5 and key
-				// num5+1. The num5 < 0 test forces the first pair to load on the first pass.
-				while (num5 < 0 || num8 > source.ElementAt(num5 + 1).Key)
+				float sampleKey = ((float)i) * keyStep + (float)firstKey;
+				// Moves to the next key pair until the sample lies between key keyIndex and key
+				// keyIndex+1. The keyIndex < 0 test forces the first pair to load on the first pass.
+				while (keyIndex < 0 || sampleKey > source.ElementAt(keyIndex + 1).Key)
 				{
-					num5++;
-					val = source.ElementAt(num5).Value;
-					val2 = (source.ElementAt(num5 + 1)).Value;
-					num6 = source.ElementAt(num5).Key;
-					num7 = (source.ElementAt(num5 + 1)).Key;
+					keyIndex++;
+					lowColour = source.ElementAt(keyIndex).Value;
+					highColour = (source.ElementAt(keyIndex + 1)).Value;
+					lowKey = source.ElementAt(keyIndex).Key;
+					highKey = (source.ElementAt(keyIndex + 1)).Key;
 					// Fully transparent keys become transparent black, so their colour adds
 					// nothing when blended with an opaque neighbour.
-					if (val.A == 0)
+					if (lowColour.A == 0)
 					{
-						val = Color.FromArgb(0, 0, 0, 0);
+						lowColour = Color.FromArgb(0, 0, 0, 0);
 					}
-					if (val2.A == 0)
+					if (highColour.A == 0)
 					{
-						val2 = Color.FromArgb(0, 0, 0, 0);
+						highColour = Color.FromArgb(0, 0, 0, 0);
 					}
 				}
-				// This is the fraction of the way from key num6 to key num7. With keys 0 (black)
+				// This is the fraction of the way from key lowKey to key highKey. With keys 0 (black)
 				// and 100 (white), the sample at key 50 gives 0.5, so R, G and B become 127.
-				float num9 = (num8 - (float)num6) / (float)(num7 - num6);
-				array[i] = Color.FromArgb((int)((float)(int)val.A * (1f - num9) + (float)(int)val2.A * num9), (int)((float)(int)val.R * (1f - num9) + (float)(int)val2.R * num9), (int)((float)(int)val.G * (1f - num9) + (float)(int)val2.G * num9), (int)((float)(int)val.B * (1f - num9) + (float)(int)val2.B * num9));
+				float fraction = (sampleKey - (float)lowKey) / (float)(highKey - lowKey);
+				colours[i] = Color.FromArgb((int)((float)(int)lowColour.A * (1f - fraction) + (float)(int)highColour.A * fraction), (int)((float)(int)lowColour.R * (1f - fraction) + (float)(int)highColour.R * fraction), (int)((float)(int)lowColour.G * (1f - fraction) + (float)(int)highColour.G * fraction), (int)((float)(int)lowColour.B * (1f - fraction) + (float)(int)highColour.B * fraction));
 			}
 			// The first and last keys become transferMin and transferMax. The table spans that
 			// range evenly.
-			SetTransferFunction(num, num2, array);
+			SetTransferFunction(firstKey, lastKey, colours);
 		}
 		internal bool UserSetTransferFunction
 		{
@@ -696,11 +695,10 @@ namespace WelroVo
 				area = DicomHelpers.Normalize(area);
 			}
 			Size displayArea = new Size(DisplayRect.Width, DisplayRect.Height);
-			DicomLabel label = Label;
 			Label.Area = area;
 			try
 			{
-				Clip(label, displayArea);
+				Clip(Label, displayArea);
 			}
 			finally
 			{
@@ -720,25 +718,25 @@ namespace WelroVo
 			{
 				area = DicomHelpers.Normalize(area);
 			}
-			Vector3 v3P1 = GraphicsExtensions.ToVector3(PixelToWorld(area.Location, DisplayArea));
-			Vector3 v3P2 = GraphicsExtensions.ToVector3(PixelToWorld(area.Location + area.Size, DisplayArea));
+			Vector3 topLeft = GraphicsExtensions.ToVector3(PixelToWorld(area.Location, DisplayArea));
+			Vector3 bottomRight = GraphicsExtensions.ToVector3(PixelToWorld(area.Location + area.Size, DisplayArea));
 
 			switch (Label.LabelType)
 			{
 				case LabelType.Rectangle:
 				{
-					Vector3 val = GraphicsExtensions.ToVector3(PixelToWorld(new PointF(area.Right, area.Top), DisplayArea));
-					Vector3 val2 = GraphicsExtensions.ToVector3(PixelToWorld(new PointF(area.Left, area.Bottom), DisplayArea));
+					Vector3 topRight = GraphicsExtensions.ToVector3(PixelToWorld(new PointF(area.Right, area.Top), DisplayArea));
+					Vector3 bottomLeft = GraphicsExtensions.ToVector3(PixelToWorld(new PointF(area.Left, area.Bottom), DisplayArea));
 					// The four edges are taken in order around the rectangle, so the four planes
 					// enclose a prism along the view direction.
-					AddCutPlane(v3P1, val);
-					AddCutPlane(val, v3P2);
-					AddCutPlane(v3P2, val2);
-					AddCutPlane(val2, v3P1);
+					AddCutPlane(topLeft, topRight);
+					AddCutPlane(topRight, bottomRight);
+					AddCutPlane(bottomRight, bottomLeft);
+					AddCutPlane(bottomLeft, topLeft);
 					return;
 				}
 				case LabelType.Line:
-					AddCutPlane(v3P1, v3P2);
+					AddCutPlane(topLeft, bottomRight);
 					return;
 				case LabelType.Polygon:
 				{
@@ -752,29 +750,29 @@ namespace WelroVo
 					// earlier polygon. Each triangle then adds three planes. With fewer than 3
 					// points the method returns before this, leaving CutPolygon unchanged.
 					CutPolygon.Clear();
-					int[] array = TriangulatePolygon(points);
-					int num = 0;
-					while (num < array.Length)
+					int[] triangles = TriangulatePolygon(points);
+					int i = 0;
+					while (i < triangles.Length)
 					{
-						PointF screenLocation = points[array[num]];
-						PointF screenLocation2 = points[array[num + 1]];
-						PointF screenLocation3 = points[array[num + 2]];
+						PointF screenLocation = points[triangles[i]];
+						PointF screenLocation2 = points[triangles[i + 1]];
+						PointF screenLocation3 = points[triangles[i + 2]];
 						// This is the triangle centroid, the pivot used to enlarge each triangle
 						// by 1% before it becomes cut planes.
-						float num2 = (screenLocation.X + screenLocation2.X + screenLocation3.X) / 3f;
-						float num3 = (screenLocation.Y + screenLocation2.Y + screenLocation3.Y) / 3f;
-						PointF screen = new PointF(num2, num3);
-						float primary = 0.01f;
-						screenLocation = ExpandFromCentre(screenLocation, screen, primary);
-						screenLocation2 = ExpandFromCentre(screenLocation2, screen, primary);
-						screenLocation3 = ExpandFromCentre(screenLocation3, screen, primary);
-						Vector3 val3 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation, DisplayArea));
-						Vector3 val4 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation2, DisplayArea));
-						Vector3 val2 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation3, DisplayArea));
-						AddCutPolygonPlane(val3, val4);
-						AddCutPolygonPlane(val4, val2);
-						AddCutPolygonPlane(val2, val3);
-						num += 3;
+						float centreX = (screenLocation.X + screenLocation2.X + screenLocation3.X) / 3f;
+						float centreY = (screenLocation.Y + screenLocation2.Y + screenLocation3.Y) / 3f;
+						PointF centre = new PointF(centreX, centreY);
+						float growth = 0.01f;
+						screenLocation = ExpandFromCentre(screenLocation, centre, growth);
+						screenLocation2 = ExpandFromCentre(screenLocation2, centre, growth);
+						screenLocation3 = ExpandFromCentre(screenLocation3, centre, growth);
+						Vector3 world1 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation, DisplayArea));
+						Vector3 world2 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation2, DisplayArea));
+						Vector3 world3 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation3, DisplayArea));
+						AddCutPolygonPlane(world1, world2);
+						AddCutPolygonPlane(world2, world3);
+						AddCutPolygonPlane(world3, world1);
+						i += 3;
 					}
 					return;
 				}
@@ -784,24 +782,24 @@ namespace WelroVo
 		}
 		private void AddCutPlane(Vector3 start, Vector3 end)
 		{
-			Vector3 val = ScreenNormal();
+			Vector3 normal = ScreenNormal();
 			// The edge direction crossed with the view direction gives a normal that lies in the
 			// screen plane and is perpendicular to the edge. The plane therefore contains the edge
 			// and runs along the viewing direction through the whole volume.
-			Vector3 val2 = Vector3.Cross(end - start, val);
-			val2.Normalize();
+			Vector3 planeNormal = Vector3.Cross(end - start, normal);
+			planeNormal.Normalize();
 			// W is the plane offset along the normal, measured at the edge start, so dot(normal,
 			// p) equals W on the plane.
-			float primary = Vector3.Dot(val2, start);
-			CutPlanes.Add(new Vector4(val2, primary));
+			float distance = Vector3.Dot(planeNormal, start);
+			CutPlanes.Add(new Vector4(planeNormal, distance));
 		}
 
 		internal static PointF ScreenToNdc(PointF point, Size size)
 		{
-			float num = Math.Min(size.Width, size.Height);
+			float side = Math.Min(size.Width, size.Height);
 			// Maps the centred square of side min(width, height) onto -1..1. For a 200x100 view,
 			// x=150 gives (300-100)/100-1 = 1. The Y axis is not flipped.
-			return new PointF((((point.X * 2f) - ((float)size.Width - num)) / num) - 1f, (((point.Y * 2f) - ((float)size.Height - num)) / num) - 1f);
+			return new PointF((((point.X * 2f) - ((float)size.Width - side)) / side) - 1f, (((point.Y * 2f) - ((float)size.Height - side)) / side) - 1f);
 		}
 
 		/// <summary>
@@ -815,10 +813,10 @@ namespace WelroVo
 			{
 				area = DicomHelpers.Normalize(area);
 			}
-			Vector3 val = GraphicsExtensions.ToVector3(PixelToWorld(area.Location, DisplayArea));
-			Vector3 val2 = GraphicsExtensions.ToVector3(PixelToWorld(area.Location + area.Size, DisplayArea));
-			Vector3 val3 = GraphicsExtensions.ToVector3(PixelToWorld(new PointF(area.Right, area.Top), DisplayArea));
-			Vector3 val4 = GraphicsExtensions.ToVector3(PixelToWorld(new PointF(area.Left, area.Bottom), DisplayArea));
+			Vector3 topLeft = GraphicsExtensions.ToVector3(PixelToWorld(area.Location, DisplayArea));
+			Vector3 bottomRight = GraphicsExtensions.ToVector3(PixelToWorld(area.Location + area.Size, DisplayArea));
+			Vector3 topRight = GraphicsExtensions.ToVector3(PixelToWorld(new PointF(area.Right, area.Top), DisplayArea));
+			Vector3 bottomLeft = GraphicsExtensions.ToVector3(PixelToWorld(new PointF(area.Left, area.Bottom), DisplayArea));
 
 			switch (Label.LabelType)
 			{
@@ -826,12 +824,12 @@ namespace WelroVo
 					// The rectangle is split into two triangles, (top-left, top-right,
 					// bottom-left) and (top-right, bottom-right, bottom-left). Each adds three
 					// planes, matching the per-triangle layout used for polygons.
-					AddInvertPlane(val, val3);
-					AddInvertPlane(val3, val4);
-					AddInvertPlane(val4, val);
-					AddInvertPlane(val3, val2);
-					AddInvertPlane(val2, val4);
-					AddInvertPlane(val4, val3);
+					AddInvertPlane(topLeft, topRight);
+					AddInvertPlane(topRight, bottomLeft);
+					AddInvertPlane(bottomLeft, topLeft);
+					AddInvertPlane(topRight, bottomRight);
+					AddInvertPlane(bottomRight, bottomLeft);
+					AddInvertPlane(bottomLeft, topRight);
 					return;
 				case LabelType.Polygon:
 				{
@@ -841,27 +839,27 @@ namespace WelroVo
 					{
 						return;
 					}
-					int[] array = TriangulatePolygon(points);
-					int num = 0;
-					while (num < array.Length)
+					int[] triangles = TriangulatePolygon(points);
+					int i = 0;
+					while (i < triangles.Length)
 					{
-						PointF screenLocation = points[array[num]];
-						PointF screenLocation2 = points[array[num + 1]];
-						PointF screenLocation3 = points[array[num + 2]];
-						float num2 = (screenLocation.X + screenLocation2.X + screenLocation3.X) / 3f;
-						float num3 = (screenLocation.Y + screenLocation2.Y + screenLocation3.Y) / 3f;
-						PointF screen = new PointF(num2, num3);
-						float primary = 0.01f;
-						screenLocation = ExpandFromCentre(screenLocation, screen, primary);
-						screenLocation2 = ExpandFromCentre(screenLocation2, screen, primary);
-						screenLocation3 = ExpandFromCentre(screenLocation3, screen, primary);
-						Vector3 val5 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation, DisplayArea));
-						Vector3 val6 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation2, DisplayArea));
-						Vector3 val8 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation3, DisplayArea));
-						AddInvertPlane(val5, val6);
-						AddInvertPlane(val6, val8);
-						AddInvertPlane(val8, val5);
-						num += 3;
+						PointF screenLocation = points[triangles[i]];
+						PointF screenLocation2 = points[triangles[i + 1]];
+						PointF screenLocation3 = points[triangles[i + 2]];
+						float centreX = (screenLocation.X + screenLocation2.X + screenLocation3.X) / 3f;
+						float centreY = (screenLocation.Y + screenLocation2.Y + screenLocation3.Y) / 3f;
+						PointF centre = new PointF(centreX, centreY);
+						float growth = 0.01f;
+						screenLocation = ExpandFromCentre(screenLocation, centre, growth);
+						screenLocation2 = ExpandFromCentre(screenLocation2, centre, growth);
+						screenLocation3 = ExpandFromCentre(screenLocation3, centre, growth);
+						Vector3 world1 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation, DisplayArea));
+						Vector3 world2 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation2, DisplayArea));
+						Vector3 world3 = GraphicsExtensions.ToVector3(PixelToWorld(screenLocation3, DisplayArea));
+						AddInvertPlane(world1, world2);
+						AddInvertPlane(world2, world3);
+						AddInvertPlane(world3, world1);
+						i += 3;
 					}
 					return;
 				}
@@ -872,26 +870,26 @@ namespace WelroVo
 
 		internal float DistanceBetween(PointF first, PointF second)
 		{
-			float num = first.X - second.X;
-			float num2 = first.Y - second.Y;
-			return (float)Math.Sqrt((num * num + num2 * num2));
+			float dx = first.X - second.X;
+			float dy = first.Y - second.Y;
+			return (float)Math.Sqrt((dx * dx + dy * dy));
 		}
 
 		internal float PointToSegmentDistance(PointF point, PointF start, PointF end)
 		{
-			float num = end.X - start.X;
-			float num2 = end.Y - start.Y;
+			float dx = end.X - start.X;
+			float dy = end.Y - start.Y;
 			// A zero-length segment falls back to the plain distance to start, which avoids
 			// dividing by zero.
-			if (num == 0f && num2 == 0f)
+			if (dx == 0f && dy == 0f)
 			{
 				return DistanceBetween(point, start);
 			}
 			// The projection parameter is not clamped to 0..1, so this is the distance to the
 			// infinite line through start and end.
-			float num3 = ((point.X - start.X) * num + (point.Y - start.Y) * num2) / (num * num + num2 * num2);
-			float x = start.X + num3 * num;
-			float y = start.Y + num3 * num2;
+			float t = ((point.X - start.X) * dx + (point.Y - start.Y) * dy) / (dx * dx + dy * dy);
+			float x = start.X + t * dx;
+			float y = start.Y + t * dy;
 			return DistanceBetween(point, new PointF(x, y));
 		}
 
@@ -904,33 +902,33 @@ namespace WelroVo
 				return new List<PointF>(points);
 			}
 			int index = -1;
-			float primary = 0f;
-			PointF pointF = points[0];
-			PointF pointF3 = points.Last();
+			float maxDistance = 0f;
+			PointF first = points[0];
+			PointF last = points.Last();
 			for (int i = 1; i < points.Count - 1; i++)
 			{
-				float num = PointToSegmentDistance(points[i], pointF, pointF3);
-				if (num > primary)
+				float distance = PointToSegmentDistance(points[i], first, last);
+				if (distance > maxDistance)
 				{
 					index = i;
-					primary = num;
+					maxDistance = distance;
 				}
 			}
 			// Splitting at the farthest point keeps that vertex. It would otherwise be duplicated,
 			// because it ends the first half and starts the second, so it is removed from the
 			// first half before joining.
-			if (primary > tolerance)
+			if (maxDistance > tolerance)
 			{
-				List<PointF> range = SimplifyPolyline(points.GetRange(0, index + 1), tolerance);
-				List<PointF> range2 = SimplifyPolyline(points.GetRange(index, points.Count - index), tolerance);
-				range.RemoveAt(range.Count - 1);
-				range.AddRange(range2);
-				return range;
+				List<PointF> firstHalf = SimplifyPolyline(points.GetRange(0, index + 1), tolerance);
+				List<PointF> secondHalf = SimplifyPolyline(points.GetRange(index, points.Count - index), tolerance);
+				firstHalf.RemoveAt(firstHalf.Count - 1);
+				firstHalf.AddRange(secondHalf);
+				return firstHalf;
 			}
 			return new List<PointF>
 			{
-				pointF,
-				pointF3
+				first,
+				last
 			};
 		}
 
@@ -940,39 +938,38 @@ namespace WelroVo
 		/// </summary>
 		private PointF ExpandFromCentre(PointF point, PointF centre, float factor)
 		{
-			float num = point.X - centre.X;
-			float num2 = point.Y - centre.Y;
-			return new PointF(point.X + (num * factor), point.Y + (num2 * factor));
+			float dx = point.X - centre.X;
+			float dy = point.Y - centre.Y;
+			return new PointF(point.X + (dx * factor), point.Y + (dy * factor));
 		}
 
 		private PointF[] RemoveClosePoints(PointF[] points, float minDistance)
 		{
-			var list = new List<PointF>();
-			PointF? pointF = null;
-			PointF[] array = points;
-			foreach (PointF pointF2 in array)
+			var kept = new List<PointF>();
+			PointF? lastKept = null;
+			foreach (PointF point in points)
 			{
 				// A point is kept only when it is at least minDistance from the last kept point,
 				// not from its original neighbour.
-				if (!pointF.HasValue || !(DistanceBetween(pointF.Value, pointF2) < minDistance))
+				if (!lastKept.HasValue || !(DistanceBetween(lastKept.Value, point) < minDistance))
 				{
-					list.Add(pointF2);
-					pointF = pointF2;
+					kept.Add(point);
+					lastKept = point;
 				}
 			}
-			return list.ToArray();
+			return kept.ToArray();
 		}
 		private float SignedArea(PointF[] points)
 		{
-			float num = 0f;
-			int num2 = points.Length;
-			for (int i = 0; i < num2; i++)
+			float area = 0f;
+			int count = points.Length;
+			for (int i = 0; i < count; i++)
 			{
-				PointF pointF2 = points[i];
-				PointF pointF3 = points[(i + 1) % num2];
-				num += (pointF2.X * pointF3.Y) - (pointF3.X * pointF2.Y);
+				PointF current = points[i];
+				PointF next = points[(i + 1) % count];
+				area += (current.X * next.Y) - (next.X * current.Y);
 			}
-			return num / 2f;
+			return area / 2f;
 		}
 
 		internal int[] TriangulatePolygon(PointF[] points)
@@ -989,38 +986,38 @@ namespace WelroVo
 			{
 				return Array.Empty<int>();
 			}
-			var list = Enumerable.Range(0, count).ToList();
-			var list2 = new List<int>();
+			var remaining = Enumerable.Range(0, count).ToList();
+			var triangles = new List<int>();
 			int i = 0;
 			// This is ear clipping: each pass removes one convex vertex whose triangle contains no
 			// other remaining vertex. The pass limit of 1000 bounds the work. If no ear is found,
 			// the loop stops and the partial triangle list is returned.
-			while (list.Count > 3 && i++ < 1000)
+			while (remaining.Count > 3 && i++ < 1000)
 			{
-				bool flag = false;
-				for (int num = 0; num < list.Count; num++)
+				bool earFound = false;
+				for (int index = 0; index < remaining.Count; index++)
 				{
-					int num2 = list[(num - 1 + list.Count) % list.Count];
-					int num3 = list[num];
-					int num4 = list[(num + 1) % list.Count];
-					PointF val = points[num2];
-					PointF val2 = points[num3];
-					PointF val3 = points[num4];
-					if (!IsConvex(val, val2, val3))
+					int previousIndex = remaining[(index - 1 + remaining.Count) % remaining.Count];
+					int currentIndex = remaining[index];
+					int nextIndex = remaining[(index + 1) % remaining.Count];
+					PointF previous = points[previousIndex];
+					PointF current = points[currentIndex];
+					PointF next = points[nextIndex];
+					if (!IsConvex(previous, current, next))
 					{
 						continue;
 					}
 					bool inside = false;
-					for (int num5 = 0; num5 < list.Count; num5++)
+					for (int other = 0; other < remaining.Count; other++)
 					{
 						// The ear's own three corners are skipped. Only the other remaining
 						// vertices can make the ear invalid.
-						if (num5 == (num - 1 + list.Count) % list.Count || num5 == num || num5 == (num + 1) % list.Count)
+						if (other == (index - 1 + remaining.Count) % remaining.Count || other == index || other == (index + 1) % remaining.Count)
 						{
 							continue;
 						}
-						PointF val4 = points[list[num5]];
-						if (IsPointInTriangle(val4, val, val2, val3))
+						PointF otherPoint = points[remaining[other]];
+						if (IsPointInTriangle(otherPoint, previous, current, next))
 						{
 							inside = true;
 							break;
@@ -1032,27 +1029,27 @@ namespace WelroVo
 					}
 					// The output is a flat list of point indices, three per triangle, indexing the
 					// possibly reversed array.
-					list2.Add(num2);
-					list2.Add(num3);
-					list2.Add(num4);
-					list.RemoveAt(num);
-					flag = true;
+					triangles.Add(previousIndex);
+					triangles.Add(currentIndex);
+					triangles.Add(nextIndex);
+					remaining.RemoveAt(index);
+					earFound = true;
 					break;
 				}
-				if (!flag)
+				if (!earFound)
 				{
 					break;
 				}
 			}
 			// The last three vertices form the final triangle. This is skipped when the loop
 			// stopped early with more vertices left.
-			if (list.Count == 3)
+			if (remaining.Count == 3)
 			{
-				list2.Add(list[0]);
-				list2.Add(list[1]);
-				list2.Add(list[2]);
+				triangles.Add(remaining[0]);
+				triangles.Add(remaining[1]);
+				triangles.Add(remaining[2]);
 			}
-			return list2.ToArray();
+			return triangles.ToArray();
 		}
 
 
@@ -1065,30 +1062,30 @@ namespace WelroVo
 
 		private bool IsPointInTriangle(PointF point, PointF first, PointF second, PointF third)
 		{
-			float num = TriangleArea(first, second, third);
-			float num2 = TriangleArea(point, second, third);
-			float num3 = TriangleArea(first, point, third);
-			float num4 = TriangleArea(first, second, point);
+			float whole = TriangleArea(first, second, third);
+			float area1 = TriangleArea(point, second, third);
+			float area2 = TriangleArea(first, point, third);
+			float area3 = TriangleArea(first, second, point);
 			// The point is inside or on the triangle when the three sub-triangle areas add up to
 			// the whole area. The 0.001 tolerance absorbs float rounding.
-			return Math.Abs(num - (num2 + num3 + num4)) < 0.001;
+			return Math.Abs(whole - (area1 + area2 + area3)) < 0.001;
 		}
 
 		private void AddInvertPlane(Vector3 start, Vector3 end)
 		{
-			Vector3 val = ScreenNormal();
-			Vector3 val2 = Vector3.Cross(end - start, val);
-			val2.Normalize();
-			float primary = Vector3.Dot(val2, start);
-			InvertPlanes.Add(new Vector4(val2, primary));
+			Vector3 normal = ScreenNormal();
+			Vector3 planeNormal = Vector3.Cross(end - start, normal);
+			planeNormal.Normalize();
+			float distance = Vector3.Dot(planeNormal, start);
+			InvertPlanes.Add(new Vector4(planeNormal, distance));
 		}
 		private void AddCutPolygonPlane(Vector3 start, Vector3 end)
 		{
-			Vector3 val = ScreenNormal();
-			Vector3 val2 = Vector3.Cross(end - start, val);
-			val2.Normalize();
-			float primary = Vector3.Dot(val2, start);
-			CutPolygon.Add(new Vector4(val2, primary));
+			Vector3 normal = ScreenNormal();
+			Vector3 planeNormal = Vector3.Cross(end - start, normal);
+			planeNormal.Normalize();
+			float distance = Vector3.Dot(planeNormal, start);
+			CutPolygon.Add(new Vector4(planeNormal, distance));
 		}
 
 		/// <summary>
@@ -1099,9 +1096,9 @@ namespace WelroVo
 		/// <param name="DisplaySize">The size at which the image is being displayed (must be the same in X and Y).</param>
 		public Point3D PixelToWorld(PointF Point, Size DisplaySize)
 		{
-			PointF val = ScreenToNdc(Point, DisplaySize);
-			Vector3 val2 = Vector3.TransformCoordinate(new Vector3(val.X, val.Y, 0f), DisplayToWorld);
-			return new Point3D(val2.X, val2.Y, val2.Z);
+			PointF ndc = ScreenToNdc(Point, DisplaySize);
+			Vector3 world = Vector3.TransformCoordinate(new Vector3(ndc.X, ndc.Y, 0f), DisplayToWorld);
+			return new Point3D(world.X, world.Y, world.Z);
 		}
 
 		internal override DicomImage.ImageGeometry CalculatePosInfo(Size sz, int Frame1)
@@ -1115,11 +1112,11 @@ namespace WelroVo
 				// An empty size would divide by zero below, so a fixed size is used instead.
 				sz = new Size(200, 100);
 			}
-			Point3D value = ScreenToWorld(PointF.Empty, sz).Value;
-			Point3D value2 = ScreenToWorld(new PointF(sz.Width, 0), sz).Value;
-			Point3D value3 = ScreenToWorld(new PointF(0, sz.Height), sz).Value;
-			geometry.FirstVector = value2 - value;
-			geometry.SecondVector = value3 - value;
+			Point3D origin = ScreenToWorld(PointF.Empty, sz).Value;
+			Point3D right = ScreenToWorld(new PointF(sz.Width, 0), sz).Value;
+			Point3D down = ScreenToWorld(new PointF(0, sz.Height), sz).Value;
+			geometry.FirstVector = right - origin;
+			geometry.SecondVector = down - origin;
 			// Both values are millimetres per pixel, measured along the top edge and the left
 			// edge.
 			geometry.Scale = geometry.FirstVector.Length / (double)sz.Width;
@@ -1127,7 +1124,7 @@ namespace WelroVo
 			geometry.Dimensions = new SizeF((float)geometry.FirstVector.Length, (float)geometry.SecondVector.Length);
 			geometry.FirstVector.Normalize();
 			geometry.SecondVector.Normalize();
-			geometry.Origin = value;
+			geometry.Origin = origin;
 			return geometry;
 		}
 
@@ -1137,12 +1134,12 @@ namespace WelroVo
 		/// <param name="DisplaySize">The size of the display area to which the image is currently being rendered.</param>
 		public SizeF CurrentPixelScale(Size DisplaySize)
 		{
-			Point3D val = PixelToWorld(default(PointF), DisplaySize);
+			Point3D origin = PixelToWorld(default(PointF), DisplaySize);
 			// This is the world length of one screen pixel step along X. The same value is
 			// returned for both axes.
-			Vector3D val2 = PixelToWorld(new PointF(1, 0), DisplaySize) - val;
-			float num = (float)val2.Length;
-			return new SizeF(num, num);
+			Vector3D step = PixelToWorld(new PointF(1, 0), DisplaySize) - origin;
+			float length = (float)step.Length;
+			return new SizeF(length, length);
 		}
 
 		internal byte[] GetScreenLut()
@@ -1152,33 +1149,33 @@ namespace WelroVo
 
 		internal IEnumerable<Vector4> GetSlabPlanes()
 		{
-			var list = new List<Vector4>();
+			var planes = new List<Vector4>();
 			// Slab planes apply only to projection modes with a positive thickness. Otherwise the
 			// list is empty.
 			if ((RenderMode == RenderMode3D.Minimum || RenderMode == RenderMode3D.Average || RenderMode == RenderMode3D.Maximum) && SlabThickness > 0f)
 			{
 				// The slab is centred on the screen plane, extending half the thickness to each
 				// side. For a thickness of 5, the planes sit 2.5 mm in front and behind.
-				Vector3 val = ScreenNormal() * (SlabThickness / 2f);
-				Vector3 val2 = GraphicsExtensions.ToVector3(PixelToWorld(default(PointF), new Size(100, 100)));
-				var val3 = DisplayToWorld * Volume.WorldToVoxel;
+				Vector3 halfThickness = ScreenNormal() * (SlabThickness / 2f);
+				Vector3 centre = GraphicsExtensions.ToVector3(PixelToWorld(default(PointF), new Size(100, 100)));
+				var toVoxel = DisplayToWorld * Volume.WorldToVoxel;
 				// The normal is rebuilt as the cross product of the screen axes in voxel space.
 				// This keeps it perpendicular to the slab when the voxel scaling is not uniform.
-				Vector3 val4 = Vector3.TransformNormal(Vector3.UnitX, val3);
-				Vector3 val5 = Vector3.TransformNormal(Vector3.UnitY, val3);
-				Vector3 val6 = Vector3.Cross(val4, val5);
-				val6.Normalize();
-				Vector3 val7 = Vector3.TransformCoordinate(val2 + val, Volume.WorldToVoxel);
-				float primary = Vector3.Dot(val6, val7);
-				list.Add(new Vector4(val6, primary));
+				Vector3 xAxis = Vector3.TransformNormal(Vector3.UnitX, toVoxel);
+				Vector3 yAxis = Vector3.TransformNormal(Vector3.UnitY, toVoxel);
+				Vector3 normal = Vector3.Cross(xAxis, yAxis);
+				normal.Normalize();
+				Vector3 point = Vector3.TransformCoordinate(centre + halfThickness, Volume.WorldToVoxel);
+				float distance = Vector3.Dot(normal, point);
+				planes.Add(new Vector4(normal, distance));
 				// The second plane uses the opposite normal, so the two half-spaces together bound
 				// the slab.
-				val6 = -val6;
-				val7 = Vector3.TransformCoordinate(val2 - val, Volume.WorldToVoxel);
-				primary = Vector3.Dot(val6, val7);
-				list.Add(new Vector4(val6, primary));
+				normal = -normal;
+				point = Vector3.TransformCoordinate(centre - halfThickness, Volume.WorldToVoxel);
+				distance = Vector3.Dot(normal, point);
+				planes.Add(new Vector4(normal, distance));
 			}
-			return list;
+			return planes;
 		}
 
 		/// <summary>
@@ -1212,71 +1209,71 @@ namespace WelroVo
 			{
 				imgSize.Height = Size.Height;
 			}
-			Size val = new Size((int)((float)imgSize.Width * Magnification), (int)((float)imgSize.Height * Magnification));
-			System.Drawing.Drawing2D.Matrix val2 = new System.Drawing.Drawing2D.Matrix();
-			val2.Scale(Magnification, Magnification);
-			val2.Translate(-offset.X, -offset.Y);
-			float[] array = new float[imgSize.Height * imgSize.Width];
-			using (CurvedMprRenderer val3 = new CurvedMprRenderer())
+			Size outputSize = new Size((int)((float)imgSize.Width * Magnification), (int)((float)imgSize.Height * Magnification));
+			System.Drawing.Drawing2D.Matrix transform = new System.Drawing.Drawing2D.Matrix();
+			transform.Scale(Magnification, Magnification);
+			transform.Translate(-offset.X, -offset.Y);
+			float[] samples = new float[imgSize.Height * imgSize.Width];
+			using (CurvedMprRenderer mprRenderer = new CurvedMprRenderer())
 			{
-				var val4 = new PixelRequest(new RectangleF(PointF.Empty, imgSize), Magnification, RequestType.Synchronous, 1, 1);
-				using (TextureWrapper val5 = RenderFrameAtNegativeOffset(val, val2, 1, val4, val3, null, offset))
+				var request = new PixelRequest(new RectangleF(PointF.Empty, imgSize), Magnification, RequestType.Synchronous, 1, 1);
+				using (TextureWrapper texture = RenderFrameAtNegativeOffset(outputSize, transform, 1, request, mprRenderer, null, offset))
 				{
-					_ = val5.Description;
-					DataBox val7;
-					using (global::RenderContext val6 = val3.State)
+					_ = texture.Description;
+					DataBox box;
+					using (global::RenderContext context = mprRenderer.State)
 					{
-						val7 = ((DeviceContext)val6.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(val5), 0, MapMode.Read, MapFlags.None);
+						box = ((DeviceContext)context.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
 					}
 					// GPU rows may be padded, so each row starts at i * RowPitch and only Width
 					// floats are copied from it.
 					for (int i = 0; i < imgSize.Height; i++)
 					{
-						System.Runtime.InteropServices.Marshal.Copy(DicomHelpers.AddOffset(val7.DataPointer, i * val7.RowPitch), array, i * imgSize.Width, imgSize.Width);
+						System.Runtime.InteropServices.Marshal.Copy(DicomHelpers.AddOffset(box.DataPointer, i * box.RowPitch), samples, i * imgSize.Width, imgSize.Width);
 					}
-					using (global::RenderContext val8 = val3.State)
+					using (global::RenderContext context = mprRenderer.State)
 					{
-						((DeviceContext)val8.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(val5), 0);
+						((DeviceContext)context.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
 					}
 				}
 			}
 			// NaN marks pixels with no volume data. Any negative real value makes the output
 			// signed.
-			IEnumerable<float> values = array.Where((float i) => !float.IsNaN(i));
-			bool A_ = values.Any() && values.Min() < 0f;
-			DicomDataSet dicomDataSet = DataSet.Clone(true, false) as DicomDataSet;
-			dicomDataSet.RemoveMatchingAttributes(false);
-			dicomDataSet.SetTransferSyntax((string)DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian);
-			dicomDataSet.AddStringAttribute(Keyword.NumberOfFrames, "1");
-			dicomDataSet.Add(Keyword.RescaleIntercept, 0);
-			dicomDataSet.Add(Keyword.RescaleSlope, 1);
-			dicomDataSet.Add(Keyword.PixelRepresentation, A_ ? 1 : 0);
-			dicomDataSet.SetPlanarConfiguration(0);
-			dicomDataSet.AddUShortAttribute(Keyword.Rows, (ushort)imgSize.Height);
-			dicomDataSet.AddUShortAttribute(Keyword.Columns, (ushort)imgSize.Width);
-			Point3D value = ScreenToWorld(new PointF(0f, 0f), imgSize).Value;
-			Point3D value2 = ScreenToWorld(new PointF(1f, 0f), imgSize).Value;
-			Point3D value3 = ScreenToWorld(new PointF(0f, 1f), imgSize).Value;
-			dicomDataSet.SetImagePlane(value, value2, value3);
-			dicomDataSet.CopyFrameGroups(frame);
-			dicomDataSet.AddStringAttribute(Keyword.PhotometricInterpretation, "MONOCHROME2");
+			IEnumerable<float> values = samples.Where((float i) => !float.IsNaN(i));
+			bool signed = values.Any() && values.Min() < 0f;
+			DicomDataSet output = DataSet.Clone(true, false) as DicomDataSet;
+			output.RemoveMatchingAttributes(false);
+			output.SetTransferSyntax((string)DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian);
+			output.AddStringAttribute(Keyword.NumberOfFrames, "1");
+			output.Add(Keyword.RescaleIntercept, 0);
+			output.Add(Keyword.RescaleSlope, 1);
+			output.Add(Keyword.PixelRepresentation, signed ? 1 : 0);
+			output.SetPlanarConfiguration(0);
+			output.AddUShortAttribute(Keyword.Rows, (ushort)imgSize.Height);
+			output.AddUShortAttribute(Keyword.Columns, (ushort)imgSize.Width);
+			Point3D origin = ScreenToWorld(new PointF(0f, 0f), imgSize).Value;
+			Point3D right = ScreenToWorld(new PointF(1f, 0f), imgSize).Value;
+			Point3D down = ScreenToWorld(new PointF(0f, 1f), imgSize).Value;
+			output.SetImagePlane(origin, right, down);
+			output.CopyFrameGroups(frame);
+			output.AddStringAttribute(Keyword.PhotometricInterpretation, "MONOCHROME2");
 			if (Bytes == 1)
 			{
 				// Pixels with no data become the signed midpoint 1 << (BitsStored - 1) when the
 				// output is signed, and 0 otherwise.
-				byte fallback = (byte)(A_ ? 1 << DataSet.BitsStored - 1 : 0);
-				byte[] array2 = Array.ConvertAll(array, pixel => float.IsNaN(pixel) ? fallback : (byte)Math.Max(0, Math.Min(255, (int)pixel)));
-				dicomDataSet.Add(new DicomAttribute(Keyword.PixelData, array2, dicomDataSet));
+				byte fallback = (byte)(signed ? 1 << DataSet.BitsStored - 1 : 0);
+				byte[] bytes = Array.ConvertAll(samples, pixel => float.IsNaN(pixel) ? fallback : (byte)Math.Max(0, Math.Min(255, (int)pixel)));
+				output.Add(new DicomAttribute(Keyword.PixelData, bytes, output));
 			}
 			else
 			{
-				ushort fallback = (ushort)(A_ ? 1 << DataSet.BitsStored - 1 : 0);
+				ushort fallback = (ushort)(signed ? 1 << DataSet.BitsStored - 1 : 0);
 				// Values are clamped to the signed 16-bit range and stored as ushort bit patterns.
 				// For example, -1 is stored as 65535.
-				ushort[] array3 = Array.ConvertAll(array, pixel => float.IsNaN(pixel) ? fallback : (ushort)Math.Max(-32768, Math.Min(32767, (int)pixel)));
-				dicomDataSet.Add(new DicomAttribute(Keyword.PixelData, array3, dicomDataSet));
+				ushort[] words = Array.ConvertAll(samples, pixel => float.IsNaN(pixel) ? fallback : (ushort)Math.Max(-32768, Math.Min(32767, (int)pixel)));
+				output.Add(new DicomAttribute(Keyword.PixelData, words, output));
 			}
-			return new DicomImage(dicomDataSet);
+			return new DicomImage(output);
 		}
 		private DicomImage VrSubImage(Point offset, Size imgSize, float magnification, int frame, ScaleMode scaling)
 		{
@@ -1296,69 +1293,69 @@ namespace WelroVo
 			{
 				imgSize.Height = Size.Height;
 			}
-			Size val = new Size((int)((float)imgSize.Width * magnification), (int)((float)imgSize.Height * magnification));
-			System.Drawing.Drawing2D.Matrix val2 = new System.Drawing.Drawing2D.Matrix();
-			val2.Scale(magnification, magnification);
-			byte[] array = new byte[imgSize.Height * imgSize.Width * 4];
-			using (CurvedMprRenderer val4 = new CurvedMprRenderer())
+			Size outputSize = new Size((int)((float)imgSize.Width * magnification), (int)((float)imgSize.Height * magnification));
+			System.Drawing.Drawing2D.Matrix transform = new System.Drawing.Drawing2D.Matrix();
+			transform.Scale(magnification, magnification);
+			byte[] rgba = new byte[imgSize.Height * imgSize.Width * 4];
+			using (CurvedMprRenderer mprRenderer = new CurvedMprRenderer())
 			{
-				var val5 = new PixelRequest(new RectangleF(PointF.Empty, imgSize), magnification, RequestType.Synchronous, 1, 4);
-				using (TextureWrapper val6 = RenderFrameAtOffset(val, val2, 1, val5, val4, null, offset))
+				var request = new PixelRequest(new RectangleF(PointF.Empty, imgSize), magnification, RequestType.Synchronous, 1, 4);
+				using (TextureWrapper texture = RenderFrameAtOffset(outputSize, transform, 1, request, mprRenderer, null, offset))
 				{
-					DataBox val8;
-					using (global::RenderContext val7 = val4.State)
+					DataBox box;
+					using (global::RenderContext context = mprRenderer.State)
 					{
-						val8 = ((DeviceContext)val7.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(val6), 0, MapMode.Read, MapFlags.None);
+						box = ((DeviceContext)context.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
 					}
 					for (int i = 0; i < imgSize.Height; i++)
 					{
-						System.Runtime.InteropServices.Marshal.Copy(DicomHelpers.AddOffset(val8.DataPointer, i * val8.RowPitch), array, i * imgSize.Width * 4, imgSize.Width * 4);
+						System.Runtime.InteropServices.Marshal.Copy(DicomHelpers.AddOffset(box.DataPointer, i * box.RowPitch), rgba, i * imgSize.Width * 4, imgSize.Width * 4);
 					}
-					using (global::RenderContext val9 = val4.State)
+					using (global::RenderContext context = mprRenderer.State)
 					{
-						((DeviceContext)val9.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(val6), 0);
+						((DeviceContext)context.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
 					}
 				}
 			}
-			DicomDataSet dicomDataSet = DataSet.Clone(true, false) as DicomDataSet;
-			dicomDataSet.RemoveMatchingAttributes(false);
-			dicomDataSet.SetTransferSyntax((string)DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian);
-			dicomDataSet.AddStringAttribute(Keyword.NumberOfFrames, "1");
-			dicomDataSet.Add(Keyword.RescaleIntercept, 0);
-			dicomDataSet.Add(Keyword.RescaleSlope, 1);
-			dicomDataSet.AddUShortAttribute(Keyword.Rows, (ushort)imgSize.Height);
-			dicomDataSet.AddUShortAttribute(Keyword.Columns, (ushort)imgSize.Width);
+			DicomDataSet output = DataSet.Clone(true, false) as DicomDataSet;
+			output.RemoveMatchingAttributes(false);
+			output.SetTransferSyntax((string)DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian);
+			output.AddStringAttribute(Keyword.NumberOfFrames, "1");
+			output.Add(Keyword.RescaleIntercept, 0);
+			output.Add(Keyword.RescaleSlope, 1);
+			output.AddUShortAttribute(Keyword.Rows, (ushort)imgSize.Height);
+			output.AddUShortAttribute(Keyword.Columns, (ushort)imgSize.Width);
 			// The output is 8-bit RGB with three interleaved samples, to match the byte conversion
 			// below.
-			dicomDataSet.AddUShortAttribute(Keyword.SamplesPerPixel, (ushort)3);
-			dicomDataSet.AddStringAttribute(Keyword.PhotometricInterpretation, "RGB");
-			dicomDataSet.AddUShortAttribute(Keyword.BitsAllocated, (ushort)8);
-			dicomDataSet.AddUShortAttribute(Keyword.BitsStored, (ushort)8);
-			dicomDataSet.AddUShortAttribute(Keyword.HighBit, (ushort)7);
-			dicomDataSet.AddUShortAttribute(Keyword.PixelRepresentation, (ushort)0);
-			dicomDataSet.SetPlanarConfiguration(0);
-			Point3D value = ScreenToWorld(new PointF(0f, 0f), imgSize).Value;
-			Point3D value2 = ScreenToWorld(new PointF(1f, 0f), imgSize).Value;
-			Point3D value3 = ScreenToWorld(new PointF(0f, 1f), imgSize).Value;
-			dicomDataSet.SetImagePlane(value, value2, value3);
-			dicomDataSet.CopyFrameGroups(frame);
-			int num = imgSize.Width * imgSize.Height;
-			byte[] array2 = new byte[num * 3];
-			for (int i = 0; i < num; i++)
+			output.AddUShortAttribute(Keyword.SamplesPerPixel, (ushort)3);
+			output.AddStringAttribute(Keyword.PhotometricInterpretation, "RGB");
+			output.AddUShortAttribute(Keyword.BitsAllocated, (ushort)8);
+			output.AddUShortAttribute(Keyword.BitsStored, (ushort)8);
+			output.AddUShortAttribute(Keyword.HighBit, (ushort)7);
+			output.AddUShortAttribute(Keyword.PixelRepresentation, (ushort)0);
+			output.SetPlanarConfiguration(0);
+			Point3D origin = ScreenToWorld(new PointF(0f, 0f), imgSize).Value;
+			Point3D right = ScreenToWorld(new PointF(1f, 0f), imgSize).Value;
+			Point3D down = ScreenToWorld(new PointF(0f, 1f), imgSize).Value;
+			output.SetImagePlane(origin, right, down);
+			output.CopyFrameGroups(frame);
+			int count = imgSize.Width * imgSize.Height;
+			byte[] rgb = new byte[count * 3];
+			for (int i = 0; i < count; i++)
 			{
 				// Each source pixel has four bytes. The first and third are swapped and the fourth
 				// is dropped, giving interleaved RGB.
-				int num2 = i * 4;
-				int num3 = i * 3;
-				byte val10 = array[num2];
-				byte val11 = array[num2 + 1];
-				byte b = array[num2 + 2];
-				array2[num3] = b;
-				array2[num3 + 1] = val11;
-				array2[num3 + 2] = val10;
+				int source = i * 4;
+				int target = i * 3;
+				byte first = rgba[source];
+				byte second = rgba[source + 1];
+				byte third = rgba[source + 2];
+				rgb[target] = third;
+				rgb[target + 1] = second;
+				rgb[target + 2] = first;
 			}
-			dicomDataSet.Add(new DicomAttribute(Keyword.PixelData, array2, dicomDataSet));
-			return new DicomImage(dicomDataSet);
+			output.Add(new DicomAttribute(Keyword.PixelData, rgb, output));
+			return new DicomImage(output);
 		}
 
 		/// <summary>
@@ -1367,10 +1364,10 @@ namespace WelroVo
 		/// </summary>
 		internal void RenderLabelMask(DicomLabel label, out RectangleF area, out float[] pixels, float scale)
 		{
-			var val2 = label.GetTransform(out area, scale);
+			var transform = label.GetTransform(out area, scale);
 			// Scaling by 2/min(height, width) maps the label's shorter side onto the NDC span of
 			// 2.
-			val2 *= SharpDX.Matrix.Scaling(1f / Math.Min(area.Height, area.Width) * 2);
+			transform *= SharpDX.Matrix.Scaling(1f / Math.Min(area.Height, area.Width) * 2);
 			Size size = area.Size.ToSize();
 			pixels = new float[size.Height * size.Width];
 			// A zero-sized area returns an empty array without creating a renderer.
@@ -1378,23 +1375,23 @@ namespace WelroVo
 			{
 				return;
 			}
-			using (CurvedMprRenderer val = new CurvedMprRenderer())
+			using (CurvedMprRenderer mprRenderer = new CurvedMprRenderer())
 			{
-				var val3 = new PixelRequest(new RectangleF(PointF.Empty, size), 1f, RequestType.Synchronous, 1, 1);
-				using (var val4 = RenderFrameAtNegativeOffset(size, new System.Drawing.Drawing2D.Matrix(), 1, val3, val, new Matrix?(MatrixExtensions.Inverted(val2)), Point.Empty))
+				var request = new PixelRequest(new RectangleF(PointF.Empty, size), 1f, RequestType.Synchronous, 1, 1);
+				using (var texture = RenderFrameAtNegativeOffset(size, new System.Drawing.Drawing2D.Matrix(), 1, request, mprRenderer, new Matrix?(MatrixExtensions.Inverted(transform)), Point.Empty))
 				{
-					DataBox val5;
-					using (global::RenderContext context = val.State)
+					DataBox box;
+					using (global::RenderContext context = mprRenderer.State)
 					{
-						val5 = ((DeviceContext)context.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(val4), 0, MapMode.Read, MapFlags.None);
+						box = ((DeviceContext)context.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
 					}
 					for (int j = 0; j < size.Height; j++)
 					{
-						System.Runtime.InteropServices.Marshal.Copy(DicomHelpers.AddOffset(val5.DataPointer, j * val5.RowPitch), pixels, j * size.Width, size.Width);
+						System.Runtime.InteropServices.Marshal.Copy(DicomHelpers.AddOffset(box.DataPointer, j * box.RowPitch), pixels, j * size.Width, size.Width);
 					}
-					using (global::RenderContext context = val.State)
+					using (global::RenderContext context = mprRenderer.State)
 					{
-						((DeviceContext)context.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(val4), 0);
+						((DeviceContext)context.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
 					}
 				}
 			}
@@ -1408,29 +1405,29 @@ namespace WelroVo
 
 		internal void BuildDefaultTransferFunction()
 		{
-			this.TryGetWindowRange(out float num, out float num2, true);
-			int num3 = 256;
-			colourTable2 = new SharpDX.Color[num3];
-			for (int i = 0; i < num3; i++)
+			this.TryGetWindowRange(out float centre, out float width, true);
+			int tableSize = 256;
+			colourTable2 = new SharpDX.Color[tableSize];
+			for (int i = 0; i < tableSize; i++)
 			{
-				if (i < num3 / 2)
+				if (i < tableSize / 2)
 				{
 					colourTable2[i] = new SharpDX.Color(i / 2 * 50463236);
 				}
 				else
 				{
-					int num4 = num3 - i / 2;
+					int remaining = tableSize - i / 2;
 					// The top table entry is forced to opaque white.
-					colourTable2[i] = new SharpDX.Color((uint)(4278255615L - num4 * 512));
+					colourTable2[i] = new SharpDX.Color((uint)(4278255615L - remaining * 512));
 				}
-				if (i == num3 - 1)
+				if (i == tableSize - 1)
 				{
 					colourTable2[i] = new SharpDX.Color(uint.MaxValue);
 				}
 			}
 			// The default table covers half the window width, centred on the window centre.
-			transferMin = num - num2 / 4f;
-			transferMax = num + num2 / 4f;
+			transferMin = centre - width / 4f;
+			transferMax = centre + width / 4f;
 		}
 
 		///  <summary>
@@ -1443,25 +1440,25 @@ namespace WelroVo
 		[EditorBrowsable(EditorBrowsableState.Never)]
 		public DicomImageCollection GenerateSlices(int totalNumberOfSlices, Size outputSize, bool forward = true, System.Drawing.Point offset = default(System.Drawing.Point))
 		{
-			var @do = new DicomImageCollection();
-			float num = DistanceToFarVertex(forward);
-			float num2 = DistanceToFarVertex(!forward);
-			float num3 = (num + num2) / (float)totalNumberOfSlices;
+			var slices = new DicomImageCollection();
+			float forwardDistance = DistanceToFarVertex(forward);
+			float backDistance = DistanceToFarVertex(!forward);
+			float step = (forwardDistance + backDistance) / (float)totalNumberOfSlices;
 			// Steps back to the rear vertex first. Each slice is then taken one step further on,
 			// so with distances of 30 forward, 10 back and 4 slices, the step is 10 and slices lie
 			// at 0, 10, 20 and 30 from the start.
-			TranslateNormal(-num2);
+			TranslateNormal(-backDistance);
 			for (int i = 1; i <= totalNumberOfSlices; i++)
 			{
-				TranslateNormal(num3);
-				DicomImage dicomImage = SubImage(offset, outputSize, 1f, 1);
-				dicomImage.InstanceUID = DicomGlobal.NewUID();
-				dicomImage.Add(Keyword.InstanceNumber, i);
-				@do.Add(dicomImage);
+				TranslateNormal(step);
+				DicomImage slice = SubImage(offset, outputSize, 1f, 1);
+				slice.InstanceUID = DicomGlobal.NewUID();
+				slice.Add(Keyword.InstanceNumber, i);
+				slices.Add(slice);
 			}
-			// The net movement is -num2 + n*step = num, so this restores the original position.
-			TranslateNormal(-num);
-			return @do;
+			// The net movement is -backDistance + n*step = forwardDistance, so this restores the original position.
+			TranslateNormal(-forwardDistance);
+			return slices;
 		}
 
 		internal static float TriangleArea(PointF first, PointF second, PointF third)
