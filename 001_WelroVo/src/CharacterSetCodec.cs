@@ -261,7 +261,7 @@ internal class CharacterSetCodec
 	internal static CharacterSetInfo ResolveCharacterSet(DicomDataSet dataSet, ValueRepresentation vr, byte[] data, bool forWrite)
 	{
 		// SH, LO, ST, LT, PN, UT
-		if (vr != (ushort)0x5348 && vr != (ushort)0x4C4F && vr != (ushort)0x5354 && vr != (ushort)0x4C54 && vr != (ushort)0x504E && vr != (ushort)0x5554)
+		if (vr != 0x5348 && vr != 0x4C4F && vr != 0x5354 && vr != 0x4C54 && vr != 0x504E && vr != 0x5554)
 		{
 			return CharacterSetInfo.Select(forWrite, false);
 		}

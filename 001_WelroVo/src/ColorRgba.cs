@@ -12,10 +12,10 @@ internal struct ColorRgba
     /// </summary>
     public ColorRgba(Color color)
     {
-        this.Alpha=(float)color.A/(float)255;
-        this.Red=(float)color.R/(float)255;
-        this.Green=(float)color.G/(float)255;
-        this.Blue=(float)color.B/(float)255;
+        this.Alpha=color.A/(float)255;
+        this.Red=color.R/(float)255;
+        this.Green=color.G/(float)255;
+        this.Blue=color.B/(float)255;
     }
 
     /// <summary>

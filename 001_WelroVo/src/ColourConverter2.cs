@@ -9,9 +9,9 @@ class ColourConverter2 : WelroVo.IColourConverter
     public float[] RGBToCIELab(int[] RGB)
     {
         float[] lab = DicomUtilities.AllocateFloats(3L);
-        double red = (double)RGB[0] / 65535.0;
-        double green = (double)RGB[1] / 65535.0;
-        double blue = (double)RGB[2] / 65535.0;
+        double red = RGB[0] / 65535.0;
+        double green = RGB[1] / 65535.0;
+        double blue = RGB[2] / 65535.0;
         // This removes the sRGB gamma curve. Values at or below 0.04045 use the linear segment
         // instead of the power law.
         if (red > 0.04045)

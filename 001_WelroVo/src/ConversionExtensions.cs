@@ -109,7 +109,7 @@ internal static class ConversionExtensions
 		for (int i = 0; i < colorBytes.Length; i++)
 		{
 			// Scales each byte to the range 0 to 1; for example 255 gives 1.0 and 51 gives 0.2.
-			array[i] = (float)colorBytes[i] / 255f;
+			array[i] = colorBytes[i] / 255f;
 		}
 		return array;
 	}
@@ -120,7 +120,7 @@ internal static class ConversionExtensions
 	internal static Point3D FloatsToPoint3D(float[] values)
 	{
 		// Needs at least three values; extra values are ignored.
-		return new Point3D((double)values[0], (double)values[1], (double)values[2]);
+		return new Point3D(values[0], values[1], values[2]);
 	}
 
 	/// <summary>Converts to point.</summary>
@@ -145,6 +145,6 @@ internal static class ConversionExtensions
 	internal static Matrix3D FloatsToMatrix3D(float[] values)
 	{
 		// Needs at least 16 values in the order written by Matrix3DToFloats.
-		return new Matrix3D((double)values[0], (double)values[1], (double)values[2], (double)values[3], (double)values[4], (double)values[5], (double)values[6], (double)values[7], (double)values[8], (double)values[9], (double)values[10], (double)values[11], (double)values[12], (double)values[13], (double)values[14], (double)values[15]);
+		return new Matrix3D(values[0], values[1], values[2], values[3], values[4], values[5], values[6], values[7], values[8], values[9], values[10], values[11], values[12], values[13], values[14], values[15]);
 	}
 }

@@ -327,7 +327,7 @@ internal static class DicomUtilities
 
 	public static SizeF ToSizeF2(Size size)
 	{
-		return new SizeF((float)size.Width, (float)size.Height);
+		return new SizeF(size.Width, size.Height);
 	}
 
 	public static Rectangle ToRectangleTruncated(RectangleF rectangle)
@@ -339,7 +339,7 @@ internal static class DicomUtilities
 	{
 		// Halves round away from zero: 2.5 gives 3 and -2.5 gives -3, unlike Math.Round's default
 		// banker's rounding.
-		return Math.Truncate(value + 0.5 * (double)Math.Sign(value));
+		return Math.Truncate(value + 0.5 * Math.Sign(value));
 	}
 
 	public static Matrix QuantizeMatrix(Matrix matrix, float scale, int steps)
@@ -349,13 +349,13 @@ internal static class DicomUtilities
 		{
 			// Linear terms are rounded half away from zero to the nearest 1/steps. For example,
 			// 0.707 with steps 100 becomes 0.71.
-			elements[i] = (float)DicomUtilities.RoundHalfAway((double)(matrix.Elements[i] * (float)steps)) / (float)steps;
+			elements[i] = (float)DicomUtilities.RoundHalfAway((double)(matrix.Elements[i] * steps)) / steps;
 		}
 		for (int j = 4; j < 6; j++)
 		{
 			// The offsets are floored, not rounded, to 1/steps of a unit after being scaled. They
 			// are then multiplied by scale again, so scale is applied twice.
-			elements[j] = scale * (float)Math.Floor((double)(scale * matrix.Elements[j] * (float)steps)) / (float)steps;
+			elements[j] = scale * (float)Math.Floor((double)(scale * matrix.Elements[j] * steps)) / steps;
 		}
 		return new Matrix(elements[0], elements[1], elements[2], elements[3], elements[4], elements[5]);
 	}
@@ -394,7 +394,7 @@ internal static class DicomUtilities
 
 	public static SizeF ToSizeF(Size size)
 	{
-		return new SizeF((float)size.Width, (float)size.Height);
+		return new SizeF(size.Width, size.Height);
 	}
 
 	internal static void ValidateAttributeName(string name)
@@ -417,9 +417,9 @@ internal static class DicomUtilities
 		{
 			// A single font is cached and replaced whenever a different size is requested, so
 			// alternating sizes make a new Font each time. Earlier instances are not disposed.
-			if (DicomUtilities.CachedFont == null || DicomUtilities.CachedFont.Size != (float)size)
+			if (DicomUtilities.CachedFont == null || DicomUtilities.CachedFont.Size != size)
 			{
-				DicomUtilities.CachedFont = new Font(FontFamily.GenericSansSerif, (float)size, FontStyle.Regular);
+				DicomUtilities.CachedFont = new Font(FontFamily.GenericSansSerif, size, FontStyle.Regular);
 			}
 			result = DicomUtilities.CachedFont;
 		}
@@ -679,7 +679,7 @@ internal static class DicomUtilities
 
 	public static Pen CreatePen(Color color, int width)
 	{
-		return new Pen(color, (float)width);
+		return new Pen(color, width);
 	}
 
 	public static SizeF TransformSizeAbs(Matrix matrix, SizeF size)
@@ -757,17 +757,17 @@ internal static class DicomUtilities
 
 	public static int[] ToIntArray(byte[] source)
 	{
-		int[] result = DicomUtilities.AllocateInts((long)source.Length);
+		int[] result = DicomUtilities.AllocateInts(source.Length);
 		for (int i = 0; i < source.Length; i++)
 		{
-			result[i] = (int)source[i];
+			result[i] = source[i];
 		}
 		return result;
 	}
 
 	public static byte[] ToByteArray2(int[] source)
 	{
-		byte[] result = DicomUtilities.AllocateBytes((long)source.Length);
+		byte[] result = DicomUtilities.AllocateBytes(source.Length);
 		for (int i = 0; i < source.Length; i++)
 		{
 			result[i] = (byte)source[i];
@@ -777,7 +777,7 @@ internal static class DicomUtilities
 
 	public static ushort[] ToUShortArray2(int[] source)
 	{
-		ushort[] result = DicomUtilities.AllocateUShorts((long)source.Length);
+		ushort[] result = DicomUtilities.AllocateUShorts(source.Length);
 		for (int i = 0; i < source.Length; i++)
 		{
 			result[i] = (ushort)source[i];
@@ -787,7 +787,7 @@ internal static class DicomUtilities
 
 	public static byte[] ToByteArray2(ushort[] source)
 	{
-		byte[] result = DicomUtilities.AllocateBytes((long)source.Length);
+		byte[] result = DicomUtilities.AllocateBytes(source.Length);
 		for (int i = 0; i < source.Length; i++)
 		{
 			result[i] = (byte)source[i];
@@ -797,7 +797,7 @@ internal static class DicomUtilities
 
 	public static byte[] ToByteArray(ushort[] source)
 	{
-		byte[] result = DicomUtilities.AllocateBytes((long)(source.Length * 2));
+		byte[] result = DicomUtilities.AllocateBytes(source.Length * 2);
 		Buffer.BlockCopy(source, 0, result, 0, source.Length * 2);
 		return result;
 	}
@@ -806,14 +806,14 @@ internal static class DicomUtilities
 	{
 		// The result length is halved while all source bytes are copied. Only an even source
 		// length gives a full fit.
-		uint[] result = DicomUtilities.AllocateUInts((long)(source.Length / 2));
+		uint[] result = DicomUtilities.AllocateUInts(source.Length / 2);
 		Buffer.BlockCopy(source, 0, result, 0, source.Length * 2);
 		return result;
 	}
 
 	public static byte[] ToByteArray(int[] source)
 	{
-		byte[] result = DicomUtilities.AllocateBytes((long)(source.Length * 4));
+		byte[] result = DicomUtilities.AllocateBytes(source.Length * 4);
 		Buffer.BlockCopy(source, 0, result, 0, source.Length * 4);
 		return result;
 	}
@@ -821,7 +821,7 @@ internal static class DicomUtilities
 	public static ushort[] ToUShortArray(int[] source)
 	{
 		// The ushort count is twice the int count, so both hold exactly the same bytes.
-		ushort[] result = DicomUtilities.AllocateUShorts((long)(source.Length * 2));
+		ushort[] result = DicomUtilities.AllocateUShorts(source.Length * 2);
 		Buffer.BlockCopy(source, 0, result, 0, source.Length * 4);
 		return result;
 	}
@@ -830,21 +830,21 @@ internal static class DicomUtilities
 	{
 		// An odd trailing byte would overflow the result buffer, so the byte length must be even.
 		// The same holds for multiples of 4 in ToUIntArray.
-		ushort[] result = DicomUtilities.AllocateUShorts((long)(source.Length / 2));
+		ushort[] result = DicomUtilities.AllocateUShorts(source.Length / 2);
 		Buffer.BlockCopy(source, 0, result, 0, source.Length);
 		return result;
 	}
 
 	public static uint[] ToUIntArray(byte[] source)
 	{
-		uint[] result = DicomUtilities.AllocateUInts((long)(source.Length / 4));
+		uint[] result = DicomUtilities.AllocateUInts(source.Length / 4);
 		Buffer.BlockCopy(source, 0, result, 0, source.Length);
 		return result;
 	}
 
 	public static short[] ToShortArray(byte[] source)
 	{
-		short[] result = DicomUtilities.AllocateShorts((long)(source.Length / 2));
+		short[] result = DicomUtilities.AllocateShorts(source.Length / 2);
 		Buffer.BlockCopy(source, 0, result, 0, source.Length);
 		return result;
 	}
@@ -1087,7 +1087,7 @@ internal static class DicomUtilities
 		// An empty result means the pairing of root and operation has no SOP class.
 		if (DicomUid.IsEqualToText(result, ""))
 		{
-			throw new DicomException((DataElementCodec)null, 8, root.ToString());
+			throw new DicomException(null, 8, root.ToString());
 		}
 		return result;
 	}
@@ -1260,7 +1260,7 @@ internal static class DicomUtilities
 		matrix.TransformVectors(vertical);
 		// Integer Point vectors are used, so each transformed component is rounded to a whole
 		// number before the angle is taken. Adding 360 keeps the modulo result non-negative.
-		int verticalAngle = Convert.ToInt32(Math.Round(Math.Atan2((double)vertical[1].X, (double)vertical[1].Y) * 180.0 / 3.141592653589793) + 360.0) % 360;
+		int verticalAngle = Convert.ToInt32(Math.Round(Math.Atan2(vertical[1].X, vertical[1].Y) * 180.0 / 3.141592653589793) + 360.0) % 360;
 		Point[] horizontal = new Point[2];
 		horizontal[0] = new Point(0, 0);
 		horizontal[1] = new Point(1, 0);
@@ -1268,7 +1268,7 @@ internal static class DicomUtilities
 		// Adding 630, which is 360 + 270, turns the horizontal axis angle into the frame of the
 		// vertical axis. For a pure rotation both angles then agree. If they differ, one axis was
 		// mirrored.
-		int horizontalAngle = Convert.ToInt32(Math.Round(Math.Atan2((double)horizontal[1].X, (double)horizontal[1].Y) * 180.0 / 3.141592653589793) + 630.0) % 360;
+		int horizontalAngle = Convert.ToInt32(Math.Round(Math.Atan2(horizontal[1].X, horizontal[1].Y) * 180.0 / 3.141592653589793) + 630.0) % 360;
 		if (verticalAngle == horizontalAngle)
 		{
 			flipped = "N";
@@ -1316,7 +1316,7 @@ internal static class DicomUtilities
 	{
 		// Edges are given as fractions of size: for example, left 50 in width 200 becomes 0.25. A
 		// zero size yields infinity or NaN.
-		return RectangleF.FromLTRB((float)rectangle.Left / (float)size.Width, (float)rectangle.Top / (float)size.Height, (float)rectangle.Right / (float)size.Width, (float)rectangle.Bottom / (float)size.Height);
+		return RectangleF.FromLTRB(rectangle.Left / (float)size.Width, rectangle.Top / (float)size.Height, rectangle.Right / (float)size.Width, rectangle.Bottom / (float)size.Height);
 	}
 
 	internal static string DescribeLoggable(Loggable loggable)
@@ -1345,13 +1345,13 @@ internal static class DicomUtilities
 
 	internal static void CopyBlock(Array source, int sourceIndex, byte[] destination, int destinationIndex, uint length)
 	{
-		Array.Copy(source, (long)sourceIndex, destination, (long)destinationIndex, (long)length);
+		Array.Copy(source, sourceIndex, destination, destinationIndex, length);
 	}
 
 	internal static void CopyBlock<T>(T[] source, long sourceIndex, T[] destination, int destinationIndex, long length)
 	{
 		// sourceIndex is truncated to int before the copy.
-		Array.Copy(source, (long)(int)sourceIndex, destination, (long)destinationIndex, length);
+		Array.Copy(source, (int)sourceIndex, destination, destinationIndex, length);
 	}
 
 	internal static ushort GetGroup(Keyword keyword)
@@ -1417,7 +1417,7 @@ internal static class DicomUtilities
 		}
 		catch (ArgumentException innerException)
 		{
-			throw new DicomException((DataElementCodec)null, 999, "Windows error decompressing bitmap", innerException);
+			throw new DicomException(null, 999, "Windows error decompressing bitmap", innerException);
 		}
 		return result;
 	}

@@ -47,7 +47,7 @@ internal class PixelBuffer : CacheItem, IComparable<PixelBuffer>
 		// Pixels are allocated once, sized Stride times Extent.Height.
 		if (this.Pixels == null)
 		{
-			this.Pixels = DicomUtilities.AllocateBytes((long)(this.Stride * this.Extent.Height));
+			this.Pixels = DicomUtilities.AllocateBytes(this.Stride * this.Extent.Height);
 		}
 	}
 

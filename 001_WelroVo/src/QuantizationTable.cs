@@ -17,7 +17,7 @@ internal class QuantizationTable
 			for (int i = 0; i < 64; i++)
 			{
 				// High byte first: bytes 0x01,0x00 give 256.
-				this.Values[i] = (ushort)(((int)entries[i * 2] << 8) + (int)entries[i * 2 + 1]);
+				this.Values[i] = (ushort)((entries[i * 2] << 8) + entries[i * 2 + 1]);
 			}
 		}
 		else
@@ -26,7 +26,7 @@ internal class QuantizationTable
 			ReadFully(stream, entries, 64);
 			for (int j = 0; j < 64; j++)
 			{
-				this.Values[j] = (ushort)entries[j];
+				this.Values[j] = entries[j];
 			}
 		}
 	}

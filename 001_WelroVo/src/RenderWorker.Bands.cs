@@ -16,7 +16,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			// 4*maxDimension and 5*maxDimension and never touches another worker's rows.
 			int firstBuffer = index * 2 * maxDimension;
 			int secondBuffer = (2 * index + 1) * maxDimension;
-			int workerCount = ((VolumeSliceLoader)this.Owner).WorkerCount;
+			int workerCount = this.Owner.WorkerCount;
 			float[] fraction = new float[2];
 
 			ColorRgba nearLeft = new ColorRgba();
@@ -92,8 +92,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 						{
 							remaining = 1f - this.Accumulators[target].Opacity;
 							weight = remaining * opacity;
-							scale = ColorLut[(int)cell.ColorIndex];
-							bias = Biases[(int)cell.ColorIndex];
+							scale = ColorLut[cell.ColorIndex];
+							bias = Biases[cell.ColorIndex];
 							this.Accumulators[target].Red += weight * (cell.Weight * scale.Red + bias);
 							this.Accumulators[target].Green += weight * (cell.Red * scale.Green + bias);
 							this.Accumulators[target].Blue += weight * (cell.Green * scale.Blue + bias);
@@ -122,8 +122,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 					{
 						remaining = 1f - this.Accumulators[target].Opacity;
 						weight = remaining * opacity;
-						scale = ColorLut[(int)cell.ColorIndex];
-						bias = Biases[(int)cell.ColorIndex];
+						scale = ColorLut[cell.ColorIndex];
+						bias = Biases[cell.ColorIndex];
 						this.Accumulators[target].Red += weight * (cell.Weight * scale.Red + bias);
 						this.Accumulators[target].Green += weight * (cell.Red * scale.Green + bias);
 						this.Accumulators[target].Blue += weight * (cell.Green * scale.Blue + bias);
@@ -149,8 +149,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 							continue;
 
 						cell = this.VectorMath[near];
-						scale = ColorLut[(int)cell.ColorIndex];
-						bias = Biases[(int)cell.ColorIndex];
+						scale = ColorLut[cell.ColorIndex];
+						bias = Biases[cell.ColorIndex];
 						// Interior colours are premultiplied by alpha before interpolating, which
 						// is why the accumulation below adds remaining * colour without
 						// multiplying by alpha again.
@@ -160,24 +160,24 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 						nearLeft.Blue = (cell.Green * scale.Blue + bias) * nearLeft.Alpha;
 
 						cell = this.VectorMath[near + 1];
-						scale = ColorLut[(int)cell.ColorIndex];
-						bias = Biases[(int)cell.ColorIndex];
+						scale = ColorLut[cell.ColorIndex];
+						bias = Biases[cell.ColorIndex];
 						nearRight.Alpha = cell.Blue;
 						nearRight.Red = (cell.Weight * scale.Red + bias) * nearRight.Alpha;
 						nearRight.Green = (cell.Red * scale.Green + bias) * nearRight.Alpha;
 						nearRight.Blue = (cell.Green * scale.Blue + bias) * nearRight.Alpha;
 
 						cell = this.VectorMath[far];
-						scale = ColorLut[(int)cell.ColorIndex];
-						bias = Biases[(int)cell.ColorIndex];
+						scale = ColorLut[cell.ColorIndex];
+						bias = Biases[cell.ColorIndex];
 						farLeft.Alpha = cell.Blue;
 						farLeft.Red = (cell.Weight * scale.Red + bias) * farLeft.Alpha;
 						farLeft.Green = (cell.Red * scale.Green + bias) * farLeft.Alpha;
 						farLeft.Blue = (cell.Green * scale.Blue + bias) * farLeft.Alpha;
 
 						cell = this.VectorMath[far + 1];
-						scale = ColorLut[(int)cell.ColorIndex];
-						bias = Biases[(int)cell.ColorIndex];
+						scale = ColorLut[cell.ColorIndex];
+						bias = Biases[cell.ColorIndex];
 						farRight.Alpha = cell.Blue;
 						farRight.Red = (cell.Weight * scale.Red + bias) * farRight.Alpha;
 						farRight.Green = (cell.Red * scale.Green + bias) * farRight.Alpha;
@@ -210,8 +210,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 					{
 						remaining = 1f - this.Accumulators[target].Opacity;
 						weight = remaining * opacity;
-						scale = ColorLut[(int)cell.ColorIndex];
-						bias = Biases[(int)cell.ColorIndex];
+						scale = ColorLut[cell.ColorIndex];
+						bias = Biases[cell.ColorIndex];
 						this.Accumulators[target].Red += weight * (cell.Weight * scale.Red + bias);
 						this.Accumulators[target].Green += weight * (cell.Red * scale.Green + bias);
 						this.Accumulators[target].Blue += weight * (cell.Green * scale.Blue + bias);
@@ -235,8 +235,8 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 						{
 							remaining = 1f - this.Accumulators[target].Opacity;
 							weight = remaining * opacity;
-							scale = ColorLut[(int)cell.ColorIndex];
-							bias = Biases[(int)cell.ColorIndex];
+							scale = ColorLut[cell.ColorIndex];
+							bias = Biases[cell.ColorIndex];
 							this.Accumulators[target].Red += weight * (cell.Weight * scale.Red + bias);
 							this.Accumulators[target].Green += weight * (cell.Red * scale.Green + bias);
 							this.Accumulators[target].Blue += weight * (cell.Green * scale.Blue + bias);

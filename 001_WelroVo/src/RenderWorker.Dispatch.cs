@@ -22,7 +22,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 				int pixel = row * this.RowStride;
 				for (int column = 0; column < this.Dimensions[0]; column++)
 				{
-					this.MapPoint(point, (float)column, (float)row, center, offset);
+					this.MapPoint(point, column, row, center, offset);
 					// Shifts the mapped point by half a cell so the integer truncation below picks
 					// the cell containing it. Points outside the grid get the background colour.
 					point[0] += 0.5f;
@@ -58,15 +58,15 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			this.BlockSize = blockSize;
 			// With a single worker the work runs inline on the caller's thread, and no events are
 			// created.
-			if (((VolumeSliceLoader)this.Owner).WorkerCount == 1)
+			if (this.Owner.WorkerCount == 1)
 			{
 				this.ProcessSlice(blockSize);
 				return;
 			}
-			for (int i = 0; i < ((VolumeSliceLoader)this.Owner).WorkerCount; i++)
+			for (int i = 0; i < this.Owner.WorkerCount; i++)
 			{
 				this.WorkerEvents[i] = new ManualResetEvent(false);
-				ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunWorker), (object)i);
+				ThreadPool.QueueUserWorkItem(new WaitCallback(this.RunWorker), i);
 			}
 			// The caller blocks until every queued worker has set its event.
 			ManualResetEvent[] events = this.WorkerEvents;
@@ -79,15 +79,15 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 		public void DispatchSlices()
 		{
 			this.CompletedCount = 0;
-			if (((VolumeSliceLoader)this.Owner).WorkerCount == 1)
+			if (this.Owner.WorkerCount == 1)
 			{
-				this.RenderRays((object)0);
+				this.RenderRays(0);
 				return;
 			}
-			for (int i = 0; i < ((VolumeSliceLoader)this.Owner).WorkerCount; i++)
+			for (int i = 0; i < this.Owner.WorkerCount; i++)
 			{
 				this.WorkerEvents[i] = new ManualResetEvent(false);
-				ThreadPool.QueueUserWorkItem(new WaitCallback(this.RenderRays), (object)i);
+				ThreadPool.QueueUserWorkItem(new WaitCallback(this.RenderRays), i);
 			}
 			ManualResetEvent[] events = this.WorkerEvents;
 			for (int i = 0; i < events.Length; i++)
@@ -100,15 +100,15 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 		{
 			this.AllocateCells();
 			this.CompletedCount = 0;
-			if (((VolumeSliceLoader)this.Owner).WorkerCount == 1)
+			if (this.Owner.WorkerCount == 1)
 			{
-				this.RenderBand((object)0);
+				this.RenderBand(0);
 				return;
 			}
-			for (int i = 0; i < ((VolumeSliceLoader)this.Owner).WorkerCount; i++)
+			for (int i = 0; i < this.Owner.WorkerCount; i++)
 			{
 				this.WorkerEvents[i] = new ManualResetEvent(false);
-				ThreadPool.QueueUserWorkItem(new WaitCallback(this.RenderBand), (object)i);
+				ThreadPool.QueueUserWorkItem(new WaitCallback(this.RenderBand), i);
 			}
 			ManualResetEvent[] events = this.WorkerEvents;
 			for (int i = 0; i < events.Length; i++)
@@ -155,7 +155,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 				}
 				else
 				{
-					this.VectorMath[cell].Blue = this.LookupTable[(int)this.ColorSamples[sample].Red];
+					this.VectorMath[cell].Blue = this.LookupTable[this.ColorSamples[sample].Red];
 					this.VectorMath[cell].Weight = this.ColorSamples[sample].Green / 255f;
 					this.VectorMath[cell].Red = this.ColorSamples[sample].Blue / 255f;
 					this.VectorMath[cell].Green = this.ColorSamples[sample].Alpha / 255f;

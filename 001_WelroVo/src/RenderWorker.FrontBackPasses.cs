@@ -24,7 +24,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			// waited on.
 			if (Owner.WorkerCount == 1)
 			{
-				ProcessFront((object)0);
+				ProcessFront(0);
 				return;
 			}
 			for (int i = 0; i < Owner.WorkerCount; i++)
@@ -50,7 +50,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			CompletedCount = 0;
 			if (Owner.WorkerCount == 1)
 			{
-				ProcessBack((object)0);
+				ProcessBack(0);
 				return;
 			}
 			for (int i = 0; i < Owner.WorkerCount; i++)

@@ -8,7 +8,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 			int depth = Dimensions2[2];
 			int height = Dimensions2[1];
 			ushort[] colorIndices = Source as ushort[];
-			int workerCount = ((VolumeSliceLoader)Owner).WorkerCount;
+			int workerCount = Owner.WorkerCount;
 			float[] fractions = new float[2];
 			int sliceSize = Dimensions2[0] * Dimensions2[1];
 

@@ -78,11 +78,11 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 				int gridSize = (int)Math.Ceiling(
 					Math.Max(
 					 Math.Max(
-					  ((VolumeSlicer)Owner).Volume.Offset[0] / ((VolumeSlicer)Owner).Volume.Spacing[0],
-					  ((VolumeSlicer)Owner).Volume.Offset[1] / ((VolumeSlicer)Owner).Volume.Spacing[1]),
-					  ((VolumeSlicer)Owner).Volume.Offset[2] / ((VolumeSlicer)Owner).Volume.Spacing[2]));
+					  Owner.Volume.Offset[0] / Owner.Volume.Spacing[0],
+					  Owner.Volume.Offset[1] / Owner.Volume.Spacing[1]),
+					  Owner.Volume.Offset[2] / Owner.Volume.Spacing[2]));
 
-				this.AllocateBuffers(gridSize, ((VolumeSlicer)Owner).Volume.Depth, ((VolumeSlicer)Owner).Volume.StoredBits);
+				this.AllocateBuffers(gridSize, Owner.Volume.Depth, Owner.Volume.StoredBits);
 			}
 
 			ColorLut = Owner.Slabs;
@@ -302,7 +302,7 @@ internal partial class VolumeRenderer : VolumeSliceLoader
 				int offset = y * RowStride;
 				for (int x = 0; x < Dimensions[0]; x++, offset += 3)
 				{
-					this.MapPoint(mapped, (float)x, (float)y, center, origin);
+					this.MapPoint(mapped, x, y, center, origin);
 					cell[0] = (int)mapped[0];
 					cell[1] = (int)mapped[1];
 

@@ -91,10 +91,10 @@ internal partial class VolumeRenderer : VolumeSliceLoader
                             // still transparent, so with opacity 0.6 already stored and a sample
                             // opacity of 0.5 the weight is 0.4 x 0.5 = 0.2.
                             float transparency = 1.0f - this.Accumulators[pixel].Opacity;
-                            float opacity = this.LookupTable[(int)this.ColorSamples[sample].Red];
+                            float opacity = this.LookupTable[this.ColorSamples[sample].Red];
                             float weight = transparency * opacity;
-                            ChannelScale scale = this.ColorLut[(int)this.ColorSamples[sample].Index];
-                            float bias = this.Biases[(int)this.ColorSamples[sample].Index];
+                            ChannelScale scale = this.ColorLut[this.ColorSamples[sample].Index];
+                            float bias = this.Biases[this.ColorSamples[sample].Index];
 
                             // Stored channels are bytes scaled to 0..1, then multiplied per index
                             // by the colour table and offset by a bias.

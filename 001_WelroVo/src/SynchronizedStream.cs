@@ -221,7 +221,7 @@ internal class SynchronizedStream : Stream
     {
         // The range is validated before any buffer is allocated, so a request past the end throws
         // without seeking or allocating.
-        checkAvailable(streamPosition, (long) bytesrequested);
+        checkAvailable(streamPosition, bytesrequested);
         byte[] buf = DicomUtilities.AllocateBytes(bytesrequested);
         // The seek and the read must happen under the same lock. Otherwise another caller could
         // move the shared position between them, and this read would come from the wrong offset.

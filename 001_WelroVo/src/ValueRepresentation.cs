@@ -304,7 +304,7 @@ internal class ValueRepresentation
     public override bool Equals(object a)
     {
         ValueRepresentation other = a as ValueRepresentation;
-        return (object)other != null && other.code == code;
+        return other != null && other.code == code;
     }
 
     /// <summary>

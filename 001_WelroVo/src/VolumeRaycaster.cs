@@ -222,8 +222,8 @@ internal class VolumeRaycaster : VolumeSliceLoader
                     {
                         // The same pixel is unprojected at depth -1 and +1 to get the near and far
                         // ends of its ray.
-                        this.UnprojectPoint((float)blockX + (float)column, (float)blockY + (float)row, -1f, start, center, extent);
-                        this.UnprojectPoint((float)blockX + (float)column, (float)blockY + (float)row, 1f, end, center, extent);
+                        this.UnprojectPoint(blockX + (float)column, blockY + (float)row, -1f, start, center, extent);
+                        this.UnprojectPoint(blockX + (float)column, blockY + (float)row, 1f, end, center, extent);
                         if (!this.ClipRay(start, end, ref steps, step))
                         {
                             output[index] = background;
@@ -268,8 +268,8 @@ internal class VolumeRaycaster : VolumeSliceLoader
                     int index = rowStart;
                     for (int column = 0; column < columns; column++)
                     {
-                        this.UnprojectPoint((float)blockX + (float)column, (float)blockY + (float)row, -1f, start, center, extent);
-                        this.UnprojectPoint((float)blockX + (float)column, (float)blockY + (float)row, 1f, end, center, extent);
+                        this.UnprojectPoint(blockX + (float)column, blockY + (float)row, -1f, start, center, extent);
+                        this.UnprojectPoint(blockX + (float)column, blockY + (float)row, 1f, end, center, extent);
                         if (!this.ClipRay(start, end, ref steps, step))
                         {
                             output[index] = background;
@@ -314,8 +314,8 @@ internal class VolumeRaycaster : VolumeSliceLoader
                     int index = rowStart;
                     for (int column = 0; column < columns; column++)
                     {
-                        this.UnprojectPoint((float)blockX + (float)column, (float)blockY + (float)row, -1f, start, center, extent);
-                        this.UnprojectPoint((float)blockX + (float)column, (float)blockY + (float)row, 1f, end, center, extent);
+                        this.UnprojectPoint(blockX + (float)column, blockY + (float)row, -1f, start, center, extent);
+                        this.UnprojectPoint(blockX + (float)column, blockY + (float)row, 1f, end, center, extent);
                         if (!this.ClipRay(start, end, ref steps, step))
                         {
                             output[index] = background;
@@ -360,8 +360,8 @@ internal class VolumeRaycaster : VolumeSliceLoader
                     int index = rowStart;
                     for (int column = 0; column < columns; column++)
                     {
-                        this.UnprojectPoint((float)blockX + (float)column, (float)blockY + (float)row, -1f, start, center, extent);
-                        this.UnprojectPoint((float)blockX + (float)column, (float)blockY + (float)row, 1f, end, center, extent);
+                        this.UnprojectPoint(blockX + (float)column, blockY + (float)row, -1f, start, center, extent);
+                        this.UnprojectPoint(blockX + (float)column, blockY + (float)row, 1f, end, center, extent);
                         if (!this.ClipRay(start, end, ref steps, step))
                         {
                             output[index] = background;
@@ -405,8 +405,8 @@ internal class VolumeRaycaster : VolumeSliceLoader
                     int index = rowStart;
                     for (int column = 0; column < columns; column++)
                     {
-                        this.UnprojectPoint((float)(blockX + column), (float)(blockY + row), -1f, start, center, extent);
-                        this.UnprojectPoint((float)(blockX + column), (float)(blockY + row), 1f, end, center, extent);
+                        this.UnprojectPoint(blockX + column, blockY + row, -1f, start, center, extent);
+                        this.UnprojectPoint(blockX + column, blockY + row, 1f, end, center, extent);
                         if (!this.ClipRay(start, end, ref steps, step))
                         {
                             output[index] = background;
@@ -450,8 +450,8 @@ internal class VolumeRaycaster : VolumeSliceLoader
                     int index = rowStart;
                     for (int column = 0; column < columns; column++)
                     {
-                        this.UnprojectPoint((float)(blockX + column), (float)(blockY + row), -1f, start, center, extent);
-                        this.UnprojectPoint((float)(blockX + column), (float)(blockY + row), 1f, end, center, extent);
+                        this.UnprojectPoint(blockX + column, blockY + row, -1f, start, center, extent);
+                        this.UnprojectPoint(blockX + column, blockY + row, 1f, end, center, extent);
                         if (!this.ClipRay(start, end, ref steps, step))
                         {
                             output[index] = background;
@@ -495,8 +495,8 @@ internal class VolumeRaycaster : VolumeSliceLoader
                     int index = rowStart;
                     for (int column = 0; column < columns; column++)
                     {
-                        this.UnprojectPoint((float)(blockX + column), (float)(blockY + row), -1f, start, center, extent);
-                        this.UnprojectPoint((float)(blockX + column), (float)(blockY + row), 1f, end, center, extent);
+                        this.UnprojectPoint(blockX + column, blockY + row, -1f, start, center, extent);
+                        this.UnprojectPoint(blockX + column, blockY + row, 1f, end, center, extent);
                         if (!this.ClipRay(start, end, ref steps, step))
                         {
                             output[index] = background;
@@ -540,8 +540,8 @@ internal class VolumeRaycaster : VolumeSliceLoader
                     int index = rowStart;
                     for (int column = 0; column < columns; column++)
                     {
-                        this.UnprojectPoint((float)(blockX + column), (float)(blockY + row), -1f, start, center, extent);
-                        this.UnprojectPoint((float)(blockX + column), (float)(blockY + row), 1f, end, center, extent);
+                        this.UnprojectPoint(blockX + column, blockY + row, -1f, start, center, extent);
+                        this.UnprojectPoint(blockX + column, blockY + row, 1f, end, center, extent);
                         if (!this.ClipRay(start, end, ref steps, step))
                         {
                             output[index] = background;
@@ -826,7 +826,7 @@ internal class VolumeRaycaster : VolumeSliceLoader
                     this.FillArray<int>(value, this.sampleGrid as int[]);
                     return;
                 case 3:
-                    this.FillArray<long>((long)value, this.sampleGrid as long[]);
+                    this.FillArray<long>(value, this.sampleGrid as long[]);
                     return;
                 case 4:
                     this.FillArray<byte>((byte)value, this.sampleGrid as byte[]);
@@ -940,7 +940,7 @@ internal class VolumeRaycaster : VolumeSliceLoader
             {
                 for (int column = 0; column < this.GridSize; column++)
                 {
-                    this.ComputeSpanBounds((float)column, (float)row, limit, ref this.Spans[index]);
+                    this.ComputeSpanBounds(column, row, limit, ref this.Spans[index]);
                     index++;
                 }
             }
@@ -954,7 +954,7 @@ internal class VolumeRaycaster : VolumeSliceLoader
             {
                 for (int column = 0; column < this.GridSize; column++)
                 {
-                    this.ComputeSpanBounds((float)column, (float)row, limit, ref this.Spans[index]);
+                    this.ComputeSpanBounds(column, row, limit, ref this.Spans[index]);
                     index++;
                 }
             }
@@ -1406,7 +1406,7 @@ internal class VolumeRaycaster : VolumeSliceLoader
                     target = rowStart;
                     for (int column = 0; column < this.outputSize[0]; column++)
                     {
-                        this.MapPointToSample(sample, (float)column, (float)row, center, extent);
+                        this.MapPointToSample(sample, column, row, center, extent);
                         sample[0] += 0.5f;
                         sample[1] += 0.5f;
                         if (sample[0] >= 0f && sample[0] < this.GridSize && sample[1] >= 0f && sample[1] < this.GridSize)
@@ -1432,7 +1432,7 @@ internal class VolumeRaycaster : VolumeSliceLoader
                 target = rowStart;
                 for (int column = 0; column < this.outputSize[0]; column++)
                 {
-                    this.MapPointToSample(sample, (float)column, (float)row, center, extent);
+                    this.MapPointToSample(sample, column, row, center, extent);
                     sample[0] += 0.5f;
                     sample[1] += 0.5f;
                     if (sample[0] >= 0f && sample[0] < this.GridSize && sample[1] >= 0f && sample[1] < this.GridSize)
@@ -1872,7 +1872,7 @@ internal class VolumeRaycaster : VolumeSliceLoader
             {
                 for (int column = 0; column < this.targetSize[0]; column++)
                 {
-                    this.MapPointToSample(sample, (float)column, (float)row, center, extent);
+                    this.MapPointToSample(sample, column, row, center, extent);
                     sample[0] += 0.5f;
                     sample[1] += 0.5f;
                     if (sample[0] >= 0f && sample[0] < this.GridSize && sample[1] >= 0f && sample[1] < this.GridSize)
@@ -1904,7 +1904,7 @@ internal class VolumeRaycaster : VolumeSliceLoader
             {
                 for (int column = 0; column < this.targetSize[0]; column++)
                 {
-                    this.MapPointToSample(sample, (float)column, (float)row, center, extent);
+                    this.MapPointToSample(sample, column, row, center, extent);
                     sample[0] += 0.5f;
                     sample[1] += 0.5f;
                     if (sample[0] >= 0f && sample[0] < this.GridSize && sample[1] >= 0f && sample[1] < this.GridSize)
@@ -1936,7 +1936,7 @@ internal class VolumeRaycaster : VolumeSliceLoader
             {
                 for (int column = 0; column < this.targetSize[0]; column++)
                 {
-                    this.MapPointToSample(sample, (float)column, (float)row, center, extent);
+                    this.MapPointToSample(sample, column, row, center, extent);
                     sample[0] += 0.5f;
                     sample[1] += 0.5f;
                     if (sample[0] >= 0f && sample[0] < this.GridSize && sample[1] >= 0f && sample[1] < this.GridSize)
@@ -1968,7 +1968,7 @@ internal class VolumeRaycaster : VolumeSliceLoader
             {
                 for (int column = 0; column < this.targetSize[0]; column++)
                 {
-                    this.MapPointToSample(sample, (float)column, (float)row, center, extent);
+                    this.MapPointToSample(sample, column, row, center, extent);
                     sample[0] += 0.5f;
                     sample[1] += 0.5f;
                     if (sample[0] >= 0f && sample[0] < this.GridSize && sample[1] >= 0f && sample[1] < this.GridSize)

@@ -118,7 +118,7 @@ internal class VolumeResampler : VolumeSlicer
                 // InvalidCastException here instead of passing null.
                 case 1: this.ResampleSlice<short>((short[])volume, size, (short[])this.Volume.RawData, (short)this.SliceIndex); return;
                 case 2: this.ResampleSlice<int>(volume as int[], size, this.Volume.RawData as int[], this.SliceIndex); return;
-                case 3: this.ResampleSlice<long>(volume as long[], size, this.Volume.RawData as long[], (long)this.SliceIndex); return;
+                case 3: this.ResampleSlice<long>(volume as long[], size, this.Volume.RawData as long[], this.SliceIndex); return;
                 case 4: this.ResampleSlice<byte>(volume as byte[], size, this.Volume.RawData as byte[], (byte)this.SliceIndex); return;
                 case 5: this.ResampleSlice<ushort>(volume as ushort[], size, this.Volume.RawData as ushort[], (ushort)this.SliceIndex); return;
                 case 6: this.ResampleSlice<uint>(volume as uint[], size, this.Volume.RawData as uint[], (uint)this.SliceIndex); return;

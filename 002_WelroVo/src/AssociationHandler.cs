@@ -167,9 +167,9 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
     internal void SendCommandResponse(ushort messageId)
     {
         DicomDataSet command = DicomDataSet.CreateBasic();
-        command.Add(Keyword.CommandField, (object)0x0FFF);
-        command.Add(Keyword.MessageIDBeingRespondedTo, (object)messageId);
-        command.Add(Keyword.CommandDataSetType, (object)0x0101);
+        command.Add(Keyword.CommandField, 0x0FFF);
+        command.Add(Keyword.MessageIDBeingRespondedTo, messageId);
+        command.Add(Keyword.CommandDataSetType, 0x0101);
         ReadFrom(command, ScanMode.Small);
     }
 

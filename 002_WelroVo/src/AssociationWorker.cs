@@ -136,12 +136,12 @@ internal class AssociationWorker : AssociationHandler
 			}
 			pduType = 0;
 
-			AssociationRequestPdu requestPdu = new AssociationRequestPdu((byte)1, this.CurrentServer()?.logger);
-			AssociationRequestPdu acceptPdu = new AssociationRequestPdu((byte)2, this.CurrentServer()?.logger);
-			((DataElementCodec)this).WriteByte(ScanMode.Default, ref pduType, TagKind.Unbuffered);
+			AssociationRequestPdu requestPdu = new AssociationRequestPdu(1, this.CurrentServer()?.logger);
+			AssociationRequestPdu acceptPdu = new AssociationRequestPdu(2, this.CurrentServer()?.logger);
+			this.WriteByte(ScanMode.Default, ref pduType, TagKind.Unbuffered);
 			if (pduType != 1)
 			{
-				throw new DicomException(this, 9, (int)pduType);
+				throw new DicomException(this, 9, pduType);
 			}
 			requestPdu.AddToPDU(this, ScanMode.Default);
 

@@ -41,7 +41,7 @@ internal class Band2
 			case 0:
 				if (mode == BitPlaneCoder.ProcessingMode.Read)
 				{
-					this.values = DicomHelpers.CreateUShortArray((long)valueCount);
+					this.values = DicomHelpers.CreateUShortArray(valueCount);
 				}
 				for (int i = 0; i < valueCount; i++)
 				{
@@ -59,7 +59,7 @@ internal class Band2
 		}
 		if (mode == BitPlaneCoder.ProcessingMode.Read)
 		{
-			this.values = DicomHelpers.CreateUShortArray((long)count);
+			this.values = DicomHelpers.CreateUShortArray(count);
 		}
 		for (int j = 0; j < count; j++)
 		{
@@ -72,7 +72,7 @@ internal class Band2
 		int guardBits = 2;
 		int quantizationStyle = 0;
 		this.style = (byte)((guardBits << 5) + quantizationStyle);
-		this.values = DicomHelpers.CreateUShortArray((long)(options.ActualLevels * 3 + 1));
+		this.values = DicomHelpers.CreateUShortArray(options.ActualLevels * 3 + 1);
 		this.segmentLength = (ushort)(4 + options.ActualLevels * 3);
 		for (int i = 0; i < this.values.Length; i++)
 		{
@@ -123,12 +123,12 @@ internal class Band2
 		switch (this.style & 31)
 		{
 			case 0:
-				return this.values[(int)index] >> 3;
+				return this.values[index] >> 3;
 			case 1:
 				// Scalar derived: the exponent drops by one for each level above resolution 1.
 				return (this.values[0] >> 11) - (resolution == 0 ? 0 : resolution - 1);
 			case 2:
-				return this.values[(int)index] >> 11;
+				return this.values[index] >> 11;
 			default:
 				return 0;
 		}
@@ -153,7 +153,7 @@ internal class Band2
 			case 1:
 				return this.values[0] & 2047;
 			case 2:
-				return this.values[(int)index] & 2047;
+				return this.values[index] & 2047;
 			default:
 				return 0;
 		}

@@ -35,7 +35,7 @@ internal partial class BitPlaneCoder
                 {
                     var tilePart = new Output(this);
                     tilePart.ReadHeader(this);
-                    Component2 = tiles[(int)tilePart.index];
+                    Component2 = tiles[tilePart.index];
                     Component2.Output = tilePart;
                 }
                 else if (marker == ChunkTag.Sod)
@@ -113,11 +113,11 @@ internal partial class BitPlaneCoder
 
                         if (Component2 != null)
                         {
-                            Component2.ResolutionBands[(int)coding.Offset] = coding;
+                            Component2.ResolutionBands[coding.Offset] = coding;
                         }
                         else
                         {
-                            Components[(int)coding.Offset] = coding;
+                            Components[coding.Offset] = coding;
                         }
 
                         break;
@@ -154,11 +154,11 @@ internal partial class BitPlaneCoder
 
                         if (Component2 != null)
                         {
-                            Component2.PrecinctArray[(int)quantization.Length] = quantization;
+                            Component2.PrecinctArray[quantization.Length] = quantization;
                         }
                         else
                         {
-                            Bands[(int)quantization.Length] = quantization;
+                            Bands[quantization.Length] = quantization;
                         }
 
                         break;
@@ -313,7 +313,7 @@ internal partial class BitPlaneCoder
                 Component2.Segments.Sort(comparer);
             }
 
-            Component2.BlockFlags = new bool[(int)Layout.ComponentCount][][];
+            Component2.BlockFlags = new bool[Layout.ComponentCount][][];
 
             for (var component = 0; component < Layout.ComponentCount; component++)
             {

@@ -367,10 +367,10 @@ partial class BitPlaneCoder
     {
         // Area is given as fractions of the image, so Left 0.5 on a 512-wide image maps to 256.
         // Truncate drops any fraction.
-        float left = request.Area.Left * (float)Layout.width;
-        float top = request.Area.Top * (float)Layout.height;
-        float right = request.Area.Right * (float)Layout.width;
-        return Rectangle.Truncate(RectangleF.FromLTRB(left, top, right, request.Area.Bottom * (float)Layout.height));
+        float left = request.Area.Left * Layout.width;
+        float top = request.Area.Top * Layout.height;
+        float right = request.Area.Right * Layout.width;
+        return Rectangle.Truncate(RectangleF.FromLTRB(left, top, right, request.Area.Bottom * Layout.height));
     }
 
     private void ProcessPixelRequest(PixelRequest request)

@@ -52,7 +52,7 @@ internal class CachedFrameStore : PixelFrameStore {
         MemoryStream stream = new MemoryStream();
         GetFrameStream(frame).CopyTo(stream);
         stream.Seek(0L, SeekOrigin.Begin);
-        PixelData2 pixels = new PixelData2((Array)stream.ToArray(), dataSet);
+        PixelData2 pixels = new PixelData2(stream.ToArray(), dataSet);
         CacheFrames(pixels, frame, dataSet.FrameCount, dataSet, request, retain);
         return pixels;
     }

@@ -261,7 +261,7 @@ internal class CodeBlockDecoder : BlockDecoderBase, IVisitor
 										continue;
 									}
 									uint magnitude = this.Magnitudes[sample];
-									if (decoder.DecodeDecision(contexts[(int)this.GetRefinementContext(state, magnitude)])) {
+									if (decoder.DecodeDecision(contexts[this.GetRefinementContext(state, magnitude)])) {
 										this.Magnitudes[sample] = magnitude + this.bitValue;
 									}
 									this.Signs[sample] = halfValue;
@@ -278,7 +278,7 @@ internal class CodeBlockDecoder : BlockDecoderBase, IVisitor
 			// shift; Signs are left unchanged.
 			int limit = 1 << precision - 1;
 			for (int sample = 0; sample < this.Magnitudes.Length; sample++) {
-				if ((long)this.Magnitudes[sample] >= limit) {
+				if (this.Magnitudes[sample] >= limit) {
 					this.Magnitudes[sample] >>= shift;
 				}
 			}

@@ -62,7 +62,7 @@ internal class CompressedPixelData : PixelDataProvider
             }
 
             decompressor.Decompress(arguments);
-            return new PixelData2((Array)pixels, dataSet, request);
+            return new PixelData2(pixels, dataSet, request);
         }
 
         internal override long GetFrameSize(DicomDataSet dataSet)

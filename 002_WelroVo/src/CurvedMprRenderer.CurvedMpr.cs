@@ -21,7 +21,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
     {
       // t runs from 0 to 1 across the table, so entry i holds the four tap weights for a sub-texel
       // phase of i/(count-1).
-      float t = (float) i / (float) (count - 1);
+      float t = i / (float) (count - 1);
       float t2 = t * t;
       float t3 = t * t2;
       switch (mode)
@@ -72,7 +72,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
     RenderState state = RenderState.CreateFromImage(request.Image, viewState);
     float depth = viewState.GetFrameCount() / 100f;
     System.Drawing.Rectangle bounds = viewState.GetLocalBounds();
-    System.Drawing.Drawing2D.Matrix matrix = curvedImage.BuildMatrix((SizeF) bounds.Size, true, (SizeF?) null);
+    System.Drawing.Drawing2D.Matrix matrix = curvedImage.BuildMatrix((SizeF) bounds.Size, true, null);
     PointF[] corners = this.TransformPoints(ref state, bounds, matrix);
     // R16_Float tops out at 65504 in magnitude. Non-negative data may reach 65535 on 16-bit input,
     // but signed data must stay within the half-float range.
@@ -95,7 +95,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
     float windowWidth;
     float windowCenter;
     VoiLUTFunction voiFunction;
-    curvedImage.ApplyVoiWindow((DicomDataSet) null, 0f, 255f, out windowWidth, out windowCenter, out voiFunction);
+    curvedImage.ApplyVoiWindow(null, 0f, 255f, out windowWidth, out windowCenter, out voiFunction);
     // The shader maps a value v to v*Opacity+Offset, so the window centre lands on 0.5. For
     // example, width 400 and centre 40 give 0.0025 and 0.4.
     state.Opacity = 1f / windowWidth;
@@ -119,7 +119,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
       System.Drawing.Size renderedSize = curvedImage.RenderedSize;
       // This is the image aspect ratio divided by the view aspect ratio. Values above 1 adjust the
       // vertical texture range and all others adjust the horizontal range, keeping proportions.
-      float aspect = (float) renderedSize.Width / (float) renderedSize.Height / (float) bounds.Width * (float) bounds.Height;
+      float aspect = renderedSize.Width / (float) renderedSize.Height / bounds.Width * bounds.Height;
       if (aspect > 1f)
       {
         top = (1f - aspect) / 2f;
@@ -146,7 +146,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
     }
     using (RenderTargetView renderTarget = new RenderTargetView(this.GetDevice(), TextureWrapper.ToTexture2D(texture)))
     {
-      this.DrawQuad(bounds, ref state, renderTarget, new SharpDX.Rectangle(0, 0, viewState.GetBounds().Width, viewState.GetBounds().Height), (DicomImage3D) null);
+      this.DrawQuad(bounds, ref state, renderTarget, new SharpDX.Rectangle(0, 0, viewState.GetBounds().Width, viewState.GetBounds().Height), null);
     }
     this.RenderImage(viewState, request.Image, ref state, ref texture);
     return texture;

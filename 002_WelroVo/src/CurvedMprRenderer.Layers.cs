@@ -150,7 +150,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
             SetOrthoProjection(viewport);
 
             // The scissor takes the left, top, right and bottom edges, not a width and height.
-            context.Rasterizer.SetScissorRectangle((int)clip.Left, (int)clip.Top, (int)clip.Right, (int)clip.Bottom);
+            context.Rasterizer.SetScissorRectangle(clip.Left, clip.Top, clip.Right, clip.Bottom);
 
             // Four vertices with no vertex buffer draw the full-viewport quad.
             context.Draw(4, 0);

@@ -49,7 +49,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       // The view is disposed once it is bound, so the binding relies on the texture and the
       // context keeping their own references.
       using (Texture2D texture2D = TextureWrapper.ToTexture2D(texture))
-      using (ShaderResourceView resourceView = new ShaderResourceView((Device) this.GetDevice(), (SharpDX.Direct3D11.Resource) texture2D))
+      using (ShaderResourceView resourceView = new ShaderResourceView(this.GetDevice(), texture2D))
       {
         using (RenderContext context = this.State)
           context.d3dContext.PixelShader.SetShaderResource(slot, resourceView);
@@ -78,7 +78,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       state.Scale = scale;
       // The shadow colour field is reused to pass bounds to the shader as left, top, right,
       // bottom. For example, a 10,20 origin with size 100x50 gives (10, 20, 110, 70).
-      state.ShadowColour = new Vector4((float) bounds.X, (float) bounds.Y, (float) bounds.Right, (float) bounds.Bottom);
+      state.ShadowColour = new Vector4(bounds.X, bounds.Y, bounds.Right, bounds.Bottom);
       return this.RenderToSize(new Size?(bounds.Size), this.GetDeviceState().psBltCombine, source, state, source.Description.Format, transform, true, 1, 1, false);
     }
   }
@@ -138,20 +138,20 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       // The call site is created lazily once and then reused by every later call.
       if (CurvedMprRenderer.BinderSites.CopyArraySite == null)
       {
-        CurvedMprRenderer.BinderSites.CopyArraySite = CallSite<Action<CallSite, Type, Array, int, object, int, int>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, "Copy", (IEnumerable<Type>) null, typeof (CurvedMprRenderer), (IEnumerable<CSharpArgumentInfo>) new CSharpArgumentInfo[6]
+        CurvedMprRenderer.BinderSites.CopyArraySite = CallSite<Action<CallSite, Type, Array, int, object, int, int>>.Create(Binder.InvokeMember(CSharpBinderFlags.ResultDiscarded, "Copy", null, typeof (CurvedMprRenderer), new CSharpArgumentInfo[6]
         {
-          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, (string) null),
-          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, (string) null),
-          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, (string) null),
-          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, (string) null),
-          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, (string) null),
-          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, (string) null)
+          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType | CSharpArgumentInfoFlags.IsStaticType, null),
+          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
+          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
+          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.None, null),
+          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null),
+          CSharpArgumentInfo.Create(CSharpArgumentInfoFlags.UseCompileTimeType, null)
         }));
       }
       // The source offset is the flat index of (OffsetX, row+OffsetY) in an image that is
       // Dimensions.Width wide. The destination starts at Stride*row, and the copy length is
       // Stride*RowCount.
-      CurvedMprRenderer.BinderSites.CopyArraySite.Target((CallSite) CurvedMprRenderer.BinderSites.CopyArraySite, typeof (Array), this.Source.Pixels, this.Source.Dimensions.Width * (row + this.OffsetY) + this.OffsetX, this.Buffer, this.Stride * row, this.Stride * this.RowCount);
+      CurvedMprRenderer.BinderSites.CopyArraySite.Target(CurvedMprRenderer.BinderSites.CopyArraySite, typeof (Array), this.Source.Pixels, this.Source.Dimensions.Width * (row + this.OffsetY) + this.OffsetX, this.Buffer, this.Stride * row, this.Stride * this.RowCount);
     }
   }
 

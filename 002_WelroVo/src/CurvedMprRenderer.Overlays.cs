@@ -26,13 +26,13 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 		PixelShader pixelShader;
 		byte[] overlayData;
 		// An overlay bitmap on the data set wins over one found on the image.
-		if (dataSet[(int)group, 12288].ExistsWithValue)
+		if (dataSet[group, 12288].ExistsWithValue)
 		{
-			overlayData = dataSet[(int)group, 12288].RawData as byte[];
+			overlayData = dataSet[group, 12288].RawData as byte[];
 		}
-		else if (image[(int)group, 12288].ExistsWithValue)
+		else if (image[group, 12288].ExistsWithValue)
 		{
-			overlayData = image[(int)group, 12288].RawData as byte[];
+			overlayData = image[group, 12288].RawData as byte[];
 		}
 		else
 		{
@@ -58,7 +58,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 			// For the rest of the method, tags are read from whichever object actually held the
 			// bitmap.
 			pixelShader = this.GetDeviceState().psOverlayStandAlone;
-			if (!dataSet[(int)group, 12288].ExistsWithValue)
+			if (!dataSet[group, 12288].ExistsWithValue)
 			{
 				dataSet = image.DataSet;
 			}
@@ -68,7 +68,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 			// With no overlay bitmap, the overlay sits in spare pixel bits, which only works when
 			// the bit position is at or above BitsStored. A lower position would overlap the image
 			// bits themselves.
-			if (!image[(int)group, 258].ExistsWithValue || image[(int)group, 258].AsInt() < image.DataSet.BitsStored)
+			if (!image[group, 258].ExistsWithValue || image[group, 258].AsInt() < image.DataSet.BitsStored)
 			{
 				return layers;
 			}
@@ -87,9 +87,9 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 			dataSet = image.DataSet;
 		}
 		short[] origin;
-		if (dataSet[(int)group, 80].ExistsWithValue)
+		if (dataSet[group, 80].ExistsWithValue)
 		{
-			origin = dataSet[(int)group, 80].Value as short[];
+			origin = dataSet[group, 80].Value as short[];
 		}
 		else
 		{
@@ -103,20 +103,20 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 			origin = origin.Append(origin.First()).ToArray();
 		}
 		ImageLayout tag = default(ImageLayout);
-		if (dataSet[(int)group, 258].ExistsWithValue)
+		if (dataSet[group, 258].ExistsWithValue)
 		{
 			// This is a mask for the overlay bit: a position of 12 gives 1 << 12 = 4096.
-			tag.Index = 1 << dataSet[(int)group, 258].AsInt();
+			tag.Index = 1 << dataSet[group, 258].AsInt();
 		}
 		else
 		{
 			tag.Index = 0;
 		}
-		tag.Count = dataSet[(int)group, 258].AsInt();
+		tag.Count = dataSet[group, 258].AsInt();
 		tag.BackgroundColor = colour;
 		// With a scale of 2, each overlay sample counts as 0.5.
 		tag.Scale = 1f / scale;
-		tag.Stride = dataSet[(int)group, 17].AsInt();
+		tag.Stride = dataSet[group, 17].AsInt();
 		// This converts the 1-based origin to zero-based offsets, so an origin of (1,1) becomes
 		// (0,0).
 		tag.Mode = origin[0] - 1;
@@ -136,7 +136,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 				((IDisposable)buffer).Dispose();
 			}
 		}
-		RenderItemList result = this.RenderLayers(pixelShader, layers, overlayItems, state, layers.TextureDescription.Format, (System.Drawing.Drawing2D.Matrix)null, false, 1, 1, false);
+		RenderItemList result = this.RenderLayers(pixelShader, layers, overlayItems, state, layers.TextureDescription.Format, null, false, 1, 1, false);
 		if (overlayItems != null)
 		{
 			overlayItems.Dispose();
@@ -261,7 +261,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 			transform = new System.Drawing.Drawing2D.Matrix();
 			useBackground = false;
 		}
-		if (((SharpDX.Direct3D11.DeviceChild)pixelShader).DebugName == "psExternalShader")
+		if (pixelShader.DebugName == "psExternalShader")
 		{
 			useBackground = false;
 		}
@@ -311,13 +311,13 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 							}
 							Size itemSize = item.Bounds.Size;
 							// Item sizes are divided down to match the reduced target size.
-							state.Width = (float)itemSize.Width / (float)divisorX;
-							state.Height = (float)itemSize.Height / (float)divisorY;
+							state.Width = itemSize.Width / (float)divisorX;
+							state.Height = itemSize.Height / (float)divisorY;
 							System.Drawing.PointF[] points = this.TransformPoints(ref state, item.Bounds, transform);
 							this.BindQuadVertices(1f, deviceContext1, points);
 							// Every quad draws into the whole target area.
 							Rectangle rectangle = new Rectangle(0, 0, size.Width, size.Height);
-							this.DrawQuad(rectangle, ref state, renderTargetView, GraphicsExtensions.ToRectangle(rectangle), (DicomImage3D)null);
+							this.DrawQuad(rectangle, ref state, renderTargetView, GraphicsExtensions.ToRectangle(rectangle), null);
 						}
 						finally
 						{
@@ -354,7 +354,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
 	/// </summary>
 	internal System.Drawing.PointF[] TransformPoints(ref RenderState state, Rectangle bounds, System.Drawing.Drawing2D.Matrix transform)
 	{
-		System.Drawing.PointF[] pointFArray = new System.Drawing.PointF[] { new System.Drawing.PointF((float)bounds.X, (float)bounds.Y), new System.Drawing.PointF((float)bounds.Right, (float)bounds.Y), new System.Drawing.PointF((float)bounds.X, (float)bounds.Bottom), new System.Drawing.PointF((float)bounds.Right, (float)bounds.Bottom) };
+		System.Drawing.PointF[] pointFArray = new System.Drawing.PointF[] { new System.Drawing.PointF(bounds.X, bounds.Y), new System.Drawing.PointF(bounds.Right, bounds.Y), new System.Drawing.PointF(bounds.X, bounds.Bottom), new System.Drawing.PointF(bounds.Right, bounds.Bottom) };
 		DicomHelpers.TransformPoints2(transform, pointFArray);
 		return pointFArray;
 	}

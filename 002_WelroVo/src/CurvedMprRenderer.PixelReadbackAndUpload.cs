@@ -118,8 +118,8 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 		// longer one extends further, e.g. 1600x900 gives ws = 1.78 and hs = 1.
 		int max = Math.Min(desktop.Width, desktop.Height);
 
-		float ws = (float)desktop.Width / (float)max;
-		float hs = (float)desktop.Height / (float)max;
+		float ws = desktop.Width / (float)max;
+		float hs = desktop.Height / (float)max;
 
 		var tl = new Vector3(-ws, -hs, 0);
 		tl = Vector3.TransformCoordinate(tl, transform);
@@ -227,7 +227,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 
 		// If we have more than 8192 values, we cannot create a 1 dimensional texture.
 		if (points.Count() > 8192)
-			throw new WelroVo.DicomException(567, (long)points.Count());
+			throw new WelroVo.DicomException(567, points.Count());
 		else
 			data = new DataStream(points.Count() * Marshal.SizeOf(typeof(T)), true, true);
 
@@ -295,7 +295,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
 				CpuAccessFlags = CpuAccessFlags.None,
 				MipLevels = 1,
 				SampleDescription = new SampleDescription(1, 0),
-			}, new DataRectangle((IntPtr)(data.DataPointer), width * Marshal.SizeOf(typeof(T))));
+			}, new DataRectangle(data.DataPointer, width * Marshal.SizeOf(typeof(T))));
 
 			// create the shader resource view
 			using (var texture2D = TextureWrapper.ToTexture2D(resource))

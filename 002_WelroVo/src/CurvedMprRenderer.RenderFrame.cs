@@ -298,7 +298,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface
                 {
                     // Any photometric interpretation that is neither three-plane nor palette
                     // colour stops rendering here.
-                    throw new DicomException((DataElementCodec)null, 720);
+                    throw new DicomException(null, 720);
                 }
 
                 if ((options & RenderOptions.Top) != 0 && image.IsUnsharpActive())

@@ -177,7 +177,7 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
             // flushed to the device.
             using (RenderContext state = State)
             {
-                ((SharpDX.Direct3D11.DeviceContext)state.d3dContext).Flush();
+                state.d3dContext.Flush();
             }
             return;
         }
@@ -240,12 +240,12 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
 
     public void ApplyState(RenderContext context)
     {
-        ((RenderTarget)context.d2dContext).BeginDraw();
+        context.d2dContext.BeginDraw();
     }
 
     public void SaveState(RenderContext context)
     {
-        ((RenderTarget)context.d2dContext).EndDraw();
+        context.d2dContext.EndDraw();
     }
 
     public void PaintBackground(System.Drawing.Color colour, PaintEventArgs e, RenderContext context)
@@ -256,11 +256,11 @@ internal partial class CurvedMprRenderer : DisposeCollector, IViewerSurface, IDi
         ApplyState(context);
         try
         {
-            ((RenderTarget)context.d2dContext).Transform = Matrix3x2.Identity;
-            SharpDX.Direct2D1.Brush brush = GraphicsExtensions.ToBrush(new System.Drawing.SolidBrush(colour), (RenderTarget)context.d2dContext);
+            context.d2dContext.Transform = Matrix3x2.Identity;
+            SharpDX.Direct2D1.Brush brush = GraphicsExtensions.ToBrush(new System.Drawing.SolidBrush(colour), context.d2dContext);
             using (brush)
             {
-                ((RenderTarget)context.d2dContext).FillRectangle(GraphicsExtensions.ToRawRectangleF(e.ClipRectangle), brush);
+                context.d2dContext.FillRectangle(GraphicsExtensions.ToRawRectangleF(e.ClipRectangle), brush);
                 return;
             }
         }

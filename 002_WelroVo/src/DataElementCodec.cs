@@ -305,7 +305,7 @@ internal abstract class DataElementCodec : ILoggable
                         // odd-length value can still finish.
                         if (length == 1u)
                         {
-                            segments.AppendByte(source, (byte)0);
+                            segments.AppendByte(source, 0);
                         }
                         else
                         {
@@ -326,7 +326,7 @@ internal abstract class DataElementCodec : ILoggable
                         // Error 406 causes two zero padding bytes to be emitted before the
                         // exception is passed on.
                         if (ex.Code == 406)
-                            this.EmitPadding((byte)0, (byte)0);
+                            this.EmitPadding(0, 0);
                         throw;
                     }
                     return requested - length;
@@ -404,9 +404,9 @@ internal abstract class DataElementCodec : ILoggable
     {
         // Writes length zero bytes from the 16-byte scratch buffer, so length must not exceed 16.
         if (mode == ScanMode.Small)
-            Array.Clear(this.paddingBuffer, 0, (int)length);
+            Array.Clear(this.paddingBuffer, 0, length);
         int position = 0;
-        this.WriteArray(mode, this.paddingBuffer, ref position, (uint)length, segment, 0u);
+        this.WriteArray(mode, this.paddingBuffer, ref position, length, segment, 0u);
         return length;
     }
 
@@ -595,7 +595,7 @@ internal abstract class DataElementCodec : ILoggable
                             return requested - length;
                         if (length == 1u)
                         {
-                            segments.AppendByte(source, (byte)0);
+                            segments.AppendByte(source, 0);
                         }
                         else
                         {
@@ -612,7 +612,7 @@ internal abstract class DataElementCodec : ILoggable
                     if (required)
                     {
                         if (ex.Code == 406)
-                            this.EmitPadding((byte)0, (byte)0);
+                            this.EmitPadding(0, 0);
                         throw;
                     }
                     return requested - length;
@@ -830,7 +830,7 @@ internal abstract class DataElementCodec : ILoggable
                 {
                     uint read = (uint)source.Read(this.segmentData[(int)segment], (int)loaded, (int)(length - loaded));
                     if (read == 0u & failOnEnd)
-                        throw new DicomException((DataElementCodec)null, 470);
+                        throw new DicomException(null, 470);
                     loaded += read;
                     if (read == 0u)
                         break;
@@ -846,7 +846,7 @@ internal abstract class DataElementCodec : ILoggable
                 // Socket error 99 is turned into DicomException 471, and every other socket error
                 // is rethrown as it is.
                 if (ex.ErrorCode == 99)
-                    throw new DicomException((DataElementCodec)null, 471);
+                    throw new DicomException(null, 471);
                 throw;
             }
         }

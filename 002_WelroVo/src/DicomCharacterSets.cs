@@ -130,7 +130,7 @@ internal class DicomCharacterSets
     {
         // The character set is chosen before the null check, so an unknown set with
         // FailOnUnknownCharacterSet set throws even for a null value.
-        CharacterSet2 characterSet = SelectCharacterSet(ds.EffectiveValidationSet, vr, (byte[])null, true);
+        CharacterSet2 characterSet = SelectCharacterSet(ds.EffectiveValidationSet, vr, null, true);
         if (set == null)
             return new byte[0];
         // Only the KS X 1001 set reaches this path, since it is the only entry with secondary code

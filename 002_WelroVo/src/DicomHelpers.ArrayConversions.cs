@@ -5,7 +5,7 @@ internal static partial class DicomHelpers
 	/// </summary>
 	public static byte[] IntsToBytes(int[] values)
 	{
-		byte[] result = CreateByteArray((long)values.Length);
+		byte[] result = CreateByteArray(values.Length);
 		for (int i = 0; i < values.Length; i++)
 		{
 			result[i] = (byte)values[i];
@@ -18,7 +18,7 @@ internal static partial class DicomHelpers
 	/// </summary>
 	public static ushort[] IntsToUShorts(int[] values)
 	{
-		ushort[] result = CreateUShortArray((long)values.Length);
+		ushort[] result = CreateUShortArray(values.Length);
 		for (int i = 0; i < values.Length; i++)
 		{
 			result[i] = (ushort)values[i];
@@ -28,7 +28,7 @@ internal static partial class DicomHelpers
 
 	public static byte[] UShortsToBytes(ushort[] values)
 	{
-		byte[] result = CreateByteArray((long)values.Length);
+		byte[] result = CreateByteArray(values.Length);
 		for (int i = 0; i < values.Length; i++)
 		{
 			result[i] = (byte)values[i];
@@ -42,7 +42,7 @@ internal static partial class DicomHelpers
 	/// </summary>
 	public static byte[] UShortsToByteCopy(ushort[] values)
 	{
-		byte[] result = CreateByteArray((long)(values.Length * 2));
+		byte[] result = CreateByteArray(values.Length * 2);
 		System.Buffer.BlockCopy(values, 0, result, 0, values.Length * 2);
 		return result;
 	}
@@ -53,21 +53,21 @@ internal static partial class DicomHelpers
 	/// </summary>
 	public static uint[] UShortsToUIntCopy(ushort[] values)
 	{
-		uint[] result = CreateUIntArray((long)(values.Length / 2));
+		uint[] result = CreateUIntArray(values.Length / 2);
 		System.Buffer.BlockCopy(values, 0, result, 0, values.Length * 2);
 		return result;
 	}
 
 	public static byte[] IntsToByteCopy(int[] values)
 	{
-		byte[] result = CreateByteArray((long)(values.Length * 4));
+		byte[] result = CreateByteArray(values.Length * 4);
 		System.Buffer.BlockCopy(values, 0, result, 0, values.Length * 4);
 		return result;
 	}
 
 	public static ushort[] IntsToUShortCopy(int[] values)
 	{
-		ushort[] result = CreateUShortArray((long)(values.Length * 2));
+		ushort[] result = CreateUShortArray(values.Length * 2);
 		System.Buffer.BlockCopy(values, 0, result, 0, values.Length * 4);
 		return result;
 	}
@@ -78,21 +78,21 @@ internal static partial class DicomHelpers
 	/// </summary>
 	public static ushort[] BytesToUShortCopy(byte[] values)
 	{
-		ushort[] result = CreateUShortArray((long)(values.Length / 2));
+		ushort[] result = CreateUShortArray(values.Length / 2);
 		System.Buffer.BlockCopy(values, 0, result, 0, values.Length);
 		return result;
 	}
 
 	public static uint[] BytesToUIntCopy(byte[] values)
 	{
-		uint[] result = CreateUIntArray((long)(values.Length / 4));
+		uint[] result = CreateUIntArray(values.Length / 4);
 		System.Buffer.BlockCopy(values, 0, result, 0, values.Length);
 		return result;
 	}
 
 	public static short[] BytesToShortCopy(byte[] values)
 	{
-		short[] result = CreateShortArray((long)(values.Length / 2));
+		short[] result = CreateShortArray(values.Length / 2);
 		System.Buffer.BlockCopy(values, 0, result, 0, values.Length);
 		return result;
 	}
@@ -304,12 +304,12 @@ internal static partial class DicomHelpers
 
 	public static ushort ToGray16(System.Drawing.Color color)
 	{
-		return Luma16((ushort)color.R, (ushort)color.G, (ushort)color.B);
+		return Luma16(color.R, color.G, color.B);
 	}
 
 	public static uint ToGray32(System.Drawing.Color color)
 	{
-		return Luma32((uint)color.R, (uint)color.G, (uint)color.B);
+		return Luma32(color.R, color.G, color.B);
 	}
 
 	/// <summary>

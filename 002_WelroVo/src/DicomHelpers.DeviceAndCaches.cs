@@ -11,7 +11,7 @@ internal static partial class DicomHelpers
 {
     internal static int GetFeatureFlags(CurvedMprRenderer device)
     {
-        FeatureLevel featureLevel = ((SharpDX.Direct3D11.Device)device.GetDevice()).FeatureLevel;
+        FeatureLevel featureLevel = device.GetDevice().FeatureLevel;
         switch (featureLevel)
         {
             case FeatureLevel.Level_10_0:
@@ -29,7 +29,7 @@ internal static partial class DicomHelpers
 
     internal static Size FitToFeatureLevel(CurvedMprRenderer device, Size size)
     {
-        FeatureLevel featureLevel = ((SharpDX.Direct3D11.Device)device.GetDevice()).FeatureLevel;
+        FeatureLevel featureLevel = device.GetDevice().FeatureLevel;
         switch (featureLevel)
         {
             case FeatureLevel.Level_9_3:
@@ -55,7 +55,7 @@ internal static partial class DicomHelpers
         {
             // Scales both sides by the same factor so the longer side equals maxDimension and the
             // aspect ratio holds, e.g. 20000x10000 with 16384 gives num 1.2207 and 16384x8192.
-            float num = (float)Math.Max(size.Width, size.Height) / (float)maxDimension;
+            float num = Math.Max(size.Width, size.Height) / (float)maxDimension;
             SizeF sizeF = new SizeF(size.Width / num, size.Height / num);
             size = sizeF.ToSize();
         }
@@ -156,7 +156,7 @@ internal static partial class DicomHelpers
                 foreach (WeakArrayCache<T0> item in instances)
                 {
                     // Reference comparison keeps the same array from being registered twice.
-                    if (item.target.Target == (object)array)
+                    if (item.target.Target == array)
                     {
                         return;
                     }

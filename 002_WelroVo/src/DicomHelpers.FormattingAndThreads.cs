@@ -276,7 +276,7 @@ internal static partial class DicomHelpers
     {
         // The rectangle is expressed as fractions of size; a zero width or height gives infinity
         // or NaN.
-        return System.Drawing.RectangleF.FromLTRB((float)rectangle.Left / (float)size.Width, (float)rectangle.Top / (float)size.Height, (float)rectangle.Right / (float)size.Width, (float)rectangle.Bottom / (float)size.Height);
+        return System.Drawing.RectangleF.FromLTRB(rectangle.Left / (float)size.Width, rectangle.Top / (float)size.Height, rectangle.Right / (float)size.Width, rectangle.Bottom / (float)size.Height);
     }
 
     internal static string GetLoggableName(ILoggable loggable)

@@ -106,7 +106,7 @@ static partial class DicomHelpers
 
 	public static byte ClampToByte(int value)
 	{
-		if (value < 0) return (byte)0;
+		if (value < 0) return 0;
 		return value > 255 ? (byte)255 : (byte)value;
 	}
 

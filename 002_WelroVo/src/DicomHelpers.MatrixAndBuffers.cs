@@ -84,10 +84,10 @@ internal static partial class DicomHelpers
         
         TransformPoints(matrix, corners = Corners(rect));
         return RectangleF.FromLTRB(
-          corners.Min((Func<PointF, float>) (point => point.X)),
-          corners.Min((Func<PointF, float>) (point => point.Y)),
-          corners.Max((Func<PointF, float>) (point => point.X)),
-          corners.Max((Func<PointF, float>) (point => point.Y)));
+          corners.Min(point => point.X),
+          corners.Min(point => point.Y),
+          corners.Max(point => point.X),
+          corners.Max(point => point.Y));
     }
 
     /// <summary>
@@ -114,7 +114,7 @@ internal static partial class DicomHelpers
     public static Pen CreatePen(Color color, int width)
     {
         
-        return new Pen(color, (float) width);
+        return new Pen(color, width);
     }
 
     /// <summary>
@@ -148,7 +148,7 @@ internal static partial class DicomHelpers
     internal static void ValidateFrameIndex(int frame, DicomDataSet dataSet)
     {
         if (frame < 1 || frame > dataSet.FrameCount)
-            throw new DicomException((DataElementCodec) null, 82);
+            throw new DicomException(null, 82);
     }
 
     internal static float ClampUnit(float value)
@@ -187,9 +187,8 @@ internal static partial class DicomHelpers
 
         return string.Join(string.Empty,
                            DicomHelpers.hasher.ComputeHash(data)
-                             .SelectMany((Func<byte,
-                                           IEnumerable<char>>) (J =>
-                             J.ToString("x2")))
+                             .SelectMany(J =>
+                             J.ToString("x2"))
                              .ToArray());
     }
 
@@ -218,8 +217,8 @@ internal static partial class DicomHelpers
         // turned into a sequence.
         DicomGlobal.AddDictionaryElement(32257, 4114, "OB", "1-n",
                                          "hologic pixel");
-        dataSet[32257, (int) element].VRType = (CVRType) "SQ";
-        DicomDataSetCollection dicomDataSetCollection = dataSet[32257, (int) element].Value as
+        dataSet[32257, element].VRType = (CVRType) "SQ";
+        DicomDataSetCollection dicomDataSetCollection = dataSet[32257, element].Value as
                                                             DicomDataSetCollection;
         object obj = dataSet[32257, 16].Value;
         bool flag = obj != null && obj.ToString().Contains("HOLOGIC");
@@ -230,17 +229,17 @@ internal static partial class DicomHelpers
         dataSet.Remove(32736, 16);
         byte[] jpegHeader = new byte[25]
                             {
-                                    byte.MaxValue, (byte) 216, byte.MaxValue,
-                                    (byte) 247, (byte) 0, (byte) 11,
-                                    (byte) 8, (byte) 0, (byte) 4, (byte) 0,
-                                    (byte) 4, (byte) 1, (byte) 1, (byte) 17,
-                                    (byte) 0, byte.MaxValue, (byte) 218,
-                                    (byte) 0, (byte) 8, (byte) 1, (byte) 1,
-                                    (byte) 0, (byte) 0, (byte) 0, (byte) 0
+                                    byte.MaxValue, 216, byte.MaxValue,
+                                    247, 0, 11,
+                                    8, 0, 4, 0,
+                                    4, 1, 1, 17,
+                                    0, byte.MaxValue, 218,
+                                    0, 8, 1, 1,
+                                    0, 0, 0, 0
                             };
         byte[] jpegTrailer = new byte[3]
                              {
-                                     byte.MaxValue, (byte) 217, (byte) 0
+                                     byte.MaxValue, 217, 0
                              };
         byte[] pixelBytes = new byte[0];
         // Item payloads are joined in sequence order, and the offsets in the frame table refer to
@@ -252,7 +251,7 @@ internal static partial class DicomHelpers
                 (dicomDataSetCollection[index][32257, 4114].RawData as
                      byte[]);
             Array.Resize(ref pixelBytes, length + byteArray.Length);
-            Array.Copy((Array) byteArray, 0, (Array) pixelBytes, length,
+            Array.Copy(byteArray, 0, pixelBytes, length,
                        byteArray.Length);
         }
 
@@ -291,10 +290,10 @@ internal static partial class DicomHelpers
             // and only 2 trailer bytes are copied.
             byte[] numArray = new byte[jpegHeader.Length + frameLength + 3 &
                                        2147483646];
-            Array.Copy((Array) jpegHeader, (Array) numArray, jpegHeader.Length);
-            Array.Copy((Array) pixelBytes, start, (Array) numArray,
+            Array.Copy(jpegHeader, numArray, jpegHeader.Length);
+            Array.Copy(pixelBytes, start, numArray,
                        jpegHeader.Length, frameLength);
-            Array.Copy((Array) jpegTrailer, 0, (Array) numArray,
+            Array.Copy(jpegTrailer, 0, numArray,
                        jpegHeader.Length + frameLength,
                        numArray.Length - (jpegHeader.Length + frameLength));
             byteArrayList.Add(numArray);
@@ -302,10 +301,10 @@ internal static partial class DicomHelpers
 
         // The frame count and dimensions are written only after every frame has been built, so a
         // bad table throws before the dataset changes.
-        dataSet.Add(40, 8, (object) frameCount);
-        dataSet.Add(40, 16, (object) rows);
-        dataSet.Add(40, 17, (object) columns);
-        dataSet.Remove(32257, (int) element);
+        dataSet.Add(40, 8, frameCount);
+        dataSet.Add(40, 16, rows);
+        dataSet.Add(40, 17, columns);
+        dataSet.Remove(32257, element);
 
         // A zero near value selects the lossless transfer syntax. Any other value selects
         // near-lossless.

@@ -162,7 +162,7 @@ internal static partial class DicomHelpers
         // An empty result means no branch matched, so the root name is reported in the exception.
         if (UidString.MatchesString(result, ""))
         {
-            throw new WelroVo.DicomException((DataElementCodec)null, 8, root.ToString());
+            throw new WelroVo.DicomException(null, 8, root.ToString());
         }
 
         return result;

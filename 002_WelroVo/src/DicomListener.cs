@@ -57,7 +57,7 @@ internal class DicomListener : TcpListener, IDisposable
 		AssociationWorker worker = new AssociationWorker(connection, OwnerServer, TlsHandler);
 		Thread thread = new Thread(worker.NextMessageId);
 		worker.Worker = thread;
-		DicomHelpers.SetThreadName(thread, string.Format("Incoming Association Thread: {0}", ((DataElementCodec)worker).id));
+		DicomHelpers.SetThreadName(thread, string.Format("Incoming Association Thread: {0}", worker.id));
 		thread.Start();
 	}
 

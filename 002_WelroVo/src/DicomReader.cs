@@ -69,6 +69,6 @@ internal static class DicomReader
         byte b3 = (byte)aStream.ReadByte();
         // The first byte read is least significant. For example, bytes 01 02 03 04 give
         // 0x04030201.
-        return ((uint)b0) | (((uint)b1) << 8) | (((uint)b2) << 16) | (((uint)b3) << 24);
+        return b0 | (((uint)b1) << 8) | (((uint)b2) << 16) | (((uint)b3) << 24);
     }
 }

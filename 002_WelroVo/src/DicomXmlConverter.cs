@@ -301,7 +301,7 @@ internal class DicomXmlConverter
         string temp = attribute.tag.Substring(0, 4) + attribute.privateCreator;
         if (!plist.ContainsKey(temp))
         {
-          dds.Add((int)group, (int)privelement, "LO", attribute.privateCreator);
+          dds.Add(group, privelement, "LO", attribute.privateCreator);
           plist[temp] = privelement++;
         }
         // Moves the block number into the high byte; the tag already carries the low byte, e.g.
@@ -347,7 +347,7 @@ internal class DicomXmlConverter
             // Each item inherits the parent's validation settings and is added before being
             // filled, keeping item order.
             DicomDataSet iddset = new DicomDataSet(dds.ValidationTypes);
-            ((Collection<DicomDataSet>)ddscollection).Add(iddset);
+            ddscollection.Add(iddset);
             ConvertFromAttributes(item.Attributes, iddset);
           }
           oValue = ddscollection;
@@ -395,7 +395,7 @@ internal class DicomXmlConverter
         }
         // An attribute with no values is still added, with a null value, so empty elements survive
         // the round trip.
-        dds.Add((int)group, (int)element, vr, oValue);
+        dds.Add(group, element, vr, oValue);
       }
     } // next attribute
   } // ConvertFromAttributes

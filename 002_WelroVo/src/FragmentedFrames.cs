@@ -66,7 +66,7 @@ internal abstract class FragmentedFrames : PixelDataProvider
                 total += PixelDataProvider.MeasureBytes(codec, mode, segment);
             }
         }
-        total += codec.WriteUInt16(mode, (ushort)0xE0DD);
+        total += codec.WriteUInt16(mode, 0xE0DD);
         return total;
     }
 
@@ -184,7 +184,7 @@ internal abstract class FragmentedFrames : PixelDataProvider
     {
         uint chunk = 0xFFFFFFF;
         long chunks = (length / chunk) + (((length % chunk) > 0L) ? 1 : 0);
-        byte[] buffer = DicomHelpers.CreateByteArray(Math.Min((long)chunk, length));
+        byte[] buffer = DicomHelpers.CreateByteArray(Math.Min(chunk, length));
         for (int i = 0; i < chunks; i++)
         {
             if (i == (chunks - 1))
@@ -476,7 +476,7 @@ internal abstract class FragmentedFrames : PixelDataProvider
                     }
                     continue;
                 }
-                int chunk = Math.Max(0, (int)Math.Min((long)count, (this.starts[this.current] + this.CurrentLength()) - this.position));
+                int chunk = Math.Max(0, (int)Math.Min(count, (this.starts[this.current] + this.CurrentLength()) - this.position));
                 Stream stream = this.CurrentStream();
                 lock (stream)
                 {

@@ -86,7 +86,7 @@ internal class FrameIndexReader : FragmentedFrames, IImageReceiver
                 // If the check fails, the table is discarded and all fragments are scanned.
                 if (offsetTableLength > 4u)
                 {
-                    uint firstFragmentLength = BitConverter.ToUInt32(DicomHelpers.ReadBytes((Stream)Reader, dataStart + 4L, 4u), 0);
+                    uint firstFragmentLength = BitConverter.ToUInt32(DicomHelpers.ReadBytes(Reader, dataStart + 4L, 4u), 0);
                     if (Offsets[1] < firstFragmentLength)
                     {
                         Offsets = null;
@@ -110,7 +110,7 @@ internal class FrameIndexReader : FragmentedFrames, IImageReceiver
                     return total;
                 }
                 long position = entry.bytesRead;
-                StreamSegment segment = new StreamSegment((Stream)Reader, ref position, ref finished);
+                StreamSegment segment = new StreamSegment(Reader, ref position, ref finished);
                 if (!finished)
                 {
                     // Fragment positions are stored relative to dataStart, which is the same base
@@ -183,7 +183,7 @@ internal class FrameIndexReader : FragmentedFrames, IImageReceiver
                     }
                     while (!finished && position < end)
                     {
-                        StreamSegment segment = new StreamSegment((Stream)Reader, ref position, ref finished);
+                        StreamSegment segment = new StreamSegment(Reader, ref position, ref finished);
                         if (!finished)
                         {
                             segments.Add(segment);

@@ -72,7 +72,7 @@ internal class GraphicsDevice : DisposeCollector
         // several threads ask for the device at the same time.
         lock (typeof(GraphicsDevice))
         {
-            if ((object)instance == null)
+            if (instance == null)
             {
                 SharpDX.Configuration.EnableReleaseOnFinalizer = true;
                 instance = new GraphicsDevice();
@@ -271,7 +271,7 @@ internal class GraphicsDevice : DisposeCollector
             {
                 // Only the Device1 interface is kept; the base device wrapper is disposed in the
                 // finally block whether or not the query succeeds.
-                D3dDevice = base.Collect<Device1>(((SharpDX.ComObject)device).QueryInterface<Device1>());
+                D3dDevice = base.Collect<Device1>(device.QueryInterface<Device1>());
             }
             finally
             {
@@ -285,12 +285,12 @@ internal class GraphicsDevice : DisposeCollector
                 ((System.IDisposable)factory4).Dispose();
         }
 
-        immediateContext = base.Collect<SharpDX.Direct3D11.DeviceContext1>(((SharpDX.ComObject)D3dDevice.ImmediateContext).QueryInterface<SharpDX.Direct3D11.DeviceContext1>());
+        immediateContext = base.Collect<SharpDX.Direct3D11.DeviceContext1>(D3dDevice.ImmediateContext.QueryInterface<SharpDX.Direct3D11.DeviceContext1>());
         debugLevel = SharpDX.Direct2D1.DebugLevel.None;
         D2dFactory = base.Collect<SharpDX.Direct2D1.Factory1>(new SharpDX.Direct2D1.Factory1(FactoryType.SingleThreaded, debugLevel));
         TextFactory = base.Collect<SharpDX.DirectWrite.Factory>(new SharpDX.DirectWrite.Factory(SharpDX.DirectWrite.FactoryType.Shared));
         WicFactory = base.Collect<ImagingFactory2>(new ImagingFactory2());
-        DxgiDevice = base.Collect<SharpDX.DXGI.Device>(((SharpDX.ComObject)D3dDevice).QueryInterface<SharpDX.DXGI.Device>());
+        DxgiDevice = base.Collect<SharpDX.DXGI.Device>(D3dDevice.QueryInterface<SharpDX.DXGI.Device>());
         // Scale is the desktop DPI over the 96 DPI baseline, times 1.4; at 144 DPI that gives 144
         // / 96 * 1.4 = 2.1, and at 96 DPI it gives 1.4.
         num1 = this.D2dFactory.DesktopDpi.Width / 96f * 1.4f;
@@ -311,7 +311,7 @@ internal class GraphicsDevice : DisposeCollector
     /// </summary>
     internal void ReleaseResource<T>(ref T resource)
     {
-        if ((object) resource == null)
+        if (resource == null)
             return;
         base.RemoveAndDispose<T>(ref resource);
     }

@@ -40,14 +40,14 @@ internal class ImageSlice : IComparable<ImageSlice>
         // GetPixels builds the frame afresh, so each call here decodes it twice.
         if (GetPixels() is ushort[])
             return GetPixels() as ushort[];
-        else throw new DicomException((DataElementCodec)null, 725);
+        else throw new DicomException(null, 725);
     }
 
     public byte[] GetBytePixels()
     {
         if (GetPixels() is byte[])
             return GetPixels() as byte[];
-        else throw new DicomException((DataElementCodec)null, 725);
+        else throw new DicomException(null, 725);
     }
 
     public ImageSlice(DicomImage image, bool multiFrame, int frame) { Initialize(image, multiFrame, frame); }

@@ -97,7 +97,7 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
         }
       default: {
           // Only J2K and JPC are accepted for export; any other syntax throws error 721.
-          throw new DicomException((DataElementCodec)null, 721);
+          throw new DicomException(null, 721);
         }
     }
   }
@@ -166,7 +166,7 @@ class Jpeg2000Codec : PixelDecoder, ICompressor, ICodecBase, IDecompressor, IImp
       J2Kd5.DecodeTile(true, new PixelRequest(PixelRequest.UnitBounds, 1f, RequestType.Synchronous, 1, J2Kd5.Layout.ComponentCount));
       // Widened to long before multiplying so large dimensions cannot wrap, which keeps the range
       // check below meaningful.
-      long requestedPixelCount = (long)(J2Kd5.Layout.width - J2Kd5.Layout.originX) * (long)(J2Kd5.Layout.height - J2Kd5.Layout.blockOriginX) * (long)J2Kd5.Layout.ComponentCount;
+      long requestedPixelCount = (J2Kd5.Layout.width - J2Kd5.Layout.originX) * (long)(J2Kd5.Layout.height - J2Kd5.Layout.blockOriginX) * J2Kd5.Layout.ComponentCount;
       if (requestedPixelCount < 0 || requestedPixelCount > int.MaxValue) {
         throw new InvalidDataException("JPEG 2000 image dimensions are out of range");
       }

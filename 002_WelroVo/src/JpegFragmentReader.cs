@@ -39,8 +39,8 @@ internal class JpegFragmentReader : FragmentReaderBase
       if (itemLength <= 4)
         skip += itemLength;
 
-      byte[] stripped = new byte[bytes.Length - (long)skip];
-      Array.Copy(bytes, (long)skip, stripped, 0L, bytes.Length - skip);
+      byte[] stripped = new byte[bytes.Length - skip];
+      Array.Copy(bytes, skip, stripped, 0L, bytes.Length - skip);
       bytes = stripped;
     }
 

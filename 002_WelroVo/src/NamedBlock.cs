@@ -42,6 +42,6 @@ internal class NamedBlock
             throw new InvalidDataException("Comment segment length is smaller than its header.");
         }
         coder.TransferUShort(ref this.registration, mode);
-        coder.TransferBytes(ref this.text, ((int)this.length) - 4, mode);
+        coder.TransferBytes(ref this.text, this.length - 4, mode);
     }
 }

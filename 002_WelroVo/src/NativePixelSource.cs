@@ -35,7 +35,7 @@ internal class NativePixelSource : PixelDataExtractor
         bool isUnsigned = dataSet.PixelRepresentation == 0;
         // Frames are contiguous after dataOffset, so frame numbers are 1-based: with frameLength
         // 512, frame 3 starts 1024 bytes past dataOffset.
-        long position = this.dataOffset + (long)(frame - 1) * this.frameLength;
+        long position = this.dataOffset + (frame - 1) * this.frameLength;
         System.Array array;
         if (dataSet.BitsAllocated <= 8)
         {

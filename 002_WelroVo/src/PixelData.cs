@@ -24,7 +24,7 @@ internal abstract class UncompressedPixelData2 : PixelDataProvider
         int length = (int)dataSet.ExpandedFrameLength;
         int sourceIndex = 0;
         int targetIndex = 0;
-        byte[] result = DicomHelpers.CreateByteArray((long)length);
+        byte[] result = DicomHelpers.CreateByteArray(length);
         // Each pass turns 4 source bytes (Y1, Cb, Cr, Y2 by position) into 6 output bytes, two
         // full pixels sharing one colour pair. With an expanded length of 600 that is 100 passes
         // reading 400 source bytes; the source must hold at least two thirds of the expanded
@@ -53,7 +53,7 @@ internal abstract class UncompressedPixelData2 : PixelDataProvider
     {
         long total = dataSet.NativeFrameLength * dataSet.FrameCount;
         if (total >= 4294967296L)
-            throw new DicomException((DataElementCodec)null, 706);
+            throw new DicomException(null, 706);
         // Rounds the total up to an even byte count, so 3 frames of 5 bytes give 16. Totals of 4
         // GiB or more cannot fit the 32-bit result and raise error 706 instead.
         return (uint)(total + 1L & -2L);
@@ -102,11 +102,11 @@ internal class PixelDataWrapper : UncompressedPixelData2, PixelDataProvider.IFra
         // For bit depths that are not whole bytes the frames are packed as bits: 3 frames of 100
         // bits give (300 + 15) / 8 = 39, masked down to 38.
         if ((dataSet.BitsAllocated & 7) != 0)
-            total = ((long)dataSet.BasicExpandedFrameLengthInBits * dataSet.FrameCount + 15L) / 8L & -2L;
+            total = (dataSet.BasicExpandedFrameLengthInBits * dataSet.FrameCount + 15L) / 8L & -2L;
         else
             total = dataSet.NativeFrameLength * dataSet.FrameCount;
         if (total >= 4294967296L)
-            throw new DicomException((DataElementCodec)null, 706);
+            throw new DicomException(null, 706);
         return (uint)(total + 1L & -2L);
     }
 

@@ -26,7 +26,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 				this.ProcessFrameArrays(frames, dataSet);
 				return;
 			}
-			throw new DicomException((DataElementCodec)null, 503);
+			throw new DicomException(null, 503);
 		}
 		byte[] bytes = pixels as byte[];
 		if (bytes != null)
@@ -39,7 +39,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 				return;
 			}
 			int length = bytes.Length;
-			byte[] duplicate = DicomHelpers.CreateByteArray((long)length);
+			byte[] duplicate = DicomHelpers.CreateByteArray(length);
 			Array.Copy(bytes, duplicate, length);
 			this.ProcessTypedFrames<byte>(duplicate, dataSet);
 			return;
@@ -47,7 +47,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		byte[,] byteMatrix = pixels as byte[,];
 		if (byteMatrix != null)
 		{
-			byte[] flatBytes = DicomHelpers.CreateByteArray((long)byteMatrix.Length);
+			byte[] flatBytes = DicomHelpers.CreateByteArray(byteMatrix.Length);
 			uint position = 0u;
 			// The first index varies fastest, so the buffer is filled in column-major order rather
 			// than the row-major order of a C# array.
@@ -65,7 +65,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		byte[,,] byteCube = pixels as byte[,,];
 		if (byteCube != null)
 		{
-			byte[] flatBytes = DicomHelpers.CreateByteArray((long)byteCube.Length);
+			byte[] flatBytes = DicomHelpers.CreateByteArray(byteCube.Length);
 			uint position = 0u;
 			// For three dimensions the last index is the outermost and the first is the innermost,
 			// matching the two-dimensional case.
@@ -92,7 +92,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		ushort[,] wordMatrix = pixels as ushort[,];
 		if (wordMatrix != null)
 		{
-			ushort[] flatWords = DicomHelpers.CreateUShortArray((long)wordMatrix.Length);
+			ushort[] flatWords = DicomHelpers.CreateUShortArray(wordMatrix.Length);
 			uint position = 0u;
 			for (int i = wordMatrix.GetLowerBound(1); i <= wordMatrix.GetUpperBound(1); i++)
 			{
@@ -108,7 +108,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		ushort[,,] wordCube = pixels as ushort[,,];
 		if (wordCube != null)
 		{
-			ushort[] flatWords = DicomHelpers.CreateUShortArray((long)wordCube.Length);
+			ushort[] flatWords = DicomHelpers.CreateUShortArray(wordCube.Length);
 			uint position = 0u;
 			for (int k = wordCube.GetLowerBound(2); k <= wordCube.GetUpperBound(2); k++)
 			{
@@ -133,7 +133,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		uint[,] intMatrix = pixels as uint[,];
 		if (intMatrix != null)
 		{
-			uint[] flatInts = DicomHelpers.CreateUIntArray((long)intMatrix.Length);
+			uint[] flatInts = DicomHelpers.CreateUIntArray(intMatrix.Length);
 			uint position = 0u;
 			for (int i = intMatrix.GetLowerBound(1); i <= intMatrix.GetUpperBound(1); i++)
 			{
@@ -149,7 +149,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		uint[,,] intCube = pixels as uint[,,];
 		if (intCube != null)
 		{
-			uint[] flatInts = DicomHelpers.CreateUIntArray((long)intCube.Length);
+			uint[] flatInts = DicomHelpers.CreateUIntArray(intCube.Length);
 			uint position = 0u;
 			for (int k = intCube.GetLowerBound(2); k <= intCube.GetUpperBound(2); k++)
 			{
@@ -166,7 +166,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 			return;
 		}
 		// Only byte, ushort and uint arrays of rank 1 to 3, or an Array[] of frames, are accepted.
-		throw new DicomException((DataElementCodec)null, 26);
+		throw new DicomException(null, 26);
 	}
 
 	internal override bool TryGetFrame(int frame, out PixelData2 data, PixelRequest request, WelroVo.DicomDataSet dataSet)
@@ -188,7 +188,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		int elementSize = Marshal.SizeOf(typeof(T));
 		// The length check compares byte counts rounded up to even, because pixel data is padded
 		// to an even length; for example 3 frames of 5 bytes (15) match a 16-byte buffer.
-		bool matches = ((long)frameCount * expandedFrameLength + 1L & -2L) == (pixels.Length * elementSize + 1 & -2);
+		bool matches = (frameCount * expandedFrameLength + 1L & -2L) == (pixels.Length * elementSize + 1 & -2);
 		uint frameLength;
 		bool isNative;
 		if (matches)
@@ -200,7 +200,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		{
 			// The fallback accepts a buffer sized for all native frames, and the frames are then
 			// split by native length, after which ProcessUncompressed is called.
-			matches = ((long)frameCount * nativeFrameLength + 1L & -2L) == (pixels.Length * elementSize + 1 & -2);
+			matches = (frameCount * nativeFrameLength + 1L & -2L) == (pixels.Length * elementSize + 1 & -2);
 			frameLength = nativeFrameLength;
 			isNative = true;
 		}
@@ -224,8 +224,8 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 				// Each frame gets its own array of frameLength / elementSize elements; for example a
 				// 512-byte frame of ushort gives 256 elements, starting at element i * 256.
 				// The frame keeps the caller's element type, so short[] data read as ushort[] stays short[].
-				T[] frame = (T[])Array.CreateInstance(pixels.GetType().GetElementType(), (long)frameLength / elementSize);
-				DicomHelpers.CopyElements<T>(pixels, i * (long)frameLength / elementSize, frame, 0, (long)frameLength / elementSize);
+				T[] frame = (T[])Array.CreateInstance(pixels.GetType().GetElementType(), frameLength / elementSize);
+				DicomHelpers.CopyElements<T>(pixels, i * frameLength / elementSize, frame, 0, frameLength / elementSize);
 				this.ProcessFrame(frame, i, dataSet);
 			}
 		}
@@ -251,11 +251,11 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		{
 			// For 1-bit data the bit count is rounded up to whole bytes and then down to even; for
 			// example 100 bits over 1 frame give (100+15)/8 = 14 bytes.
-			expectedLength = (uint)(((long)dataSet.BasicExpandedFrameLengthInBits * frameCount + 15L) / 8L & -2L);
+			expectedLength = (uint)((dataSet.BasicExpandedFrameLengthInBits * frameCount + 15L) / 8L & -2L);
 		}
 		else
 		{
-			expectedLength = (uint)((long)frameLength * frameCount + 1L & -2L);
+			expectedLength = (uint)(frameLength * frameCount + 1L & -2L);
 		}
 		if (length < expectedLength)
 		{
@@ -266,7 +266,7 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 			{
 				throw new DicomException(502);
 			}
-			Logger.LogMessage((ILoggable)codec, LogLevel.L_WARN, "Pixel data appears short");
+			Logger.LogMessage(codec, LogLevel.L_WARN, "Pixel data appears short");
 			frameLength = length;
 			frameCount = 1;
 		}
@@ -293,29 +293,29 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 			Array frame;
 			if (dataSet.BitsAllocated <= 8)
 			{
-				frame = DicomHelpers.CreateArray<byte>((long)frameLength);
+				frame = DicomHelpers.CreateArray<byte>(frameLength);
 			}
 			else if (dataSet.BitsAllocated <= 16)
 			{
 				if (unsigned)
 				{
-					frame = DicomHelpers.CreateArray<ushort>((long)(frameLength / 2u));
+					frame = DicomHelpers.CreateArray<ushort>(frameLength / 2u);
 				}
 				else
 				{
-					frame = DicomHelpers.CreateArray<short>((long)(frameLength / 2u));
+					frame = DicomHelpers.CreateArray<short>(frameLength / 2u);
 				}
 			}
 			else if (unsigned)
 			{
-				frame = DicomHelpers.CreateArray<uint>((long)(frameLength / 4u));
+				frame = DicomHelpers.CreateArray<uint>(frameLength / 4u);
 			}
 			else
 			{
-				frame = DicomHelpers.CreateArray<int>((long)(frameLength / 4u));
+				frame = DicomHelpers.CreateArray<int>(frameLength / 4u);
 			}
 			int position = 0;
-			uint frameOffset = codec.isBigEndian ? (uint)this.GetFrameLength(dataSet) : 0u;
+			uint frameOffset = codec.isBigEndian ? this.GetFrameLength(dataSet) : 0u;
 			total += codec.WriteArray(mode, frame, ref position, frameLength, TagKind.Default2, frameOffset);
 			this.ProcessFrame(frame, i, dataSet);
 			AssociationWorker worker = codec as AssociationWorker;
@@ -331,9 +331,9 @@ internal abstract class PixelDataExtractor : UncompressedPixelData2, IImageRecei
 		}
 		// Bytes left beyond the frames, such as padding, are still read so that the stream stays
 		// aligned with the next element.
-		if ((long)frameLength * frameCount < (long)length)
+		if (frameLength * frameCount < length)
 		{
-			long remaining = (long)length - (long)frameLength * frameCount;
+			long remaining = length - frameLength * frameCount;
 			byte[] buffer = DicomHelpers.CreateArray<byte>(remaining);
 			int bufferPosition = 0;
 			total += codec.WriteArray(mode, buffer, ref bufferPosition, (uint)remaining, TagKind.Default2, 0u);

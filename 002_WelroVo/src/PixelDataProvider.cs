@@ -88,7 +88,7 @@ internal abstract class PixelDataProvider : IDisposable
     {
         uint total = 0;
         int position = 0;
-        ushort[] header = new ushort[4] { (ushort) 32736, (ushort) 16, (ushort) 20290, (ushort) 0 };
+        ushort[] header = new ushort[4] { 32736, 16, 20290, 0 };
         for (int index = 0; index < 2; ++index)
             total += codec.WriteArray(ScanMode.Small, header, ref position, 2U, TagKind.Default2, codec.isBigEndian ? 2U : 0U);
         if (codec.isEncapsulated)
@@ -166,7 +166,7 @@ internal abstract class PixelDataProvider : IDisposable
                 // The scaled output is unsigned (PixelRepresentation is set to 0), so padding
                 // becomes 0, or 2^BitsStored - 1 under MONOCHROME1, as for unsigned data.
                 ushort replacement = dataSet.EffectivePhotometricInterpretation == "MONOCHROME1"
-                    ? (ushort) (Math.Pow(2.0, (double) options.DataSet.BitsStored) - 1.0)
+                    ? (ushort) (Math.Pow(2.0, options.DataSet.BitsStored) - 1.0)
                     : (ushort) 0;
                 for (uint index = 0; index < count; ++index)
                 {
@@ -184,7 +184,7 @@ internal abstract class PixelDataProvider : IDisposable
                 // For MONOCHROME1 padding is set to the largest stored value, 2^BitsStored - 1
                 // (4095 for 12 bits), and otherwise to 0.
                 ushort replacement = dataSet.EffectivePhotometricInterpretation == "MONOCHROME1"
-                    ? (ushort) (Math.Pow(2.0, (double) options.DataSet.BitsStored) - 1.0)
+                    ? (ushort) (Math.Pow(2.0, options.DataSet.BitsStored) - 1.0)
                     : (ushort) 0;
                 for (uint index = 0; index < count; ++index)
                 {
@@ -305,7 +305,7 @@ internal abstract class PixelDataProvider : IDisposable
 
         uint total = 0U;
         bool shouldBe422 = dataSet.ShouldBe422;
-        Logger.LogDirectional((ILoggable) codec, ScanMode.Small, LogLevel.L_DEBUG, "Frame Length = " + frameLength.ToString());
+        Logger.LogDirectional(codec, ScanMode.Small, LogLevel.L_DEBUG, "Frame Length = " + frameLength.ToString());
         // Taken only when width, height, planes and bytes per sample are all odd and output is
         // big-endian; each frame then has an odd byte count, so frames cannot be swapped in 2-byte
         // units on their own and a byte is carried between neighbouring frames.
@@ -355,7 +355,7 @@ internal abstract class PixelDataProvider : IDisposable
 
         for (int frame = 0; frame < frameCount; ++frame)
         {
-            Logger.LogDirectional((ILoggable) codec, ScanMode.Small, LogLevel.L_DEBUG, string.Format("Starting to Transfer Frame {0}", (object) (frame + 1)));
+            Logger.LogDirectional(codec, ScanMode.Small, LogLevel.L_DEBUG, string.Format("Starting to Transfer Frame {0}", frame + 1));
             tasks[frame].Wait();
             using (PixelData2 pixels = tasks[frame].Result)
             {
@@ -374,7 +374,7 @@ internal abstract class PixelDataProvider : IDisposable
                     // even. Example: two 9-byte frames are written as 8 + 10 = 18 bytes.
                     if (frameLength % 2U > 0U && (frame + 1) % 2 == 1)
                     {
-                        byte[] head = DicomHelpers.CreateByteArray((long) (frameLength - 1U));
+                        byte[] head = DicomHelpers.CreateByteArray(frameLength - 1U);
                         DicomHelpers.CopyBytes(data, 0, head, 0, frameLength - 1U);
                         carry = (byte) data.GetValue((int) frameLength - 1);
                         total += codec.WriteArray(mode, head, ref position, frameLength - 1U, TagKind.Default2, this.GetPixelStride());
@@ -391,7 +391,7 @@ internal abstract class PixelDataProvider : IDisposable
                     }
                     else
                     {
-                        byte[] joined = DicomHelpers.CreateByteArray((long) (frameLength + 1U));
+                        byte[] joined = DicomHelpers.CreateByteArray(frameLength + 1U);
                         joined[0] = carry;
                         DicomHelpers.CopyBytes(data, 0, joined, 1, frameLength);
                         total += codec.WriteArray(mode, joined, ref position, frameLength + 1U, TagKind.Default2, this.GetPixelStride());
@@ -412,7 +412,7 @@ internal abstract class PixelDataProvider : IDisposable
         // The combined length is odd only when both the last frame length and the frame count are
         // odd (for example 3 frames of 9 bytes give 27); one zero byte then brings the value to an
         // even length.
-        if (!padded && ((long) frameLength & frameCount & 1L) > 0L)
+        if (!padded && (frameLength & frameCount & 1L) > 0L)
         {
             byte pad = 0;
             total += codec.WriteByte(mode, ref pad, TagKind.Default2);
@@ -473,7 +473,7 @@ internal abstract class PixelDataProvider : IDisposable
             }
         }
         if (Interlocked.Increment(ref packedCount) != dataSet.FrameCount)
-            return new PixelData2((Array) new byte[0], dataSet);
+            return new PixelData2(new byte[0], dataSet);
         return new PixelData2(buffer, dataSet);
     }
 
@@ -668,15 +668,15 @@ internal abstract class PixelDataProvider : IDisposable
         }
         // When the length is exactly one third of the expected size for 3 planes with
         // single-sample data, the image is re-labelled MONOCHROME2.
-        if (length == (uint) (dataSet.FrameCount * (long) dataSet.NativeFrameLength) / 3U && (dataSet.GetIntOrDefault(Keyword.SamplesPerPixel, 1) & 15) == 1 && dataSet.Planes == 3)
-            dataSet.Add(Keyword.PhotometricInterpretation, (object) "MONOCHROME2");
-        if (length < (uint) (dataSet.FrameCount * (long) dataSet.NativeFrameLength) && codec.GetNestingLevel() > 0 && DicomGlobal.GetRegWord("FailOnBadIcons", 0) == 0)
+        if (length == (uint) (dataSet.FrameCount * dataSet.NativeFrameLength) / 3U && (dataSet.GetIntOrDefault(Keyword.SamplesPerPixel, 1) & 15) == 1 && dataSet.Planes == 3)
+            dataSet.Add(Keyword.PhotometricInterpretation, "MONOCHROME2");
+        if (length < (uint) (dataSet.FrameCount * dataSet.NativeFrameLength) && codec.GetNestingLevel() > 0 && DicomGlobal.GetRegWord("FailOnBadIcons", 0) == 0)
             return new JpegFragmentReader((string) DicomUIDs.TransferSyntaxes.JPEGBaseline);
 
         bool fragmented = codec.isExplicitVr || length == uint.MaxValue;
         // A nested element that already holds every frame in full is read as native data, even
         // when it is explicit VR.
-        if (codec.GetNestingLevel() > 0 && length != uint.MaxValue && (long) length >= (long) dataSet.NativeFrameLength * dataSet.FrameCount)
+        if (codec.GetNestingLevel() > 0 && length != uint.MaxValue && length >= dataSet.NativeFrameLength * dataSet.FrameCount)
             fragmented = false;
         if (dataSet.HasValidBitsAllocated() && !fragmented)
             return new UncompressedPixelData();
@@ -718,7 +718,7 @@ internal abstract class PixelDataProvider : IDisposable
     {
     }
 
-    internal static PixelDataProvider CreateWrapper(PixelDataProvider inner, DicomDataSet dataSet, string photometricInterpretation, string transferSyntax) => DicomHelpers.IsNonNativeSyntax(transferSyntax) ? (PixelDataProvider) new PixelDataTranscoder(inner, dataSet, photometricInterpretation, transferSyntax) : (PixelDataProvider) new PixelDataWrapper(inner, dataSet, photometricInterpretation);
+    internal static PixelDataProvider CreateWrapper(PixelDataProvider inner, DicomDataSet dataSet, string photometricInterpretation, string transferSyntax) => DicomHelpers.IsNonNativeSyntax(transferSyntax) ? new PixelDataTranscoder(inner, dataSet, photometricInterpretation, transferSyntax) : new PixelDataWrapper(inner, dataSet, photometricInterpretation);
 
     internal class FrameOptions
     {

@@ -308,7 +308,7 @@ internal class PixelDataTranscoder : FragmentedFrames, PixelDataProvider.IFrameO
 		{
 			bytes = DecodeMixedWidth(frame + 1, source, null, true).Bytes;
 			pixelsPerPlane = header.Size.Width * header.Size.Height;
-			pixelBytes = DicomHelpers.CreateByteArray((long)(pixelsPerPlane * 3));
+			pixelBytes = DicomHelpers.CreateByteArray(pixelsPerPlane * 3);
 
 			for (i = 0; i < pixelsPerPlane; i++)
 			{
@@ -320,7 +320,7 @@ internal class PixelDataTranscoder : FragmentedFrames, PixelDataProvider.IFrameO
 		}
 		else
 		{
-			using (PixelData2 pixels = DecodeFrame(frame + 1, source, (PixelRequest)null, parallel))
+			using (PixelData2 pixels = DecodeFrame(frame + 1, source, null, parallel))
 			{
 				scaled = pixels.Pixels.Clone() as Array;
 			}
@@ -357,7 +357,7 @@ internal class PixelDataTranscoder : FragmentedFrames, PixelDataProvider.IFrameO
 			if ((propDataset.Length & 1L) > 0L)
 			{
 				propDataset.Position = propDataset.Length;
-				propDataset.WriteByte((byte)0);
+				propDataset.WriteByte(0);
 			}
 			propDataset.Position = 0L;
 		}

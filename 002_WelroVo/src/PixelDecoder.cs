@@ -112,8 +112,8 @@ internal abstract class PixelDecoder
 		int startRow = Resolution.CeilDiv(coder.Layout.GetTileEndX(0), scale);
 		int endRow = Resolution.CeilDiv(coder.Layout.GetTileEndY(0), scale);
 		uint bytesPerSample = (uint)((args.BitsAllocated + 7) / 8);
-		int columns = Resolution.CeilDivLong((long)coder.Layout.width, scale) - Resolution.CeilDivLong((long)coder.Layout.originX, scale);
-		int rows = Resolution.CeilDivLong((long)coder.Layout.height, scale) - Resolution.CeilDivLong((long)coder.Layout.blockOriginX, scale);
+		int columns = Resolution.CeilDivLong(coder.Layout.width, scale) - Resolution.CeilDivLong(coder.Layout.originX, scale);
+		int rows = Resolution.CeilDivLong(coder.Layout.height, scale) - Resolution.CeilDivLong(coder.Layout.blockOriginX, scale);
 		int lumaBits = coder.Layout.GetBitDepth(0);
 		int cbBits = args.BitsStored;
 		int crBits = args.BitsStored;
@@ -163,10 +163,10 @@ internal abstract class PixelDecoder
 				return;
 			}
 			int[,] samples = coder.Coefficients[0][level][0];
-			uint firstColumn = (uint)((long)coder.Layout.originX / scale);
-			uint lastColumn = (uint)((long)coder.Layout.width / scale);
-			uint firstRow = (uint)((long)coder.Layout.blockOriginX / scale);
-			uint lastRow = (uint)((long)coder.Layout.height / scale);
+			uint firstColumn = (uint)(coder.Layout.originX / scale);
+			uint lastColumn = (uint)(coder.Layout.width / scale);
+			uint firstRow = (uint)(coder.Layout.blockOriginX / scale);
+			uint lastRow = (uint)(coder.Layout.height / scale);
 			int originX = coder.Layout.GetTileOriginX(0);
 			int originY = coder.Layout.GetTileEndX(0);
 			// With unit subsampling the division by the step is skipped; both loops give the same
@@ -179,13 +179,13 @@ internal abstract class PixelDecoder
 					{
 						// The destination is row-major, so a pixel's offset is y times the row
 						// width plus x.
-						int rowStart = (int)((long)y * columns);
-						int value = samples[(long)x - originX, (long)y - originY] + offset;
+						int rowStart = (int)(y * columns);
+						int value = samples[x - originX, y - originY] + offset;
 						if (value > maxValue)
 							value = maxValue;
 						if (value < minValue)
 							value = minValue;
-						pixels[rowStart + (long)x] = (byte)value;
+						pixels[rowStart + x] = (byte)value;
 					}
 				}
 				return;
@@ -194,15 +194,15 @@ internal abstract class PixelDecoder
 			{
 				for (uint y = firstRow; y < lastRow; y++)
 				{
-					int rowStart = (int)((long)y * columns);
+					int rowStart = (int)(y * columns);
 					// Subsampled components are indexed by dividing the image position by the
 					// step, so neighbouring pixels repeat one sample.
-					int value = samples[((long)x - originX) / xStep, ((long)y - originY) / yStep] + offset;
+					int value = samples[(x - originX) / xStep, (y - originY) / yStep] + offset;
 					if (value > maxValue)
 						value = maxValue;
 					if (value < minValue)
 						value = minValue;
-					pixels[rowStart + (long)x] = (byte)value;
+					pixels[rowStart + x] = (byte)value;
 				}
 			}
 			return;

@@ -329,7 +329,7 @@ internal class PixelWindow
         CopyRange(values, i, end);
         FirstIndex = 0;
         LastIndex = end;
-        MaxValue = (double)((1 << bits) - 1);
+        MaxValue = (1 << bits) - 1;
         MinValue = 0.0;
         lowEndpointIndex = 0;
         highEndpointIndex = end;
@@ -486,7 +486,7 @@ internal class PixelWindow
         {
             for (uint index = 0; index < count; index++)
             {
-                int sourceIndex = (int)(((long)index + FirstIndex) * Scale + Intercept) - other.FirstIndex;
+                int sourceIndex = (int)((index + FirstIndex) * Scale + Intercept) - other.FirstIndex;
 
                 if (sourceIndex < 0)
                 {
@@ -651,7 +651,7 @@ internal class PixelWindow
 
         for (uint index = 0; index <= LastIndex - FirstIndex; index++)
         {
-            Pixels[(int)index] = (int)((uint)((((long)index + FirstIndex) << fieldShift) & mask) >> valueShift);
+            Pixels[(int)index] = (int)((uint)(((index + FirstIndex) << fieldShift) & mask) >> valueShift);
         }
 
         lowEndpointIndex = 0;

@@ -84,7 +84,7 @@ internal class PyramidLevel
       if (!this.coarser.Marked[x / 2, y / 2])
       {
         this.coarser.Marked[x / 2, y / 2] = true;
-        this.coder.WriteBitToBuffer((byte) 1);
+        this.coder.WriteBitToBuffer(1);
       }
     }
     // Each 0 bit raises the value by one, never past this cell's bound and only until it exceeds
@@ -92,12 +92,12 @@ internal class PyramidLevel
     while (this.Values[x, y] < this.Bounds[x, y] && this.Values[x, y] <= threshold)
     {
       ++this.Values[x, y];
-      this.coder.WriteBitToBuffer((byte) 0);
+      this.coder.WriteBitToBuffer(0);
     }
     if (this.Values[x, y] > threshold)
       return true;
     // A 1 bit marks the value as final, after which only the bound is compared.
-    this.coder.WriteBitToBuffer((byte) 1);
+    this.coder.WriteBitToBuffer(1);
     this.Marked[x, y] = true;
     return false;
   }
@@ -109,7 +109,7 @@ internal class PyramidLevel
     level.Height = height;
     level.Values = new int[width, height];
     level.Marked = new bool[width, height];
-    level.Bounds = (int[,]) null;
+    level.Bounds = null;
     level.Filled = new bool[width, height];
     // The single top cell starts filled at zero, so decoding has a known base.
     if (width <= 1 && height <= 1)
@@ -130,7 +130,7 @@ internal class PyramidLevel
         this.Filled[x, y] = true;
       }
       ref int cell = ref this.Values[x, y];
-      cell += this.coder.CountMatchingBits((byte) 1);
+      cell += this.coder.CountMatchingBits(1);
       this.Marked[x, y] = true;
     }
     return this.Values[x, y];

@@ -33,9 +33,9 @@ internal class RawPixelData : PixelDataExtractor {
         // Frame numbers are 1-based here, so frame 1 starts at element 0; length is already in
         // elements, e.g. a 1000-byte ushort frame gives 500 elements and frame 3 starts at 1000.
         if (buffer is short[]) {
-            Buffer.BlockCopy(buffer, (int)((frame - 1) * (long)length * 2L), buffers.GetArray(), 0, (int)(length * 2u));
+            Buffer.BlockCopy(buffer, (int)((frame - 1) * length * 2L), buffers.GetArray(), 0, (int)(length * 2u));
         } else {
-            Array.Copy(buffer, (frame - 1) * length, buffers.GetArray(), 0L, (long)length);
+            Array.Copy(buffer, (frame - 1) * length, buffers.GetArray(), 0L, length);
         }
         return new PixelData2(buffers, dataSet);
     }
@@ -46,7 +46,7 @@ internal class RawPixelData : PixelDataExtractor {
             ProcessFrames(dataSet.FrameCount, dataSet);
             // Total native bytes rounded up to even, e.g. 3 frames of 101 bytes give 303, written
             // as 304.
-            uint length = (uint)((long)dataSet.NativeFrameLength * dataSet.FrameCount + 1L & -2L);
+            uint length = (uint)(dataSet.NativeFrameLength * dataSet.FrameCount + 1L & -2L);
             return codec.WriteArray(mode, buffer, ref offset, length, TagKind.Default2, GetPixelStride());
         }
         return base.ReadFrame(codec, mode, dataSet, valueLength);
@@ -71,10 +71,10 @@ internal class RawPixelData : PixelDataExtractor {
             buffer = DicomGlobal.GetPixelBuffer<byte>(sampleCount + 1u & -2L);
             break;
         case 2:
-            buffer = DicomGlobal.GetPixelBuffer<ushort>((long)sampleCount);
+            buffer = DicomGlobal.GetPixelBuffer<ushort>(sampleCount);
             break;
         case 4:
-            buffer = DicomGlobal.GetPixelBuffer<uint>((long)sampleCount);
+            buffer = DicomGlobal.GetPixelBuffer<uint>(sampleCount);
             break;
         }
     }
@@ -85,7 +85,7 @@ internal class RawPixelData : PixelDataExtractor {
         }
         // Offsets are in bytes because BlockCopy ignores element type; frameIndex here is 0-based,
         // unlike CreateFrame.
-        Buffer.BlockCopy(frameData, 0, buffer, (int)(frameIndex * (long)dataSet.NativeFrameLength), (int)dataSet.NativeFrameLength);
+        Buffer.BlockCopy(frameData, 0, buffer, (int)(frameIndex * dataSet.NativeFrameLength), (int)dataSet.NativeFrameLength);
     }
 
     protected override void ProcessUncompressed(DicomDataSet dataSet) {
@@ -114,10 +114,10 @@ internal class RawPixelData : PixelDataExtractor {
         int elementSize = Marshal.SizeOf(typeof(T));
         // Frames times expanded frame bytes divided by element size, e.g. 2 frames of 512 bytes as
         // ushort need 512 elements.
-        uint required = (uint)(frameCount * (long)frameLength / elementSize);
+        uint required = (uint)(frameCount * frameLength / elementSize);
         // A large enough array is kept by reference, not copied, so later changes to data show
         // through.
-        if (data.Length >= (long)required) {
+        if (data.Length >= required) {
             buffer = data;
             return;
         }
@@ -130,6 +130,6 @@ internal class RawPixelData : PixelDataExtractor {
             return 0L;
         }
         // Counts whole frames held, not bytes; zero when nothing has been loaded.
-        return (long)Buffer.ByteLength(data) / (long)dataSet.ExpandedFrameLength;
+        return Buffer.ByteLength(data) / dataSet.ExpandedFrameLength;
     }
 }

@@ -26,7 +26,7 @@ internal class RegionSlice
     {
         this.Rows = new int[count][];
         this.Visited = new bool[count];
-        this.Sums = DicomHelpers.CreateIntArray((long)count);
+        this.Sums = DicomHelpers.CreateIntArray(count);
         this.Done = new bool[count];
         this.Zoom = zoom;
         this.Layer = layer;

@@ -576,7 +576,7 @@ internal class Resolution : ICloneable, IDisposable
     {
         int maxLevels = 0;
         for (int c = 0; c < geometry.ComponentCount; c++)
-            maxLevels = Math.Max(maxLevels, (int)Bands[c].DecompositionLevels);
+            maxLevels = Math.Max(maxLevels, Bands[c].DecompositionLevels);
         CodeBlocks = new CodeBlock[maxLevels + 1, geometry.ComponentCount][];
         for (int i = 0; i < geometry.ComponentCount; i++)
         {
@@ -595,7 +595,7 @@ internal class Resolution : ICloneable, IDisposable
                     // components. For example, with 2x2 tiles, 3 components, tile 1, component 2
                     // and counter 5, the id is 1 + (2 + 5 * 3) * 4 = 69. TileIndex stays below the
                     // tile count, so distinct tiles do not collide.
-                    int id = (int)(TileIndex + (i + counter++ * coder.ComponentCount) * (long)coder.Layout.TileCountX * coder.Layout.TileCountY);
+                    int id = (int)(TileIndex + (i + counter++ * coder.ComponentCount) * coder.Layout.TileCountX * coder.Layout.TileCountY);
                     block.Id = id;
                     // The dictionary is filled only in this mode. Dictionary.Add throws on a
                     // repeated id, so running BuildCodeBlocks twice on the same instance in this

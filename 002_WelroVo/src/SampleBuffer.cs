@@ -32,7 +32,7 @@ internal class SampleBuffer
 		LastIndex = lastIndex;
 		FirstIndex = firstIndex;
 
-		Values = DicomHelpers.CreateIntArray((long)(lastIndex - firstIndex + 1));
+		Values = DicomHelpers.CreateIntArray(lastIndex - firstIndex + 1);
 
 		if (source != null)
 		{
@@ -68,7 +68,7 @@ internal class SampleBuffer
 		{
 			// Each entry is divided by Maximum, so a table whose largest value is 0 gives NaN or
 			// infinity, and signed entries stored as large ushort values can exceed 1.
-			returnData[i] = (float)Values[i] / (float)Maximum;
+			returnData[i] = Values[i] / (float)Maximum;
 		}
 
 		return returnData;

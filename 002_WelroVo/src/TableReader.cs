@@ -30,8 +30,8 @@ internal class TableReader
 		// Arrays are allocated only in Read mode, so other modes need them already filled.
 		if (mode == BitPlaneCoder.ProcessingMode.Read)
 		{
-			firstEntries = DicomHelpers.CreateUShortArray((long)pairCount);
-			secondEntries = DicomHelpers.CreateUShortArray((long)pairCount);
+			firstEntries = DicomHelpers.CreateUShortArray(pairCount);
+			secondEntries = DicomHelpers.CreateUShortArray(pairCount);
 		}
 		for (int pair = 0; pair < pairCount; pair++)
 		{

@@ -38,12 +38,12 @@ internal class TileDataCodec
         // Arrays are allocated only when reading; writing expects them already sized to count.
         if (mode == BitPlaneCoder.ProcessingMode.Read)
         {
-            this.Marks = DicomHelpers.CreateByteArray((long)count);
-            this.Attributes = DicomHelpers.CreateUShortArray((long)count);
-            this.Offsets = DicomHelpers.CreateUShortArray((long)count);
-            this.Extras = DicomHelpers.CreateByteArray((long)count);
-            this.Tiles = DicomHelpers.CreateUShortArray((long)count);
-            this.Bytes = DicomHelpers.CreateByteArray((long)count);
+            this.Marks = DicomHelpers.CreateByteArray(count);
+            this.Attributes = DicomHelpers.CreateUShortArray(count);
+            this.Offsets = DicomHelpers.CreateUShortArray(count);
+            this.Extras = DicomHelpers.CreateByteArray(count);
+            this.Tiles = DicomHelpers.CreateUShortArray(count);
+            this.Bytes = DicomHelpers.CreateByteArray(count);
         }
         // Field order inside each entry is fixed by the segment layout and must match on both read
         // and write.

@@ -131,6 +131,6 @@ class TrellisBlock
         PrevAlternatives = PyramidLevel.Create(Width, Height, cursors, coder);
         // Visited marks are cleared only after both pyramids are built from this pass.
         if (reset && Visited != null)
-            System.Array.Clear((System.Array)Visited, 0, Width * Height);
+            System.Array.Clear(Visited, 0, Width * Height);
     }
 }

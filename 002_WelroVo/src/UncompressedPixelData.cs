@@ -13,7 +13,7 @@ internal class UncompressedPixelData : PixelDataExtractor
         return codec.WriteArray(mode, pixelData, ref offset, GetFrameOffset(dataSet, codec.transferSyntaxUid), TagKind.Default2, GetPixelStride());
     }
 
-    internal override uint GetFrameOffset(DicomDataSet dataSet, string transferSyntax) => (uint)(((long)dataSet.BasicExpandedFrameLengthInBits * dataSet.FrameCount + 15) / 8 & ~1L);
+    internal override uint GetFrameOffset(DicomDataSet dataSet, string transferSyntax) => (uint)((dataSet.BasicExpandedFrameLengthInBits * dataSet.FrameCount + 15) / 8 & ~1L);
 
     internal override uint ReadFrame(DataElementCodec codec, ScanMode mode, DicomDataSet dataSet, uint length)
     {
@@ -43,7 +43,7 @@ internal class UncompressedPixelData : PixelDataExtractor
         {
             ProcessFrames(frameCount, dataSet);
             pixelData = DicomHelpers.CreateArray<byte>(length);
-            num += codec.WriteArray(mode, pixelData, ref offset, expected, TagKind.Default2, codec.isBigEndian ? (uint)GetFrameLength(dataSet) : 0u);
+            num += codec.WriteArray(mode, pixelData, ref offset, expected, TagKind.Default2, codec.isBigEndian ? GetFrameLength(dataSet) : 0u);
             if (expected < length)
             {
                 byte[] padding = DicomHelpers.CreateArray<byte>(length - expected);

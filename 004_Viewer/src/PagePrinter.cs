@@ -268,12 +268,12 @@ internal partial class PagePrinter
     {
         int x;
         int y;
-        float sourceWidth = (float)width;
+        float sourceWidth = width;
         // A uniform scale of min(areaW/w, areaH/h) keeps the aspect ratio; 1000x500 into 800x800
         // gives 0.8, so 800x400. A zero width or height gives infinite ratios.
-        float ratioX = ((float)areaWidth) / sourceWidth;
-        float sourceHeight = (float)height;
-        float ratioY = ((float)areaHeight) / sourceHeight;
+        float ratioX = areaWidth / sourceWidth;
+        float sourceHeight = height;
+        float ratioY = areaHeight / sourceHeight;
         float scale = ratioX;
         if (ratioY < ratioX)
         {
@@ -326,10 +326,10 @@ internal partial class PagePrinter
     {
         int x;
         int y;
-        float sourceWidth = (float)width;
-        float ratioX = ((float)areaWidth) / sourceWidth;
-        float sourceHeight = (float)height;
-        float ratioY = ((float)areaHeight) / sourceHeight;
+        float sourceWidth = width;
+        float ratioX = areaWidth / sourceWidth;
+        float sourceHeight = height;
+        float ratioY = areaHeight / sourceHeight;
         float scale = ratioX;
         if (ratioY < ratioX)
         {

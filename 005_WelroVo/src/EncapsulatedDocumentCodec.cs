@@ -18,7 +18,7 @@ internal class EncapsulatedDocumentCodec : IImporter, ICodecBase, IExporter
 			&& args.DataSet.SOPClass != WelroVo.DicomUIDs.SOPClasses.EncapsulatedSTL
 			&& !args.DataSet[Keyword.EncapsulatedDocument].Exists)
 		{
-			throw new DicomException((DataElementCodec)null, UnsupportedDocumentMessage);
+			throw new DicomException(null, UnsupportedDocumentMessage);
 		}
 		// Writes the stored document bytes unchanged, with no header or wrapping.
 		byte[] document = (byte[])args.DataSet[Keyword.EncapsulatedDocument].RawData;

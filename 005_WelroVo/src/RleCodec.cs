@@ -84,7 +84,7 @@ class RleCodec : SimpleCodec
         else
         {
             stride = sizebytes;
-            planeStride = (uint)(w * h * (long)sizebytes);
+            planeStride = (uint)(w * h * sizebytes);
         }
 
         for (uint plane = 0; plane < args.Planes; plane++)
@@ -307,7 +307,7 @@ class RleCodec : SimpleCodec
         }
 
         // The header must hold the count and one 32-bit offset per segment.
-        if ((long)encoded.Length < ((long)numSeg + 1) * 4)
+        if (encoded.Length < ((long)numSeg + 1) * 4)
             throw new DicomException(61);
 
         sizebytes *= numBytes;

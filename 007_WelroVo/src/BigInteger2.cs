@@ -521,22 +521,22 @@ internal class BigInteger2 : IComparable
 
 	public static BigInteger2 FromByte(byte value)
 	{
-		return new BigInteger2((int)value);
+		return new BigInteger2(value);
 	}
 
 	public static BigInteger2 FromSByte(sbyte value)
 	{
-		return new BigInteger2((int)value);
+		return new BigInteger2(value);
 	}
 
 	public static BigInteger2 FromInt16(short value)
 	{
-		return new BigInteger2((int)value);
+		return new BigInteger2(value);
 	}
 
 	public static BigInteger2 FromUInt16(ushort value)
 	{
-		return new BigInteger2((int)value);
+		return new BigInteger2(value);
 	}
 
 	public static BigInteger2 FromInt32(int value)
@@ -759,7 +759,7 @@ internal class BigInteger2 : IComparable
 	public static BigInteger2 AddSigned(BigInteger2 left, BigInteger2 right)
 	{
 		if (left.sign == right.sign)
-			return new BigInteger2((int)left.sign, AddWords(left.data, left.DataLength, right.data, right.DataLength));
+			return new BigInteger2(left.sign, AddWords(left.data, left.DataLength, right.data, right.DataLength));
 		return SubtractSigned(left, Opposite(right));
 	}
 
@@ -862,7 +862,7 @@ internal class BigInteger2 : IComparable
 		if (count == DataLength)
 			return this;
 		// Shares the array but caps the cached length, so only the lowest words are read.
-		return new BigInteger2((int)sign, data) { cachedLength = count };
+		return new BigInteger2(sign, data) { cachedLength = count };
 	}
 
 	public static BigInteger2 Quotient(BigInteger2 dividend, BigInteger2 divisor)
@@ -1019,7 +1019,7 @@ internal class BigInteger2 : IComparable
 			for (int i = 0; i < divisorLength; i++)
 			{
 				ulong product = v[i] * estimate;
-				difference = (long)u[i + j] - (long)(uint)product - borrow;
+				difference = u[i + j] - (long)(uint)product - borrow;
 				u[i + j] = (uint)difference;
 				product >>= 32;
 				difference >>= 32;
@@ -1057,7 +1057,7 @@ internal class BigInteger2 : IComparable
 		DivideWords(dividendWords, divisor.data == null ? EmptyWords : divisor.data, out quotientWords, out remainderWords);
 		// The remainder takes the dividend's sign and the quotient takes the product of the signs,
 		// so division truncates toward zero.
-		remainder = new BigInteger2((int)dividend.sign, remainderWords);
+		remainder = new BigInteger2(dividend.sign, remainderWords);
 		return new BigInteger2(dividend.sign * divisor.sign, quotientWords);
 	}
 
@@ -1091,7 +1091,7 @@ internal class BigInteger2 : IComparable
 			for (int i = 0; i < length; i++)
 				result[i + wordShift] = source[i];
 		}
-		return new BigInteger2((int)value.sign, result);
+		return new BigInteger2(value.sign, result);
 	}
 
 	internal static BigInteger2 ShiftRight(BigInteger2 value, int shift)
@@ -1126,12 +1126,12 @@ internal class BigInteger2 : IComparable
 			for (int i = length - 1; i >= wordShift; i--)
 				result[i - wordShift] = source[i];
 		}
-		return new BigInteger2((int)value.sign, result);
+		return new BigInteger2(value.sign, result);
 	}
 
 	public static BigInteger2 Parse(string s)
 	{
-		return Parse(s, (IFormatProvider)CultureInfo.CurrentCulture);
+		return Parse(s, CultureInfo.CurrentCulture);
 	}
 
 	public static BigInteger2 Parse(string s, IFormatProvider provider)
@@ -1141,7 +1141,7 @@ internal class BigInteger2 : IComparable
 
 	public static BigInteger2 Parse(string s, NumberStyles style)
 	{
-		return Parse(s, style, (IFormatProvider)CultureInfo.CurrentCulture);
+		return Parse(s, style, CultureInfo.CurrentCulture);
 	}
 
 	public static BigInteger2 Parse(string s, NumberStyles style, IFormatProvider provider)

@@ -178,7 +178,7 @@ internal abstract class JpegCodec {
 		ushort offset = length;
 		long start = stream.Position;
 		byte[] segment = new byte[length];
-		stream.Read(segment, 0, (int)length);
+		stream.Read(segment, 0, length);
 		for (ushort i = 0; i < length; i = (ushort)(i + 1))
 		{
 			if (segment[i] != 255)
@@ -682,7 +682,7 @@ internal abstract class JpegCodec {
 
 	protected void PutBits(ushort value, byte count)
 	{
-		BitBuffer = BitBuffer | (((uint)value & (uint)HuffmanTable.Masks[count]) << (32 - BitCount - count));
+		BitBuffer = BitBuffer | ((value & (uint)HuffmanTable.Masks[count]) << (32 - BitCount - count));
 		BitCount = BitCount + count;
 		while (BitCount >= 8)
 		{
@@ -699,7 +699,7 @@ internal abstract class JpegCodec {
 
 	protected void PutCodeBits (ushort value, byte count)
 	{
-		BitBuffer = BitBuffer | (((uint)value & (uint)HuffmanTable.Limits[(int)count]) << (32 - BitCount - count));
+		BitBuffer = BitBuffer | ((value & (uint)HuffmanTable.Limits[count]) << (32 - BitCount - count));
 		BitCount = BitCount + count;
 		while (true)
 		{
@@ -952,7 +952,7 @@ internal abstract class JpegCodec {
 
 	protected void WriteEndMarker (bool padToEven)
 	{
-		if (padToEven && this.Output.BaseStream.CanSeek && (this.Output.BaseStream.Position & (long)1) == (long)1)
+		if (padToEven && this.Output.BaseStream.CanSeek && (this.Output.BaseStream.Position & 1) == 1)
 		{
 			WriteByte (255);
 		}

@@ -47,7 +47,7 @@ internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs
         Array.Copy(data, p, frame, 2, frame.Length - 2);
         args.LossyType = "ISO_10918_1";
         j = new LossyJpegCodec(new MemoryStream(frame), null, args.DataSet.EffectivePhotometricInterpretation, new ReadBehaviours());
-        ((JpegCodec)j).ReadSegments(true);
+        j.ReadSegments(true);
 
         // Only baseline and extended frames are embedded as is unless progressive import is
         // allowed by setting; returning false leaves the file to be decompressed instead.
@@ -115,13 +115,13 @@ internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs
                 // back byte-for-byte after decoding.
                 ushort[] args2 = DicomUtilities.AllocateUShorts(data.Length / 2);
                 LossyJpegCodec jp = new LossyJpegCodec(args.SourceStream, args2, args.DataSet.EffectivePhotometricInterpretation, args.ReadBehaviour);
-                ((JpegCodec)jp).ReadSegments(false);
+                jp.ReadSegments(false);
                 Buffer.BlockCopy(args2, 0, data, 0, data.Length);
             }
             else
             {
                 LossyJpegCodec jp = new LossyJpegCodec(args.SourceStream, data, args.DataSet.EffectivePhotometricInterpretation, args.ReadBehaviour);
-                ((JpegCodec)jp).ReadSegments(false);
+                jp.ReadSegments(false);
             }
             return;
         }
@@ -129,7 +129,7 @@ internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs
         if (WelroVo.DicomCodecs.JpegLossy.DecompressionType == default || args.DataSet.EffectivePhotometricInterpretation == "RGB")
         {
             LossyJpegCodec jp = new LossyJpegCodec(args.SourceStream, data, args.DataSet.EffectivePhotometricInterpretation, args.ReadBehaviour);
-            reconfigured = ((JpegCodec)jp).ReadSegments(false);
+            reconfigured = jp.ReadSegments(false);
         }
 
         // When the JPEG codec was not used or did not reconfigure the output, the frame is decoded
@@ -233,7 +233,7 @@ internal class JpegCodec2 : WelroVo.DicomCodecs.SimpleCodec, WelroVo.DicomCodecs
             jp = new LossyJpegCodec(da16, args.DestinationStream, args.WriteBehaviour);
         }
 
-        ((JpegCodec)jp).LoadDataSet(args.DataSet);
+        jp.LoadDataSet(args.DataSet);
         jp.Baseline = args.OutputTransferSyntax == DicomUIDs.TransferSyntaxes.JPEGBaseline;
         jp.SingleComponent = jp.Baseline ? false : jp.ComponentCount == 1;
 

@@ -174,7 +174,7 @@ internal class JpegLSCodec : JpegCodec
         }
         else
         {
-            throw new DicomException(558, (long)SpectralEnd);
+            throw new DicomException(558, SpectralEnd);
         }
 
         if (!naturalOrder)
@@ -243,7 +243,7 @@ internal class JpegLSCodec : JpegCodec
                 {
                     Input.Position -= 2;
                     if (BitShift > 24)
-                        throw new DicomException((DataElementCodec)null, 723);
+                        throw new DicomException(null, 723);
                     return;
                 }
                 else
@@ -653,7 +653,7 @@ internal class JpegLSCodec : JpegCodec
                             while (ReadBits(1) == 1)
                             {
                                 uint runSize = 1u << RunBits[this.runIndex];
-                                uint count = (uint)Math.Min((long)runSize, componentWidth - position + 1L);
+                                uint count = (uint)Math.Min(runSize, componentWidth - position + 1L);
                                 for (int index = 0; index < count; index++)
                                 {
                                     current[position++] = (ushort)ra;
@@ -671,7 +671,7 @@ internal class JpegLSCodec : JpegCodec
                             if (lineComplete)
                                 continue;
                             uint remainder = ReadBits(RunBits[this.runIndex]);
-                            remainder = (uint)Math.Min((long)remainder, componentWidth - position);
+                            remainder = (uint)Math.Min(remainder, componentWidth - position);
                             for (int index = 0; index < remainder; index++)
                             {
                                 current[position++] = (ushort)ra;
@@ -923,7 +923,7 @@ internal class JpegLSCodec : JpegCodec
                     while (ReadBits(1) == 1)
                     {
                         uint runSize = 1u << RunBits[this.runIndex];
-                        uint count = (uint)Math.Min((long)runSize, width - position + 1L);
+                        uint count = (uint)Math.Min(runSize, width - position + 1L);
                         for (int index = 0; index < count * components; index++)
                         {
                             current[position * components + index] = current[position * components + index - components];
@@ -942,7 +942,7 @@ internal class JpegLSCodec : JpegCodec
                     if (lineComplete)
                         continue;
                     uint remainder = ReadBits(RunBits[this.runIndex]);
-                    remainder = (uint)Math.Min((long)remainder, width - position);
+                    remainder = (uint)Math.Min(remainder, width - position);
                     for (int index = 0; index < remainder * components; index++)
                         current[position * components + index] = current[(position - 1) * components + index];
                     position += remainder;
@@ -1109,7 +1109,7 @@ internal class JpegLSCodec : JpegCodec
                     position++;
                 }
             }
-            Array.Copy(current, (long)components, output, (long)(row * this.Width * components), (long)(this.Width * components));
+            Array.Copy(current, components, output, row * this.Width * components, this.Width * components);
             ushort[] swap = previous;
             previous = current;
             current = swap;
@@ -1172,7 +1172,7 @@ internal class JpegLSCodec : JpegCodec
                     while (ReadBits(1) == 1)
                     {
                         uint runSize = 1u << RunBits[this.runIndex];
-                        uint count = (uint)Math.Min((long)runSize, width - position + 1L);
+                        uint count = (uint)Math.Min(runSize, width - position + 1L);
                         for (int index = 0; index < count; index++)
                         {
                             current[position++] = (ushort)ra;
@@ -1190,7 +1190,7 @@ internal class JpegLSCodec : JpegCodec
                     if (lineComplete)
                         continue;
                     uint remainder = ReadBits(RunBits[this.runIndex]);
-                    remainder = (uint)Math.Min((long)remainder, width - position);
+                    remainder = (uint)Math.Min(remainder, width - position);
                     for (int index = 0; index < remainder; index++)
                     {
                         current[position++] = (ushort)ra;
@@ -1359,7 +1359,7 @@ internal class JpegLSCodec : JpegCodec
                     current[position++] = (ushort)reconstructed;
                 }
             }
-            Array.Copy(current, 1L, output, (long)(row * this.Width), (long)this.Width);
+            Array.Copy(current, 1L, output, row * this.Width, this.Width);
             ushort[] swap = previous;
             previous = current;
             current = swap;
@@ -1422,7 +1422,7 @@ internal class JpegLSCodec : JpegCodec
                     while (ReadBits(1) == 1)
                     {
                         uint runSize = 1u << RunBits[this.runIndex];
-                        uint count = (uint)Math.Min((long)runSize, width - position + 1L);
+                        uint count = (uint)Math.Min(runSize, width - position + 1L);
                         for (int index = 0; index < count; index++)
                         {
                             current[position++] = (ushort)ra;
@@ -1440,7 +1440,7 @@ internal class JpegLSCodec : JpegCodec
                     if (lineComplete)
                         continue;
                     uint remainder = ReadBits(RunBits[this.runIndex]);
-                    remainder = (uint)Math.Min((long)remainder, width - position);
+                    remainder = (uint)Math.Min(remainder, width - position);
                     for (int index = 0; index < remainder; index++)
                     {
                         current[position++] = (ushort)ra;
@@ -1584,7 +1584,7 @@ internal class JpegLSCodec : JpegCodec
                     current[position++] = (ushort)reconstructed;
                 }
             }
-            Array.Copy(current, 1L, output, (long)(row * this.Width), (long)this.Width);
+            Array.Copy(current, 1L, output, row * this.Width, this.Width);
             ushort[] swap = previous;
             previous = current;
             current = swap;
@@ -1782,7 +1782,7 @@ internal class JpegLSCodec : JpegCodec
         }
         if (prefix < prefixLimit)
         {
-            return (uint)((prefix << k) + (long)this.ReadBits(k));
+            return (uint)((prefix << k) + this.ReadBits(k));
         }
         else
         {

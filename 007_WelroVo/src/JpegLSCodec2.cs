@@ -104,7 +104,7 @@ internal class JpegLSCodec2 : SimpleCodec
         {
             // Any other array type is decoded through a ushort buffer and copied byte for byte, so
             // destination.Length is treated as a byte count.
-            ushort[] buffer = DicomUtilities.AllocateUShorts((long)(destination.Length / 2));
+            ushort[] buffer = DicomUtilities.AllocateUShorts(destination.Length / 2);
             JpegLSCodec codec = new JpegLSCodec(args.SourceStream, buffer, args.ReadBehaviour);
             codec.ReadSegments(false);
             Buffer.BlockCopy(buffer, 0, destination, 0, destination.Length);
@@ -150,7 +150,7 @@ internal class JpegLSCodec2 : SimpleCodec
         }
         else
         {
-            ushort[] buffer = DicomUtilities.AllocateUShorts((long)(source.Length / 2));
+            ushort[] buffer = DicomUtilities.AllocateUShorts(source.Length / 2);
             Buffer.BlockCopy(source, 0, buffer, 0, source.Length);
             codec = new JpegLSCodec(buffer, args.DestinationStream, CompressionOptions, args.WriteBehaviour);
         }

@@ -100,7 +100,7 @@ internal class JpegLosslessCodec : JpegCodec
 
         for (int i = 0; i < tmpData.Length; i++)
         {
-            ushort Pixel = (ushort)tmpData[i];
+            ushort Pixel = tmpData[i];
 
             Max = Math.Max(Max, Pixel);
             Min = Math.Min(Min, Pixel);
@@ -124,7 +124,7 @@ internal class JpegLosslessCodec : JpegCodec
         WriteHuffmanTables();
         // The scan covers components 0 to ComponentCount - 1, so every component is in the one
         // interleaved scan.
-        WriteScanComponents((byte)0, (byte)(ComponentCount - 1));
+        WriteScanComponents(0, (byte)(ComponentCount - 1));
         WriteSample(0);
         base.WriteEndMarker(true);
     }
@@ -154,7 +154,7 @@ internal class JpegLosslessCodec : JpegCodec
         {
             // The first row always uses predictor 1, because it has no row above it that
             // predictors 2 to 7 could read.
-            EncodeShortLine(tables, lineLength, 0, components, lineLength, (byte)1, predictors);
+            EncodeShortLine(tables, lineLength, 0, components, lineLength, 1, predictors);
             for (int row = 1; row < Height; row++)
             {
                 for (int c = 0; c < ComponentCount; c++)
@@ -164,7 +164,7 @@ internal class JpegLosslessCodec : JpegCodec
         }
         else
         {
-            EncodeByteLine(tables, lineLength, 0, components, lineLength, (byte)1, predictors);
+            EncodeByteLine(tables, lineLength, 0, components, lineLength, 1, predictors);
             for (int row = 1; row < Height; row++)
             {
                 for (int c = 0; c < ComponentCount; c++)
@@ -174,7 +174,7 @@ internal class JpegLosslessCodec : JpegCodec
         }
 
         // This sets the remaining bits so the last partial byte is padded before the end marker.
-        base.FlushBits((ushort)65535);
+        base.FlushBits(65535);
     }
 
     //---------------------------------------------------------------------------------
@@ -184,7 +184,7 @@ internal class JpegLosslessCodec : JpegCodec
         int components = ComponentCount;
         int lineLength = ComponentCount * Width;
         ushort[] predictors = DicomUtilities.AllocateUShorts(ComponentCount);
-        int[][] freqTables = new int[(int)ComponentCount][];
+        int[][] freqTables = new int[ComponentCount][];
 
         for (int c = 0; c < ComponentCount; c++)
         {
@@ -198,7 +198,7 @@ internal class JpegLosslessCodec : JpegCodec
         {
             // Counting follows exactly the same row and predictor order as WriteSample, so the bit
             // totals match what encoding with that predictor would give.
-            CountShortLine(freqTables, lineLength, 0, components, lineLength, (byte)1, predictors);
+            CountShortLine(freqTables, lineLength, 0, components, lineLength, 1, predictors);
             for (int row = 1; row < Height; row++)
             {
                 for (int c = 0; c < ComponentCount; c++)
@@ -208,7 +208,7 @@ internal class JpegLosslessCodec : JpegCodec
         }
         else
         {
-            CountByteLine(freqTables, lineLength, 0, components, lineLength, (byte)1, predictors);
+            CountByteLine(freqTables, lineLength, 0, components, lineLength, 1, predictors);
             for (int row = 1; row < Height; row++)
             {
                 for (int c = 0; c < ComponentCount; c++)
@@ -225,10 +225,10 @@ internal class JpegLosslessCodec : JpegCodec
     protected void InitializeTables()
     {
         FrameMarker = JpegMarker.StartOfFrameLossless;
-        ComponentIds = DicomUtilities.AllocateBytes((long)FrameComponentCount);
-        HorizontalSampling = DicomUtilities.AllocateBytes((long)FrameComponentCount);
-        VerticalSampling = DicomUtilities.AllocateBytes((long)FrameComponentCount);
-        QuantTableIds = DicomUtilities.AllocateBytes((long)FrameComponentCount);
+        ComponentIds = DicomUtilities.AllocateBytes(FrameComponentCount);
+        HorizontalSampling = DicomUtilities.AllocateBytes(FrameComponentCount);
+        VerticalSampling = DicomUtilities.AllocateBytes(FrameComponentCount);
+        QuantTableIds = DicomUtilities.AllocateBytes(FrameComponentCount);
 
         // Every frame component gets sampling 1 by 1 and quant table 0, and its id is its own
         // index.
@@ -240,9 +240,9 @@ internal class JpegLosslessCodec : JpegCodec
             QuantTableIds[i] = 0;
         }
 
-        ScanComponentIds = DicomUtilities.AllocateBytes((long)ComponentCount);
-        DcTableIds = DicomUtilities.AllocateBytes((long)ComponentCount);
-        AcTableIds = DicomUtilities.AllocateBytes((long)ComponentCount);
+        ScanComponentIds = DicomUtilities.AllocateBytes(ComponentCount);
+        DcTableIds = DicomUtilities.AllocateBytes(ComponentCount);
+        AcTableIds = DicomUtilities.AllocateBytes(ComponentCount);
 
         // The loop is bounded by FrameComponentCount while the arrays are sized by ComponentCount,
         // so the two counts are expected to be equal when encoding.
@@ -322,9 +322,9 @@ internal class JpegLosslessCodec : JpegCodec
             shorts = ReadShorts;
         }
         else if (ReadShorts != null)
-            shorts = DicomUtilities.AllocateUShorts((long)(Width * Height * ComponentCount));
+            shorts = DicomUtilities.AllocateUShorts(Width * Height * ComponentCount);
         else
-            bytes = DicomUtilities.AllocateBytes((long)(Width * Height * ComponentCount));
+            bytes = DicomUtilities.AllocateBytes(Width * Height * ComponentCount);
 
         DecodeSampleRows(bytes, shorts);
 
@@ -381,7 +381,7 @@ internal class JpegLosslessCodec : JpegCodec
     {
         int components = ComponentCount;
         int lineLength = ComponentCount * Width;
-        ushort[] predictors = DicomUtilities.AllocateUShorts((long)ComponentCount);
+        ushort[] predictors = DicomUtilities.AllocateUShorts(ComponentCount);
         HuffmanTable[] tables = new HuffmanTable[4];
         // IsEncoded starts true so the first row takes the half scale start value, the same as
         // after a restart marker.
@@ -764,37 +764,37 @@ internal class JpegLosslessCodec : JpegCodec
     private void CountByteLine(int[][] freqTables, int count, int index, int components, int lineLength, byte predictor, ushort[] predictors)
     {
         for (int c = 0; c < ComponentCount; c++)
-            freqTables[c][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index++] - predictors[c])]]++;
+            freqTables[c][HuffmanTable.ReverseLookup[(ushort)(SourceBytes[index++] - predictors[c])]]++;
 
         switch (predictor)
         {
             case 1:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - SourceBytes[index - components])]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceBytes[index] - SourceBytes[index - components])]]++;
                 return;
             case 2:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - SourceBytes[index - lineLength])]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceBytes[index] - SourceBytes[index - lineLength])]]++;
                 return;
             case 3:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - SourceBytes[index - components - lineLength])]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceBytes[index] - SourceBytes[index - components - lineLength])]]++;
                 return;
             case 4:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - (SourceBytes[index - components] + SourceBytes[index - lineLength] - SourceBytes[index - components - lineLength]))]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceBytes[index] - (SourceBytes[index - components] + SourceBytes[index - lineLength] - SourceBytes[index - components - lineLength]))]]++;
                 return;
             case 5:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - (SourceBytes[index - components] + ((SourceBytes[index - lineLength] - SourceBytes[index - components - lineLength]) >> 1)))]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceBytes[index] - (SourceBytes[index - components] + ((SourceBytes[index - lineLength] - SourceBytes[index - components - lineLength]) >> 1)))]]++;
                 return;
             case 6:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - (SourceBytes[index - lineLength] + ((SourceBytes[index - components] - SourceBytes[index - components - lineLength]) >> 1)))]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceBytes[index] - (SourceBytes[index - lineLength] + ((SourceBytes[index - components] - SourceBytes[index - components - lineLength]) >> 1)))]]++;
                 return;
             case 7:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceBytes[index] - ((SourceBytes[index - components] + SourceBytes[index - lineLength]) >> 1))]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceBytes[index] - ((SourceBytes[index - components] + SourceBytes[index - lineLength]) >> 1))]]++;
                 return;
         }
     }
@@ -804,37 +804,37 @@ internal class JpegLosslessCodec : JpegCodec
     private void CountShortLine(int[][] freqTables, int count, int index, int components, int lineLength, byte predictor, ushort[] predictors)
     {
         for (int c = 0; c < ComponentCount; c++)
-            freqTables[c][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index++] - predictors[c])]]++;
+            freqTables[c][HuffmanTable.ReverseLookup[(ushort)(SourceShorts[index++] - predictors[c])]]++;
 
         switch (predictor)
         {
             case 1:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - SourceShorts[index - components])]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceShorts[index] - SourceShorts[index - components])]]++;
                 return;
             case 2:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - SourceShorts[index - lineLength])]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceShorts[index] - SourceShorts[index - lineLength])]]++;
                 return;
             case 3:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - SourceShorts[index - components - lineLength])]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceShorts[index] - SourceShorts[index - components - lineLength])]]++;
                 return;
             case 4:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - (SourceShorts[index - components] + SourceShorts[index - lineLength] - SourceShorts[index - components - lineLength]))]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceShorts[index] - (SourceShorts[index - components] + SourceShorts[index - lineLength] - SourceShorts[index - components - lineLength]))]]++;
                 return;
             case 5:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - (SourceShorts[index - components] + ((SourceShorts[index - lineLength] - SourceShorts[index - components - lineLength]) >> 1)))]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceShorts[index] - (SourceShorts[index - components] + ((SourceShorts[index - lineLength] - SourceShorts[index - components - lineLength]) >> 1)))]]++;
                 return;
             case 6:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - (SourceShorts[index - lineLength] + ((SourceShorts[index - components] - SourceShorts[index - components - lineLength]) >> 1)))]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceShorts[index] - (SourceShorts[index - lineLength] + ((SourceShorts[index - components] - SourceShorts[index - components - lineLength]) >> 1)))]]++;
                 return;
             case 7:
                 for (int i = ComponentCount; i < count; i++, index++)
-                    freqTables[i % ComponentCount][(int)HuffmanTable.ReverseLookup[(int)(ushort)(SourceShorts[index] - ((SourceShorts[index - components] + SourceShorts[index - lineLength]) >> 1))]]++;
+                    freqTables[i % ComponentCount][HuffmanTable.ReverseLookup[(ushort)(SourceShorts[index] - ((SourceShorts[index - components] + SourceShorts[index - lineLength]) >> 1))]]++;
                 return;
         }
     }

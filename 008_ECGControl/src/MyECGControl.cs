@@ -300,7 +300,7 @@ namespace ECGControl
                                     // of a channel sits at its definition index plus
                                     // NumberOfChannels times i. With 12 channels, the third
                                     // channel's fifth sample is at 2 + 12 * 4 = 50.
-                                    ch1.channelData[i] = (float)data1[ch1.index + res.NumberOfChannels * i];
+                                    ch1.channelData[i] = data1[ch1.index + res.NumberOfChannels * i];
                                 }
                             }
 
@@ -319,7 +319,7 @@ namespace ECGControl
                                     ch.channelData = new float[res.NumberOfSamples];
                                     for (int i = 0; i < res.NumberOfSamples; i++)
                                     {
-                                        ch.channelData[i] = (float)ssdata[i * res.NumberOfChannels + ch.index];
+                                        ch.channelData[i] = ssdata[i * res.NumberOfChannels + ch.index];
                                     }
                                 }
                             }

@@ -47,7 +47,7 @@ namespace WelroVo
     }
 
     internal SortableCollection(List<T> list)
-        : base((IList<T>) list)
+        : base(list)
     {
       this._list = list;
     }

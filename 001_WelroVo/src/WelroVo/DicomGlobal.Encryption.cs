@@ -59,7 +59,7 @@ namespace WelroVo
 				return;
 			}
 			int count = 1024;
-			byte[] buffer = global::DicomUtilities.AllocateBytes((long)count);
+			byte[] buffer = global::DicomUtilities.AllocateBytes(count);
 			while ((count = input.Read(buffer, 0, count)) > 0)
 			{
 				output.Write(buffer, 0, count);

@@ -152,7 +152,7 @@ namespace WelroVo
                 throw new Exception("BitType not supported");
             for (int slice = 0; slice < Slices.Count; slice++)
             {
-                Array pixels = bytes == 1 ? (Array)Slices[slice].BytePixels : Slices[slice].UShortPixels;
+                Array pixels = bytes == 1 ? Slices[slice].BytePixels : Slices[slice].UShortPixels;
                 Buffer.BlockCopy(pixels, 0, RawData, slice * ColumnStride * bytes, ColumnStride * bytes);
             }
         }

@@ -248,7 +248,7 @@ namespace WelroVo {
 						// Each step moves to another slice, so the pixel array is fetched per
 						// voxel.
 						pixels = Slices[slice].UShortPixels;
-						mapped = lookup[(int)pixels[row * width + column]];
+						mapped = lookup[pixels[row * width + column]];
 						if (inZeroRun) {
 							if (mapped == 0) {
 								if (runLength > 254) {

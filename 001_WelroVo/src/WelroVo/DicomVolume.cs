@@ -129,9 +129,9 @@ namespace WelroVo {
             // A single image is treated as a multi-frame image with one slice per frame; otherwise
             // each image in the collection becomes one slice.
             if (Images.Count == 1) {
-                this.Construct(PrimaryImage.FrameCount, true, PrimaryImage, (DicomImageCollection)null, 1, EvenSpacing, Spacing);
+                this.Construct(PrimaryImage.FrameCount, true, PrimaryImage, null, 1, EvenSpacing, Spacing);
             } else {
-                this.Construct(Images.Count, false, (DicomImage)null, Images, 1, EvenSpacing, Spacing);
+                this.Construct(Images.Count, false, null, Images, 1, EvenSpacing, Spacing);
             }
             this.CreateDataTransformationMatrices();
         }
@@ -143,7 +143,7 @@ namespace WelroVo {
         /// <param name="Decimate">The decimation factor to use.</param>
         public DicomVolume(DicomImage Image, int Decimate) {
             // This path always reads frames from the single image and never forces even spacing.
-            this.Construct(Image.FrameCount, true, Image, (DicomImageCollection)null, Decimate, false, 0f);
+            this.Construct(Image.FrameCount, true, Image, null, Decimate, false, 0f);
             PrimaryImage = Image;
             this.CreateDataTransformationMatrices();
         }
@@ -165,9 +165,9 @@ namespace WelroVo {
         public DicomVolume(DicomImageCollection Images, int Decimate) {
             PrimaryImage = Images[0];
             if (Images.Count == 1) {
-                this.Construct(PrimaryImage.FrameCount, true, PrimaryImage, (DicomImageCollection)null, Decimate, false, 0f);
+                this.Construct(PrimaryImage.FrameCount, true, PrimaryImage, null, Decimate, false, 0f);
             } else {
-                this.Construct(Images.Count, false, (DicomImage)null, Images, Decimate, false, 0f);
+                this.Construct(Images.Count, false, null, Images, Decimate, false, 0f);
             }
             this.CreateDataTransformationMatrices();
         }

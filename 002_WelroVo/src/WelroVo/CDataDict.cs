@@ -123,7 +123,7 @@ namespace WelroVo
                 // An empty or missing table is raised as error 705, so every later lookup can rely
                 // on Dictionary being set.
                 if (Dictionary == null || !Dictionary.Any())
-                    throw new DicomException((DataElementCodec)null, 705);
+                    throw new DicomException(null, 705);
 
             }
             catch (Exception ex)

@@ -153,7 +153,7 @@ namespace WelroVo
 			}
 			set
 			{
-				((DataElementCodec)socket).SetFileLogLevel(value);
+				socket.SetFileLogLevel(value);
 			}
 		}
 
@@ -223,7 +223,7 @@ namespace WelroVo
 				if (socket == null)
 				{
 					// Error 93 is raised when there is no socket.
-					throw new DicomException((DataElementCodec)null, 93);
+					throw new DicomException(null, 93);
 				}
 				return socket;
 			}
@@ -235,13 +235,13 @@ namespace WelroVo
 			{
 				if (socket == null)
 				{
-					throw new DicomException((DataElementCodec)null, 93);
+					throw new DicomException(null, 93);
 				}
 				// CheckedSocket also requires a socket that can still be released, meaning the
 				// association is open.
 				if (!socket.CanRelease())
 				{
-					throw new DicomException((DataElementCodec)null, 93);
+					throw new DicomException(null, 93);
 				}
 				return socket;
 			}
@@ -260,7 +260,7 @@ namespace WelroVo
 				{
 					return 0;
 				}
-				return ((DataElementCodec)handler).id;
+				return handler.id;
 			}
 		}
 
@@ -317,7 +317,7 @@ namespace WelroVo
 			get
 			{
 				// Returns a copy, so callers cannot alter the recorded statuses.
-				int[] result = DicomHelpers.CreateIntArray((long)this.statuses.Count);
+				int[] result = DicomHelpers.CreateIntArray(this.statuses.Count);
 				this.statuses.CopyTo(result);
 				return result;
 			}
@@ -380,7 +380,7 @@ namespace WelroVo
 		{
 			get
 			{
-				if ((object)LastCommand != null)
+				if (LastCommand != null)
 				{
 					return LastCommand.GetAttributeByKeyword(Enums.Keyword.AffectedSOPInstanceUID).String;
 				}
@@ -522,7 +522,7 @@ namespace WelroVo
 			get
 			{
 				AssociationHandler handler = socket;
-				if ((object)handler != null)
+				if (handler != null)
 				{
 					return handler.bytesRead;
 				}
@@ -539,7 +539,7 @@ namespace WelroVo
 			get
 			{
 				AssociationHandler handler = socket;
-				if ((object)handler != null)
+				if (handler != null)
 				{
 					return handler.bytesWritten;
 				}
@@ -902,7 +902,7 @@ namespace WelroVo
 			}
 			else
 			{
-				command.AddUShortAttribute(Enums.Keyword.CommandDataSetType, (ushort)0x101);
+				command.AddUShortAttribute(Enums.Keyword.CommandDataSetType, 0x101);
 				command.IdentifierDataSet = null;
 				if (operation == WelroVo.Enums.DicomOperation.N_GET)
 				{
@@ -914,7 +914,7 @@ namespace WelroVo
 					{
 						ushort[] tags = DicomHelpers.CreateUShortArray(identifierLength / 2L);
 						int index = 0;
-						foreach (DicomAttribute attribute in (IEnumerable<DicomAttribute>)data)
+						foreach (DicomAttribute attribute in data)
 						{
 							tags[index++] = attribute._Group;
 							tags[index++] = attribute._Element;
@@ -935,7 +935,7 @@ namespace WelroVo
 			// value.
 			if (response.GetAttributeByKeyword(Enums.Keyword.CommandField).ReadUInt16() != (ushort)operation + 0x8000)
 			{
-				throw new DicomException((DataElementCodec)this.socket, 404, (int)response.GetAttributeByKeyword(Enums.Keyword.CommandField).ReadUInt16());
+				throw new DicomException(this.socket, 404, response.GetAttributeByKeyword(Enums.Keyword.CommandField).ReadUInt16());
 			}
 		}
 
@@ -963,7 +963,7 @@ namespace WelroVo
 						{
 							return;
 						}
-						DicomDataSet dataSet = new DicomDataSet(fileName, (ReadBehaviours)null);
+						DicomDataSet dataSet = new DicomDataSet(fileName, null);
 						try
 						{
 							DicomDataSetCollection dataSets = new DicomDataSetCollection();
@@ -982,7 +982,7 @@ namespace WelroVo
 			}
 			catch (Exception e)
 			{
-				Logger.LogException((Internal.ILoggable)null, e, "Error Hanlding File");
+				Logger.LogException(null, e, "Error Hanlding File");
 				throw;
 			}
 		}
@@ -1011,7 +1011,7 @@ namespace WelroVo
 			else
 			{
 				response.IdentifierDataSet = null;
-				response.AddUShortAttribute(Enums.Keyword.CommandDataSetType, (ushort)0x101);
+				response.AddUShortAttribute(Enums.Keyword.CommandDataSetType, 0x101);
 			}
 			if (oper == WelroVo.Enums.DicomOperation.C_GET || oper == WelroVo.Enums.DicomOperation.C_MOVE)
 			{
@@ -1079,7 +1079,7 @@ namespace WelroVo
 					this.socket.ReadFrom(incoming, ScanMode.Default);
 					if (incoming[Enums.Keyword.CommandField].ReadUInt16() != 0x0FFF)
 					{
-						throw new DicomException((DataElementCodec)this.socket, 517);
+						throw new DicomException(this.socket, 517);
 					}
 					this.OnQueryCancelled(command, this.socket);
 				}
@@ -1088,7 +1088,7 @@ namespace WelroVo
 				// has already been sent, and this response is dropped.
 				if (!CancelRequested)
 				{
-					this.socket.SelectPresentationContext(UidString.FromString("REPLY"), command.Priority, UidString.FromString(""), (IEnumerable<string>)null);
+					this.socket.SelectPresentationContext(UidString.FromString("REPLY"), command.Priority, UidString.FromString(""), null);
 					this.socket.ReadFrom(response, ScanMode.Small);
 				}
 			}
@@ -1132,7 +1132,7 @@ namespace WelroVo
 				command.AddStringAttribute(Enums.Keyword.AffectedSOPClassUID, UidString.ToStringValue(sopClassUid));
 				command.AddUShortAttribute(Enums.Keyword.CommandField, (ushort)operation);
 				command.AddUShortAttribute(Enums.Keyword.MessageID, this.currentMessageId);
-				command.AddUShortAttribute(Enums.Keyword.Priority, (ushort)0);
+				command.AddUShortAttribute(Enums.Keyword.Priority, 0);
 				command.AddUShortAttribute(Enums.Keyword.CommandDataSetType, DatasetPresentValue);
 				if (operation == WelroVo.Enums.DicomOperation.C_MOVE)
 				{
@@ -1161,7 +1161,7 @@ namespace WelroVo
 						{
 							ushort storeStatus = this.ProcessResponse(received);
 							DicomDataSet storeResponse = DicomServer.CreateResponse(received);
-							storeResponse.AddUShortAttribute(Enums.Keyword.CommandDataSetType, (ushort)0x101);
+							storeResponse.AddUShortAttribute(Enums.Keyword.CommandDataSetType, 0x101);
 							storeResponse.AddUShortAttribute(Enums.Keyword.Status, storeStatus);
 							this.socket.ReadFrom(storeResponse, ScanMode.Small);
 						}
@@ -1196,7 +1196,7 @@ namespace WelroVo
 			{
 				// All log level flags are combined so that the message is written whatever level
 				// is configured. The exception is then rethrown unchanged.
-				Logger.LogMessage((Internal.ILoggable)null, Enums.LogLevel.L_ERROR | Enums.LogLevel.L_WARN | Enums.LogLevel.L_LOG | Enums.LogLevel.L_DETAILED | Enums.LogLevel.L_ELEMENTSIN | Enums.LogLevel.L_ELEMENTSOUT, e.Message);
+				Logger.LogMessage(null, Enums.LogLevel.L_ERROR | Enums.LogLevel.L_WARN | Enums.LogLevel.L_LOG | Enums.LogLevel.L_DETAILED | Enums.LogLevel.L_ELEMENTSIN | Enums.LogLevel.L_ELEMENTSOUT, e.Message);
 				throw;
 			}
 			finally
@@ -1221,16 +1221,16 @@ namespace WelroVo
 		public int Echo()
 		{
 			DicomDataSet command, response;
-			Logger.LogDirectional((Internal.ILoggable)CheckedSocket, ScanMode.Small, Enums.LogLevel.L_DETAILED, "Echo");
+			Logger.LogDirectional(CheckedSocket, ScanMode.Small, Enums.LogLevel.L_DETAILED, "Echo");
 			this.ClearResults();
 	
 			command = new DicomDataSet(Enums.ValidationTypes.None);
 
 			response = new DicomDataSet(Enums.ValidationTypes.None);
 			command.AddStringAttribute(Enums.Keyword.AffectedSOPClassUID, (string)DicomUIDs.SOPClasses.Verification);
-			command.AddUShortAttribute(Enums.Keyword.CommandField, (ushort)0x30);
+			command.AddUShortAttribute(Enums.Keyword.CommandField, 0x30);
 			command.AddUShortAttribute(Enums.Keyword.MessageID, AssociationHandler.NextMessageId());
-			command.AddUShortAttribute(Enums.Keyword.CommandDataSetType, (ushort)0x101);
+			command.AddUShortAttribute(Enums.Keyword.CommandDataSetType, 0x101);
 			command.IdentifierDataSet = null;
 			this.socket.SelectPresentationContext(UidString.FromString(DicomUIDs.SOPClasses.Verification), PreferredPCID, UidString.FromString(PreferredTS), PreferredTSList);
 			this.socket.ReadFrom(command, ScanMode.Small);
@@ -1290,7 +1290,7 @@ namespace WelroVo
 			if (response.GetAttributeByKeyword(Enums.Keyword.Status).Exists)
 			{
 				status = response.GetAttributeByKeyword(Enums.Keyword.Status).ReadUInt16();
-				this.statuses.Add((int)status);
+				this.statuses.Add(status);
 			}
 			ushort result = 0;
 			// Handlers are not raised once the exchange is marked finished. The return value is
@@ -1303,7 +1303,7 @@ namespace WelroVo
 			// ThrowStatusException is set. The message has the form "XXXX : Offending elements:
 			// ... : Error Message: ...". The status has already been added to Status before the
 			// throw.
-			if (DicomHelpers.IsUnknownCode((int)status) && ThrowStatusException)
+			if (DicomHelpers.IsUnknownCode(status) && ThrowStatusException)
 			{
 				StringBuilder message = new StringBuilder();
 				message.Append(response.Status.ToString("X4"));
@@ -1324,7 +1324,7 @@ namespace WelroVo
 					DicomAttribute comment = response.GetAttributeByKeyword(Enums.Keyword.ErrorComment);
 					message.Append(" : Error Message: " + (comment != null ? comment.ToString() : null));
 				}
-				throw new DicomException((DataElementCodec)this.socket, 508, message.ToString());
+				throw new DicomException(this.socket, 508, message.ToString());
 			}
 			return result;
 		}
@@ -1451,7 +1451,7 @@ namespace WelroVo
 		[Obsolete("This method should be replaced by QueryReceivedArgs.SendPending (e.SendPending) which also handles DICOM Asynchronous operations")]
 		public void SendPending()
 		{
-			this.SendStatus((ushort)65280, CurrentCommand, null, null);
+			this.SendStatus(65280, CurrentCommand, null, null);
 		}
 
 		[EditorBrowsable(EditorBrowsableState.Never)]
@@ -1471,7 +1471,7 @@ namespace WelroVo
 			OutgoingConnection connection = this.PrepareConnection();
 			try
 			{
-				connection.ConnectUsing(Node.Trim(), Port, (Socket)null, (Stream)null, CallingAE.Trim(), CalledAE.Trim(), UidString.FromString(""), DicomGlobal.DefaultIpAddressFamily, new Delegates.TlsInitiator(OnInitiateTls), LocalIP);
+				connection.ConnectUsing(Node.Trim(), Port, null, null, CallingAE.Trim(), CalledAE.Trim(), UidString.FromString(""), DicomGlobal.DefaultIpAddressFamily, new Delegates.TlsInitiator(OnInitiateTls), LocalIP);
 				if (Identity != null && connection.UserIdentity != null && connection.UserIdentity.ServerResponse != null)
 				{
 					Identity.ServerResponse = connection.UserIdentity.ServerResponse;
@@ -1639,7 +1639,7 @@ namespace WelroVo
 				&& command.Operation != WelroVo.Enums.DicomOperation.C_GET
 				&& command.Operation != WelroVo.Enums.DicomOperation.C_MOVE)
 			{
-				throw new DicomException((DataElementCodec)this.socket, 41);
+				throw new DicomException(this.socket, 41);
 			}
 			AssociationHandler handler = CheckedSocket;
 			int count = dataSets.Count();
@@ -1680,17 +1680,17 @@ namespace WelroVo
 					}
 					else if (DicomGlobal.GetRegWord("AllowBadC-GET") == 1 && command != null && command.Operation == WelroVo.Enums.DicomOperation.C_GET)
 					{
-						Logger.LogMessage((Internal.ILoggable)this.socket, Enums.LogLevel.L_WARN, "Sending Instances on C-GET Presentation Context");
+						Logger.LogMessage(this.socket, Enums.LogLevel.L_WARN, "Sending Instances on C-GET Presentation Context");
 					}
 					else
 					{
 						if (string.IsNullOrEmpty(CoercionSOP))
 						{
-							throw new DicomException((DataElementCodec)this.socket, 15, sopClass);
+							throw new DicomException(this.socket, 15, sopClass);
 						}
 						dataSet.SOPClass = CoercionSOP;
 						sopClass = CoercionSOP;
-						DicomGlobal.ApplyUidChange(dataSet, WelroVo.Enums.ChangeUidReason.SopClassCoersion, (string)null, (object)null, "");
+						DicomGlobal.ApplyUidChange(dataSet, WelroVo.Enums.ChangeUidReason.SopClassCoersion, null, null, "");
 						handler.SelectPresentationContext(UidString.FromString(dataSet.SOPClass), PreferredPCID, UidString.FromString(PreferredTS), PreferredTSList);
 					}
 
@@ -1710,7 +1710,7 @@ namespace WelroVo
 					}
 
 					storeCommand.AddStringAttribute(Enums.Keyword.AffectedSOPClassUID, sopClass);
-					storeCommand.AddUShortAttribute(Enums.Keyword.CommandField, (ushort)1);
+					storeCommand.AddUShortAttribute(Enums.Keyword.CommandField, 1);
 					if (DicomGlobal.GetRegWord("CustomMessageID", 0) > 0)
 					{
 						this.currentMessageId = CustomMessageID ?? AssociationHandler.NextMessageId();
@@ -1720,7 +1720,7 @@ namespace WelroVo
 						this.currentMessageId = AssociationHandler.NextMessageId();
 					}
 					storeCommand.AddUShortAttribute(Enums.Keyword.MessageID, this.currentMessageId);
-					storeCommand.AddUShortAttribute(Enums.Keyword.Priority, (ushort)0);
+					storeCommand.AddUShortAttribute(Enums.Keyword.Priority, 0);
 					storeCommand.AddUShortAttribute(Enums.Keyword.CommandDataSetType, DatasetPresentValue);
 					storeCommand.AddStringAttribute(Enums.Keyword.AffectedSOPInstanceUID, handler.label);
 					// Stores made for a C-MOVE carry the calling AE title and message ID of the
@@ -1774,7 +1774,7 @@ namespace WelroVo
 							{
 								this.RequestingQuery.NumberCompleted++;
 							}
-							else if (DicomHelpers.IsKnownStatusCode((int)storeStatus))
+							else if (DicomHelpers.IsKnownStatusCode(storeStatus))
 							{
 								this.RequestingQuery.NumberWarning++;
 							}
@@ -1783,7 +1783,7 @@ namespace WelroVo
 								this.RequestingQuery.NumberFailed++;
 								this.RequestingQuery.AddFailedInstance(UidString.FromString(dataSet.GetAttributeByKeyword(Enums.Keyword.SOPInstanceUID).String));
 							}
-							this.RequestingQuery.RequestAssociation.SendStatus((ushort)65280, this.RequestingQuery.Incoming, (DicomDataSet)null, (DicomDataSet)null);
+							this.RequestingQuery.RequestAssociation.SendStatus(65280, this.RequestingQuery.Incoming, null, null);
 						}
 					}
 				}
@@ -1820,7 +1820,7 @@ namespace WelroVo
 					int rangeCount = ranges != null ? ranges.Length / 3 : 0;
 					for (int range = 0; range < rangeCount; range++)
 					{
-						long last = Math.Min((long)dataSet.FrameCount, (long)ranges[range * 3 + 1]);
+						long last = Math.Min(dataSet.FrameCount, ranges[range * 3 + 1]);
 						uint step = ranges[range * 3 + 2];
 						for (long frame = ranges[range * 3]; frame <= last; frame += step)
 						{
@@ -1846,7 +1846,7 @@ namespace WelroVo
 				// sorted ascending. If nothing remains, an empty data set is returned instead of a
 				// subset.
 				IOrderedEnumerable<uint> selected = frames
-					.Where(frame => frame > 0u && (long)frame <= dataSet.FrameCount)
+					.Where(frame => frame > 0u && frame <= dataSet.FrameCount)
 					.OrderBy(frame => frame);
 				if (selected.Any())
 				{
@@ -1897,10 +1897,10 @@ namespace WelroVo
 
 		internal void OnQueryCancelled(DicomCommand command, AssociationHandler handler)
 		{
-			Logger.LogDirectional((Internal.ILoggable)handler, ScanMode.Default, Enums.LogLevel.L_LOG, "Query Cancelled - caught in C-STORE response");
+			Logger.LogDirectional(handler, ScanMode.Default, Enums.LogLevel.L_LOG, "Query Cancelled - caught in C-STORE response");
 			// A cancel status (0xFE00) is sent to the originating requester before the flag is
 			// set. If the flag were set first, SendStatus would suppress the cancel status itself.
-			RequestingQuery.RequestAssociation.SendStatus((ushort)65024, command, (DicomDataSet)null, (DicomDataSet)null);
+			RequestingQuery.RequestAssociation.SendStatus(65024, command, null, null);
 			CancelRequested = true;
 		}
 
@@ -1914,7 +1914,7 @@ namespace WelroVo
 		public void SendInstances(DicomDataSet DataSet)
 		{
 			DicomDataSetCollection dicomDataSetCollection = new DicomDataSetCollection { DataSet, };
-			SendInstances((IEnumerable<DicomDataSet>)dicomDataSetCollection);
+			SendInstances(dicomDataSetCollection);
 		}
 
 		/// <summary>
@@ -1935,8 +1935,8 @@ namespace WelroVo
 				RequestingQuery.NumberWarning = 0;
 				RequestingQuery.NumberFailed = 0;
 			}
-			dds.Read(Stream, (ReadBehaviours)null);
-			SendInstances((IEnumerable<DicomDataSet>)dds);
+			dds.Read(Stream, null);
+			SendInstances(dds);
 		}
 
 		/// <summary>
@@ -2079,12 +2079,12 @@ namespace WelroVo
 				Image.DataSet
 			};
 
-			SendInstances((IEnumerable<DicomDataSet>)dicomDataSetCollection);
+			SendInstances(dicomDataSetCollection);
 		}
 
 		public void SendInstances(IEnumerable<DicomImage> Images)
 		{
-			SendInstances((IEnumerable<DicomDataSet>)new DicomDataSetCollection(Images));
+			SendInstances(new DicomDataSetCollection(Images));
 		}
 
 		#endregion

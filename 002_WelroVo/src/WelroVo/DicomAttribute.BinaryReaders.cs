@@ -201,10 +201,10 @@ namespace WelroVo
         /// <returns>A byte array containing the pixel bytes of all frames.</returns>
         internal static byte[] ExtractPixelBytes(DicomDataSet dataset)
         {
-            uint length = (uint)dataset.NativeFrameLength;
+            uint length = dataset.NativeFrameLength;
             // Buffer size is computed in 64-bit so frame length times frame count cannot wrap;
             // e.g. 4 frames of 1000 bytes give 4000 bytes, with frame i at offset i * 1000.
-            byte[] B = new byte[(long)length * dataset.FrameCount];
+            byte[] B = new byte[length * dataset.FrameCount];
             for (int i = 0; i < dataset.FrameCount; i++)
             {
                 PixelData2 temp = null;
@@ -234,7 +234,7 @@ namespace WelroVo
 
                 // Exactly one native frame length is copied per frame, so the decoded bytes must
                 // hold at least that many or BlockCopy throws.
-                System.Buffer.BlockCopy(temp.Bytes, 0, B, (int)(i * (long)length), (int)length);
+                System.Buffer.BlockCopy(temp.Bytes, 0, B, (int)(i * length), (int)length);
                 temp.Dispose();
             }
 
@@ -343,7 +343,7 @@ namespace WelroVo
 
             // The 4-byte value is built from two 16-bit halves, first half high. Each half is read
             // in machine byte order, e.g. halves 0x0001 and 0x0002 give 0x00010002.
-            return ((uint)(System.BitConverter.ToUInt16(this.data, index * 4) << 16) + (uint)System.BitConverter.ToUInt16(this.data, (index * 4) + 2));
+            return ((uint)(System.BitConverter.ToUInt16(this.data, index * 4) << 16) + System.BitConverter.ToUInt16(this.data, (index * 4) + 2));
         }
 
         /// <summary>

@@ -32,10 +32,10 @@ namespace WelroVo
                 bool arrayMode = NeedsValidation(VRType, dataSet);
 
                 // SQ
-                if (!arrayMode && index == 0 && VRType != (ushort)0x5351)
+                if (!arrayMode && index == 0 && VRType != 0x5351)
                     index = 1;
 
-                if (!arrayMode && index == -1 && VRType != (ushort)0x5351)
+                if (!arrayMode && index == -1 && VRType != 0x5351)
                     return 1;
 
                 // Pixel data held in the pixels field counts as a single value and is rebuilt from
@@ -81,7 +81,7 @@ namespace WelroVo
                             return ParseAll<DateTime>(vr, parts);
 
                         // IS
-                        if (vr == (ushort)0x4953)
+                        if (vr == 0x4953)
                             return ParseAll<int>(vr, parts);
 
                         return ParseAll<double>(vr, parts);
@@ -199,7 +199,7 @@ namespace WelroVo
             {
                 // The error is logged with the tag and then rethrown, so callers still see the
                 // exception.
-                Logger.LogMessage((ILoggable)null, LogLevel.L_ERROR, "Error parsing attribute " + Tags + ":" + Environment.NewLine + ex.Message);
+                Logger.LogMessage(null, LogLevel.L_ERROR, "Error parsing attribute " + Tags + ":" + Environment.NewLine + ex.Message);
                 throw;
             }
         }

@@ -31,7 +31,7 @@ namespace WelroVo
             // Under query validation, more than one value is rejected outright, before the
             // dictionary VM is consulted. VR 0x5549 and group 8 elements 0x1161 to 0x1163 are
             // exempt.
-            if (count > 1 && VRType != (ushort)0x5549
+            if (count > 1 && VRType != 0x5549
                 && (DataSet.HasValidationType(ValidationTypes.ForQuery) || DataSet.ValidationOptions.ForQuery)
                 && (_Group != 8 || _Element < 0x1161 || _Element > 0x1163))
             {
@@ -52,7 +52,7 @@ namespace WelroVo
                 }
                 // For an exact-count VM, VR 0x5549 under query validation may hold any number of
                 // values.
-                if (VRType == (ushort)0x5549
+                if (VRType == 0x5549
                     && (DataSet.HasValidationType(ValidationTypes.ForQuery) || DataSet.ValidationOptions.ForQuery))
                 {
                     return;
@@ -109,7 +109,7 @@ namespace WelroVo
             // Warning counterpart of the query rule in ValidateMultiplicity. It tests only
             // context.Options.ForQuery, and it is never reached for long-length VRs because the
             // method has already returned.
-            if (count > 1 && VRType != (ushort)0x5549 && options.ForQuery
+            if (count > 1 && VRType != 0x5549 && options.ForQuery
                 && (_Group != 8 || _Element < 0x1161 || _Element > 0x1163))
             {
                 context.AddWarning(new DicomValidationException(850, count.ToString(), Tags, this, locations, 0));
@@ -125,7 +125,7 @@ namespace WelroVo
                 {
                     return;
                 }
-                if (VRType == (ushort)0x5549
+                if (VRType == 0x5549
                     && (DataSet.HasValidationType(ValidationTypes.ForQuery) || DataSet.ValidationOptions.ForQuery))
                 {
                     return;

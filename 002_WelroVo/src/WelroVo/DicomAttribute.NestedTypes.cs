@@ -19,7 +19,7 @@ namespace WelroVo
         /// </summary>
         private class Holder : DicomAttribute
         {
-            internal Holder() : base((DicomDataSet)null)
+            internal Holder() : base(null)
             {
             }
 
@@ -79,7 +79,7 @@ namespace WelroVo
                 int dataLength = this.data.Length;
                 // Example: 3 bytes 01 02 FF give "Unknown data type : 3 bytes :  (01, 02, FF)"; at
                 // most the first 10 bytes are shown, followed by "..." when more exist.
-                StringBuilder stringBuilder = new StringBuilder(string.Format("Unknown data type : {0} bytes : ", (object)dataLength));
+                StringBuilder stringBuilder = new StringBuilder(string.Format("Unknown data type : {0} bytes : ", dataLength));
                 if (dataLength > 0)
                 {
                     int shownCount = Math.Min(dataLength, 10);
@@ -107,7 +107,7 @@ namespace WelroVo
                 if (array == null)
                     return this.Value.ToString();
                 int length = array.Length;
-                StringBuilder stringBuilder = new StringBuilder(string.Format("Array of {0} elements", (object)length));
+                StringBuilder stringBuilder = new StringBuilder(string.Format("Array of {0} elements", length));
                 if (length > 0)
                 {
                     int shownCount = Math.Min(length, 5);
@@ -137,9 +137,9 @@ namespace WelroVo
             // The format string receives the parsed value as {0} and the raw text as {1}, so the
             // caller chooses which to show.
             if (this.VRType == CVRType.DA)
-                return string.Format(dateFormat, this.Value, (object)this.String);
+                return string.Format(dateFormat, this.Value, this.String);
             if (this.VRType == CVRType.TM)
-                return string.Format(timeFormat, this.Value, (object)this.String);
+                return string.Format(timeFormat, this.Value, this.String);
             // UIDs found in the global lookup table get their table text appended in parentheses;
             // others fall through to plain text.
             if (this.VRType == CVRType.UI && this.Value != null && DicomGlobal.LookupTable.ContainsKey(this.Value.ToString()))
@@ -177,11 +177,11 @@ namespace WelroVo
                     }
                 }
                 // Replacing the field means the original enumerable is not enumerated again.
-                this.sequence = (IEnumerable<DicomDataSet>)dicomDataSetCollection;
+                this.sequence = dicomDataSetCollection;
                 return dicomDataSetCollection;
             }
             else
-                return (DicomDataSetCollection)null;
+                return null;
         }
 
         private sealed class ArrayDimensions
@@ -232,7 +232,7 @@ namespace WelroVo
         /// <returns>The defined value multiplicity</returns>
         public static string DefinedVM(Keyword Keyword)
         {
-            return CDataDict.FindVM(Keyword, (DicomDataSet)null);
+            return CDataDict.FindVM(Keyword, null);
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace WelroVo
         public static string DefinedVR(Keyword Keyword)
         {
             // Null when the dictionary has no representation for the keyword.
-            return CDataDict.FindVR(Keyword, (DicomDataSet)null)?.ToString();
+            return CDataDict.FindVR(Keyword, null)?.ToString();
         }
 
 

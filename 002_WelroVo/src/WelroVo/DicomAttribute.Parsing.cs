@@ -27,10 +27,10 @@ namespace WelroVo
       int parsedInt;
       // A dirty attribute yields null for every value, before any parsing is tried.
       if (this.IsDirty)
-        return (object) null;
+        return null;
       // An empty value comes back as the empty string, not as a date or number.
       if (value.Length == 0)
-        return (object) value;
+        return value;
       try
       {
         switch ((ushort) vr)
@@ -38,34 +38,34 @@ namespace WelroVo
           case 17473:
             // NoCurrentDateDefault leaves the date part at its minimum instead of today when a
             // format has no date. AllowTrailingWhite accepts trailing pad spaces.
-            if (DateTime.TryParseExact(value, DateFormats, (IFormatProvider) DateTimeFormatInfo.InvariantInfo, DateTimeStyles.NoCurrentDateDefault | DateTimeStyles.AllowTrailingWhite, out parsedDate))
-              return (object) parsedDate;
-            return (object) value;
+            if (DateTime.TryParseExact(value, DateFormats, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.NoCurrentDateDefault | DateTimeStyles.AllowTrailingWhite, out parsedDate))
+              return parsedDate;
+            return value;
           case 17491:
-            if (double.TryParse(value, NumberStyles.Float, (IFormatProvider) NumberFormatInfo.InvariantInfo, out parsedDouble))
-              return (object) parsedDouble;
-            return (object) value;
+            if (double.TryParse(value, NumberStyles.Float, NumberFormatInfo.InvariantInfo, out parsedDouble))
+              return parsedDouble;
+            return value;
           case 17492:
-            if (DateTime.TryParseExact(value, DateFormatsFull, (IFormatProvider) DateTimeFormatInfo.InvariantInfo, DateTimeStyles.NoCurrentDateDefault | DateTimeStyles.AllowTrailingWhite, out parsedDate))
-              return (object) parsedDate;
-            return (object) value;
+            if (DateTime.TryParseExact(value, DateFormatsFull, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.NoCurrentDateDefault | DateTimeStyles.AllowTrailingWhite, out parsedDate))
+              return parsedDate;
+            return value;
           case 18771:
-            if (int.TryParse(value, NumberStyles.Integer, (IFormatProvider) NumberFormatInfo.InvariantInfo, out parsedInt))
-              return (object) parsedInt;
-            return (object) value;
+            if (int.TryParse(value, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out parsedInt))
+              return parsedInt;
+            return value;
           case 21581:
-            if (DateTime.TryParseExact(value, DateFormatsCompact, (IFormatProvider) DateTimeFormatInfo.InvariantInfo, DateTimeStyles.NoCurrentDateDefault | DateTimeStyles.AllowTrailingWhite, out parsedDate))
-              return (object) parsedDate;
-            return (object) value;
+            if (DateTime.TryParseExact(value, DateFormatsCompact, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.NoCurrentDateDefault | DateTimeStyles.AllowTrailingWhite, out parsedDate))
+              return parsedDate;
+            return value;
           default:
-            throw new DicomException((DataElementCodec) null, 106);
+            throw new DicomException(null, 106);
         }
       }
       catch (FormatException)
       {
         // Text that will not parse comes back unchanged. The DicomException for an unsupported
         // type is not caught here, so it reaches the caller.
-        return (object) value;
+        return value;
       }
     }
 
@@ -101,10 +101,10 @@ namespace WelroVo
         return true;
       // Long-length types need checking, whether given or from the dictionary, except the one type
       // excluded here.
-      if ((this.HasLongLength(vr) || this.HasLongLength(dictionaryVr)) && vr != (ushort) 21329)
+      if ((this.HasLongLength(vr) || this.HasLongLength(dictionaryVr)) && vr != 21329)
         return true;
       // This type is checked only when the data set is validated for a query.
-      if (vr == (ushort) 21833 && dataSet != null)
+      if (vr == 21833 && dataSet != null)
         return dataSet.ValidationTypes == ValidationTypes.ForQuery;
       return false;
     }
@@ -138,29 +138,29 @@ namespace WelroVo
         return (CVRType) vr;
       // Without a data set, or for a selector outside 0 to 4, the fallback type is used.
       if (dataSet == null)
-        return (CVRType) (ushort) 20290;
-      switch (dataSet.GetAttributeByTag(_Group, (ushort) 259).ReadUInt16())
+        return (CVRType) 20290;
+      switch (dataSet.GetAttributeByTag(_Group, 259).ReadUInt16())
       {
         case 0:
-          return (CVRType) (ushort) 21843;
+          return (CVRType) 21843;
         case 1:
-          return (CVRType) (ushort) 21331;
+          return (CVRType) 21331;
         case 2:
-          return (CVRType) (ushort) 17996;
+          return (CVRType) 17996;
         case 3:
-          return (CVRType) (ushort) 17988;
+          return (CVRType) 17988;
         case 4:
-          return (CVRType) (ushort) 21324;
+          return (CVRType) 21324;
         default:
-          return (CVRType) (ushort) 20290;
+          return (CVRType) 20290;
       }
     }
 
     private bool IsItemDelimiter()
     {
-      if (_Group != (ushort) 65534)
+      if (_Group != 65534)
         return false;
-      return _Element == (ushort) 57344 || _Element == (ushort) 57357 || _Element == (ushort) 57565;
+      return _Element == 57344 || _Element == 57357 || _Element == 57565;
     }
   }
 }

@@ -49,9 +49,9 @@ namespace WelroVo
 			// A multi-element array is rejected when the element allows only one value, except for
 			// pixel data, which takes whole arrays; byte arrays and sequences bypass this check,
 			// since their entries are bytes or items rather than values.
-			if (isList && !(value is byte[]) && value is Array && !allowsMultiple && ((Array)value).GetLongLength(0) > 1 && VRType != (ushort)('P' << 8 | 'D') && VRType != (ushort)('S' << 8 | 'Q'))
+			if (isList && !(value is byte[]) && value is Array && !allowsMultiple && ((Array)value).GetLongLength(0) > 1 && VRType != ('P' << 8 | 'D') && VRType != ('S' << 8 | 'Q'))
 			{
-				throw new DicomException((DataElementCodec)null, 18);
+				throw new DicomException(null, 18);
 			}
 			int i;
 			switch ((ushort)VRType)
@@ -189,7 +189,7 @@ namespace WelroVo
 					byte[] bytes = value as byte[];
 					if (bytes == null)
 					{
-						throw new DicomException((DataElementCodec)null, 25);
+						throw new DicomException(null, 25);
 					}
 					LoadFromBytes(bytes, dataSet);
 					return;
@@ -212,7 +212,7 @@ namespace WelroVo
 				pixels = PixelDataProvider.CreateFromObject(value, DicomUIDs.TransferSyntaxes.ImplicitVRLittleEndian, DataSet, true);
 				return;
 			default:
-				throw new DicomException((DataElementCodec)null, 70, VRType.ToString());
+				throw new DicomException(null, 70, VRType.ToString());
 			}
 			// Stored values must have even length, so an odd-length result gets one padding byte,
 			// e.g. 5 bytes become 6.
@@ -347,7 +347,7 @@ namespace WelroVo
 				Array rawData = RawData;
 				// Changing an element to SQ parses its existing bytes into items before the type
 				// changes.
-				if (VRType != (ushort)('S' << 8 | 'Q') && value == "SQ")
+				if (VRType != ('S' << 8 | 'Q') && value == "SQ")
 				{
 					byte[] array = rawData as byte[];
 					if (array != null)

@@ -105,7 +105,7 @@ namespace WelroVo
                         return valueLength;
 
                     SourceOffset = codec.bytesRead;
-                    byte[] data = DicomHelpers.CreateByteArray((long)valueLength);
+                    byte[] data = DicomHelpers.CreateByteArray(valueLength);
                     int dataIndex = 0;
                     uint read = codec.WriteArray(mode, data, ref dataIndex, valueLength, TagKind.Default2, 0u);
                     if ((valueLength & 1u) != 0u & codec.ResolveReadBehaviours().TolerateDelayedSequenceOddLength)
@@ -209,7 +209,7 @@ namespace WelroVo
                         keep = false;
                     }
                     if (keep)
-                        ((Collection<DicomDataSet>)items).Add(item);
+                        items.Add(item);
                 }
                 else if (codec.GetNestingLevel() == 1 && !(group == 65534 && element == 57565))
                 {

@@ -74,7 +74,7 @@ namespace WelroVo
         {
             // The group goes in the high 16 bits, so group 0x0010 and element 0x0020 give
             // 0x00100020.
-            return (uint)(((uint)group) << 16) + element;
+            return (((uint)group) << 16) + element;
         }
 
         private bool IsStringVr(CVRType vr)

@@ -13,7 +13,7 @@ namespace WelroVo
 		{
 			// Only this one tag, with this one pair of expected and actual types, is rewritten.
 			// Any other mismatch returns false and is left to the caller.
-			if (_Group != 40 || _Element != 8 || expectedVr != (ushort)18771 || actualVr != (ushort)21843)
+			if (_Group != 40 || _Element != 8 || expectedVr != 18771 || actualVr != 21843)
 			{
 				return false;
 			}
@@ -23,7 +23,7 @@ namespace WelroVo
 			string text = frames.ToString(CultureInfo.InvariantCulture);
 			// The type is changed before the text is stored so the value is written under the new
 			// type. Returning true tells the caller the mismatch has been handled.
-			VRType = (CVRType)(ushort)18771;
+			VRType = (CVRType)18771;
 			SetStringValue(text, true);
 			return true;
 		}
@@ -46,7 +46,7 @@ namespace WelroVo
 			}
 
 			bool forQuery = DataSet.HasValidationType(ValidationTypes.ForQuery) || DataSet.ValidationOptions.ForQuery;
-			if (forQuery && (VRType == (ushort)17473 || VRType == (ushort)21581 || VRType == (ushort)17492))
+			if (forQuery && (VRType == 17473 || VRType == 21581 || VRType == 17492))
 			{
 				// In query mode a value with exactly one hyphen is a range. Each side is checked
 				// on its own, at positions 1 and 2, and the rest of the checks are skipped for the
@@ -132,7 +132,7 @@ namespace WelroVo
 				context.AddError(new DicomValidationException(errorCode, "Faulty Attribute: [" + _Group.ToString("X4") + "," + _Element.ToString("X4") + "]. Value:  " + value, this, locations, position));
 			}
 
-			if (VRType == (ushort)20558)
+			if (VRType == 20558)
 			{
 				// Name component groups are separated by '='. A value with no '=' is not checked
 				// again. Otherwise each group is checked at position + 1.

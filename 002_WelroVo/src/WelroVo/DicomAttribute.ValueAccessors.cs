@@ -86,11 +86,11 @@ namespace WelroVo
 
       CVRType vr = CDataDict.FindVR(_Group, _Element, dataSet);
       // an unknown (UN) dictionary entry falls back to the attribute's own VR
-      if (vr != (ushort)VRType && vr == (ushort)0x554E)
+      if (vr != (ushort)VRType && vr == 0x554E)
         vr = VRType;
 
       bool numeric = VRType.IsNumericString;
-      bool ownDataSet = dataSet == null || (object)dataSet == (object)DataSet;
+      bool ownDataSet = dataSet == null || dataSet == DataSet;
       // The cached text is reused only for the attribute's own data set or numeric strings.
       // Another data set is decoded again each time, because its character set may differ.
       if (ownDataSet | numeric)
@@ -106,7 +106,7 @@ namespace WelroVo
 
       string result = DicomCharacterSets.DecodeText(dataSet, vr, data);
       // DS, IS, LO, SH
-      if (vr == (ushort)0x4453 || vr == (ushort)0x4953 || vr == (ushort)0x4C4F || vr == (ushort)0x5348)
+      if (vr == 0x4453 || vr == 0x4953 || vr == 0x4C4F || vr == 0x5348)
         return result.TrimEnd(new char[1]);
       return result.TrimEnd(TrimChars);
     }
@@ -173,10 +173,10 @@ namespace WelroVo
       data = DicomHelpers.CreateByteArray(num2);
       // When the stored length exceeds the value length, the last byte is set as padding. The copy
       // below only fills the first bytes, so the pad byte is kept.
-      if ((long)DataLength != num)
+      if (DataLength != num)
       {
         // UI values are padded with a null byte, all others with a space
-        data[DataLength - 1] = (byte)((VRType == (ushort)0x5549) ? 0 : 32);
+        data[DataLength - 1] = (byte)((VRType == 0x5549) ? 0 : 32);
       }
       value.CopyTo(data, 0);
     }
@@ -220,7 +220,7 @@ namespace WelroVo
     internal void ValidateVRPair(CVRType vr, CVRType otherVr)
     {
       // nothing to check when either side is UN
-      if (vr == (ushort)0x554E || otherVr == (ushort)0x554E)
+      if (vr == 0x554E || otherVr == 0x554E)
         return;
       // Reached only when neither VR is UN.
       ValidateVrPair(vr, otherVr);

@@ -110,8 +110,8 @@ namespace WelroVo
             this.pixels = null;
             this.DataSet = dataSet;
             this.CoreEncoding = true;
-            this.HeaderWords = DicomHelpers.CreateUShortArray((long)4);
-            this.Lengths = DicomHelpers.CreateUIntArray((long)4);
+            this.HeaderWords = DicomHelpers.CreateUShortArray(4);
+            this.Lengths = DicomHelpers.CreateUIntArray(4);
         }
 
         /// <summary>

@@ -422,10 +422,10 @@ namespace WelroVo
 
 				if (_WriteLength == uint.MaxValue && VRType != VrSQ)
 				{
-					Logger.LogMessage((ILoggable)null, LogLevel.L_WARN, "Non-SQ/pixel item with indeterminate length - will be treated as SQ");
+					Logger.LogMessage(null, LogLevel.L_WARN, "Non-SQ/pixel item with indeterminate length - will be treated as SQ");
 					if (logger != null)
 					{
-						logger.LogMessage((ILoggable)null, LogLevel.L_WARN, "Non-SQ/pixel item with indeterminate length - will be treated as SQ");
+						logger.LogMessage(null, LogLevel.L_WARN, "Non-SQ/pixel item with indeterminate length - will be treated as SQ");
 					}
 					VRType = (CVRType)VrSQ;
 				}
@@ -521,9 +521,9 @@ namespace WelroVo
 											catch (Exception ex)
 											{
 												string text = Tags;
-												if (dataSet[(int)_Group, _Element >> 8].ExistsWithValue)
+												if (dataSet[_Group, _Element >> 8].ExistsWithValue)
 												{
-													text = text + " (Creator was \"" + dataSet[(int)_Group, _Element >> 8]?.ToString() + "\")";
+													text = text + " (Creator was \"" + dataSet[_Group, _Element >> 8]?.ToString() + "\")";
 												}
 												throw new DicomException(codec, 712, text, ex);
 											}

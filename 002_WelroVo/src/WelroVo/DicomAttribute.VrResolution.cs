@@ -40,7 +40,7 @@ namespace WelroVo
             // Each pass raises the precision while the text is still in exponent form. The loop
             // stops once the text no longer changes or fixed notation appears, so precision ends
             // one past the last form tried.
-            s1 = Convert.ToDouble(attribute_value).ToString(string.Format("G{0}", (object) precision), (IFormatProvider) NumberFormatInfo.InvariantInfo);
+            s1 = Convert.ToDouble(attribute_value).ToString(string.Format("G{0}", precision), NumberFormatInfo.InvariantInfo);
             if (s1 == previous)
               break;
             previous = s1;
@@ -50,9 +50,9 @@ namespace WelroVo
           }
           // The digit count comes from the last form tried, and is used as the G width when no
           // decimal point appeared.
-          int length = Convert.ToDouble(attribute_value).ToString(string.Format("G{0}", (object) (precision - 1)), (IFormatProvider) NumberFormatInfo.InvariantInfo).Length;
-          string format = s1.Contains(".") ? "0.0###########################" : string.Format("G{0}", (object) length);
-          s1 = Convert.ToDouble(attribute_value).ToString(format, (IFormatProvider) NumberFormatInfo.InvariantInfo);
+          int length = Convert.ToDouble(attribute_value).ToString(string.Format("G{0}", precision - 1), NumberFormatInfo.InvariantInfo).Length;
+          string format = s1.Contains(".") ? "0.0###########################" : string.Format("G{0}", length);
+          s1 = Convert.ToDouble(attribute_value).ToString(format, NumberFormatInfo.InvariantInfo);
           // The text is cut to 16 characters. Trailing zeros are trimmed only when a decimal
           // separator is present, so integers like "1000" keep their zeros; "1.500" becomes "1.5".
           if (s1.Contains(".") || s1.Contains(","))
@@ -66,27 +66,27 @@ namespace WelroVo
       if (attribute_value is QueryLevel && (QueryLevel) attribute_value == QueryLevel.IMAGE)
         return "IMAGE";
       if (vr.IsText)
-        return Convert.ToString(attribute_value, (IFormatProvider) NumberFormatInfo.InvariantInfo).TrimEnd(DicomAttribute.SpaceChars);
-      return Convert.ToString(attribute_value, (IFormatProvider) NumberFormatInfo.InvariantInfo).Trim();
+        return Convert.ToString(attribute_value, NumberFormatInfo.InvariantInfo).TrimEnd(DicomAttribute.SpaceChars);
+      return Convert.ToString(attribute_value, NumberFormatInfo.InvariantInfo).Trim();
     }
 
     private void SetValueByKeyword(WelroVo.Enums.Keyword keyword, CVRType vr) => this.ResolveValueRepresentation(DicomHelpers.GetGroup(keyword), DicomHelpers.GetElement(keyword), vr);
 
     private void ResolveValueRepresentation(ushort group, ushort element, CVRType vr)
     {
-      if (vr == (ushort) 8224)
+      if (vr == 8224)
       {
         this.VRType = CDataDict.FindVR(this._Group, this._Element, this.DataSet);
         // The dictionary result is passed through LookUpVR without a data set before being stored.
-        this.VRType = this.LookUpVR((ushort) this.VRType, (DicomDataSet) null);
+        this.VRType = this.LookUpVR((ushort) this.VRType, null);
       }
       else
         this.VRType = vr;
-      if (group == (ushort) 32736 && element == (ushort) 16)
-        this.VRType = (CVRType) (ushort) 20548;
+      if (group == 32736 && element == 16)
+        this.VRType = (CVRType) 20548;
       // This VR is kept only inside group 32736; elsewhere it falls back to 20311.
-      if (this.VRType == (ushort) 20548 && this._Group != (ushort) 32736)
-        this.VRType = (CVRType) (ushort) 20311;
+      if (this.VRType == 20548 && this._Group != 32736)
+        this.VRType = (CVRType) 20311;
     }
 
     private void LoadFromBytes(byte[] bytes, DicomDataSet dataSet)
@@ -101,11 +101,11 @@ namespace WelroVo
         reader.ReadOptionsCache = new ReadBehaviours();
       // Sequences are read at once, because the reader exists only for this call.
       reader.ReadOptionsCache.DelayedSequenceLoad = false;
-      ((DataElementCodec) reader).SetNestingLevel(1);
+      reader.SetNestingLevel(1);
       // The position starts at SourceOffset, so offsets reported while reading match the original
       // source.
       reader.bytesRead = this.SourceOffset;
-      this.ReadValue((DataElementCodec) reader, ScanMode.Default, dataSet, (uint) bytes.Length, false, out bool _, (FileLogger) null);
+      this.ReadValue(reader, ScanMode.Default, dataSet, (uint) bytes.Length, false, out bool _, null);
     }
 
     private void GetVRTypeInfo(out bool isTag, out int size, out TypeCode typeCode)

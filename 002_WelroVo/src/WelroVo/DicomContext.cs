@@ -63,7 +63,7 @@ namespace WelroVo
 					TransferSyntax.SyntaxUid = UidString.FromString(value);
 					RejectReason = 0x00;
 				}
-				else throw new DicomException((DataElementCodec)null, 33);
+				else throw new DicomException(null, 33);
 			}
 		}
 
@@ -100,7 +100,7 @@ namespace WelroVo
 						}
                     }
 				}
-				else throw new DicomException((DataElementCodec)null, 34);
+				else throw new DicomException(null, 34);
 			}
 		}
 
@@ -168,7 +168,7 @@ namespace WelroVo
 				// value.
 				TransferSyntax.SyntaxUid = UidString.FromString("");
 			}
-			else throw new DicomException((DataElementCodec)null, 33);
+			else throw new DicomException(null, 33);
 		}
 
 		internal AssociationHandler.RoleSelectionItem GetRoleItem()
@@ -217,14 +217,14 @@ namespace WelroVo
 			}
 			header.AddToPDU(codec,mode);
 			temp += codec.WriteByte(mode,ref PresentationContextId,TagKind.PdvHeaderSegment);
-			temp += codec.WriteUInt16Value(mode,(ushort)1,TagKind.PdvHeaderSegment);
+			temp += codec.WriteUInt16Value(mode,1,TagKind.PdvHeaderSegment);
 			// For item type 0x20 the reject-reason byte is forced to zero both before and after it
 			// goes through the codec, so a request item never writes, and never keeps, a nonzero
 			// reason.
 			if(ItemType == 0x20) RejectReason = 0x00;
 			temp += codec.WriteByte(mode,ref RejectReason,TagKind.PdvHeaderSegment);
 			if(ItemType == 0x20) RejectReason = 0x00;
-			temp += codec.WriteUInt16Value(mode,(ushort)1,TagKind.PdvHeaderSegment);
+			temp += codec.WriteUInt16Value(mode,1,TagKind.PdvHeaderSegment);
 			Logger.LogFormatted(codec,mode,LogLevel.L_DETAILED,"  Presentation Context {0:G}",PresentationContextId);
 			if(log != null) log.LogFormatInt(codec,mode,LogLevel.L_DETAILED,"  Presentation Context {0:G}",PresentationContextId);
 

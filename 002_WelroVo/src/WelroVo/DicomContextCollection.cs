@@ -93,7 +93,7 @@ namespace WelroVo
                     // to keep values in range.
                     if (this.NextContextId > 255)
                     {
-                        throw new DicomException((DataElementCodec)null, 89);
+                        throw new DicomException(null, 89);
                     }
                     byte contextID = (byte)this.NextContextId;
                     this.NextContextId += 2;
@@ -131,7 +131,7 @@ namespace WelroVo
                 // in the collection.
                 if (this.NextContextId > 255)
                 {
-                    throw new DicomException((DataElementCodec)null, 89);
+                    throw new DicomException(null, 89);
                 }
                 byte contextID = (byte)this.NextContextId;
                 this.NextContextId += 2;
@@ -144,7 +144,7 @@ namespace WelroVo
             // context has already been added.
             if (this.NextContextId > 257)
             {
-                throw new DicomException((DataElementCodec)null, 89);
+                throw new DicomException(null, 89);
             }
             return sharedContext;
 		}

@@ -42,7 +42,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
 		DicomAttribute dicomAttribute = new DicomAttribute(keyword, Value, ResolveRepresentation(keyword, ref VR, Value), this);
 		if (!dicomAttribute.Exists)
 		{
-			throw new DicomException((DataElementCodec)null, 1);
+			throw new DicomException(null, 1);
 		}
 		Add(dicomAttribute);
 	}
@@ -100,7 +100,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
 
 	public void Add(Keyword Keyword, string VR, object Value)
 	{
-		Add((int)DicomHelpers.GetGroup(Keyword), (int)DicomHelpers.GetElement(Keyword), VR, Value);
+		Add(DicomHelpers.GetGroup(Keyword), DicomHelpers.GetElement(Keyword), VR, Value);
 	}
 
 	public void Add(int Group, int Element, string VR, object Value)
@@ -108,14 +108,14 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
 		DicomAttribute dicomAttribute = new DicomAttribute((ushort)Group, (ushort)Element, ResolveRepresentationByTag(Group, Element, ref VR, Value), Value, this);
 		if (!dicomAttribute.Exists)
 		{
-			throw new DicomException((DataElementCodec)null, 1);
+			throw new DicomException(null, 1);
 		}
 		Add(dicomAttribute);
 	}
 
 	private static CVRType ResolveRepresentation(Keyword keyword, ref string vr, object value)
 	{
-		return ResolveRepresentationByTag((int)DicomHelpers.GetGroup(keyword), (int)DicomHelpers.GetElement(keyword), ref vr, value);
+		return ResolveRepresentationByTag(DicomHelpers.GetGroup(keyword), DicomHelpers.GetElement(keyword), ref vr, value);
 	}
 
 	private static CVRType ResolveRepresentationByTag(int group, int element, ref string vr, object value)
@@ -138,7 +138,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
 			}
 		}
 		// This default is used when no VR is given. An explicit VR string always overrides it.
-		CVRType result = (CVRType)(ushort)8224;
+		CVRType result = (CVRType)8224;
 		if (vr != "")
 		{
 			result = (CVRType)vr;
@@ -220,7 +220,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
 		{
 			if (codec.GetReadBehaviours().ThrowNotDICOMDIRError)
 			{
-				throw new DicomException((DataElementCodec)null, 52);
+				throw new DicomException(null, 52);
 			}
 			return;
 		}
@@ -246,14 +246,14 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
 				{
 					return;
 				}
-				throw new DicomException((DataElementCodec)null, 53);
+				throw new DicomException(null, 53);
 			}
 			DicomDataSet dicomDataSet = records.DataSetsByKey[offset];
 			if (ChildSets == null)
 			{
 				ChildSets = new DicomDataSetCollection();
 			}
-			((Collection<DicomDataSet>)ChildSets).Add(dicomDataSet);
+			ChildSets.Add(dicomDataSet);
 			uint lowerOffset = dicomDataSet.GetAttributeByKeyword(Keyword.OffsetOfReferencedLowerLevelDirectoryEntity).ReadUInt32();
 			if (lowerOffset > 0)
 			{
@@ -273,13 +273,13 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
 			dicomDataSet.Remove(Keyword.OffsetOfTheNextDirectoryRecord);
 			dicomDataSet.Remove(Keyword.OffsetOfReferencedLowerLevelDirectoryEntity);
 			dicomDataSet.Remove(Keyword.MRDRDirectoryRecordOffset);
-			dicomDataSet.Add(Keyword.OffsetOfTheNextDirectoryRecord, (object)0);
-			dicomDataSet.Add(Keyword.OffsetOfReferencedLowerLevelDirectoryEntity, (object)0);
+			dicomDataSet.Add(Keyword.OffsetOfTheNextDirectoryRecord, 0);
+			dicomDataSet.Add(Keyword.OffsetOfReferencedLowerLevelDirectoryEntity, 0);
 			// DataSetKeys prevents a record reached twice from being listed twice. Parents are
 			// listed before their children.
 			if (!result.DataSetKeys.ContainsKey(dicomDataSet))
 			{
-				((Collection<DicomDataSet>)result).Add(dicomDataSet);
+				result.Add(dicomDataSet);
 				result.DataSetKeys.Add(dicomDataSet, 0L);
 			}
 			if (dicomDataSet.ChildSets != null)

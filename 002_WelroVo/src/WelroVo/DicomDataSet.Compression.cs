@@ -233,7 +233,7 @@ namespace WelroVo {
                         int planes = copy.Planes;
                         // 512 columns, 512 rows, 1 plane and 12 bits stored give 512*512*1*12/8 =
                         // 393216 bytes.
-                        uint uncompressedSize = (uint)((long)(columns * rows) * planes * copy.BitsStored) / 8u;
+                        uint uncompressedSize = (uint)(columns * rows * planes * copy.BitsStored) / 8u;
                         // Only frame 0 is encoded to measure the compressed size.
                         long compressedSize = (provider as PixelDataTranscoder).CreateFrameStream(state, 0, quality, copy, false).Length;
                         // 393216 bytes compressed to 98304 gives "4.00". Any existing ratio is

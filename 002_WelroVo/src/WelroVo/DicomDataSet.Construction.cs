@@ -406,7 +406,7 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IEnumerable, ID
             {
                 // Columns gives the width and Rows the height. If either attribute is missing or
                 // unreadable, the size is 0 by 0 and no error is raised.
-                return new Size((int)GetAttributeByKeyword(Enums.Keyword.Columns).ReadUInt16(), (int)GetAttributeByKeyword(Enums.Keyword.Rows).ReadUInt16());
+                return new Size(GetAttributeByKeyword(Enums.Keyword.Columns).ReadUInt16(), GetAttributeByKeyword(Enums.Keyword.Rows).ReadUInt16());
             }
             catch
             {

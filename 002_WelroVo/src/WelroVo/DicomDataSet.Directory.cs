@@ -41,7 +41,7 @@ namespace WelroVo
                     }
                     else
                     {
-                        throw new DicomException((DataElementCodec)null, 55);
+                        throw new DicomException(null, 55);
                     }
                 }
             }
@@ -314,7 +314,7 @@ namespace WelroVo
                 }
                 ushort[] descriptor = (ushort[])descriptorAttribute.Value;
                 ushort[] newDescriptor = DicomHelpers.CreateUShortArray(3L);
-                ushort[] newData = DicomHelpers.CreateUShortArray((long)entryCount);
+                ushort[] newData = DicomHelpers.CreateUShortArray(entryCount);
                 ushort[] data = (ushort[])dataAttribute.Value;
                 ushort firstMapped = descriptor[1];
                 for (int i = 0; i < entryCount; i++)

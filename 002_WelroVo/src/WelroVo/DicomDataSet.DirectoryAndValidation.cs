@@ -42,7 +42,7 @@ namespace WelroVo
                     CompletionHandler combined = (CompletionHandler)Delegate.Combine(previous, value);
                     current = Interlocked.CompareExchange(ref snapshot, combined, previous);
                 }
-                while ((object)current != (object)previous);
+                while (current != (object)previous);
             }
             remove
             {
@@ -56,7 +56,7 @@ namespace WelroVo
                     CompletionHandler reduced = (CompletionHandler)Delegate.Remove(previous, value);
                     current = Interlocked.CompareExchange(ref snapshot, reduced, previous);
                 }
-                while ((object)current != (object)previous);
+                while (current != (object)previous);
             }
         }
 
@@ -88,7 +88,7 @@ namespace WelroVo
             {
                 // Zero is the only defined value of this flag. It is added only when missing, so
                 // an existing value is kept.
-                this.AddUShortAttribute(Keyword.FileSetConsistencyFlag, (ushort)0);
+                this.AddUShortAttribute(Keyword.FileSetConsistencyFlag, 0);
             }
 
             if (!this.GetAttributeByKeyword(Keyword.FileSetID).ExistsWithValue)
@@ -122,7 +122,7 @@ namespace WelroVo
                 p_oDataSet.AddStringAttribute(Keyword.PatientID, Image.GetAttributeByKeyword(Keyword.PatientID).String);
                 p_oDataSet.AddStringAttribute(Keyword.PatientBirthDate, Image.GetAttributeByKeyword(Keyword.PatientBirthDate).String);
                 // The value 0xFFFF marks the record as in use.
-                p_oDataSet.AddUShortAttribute(Keyword.RecordInUseFlag, (ushort)0xFFFF);
+                p_oDataSet.AddUShortAttribute(Keyword.RecordInUseFlag, 0xFFFF);
                 p_oDataSet.AddStringAttribute(Keyword.DirectoryRecordType, "PATIENT");
             }
             records.Add(p_oDataSet);
@@ -142,7 +142,7 @@ namespace WelroVo
                 p_oDataSet2.AddStringAttribute(Keyword.StudyDescription, Image.GetAttributeByKeyword(Keyword.StudyDescription).String);
                 p_oDataSet2.AddStringAttribute(Keyword.StudyInstanceUID, Image.GetAttributeByKeyword(Keyword.StudyInstanceUID).String);
                 p_oDataSet2.AddStringAttribute(Keyword.StudyID, Image.GetAttributeByKeyword(Keyword.StudyID).String);
-                p_oDataSet2.AddUShortAttribute(Keyword.RecordInUseFlag, (ushort)0xFFFF);
+                p_oDataSet2.AddUShortAttribute(Keyword.RecordInUseFlag, 0xFFFF);
                 p_oDataSet2.AddStringAttribute(Keyword.DirectoryRecordType, "STUDY");
             }
             records.Add(p_oDataSet2);
@@ -158,7 +158,7 @@ namespace WelroVo
                 p_oDataSet3.AddStringAttribute(Keyword.Modality, Image.GetAttributeByKeyword(Keyword.Modality).String);
                 p_oDataSet3.AddStringAttribute(Keyword.SeriesInstanceUID, Image.GetAttributeByKeyword(Keyword.SeriesInstanceUID).String);
                 p_oDataSet3.AddStringAttribute(Keyword.SeriesNumber, Image.GetAttributeByKeyword(Keyword.SeriesNumber).String);
-                p_oDataSet3.AddUShortAttribute(Keyword.RecordInUseFlag, (ushort)0xFFFF);
+                p_oDataSet3.AddUShortAttribute(Keyword.RecordInUseFlag, 0xFFFF);
                 p_oDataSet3.AddStringAttribute(Keyword.DirectoryRecordType, "SERIES");
             }
             records.Add(p_oDataSet3);
@@ -177,7 +177,7 @@ namespace WelroVo
                 p_oDataSet4.AddStringAttribute(Keyword.ReferencedSOPInstanceUIDInFile, Image.GetAttributeByKeyword(Keyword.SOPInstanceUID).String);
                 p_oDataSet4.AddStringAttribute(Keyword.ReferencedSOPClassUIDInFile, sopClass);
                 p_oDataSet4.AddStringAttribute(Keyword.ReferencedTransferSyntaxUIDInFile, TransferSyntax);
-                p_oDataSet4.AddUShortAttribute(Keyword.RecordInUseFlag, (ushort)0xFFFF);
+                p_oDataSet4.AddUShortAttribute(Keyword.RecordInUseFlag, 0xFFFF);
 
                 // The path check can be turned off through this setting. Otherwise a path that
                 // fails ValuePattern throws before anything more is written to the new instance
@@ -190,7 +190,7 @@ namespace WelroVo
                     }
                 }
 
-                p_oDataSet4.Add(Keyword.ReferencedFileID, (object)Path);
+                p_oDataSet4.Add(Keyword.ReferencedFileID, Path);
 
                 // The instance UIDs are written a second time under their plain keywords only when
                 // this setting is 1. Any other value leaves them out.

@@ -24,7 +24,7 @@ namespace WelroVo
         public void Export(string Filename, System.Drawing.Imaging.ImageFormat Format, int Quality)
         {
             var parameters = new EncoderParameters();
-            parameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)Quality);
+            parameters.Param[0] = new EncoderParameter(Encoder.Quality, Quality);
 
             using (DicomImage image = new DicomImage(this))
             {
@@ -36,7 +36,7 @@ namespace WelroVo
         public void Export(Stream Stream, System.Drawing.Imaging.ImageFormat Format, int Quality)
         {
             var parameters = new EncoderParameters();
-            parameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)Quality);
+            parameters.Param[0] = new EncoderParameter(Encoder.Quality, Quality);
 
             using (DicomImage image = new DicomImage(this))
             {
@@ -88,7 +88,7 @@ namespace WelroVo
                 Add(Keyword.LossyImageCompression, "01");
                 // The ratio is expanded over compressed size, so a 1,000,000 byte frame compressed
                 // to 100,000 bytes records 10.
-                Add(Keyword.LossyImageCompressionRatio, (float)ExpandedFrameLength / (float)CompressedSize);
+                Add(Keyword.LossyImageCompressionRatio, ExpandedFrameLength / (float)CompressedSize);
             }
         }
 
@@ -146,7 +146,7 @@ namespace WelroVo
 
                     // Only the first part of a multipart response is returned; any further parts
                     // are dropped.
-                    content = ((MultipartStreamProvider)multiPart).Contents.First();
+                    content = multiPart.Contents.First();
                 }
 
                 return content;
@@ -277,7 +277,7 @@ namespace WelroVo
             Add(Keyword.WindowWidth, (1 << Bits) - 1);
             AddUShortAttribute(Keyword.BitsStored, (ushort)Bits);
             AddUShortAttribute(Keyword.HighBit, (ushort)(Bits - 1));
-            AddUShortAttribute(Keyword.PixelRepresentation, (ushort)0);
+            AddUShortAttribute(Keyword.PixelRepresentation, 0);
             SetPlanarConfiguration(0);
 
             // An unscaled image has square pixels and needs no PixelAspectRatio attribute.

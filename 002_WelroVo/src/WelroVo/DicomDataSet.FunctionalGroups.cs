@@ -124,7 +124,7 @@ namespace WelroVo
         public DicomDataSet FunctionalGroupDataSet(Keyword Macro, int Frame)
         {
             return FunctionalGroupDataSet(
-                (int)DicomGlobal.KeywordGroup(Macro), (int)DicomGlobal.KeywordElement(Macro), Frame);
+                DicomGlobal.KeywordGroup(Macro), DicomGlobal.KeywordElement(Macro), Frame);
         }
 
         /// <summary>

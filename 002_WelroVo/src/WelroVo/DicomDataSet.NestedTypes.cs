@@ -110,7 +110,7 @@ namespace WelroVo
 					return true;
 				// Unless IncludeAll is set, a group is kept only when its element 0x3000 (12288)
 				// exists in the owner.
-				return this.Owner[(int) att._Group, 12288].Exists;
+				return this.Owner[att._Group, 12288].Exists;
 			}
 		}
 

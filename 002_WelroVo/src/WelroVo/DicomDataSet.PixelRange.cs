@@ -32,7 +32,7 @@ namespace WelroVo
                         }
                         else
                         {
-                           dataSet.Add(current.Group, current.Element, current.VR, (object)raw);
+                           dataSet.Add(current.Group, current.Element, current.VR, raw);
                         }
                      }
                      else
@@ -57,7 +57,7 @@ namespace WelroVo
                            byte[] raw = attribute.RawData as byte[];
                            if (raw != null)
                            {
-                              dataSet.Add(attribute.Group, attribute.Element, attribute.VR, (object)raw);
+                              dataSet.Add(attribute.Group, attribute.Element, attribute.VR, raw);
                            }
                         }
                         else
@@ -277,7 +277,7 @@ namespace WelroVo
 
          internal void CountShiftedSamples(int index)
          {
-            int bin = (int)(((long)((uint)(Words[index] << Layout.LeftShift & Layout.Mask) >> Layout.RightShift) - Layout.Start) / Layout.Depth);
+            int bin = (int)((((uint)(Words[index] << Layout.LeftShift & Layout.Mask) >> Layout.RightShift) - Layout.Start) / Layout.Depth);
             if (bin >= 0 && bin < Layout.Histogram.Length)
                Interlocked.Increment(ref Layout.Histogram[bin]);
          }

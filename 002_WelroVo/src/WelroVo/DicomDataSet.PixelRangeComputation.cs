@@ -114,7 +114,7 @@ namespace WelroVo
                 var signed = PixelRepresentation > 0;
                 // For signed 16-bit data the histogram covers the two's complement range of the
                 // used bits. Example: HighBit 11 gives -2048..2047.
-                minValue = signed ? (int)(-(long)(countUsed + 1u) / 2L) : 0;
+                minValue = signed ? (int)(-(countUsed + 1u) / 2L) : 0;
                 maxValue = signed ? (int)(countUsed / 2u) : (int)countUsed;
             }
             else {

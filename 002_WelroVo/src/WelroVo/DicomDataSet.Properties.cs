@@ -21,14 +21,14 @@ namespace WelroVo
 			if (DicomHelpers.IsNonNativeSyntax(TransferSyntax))
 			{
 				StreamCache re = new StreamCache(TransferSyntax, new System.Func<int, System.IO.Stream>(source.OpenFile), CacheMode);
-				DicomAttribute newAttribute = new DicomAttribute(this, (PixelDataProvider)re);
+				DicomAttribute newAttribute = new DicomAttribute(this, re);
 				Add(newAttribute);
 				transferSyntax = TransferSyntax;
 				return;
 			}
 			StreamPixelData streamPixels = new StreamPixelData();
 			streamPixels.OpenFile(source.FilePath, InitialOffset, FrameOffset, TransferSyntax);
-			Add(new DicomAttribute(this, (PixelDataProvider)streamPixels));
+			Add(new DicomAttribute(this, streamPixels));
 		}
 
 		internal DicomDataSet GetSequenceItem(WelroVo.Enums.Keyword keyword, int index)
@@ -130,7 +130,7 @@ namespace WelroVo
 			}
 			set
 			{
-				Add(WelroVo.Enums.Keyword.PatientBirthDate, (object)value);
+				Add(WelroVo.Enums.Keyword.PatientBirthDate, value);
 			}
 		}
 

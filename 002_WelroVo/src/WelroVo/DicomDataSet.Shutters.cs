@@ -32,8 +32,8 @@ namespace WelroVo
                     // forward one. Handler type therefore sets both the direction and the
                     // rounding.
                     Matrix mapping = entry.Handler == KeywordAction.Primary ? inverse : transform;
-                    int[] intValues = DicomHelpers.CreateIntArray((long)attribute.VM);
-                    float[] floatValues = DicomHelpers.CreateFloatArray((long)attribute.VM);
+                    int[] intValues = DicomHelpers.CreateIntArray(attribute.VM);
+                    float[] floatValues = DicomHelpers.CreateFloatArray(attribute.VM);
                     int i = 0;
                     while (i < attribute.VM - 1)
                     {
@@ -101,11 +101,11 @@ namespace WelroVo
                     }
                     if (entry.Handler == KeywordAction.Secondary)
                     {
-                        this.Add(entry.Key, (object)intValues);
+                        this.Add(entry.Key, intValues);
                     }
                     else
                     {
-                        this.Add(entry.Key, (object)floatValues);
+                        this.Add(entry.Key, floatValues);
                     }
                 }
                 index++;
@@ -117,9 +117,9 @@ namespace WelroVo
                 // extent in rows, so a rotation that swaps axes still yields the correct radius
                 // along the new width.
                 float scaledSize = image.ComputeScaledSize(true, false, 1);
-                SizeF radiusSize = new SizeF((float)radius.GetInt(1), radius.GetInt(1) / scaledSize);
+                SizeF radiusSize = new SizeF(radius.GetInt(1), radius.GetInt(1) / scaledSize);
                 radiusSize = MatrixExtensions.AbsoluteTransformSize(transform, radiusSize);
-                this.Add(Keyword.RadiusOfCircularShutter, (object)(int)Math.Round((double)radiusSize.Width));
+                this.Add(Keyword.RadiusOfCircularShutter, (int)Math.Round((double)radiusSize.Width));
             }
             DicomAttribute left = this.GetAttributeByKeyword(Keyword.ShutterLeftVerticalEdge);
             DicomAttribute right = this.GetAttributeByKeyword(Keyword.ShutterRightVerticalEdge);
@@ -131,17 +131,17 @@ namespace WelroVo
             {
                 Rectangle rectangle = Rectangle.FromLTRB(left.GetInt(1), upper.GetInt(1), right.GetInt(1), lower.GetInt(1));
                 rectangle = MatrixExtensions.TransformRectangle(transform, rectangle, true);
-                this.Add(Keyword.ShutterLeftVerticalEdge, (object)rectangle.Left);
-                this.Add(Keyword.ShutterRightVerticalEdge, (object)rectangle.Right);
-                this.Add(Keyword.ShutterUpperHorizontalEdge, (object)rectangle.Top);
-                this.Add(Keyword.ShutterLowerHorizontalEdge, (object)rectangle.Bottom);
+                this.Add(Keyword.ShutterLeftVerticalEdge, rectangle.Left);
+                this.Add(Keyword.ShutterRightVerticalEdge, rectangle.Right);
+                this.Add(Keyword.ShutterUpperHorizontalEdge, rectangle.Top);
+                this.Add(Keyword.ShutterLowerHorizontalEdge, rectangle.Bottom);
             }
             // The new image's origin and its unit steps along x and y are mapped back through
             // inverse into the source image. They are then mapped to patient space to rebuild
             // position and orientation.
-            Point3D? origin = image.ImageToWorld(MatrixExtensions.TransformPoint(inverse, new PointF(0f, 0f)), (DicomViewer)null);
-            Point3D? xStep = image.ImageToWorld(MatrixExtensions.TransformPoint(inverse, new PointF(1f, 0f)), (DicomViewer)null);
-            Point3D? yStep = image.ImageToWorld(MatrixExtensions.TransformPoint(inverse, new PointF(0f, 1f)), (DicomViewer)null);
+            Point3D? origin = image.ImageToWorld(MatrixExtensions.TransformPoint(inverse, new PointF(0f, 0f)), null);
+            Point3D? xStep = image.ImageToWorld(MatrixExtensions.TransformPoint(inverse, new PointF(1f, 0f)), null);
+            Point3D? yStep = image.ImageToWorld(MatrixExtensions.TransformPoint(inverse, new PointF(0f, 1f)), null);
             if (origin.HasValue)
             {
                 this.SetImagePlane(origin.Value, xStep.Value, yStep.Value);
@@ -168,7 +168,7 @@ namespace WelroVo
                 return records;
             }
             // The zoom is the one that fits the image into an IconSize by IconSize square.
-            float maximumZoom = DicomGlobal.Zoom(Image.Matrix(new SizeF((float)IconSize, (float)IconSize)));
+            float maximumZoom = DicomGlobal.Zoom(Image.Matrix(new SizeF(IconSize, IconSize)));
             int samplesPerPixel = 1;
             // Three samples per pixel are used only when the AllowColourIcons setting is above
             // zero and the data set is monochrome. Otherwise the icon uses one sample.
@@ -181,7 +181,7 @@ namespace WelroVo
             iconSequence.Add(icon.DataSet);
             // Level is used as a 1-based position into the returned records, so the icon goes on
             // the record for that query level.
-            records[(int)Level - 1].Add(Keyword.IconImageSequence, (object)iconSequence);
+            records[(int)Level - 1].Add(Keyword.IconImageSequence, iconSequence);
             return records;
         }
     }

@@ -288,7 +288,7 @@ namespace WelroVo
 
 		internal static void ReleaseFilter()
 		{
-			((DisposeBase)GraphicsDevice.Instance()).Dispose();
+			GraphicsDevice.Instance().Dispose();
 		}
 
 		public static string DefaultFFmpegFilter

@@ -147,8 +147,8 @@ namespace WelroVo
 
             using (var context = new DeviceRenderContext(Manager))
             {
-                ViewState state = new ViewState((IGraphicsContext)context, RenderMatrix, SourceRectangle, SourceRectangle,
-                    CaptureBackColour, Frame, 0, (DicomViewer)null, 1f, RenderOptions.All, false);
+                ViewState state = new ViewState(context, RenderMatrix, SourceRectangle, SourceRectangle,
+                    CaptureBackColour, Frame, 0, null, 1f, RenderOptions.All, false);
                 state.SetRenderOptions(Cache);
 
                 using (TextureWrapper Texture = RenderPixels(Manager, new ImageFrame(this, Frame, PixelRequest), state))
@@ -174,8 +174,8 @@ namespace WelroVo
 
             using (var context = new DeviceRenderContext(Manager))
             {
-                ViewState rendering = new ViewState((IGraphicsContext)context, RenderMatrix, SourceRectangle, SourceRectangle,
-                    Color.Black, Frame, 0, (DicomViewer)null, 1f, RenderOptions.Left, false);
+                ViewState rendering = new ViewState(context, RenderMatrix, SourceRectangle, SourceRectangle,
+                    Color.Black, Frame, 0, null, 1f, RenderOptions.Left, false);
                 // The render is shifted by the given translation; the negative-offset variant
                 // applies the same amounts with the signs reversed.
                 rendering.Translate2(translation.X, translation.Y);
@@ -204,8 +204,8 @@ namespace WelroVo
 
             using (var context = new DeviceRenderContext(Manager))
             {
-                ViewState rendering = new ViewState((IGraphicsContext)context, RenderMatrix, SourceRectangle, SourceRectangle,
-                    Color.Black, Frame, 0, (DicomViewer)null, 1f, RenderOptions.Left, false);
+                ViewState rendering = new ViewState(context, RenderMatrix, SourceRectangle, SourceRectangle,
+                    Color.Black, Frame, 0, null, 1f, RenderOptions.Left, false);
                 rendering.Translate2(-translation.X, -translation.Y);
                 // Single-channel float output, which unlike the offset variant is not editable.
                 rendering.SetPixelFormat(SharpDX.DXGI.Format.R32_Float);

@@ -278,7 +278,7 @@ namespace WelroVo
 
         private static float[] BuildLut(int length)
         {
-            return DicomHelpers.CreateFloatArray((long)length);
+            return DicomHelpers.CreateFloatArray(length);
         }
 
         public bool Invert

@@ -29,14 +29,14 @@ namespace WelroVo
         public void Export(string Filename, ImageFormat Format, int Quality)
         {
             EncoderParameters encoderParameters = new EncoderParameters();
-            encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)Quality);
+            encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, Quality);
             Bitmap().Save(Filename, DicomImage.FindEncoder(Format), encoderParameters);
         }
 
         public void Export(Stream Stream, ImageFormat Format, int Quality)
         {
             EncoderParameters encoderParameters = new EncoderParameters();
-            encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)Quality);
+            encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, Quality);
             Bitmap().Save(Stream, DicomImage.FindEncoder(Format), encoderParameters);
         }
 
@@ -183,9 +183,9 @@ namespace WelroVo
             {
                 isGray = true;
                 this.DataSet.SetColorModel(false);
-                byte[] rgb = DicomHelpers.CreateByteArray((long)(this.DataSet.ExpandedFrameLength * frameCount));
+                byte[] rgb = DicomHelpers.CreateByteArray(this.DataSet.ExpandedFrameLength * frameCount);
                 DicomHelpers.CopyPixelData(image, rgb, 3, frameCount, this.DataSet.Bytes, this.DataSet.Size);
-                grayBytes = DicomHelpers.CreateByteArray((long)(rgb.Length / 3));
+                grayBytes = DicomHelpers.CreateByteArray(rgb.Length / 3);
                 int grayIndex = 0;
                 int i = 0;
                 while (i < rgb.Length)
@@ -210,7 +210,7 @@ namespace WelroVo
             // grayscale pixels come from a fresh one-sample copy in both cases.
             if (grayBytes == null || !grayBytes.Any((byte b) => b != 0))
             {
-                grayBytes = DicomHelpers.CreateByteArray((long)(this.DataSet.ExpandedFrameLength * frameCount));
+                grayBytes = DicomHelpers.CreateByteArray(this.DataSet.ExpandedFrameLength * frameCount);
                 DicomHelpers.CopyPixelData(image, grayBytes, 1, frameCount, this.DataSet.Bytes, this.DataSet.Size);
             }
             // A window of width 255 centred on 128 spans the full 8-bit range, so imported gray
@@ -223,7 +223,7 @@ namespace WelroVo
         private byte[] CopyBitmapBytes(System.Drawing.Image image, int frameCount)
         {
             this.DataSet.SetColorModel(false);
-            byte[] bytes = DicomHelpers.CreateByteArray((long)(this.DataSet.ExpandedFrameLength * frameCount));
+            byte[] bytes = DicomHelpers.CreateByteArray(this.DataSet.ExpandedFrameLength * frameCount);
             DicomHelpers.CopyPixelData(image, bytes, 3, frameCount, this.DataSet.Bytes, this.DataSet.Size);
             return bytes;
         }

@@ -215,7 +215,7 @@ namespace WelroVo
 			{
 				var arg = new UserSmoothingArgs
 				{
-					Destination = t.Bytes2 == null ? (Array)t.Words : t.Bytes2,
+					Destination = t.Bytes2 == null ? t.Words : t.Bytes2,
 					AreaToDraw = t.SourceRect,
 					DestinationSize = new Size(t.BitDepth, t.Stride),
 					Source = t.Pixels2,

@@ -29,7 +29,7 @@ namespace WelroVo
                 new Matrix(1f, 0f, 0f, 1f, bounds.X, bounds.Y),
                 transform.Clone(),
                 new Matrix(bounds.Width, 0f, 0f, bounds.Height, bounds.X, bounds.Y),
-                new Matrix((float)bounds.Width / 1000f, 0f, 0f, (float)bounds.Height / 1000f, bounds.X, bounds.Y)
+                new Matrix(bounds.Width / 1000f, 0f, 0f, bounds.Height / 1000f, bounds.X, bounds.Y)
             };
         }
 
@@ -38,7 +38,7 @@ namespace WelroVo
             // Subtracts half of the anchor's numeric value from the stored value, so the same
             // attribute value lands on a slightly different edge depending on the anchor passed
             // in.
-            return (float)attribute.GetInt(index) - (float)anchor / 2f;
+            return attribute.GetInt(index) - (float)anchor / 2f;
         }
 
         private DicomLabel AddShutterLabel(DicomLabelCollection labels, Brush brush)
@@ -67,14 +67,14 @@ namespace WelroVo
             if (DataSet[Keyword.FrameOfReferenceUID].String != Image[Keyword.FrameOfReferenceUID].String)
             {
                 // 449 is raised when the two images do not share a frame of reference.
-                throw new DicomException((DataElementCodec)null, 449);
+                throw new DicomException(null, 449);
             }
             ImageGeometry geometry = GetPosInfo(Size.Empty, Frame);
             ImageGeometry other = Image.GetPosInfo(Size.Empty, Image.Frame);
             if (!geometry.IsEnabled || !other.IsEnabled)
             {
                 // 450 is raised when either image has no usable slice geometry.
-                throw new DicomException((DataElementCodec)null, 450);
+                throw new DicomException(null, 450);
             }
             double otherWidth = other.Dimensions.Width;
             double otherHeight = other.Dimensions.Height;
@@ -140,7 +140,7 @@ namespace WelroVo
             {
                 // Bit 0 of the corner index adds the width and bit 1 adds the height: 0 is the
                 // origin, 1 is +width, 2 is +height, 3 is both.
-                Vector3D cornerPosition = (Vector3D)(other.Origin + other.FirstVector * (double)(corner % 2) * otherWidth + other.SecondVector * (double)(corner / 2) * otherHeight);
+                Vector3D cornerPosition = (Vector3D)(other.Origin + other.FirstVector * (corner % 2) * otherWidth + other.SecondVector * (corner / 2) * otherHeight);
                 double distance = planeOffset + Vector3D.DotProduct(normal, cornerPosition);
                 Vector3D projected = (Vector3D)(cornerPosition - normal * distance - geometry.Origin);
                 double x = Vector3D.DotProduct(projected, geometry.FirstVector);
@@ -207,7 +207,7 @@ namespace WelroVo
                     float aspect = ComputeScaledSize(true, false, frame);
                     // The vertical radius is divided by the aspect from ComputeScaledSize, so the
                     // circle stays round on screen when pixels are not square.
-                    SizeF sizeF = new SizeF((float)radius.GetInt(1), radius.GetInt(1) / aspect);
+                    SizeF sizeF = new SizeF(radius.GetInt(1), radius.GetInt(1) / aspect);
                     // Shutter centre and polygon vertices are stored as row then column, with
                     // GetInt indexes starting at 1, so x comes from value 2 and y from value 1.
                     PointF point = new PointF(GetCoordinate(center, 2, EdgeAnchor.Normal), GetCoordinate(center, 1, EdgeAnchor.Normal)) - sizeF;
@@ -309,11 +309,11 @@ namespace WelroVo
                 case FilterMode.MovingAverage:
                     {
                         // Example: count 3 and fraction 0.5 give 0.25, 0.5, 0.25.
-                        weights[offset] = (1f - (float)fraction) / (float)(count - 1);
+                        weights[offset] = (1f - (float)fraction) / (count - 1);
                         float remaining = 1f - weights[offset];
                         for (int i = 1; i < count - 1; i++)
                         {
-                            float weight = 1f / (float)(count - 1);
+                            float weight = 1f / (count - 1);
                             weights[offset + i] = weight;
                             remaining -= weight;
                         }

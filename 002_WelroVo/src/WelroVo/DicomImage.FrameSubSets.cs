@@ -341,7 +341,7 @@ namespace WelroVo
             /// </summary>
             internal int MapUint(uint value)
             {
-                return (int)(((long)value & Mask) ^ Shift) - Shift;
+                return (int)((value & Mask) ^ Shift) - Shift;
             }
 
             /// <summary>

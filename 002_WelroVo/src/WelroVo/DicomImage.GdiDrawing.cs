@@ -36,15 +36,15 @@ namespace WelroVo
                     {
                         // Get image data from shared texture
                         // (not super efficient but for the purposes of this class it shouldn't matter)
-                        DataBox SourceBox = ((DeviceContext)Context.d3dContext).MapSubresource((Resource)TextureWrapper.ToTexture2D(Output), 0, MapMode.Read, MapFlags.None);
+                        DataBox SourceBox = Context.d3dContext.MapSubresource(TextureWrapper.ToTexture2D(Output), 0, MapMode.Read, MapFlags.None);
                         // The WIC bitmap is built from the mapped texture memory; it has to be
                         // created before the texture is unmapped, because the pointer is only
                         // valid while mapped.
                         DataRectangle DestinationBox = new DataRectangle(SourceBox.DataPointer, SourceBox.RowPitch);
                         // Format32bppPBGRA assumes the render target texture holds premultiplied
                         // BGRA pixels with the given width and height.
-                        Snapshot = new SharpDX.WIC.Bitmap((SharpDX.WIC.ImagingFactory)GraphicsDevice.Instance().WicFactory, Size.Width, Size.Height, SharpDX.WIC.PixelFormat.Format32bppPBGRA, DestinationBox, 0);
-                        ((DeviceContext)Context.d3dContext).UnmapSubresource((Resource)TextureWrapper.ToTexture2D(Output), 0);
+                        Snapshot = new SharpDX.WIC.Bitmap(GraphicsDevice.Instance().WicFactory, Size.Width, Size.Height, SharpDX.WIC.PixelFormat.Format32bppPBGRA, DestinationBox, 0);
+                        Context.d3dContext.UnmapSubresource(TextureWrapper.ToTexture2D(Output), 0);
                     }
                 }
             }

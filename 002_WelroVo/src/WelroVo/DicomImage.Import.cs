@@ -25,7 +25,7 @@ namespace WelroVo
 				Import(fileStream, format);
 				return;
 			}
-			global::Logger.LogMessage((ILoggable)null, LogLevel.L_WARN, "No codec found for file extension: '" + format + "'");
+			global::Logger.LogMessage(null, LogLevel.L_WARN, "No codec found for file extension: '" + format + "'");
 			if (format == "PNG" && DicomGlobal.GetRegWord("WpfPngImport", 0) > 0)
 			{
 				ImportWpfPng(FileName);
@@ -100,7 +100,7 @@ namespace WelroVo
 			}
 			DataSet.Add(Keyword.LossyImageCompressionMethod, LossyType);
 			DataSet.Add(Keyword.LossyImageCompression, "01");
-			DataSet.Add(Keyword.LossyImageCompressionRatio, (float)DataSet.ExpandedFrameLength / (float)compressed_length);
+			DataSet.Add(Keyword.LossyImageCompressionRatio, DataSet.ExpandedFrameLength / (float)compressed_length);
 		}
 
 		public DicomImage SubImage(Drawing.Point Offset, Drawing.Size Size, float Magnification, int Frame)

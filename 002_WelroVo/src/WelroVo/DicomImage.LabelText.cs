@@ -83,14 +83,14 @@ public partial class DicomImage : IDisposable
                 {
                     try
                     {
-                        value = DataSet[(int)ushort.Parse(tag.Groups[1].Value, NumberStyles.AllowHexSpecifier), (int)ushort.Parse(tag.Groups[2].Value, NumberStyles.AllowHexSpecifier)];
+                        value = DataSet[ushort.Parse(tag.Groups[1].Value, NumberStyles.AllowHexSpecifier), ushort.Parse(tag.Groups[2].Value, NumberStyles.AllowHexSpecifier)];
                         DicomAttribute attribute = value as DicomAttribute;
                         if (attribute != null && format != "")
                         {
                             // 0x4453 is the DS (decimal string) value representation
                             bool isNumeric = attribute.Value is float
                                 || attribute.Value is double
-                                || (attribute.VRType == (ushort)0x4453 && attribute.Value is string);
+                                || (attribute.VRType == 0x4453 && attribute.Value is string);
                             if (isNumeric)
                             {
                                 bool preserveDouble;

@@ -123,7 +123,7 @@ namespace WelroVo
           dicomImage3D.pixelCount = 0;
           foreach (DicomVolume.Slice slice in dicomImage3D.Volume.Slices)
           {
-            Array pixels = this.DataSet.BitsAllocated != 8 ? (Array) slice.UShortPixels : slice.BytePixels;
+            Array pixels = this.DataSet.BitsAllocated != 8 ? slice.UShortPixels : slice.BytePixels;
             for (int index = 0; index < pixels.Length - 4; index += 4)
             {
               int value = this.DataSet.BitsAllocated != 8

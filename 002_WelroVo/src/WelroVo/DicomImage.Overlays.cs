@@ -290,11 +290,11 @@ namespace WelroVo
             if (!found
                 && (imageData == presentationState || presentationState.GetAttributeByTag (group, 0x1001).ExistsWithValue)
                 && imageData.GetAttributeByTag (group, 0x0102).ExistsWithValue
-                && DicomHelpers.IsBitBeyondHighBit (imageData, (int)imageData[(int)group, 0x0102].ReadUInt16 ()))
+                && DicomHelpers.IsBitBeyondHighBit (imageData, imageData[group, 0x0102].ReadUInt16 ()))
             {
                 // The overlay comes from bits of the frame's pixel values, so the pixels are
                 // fetched and bitPosition selects which bit.
-                pixelValues = this.GetPixelUShorts (frame, (PixelRequest)null);
+                pixelValues = this.GetPixelUShorts (frame, null);
                 found = true;
                 source = imageData;
                 fromPixelData = true;
@@ -309,7 +309,7 @@ namespace WelroVo
             // the size matches the bits being drawn.
             int rows = source.GetAttributeByTag (group, 0x0010).ReadUInt16 ();
             int columns = source.GetAttributeByTag (group, 0x0011).ReadUInt16 ();
-            this.RenderOverlayPixels (drawType, buffer, bufferOffset, sourcePoints, targetPoints, left, top, width, height, overlayBytes, pixelValues, overlayIndex, colour, mode, fromPixelData, bitPosition, columns, rows, (int)group, source);
+            this.RenderOverlayPixels (drawType, buffer, bufferOffset, sourcePoints, targetPoints, left, top, width, height, overlayBytes, pixelValues, overlayIndex, colour, mode, fromPixelData, bitPosition, columns, rows, group, source);
         }
     }
 }

@@ -50,15 +50,15 @@ namespace WelroVo
                     }
                 }
 
-                rowOffsets = DicomHelpers.CreateIntArray((long)rows);
-                columnOffsets = DicomHelpers.CreateIntArray((long)columns);
+                rowOffsets = DicomHelpers.CreateIntArray(rows);
+                columnOffsets = DicomHelpers.CreateIntArray(columns);
                 rowPoints = new Point[rows];
                 columnPoints = new Point[columns];
                 PointF[] columnSources = new PointF[columns];
                 for (int i = 0; i < columns; i++)
                 {
-                    columnSources[i].X = (float)(i + left);
-                    columnSources[i].Y = (float)top;
+                    columnSources[i].X = i + left;
+                    columnSources[i].Y = top;
                 }
                 DicomHelpers.TransformPoints(transform, columnSources);
                 int height = size.Height;
@@ -85,8 +85,8 @@ namespace WelroVo
                 PointF[] rowSources = new PointF[rows];
                 for (int j = 0; j < rows; j++)
                 {
-                    rowSources[j].Y = (float)(j + top);
-                    rowSources[j].X = (float)left;
+                    rowSources[j].Y = j + top;
+                    rowSources[j].X = left;
                 }
                 DicomHelpers.TransformPoints(transform, rowSources);
                 for (int l = 0; l < rows; l++)

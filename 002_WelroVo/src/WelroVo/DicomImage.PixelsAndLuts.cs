@@ -109,13 +109,13 @@ namespace WelroVo
                                         Keyword.SegmentedBluePaletteColorLookupTableData);
             }
             else
-                throw new DicomException((DataElementCodec)null, 475);
+                throw new DicomException(null, 475);
 
             // Ranges are clamped to the shortest channel so the fill loops below never index past
             // any of them. Empty channel data is rejected, because the fill loops read element 0.
             int available = Math.Min(r16.Length, Math.Min(g16.Length, b16.Length));
             if (available == 0)
-                throw new DicomException((DataElementCodec)null, 475);
+                throw new DicomException(null, 475);
 
             // Clamping order matters. first is capped to the table size, then last is capped by
             // the available entries, then by the table size. Example: max 256, first 10, length

@@ -143,7 +143,7 @@ namespace WelroVo
 			// A modality LUT from the image takes priority over rescale values. Rescale comes
 			// next, then a default identity rescale, and finally a per-frame functional-group
 			// rescale, where each missing item falls back to 0.0, 1.0 and US.
-			DicomDataSet scaleIntToPixelDataIn = DataSet.GetSequenceItem(Keyword.ModalityLUTSequence, (int)modalityLut);
+			DicomDataSet scaleIntToPixelDataIn = DataSet.GetSequenceItem(Keyword.ModalityLUTSequence, modalityLut);
 
 			if (scaleIntToPixelDataIn != null)
 			{
@@ -185,7 +185,7 @@ namespace WelroVo
 			DicomDataSet voiLUT = DicomDataSet.CreateBasic();
 			voiLUT.AddReferencePair(Keyword.ReferencedImageSequence, UidString.FromString(SOPClass), UidString.FromString(InstanceUID));
 
-			DicomDataSet voilut = DataSet.GetSequenceItem(Keyword.VOILUTSequence, (int)voiLut);
+			DicomDataSet voilut = DataSet.GetSequenceItem(Keyword.VOILUTSequence, voiLut);
 			float width = Width;
 
 			// A negative width stands for an inverted display; the window itself is written with a
@@ -211,7 +211,7 @@ namespace WelroVo
 
 			presState.AddSequenceItem(Keyword.SoftcopyVOILUTSequence, voiLUT);
 
-			DicomDataSet lut = DataSet.GetSequenceItem(Keyword.PresentationLUTSequence, (int)presentationLut);
+			DicomDataSet lut = DataSet.GetSequenceItem(Keyword.PresentationLUTSequence, presentationLut);
 
 			if (lut != null)
 			{
@@ -304,7 +304,7 @@ namespace WelroVo
 		[Obsolete("Best use of this method needs to know the viewer it is being displayed in - please use PresentationStateToCurrent(DicomViewer) instead")]
 		public void PresentationStateToCurrent()
 		{
-			PresentationStateToCurrent((DicomViewer)null);
+			PresentationStateToCurrent(null);
 		}
 
 		/// <summary>

@@ -24,7 +24,7 @@ namespace WelroVo
             // labels.
             foreach (DicomLabel label in BuildLabels(Features))
             {
-                ((Collection<DicomLabel>)Labels).Add(label);
+                Labels.Add(label);
             }
 
             // Flip and rotation must both be present. If either is missing, the spatial state is
@@ -55,7 +55,7 @@ namespace WelroVo
                     Rectangle displayRect;
                     displayRect = new Rectangle(new Point(0, 0), Size);
                     displayRect = DicomHelpers.TransformRectangle(Matrix, displayRect);
-                    Scroll = new PointF((float) displayRect.X, (float) displayRect.Y);
+                    Scroll = new PointF(displayRect.X, displayRect.Y);
                     Zoom = DicomGlobal.Zoom(Matrix);
                 }
             }

@@ -147,7 +147,7 @@ namespace WelroVo
                 return;
             if (string.IsNullOrEmpty(value))
                 throw new DicomException(743, DicomHelpers.GetGroup(keyword), DicomHelpers.GetElement(keyword));
-            dataSet.Add(keyword, (object)value);
+            dataSet.Add(keyword, value);
         }
 
         #endregion

@@ -23,7 +23,7 @@ namespace WelroVo
 
             if (DataSet.Pixels == null)  
             {
-                throw new DicomException((DataElementCodec)null, 488);
+                throw new DicomException(null, 488);
             }
 
             // A Bits value of 0 means "use the source's BitsStored".
@@ -47,7 +47,7 @@ namespace WelroVo
             // Colour output supports only 8 bits per sample.
             if (Planes == 3 && Bits != 8)
             {
-                throw new DicomException((DataElementCodec)null, 403);
+                throw new DicomException(null, 403);
             }
 
             DicomDataSet ds = DicomDataSet.CreateBasic();
@@ -64,12 +64,12 @@ namespace WelroVo
                             // The requested size is reduced to what the device's feature level
                             // allows. Everything after this uses the adjusted size.
                             FinalArea.Size = DicomHelpers.FitToFeatureLevel(renderer, FinalArea.Size);
-                            ViewState state = new ViewState((IGraphicsContext)context, Matrix, FinalArea, FinalArea, CaptureBackColour, Frame, 0, (DicomViewer)null, 1f, RenderOptions.All, false);
+                            ViewState state = new ViewState(context, Matrix, FinalArea, FinalArea, CaptureBackColour, Frame, 0, null, 1f, RenderOptions.All, false);
                             state.SetIsLocked(false);
                             // Greyscale is rendered into a 16-bit single-channel texture to keep
                             // more than 8 bits of grey.
                             state.SetPixelFormat(SharpDX.DXGI.Format.R16_UNorm);
-                            ImageFrame request = new ImageFrame(this, state.GetBorderWidth(), (PixelRequest)null);
+                            ImageFrame request = new ImageFrame(this, state.GetBorderWidth(), null);
                             using (TextureWrapper pixels = RenderPixels(renderer, request, state))
                             {
                                 if (ShowAnnotations)
@@ -103,12 +103,12 @@ namespace WelroVo
                             }
 
                             FinalArea.Size = DicomHelpers.FitToFeatureLevel(renderer, FinalArea.Size);
-                            ViewState state = new ViewState((IGraphicsContext)context, Matrix, FinalArea, FinalArea, CaptureBackColour, Frame, 0, (DicomViewer)null, 1f, RenderOptions.All, false);
+                            ViewState state = new ViewState(context, Matrix, FinalArea, FinalArea, CaptureBackColour, Frame, 0, null, 1f, RenderOptions.All, false);
                             // In colour, annotations are drawn in the same pass, controlled only
                             // by the locked flag.
                             state.SetIsLocked(ShowAnnotations);
                             state.SetPixelFormat(GraphicsDevice.GetDisplayFormat());
-                            ImageFrame request = new ImageFrame(this, state.GetBorderWidth(), (PixelRequest)null);
+                            ImageFrame request = new ImageFrame(this, state.GetBorderWidth(), null);
                             using (TextureWrapper pixels = RenderPixels(renderer, request, state))
                             using (TextureWrapper texture = renderer.CopyTexture(pixels, SharpDX.DXGI.Format.Unknown))
                             {
@@ -168,7 +168,7 @@ namespace WelroVo
             try
             {
                 GdiViewerPanel panel = new GdiViewerPanel();
-                DrawGdi(new ViewState((IGraphicsContext)new GdiRenderer(graphics), Matrix, drawArea, drawArea, CaptureBackColour, Frame, 0, (DicomViewer)null, 1f, RenderOptions.All, false), panel);
+                DrawGdi(new ViewState(new GdiRenderer(graphics), Matrix, drawArea, drawArea, CaptureBackColour, Frame, 0, null, 1f, RenderOptions.All, false), panel);
             }
 
             finally
@@ -273,7 +273,7 @@ namespace WelroVo
                         output[outputIndex + x * 4] = (byte)(value & 0xFF);
                         output[outputIndex + x * 4 + 1] = (byte)((value >> 8) & 0xFF);
                         output[outputIndex + x * 4 + 2] = (byte)((value >> 16) & 0xFF);
-                        output[outputIndex + x * 4 + 3] = (byte)0;
+                        output[outputIndex + x * 4 + 3] = 0;
                     }
                 }
             }

@@ -14,7 +14,7 @@ namespace WelroVo
                 Frame = Frame;
 
             if (DataSet.Pixels == null)
-                throw new DicomException((DataElementCodec)null, 488);
+                throw new DicomException(null, 488);
 
             if (bitsStored == 0)
                 bitsStored = DataSet.GetAttributeByKeyword(WelroVo.Enums.Keyword.BitsStored).AsInt();
@@ -35,7 +35,7 @@ namespace WelroVo
 
             // Display-format rendering supports only 8 bits stored; other depths are rejected.
             if (mode == 3 && bitsStored != 8)
-                throw new DicomException((DataElementCodec)null, 403);
+                throw new DicomException(null, 403);
 
             ViewState state = new ViewState(device, transform, bounds, bounds, CaptureBackColour, Frame, 0, null, 1f, RenderOptions.All, false);
             state.SetIsLocked(false);
@@ -51,7 +51,7 @@ namespace WelroVo
                     break;
 
                 default:
-                    throw new DicomException(571, (long)mode);
+                    throw new DicomException(571, mode);
             }
 
             ImageFrame request = new ImageFrame(this, state.GetBorderWidth(), null);

@@ -59,7 +59,7 @@ namespace WelroVo
             var bytesPerSample = (bitsStored + 7) / 8;
             SharpDX.DataBox box;
             using (var state = renderer.State)
-                box = ((DeviceContext)state.d3dContext).MapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
+                box = state.d3dContext.MapSubresource(TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, SharpDX.Direct3D11.MapFlags.None);
 
             if (samples == 3)
             {
@@ -103,7 +103,7 @@ namespace WelroVo
                 }
 
                 using (var state = renderer.State)
-                    ((DeviceContext)state.d3dContext).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
+                    state.d3dContext.UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
                 return colourBytes;
             }
 
@@ -123,7 +123,7 @@ namespace WelroVo
                 }
 
                 using (var state = renderer.State)
-                    ((DeviceContext)state.d3dContext).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
+                    state.d3dContext.UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
                 return bytes;
             }
 
@@ -140,7 +140,7 @@ namespace WelroVo
                 }
 
                 using (var state = renderer.State)
-                    ((DeviceContext)state.d3dContext).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
+                    state.d3dContext.UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
                 return words;
             }
 
@@ -157,7 +157,7 @@ namespace WelroVo
             }
 
             using (var state = renderer.State)
-                ((DeviceContext)state.d3dContext).UnmapSubresource((SharpDX.Direct3D11.Resource)TextureWrapper.ToTexture2D(texture), 0);
+                state.d3dContext.UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
             return values;
         }
 
@@ -186,10 +186,10 @@ namespace WelroVo
             rgb[2] = (ushort)(colour.B * 257);
             rgb[1] = (ushort)(colour.G * 257);
             rgb[0] = (ushort)(colour.R * 257);
-            layer.Add(Keyword.GraphicLayerRecommendedDisplayRGBValue, "US", (object)rgb);
-            layer.Add(Keyword.GraphicLayerRecommendedDisplayGrayscaleValue, (object)DicomHelpers.ToGray16(colour));
+            layer.Add(Keyword.GraphicLayerRecommendedDisplayRGBValue, "US", rgb);
+            layer.Add(Keyword.GraphicLayerRecommendedDisplayGrayscaleValue, DicomHelpers.ToGray16(colour));
             layer.Add(Keyword.GraphicLayerRecommendedDisplayCIELabValue, "US",
-                                                                     (object)ConvertRgbToCielab(new int[] { colour.R * 257, colour.G * 257, colour.B * 257 }));
+                                                                     ConvertRgbToCielab(new int[] { colour.R * 257, colour.G * 257, colour.B * 257 }));
             return layer;
         }
 
@@ -227,7 +227,7 @@ namespace WelroVo
                 // and returns true once one names the current layer and that layer has a colour.
                 for (ushort group = 24576; group < 24608; group += 2)
                 {
-                    var activationLayer = state.GetAttributeByTag(group, (ushort)4097);
+                    var activationLayer = state.GetAttributeByTag(group, 4097);
                     if (activationLayer.ExistsWithValue && activationLayer.String == matcher.Name && DicomHelpers.IsColored(matcher.Color))
                         return true;
                 }

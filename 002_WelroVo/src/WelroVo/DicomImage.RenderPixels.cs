@@ -50,7 +50,7 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    target[dest] = greenBytes[(int)source8[index]];
+                                    target[dest] = greenBytes[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -70,7 +70,7 @@ namespace WelroVo
                                         // little-endian machine the word lands low byte first. The
                                         // word is copied to two bytes at dest, and any bytes after
                                         // them within pixelStride are left unchanged.
-                                        Array.Copy(BitConverter.GetBytes(greenWords[(int)source8[index]]), 0, target, dest, 2);
+                                        Array.Copy(BitConverter.GetBytes(greenWords[source8[index]]), 0, target, dest, 2);
                                         dest += pixelStride;
                                     }
                                 }
@@ -86,7 +86,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        target16[dest] = greenWords[(int)source8[index]];
+                                        target16[dest] = greenWords[source8[index]];
                                         dest += step;
                                     }
                                 }
@@ -105,7 +105,7 @@ namespace WelroVo
                                     // A grey source has a single channel, so the looked-up value
                                     // is copied into all three bytes. This is why RGB and BGR
                                     // share one case.
-                                    target[dest] = target[dest + 1] = target[dest + 2] = greenBytes[(int)source8[index]];
+                                    target[dest] = target[dest + 1] = target[dest + 2] = greenBytes[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -121,7 +121,7 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     // Palette output here is the grey value after the lookup table
                                     // is applied; no palette index is kept.
-                                    target[dest] = greenBytes[(int)source8[index]];
+                                    target[dest] = greenBytes[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -142,7 +142,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        Array.Copy(BitConverter.GetBytes(greenWords[(int)source16[index]]), 0, target, dest, 2);
+                                        Array.Copy(BitConverter.GetBytes(greenWords[source16[index]]), 0, target, dest, 2);
                                         dest += pixelStride;
                                     }
                                 }
@@ -154,7 +154,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        target16[dest] = greenWords[(int)source16[index]];
+                                        target16[dest] = greenWords[source16[index]];
                                         dest += step;
                                     }
                                 }
@@ -175,7 +175,7 @@ namespace WelroVo
                                 {
                                     for (column = firstColumn; column < endColumn; column++)
                                     {
-                                        target[dest] = greenBytes[(int)source16[rowBase + column]];
+                                        target[dest] = greenBytes[source16[rowBase + column]];
                                         dest += pixelStride;
                                     }
                                 }
@@ -183,7 +183,7 @@ namespace WelroVo
                                 {
                                     for (column = firstColumn; column < endColumn; column++)
                                     {
-                                        target[dest] = greenBytes[(int)source16[rowBase + columnOffsets[column]]];
+                                        target[dest] = greenBytes[source16[rowBase + columnOffsets[column]]];
                                         dest += pixelStride;
                                     }
                                 }
@@ -199,7 +199,7 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    target[dest] = target[dest + 1] = target[dest + 2] = greenBytes[(int)source16[index]];
+                                    target[dest] = target[dest + 1] = target[dest + 2] = greenBytes[source16[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -213,7 +213,7 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    target[dest] = greenBytes[(int)source16[index]];
+                                    target[dest] = greenBytes[source16[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -245,7 +245,7 @@ namespace WelroVo
                                     // outside it. With windowLow 800 and width 400, a stored 1000
                                     // gives 256 * 200 / 400 = 128, and a stored 1300 gives 320,
                                     // which is clamped to 255.
-                                    long value = (long)(256ul * ((ulong)source32[index] - (ulong)windowLow)) / (long)windowWidth;
+                                    long value = (long)(256ul * (source32[index] - (ulong)windowLow)) / windowWidth;
                                     if (value < 0)
                                     {
                                         value = 0;
@@ -270,7 +270,7 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    long value = (long)(256ul * ((ulong)source32[index] - (ulong)windowLow)) / (long)windowWidth;
+                                    long value = (long)(256ul * (source32[index] - (ulong)windowLow)) / windowWidth;
                                     if (value < 0)
                                     {
                                         value = 0;
@@ -298,7 +298,7 @@ namespace WelroVo
                                     // clamp. This value is recomputed for every pixel but depends
                                     // only on outputBits.
                                     int maxValue = (1 << outputBits) - 1;
-                                    long value = maxValue * (long)((ulong)source32[index] - (ulong)windowLow) / (long)windowWidth;
+                                    long value = maxValue * (long)(source32[index] - (ulong)windowLow) / windowWidth;
                                     if (value < 0)
                                     {
                                         value = 0;
@@ -341,7 +341,7 @@ namespace WelroVo
                                         // outputBits 31, where the int result would otherwise be
                                         // read as negative by the long.
                                         long maxValue = ((uint)((1 << outputBits) - 1));
-                                        value = maxValue * ((long)source32[index] - (long)windowLow) / (long)windowWidth;
+                                        value = maxValue * (source32[index] - windowLow) / windowWidth;
                                         if (value < 0)
                                         {
                                             value = 0;
@@ -381,7 +381,7 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     // The three channels are first passed through the red, green
                                     // and blue tables, then combined into one grey byte.
-                                    target[dest] = DicomHelpers.Luma8(redBytes[(int)source16[index]], greenOrCustomBytes[(int)source16[index + plane1Offset]], blueBytes[(int)source16[index + plane2Offset]]);
+                                    target[dest] = DicomHelpers.Luma8(redBytes[source16[index]], greenOrCustomBytes[source16[index + plane1Offset]], blueBytes[source16[index + plane2Offset]]);
                                     dest += pixelStride;
                                 }
                             }
@@ -397,7 +397,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        Array.Copy(BitConverter.GetBytes(DicomHelpers.Luma16(redWords[(int)source16[index]], greenOrCustomWords[(int)source16[index + plane1Offset]], blueWords[(int)source16[index + plane2Offset]])), 0, target, dest, 2);
+                                        Array.Copy(BitConverter.GetBytes(DicomHelpers.Luma16(redWords[source16[index]], greenOrCustomWords[source16[index + plane1Offset]], blueWords[source16[index + plane2Offset]])), 0, target, dest, 2);
                                         dest += pixelStride;
                                     }
                                 }
@@ -409,7 +409,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        target16[dest] = DicomHelpers.Luma16(redWords[(int)source16[index]], greenOrCustomWords[(int)source16[index + plane1Offset]], blueWords[(int)source16[index + plane2Offset]]);
+                                        target16[dest] = DicomHelpers.Luma16(redWords[source16[index]], greenOrCustomWords[source16[index + plane1Offset]], blueWords[source16[index + plane2Offset]]);
                                         dest += step;
                                     }
                                 }
@@ -428,9 +428,9 @@ namespace WelroVo
                                     // index, index + plane1Offset and index + plane2Offset. This
                                     // covers interleaved layouts (offsets 1 and 2) and planar
                                     // layouts (offsets equal to one or two plane sizes).
-                                    target[dest] = lut0[(int)source16[index]];
-                                    target[dest + 1] = lut1[(int)source16[index + plane1Offset]];
-                                    target[dest + 2] = lut2[(int)source16[index + plane2Offset]];
+                                    target[dest] = lut0[source16[index]];
+                                    target[dest + 1] = lut1[source16[index + plane1Offset]];
+                                    target[dest + 2] = lut2[source16[index + plane2Offset]];
                                     dest += pixelStride;
                                 }
                             }
@@ -446,9 +446,9 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     // BGR output takes the same samples as RGB but writes them in
                                     // reverse order, so blue comes first.
-                                    target[dest] = lut2[(int)source16[index + plane2Offset]];
-                                    target[dest + 1] = lut1[(int)source16[index + plane1Offset]];
-                                    target[dest + 2] = lut0[(int)source16[index]];
+                                    target[dest] = lut2[source16[index + plane2Offset]];
+                                    target[dest + 1] = lut1[source16[index + plane1Offset]];
+                                    target[dest + 2] = lut0[source16[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -491,7 +491,7 @@ namespace WelroVo
                                         // The 16-bit grey output indexes the word tables with the
                                         // 8-bit samples, so only the first 256 entries of each
                                         // table are read.
-                                        Array.Copy(BitConverter.GetBytes(DicomHelpers.Luma16(redWords[(int)source8[index]], greenOrCustomWords[(int)source8[index + plane1Offset]], blueWords[(int)source8[index + plane2Offset]])), 0, target, dest, 2);
+                                        Array.Copy(BitConverter.GetBytes(DicomHelpers.Luma16(redWords[source8[index]], greenOrCustomWords[source8[index + plane1Offset]], blueWords[source8[index + plane2Offset]])), 0, target, dest, 2);
                                         dest += pixelStride;
                                     }
                                 }
@@ -503,7 +503,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        target16[dest] = DicomHelpers.Luma16(redWords[(int)source8[index]], greenOrCustomWords[(int)source8[index + plane1Offset]], blueWords[(int)source8[index + plane2Offset]]);
+                                        target16[dest] = DicomHelpers.Luma16(redWords[source8[index]], greenOrCustomWords[source8[index + plane1Offset]], blueWords[source8[index + plane2Offset]]);
                                         dest += step;
                                     }
                                 }
@@ -518,9 +518,9 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    target[dest] = lut0[(int)source8[index]];
-                                    target[dest + 1] = lut1[(int)source8[index + plane1Offset]];
-                                    target[dest + 2] = lut2[(int)source8[index + plane2Offset]];
+                                    target[dest] = lut0[source8[index]];
+                                    target[dest + 1] = lut1[source8[index + plane1Offset]];
+                                    target[dest + 2] = lut2[source8[index + plane2Offset]];
                                     dest += pixelStride;
                                 }
                             }
@@ -534,9 +534,9 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    target[dest] = lut2[(int)source8[index + plane2Offset]];
-                                    target[dest + 1] = lut1[(int)source8[index + plane1Offset]];
-                                    target[dest + 2] = lut0[(int)source8[index]];
+                                    target[dest] = lut2[source8[index + plane2Offset]];
+                                    target[dest + 1] = lut1[source8[index + plane1Offset]];
+                                    target[dest + 2] = lut0[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -563,9 +563,9 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     // The output order matches the stored order, so each sample
                                     // goes to the same byte position after its lookup.
-                                    target[dest] = lut0[(int)source8[index]];
-                                    target[dest + 1] = lut1[(int)source8[index + plane1Offset]];
-                                    target[dest + 2] = lut2[(int)source8[index + plane2Offset]];
+                                    target[dest] = lut0[source8[index]];
+                                    target[dest + 1] = lut1[source8[index + plane1Offset]];
+                                    target[dest + 2] = lut2[source8[index + plane2Offset]];
                                     dest += pixelStride;
                                 }
                             }
@@ -581,9 +581,9 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     // The red sample, stored third, moves to the first output
                                     // byte, and blue moves to the last.
-                                    target[dest] = lut2[(int)source8[index + plane2Offset]];
-                                    target[dest + 1] = lut1[(int)source8[index + plane1Offset]];
-                                    target[dest + 2] = lut0[(int)source8[index]];
+                                    target[dest] = lut2[source8[index + plane2Offset]];
+                                    target[dest + 1] = lut1[source8[index + plane1Offset]];
+                                    target[dest + 2] = lut0[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -618,7 +618,7 @@ namespace WelroVo
                                         // The word tables are indexed by the 8-bit sample values,
                                         // with red taken from the third sample and blue from the
                                         // first.
-                                        Array.Copy(BitConverter.GetBytes(DicomHelpers.Luma16(redWords[(int)source8[index + plane2Offset]], greenOrCustomWords[(int)source8[index + plane1Offset]], blueWords[(int)source8[index]])), 0, target, dest, 2);
+                                        Array.Copy(BitConverter.GetBytes(DicomHelpers.Luma16(redWords[source8[index + plane2Offset]], greenOrCustomWords[source8[index + plane1Offset]], blueWords[source8[index]])), 0, target, dest, 2);
                                         dest += pixelStride;
                                     }
                                 }
@@ -630,7 +630,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        target16[dest] = DicomHelpers.Luma16(redWords[(int)source8[index + plane2Offset]], greenOrCustomWords[(int)source8[index + plane1Offset]], blueWords[(int)source8[index]]);
+                                        target16[dest] = DicomHelpers.Luma16(redWords[source8[index + plane2Offset]], greenOrCustomWords[source8[index + plane1Offset]], blueWords[source8[index]]);
                                         dest += step;
                                     }
                                 }
@@ -652,7 +652,7 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     // Palette and grey outputs both store the green-table value
                                     // looked up by the palette index.
-                                    target[dest] = greenBytes[(int)source8[index]];
+                                    target[dest] = greenBytes[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -666,7 +666,7 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    target[dest] = greenBytes[(int)source8[index]];
+                                    target[dest] = greenBytes[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -682,7 +682,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        Array.Copy(BitConverter.GetBytes(greenWords[(int)source8[index]]), 0, target, dest, 2);
+                                        Array.Copy(BitConverter.GetBytes(greenWords[source8[index]]), 0, target, dest, 2);
                                         dest += pixelStride;
                                     }
                                 }
@@ -694,7 +694,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        target16[dest] = greenWords[(int)source8[index]];
+                                        target16[dest] = greenWords[source8[index]];
                                         dest += step;
                                     }
                                 }
@@ -711,9 +711,9 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     // Each palette index is looked up in all three tables. The
                                     // blue entry is written first for BGR order.
-                                    target[dest] = blueBytes[(int)source8[index]];
-                                    target[dest + 1] = greenOrCustomBytes[(int)source8[index]];
-                                    target[dest + 2] = redBytes[(int)source8[index]];
+                                    target[dest] = blueBytes[source8[index]];
+                                    target[dest + 1] = greenOrCustomBytes[source8[index]];
+                                    target[dest + 2] = redBytes[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -729,9 +729,9 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     // RGB order: the red, green and blue entries for one palette
                                     // index.
-                                    target[dest] = redBytes[(int)source8[index]];
-                                    target[dest + 1] = greenOrCustomBytes[(int)source8[index]];
-                                    target[dest + 2] = blueBytes[(int)source8[index]];
+                                    target[dest] = redBytes[source8[index]];
+                                    target[dest + 1] = greenOrCustomBytes[source8[index]];
+                                    target[dest + 2] = blueBytes[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -752,7 +752,7 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     // 16-bit palette indices reach up to 65535, so greenBytes must
                                     // have entries for the full 16-bit range.
-                                    target[dest] = greenBytes[(int)palette16[index]];
+                                    target[dest] = greenBytes[palette16[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -766,7 +766,7 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    target[dest] = greenBytes[(int)palette16[index]];
+                                    target[dest] = greenBytes[palette16[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -782,7 +782,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        Array.Copy(BitConverter.GetBytes(greenWords[(int)palette16[index]]), 0, target, dest, 2);
+                                        Array.Copy(BitConverter.GetBytes(greenWords[palette16[index]]), 0, target, dest, 2);
                                         dest += pixelStride;
                                     }
                                 }
@@ -794,7 +794,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        target16[dest] = greenWords[(int)palette16[index]];
+                                        target16[dest] = greenWords[palette16[index]];
                                         dest += step;
                                     }
                                 }
@@ -809,9 +809,9 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    target[dest] = blueBytes[(int)palette16[index]];
-                                    target[dest + 1] = greenOrCustomBytes[(int)palette16[index]];
-                                    target[dest + 2] = redBytes[(int)palette16[index]];
+                                    target[dest] = blueBytes[palette16[index]];
+                                    target[dest + 1] = greenOrCustomBytes[palette16[index]];
+                                    target[dest + 2] = redBytes[palette16[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -825,9 +825,9 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    target[dest] = redBytes[(int)palette16[index]];
-                                    target[dest + 1] = greenOrCustomBytes[(int)palette16[index]];
-                                    target[dest + 2] = blueBytes[(int)palette16[index]];
+                                    target[dest] = redBytes[palette16[index]];
+                                    target[dest + 1] = greenOrCustomBytes[palette16[index]];
+                                    target[dest + 2] = blueBytes[palette16[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -849,7 +849,7 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     // Grey and palette outputs keep only the luma sample, looked
                                     // up through greenBytes; the chroma samples are ignored.
-                                    target[dest] = greenBytes[(int)source8[index]];
+                                    target[dest] = greenBytes[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -863,7 +863,7 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    target[dest] = greenBytes[(int)source8[index]];
+                                    target[dest] = greenBytes[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -879,7 +879,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        Array.Copy(BitConverter.GetBytes(greenWords[(int)source8[index]]), 0, target, dest, 2);
+                                        Array.Copy(BitConverter.GetBytes(greenWords[source8[index]]), 0, target, dest, 2);
                                         dest += pixelStride;
                                     }
                                 }
@@ -891,7 +891,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        target16[dest] = greenWords[(int)source8[index]];
+                                        target16[dest] = greenWords[source8[index]];
                                         dest += step;
                                     }
                                 }
@@ -912,7 +912,7 @@ namespace WelroVo
                                     int cr = source8[index + plane2Offset] - 128;
                                     // Only luma goes through a lookup table; the chroma samples
                                     // are used raw.
-                                    int luma = greenOrCustomBytes[(int)source8[index]];
+                                    int luma = greenOrCustomBytes[source8[index]];
                                     // Full-range YCbCr to BGR, using coefficients scaled by 1000:
                                     // B = Y + 1.772Cb, G = Y - 0.344Cb - 0.714Cr, R = Y + 1.402Cr.
                                     // Integer division truncates toward zero, and the result is
@@ -936,7 +936,7 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     int cb = source8[index + plane1Offset] - 128;
                                     int cr = source8[index + plane2Offset] - 128;
-                                    int luma = greenOrCustomBytes[(int)source8[index]];
+                                    int luma = greenOrCustomBytes[source8[index]];
                                     // The same conversion as the BGR case, with red written first
                                     // and blue last.
                                     target[dest] = DicomHelpers.ClampToByte(luma + (cr * 1402 / 1000));
@@ -962,7 +962,7 @@ namespace WelroVo
                                     int index = rowBase + offset;
                                     // Grey and palette outputs keep the first component through
                                     // greenBytes, without inverting the transform.
-                                    target[dest] = greenBytes[(int)source8[index]];
+                                    target[dest] = greenBytes[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -976,7 +976,7 @@ namespace WelroVo
                                 {
                                     int offset = columnOffsets[column];
                                     int index = rowBase + offset;
-                                    target[dest] = greenBytes[(int)source8[index]];
+                                    target[dest] = greenBytes[source8[index]];
                                     dest += pixelStride;
                                 }
                             }
@@ -992,7 +992,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        Array.Copy(BitConverter.GetBytes(greenWords[(int)source8[index]]), 0, target, dest, 2);
+                                        Array.Copy(BitConverter.GetBytes(greenWords[source8[index]]), 0, target, dest, 2);
                                         dest += pixelStride;
                                     }
                                 }
@@ -1004,7 +1004,7 @@ namespace WelroVo
                                     {
                                         int offset = columnOffsets[column];
                                         int index = rowBase + offset;
-                                        target16[dest] = greenWords[(int)source8[index]];
+                                        target16[dest] = greenWords[source8[index]];
                                         dest += step;
                                     }
                                 }

@@ -351,7 +351,7 @@ namespace WelroVo
 		{
 			// The keyword is converted to its group and element so that the explicit VR overload
 			// can be used.
-			DataSet.Add((int)DicomHelpers.GetGroup(Keyword), (int)DicomHelpers.GetElement(Keyword), VR, Value);
+			DataSet.Add(DicomHelpers.GetGroup(Keyword), DicomHelpers.GetElement(Keyword), VR, Value);
 		}
 
 		public void Add(int Group, int Element, string VR, object Value)

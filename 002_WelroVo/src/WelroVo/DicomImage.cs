@@ -141,7 +141,7 @@ namespace WelroVo
             // upload throws.
             using (var devicecontext = renderer.State)
             {
-                renderer.UploadLookupTable(rgb, 8, Format.R32G32B32A32_Float, ((SharpDX.Direct3D11.DeviceContext)devicecontext.d3dContext).PixelShader);
+                renderer.UploadLookupTable(rgb, 8, Format.R32G32B32A32_Float, devicecontext.d3dContext.PixelShader);
             }
         }
 
@@ -227,8 +227,8 @@ namespace WelroVo
                     var y = (int)f[n + 0];
                     // Cb and Cr are stored offset by 128, so they are recentred on zero before
                     // conversion.
-                    var cb = (int)f[n + 1] - 128;
-                    var cr = (int)f[n + 2] - 128;
+                    var cb = f[n + 1] - 128;
+                    var cr = f[n + 2] - 128;
 
                     // For example, Y=100, Cb=128, Cr=200 gives cr=72, so r = round(100 + 100.944)
                     // = 201, g = round(100 - 51.42) = 49 and b = 100.

@@ -158,7 +158,7 @@ namespace WelroVo
 				// value, which defaults to 20. Rendering is redone only when the clamped value
 				// changes.
 				float clamped = Math.Max(1, value);
-				clamped = Math.Min((float)DicomGlobal.GetRegWord("Max3DDownSample", 20), clamped);
+				clamped = Math.Min(DicomGlobal.GetRegWord("Max3DDownSample", 20), clamped);
 
 				if (clamped != _downSample)
 				{
@@ -315,8 +315,8 @@ namespace WelroVo
 			// NDC spans 2 units across the shorter side, so pixels are scaled by 2/min. For
 			// example, 50 px on a 500x800 view becomes 0.2.
 			int shortSide = Math.Min(Size.Width, Size.Height);
-			float dx = 2f * Offset.Width / ((float)shortSide);
-			float dy = 2f * Offset.Height / ((float)shortSide);
+			float dx = 2f * Offset.Width / shortSide;
+			float dy = 2f * Offset.Height / shortSide;
 			// Post-multiplying applies the shift after the view transform, so it moves in screen
 			// space.
 			_matrix3D *= SharpDX.Matrix.Translation(dx,dy, 0);
@@ -536,8 +536,8 @@ namespace WelroVo
 			// This is the inverse of ScreenToNdc. For 200x100, ndc.X=1 gives 1*100/2*2... that is,
 			// (1+1)*100/2 + 50 = 150.
 			float side = Math.Min(size.Width, size.Height);
-			float left = ((float)size.Width - side) / 2f;
-			float top = ((float)size.Height - side) / 2f;
+			float left = (size.Width - side) / 2f;
+			float top = (size.Height - side) / 2f;
 			return new PointF(((ndc.X + 1f) * side / 2f) + left, ((ndc.Y + 1f) * side / 2f) + top);
 		}
 
@@ -613,7 +613,7 @@ namespace WelroVo
 			int entryCount = lastKey - firstKey + 1;
 			if (entryCount > 1024)
 			{
-				keyStep = ((float)entryCount) / 1024f;
+				keyStep = entryCount / 1024f;
 				entryCount = 1024;
 			}
 			Color[] colours = new Color[entryCount];
@@ -624,7 +624,7 @@ namespace WelroVo
 			int highKey = 0;
 			for (int i = 0; i < entryCount; i++)
 			{
-				float sampleKey = ((float)i) * keyStep + (float)firstKey;
+				float sampleKey = i * keyStep + firstKey;
 				// Moves to the next key pair until the sample lies between key keyIndex and key
 				// keyIndex+1. The keyIndex < 0 test forces the first pair to load on the first pass.
 				while (keyIndex < 0 || sampleKey > source.ElementAt(keyIndex + 1).Key)
@@ -647,8 +647,8 @@ namespace WelroVo
 				}
 				// This is the fraction of the way from key lowKey to key highKey. With keys 0 (black)
 				// and 100 (white), the sample at key 50 gives 0.5, so R, G and B become 127.
-				float fraction = (sampleKey - (float)lowKey) / (float)(highKey - lowKey);
-				colours[i] = Color.FromArgb((int)((float)(int)lowColour.A * (1f - fraction) + (float)(int)highColour.A * fraction), (int)((float)(int)lowColour.R * (1f - fraction) + (float)(int)highColour.R * fraction), (int)((float)(int)lowColour.G * (1f - fraction) + (float)(int)highColour.G * fraction), (int)((float)(int)lowColour.B * (1f - fraction) + (float)(int)highColour.B * fraction));
+				float fraction = (sampleKey - lowKey) / (highKey - lowKey);
+				colours[i] = Color.FromArgb((int)(lowColour.A * (1f - fraction) + highColour.A * fraction), (int)(lowColour.R * (1f - fraction) + highColour.R * fraction), (int)(lowColour.G * (1f - fraction) + highColour.G * fraction), (int)(lowColour.B * (1f - fraction) + highColour.B * fraction));
 			}
 			// The first and last keys become transferMin and transferMax. The table spans that
 			// range evenly.
@@ -799,7 +799,7 @@ namespace WelroVo
 			float side = Math.Min(size.Width, size.Height);
 			// Maps the centred square of side min(width, height) onto -1..1. For a 200x100 view,
 			// x=150 gives (300-100)/100-1 = 1. The Y axis is not flipped.
-			return new PointF((((point.X * 2f) - ((float)size.Width - side)) / side) - 1f, (((point.Y * 2f) - ((float)size.Height - side)) / side) - 1f);
+			return new PointF((((point.X * 2f) - (size.Width - side)) / side) - 1f, (((point.Y * 2f) - (size.Height - side)) / side) - 1f);
 		}
 
 		/// <summary>
@@ -1119,8 +1119,8 @@ namespace WelroVo
 			geometry.SecondVector = down - origin;
 			// Both values are millimetres per pixel, measured along the top edge and the left
 			// edge.
-			geometry.Scale = geometry.FirstVector.Length / (double)sz.Width;
-			geometry.Offset = geometry.SecondVector.Length / (double)sz.Height;
+			geometry.Scale = geometry.FirstVector.Length / sz.Width;
+			geometry.Offset = geometry.SecondVector.Length / sz.Height;
 			geometry.Dimensions = new SizeF((float)geometry.FirstVector.Length, (float)geometry.SecondVector.Length);
 			geometry.FirstVector.Normalize();
 			geometry.SecondVector.Normalize();
@@ -1209,7 +1209,7 @@ namespace WelroVo
 			{
 				imgSize.Height = Size.Height;
 			}
-			Size outputSize = new Size((int)((float)imgSize.Width * Magnification), (int)((float)imgSize.Height * Magnification));
+			Size outputSize = new Size((int)(imgSize.Width * Magnification), (int)(imgSize.Height * Magnification));
 			System.Drawing.Drawing2D.Matrix transform = new System.Drawing.Drawing2D.Matrix();
 			transform.Scale(Magnification, Magnification);
 			transform.Translate(-offset.X, -offset.Y);
@@ -1223,7 +1223,7 @@ namespace WelroVo
 					DataBox box;
 					using (global::RenderContext context = mprRenderer.State)
 					{
-						box = ((DeviceContext)context.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
+						box = context.d3dContext.MapSubresource(TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
 					}
 					// GPU rows may be padded, so each row starts at i * RowPitch and only Width
 					// floats are copied from it.
@@ -1233,7 +1233,7 @@ namespace WelroVo
 					}
 					using (global::RenderContext context = mprRenderer.State)
 					{
-						((DeviceContext)context.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
+						context.d3dContext.UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
 					}
 				}
 			}
@@ -1293,7 +1293,7 @@ namespace WelroVo
 			{
 				imgSize.Height = Size.Height;
 			}
-			Size outputSize = new Size((int)((float)imgSize.Width * magnification), (int)((float)imgSize.Height * magnification));
+			Size outputSize = new Size((int)(imgSize.Width * magnification), (int)(imgSize.Height * magnification));
 			System.Drawing.Drawing2D.Matrix transform = new System.Drawing.Drawing2D.Matrix();
 			transform.Scale(magnification, magnification);
 			byte[] rgba = new byte[imgSize.Height * imgSize.Width * 4];
@@ -1305,7 +1305,7 @@ namespace WelroVo
 					DataBox box;
 					using (global::RenderContext context = mprRenderer.State)
 					{
-						box = ((DeviceContext)context.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
+						box = context.d3dContext.MapSubresource(TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
 					}
 					for (int i = 0; i < imgSize.Height; i++)
 					{
@@ -1313,7 +1313,7 @@ namespace WelroVo
 					}
 					using (global::RenderContext context = mprRenderer.State)
 					{
-						((DeviceContext)context.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
+						context.d3dContext.UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
 					}
 				}
 			}
@@ -1327,12 +1327,12 @@ namespace WelroVo
 			output.AddUShortAttribute(Keyword.Columns, (ushort)imgSize.Width);
 			// The output is 8-bit RGB with three interleaved samples, to match the byte conversion
 			// below.
-			output.AddUShortAttribute(Keyword.SamplesPerPixel, (ushort)3);
+			output.AddUShortAttribute(Keyword.SamplesPerPixel, 3);
 			output.AddStringAttribute(Keyword.PhotometricInterpretation, "RGB");
-			output.AddUShortAttribute(Keyword.BitsAllocated, (ushort)8);
-			output.AddUShortAttribute(Keyword.BitsStored, (ushort)8);
-			output.AddUShortAttribute(Keyword.HighBit, (ushort)7);
-			output.AddUShortAttribute(Keyword.PixelRepresentation, (ushort)0);
+			output.AddUShortAttribute(Keyword.BitsAllocated, 8);
+			output.AddUShortAttribute(Keyword.BitsStored, 8);
+			output.AddUShortAttribute(Keyword.HighBit, 7);
+			output.AddUShortAttribute(Keyword.PixelRepresentation, 0);
 			output.SetPlanarConfiguration(0);
 			Point3D origin = ScreenToWorld(new PointF(0f, 0f), imgSize).Value;
 			Point3D right = ScreenToWorld(new PointF(1f, 0f), imgSize).Value;
@@ -1383,7 +1383,7 @@ namespace WelroVo
 					DataBox box;
 					using (global::RenderContext context = mprRenderer.State)
 					{
-						box = ((DeviceContext)context.d3dContext).MapSubresource(TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
+						box = context.d3dContext.MapSubresource(TextureWrapper.ToTexture2D(texture), 0, MapMode.Read, MapFlags.None);
 					}
 					for (int j = 0; j < size.Height; j++)
 					{
@@ -1391,7 +1391,7 @@ namespace WelroVo
 					}
 					using (global::RenderContext context = mprRenderer.State)
 					{
-						((DeviceContext)context.d3dContext).UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
+						context.d3dContext.UnmapSubresource(TextureWrapper.ToTexture2D(texture), 0);
 					}
 				}
 			}
@@ -1443,7 +1443,7 @@ namespace WelroVo
 			var slices = new DicomImageCollection();
 			float forwardDistance = DistanceToFarVertex(forward);
 			float backDistance = DistanceToFarVertex(!forward);
-			float step = (forwardDistance + backDistance) / (float)totalNumberOfSlices;
+			float step = (forwardDistance + backDistance) / totalNumberOfSlices;
 			// Steps back to the rear vertex first. Each slice is then taken one step further on,
 			// so with distances of 30 forward, 10 back and 4 slices, the step is 10 and slices lie
 			// at 0, 10, 20 and 30 from the start.

@@ -121,7 +121,7 @@ namespace WelroVo
         /// </summary>
         public override Plane3D? ImagePlane(int Frame1)
         {
-            throw new DicomException((DataElementCodec)null, 716);
+            throw new DicomException(null, 716);
         }
 
 
@@ -176,7 +176,7 @@ namespace WelroVo
         /// Mapping between world and image coordinates is unsupported on a curved surface, so these
         /// always throw.
         /// </summary>
-        internal override System.Drawing.PointF WorldToImage(System.Windows.Media.Media3D.Point3D WorldLocation, System.Drawing.Size Size, int Frame) { throw new DicomException((DataElementCodec)null, 716); }
+        internal override System.Drawing.PointF WorldToImage(System.Windows.Media.Media3D.Point3D WorldLocation, System.Drawing.Size Size, int Frame) { throw new DicomException(null, 716); }
         /// <summary>
         /// This relies on WorldToImage, so it always throws as well.
         /// </summary>
@@ -188,8 +188,8 @@ namespace WelroVo
             return PixelToWorld(ScreenLocation, Size);
         }
 
-        internal static PointF ScreenToImage2(PointF location, Size size) { throw new DicomException((DataElementCodec)null, 716); }
-        public Point3D PixelToWorld(System.Drawing.PointF Point, Size DisplaySize) { throw new DicomException((DataElementCodec)null, 716); }
+        internal static PointF ScreenToImage2(PointF location, Size size) { throw new DicomException(null, 716); }
+        public Point3D PixelToWorld(System.Drawing.PointF Point, Size DisplaySize) { throw new DicomException(null, 716); }
 
         internal override DicomImage.ImageGeometry CalculatePosInfo(System.Drawing.Size sz, int Frame1)
         {

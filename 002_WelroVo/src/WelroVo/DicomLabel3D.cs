@@ -207,7 +207,7 @@ namespace WelroVo
 			{
 				ImageFrame request = new ImageFrame(image);
 				System.Drawing.Rectangle bounds = new System.Drawing.Rectangle(System.Drawing.Point.Empty, image.Size);
-				ViewState view = new ViewState((IGraphicsContext)device, new System.Drawing.Drawing2D.Matrix(), bounds, bounds, System.Drawing.Color.Black, 1, 1, (DicomViewer)null, 1f, RenderOptions.All, true);
+				ViewState view = new ViewState(device, new System.Drawing.Drawing2D.Matrix(), bounds, bounds, System.Drawing.Color.Black, 1, 1, null, 1f, RenderOptions.All, true);
 				view.SetActive(active);
 				view.SetIsLocked(false);
 				TextureWrapper texture = image.RenderPixels(renderer, request, view);
@@ -242,7 +242,7 @@ namespace WelroVo
 		{
 			// The caller's cull mode is saved here and restored at the end, and the topology is
 			// put back to TriangleStrip, so later drawing is unaffected.
-			CullMode cullMode = ((DeviceContext)context.d3dContext).Rasterizer.State.Description.CullMode;
+			CullMode cullMode = context.d3dContext.Rasterizer.State.Description.CullMode;
 			renderer.GetRenderer().SetCullMode(CullMode.Back);
 			DeviceContext1 deviceContext = context.d3dContext;
 			ShaderSet shaders = renderer.GetDeviceState();

@@ -191,7 +191,7 @@ namespace WelroVo
 
 			{
 
-				this.Add((DicomLabel)Item);
+				this.Add(Item);
 
 			}
 
@@ -213,7 +213,7 @@ namespace WelroVo
 
 			{
 
-				this.Remove((DicomLabel)Item);
+				this.Remove(Item);
 
 			}
 
@@ -430,7 +430,7 @@ namespace WelroVo
 
 					{
 
-						NewItems.Add((DicomLabel)Item.Clone());
+						NewItems.Add(Item.Clone());
 
 					}
 

@@ -336,7 +336,7 @@ namespace WelroVo
                 // value is accepted and wrapped later.
                 if (value < 0 || (value >= m_instances.Count && !m_bDoFilm))
                 {
-                    throw new DicomException((DataElementCodec)null, 420);
+                    throw new DicomException(null, 420);
                 }
                 m_iFilmPosition = value;
             }
@@ -480,7 +480,7 @@ namespace WelroVo
 		public void PrintImage(DicomImage Image, bool Raw, bool UseLabels)
         {
 			if (this.Connection == null || !this.Connection.IsOpen)
-				throw new DicomException((DataElementCodec)null, 438);
+				throw new DicomException(null, 438);
 
 			// A film box is created lazily on the first image after construction or after
 			// PrintFilm or PrintSession has reset m_bDoFilm. Layout, orientation and copies must
@@ -501,7 +501,7 @@ namespace WelroVo
 				// The printer's reply must list at least one image box. Otherwise there is nowhere
 				// to place images, and the indexing below would fail.
 				if (refImageBoxSeq == null || refImageBoxSeq.Count <= 0)
-					throw new DicomException((DataElementCodec)null, 419);
+					throw new DicomException(null, 419);
 				// A NextPosition at or beyond the number of boxes the printer returned is wrapped
 				// back to the first box rather than indexing past the end.
 				if (this.m_iFilmPosition >= refImageBoxSeq.Count)
@@ -648,7 +648,7 @@ namespace WelroVo
                 Logger.LogDirectional(null, ScanMode.Default, Enums.LogLevel.L_WARN, wmessage);
                 return;
             }
-            throw new DicomException((DataElementCodec)null, 421, Message, status);
+            throw new DicomException(null, 421, Message, status);
         }
 
         /// <summary>
@@ -685,7 +685,7 @@ namespace WelroVo
             // comparison above uses the full int, so such an ID does not match the stored entry.
             focusDs.AddUShortAttribute(Enums.Keyword.AnnotationPosition, (ushort)AnnotationID);
             focusDs.AddStringAttribute(Enums.Keyword.TextString, AnnotationString);
-            ((Collection<DicomDataSet>)this.Annotations).Add(focusDs);
+            this.Annotations.Add(focusDs);
         }
     }
 }

@@ -104,9 +104,9 @@ namespace WelroVo
 				byte[] itemType = new byte[1];
 				// The item type byte tells a request (Nearest) apart from a reply.
 				itemType[0] = pduType == Priority2.Lowest ? (byte) 88 : (byte) 89;
-				length += handler.WriteArray(mode, (Array) itemType, ref typeOffset, 1U, TagKind.PdvHeaderSegment, 0U);
+				length += handler.WriteArray(mode, itemType, ref typeOffset, 1U, TagKind.PdvHeaderSegment, 0U);
 			}
-			length += handler.WriteUInt16Value(mode, (ushort) 1, TagKind.PdvHeaderSegment);
+			length += handler.WriteUInt16Value(mode, 1, TagKind.PdvHeaderSegment);
 
 			if (pduType == Priority2.Lowest)
 			{
@@ -132,7 +132,7 @@ namespace WelroVo
 				length += handler.WriteItem<ushort>(mode, ref primaryLength, TagKind.PdvHeaderSegment, 2U);
 				if (mode == ScanMode.Default && primaryLength > 0 && this.primaryField == null)
 					this.primaryField = new byte[primaryLength];
-				length += handler.WriteArray(mode, (Array) this.primaryField, ref primaryOffset, (UInt32) primaryLength, TagKind.PdvHeaderSegment, 0U);
+				length += handler.WriteArray(mode, this.primaryField, ref primaryOffset, primaryLength, TagKind.PdvHeaderSegment, 0U);
 
 				// Only a name-and-password identity carries a secondary field.
 				ushort secondaryLength = SecondaryField != null && IdentityType == UserIdentityType.UserNameAndPassword
@@ -141,7 +141,7 @@ namespace WelroVo
 				length += handler.WriteItem<ushort>(mode, ref secondaryLength, TagKind.PdvHeaderSegment, 2U);
 				if (mode == ScanMode.Default && secondaryLength > 0 && this.secondaryField == null)
 					this.secondaryField = new byte[secondaryLength];
-				length += handler.WriteArray(mode, (Array) this.secondaryField, ref secondaryOffset, (UInt32) secondaryLength, TagKind.PdvHeaderSegment, 0U);
+				length += handler.WriteArray(mode, this.secondaryField, ref secondaryOffset, secondaryLength, TagKind.PdvHeaderSegment, 0U);
 				return length;
 			}
 
@@ -156,7 +156,7 @@ namespace WelroVo
 			length += handler.WriteItem<ushort>(mode, ref responseLength, TagKind.PdvHeaderSegment, 2U);
 			if (mode == ScanMode.Default && responseLength > 0 && this.serverResponse == null)
 				this.serverResponse = new byte[responseLength];
-			length += handler.WriteArray(mode, (Array) this.serverResponse, ref responseOffset, (UInt32) responseLength, TagKind.PdvHeaderSegment, 0U);
+			length += handler.WriteArray(mode, this.serverResponse, ref responseOffset, responseLength, TagKind.PdvHeaderSegment, 0U);
 			// An empty response that was read is stored as null, not as an empty array.
 			if (mode == ScanMode.Default && this.serverResponse != null && this.serverResponse.Length == 0)
 				this.serverResponse = null;

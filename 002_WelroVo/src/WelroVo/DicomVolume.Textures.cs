@@ -175,7 +175,7 @@ public partial class DicomVolume : SharpDX.DisposeCollector
         {
             // Error 719 is raised when the renderer is not attached.
             if(!renderer.IsAttached(null))
-                throw new DicomException((DataElementCodec)null, 719);
+                throw new DicomException(null, 719);
 
             // Ceiling division gives the number of texture blocks needed along each axis. For
             // example, 3000 columns need 2 blocks because each texture is at most 2048 wide.
@@ -196,7 +196,7 @@ public partial class DicomVolume : SharpDX.DisposeCollector
 
             using(var items = renderer.RenderFrame(request, sampler, RenderOptions.Left, false, null, false))
             {
-                sliceTextures[0] = ((IEnumerable<RectangleHandle>)items).Single().GetInner();
+                sliceTextures[0] = items.Single().GetInner();
                 // Frames are rendered at the image size, which a decimated volume does not share.
                 frameHeight = sliceTextures[0].Description.Height;
                 frameWidth = sliceTextures[0].Description.Width;
@@ -248,7 +248,7 @@ public partial class DicomVolume : SharpDX.DisposeCollector
                     if(resample)
                         sliceTextures[i] = renderer.ApplyFilter(sliceItems, sliceRequest, new Size(Width, Height), sampler, transform, false);
                     else
-                        sliceTextures[i] = ((IEnumerable<RectangleHandle>)sliceItems).Single().GetInner();
+                        sliceTextures[i] = sliceItems.Single().GetInner();
                 }
             });
 

@@ -324,7 +324,7 @@ namespace WelroVo
 				{
 					Plane3D? plane = binding.Image2.ImagePlane(1);
 					Plane = plane.Value;
-					if ((int)ScaleMode != 0)
+					if (ScaleMode != 0)
 					{
 						ApplyScale(new DicomImage(), ScaleMode.doLabelScaleOutput, binding.Bounds.Bounds, oldMatrices, newMatrices);
 					}
@@ -341,7 +341,7 @@ namespace WelroVo
 					Plane3D? plane = binding.Image2.ImagePlane(1);
 					Plane = plane.Value;
 					TransformPoints(new Func<PointF, PointF>(binding.PlaneToScreen));
-					if ((int)newScaleMode != 0)
+					if (newScaleMode != 0)
 					{
 						ApplyScale(new DicomImage(), newScaleMode, binding.Bounds.Bounds, oldMatrices, newMatrices);
 					}
@@ -362,7 +362,7 @@ namespace WelroVo
 			}
 			if (viewer == null)
 			{
-				throw new DicomException((DataElementCodec)null, 479);
+				throw new DicomException(null, 479);
 			}
 			return Rectangle.Truncate(global::MatrixExtensions.TransformRectangleF(global::MatrixExtensions.GetInverse(viewer.Matrix(index)), Area, true));
 		}

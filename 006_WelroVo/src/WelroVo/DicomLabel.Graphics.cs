@@ -217,7 +217,7 @@ namespace WelroVo
 			// The head is at least four pen widths long. Otherwise it is the smaller of
 			// MinArrowSize and a quarter of the line length, so a 40-unit line with a large
 			// MinArrowSize gets a 10-unit head.
-			return Math.Max(GraphicsExtensions.PenWidth(Pen) * 4.0, Math.Min((double)MinArrowSize, val / 4.0));
+			return Math.Max(GraphicsExtensions.PenWidth(Pen) * 4.0, Math.Min(MinArrowSize, val / 4.0));
 		}
 
         public void AddPoint(float X, float Y)

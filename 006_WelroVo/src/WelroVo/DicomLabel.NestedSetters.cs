@@ -14,7 +14,7 @@ namespace WelroVo
 				// Maps a point into image coordinates using the owner's context size, the image
 				// and the plane held in this state. The cast throws InvalidCastException if Image3
 				// is not a DicomImage.
-				return Context.Owner.ToImagePoint(point, Context.size, (DicomImage)Image3, Plane2);
+				return Context.Owner.ToImagePoint(point, Context.size, Image3, Plane2);
 			}
 		}
 
@@ -274,7 +274,7 @@ namespace WelroVo
 			{
 				// Comparing as object forces a reference comparison, so assigning the pen that is
 				// already set returns early and leaves the field untouched.
-				if ((object)Owner.borderPen == (object)Value)
+				if (Owner.borderPen == Value)
 					return;
 				// A null pen is stored as Pens.Transparent, so borderPen never becomes null
 				// through this setter and drawing code can use it without a null check.

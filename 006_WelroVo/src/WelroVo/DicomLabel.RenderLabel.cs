@@ -104,7 +104,7 @@ namespace WelroVo
                 {
                     // A zero-width text label would wrap every character, so it falls back to half
                     // the source width.
-                    labelRect.Width = (float)(sourceRect.Width / 2);
+                    labelRect.Width = sourceRect.Width / 2;
                 }
                 if (ScaleFontSize)
                 {
@@ -141,7 +141,7 @@ namespace WelroVo
                 layoutRect = DicomHelpers.Normalize(layoutRect);
                 // Each inset is capped at half the dimension, so a margin larger than the box
                 // collapses it to zero size instead of giving a negative size.
-                layoutRect.Inflate(-Math.Min(layoutRect.Width / 2f, (float)Margin), -Math.Min(layoutRect.Height / 2f, (float)Margin));
+                layoutRect.Inflate(-Math.Min(layoutRect.Width / 2f, Margin), -Math.Min(layoutRect.Height / 2f, Margin));
                 if (text != "")
                 {
                     textRect = canvas.MeasureString(text, font, layoutRect, StringFormat);
@@ -299,9 +299,9 @@ namespace WelroVo
                                     if ((Shadow & (1 << shadowIndex)) > 0)
                                     {
                                         Matrix shadowMatrix = new Matrix();
-                                        shadowMatrix.Translate((float)ShadowH[shadowIndex], (float)ShadowV[shadowIndex]);
+                                        shadowMatrix.Translate(ShadowH[shadowIndex], ShadowV[shadowIndex]);
                                         Matrix restoreMatrix = new Matrix();
-                                        restoreMatrix.Translate((float)(-ShadowH[shadowIndex]), (float)(-ShadowV[shadowIndex]));
+                                        restoreMatrix.Translate(-ShadowH[shadowIndex], -ShadowV[shadowIndex]);
                                         // The offset is applied to the shape and then undone, so
                                         // the main stroke that follows is drawn at the unshifted
                                         // position.

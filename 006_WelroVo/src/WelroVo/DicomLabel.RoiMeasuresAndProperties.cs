@@ -95,7 +95,7 @@ namespace WelroVo
 				{
 					if (viewer == null)
 					{
-						throw new DicomException((DataElementCodec)null, 479);
+						throw new DicomException(null, 479);
 					}
 					int imageIndex = viewer.Images.IndexOf(image);
 					Matrix matrix = image.Matrix(viewer);
@@ -236,7 +236,7 @@ namespace WelroVo
 			{
 				// Compares by reference, so assigning an equal but separate StringFormat still
 				// triggers an update.
-				if ((object)textFormat != (object)value)
+				if (textFormat != value)
 				{
 					ApplyUpdate(() => textFormat = value);
 				}
@@ -304,7 +304,7 @@ namespace WelroVo
 				// checks for it.
 				if (value == ScaleMode.Image3D)
 				{
-					throw new DicomException((DataElementCodec)null, 718);
+					throw new DicomException(null, 718);
 				}
 				ApplyUpdate(() => m_ScaleMode = value);
 			}

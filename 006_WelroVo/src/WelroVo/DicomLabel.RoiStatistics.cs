@@ -53,7 +53,7 @@ namespace WelroVo
 
                 // Sample variance in one pass with the n−1 divisor. For values 2, 4 and 6, sum is
                 // 12 and sqsum is 56, so (56 − 144/3) / 2 = 4 and the deviation is 2.
-                double var = (sqsum - sum * sum / (double)pixelCount) / ((double)pixelCount - 1.0);
+                double var = (sqsum - sum * sum / pixelCount) / (pixelCount - 1.0);
                 // Rounding in the one-pass formula can leave a tiny negative variance when all
                 // values are nearly equal, so that case gives 0 instead of the square root of a
                 // negative number.
@@ -142,7 +142,7 @@ namespace WelroVo
                 Image.DataSet.EffectivePhotometricInterpretation != "MONOCHROME1" &&
                 Image.DataSet.EffectivePhotometricInterpretation != "MONOCHROME2")
             {
-                throw new DicomException((DataElementCodec)null, 412);
+                throw new DicomException(null, 412);
             }
 
             pixelCount = 0;
@@ -291,7 +291,7 @@ namespace WelroVo
 
             if (!(Image is DicomImage3D dicomImage3D))
             {
-                throw new DicomException((DataElementCodec)null, 717);
+                throw new DicomException(null, 717);
             }
 
             float pixelXY = 1000f;
@@ -319,7 +319,7 @@ namespace WelroVo
                     // Rectangles skip the hit test, so every cell of the subsampled rectangle
                     // counts.
                     if (this.LabelType != LabelType.Rectangle &&
-                        !this.ContainsRotatedPoint(roi, new PointF((float)x * res, (float)y * res), centre, cosTheta, sinTheta))
+                        !this.ContainsRotatedPoint(roi, new PointF(x * res, y * res), centre, cosTheta, sinTheta))
                     {
                         continue;
                     }
@@ -338,7 +338,7 @@ namespace WelroVo
                     }
                     if (returnROIPoints)
                     {
-                        roipoints.Add(new PointF((float)x, (float)y));
+                        roipoints.Add(new PointF(x, y));
                     }
 
                     pixelCount++;
@@ -351,7 +351,7 @@ namespace WelroVo
             if (this.IsLinear() || this.HasText())
             {
                 // Thresholding needs an enclosed area, so lines and text are rejected.
-                throw new DicomException((DataElementCodec)null, 417);
+                throw new DicomException(null, 417);
             }
 
             DicomLabel thresholdLabel = this.Clone();

@@ -135,7 +135,7 @@ namespace WelroVo
 
         {
             if (image == null)
-                throw new DicomException((DataElementCodec)null, 414);
+                throw new DicomException(null, 414);
 
             RectangleF screenArea = MatrixExtensions.TransformRectangleF(worldMatrix, this.Area, false);
             screenPoints = DicomHelpers.TopLeftF(screenArea);

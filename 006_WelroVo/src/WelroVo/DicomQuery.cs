@@ -358,7 +358,7 @@ namespace WelroVo
 				{
 					// Throws with cause 5 when the root and level pair is not in the list,
 					// including the default None/NONE state set by the constructor.
-					throw new DicomException((DataElementCodec)null, 5);
+					throw new DicomException(null, 5);
 				}
 			}
 
@@ -384,11 +384,11 @@ namespace WelroVo
 				// builds only patient, study, series and image identifiers.
 				if (this.Root == QueryRoot.ModalityWorklist)
 				{
-					throw new DicomException((DataElementCodec)null, 16);
+					throw new DicomException(null, 16);
 				}
 				if (this.Root == QueryRoot.GeneralPurposeWorklist)
 				{
-					throw new DicomException((DataElementCodec)null, 16);
+					throw new DicomException(null, 16);
 				} 
 				this.ValidateQueryCombination();
 				// QueryDataSet runs after validation, so an invalid combination never builds a
@@ -495,7 +495,7 @@ namespace WelroVo
 				// cannot run, so this throws cause 409 with the operation and root names.
 				if (!association.AgreedContexts.Exists(1))
 				{
-					throw new DicomException((DataElementCodec)null, 409, operation.ToString(), this.Root.ToString());
+					throw new DicomException(null, 409, operation.ToString(), this.Root.ToString());
 				}
 			}
 

@@ -28,7 +28,7 @@ namespace WelroVo
         }
 
         internal DicomValidationException(int resourceId, int extraInfoValue1, int extraInfoValue2, string extraInfoText, DicomAttribute attribute, Stack<ItemLocation> path, int listIndex)
-            : base(resourceId, (long)extraInfoValue1, (long)extraInfoValue2, extraInfoText)
+            : base(resourceId, extraInfoValue1, extraInfoValue2, extraInfoText)
         {
             SetAttribute(attribute, path, listIndex);
         }

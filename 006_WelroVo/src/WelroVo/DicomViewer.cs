@@ -253,7 +253,7 @@ namespace WelroVo
             // target.
             if (DicomGlobal.GetRegWord("SyncTimer", 0) > 0)
             {
-                ctimer.Change((ISynchronizeInvoke)this);
+                ctimer.Change(this);
             }
         }
 
@@ -700,7 +700,7 @@ namespace WelroVo
             TransformedBounds result = label.RenderLabel(target, xforms, area, image, false, null);
             if (label.DragPoint(point, image, this, xforms, result, area))
             {
-                ((Collection<DicomLabel>)hits).Add(label);
+                hits.Add(label);
             }
             return result;
         }
@@ -747,7 +747,7 @@ namespace WelroVo
             Matrix matrix = Image.Matrix(this);
             // Appended, so the cell offset is applied after the image's own transform, in client
             // pixels.
-            matrix.Translate((float)rectangle.X, (float)rectangle.Y, MatrixOrder.Append);
+            matrix.Translate(rectangle.X, rectangle.Y, MatrixOrder.Append);
             return matrix;
         }
 

@@ -286,7 +286,7 @@ namespace WelroVo
 		{
 			// SharpDX components are floats, so precision is limited to single precision even
 			// though the maths is in double.
-			return this.To2D(new Point3D((double)(vector).X, (double)(vector).Y, (double)(vector).Z));
+			return this.To2D(new Point3D((vector).X, (vector).Y, (vector).Z));
 		}
 
 		/// <summary>

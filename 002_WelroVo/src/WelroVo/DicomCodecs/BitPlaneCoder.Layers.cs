@@ -39,9 +39,9 @@ using WelroVo.DicomCodecs;
                     if (allocated + candidate.Group + 5 - headerBytes - previous > budget)
                         break;
 
-                    int length = (int)Math.Min((long)candidate.Group, slice.Source.Length) - previous;
+                    int length = (int)Math.Min(candidate.Group, slice.Source.Length) - previous;
                     // Seek to the last byte the truncated segment would contain.
-                    slice.Source.Position = (long)(length + previous - 1);
+                    slice.Source.Position = length + previous - 1;
                     // A segment must not end on a 0xFF byte, so it is shortened by one byte.
                     if (slice.Source.ReadByte() == 255)
                         length--;
@@ -53,7 +53,7 @@ using WelroVo.DicomCodecs;
                         slice.Visited[layer] = true;
 
                         if (slice.Rows == null)
-                            slice.Rows = new int[(int)Component.Layers][];
+                            slice.Rows = new int[Component.Layers][];
 
                         // Set only the first time the slice contributes any bytes.
                         if (previous == 0)
@@ -87,7 +87,7 @@ using WelroVo.DicomCodecs;
 
                 // Zero lengths stay zero; others get 5 bytes added, capped at the source length.
                 for (int n = 0; n < slice.Index; n++)
-                    slice.Totals[n] = slice.Totals[n] == 0 ? 0 : (int)Math.Min((long)(slice.Totals[n] + 5), slice.Source.Length);
+                    slice.Totals[n] = slice.Totals[n] == 0 ? 0 : (int)Math.Min(slice.Totals[n] + 5, slice.Source.Length);
 
                 int start = 0;
                 int lastBytes = 0;
@@ -141,7 +141,7 @@ using WelroVo.DicomCodecs;
             {
                 KeyComparer comparer = new KeyComparer(Component2.GetPrecision(), Component2.DefaultTile);
                 comparer.AssignRanks(Component2.Segments);
-                Component2.Segments.Sort((IComparer<TileComponentDecoder>)comparer);
+                Component2.Segments.Sort(comparer);
             }
 
             foreach (TileComponentDecoder block in Component2.Segments)
@@ -172,7 +172,7 @@ using WelroVo.DicomCodecs;
         /// <param name="marker">Marker to write.</param>
         public void WriteMarker(ChunkTag marker)
         {
-            stream.WriteByte((byte)255);
+            stream.WriteByte(255);
             stream.WriteByte((byte)marker);
         }
 
@@ -185,6 +185,6 @@ using WelroVo.DicomCodecs;
             WriteMarker(marker);
             // An odd position after the marker gets one 0xFF byte of padding.
             if ((stream.Position & 1L) > 0L)
-                stream.WriteByte((byte)255);
+                stream.WriteByte(255);
         }
     }

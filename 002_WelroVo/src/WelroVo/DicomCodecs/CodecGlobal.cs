@@ -104,7 +104,7 @@ CodecOperation.Import, CodecOperation.Export };
             // codec.
             if (codecFactory == null && throwIfMissing && DicomHelpers.IsNonNativeSyntax(transferSyntax))
             {
-                throw new DicomException((DataElementCodec)null, 62, transferSyntax);
+                throw new DicomException(null, 62, transferSyntax);
             }
             return codecFactory;
         }

@@ -263,7 +263,7 @@ namespace WelroVo.DicomWeb
                         TransferSyntax = Source.OriginalTS;
                     }
 
-                    ((Collection<DicomDataSet>)Output).Add(Target);
+                    Output.Add(Target);
                     Target.ForEachAttribute(sp =>
                     {
                         var Location = GetBulkDataUri(sp);

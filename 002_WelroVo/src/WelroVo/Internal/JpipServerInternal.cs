@@ -202,14 +202,14 @@ namespace WelroVo.Internal
                 // bounds in the same unit space.
                 RectangleF fRegion =
                     new RectangleF(
-                       (float)roff.X / (float)fsiz.Width,
-                        (float)roff.Y / (float)fsiz.Height,
-                        (float)rsiz.Width / (float)fsiz.Width,
-                        (float)rsiz.Height / (float)fsiz.Height);
+                       roff.X / (float)fsiz.Width,
+                        roff.Y / (float)fsiz.Height,
+                        rsiz.Width / (float)fsiz.Width,
+                        rsiz.Height / (float)fsiz.Height);
                 // Ratio of the requested frame size to the full image size, taking the larger
                 // axis.
-                float ratio = Math.Max((float)fsiz.Width / (float)ImageSize.Width, (float)fsiz.Height / (float)ImageSize.Height);
-                int minlevel = (int)CompressionOptions.Levels;
+                float ratio = Math.Max(fsiz.Width / (float)ImageSize.Width, fsiz.Height / (float)ImageSize.Height);
+                int minlevel = CompressionOptions.Levels;
                 Size encodedSize = ImageSize;
 
                 // An empty image or an empty requested region sends no blocks.

@@ -108,14 +108,14 @@ namespace WelroVo.DicomCodecs
             {
                 byte[] buffer;
                 byte[] buffer2;
-                HuffmanTable.BuildCodes(frequencies[(int)component], out buffer, out buffer2);
-                codec.SetHuffmanTable(true, (int)component, buffer, buffer2);
+                HuffmanTable.BuildCodes(frequencies[component], out buffer, out buffer2);
+                codec.SetHuffmanTable(true, component, buffer, buffer2);
             }
             codec.Initialize();
             // Pads the encoded stream to an even length, as DICOM fragments require, e.g. 1001
             // bytes becomes 1002.
             if ((args.DestinationStream.Length & 1L) == 1L)
-                args.DestinationStream.WriteByte((byte)0);
+                args.DestinationStream.WriteByte(0);
         }
     }
 }

@@ -57,7 +57,7 @@ namespace WelroVo.DicomWeb
         public DicomDataSetCollection RetrieveMetaData(string StudyUID, string SeriesUID = null, string InstanceUID = null)
         {
             DicomDataSetCollection results = null;
-            string sPath = this.BuildPath(StudyUID, SeriesUID, InstanceUID, (IEnumerable<int>)null);
+            string sPath = this.BuildPath(StudyUID, SeriesUID, InstanceUID, null);
             using (HttpClient response = new HttpClient())
             {
                 this.ConfigureAcceptHeaders(response, WelroVo.DicomWeb.RestfulResponse.XMLResponseMultiPart, this.TransferSyntaxes);
@@ -127,7 +127,7 @@ namespace WelroVo.DicomWeb
             }
             str3 = str;
 
-            string sPath = this.BuildPath(str4, str2, str3, (IEnumerable<int>)null);
+            string sPath = this.BuildPath(str4, str2, str3, null);
             using (HttpClient response = new HttpClient())
             {
                 BulkDataHolder holder = new BulkDataHolder();

@@ -109,7 +109,7 @@ namespace WelroVo.DicomWeb.Internal
                         // Image records that carry Rows but no pixel data get an empty PixelData
                         // entry, so the reply marks them as having pixel data without sending it.
                         if (!dataSet[Keyword.PixelData].Exists && dataSet[Keyword.Rows].Exists)
-                            dataSet.Add(Keyword.PixelData, (object)null);
+                            dataSet.Add(Keyword.PixelData, null);
                     }
                 }
 

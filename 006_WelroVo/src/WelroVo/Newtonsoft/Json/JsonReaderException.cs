@@ -64,7 +64,7 @@ namespace WelroVo.Newtonsoft.Json
 
 		internal static WelroVo.Newtonsoft.Json.JsonReaderException Create(global::Newtonsoft.Json.JsonReader reader, string message)
 		{
-			return WelroVo.Newtonsoft.Json.JsonReaderException.Create(reader, message, (Exception)null);
+			return WelroVo.Newtonsoft.Json.JsonReaderException.Create(reader, message, null);
 		}
 
 		internal static WelroVo.Newtonsoft.Json.JsonReaderException Create(global::Newtonsoft.Json.JsonReader reader, string message, Exception innerException)
