@@ -14,11 +14,11 @@ namespace WelroVo
 		/// </summary>
 		private RectangleF BuildLabelGraphic(DicomDataSetCollection annotations, string layerName, bool writeAttributes, Matrix[] transforms, Rectangle cellBounds, DicomImage image, Size displaySize, DicomLabel referenceLabel, Matrix[] outputTransforms)
 		{
-			bool flag = false;
+			bool hasGraphic = false;
 			bool rotatable = false;
 			Matrix matrix = new Matrix();
 			// Units follow referenceLabel's scale mode, not this label's; an unknown mode throws.
-			string text = GetScaleModeName(referenceLabel.ScaleMode);
+			string annotationUnits = GetScaleModeName(referenceLabel.ScaleMode);
 			DicomDataSet dataSet = new DicomDataSet(ValidationTypes.None);
 			dataSet.AddStringAttribute(Keyword.GraphicLayer, layerName);
 			dataSet.AddReferencePair(Keyword.ReferencedImageSequence, UidString.FromString(image.DataSet.GetAttributeByKeyword(Keyword.SOPClassUID).String), UidString.FromString(image.DataSet.GetAttributeByKeyword(Keyword.SOPInstanceUID).String));
@@ -30,12 +30,12 @@ namespace WelroVo
 			// Rulers and special labels are always written in image pixels.
 			if (IsRulerOrSpecial())
 			{
-				text = "PIXEL";
+				annotationUnits = "PIXEL";
 			}
 			// PIXEL output maps back through the image transform; DISPLAY output uses the 0..1000
 			// cell transform.
-			ScaleMode outputMode = (text == "PIXEL") ? ScaleMode.doLabelScaleImage : ScaleMode.doLabelScaleCell1000;
-			SizeF outputSize = (text == "PIXEL") ? (SizeF)image.Size : new SizeF(1f, 1f);
+			ScaleMode outputMode = (annotationUnits == "PIXEL") ? ScaleMode.doLabelScaleImage : ScaleMode.doLabelScaleCell1000;
+			SizeF outputSize = (annotationUnits == "PIXEL") ? (SizeF)image.Size : new SizeF(1f, 1f);
 			// Cloned before inverting so the caller's outputTransforms entry is left unchanged.
 			Matrix inverse = outputTransforms[(int)outputMode].Clone();
 			inverse.Invert();
@@ -48,22 +48,22 @@ namespace WelroVo
 			float right = area.Right;
 			float top = area.Top;
 			float bottom = area.Bottom;
-			DicomDataSet dataSet2 = new DicomDataSet(ValidationTypes.None);
+			DicomDataSet graphicItem = new DicomDataSet(ValidationTypes.None);
 			// Group 0070 element 0003 holds the bounding box units for text and element 0005 the
 			// graphic units for graphics.
-			dataSet2.Add(0x0070, HasText() ? 0x0003 : 0x0005, text);
+			graphicItem.Add(0x0070, HasText() ? 0x0003 : 0x0005, annotationUnits);
 			LabelType labelType = LabelType;
 			if (labelType == LabelType.Text || labelType == LabelType.Special)
 			{
-				flag = true;
+				hasGraphic = true;
 				string displayText = GetDisplayText(image, matrix, displaySize, null);
-				dataSet2.AddStringAttribute(Keyword.UnformattedTextValue, displayText);
+				graphicItem.AddStringAttribute(Keyword.UnformattedTextValue, displayText);
 				float[] topLeft = DicomHelpers.CreateFloatArray(2L);
 				float[] bottomRight = DicomHelpers.CreateFloatArray(2L);
 				DicomHelpers.SetPoint(topLeft, 0, left, top);
 				DicomHelpers.SetPoint(bottomRight, 0, right, bottom);
-				dataSet2.Add(Keyword.BoundingBoxTopLeftHandCorner, topLeft);
-				dataSet2.Add(Keyword.BoundingBoxBottomRightHandCorner, bottomRight);
+				graphicItem.Add(Keyword.BoundingBoxTopLeftHandCorner, topLeft);
+				graphicItem.Add(Keyword.BoundingBoxBottomRightHandCorner, bottomRight);
 				string justification = "";
 				switch (StringFormat.Alignment)
 				{
@@ -77,7 +77,7 @@ namespace WelroVo
 					justification = Align[2];
 					break;
 				}
-				dataSet2.Add(Keyword.BoundingBoxTextHorizontalJustification, justification);
+				graphicItem.Add(Keyword.BoundingBoxTextHorizontalJustification, justification);
 				if (ShowAnchor)
 				{
 					string anchorUnits = GetScaleModeName(AnchorScaleMode);
@@ -87,24 +87,24 @@ namespace WelroVo
 					Matrix anchorInverse = MatrixExtensions.GetInverse(outputTransforms[(int)anchorOutputMode]);
 					PointF anchorPoint = MatrixExtensions.TransformPoint(anchorTransform, Anchor);
 					anchorPoint = MatrixExtensions.TransformPoint(anchorInverse, anchorPoint);
-					float[] array = DicomHelpers.CreateFloatArray(2L);
-					DicomHelpers.SetPoint(array, 0, anchorPoint.X, anchorPoint.Y);
-					dataSet2.Add(Keyword.AnchorPointAnnotationUnits, anchorUnits);
-					dataSet2.Add(Keyword.AnchorPoint, array);
-					dataSet2.Add(Keyword.AnchorPointVisibility, "Y");
+					float[] anchor = DicomHelpers.CreateFloatArray(2L);
+					DicomHelpers.SetPoint(anchor, 0, anchorPoint.X, anchorPoint.Y);
+					graphicItem.Add(Keyword.AnchorPointAnnotationUnits, anchorUnits);
+					graphicItem.Add(Keyword.AnchorPoint, anchor);
+					graphicItem.Add(Keyword.AnchorPointVisibility, "Y");
 				}
 			}
 			else if (labelType != LabelType.Bitmap && labelType != LabelType.Arc)
 			{
-				flag = true;
-				dataSet2.Add(Keyword.GraphicDimensions, 2);
+				hasGraphic = true;
+				graphicItem.Add(Keyword.GraphicDimensions, 2);
 				// Only a fully transparent SolidBrush counts as unfilled; any other brush type is
 				// written as filled.
 				bool unfilled = Brush.GetType() == typeof(SolidBrush) && ((SolidBrush)Brush).Color == Color.Transparent;
-				dataSet2.Add(Keyword.GraphicFilled, unfilled ? "N" : "Y");
+				graphicItem.Add(Keyword.GraphicFilled, unfilled ? "N" : "Y");
 				float[] data = (Points == null) ? DicomHelpers.CreateFloatArray(4L) : DicomHelpers.CreateFloatArray(Math.Max(10, Points.Length * 2 + 2));
 				int count = 0;
-				string str2 = "";
+				string graphicType = "";
 				double centerX = (left + right) / 2.0;
 				double centerY = (top + bottom) / 2.0;
 				switch (LabelType)
@@ -114,14 +114,14 @@ namespace WelroVo
 					// at centre height.
 					if (Width == Height)
 					{
-						str2 = "CIRCLE";
+						graphicType = "CIRCLE";
 						DicomHelpers.AppendPoint(data, ref count, centerX, centerY);
 						DicomHelpers.AppendPoint(data, ref count, left, centerY);
 						ResizeBuffer(ref data, 4);
 					}
 					else
 					{
-						str2 = "ELLIPSE";
+						graphicType = "ELLIPSE";
 						rotatable = true;
 						data = DicomHelpers.CreateFloatArray(8L);
 						// The major axis endpoints come first, so a 40 by 20 ellipse lists the
@@ -145,7 +145,7 @@ namespace WelroVo
 					}
 					break;
 				case LabelType.Rectangle:
-					str2 = "POLYLINE";
+					graphicType = "POLYLINE";
 					rotatable = true;
 					data = DicomHelpers.CreateFloatArray(10L);
 					DicomHelpers.AppendPoint(data, ref count, left, top);
@@ -157,7 +157,7 @@ namespace WelroVo
 					DicomHelpers.AppendPoint(data, ref count, left, top);
 					break;
 				case LabelType.Line:
-					str2 = "POLYLINE";
+					graphicType = "POLYLINE";
 					data = DicomHelpers.CreateFloatArray(4L);
 					DicomHelpers.AppendPoint(data, ref count, left, top);
 					DicomHelpers.AppendPoint(data, ref count, right, bottom);
@@ -165,7 +165,7 @@ namespace WelroVo
 				case LabelType.PolyLine:
 				case LabelType.Polygon:
 				{
-					str2 = isInterpolated ? "INTERPOLATED" : "POLYLINE";
+					graphicType = isInterpolated ? "INTERPOLATED" : "POLYLINE";
 					if (Points == null || Points.Length == 0)
 					{
 						return RectangleF.Empty;
@@ -201,7 +201,7 @@ namespace WelroVo
 				case LabelType.Arrow:
 				case LabelType.Ruler:
 				{
-					str2 = "POLYLINE";
+					graphicType = "POLYLINE";
 					// The size of one display unit in output units, passed on as a height scale
 					// for the arrow or ruler outline.
 					SizeF unit = MatrixExtensions.AbsoluteTransformSize(inverse, new Size(1, 1));
@@ -210,8 +210,8 @@ namespace WelroVo
 					data = DicomHelpers.CreateFloatArray(outlineCount * 2L);
 					for (int j = 0; j < outlineCount; j++)
 					{
-						PointF pointF2 = outline[j];
-						DicomHelpers.AppendPoint(data, ref count, pointF2.X, pointF2.Y);
+						PointF outlinePoint = outline[j];
+						DicomHelpers.AppendPoint(data, ref count, outlinePoint.X, outlinePoint.Y);
 					}
 					break;
 				}
@@ -232,11 +232,11 @@ namespace WelroVo
 						data[k + 1] = point.Y;
 					}
 				}
-				dataSet2.Add(Keyword.NumberOfGraphicPoints, count / 2);
-				dataSet2.Add(Keyword.GraphicData, data);
-				dataSet2.AddStringAttribute(Keyword.GraphicType, str2);
+				graphicItem.Add(Keyword.NumberOfGraphicPoints, count / 2);
+				graphicItem.Add(Keyword.GraphicData, data);
+				graphicItem.AddStringAttribute(Keyword.GraphicType, graphicType);
 			}
-			if (!flag)
+			if (!hasGraphic)
 			{
 				return RectangleF.Empty;
 			}
@@ -244,12 +244,12 @@ namespace WelroVo
 			{
 				// Cell scaled labels are sized against the cell bounds, all others against the
 				// output size (image pixels or 1 by 1).
-				WriteDicomAttributes(dataSet2, (ScaleMode == ScaleMode.doLabelScaleCell) ? (SizeF)cellBounds.Size : outputSize, image);
+				WriteDicomAttributes(graphicItem, (ScaleMode == ScaleMode.doLabelScaleCell) ? (SizeF)cellBounds.Size : outputSize, image);
 			}
-			OnExport(dataSet2, writeAttributes);
+			OnExport(graphicItem, writeAttributes);
 			// The sequence is picked with the same HasText test used for the units element above.
 			Keyword sequence = HasText() ? Keyword.TextObjectSequence : Keyword.GraphicObjectSequence;
-			dataSet.AddSequenceItem(sequence, dataSet2);
+			dataSet.AddSequenceItem(sequence, graphicItem);
 			annotations.Add(dataSet);
 			return result;
 		}
