@@ -104,8 +104,8 @@ internal static partial class DicomHelpers
         SharpDX.Matrix transform = GraphicsExtensions.ToMatrix(matrix);
         for (int index = 0; index < points.Length; ++index)
         {
-            SharpDX.Vector2 vector2 = (SharpDX.Vector2) SharpDX.Vector2.Transform(GraphicsExtensions.ToVector2(points[index]), transform);
-            points[index] = new PointF(vector2.X, vector2.Y);
+            SharpDX.Vector2 transformed = (SharpDX.Vector2) SharpDX.Vector2.Transform(GraphicsExtensions.ToVector2(points[index]), transform);
+            points[index] = new PointF(transformed.X, transformed.Y);
         }
     }
 
@@ -220,9 +220,9 @@ internal static partial class DicomHelpers
         dataSet[32257, element].VRType = (CVRType) "SQ";
         DicomDataSetCollection dicomDataSetCollection = dataSet[32257, element].Value as
                                                             DicomDataSetCollection;
-        object obj = dataSet[32257, 16].Value;
-        bool flag = obj != null && obj.ToString().Contains("HOLOGIC");
-        if (dicomDataSetCollection == null || !flag)
+        object privateCreator = dataSet[32257, 16].Value;
+        bool isHologic = privateCreator != null && privateCreator.ToString().Contains("HOLOGIC");
+        if (dicomDataSetCollection == null || !isHologic)
             return;
 
         // Any existing standard pixel data is removed first so that the rebuilt frames replace it.

@@ -63,19 +63,19 @@ internal class DicomListener : TcpListener, IDisposable
 
 	private void ListenLoop()
 	{
-		bool flag = true;
+		bool listening = true;
 		do
 		{
 			try
 			{
-				List<Socket> list = new List<Socket>();
-				List<Socket> list2 = new List<Socket>();
-				list.Add(Server);
-				list2.Add(Server);
+				List<Socket> readable = new List<Socket>();
+				List<Socket> failed = new List<Socket>();
+				readable.Add(Server);
+				failed.Add(Server);
 				// The timeout is in microseconds, so 100000 is 0.1 s. This lets StopRequested be
 				// checked ten times a second.
-				Socket.Select(list, null, list2, 100000);
-				if (list.Count > 0)
+				Socket.Select(readable, null, failed, 100000);
+				if (readable.Count > 0)
 				{
 					SocketConnection connection = new SocketConnection(AcceptSocket());
 					OnConnectionReceived(connection);
@@ -84,7 +84,7 @@ internal class DicomListener : TcpListener, IDisposable
 			catch (ObjectDisposedException)
 			{
 				// The listening socket has been closed, so listening ends.
-				flag = false;
+				listening = false;
 			}
 			catch (Exception ex)
 			{
@@ -92,7 +92,7 @@ internal class DicomListener : TcpListener, IDisposable
 				Logger.LogDirectional(null, ScanMode.Default, LogLevel.L_DETAILED, "Error accepting TCP connection: " + ex.Message);
 			}
 		}
-		while (flag && !StopRequested);
+		while (listening && !StopRequested);
 		Server.Close();
 		Stop();
 	}

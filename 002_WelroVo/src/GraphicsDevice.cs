@@ -81,10 +81,9 @@ internal class GraphicsDevice : DisposeCollector
                 instance.Initialize();
                 // Disposal hooks cover domain unload, WinForms exit and process exit; each calls
                 // Dispose(true), so it may run more than once.
-                AppDomain.CurrentDomain.DomainUnload += (s, arg2) => Dispose(instance);
-                EventHandler eventHandler = (s, arg2) => Dispose(instance);
-                Application.ApplicationExit += eventHandler;
-                AppDomain.CurrentDomain.ProcessExit += (s, arg2) => Dispose(instance);
+                AppDomain.CurrentDomain.DomainUnload += (s, e) => Dispose(instance);
+                Application.ApplicationExit += (s, e) => Dispose(instance);
+                AppDomain.CurrentDomain.ProcessExit += (s, e) => Dispose(instance);
             }
 
         }
@@ -227,7 +226,7 @@ internal class GraphicsDevice : DisposeCollector
     {
         SharpDX.Direct2D1.DebugLevel debugLevel;
         Factory4 factory4;
-        float num1;
+        float fontScaling;
         // Earlier resources are released first so that calling this again does not leave the
         // previous device objects alive.
         this.ReleaseResource<Device1>(ref D3dDevice);
@@ -293,11 +292,11 @@ internal class GraphicsDevice : DisposeCollector
         DxgiDevice = base.Collect<SharpDX.DXGI.Device>(D3dDevice.QueryInterface<SharpDX.DXGI.Device>());
         // Scale is the desktop DPI over the 96 DPI baseline, times 1.4; at 144 DPI that gives 144
         // / 96 * 1.4 = 2.1, and at 96 DPI it gives 1.4.
-        num1 = this.D2dFactory.DesktopDpi.Width / 96f * 1.4f;
+        fontScaling = this.D2dFactory.DesktopDpi.Width / 96f * 1.4f;
         // A zero reported DPI would make the font scale zero, so it falls back to 1.
-        if (num1 == 0f)
-            num1 = 1f;
-        DicomGlobal.FontScaling = num1;
+        if (fontScaling == 0f)
+            fontScaling = 1f;
+        DicomGlobal.FontScaling = fontScaling;
         // The Direct2D device is built over the DXGI view of the same Direct3D device, so 2D and
         // 3D draw to shared surfaces.
         D2dDevice = base.Collect<SharpDX.Direct2D1.Device>(new SharpDX.Direct2D1.Device(D2dFactory, DxgiDevice));
