@@ -31,9 +31,9 @@ internal class OrientationSortKey : IComparable
 
 	public int CompareTo(object obj)
 	{
-		double num = Math.Abs(Distance);
+		double own = Math.Abs(Distance);
 		// The difference is scaled by 1e5 before truncating, so magnitudes that differ by less
 		// than 1e-5 compare as equal. The arguments are reversed, which makes the sort descending.
-		return (int)((Math.Abs(((OrientationSortKey)obj).Distance) - num) * 100000.0);
+		return (int)((Math.Abs(((OrientationSortKey)obj).Distance) - own) * 100000.0);
 	}
 }

@@ -106,17 +106,17 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 			}
 
 			Transport = new SocketConnection(socket, stream);
-			List<SocketConnection> list = GetActiveAssociations();
+			List<SocketConnection> associations = GetActiveAssociations();
 			// Locks on the list returned by the first call, so the add only holds the lock if both
 			// calls return the same list.
-			lock (list)
+			lock (associations)
 			{
 				GetActiveAssociations().Add(Transport);
 			}
 			// With only a stream passed in, the transport has no socket and the port logged is 0.
-			int num = Transport.Socket != null ? ((IPEndPoint)Transport.Socket.LocalEndPoint).Port : 0;
-			Logger.LogFormatted(this, ScanMode.Small, LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", num);
-			CurrentServer()?.logger?.LogFormatInt(this, ScanMode.Small, LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", num);
+			int localPort = Transport.Socket != null ? ((IPEndPoint)Transport.Socket.LocalEndPoint).Port : 0;
+			Logger.LogFormatted(this, ScanMode.Small, LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", localPort);
+			CurrentServer()?.logger?.LogFormatInt(this, ScanMode.Small, LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", localPort);
 
 			if (Transport.Socket != null)
 			{

@@ -22,7 +22,7 @@ internal class UncompressedPixelData : PixelDataExtractor
         var expected = GetFrameOffset(dataSet, codec.transferSyntaxUid);
         var truncated = true;
         var reader = codec as DicomReaderBase;
-        uint num = 0u;
+        uint transferred = 0u;
 
         if (reader != null)
         {
@@ -43,23 +43,23 @@ internal class UncompressedPixelData : PixelDataExtractor
         {
             ProcessFrames(frameCount, dataSet);
             pixelData = DicomHelpers.CreateArray<byte>(length);
-            num += codec.WriteArray(mode, pixelData, ref offset, expected, TagKind.Default2, codec.isBigEndian ? GetFrameLength(dataSet) : 0u);
+            transferred += codec.WriteArray(mode, pixelData, ref offset, expected, TagKind.Default2, codec.isBigEndian ? GetFrameLength(dataSet) : 0u);
             if (expected < length)
             {
                 byte[] padding = DicomHelpers.CreateArray<byte>(length - expected);
                 offset = 0;
-                num += codec.WriteArray(mode, padding, ref offset, length - expected, TagKind.Default2, 0u);
+                transferred += codec.WriteArray(mode, padding, ref offset, length - expected, TagKind.Default2, 0u);
             }
         }
         else if (mode == ScanMode.Small || mode == ScanMode.Large)
         {
-            num += TransferFrames(codec, mode, dataSet);
+            transferred += TransferFrames(codec, mode, dataSet);
         }
         else
         {
-            num += length;
+            transferred += length;
         }
-        return num;
+        return transferred;
     }
 
     protected override void ProcessFrames(int frameCount, DicomDataSet dataSet) => frames = new Array[frameCount];
