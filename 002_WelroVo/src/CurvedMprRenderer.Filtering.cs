@@ -86,7 +86,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     Size size,
     RenderState state,
     Matrix transform,
-    bool flag)
+    bool mipmapped)
   {
     TextureWrapper result;
     using (RenderItemList items = new RenderItemList())
@@ -97,7 +97,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       // before disposal, and whatever the list holds, are used afterwards.
       if (texture != null)
         texture.Dispose();
-      result = this.ApplyFilter(items, request, size, state, transform, flag);
+      result = this.ApplyFilter(items, request, size, state, transform, mipmapped);
     }
     return result;
   }
@@ -108,7 +108,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
     Size size,
     RenderState state,
     Matrix transform,
-    bool flag)
+    bool mipmapped)
   {
     // An R16_UNorm source always takes the GPU path with the float smoothing shader, whatever
     // filter mode is chosen.
@@ -151,7 +151,7 @@ internal partial class CurvedMprRenderer : SharpDX.DisposeCollector, IViewerSurf
       }
       shader = colourClamping ? this.GetDeviceState().ps2DExplicitSmoothingColourClamping : this.GetDeviceState().ps2DExplicitSmoothing;
     }
-    return this.CreateOverlayTarget(size, shader, items, state, items.TextureDescription.Format, transform, !flag, 1, 1, false);
+    return this.CreateOverlayTarget(size, shader, items, state, items.TextureDescription.Format, transform, !mipmapped, 1, 1, false);
   }
 
   internal TextureWrapper ResampleTexture(TextureWrapper texture, Size size, SharpDX.DXGI.Format format)

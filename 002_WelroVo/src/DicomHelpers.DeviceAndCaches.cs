@@ -54,10 +54,9 @@ internal static partial class DicomHelpers
         if (Math.Max(size.Width, size.Height) > maxDimension)
         {
             // Scales both sides by the same factor so the longer side equals maxDimension and the
-            // aspect ratio holds, e.g. 20000x10000 with 16384 gives num 1.2207 and 16384x8192.
-            float num = Math.Max(size.Width, size.Height) / (float)maxDimension;
-            SizeF sizeF = new SizeF(size.Width / num, size.Height / num);
-            size = sizeF.ToSize();
+            // aspect ratio holds, e.g. 20000x10000 with 16384 gives factor 1.2207 and 16384x8192.
+            float factor = Math.Max(size.Width, size.Height) / (float)maxDimension;
+            size = new SizeF(size.Width / factor, size.Height / factor).ToSize();
         }
         return size;
     }
@@ -135,12 +134,12 @@ internal static partial class DicomHelpers
         {
             get
             {
-                T0[] array = this.target.Target as T0[];
-                if (array == null)
+                T0[] cached = this.target.Target as T0[];
+                if (cached == null)
                 {
                     return 0;
                 }
-                return array.Length;
+                return cached.Length;
             }
         }
 
