@@ -26,7 +26,7 @@ internal abstract class PixelDataProvider : IDisposable
 
     internal abstract PixelData2 CreateFrame(int frame, DicomDataSet dataSet, PixelRequest request, bool cache);
 
-    internal abstract PixelDataProvider Wrap(bool flag);
+    internal abstract PixelDataProvider Wrap(bool copy);
 
     internal abstract uint GetFrameLength(DicomDataSet dataSet);
 

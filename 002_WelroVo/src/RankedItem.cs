@@ -174,10 +174,10 @@ internal class VarInt
         VarInt.WriteFields(stream, level, 0, true, 0, length, data.ToArray(), 0, null);
     }
 
-    public static void WriteFields(System.IO.Stream stream, Level2 level, int headerValue, bool flag, int start, int length, byte[] data, int offset, System.Nullable<int> extra)
+    public static void WriteFields(System.IO.Stream stream, Level2 level, int headerValue, bool lastInBin, int start, int length, byte[] data, int offset, System.Nullable<int> extra)
     {
         bool hasExtra = extra.HasValue;
-        VarInt.WriteHeader(stream, flag, headerValue);
+        VarInt.WriteHeader(stream, lastInBin, headerValue);
         // The level is doubled and the low bit flags whether the optional trailing field is
         // present, which tells a reader to expect it.
         VarInt.WriteVarint(stream, (int) level * 2 + (hasExtra ? 1 : 0));
@@ -211,13 +211,13 @@ internal class VarInt
         stream.WriteByte((byte) (value >> shift & 127L));
     }
 
-    public static void WriteHeader(System.IO.Stream stream, bool flag, long value)
+    public static void WriteHeader(System.IO.Stream stream, bool lastInBin, long value)
     {
         // Chooses a shift three bits below the top of the varint's highest group, so the marker
         // lands above the value. For value 5, if Log2Long gives 2, the shift is (2+10)/7*7-3 = 4.
         int shift = (DicomHelpers.Log2Long(value) + 10) / 7 * 7 - 3;
         // Addition binds tighter than shift, so this adds (6 or 7) << shift; the flag selects 7.
-        value += 6 + (flag ? 1 : 0) << shift;
+        value += 6 + (lastInBin ? 1 : 0) << shift;
         VarInt.WriteVarint(stream, value);
     }
 }

@@ -72,10 +72,10 @@ namespace WelroVo
     internal int[] ParseInt32Values()
     {
       // Value is expected to be a string array, and every entry must parse as an integer.
-      string[] array = Value as string[];
-      int[] result = new int[array.Length];
-      for (int i = 0; i < array.Length; i++)
-        result[i] = int.Parse(array[i]);
+      string[] values = Value as string[];
+      int[] result = new int[values.Length];
+      for (int i = 0; i < values.Length; i++)
+        result[i] = int.Parse(values[i]);
       return result;
     }
 
@@ -166,14 +166,14 @@ namespace WelroVo
       }
 
       keywordText = null;
-      int num = value.Length;
+      int length = value.Length;
       // Rounds the length up to an even byte count, e.g. 5 bytes become 6 and 4 stay 4, so stored
       // values always have even length.
-      int num2 = (num + 1) & (-2);
-      data = DicomHelpers.CreateByteArray(num2);
+      int paddedLength = (length + 1) & (-2);
+      data = DicomHelpers.CreateByteArray(paddedLength);
       // When the stored length exceeds the value length, the last byte is set as padding. The copy
       // below only fills the first bytes, so the pad byte is kept.
-      if (DataLength != num)
+      if (DataLength != length)
       {
         // UI values are padded with a null byte, all others with a space
         data[DataLength - 1] = (byte)((VRType == 0x5549) ? 0 : 32);
