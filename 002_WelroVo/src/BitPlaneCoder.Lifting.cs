@@ -17,8 +17,8 @@ internal partial class BitPlaneCoder {
   }
   // The four subbands are consumed here, and the next level's low-pass band is flagged as
   // produced.
-  for (int flag = 0; flag < 4; flag++) {
-   resolution.BlockFlags[component][levelIndex][flag] = false;
+  for (int subband = 0; subband < 4; subband++) {
+   resolution.BlockFlags[component][levelIndex][subband] = false;
   }
   resolution.BlockFlags[component][levelIndex - 1][0] = true;
   float[][][,] coefficients = this.Coefficients2[component];

@@ -265,7 +265,7 @@ internal partial class BitPlaneCoder
         return marker;
     }
 
-    public bool DecodeTile(bool flag, PixelRequest request)
+    public bool DecodeTile(bool prepare, PixelRequest request)
     {
         var result = false;
 
@@ -275,7 +275,7 @@ internal partial class BitPlaneCoder
 
         if (!dataSet.Overrides.ContainsKey("NoIDWT"))
         {
-            result |= InverseTransform(flag, request);
+            result |= InverseTransform(prepare, request);
         }
         else
         {

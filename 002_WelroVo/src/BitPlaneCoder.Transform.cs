@@ -164,9 +164,9 @@ internal partial class BitPlaneCoder
 
 		// Flags are cleared once consumed, and the merged low band one level up is marked so the
 		// next inverse call still runs.
-		for (int flag = 0; flag < 4; flag++)
+		for (int subband = 0; subband < 4; subband++)
 		{
-			resolution.BlockFlags[component][index][flag] = false;
+			resolution.BlockFlags[component][index][subband] = false;
 		}
 
 		resolution.BlockFlags[component][index - 1][0] = true;

@@ -242,17 +242,17 @@ CodecOperation.Import, CodecOperation.Export };
         static void EnsureInitialized()
         {
             Type type = typeof(CodecGlobal);
-            bool flag = false;
+            bool lockTaken = false;
             try
             {
-                Monitor.Enter(type, ref flag);
+                Monitor.Enter(type, ref lockTaken);
                 if (initialized)
                     return;
                 initialized = true;
             }
             finally
             {
-                if(flag)
+                if(lockTaken)
                     Monitor.Exit(type);
             }
         }
@@ -279,7 +279,7 @@ CodecOperation.Import, CodecOperation.Export };
         public static string[] AvailableTransferSyntaxes(bool IncludeOnlyCompress, bool IncludeOnlyDecompress)
         {
             EnsureInitialized();
-            List<string> list = new List<string>
+            List<string> syntaxes = new List<string>
             {
                 (string)TransferSyntaxes.ImplicitVRLittleEndian,
                 (string)TransferSyntaxes.ExplicitVRLittleEndian,
@@ -292,7 +292,7 @@ CodecOperation.Import, CodecOperation.Export };
                 foreach (var s in CodecFactories[CodecOperation.Compress].Keys)
                 {
                     if (DicomHelpers.TryValidateUid(UidString.FromString(s)))
-                        list.Add(s);
+                        syntaxes.Add(s);
                 }
             }
             if (!IncludeOnlyCompress)
@@ -301,8 +301,8 @@ CodecOperation.Import, CodecOperation.Export };
                 {
                     if (DicomHelpers.TryValidateUid(UidString.FromString(s)))
                     {
-                        if (!list.Contains(s))
-                            list.Add(s);
+                        if (!syntaxes.Contains(s))
+                            syntaxes.Add(s);
                     }
                 }
             }
@@ -314,10 +314,10 @@ CodecOperation.Import, CodecOperation.Export };
                 foreach (var t in AvailableTransferSyntaxes(true, false))
                 {
                     if (CodecFactories[CodecOperation.Decompress].ContainsKey(t))
-                        list.Add(t);
+                        syntaxes.Add(t);
                 }
             }
-            return list.ToArray();
+            return syntaxes.ToArray();
         }
 
         public static void Decompress(Stream CompressedData,  Array DestinationData, Size Size, 
