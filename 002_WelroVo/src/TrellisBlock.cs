@@ -45,17 +45,17 @@ class TrellisBlock
         Flags = new byte[Width, Height];
         Visited = new bool[Width, Height];
         Nodes = new RegionSlice[Width, Height];
-        for (int index1 = 0; index1 < Width; ++index1)
+        for (int x = 0; x < Width; ++x)
         {
-            for (int index2 = 0; index2 < Height; ++index2)
+            for (int y = 0; y < Height; ++y)
             {
                 // Every cell starts with flag value 3, the same value Compute sets on cells that
                 // have a visited layer.
-                Flags[index1, index2] = 3;
-                Nodes[index1, index2] = new RegionSlice(parameters.DefaultBand.Layers, Row, Variant, index1, index2, this);
+                Flags[x, y] = 3;
+                Nodes[x, y] = new RegionSlice(parameters.DefaultBand.Layers, Row, Variant, x, y, this);
                 // Each slice is also registered with the owning coder, so constructing a block has
                 // that side effect.
-                owner.CodeBlocks.Add(Nodes[index1, index2]);
+                owner.CodeBlocks.Add(Nodes[x, y]);
             }
         }
     }
@@ -97,14 +97,14 @@ class TrellisBlock
     {
         int[,] firstLayers = new int[Width, Height];
         int[,] cursors = new int[Width, Height];
-        for (int index2 = 0; index2 < Height; index2++)
+        for (int y = 0; y < Height; y++)
         {
-            for (int index1 = 0; index1 < Width; index1++)
+            for (int x = 0; x < Width; x++)
             {
-                RegionSlice slice = Nodes[index1, index2];
+                RegionSlice slice = Nodes[x, y];
                 // int.MaxValue marks a cell with no visited layer in both tables.
-                firstLayers[index1, index2] = int.MaxValue;
-                cursors[index1, index2] = int.MaxValue;
+                firstLayers[x, y] = int.MaxValue;
+                cursors[x, y] = int.MaxValue;
                 int layerCount = Parameters.DefaultBand.Layers;
                 // On reset a slice without a current stream starts reading from its first stream
                 // at position zero.
@@ -117,13 +117,13 @@ class TrellisBlock
                 {
                     if (!slice.Visited[layer])
                         continue;
-                    if (firstLayers[index1, index2] == int.MaxValue)
-                        firstLayers[index1, index2] = layer;
+                    if (firstLayers[x, y] == int.MaxValue)
+                        firstLayers[x, y] = layer;
                     // The cursor recorded is the slice's cursor after the last visited layer,
                     // since later layers overwrite it.
-                    cursors[index1, index2] = slice.Cursor;
+                    cursors[x, y] = slice.Cursor;
                     Source.Passes[layer].IsLastPass = true;
-                    Flags[index1, index2] = 3;
+                    Flags[x, y] = 3;
                 }
             }
         }
