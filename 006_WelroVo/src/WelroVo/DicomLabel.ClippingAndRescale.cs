@@ -84,17 +84,17 @@ namespace WelroVo
 					}
 				}
 			}
-			Point[] array = new Point[2];
-			array[0] = new Point((int)x1, (int)y1);
+			Point[] clipped = new Point[2];
+			clipped[0] = new Point((int)x1, (int)y1);
 			if (accept)
 			{
-				array[1] = new Point((int)x2, (int)y2);
+				clipped[1] = new Point((int)x2, (int)y2);
 			}
 			else
 			{
-				array[1] = array[0];
+				clipped[1] = clipped[0];
 			}
-			return array;
+			return clipped;
 		}
 
 		/// <summary>
@@ -197,26 +197,26 @@ namespace WelroVo
 
 		public System.Drawing.Drawing2D.Matrix Matrix(DicomViewer viewer, int index)
 		{
-			System.Drawing.Drawing2D.Matrix[] array;
+			System.Drawing.Drawing2D.Matrix[] transforms;
 			if (index < 0)
 			{
-				array = viewer.GetImageMatrices();
+				transforms = viewer.GetImageMatrices();
 			}
 			else
 			{
 				DicomImage dicomImage = viewer.Images[index];
-				System.Drawing.Drawing2D.Matrix val = dicomImage.Matrix(viewer);
+				System.Drawing.Drawing2D.Matrix imageMatrix = dicomImage.Matrix(viewer);
 				Rectangle cellArea = viewer.GetCellRectangle(index, dicomImage);
-				array = dicomImage.CreateTransforms(cellArea, val);
+				transforms = dicomImage.CreateTransforms(cellArea, imageMatrix);
 			}
 			// The transform array is indexed by the ScaleMode value, so the enum order must match
 			// the order the arrays are built in.
-			return array[(int)ScaleMode];
+			return transforms[(int)ScaleMode];
 		}
 
 		internal PointF[] GetPointsInCell(DicomImage image, DicomViewer viewer)
 		{
-			PointF[] array;
+			PointF[] outline;
 			RectangleF area = Area;
 			System.Drawing.Drawing2D.Matrix transform = null;
 			System.Drawing.Drawing2D.Matrix inverse = null;
@@ -229,13 +229,13 @@ namespace WelroVo
 			{
 				size = image.CellSize(viewer);
 			}
-			BuildOutlinePoints(area, out array, image, transform, inverse, size, Points, 1f);
+			BuildOutlinePoints(area, out outline, image, transform, inverse, size, Points, 1f);
 			// Without an image the points are already in viewer coordinates.
 			SizeF offset = image == null ? SizeF.Empty : new SizeF((PointF)image.CellLocation(viewer));
 			return new PointF[2]
 			{
-				array[0] + offset,
-				array[1] + offset
+				outline[0] + offset,
+				outline[1] + offset
 			};
 		}
 
@@ -256,19 +256,19 @@ namespace WelroVo
 
 		public void Rescale(DicomViewer Viewer, int Index, bool IsInViewer, ScaleMode NewScaleMode)
 		{
-			System.Drawing.Drawing2D.Matrix[] array;
+			System.Drawing.Drawing2D.Matrix[] oldMatrices;
 			DicomImage dicomImage = Viewer.Images[Index];
 			Rectangle cellArea = Viewer.CellArea(Index);
-			System.Drawing.Drawing2D.Matrix[] array2 = dicomImage.CreateTransforms(cellArea, Viewer.Matrix(Index));
+			System.Drawing.Drawing2D.Matrix[] newMatrices = dicomImage.CreateTransforms(cellArea, Viewer.Matrix(Index));
 			if (IsInViewer)
 			{
-				array = Viewer.GetImageMatrices();
+				oldMatrices = Viewer.GetImageMatrices();
 			}
 			else
 			{
-				array = array2;
+				oldMatrices = newMatrices;
 			}
-			ApplyScale(dicomImage, NewScaleMode, cellArea, array, array2);
+			ApplyScale(dicomImage, NewScaleMode, cellArea, oldMatrices, newMatrices);
 		}
 
 		private bool IsRescaleNeeded()

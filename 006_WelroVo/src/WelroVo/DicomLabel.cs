@@ -156,12 +156,12 @@ namespace WelroVo
 			{
 				return;
 			}
-			RectangleF rectangleF = result.GetBoundsValue();
+			RectangleF ownBounds = result.GetBoundsValue();
 			// Pads the box by the pen's line tolerance plus 2 pixels, or plus 6 when any select
 			// mode is set, so selection handles fall inside the bounds.
-			float num = DicomHelpers.GetPenJoinExtent(Pen) + (SelectMode == Enums.SelectMode.doSelectNone ? 2f : 6f);
-			rectangleF.Inflate(num, num);
-			bounds = DicomHelpers.UnionNonEmpty(bounds, rectangleF);
+			float padding = DicomHelpers.GetPenJoinExtent(Pen) + (SelectMode == Enums.SelectMode.doSelectNone ? 2f : 6f);
+			ownBounds.Inflate(padding, padding);
+			bounds = DicomHelpers.UnionNonEmpty(bounds, ownBounds);
 			// The collection is locked for the whole loop so children cannot be added or removed
 			// mid-walk. Each nested child locks its own collection too.
 			DicomLabelCollection childLabels = ChildLabels;
@@ -177,8 +177,8 @@ namespace WelroVo
 						// Each child is placed by shifting the parent's transforms to the point on
 						// the parent picked by the child's ChildAlignment, so child offsets are
 						// relative to that point.
-						Matrix[] array = DicomHelpers.OffsetMatrices(transforms, result.GetAnchorPoint(current.ChildAlignment));
-						current.VisitLabelTree(getBounds, array, this, ref bounds);
+						Matrix[] childTransforms = DicomHelpers.OffsetMatrices(transforms, result.GetAnchorPoint(current.ChildAlignment));
+						current.VisitLabelTree(getBounds, childTransforms, this, ref bounds);
 					}
 				}
 				finally
