@@ -864,7 +864,7 @@ namespace WelroVo
                 return;
             }
 
-            List<DicomImage> list = Images.ToList();
+            List<DicomImage> images = Images.ToList();
             List<PixelData2> pixelData = new List<PixelData2>();
 
             try
@@ -873,17 +873,17 @@ namespace WelroVo
 
                 // Viewports are built for every image, including off-page ones, whose clipped
                 // rectangle is then empty. LoadImages receives the full list.
-                ViewState[] viewports = new ViewState[list.Count];
-                for (int i = 0; i < list.Count; i++)
+                ViewState[] viewports = new ViewState[images.Count];
+                for (int i = 0; i < images.Count; i++)
                 {
-                    DicomImage dicomImage = list[i];
+                    DicomImage dicomImage = images[i];
                     Rectangle rectangle = this.GetCellRectangle(i, dicomImage);
                     Rectangle clippedRectangle = Rectangle.Intersect(rectangle, pe.ClipRectangle);
                     Matrix matrix = this.Matrix(i);
                     viewports[i] = new ViewState(null, matrix, rectangle, clippedRectangle, BackColor, dicomImage.Frame, i, this, dicomImage.EffectiveDownSample(), RenderOptions.All, false);
                 }
 
-                renderer.SetImages(list, viewports, this);
+                renderer.SetImages(images, viewports, this);
 
                 using (RenderContext context = renderer.State)
                 {
@@ -892,9 +892,9 @@ namespace WelroVo
 
                     // Every viewport gets a source and has its draw list disposed, even for images
                     // not currently displayed.
-                    for (int index = 0; index < list.Count; index++)
+                    for (int index = 0; index < images.Count; index++)
                     {
-                        DicomImage dicomImage = list[index];
+                        DicomImage dicomImage = images[index];
                         ViewState viewport = viewports[index];
                         viewport.SetImageSource(graphics);
 
@@ -1075,10 +1075,10 @@ namespace WelroVo
             try
             {
                 layingOut = true;
-                List<DicomImage> list = Images.ToList();
-                for (int i = 0; i < list.Count; i++)
+                List<DicomImage> images = Images.ToList();
+                for (int i = 0; i < images.Count; i++)
                 {
-                    DicomImage img = list[i];
+                    DicomImage img = images[i];
                     Rectangle rectangle = GetCellRectangle(i, img);
                     // Controls are shown only when the cell is on screen and the caller asks for
                     // it.

@@ -221,11 +221,11 @@ namespace WelroVo
 
 		internal Point3D ProjectPoint(Point3D point)
 		{
-			double num;
-			num = this.GetDistance(point);
+			double distance;
+			distance = this.GetDistance(point);
 			// Subtracts the signed distance along the normal; the result lies on the plane only
 			// when Normal has unit length.
-			return point - (num * this.Normal);
+			return point - (distance * this.Normal);
 		}
 
 		internal Point3D GetOrigin()
