@@ -14,7 +14,7 @@ internal class ChunkWriter
     public TrackingStream Assemble()
     {
         var isLast = false;
-        var num = 0;
+        var lastOrder = 0;
         foreach (var item in Chunks.Values)
         {
             if (item.Offset > position)
@@ -31,13 +31,13 @@ internal class ChunkWriter
             output.Write(item.Bytes, 0, (int)item.Size);
             position += item.Size;
             isLast = item.IsLast;
-            num = item.Order;
+            lastOrder = item.Order;
         }
         // Rewinds the stream for the reader, and Marked is true only when the last contiguous
         // chunk was flagged final.
         output.Position = 0L;
         output.Marked = isLast;
-        output.Level = num;
+        output.Level = lastOrder;
         return output;
     }
 }

@@ -55,7 +55,7 @@ namespace WelroVo.DicomWeb
 
         public static void AddQueryLevelParameter(QueryLevel level, string keyword)
         {
-            Keyword keyword2;
+            Keyword parsedKeyword;
             // Level 0, FRAME, an empty keyword, or a keyword that is not a Keyword name
             // (case-insensitive) are ignored silently rather than reported.
             if (level == 0)
@@ -70,7 +70,7 @@ namespace WelroVo.DicomWeb
             {
                 return;
             }
-            if (!Enum.TryParse<Keyword>(keyword, true, out keyword2))
+            if (!Enum.TryParse<Keyword>(keyword, true, out parsedKeyword))
             {
                 return;
             }
@@ -103,8 +103,7 @@ namespace WelroVo.DicomWeb
             this.Offset = ContentTypeProvider.GetValue(queryStrings, "offset", 0);
             // Only the first "fuzzymatching" pair is read, and its value must be exactly lowercase
             // "true"; "True", "1" or an absent key all leave fuzzy matching off.
-            bool flag = queryStrings.FirstOrDefault<KeyValuePair<string, string>>(pair => pair.Key == "fuzzymatching").Value == "true";
-            this.fuzzyMatching = flag;
+            this.fuzzyMatching = queryStrings.FirstOrDefault<KeyValuePair<string, string>>(pair => pair.Key == "fuzzymatching").Value == "true";
             this.Request = aRequest;
         }
 
@@ -269,8 +268,7 @@ namespace WelroVo.DicomWeb
                 // Every other query pair, including "limit", "offset" and "fuzzymatching", goes
                 // through ParseKeywordPath here as well.
                 List<Keyword> keywords = Internal.RestfulController.ParseKeywordPath(current.Key);
-                string str2 = current.Value;
-                Internal.RestfulController.SetElementValue(set, keywords, str2);
+                Internal.RestfulController.SetElementValue(set, keywords, current.Value);
             }
             if (CharacterSets != null && CharacterSets.Any<string>())
             {
