@@ -20,11 +20,11 @@ namespace WelroVo
 			// Convert.ToUInt16 throws when the value is above 65535, negative or not numeric, so
 			// the conversion can stop with an exception before the type is changed.
 			uint frames = Convert.ToUInt16(Value);
-			string text = frames.ToString(CultureInfo.InvariantCulture);
+			string frameCountText = frames.ToString(CultureInfo.InvariantCulture);
 			// The type is changed before the text is stored so the value is written under the new
 			// type. Returning true tells the caller the mismatch has been handled.
 			VRType = (CVRType)18771;
-			SetStringValue(text, true);
+			SetStringValue(frameCountText, true);
 			return true;
 		}
 

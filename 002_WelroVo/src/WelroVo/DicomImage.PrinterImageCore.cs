@@ -255,7 +255,7 @@ namespace WelroVo
             else if (Bits > 16)
             {
                 // Uses a 64-bit shift because 1 << Bits on an int would wrap at 32 bits.
-                ulong bitMask4 = (1ul << Bits) - 1ul;
+                ulong bitMask = (1ul << Bits) - 1ul;
                 for (int scanLine = 0; scanLine < bmd.Height; scanLine++)
                 {
                     int sourceIndex = scanLine * bmd.Stride;
@@ -268,7 +268,7 @@ namespace WelroVo
                         byte g = sourceBytes[index + 1];
                         byte b = sourceBytes[index];
 
-                        uint value = (uint)((0.3 * r + 0.59 * g + 0.11 * b) * bitMask4 / 255d);
+                        uint value = (uint)((0.3 * r + 0.59 * g + 0.11 * b) * bitMask / 255d);
                         // Written as four little-endian bytes, and the top byte is always zero.
                         output[outputIndex + x * 4] = (byte)(value & 0xFF);
                         output[outputIndex + x * 4 + 1] = (byte)((value >> 8) & 0xFF);

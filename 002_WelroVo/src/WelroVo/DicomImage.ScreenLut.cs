@@ -26,11 +26,11 @@ namespace WelroVo
             return lut.GetGreenBytes();
         }
 
-        private PresentationLutState BuildLut(DrawType drawType, int bits, IList<Color> colors, DrawTarget target, int bytes, DicomDataSet presentationState, bool flag)
+        private PresentationLutState BuildLut(DrawType drawType, int bits, IList<Color> colors, DrawTarget target, int bytes, DicomDataSet presentationState, bool explicitWindow)
         {
             bool prepared = false;
             PresentationLutState request = new PresentationLutState();
-            request.Initialize(this, drawType, bits, target, flag, presentationState);
+            request.Initialize(this, drawType, bits, target, explicitWindow, presentationState);
             PresentationLutState lut = null;
 
             // A cached table is reused only for the image's own colours and when it compares equal
@@ -53,7 +53,7 @@ namespace WelroVo
             {
                 // The input range covers every stored value for the byte width, for example 0 to
                 // 65535 when bytes is 2.
-                prepared = PrepareRender(drawType, 0, (1 << bytes * 8) - 1, bits, colors, target, flag, presentationState);
+                prepared = PrepareRender(drawType, 0, (1 << bytes * 8) - 1, bits, colors, target, explicitWindow, presentationState);
                 if (prepared)
                     lut = PresentationLutState.Rent(request);
 
@@ -61,7 +61,7 @@ namespace WelroVo
                 if (lut == null)
                 {
                     lut = request;
-                    lut.Configure(this, drawType, 0, (1 << bytes * 8) - 1, bits, colors, target, flag, presentationState, prepared);
+                    lut.Configure(this, drawType, 0, (1 << bytes * 8) - 1, bits, colors, target, explicitWindow, presentationState, prepared);
                 }
             }
 
