@@ -224,11 +224,11 @@ namespace WelroVo
             }
         }
 
-        internal void RaiseInvalidateFlags(bool flag1, bool flag2)
+        internal void RaiseInvalidateFlags(bool fullRedraw, bool immediate)
         {
             // An empty rectangle and a null label mean no specific area or label was passed. The
             // two flags go through to subscribers unchanged.
-            this.cacheStore?.Invoke(this, this, RectangleF.Empty, null, flag1, flag2);
+            this.cacheStore?.Invoke(this, this, RectangleF.Empty, null, fullRedraw, immediate);
         }
 
         internal void RaiseInvalidate()

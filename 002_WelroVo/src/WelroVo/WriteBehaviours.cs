@@ -148,14 +148,14 @@ namespace WelroVo
     /// null source yields a fresh instance with the stored defaults. All fields are value types, so
     /// the shallow clone shares nothing.
     /// </summary>
-    internal static WriteBehaviours Copy(WriteBehaviours enc)
+    internal static WriteBehaviours Copy(WriteBehaviours source)
     {
-      WriteBehaviours wb;
-      if (enc == null)
-        wb = new WriteBehaviours();
+      WriteBehaviours copy;
+      if (source == null)
+        copy = new WriteBehaviours();
       else
-        wb = enc.MemberwiseClone() as WriteBehaviours;
-      return wb;
+        copy = source.MemberwiseClone() as WriteBehaviours;
+      return copy;
     }
   }
 }

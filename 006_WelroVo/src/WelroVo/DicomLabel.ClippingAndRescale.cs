@@ -249,9 +249,9 @@ namespace WelroVo
 
 		public void Rescale(DicomImage Image, System.Drawing.Size Size, ScaleMode NewScaleMode)
 		{
-			Rectangle val = new Rectangle(Point.Empty, Size);
-			System.Drawing.Drawing2D.Matrix[] matrices = Image.CreateTransforms(val, Image.Matrix((SizeF)Size));
-			ApplyScale(Image, NewScaleMode, val, matrices, matrices);
+			Rectangle cellArea = new Rectangle(Point.Empty, Size);
+			System.Drawing.Drawing2D.Matrix[] matrices = Image.CreateTransforms(cellArea, Image.Matrix((SizeF)Size));
+			ApplyScale(Image, NewScaleMode, cellArea, matrices, matrices);
 		}
 
 		public void Rescale(DicomViewer Viewer, int Index, bool IsInViewer, ScaleMode NewScaleMode)
