@@ -123,17 +123,17 @@ internal static partial class DicomHelpers
     /// </summary>
     public static PointF RotatePoint(this PointF point, PointF center, float angle)
     {
-        float Y;
+        float y;
         
-        float X = (float) (center.X + (point.X - center.X) *
+        float x = (float) (center.X + (point.X - center.X) *
                                    Math.Cos(DegreesToRadians((double) angle)) +
                                    (point.Y - center.Y) *
                                    Math.Sin(DegreesToRadians((double) angle)));
-        Y = (float) (center.Y - (point.X - center.X) *
+        y = (float) (center.Y - (point.X - center.X) *
                      Math.Sin(DegreesToRadians((double) angle)) + (point.Y -
                                                   center.Y) *
                      Math.Cos(DegreesToRadians((double) angle)));
-        return new PointF(X, Y);
+        return new PointF(x, y);
     }
 
     public static bool IsVerticalDominant(Matrix matrix)
@@ -187,8 +187,8 @@ internal static partial class DicomHelpers
 
         return string.Join(string.Empty,
                            DicomHelpers.hasher.ComputeHash(data)
-                             .SelectMany(J =>
-                             J.ToString("x2"))
+                             .SelectMany(value =>
+                             value.ToString("x2"))
                              .ToArray());
     }
 
@@ -218,11 +218,11 @@ internal static partial class DicomHelpers
         DicomGlobal.AddDictionaryElement(32257, 4114, "OB", "1-n",
                                          "hologic pixel");
         dataSet[32257, element].VRType = (CVRType) "SQ";
-        DicomDataSetCollection dicomDataSetCollection = dataSet[32257, element].Value as
+        DicomDataSetCollection items = dataSet[32257, element].Value as
                                                             DicomDataSetCollection;
         object privateCreator = dataSet[32257, 16].Value;
         bool isHologic = privateCreator != null && privateCreator.ToString().Contains("HOLOGIC");
-        if (dicomDataSetCollection == null || !isHologic)
+        if (items == null || !isHologic)
             return;
 
         // Any existing standard pixel data is removed first so that the rebuilt frames replace it.
@@ -244,15 +244,15 @@ internal static partial class DicomHelpers
         byte[] pixelBytes = new byte[0];
         // Item payloads are joined in sequence order, and the offsets in the frame table refer to
         // this joined buffer.
-        for (int index = 0; index < dicomDataSetCollection.Count; ++index)
+        for (int index = 0; index < items.Count; ++index)
         {
             int length = pixelBytes.Length;
-            byte[] byteArray =
-                (dicomDataSetCollection[index][32257, 4114].RawData as
+            byte[] itemBytes =
+                (items[index][32257, 4114].RawData as
                      byte[]);
-            Array.Resize(ref pixelBytes, length + byteArray.Length);
-            Array.Copy(byteArray, 0, pixelBytes, length,
-                       byteArray.Length);
+            Array.Resize(ref pixelBytes, length + itemBytes.Length);
+            Array.Copy(itemBytes, 0, pixelBytes, length,
+                       itemBytes.Length);
         }
 
         // The frame table fills the last 1024 bytes, so any shorter buffer cannot hold it.
@@ -288,15 +288,15 @@ internal static partial class DicomHelpers
             // allows. With a 25-byte header and a 100-byte frame, 128 bytes are allocated and the
             // whole 3-byte trailer is copied. With a 101-byte frame, 128 bytes are still allocated
             // and only 2 trailer bytes are copied.
-            byte[] numArray = new byte[jpegHeader.Length + frameLength + 3 &
+            byte[] frameBytes = new byte[jpegHeader.Length + frameLength + 3 &
                                        2147483646];
-            Array.Copy(jpegHeader, numArray, jpegHeader.Length);
-            Array.Copy(pixelBytes, start, numArray,
+            Array.Copy(jpegHeader, frameBytes, jpegHeader.Length);
+            Array.Copy(pixelBytes, start, frameBytes,
                        jpegHeader.Length, frameLength);
-            Array.Copy(jpegTrailer, 0, numArray,
+            Array.Copy(jpegTrailer, 0, frameBytes,
                        jpegHeader.Length + frameLength,
-                       numArray.Length - (jpegHeader.Length + frameLength));
-            byteArrayList.Add(numArray);
+                       frameBytes.Length - (jpegHeader.Length + frameLength));
+            byteArrayList.Add(frameBytes);
         }
 
         // The frame count and dimensions are written only after every frame has been built, so a
