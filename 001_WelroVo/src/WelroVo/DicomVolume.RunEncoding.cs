@@ -177,12 +177,12 @@ namespace WelroVo
 				FrameSetA[z].Column = sliceBoundaries[z * 2 + 1];
 			}
 
-			for (int m1 = 0; m1 < AxisCountsX[2] * AxisCountsX[1]; m1++)
+			for (int row = 0; row < AxisCountsX[2] * AxisCountsX[1]; row++)
 			{
 				// One entry per row, indexed z * rows + y, holding the same pair of offsets as the
 				// slice entries.
-				ColumnRanges[m1].Row = lineBoundaries[m1 * 2];
-				ColumnRanges[m1].Column = lineBoundaries[m1 * 2 + 1];
+				ColumnRanges[row].Row = lineBoundaries[row * 2];
+				ColumnRanges[row].Column = lineBoundaries[row * 2 + 1];
 			}
 
 			// Each colour entry is counted as 6 bytes: four colour bytes plus an Index taken as 2
@@ -329,10 +329,10 @@ namespace WelroVo
 				FrameSetA[z].Column = sliceBoundaries[z * 2 + 1];
 			}
 
-			for (int m1 = 0; m1 < AxisCountsX[2] * AxisCountsX[1]; m1++)
+			for (int row = 0; row < AxisCountsX[2] * AxisCountsX[1]; row++)
 			{
-				ColumnRanges[m1].Row = lineBoundaries[m1 * 2];
-				ColumnRanges[m1].Column = lineBoundaries[m1 * 2 + 1];
+				ColumnRanges[row].Row = lineBoundaries[row * 2];
+				ColumnRanges[row].Column = lineBoundaries[row * 2 + 1];
 			}
 
 			EncodedSize += groupedVertexMapPointer * 6 + reducedTopologyPointer;
@@ -476,10 +476,10 @@ namespace WelroVo
 				FrameSetA[z].Column = sliceBoundaries[z * 2 + 1];
 			}
 
-			for (int m1 = 0; m1 < AxisCountsX[2] * AxisCountsX[1]; m1++)
+			for (int row = 0; row < AxisCountsX[2] * AxisCountsX[1]; row++)
 			{
-				ColumnRanges[m1].Row = lineBoundaries[m1 * 2];
-				ColumnRanges[m1].Column = lineBoundaries[m1 * 2 + 1];
+				ColumnRanges[row].Row = lineBoundaries[row * 2];
+				ColumnRanges[row].Column = lineBoundaries[row * 2 + 1];
 			}
 
 			EncodedSize += groupedVertexMapPointer * 6 + reducedTopologyPointer;
