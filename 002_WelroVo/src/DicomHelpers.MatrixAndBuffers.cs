@@ -271,7 +271,7 @@ internal static partial class DicomHelpers
         jpegHeader[9] = pixelBytes[25];
         jpegHeader[10] = pixelBytes[24];
         jpegHeader[22] = pixelBytes[36];
-        List<byte[]> byteArrayList = new List<byte[]>();
+        List<byte[]> frames = new List<byte[]>();
         for (int frame = 0; frame < frameCount; ++frame)
         {
             // Frame n starts at entry n of the table, and its end is read from entry n+1. For
@@ -296,7 +296,7 @@ internal static partial class DicomHelpers
             Array.Copy(jpegTrailer, 0, frameBytes,
                        jpegHeader.Length + frameLength,
                        frameBytes.Length - (jpegHeader.Length + frameLength));
-            byteArrayList.Add(frameBytes);
+            frames.Add(frameBytes);
         }
 
         // The frame count and dimensions are written only after every frame has been built, so a
@@ -311,7 +311,7 @@ internal static partial class DicomHelpers
         string pc = nearValue == 0
                         ? "1.2.840.10008.1.2.4.80"
                         : "1.2.840.10008.1.2.4.81";
-        dataSet.ImportPixelData(byteArrayList, pc);
+        dataSet.ImportPixelData(frames, pc);
     }
 
     internal static byte[] RentBytes(uint length)
