@@ -22,13 +22,13 @@ namespace WelroVo
 			{
 			Boolean r = true;
 			Value = new DateTime();
-			String[] sSplit = s.Split('-');
-			for (Int32 i = 0; i < sSplit.Length; ++i)
+			String[] parts = s.Split('-');
+			for (Int32 i = 0; i < parts.Length; ++i)
 				{
-				String s1 = sSplit[i];
+				String part = parts[i];
 				// The &= keeps r false once any part has failed. A later good part cannot clear
 				// it.
-				r &= DateTime.TryParseExact(s1, Formats, System.Globalization.DateTimeFormatInfo.InvariantInfo, System.Globalization.DateTimeStyles.AllowTrailingWhite | System.Globalization.DateTimeStyles.NoCurrentDateDefault, out Value);
+				r &= DateTime.TryParseExact(part, Formats, System.Globalization.DateTimeFormatInfo.InvariantInfo, System.Globalization.DateTimeStyles.AllowTrailingWhite | System.Globalization.DateTimeStyles.NoCurrentDateDefault, out Value);
 				}
 
 			return !r;

@@ -1946,11 +1946,7 @@ namespace WelroVo
 
 		public void SendInstances(string Filename)
 		{
-			string[] sArray1;
-
-			sArray1 = new string[] { Filename };
-
-			SendFiles(sArray1);
+			SendFiles(new string[] { Filename });
 			return;
 		}
 

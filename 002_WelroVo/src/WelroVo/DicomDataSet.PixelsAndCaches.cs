@@ -159,10 +159,10 @@ public partial class DicomDataSet : IEnumerable<DicomAttribute>, IDisposable
         else if (this[grayKeyword].ExistsWithValue)
         {
             // A single grey value is copied to all three channels to give a neutral colour.
-            ushort ig1 = this[grayKeyword].ReadUInt16();
-            r = ig1;
-            b = ig1;
-            g = ig1;
+            ushort grey = this[grayKeyword].ReadUInt16();
+            r = grey;
+            b = grey;
+            g = grey;
         }
         else
         {
