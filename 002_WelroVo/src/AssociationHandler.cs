@@ -487,8 +487,7 @@ internal abstract class AssociationHandler : DataElementCodec, IDisposable
     {
         try
         {
-            AbortPdu abort = new AbortPdu(reason, source);
-            abort.AddToPDU(this, ScanMode.Small);
+            new AbortPdu(reason, source).AddToPDU(this, ScanMode.Small);
             GetTransport().Disconnect();
         }
         catch

@@ -200,8 +200,7 @@ internal partial class BitPlaneCoder
 
                 case ChunkTag.Crg:
                     {
-                        var comment = new TableReader();
-                        comment.ReadTable(this);
+                        new TableReader().ReadTable(this);
                         break;
                     }
 

@@ -11,8 +11,7 @@ internal static partial class DicomHelpers
 {
     internal static int GetFeatureFlags(CurvedMprRenderer device)
     {
-        FeatureLevel featureLevel = device.GetDevice().FeatureLevel;
-        switch (featureLevel)
+        switch (device.GetDevice().FeatureLevel)
         {
             case FeatureLevel.Level_10_0:
             case FeatureLevel.Level_10_1:
@@ -29,8 +28,7 @@ internal static partial class DicomHelpers
 
     internal static Size FitToFeatureLevel(CurvedMprRenderer device, Size size)
     {
-        FeatureLevel featureLevel = device.GetDevice().FeatureLevel;
-        switch (featureLevel)
+        switch (device.GetDevice().FeatureLevel)
         {
             case FeatureLevel.Level_9_3:
                 return FitWithin(4096, size);

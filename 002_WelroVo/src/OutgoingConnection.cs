@@ -87,10 +87,9 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 						// connection still goes ahead from an address the system picks.
 						try
 						{
-							IPAddress ipAddress = IPAddress.Parse(localAddress);
 							// Port 0 binds to the given interface only and lets the system choose
 							// the outgoing port.
-							socket.Bind(new IPEndPoint(ipAddress, 0));
+							socket.Bind(new IPEndPoint(IPAddress.Parse(localAddress), 0));
 						}
 						catch (Exception ex)
 						{
@@ -101,8 +100,7 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 					socket.Connect(DicomHelpers.ResolveHostAddresses(host, addressFamily), port);
 				}
 				// The NetworkStream owns the socket, so closing the stream also closes the socket.
-				NetworkStream networkStream = new NetworkStream(socket, true);
-				stream = tlsInitiator(networkStream, host, port);
+				stream = tlsInitiator(new NetworkStream(socket, true), host, port);
 			}
 
 			Transport = new SocketConnection(socket, stream);
@@ -146,8 +144,7 @@ internal sealed class OutgoingConnection : AssociationHandler, IDisposable
 
 			if (b == 2)
 			{
-				AssociationHandler.AssociationRequestPdu accept = new AssociationHandler.AssociationRequestPdu(b, CurrentServer()?.logger);
-				accept.AddToPDU(this, ScanMode.Default);
+				new AssociationHandler.AssociationRequestPdu(b, CurrentServer()?.logger).AddToPDU(this, ScanMode.Default);
 				IsOpen = true;
 				result = true;
 			}
