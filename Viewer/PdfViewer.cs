@@ -49,8 +49,8 @@ namespace ceTe.BelleTor.Viewer
             zoomBox.AutoSize = false;
             zoomBox.Width = 70;
             zoomBox.Items.AddRange(new object[] { "25%", "50%", "75%", "100%", "150%", "200%", "400%" });
-            zoomBox.SelectedIndexChanged += viewerPanel.OnTypedZoom;
-            zoomBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) viewerPanel.OnTypedZoom(s, e); };
+            zoomBox.SelectedIndexChanged += viewerPanel.OnZoomText;
+            zoomBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) viewerPanel.OnZoomText(s, e); };
 
             AddButton("|<", "First page", viewerPanel.OnFirstPage);
             AddButton("<", "Previous page", viewerPanel.OnPreviousPage);

@@ -156,7 +156,7 @@ namespace ceTe.BelleTor.Viewer
                 GoToPage(number - 1);
         }
 
-        private void ApplyTypedZoom() { SetZoom(ParseZoomPercent(viewer.ZoomText)); }
+        private void ApplyZoomText() { SetZoom(ParseZoomPercent(viewer.ZoomText)); }
 
         /// <summary>
         /// Zooms in to the next preset above the zoom shown; past the last preset nothing changes.

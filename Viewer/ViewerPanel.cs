@@ -296,9 +296,9 @@ namespace ceTe.BelleTor.Viewer
                 PdfViewer owner = viewer; if (owner != null) { owner.HandleException(ex); }
             }
         }
-        internal void OnTypedZoom(object sender, EventArgs e)
+        internal void OnZoomText(object sender, EventArgs e)
         {
-            try { ApplyTypedZoom(); }
+            try { ApplyZoomText(); }
             catch (Exception ex)
             {
                 PdfViewer owner = viewer;
