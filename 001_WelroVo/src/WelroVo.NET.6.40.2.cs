@@ -433,9 +433,8 @@ internal sealed class ClientConnection : AssociationSession, System.IDisposable
             {
                 AssociationSession.ActiveConnections.Add(this.Connection);
             }
-            // This reads LocalEndPoint before the null check on the socket below, so a transport
-            // with no socket fails here.
-            int localPort = ((System.Net.IPEndPoint)this.Connection.Socket().LocalEndPoint).Port;
+            // With only a stream passed in, the transport has no socket and the port logged is 0.
+            int localPort = this.Connection.Socket() != null ? ((System.Net.IPEndPoint)this.Connection.Socket().LocalEndPoint).Port : 0;
             Logger.LogFormattedInt(this, ScanMode.Small, WelroVo.Enums.LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", localPort);
             if (this.Connection.Socket() != null)
             {

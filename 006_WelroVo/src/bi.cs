@@ -191,9 +191,8 @@ internal sealed class OutgoingAssociation: AssociationProtocol, IDisposable
                     {
                     activeAssociations.Add(Transport);
                     }
-                // Relies on a socket being present; when a caller passes only a stream, Socket()
-                // may be null here, before the later null check.
-                int localPort = (Transport.Socket().LocalEndPoint as IPEndPoint).Port;
+                // With only a stream passed in, the transport has no socket and the port logged is 0.
+                int localPort = Transport.Socket() != null ? (Transport.Socket().LocalEndPoint as IPEndPoint).Port : 0;
                 Logger.LogFormattedInt(this,Phase.Second,LogLevel.L_DETAILED,"Socket connected, outgoing Port : {0:D}",localPort);
                 if(Transport.Socket()!=null)
                     {

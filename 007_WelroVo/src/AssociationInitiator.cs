@@ -78,7 +78,7 @@ internal sealed class AssociationInitiator : AssociationSession, IDisposable
 			{
 				openConnections.Add(connection);
 			}
-			int localPort = (connection.Connection().LocalEndPoint as IPEndPoint).Port;
+			int localPort = connection.Connection() != null ? (connection.Connection().LocalEndPoint as IPEndPoint).Port : 0;
 			Logger.LogFormatInt(this, Priority2.Low, LogLevel.L_DETAILED, "Socket connected, outgoing Port : {0:D}", localPort);
 			if (connection.Connection() != null)
 			{
