@@ -167,7 +167,7 @@ internal abstract class StoreMessageBase : DicomCodec {
         defaultSyntax = WelroVo.DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian;
         hasGroup2 = true;
 
-        if (category == ScanMode.Default) {
+        if (category == ScanMode.Small) {
 
             if (dataSet.IsDirectory(category)) {
 
