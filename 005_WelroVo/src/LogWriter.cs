@@ -745,9 +745,9 @@ internal class LogWriter
 					// (reentrant) lock and opens a new file, which receives the next line.
 					Writer.WriteLine("Log continues .......");
 					StartLog(logDirectory, null, requestedLevel, rolloverInterval, true);
-					Writer.WriteLine("Continuation Log .......");
+					Writer?.WriteLine("Continuation Log .......");
 				}
-				Writer.Flush();
+				Writer?.Flush();
 			}
 		}
 	}
