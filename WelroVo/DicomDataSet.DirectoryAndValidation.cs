@@ -180,12 +180,13 @@ namespace WelroVo
                 p_oDataSet4.AddUShortAttribute(Keyword.RecordInUseFlag, 0xFFFF);
 
                 // The path check can be turned off through this setting. Otherwise a path that
-                // fails ValuePattern throws before anything more is written to the new instance
-                // record, although the record has already been attached to the series.
+                // fails ValuePattern takes the new instance record off the series again and
+                // throws, so a retry with a valid path builds the record afresh.
                 if (DicomGlobal.GetRegWord("AllowBadFileNames", 0) == 0)
                 {
                     if (!ValuePattern.IsMatch(Path))
                     {
+                        p_oDataSet3.ChildSets.Remove(p_oDataSet4);
                         throw new DicomException(542);
                     }
                 }

@@ -282,9 +282,10 @@ namespace WelroVo {
                 instance.AddString(Keyword.ReferencedTransferSyntaxUIDInFile, TransferSyntax);
                 instance.AddUShort(Keyword.RecordInUseFlag, 65535);
                 // The path is checked against the valid file-name pattern unless AllowBadFileNames
-                // is non-zero. A failing path raises error 542 after the record has already been
-                // created, with some fields filled in.
+                // is non-zero. A failing path takes the new record off the series again and
+                // raises error 542.
                 if (DicomGlobal.GetRegWord("AllowBadFileNames", 0) == 0 && !ValidFileNamePattern.IsMatch(Path)) {
+                    series.Children.Remove(instance);
                     throw new DicomException(542);
                 }
 

@@ -345,7 +345,10 @@ namespace WelroVo
 				// Exception 542 is thrown when the AllowBadFileNames setting is 0 and the path
 				// does not match InvalidFileNamePattern. The path is stored unaltered.
 				if (DicomGlobal.GetRegWord("AllowBadFileNames", 0) == 0 && !InvalidFileNamePattern.IsMatch(Path))
+				{
+					series.Items.Remove(instance);
 					throw new DicomException(542);
+				}
 				instance.Add(Keyword.ReferencedFileID, Path);
 
 				if (DicomGlobal.GetRegWord("WriteUIDs", 0) == 1)

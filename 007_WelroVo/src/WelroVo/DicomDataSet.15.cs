@@ -110,7 +110,10 @@ namespace WelroVo
                 instance.SetUShort(Keyword.RecordInUseFlag, (ushort)0xffff); // In use
                 if (DicomGlobal.GetRegWord("AllowBadFileNames", 0) == 0)
                     if (!CodeStringPattern.IsMatch(Path))
+                    {
+                        Series.ChildRecords.Remove(instance);
                         throw new DicomException(542);
+                    }
                 instance.Add(Keyword.ReferencedFileID, (object)Path);
                 if (DicomGlobal.GetRegWord("WriteUIDs", 0) == 1)
                 {

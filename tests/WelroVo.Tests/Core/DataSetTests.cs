@@ -194,7 +194,11 @@ namespace WelroVo.Tests.Core
             DicomDataSet dir = new DicomDataSet();
             for (int i = 0; i < 3; i++)
             {
-                DicomDataSetCollection records = dir.AddToDirectory(new DicomImage(Synthetic.Image(16, 16, i, i < 2 ? "1.2.3.1" : "1.2.3.2", i < 2 ? "1.2.3.1.1" : "1.2.3.2.1")), "IMG" + i, "1.2.840.10008.1.2.1", 8);
+                DicomImage image = new DicomImage(Synthetic.Image(16, 16, i, i < 2 ? "1.2.3.1" : "1.2.3.2", i < 2 ? "1.2.3.1.1" : "1.2.3.2.1"));
+                // A path that fails the file ID pattern leaves no record behind for the retry.
+                if (i == 0)
+                    Assert.Throws<DicomException>(() => dir.AddToDirectory(image, "img0.dcm", "1.2.840.10008.1.2.1", 8));
+                DicomDataSetCollection records = dir.AddToDirectory(image, "IMG" + i, "1.2.840.10008.1.2.1", 8);
                 Assert.Equal(4, records.Count);
             }
             string path = Path.Combine(Dcmtk.TempDir(), "DICOMDIR");
