@@ -2005,7 +2005,8 @@ namespace WelroVo
 		public void Move(string SopClassUID, DicomDataSet DataSet)
 		{
 			DicomHelpers.ValidateDataSet(SopClassUID);
-			this.SendQuery(WelroVo.Enums.DicomOperation.C_MOVE, UidString.FromString(SopClassUID), DataSet, "");
+			// With no destination given, the matches are moved to this association's own AE title.
+			this.SendQuery(WelroVo.Enums.DicomOperation.C_MOVE, UidString.FromString(SopClassUID), DataSet, this.CallingAET);
 		}
 
 		/// <summary>

@@ -1615,7 +1615,8 @@ public class DicomAssociation : IDisposable
 	public void Move(string SopClassUID, DicomDataSet DataSet)
 	{
 		BufferAllocator.t(SopClassUID);
-		SendQuery(WelroVo.Enums.DicomOperation.C_MOVE, AeTitle.b(SopClassUID), DataSet, "");
+		// With no destination given, the matches are moved to this association's own AE title.
+		SendQuery(WelroVo.Enums.DicomOperation.C_MOVE, AeTitle.b(SopClassUID), DataSet, CallingAET);
 	}
 
 	public void Cancel()

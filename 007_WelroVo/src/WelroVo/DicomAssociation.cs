@@ -1424,7 +1424,8 @@ namespace WelroVo
         public void Move(string SopClassUID, DicomDataSet DataSet)
         {
             DicomUtilities.ValidateTagName(SopClassUID);
-            SendQuery(DicomOperation.C_MOVE, DicomUid.Create(SopClassUID), DataSet, "");
+            // With no destination given, the matches are moved to this association's own AE title.
+            SendQuery(DicomOperation.C_MOVE, DicomUid.Create(SopClassUID), DataSet, CallingAET);
         }
 
         /// <summary>

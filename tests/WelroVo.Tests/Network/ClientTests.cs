@@ -143,6 +143,17 @@ namespace WelroVo.Tests.Network
                 }
                 Assert.Equal(image.InstanceUID, moved);
 
+                // Without a destination the instance moves to the caller's own AE title.
+                moved = null;
+                DicomAssociation self = new DicomAssociation();
+                self.RequestedContexts.Add((string)DicomUIDs.SOPClasses.StudyRootQR_MOVE);
+                using (Net.Open(self, archive.Port, "QRSCP", "DEST"))
+                {
+                    self.Move((string)DicomUIDs.SOPClasses.StudyRootQR_MOVE, request);
+                    Assert.Equal(0, self.LastStatus);
+                }
+                Assert.Equal(image.InstanceUID, moved);
+
                 DicomAssociation get = new DicomAssociation();
                 get.RequestedContexts.Add((string)DicomUIDs.SOPClasses.StudyRootQR_GET);
                 get.RequestedContexts.Add(Net.CT).RequestorSCPRole = true;
