@@ -141,9 +141,10 @@ namespace WelroVo
 
 			if (mode == ScanMode.Default && codec.GetNestingLevel() > 0 && !codec.isEncapsulated)
 			{
-				CVRType peekedVr = (CVRType)VR2;
 				codec.WriteArray(mode, HeaderWords, ref headerOffset, 2u, TagKind.Default2, 2u);
 				codec.SkipSegments(TagKind.Default2, 2);
+				headerOffset -= 2;
+				CVRType peekedVr = (CVRType)VR2;
 				if (DicomHelpers.IsValidVrCode(peekedVr))
 				{
 					Logger.LogDirectional(codec, ScanMode.Default, LogLevel.L_WARN, "Possible change of explicitness in implicit sequence item(s) - trying to correct");

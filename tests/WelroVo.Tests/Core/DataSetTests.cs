@@ -123,6 +123,26 @@ namespace WelroVo.Tests.Core
         }
 
         [Fact]
+        public void ExplicitVRItemInAnImplicitFileReads()
+        {
+            DicomDataSet ds = new DicomDataSet();
+            ds.Add(Keyword.SOPInstanceUID, "1.2.3");
+            // (0008,1115) SQ with one item whose elements, standard and private, are written explicit VR "LO";
+            // then (0010,0020) implicit.
+            byte[] rest = { 0x08, 0, 0x15, 0x11, 0xFF, 0xFF, 0xFF, 0xFF, 0xFE, 0xFF, 0, 0xE0, 0xFF, 0xFF, 0xFF, 0xFF,
+                0x08, 0, 0x30, 0x10, (byte)'L', (byte)'O', 8, 0, (byte)'E', (byte)'X', (byte)'P', (byte)'L', (byte)'I', (byte)'C', (byte)'I', (byte)'T',
+                0x29, 0, 0x10, 0, (byte)'L', (byte)'O', 4, 0, (byte)'A', (byte)'C', (byte)'M', (byte)'E', 0x29, 0, 0x01, 0x10, (byte)'L', (byte)'O', 2, 0, (byte)'x', (byte)' ',
+                0xFE, 0xFF, 0x0D, 0xE0, 0, 0, 0, 0, 0xFE, 0xFF, 0xDD, 0xE0, 0, 0, 0, 0, 0x10, 0, 0x20, 0, 2, 0, 0, 0, (byte)'P', (byte)'1' };
+
+            DicomDataSet back = Part10.Read(Part10.Write(ds, "1.2.840.10008.1.2").Concat(rest).ToArray());
+
+            DicomDataSet item = ((DicomDataSetCollection)back[Keyword.ReferencedSeriesSequence].Value)[0];
+            Assert.Equal("EXPLICIT", item[Keyword.StudyDescription].Value);
+            Assert.Equal("LO", item[0x29, 0x1001].VR);
+            Assert.Equal("P1", back[Keyword.PatientID].Value);
+        }
+
+        [Fact]
         public void ValueInAnotherCharacterSetRoundTrips()
         {
             DicomDataSet ds = Synthetic.Image();
