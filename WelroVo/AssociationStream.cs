@@ -50,8 +50,8 @@ internal class AssociationStream : Stream
 	}
 
 	/// <summary>
-	/// Returns 0 at end of data, and otherwise always reports count bytes. The offset is never
-	/// used, so data always lands at index 0.
+	/// Returns 0 at end of data, and otherwise the number of bytes read, which is fewer than count
+	/// when less data remains. Data lands at offset.
 	/// </summary>
 	public override int Read(byte[] buffer, int offset, int count)
 	{
@@ -60,7 +60,7 @@ internal class AssociationStream : Stream
 			return 0;
 		}
 		int pos = offset;
-		codec.TransferArray(buffer, ref pos, (uint)count, TagKind.Default2, false, 0u);
+		count = (int)codec.TransferArray(buffer, ref pos, (uint)count, TagKind.Default2, false, 0u);
 		return count;
 	}
 
@@ -75,7 +75,7 @@ internal class AssociationStream : Stream
 	}
 
 	/// <summary>
-	/// The offset is ignored, so only buffer[0..count) is written.
+	/// Writes buffer[offset..offset+count).
 	/// </summary>
 	public override void Write(byte[] buffer, int offset, int count)
 	{

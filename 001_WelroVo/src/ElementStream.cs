@@ -62,14 +62,14 @@ internal class ElementStream : Stream
 	}
 	public override int Read(byte[] buffer, int offset, int count)
 	{
-		// Returning 0 signals end of stream to callers. Otherwise the full count is always
-		// reported as read.
+		// Returning 0 signals end of stream to callers. Otherwise the bytes actually read are
+		// reported, fewer than count when less data remains.
 		if (!this.codec.HasData())
 		{
 			return 0;
 		}
 		byte[] target = offset == 0 ? buffer : new byte[count];
-		this.codec.ReadBytesChecked(target, (uint)count, ReadOptions.Default, false);
+		count = (int)this.codec.ReadBytesChecked(target, (uint)count, ReadOptions.Default, false);
 		if (offset != 0)
 		{
 			Buffer.BlockCopy(target, 0, buffer, offset, count);

@@ -158,9 +158,9 @@ internal class AssociationStream : Stream
 			{
 			return 0;
 			}
-		// Always reports the full count as read, so callers receive either count bytes or 0 once
-		// the value is no longer encapsulated.
-		codec.ReadBytesChecked(buffer,(uint) count,TagKind.Default2,false);
+		// Reports the bytes actually read, fewer than count when less data remains, or 0 once the
+		// value is no longer encapsulated.
+		count=(int)codec.ReadBytesChecked(buffer,(uint) count,TagKind.Default2,false);
 		return count;
 		}
 

@@ -339,6 +339,14 @@ namespace WelroVo.Tests.Core
         }
 
         [Fact]
+        public void DeflatedSourceReadReportsOnlyTheBytesLeft()
+        {
+            // The stream a deflated data set is inflated from, with 3 bytes left and 8 asked for.
+            StreamSourceEntry reader = new StreamSourceEntry(new MemoryStream(new byte[] { 1, 2, 3 }), false, ScanMode.Default, true, null, 0L);
+            Assert.Equal(3, new AssociationStream(reader, ScanMode.Default).Read(new byte[8], 0, 8));
+        }
+
+        [Fact]
         public void WriteRejectsInvalidTransferSyntax()
         {
             DicomException ex = Assert.Throws<DicomException>(() => Synthetic.Image().Write(new MemoryStream(), "1.2.abc"));
