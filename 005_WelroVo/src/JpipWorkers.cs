@@ -82,14 +82,16 @@ internal static class JpipWorkers
 					PendingJobs.Remove(found);
 				}
 			}
-		}
 
-		if (found == null)
-		{
-			return null;
-		}
+			if (found == null)
+			{
+				return null;
+			}
 
-		found.OnDequeued();
+			// Still under the lock: a viewer job stays in its queue, so another worker could take it
+			// before OnDequeued has run.
+			found.OnDequeued();
+		}
 
 		return found;
 	}
