@@ -291,6 +291,9 @@ public static partial class DicomGlobal
 
         try
         {
+            // Read first, so a step below that fails on this platform does not skip it.
+            string runningInContainer = Environment.GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER");
+            RunningInDocker = runningInContainer != null && runningInContainer.Equals("true");
             CDataDict.InitializeDictionary();
             FlushLevel = LogLevel.L_ERROR;
             RandomSource = new Random();
@@ -300,8 +303,6 @@ public static partial class DicomGlobal
             PresentationStateFont = DicomHelpers.GetCachedFont(8);
             MultimediaTimer = DetectPlatform();
             IsRunningAsAdministrator = new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
-            string runningInContainer = Environment.GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER");
-            RunningInDocker = runningInContainer != null && runningInContainer.Equals("true");
         }
         catch (Exception ex)
         {
