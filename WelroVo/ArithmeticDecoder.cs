@@ -81,11 +81,11 @@ internal class ArithmeticDecoder
 			bitCounter = 8;
 			return;
 		}
-		lastByteWasFF = false;
 		// After an 0xFF byte, a value up to 143 is a stuffed byte carrying 7 bits, so it goes in
 		// one bit higher; larger values end the data.
 		if (nextByte <= 143)
 		{
+			lastByteWasFF = false;
 			codeRegister += (uint)(nextByte << 9);
 			bitCounter = 7;
 			return;

@@ -61,7 +61,6 @@ internal class RangeDecoder
         byte next = ReadNextByte();
         if (lastWasFF)
         {
-            lastWasFF = false;
             // A byte above 0x8F after 0xFF is a marker, not data, so it is left for the next
             // reader and the decoder feeds 0xFF00 instead.
             if (next > 143)
@@ -74,6 +73,7 @@ internal class RangeDecoder
 
             // After 0xFF only seven bits of the next byte carry data, hence the shift by nine
             // rather than eight.
+            lastWasFF = false;
             code += (uint)next << 9;
             bitCount = 7;
             return;

@@ -135,7 +135,6 @@ internal class RangeDecoder
         byte b = ReadByte();
         if (previous_ff)
         {
-            previous_ff = false;
             // After 0xFF a byte above 0x8F is a marker, not data. The reader backs up so the
             // marker is not consumed, and feeds 0xFF00 as padding from then on.
             if (b > 0x8f)
@@ -149,6 +148,7 @@ internal class RangeDecoder
             {
                 // Only seven bits follow a stuffed 0xFF, so the byte is shifted by 9 instead of 8
                 // and counter is 7.
+                previous_ff = false;
                 code += (uint)b << 9;
                 counter = 7;
             }
