@@ -146,15 +146,18 @@ internal class Jpeg2000CodingStyle
           return included;
     }
 
+    /// <summary>
+    /// Reads despite the name: the header parser calls it for each coding style segment.
+    /// </summary>
     public void WriteCodingStyle(WaveletReconstructor coder) {
-          this.TransferFields(coder, WaveletReconstructor.ReadMode.Write);
+          this.TransferFields(coder, WaveletReconstructor.ReadMode.Read);
     }
 
     public void ReadCodingStyle(WaveletReconstructor coder) {
-          // The marker is emitted before the fields are transferred, so the fields always come
-          // after it.
+          // Writes despite the name. The marker is emitted before the fields are transferred, so
+          // the fields always come after it.
           coder.WriteMarker(this.mode);
-          this.TransferFields(coder, WaveletReconstructor.ReadMode.Read);
+          this.TransferFields(coder, WaveletReconstructor.ReadMode.Write);
     }
 
     /// <summary>
