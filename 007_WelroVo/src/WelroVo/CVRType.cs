@@ -85,8 +85,8 @@ namespace WelroVo
 
         /// <summary>
         /// Each validator pairs a pattern or parse check with a number passed on as its code. The
-        /// Func fields are set in this constructor too, so their order against the validators that
-        /// take them matters.
+        /// Func fields are set further down this constructor, so the validators that take them
+        /// call them through a lambda that reads the field when a value is checked.
         /// </summary>
         static CVRType()
         {
@@ -94,14 +94,14 @@ namespace WelroVo
             ValidatorAE = new DicomAttribute.Validator(DicomAttribute.NoLineBreakPattern, 803, true);
             ValidatorAS = new DicomAttribute.Validator(DicomAttribute.AgePattern, 804, true);
             ValidatorCS = new DicomAttribute.Validator(DicomAttribute.NonCodeCharPattern, 805, false);
-            ValidatorDA = new DicomAttribute.Validator(IllegalTryParseDate, DicomAttribute.DatePattern, 806, true);
+            ValidatorDA = new DicomAttribute.Validator(s => IllegalTryParseDate(s), DicomAttribute.DatePattern, 806, true);
             ValidatorDS = new DicomAttribute.Validator(DicomAttribute.DecimalStringPattern, 807, true);
-            ValidatorDT = new DicomAttribute.Validator(IllegalTryParseDateTime, DicomAttribute.DateTimePattern, 808, true);
+            ValidatorDT = new DicomAttribute.Validator(s => IllegalTryParseDateTime(s), DicomAttribute.DateTimePattern, 808, true);
             ValidatorIS = new DicomAttribute.Validator(DicomAttribute.IntegerStringPattern, 809, true);
             // More than four '^' separators means more than five name components, which is
             // flagged.
             ValidatorPN_ExceedingComponentDelimeters = new DicomAttribute.Validator(new Func<string, bool>(s => (from x in s where x == '^' select true).Count() > 4), 811);
-            ValidatorTM = new DicomAttribute.Validator(IllegalTryParseTime, DicomAttribute.TimePattern, 812, true);
+            ValidatorTM = new DicomAttribute.Validator(s => IllegalTryParseTime(s), DicomAttribute.TimePattern, 812, true);
             // A value is rejected if it is not a well-formed absolute or relative URI.
             ValidatorUR = new DicomAttribute.Validator(new Func<string, bool>(s => !Uri.IsWellFormedUriString(s, UriKind.RelativeOrAbsolute)), DicomAttribute.BackslashPattern, 813, false);
             ValidatorUI_DOTStartEnd = new DicomAttribute.Validator(DicomAttribute.LeadingOrTrailingDotPattern, 814, false);
