@@ -104,15 +104,15 @@ namespace WelroVo
 			if (validator.Rejects(value))
 			{
 				Logger.LogFormattedText(null, Priority2.Lowest, LogLevel.L_ERROR, "Faulty Attribute:", value);
-				// The validator's own codes (801 to 812) are mapped onto validation error codes,
-				// and other codes pass through unchanged.
-				collector.AddError(new DicomValidationException(MapErrorCode(validator.Length), "Faulty Attribute: [" + Group2.ToString("X4") + "," + Element2.ToString("X4") + "]. Value:  " + value, this, path, index));
-				// After a pattern rejection, drop any error with code 460 or 461 already
+				// Before the new error is added, drop any error with code 460 or 461 already
 				// collected, so only one of these remains. SingleOrDefault throws if two such
 				// errors are present, and removing null when none is found leaves the list
 				// unchanged.
 				collector.Errors.Remove(collector.Errors.SingleOrDefault(e => e.ErrorCode == 460));
 				collector.Errors.Remove(collector.Errors.SingleOrDefault(e => e.ErrorCode == 461));
+				// The validator's own codes (801 to 812) are mapped onto validation error codes,
+				// and other codes pass through unchanged.
+				collector.AddError(new DicomValidationException(MapErrorCode(validator.Length), "Faulty Attribute: [" + Group2.ToString("X4") + "," + Element2.ToString("X4") + "]. Value:  " + value, this, path, index));
 			}
 
 			// Person names may hold several component groups
