@@ -48,9 +48,8 @@ namespace WelroVo
         /// </summary>
         public void DecompressAll()
         {
-            // Each Decompress call is expected to move the pixel store on, and the loop ends only
-            // when DataSet.Pixels becomes null.
-            while (DataSet.Pixels != null)
+            // Decompress is called once for the pixel store; without pixel data nothing happens.
+            if (DataSet.Pixels != null)
             {
                 DataSet.Pixels.Decompress(DataSet);
             }
