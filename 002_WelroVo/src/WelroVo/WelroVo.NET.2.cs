@@ -20,8 +20,8 @@ namespace WelroVo
             // Set the default return values for our output arguments
             PixelCount = 0;
             // PixelValues is replaced by the converted list at the end; this early list only
-            // receives volume samples.
-            PixelValues = GetPixelValues ? new List<float>() : null;
+            // receives volume samples, so it is also made when only locations are wanted.
+            PixelValues = GetPixelValues || GetPixelLocations ? new List<float>() : null;
             List<int> intPixelValues = new List<int>();
             PixelLocations = GetPixelLocations ? new List<PointF>() : null;
 
@@ -52,10 +52,11 @@ namespace WelroVo
             BuildRegion(out region, out boundingBox, Area, Points);
 
             // Return if we are only interested in PixelCount
-            if (!GetPixelValues)
+            if (!GetPixelValues && !GetPixelLocations)
             {
-                // Without values, the count is the summed area of the region scans, truncated to
-                // an int, so partly covered pixels can add fractional area before truncation.
+                // Without values or locations, the count is the summed area of the region scans,
+                // truncated to an int, so partly covered pixels can add fractional area before
+                // truncation.
                 RectangleF[] scans = region.GetRegionScans(new Matrix());
                 float internalPxCount = 0;
                 foreach (RectangleF scan in scans)

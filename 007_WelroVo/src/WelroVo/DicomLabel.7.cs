@@ -48,7 +48,7 @@ namespace WelroVo
 			BuildLabelRegion(out region, out regionBounds, Area, Points);
 			// When only the size is wanted, count is the region's area summed from its scans and
 			// truncated to an int, not a pixel count.
-			if (!includeValues)
+			if (!includeValues && !includePoints)
 			{
 				float area = 0f;
 				foreach (RectangleF scan in region.GetRegionScans(new Matrix()))
@@ -104,7 +104,8 @@ namespace WelroVo
 						// NaN mask entries are samples outside the volume.
 						if (float.IsNaN(value))
 							continue;
-						values.Add(value);
+						if (includeValues)
+							values.Add(value);
 						if (includePoints)
 							points.Add(new PointF(x, y));
 						count = count + 1;
