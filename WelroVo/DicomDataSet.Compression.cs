@@ -56,7 +56,7 @@ namespace WelroVo {
                     copy.Add(pixelAttribute);
                 }
 
-                PixelDataProvider.FrameOptions options = (provider as PixelDataProvider.IFrameOptionsProvider).GetOptions();
+                PixelDataProvider.FrameOptions options = (provider as PixelDataProvider.IFrameOptionsProvider)?.GetOptions() ?? new PixelDataProvider.FrameOptions();
                 string description = "";
                 string method = "";
                 DrawType drawType = DrawType.NODRAWTYPE;

@@ -70,7 +70,7 @@ namespace WelroVo
                     result.Add(pixelAttribute);
                 }
 
-                options = (decoder as PixelDataDecoder.IDecoderOptions).GetRequestOptions();
+                options = (decoder as PixelDataDecoder.IDecoderOptions)?.GetRequestOptions() ?? new PixelDataDecoder.RequestOptions();
                 description = "";
                 method = "";
                 drawType = DrawType.NODRAWTYPE;

@@ -62,7 +62,7 @@ namespace WelroVo
                     copy.Add(pixelAttribute);
                 }
 
-                PixelDataReader.PixelOptions options = (reader as PixelDataReader.IPixelOptionsProvider).GetOptions();
+                PixelDataReader.PixelOptions options = (reader as PixelDataReader.IPixelOptionsProvider)?.GetOptions() ?? new PixelDataReader.PixelOptions();
                 string description = "";
                 string method = "";
                 DrawType drawType = DrawType.NODRAWTYPE;

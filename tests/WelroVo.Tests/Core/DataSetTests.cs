@@ -354,6 +354,19 @@ namespace WelroVo.Tests.Core
         }
 
         [Fact]
+        public void BgrDataSetWithoutPixelDataConvertsToAnotherSyntax()
+        {
+            DicomDataSet ds = new DicomDataSet();
+            ds.Add(Keyword.PhotometricInterpretation, "BGR");
+            // As a codec's state is left by an earlier data set that did carry pixel data.
+            CodecState state = new CodecState { TargetTransferSyntax = "1.2.840.10008.1.2.1", SourceTransferSyntax = "1.2.840.10008.1.2" };
+
+            DicomDataSet copy = ds.CompressPixelData(state);
+
+            Assert.False(copy[Keyword.PixelData].Exists);
+        }
+
+        [Fact]
         public void SimplifyOverlaysLeavesADataSetWithoutPixelDataAsItIs()
         {
             DicomDataSet ds = new DicomDataSet();
