@@ -268,7 +268,8 @@ internal class ConvexVolume : CameraBase {
 		// This clips the segment start to end in place, to parameters between enter and exit
 		// within the range 0 to 1. It returns false, and leaves the points untouched, when nothing
 		// lies inside.
-		foreach (ClipPlane plane in Planes) {
+		for (int i = 0; i < PlaneCount; i++) {
+			ClipPlane plane = Planes[i];
 			float numerator = -GeometryMath.Dot3(start, plane.Point) + plane.Distance;
 			float denominator = GeometryMath.Dot3(direction, plane.Point);
 			if (denominator != 0f) {

@@ -222,6 +222,21 @@ namespace WelroVo.Tests.Volume
         }
 
         [Fact]
+        public void ResetBoundedClipIsRebuiltWithoutItsOldPlanes()
+        {
+            // As BoundedVolume.Build fills slots: two planes, then after Reset only one.
+            BoundedVolume clip = new BoundedVolume(2) { PlaneCount = 2 };
+            clip.SetPlane(new[] { 5.5f, 0f, 0f }, new[] { 1f, 0f, 0f }, 1);
+            clip.Reset();
+            clip.PlaneCount = 1;
+            clip.SetPlane(new[] { 0f, 5.5f, 0f }, new[] { 0f, 1f, 0f }, 0);
+            float[] start = { 0f, 0f, 0f }, end = { 10f, 0f, 0f };
+
+            Assert.True(clip.Validate(start, end));
+            Assert.Equal(10f, end[0]);
+        }
+
+        [Fact]
         public void SlabAveragesTheSlicesInsideIt()
         {
             SlabRenderer slab = Looking(new SlabRenderer(Cube()), new[] { 0f, 0f, 28f }, new[] { 0f, 0f, 1f }, new[] { 1f, 0f, 0f });
