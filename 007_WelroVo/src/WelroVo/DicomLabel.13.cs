@@ -246,6 +246,10 @@ namespace WelroVo
             }
             case Enums.LabelType.Ruler:
             {
+               if (viewer == null)
+               {
+                  throw new DicomException((ErrorCode)null, 479);
+               }
                int cellIndex = viewer.Images.IndexOf(image);
                Matrix matrix = image.Matrix(viewer);
                Rectangle cellArea = viewer.CellArea(cellIndex, image);
