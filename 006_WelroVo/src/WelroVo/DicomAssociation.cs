@@ -1111,7 +1111,7 @@ namespace WelroVo
 		/// </summary>
 		/// <param name="SopClassUID">The SOP class validated for use</param>
 		/// <param name="DataSet">A dataset containing the Query Retrieve Level attribute (this uses the <see cref="Keyword.QueryRetrieveLevel">Keyword.QueryRetrieveLevel</see> and an enumeration of type <see cref="QueryLevel">QueryLevel</see>></param>
-		public void Move(string SopClassUID, DicomDataSet DataSet) { ImageUtilities.ValidateUid(SopClassUID); SendQuery(WelroVo.Enums.DicomOperation.C_MOVE, DicomUid.Parse(SopClassUID), DataSet, ""); }
+		public void Move(string SopClassUID, DicomDataSet DataSet) { ImageUtilities.ValidateUid(SopClassUID); SendQuery(WelroVo.Enums.DicomOperation.C_MOVE, DicomUid.Parse(SopClassUID), DataSet, CallingAET); }
 		/// <summary>
 		/// Cancels a pending query and hence stops queue queued sub-operations
 		/// </summary>
