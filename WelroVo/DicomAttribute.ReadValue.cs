@@ -34,7 +34,7 @@ namespace WelroVo
                         {
                             int tagIndex = 0;
                             total += codec.WriteArray(mode, tag, ref tagIndex, 2u, TagKind.Default2, codec.isBigEndian ? 2u : 0u);
-                            if (checkForNonSequence && group != 65534 && itemCount == 0)
+                            if (checkForNonSequence && tag[0] != 65534 && itemCount == 0)
                             {
                                 codec.ReleaseSegment(TagKind.Default2);
                                 codec.ReleaseSegment(TagKind.Default2);
@@ -148,7 +148,7 @@ namespace WelroVo
                 uint itemOffset = (uint)codec.bytesRead;
                 int tagIndex = 0;
                 total += codec.WriteArray(mode, tag, ref tagIndex, 2u, TagKind.Default2, codec.isBigEndian ? 2u : 0u);
-                if (checkForNonSequence && group != 65534 && items.Count == 0)
+                if (checkForNonSequence && tag[0] != 65534 && items.Count == 0)
                 {
                     codec.ReleaseSegment(TagKind.Default2);
                     codec.ReleaseSegment(TagKind.Default2);

@@ -55,7 +55,7 @@ namespace WelroVo
                     // A first tag that is not in group 65534 means the first item is malformed;
                     // when readIcons is set, the element is then treated as raw OB and 0 is
                     // returned.
-                    if (readIcons && itemGroup != 65534 && itemCount == 0)
+                    if (readIcons && shortValues[0] != 65534 && itemCount == 0)
                     {
                         reader.ReleaseSegment(TagKind.Default2);
                         reader.ReleaseSegment(TagKind.Default2);

@@ -34,7 +34,7 @@ namespace WelroVo
 				// group is not taken as a sign of non-sequence data.
 				if (probe && group != 0xFFFE && items.Count == 0)
 				{
-					// Two slots are released, one for each value dispatched so far in this pass,
+					// Two slots are released, one for each byte of the group just dispatched,
 					// before the attribute is switched to the 0x4F42 reader.
 					codec.ReleaseSlot(global::ReadOptions.a);
 					codec.ReleaseSlot(global::ReadOptions.a);

@@ -143,6 +143,21 @@ namespace WelroVo.Tests.Core
         }
 
         [Fact]
+        public void SequenceTagHoldingNoItemsInAnImplicitFileReadsAsOB()
+        {
+            DicomDataSet ds = new DicomDataSet();
+            ds.Add(Keyword.SOPInstanceUID, "1.2.3");
+            // (0008,1115), an SQ in the dictionary, holding 4 plain bytes; then (0010,0020) implicit.
+            byte[] rest = { 0x08, 0, 0x15, 0x11, 4, 0, 0, 0, (byte)'A', (byte)'B', (byte)'C', (byte)'D', 0x10, 0, 0x20, 0, 2, 0, 0, 0, (byte)'P', (byte)'1' };
+
+            DicomDataSet back = Part10.Read(Part10.Write(ds, "1.2.840.10008.1.2").Concat(rest).ToArray());
+
+            Assert.Equal("OB", back[Keyword.ReferencedSeriesSequence].VR);
+            Assert.Equal(new byte[] { 65, 66, 67, 68 }, (byte[])back[Keyword.ReferencedSeriesSequence].Value);
+            Assert.Equal("P1", back[Keyword.PatientID].Value);
+        }
+
+        [Fact]
         public void ValueInAnotherCharacterSetRoundTrips()
         {
             DicomDataSet ds = Synthetic.Image();
