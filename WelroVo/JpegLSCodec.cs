@@ -73,7 +73,7 @@ internal class JpegLSCodec : JpegCodec
 
     internal void WritePresetParameters()
     {
-        base.WriteMarkerHeader(FrameMarker, 13);
+        base.WriteMarkerHeader(JpegMarker.ReservedF8, 13);
         base.WriteByte(1);
         base.WriteUInt16(0);
         base.WriteUInt16(this.threshold1);

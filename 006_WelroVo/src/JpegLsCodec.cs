@@ -85,7 +85,7 @@ internal class JpegLsCodec : ImageCodecBase
 
     internal void WritePresetParameters()
     {
-        base.WriteMarker(currentMarker, 13);
+        base.WriteMarker(JpegMarker.Reserved248, 13);
         base.d(1);
         base.c((ushort)0);
         base.c(this.threshold1);
