@@ -76,10 +76,10 @@ namespace WelroVo
 
 				if (DicomGlobal.GetRegWord("UseNonStandardContrastFrames", 0) > 0)
 				{
-					// E.g. 5 contrast frames gives 3 (2.5 rounds away from zero), starting 3
-					// frames before this one.
-					numberOfContrastFrames = (int)Math.Round(workMask.NumberOfContrastFrames / 2.0, MidpointRounding.AwayFromZero);
-					firstFrame = identityFrame - numberOfContrastFrames;
+					// E.g. 5 contrast frames start 3 frames before this one (2.5 rounds away from
+					// zero), giving frame-3 to frame+1.
+					numberOfContrastFrames = workMask.NumberOfContrastFrames;
+					firstFrame = identityFrame - (int)Math.Round(numberOfContrastFrames / 2.0, MidpointRounding.AwayFromZero);
 				}
 				else
 				{

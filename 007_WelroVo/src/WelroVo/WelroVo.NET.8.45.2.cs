@@ -219,11 +219,11 @@ namespace WelroVo {
 
             if (DicomGlobal.GetRegWord("UseNonStandardContrastFrames", 0) > 0)
             {
-                // Centres the contrast window before the frame. For example, 5 contrast frames
-                // rounds 2.5 up to 3, so the range is frame-3 to frame-1. With 4 frames the range
+                // Centres the contrast window on the frame. For example, 5 contrast frames
+                // rounds 2.5 up to 3, so the range is frame-3 to frame+1. With 4 frames the range
                 // is frame-2 to frame+1.
-                maskCount = (int)Math.Round(mrm.NumberOfContrastFrames / 2d, MidpointRounding.AwayFromZero);
-                start = frame - maskCount;
+                maskCount = mrm.NumberOfContrastFrames;
+                start = frame - (int)Math.Round(maskCount / 2d, MidpointRounding.AwayFromZero);
             }
             else
             {

@@ -32,6 +32,25 @@ namespace WelroVo.Tests.Imaging
             Assert.NotEqual(Row(image, 1)[0], masked[0]);
         }
 
+        // With the non-standard contrast frames flag, all 4 contrast frames are averaged, in a
+        // window around the frame: frames 3 to 6 for frame 5.
+        [Fact]
+        public void NonStandardContrastFramesAverageTheWholeWindowAroundTheFrame()
+        {
+            DicomImage image = SyntheticImages.Mono16(1, 4, 8, (x, y, z) => z);
+            image.SetSimpleMasking(1, MaskMode.AverageSubtraction);
+            image.MaskRanges[0].NumberOfContrastFrames = 4;
+            DicomGlobal.SetRegWord("UseNonStandardContrastFrames", 1);
+            try
+            {
+                Assert.Equal(new[] { 3, 4, 5, 6 }, image.GetMaskRangeForFrame(5).ContrastFrames);
+            }
+            finally
+            {
+                DicomGlobal.SetRegWord("UseNonStandardContrastFrames", 0);
+            }
+        }
+
         [Fact]
         public void CineStepsOneFrameEachFrameTime()
         {
