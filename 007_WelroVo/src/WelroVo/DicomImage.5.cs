@@ -205,7 +205,8 @@ namespace WelroVo
                 {
                     // The staging copy is cloned before captureTarget is disposed, and the clone
                     // is what gets returned.
-                    return renderer.CreateStagingCopy(captureTarget, DXGI.Format.Unknown).Clone();
+                    using (var staging = renderer.CreateStagingCopy(captureTarget, DXGI.Format.Unknown))
+                        return staging.Clone();
                 }
             }
         }
