@@ -95,15 +95,21 @@ namespace WelroVo
 
       internal int[] DecodePixelData(int start, int end, int depth, DicomDataSet dataSet, PixelRequest request)
       {
+         if (request == null)
+         {
+            request = CreatePixelRequest(RequestType.Synchronous);
+         }
+
          BinMatcher matcher = new BinMatcher
          {
             Depth = depth,
             Start = start,
-            Id = end
+            Id = end,
+            Frame = request.Frame
          };
 
-         // A histogram built earlier for the same start, end and depth is returned as is, so
-         // callers share that array and must not modify it.
+         // A histogram built earlier for the same start, end, depth and frame is returned as is,
+         // so callers share that array and must not modify it.
          int[] cached = frameBlocks.Where(matcher.Matches).Select(state => state.Values).FirstOrDefault();
          if (cached != null)
          {
@@ -138,11 +144,6 @@ namespace WelroVo
          // Lines the high bit up with bit 31 before the right shift; with 12 bits stored and high
          // bit 11 and a right shift of 20, this is 20.
          matcher.LeftShift = matcher.RightShift + bitsStored - highBit - 1;
-
-         if (request == null)
-         {
-            request = CreatePixelRequest(RequestType.Synchronous);
-         }
 
          PixelHistogramBuilder builder = new PixelHistogramBuilder
          {
@@ -191,13 +192,14 @@ namespace WelroVo
                break;
          }
 
-         // Cached under the same start, end and depth that the matcher compares against, so the
-         // next request with these values finds this histogram.
+         // Cached under the same start, end, depth and frame that the matcher compares against,
+         // so the next request with these values finds this histogram.
          frameBlocks.Add(new BinState
          {
             Width = matcher.Start,
             Offset = matcher.Id,
             Depth = matcher.Depth,
+            Frame = matcher.Frame,
             Values = matcher.Histogram
          });
          return matcher.Histogram;
@@ -227,10 +229,11 @@ namespace WelroVo
          public int Mask;
          public int LeftShift;
          public int RightShift;
+         public int Frame;
 
          internal bool Matches(BinState state)
          {
-            return state.Depth == Depth && state.Offset == Id && state.Width == Start;
+            return state.Depth == Depth && state.Offset == Id && state.Width == Start && state.Frame == Frame;
          }
       }
 

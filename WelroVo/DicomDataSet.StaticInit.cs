@@ -71,6 +71,7 @@ namespace WelroVo
             public int Width;
             public int Offset;
             public int Depth;
+            public int Frame;
             public BinState()
             {
             }

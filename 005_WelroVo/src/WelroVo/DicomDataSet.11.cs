@@ -57,6 +57,7 @@ namespace WelroVo
             public int Key;
             public int Signature;
             public int Width;
+            public int Frame;
         }
 
         private struct KeywordEntry

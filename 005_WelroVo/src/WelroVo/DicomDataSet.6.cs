@@ -14,8 +14,8 @@ namespace WelroVo
     {
         /// <summary>
         /// Returns a per-value count histogram of the pixel samples over [min, max] in buckets of
-        /// width step. Results are cached in pendingAttributes by offset, upper bound and width, so
-        /// repeated calls with the same arguments return the same array instance.
+        /// width step. Results are cached in pendingAttributes by offset, upper bound, width and
+        /// frame, so repeated calls with the same arguments return the same array instance.
         /// </summary>
         internal int[] FindSegment(int min, int max, int step, DicomDataSet dataSet, PixelRequest request)
         {
@@ -29,9 +29,12 @@ namespace WelroVo
             localData.BucketOffset = min;
             localData.Signature = max;
 
+            if (request == null)
+                request = CreateFitRequest(RequestType.Synchronous);
+
             // A cache hit skips all pixel access. Callers must not modify the returned array,
             // because the cached copy is that same array.
-            result = pendingAttributes.Where(localData.Matches).Select(h => h.Values).FirstOrDefault();
+            result = pendingAttributes.Where(h => localData.Matches(h) && h.Frame == request.Frame).Select(h => h.Values).FirstOrDefault();
             if (result != null)
                 return result;
 
@@ -60,9 +63,6 @@ namespace WelroVo
             // With 12 bits stored and high bit 11, ShiftRight is 20 and ShiftLeft is 20 + 12 - 11
             // - 1 = 20.
             localData.ShiftLeft = localData.ShiftRight + bitsStored - highBit - 1;
-
-            if (request == null)
-                request = CreateFitRequest(RequestType.Synchronous);
 
             ParallelState state = new ParallelState();
             state.Layout = localData;
@@ -99,12 +99,14 @@ namespace WelroVo
                 }
             }
 
-            // The cache entry is keyed on the same three values that Matches compares against.
+            // The cache entry is keyed on the same three values that Matches compares against, and
+            // on the frame.
             pendingAttributes.Add(new HistogramState
             {
                 Key = localData.BucketOffset,
                 Signature = localData.Signature,
                 Width = localData.BucketWidth,
+                Frame = request.Frame,
                 Values = localData.Counts
             });
             return localData.Counts;

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using WelroVo.Enums;
+using WelroVo.Internal;
 using WelroVo.Tests.Support;
 using Xunit;
 
@@ -16,6 +18,18 @@ namespace WelroVo.Tests.Imaging
             int[] histogram = image.Histogram(0, 299, 50);
 
             Assert.Equal(new[] { 50, 50, 0, 0, 0, 5 }, histogram);
+        }
+
+        [Fact]
+        public void HistogramOfAnotherFrameWithTheSameBinsCountsThatFrame()
+        {
+            // Frame 1 is all 0, frame 2 all 1.
+            DicomImage image = SyntheticImages.Mono16(1, 4, 2, (x, y, z) => z);
+            PixelRequest frame1 = new PixelRequest(PixelRequest.UnitBounds, 1f, RequestType.Synchronous, 1, 1);
+            PixelRequest frame2 = new PixelRequest(PixelRequest.UnitBounds, 1f, RequestType.Synchronous, 2, 1);
+
+            Assert.Equal(new[] { 4, 0 }, image.DataSet.DecodePixelData(0, 1, 1, image.DataSet, frame1));
+            Assert.Equal(new[] { 0, 4 }, image.DataSet.DecodePixelData(0, 1, 1, image.DataSet, frame2));
         }
 
         [Fact]
