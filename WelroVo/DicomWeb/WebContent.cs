@@ -32,7 +32,7 @@ namespace WelroVo.DicomWeb
             // Native DICOM keeps binary values inline, so bulk data URIs are only set for other
             // types; ResolveUri also records each URI against its attribute so the bulk parts can
             // be emitted later.
-            if (Content.SubType != "application/dicom" && GetBulkDataUri != null)
+            if (Content.MainType != "application/dicom" && Content.SubType != "application/dicom" && GetBulkDataUri != null)
             {
                 Func<SequencePath, Uri> ResolveUri = sp =>
                 {

@@ -221,6 +221,16 @@ namespace WelroVo.Tests.DicomWeb
         }
 
         [Fact]
+        public void SinglePartDicomContentKeepsBinaryValuesInline()
+        {
+            DicomDataSet ds = Instance("1.2.3.1.1");
+            WebContent content = new WebContent(new DicomDataSetCollection { ds }, new ContentType("application/dicom", null), null, true, sp => new Uri("http://host/bulk/1"));
+
+            Assert.Null(ds[Keyword.PixelData].BulkDataUri);
+            Assert.Single(content.Parts);
+        }
+
+        [Fact]
         public void PngContentLabelsItsPartsPng()
         {
             WebContent content = new WebContent(new DicomDataSetCollection { Instance("1.2.3.1.1") }, new ContentType("multipart/related", "image/png"), null, false, null);

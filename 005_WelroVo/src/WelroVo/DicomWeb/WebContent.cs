@@ -29,7 +29,7 @@ namespace WelroVo.DicomWeb
 
             // Native files carry their binary values inline, so links are only made for other
             // types and only when a link builder is given.
-            if (ContentSubType != "application/dicom" && GetBulkDataUri != null)
+            if (ContentMainType != "application/dicom" && ContentSubType != "application/dicom" && GetBulkDataUri != null)
             {
                 foreach (DicomDataSet dataSet in DataSets)
                 {

@@ -324,7 +324,7 @@ namespace WelroVo.DicomWeb
             // Native DICOM carries its bulk data inline, so URIs are only linked for other body
             // types. Each linked attribute is remembered under its URI for the bulk parts added
             // later.
-            if (Content.SubType != "application/dicom" && GetBulkDataUri != null)
+            if (Content.MainType != "application/dicom" && Content.SubType != "application/dicom" && GetBulkDataUri != null)
             {
                 Func<SequencePath, Uri> resolveUri = delegate (SequencePath x)
                 {
