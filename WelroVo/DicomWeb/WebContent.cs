@@ -119,7 +119,7 @@ namespace WelroVo.DicomWeb
                         if (!MultiPart)
                         {
                             // Non-multipart JSON writes the whole collection as one part.
-                            Part = new ContentPart(ContentTypes.JsonSinglePart,
+                            Part = new ContentPart(new ContentType(ContentTypes.JsonSinglePart.MainType, null, ContentTypes.JsonSinglePart.TransferSyntax),
                                 s => { DataSets.WriteJson(s, ParseOptions.ParseThrow); });
                             Parts.Add(Part);
                         }
@@ -127,12 +127,12 @@ namespace WelroVo.DicomWeb
                         {
                             // One JSON part holds the whole collection as an array, not one part
                             // per data set.
-                            Part = new ContentPart(ContentTypes.JsonSinglePart,
+                            Part = new ContentPart(new ContentType(ContentTypes.JsonSinglePart.MainType, null, ContentTypes.JsonSinglePart.TransferSyntax),
                                 s => { DataSets.WriteJson(s, ParseOptions.ParseThrow); });
                             Parts.Add(Part);
                         }
-                        // The part's media type object is altered in place, so the shared
-                        // ContentTypes instance changes for every later user.
+                        // The part's media type is its own copy, so the shared ContentTypes
+                        // instance stays unchanged for every later user.
                         Part.MediaType.SubType = SubType;
                     }
                     break;

@@ -221,6 +221,14 @@ namespace WelroVo.Tests.DicomWeb
         }
 
         [Fact]
+        public void SinglePartJsonContentLeavesSinglePartDicomJsonNegotiable()
+        {
+            new WebContent(new DicomDataSetCollection { Instance("1.2.3.1.1") }, new ContentType("application/json", null), null, false, null);
+
+            Assert.Contains(ContentTypeList.ParseMediaTypes(new[] { "1.2.840.10008.1.2.1" }), ct => ct.Type == "application/dicom+json" && !ct.Multi);
+        }
+
+        [Fact]
         public void SinglePartDicomContentKeepsBinaryValuesInline()
         {
             DicomDataSet ds = Instance("1.2.3.1.1");

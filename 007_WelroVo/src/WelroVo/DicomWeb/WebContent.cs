@@ -402,13 +402,13 @@ namespace WelroVo.DicomWeb
                         ContentPart part;
                         if (MultiPart)
                         {
-                            part = new ContentPart(ContentTypes.JsonSinglePart, new Action<Stream>(DataSets.WriteJson));
+                            part = new ContentPart(new ContentType(ContentTypes.JsonSinglePart.MainType, null, ContentTypes.JsonSinglePart.TransferSyntax), new Action<Stream>(DataSets.WriteJson));
                             Parts.Add(part);
                         }
                         else
                         {
                             // A single-part JSON body holds one part with all data sets.
-                            part = new ContentPart(ContentTypes.JsonSinglePart, new Action<Stream>(DataSets.WriteJson));
+                            part = new ContentPart(new ContentType(ContentTypes.JsonSinglePart.MainType, null, ContentTypes.JsonSinglePart.TransferSyntax), new Action<Stream>(DataSets.WriteJson));
                             Parts.Add(part);
                         }
                         part.ContentType2.SubType = type;
