@@ -279,9 +279,8 @@ namespace WelroVo.DicomWeb.Internal
             if (webserver.useAsync) await webserver.InvokeWorklistReceivedAsync(requestArgs);
             else webserver.RaiseWorklistReceived(requestArgs);
 
-            // This reply always uses 200 OK. The Status set by the handler is not applied here,
-            // unlike the other operations.
-            HttpResponseMessage returnMessage = CreateMultipartResponse(requestArgs.Results, x => dataSetContentTypes.ForDataSet(x), (x, y) => ContentTypeProvider.BulkDataTypes(), SelectContentType, webserver.ResolveSequencePath, HttpStatusCode.OK, true);
+            // The reply uses the Status set by the handler, as the other operations do.
+            HttpResponseMessage returnMessage = CreateMultipartResponse(requestArgs.Results, x => dataSetContentTypes.ForDataSet(x), (x, y) => ContentTypeProvider.BulkDataTypes(), SelectContentType, webserver.ResolveSequencePath, requestArgs.Status, true);
             AddWarnings(returnMessage, requestArgs.Warnings);
 
             return returnMessage;

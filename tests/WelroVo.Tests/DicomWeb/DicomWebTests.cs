@@ -138,6 +138,26 @@ namespace WelroVo.Tests.DicomWeb
         }
 
         [Fact]
+        public void WorkItemRetrieveAnswersTheStatusTheHandlerSets()
+        {
+            Host(server => server.WorklistReceived += e =>
+            {
+                DicomDataSet item = new DicomDataSet();
+                item.Add(Keyword.SOPInstanceUID, e.WorkItemUID);
+                e.Results = new DicomDataSetCollection { item };
+                if (e.WorkItemUID == "1.2.9.1") e.SetSuccess();
+                else e.SetFailed(0xC307, "locked");
+            }, url =>
+            {
+                HttpClient client = new HttpClient();
+                client.DefaultRequestHeaders.Accept.ParseAdd("application/dicom+json");
+
+                Assert.Equal(HttpStatusCode.OK, client.GetAsync(url + "/workitems/1.2.9.1").Result.StatusCode);
+                Assert.Equal(HttpStatusCode.InternalServerError, client.GetAsync(url + "/workitems/1.2.9.2").Result.StatusCode);
+            });
+        }
+
+        [Fact]
         public void WadoRetrievesAnInstanceAsMultipartDicom()
         {
             string file = Path.GetTempFileName();
