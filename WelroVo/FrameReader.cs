@@ -13,7 +13,7 @@ internal class FrameReader : FragmentedFrames
 
 	private long lastPosition;
 
-	private long basePosition;
+	protected long basePosition;
 
 	internal FrameReader(string transferSyntax)
 		: base(UidString.FromString(transferSyntax))

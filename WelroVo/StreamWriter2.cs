@@ -58,8 +58,13 @@ internal class StreamWriter2 : FrameReader
 			{
 				// Later items are frame fragments; each one read bumps the frame count, and only
 				// the top nesting level notifies the server.
-				new StreamSegment(stream, source.bytesWritten, itemLength);
+				StreamSegment segment = new StreamSegment(stream, source.bytesWritten, itemLength);
 				codec.CopyTo(source, itemLength);
+				// The fragment is flushed before it is recorded, because recording may read its
+				// bytes; the write position is then put back at the end.
+				source.WriteValue(TagKind.Default2, ScanMode.Small, true);
+				AddFragment(segment, source.bytesWritten - itemLength - 8L - basePosition);
+				stream.Position = source.bytesWritten;
 				frameCount++;
 				AssociationWorker worker = codec as AssociationWorker;
 				if (worker != null && codec.GetNestingLevel() == 0)
@@ -80,5 +85,15 @@ internal class StreamWriter2 : FrameReader
 	internal override void Reset()
 	{
 		SynchronizedStream.ReopenFile(ref dataStream);
+		// The recorded fragments are bound again, item by item, to the reopened stream.
+		long position = basePosition;
+		bool finished = false;
+		for (int frame = 0; frame < Fragments.Count; frame++)
+		{
+			for (int i = 0; i < Fragments[frame].Count; i++)
+			{
+				Fragments[frame][i] = new StreamSegment(dataStream, ref position, ref finished);
+			}
+		}
 	}
 }

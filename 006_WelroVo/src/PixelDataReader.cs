@@ -12,7 +12,7 @@ internal class PixelDataReader : PixelDataCodec
 
     private long cachedPosition;
 
-    private long dataOffset;
+    protected long dataOffset;
 
     internal PixelDataReader(string uid)
         : base(DicomUid.FromString(uid))

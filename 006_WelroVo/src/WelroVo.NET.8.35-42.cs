@@ -137,8 +137,13 @@ internal class StreamPixelReader : PixelDataReader {
                 offsetsRead = true;
                 Open(sourceStream, writer.ValueLength, 0L);
             } else {
-                new ChunkReader(sourceStream, writer.ValueLength, (long)itemLength);
+                ChunkReader chunk = new ChunkReader(sourceStream, writer.ValueLength, (long)itemLength);
                 source.CopyFragments(writer, itemLength);
+                // The fragment is flushed before it is recorded, because recording may read its
+                // bytes; the write position is then put back at the end.
+                writer.WriteValue(TagKind.Default2, Phase.Second, true);
+                AddFragmentAt(chunk, writer.ValueLength - itemLength - 8L - dataOffset);
+                sourceStream.Position = writer.ValueLength;
             }
             total += itemLength;
         }
@@ -147,6 +152,14 @@ internal class StreamPixelReader : PixelDataReader {
     }
     internal override void Release() {
         ReopenableStream.ReopenFile(ref cacheStream);
+        // The recorded fragments are bound again, item by item, to the reopened stream.
+        long position = dataOffset;
+        bool finished = false;
+        for (int frame = 0; frame < FragmentGroups.Count; frame++) {
+            for (int index = 0; index < FragmentGroups[frame].Count; index++) {
+                FragmentGroups[frame][index] = new ChunkReader(cacheStream, ref position, ref finished);
+            }
+        }
     }
 }
 internal class FrameSourceImage : PixelDataCodec {

@@ -14,7 +14,7 @@ internal class FragmentStreamReader : FragmentCodec
     protected PixelStream Source = null;
     private int parsedCount = 0;
     private long parsedPosition = 0;
-    private long basePosition = 0;
+    protected long basePosition = 0;
 
     /// <summary>
     /// constructor

@@ -42,8 +42,13 @@ class StreamFragmentReader: FragmentStreamReader
         }
         else
         {
-          new StreamView(this.sourceStream, reader.BytesWritten, itemTotalLength);
+          StreamView view = new StreamView(this.sourceStream, reader.BytesWritten, itemTotalLength);
           codec.TransferTo(reader, itemTotalLength);
+          // The fragment is flushed before it is recorded, because recording may read its
+          // bytes; the write position is then put back at the end.
+          reader.WriteElement(ReadOptions.a, Priority2.Low, true);
+          this.AddFragment(view, reader.BytesWritten - itemTotalLength - 8 - this.basePosition);
+          this.sourceStream.Position = reader.BytesWritten;
         }
         length += itemTotalLength;
       }
@@ -59,5 +64,13 @@ class StreamFragmentReader: FragmentStreamReader
   internal override void Initialize()
   {
     PixelStream.f(ref Source);
+    // The recorded fragments are bound again, item by item, to the reopened stream.
+    long position = this.basePosition;
+    bool finished = false;
+    for(int group = 0; group < FragmentGroups.Count; ++group)
+    {
+      for(int I = 0; I < FragmentGroups[group].Count; ++I)
+        FragmentGroups[group][I] = new StreamView(Source, ref position, ref finished);
+    }
   }
 }

@@ -57,6 +57,37 @@ namespace WelroVo.Tests.Network
             }
         }
 
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void StorescuSendsRleFramesWithAnEmptyOffsetTableAndTheHandlerDecodesEachFrame(bool toDisk)
+        {
+            int port = Peer.FreePort();
+            using (Peer files = new Peer())
+            using (TestServer server = Net.Listen(new TestServer(), port))
+            {
+                DicomDataSet sent = Net.Image();
+                sent.Add(Keyword.NumberOfFrames, 3);
+                sent.Add(Keyword.PixelData, new ushort[] { 1, 1000, 2000, 4000, 5, 6, 7, 8, 9, 10, 11, 12 });
+                string rle = Path.Combine(files.Dir, "rle.dcm");
+                int exitCode;
+                Peer.Run("dcmcrle", "-ot \"" + Net.Write(sent, Path.Combine(files.Dir, "plain.dcm")) + "\" \"" + rle + "\"", out exitCode);
+                server.ReceivingPixelData += (s, e) => { if (toDisk) e.ReceiveToDisk(Path.Combine(files.Dir, "received.dcm")); else e.ReceiveToStream(new MemoryStream()); };
+                string frames = null;
+                server.InstanceReceived += (s, e) =>
+                {
+                    DicomImage image = new DicomImage(e.Instance);
+                    frames = string.Join(",", image.PixelValuesByFrame(2, false)) + " | " + string.Join(",", image.PixelValuesByFrame(3, false));
+                    e.Status = 0;
+                };
+
+                Client("storescu", "-xr 127.0.0.1 " + port + " " + rle);
+
+                Assert.Equal(0, exitCode);
+                Assert.Equal("5,6,7,8 | 9,10,11,12", frames);
+            }
+        }
+
         [Fact]
         public void RejectedAeTitleMakesEchoscuReportTheRejection()
         {
