@@ -279,12 +279,13 @@ namespace WelroVo
 						width = 1;
 				}
 			}
-			else if (!found && DataSet.EffectivePhotometricInterpretation == "PALETTE COLOR")
+			// A stored window applies to monochrome images only; others get a default.
+			else if (DataSet.EffectivePhotometricInterpretation == "PALETTE COLOR")
 			{
 				center = 128;
 				width = 256;
 			}
-			else if (!found)
+			else
 			{
 				// The default centre is the middle of the stored range, for example BitsStored 12
 				// gives centre 2048 and width 4095. Signed data has its centre at 0.

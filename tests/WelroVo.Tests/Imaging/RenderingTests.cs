@@ -165,6 +165,12 @@ namespace WelroVo.Tests.Imaging
             Assert.Equal("700 070 007", Colours(Colour("RGB", 3, new byte[] { 255, 0, 0, 0, 255, 0, 0, 0, 255 })));
             // Red, green and blue in full-range YCbCr.
             Assert.Equal("700 070 007", Colours(Colour("YBR_FULL", 3, new byte[] { 76, 85, 255, 150, 44, 21, 29, 255, 107 })));
+            // A stored window applies to monochrome images only.
+            DicomImage windowed = Colour("RGB", 3, new byte[] { 100, 0, 0, 0, 100, 0, 0, 0, 100 });
+            windowed.DataSet.Add(Keyword.WindowCenter, 64);
+            windowed.DataSet.Add(Keyword.WindowWidth, 64);
+            windowed.SetDefaultWindows();
+            Assert.Equal("300 030 003", Colours(windowed));
 
             // A palette running from green (index 0) to red (index 255).
             DicomImage palette = Colour("PALETTE COLOR", 1, new byte[] { 0, 255 });
