@@ -647,11 +647,17 @@ internal class LogWriter
 	private static void WriteEventLog(string message)
 	{
 		string text = "WelroVo.NET";
-		if (!EventLog.SourceExists(text))
+		try
 		{
-			EventLog.CreateEventSource(text, "Application");
+			if (!EventLog.SourceExists(text))
+			{
+				EventLog.CreateEventSource(text, "Application");
+			}
+			EventLog.WriteEntry(text, message, EventLogEntryType.Error);
 		}
-		EventLog.WriteEntry(text, message, EventLogEntryType.Error);
+		catch (Exception)
+		{
+		}
 	}
 
 	private static bool IsFileLogEnabled(Loggable source, WelroVo.Enums.LogLevel level)
