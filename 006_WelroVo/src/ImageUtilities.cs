@@ -1292,8 +1292,8 @@ internal static class ImageUtilities
             }
 
             // Strings that parse as dates are reformatted. For a VR other than DA, DT or TM,
-            // FormatDateTime returns null.
-            result = isDate ? FormatDateTime(date, vr) : value.ToString();
+            // FormatDateTime returns null, and such a string is kept as it stands.
+            result = isDate ? FormatDateTime(date, vr) ?? (value is DateTime ? null : value.ToString()) : value.ToString();
         }
         catch
         {
