@@ -39,7 +39,7 @@ internal partial class TagDictionary
         RemoveEntry(ushort group, ushort element)
     {
         // Remove runs only when the tag is already known, so removing an absent tag does nothing.
-        if (Registry.Find(group, element, null) != null)
+        if (Registry.ResolveEntry(group, element, null) != null)
         {
             Registry.Remove(DicomUtilities.MakeTag(group, element));
         }
@@ -93,7 +93,7 @@ internal partial class TagDictionary
         TagEntry entry;
         // The group is masked before lookup, so every repeat of an overlay or curve group shares
         // one dictionary entry.
-        entry = Registry.Find(MaskGroup(group), element, dataSet);
+        entry = Registry.ResolveEntry(MaskGroup(group), element, dataSet);
         if (entry != null)
         {
             return entry.Vr;
@@ -116,7 +116,7 @@ internal partial class TagDictionary
         GetElementName(ushort group, ushort element, DicomDataSet dataSet)
     {
         TagEntry entry;
-        entry = Registry.Find(MaskGroup(group), element, dataSet);
+        entry = Registry.ResolveEntry(MaskGroup(group), element, dataSet);
         if (entry != null)
         {
             return entry.Description;
@@ -135,7 +135,7 @@ internal partial class TagDictionary
         GetMultiplicity(ushort group, ushort element, DicomDataSet dataSet)
     {
         TagEntry entry;
-        entry = Registry.Find(MaskGroup(group), element, dataSet);
+        entry = Registry.ResolveEntry(MaskGroup(group), element, dataSet);
         if (entry != null)
         {
             return entry.ValueMultiplicity;
