@@ -21,7 +21,7 @@ namespace WelroVo.DicomCodecs
 		}
 
 		internal JpegLossless()
-			: base(16, allowMultiple: true)
+			: base(16, true)
 		{
 		}
 

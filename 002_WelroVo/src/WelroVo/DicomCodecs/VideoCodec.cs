@@ -13,7 +13,7 @@ namespace WelroVo.DicomCodecs
 		private readonly IFrameSource source;
 
 		public VideoCodec(IFrameSource source)
-			: base(8, allowMultiple: false)
+			: base(8, false)
 		{
 			this.source = source;
 		}
