@@ -275,8 +275,8 @@ internal static partial class DicomUtilities
 	internal static string GetMediaTypeParameter(System.Net.Http.Headers.MediaTypeHeaderValue mediaType, string parameterName)
 	{
 		DicomUtilities.MediaParameterFilter filter = new DicomUtilities.MediaParameterFilter();
-		filter.ParameterName = parameterName;
-		IEnumerable<System.Net.Http.Headers.NameValueHeaderValue> source = mediaType.Parameters.Where(filter.IsMatch);
+		filter.HeaderName = parameterName;
+		IEnumerable<System.Net.Http.Headers.NameValueHeaderValue> source = mediaType.Parameters.Where(filter.MatchesName);
 		System.Net.Http.Headers.NameValueHeaderValue nameValueHeaderValue = source.FirstOrDefault();
 		// A missing parameter yields null, which UnquoteString returns unchanged.
 		return UnquoteString(nameValueHeaderValue?.Value);
