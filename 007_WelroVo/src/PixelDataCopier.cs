@@ -338,7 +338,7 @@ internal abstract class PixelDataCopier : FrameReaderBase, ISetObserver
 		}
 		else
 		{
-			if (mode == Priority2.Direct || mode == Priority2.Deferred)
+			if (mode == Priority2.Low || mode == Priority2.Highest)
 			{
 				bytesRead += af(codec, mode, dataSet);
 			}
