@@ -263,7 +263,13 @@ namespace WelroVo
 
         public Array RawPixelValuesByFrame(int Frame)
         {
-            return DataSet.Pixels.DecodeFrame(Frame, DataSet, null, true).Pixels;
+            PixelData2 pixels = DataSet.Pixels.DecodeFrame(Frame, DataSet, null, true);
+            // A pooled frame buffer can be longer than the frame; the values hold only its samples.
+            if (pixels.Pixels.Length <= pixels.SampleCount)
+                return pixels.Pixels;
+            Array values = Array.CreateInstance(pixels.PixelType.GetElementType(), pixels.SampleCount);
+            Array.Copy(pixels.Pixels, values, pixels.SampleCount);
+            return values;
         }
     }
 }

@@ -77,6 +77,9 @@ namespace WelroVo.Tests.Imaging
                 // Three bytes of header, then two frames of four 16-bit values.
                 File.WriteAllBytes(file, new byte[] { 9, 9, 9, 1, 0, 2, 0, 3, 0, 4, 0, 5, 0, 6, 0, 7, 0, 8, 0 });
                 image.SetPixelFile(file, DicomUIDs.TransferSyntaxes.ExplicitVRLittleEndian, 3, 8);
+                // Longer buffers left in the pool by other images must not lengthen the frame.
+                for (int i = 0; i < 8; i++)
+                    new PooledArray<ushort>(64).Dispose();
 
                 Assert.Equal(new float[] { 5, 6, 7, 8 }, image.PixelValuesByFrame(2, false));
             }
